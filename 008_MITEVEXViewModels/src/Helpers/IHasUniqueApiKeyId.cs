@@ -1,0 +1,6 @@
+namespace MITEVEX.ViewModels.Helpers;
+
+public interface IHasUniqueApiKeyId
+{
+    string ApiKeyUniqueId { get; }
+}

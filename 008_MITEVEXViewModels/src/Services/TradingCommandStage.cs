@@ -1,0 +1,8 @@
+namespace MITEVEX.ViewModels.Services;
+
+public enum TradingCommandStage
+{
+    Preparing,
+    AwaitingConfirmation,
+    Executing
+}

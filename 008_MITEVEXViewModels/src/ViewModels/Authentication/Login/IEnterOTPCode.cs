@@ -1,0 +1,7 @@
+namespace MITEVEX.ViewModels.ViewModels.Authentication.Login
+{
+    public interface IEnterOTPCode
+    {
+        string OTPCode { get; set; }
+    }
+}

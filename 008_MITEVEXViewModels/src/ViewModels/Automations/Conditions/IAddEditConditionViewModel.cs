@@ -1,0 +1,7 @@
+namespace MITEVEX.ViewModels.ViewModels.Automations.Conditions
+{
+    public interface IAddEditConditionViewModel
+    {
+        ConditionParametersViewModelBase CreateConditionParameters();
+    }
+}

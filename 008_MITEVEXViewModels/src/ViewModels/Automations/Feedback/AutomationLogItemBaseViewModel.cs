@@ -1,0 +1,9 @@
+#nullable enable
+using System;
+using VirtualGrid.Common;
+
+namespace MITEVEX.ViewModels.ViewModels.Automations.Feedback;
+
+public sealed partial class AutomationLogItemBaseViewModel : VirtualizedRowViewModel<Models.EngineModels.Automations.AutomationLogItemBase, Guid>
+{
+}

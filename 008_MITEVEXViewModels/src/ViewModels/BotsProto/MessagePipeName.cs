@@ -1,0 +1,13 @@
+namespace MITEVEX.ViewModels.ViewModels.BotsProto;
+public enum MessagePipeName
+{
+    OnAnchorOrderbookSnapshot,
+    OnContraOrderbookSnapshot,
+    OnSpreadOrderbookSnapshots,
+    OnBotInfoNotifications,
+    OnSpreaderBotFeedback,
+    OnBotFeedbackSnapshot,
+    OnSpreaderBotSpreadCandles,
+    OnSpreaderBotLegInfo,
+    OnSpreaderBotLegFeedback,
+}

@@ -1,0 +1,59 @@
+using System.Collections.ObjectModel;
+using System.Reactive.Linq;
+using CommunityToolkit.Mvvm.ComponentModel;
+using ReactiveUI.Binding;
+
+namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers;
+
+public abstract partial class AlgoParameterConversionHelperBase : ObservableObject
+{
+    /// <summary>
+    /// Re-entrancy guard. A sync sets it so that the property writes it makes do not start another
+    /// sync.
+    /// </summary>
+    protected bool _changing;
+
+    [ObservableProperty] private string _selectedCurrency;
+    [ObservableProperty] private decimal? _valueInDefaultCurrency;
+    [ObservableProperty] private decimal? _valueInAlternateCurrency;
+    [ObservableProperty] private decimal? _valueInSelectedCurrency;
+    [ObservableProperty] private string _defaultCurrency;
+    [ObservableProperty] private string _alternateCurrency;
+    [ObservableProperty] private decimal? _incrementSizeDefaultCurrency;
+    [ObservableProperty] private decimal? _incrementSizeAlternateCurrency;
+    [ObservableProperty] private decimal? _incrementSizeSelected;
+
+
+    public ObservableCollection<string> AvailableCurrencies { get; } = new ObservableCollection<string>();
+
+    protected AlgoParameterConversionHelperBase()
+    {
+        // Rebuilds the picker whenever either unit changes. When both units are the same string,
+        // that unit is listed once.
+        this.WhenAnyValue(x => x.DefaultCurrency, x => x.AlternateCurrency)
+            .Do(x => UpdateAvailableCurrencies(x.Item1, x.Item2))
+            .Subscribe();
+
+
+        // Any selection other than DefaultCurrency gets the alternate increment.
+        this.WhenAnyValue(x => x.SelectedCurrency)
+            .Do(x => IncrementSizeSelected = x == DefaultCurrency ? IncrementSizeDefaultCurrency : IncrementSizeAlternateCurrency)
+            .Subscribe();
+    }
+
+    private void UpdateAvailableCurrencies(string defaultCurrency, string alternateCurrency)
+    {
+        AvailableCurrencies.Clear();
+        AvailableCurrencies.Add(defaultCurrency);
+        if (defaultCurrency != alternateCurrency)
+        {
+            AvailableCurrencies.Add(alternateCurrency);
+        }
+    }
+
+    /// <summary>
+    /// Converts fromValue from fromCurrency and writes both ValueInDefaultCurrency and
+    /// ValueInAlternateCurrency.
+    /// </summary>
+    protected abstract Task SyncValues(string fromCurrency, decimal? fromValue);
+}

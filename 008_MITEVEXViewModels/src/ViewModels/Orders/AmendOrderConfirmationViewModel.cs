@@ -1,0 +1,70 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using MITEVEX.ViewModels.Controls.Orders;
+using MITEVEX.Core.ViewModels.Services.Dialogs;
+using MITEVEX.ViewModels.Services;
+using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
+using MITEVEX.Core.ViewModels.ViewModels;
+using MITEVEX.Models.DTO.Private;
+using MITEVEX.Models.DTO.Public;
+using MITEVEX.Models.EngineModels;
+using MITEVEX.Models.ExtensionMethods;
+using MITEVEX.ViewModels.ViewModels.DMA.DMA.Trading;
+using MITEVEX.Models.Interfaces;
+using MITEVEX.ViewModels.VirtualDataGrid.Models;
+using MITEVEX.Models.Algo;
+using MITEVEX.ViewModels.ViewModels.DMA.TradeConfirmation;
+using MITEVEX.WebService.Models;
+using AccountInstrumentDTO = MITEVEX.Models.DTO.Private.AccountInstrumentDTO;
+
+namespace MITEVEX.ViewModels.ViewModels.Orders
+{
+    /// <summary>
+    /// Dialog content shown before an order is amended. It only holds display values and makes no
+    /// amendment itself.
+    /// </summary>
+    public class AmendOrderConfirmationViewModel : ViewModelBase, IDoWorkDialogContent
+    {
+        readonly List<ExchangeName> _exchangesSupportingAmendment;
+        readonly ExchangeInstrumentKind? _instrumentKind;
+        public OrderSide OrderSide { get; private set; }
+        public BuySell BuySell { get; private set; }
+        public string ExchangeNameString { get; private set; }
+        public string AccountName { get; private set; }
+        public AccountSymbolDisplayValue SymbolDisplay { get; private set; }
+        public TimeInForce TimeInForce { get; private set; }
+        public bool PostOnly { get; private set; }
+        public bool ReduceOnly { get; private set; }
+        public decimal Quantity { get; private set; }
+        public decimal? QuantityEdit { get; private set; }
+        public string QuantityCurrency { get; private set; }
+        public bool EditingQuantity { get; }
+        public decimal Price { get; private set; }
+        public decimal? PriceEdit { get; private set; }
+        public string QuoteCurrency { get; private set; }
+        public bool EditingPrice { get; private set; }
+        public string WarningMessage { get; private set; }
+
+        /// <summary>
+        /// Captions for the dialog's two buttons. Each pairs with the work method below it.
+        /// </summary>
+        public string YesText => "Confirm";
+        public string CancelText => "Cancel";
+
+        /// <summary>
+        /// Confirming does no work here. It only reports Yes so the dialog closes with that result.
+        /// </summary>
+        public Task<DialogResult> DoYesWork()
+        {
+            return Task.FromResult(DialogResult.Yes);
+        }
+
+        /// <summary>
+        /// Cancelling likewise only reports Cancel, with nothing to undo.
+        /// </summary>
+        public Task<DialogResult> DoCancelWork()
+        {
+            return Task.FromResult(DialogResult.Cancel);
+        }
+    }
+}

@@ -1,0 +1,24 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace MITEVEX.ViewModels.ViewModels.Trading;
+
+using System.Windows.Input;
+
+public partial class QuantityOrderbookQuantityViewModelItem : ObservableObject
+{
+    [ObservableProperty] private decimal? _quantity;
+    [ObservableProperty] private string _userCurrency;
+
+    /// <summary>
+    /// The owner supplies the remove command, and this item only exposes it for binding. Quantity
+    /// may be null.
+    /// </summary>
+    public QuantityOrderbookQuantityViewModelItem(decimal? quantity, string userCurrency, ICommand removeCommand)
+    {
+        RemoveCommand = removeCommand;
+        Quantity = quantity;
+        UserCurrency = userCurrency;
+    }
+
+    public ICommand RemoveCommand { get; }
+}

@@ -1,0 +1,25 @@
+using TEMImage.Features.LupusInversion.Domain.Entities;
+using TEMImage.Features.LupusInversion.Domain.Interface;
+using TEMImage.Shared.Types;
+
+namespace TEMImage.Features.LupusInversion.Domain.UseCases.Interfaces;
+
+public interface ICreateInversionUseCase
+{
+    /// <summary>
+    /// An empty run name is allowed; the returned process is not started yet.
+    /// </summary>
+    Task<(InversionRun, IInversionProcess)> CreateInversionFromSection(
+        long projectId, 
+        IList<PlotSection> sections,
+        ILupusRunSettings settings,
+        string inversionRunName = "",
+        CancellationToken ct = default);
+    
+    /// <summary>
+    /// Rebuilds run and process from a stored run, reusing its saved input.
+    /// </summary>
+    Task<(InversionRun, IInversionProcess)> CreateInversionFromExisting(
+        long inversionRunId, 
+        CancellationToken ct = default);
+}

@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+
+namespace TEMImage.Features.Map.Domain.Entities;
+
+/// <summary>
+/// Состав координат проекта
+/// </summary>
+public sealed record ProjectCoordinates(
+    IReadOnlyList<MapCoordinate> Coordinates,
+    CoordinateFingerprint Fingerprint
+);
+
+/// <summary>
+/// Сигнатура числового набора
+/// </summary>
+public sealed record CoordinateFingerprint(
+    int Count,
+    long IdSum,
+    int IdHash
+);

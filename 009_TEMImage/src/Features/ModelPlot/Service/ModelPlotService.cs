@@ -1,0 +1,7 @@
+using TEMImage.Shared.Contracts.ModelPlot;
+
+namespace TEMImage.Features.ModelPlot.Service;
+
+public sealed partial class ModelPlotService : IStationIndexLookupContract
+{
+}

@@ -1,0 +1,11 @@
+using TEMImage.Features.ProfilePlot.Domain.Entities;
+
+namespace TEMImage.Features.ProfilePlot.Domain.UseCases.Interfaces;
+
+/// <summary>
+/// Null when no profile has this id.
+/// </summary>
+public interface IGetProfileUseCase
+{
+    Task<ProfileListEntry?> GetByIdAsync(long profileId);
+}

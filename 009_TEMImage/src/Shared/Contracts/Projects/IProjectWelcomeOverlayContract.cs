@@ -1,0 +1,9 @@
+namespace TEMImage.Shared.Contracts.Projects;
+
+/// <summary>
+/// Closes the welcome overlay.
+/// </summary>
+public interface IProjectWelcomeOverlayContract
+{
+    void Dismiss();
+}

@@ -1,0 +1,29 @@
+using MITEVEX.Engine.Credentials;
+using MITEVEX.Models.Interfaces;
+
+namespace MITEVEX.Engine.Exchanges.Bybit
+{
+    /// <summary>
+    /// Public market-data socket for the inverse market. All topic building is inherited from the
+    /// base class.
+    /// </summary>
+    public class BybitInversePublicSocket : BybitPublicSocketBase
+    {
+        public BybitInversePublicSocket(
+            Func<BybitSocketResponse, Task> messageHandler,
+            ApiKey key,
+            ILogger logger,
+            string name,
+            string description,
+            ServicePackages.IEngineExchangeServicePackage exchangeServicePackage,
+            ISWFunnel sWFunnel
+            ) : base(messageHandler, key, logger, name, description, exchangeServicePackage, sWFunnel)
+        {
+        }
+        /// <summary>
+        /// The test and live URLs differ only by host. Both must stay on the /inverse path.
+        /// </summary>
+        public override string WsUrlTest => "wss://stream-testnet.bybit.com/v5/public/inverse";
+        public override string WsUrlLive => "wss://stream.bybit.com/v5/public/inverse";
+    }
+}

@@ -1,0 +1,10 @@
+namespace MITEVEX.Engine.Exchanges.Bybit;
+
+/// <summary>
+/// Limit is 0, so an uninitialised value reads as a limit order.
+/// </summary>
+public enum Bybit_Order_Type
+{
+    Limit,
+    Market
+}

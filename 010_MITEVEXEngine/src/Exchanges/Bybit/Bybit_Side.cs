@@ -1,0 +1,10 @@
+namespace MITEVEX.Engine.Exchanges.Bybit;
+
+/// <summary>
+/// Buy is 0, so a default value reads as a buy.
+/// </summary>
+public enum Bybit_Side
+{
+    Buy,
+    Sell
+}

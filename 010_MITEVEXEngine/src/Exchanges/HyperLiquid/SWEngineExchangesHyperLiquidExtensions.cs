@@ -1,0 +1,24 @@
+namespace MITEVEX.Engine.Exchanges.HyperLiquid
+{
+    public static class SWEngineExchangesHyperLiquidExtensions
+    {
+
+        /// <summary>
+        /// Copies every field onto the existing instance in place, so holders of that object see
+        /// the new candle without swapping references.
+        /// </summary>
+        public static void Update(this HyperliquidCandleData instance, HyperliquidCandleData incoming)
+    {
+        instance.CloseTime = incoming.CloseTime;
+        instance.ClosePrice = incoming.ClosePrice;
+        instance.HighPrice = incoming.HighPrice;
+        instance.Interval = incoming.Interval;
+        instance.LowPrice = incoming.LowPrice;
+        instance.TradeCount = incoming.TradeCount;
+        instance.OpenPrice = incoming.OpenPrice;
+        instance.Symbol = incoming.Symbol;
+        instance.OpenTime = incoming.OpenTime;
+        instance.Volume = incoming.Volume;
+    }
+    }
+}

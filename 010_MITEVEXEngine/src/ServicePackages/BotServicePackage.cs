@@ -1,0 +1,38 @@
+using MITEVEX.Engine.Exchanges;
+using MITEVEX.Engine.Exchanges.CurrencyConverters;
+
+namespace MITEVEX.Engine.ServicePackages
+{
+    /// <summary>
+    /// The smallest package. It has no billing policy, credentials manager or email service.
+    /// </summary>
+    public class BotServicePackage : BaseServicesPackage
+    {
+        public SubWay SubWay { get; }
+        public SWFunnel Funnel { get; }
+        public TheCurrencyConverter TheCurrencyConverter { get; }
+        public IEngineSettingsService EngineSettingsService { get; }
+
+        /// <summary>
+        /// Only logger, online monitor and buffer manager are passed to the base. The rest are
+        /// stored here.
+        /// </summary>
+        public BotServicePackage(
+            ILogger logger,
+            IBufferManager bufferManager,
+            SubWay subWay,
+            SWFunnel funnel,
+            TheCurrencyConverter theCurrencyConverter,
+            OnlineMonitor onlineMonitor,
+            IEngineSettingsService engineSettingsService)
+            : base(logger,
+                  onlineMonitor,
+                  bufferManager)
+        {
+            SubWay = subWay;
+            Funnel = funnel;
+            TheCurrencyConverter = theCurrencyConverter;
+            EngineSettingsService = engineSettingsService;
+        }
+    }
+}

@@ -1,0 +1,48 @@
+namespace MITEVEX.Models.DTO.Settings
+{
+    /// <summary>
+    /// Initializers act as defaults: System.Text.Json keeps them for properties missing from stored
+    /// JSON.
+    /// </summary>
+    public record EngineSettingsDTO : IEngineSettings
+    {
+        public string ApiKeyFilePath { get; set; } = string.Empty;
+        public int KeyExpiryNotificationWithinDays { get; set; } = 14;
+        public List<string> RecentApiKeyFilePaths { get; set; } = new ();
+        public bool ShowKeyExpiryNotification { get; set; } = true;
+        public string LastLoggedInUserEmail { get; set; } = string.Empty;
+        /// <summary>
+        /// DateTime.Now is local time, so a fresh settings object counts as having sent logs at
+        /// creation.
+        /// </summary>
+        public DateTime LogsLastSent { get; set; } = DateTime.Now;
+        public string UserBaseCurrency { get; set; } = "USD";
+
+        public bool HideDust { get; set; }
+        public decimal DustLimit { get; set; } = 1m;
+
+        // Nanny mute timestamps, per nanny.
+        public DateTime? BufferNannyMuteUntil { get; set; }
+        public DateTime? RateLimitNannyMuteUntil { get; set; }
+        public DateTime? RestRequestDurationnannyMuteUntil { get; set; }
+        public DateTime? TimeSyncNannyMuteUntil { get; set; }
+        public DateTime? SystemNannyMuteUntil { get; set; }
+        public DateTime? InternetHealthNannyMuteUntil { get; set; }
+        public DateTime? SecurityNannyMuteUntil { get; set; }
+        public DateTime? StabilityNannyMuteUntil { get; set; }
+        public DateTime? HelicopterMomMuteUntil { get; set; }
+
+        // Telegram off by default.
+        public bool TelegramEnabled { get; set; }
+        /// <summary>
+        /// Left out of JSON, so only TelegramSecretsEncrpted is persisted; a value held only in
+        /// TelegramSecrets is gone after reload.
+        /// </summary>
+        [System.Text.Json.Serialization.JsonIgnore]
+        public MITEVEX.Models.EngineModels.TelegramBotSecrets TelegramSecrets { get; set; } = new();
+        public byte[]? TelegramSecretsEncrpted { get; set; }
+
+        public string IxnorenServerPublicKeyBase64 { get; set; } = string.Empty;
+        public string IxnorenServerPrivateKeyBase64 { get; set; } = string.Empty;
+    }
+}

@@ -1,0 +1,16 @@
+using Newtonsoft.Json;
+
+namespace MITEVEX.Models.EngineModels.API
+{
+    /// <summary>
+    /// Wire names come from JsonProperty, not from the C# names.
+    /// </summary>
+    public class AdjustPositionMarginModeRequest
+    {
+        [JsonProperty("positionId")]
+        public string PositionId { get; set; }
+    
+        [JsonProperty("newMarginMode")]
+        public MarginMode NewMarginMode { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace MITEVEX.Models.EngineModels.Algos.Execution
+{
+    /// <summary>
+    /// Same members and values as TimeSliceOrderTypes. Market is zero and the default.
+    /// </summary>
+    public enum POVOrderTypes
+    {
+        Market = 0,
+        Limit = 1,
+        Mix = 2
+    }
+}

@@ -1,0 +1,15 @@
+namespace MITEVEX.Models.EngineModels.Automations
+{
+    /// <summary>
+    /// NeededAccountLoadError is 4, after AlgoNotInReadyState, so account reasons are not
+    /// contiguous.
+    /// </summary>
+    public enum AutomationNotReadyReason
+    {
+        None = 0,
+        NeededAccountNotLoaded = 1,
+        NeededAccountLoading = 2,
+        AlgoNotInReadyState = 3,
+        NeededAccountLoadError = 4
+    }
+}

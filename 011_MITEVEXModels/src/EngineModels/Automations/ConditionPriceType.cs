@@ -1,0 +1,12 @@
+namespace MITEVEX.Models.EngineModels.Automations
+{
+    /// <summary>
+    /// BestBid and BestOffer are each one higher than in BBOSide.
+    /// </summary>
+    public enum ConditionPriceType
+    {
+        LastPrice = 0,
+        BestBid = 1,
+        BestOffer = 2
+    }
+}

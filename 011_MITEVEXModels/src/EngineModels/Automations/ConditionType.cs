@@ -1,0 +1,13 @@
+namespace MITEVEX.Models.EngineModels.Automations
+{
+    /// <summary>
+    /// SweepPrice is 3, after TimeBased, so the price conditions are not contiguous.
+    /// </summary>
+    public enum ConditionType
+    {
+        LastPrice = 0,        
+        BBO = 1,
+        TimeBased = 2,
+        SweepPrice = 3
+    }
+}

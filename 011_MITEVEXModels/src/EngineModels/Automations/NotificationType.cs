@@ -1,0 +1,12 @@
+namespace MITEVEX.Models.EngineModels.Automations
+{
+    /// <summary>
+    /// Telegram is zero, so an unset notification type reads as Telegram.
+    /// </summary>
+    public enum NotificationType
+    {
+        Telegram = 0,
+        Webhook = 1,
+        Toast = 2,
+    }
+}

@@ -1,0 +1,13 @@
+using System.Text.Json.Serialization;
+
+namespace MITEVEX.Models.EngineModels.Automations.Notifications.CreationParameters
+{
+    /// <summary>
+    /// Any INotificationParameters property is serialised through NotificationParametersConverter.
+    /// </summary>
+    [JsonConverter(typeof(NotificationParametersConverter))]
+    public interface INotificationParameters
+    {
+        public NotificationType NotificationType { get; }
+    }
+}

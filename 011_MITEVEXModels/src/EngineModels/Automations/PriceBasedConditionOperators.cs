@@ -1,0 +1,11 @@
+namespace MITEVEX.Models.EngineModels.Automations
+{
+    /// <summary>
+    /// Both operators include equality, so a price exactly at target satisfies either one.
+    /// </summary>
+    public enum PriceBasedConditionOperators
+    {
+        LessThanOrEqualToTargetPrice = 0,
+        GreaterThanOrEqualToTargetPrice = 1,        
+    }
+}

@@ -1,0 +1,12 @@
+namespace MITEVEX.Models.EngineModels
+{
+    /// <summary>
+    /// None is zero, so a default-initialised value carries no side.
+    /// </summary>
+    public enum BuySell
+    {
+        None = 0,
+        Buy = 1,
+        Sell = 2
+    }
+}

@@ -1,0 +1,12 @@
+namespace MITEVEX.Models.EngineModels
+{
+    /// <summary>
+    /// None is zero, so an unset margin mode names neither cross nor isolated.
+    /// </summary>
+    public enum MarginMode
+    {
+        None = 0,
+        Cross = 1,
+        Isolated = 2,
+    }
+}

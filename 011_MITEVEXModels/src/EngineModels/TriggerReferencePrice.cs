@@ -1,0 +1,13 @@
+namespace MITEVEX.Models.EngineModels
+{
+    /// <summary>
+    /// Covers the same prices as TriggerTypes with different numbers: Mark is 1 here and 2 there.
+    /// </summary>
+    public enum TriggerReferencePrice
+    {
+        None = 0,
+        MarkPrice = 1,
+        IndexPrice = 2,
+        LastPrice = 3,
+    }
+}

@@ -1,0 +1,14 @@
+namespace MITEVEX.Models.Enums
+{
+    /// <summary>
+    /// Values rise with urgency, so priorities can be compared numerically.
+    /// </summary>
+    public enum BannerPriority
+    {
+        None = 0,
+        Low = 1,
+        Medium = 2,
+        High = 3,
+        Urgent = 4,
+    }
+}

@@ -1,0 +1,12 @@
+namespace MITEVEX.Models.Enums
+{
+    /// <summary>
+    /// Any is zero, so an unset option means Any.
+    /// </summary>
+    public enum QuantityInputOption
+    {
+        Any = 0,
+        ExchangeCurrency = 1,
+        UserCurrency = 2,
+    }
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace MITEVEX.Views.Views.BotsProto;
+
+public partial class SpreaderBotProtoView : UserControl
+{
+}

@@ -1,0 +1,13 @@
+using Avalonia.Controls;
+using MITEVEX.ViewModels.BotsProto;
+
+namespace MITEVEX.Views.Views.BotsProto;
+
+public partial class SpreaderBotProtoView : UserControl
+{
+    public SpreaderBotProtoView()
+    {
+        // Loads the AXAML layout; named controls are unset before this runs.
+        InitializeComponent();
+    }
+}

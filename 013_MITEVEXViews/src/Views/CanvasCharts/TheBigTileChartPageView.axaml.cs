@@ -1,0 +1,63 @@
+using Avalonia;
+using Avalonia.Animation;
+using Avalonia.Animation.Easings;
+using Avalonia.Controls;
+using Avalonia.Controls.Shapes;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Metadata;
+using Avalonia.Platform.Storage;
+using Avalonia.Styling;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using DynamicData;
+using LoadingIndicators.Avalonia;
+using MITEVEX.Core.Utilities;
+using MITEVEX.Core.Utilities.Extensions;
+using MITEVEX.Core.Utilities.SWTimers;
+using MITEVEX.Core.Utilities.Utilities;
+using MITEVEX.Core.ViewModels.Base;
+using MITEVEX.Core.ViewModels.ViewModels.Charts;
+using MITEVEX.Core.ViewModels.ViewModels.Trading;
+using MITEVEX.Core.Views.Tabs;
+using MITEVEX.Core.Views.Views.Charts;
+using MITEVEX.Core.Views.Views.Grids;
+using MITEVEX.Utilities.DataManagement;
+using MITEVEX.ViewModels.Modals;
+using MITEVEX.ViewModels.ViewModels.Charts.Charts.Crosshair;
+using MITEVEX.ViewModels.ViewModels.Charts.Charts.Grid;
+using MITEVEX.ViewModels.ViewModels.Charts.Charts.Views;
+using MITEVEX.ViewModels.ViewModels.Charts.Charts.WaterWall;
+using MITEVEX.ViewModels.ViewModels.Crypto_Control;
+using MITEVEX.ViewModels.ViewModels.FilterFlyout;
+using MITEVEX.ViewModels.ViewModels.Fixed_Income;
+using MITEVEX.ViewModels.ViewModels.Options_Chain;
+using MITEVEX.ViewModels.ViewModels.Orders;
+using MITEVEX.ViewModels.ViewModels.OrderTicket;
+using MITEVEX.ViewModels.ViewModels.ResearchTabs;
+using MITEVEX.ViewModels.ViewModels.ResearchTabs.Charts.Components;
+using MITEVEX.ViewModels.ViewModels.ResearchTabs.Charts.History;
+using MITEVEX.ViewModels.ViewModels.ResearchTabs.Charts.TileCharts.ChartPages.TheBigTile;
+using MITEVEX.ViewModels.ViewModels.ResearchTabs.Scanner;
+using MITEVEX.ViewModels.ViewModels.Watchlist;
+
+namespace MITEVEX.Views.Views.CanvasCharts
+{
+    public partial class SpreadCandleChartView : UserControl
+    {
+        /// <summary>
+        /// Spread candle chart control whose visuals are defined entirely in XAML. A same-named
+        /// class exists in MITEVEX.Views.Views.BotsProto, so the using directives decide which one
+        /// a reference resolves to.
+        /// </summary>
+        public SpreadCandleChartView()
+        {
+            // Must stay first so the controls declared in the markup exist before anything touches
+            // them.
+            InitializeComponent();
+        }
+    }
+}

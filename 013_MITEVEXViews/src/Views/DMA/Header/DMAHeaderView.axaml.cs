@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+using MITEVEX.ViewModels.DMA;
+using MITEVEX.ViewModels.Header;
+
+namespace MITEVEX.Views.Views.DMA.Header;
+
+public partial class DMAHeaderView : UserControl
+{
+    public DMAHeaderView()
+    {
+        // Loads the XAML layout, whose children bind InstrumentSelection and TickerInformation.
+        InitializeComponent();
+    }
+}

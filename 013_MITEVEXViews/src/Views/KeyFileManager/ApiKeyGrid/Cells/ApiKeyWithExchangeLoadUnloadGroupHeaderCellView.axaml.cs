@@ -1,0 +1,18 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+namespace MITEVEX.Views.Views.KeyFileManager.ApiKeyGrid.Cells
+{
+    public class ApiKeyWithExchangeLoadUnloadGroupHeaderCellView : UserControl
+    {
+        public ApiKeyWithExchangeLoadUnloadGroupHeaderCellView()
+        {
+            // Loads the paired axaml, whose text comes from Group.Key on the DataContext.
+            InitializeComponent();
+        }
+
+        private void InitializeComponent()
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using MITEVEX.Core.ViewModels.Gui;
+using MITEVEX.Utilities.Functions;
+using MITEVEX.ViewModels;
+
+namespace MITEVEX.Views.Views.PremiumButton;
+
+public partial class GuestRegisterPromptView : UserControl
+{
+    public GuestRegisterPromptView()
+    {
+        // Loads the XAML, whose bindings expect a GuestRegisterPromptViewModel DataContext.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+using MITEVEX.Core.ViewModels.Popups;
+using MITEVEX.Core.ViewModels.Settings;
+
+namespace MITEVEX.Views.Views.Settings;
+
+public partial class SettingsAlgoDefaultsView : UserControl
+{
+	public SettingsAlgoDefaultsView()
+	{
+		// Bindings expect an AlgoDefaultsViewModel DataContext, which this constructor never sets.
+		InitializeComponent();
+	}
+}

@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+
+namespace MITEVEX.Views.Views.TaskManager.Widgets.RestRequests;
+
+public partial class RestRequestDurationChartWidgetView : UserControl
+{
+    /// <summary>
+    /// A shell that shows whatever the view model's Content holds.
+    /// </summary>
+    public RestRequestDurationChartWidgetView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,124 @@
+using System;
+
+namespace VirtualGrid.Common;
+
+/// <summary>
+/// Specifies the behavior fo a column when it gets successfully used in the <see cref="BuildColumnAttribute"/> source generator.
+/// Indices for properties start after any already-specified indices.
+/// </summary>
+[AttributeUsage(AttributeTargets.Method, Inherited = false, AllowMultiple = false)]
+public sealed class GridCalculatedColumnAttribute : Attribute
+{
+    /// <summary>
+    /// Specifies that the given property should create a column, and specifies the new <see cref="VirtualizedColumn.Name"/> of that column.
+    /// Future source generators and consumers of the <see cref="VirtualizedColumn"/> should give priority to the Name provided in this attribute.
+    /// Indices start after any already-specified indices.
+    /// </summary>
+    /// <param name="name">The <see cref="VirtualizedColumn.Name"/> for the generated column.</param>
+    public GridCalculatedColumnAttribute(string name)
+    {
+        // Name is stored as given; null or empty is not rejected here.
+        this.Name = name;
+    }
+
+    /// <summary>
+    /// The name to be given to the <see cref="VirtualizedColumn.Name"/>
+    /// </summary>
+    public string Name { get; }
+
+    /// <summary>
+    /// The index to apply to the called to <see cref="VirtualizedGridMetadataBuilder.WithIndex(int)"/>
+    /// </summary>
+    public int Order { get; set; } = 0;
+
+    /// <summary>
+    /// Grouping and aggregation default to off and must be turned on per column.
+    /// </summary>
+    public bool AllowGroup { get; set; } = false;
+
+    public bool Aggregate { get; set; } = false;
+
+    public string? MemberName { get; set; } = null;
+
+    /// <summary>
+    /// Sorting defaults to on, unlike grouping and aggregation.
+    /// </summary>
+    public bool AllowSort { get; set; } = true;
+
+    /// <summary>
+    /// Also defaults to off. Aggregate and UseDefaultAggregation are separate flags, and nothing
+    /// here makes them agree.
+    /// </summary>
+    public bool UseDefaultAggregation { get; set; } = false;
+
+    /// <summary>
+    /// All three visibility flags default to true.
+    /// </summary>
+    public bool VisibleByDefault { get; set; } = true;
+
+    public bool CanBeHidden { get; set; } = true;
+
+    public bool CanBeShown { get; set; } = true;
+
+    /// <summary>
+    /// There is no initializer, so Exportable defaults to false.
+    /// </summary>
+    public bool Exportable { get; set; }
+
+    /// <summary>
+    /// Starting Width for the column.
+    /// </summary>
+    public string? ColumnWidth { get; set; }
+
+    /// <summary>
+    /// Specifies that the <see cref="CellAttribute"/> will be generated on the column model that will provide additional settings for this column.
+    /// </summary>
+    public Type? CellSettingsType { get; set; }
+
+    /// <summary>
+    /// Specifies that the generated Column (ColumnType) is one of [ColumnClass]
+    /// </summary>
+    public Type? ColumnType { get; set; }
+
+    /// <summary>
+    /// Strongly typed type which aggregates items.
+    /// Allowing you to use a name other than specifying pure convention.
+    /// </summary>
+    public Type? AggregatorType { get; set; }
+
+    /// <summary>
+    /// Name of the method on the AggregatorType.
+    /// </summary>
+    public string? AggregatorMethodName { get; set; }
+
+    /// <summary>
+    /// Strongly typed type that provides a value to group by.
+    /// Allowing you to use a name other than specifying pure convention.
+    /// </summary>
+    public Type? GroupKeySelectorType { get; set; }
+
+    /// <summary>
+    /// Name of the method on the GroupKeySelectorType.
+    /// </summary>
+    public string? GroupKeySelectorMethodName { get; set; }
+
+    /// <summary>
+    /// Specifies that the generated Column (GroupCellColumnType) is one of [GroupCellColumnClass]
+    /// </summary>
+    public Type? GroupCellColumnType { get; set; }
+
+    /// <summary>
+    /// Specifies that the <see cref="CellAttribute"/> will use this Delegate to calculate the color of the line which will be generated on the column
+    /// </summary>
+    public Type? SentimentCalculatorType { get; set; }
+
+    /// <summary>
+    /// The name of the method on the <see cref="SentimentCalculatorType"/> to content <see cref="CellAttribute"/> with.
+    /// </summary>
+    public string? SentimentCalculatorMethodName { get; set; }
+
+    /// <summary>
+    /// Number format to show in the grid, e.g. "f2", "n2", or "txt".
+    /// </summary>
+    public int Format { get; set; } = 0;
+}

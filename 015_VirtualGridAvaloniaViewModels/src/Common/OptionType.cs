@@ -1,0 +1,12 @@
+namespace VirtualGrid.Avalonia.ViewModels.Common
+{
+    /// <summary>
+    /// Sets how IsChecked behaves on a menu item: not checkable, multi-select or single choice.
+    /// </summary>
+    public enum OptionType
+    {
+        None,
+        Multiple,
+        Single,
+    }
+}

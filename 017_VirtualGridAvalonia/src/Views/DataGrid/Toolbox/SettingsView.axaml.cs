@@ -1,0 +1,15 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using VirtualGrid.ViewModels.Views.DataGrid.Toolbox;
+
+namespace VirtualGrid.Avalonia.Views.DataGrid.Toolbox
+{
+    public partial class SettingsView : UserControl
+    {
+        public SettingsView()
+        {
+            // This view never sets DataContext; its bindings expect a SettingsViewModel.
+            InitializeComponent();
+        }
+    }
+}

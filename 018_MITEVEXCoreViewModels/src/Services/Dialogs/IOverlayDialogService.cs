@@ -1,0 +1,31 @@
+using System;
+using MITEVEX.Core.ViewModels.Helpers;
+
+namespace MITEVEX.Core.ViewModels.Services.Dialogs;
+
+public enum OverlayScope
+{
+    /// <summary>
+    /// Show dialog in the local instance
+    /// </summary>
+    Local,
+
+    /// <summary>
+    /// Show dialog in the ancestor of the local instance.
+    /// </summary>
+    Ancestor
+}
+
+/// <summary>
+/// Overlay dialogs. The three dismiss flags choose which user actions close an open overlay.
+/// </summary>
+public interface IOverlayDialogService
+{
+    bool DismissDialogOnOutsideClick { get; set; }
+    bool DismissDialogOnEscape { get; set; }
+    bool DismissDialogOnWindowDeactivated { get; set; }
+
+    IDisposable Show(object content);
+
+    void Close();
+}

@@ -1,0 +1,18 @@
+namespace MITEVEX.Core.ViewModels.ViewModels.Dashboards;
+
+public enum InstrumentLinkColor
+{
+    /// <summary>
+    /// None is zero, so it is the default value.
+    /// </summary>
+    None,
+    Red,
+    Blue,
+    Green,
+    Yellow,
+    Purple,
+    Orange,
+    Pink,
+    Teal,
+    Brown
+}

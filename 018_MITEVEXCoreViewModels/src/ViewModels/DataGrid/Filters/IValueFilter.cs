@@ -1,0 +1,16 @@
+using System;
+using DynamicData;
+
+namespace MITEVEX.Core.ViewModels.ViewModels.DataGrid.Filters;
+
+public interface IValueFilter<T>: IFilter<T> where T : notnull
+{
+    void Add(T item);
+    void Remove(T item);
+    int Count { get; }
+
+    /// <summary>
+    /// Streams the chosen values as DynamicData list changes.
+    /// </summary>
+    IObservable<IChangeSet<T>> Values { get; }
+}

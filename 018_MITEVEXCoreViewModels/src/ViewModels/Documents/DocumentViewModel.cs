@@ -1,0 +1,18 @@
+using MITEVEX.Core.ViewModels.ViewModels.Docking;
+using System.Runtime.Serialization;
+
+namespace MITEVEX.Core.ViewModels.ViewModels.Documents;
+
+[DataContract]
+public abstract class DocumentViewModel<T> : DocumentViewModel where T : IDockableContent
+{
+    [DataMember]
+    public T Content { get; protected set; }
+
+    protected override async Task OnInitialized()
+    {
+        // Content must be assigned before initialization; it is registered ahead of the base step.
+        RegisterIDockableContent(Content);
+        await base.OnInitialized();
+    }
+}
