@@ -196,9 +196,9 @@ namespace VirtualGrid.SourceGenerators
                         columnType,
                         groupCellColumnType,
                         columnWidth,
-                        isGridColumn: true,
-                        cellWrapper: wrapperDescriptor,
-                        isCalculated: false,
+                        requiresProjectionValue: true,
+                        cellWrapperDescriptor: wrapperDescriptor,
+                        providedByViewModel: false,
                         format: format));
 
                     continue;
@@ -380,9 +380,9 @@ namespace VirtualGrid.SourceGenerators
                     calculatedColumnType,
                     calculatedGroupCellColumnType,
                     calculatedColumnWidth,
-                    isGridColumn: true,
-                    cellWrapper: calculatedWrapperDescriptor,
-                    isCalculated: false,
+                    requiresProjectionValue: true,
+                    cellWrapperDescriptor: calculatedWrapperDescriptor,
+                    providedByViewModel: false,
                     format: calculatedFormat));
             }
 

@@ -592,6 +592,45 @@ public sealed class GridCalculatedColumnAttribute : Attribute
         public bool IsNullable { get; }
     }
 
+    private enum SentimentParameterKind
+    {
+        DisplayColumnProjectionAndValue,
+        ProjectionAndValue,
+        RowAndValue,
+        ValueOnly
+    }
+
+    private sealed class SentimentCalculatorDescriptor
+    {
+        public SentimentCalculatorDescriptor(
+            ITypeSymbol calculatorType,
+            string methodName,
+            SentimentParameterKind parameterKind,
+            IMethodSymbol method,
+            ITypeSymbol? projectionKeyType,
+            ITypeSymbol? displayColumnKeyType)
+        {
+            CalculatorType = calculatorType;
+            MethodName = methodName;
+            ParameterKind = parameterKind;
+            Method = method;
+            ProjectionKeyType = projectionKeyType;
+            DisplayColumnKeyType = displayColumnKeyType;
+        }
+
+        public ITypeSymbol CalculatorType { get; }
+
+        public string MethodName { get; }
+
+        public SentimentParameterKind ParameterKind { get; }
+
+        public IMethodSymbol Method { get; }
+
+        public ITypeSymbol? ProjectionKeyType { get; }
+
+        public ITypeSymbol? DisplayColumnKeyType { get; }
+    }
+
     private sealed class ColumnMetadata
     {
         public ColumnMetadata(

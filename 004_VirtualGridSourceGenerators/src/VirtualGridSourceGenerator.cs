@@ -22,7 +22,7 @@ namespace VirtualGrid.SourceGenerators
         private const string KeyColumnAttributeName = "VirtualGrid.Common.KeyColumnAttribute";
         private const string ReactivePropertyObservableName = "ReactiveUI.Binding.Reactive.Observables.PropertyObservable`1";
         private const string PropertyObservableName = "ReactiveUI.Binding.Observables.PropertyObservable`1";
-        private const string GeneratedCellWrapperNamespace = "SW.ViewModels.ViewModels.DataGrid.Cells";
+        private const string GeneratedCellWrapperNamespace = "MITEVEX.ViewModels.ViewModels.DataGrid.Cells";
 
         public void Initialize(GeneratorInitializationContext context)
         {
