@@ -592,7 +592,7 @@ public sealed partial class LicenseLeaseCoordinator : IDisposable
 
         completedState.Operation = null;
         WriteState(completedState);
-        return success ? LicenseExitCheckInResult.Success : LicenseExitCheckInResult.Failed;
+        return success ? LicenseExitCheckInResult.CheckedIn : LicenseExitCheckInResult.Failed;
     }
 
     public async Task<bool> ChangeProductKeyAsync(
