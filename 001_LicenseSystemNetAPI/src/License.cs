@@ -130,39 +130,41 @@ public class License : IDisposable
     }
 
     /// <summary>
-    /// Verifies the stored licence and this process' share of the lease, and updates the state.
+    /// Verifies the stored licence and this process' share of the lease, and updates the state. The
+    /// message changes only with the state, so an error from the last request stays readable.
     /// </summary>
     public bool CheckLicense()
     {
         var licenseText = _storage.ReadLicenseText();
-        bool expired;
+        JwtSecurityToken? token = null;
+        var expired = false;
+        State state;
+        string message;
+        if (string.IsNullOrWhiteSpace(licenseText))
+        {
+            // A failed request keeps its Error state; a licence that went is simply checked in.
+            (state, message) = (_state.Status == State.Error ? State.Error : State.CheckedIn, string.Empty);
+        }
+        else if (!TryVerify(licenseText, out token, out expired, out message))
+        {
+            state = expired ? State.Expired : State.Invalid;
+        }
+        else if (!_coordinator.IsCurrentLeaseValid(true, ProductKey))
+        {
+            (state, message) = (State.CheckedIn, "The license lease is no longer held by this program.");
+            token = null;
+        }
+        else
+        {
+            state = State.CheckedOut;
+        }
+
         lock (_sync)
         {
-            _token = null;
-            if (string.IsNullOrWhiteSpace(licenseText))
+            _token = token;
+            if (_state.Status != state)
             {
-                // A failed request keeps its Error state; a licence that went is simply checked in.
-                if (_state.Status is not (State.CheckedIn or State.Error))
-                {
-                    SetState(State.CheckedIn, string.Empty);
-                }
-
-                return false;
-            }
-
-            if (!TryVerify(licenseText, out var token, out expired, out var error))
-            {
-                SetState(expired ? State.Expired : State.Invalid, error);
-            }
-            else if (!_coordinator.IsCurrentLeaseValid(true, ProductKey))
-            {
-                SetState(State.CheckedIn, "The license lease is no longer held by this program.");
-            }
-            else
-            {
-                _token = token;
-                SetState(State.CheckedOut, string.Empty);
-                return true;
+                SetState(state, message);
             }
         }
 
@@ -171,7 +173,7 @@ public class License : IDisposable
             _licenseExpiredCallback?.Invoke();
         }
 
-        return false;
+        return state == State.CheckedOut;
     }
 
     public async Task<bool> CheckoutAsync(CancellationToken ct = default)
@@ -196,6 +198,7 @@ public class License : IDisposable
             CommitLicense);
         if (result.IsSuccess)
         {
+            _state.ProductKeyInvalidationMessage = null;
             CheckLicense();
         }
         else
@@ -312,6 +315,7 @@ public class License : IDisposable
 
             ProductKey = newKey;
             SetState(State.CheckedIn, string.Empty);
+            _state.ProductKeyInvalidationMessage = null;
             return true;
         }, ct);
         if (!changed)
@@ -397,17 +401,8 @@ public class License : IDisposable
         _storage.DeleteLicense();
         CheckLicense();
 
-        LicenseCheckoutResult result;
-        try
-        {
-            result = await PostAsync(CheckInRoute, CreateRequestJson(productKey, licenseText), ct);
-        }
-        catch
-        {
-            RestoreCheckInBackup();
-            throw;
-        }
-
+        // A crash before the answer leaves the backup, which the next start puts back.
+        var result = await PostAsync(CheckInRoute, CreateRequestJson(productKey, licenseText), ct);
         if (!result.IsSuccess)
         {
             RestoreCheckInBackup();
