@@ -7,9 +7,10 @@ namespace LicenseSystem.NetAPI;
 public sealed partial class LicenseLeaseCoordinator
 {
     /// <summary>
-    /// Reads the shared lease state. A missing file is a new, empty state. An unreadable file fails
-    /// the read, unless the caller holds the lease lock to rewrite the state (acquireLock): then it
-    /// starts again from a new state, which the caller writes back.
+    /// Reads the shared lease state. A missing file is a new, empty state. A file that can't be
+    /// opened fails the read; so does one that can't be parsed, unless the caller holds the lease
+    /// lock to rewrite the state (acquireLock): then it starts again from a new state, which the
+    /// caller writes back.
     /// </summary>
     private bool TryReadState(out LicenseLeaseState state, bool acquireLock)
     {
