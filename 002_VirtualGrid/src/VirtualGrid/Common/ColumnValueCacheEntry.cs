@@ -1,3 +1,5 @@
+using System.Diagnostics.CodeAnalysis;
+
 namespace VirtualGrid.Common;
 
 /// <summary>
@@ -16,4 +18,25 @@ internal sealed class ColumnValueCacheEntry<TValue> : IColumnValueCacheEntry
     public long ViewportVersion { get; }
 
     public object? ValueObject => _value;
+
+    /// <summary>
+    /// A stored null reads as any type that can hold null.
+    /// </summary>
+    public bool TryGetValue<TOut>([MaybeNullWhen(false)] out TOut value)
+    {
+        if (_value is TOut typed)
+        {
+            value = typed;
+            return true;
+        }
+
+        if (_value is null && default(TOut) is null)
+        {
+            value = default!;
+            return true;
+        }
+
+        value = default;
+        return false;
+    }
 }

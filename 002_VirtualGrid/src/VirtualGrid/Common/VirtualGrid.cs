@@ -1740,7 +1740,7 @@ public partial class VirtualGrid<T, TKey, TRow> : IDisposable
             _pendingRowCollectionReset = false;
             _currentSnapshotVersions = currentVersions;
 
-            IReadOnlyList<RowPresentation<T, TKey>>? publishedSnapshot = null;
+            List<RowPresentation<T, TKey>>? publishedSnapshot = null;
             List<Change<RowPresentation<T, TKey>>>? presentationChanges = null;
             // On reset every visible row gets a new presentation, and the presentation cache is
             // rebuilt from scratch.
