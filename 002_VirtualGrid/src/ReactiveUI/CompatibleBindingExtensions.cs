@@ -7,8 +7,9 @@ namespace ReactiveUI
     public static class CompatibleBindingExtensions
     {
         /// <summary>
-        /// Always throws InvalidOperationException, whatever the arguments. Being in the ReactiveUI
-        /// namespace, it resolves as a BindTo extension on any observable.
+        /// Being in the ReactiveUI namespace, it resolves as a BindTo extension on any observable
+        /// that has no generated, more specific BindTo. Those calls are handed to ReactiveUI.Binding's
+        /// runtime binding, which resolves the property path when bound.
         /// </summary>
         public static IDisposable BindTo<TValue, TTarget, TProperty>(
             this IObservable<TValue> source,
@@ -17,7 +18,7 @@ namespace ReactiveUI
             [CallerArgumentExpression("property")] string expression = "")
             where TTarget : class
         {
-            throw new InvalidOperationException("BindTo requires a TelroRel generated binding. Enable SW.ReactiveUI.Analyzers.");
+            return global::ReactiveUI.Binding.ReactiveUIBindingExtensions.BindToUnsafe(source, target, property);
         }
     }
 }
