@@ -4,7 +4,7 @@ namespace MITEVEX.TradingView;
 
 public sealed record TradingViewChartOptions
 {
-    public TradingViewEngineMode EngineMode { get; init; } = TradingViewEngineMode.Auto;
+    public TradingViewEngineMode EngineMode { get; init; } = TradingViewEngineMode.Native;
     /// <summary>
     /// Marked required, so every object initializer must set the document address.
     /// </summary>

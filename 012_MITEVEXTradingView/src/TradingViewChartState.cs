@@ -1,13 +1,13 @@
 namespace MITEVEX.TradingView;
 
 /// <summary>
-/// Uninitialized has ordinal zero, so an unset field or default(TradingViewChartState) reads as
-/// Uninitialized.
+/// NotInitialized has ordinal zero, so an unset field or default(TradingViewChartState) reads as
+/// NotInitialized.
 /// </summary>
 public enum TradingViewChartState
 {
     /// <summary>No native runtime has been created.</summary>
-    Uninitialized,
+    NotInitialized,
 
     /// <summary>The isolated runtime and chart bundle are being initialized.</summary>
     Initializing,

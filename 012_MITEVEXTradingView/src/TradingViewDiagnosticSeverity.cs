@@ -1,13 +1,15 @@
 namespace MITEVEX.TradingView;
 
 /// <summary>
-/// Info has ordinal zero and is the default for an unset severity.
+/// Information has ordinal zero and is the default for an unset severity.
 /// </summary>
 public enum TradingViewDiagnosticSeverity
 {
-    Info,
+    Information,
 
     Warning,
 
     Error,
+
+    Success,
 }

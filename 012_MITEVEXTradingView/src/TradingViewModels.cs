@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 namespace MITEVEX.TradingView;
 
-public sealed record TradingViewBar(DateTimeOffset Time, decimal Open, decimal High, decimal Low, decimal Close, decimal Volume);
-
 /// <summary>
 /// Only the resolution list is required; every capability flag is off unless set.
 /// </summary>
@@ -13,7 +11,8 @@ public sealed record TradingViewDatafeedConfiguration(
     bool SupportsSearch = false,
     bool SupportsMarks = false,
     bool SupportsTimescaleMarks = false,
-    bool SupportsTime = false);
+    bool SupportsTime = false,
+    bool SupportsGroupRequest = false);
 
 public sealed record TradingViewHistoryRequest(
     long RequestId,
