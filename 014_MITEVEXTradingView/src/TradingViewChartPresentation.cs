@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Threading.Tasks;
-using MITEVEX.TradingView.Contracts;
 
 namespace MITEVEX.TradingView;
 

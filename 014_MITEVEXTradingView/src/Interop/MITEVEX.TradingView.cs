@@ -6,9 +6,6 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
-using MITEVEX.TradingView.Contracts;
-using SytaZa.Backend.Abstractions;
-using SytaZa.Backend.Avalonia;
 using SytaZa.JavaScript.Interop;
 
 namespace MITEVEX.TradingView.Interop

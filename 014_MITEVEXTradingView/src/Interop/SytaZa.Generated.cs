@@ -12,7 +12,7 @@ namespace MITEVEX.TradingView.Interop
         /// Throws ArgumentNullException for a null account. Properties are written in alphabetical
         /// order of their JavaScript names.
         /// </summary>
-        internal static uint __SytaZaWriteBinary(ref SytaZa.JavaScript.Interop.JavaScriptBinaryWriter writer, global::TradingViewBrokerAccount value)
+        internal static uint __SytaZaWriteBinary(ref SytaZa.JavaScript.Interop.JavaScriptBinaryWriter writer, global::MITEVEX.TradingView.TradingViewBrokerAccount value)
         {
             global::System.ArgumentNullException.ThrowIfNull(value);
             // Must equal the number of SetObjectProperty calls below, 13 here. __sytaZaNext
@@ -75,7 +75,7 @@ namespace MITEVEX.TradingView.Interop
             return __sytaZaPayload;
         }
 
-        internal static global::TradingViewBrokerAccount __SytaZaReadBinary(SytaZa.JavaScript.Interop.JavaScriptBinaryValue value, SytaZa.JavaScript.Interop.IJavaScriptInvoker invoker)
+        internal static global::MITEVEX.TradingView.TradingViewBrokerAccount __SytaZaReadBinary(SytaZa.JavaScript.Interop.JavaScriptBinaryValue value, SytaZa.JavaScript.Interop.IJavaScriptInvoker invoker)
         {
             // Non-nullable members go through GetRequiredProperty. Nullable ones go through
             // TryGetProperty, so the other side may leave them out.
@@ -180,20 +180,20 @@ namespace MITEVEX.TradingView.Interop
             // Properties are looked up by name, so the payload's property order does not have to
             // match this constructor call. Named arguments keep the mapping right even though the
             // parameter order differs from the read order.
-            return new global::TradingViewBrokerAccount(
-                id: __sytaZaMember1Read,
-                name: __sytaZaMember4Read,
-                symbol: __sytaZaMember10Read,
-                tradingEnabled: __sytaZaMember12Read,
-                tradingDisabledReason: __sytaZaMember11Read,
-                priceStep: __sytaZaMember5Read,
-                quantityStep: __sytaZaMember6Read,
-                minimumQuantity: __sytaZaMember3Read,
-                maximumQuantity: __sytaZaMember2Read,
-                quantityUnit: __sytaZaMember7Read,
-                baseCurrency: __sytaZaMember0Read,
-                quoteCurrency: __sytaZaMember8Read,
-                supportsPositionClose: __sytaZaMember9Read);
+            return new global::MITEVEX.TradingView.TradingViewBrokerAccount(
+                Id: __sytaZaMember1Read,
+                Name: __sytaZaMember4Read,
+                Symbol: __sytaZaMember10Read,
+                TradingEnabled: __sytaZaMember12Read,
+                TradingDisabledReason: __sytaZaMember11Read,
+                PriceStep: __sytaZaMember5Read,
+                QuantityStep: __sytaZaMember6Read,
+                MinimumQuantity: __sytaZaMember3Read,
+                MaximumQuantity: __sytaZaMember2Read,
+                QuantityUnit: __sytaZaMember7Read,
+                BaseCurrency: __sytaZaMember0Read,
+                QuoteCurrency: __sytaZaMember8Read,
+                SupportsPositionClose: __sytaZaMember9Read);
         }
     }
 }
@@ -208,7 +208,7 @@ namespace MITEVEX.TradingView.Interop
     /// </summary>
     internal static class __SytaZaExternalCodec10
     {
-        internal static uint __SytaZaWriteBinary(ref SytaZa.JavaScript.Interop.JavaScriptBinaryWriter writer, global::TradingViewBrokerOrder value)
+        internal static uint __SytaZaWriteBinary(ref SytaZa.JavaScript.Interop.JavaScriptBinaryWriter writer, global::MITEVEX.TradingView.TradingViewBrokerOrder value)
         {
             global::System.ArgumentNullException.ThrowIfNull(value);
             // One slot per SetObjectProperty call below, 14 in all, indexed 0 to 13.
@@ -268,7 +268,7 @@ namespace MITEVEX.TradingView.Interop
             return __sytaZaPayload;
         }
 
-        internal static global::TradingViewBrokerOrder __SytaZaReadBinary(SytaZa.JavaScript.Interop.JavaScriptBinaryValue value, SytaZa.JavaScript.Interop.IJavaScriptInvoker invoker)
+        internal static global::MITEVEX.TradingView.TradingViewBrokerOrder __SytaZaReadBinary(SytaZa.JavaScript.Interop.JavaScriptBinaryValue value, SytaZa.JavaScript.Interop.IJavaScriptInvoker invoker)
         {
             var __sytaZaMember0Value = value.GetRequiredProperty("accountName"u8);
             var __sytaZaMember0Read = __sytaZaMember0Value.GetString();
@@ -331,21 +331,21 @@ namespace MITEVEX.TradingView.Interop
             // Named arguments let the constructor take its parameters in a different order from
             // the properties read above. updateTime is converted only here, so a fractional or
             // out-of-range number throws after every other property has already been read.
-            return new global::TradingViewBrokerOrder(
-                id: __sytaZaMember5Read,
-                symbol: __sytaZaMember11Read,
-                type: __sytaZaMember12Read,
-                side: __sytaZaMember8Read,
-                quantity: __sytaZaMember7Read,
-                filledQuantity: __sytaZaMember4Read,
-                status: __sytaZaMember9Read,
-                limitPrice: __sytaZaMember6Read,
-                stopPrice: __sytaZaMember10Read,
-                updateTime: __SytaZaReadInt64(__sytaZaMember13Read),
-                canModifyPrice: __sytaZaMember2Read,
-                canCancel: __sytaZaMember1Read,
-                accountName: __sytaZaMember0Read,
-                description: __sytaZaMember3Read);
+            return new global::MITEVEX.TradingView.TradingViewBrokerOrder(
+                Id: __sytaZaMember5Read,
+                Symbol: __sytaZaMember11Read,
+                Type: __sytaZaMember12Read,
+                Side: __sytaZaMember8Read,
+                Quantity: __sytaZaMember7Read,
+                FilledQuantity: __sytaZaMember4Read,
+                Status: __sytaZaMember9Read,
+                LimitPrice: __sytaZaMember6Read,
+                StopPrice: __sytaZaMember10Read,
+                UpdateTime: __SytaZaReadInt64(__sytaZaMember13Read),
+                CanModifyPrice: __sytaZaMember2Read,
+                CanCancel: __sytaZaMember1Read,
+                AccountName: __sytaZaMember0Read,
+                Description: __sytaZaMember3Read);
         }
 
         /// <summary>
@@ -425,7 +425,7 @@ namespace MITEVEX.TradingView.Interop
     /// </summary>
     internal static class __SytaZaExternalCodec11
     {
-        internal static uint __SytaZaWriteBinary(ref SytaZa.JavaScript.Interop.JavaScriptBinaryWriter writer, global::TradingViewBrokerPosition value)
+        internal static uint __SytaZaWriteBinary(ref SytaZa.JavaScript.Interop.JavaScriptBinaryWriter writer, global::MITEVEX.TradingView.TradingViewBrokerPosition value)
         {
             global::System.ArgumentNullException.ThrowIfNull(value);
             // One slot per SetObjectProperty call below, 10 in all.
@@ -467,7 +467,7 @@ namespace MITEVEX.TradingView.Interop
             return __sytaZaPayload;
         }
 
-        internal static global::TradingViewBrokerPosition __SytaZaReadBinary(SytaZa.JavaScript.Interop.JavaScriptBinaryValue value, SytaZa.JavaScript.Interop.IJavaScriptInvoker invoker)
+        internal static global::MITEVEX.TradingView.TradingViewBrokerPosition __SytaZaReadBinary(SytaZa.JavaScript.Interop.JavaScriptBinaryValue value, SytaZa.JavaScript.Interop.IJavaScriptInvoker invoker)
         {
             var __sytaZaMember0Value = value.GetRequiredProperty("accountName"u8);
             var __sytaZaMember0Read = __sytaZaMember0Value.GetString();
@@ -492,17 +492,17 @@ namespace MITEVEX.TradingView.Interop
 
             // updateTime is validated only at construction. A non-integer or out-of-range number
             // throws OverflowException after the other nine properties have been read.
-            return new global::TradingViewBrokerPosition(
-                id: __sytaZaMember4Read,
-                symbol: __sytaZaMember8Read,
-                side: __sytaZaMember7Read,
-                quantity: __sytaZaMember6Read,
-                averagePrice: __sytaZaMember1Read,
-                profitLoss: __sytaZaMember5Read,
-                updateTime: __SytaZaReadInt64(__sytaZaMember9Read),
-                canClose: __sytaZaMember2Read,
-                accountName: __sytaZaMember0Read,
-                description: __sytaZaMember3Read);
+            return new global::MITEVEX.TradingView.TradingViewBrokerPosition(
+                Id: __sytaZaMember4Read,
+                Symbol: __sytaZaMember8Read,
+                Side: __sytaZaMember7Read,
+                Quantity: __sytaZaMember6Read,
+                AveragePrice: __sytaZaMember1Read,
+                ProfitLoss: __sytaZaMember5Read,
+                UpdateTime: __SytaZaReadInt64(__sytaZaMember9Read),
+                CanClose: __sytaZaMember2Read,
+                AccountName: __sytaZaMember0Read,
+                Description: __sytaZaMember3Read);
         }
 
         /// <summary>
@@ -568,7 +568,7 @@ namespace MITEVEX.TradingView.Interop
     /// </summary>
     internal static class __SytaZaExternalCodec12
     {
-        internal static uint __SytaZaWriteBinary(ref SytaZa.JavaScript.Interop.JavaScriptBinaryWriter writer, global::TradingViewBrokerState value)
+        internal static uint __SytaZaWriteBinary(ref SytaZa.JavaScript.Interop.JavaScriptBinaryWriter writer, global::MITEVEX.TradingView.TradingViewBrokerState value)
         {
             global::System.ArgumentNullException.ThrowIfNull(value);
             // Three slots: account, orders and positions.
@@ -613,9 +613,9 @@ namespace MITEVEX.TradingView.Interop
         /// The invoker is passed down unchanged to the nested readers. Both arrays are required,
         /// but the account is optional.
         /// </summary>
-        internal static global::TradingViewBrokerState __SytaZaReadBinary(SytaZa.JavaScript.Interop.JavaScriptBinaryValue value, SytaZa.JavaScript.Interop.IJavaScriptInvoker invoker)
+        internal static global::MITEVEX.TradingView.TradingViewBrokerState __SytaZaReadBinary(SytaZa.JavaScript.Interop.JavaScriptBinaryValue value, SytaZa.JavaScript.Interop.IJavaScriptInvoker invoker)
         {
-            global::TradingViewBrokerAccount? __sytaZaMember0Read;
+            global::MITEVEX.TradingView.TradingViewBrokerAccount? __sytaZaMember0Read;
             // A missing, undefined or null account reads as null. Any other value is decoded by
             // the account codec and must have all of that codec's required properties.
             if (value.TryGetProperty("account"u8, out var __sytaZaMember0Value) && __sytaZaMember0Value.Kind != SytaZa.JavaScript.Interop.JavaScriptBinaryValueKind.Undefined)
@@ -624,7 +624,7 @@ namespace MITEVEX.TradingView.Interop
                 var __sytaZaMember0IsNull = __sytaZaMember0Kind == SytaZa.JavaScript.Interop.JavaScriptBinaryValueKind.Undefined
                     || __sytaZaMember0Kind == SytaZa.JavaScript.Interop.JavaScriptBinaryValueKind.Null;
                 var __sytaZaMember0Result = __sytaZaMember0IsNull
-                    ? (global::TradingViewBrokerAccount?)null
+                    ? (global::MITEVEX.TradingView.TradingViewBrokerAccount?)null
                     : __SytaZaExternalCodec9.__SytaZaReadBinary(__sytaZaMember0Value, invoker);
                 __sytaZaMember0Read = __sytaZaMember0Result;
             }
@@ -635,7 +635,7 @@ namespace MITEVEX.TradingView.Interop
             var __sytaZaMember1Value = value.GetRequiredProperty("orders"u8);
             // The result array is sized from the JavaScript array's Count, and items are read back
             // by index. An empty JavaScript array gives an empty array, not null.
-            var __sytaZaMember1Read = new global::TradingViewBrokerOrder[__sytaZaMember1Value.Count];
+            var __sytaZaMember1Read = new global::MITEVEX.TradingView.TradingViewBrokerOrder[__sytaZaMember1Value.Count];
             for (var __sytaZaMember1Index = 0; __sytaZaMember1Index < __sytaZaMember1Read.Length; __sytaZaMember1Index++)
             {
                 var __sytaZaMember1Item = __SytaZaExternalCodec10.__SytaZaReadBinary(__sytaZaMember1Value.GetArrayItem(__sytaZaMember1Index), invoker);
@@ -644,17 +644,17 @@ namespace MITEVEX.TradingView.Interop
             var __sytaZaMember2Value = value.GetRequiredProperty("positions"u8);
             // Positions are read the same way as orders: the array is sized from Count and filled
             // in index order.
-            var __sytaZaMember2Read = new global::TradingViewBrokerPosition[__sytaZaMember2Value.Count];
+            var __sytaZaMember2Read = new global::MITEVEX.TradingView.TradingViewBrokerPosition[__sytaZaMember2Value.Count];
             for (var __sytaZaMember2Index = 0; __sytaZaMember2Index < __sytaZaMember2Read.Length; __sytaZaMember2Index++)
             {
                 var __sytaZaMember2Item = __SytaZaExternalCodec11.__SytaZaReadBinary(__sytaZaMember2Value.GetArrayItem(__sytaZaMember2Index), invoker);
                 __sytaZaMember2Read[__sytaZaMember2Index] = __sytaZaMember2Item;
             }
 
-            return new global::TradingViewBrokerState(
-                account: __sytaZaMember0Read,
-                orders: __sytaZaMember1Read,
-                positions: __sytaZaMember2Read);
+            return new global::MITEVEX.TradingView.TradingViewBrokerState(
+                Account: __sytaZaMember0Read,
+                Orders: __sytaZaMember1Read,
+                Positions: __sytaZaMember2Read);
         }
     }
 }

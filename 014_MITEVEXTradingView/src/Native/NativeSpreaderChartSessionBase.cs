@@ -19,7 +19,7 @@ internal abstract class NativeSpreaderChartSessionBase:IAsyncDisposable, ITradin
     public event EventHandler? ViewDisposed;
     protected readonly CancellationTokenSource LifetimeCancellation=new();
     protected readonly NativeSytaZaView NativeView=new();
-    private readonly NativeChartDiagnostics _diagnostics;
+    private protected readonly NativeChartDiagnostics _diagnostics;
     private Task? _diagnosticsTask;
     private int _disposed;
     protected NativeJavaScriptInvoker? Interop;

@@ -3,15 +3,15 @@ using MITEVEX.TradingView.Native;
 
 namespace MITEVEX.TradingView.Native;
 
-public sealed class NativeTradingViewChartSessionFactory(bool useCompositionVisual=true,
+public sealed class NativeTradingViewChartSessionFactory(bool ownsRuntime=true,
     ITradingViewDiagnosticSink? diagnosticSink=null):ITradingViewChartSessionFactory {
-    private readonly bool _useCompositionVisual=useCompositionVisual;
+    private readonly bool _ownsRuntime=ownsRuntime;
     private readonly ITradingViewDiagnosticSink? _diagnosticSink=diagnosticSink;
     /// <summary>
     /// Only the Native mode is supported; any other mode throws NotSupportedException, and each
     /// call creates a new session.
     /// </summary>
     public ITradingViewChartSession Create(TradingViewEngineMode mode)=>mode==TradingViewEngineMode.Native
-        ?new NativeTradingViewChartSession(_useCompositionVisual,_diagnosticSink)
+        ?new NativeTradingViewChartSession(_ownsRuntime,_diagnosticSink)
         :throw new NotSupportedException("The standalone probe factory only supplies the native engine session.");
 }
