@@ -67,14 +67,14 @@ public partial class DataGridViewModel<TModel, TKey, TRowViewModel> : DataGridVi
     {
         UpdatesSuspended = true;
 
-        RefreshPresentation(show: false);
+        RefreshPresentation(rebuild: false);
     }
 
     public override void ResumeUpdates()
     {
         UpdatesSuspended = false;
 
-        RefreshPresentation(show: false);
+        RefreshPresentation(rebuild: false);
     }
 
     public void SetRowConfigurator(Action<TRowViewModel> configureRow) => RowConfigurator = configureRow;
@@ -104,7 +104,7 @@ public partial class DataGridViewModel<TModel, TKey, TRowViewModel> : DataGridVi
         await using var stream = File.CreateText(path);
         var writer = new CsvExportWriter(stream);
 
-        await Grid.ExportAsync(writer, exportableColumns, includeGroupings: true);
+        await Grid.ExportAsync(writer, exportableColumns);
     }
 
     private static string EscapeCsv(object? value)
@@ -588,14 +588,14 @@ public partial class DataGridViewModel<TModel, TKey, TRowViewModel> : DataGridVi
 
     private void OnSettingsChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(DataGridSettingsViewModel.UserCanGroupColumns))
+        if (e.PropertyName == nameof(SettingsViewModel.UserCanGroupColumns))
         {
             RefreshAvailableGroups();
         }
 
         // Switching row selection off clears any existing selection. Every settings change raises
         // a configuration change.
-        if (e.PropertyName == nameof(DataGridSettingsViewModel.AllowRowSelection) && !Settings.AllowRowSelection)
+        if (e.PropertyName == nameof(SettingsViewModel.AllowRowSelection) && !Settings.AllowRowSelection)
         {
             _grid?.ClearSelection();
         }
@@ -704,7 +704,7 @@ public partial class DataGridViewModel<TModel, TKey, TRowViewModel> : DataGridVi
 
     private void RefreshVisibleColumns()
     {
-        RefreshPresentation(show: false);
+        RefreshPresentation(rebuild: false);
     }
 
     /// <summary>
@@ -878,7 +878,7 @@ public partial class DataGridViewModel<TModel, TKey, TRowViewModel> : DataGridVi
     private void ApplyConfiguration()
     {
         OnPropertyChanged(nameof(HasPinnedColumns));
-        RefreshPresentation(show: true);
+        RefreshPresentation(rebuild: true);
     }
 
     /// <summary>
@@ -1246,7 +1246,7 @@ public partial class DataGridViewModel<TModel, TKey, TRowViewModel> : DataGridVi
              header.ColumnSettings.ColumnWidth = GridLength.Auto;
          }
 
-         RefreshPresentation(show: true);
+         RefreshPresentation(rebuild: true);
      }
 
      /// <summary>

@@ -5,7 +5,7 @@ using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using VirtualGrid.Avalonia.ViewModels.Common;
 using VirtualGrid.Avalonia.ViewModels.DataGrid;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
@@ -162,14 +162,14 @@ namespace VirtualGrid.Avalonia.ViewModels
         /// Subclasses that don't track sort (e.g. trade views) should
         /// return an empty array.
         /// </summary>
-        internal virtual IReadOnlyList<(string propertyName, ListSortDirection direction)> SortState
-            => Array.Empty<(string propertyName, ListSortDirection direction)>();
+        internal virtual IReadOnlyList<(string Id, ListSortDirection Direction)> SortState
+            => Array.Empty<(string Id, ListSortDirection Direction)>();
 
         /// <summary>
         /// Applies a previously captured sort state back to the
         /// corresponding columns. Unknown property names are ignored.
         /// </summary>
-        internal virtual void ApplySortState(IEnumerable<(string propertyName, ListSortDirection direction)> sorts)
+        internal virtual void ApplySortState(IEnumerable<(string Id, ListSortDirection Direction)> sorts)
         {
         }
 

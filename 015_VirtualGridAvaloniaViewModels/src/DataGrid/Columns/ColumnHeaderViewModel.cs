@@ -8,6 +8,7 @@ using CommunityToolkit.Mvvm.Input;
 using VirtualGrid.Avalonia.ViewModels.Common;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Cells;
 using VirtualGrid.Common;
+using Sentiment = VirtualGrid.Avalonia.ViewModels.DataGrid.Cells.Sentiment;
 
 namespace VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 

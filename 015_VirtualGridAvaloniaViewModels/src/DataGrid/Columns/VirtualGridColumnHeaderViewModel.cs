@@ -4,6 +4,7 @@ using VirtualGrid.Avalonia.ViewModels.DataGrid;
 using System.ComponentModel;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Cells;
 using System.Linq.Expressions;
+using Sentiment = VirtualGrid.Avalonia.ViewModels.DataGrid.Cells.Sentiment;
 
 namespace VirtualGrid.Avalonia.ViewModels.DataGrid.Columns
 {
@@ -41,7 +42,7 @@ namespace VirtualGrid.Avalonia.ViewModels.DataGrid.Columns
         {
             // Rows of any other type get Neutral.
             return row is VirtualizedRowViewModel<T, TKey> virtualized
-                ? virtualized.GetSentiment(Column)
+                ? (Sentiment)virtualized.GetSentiment(Column)
                 : Sentiment.Neutral;
         }
 
