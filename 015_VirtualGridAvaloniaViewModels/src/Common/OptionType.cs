@@ -8,5 +8,8 @@ namespace VirtualGrid.Avalonia.ViewModels.Common
         None,
         Multiple,
         Single,
+
+        // The name other parts of the program use for a single choice.
+        RadioBox = Single,
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using VirtualGrid.Avalonia.ViewModels.Common;
@@ -15,6 +16,38 @@ public abstract partial class ColumnSettingsViewModel : ViewModelBase, IMenuItem
     public abstract void SaveSettings(IDictionary<string, string> settings);
 
     public abstract void LoadSettings(IReadOnlyDictionary<string, string> settings);
+
+    /// <summary>
+    /// Reads a value that SaveSettings wrote: enums by name, numbers in the invariant culture,
+    /// widths as GridLength text. A missing key or text that does not parse gives false.
+    /// </summary>
+    protected bool TryGetValue<T>(string key, IReadOnlyDictionary<string, string> settings, out T value)
+    {
+        value = default!;
+        if (settings is null || !settings.TryGetValue(key, out var text))
+            return false;
+
+        var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+        object? parsed = null;
+        if (type.IsEnum)
+            parsed = Enum.TryParse(type, text, out var e) ? e : null;
+        else if (type == typeof(bool))
+            parsed = bool.TryParse(text, out var b) ? b : null;
+        else if (type == typeof(int))
+            parsed = int.TryParse(text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var i) ? i : null;
+        else if (type == typeof(double))
+            parsed = double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : null;
+        else if (type == typeof(VirtualGrid.Common.GridLength))
+            parsed = VirtualGrid.Common.GridLength.TryParse(text, out var g) ? g : null;
+        else if (type == typeof(string))
+            parsed = text;
+
+        if (parsed is null)
+            return false;
+
+        value = (T)parsed;
+        return true;
+    }
 
     /// <summary>
     /// Does nothing until the column is attached to a grid.

@@ -47,8 +47,25 @@ namespace VirtualGrid.Avalonia.ViewModels.DataGrid.Columns
         [ObservableProperty]
         public partial int PercentageDecimals { get; set; } = 2;
 
+        /// <summary>
+        /// Reads back the keys SaveSettings writes; a key that is missing keeps the current value.
+        /// </summary>
         public override void LoadSettings(IReadOnlyDictionary<string, string> settings)
         {
+            if (TryGetValue("ShowHeader", settings, out bool showHeader))
+                ShowHeader = showHeader;
+            if (TryGetValue("ShowSortIcon", settings, out bool showSortIcon))
+                ShowSortIcon = showSortIcon;
+            if (TryGetValue("ShowSettingsIcon", settings, out bool showSettingsIcon))
+                ShowSettingsIcon = showSettingsIcon;
+            if (TryGetValue("CanUserResize", settings, out bool canUserResize))
+                CanUserResize = canUserResize;
+            if (TryGetValue("ColumnWidth", settings, out VirtualGrid.Common.GridLength columnWidth))
+                ColumnWidth = columnWidth;
+            if (TryGetValue("MinWidth", settings, out double minWidth))
+                MinWidth = minWidth;
+            if (TryGetValue("MaxWidth", settings, out double maxWidth))
+                MaxWidth = maxWidth;
         }
 
         /// <summary>

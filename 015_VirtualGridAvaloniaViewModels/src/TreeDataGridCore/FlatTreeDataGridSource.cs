@@ -1,0 +1,80 @@
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using Avalonia.Controls;
+using AvaloniaModels = Avalonia.Controls.Models.TreeDataGrid;
+using Avalonia.Controls.Presentation;
+using Avalonia.Controls.Selection;
+using Avalonia.Input;
+using TreeDataGridCore.Models;
+
+namespace TreeDataGridCore;
+
+/// <summary>
+/// A flat list of rows and the UI-free columns that show them. A TreeDataGrid shows it through a
+/// <see cref="TreeDataGridPresentation"/>: bound directly, it uses the default presentation, which
+/// shows every value as text.
+/// </summary>
+public class FlatTreeDataGridSource<TModel> : ITreeDataGridSource<TModel>, IDisposable
+    where TModel : class
+{
+    private ITreeDataGridSelection? _selection;
+    private TreeDataGridPresentation? _defaultPresentation;
+
+    public FlatTreeDataGridSource(IEnumerable<TModel> items)
+    {
+        Items = items ?? throw new ArgumentNullException(nameof(items));
+    }
+
+    public IEnumerable<TModel> Items { get; }
+
+    public ObservableCollection<IColumn<TModel>> Columns { get; } = new();
+
+    /// <summary>
+    /// Unset, each presentation makes its own row selection; set (null included) it is handed to
+    /// them as it is.
+    /// </summary>
+    public ITreeDataGridSelection? Selection
+    {
+        get => _selection;
+        set
+        {
+            _selection = value;
+            IsSelectionSet = true;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Selection)));
+        }
+    }
+
+    internal bool IsSelectionSet { get; private set; }
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+
+    private ITreeDataGridSource Presented =>
+        _defaultPresentation ??= TreeDataGridPresentation.Create(this, new TreeDataGridPresentationOptions<TModel>());
+
+    AvaloniaModels.IColumns ITreeDataGridSource.Columns => Presented.Columns;
+    AvaloniaModels.IRows ITreeDataGridSource.Rows => Presented.Rows;
+    ITreeDataGridSelection? ITreeDataGridSource.Selection => Presented.Selection;
+    bool ITreeDataGridSource.IsHierarchical => false;
+    bool ITreeDataGridSource.IsSorted => Presented.IsSorted;
+    IEnumerable<object> ITreeDataGridSource.Items => Items;
+
+    event Action ITreeDataGridSource.Sorted
+    {
+        add => Presented.Sorted += value;
+        remove => Presented.Sorted -= value;
+    }
+
+    void ITreeDataGridSource.DragDropRows(ITreeDataGridSource source, IEnumerable<IndexPath> indexes, IndexPath targetIndex, TreeDataGridRowDropPosition position, DragDropEffects effects) =>
+        Presented.DragDropRows(source, indexes, targetIndex, position, effects);
+
+    IEnumerable<object>? ITreeDataGridSource.GetModelChildren(object model) => Presented.GetModelChildren(model);
+
+    bool ITreeDataGridSource.SortBy(AvaloniaModels.IColumn? column, ListSortDirection direction) => Presented.SortBy(column, direction);
+
+    public void Dispose()
+    {
+        _defaultPresentation?.Dispose();
+        _defaultPresentation = null;
+        GC.SuppressFinalize(this);
+    }
+}
