@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using Avalonia.Controls;
+using AvaloniaSource = Avalonia.Controls.ITreeDataGridSource;
 using AvaloniaModels = Avalonia.Controls.Models.TreeDataGrid;
 using Avalonia.Controls.Presentation;
 using Avalonia.Controls.Selection;
@@ -14,7 +15,7 @@ namespace TreeDataGridCore;
 /// <see cref="TreeDataGridPresentation"/>: bound directly, it uses the default presentation, which
 /// shows every value as text.
 /// </summary>
-public class FlatTreeDataGridSource<TModel> : ITreeDataGridSource<TModel>, IDisposable
+public class FlatTreeDataGridSource<TModel> : ITreeDataGridSource, Avalonia.Controls.ITreeDataGridSource<TModel>, IDisposable
     where TModel : class
 {
     private ITreeDataGridSelection? _selection;
@@ -48,28 +49,28 @@ public class FlatTreeDataGridSource<TModel> : ITreeDataGridSource<TModel>, IDisp
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
-    private ITreeDataGridSource Presented =>
+    private AvaloniaSource Presented =>
         _defaultPresentation ??= TreeDataGridPresentation.Create(this, new TreeDataGridPresentationOptions<TModel>());
 
-    AvaloniaModels.IColumns ITreeDataGridSource.Columns => Presented.Columns;
-    AvaloniaModels.IRows ITreeDataGridSource.Rows => Presented.Rows;
-    ITreeDataGridSelection? ITreeDataGridSource.Selection => Presented.Selection;
-    bool ITreeDataGridSource.IsHierarchical => false;
-    bool ITreeDataGridSource.IsSorted => Presented.IsSorted;
-    IEnumerable<object> ITreeDataGridSource.Items => Items;
+    AvaloniaModels.IColumns AvaloniaSource.Columns => Presented.Columns;
+    AvaloniaModels.IRows AvaloniaSource.Rows => Presented.Rows;
+    ITreeDataGridSelection? AvaloniaSource.Selection => Presented.Selection;
+    bool AvaloniaSource.IsHierarchical => false;
+    bool AvaloniaSource.IsSorted => Presented.IsSorted;
+    IEnumerable<object> AvaloniaSource.Items => Items;
 
-    event Action ITreeDataGridSource.Sorted
+    event Action AvaloniaSource.Sorted
     {
         add => Presented.Sorted += value;
         remove => Presented.Sorted -= value;
     }
 
-    void ITreeDataGridSource.DragDropRows(ITreeDataGridSource source, IEnumerable<IndexPath> indexes, IndexPath targetIndex, TreeDataGridRowDropPosition position, DragDropEffects effects) =>
+    void AvaloniaSource.DragDropRows(AvaloniaSource source, IEnumerable<IndexPath> indexes, IndexPath targetIndex, TreeDataGridRowDropPosition position, DragDropEffects effects) =>
         Presented.DragDropRows(source, indexes, targetIndex, position, effects);
 
-    IEnumerable<object>? ITreeDataGridSource.GetModelChildren(object model) => Presented.GetModelChildren(model);
+    IEnumerable<object>? AvaloniaSource.GetModelChildren(object model) => Presented.GetModelChildren(model);
 
-    bool ITreeDataGridSource.SortBy(AvaloniaModels.IColumn? column, ListSortDirection direction) => Presented.SortBy(column, direction);
+    bool AvaloniaSource.SortBy(AvaloniaModels.IColumn? column, ListSortDirection direction) => Presented.SortBy(column, direction);
 
     public void Dispose()
     {

@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using Avalonia.Data.Converters;
-using VirtualGrid.Avalonia.ViewModels.Utility;
+using VirtualGrid.Avalonia.ViewModels.Common;
 
 namespace VirtualGrid.Avalonia.Converters;
 

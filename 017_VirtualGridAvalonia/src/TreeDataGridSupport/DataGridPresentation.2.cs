@@ -3,9 +3,8 @@ using Avalonia.Controls.Presentation;
 using Avalonia.Media;
 using TreeDataGridCore;
 using TreeDataGridCore.Models;
-using TreeDataGridCore.Selection;
 using VirtualGrid.Avalonia.TreeDataGridSupport.Columns;
-using VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnPresentations;
+using static VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnPresentations;
 using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 using VirtualGrid.Common;
@@ -278,7 +277,7 @@ public sealed class DataGridPresentation<TModel, TKey, TRowViewModel> : DataGrid
 
         if (sender is IColumn column && column.Header is ColumnHeaderViewModel header)
         {
-            header.ColumnSettings.ColumnWidth = new VirtualGrid.Common.GridLength(column.Width.Value, column.Width.GridUnitType);
+            header.ColumnSettings.ColumnWidth = new VirtualGrid.Common.GridLength(column.Width.Value, (VirtualGrid.Common.GridUnitType)column.Width.GridUnitType);
         }
     }
 
@@ -360,7 +359,7 @@ public sealed class DataGridPresentation<TModel, TKey, TRowViewModel> : DataGrid
         // Precedence is user setting, then the column default, then Auto. Example: settings null
         // and default 120 px gives 120 px.
         var width = settingsWidth ?? defaultWidth ?? VirtualGrid.Common.GridLength.Auto;
-        return new GridLength(width.Value, width.GridUnitType);
+        return new GridLength(width.Value, (GridUnitType)width.GridUnitType);
     }
 
     private IColumn<TRowViewModel>? CreatePinnedColumn(DisplayColumn<TModel, TKey> column, bool last)
@@ -466,9 +465,9 @@ public sealed class DataGridPresentation<TModel, TKey, TRowViewModel> : DataGrid
                 CanUserResizeColumn = column.Options.CanUserResizeColumn,
                 MinWidth = new global::Avalonia.Controls.GridLength(
                     column.Options.MinWidth.Value,
-                    column.Options.MinWidth.GridUnitType),
+                    (global::Avalonia.Controls.GridUnitType)column.Options.MinWidth.GridUnitType),
                 MaxWidth = column.Options.MaxWidth is { } max
-                    ? new global::Avalonia.Controls.GridLength(max.Value, max.GridUnitType)
+                    ? new global::Avalonia.Controls.GridLength(max.Value, (global::Avalonia.Controls.GridUnitType)max.GridUnitType)
                     : null,
             };
 
@@ -478,7 +477,7 @@ public sealed class DataGridPresentation<TModel, TKey, TRowViewModel> : DataGrid
                 column.PropertyName,
                 new global::Avalonia.Controls.GridLength(
                     column.Width.Value,
-                    column.Width.GridUnitType),
+                    (global::Avalonia.Controls.GridUnitType)column.Width.GridUnitType),
                 options);
         }
 

@@ -1,6 +1,5 @@
 using System;
 using Avalonia;
-using Avalonia.Controls;
 using TreeDataGridCore;
 using Avalonia.Controls.Presentation;
 using CommunityToolkit.Mvvm.ComponentModel;

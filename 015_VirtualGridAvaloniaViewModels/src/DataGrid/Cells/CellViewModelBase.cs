@@ -215,5 +215,10 @@ namespace VirtualGrid.Avalonia.ViewModels.DataGrid.Cells
         }
 
         public abstract string GetCellValueAsString();
+
+        /// <summary>
+        /// A cell view that binds the cell itself as text shows its value.
+        /// </summary>
+        public override string ToString() => GetCellValueAsString() ?? string.Empty;
     }
 }

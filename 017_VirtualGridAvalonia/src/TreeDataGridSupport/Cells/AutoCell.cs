@@ -2,7 +2,6 @@ using Avalonia.Controls.Models;
 using Avalonia.Controls.Models.TreeDataGrid;
 using System;
 using System.Diagnostics.CodeAnalysis;
-using TreeDataGridCore.Models;
 using VirtualGrid.Avalonia.TreeDataGridSupport.Views.Cells;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Cells;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
@@ -15,7 +14,7 @@ namespace VirtualGrid.Avalonia.TreeDataGridSupport.Cells;
 /// </summary>
 public sealed class AutoCell<TModel> :
     NotifyingBase,
-    IAutoCell
+    IAutoCell, ICell, IDisposable, IRowModelCell, IColumnHeaderCell, IRecyclingCell
     where TModel : class
 {
     private Action<AutoCell<TModel>>? _returnToPool;
@@ -179,11 +178,11 @@ public sealed class AutoCell<TModel> :
         // and factory-built values are replaced.
         if (_wrappedValue?.GetType() == typeof(ObjectCellViewModel) && _wrappedValue.ReuseKey is null)
         {
-            _wrappedValue.Update(_rowModel, settings, Sentiment.None);
+            _wrappedValue.Update(_rowModel, settings, Sentiment.Neutral);
         }
         else
         {
-            _wrappedValue = new ObjectCellViewModel(_rowModel, settings, Sentiment.None);
+            _wrappedValue = new ObjectCellViewModel(_rowModel, settings, Sentiment.Neutral);
         }
 
         _wrappedValue.GridSettings = gridSettings;

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using Avalonia.Controls.Models;
 using Avalonia.Controls.Models.TreeDataGrid;
 using ReactiveUI;
-using TreeDataGridCore.Models;
 using VirtualGrid.Avalonia.TreeDataGridSupport.Columns;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Cells;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
@@ -132,7 +131,7 @@ namespace VirtualGrid.Avalonia.TreeDataGridSupport.Cells
             // Set before the getter runs, so a null value also counts as prepared and is not
             // recomputed on every Value read.
             _valuePrepared = true;
-            var raw = _getter(_rowModel);
+            object? raw = _getter(_rowModel);
             if (_columnHeader is not null && _rowModel is IRowViewModel rowVm)
                 raw = CustomCellWithSettings.ResolvePresentationValue(raw, _columnHeader, rowVm);
             // When no settings were supplied, they are created once and kept for later updates.
@@ -156,7 +155,7 @@ namespace VirtualGrid.Avalonia.TreeDataGridSupport.Cells
             {
                 // Replaced when the current view model is another type or carries a ReuseKey.
                 // Otherwise it is updated in place below.
-                _wrappedValue = new ObjectCellViewModel(raw, settings)
+                _wrappedValue = new ObjectCellViewModel(raw, settings, ViewModels.DataGrid.Cells.Sentiment.Neutral)
                 {
                     GridSettings = _columnHeader?.DataGrid?.Settings,
                 };
@@ -164,7 +163,7 @@ namespace VirtualGrid.Avalonia.TreeDataGridSupport.Cells
             else
             {
                 _wrappedValue.GridSettings = _columnHeader?.DataGrid?.Settings;
-                _wrappedValue.Update(raw, settings);
+                _wrappedValue.Update(raw, settings, ViewModels.DataGrid.Cells.Sentiment.Neutral);
             }
 
             RaisePropertyChanged(nameof(ICell.Value));

@@ -5,10 +5,8 @@ using Avalonia.Controls.Primitives;
 using VirtualGrid.Avalonia.TreeDataGridSupport.Cells;
 using VirtualGrid.Avalonia.TreeDataGridSupport.Views.Cells;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Cells;
-using VirtualGrid.Avalonia.ViewModels.DataGrid.Cells.Editors;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 using VirtualGrid.Avalonia.Views.DataGrid.Cells;
-using VirtualGrid.Avalonia.Views.DataGrid.Cells.Editors;
 
 namespace VirtualGrid.Avalonia.TreeDataGridSupport.Columns;
 

@@ -2,14 +2,13 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
-using TreeDataGridCore.Models;
 using VirtualGrid.Avalonia.TreeDataGridSupport.Cells;
-using VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnPresentations;
-using VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
+using static VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnPresentations;
+using static VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 using VirtualGrid.Avalonia.Views.DataGrid.Cells;
 using VirtualGrid.Common;
-using TreeDataGridCore = Avalonia.Controls.Models.TreeDataGrid;
+using TreeDataGridModels = Avalonia.Controls.Models.TreeDataGrid;
 using AutoColumnType = VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes.AutoColumn;
 using AutoColumnPresentation = VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnPresentations.AutoColumn;
 
@@ -53,14 +52,14 @@ internal class CustomElementFactory : TreeDataGridElementFactory
         // all become text cells.
         return data switch
         {
-            TreeDataGridCore.CheckBoxCell => new TreeDataGridCheckBoxCell(),
+            TreeDataGridModels.CheckBoxCell => new TreeDataGridCheckBoxCell(),
             IAutoCell autoModel => GetAutoCellView(autoModel),
             ICustomCell customModel => GetCustomCellView(customModel),
-            TreeDataGridCore.TemplateCell => new TreeDataGridTemplateCell(),
-            TreeDataGridCore.IExpanderCell => new BlankCell(),
-            TreeDataGridCore.ICell => new TreeDataGridTextCell(),
-            TreeDataGridCore.IColumn => new TreeDataGridColumnHeader(),
-            IRow row => new CustomTreeDataGridRow(GetRowRecycleKey(row)),
+            TreeDataGridModels.TemplateCell => new TreeDataGridTemplateCell(),
+            TreeDataGridModels.IExpanderCell => new BlankCell(),
+            TreeDataGridModels.ICell => new TreeDataGridTextCell(),
+            TreeDataGridModels.IColumn => new TreeDataGridColumnHeader(),
+            TreeDataGridModels.IRow row => new CustomTreeDataGridRow(GetRowRecycleKey(row)),
             _ => throw new NotSupportedException()
         };
     }
@@ -141,7 +140,7 @@ internal class CustomElementFactory : TreeDataGridElementFactory
     /// </summary>
     protected override string GetDataRecycleKey(object data)
     {
-        if (data is IRow row) return GetRowRecycleKey(row);
+        if (data is TreeDataGridModels.IRow row) return GetRowRecycleKey(row);
 
         // Group cells get separate keys so a group-row view is never reused for a data row, or the
         // other way round.
@@ -155,11 +154,11 @@ internal class CustomElementFactory : TreeDataGridElementFactory
 
         string cellKey = data switch
         {
-            TreeDataGridCore.CheckBoxCell => typeof(TreeDataGridCheckBoxCell).FullName!,
-            TreeDataGridCore.TemplateCell => typeof(TreeDataGridTemplateCell).FullName!,
-            TreeDataGridCore.IExpanderCell => typeof(BlankCell).FullName!,
-            TreeDataGridCore.ICell => typeof(TreeDataGridTextCell).FullName!,
-            TreeDataGridCore.IColumn => HeaderRecycleKey,
+            TreeDataGridModels.CheckBoxCell => typeof(TreeDataGridCheckBoxCell).FullName!,
+            TreeDataGridModels.TemplateCell => typeof(TreeDataGridTemplateCell).FullName!,
+            TreeDataGridModels.IExpanderCell => typeof(BlankCell).FullName!,
+            TreeDataGridModels.ICell => typeof(TreeDataGridTextCell).FullName!,
+            TreeDataGridModels.IColumn => HeaderRecycleKey,
             _ => throw new NotSupportedException()
         };
 
@@ -184,7 +183,7 @@ internal class CustomElementFactory : TreeDataGridElementFactory
     /// Every non-group row shares one key. Group rows get one key per depth, such as
     /// "...CustomTreeDataGridRow:Group:2", so only rows of the same depth share elements.
     /// </summary>
-    private string GetRowRecycleKey(IRow row)
+    private string GetRowRecycleKey(TreeDataGridModels.IRow row)
     {
         if (row.Model is not IRowViewModel { IsGroup: true } groupRow)
             return typeof(CustomTreeDataGridRow).FullName!;

@@ -1,6 +1,6 @@
 using System;
 using Avalonia.Controls;
-using VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
+using static VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
 using VirtualGrid.Avalonia.Views.DataGrid.Cells;
 
 namespace VirtualGrid.Avalonia.Views.DataGrid;

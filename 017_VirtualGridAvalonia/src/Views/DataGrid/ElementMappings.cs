@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
-using VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
+using static VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 using VirtualGrid.Avalonia.Views.DataGrid.Cells;
 using VirtualGrid.Avalonia.Views.DataGrid.Columns;

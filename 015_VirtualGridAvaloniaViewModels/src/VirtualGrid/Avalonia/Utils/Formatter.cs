@@ -16,7 +16,7 @@ public static class Formatter
 	}
 }
 
-internal readonly struct NumberFormat
+public readonly struct NumberFormat
 {
 	private const string NiceFormat = "#,0.##############";
 	/// <summary>

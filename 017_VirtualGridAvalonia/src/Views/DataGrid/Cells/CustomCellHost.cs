@@ -19,7 +19,7 @@ namespace VirtualGrid.Avalonia.Views.DataGrid.Cells;
 /// presentation for reuse. It also tracks at most one marked overlap region and raises
 /// OverlapBoundsChanged when that region's visibility or bounds change.
 /// </summary>
-public class CustomCellHost : TreeDataGridCell
+public class CustomCellHost : global::Avalonia.Controls.Presentation.PresentationCell
 {
     internal static readonly RoutedEvent<RoutedEventArgs> OverlapBoundsChangedEvent =
         RoutedEvent.Register<CustomCellHost, RoutedEventArgs>(
@@ -445,13 +445,13 @@ public class CustomCellHost : TreeDataGridCell
         if (classes is null)
             return;
 
-        var sentiment = cell?.Sentiment;
+        var sentiment = (VirtualGrid.Common.Sentiment?)cell?.Sentiment;
         // A null sentiment makes every lifted comparison false, so all five classes are cleared.
-        classes.Set(":sentiment-positive", sentiment > ViewModels.DataGrid.Cells.Sentiment.Neutral);
-        classes.Set(":sentiment-negative", sentiment < ViewModels.DataGrid.Cells.Sentiment.Neutral);
-        classes.Set(":sentiment-neutral", sentiment == ViewModels.DataGrid.Cells.Sentiment.Neutral);
-        classes.Set(":sentiment-low", sentiment is ViewModels.DataGrid.Cells.Sentiment.VeryLow or ViewModels.DataGrid.Cells.Sentiment.Low);
-        classes.Set(":sentiment-high", sentiment is ViewModels.DataGrid.Cells.Sentiment.High or ViewModels.DataGrid.Cells.Sentiment.VeryHigh);
+        classes.Set(":sentiment-positive", sentiment > VirtualGrid.Common.Sentiment.Neutral);
+        classes.Set(":sentiment-negative", sentiment < VirtualGrid.Common.Sentiment.Neutral);
+        classes.Set(":sentiment-neutral", sentiment == VirtualGrid.Common.Sentiment.Neutral);
+        classes.Set(":sentiment-low", sentiment is VirtualGrid.Common.Sentiment.VeryLow or VirtualGrid.Common.Sentiment.Low);
+        classes.Set(":sentiment-high", sentiment is VirtualGrid.Common.Sentiment.High or VirtualGrid.Common.Sentiment.VeryHigh);
     }
 
     private void CloseOpenContextMenu()

@@ -25,7 +25,7 @@ public partial class ColumnHeaderView : UserControl
     {
         if (this.DataContext is ColumnHeaderViewModel header)
         {
-            header.LastDragSource = ColumnDragSource.Header;
+            header.LastDragSource = ColumnDragSource.ColumnHeader;
         }
     }
 

@@ -19,7 +19,7 @@ public partial class GroupItemView : UserControl
         if (DataContext is ColumnHeaderViewModel header)
         {
             // Marks any column drag that starts with this press as coming from the grouping panel.
-            header.LastDragSource = ColumnDragSource.GroupPanel;
+            header.LastDragSource = ColumnDragSource.GroupSelector;
         }
     }
 }

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using VirtualGrid.ViewModels.Views.DataGrid.Toolbox;
 
 namespace VirtualGrid.Avalonia.Views.DataGrid.Toolbox
 {

@@ -1,0 +1,9 @@
+namespace TreeDataGridCore;
+
+/// <summary>
+/// A source of UI-free rows and columns. It is a TreeDataGrid source as well, shown through its
+/// default presentation.
+/// </summary>
+public interface ITreeDataGridSource : Avalonia.Controls.ITreeDataGridSource
+{
+}
