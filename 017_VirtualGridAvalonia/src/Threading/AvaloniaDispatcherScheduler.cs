@@ -7,7 +7,7 @@ namespace VirtualGrid.Avalonia.Threading;
 
 /// <summary>
 /// Runs scheduled work on Avalonia's UI thread: at once when already there, otherwise posted to
-/// the dispatcher; timed work waits on a DispatcherTimer.
+/// the dispatcher; timed work is posted when its time comes.
 /// </summary>
 public sealed class AvaloniaDispatcherScheduler : LocalScheduler
 {
@@ -32,17 +32,15 @@ public sealed class AvaloniaDispatcherScheduler : LocalScheduler
             return result;
         }
 
-        Dispatcher.UIThread.Post(() =>
+        // A thread-pool timer waits, then the work is posted, so it runs on the UI thread whether
+        // or not a dispatcher loop is pumping timers.
+        var stopped = new BooleanDisposable();
+        var timer = new System.Threading.Timer(_ => Dispatcher.UIThread.Post(() =>
         {
-            var timer = new DispatcherTimer { Interval = due };
-            timer.Tick += (_, _) =>
-            {
-                timer.Stop();
+            if (!stopped.IsDisposed)
                 result.Disposable = action(this, state);
-            };
-            result.Disposable = Disposable.Create(timer.Stop);
-            timer.Start();
-        });
+        }), null, due, System.Threading.Timeout.InfiniteTimeSpan);
+        result.Disposable = new CompositeDisposable(timer, stopped);
         return result;
     }
 }
