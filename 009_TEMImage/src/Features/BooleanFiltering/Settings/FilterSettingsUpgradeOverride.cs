@@ -58,12 +58,12 @@ namespace TEMImage.Features.BooleanFiltering.Settings
                 if (!_isFreshInstall && !minimumGatesMissing)
                     return;
 
-                // needsUpgrade always returns true, as the decision was made above, so the whole
+                // isOldDefault always returns true, as the decision was made above, so the whole
                 // feature is replaced with new defaults, user edits included.
                 SettingsUpgrade.ApplyIfNeeded<FilterSettings>(
                     services,
-                    needsUpgrade: _ => true,
-                    buildDefaults: _ => new FilterSettings());
+                    isOldDefault: _ => true,
+                    updateToNewDefaults: _ => new FilterSettings());
 
                 logger.LogInformation("Applied filter settings defaults (fresh install: {IsFreshInstall}, minimum gates missing: {MinimumGatesMissing})", _isFreshInstall, minimumGatesMissing);
             }

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace TEMImage.Shared.Services.StbFiles;
+
+/// <summary>Reads .stb files.</summary>
+public interface IStbFileService
+{
+    Task<List<object>> LoadCoordinatesFromSTBFileAsync(string filePath);
+    Task<FileReaderNET.STB.Datastack> LoadSTBFileAsync(string filePath);
+}
