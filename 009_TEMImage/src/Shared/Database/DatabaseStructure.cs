@@ -6,7 +6,6 @@ using TEMImage.Shared.Database.Tables;
 using TEMImage.Shared.Database.Migration;
 using TEMImage.Shared.Database.Migration.Migrations;
 using TEMImage.Shared.Database.Attributes;
-using TEMImage.Shared.Database.Types.ColumnTypes;
 
 namespace TEMImage.Shared.Database;
 

@@ -3,6 +3,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using OxyPlot;
 using TEMImage.Shared.Interfaces;
+using IDispatcher = TEMImage.Shared.Interfaces.IDispatcher;
 
 namespace TEMImage.Shared.ThemeResources;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using TEMImage.Shared.ApplicationSettings.Attributes;
 using TEMImage.Shared.ApplicationSettings.Interfaces;
-using TEMImage.Shared.ApplicationSettings.Presentation.Exceptions;
 using TEMImage.Shared.ApplicationSettings.Presentation.Interfaces;
 using TEMImage.Shared.ApplicationSettings.Presentation.Views;
 using TEMImage.Shared.ApplicationSettings.Presentation.ViewModels;

@@ -20,7 +20,6 @@ using TEMImage.Shared.ApplicationSettings.Presentation.ViewLocator;
 using TEMImage.Shared.ApplicationSettings.Presentation.ViewModels;
 using TEMImage.Shared.ApplicationSettings.Presentation.Views;
 using TEMImage.Shared.ApplicationSettings.Settings;
-using TEMImage.Shared.Helpers;
 using TEMImage.Shared.Localization.Service;
 using TEMImage.Shared.Types;
 using TEMImage.Shared.UI.GroupBox;

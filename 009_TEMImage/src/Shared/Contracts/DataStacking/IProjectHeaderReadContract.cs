@@ -1,4 +1,3 @@
-using TEMImage.Shared.Dtos;
 
 namespace TEMImage.Shared.Contracts.DataStacking;
 

@@ -2,7 +2,6 @@ using System.Data.SQLite;
 using System.Reflection;
 using TEMImage.Shared.Database.Attributes;
 using TEMImage.Shared.Database.Converters;
-using TEMImage.Shared.Database.Extensions;
 
 namespace TEMImage.Shared.Database.Commands
 {

@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 
 using TEMImage.Shared.Database.Converters;
-using TEMImage.Shared.Database.Types.SelectModifiers;
-using TEMImage.Shared.Database.Types.ColumnTypes;
 using TEMImage.Shared.Database.Attributes;
 
 using System.Data.SQLite;

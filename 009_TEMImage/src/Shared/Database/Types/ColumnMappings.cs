@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 
 using TEMImage.Shared.Database.Converters;
-using TEMImage.Shared.Database.Types.SelectModifiers;
-using TEMImage.Shared.Database.Types.ColumnTypes;
 using TEMImage.Shared.Database.Attributes;
 
 using System.Data.SQLite;

@@ -1,6 +1,5 @@
 using System;
 
-using TEMImage.Shared.Database.Types.ColumnTypes;
 using TEMImage.Shared.Database.Attributes;
 
 namespace TEMImage.Shared.Database.Types;

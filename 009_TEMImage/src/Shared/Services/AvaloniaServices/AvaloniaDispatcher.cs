@@ -3,6 +3,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using TEMImage.Shared.Interfaces;
+using IDispatcher = TEMImage.Shared.Interfaces.IDispatcher;
 
 namespace TEMImage.Shared.Services.AvaloniaServices;
 

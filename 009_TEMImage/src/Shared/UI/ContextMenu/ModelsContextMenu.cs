@@ -42,47 +42,47 @@ public static class ModelsContextMenu
              .Section(s => s
                  .ItemWithAutoCommandHost(
                      Resources.ContextMenu_SetMinMax,
-                     Commands: new[] { "SetMinMaxCommand" },
-                     HasCheckableVersion: false,
-                     IconGeoName: "add_subtract_circle_regular_ext"))
+                     commands: new[] { "SetMinMaxCommand" },
+                     hasCheckableVersion: false,
+                     icon: "add_subtract_circle_regular_ext"))
              .Submenu(Resources.ContextMenu_ColorMap, s => s
                  .PaletteCheckWithAutoCommandHost(
                      Resources.ColorPalette_Jet,
                      isCheckedPath: "IsJetPaletteSelected",
-                     Commands: new[] { "SetJetPaletteCommand" },
+                     commands: new[] { "SetJetPaletteCommand" },
                      swatchHexColors: PaletteFactory.GetSwatchHexColors(ColorMapKind.Jet))
                  .PaletteCheckWithAutoCommandHost(
                      Resources.ColorPalette_Turbo,
                      isCheckedPath: "IsTurboPaletteSelected",
-                     Commands: new[] { "SetTurboPaletteCommand" },
+                     commands: new[] { "SetTurboPaletteCommand" },
                      swatchHexColors: PaletteFactory.GetSwatchHexColors(ColorMapKind.Turbo))
                  .PaletteCheckWithAutoCommandHost(
                      Resources.ColorPalette_GistNcar,
                      isCheckedPath: "IsGistNcarPaletteSelected",
-                     Commands: new[] { "SetGistNcarPaletteCommand" },
+                     commands: new[] { "SetGistNcarPaletteCommand" },
                      swatchHexColors: PaletteFactory.GetSwatchHexColors(ColorMapKind.GistNcar))
                  .PaletteCheckWithAutoCommandHost(
                      Resources.ColorPalette_Rainbow,
                      isCheckedPath: "IsRainbowPaletteSelected",
-                     Commands: new[] { "SetRainbowPaletteCommand" },
+                     commands: new[] { "SetRainbowPaletteCommand" },
                      swatchHexColors: PaletteFactory.GetSwatchHexColors(ColorMapKind.Rainbow))
                  .PaletteCheckWithAutoCommandHost(
                      Resources.ColorPalette_CertR1,
                      isCheckedPath: "IsCertR1PaletteSelected",
-                     Commands: new[] { "SetCertR1PaletteCommand" },
+                     commands: new[] { "SetCertR1PaletteCommand" },
                      swatchHexColors: PaletteFactory.GetSwatchHexColors(ColorMapKind.CertR1))
                  .PaletteCheckWithAutoCommandHost(
                      Resources.ColorPalette_Viridis,
                      isCheckedPath: "IsViridisPaletteSelected",
-                     Commands: new[] { "SetViridisPaletteCommand" },
+                     commands: new[] { "SetViridisPaletteCommand" },
                      swatchHexColors: PaletteFactory.GetSwatchHexColors(ColorMapKind.Viridis))
-             , iconGeoName: "color_palette_ext")
+             , icon: "color_palette_ext")
              .Section(s => s
                  .CheckWithAutoCommandHost(
                      Resources.ContextMenu_FlipColorMap,
                      isCheckedPath: "IsColorMapFlipped",
-                     Commands: new[] { "FlipColorMapCommand" },
-                     iconGeoName: "flip_horizontal_ext",
+                     commands: new[] { "FlipColorMapCommand" },
+                     icon: "flip_horizontal_ext",
                      menuItemToggleType: MenuItemToggleType.CheckBox,
                      hasCheckableVersion: false))
              .Build());
@@ -115,9 +115,9 @@ public static class ModelsContextMenu
         }
         b.ItemWithAutoCommandHost(
             Resources.ContextMenu_ResetView,
-            Commands: new[] { "ResetViewCommand" },
-            HasCheckableVersion: false,
-            IconGeoName: "reset_axis_ext");
+            commands: new[] { "ResetViewCommand" },
+            hasCheckableVersion: false,
+            icon: "reset_axis_ext");
 
         // With batch export the header reads "Save Model Section..." and saves all line plots;
         // otherwise the entry saves the single plot.
@@ -127,17 +127,17 @@ public static class ModelsContextMenu
             // missing resource key still yields a labelled entry.
             b.ItemWithAutoCommandHost(
                 Resources.ResourceManager.GetString("ContextMenu_SaveModelSection", Resources.Culture) ?? "Save Model Section...",
-                Commands: new[] { "SaveAllLinePlotsCommand" },
-                HasCheckableVersion: false,
-                IconGeoName: "save_regular");
+                commands: new[] { "SaveAllLinePlotsCommand" },
+                hasCheckableVersion: false,
+                icon: "save_regular");
         }
         else
         {
             b.ItemWithAutoCommandHost(
                 Resources.ContextMenu_SavePlot,
-                Commands: new[] { "SavePlotCommand" },
-                HasCheckableVersion: false,
-                IconGeoName: "save_regular");
+                commands: new[] { "SavePlotCommand" },
+                hasCheckableVersion: false,
+                icon: "save_regular");
         }
 
         // The bar width entry is passed in as a delegate so each registration can supply its own
@@ -153,8 +153,8 @@ public static class ModelsContextMenu
             b.CheckWithAutoCommandHost(
                 Resources.ContextMenu_FlipXAxis,
                 isCheckedPath: "IsXAxisFlipped",
-                Commands: new[] { "FlipXAxisCommand" },
-                iconGeoName: "flip_horizontal_ext",
+                commands: new[] { "FlipXAxisCommand" },
+                icon: "flip_horizontal_ext",
                 menuItemToggleType: MenuItemToggleType.CheckBox,
                 hasCheckableVersion: false);
         }
@@ -165,12 +165,12 @@ public static class ModelsContextMenu
                 .CheckWithAutoCommandHost(
                     Resources.LineSelector_XAxisDistance,
                     isCheckedPath: "IsXAxisDistanceModeSelected",
-                    Commands: new[] { "SetXAxisDistanceModeCommand" })
+                    commands: new[] { "SetXAxisDistanceModeCommand" })
                 .CheckWithAutoCommandHost(
                     Resources.LineSelector_XAxisTime,
                     isCheckedPath: "IsXAxisTimeModeSelected",
-                    Commands: new[] { "SetXAxisTimeModeCommand" }),
-                iconGeoName: "axis_ext");
+                    commands: new[] { "SetXAxisTimeModeCommand" }),
+                icon: "axis_ext");
         }
 
         // Chained onto the builder without reassignment, so the fluent methods are assumed to
@@ -179,95 +179,95 @@ public static class ModelsContextMenu
             .CheckWithAutoCommandHost(
                 Resources.ContextMenu_Elevation,
                 isCheckedPath: "IsElevationModeSelected",
-                Commands: new[] { "SetElevationModeCommand" })
+                commands: new[] { "SetElevationModeCommand" })
             .CheckWithAutoCommandHost(
                 Resources.ContextMenu_Depth,
                 isCheckedPath: "IsDepthModeSelected",
-                Commands: new[] { "SetDepthModeCommand" }),
-            iconGeoName: "axis_ext")
+                commands: new[] { "SetDepthModeCommand" }),
+            icon: "axis_ext")
         .ItemWithAutoCommandHost(
             Resources.ContextMenu_SetYAxisLimits,
-            Commands: new[] { "SetYAxisLimitsCommand" },
-            HasCheckableVersion: false,
-            IconGeoName: "axis_ext")
+            commands: new[] { "SetYAxisLimitsCommand" },
+            hasCheckableVersion: false,
+            icon: "axis_ext")
 
         .Separator()
         .ItemWithAutoCommandHostVisibleWhen(
             Resources.ContextMenu_SingleSoundingView,
-            AutoCanExec: "CanOpenSingleSoundingForStation",
-            Commands: new[] { "OpenSingleSoundingForStationCommand" },
-            IconGeoName: "single_sounding")
+            visibleWhen: "CanOpenSingleSoundingForStation",
+            commands: new[] { "OpenSingleSoundingForStationCommand" },
+            icon: "single_sounding")
         .ItemWithAutoCommandHost(
             Resources.ContextMenu_Open1DModelWindow,
-            Commands: new[] { "OpenModel1dWindowCommand" },
-            HasCheckableVersion: false,
-            IconGeoName: "1D_model")
+            commands: new[] { "OpenModel1dWindowCommand" },
+            hasCheckableVersion: false,
+            icon: "1D_model")
         .ItemWithAutoCommandHostVisibleWhen(
             Resources.ContextMenu_ShowModelFitInSoundingPlot,
-            AutoCanExec: "CanShowModelFitInSoundingPlot",
-            Commands: new[] { "OpenSoundingPlotForModelFitCommand" },
-            IconGeoName: "model_fit")
+            visibleWhen: "CanShowModelFitInSoundingPlot",
+            commands: new[] { "OpenSoundingPlotForModelFitCommand" },
+            icon: "model_fit")
 
         .Separator()
         .Submenu(Resources.ContextMenu_ColorMap, s => s
             .PaletteCheckWithAutoCommandHost(
                 Resources.ColorPalette_Jet,
                 isCheckedPath: "IsJetPaletteSelected",
-                Commands: new[] { "SetJetPaletteCommand" },
+                commands: new[] { "SetJetPaletteCommand" },
                 swatchHexColors: PaletteFactory.GetSwatchHexColors(ColorMapKind.Jet))
             .PaletteCheckWithAutoCommandHost(
                 Resources.ColorPalette_Turbo,
                 isCheckedPath: "IsTurboPaletteSelected",
-                Commands: new[] { "SetTurboPaletteCommand" },
+                commands: new[] { "SetTurboPaletteCommand" },
                 swatchHexColors: PaletteFactory.GetSwatchHexColors(ColorMapKind.Turbo))
             .PaletteCheckWithAutoCommandHost(
                 Resources.ColorPalette_GistNcar,
                 isCheckedPath: "IsGistNcarPaletteSelected",
-                Commands: new[] { "SetGistNcarPaletteCommand" },
+                commands: new[] { "SetGistNcarPaletteCommand" },
                 swatchHexColors: PaletteFactory.GetSwatchHexColors(ColorMapKind.GistNcar))
             .PaletteCheckWithAutoCommandHost(
                 Resources.ColorPalette_Rainbow,
                 isCheckedPath: "IsRainbowPaletteSelected",
-                Commands: new[] { "SetRainbowPaletteCommand" },
+                commands: new[] { "SetRainbowPaletteCommand" },
                 swatchHexColors: PaletteFactory.GetSwatchHexColors(ColorMapKind.Rainbow))
             .PaletteCheckWithAutoCommandHost(
                 Resources.ColorPalette_CertR1,
                 isCheckedPath: "IsCertR1PaletteSelected",
-                Commands: new[] { "SetCertR1PaletteCommand" },
+                commands: new[] { "SetCertR1PaletteCommand" },
                 swatchHexColors: PaletteFactory.GetSwatchHexColors(ColorMapKind.CertR1))
             .PaletteCheckWithAutoCommandHost(
                 Resources.ColorPalette_Viridis,
                 isCheckedPath: "IsViridisPaletteSelected",
-                Commands: new[] { "SetViridisPaletteCommand" },
+                commands: new[] { "SetViridisPaletteCommand" },
                 swatchHexColors: PaletteFactory.GetSwatchHexColors(ColorMapKind.Viridis)),
-            iconGeoName: "color_palette_ext")
+            icon: "color_palette_ext")
         .Submenu(Resources.ContextMenu_ModelView, s => s
             .CheckWithAutoCommandHost(
                 Resources.ContextMenu_ModelView1D,
                 isCheckedPath: "IsBar1DViewSelected",
-                Commands: new[] { "SetBar1DViewCommand" },
-                iconGeoName: "eye_show_regular")
+                commands: new[] { "SetBar1DViewCommand" },
+                icon: "eye_show_regular")
             .CheckWithAutoCommandHost(
                 Resources.ContextMenu_ModelViewInterpolated,
                 isCheckedPath: "IsInterpolatedOnlyViewSelected",
-                Commands: new[] { "SetInterpolatedOnlyViewCommand" },
-                iconGeoName: "eye_show_regular")
+                commands: new[] { "SetInterpolatedOnlyViewCommand" },
+                icon: "eye_show_regular")
             .CheckWithAutoCommandHost(
                 Resources.ContextMenu_ShowBothModelViews,
                 isCheckedPath: "IsBothViewsSelected",
-                Commands: new[] { "SetBothViewsCommand" },
-                iconGeoName: "eye_show_regular"),
-            iconGeoName: "eye_show_regular")
+                commands: new[] { "SetBothViewsCommand" },
+                icon: "eye_show_regular"),
+            icon: "eye_show_regular")
         .CheckWithAutoCommandHost(
             Resources.ContextMenu_DataFit,
             isCheckedPath: "ShowDataFitLine",
-            Commands: new[] { "ToggleDataFitLineCommand" },
-            iconGeoName: "chart_line_only_ext",
+            commands: new[] { "ToggleDataFitLineCommand" },
+            icon: "chart_line_only_ext",
             hasCheckableVersion: false)
         .CheckWithAutoCommandHost(Resources.ContextMenu_DOI,
             isCheckedPath: "ShowDoiLine",
-            Commands: new[] { "ToggleDoiLineCommand" },
-            iconGeoName: "DOI_toggle",
+            commands: new[] { "ToggleDoiLineCommand" },
+            icon: "DOI_toggle",
             hasCheckableVersion: false)
         .Submenu(
             Resources.ContextMenu_DOIOpacity,
@@ -285,11 +285,11 @@ public static class ModelsContextMenu
                     s.CheckWithAutoCommandHostAndFixedParam(
                         $"{op}%",
                         isCheckedPath: $"IsDoiOpacity{op}Selected",
-                        Commands: new[] { "SetDoiOpacityCommand" },
+                        commands: new[] { "SetDoiOpacityCommand" },
                         fixedParam: fixedParam);
                 }
             },
-            iconGeoName: "DOI_transparent")
+            icon: "DOI_transparent")
         ;
 
         // Starts with its own separator, so when omitted the menu ends at the DOI opacity submenu
@@ -299,14 +299,14 @@ public static class ModelsContextMenu
             b.Separator()
              .ItemWithAutoCommandHostVisibleWhen(
                  Resources.ContextMenu_CopyGpsLocation,
-                 AutoCanExec: "CanCopyGpsLocation",
-                 Commands: new[] { "CopyGpsLocationCommand" },
-                 IconGeoName: "location_regular")
+                 visibleWhen: "CanCopyGpsLocation",
+                 commands: new[] { "CopyGpsLocationCommand" },
+                 icon: "location_regular")
              .ItemWithAutoCommandHostVisibleWhen(
                  Resources.ContextMenu_ShowInversionProperties,
-                 AutoCanExec: "CanShowInversionProperties",
-                 Commands: new[] { "ShowInversionPropertiesCommand" },
-                 IconGeoName: "settings_regular");
+                 visibleWhen: "CanShowInversionProperties",
+                 commands: new[] { "ShowInversionPropertiesCommand" },
+                 icon: "settings_regular");
         }
 
         // Build is called once per invocation; every optional section must be appended before this
@@ -322,9 +322,9 @@ public static class ModelsContextMenu
         // Not checkable: this entry only invokes SetBarWidthCommand and shows no toggle state.
         b.ItemWithAutoCommandHost(
             Resources.ContextMenu_BarWidth_Set,
-            Commands: new[] { "SetBarWidthCommand" },
-            HasCheckableVersion: false,
-            IconGeoName: "change_width_ext");
+            commands: new[] { "SetBarWidthCommand" },
+            hasCheckableVersion: false,
+            icon: "change_width_ext");
     }
 
     /// <summary>

@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.Input;
 using TEMImage.Shared.Localization;
 using TEMImage.Shared.Utilities.UIConverters;
 using TEMImage.Shared.UI.ContextMenu;
-using TEMImage.Shared.UI.Windows;
 
 namespace TEMImage.Shared.UI.Controls;
 

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.Input;
 using Dock.Model;
-using Dock.Model.Mvvm.Controls;
+using Avalonia;
+using Dock.Model.Avalonia.Controls;
 
 namespace TEMImage.Shared.UI.Docking; 
 
@@ -9,6 +10,9 @@ namespace TEMImage.Shared.UI.Docking;
 /// shared DockFactory.
 /// </summary>
 public abstract class DockableWithCommands : Tool {
+    public static readonly DirectProperty<DockableWithCommands, MainWindowDockEdge> MainWindowEdgeSidesProperty =
+        AvaloniaProperty.RegisterDirect<DockableWithCommands, MainWindowDockEdge>(nameof(MainWindowEdgeSides), o => o.MainWindowEdgeSides);
+
     protected readonly DockFactory Factory;
 
     private MainWindowDockEdge _mainWindowEdgeSides = MainWindowDockEdge.None;
@@ -22,7 +26,7 @@ public abstract class DockableWithCommands : Tool {
     /// </summary>
     public MainWindowDockEdge MainWindowEdgeSides {
         get => this._mainWindowEdgeSides;
-        private set => SetProperty(ref this._mainWindowEdgeSides, value);
+        private set => SetAndRaise(MainWindowEdgeSidesProperty, ref this._mainWindowEdgeSides, value);
     }
 
     public bool IsOnMainWindowEdge => this.MainWindowEdgeSides != MainWindowDockEdge.None;

@@ -5,6 +5,9 @@ using TEMImage.Shared.UI.Abstractions;
 namespace TEMImage.Shared.UI.Docking; 
 
 public class ProjectExplorerDock : DockableWithCommands {
+    public static readonly Avalonia.DirectProperty<ProjectExplorerDock, bool> CanCollapseProjectExplorerProperty =
+        Avalonia.AvaloniaProperty.RegisterDirect<ProjectExplorerDock, bool>(nameof(CanCollapseProjectExplorer), o => o.CanCollapseProjectExplorer);
+
     private bool _canCollapseProjectExplorer = true;
 
     public IProjectExplorerHostViewModel Inner { get; }
@@ -13,9 +16,9 @@ public class ProjectExplorerDock : DockableWithCommands {
     public bool HasPendingOpenAnimation { get; private set; }
     public bool CanCollapseProjectExplorer {
         get => this._canCollapseProjectExplorer;
-        // This goes through SetProperty so that bindings such as the collapse button's enabled
+        // This raises the property change so that bindings such as the collapse button's enabled
         // state are notified. HasPendingOpenAnimation sends no notification.
-        private set => this.SetProperty(ref this._canCollapseProjectExplorer, value);
+        private set => this.SetAndRaise(CanCollapseProjectExplorerProperty, ref this._canCollapseProjectExplorer, value);
     }
 
     public ProjectExplorerDock(IProjectExplorerHostViewModel vm, DockFactory factory) : base(factory) {

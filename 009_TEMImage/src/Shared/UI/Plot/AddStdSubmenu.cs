@@ -22,6 +22,6 @@ public static class AddStdSubmenu
             builder.ItemWithAutoCommandHostParameter(label, [nameof(IPlotInteractionHost.AddStdCommand)], fraction);
         builder
             .Separator()
-            .ItemWithAutoCommandHost(Resources.ContextMenu_ResetStd, [nameof(IPlotInteractionHost.ResetStdCommand)], iconResourceKey: "reset_axis_ext");
+            .ItemWithAutoCommandHost(Resources.ContextMenu_ResetStd, [nameof(IPlotInteractionHost.ResetStdCommand)], icon: "reset_axis_ext");
     }
 }

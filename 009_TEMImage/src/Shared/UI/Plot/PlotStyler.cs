@@ -1,6 +1,7 @@
 using Avalonia.Threading;
 using OxyPlot;
 using TEMImage.Shared.Interfaces;
+using IDispatcher = TEMImage.Shared.Interfaces.IDispatcher;
 
 namespace TEMImage.Shared.UI.Plot
 {

@@ -17,33 +17,33 @@ public static class SoundingDecayPlotContextMenu
     ContextMenu.ContextMenuContainer.Register(Key, b =>
       b.ItemWithAutoCommandHost(
           Resources.ContextMenu_ToggleRawStation,
-          ["ToggleSourceCommand"], iconKey: "chart_line_only_ext")
+          ["ToggleSourceCommand"], icon: "chart_line_only_ext")
         .Separator()
         .ItemWithAutoCommandHost(
           Resources.ContextMenu_ResetView, ["ResetViewCommand"],
-          iconKey: "reset_axis_ext")
+          icon: "reset_axis_ext")
         .Separator()
         .ItemWithAutoCommandHost(
           Resources.ContextMenu_SetGateTimeAxisLimits, ["CustomXAxisLimitsCommand"],
-          iconKey: "axis_ext")
+          icon: "axis_ext")
         .ItemWithAutoCommandHost(
           Resources.ContextMenu_SetDbdtAxisLimits, ["CustomYAxisLimitsCommand"],
-          iconKey: "axis_ext")
+          icon: "axis_ext")
         .ItemWithAutoCommandHost(
           Resources.ContextMenu_ToggleErrorBarsDataPoints, ["TogglePointsErrorBarsCommand"],
-          iconKey: "high_low_ext")
+          icon: "high_low_ext")
         .ItemWithAutoCommandHostEnabledWhen(
           Resources.ContextMenu_ResetAxesToCalculated, "HasCustomBounds", ["ResetToCalculatedBoundsCommand"],
-          iconKey: "reset_axis_ext")
+          icon: "reset_axis_ext")
         .Separator()
         .ItemWithAutoCommandHost(
           Resources.ContextMenu_DisableSelected, ["DisableSelectedCommand"],
-          iconKey: "disable_datapoints_ext")
+          icon: "disable_datapoints_ext")
         .ItemWithAutoCommandHost(
           Resources.ContextMenu_EnableSelected, ["EnableSelectedCommand"],
-          iconKey: "enable_datapoints_ext")
+          icon: "enable_datapoints_ext")
         .Submenu(Resources.ContextMenu_AddStd, AddStdSubmenu.Compose,
-          iconKey: "high_low_ext")
+          icon: "high_low_ext")
         .Build());
   }
 

@@ -2,12 +2,10 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using OxyPlot;
 using OxyPlot.Axes;
-using OxyPlot.Avalonia;
 using OxyPlot.Legends;
 using OxyPlot.Series;
 using SkiaSharp;
 using System;
-using TEMImage.Shared.Windows;
 using Windows_SaveLoad_Throttle;
 using static System.Net.Mime.MediaTypeNames;
 

@@ -50,7 +50,7 @@ public static class AuxPlotContextMenu
             )
             .Separator()
             .ItemWithAutoCommandHost(Resources.ContextMenu_ResetView,
-                [nameof(AuxPlotViewModel.ResetViewCommand)], iconKey: "reset_axis_ext")
+                [nameof(AuxPlotViewModel.ResetViewCommand)], icon: "reset_axis_ext")
             .Build());
     }
 

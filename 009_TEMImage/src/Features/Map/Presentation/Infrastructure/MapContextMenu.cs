@@ -41,39 +41,39 @@ public static class MapContextMenu
 				 .Separator()
 				 .Item(Resources.ContextMenu_ZoomIn, "ZoomInCommand",
 				       hotkey: "Ctrl++",
-				       iconKey: "zoom_in_regular")
+				       icon: "zoom_in_regular")
 				 .Item(Resources.ContextMenu_ZoomOut, "ZoomOutCommand",
 				       hotkey: "Ctrl+-",
-				       iconKey: "zoom_out_regular")
+				       icon: "zoom_out_regular")
 				 .Dynamic(Resources.ContextMenu_ZoomToProject, nameof(MapViewModel.ZoomToProjects),
-				          iconKey: "zoom_to_project")
+				          icon: "zoom_to_project")
 				 .ItemWithAutoCommandHost(Resources.Map_Pan, new[] { "PanToolCommand" },
-				                          iconKey: "arrow_move_regular")
+				                          icon: "arrow_move_regular")
 				 .ItemWithAutoCommandHost(Resources.Map_Ruler, new[] { "RulerEnabled" },
-				                          iconKey: "ruler_regular")
+				                          icon: "ruler_regular")
 				 .ItemWithAutoCommandHost(Resources.ContextMenu_CreateProfileLine, new[] { "ToggleProfileCreationFlowCommand" },
-				                          iconKey: "circle_add_ext")
+				                          icon: "circle_add_ext")
 				 .ItemWithAutoCommandHost(
 				      () => ModelUnitLabels.CreateMapsMenuHeader(
 				           Shared.UI.Settings.ModelUnitSettingsExtensions
 				             .CurrentModelUnitFromServiceLocator()),
 				      new[] { "CreateResistivityDepthSliceCommand" },
-				      iconKey: "depth_slice")
+				      icon: "depth_slice")
 				 .IconCheckWithAutoHost(Resources.ContextMenu_AutoCenterMap, nameof(MapViewModel.IsAutoCenterEnabled),
-				                        iconKey: "check_small_ext", iconSize: 12)
+				                        icon: "check_small_ext", iconSize: 12)
 				 .Separator()
 				 .ItemWithAutoCommandHost(MenuText.WithEllipsis(Resources.ContextMenu_GpsCursorAppearance),
 				                         new[] { "OpenLiveGpsCursorAppearanceCommand" },
-				                         iconKey: "settings_regular")
+				                         icon: "settings_regular")
 				 .ItemWithAutoCommandHost(MenuText.WithEllipsis(Resources.ProjectExplorer_ProviderSettings),
 				                         new[] { "OpenBasemapManagerCommand" },
-				                         iconKey: "settings_regular")
+				                         icon: "settings_regular")
 				 .Separator()
 				 .ItemWithAutoCommandHost(Resources.ContextMenu_SaveMap, new[] { "SaveMapCommand" },
 				                          hotkey: "Ctrl+S",
-				                          iconKey: "frame_select_regular")
+				                          icon: "frame_select_regular")
 				 .ItemWithAutoCommandHost(Resources.ContextMenu_CopyCoordinates, new[] { "CopyCoordinatesCommand" },
-				                          iconKey: "location_regular")
+				                          icon: "location_regular")
 				 .Build());
 
 		// Each palette item checks against its own Is...PaletteSelected property and sets the
@@ -86,7 +86,7 @@ public static class MapContextMenu
 				 .Separator()
 				 .Section(s => s
 					 .ItemWithAutoCommandHost(Resources.ContextMenu_SetMinMax, new[] { "SetMinMaxCommand" },
-						 iconKey: "add_subtract_circle_regular_ext"))
+						 icon: "add_subtract_circle_regular_ext"))
 				 .Submenu(Resources.ContextMenu_ColorMap, s => s
 				     .PaletteCheckWithAutoCommandHost(Resources.ColorPalette_Jet, nameof(ColorBarViewModel.IsJetPaletteSelected),
 				          new[] { "SetJetPaletteCommand" },

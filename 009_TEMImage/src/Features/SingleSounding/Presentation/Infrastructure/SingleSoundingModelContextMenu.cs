@@ -18,11 +18,11 @@ public static class SingleSoundingModelContextMenu
         // Items bind commands by name on the host, so the command and property strings must match
         // members of the bound view model.
         ContextMenuContainer.Register(Key, b => b
-            .ItemWithAutoCommandHost(XAxisLimitsHeader, "CustomXAxisLimitsCommand", groupId: "axis_ext")
-            .ItemWithAutoCommandHost(Resources.ContextMenu_SetDepthAxisLimits, "CustomYAxisLimitsCommand", groupId: "axis_ext")
+            .ItemWithAutoCommandHost(XAxisLimitsHeader, "CustomXAxisLimitsCommand", icon: "axis_ext")
+            .ItemWithAutoCommandHost(Resources.ContextMenu_SetDepthAxisLimits, "CustomYAxisLimitsCommand", icon: "axis_ext")
             .Separator()
             .ItemWithAutoCommandHostEnabledWhen(Resources.ContextMenu_ResetAxesToCalculated, "HasCustomModelBounds",
-                "ResetModelAxesToCalculatedCommand", groupId: "reset_axis_ext")
+                "ResetModelAxesToCalculatedCommand", icon: "reset_axis_ext")
             .Build());
     }
 

@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using TEMImage.Shared.ApplicationSettings.Interfaces;
 using TEMImage.Shared.ApplicationSettings.Presentation.Interfaces;
 using TEMImage.Shared.ApplicationSettings.Presentation.Views.SingleSetting;
-using TEMImage.Shared.Scanning.Domain.Model;
 using SettingsLoc = TEMImage.Shared.Localization.Service.SettingsLocalization;
 
 namespace TEMImage.Shared.ApplicationSettings.Presentation.ViewModels;

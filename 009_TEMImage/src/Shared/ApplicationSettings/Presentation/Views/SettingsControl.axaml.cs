@@ -4,12 +4,7 @@ using Avalonia.Media;
 
 using CommunityToolkit.Mvvm.Input;
 
-using LicenseSystem.NetAPI.Models;
 
-using TEMImage.Shared.ApplicationSettings.Presentation.Views.SettingsOptions;
-using TEMImage.Shared.ApplicationSettings.Utility.Setting;
-using TEMImage.ApplicationInitializations.Presentation.Views;
-using TEMImage.Shared.Utilities.Platform;
 
 namespace TEMImage.Shared.ApplicationSettings.Presentation.Views
 {

@@ -2,7 +2,6 @@ using System;
 
 using TEMImage.Shared.Database.Tables;
 using TEMImage.Shared.Events.Types;
-using TEMImage.Shared.Events.Types.Projects;
 
 namespace TEMImage.Shared.Events.Events.FileImport;
 

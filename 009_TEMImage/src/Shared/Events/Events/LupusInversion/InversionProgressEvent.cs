@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using TEMImage.Shared.Types;
 using TEMImage.Shared.Events.Types;
-using TEMImage.Shared.Events.Types.Projects;
 
 namespace TEMImage.Shared.Events.Events.LupusInversion;
 

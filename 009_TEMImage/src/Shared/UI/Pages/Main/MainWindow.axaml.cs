@@ -403,6 +403,15 @@ namespace TEMImage.Shared.UI.Pages.Main
         }
 
         /// <summary>
+        /// Edges on the main window's border get the window-edge margin, inner edges the inner one.
+        /// </summary>
+        private Thickness CreateDockCardWindowEdgeMargin(MainWindowDockEdge sides) => new(
+            sides.HasFlag(MainWindowDockEdge.Left) ? _dockCardWindowEdgeMargin.Left : _dockCardInnerEdgeMargin.Left,
+            sides.HasFlag(MainWindowDockEdge.Top) ? _dockCardWindowEdgeMargin.Top : _dockCardInnerEdgeMargin.Top,
+            sides.HasFlag(MainWindowDockEdge.Right) ? _dockCardWindowEdgeMargin.Right : _dockCardInnerEdgeMargin.Right,
+            sides.HasFlag(MainWindowDockEdge.Bottom) ? _dockCardWindowEdgeMargin.Bottom : _dockCardInnerEdgeMargin.Bottom);
+
+        /// <summary>
         /// Returns null when the tool's template has no border named PART_Border, and that tool is
         /// skipped.
         /// </summary>

@@ -7,9 +7,6 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using CompositeBinding = Avalonia.Data.MultiBinding;
 using CompositeConverter = Avalonia.Data.Converters.IMultiValueConverter;
-using TEMImage.Shared.UI.Forms.Models.MenuItemModels;
-using TEMImage.Shared.UI.Behaviors;
-using TEMImage.Shared.UI.Components.UserInput;
 
 namespace TEMImage.Shared.UI.Views.ProcessingSection;
 

@@ -1,4 +1,4 @@
-using TEMImage.Shared.Utilities.UI;
+using TEMImage.Shared.ApplicationSettings.Presentation.Views;
 using Avalonia.Controls;
 
 namespace TEMImage.Shared.ApplicationSettings.Presentation.Views.SingleSetting;

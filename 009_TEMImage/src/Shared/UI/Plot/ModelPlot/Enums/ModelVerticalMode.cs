@@ -1,4 +1,4 @@
-namespace TEMImage.Shared.Types;
+namespace TEMImage.Shared.UI.Plot.ModelPlot.Enums;
 
 /// <summary>Vertical axis of the model plot.</summary>
 public enum ModelVerticalMode

@@ -4,7 +4,7 @@ using TEMImage.Features.Updater.Infrastructure;
 using TEMImage.Shared.Services.Interfaces;
 using Velopack;
 
-namespace TEMImage.Shared.UI.Pages.Main.Application;
+namespace TEMImage.Shared.Services.ApplicationVersion;
 
 /// <summary>
 /// The program's version, read from the informational version of its assembly, and the newest
