@@ -237,7 +237,7 @@ namespace TEMImage.Shared.UI.ColorScale
 
             double rounded = ModelUnitConversion.RoundToSignificantDigits(
                 value,
-                numberOfSignificantDigits: 3);
+                significantDigits: 3);
 
             return rounded.ToString("0.##########", CultureInfo.InvariantCulture);
         }

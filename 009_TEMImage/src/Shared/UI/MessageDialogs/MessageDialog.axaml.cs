@@ -102,7 +102,7 @@ public partial class MessageDialog : Window
                 new MessageDialogButtonViewModel(
                     accept,
                     DialogButtonEnum.Ok,
-                    isDanger: string.Equals(accept, Resources.Button_Delete, StringComparison.Ordinal)),
+                    isDanger: string.Equals(accept, TEMImage.Lang.Resources.Button_Delete, StringComparison.Ordinal)),
             ],
             width) == DialogButtonEnum.Ok;
 

@@ -33,7 +33,7 @@ public class CustomWindowChrome : ContentControl
         var title = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0), FontWeight = FontWeight.SemiBold };
         title[!TextBlock.TextProperty] = this[!TitleProperty];
 
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, [DockPanel.DockProperty] = Dock.Right };
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, [DockPanel.DockProperty] = Avalonia.Controls.Dock.Right };
         buttons.Children.Add(CaptionButton("—", WindowChrome.Minimize));
         buttons.Children.Add(CaptionButton("□", WindowChrome.ToggleMaximize));
         buttons.Children.Add(CaptionButton("✕", WindowChrome.Close));
@@ -52,7 +52,7 @@ public class CustomWindowChrome : ContentControl
             BorderThickness = new Thickness(1),
             Child = new DockPanel { Children = { header, presenter } },
         };
-        DockPanel.SetDock(header, Dock.Top);
+        DockPanel.SetDock(header, Avalonia.Controls.Dock.Top);
         frame[!Border.BackgroundProperty] = this.GetResourceObservable("Brush.Material.background").ToBinding();
         frame[!Border.BorderBrushProperty] = this.GetResourceObservable("Brush.Material.outlineVariant").ToBinding();
         return frame;
