@@ -5,6 +5,7 @@ using Avalonia.Markup.Xaml;
 using Microsoft.Extensions.DependencyInjection;
 using TEMImage.Features.License.Domain.Interfaces;
 using TEMImage.Features.Startup.Presentation.Adapters;
+using TEMImage.Shared.Interfaces;
 using TEMImage.Shared.UI.Pages.Main;
 using TEMImage.Shared.UI.Theme;
 
@@ -26,6 +27,8 @@ public partial class App : Application
         {
             var services = host.Services;
             services.GetRequiredService<ThemeConfigurationService>().ConfigureTheme();
+            // Feature services that set themselves up when created are created once here.
+            _ = services.GetServices<IFeatureStartup>().ToList();
 
             var mainWindow = services.GetRequiredService<MainWindow>();
             mainWindow.DataContext = services.GetRequiredService<MainWindowViewModel>();

@@ -12,7 +12,7 @@ public interface IMessageDialog
     Task ShowAsync(Window? owner, string title, string message, string? okText = null);
     Task<bool> ShowConfirmAsync(string title, string message, string accept, string cancel);
     Task<bool> ShowConfirmAsync(Window? owner, string title, string message, string accept, string cancel);
-    Task<bool> ShowConfirmAsync(Window? owner, string title, string message, string accept, string cancel, string? widthResourceKey);
+    Task<bool> ShowConfirmAsync(Window? owner, string title, string message, string accept, string cancel, string? sizeKey);
     Task<bool> ShowConfirmCancelAsync(string title);
     Task<string?> ShowPromptAsync(string title, string message, string accept, string cancel, string? initialText = null);
     Task<DialogButtonEnum> ShowAsync(string title, string message, params DialogButtonEnum[] buttons);
