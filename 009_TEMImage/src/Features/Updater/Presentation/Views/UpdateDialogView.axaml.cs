@@ -7,7 +7,6 @@ using System;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using TEMImage.Features.Updater.Presentation.ViewModels;
-using TEMImage.Shared.UI.Controls.Dialogs;
 using TEMImage.Shared.UI.MessageDialogs;
 using TEMImage.Shared.UI.Windowing;
 

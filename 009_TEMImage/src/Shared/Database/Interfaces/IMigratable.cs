@@ -1,7 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace TEMImage.Shared.Interfaces;
+namespace TEMImage.Shared.Database.Interfaces;
 
 /// <summary>A database that can be brought to the current schema version.</summary>
 public interface IMigratable
