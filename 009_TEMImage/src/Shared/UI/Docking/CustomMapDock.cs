@@ -22,7 +22,7 @@ public class CustomMapDock : DockableWithCommands {
         // The Id "CustomMap" should stay unique among the dockables, as the factory may look
         // panels up by it.
         this.Id = "CustomMap";
-        this.Title = Resources.Dock_Map;
+        this.Title = TEMImage.Lang.Resources.Dock_Map;
         this.CanClose = true;
         this.CanDrag = true;
         this.CanFloat = true;

@@ -14,7 +14,7 @@ public class PlottingSectionDock : DockableWithCommands {
         this.PlottingView.DataContext = vm;
 
         this.Id = "PlottingSection";
-        this.Title = Resources.Dock_Models;
+        this.Title = TEMImage.Lang.Resources.Dock_Models;
         this.CanClose = true;
         this.CanDrag = true;
         this.CanFloat = true;

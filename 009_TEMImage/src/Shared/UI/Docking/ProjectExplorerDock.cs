@@ -26,7 +26,7 @@ public class ProjectExplorerDock : DockableWithCommands {
         this.CollapseProjectExplorerCommand = new RelayCommand(factory.CollapseProjectExplorer);
 
         this.Id = "ProjectExplorer";
-        this.Title = Resources.Dock_Projects;
+        this.Title = TEMImage.Lang.Resources.Dock_Projects;
         this.CanClose = true;
         this.CanDrag = true;
         this.CanFloat = true;

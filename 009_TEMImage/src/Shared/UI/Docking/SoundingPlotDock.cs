@@ -12,7 +12,7 @@ public class SoundingPlotDock : DockableWithCommands {
         this.HideCommand = new RelayCommand(() => this.Factory.HideSoundingPlot(this));
         
         this.Id = "SoundingPlot";
-        this.Title = Resources.SoundingPlot_Title;
+        this.Title = TEMImage.Lang.Resources.SoundingPlot_Title;
         
         this.CanClose = true;
         this.CanDrag = true;

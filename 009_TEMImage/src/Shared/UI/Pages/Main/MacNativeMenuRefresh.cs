@@ -1,4 +1,3 @@
-using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 
 namespace TEMImage.Shared.UI.Pages.Main;
@@ -11,7 +10,7 @@ internal static class MacNativeMenuRefresh
 {
     public static void AfterActivation()
     {
-        if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime { MainWindow: MainWindow mainWindow })
+        if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime { MainWindow: MainWindow mainWindow })
         {
             mainWindow.InstallMacNativeMenu();
         }

@@ -336,12 +336,12 @@ namespace TEMImage.Shared.UI.Pages.Main
 
         private static double GetDoubleResource(string resourceKey)
         {
-            return (double)Application.Current!.FindResource(resourceKey)!;
+            return (double)Avalonia.Application.Current!.FindResource(resourceKey)!;
         }
 
         private static Thickness GetThicknessResource(string resourceKey)
         {
-            return (Thickness)Application.Current!.FindResource(resourceKey)!;
+            return (Thickness)Avalonia.Application.Current!.FindResource(resourceKey)!;
         }
 
         private void OnDockRootLayoutUpdated(object? sender, EventArgs e)
