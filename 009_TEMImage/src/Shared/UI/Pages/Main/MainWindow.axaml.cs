@@ -336,12 +336,12 @@ namespace TEMImage.Shared.UI.Pages.Main
 
         private static double GetDoubleResource(string resourceKey)
         {
-            return (double)Application.Current!.FindResource(resourceKey)!;
+            return (double)Avalonia.Application.Current!.FindResource(resourceKey)!;
         }
 
         private static Thickness GetThicknessResource(string resourceKey)
         {
-            return (Thickness)Application.Current!.FindResource(resourceKey)!;
+            return (Thickness)Avalonia.Application.Current!.FindResource(resourceKey)!;
         }
 
         private void OnDockRootLayoutUpdated(object? sender, EventArgs e)
@@ -401,6 +401,15 @@ namespace TEMImage.Shared.UI.Pages.Main
                 }
             }
         }
+
+        /// <summary>
+        /// Edges on the main window's border get the window-edge margin, inner edges the inner one.
+        /// </summary>
+        private Thickness CreateDockCardWindowEdgeMargin(MainWindowDockEdge sides) => new(
+            sides.HasFlag(MainWindowDockEdge.Left) ? _dockCardWindowEdgeMargin.Left : _dockCardInnerEdgeMargin.Left,
+            sides.HasFlag(MainWindowDockEdge.Top) ? _dockCardWindowEdgeMargin.Top : _dockCardInnerEdgeMargin.Top,
+            sides.HasFlag(MainWindowDockEdge.Right) ? _dockCardWindowEdgeMargin.Right : _dockCardInnerEdgeMargin.Right,
+            sides.HasFlag(MainWindowDockEdge.Bottom) ? _dockCardWindowEdgeMargin.Bottom : _dockCardInnerEdgeMargin.Bottom);
 
         /// <summary>
         /// Returns null when the tool's template has no border named PART_Border, and that tool is
