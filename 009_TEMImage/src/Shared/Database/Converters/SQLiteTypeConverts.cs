@@ -14,7 +14,7 @@ namespace TEMImage.Shared.Database.Converters
         /// Returns the SQLite column affinity for a type, or null when the type has no mapping;
         /// Nullable&lt;T&gt; maps like T.
         /// </summary>
-        public static string? ToSQLiteType(Type type)
+        public static string? ToSQLiteType(this Type type)
         {
             // Unwrap underlying type
             var underlying = Nullable.GetUnderlyingType(type);

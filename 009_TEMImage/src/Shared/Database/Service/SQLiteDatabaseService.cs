@@ -45,7 +45,7 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
     private readonly IWorkspacePathUpdater _workspacePathUpdater;
     private readonly ICollection<IMigration> _migrations;
     private readonly Dictionary<Type, TracedSemaphoreSlim> _tableLocks;
-    private readonly TracedSemaphoreSlim _transactionSemaphore = new(1, 1);
+    private readonly TracedSemaphoreSlim _transactionSemaphore = new(1, 1, "Transaction");
     private readonly List<Type> _tables;
 
     public DatabaseVersion Version { get; private set; }
@@ -376,7 +376,7 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
     public async Task<bool> RequiresMigrationAsync()
     {
         return (await GetDatabaseVersionAsync())
-            != D.CurrentVersion;
+            != D.GetVersion();
     }
 
     public Task RollbackTransactionAsync()
@@ -1872,9 +1872,9 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
     private async Task InitializeAsync(bool migrate = true, CancellationToken ct = default)
     {
         DatabaseVersion dbVer;
-        // When the stored version already equals D.CurrentVersion, table creation and migration
+        // When the stored version already equals D.GetVersion(), table creation and migration
         // are skipped entirely.
-        if (D.CurrentVersion == (dbVer = await this.GetDatabaseVersionAsync()))
+        if (D.GetVersion() == (dbVer = await this.GetDatabaseVersionAsync()))
         {
             return;
         }
@@ -1904,7 +1904,7 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
         else
         {
             //first time, set the db version to be the current version
-            await SetDatabaseVersionAsync(D.CurrentVersion);
+            await SetDatabaseVersionAsync(D.GetVersion());
         }
 
         // Rollback happens only when the run stopped because cancellation was requested.
@@ -1935,15 +1935,15 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
 
     public async Task MigrateAsync()
     {
-        if(D.CurrentVersion == await this.GetDatabaseVersionAsync())
+        if(D.GetVersion() == await this.GetDatabaseVersionAsync())
         {
-            _logger.LogInformation("Database already at desired version {DatasetVersion}", D.CurrentVersion);
+            _logger.LogInformation("Database already at desired version {DatasetVersion}", D.GetVersion());
             return;
         }
 
         var dbVersion = await GetDatabaseVersionAsync();
 
-        var version = D.CurrentVersion;
+        var version = D.GetVersion();
 
         _logger.LogInformation("Migrating database from version {DatasetVersion} to {NewDatasetVersion}",dbVersion, version);
 
@@ -1956,7 +1956,7 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
         {
             _logger.LogInformation("Running migration from {DatasetVersion} to {NewDatasetVersion}", m.FromVersionRange, m.ToVersion);
             var timing = DatabaseMetrics.Migration.Start();
-            await m.UpdateFunctionAsync(this);
+            await m.MigrateAsync(this);
             timing.Log(_logger, $"{m.FromVersionRange} -> {m.ToVersion}");
         }
 

@@ -7,5 +7,5 @@ namespace TEMImage.Shared.Services.StbFiles;
 public interface IStbFileService
 {
     Task<List<object>> LoadCoordinatesFromSTBFileAsync(string filePath);
-    Task<FileReaderNET.STB.Datastack> LoadSTBFileAsync(string filePath);
+    Task<STBReaderNET.STB.Datastack> LoadSTBFileAsync(string filePath);
 }

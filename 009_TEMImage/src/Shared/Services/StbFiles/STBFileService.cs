@@ -13,7 +13,7 @@ internal class STBFileService : IStbFileService
     {
         List<object> coordinates = [];
         // Yields one anonymous entry per datastack, so an empty file gives an empty list.
-        var stb = FileReaderNET.STB.STBFile.Read(filePath); // May return many datastacks
+        var stb = STBReaderNET.STB.STBFile.Read(filePath); // May return many datastacks
         foreach (var datastack in stb.Datastacks)
         {
             var gps = datastack.GPSStart;
@@ -21,17 +21,17 @@ internal class STBFileService : IStbFileService
         }
         return Task.FromResult(coordinates);
     }
-    public Task<FileReaderNET.STB.Datastack> LoadSTBFileAsync(string filePath)
+    public Task<STBReaderNET.STB.Datastack> LoadSTBFileAsync(string filePath)
     {
         using (var stream = File.OpenRead(filePath))
         {
-            var stb = FileReaderNET.STB.STBFile.Read(stream);
+            var stb = STBReaderNET.STB.STBFile.Read(stream);
             // Touching AllDatastacks forces the stream-based read to run before the stream is
             // disposed.
             _ = stb.AllDatastacks;
         }
         
-        var file = FileReaderNET.STB.STBFile.Read(filePath);
+        var file = STBReaderNET.STB.STBFile.Read(filePath);
         // An empty file falls through to the "No datastacks found" exception instead of returning
         // null.
         if (file.Datastacks.Any())

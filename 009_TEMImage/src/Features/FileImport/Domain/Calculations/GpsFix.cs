@@ -1,4 +1,4 @@
-using FileReaderNET.STB;
+using STBReaderNET.STB;
 
 namespace TEMImage.Features.FileImport.Domain.Calculations;
 

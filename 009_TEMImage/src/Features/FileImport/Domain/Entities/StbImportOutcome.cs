@@ -15,7 +15,7 @@ namespace TEMImage.Features.FileImport.Domain.Entities;
 public sealed record StbImportOutcome(
     long StbId,
     string ProtocolHash,
-    ICollection<FileReaderNET.STB.RawData> RawData,
+    ICollection<RawData> RawData,
     int RecordsImportedWithoutLine,
     int RecordsInExistingCoverage,
     StationRenumbering? Renumbering = null,

@@ -457,7 +457,7 @@ public sealed class DrawnLineRepository : IDrawnLineRepository
             .Where(s => s.ProjectId == projectId)
             .Select(s => new
             {
-                s.StationId, s.Time, s.FileId, s.SourceLineId, s.StationNumber,
+                s.StationId, s.Time, s.FileId, SourceLineId = s.LineId, s.StationNumber,
                 s.UtmX, s.UtmY
             })
             .ToListAsync(ct);

@@ -340,7 +340,7 @@ public sealed class From1_xTo2_0 : IMigration
             try
             {
                 using var stream = new System.IO.MemoryStream(bytes, writable: false);
-                var aux = FileReaderNET.STB.STBFile.Read(stream).Header.Aux;
+                var aux = STBReaderNET.STB.STBFile.Read(stream).Header.Aux;
                 gps0 = aux.GPS0_XYZPos;
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)

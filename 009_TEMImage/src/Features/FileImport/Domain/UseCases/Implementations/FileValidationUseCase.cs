@@ -1,5 +1,5 @@
 using System.Security.Cryptography;
-using FileReaderNET.STB;
+using STBReaderNET.STB;
 using Microsoft.Extensions.Logging;
 using STBReaderNET.STB;
 using TEMImage.Features.FileImport.Domain.Calculations;

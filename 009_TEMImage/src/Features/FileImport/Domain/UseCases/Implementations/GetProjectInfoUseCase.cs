@@ -48,7 +48,7 @@ public class GetProjectInfoUseCase : IGetProjectInfoUseCase
             var stb = _fileSearchService.FindStbFiles(path).FirstOrDefault();
             if (stb != null)
             {
-                var file = FileReaderNET.STB.STBFile.Read(stb);
+                var file = STBReaderNET.STB.STBFile.Read(stb);
                 if (!Enum.TryParse<InstrumentType>(file.Header.InstrumentInfo.InstrumentType, out var instrumentType))
                 {
                     _logger.LogWarning("Unknown instrument type {InstrumentType} in {FilePath}",

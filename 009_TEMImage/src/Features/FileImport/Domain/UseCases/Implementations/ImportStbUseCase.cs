@@ -12,7 +12,7 @@ using TEMImage.Shared.Calculations;
 using TEMImage.Shared.Interfaces;
 using TEMImage.Shared.Processing;
 using TEMImage.Shared.Types;
-using FileReaderNET.STB;
+using STBReaderNET.STB;
 
 namespace TEMImage.Features.FileImport.Domain.UseCases.Implementations;
 

@@ -20,11 +20,11 @@ public interface IFileValidationUseCase
         CancellationToken cancellationToken = default);
 
     Task<string> ComputeProtocolHash(
-        FileReaderNET.STB.Header header,
+        STBReaderNET.STB.Header header,
         CancellationToken cancellationToken = default);
 
     Task<List<string>> ComputeProtocolHashes(
-        ICollection<FileReaderNET.STB.Header> headers,
+        ICollection<STBReaderNET.STB.Header> headers,
         CancellationToken cancellationToken = default);
 
     bool DoesFileContainData(

@@ -2,7 +2,7 @@ using Microsoft.Extensions.Logging;
 using System.IO;
 using System.Linq;
 using TEMImage.Features.Projects.Domain.UseCases.Interfaces;
-using FileReaderNET.STB;
+using STBReaderNET.STB;
 
 namespace TEMImage.Features.Projects.Domain.UseCases.Implementations;
 
