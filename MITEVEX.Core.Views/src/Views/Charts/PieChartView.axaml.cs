@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace MITEVEX.Core.Views.Views.Charts;
+
+public partial class PieChartView : UserControl
+{
+    public PieChartView()
+    {
+        InitializeComponent();
+    }
+}

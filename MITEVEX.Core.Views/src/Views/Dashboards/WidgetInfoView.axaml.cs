@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace MITEVEX.Core.Views.Views.Dashboards;
+
+public partial class WidgetInfoView : UserControl
+{
+    public WidgetInfoView()
+    {
+        InitializeComponent();
+    }
+}
