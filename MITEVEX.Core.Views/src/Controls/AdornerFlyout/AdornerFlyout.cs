@@ -19,8 +19,8 @@ public class AdornerFlyout : ContentControl
     public static readonly StyledProperty<bool> IsFlyoutOpenProperty =
         AvaloniaProperty.Register<AdornerFlyout, bool>(nameof(IsFlyoutOpen), defaultBindingMode: BindingMode.TwoWay);
 
-    public static readonly StyledProperty<PlacementMode> PlacementProperty =
-        Popup.PlacementProperty.AddOwner<AdornerFlyout>();
+    public static readonly StyledProperty<AdornerFlyoutPlacement> PlacementProperty =
+        AvaloniaProperty.Register<AdornerFlyout, AdornerFlyoutPlacement>(nameof(Placement));
 
     public static readonly StyledProperty<double> HorizontalOffsetProperty =
         Popup.HorizontalOffsetProperty.AddOwner<AdornerFlyout>();
@@ -43,7 +43,7 @@ public class AdornerFlyout : ContentControl
                 Child = new ContentPresenter { [!ContentPresenter.ContentProperty] = flyout[!FlyoutContentProperty] },
             };
             popup[!!Popup.IsOpenProperty] = flyout[!!IsFlyoutOpenProperty];
-            popup[!Popup.PlacementProperty] = flyout[!PlacementProperty];
+            popup.Bind(Popup.PlacementProperty, flyout.GetObservable(PlacementProperty, ToPlacementMode));
             popup[!Popup.HorizontalOffsetProperty] = flyout[!HorizontalOffsetProperty];
             popup[!Popup.VerticalOffsetProperty] = flyout[!VerticalOffsetProperty];
             popup.RegisterInNameScope(scope);
@@ -63,7 +63,7 @@ public class AdornerFlyout : ContentControl
         set => SetValue(IsFlyoutOpenProperty, value);
     }
 
-    public PlacementMode Placement
+    public AdornerFlyoutPlacement Placement
     {
         get => GetValue(PlacementProperty);
         set => SetValue(PlacementProperty, value);
@@ -80,4 +80,32 @@ public class AdornerFlyout : ContentControl
         get => GetValue(VerticalOffsetProperty);
         set => SetValue(VerticalOffsetProperty, value);
     }
+
+    private static PlacementMode ToPlacementMode(AdornerFlyoutPlacement placement) => placement switch
+    {
+        AdornerFlyoutPlacement.BottomLeft => PlacementMode.BottomEdgeAlignedLeft,
+        AdornerFlyoutPlacement.BottomRight => PlacementMode.BottomEdgeAlignedRight,
+        AdornerFlyoutPlacement.Top => PlacementMode.Top,
+        AdornerFlyoutPlacement.TopLeft => PlacementMode.TopEdgeAlignedLeft,
+        AdornerFlyoutPlacement.TopRight => PlacementMode.TopEdgeAlignedRight,
+        AdornerFlyoutPlacement.Left => PlacementMode.Left,
+        AdornerFlyoutPlacement.Right => PlacementMode.Right,
+        _ => PlacementMode.Bottom,
+    };
+}
+
+/// <summary>
+/// Where an <see cref="AdornerFlyout"/> opens: on which side of its content, and which edges line
+/// up.
+/// </summary>
+public enum AdornerFlyoutPlacement
+{
+    Bottom,
+    BottomLeft,
+    BottomRight,
+    Top,
+    TopLeft,
+    TopRight,
+    Left,
+    Right,
 }
