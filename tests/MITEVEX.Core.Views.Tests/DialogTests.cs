@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Data;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Headless.XUnit;
@@ -36,8 +37,11 @@ public class DialogTests
     {
         var viewModel = new ViewModelBase();
         var host = new OverlayDialogHost { Content = new TextBlock { Text = "page" } };
-        Interaction.GetBehaviors(host).Add(new InjectOverlayDialogServiceBehavior { ServiceTarget = viewModel });
-        var window = new CustomWindow { Content = host, Width = 600, Height = 400 };
+        // As the views do it: the behavior's target is the view model the host shows.
+        var behavior = new InjectOverlayDialogServiceBehavior();
+        behavior.Bind(InjectServicesBehavior.ServiceTargetProperty, new Binding());
+        Interaction.GetBehaviors(host).Add(behavior);
+        var window = new CustomWindow { Content = host, Width = 600, Height = 400, DataContext = viewModel };
         window.Show();
 
         var overlay = viewModel.GetService<IOverlayDialogService>();
