@@ -8,6 +8,8 @@ namespace MITEVEX.Core.Utilities
 		Unknown = 0,
 		Debug = 1,
 		RC = 2,
-		Stable = 3
+		Stable = 3,
+		DebugWWWin = 4,
+		DebugLinux = 5
 	}
 }

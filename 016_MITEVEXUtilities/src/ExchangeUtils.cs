@@ -227,7 +227,7 @@ namespace MITEVEX.Utilities
         /// <summary>
         /// The mapping loses the position side: three OrderSide values collapse to each BuySell.
         /// </summary>
-        public static BuySell GetBuySellFromOrderSide(OrderSide orderSide)
+        public static BuySell GetBuySellFromOrderSide(this OrderSide orderSide)
         {
             switch (orderSide)
             {

@@ -9,5 +9,10 @@ namespace MITEVEX.Models.EngineModels
         SubAccount = 1,
         AccountInstrument = 2,
         Position = 3,
+
+        // Names other parts of the program give these values, and values only they use.
+        NoAdjustment = None,
+        NotAdjustable = None,
+        ManualAdjustment = 4
     }
 }

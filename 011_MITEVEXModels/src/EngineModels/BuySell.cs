@@ -7,6 +7,12 @@ namespace MITEVEX.Models.EngineModels
     {
         None = 0,
         Buy = 1,
-        Sell = 2
+        Sell = 2,
+
+        // Names other parts of the program give these values, and values only they use.
+        BUY = Buy,
+        SELL = Sell,
+        unknown = None,
+        Unknown = None
     }
 }

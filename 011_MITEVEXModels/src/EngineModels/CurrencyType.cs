@@ -13,5 +13,28 @@ namespace MITEVEX.Models.EngineModels
         Contracts = 4,
         UserCurrency = 5,
         MultiplierCurrency = 6,
+
+        // Names other parts of the program give these values, and values only they use.
+                UserBaseCurrency = UserCurrency,
+        Base = BaseCurrency,
+        Quote = QuoteCurrency,
+        User = UserCurrency,
+        ContractCurrency = Contracts,
+        UnknownCurrencyType = None,
+        Undefined = None,
+        Contract = Contracts,
+        Multiplier = MultiplierCurrency,
+        IN_esMultiplierUnit = MultiplierCurrency,
+        InBaseCurrency = BaseCurrency,
+        InQuoteCurrency = QuoteCurrency,
+        Quantity = 7,
+        UserChosen = 8,
+        FundingCurrency = 9,
+        ForeignCurrency = 10,
+        Percentage = 11,
+        Fiat = 12,
+        USDC = 13,
+        Primary = 14,
+        InstrumentMultiplier = 15
     }
 }

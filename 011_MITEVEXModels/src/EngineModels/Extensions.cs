@@ -91,7 +91,7 @@ public static class Extensions
     /// The parts are joined with '|', so the same exchange, site and symbol always give the same
     /// hash.
     /// </summary>
-    public static int GetSWInstrumentHash(ExchangeName exchangeName, ExchangeSite exchangeSite, string symbolSW)
+    public static int GetSWInstrumentHash(this ExchangeName exchangeName, ExchangeSite exchangeSite, string symbolSW)
     {
         return GetDeterministicHashCode($"{exchangeName}|{exchangeSite}|{symbolSW}");
     }

@@ -8,6 +8,12 @@ namespace MITEVEX.Models.EngineModels
         GET = 0,
         POST = 1,
         PUT = 2,
-        DELETE = 3
+        DELETE = 3,
+
+        // Names other parts of the program give these values, and values only they use.
+        Post = POST,
+        Get = GET,
+        Put = PUT,
+        Delete = DELETE
     }
 }

@@ -11,6 +11,25 @@ namespace MITEVEX.Models.EngineModels
         Margin = 2,
         Future = 3,
         Perp = 4,
-        Option = 5
+        Option = 5,
+
+        // Names other parts of the program give these values, and values only they use.
+        CDFut = Future,
+        Perpetual = Perp,
+        PerpetualContract = Perp,
+        PerpetualFuture = Perp,
+        SpotPair = Spot,
+        ExpiringFuture = Future,
+        PERP = Perp,
+        FUTURE = Future,
+                perpetual = Perp,
+        Crypto = 6,
+        CryptoCurrency = 7,
+        FiatCurrency = 8,
+        Unsupported = 9,
+        Fiat = 10,
+        PremiumIndex = 11,
+        SpotIndex = 12,
+        ExpiringOption = 13
     }
 }

@@ -8,5 +8,11 @@ namespace MITEVEX.Models.EngineModels
         None = 0,
         Cross = 1,
         Isolated = 2,
+
+        // Names other parts of the program give these values, and values only they use.
+        NotDefined = None,
+        Undetermined = None,
+        Unknown = None,
+        CROSS = Cross
     }
 }

@@ -32,7 +32,7 @@ public static class NodeIdHelper
     /// Convenience: stamp the given DTO with this node's id. The DTO is
     /// returned so the caller can chain the call in-line before publishing.
     /// </summary>
-    public static T Stamp<T>(T item, int nodeId) where T : IHasNodeId
+    public static T Stamp<T>(this T item, int nodeId) where T : IHasNodeId
     {
         // This changes the item itself. Ids are appended without deduplication, so a node that
         // stamps twice appears twice.

@@ -7,6 +7,9 @@ namespace MITEVEX.Models.EngineModels
     {
         None = 0,
         Call = 1,
-        Put = 2
+        Put = 2,
+
+        // Names other parts of the program give these values, and values only they use.
+        none = None
     }
 }

@@ -15,5 +15,25 @@ namespace MITEVEX.Models.EngineModels
         Cancelling = 7,
         Cancelled = 8,
         Closed = 9,
+
+        // Names other parts of the program give these values, and values only they use.
+        Active = Open,
+        PartialFill = PartFilled,
+        PartiallyFilled = PartFilled,
+        Complete = Filled,
+        Created = Received,
+        Default = 10,
+        InPlay = 11,
+        Action = 12,
+        Entering = 13,
+        InPlayMonitored = 14,
+        ClosePlaythrough = 15,
+        Trashed = 16,
+        Ready = 17,
+        Routed = 18,
+        Accepted = 19,
+        OrderBook = 20,
+        Terminal = 21,
+        AllCancelled = 22
     }
 }

@@ -15,6 +15,15 @@ namespace MITEVEX.Models.EngineModels
         TakeProfitMarket = 7,
         TrailingStop = 8,
         OneCancelsOther = 9,
-        StopLimit = 10
+        StopLimit = 10,
+
+        // Names other parts of the program give these values, and values only they use.
+        MARKET = Market,
+        LIMIT = Limit,
+        unknown = Unknown,
+        StopMarket = StopLossMarket,
+        EntryIfTouchedMarket = 11,
+        EntryIfTouchedLimit = 12,
+        TpSlOrder = 13
     }
 }

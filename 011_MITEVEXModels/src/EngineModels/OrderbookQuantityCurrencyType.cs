@@ -10,5 +10,11 @@ namespace MITEVEX.Models.EngineModels
         QuoteCurrency = CurrencyType.QuoteCurrency,
         UserCurrency = CurrencyType.UserCurrency,
         Contracts = CurrencyType.Contracts,
+
+        // Names other parts of the program give these values, and values only they use.
+        User = UserCurrency,
+        Base = BaseCurrency,
+        Quote = QuoteCurrency,
+        SecondValue = 7
     }
 }

@@ -8,5 +8,9 @@ namespace MITEVEX.Models.EngineModels
         RealTime = 0,
         OneHundredMilliseconds = 1,
         OneSecond = 2,
+
+        // Names other parts of the program give these values, and values only they use.
+        HundredMilliseconds = OneHundredMilliseconds,
+        ms100 = OneHundredMilliseconds
     }
 }

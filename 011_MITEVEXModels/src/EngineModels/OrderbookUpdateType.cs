@@ -7,5 +7,9 @@ namespace MITEVEX.Models.EngineModels
     {
         Snapshot = 0,
         Update = 1,
+
+        // Names other parts of the program give these values, and values only they use.
+        SNAPSHOT = Snapshot,
+        Modify = Update
     }
 }

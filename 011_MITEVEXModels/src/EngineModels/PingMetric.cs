@@ -8,6 +8,9 @@ namespace MITEVEX.Models.EngineModels
         None = 0,
         UPnL = 1,
         NAV = 2,
-        ClosestToLiq = 3
+        ClosestToLiq = 3,
+
+        // Names other parts of the program give these values, and values only they use.
+        Price = 4
     }
 }

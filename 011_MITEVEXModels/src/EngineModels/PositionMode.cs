@@ -8,5 +8,15 @@ namespace MITEVEX.Models.EngineModels
         None = 0,
         Oneway = 1,
         Hedge = 2,
+
+        // Names other parts of the program give these values, and values only they use.
+        HedgeMode = Hedge,
+        Net = Oneway,
+        LongShort = Hedge,
+        NetPosition = Oneway,
+        OneWay = Oneway,
+        Hedged = Hedge,
+        OneWayMode = Oneway,
+        Unknown = None
     }
 }

@@ -9,5 +9,20 @@ namespace MITEVEX.Models.EngineModels
         Long = 1,
         Short = 2,
         Net = 3,
+
+        // Names other parts of the program give these values, and values only they use.
+        BOTH = Net,
+        LONG = Long,
+        SHORT = Short,
+        unknown = None,
+        Unknown = None,
+        Both = Net,
+        ALL = Net,
+        L = Long,
+        S = Short,
+        BothSides = Net,
+        NotApplicable = None,
+        Flat = None,
+        Neutral = Net
     }
 }

@@ -7,6 +7,12 @@ namespace MITEVEX.Models.EngineModels
     {
         Balances = 0,
         Positions = 1,
-        Orders = 2
+        Orders = 2,
+
+        // Names other parts of the program give these values, and values only they use.
+        Position = Positions,
+        BALANCE = Balances,
+        POSITION = Positions,
+        Balance = Balances
     }
 }

@@ -6,6 +6,12 @@ namespace MITEVEX.Models.EngineModels
     public enum SWOriginScope
     {
         LocalOnly = 0,
-        UpstreamOnly = 1
+        UpstreamOnly = 1,
+
+        // Names other parts of the program give these values, and values only they use.
+        Upstream = UpstreamOnly,
+        Local = LocalOnly,
+        NewDelhi = 2,
+        Account = 3
     }
 }

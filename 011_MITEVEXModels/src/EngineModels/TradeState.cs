@@ -9,5 +9,20 @@ namespace MITEVEX.Models.EngineModels
         Sending = 1,
         Successful = 2,
         Failed = 3,
+
+        // Names other parts of the program give these values, and values only they use.
+        Rejected = Failed,
+        Requested = Sending,
+        Accepted = Successful,
+        Success = Successful,
+        Confirmed = Successful,
+        PlaceOrderSucceeded = Successful,
+        Completed = Successful,
+        TradeIssuedWithSuccessfulAcknowledgmentFromExchange = Successful,
+        successful = Successful,
+        Error = Failed,
+        Sent = Sending,
+        ApiSuccessful = Successful,
+        TradeIssuedNoConfirmationFromExchange = 4
     }
 }

@@ -9,5 +9,10 @@ namespace MITEVEX.Models.EngineModels
         Place = 1,
         Amend = 2,
         Cancel = 3,
+
+        // Names other parts of the program give these values, and values only they use.
+        Position_Instant_Singular = 4,
+        Position_Instant_Bundled = 5,
+        Concentric = 6
     }
 }

@@ -9,5 +9,8 @@ namespace MITEVEX.Models.EngineModels
         MarkPrice = 1,
         IndexPrice = 2,
         LastPrice = 3,
+
+        // Names other parts of the program give these values, and values only they use.
+        Last = LastPrice
     }
 }

@@ -7,6 +7,9 @@ namespace MITEVEX.Models.Enums
     {
         Offline = 0,
         Online = 1,
-        Unknown = 255
+        Unknown = 255,
+
+        // Names other parts of the program give these values, and values only they use.
+        Battery = Offline
     }
 }

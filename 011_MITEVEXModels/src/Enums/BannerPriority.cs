@@ -10,5 +10,9 @@ namespace MITEVEX.Models.Enums
         Medium = 2,
         High = 3,
         Urgent = 4,
+
+        // Names other parts of the program give these values, and values only they use.
+        Critical = Urgent,
+        Important = High
     }
 }

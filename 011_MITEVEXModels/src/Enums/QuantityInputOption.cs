@@ -8,5 +8,10 @@ namespace MITEVEX.Models.Enums
         Any = 0,
         ExchangeCurrency = 1,
         UserCurrency = 2,
+
+        // Names other parts of the program give these values, and values only they use.
+        Both = Any,
+        DefaultOnly = 3,
+        AlternateOnly = 4
     }
 }

@@ -6,6 +6,7 @@ using System;
 using System.Threading.Tasks;
 using Velopack;
 using static System.Net.WebRequestMethods;
+using SemanticVersion = NuGet.Versioning.SemanticVersion;
 
 namespace MITEVEX.Models.Interfaces
 {

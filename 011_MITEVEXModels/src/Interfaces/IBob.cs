@@ -2,7 +2,6 @@ using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.DTO.Socket;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.Models.MarketDataMapper;
 using MITEVEX.Models.SubscriptionModels;
 using MITEVEX.WebService.Models;
 

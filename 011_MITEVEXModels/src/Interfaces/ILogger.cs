@@ -1,4 +1,5 @@
 using MITEVEX.Models.Logging;
+using MITEVEX.Models.EngineModels;
 
 namespace MITEVEX.Models.Interfaces
 {

@@ -1,4 +1,3 @@
-using MITEVEX.Models.EngineModels.Engines;
 using MITEVEX.Models.Logging;
 using MITEVEX.WebService.Models;
 

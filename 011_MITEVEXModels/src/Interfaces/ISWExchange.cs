@@ -5,6 +5,7 @@ using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.TradingFeedback;
 using MITEVEX.Models.SubscriptionModels;
 using MITEVEX.WebService.Models;
+using GeneralFeedback = MITEVEX.Models.EngineModels.GeneralFeedback;
 
 namespace MITEVEX.Models.Interfaces
 {

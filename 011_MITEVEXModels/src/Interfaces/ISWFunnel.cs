@@ -3,6 +3,7 @@ using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.TradingFeedback;
 using MITEVEX.Models.Logging;
 using MITEVEX.WebService.Models;
+using GeneralFeedback = MITEVEX.Models.EngineModels.GeneralFeedback;
 
 namespace MITEVEX.Models.Interfaces
 {

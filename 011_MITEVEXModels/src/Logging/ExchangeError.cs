@@ -4,6 +4,7 @@ using MITEVEX.Models.EngineModels;
 using MITEVEX.WebService.Models;
 using System.Net;
 using System.Text;
+using HttpMethod = MITEVEX.Models.EngineModels.HttpMethod;
 
 namespace MITEVEX.Models.Logging
 {

@@ -9,5 +9,9 @@ public enum SmartTWAPInfoStage
   Example,
   Deviation,
   TimeOnBook,
-  Taper
+  Taper,
+
+  // Names other parts of the program give these values, and values only they use.
+  IntroSmartTWAP = 5,
+  RecommendedBestPracticesForSmartTWAP = 6
 }

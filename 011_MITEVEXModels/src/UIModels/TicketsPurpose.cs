@@ -8,5 +8,12 @@ public enum TicketsPurpose
   DMA,
   AddAction,
   CloneAlgo,
-  ClosePosition
+  ClosePosition,
+
+  // Names other parts of the program give these values, and values only they use.
+  Order = 4,
+  DeskTradingAlertRule = 5,
+  SETTLE_ORDER = 6,
+  EditAlgoOrder = 7,
+  VisualFeedback = 8
 }

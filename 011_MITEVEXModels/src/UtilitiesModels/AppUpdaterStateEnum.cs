@@ -8,5 +8,13 @@ public enum AppUpdaterStateEnum
   None,
   CheckingForUpdate,
   Downloading,
-  ApplyinUpdate
+  ApplyinUpdate,
+
+  // Names the updaters and their view models give the same states.
+  Idle = None,
+  UnDefined = None,
+  Checking = CheckingForUpdate,
+  CheckingForUpdates = CheckingForUpdate,
+  Applying = ApplyinUpdate,
+  Updated = ApplyinUpdate
 }

@@ -9,5 +9,15 @@ public enum OnlineStatus
 
   Online,
   Unstable,
-  Offline
+  Offline,
+
+  // Names other parts give the same states.
+  Healthy = Online,
+  Degraded = Unstable,
+  UnStable = Unstable,
+  OnlineUnstable = Unstable,
+  VolatileAPIConnection = Unstable,
+  LostIntermittently = Unstable,
+  LostCompletely = Offline,
+  Undefined = Loading
 }

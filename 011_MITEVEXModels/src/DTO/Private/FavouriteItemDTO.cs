@@ -1,5 +1,6 @@
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.Interfaces;
+using MITEVEX.Models.EngineModels;
 using MITEVEX.WebService.Models;
 using System;
 

@@ -38,7 +38,7 @@ namespace MITEVEX.Models.DTO.Settings
         /// Left out of JSON, so only TelegramSecretsEncrpted is persisted; a value held only in
         /// TelegramSecrets is gone after reload.
         /// </summary>
-        [System.Text.Json.Serialization.JsonIgnore]
+        [global::System.Text.Json.Serialization.JsonIgnore]
         public MITEVEX.Models.EngineModels.TelegramBotSecrets TelegramSecrets { get; set; } = new();
         public byte[]? TelegramSecretsEncrpted { get; set; }
 

@@ -40,4 +40,7 @@ public sealed record NewDelhiStatusUpdate(
     NewDelhiStatsConnectionState State,
     NewDelhiStatusSnapshot?      Snapshot  = null,
     string?                      Error     = null,
-    TimeSpan                     AgeAtReceipt = default);
+    TimeSpan                     AgeAtReceipt = default)
+{
+    public static NewDelhiStatusUpdate Errored(string error) => new(NewDelhiStatsConnectionState.Error, Error: error);
+}

@@ -16,6 +16,30 @@ namespace MITEVEX.Models.EngineModels.Automations
         ConditionsNotInitialized = 7,
         ConditionsInitializedButNotMonitoring = 8,
         Monitoring = 9,
-        WaitingForRepetitionTimeToLapse = 10
+        WaitingForRepetitionTimeToLapse = 10,
+
+        // Names other parts of the program give these values, and values only they use.
+        Finished = Completed,
+        Running = Monitoring,
+        Executing = 11,
+        StartRequested = 12,
+        Started = 13,
+        Ready = 14,
+        UnprocessedFireEvent = 15,
+        Paused = 16,
+        ActionsFailed = 17,
+        Faulted = 18,
+        AttackFailed = 19,
+        ScaleInFailed = 20,
+        SellFailed = 21,
+        StartFailed = 22,
+        StopFailed = 23,
+        Terminated = 24,
+        Cancelling = 25,
+        Finalizing = 26,
+        ProfitTarget = 27,
+        Trailing = 28,
+        Error = 29,
+        InProgress = 30
     }
 }

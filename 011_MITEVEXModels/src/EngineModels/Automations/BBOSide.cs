@@ -7,5 +7,9 @@ namespace MITEVEX.Models.EngineModels.Automations
     {        
         BestBid = 0,
         BestOffer = 1,
+
+        // Names other parts of the program give these values, and values only they use.
+        Bid = BestBid,
+        Ask = BestOffer
     }
 }

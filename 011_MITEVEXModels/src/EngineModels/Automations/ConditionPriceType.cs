@@ -7,6 +7,9 @@ namespace MITEVEX.Models.EngineModels.Automations
     {
         LastPrice = 0,
         BestBid = 1,
-        BestOffer = 2
+        BestOffer = 2,
+
+        // Names other parts of the program give these values, and values only they use.
+        BestAsk = BestOffer
     }
 }

@@ -8,6 +8,10 @@ namespace MITEVEX.Models.EngineModels.Automations
         LastPrice = 0,        
         BBO = 1,
         TimeBased = 2,
-        SweepPrice = 3
+        SweepPrice = 3,
+
+        // Names other parts of the program give these values, and values only they use.
+        BBOPrice = BBO,
+        MovingAverageCrossOver = 4
     }
 }

@@ -8,5 +8,10 @@ namespace MITEVEX.Models.EngineModels.Automations
         Telegram = 0,
         Webhook = 1,
         Toast = 2,
+
+        // Names other parts of the program give these values, and values only they use.
+        ToastNotification = Toast,
+        Desktop = Toast,
+        Message = 3
     }
 }

@@ -6,6 +6,10 @@ namespace MITEVEX.Models.EngineModels.Automations
     public enum PriceBasedConditionOperators
     {
         LessThanOrEqualToTargetPrice = 0,
-        GreaterThanOrEqualToTargetPrice = 1,        
+        GreaterThanOrEqualToTargetPrice = 1,
+
+        // Names other parts of the program give these values, and values only they use.
+        GreaterThan = GreaterThanOrEqualToTargetPrice,
+        LessThan = LessThanOrEqualToTargetPrice
     }
 }

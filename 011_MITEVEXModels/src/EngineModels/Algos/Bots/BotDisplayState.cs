@@ -8,6 +8,9 @@ namespace MITEVEX.Models.EngineModels.Algos.Bots
         None = 0,
         Displayed = 1,
         Archived = 2,
-        Delete = 3
+        Delete = 3,
+
+        // Names other parts of the program give these values, and values only they use.
+        Creating = 4
     }
 }

@@ -13,6 +13,13 @@ namespace MITEVEX.Models.EngineModels.Algos.Bots
         Exception = 5,
         NewFill = 6,
         UpdatedFill = 7,
-        BotLegFeedback = 8
+        BotLegFeedback = 8,
+
+        // Names other parts of the program give these values, and values only they use.
+        BotLog_Info = Info,
+        BotLog_Warning = Warning,
+        BotLog_Exception = Exception,
+        BotLog_NewFill = NewFill,
+        BotLog_UpdatedFill = UpdatedFill
     }
 }

@@ -10,6 +10,14 @@ namespace MITEVEX.Models.EngineModels.Algos.Bots
         Monitoring = 2,
         Running = 3,
         Stopped = 4,
-        FinishedRunning = 5
+        FinishedRunning = 5,
+
+        // Names other parts of the program give these values, and values only they use.
+        Finished = FinishedRunning,
+        Uninitiated = None,
+        Running_I = Running,
+        AssetsNotAssigned = 6,
+        Error = 7,
+        Initiated = 8
     }
 }

@@ -10,6 +10,10 @@ namespace MITEVEX.Models.EngineModels.Algos.Bots
         Manually = 1,
         PCWentToSleep = 2,
         ReconFailed = 3,
-        Error = 4
+        Error = 4,
+
+        // Names other parts of the program give these values, and values only they use.
+        UserRequest = Manually,
+        User = Manually
     }
 }

@@ -8,6 +8,9 @@ namespace MITEVEX.Models.EngineModels.Algos.Execution
         Added = 0,
         Archived = 1,
         Removed = 2,
-        ArchivedAndRemoved = 3
+        ArchivedAndRemoved = 3,
+
+        // Names other parts of the program give these values, and values only they use.
+        Add = Added
     }
 }

@@ -12,6 +12,13 @@ namespace MITEVEX.Models.EngineModels.Algos.Execution
         Exception = 4,
         TradeFeedback = 5,
         FeedbackSnapshot = 6,
-        Debug = 7
+        Debug = 7,
+
+        // Names other parts of the program give these values, and values only they use.
+        Information = Info,
+        DEBUG = Debug,
+        TradeNotification = 8,
+        IndicatorsUpdate = 9,
+        AlgoEvent = 10
     }
 }

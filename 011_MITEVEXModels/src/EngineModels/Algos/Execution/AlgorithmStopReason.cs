@@ -12,6 +12,27 @@ namespace MITEVEX.Models.EngineModels.Algos.Execution
         ReduceOnlyMultiplePositions = 4,
         ReduceOnlyWithExternalOrders = 5,
         NoPositionForReduceOnly = 6,
-        HaltAndSweepRemaining = 7
+        HaltAndSweepRemaining = 7,
+
+        // Names other parts of the program give these values, and values only they use.
+        StoppedByUserFromPresentation = Manually,
+        User = Manually,
+        SystemSleep = PCWentToSleep,
+        StopRequestedByUser = Manually,
+        HaltAndSweepInvoked = HaltAndSweepRemaining,
+        Hibernation = PCWentToSleep,
+        ReconFailure = ReconFailed,
+        MultipleOpenPositions = ReduceOnlyMultiplePositions,
+        StoppedByManual = Manually,
+        UserInitiated = Manually,
+        SettlementReached = 8,
+        ReduceOnly = 9,
+        PriceOutOfLimits = 10,
+        UpdatedToClose = 11,
+        ReduceOnlyMaintenanceMode = 12,
+        OrdersInRecon = 13,
+        USER_CLOSED_RUNNING_ALGO_MARKET_REMAINDER = 14,
+        StoppedByEngine = 15,
+        ReduceOnlyStop = 16
     }
 }

@@ -15,6 +15,28 @@
         Swarm = 6,       
         TimeSlice = 7,
         AdaptiveChase = 8,
-        WickCatcher = 9
+        WickCatcher = 9,
+
+        // Names other parts of the program give these values, and values only they use.
+        NotSet = Unknown,
+        SmartTwap = SmartTWAP,
+        PercentageOfVolume = POV,
+        Undefined = Unknown,
+        None = Unknown,
+        Timeslice = TimeSlice,
+        BusyBastard_Victor = TheBusyBastard,
+        AdapativeChase = AdaptiveChase,
+        TheHamburgFiller = 10,
+        TWAP = 11,
+        SmartLadder = 12,
+        SmartStrike = 13,
+        ScaleStrike = 14,
+        SmartClip = 15,
+        ManyVice = 16,
+        VWAP0 = 17,
+        VWAP = 18,
+        Custom = 19,
+        WicElimination = 20,
+        MarketWicker = 21
     }
 }

@@ -7,6 +7,10 @@ namespace MITEVEX.Models.EngineModels.Algos.Execution
     {
         Market = 0,
         Limit = 1,
-        Mix = 2
+        Mix = 2,
+
+        // Names other parts of the program give these values, and values only they use.
+        Taker = Market,
+        Maker = Limit
     }
 }

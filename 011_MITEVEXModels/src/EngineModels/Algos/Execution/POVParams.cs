@@ -15,13 +15,3 @@ public class POVParams : ExecutionAlgoParameters
     public decimal? TimeVariability { get; set; }
     public decimal? MaxSlippage { get; set; }
 }
-
-/// <summary>
-/// Serialized as numbers (0, 1) unless a string enum converter is configured, so reordering changes
-/// stored values.
-/// </summary>
-public enum POVOrderTypes
-{
-    Limit,
-    Market
-}

@@ -7,5 +7,8 @@ namespace MITEVEX.Models.EngineModels.Algos.Execution
     {
         Uniform = 0,
         Exponential = 1,
+
+        // Names other parts of the program give these values, and values only they use.
+        Linear = Uniform
     }
 }

@@ -8,4 +8,7 @@ public enum ErrorSeverity
   Low,
   Medium,
   High,
+
+  // Names other parts of the program give these values, and values only they use.
+  Info = Low
 }

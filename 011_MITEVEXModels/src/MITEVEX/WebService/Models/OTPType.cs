@@ -7,5 +7,11 @@ public enum OTPType
   /// </summary>
   None,
   GoogleAuthenticator,
-  YubiKey
+  YubiKey,
+
+  // Names other parts of the program give these values, and values only they use.
+  Authenticator = GoogleAuthenticator,
+  Yubikey = YubiKey,
+  GA = GoogleAuthenticator,
+  YB = YubiKey
 }

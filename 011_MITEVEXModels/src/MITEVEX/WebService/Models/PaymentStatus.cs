@@ -10,5 +10,14 @@ public enum PaymentStatus
   Noticed,
   PartiallyPaid,
   Confirmed,
-  Expired
+  Expired,
+
+  // Names other parts of the program give these values, and values only they use.
+  Paid = Confirmed,
+  Completed = Confirmed,
+  NotConfirmed = WaitingForPayment,
+  confirming = Noticed,
+  paid = Confirmed,
+  PaymentIncomplete = PartiallyPaid,
+  PaymentExpired = Expired
 }

@@ -18,5 +18,10 @@ public enum Permission
   /// Numbering continues from 11: this is 12, BinanceFeeBurn 13; 10 is unused.
   /// </summary>
   CustomMenuItem,
-  BinanceFeeBurn
+  BinanceFeeBurn,
+
+  // Names other parts of the program give these values, and values only they use.
+  ExemptFromBuilderCodes = IsExemptFromSigningBuilderCodes,
+  AccessPaidAccounts = 14,
+  OrgModeEnabled = 15
 }

@@ -9,5 +9,10 @@ namespace MITEVEX.Models.EngineModels.Automations.Conditions.CreationParameters
     public interface IConditionParameters
     {
         public ConditionType ConditionType { get; }
+
+        /// <summary>
+        /// One line describing the condition, used in notification messages.
+        /// </summary>
+        string GetShortMessage();
     }
 }

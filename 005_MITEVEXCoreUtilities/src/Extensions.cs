@@ -1,0 +1,33 @@
+namespace MITEVEX.Core.Utilities
+{
+    public static class Extensions
+    {
+        /// <summary>
+        /// Awaiting Task.WhenAll rethrows only the first failure; this rethrows an AggregateException
+        /// holding every inner exception, so no failed task goes unreported.
+        /// </summary>
+        public static async Task WithAggregatedExceptions(this Task task)
+        {
+            try
+            {
+                await task.ConfigureAwait(false);
+            }
+            catch when (task.Exception is { InnerExceptions.Count: > 1 })
+            {
+                throw task.Exception;
+            }
+        }
+
+        public static async Task<T> WithAggregatedExceptions<T>(this Task<T> task)
+        {
+            try
+            {
+                return await task.ConfigureAwait(false);
+            }
+            catch when (task.Exception is { InnerExceptions.Count: > 1 })
+            {
+                throw task.Exception;
+            }
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace MITEVEX.Models.DTO.Socket;
+
+/// <summary>
+/// A web socket was created or disposed.
+/// </summary>
+public class BosSocketConstructedOrDestructed
+{
+}

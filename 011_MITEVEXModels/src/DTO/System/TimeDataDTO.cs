@@ -1,0 +1,9 @@
+namespace MITEVEX.Models.DTO.System;
+
+/// <summary>
+/// One time source and how far it is from the PC clock.
+/// </summary>
+public record TimeDataDTO
+{
+    public string Source { get; set; }
+}

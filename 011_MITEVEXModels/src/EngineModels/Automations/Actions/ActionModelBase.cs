@@ -1,0 +1,16 @@
+using MITEVEX.Engine.Utilities;
+using MITEVEX.Models.EngineModels.Automations.Actions.CreationParameters;
+
+namespace MITEVEX.Models.EngineModels.Automations.Actions;
+
+/// <summary>
+/// One action of an automation and the results of its runs.
+/// </summary>
+public abstract class ActionModelBase
+{
+    public Guid Id { get; init; } = Guid.NewGuid();
+    public abstract ActionType ActionType { get; }
+    public abstract IActionParameters ParameterBase { get; }
+    public abstract List<RunActionResult> ActionResults { get; }
+    public abstract void ResetActionHistory();
+}

@@ -1,0 +1,5 @@
+namespace MITEVEX.Models.EngineModels.Automations.Actions.CreationParameters;
+
+public class ActionParametersConverter : TypeNameJsonConverter<IActionParameters>
+{
+}

@@ -1,0 +1,5 @@
+namespace MITEVEX.Models.EngineModels.Automations.Conditions.CreationParameters;
+
+public class ConditionParametersConverter : TypeNameJsonConverter<IConditionParameters>
+{
+}

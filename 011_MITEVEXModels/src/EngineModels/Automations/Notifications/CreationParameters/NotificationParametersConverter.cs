@@ -1,0 +1,5 @@
+namespace MITEVEX.Models.EngineModels.Automations.Notifications.CreationParameters;
+
+public class NotificationParametersConverter : TypeNameJsonConverter<INotificationParameters>
+{
+}

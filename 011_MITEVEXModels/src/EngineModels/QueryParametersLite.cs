@@ -1,0 +1,8 @@
+namespace MITEVEX.Models.EngineModels;
+
+/// <summary>
+/// The request a JSON parse error came from.
+/// </summary>
+public class QueryParametersLite
+{
+}

@@ -1,0 +1,12 @@
+namespace MITEVEX.Models.EngineModels;
+
+/// <summary>
+/// The outcome of checking an API key with its exchange.
+/// </summary>
+public class SWApiKeyValidationResultInfo
+{
+    public bool Valid { get; set; }
+    public string? Name { get; set; }
+    public DateTime? Expiry { get; set; }
+    public string? Error { get; set; }
+}

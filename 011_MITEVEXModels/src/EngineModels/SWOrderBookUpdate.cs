@@ -1,0 +1,24 @@
+using MITEVEX.Models.DTO.Public;
+
+namespace MITEVEX.Models.EngineModels;
+
+/// <summary>
+/// A change to a full order book: a snapshot or deltas (OBUpdateType) for one symbol; a delta level
+/// with size 0 removes the price.
+/// </summary>
+public class SWOrderBookUpdate
+{
+    public SWOrderBookUpdate() { }
+
+    public SWOrderBookUpdate(OrderbookUpdateType obUpdateType)
+    {
+        OBUpdateType = obUpdateType;
+    }
+
+    public int BobId { get; set; }
+    public string SymbolSW { get; set; }
+    public OrderbookUpdateType OBUpdateType { get; set; }
+    public List<OrderBookEntry> Bids { get; set; } = new();
+    public List<OrderBookEntry> Offers { get; set; } = new();
+    public long? Checksum { get; set; }
+}

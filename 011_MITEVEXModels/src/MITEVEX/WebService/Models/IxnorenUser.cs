@@ -1,0 +1,10 @@
+namespace MITEVEX.WebService.Models;
+
+/// <summary>
+/// The signed-in user of the sign-in web service.
+/// </summary>
+public class IxnorenUser
+{
+    public string Email { get; set; }
+    public int IxnorenToken { get; set; }
+}

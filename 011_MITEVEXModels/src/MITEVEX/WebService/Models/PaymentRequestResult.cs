@@ -1,0 +1,5 @@
+namespace MITEVEX.WebService.Models;
+
+public class PaymentRequestResult
+{
+}
