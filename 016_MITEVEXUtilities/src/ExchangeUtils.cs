@@ -1,7 +1,7 @@
 using Force.Crc32;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Utilities;
-using MITEVEX.Models.BootStrappingInitModels;
+using ConcurrentCollections;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
@@ -319,7 +319,7 @@ namespace MITEVEX.Utilities
             return swPlaceOrders;
         }
 
-        public static OrderType GetOrderTypeFromPlaceOrder(SWPlaceOrder placeOrder)
+        public static OrderType GetOrderTypeFromPlaceOrder(this SWPlaceOrder placeOrder)
         {
             if(placeOrder is SWPlaceMarketOrder)
             {
@@ -339,7 +339,7 @@ namespace MITEVEX.Utilities
             return OrderType.unknown;
         }
 
-        public static TimeInForce GetTimeInForceFromPlaceOrder(SWPlaceOrder placeOrder)
+        public static TimeInForce GetTimeInForceFromPlaceOrder(this SWPlaceOrder placeOrder)
         {
             if (placeOrder is SWPlaceMarketOrder)
             {
