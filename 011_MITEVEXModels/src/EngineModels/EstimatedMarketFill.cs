@@ -9,4 +9,10 @@ public record EstimatedMarketFill
 {
     public decimal? AveragePrice { get; init; }
     public decimal FilledSize { get; init; }
+
+    /// <summary>
+    /// How far the average price lies from the best price, as a fraction of the best price (0.001
+    /// is 10 basis points); null when nothing would fill.
+    /// </summary>
+    public decimal? Slippage { get; init; }
 }

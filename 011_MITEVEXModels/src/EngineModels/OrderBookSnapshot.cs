@@ -57,12 +57,14 @@ public class OrderBookSnapshot
         decimal remaining = Math.Abs(quantity);
         decimal filled = 0m;
         decimal cost = 0m;
+        decimal? bestPrice = null;
         foreach (var level in levels)
         {
             if (remaining <= 0)
                 break;
             if (level.Price is not decimal price || level.Size <= 0)
                 continue;
+            bestPrice ??= price;
             decimal take = Math.Min(remaining, level.Size);
             filled += take;
             cost += take * price;
@@ -72,6 +74,7 @@ public class OrderBookSnapshot
         {
             AveragePrice = filled == 0 ? null : cost / filled,
             FilledSize = quantity >= 0 ? filled : -filled,
+            Slippage = filled == 0 || bestPrice is not decimal best || best == 0 ? null : Math.Abs(cost / filled - best) / best,
         };
     }
 }

@@ -5,4 +5,5 @@ namespace MITEVEX.Models.EngineModels;
 /// </summary>
 public class QueryParametersLite
 {
+    public string EndPoint { get; set; }
 }

@@ -11,6 +11,7 @@ public class SWAmendOrder
     public decimal? Price { get; set; }
     public decimal? Quantity { get; set; }
     public Guid? SourceGuid { get; set; }
+    public bool ProvideTradingFeedback { get; set; } = true;
     public OrderCreationSource OrderCreationSource { get; set; }
 
     public void AddOrderCreationSource(OrderCreationSource source) => OrderCreationSource |= source;

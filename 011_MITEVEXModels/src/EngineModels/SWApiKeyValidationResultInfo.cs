@@ -9,4 +9,8 @@ public class SWApiKeyValidationResultInfo
     public string? Name { get; set; }
     public DateTime? Expiry { get; set; }
     public string? Error { get; set; }
+    public DateTime Created { get; set; }
+    public string? EmailAddress { get; set; }
+    public List<string>? Permissions { get; set; }
+    public long UserID { get; set; }
 }

@@ -24,6 +24,8 @@ public abstract class SWPlaceOrder
     public Guid? SourceGuid { get; set; }
     public OrderCreationSource OrderCreationSource { get; set; }
     public bool ProvideTradingFeedback { get; set; } = true;
+    [JsonIgnore]
+    public SyncHelper? SyncHelper { get; set; }
 
     /// <summary>
     /// Sources are flags: each call adds one to those already set.

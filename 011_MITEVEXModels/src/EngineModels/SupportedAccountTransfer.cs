@@ -13,4 +13,5 @@ public record SupportedAccountTransfer
     public ExchangeInstrumentKind ToExchangeInstrumentKind { get; set; }
     public List<string> TransferableCoins { get; set; } = new();
     public bool HasApiKeyPermissions { get; set; }
+    public string? UserWarningMessage { get; set; }
 }

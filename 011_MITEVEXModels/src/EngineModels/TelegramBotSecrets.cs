@@ -1,8 +1,11 @@
 namespace MITEVEX.Models.EngineModels;
 
 /// <summary>
-/// The Telegram bot's credentials; stored encrypted in the engine settings.
+/// The Telegram bot's token and who may use it; stored encrypted in the engine settings.
 /// </summary>
 public class TelegramBotSecrets
 {
+    public string BotToken { get; set; } = "";
+    public List<TelegramUser> AuthorizedUsers { get; set; } = new();
+    public List<long> KnownChatIds { get; set; } = new();
 }

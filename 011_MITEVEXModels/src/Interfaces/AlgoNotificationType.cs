@@ -9,6 +9,13 @@ namespace MITEVEX.Models.Interfaces
         ProgressUpdate = 1,
         Error = 2,
         ErrorCleared = 3,
-        Added = 4
+        Added = 4,
+
+        // Names other parts of the program give these values.
+        State = StateChanged,
+        Update = ProgressUpdate,
+        ErrorRemoved = ErrorCleared,
+        Inserted = Added,
+        Created = Added
     }
 }

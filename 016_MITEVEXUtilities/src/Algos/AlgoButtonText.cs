@@ -15,6 +15,21 @@ namespace MITEVEX.Utilities.Algos
 		Loading,
 		LoadError,
 		SendLogs,
-		Unknown
+		Unknown,
+
+		// Names other parts of the program give these values, and values only they use.
+		Cancel = CancelOrders,
+		Load = LoadAccount,
+		Logging = SendLogs,
+		ArchiveAndDelete,
+		Clean,
+		Close,
+		Connecting,
+		Disconnected,
+		LogsFailed,
+		Pause,
+		Play,
+		StartDisabled,
+		StopToPause
 	}
 }

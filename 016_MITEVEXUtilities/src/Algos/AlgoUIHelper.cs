@@ -24,6 +24,12 @@ public static class AlgoUIHelper
     public static decimal DefaultPriceStepSize { get => 0.00001m; }
     public static decimal DefaultQuantityStepSize { get => 0.00001m; }
 
+    /// <summary>
+    /// Clip sizes used when the instrument gives no minimum to derive them from.
+    /// </summary>
+    public static decimal MinAlgoOrderSizeWorthXCurrencyIfMinSizeDoesNotExist { get => 1m; }
+    public static decimal MaxAlgoOrderSizeWorthXCurrencyIfMinSizeDoesNotExist { get => 3m; }
+
 	/// <summary>
 	/// Scale relative to total order size
 	/// </summary>
@@ -404,6 +410,7 @@ public enum WickCatcherSensitivityLevel
 {
     Passive,
     Neutral,
-    Aggressive
+    Aggressive,
+    Medium = Neutral
 }
 }

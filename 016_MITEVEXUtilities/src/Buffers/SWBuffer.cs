@@ -21,6 +21,24 @@ public abstract class SWBuffer<T> : SWBufferBase
 
     public abstract Task Enqueue(T item);
 
+    public bool IsDisposed => _completed;
+
+    /// <summary>
+    /// Runs the buffer's action on one item at once, outside the queue; buffers without a single
+    /// action queue it instead.
+    /// </summary>
+    public Task PassValueToCallback(T item) =>
+        this is SWSingleActionBuffer<T> { AsyncActionToRun: { } action } ? action(item) : Enqueue(item);
+
+    /// <summary>
+    /// Waits until everything queued has been taken off the queue, or the buffer is disposed.
+    /// </summary>
+    public async Task EnsureVIsDrained()
+    {
+        while (!_completed && Length > 0)
+            await Task.Delay(10).ConfigureAwait(false);
+    }
+
     /// <summary>
     /// Starts one background reader per call. It runs until the channel's writer completes and the
     /// channel is drained. Any exception ends processing for good after logging, and failures while

@@ -17,6 +17,11 @@ public record SWBalanceDTO
     public ExchangeSite ExchangeSite { get; set; }
     public ExchangeInstrumentKind ExchangeInstrumentKind { get; set; }
     public string BaseCurrency { get; set; }
+    public string? SWDisplayBaseCurrency { get; set; }
+    public string? NftImageUrl { get; set; }
+    public string? NftImageContentType { get; set; }
+    public string? NftPreviewUrl { get; set; }
+    public string? NftPreviewContentType { get; set; }
     public string? DexName { get; set; }
     public string? Network { get; set; }
     public string? Protocol { get; set; }

@@ -11,6 +11,7 @@ public record SWExchangeInfoDTO : IHasNodeId
     public ApiKeyDTO KeyDTO { get; set; }
     public SWExchangeLoadingStatus LoadingStatus { get; set; }
     public bool IsFullyLoadedAndReady { get; set; }
+    public bool KeyValid { get; set; }
     public bool IsDisposed { get; set; }
     public bool IsMainAccount { get; set; }
     public int ActiveOrdersCount { get; set; }

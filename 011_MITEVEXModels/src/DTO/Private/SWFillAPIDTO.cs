@@ -19,11 +19,13 @@ public record SWFillAPIDTO
     public string SymbolSW { get; set; }
     public string Id { get; set; }
     public string ClientOrderId { get; set; }
+    public string OrderId { get; set; }
     public Guid? SourceGuid { get; set; }
     public BuySell BuySell { get; set; }
     public OrderType OrderType { get; set; }
     public decimal Price { get; set; }
     public decimal FilledQuantity { get; set; }
+    public decimal? FilledQuantityQuote { get; set; }
     public string QuantityExchangeUnit { get; set; }
     public decimal? FilledQuantityUserCurrency { get; set; }
     public decimal? FeesUserCurrency { get; set; }

@@ -46,6 +46,9 @@ public record SWOrderAPIDTO
     public OrderCreationSource OrderCreationSource { get; set; }
     public DateTime? ExchangeOrPOCOCreationTimeUTC { get; set; }
     public DateTime? LastUpdateTimeUTC { get; set; }
+    public DateTime? OrderCompletionTimeSWUTC { get; set; }
+    public bool CanAmendOrder { get; set; }
+    public int InstrumentHashCode { get; set; }
 
     [JsonIgnore]
     public object? Tag { get; set; }

@@ -2,13 +2,14 @@ using MITEVEX.Models.EngineModels;
 using MITEVEX.WebService.Models;
 using MITEVEX.Models.DTO.Public;
 using System.Text.Json.Serialization;
+using MITEVEX.Models.DTO;
 
 namespace MITEVEX.Models.DTO.Private;
 
 /// <summary>
 /// An order with its instrument fields.
 /// </summary>
-public record SWOrderDTO : SWOrderAPIDTO, IRequiredInstrumentPropertiesForSymbolDisplay
+public record SWOrderDTO : SWOrderAPIDTO, IRequiredInstrumentPropertiesForSymbolDisplay, IGetDTO<SWOrderDTO>
 {
     public ExchangeName ExchangeName { get; set; }
     public ExchangeSite ExchangeSite { get; set; }
@@ -60,4 +61,6 @@ public record SWOrderDTO : SWOrderAPIDTO, IRequiredInstrumentPropertiesForSymbol
         ExchangeOrPOCOCreationTimeUTC = incoming.ExchangeOrPOCOCreationTimeUTC;
         LastUpdateTimeUTC = incoming.LastUpdateTimeUTC;
     }
+
+    public SWOrderDTO GetDTO() => this with { };
 }

@@ -66,6 +66,11 @@ public record SWPositionAPIDTO
     public decimal? PercentageOfOpenInterest { get; set; }
     public decimal? InstrumentOpenInterest { get; set; }
     public DateTime LastUpdateTimeUTC { get; set; }
+    public string Id { get; set; }
+    public int InstrumentHashCode { get; set; }
+    public bool CanCloseAtMarket { get; set; }
+    public decimal? AbsoluteLiquidationPercentageFromMark => LiquidationPercentageFromMark is decimal p ? Math.Abs(p) : null;
+    public decimal? AbsoluteEntryQuantityInCurrentUserCurrency => EntryQuantityInCurrentUserCurrency is decimal q ? Math.Abs(q) : null;
 
     [JsonIgnore]
     public object? Tag { get; set; }

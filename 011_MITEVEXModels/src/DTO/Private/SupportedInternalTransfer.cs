@@ -11,4 +11,5 @@ public record SupportedInternalTransfer
     public ExchangeInstrumentKind ToExchangeInstrumentKind { get; set; }
     public List<string> TransferableCoins { get; set; } = new();
     public bool HasApiKeyPermissions { get; set; }
+    public string? UserWarningMessage { get; set; }
 }

@@ -9,6 +9,8 @@ namespace MITEVEX.Models.DTO.Public;
 public record SWPriceDTO
 {
     public int BobId { get; set; }
+    public ExchangeName ExchangeName { get; set; }
+    public ExchangeSite ExchangeSite { get; set; }
     public string SymbolSW { get; set; }
     public decimal? LastPrice { get; set; }
     public decimal? MarkPrice { get; set; }

@@ -1,4 +1,5 @@
-
+using MITEVEX.Models.EngineModels;
+using MITEVEX.WebService.Models;
 namespace MITEVEX.Models.DTO.Public;
 
 /// <summary>
@@ -7,6 +8,9 @@ namespace MITEVEX.Models.DTO.Public;
 public record SWTradeDTO
 {
     public int BobId { get; set; }
+    public ExchangeName ExchangeName { get; set; }
+    public string SymbolExchange { get; set; }
+    public BuySell BuySell { get; set; }
     public string SymbolSW { get; set; }
     public string TradeID { get; set; }
     public DateTime DateTimeUTC { get; set; }

@@ -1,3 +1,4 @@
+using MITEVEX.WebService.Models;
 
 namespace MITEVEX.Models.DTO.Public;
 
@@ -7,6 +8,8 @@ namespace MITEVEX.Models.DTO.Public;
 public record SWTradeMetadatumDTO
 {
     public int BobId { get; set; }
+    public ExchangeName ExchangeName { get; set; }
+    public ExchangeSite ExchangeSite { get; set; }
     public string SymbolSW { get; set; }
     public decimal? Change24Hr { get; set; }
     public decimal? High24Hr { get; set; }

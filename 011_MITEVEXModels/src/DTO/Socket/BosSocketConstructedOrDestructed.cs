@@ -5,4 +5,6 @@ namespace MITEVEX.Models.DTO.Socket;
 /// </summary>
 public class BosSocketConstructedOrDestructed
 {
+    public Guid BosSocketId { get; set; }
+    public bool Constructed { get; set; }
 }

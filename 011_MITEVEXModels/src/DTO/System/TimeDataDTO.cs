@@ -6,4 +6,8 @@ namespace MITEVEX.Models.DTO.System;
 public record TimeDataDTO
 {
     public string Source { get; set; }
+    public DateTime? ServerTimeUTC { get; set; }
+    public DateTime? PCClockTimeUTC { get; set; }
+    public long? OracleDeltaMilliseconds { get; set; }
+    public long? TimestampDeltaMilliseconds { get; set; }
 }

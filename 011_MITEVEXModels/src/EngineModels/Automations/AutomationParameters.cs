@@ -1,4 +1,7 @@
+using MITEVEX.Models.EngineModels.Automations.Actions.CreationParameters;
 using MITEVEX.Models.EngineModels.Automations.Conditions.CreationParameters;
+using MITEVEX.Models.EngineModels.Automations.Notifications.CreationParameters;
+using MITEVEX.WebService.Models;
 
 namespace MITEVEX.Models.EngineModels.Automations;
 
@@ -8,5 +11,10 @@ namespace MITEVEX.Models.EngineModels.Automations;
 public class AutomationParameters
 {
     public string Name { get; set; }
+    public string? Description { get; set; }
+    public DateTime? ExpiryDateUtc { get; set; }
+    public OrderCreationSource CreationSource { get; set; }
     public List<IConditionParameters> ConditionParameters { get; set; } = new();
+    public List<IActionParameters> ActionParameters { get; set; } = new();
+    public List<INotificationParameters> NotificationParameters { get; set; } = new();
 }

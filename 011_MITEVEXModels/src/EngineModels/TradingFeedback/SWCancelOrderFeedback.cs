@@ -10,6 +10,8 @@ public class SWCancelOrderFeedback : SWTradeFeedback
         : base(exchangeName, exchangeSite)
     {
         CancelOrder = cancelOrder;
+        TradeType = TradeType.Cancel;
+        OrderCreationSource = cancelOrder?.OrderCreationSource ?? OrderCreationSource.None;
     }
 
     public SWCancelOrder CancelOrder { get; }

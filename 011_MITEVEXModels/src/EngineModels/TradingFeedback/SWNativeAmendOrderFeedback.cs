@@ -13,6 +13,8 @@ public class SWNativeAmendOrderFeedback : SWTradeFeedback
         : base(exchangeName, exchangeSite)
     {
         AmendOrder = amendOrder;
+        TradeType = TradeType.Amend;
+        OrderCreationSource = amendOrder?.OrderCreationSource ?? OrderCreationSource.None;
     }
 
     public SWAmendOrder AmendOrder { get; }

@@ -11,6 +11,8 @@ public class SWPlaceOrderFeedback : SWTradeFeedback
         PlaceOrder = placeOrder;
         SymbolSW = placeOrder?.SymbolSW;
         ClientOrderId = placeOrder?.ClientOrderId;
+        TradeType = TradeType.Place;
+        OrderCreationSource = placeOrder?.OrderCreationSource ?? OrderCreationSource.None;
     }
 
     public SWPlaceOrder PlaceOrder { get; }

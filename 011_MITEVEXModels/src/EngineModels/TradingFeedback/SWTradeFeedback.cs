@@ -45,4 +45,7 @@ public abstract class SWTradeFeedback
         ExchangeFeedback = exchangeException.ExchangeError.ToString();
         ErrorSeverity = exchangeException.ExchangeError.Severity;
     }
+
+    public TradeType TradeType { get; set; }
+    public OrderCreationSource OrderCreationSource { get; set; }
 }

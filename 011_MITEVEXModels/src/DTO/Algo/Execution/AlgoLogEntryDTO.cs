@@ -16,6 +16,8 @@ public record AlgoLogEntryDTO
     }
 
     public DateTime DateTimeUTC { get; init; }
+    public Guid Id { get; init; } = Guid.NewGuid();
+    public DateTime DateTime => DateTimeUTC;
     public AlgoEventType AlgoEventType { get; init; }
     public string Entry { get; init; }
     public string AlgoGuid { get; init; }

@@ -14,6 +14,8 @@ public record ExecutionAlgoFeedbackDTO : IExecutionAlgoFeedback
     public decimal VolumePlaced { get; set; }
     public decimal FilledVolume { get; set; }
     public decimal? FilledVolumeInUserCurrency { get; set; }
+    public decimal? FilledVolumeInCurrentUserCurrency { get; set; }
+    public DateTime FeedbackDateTimeUTC { get; set; }
     public decimal UnfilledActiveVolume { get; set; }
     public decimal? TotalOrderQuantityInCurrentUserCurrency { get; set; }
     public decimal? ArrivalPrice { get; set; }

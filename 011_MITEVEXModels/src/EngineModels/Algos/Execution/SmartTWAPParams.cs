@@ -31,4 +31,10 @@ public class SmartTWAPParams : ExecutionAlgoParameters
     public decimal? WouldFillPrice { get; set; }
 
     public decimal? MaxSlippage { get; set; }
+    public bool PostOnly { get; set; }
+    public decimal? MinOrderSize { get; set; }
+    public decimal? MaxOrderSize { get; set; }
+    public bool OverrideEndTimeWithDuration { get; set; }
+    public int DurationInMinutes { get; set; }
+    public double EndTimeInUTC { get; set; }
 }

@@ -13,4 +13,10 @@ public abstract class ActionModelBase
     public abstract IActionParameters ParameterBase { get; }
     public abstract List<RunActionResult> ActionResults { get; }
     public abstract void ResetActionHistory();
+
+    public string GetActionFriendlyName() => ParameterBase.GetActionFriendlyName();
+
+    public BuySell GetBuySell() => ParameterBase.GetBuySell();
+
+    public string GetDisplaySymbol() => ParameterBase.GetDisplaySymbol();
 }

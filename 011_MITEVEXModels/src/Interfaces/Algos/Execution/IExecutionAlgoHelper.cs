@@ -30,4 +30,6 @@ public interface IExecutionAlgoHelper
     decimal? GetMinQuantityForAlgoInDefaultQuantityCurrency(ExecutionAlgoName algoName, SWInstrumentDTO instrumentDTO);
     decimal? GetMinValueForAlgoInMinValueCurrency(ExecutionAlgoName algoName, SWInstrumentDTO instrumentDTO);
     decimal? GetMinValueForAlgoInDefaultQuantityCurrency(ExecutionAlgoName algoName, decimal? instrumentMinValueInDefaultQuantityCurrency);
+    List<decimal[]> GetScaleAlgoTradeQuantitiesAndPrices(ISWInstrument instrument, decimal totalOrderQty, decimal individualOrderQty,
+        decimal lowerPrice, decimal upperPrice, decimal scaleFactor = 0, decimal minValueInDefaultCurrency = 0);
 }

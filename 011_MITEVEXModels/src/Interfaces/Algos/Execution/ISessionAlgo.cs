@@ -1,5 +1,7 @@
 using MITEVEX.Models.DTO.Algo.Execution;
 using MITEVEX.Models.DTO.Private;
+using MITEVEX.Models.DTO.Public;
+using MITEVEX.Models.SubscriptionModels;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 
@@ -30,4 +32,12 @@ public interface ISessionAlgo : IDisposable
     Task<bool> SubscribeToFeedbackNotifications(SWSubscribeType subscribe, Func<ExecutionAlgoFeedbackDTO, Task> callback);
     Task<bool> SubscribeToOrderDeltaNotifications(SWSubscribeType subscribe, Func<AlgoOrders, Task> callback);
     Task<bool> SubscribeToOrderPlacementFeedbackNotifications(SWSubscribeType subscribe, Func<AlgoOrderPlacementFeedback, Task> callback);
+    AlgoExpectations? GetAlgoExpectationsBase();
+    IReadOnlyList<ExecutionAlgoFeedbackDTO> GetFeedbackSnapshotBases();
+    Task<List<AlgoLogEntryDTO>> GetAllLogEntriesFromFile();
+    List<SWTradeDTO> GetSWTradesInTheFirstTwoMinutesFromStartTime();
+    List<SWSubscription> GetSWSubscriptions();
+    List<SWSubscription> GetSWSubscriptions(object invocationTargetClass);
+    bool WasLoadedFromCache();
+    bool Completed();
 }

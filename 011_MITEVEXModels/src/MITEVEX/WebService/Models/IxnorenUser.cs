@@ -7,4 +7,6 @@ public class IxnorenUser
 {
     public string Email { get; set; }
     public int IxnorenToken { get; set; }
+    public string Name { get; set; }
+    public List<Permission> Permissions { get; set; } = new();
 }

@@ -1,5 +1,6 @@
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.WebService.Models;
+using MITEVEX.Models.EngineModels;
 using System.Text.Json.Serialization;
 
 namespace MITEVEX.Models.EngineModels.Automations.Actions.CreationParameters
@@ -14,5 +15,19 @@ namespace MITEVEX.Models.EngineModels.Automations.Actions.CreationParameters
         public ActionType ActionType { get; }
         public ApiKeyDTO Account { get; }
         public OrderCreationSource CreationSource { get; }
+
+        /// <summary>
+        /// What the action does, for lists ("Limit Order", "Smart TWAP").
+        /// </summary>
+        string GetActionFriendlyName();
+
+        BuySell GetBuySell();
+
+        string GetDisplaySymbol();
+
+        /// <summary>
+        /// One line describing the whole action.
+        /// </summary>
+        string GetDisplayString();
     }
 }

@@ -18,4 +18,19 @@ public class PlaceOrderActionParameters: IActionParameters
     /// Read from PlaceOrder, so it cannot differ from the order's own source.
     /// </summary>
     public OrderCreationSource CreationSource => PlaceOrder.OrderCreationSource;
+
+    public string GetActionFriendlyName() => PlaceOrder switch
+    {
+        SWPlaceMarketOrder => "Market Order",
+        SWPlaceLimitOrder => "Limit Order",
+        SWPlaceMaxPercentSlippageIOCLimitOrder => "Max Slippage Order",
+        _ => "Order",
+    };
+
+    public BuySell GetBuySell() => PlaceOrder.BuySell;
+
+    public string GetDisplaySymbol() => PlaceOrder.SymbolSW;
+
+    public string GetDisplayString() =>
+        $"{GetActionFriendlyName()}: {GetBuySell()} {Math.Abs(PlaceOrder.Quantity)} {PlaceOrder.SymbolSW} on {Account?.AccountName}";
 }

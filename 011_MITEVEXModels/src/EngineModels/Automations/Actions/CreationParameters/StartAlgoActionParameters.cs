@@ -1,3 +1,4 @@
+using MITEVEX.Core.Utilities;
 using MITEVEX.Models.DTO.Private;
 
 using MITEVEX.Models.EngineModels.Algos.Execution;
@@ -20,4 +21,13 @@ public class StartAlgoActionParameters: IActionParameters
     /// Not required. When omitted it holds the enum's default value.
     /// </summary>
     public OrderCreationSource CreationSource { get; init; }
+
+    public string GetActionFriendlyName() => ExecutionAlgoName.SeparateOnCapitalLetters();
+
+    public BuySell GetBuySell() => AlgoParameters.BuySell;
+
+    public string GetDisplaySymbol() => AlgoParameters.SymbolSW;
+
+    public string GetDisplayString() =>
+        $"{GetActionFriendlyName()}: {GetBuySell()} {Math.Abs(AlgoParameters.TotalOrderQuantity)} {AlgoParameters.SymbolSW} on {Account?.AccountName}";
 }

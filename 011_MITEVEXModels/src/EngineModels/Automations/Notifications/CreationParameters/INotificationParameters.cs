@@ -9,5 +9,10 @@ namespace MITEVEX.Models.EngineModels.Automations.Notifications.CreationParamete
     public interface INotificationParameters
     {
         public NotificationType NotificationType { get; }
+
+        /// <summary>
+        /// One line describing where the notification goes.
+        /// </summary>
+        string GetDisplayString();
     }
 }
