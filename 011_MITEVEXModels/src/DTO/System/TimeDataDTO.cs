@@ -1,0 +1,13 @@
+namespace MITEVEX.Models.DTO.System;
+
+/// <summary>
+/// One time source and how far it is from the PC clock.
+/// </summary>
+public record TimeDataDTO
+{
+    public string Source { get; set; }
+    public DateTime? ServerTimeUTC { get; set; }
+    public DateTime? PCClockTimeUTC { get; set; }
+    public long? OracleDeltaMilliseconds { get; set; }
+    public long? TimestampDeltaMilliseconds { get; set; }
+}
