@@ -15,7 +15,7 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using MITEVEX.ViewModels.Extensions;
 using MITEVEX.ViewModels.Utils;
 using MITEVEX.Utilities;

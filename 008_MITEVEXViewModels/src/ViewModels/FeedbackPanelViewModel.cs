@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Utilities;
 using MITEVEX.ViewModels.ViewModels.Feedback;

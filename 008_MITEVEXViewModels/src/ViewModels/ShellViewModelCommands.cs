@@ -2,7 +2,7 @@ using System.Reactive.Subjects;
 using System.Windows.Input;
 using Dock.Model.Controls;
 using Dock.Model.Mvvm.Controls;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.Services.Toasts;
 using MITEVEX.Core.ViewModels.ViewModels.Documents;

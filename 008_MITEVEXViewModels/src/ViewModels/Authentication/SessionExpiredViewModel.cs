@@ -2,7 +2,7 @@ using System.Windows.Input;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 using MITEVEX.ViewModels.ViewModels.Authentication.Login;
 using MITEVEX.Core.ViewModels.Services.Platform;

@@ -1,8 +1,8 @@
 using System.Collections.Concurrent;
 using System.Windows.Input;
 using ReactiveUI;
-using ReactiveUI.Reactive;
-using ReactiveUI.Binding.Reactive.Observables;
+using ReactiveUI;
+using ReactiveUI.Binding.Observables;
 using VirtualGrid.Avalonia.ViewModels.Common;
 using VirtualGrid.Avalonia.ViewModels.DataGrid;
 using VirtualGrid.Common;

@@ -1,5 +1,5 @@
 using System;
-using ReactiveUI.Binding.Reactive.Observables;
+using ReactiveUI.Binding.Observables;
 using VirtualGrid.Common;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.WebService.Models;

@@ -1,5 +1,5 @@
 using System;
-using ReactiveUI.Binding.Reactive.Observables;
+using ReactiveUI.Binding.Observables;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using VirtualGrid.Common;

@@ -2,7 +2,7 @@
 using global::VirtualGrid.Common;
 using System;
 using System.Linq.Expressions;
-using ReactiveUI.Binding.Reactive.Observables;
+using ReactiveUI.Binding.Observables;
 using System.Reactive.Linq;
 using System.Reactive;
 using MITEVEX.Models.Logging;

@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using DynamicData;
 using ReactiveUI;
-using ReactiveUI.Binding.Reactive;
+using ReactiveUI.Binding;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Core.ViewModels.Services.Platform;
 using MITEVEX.Core.ViewModels.ViewModels;

@@ -4,7 +4,7 @@ using System.Reactive.Linq;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ReactiveUI.Binding;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using MITEVEX.Core.ViewModels.Services.Platform;
 using MITEVEX.Core.ViewModels.ViewModels;
 

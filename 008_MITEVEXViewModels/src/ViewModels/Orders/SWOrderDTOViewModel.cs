@@ -4,7 +4,7 @@ using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Windows.Input;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using ReactiveUI.Binding;
 using MITEVEX.Core.ViewModels.Services.DesktopServices;
 using MITEVEX.Core.ViewModels.Services.Dialogs;

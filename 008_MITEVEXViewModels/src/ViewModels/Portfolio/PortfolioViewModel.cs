@@ -25,7 +25,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DynamicData;
 using DynamicData.Binding;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 namespace MITEVEX.ViewModels.ViewModels.Portfolio;
 

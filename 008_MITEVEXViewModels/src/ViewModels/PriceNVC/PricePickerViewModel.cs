@@ -15,7 +15,7 @@ using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.DTO.Settings;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Utilities;
-using ReactiveUI.Binding.Reactive.Generated;
+using ReactiveUI.Binding.Generated;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm;
 

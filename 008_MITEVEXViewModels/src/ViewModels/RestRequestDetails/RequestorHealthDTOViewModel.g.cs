@@ -6,8 +6,8 @@ using System;
 using System.Buffers;
 using System.Reactive.Linq;
 using ReactiveUI.Binding;
-using ReactiveUI.Binding.Reactive.Extensions;
-using ReactiveUI.Binding.Reactive.Observables;
+using ReactiveUI.Binding.Extensions;
+using ReactiveUI.Binding.Observables;
 
 namespace MITEVEX.ViewModels.ViewModels.RestRequestDetails;
 

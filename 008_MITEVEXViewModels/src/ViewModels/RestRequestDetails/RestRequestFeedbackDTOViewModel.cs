@@ -11,7 +11,7 @@ using MITEVEX.Core.ViewModels.ViewModels.Common.Columns.Factories;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.Services.Grids.Column;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Utilities.Localization;
 using MITEVEX.Utilities;

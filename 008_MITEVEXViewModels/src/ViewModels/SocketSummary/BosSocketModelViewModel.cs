@@ -10,8 +10,8 @@ using VirtualGrid.Avalonia.ViewModels.DataGrid;
 using VirtualGrid.Common;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.Utilities.Extensions;
-using ReactiveUI.Reactive;
-using ReactiveUI.Binding.Reactive.Observables;
+using ReactiveUI;
+using ReactiveUI.Binding.Observables;
 
 namespace MITEVEX.ViewModels.ViewModels.SocketSummary;
 

@@ -1,4 +1,4 @@
-using ReactiveUI.Binding.Reactive.Observables;
+using ReactiveUI.Binding.Observables;
 using MITEVEX.Models.DTO.Socket;
 using VirtualGrid.Common;
 

@@ -1,5 +1,5 @@
 using System.Windows.Input;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Common;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;

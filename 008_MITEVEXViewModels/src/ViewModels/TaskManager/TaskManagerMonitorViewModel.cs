@@ -3,7 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using DynamicData;
 using DynamicData.Binding;
 using ReactiveUI;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using MITEVEX.Core.ViewModels.ViewModels.Common;
 using MITEVEX.Core.ViewModels.ViewModels.Documents;
 using MITEVEX.Models.DTO.System;

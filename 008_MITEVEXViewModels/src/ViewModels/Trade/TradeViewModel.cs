@@ -4,7 +4,7 @@ using Dock.Model.Controls;
 using Dock.Model.Core.Events;
 using DynamicData;
 using DynamicData.Binding;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using MITEVEX.ViewModels.Mvvm.Helpers;
 using MITEVEX.ViewModels.ViewModels.Algos;
 using MITEVEX.ViewModels.ViewModels.Automations;

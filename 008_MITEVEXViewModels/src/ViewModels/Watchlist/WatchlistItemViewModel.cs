@@ -1,5 +1,5 @@
-using ReactiveUI.Reactive;
-using ReactiveUI.Binding.Reactive.Observables;
+using ReactiveUI;
+using ReactiveUI.Binding.Observables;
 using MITEVEX.Core.ViewModels.Extensions;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;

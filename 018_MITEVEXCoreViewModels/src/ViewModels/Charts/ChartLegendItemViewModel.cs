@@ -7,7 +7,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using LiveChartsCore.Kernel;
 using Microsoft.Extensions.Logging;
 using ReactiveUI;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 namespace MITEVEX.Core.ViewModels.ViewModels.Charts;
 

@@ -3,7 +3,7 @@ using System;
 using System.Linq;
 using System.Reactive;
 using System.Windows.Input;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using MITEVEX.Core.ViewModels.Services.Platform;
 using MITEVEX.Core.ViewModels.ViewModels.Docking;
 

@@ -2,7 +2,7 @@ using MITEVEX.ViewModels.ViewModels.DevTools;
 
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 namespace BriveZa.DevTools.ViewModels.FunctionalTesting
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Engine.Exchanges;

@@ -9,7 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using MITEVEX.Utilities;
 
 namespace BriveZa.DevTools.ViewModels.RateLimitExercisers;

@@ -1,5 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Exchanges;

@@ -15,7 +15,7 @@ using MITEVEX.Engine.Exchanges.OKX;
 
 using MITEVEX.Models.EngineModels;
 
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 using MITEVEX.Utilities;
 

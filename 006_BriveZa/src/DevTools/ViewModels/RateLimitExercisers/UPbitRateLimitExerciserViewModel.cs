@@ -14,7 +14,7 @@ using MITEVEX.Engine.Exchanges;
 
 using MITEVEX.Models.EngineModels;
 
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 using MITEVEX.Utilities;
 

@@ -6,7 +6,7 @@ using System.Windows.Input;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ReactiveUI.Binding;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using MITEVEX.Engine.Exchanges.SimExchange;
 using MITEVEX.Utilities;
 using MITEVEX.ViewModels.Services;

@@ -3,7 +3,7 @@ using System.IO;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using MITEVEX.Engine.Exchanges.SimExchange;
 using MITEVEX.Utilities;
 using MITEVEX.Utilities.FilePathService;

@@ -4,7 +4,7 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using MITEVEX.Engine.Exchanges.SimExchange;
 using MITEVEX.Engine.Exchanges.SimExchange.Matching;
 using MITEVEX.Models.DTO.Public;

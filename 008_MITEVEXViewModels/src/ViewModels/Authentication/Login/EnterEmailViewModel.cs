@@ -16,7 +16,7 @@ using System.Windows.Input;
 using DynamicData;
 using DynamicData.Binding;
 using ReactiveUI;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using System.Net.Mail;
 using MITEVEX.WebService.Models;
 using static System.Net.WebRequestMethods;

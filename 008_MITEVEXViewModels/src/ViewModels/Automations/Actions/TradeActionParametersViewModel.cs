@@ -23,7 +23,7 @@ using MITEVEX.ViewModels.ViewModels.Automations.Actions;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.WebService.Models;
 using ReactiveUI;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using MITEVEX.Core.Utilities;
 
 namespace MITEVEX.ViewModels.ViewModels.Automations.Actions;

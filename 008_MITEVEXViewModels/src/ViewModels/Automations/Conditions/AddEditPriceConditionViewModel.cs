@@ -1,6 +1,6 @@
 using ReactiveUI.Binding;
 using ReactiveUI.Binding.Interceptors;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using CommunityToolkit.Mvvm.ComponentModel;
 using DynamicData;
 using System.Reactive.Disposables.Fluent;

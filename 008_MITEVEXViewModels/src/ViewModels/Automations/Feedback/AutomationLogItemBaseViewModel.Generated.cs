@@ -1,6 +1,6 @@
 #nullable enable
 using System;
-using ReactiveUI.Binding.Reactive.Observables;
+using ReactiveUI.Binding.Observables;
 using MITEVEX.Models.EngineModels.Automations;
 using VirtualGrid.Common;
 using VirtualGrid.ViewModels;

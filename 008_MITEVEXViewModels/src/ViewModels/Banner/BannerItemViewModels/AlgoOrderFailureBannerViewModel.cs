@@ -1,5 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Models.Enums;
 using MITEVEX.Models.EngineModels.Algos.Execution;

@@ -15,7 +15,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using DynamicData;
 
 using ReactiveUI;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 using MITEVEX.Core.Utilities;
 using MITEVEX.Core.ViewModels.ViewModels;

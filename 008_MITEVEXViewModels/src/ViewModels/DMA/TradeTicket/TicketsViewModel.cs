@@ -20,7 +20,7 @@ using MITEVEX.Models.DTO.Settings;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.UIModels;
 using MITEVEX.Utilities;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.Algos.AlgoInfo;
 using MITEVEX.ViewModels.ViewModels.Algos.AlgoInfo.AdaptiveChase;

@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ReactiveUI;
-using ReactiveUI.Binding.Reactive;
+using ReactiveUI.Binding;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;

@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.Serialization;

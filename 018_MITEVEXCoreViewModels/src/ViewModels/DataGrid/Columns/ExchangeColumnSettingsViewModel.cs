@@ -1,7 +1,7 @@
 using System.Reactive.Linq;
 using System.Windows.Input;
 using ReactiveUI;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using VirtualGrid.Avalonia.ViewModels.Common;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 using MITEVEX.Core.ViewModels.ViewModels.Common;

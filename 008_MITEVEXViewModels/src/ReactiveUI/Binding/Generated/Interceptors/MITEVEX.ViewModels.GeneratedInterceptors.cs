@@ -6,9 +6,9 @@ namespace ReactiveUI.Binding.Generated.Interceptors
     using System.Reactive.Linq;
     using System.Runtime.CompilerServices;
     using ReactiveUI;
-    using ReactiveUI.Binding.Reactive;
-    using ReactiveUI.Binding.Reactive.Fallback;
-    using ReactiveUI.Binding.Reactive.Observables;
+    using ReactiveUI.Binding;
+    using ReactiveUI.Binding.Fallback;
+    using ReactiveUI.Binding.Observables;
     using ReactiveUI.Primitives;
     [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
     internal static partial class __ReactiveUIGeneratedBindings

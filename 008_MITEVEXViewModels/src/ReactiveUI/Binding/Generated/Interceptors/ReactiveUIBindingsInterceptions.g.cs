@@ -1,6 +1,6 @@
 #nullable enable
 using System.Diagnostics.CodeAnalysis;
-using ReactiveUI.Binding.Reactive.Observables;
+using ReactiveUI.Binding.Observables;
 using System.Linq.Expressions;
 using System;
 

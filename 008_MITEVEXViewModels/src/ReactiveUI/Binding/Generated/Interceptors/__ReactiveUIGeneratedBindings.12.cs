@@ -1,10 +1,10 @@
 using System;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
-using ReactiveUI.Binding.Reactive;
-using ReactiveUI.Binding.Reactive.Fallback;
-using ReactiveUI.Binding.Reactive.Observables;
-using ReactiveUI.Primitives.Reactive;
+using ReactiveUI.Binding;
+using ReactiveUI.Binding.Fallback;
+using ReactiveUI.Binding.Observables;
+using ReactiveUI.Primitives;
 using MITEVEX.ViewModels.ViewModels.Instruments;
 using MITEVEX.ViewModels.ViewModels.Watchlist;
 using MITEVEX.ViewModels.ViewModels.WalletTransfers;

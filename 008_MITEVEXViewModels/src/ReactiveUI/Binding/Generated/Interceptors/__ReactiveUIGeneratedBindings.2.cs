@@ -7,12 +7,12 @@ namespace ReactiveUI.Binding.Generated.Interceptors
     using System.Linq.Expressions;
     using System.Runtime.CompilerServices;
     using ReactiveUI.Binding;
-    using ReactiveUI.Binding.Reactive;
-    using ReactiveUI.Binding.Reactive.Fallback;
-    using ReactiveUI.Binding.Reactive.Observables;
-    using ReactiveUI.Binding.Reactive.ReactiveObjects;
-    using ReactiveUI.Primitives.Reactive;
-    using ReactiveUI.Primitives.Reactive.Advanced;
+    using ReactiveUI.Binding;
+    using ReactiveUI.Binding.Fallback;
+    using ReactiveUI.Binding.Observables;
+    using ReactiveUI.Binding.ReactiveObjects;
+    using ReactiveUI.Primitives;
+    using ReactiveUI.Primitives.Advanced;
 
     static partial class __ReactiveUIGeneratedBindings
     {

@@ -5,8 +5,8 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Diagnostics.CodeAnalysis;
 using System.Reactive.Disposables;
-using ReactiveUI.Primitives.Reactive;
-using ReactiveUI.Primitives.Reactive.Advanced;
+using ReactiveUI.Primitives;
+using ReactiveUI.Primitives.Advanced;
 
 namespace ReactiveUI.Binding.Generated.Interceptors;
 

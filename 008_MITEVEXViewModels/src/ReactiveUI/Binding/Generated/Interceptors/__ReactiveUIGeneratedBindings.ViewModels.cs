@@ -6,12 +6,12 @@ using MITEVEX.ViewModels.ViewModels.Instruments;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers;
 using System.Runtime.CompilerServices;
-using ReactiveUI.Primitives.Reactive;
-using ReactiveUI.Binding.Reactive.Observables;
-using ReactiveUI.Binding.Reactive.Fallback;
+using ReactiveUI.Primitives;
+using ReactiveUI.Binding.Observables;
+using ReactiveUI.Binding.Fallback;
 using System;
 using System.Linq.Expressions;
-using ReactiveUI.Primitives.Reactive.Advanced;
+using ReactiveUI.Primitives.Advanced;
 using ReactiveUI.Primitives.Advanced;
 
 internal static partial class __ReactiveUIGeneratedBindings

@@ -10,7 +10,7 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using ReactiveUI;
 using ReactiveUI.Binding;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;

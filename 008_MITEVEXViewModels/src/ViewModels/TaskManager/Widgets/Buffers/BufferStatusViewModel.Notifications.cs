@@ -1,6 +1,6 @@
 using System;
 using System.Reactive.Linq;
-using ReactiveUI.Binding.Reactive.Observables;
+using ReactiveUI.Binding.Observables;
 using VirtualGrid.Common;
 using VirtualGrid.ViewModels;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Linq.Expressions;
 using ReactiveUI;
-using ReactiveUI.Binding.Reactive.Observables;
+using ReactiveUI.Binding.Observables;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.WebService.Models;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;

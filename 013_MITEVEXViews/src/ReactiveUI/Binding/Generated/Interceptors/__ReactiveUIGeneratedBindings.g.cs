@@ -6,7 +6,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using ReactiveUI;
 using ReactiveUI.Binding;
-using ReactiveUI.Binding.Reactive.Observables;
+using ReactiveUI.Binding.Observables;
 using VirtualGrid.Avalonia.TreeDataGridSupport.Cells;
 
 namespace ReactiveUI.Binding.Generated.Interceptors;
