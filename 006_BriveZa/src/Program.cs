@@ -6,7 +6,6 @@ using Dock.Serializer;
 using Dock.Settings;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI;
-using ReactiveUI;
 using ReactiveUI.Binding.Builder;
 using Splat.Builder;
 using BriveZa.DevTools;

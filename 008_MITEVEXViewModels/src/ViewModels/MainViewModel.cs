@@ -12,7 +12,6 @@ using Dock.Model.Core;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI;
 using ReactiveUI.Binding;
-using ReactiveUI;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Dashboards;
 using MITEVEX.Core.ViewModels.ViewModels.Dashboards.Templates;

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Windows.Input;
 using ReactiveUI;
-using ReactiveUI;
 using ReactiveUI.Binding.Observables;
 using VirtualGrid.Avalonia.ViewModels.Common;
 using VirtualGrid.Avalonia.ViewModels.DataGrid;

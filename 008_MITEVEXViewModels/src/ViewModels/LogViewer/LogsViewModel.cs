@@ -19,7 +19,6 @@ using MITEVEX.Models.Logging;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.Utilities;
 using ReactiveUI;
-using ReactiveUI;
 using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Toolbox;

@@ -7,7 +7,6 @@ using DynamicData;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ReactiveUI;
-using ReactiveUI;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels.Common;
 using MITEVEX.Core.ViewModels.ViewModels.DataGrid;

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using DynamicData;
 using DynamicData.Binding;
 using ReactiveUI;
-using ReactiveUI;
 using MITEVEX.Core.ViewModels.ViewModels.Common;
 using MITEVEX.Core.ViewModels.ViewModels.Documents;
 using MITEVEX.Models.DTO.System;

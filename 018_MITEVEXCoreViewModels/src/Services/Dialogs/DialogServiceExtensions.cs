@@ -34,7 +34,7 @@ public static class DialogServiceExtensions
         string message,
         string yesText,
         string noText,
-        string cancelText,
+        string? cancelText = null,
         CancellationToken? cancellationToken = default)
     {
         var textVm = new ViewModels.Dialogs.TextMessageViewModel(message, GetIcon(yesText, noText, cancelText));

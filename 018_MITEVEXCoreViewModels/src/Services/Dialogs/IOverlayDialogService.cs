@@ -13,7 +13,22 @@ public enum OverlayScope
     /// <summary>
     /// Show dialog in the ancestor of the local instance.
     /// </summary>
-    Ancestor
+    Ancestor,
+
+    /// <summary>
+    /// The places the view models name; each falls back to the service registered without a key
+    /// when none is registered under it.
+    /// </summary>
+    Default,
+    View,
+    ViewModel,
+    Tab,
+    Window,
+    MainWindow,
+    Desktop,
+    Modal,
+    Order,
+    BuyAndSell
 }
 
 /// <summary>

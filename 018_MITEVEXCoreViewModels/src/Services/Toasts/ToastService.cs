@@ -448,7 +448,7 @@ public sealed class ToastService : IToastService
                 ScheduleTimeout(notification);
             }
 
-            _presenter?.Update(notification, isExpanded: true);
+            _presenter?.Update(notification, animateGlow: true);
             RefreshQueueStatus();
         }
         else if (wasPending is true)

@@ -84,6 +84,10 @@ public sealed partial class ToastNotification
     /// Toasts that require interaction never count toward the limit.
     /// </summary>
     public bool CountsTowardLimit => HasTimeout && !Request.RequiresInteraction;
+    /// <summary>
+    /// A toast without a duration stays until it is dismissed.
+    /// </summary>
+    public bool HasTimeout => Duration is not null;
     public DateTimeOffset CreatedAt { get; }
 
     internal void Update(ToastRequest request, TimeSpan? duration)

@@ -7,8 +7,7 @@ using LiveChartsCore.Defaults;
 using LiveChartsCore.Kernel.Sketches;
 using Microsoft.Extensions.Logging;
 using ReactiveUI;
-using MITEVEX.Core.Extensions;
-using MITEVEX.Core.Utilities.Extensions;
+using static MITEVEX.Core.Utilities.Extensions;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 

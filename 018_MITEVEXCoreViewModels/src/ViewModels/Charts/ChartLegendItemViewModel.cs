@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using LiveChartsCore.Kernel;
 using Microsoft.Extensions.Logging;
 using ReactiveUI;
-using ReactiveUI;
 
 namespace MITEVEX.Core.ViewModels.ViewModels.Charts;
 

@@ -57,16 +57,16 @@ public static class LiveChartsAxisFormatHelper
 
                 // A step size sets the number of decimals; otherwise the value's own decimals are
                 // used, and a whole value gets 2. Example: 1.2345 gives 4, and 5 gives 2.
-                var decimals = stepSize == null ? valueBeforeRounding.GetDecimals() switch
+                var decimals = stepSize == null ? NumberUtils.GetDecimals(valueBeforeRounding) switch
                 {
                     0 => 2,
                     var d => d
-                } : stepSize.Value.GetDecimals();
+                } : NumberUtils.GetDecimals(stepSize.Value);
 
                 // By default the sign is dropped, so -3.5 shows as 3.5.
                 var valueAsDecimal = useAbsoluteValue ? Math.Round((decimal)Math.Abs(value), decimals) : Math.Round((decimal)value, decimals);
 
-                return valueAsDecimal.AbbreviateNumber(decimals);
+                return NumberUtils.AbbreviateNumber(valueAsDecimal, decimals);
             }
             catch
             {

@@ -7,14 +7,12 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Dock.Model.Controls;
 using Dock.Model.Core;
 using Dock.Model.Core.Events;
-using Dock.Model.Mvvm.Controls;
-using Dock.Model.Mvvm.Core;
+using Dock.Model.Avalonia.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using MITEVEX.Core.ViewModels.Services.Platform;
 using MITEVEX.Core.ViewModels.ViewModels.Charts;
 using MITEVEX.Core.ViewModels.ViewModels.Docking;
-using MITEVEX.Core.ViewModels.ViewModels.Portfolio;
 
 namespace MITEVEX.Core.ViewModels.ViewModels.Dashboards;
 
@@ -519,7 +517,7 @@ public partial class AddWidgetsFlyoutViewModel : ViewModelBase, IDisposable
         }
     }
 
-    void IDisposable.Dispose()
+    public void Dispose()
     {
         // Detaches from the factory so it no longer calls into this instance after disposal.
         _factory.DockableRemoved -= FactoryOnDockableRemoved;

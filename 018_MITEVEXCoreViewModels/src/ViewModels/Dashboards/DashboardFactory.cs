@@ -1,7 +1,7 @@
 using Dock.Model.Core;
 using Dock.Model.Core.Events;
 using Dock.Model.Controls;
-using Dock.Model.Mvvm.Controls;
+using Dock.Model.Avalonia.Controls;
 using MITEVEX.Core.ViewModels.ViewModels.Docking;
 using Microsoft.Extensions.DependencyInjection;
 

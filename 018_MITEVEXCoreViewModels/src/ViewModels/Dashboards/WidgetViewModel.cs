@@ -7,6 +7,11 @@ namespace MITEVEX.Core.ViewModels.ViewModels.Dashboards;
 [DataContract]
 public abstract class WidgetViewModel<T> : WidgetViewModel, IDockableWidgetViewModel where T : IDockableContent
 {
+    protected WidgetViewModel(T content, string title) : base(title)
+    {
+        Content = content;
+    }
+
     [DataMember]
     public T? Content { get; protected set; }
 

@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 using Dock.Model.Controls;
 using Dock.Model.Core;
 using Dock.Model.Core.Events;
-using Dock.Model.Mvvm;
+using Dock.Model.Avalonia;
 using Microsoft.Extensions.DependencyInjection;
 using MITEVEX.Core.ViewModels.ViewModels.Dashboards;
 using MITEVEX.Core.ViewModels.Services.Platform;

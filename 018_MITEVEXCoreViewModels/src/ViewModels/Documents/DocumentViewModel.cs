@@ -6,6 +6,11 @@ namespace MITEVEX.Core.ViewModels.ViewModels.Documents;
 [DataContract]
 public abstract class DocumentViewModel<T> : DocumentViewModel where T : IDockableContent
 {
+    protected DocumentViewModel(T content, string title, string? iconName = null) : base(title, iconName)
+    {
+        Content = content;
+    }
+
     [DataMember]
     public T Content { get; protected set; }
 

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ReactiveUI;
-using ReactiveUI;
 using MITEVEX.Engine.Exchanges.SimExchange;
 using MITEVEX.Utilities;
 using MITEVEX.ViewModels.Services;

@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using DynamicData;
 using DynamicData.Binding;
 using ReactiveUI;
-using ReactiveUI;
 using MITEVEX.WebService.Models;
 using MITEVEX.Utilities;
 using System.Net.NetworkInformation;

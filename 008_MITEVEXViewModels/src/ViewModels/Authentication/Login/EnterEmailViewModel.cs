@@ -16,7 +16,6 @@ using System.Windows.Input;
 using DynamicData;
 using DynamicData.Binding;
 using ReactiveUI;
-using ReactiveUI;
 using System.Net.Mail;
 using MITEVEX.WebService.Models;
 using static System.Net.WebRequestMethods;

@@ -14,7 +14,6 @@ using System.Windows.Input;
 using DynamicData;
 using DynamicData.Binding;
 using ReactiveUI;
-using ReactiveUI;
 using MITEVEX.WebService.Models;
 using CommunityToolkit.Mvvm.Input;
 using MITEVEX.ViewModels.ViewModels.Help;

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using DynamicData;
 using DynamicData.Binding;
 using ReactiveUI;
-using ReactiveUI;
 using System.Windows.Input;
 using MITEVEX.WebService.Models;
 using MITEVEX.Utilities;

@@ -23,7 +23,6 @@ using MITEVEX.ViewModels.ViewModels.Automations.Actions;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.WebService.Models;
 using ReactiveUI;
-using ReactiveUI;
 using MITEVEX.Core.Utilities;
 
 namespace MITEVEX.ViewModels.ViewModels.Automations.Actions;

@@ -15,7 +15,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using DynamicData;
 
 using ReactiveUI;
-using ReactiveUI;
 
 using MITEVEX.Core.Utilities;
 using MITEVEX.Core.ViewModels.ViewModels;

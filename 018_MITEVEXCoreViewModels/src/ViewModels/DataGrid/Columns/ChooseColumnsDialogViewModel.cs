@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using DynamicData;
 using ReactiveUI;
-using ReactiveUI;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -28,10 +27,9 @@ public partial class ChooseColumnsDialogViewModel :
         // Follows whichever collection SelectedColumns currently points to, and reports 0 while it
         // is null. It is shared so the SelectedColumn update and the transfer command's
         // can-execute use one subscription.
-        IObservable<int> selectedColumnCount =
+        IObservable<int> selectedColumnCount = Observable.Switch(
             this.WhenAnyValue(x => x.SelectedColumns!)
-            .Select(collection => (collection != null ? collection.ObserveCount() : null) ?? Observable.Return(0))
-            .Switch()
+            .Select(collection => (collection != null ? collection.ObserveCount() : null) ?? Observable.Return(0)))
             .Publish().RefCount();
 
         selectedColumnCount

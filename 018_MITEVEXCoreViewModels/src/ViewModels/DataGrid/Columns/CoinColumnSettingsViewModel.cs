@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reactive.Linq;
 using System.Windows.Input;
 using ReactiveUI;
-using ReactiveUI;
 using VirtualGrid.Avalonia.ViewModels.Common;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 using MITEVEX.Core.ViewModels.ViewModels.Common;

@@ -5,19 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
 using DynamicData;
-
-/// <summary>
-/// Interface for generic value filters
-/// </summary>
-/// <typeparam name="T"></typeparam>
-public interface IValueFilter<T> : IFilter<T>
-{
-    /// <summary>
-    /// Gets the values available for the filter
-    /// </summary>
-    /// <returns></returns>
-    IObservable<IChangeSet<T>> Values { get; }
-}
+using DynamicData.Binding;
 
 /// <summary>
 /// A generic value filter that filters based on a set of allowed values.
@@ -39,7 +27,7 @@ public class ValueFilter<TModel, T> : FilterBase, IValueFilter<T> where T : notn
         _values = new ObservableSet<T>();
         _allowedValues = new HashSet<T>();
         // Exposes the distinct values in _values as a DynamicData change-set stream.
-        Values = _values.ToObservableChangeSet();
+        Values = _values.ToObservableChangeSet<ObservableSet<T>, T>();
         // The base constructor has already signalled; the replay subject keeps only the latest
         // signal, so subscribers still get one.
         NotifyFilterChanged();

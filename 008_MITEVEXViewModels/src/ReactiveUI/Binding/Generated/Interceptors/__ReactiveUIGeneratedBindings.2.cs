@@ -7,7 +7,6 @@ namespace ReactiveUI.Binding.Generated.Interceptors
     using System.Linq.Expressions;
     using System.Runtime.CompilerServices;
     using ReactiveUI.Binding;
-    using ReactiveUI.Binding;
     using ReactiveUI.Binding.Fallback;
     using ReactiveUI.Binding.Observables;
     using ReactiveUI.Binding.ReactiveObjects;

@@ -12,7 +12,6 @@ using ReactiveUI.Binding.Fallback;
 using System;
 using System.Linq.Expressions;
 using ReactiveUI.Primitives.Advanced;
-using ReactiveUI.Primitives.Advanced;
 
 internal static partial class __ReactiveUIGeneratedBindings
 {

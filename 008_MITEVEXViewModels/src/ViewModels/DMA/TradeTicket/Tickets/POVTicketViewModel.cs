@@ -6,7 +6,6 @@ using MITEVEX.Core.Utilities;
 using ConcurrentCollections;
 using CommunityToolkit.Mvvm.Input;
 using ReactiveUI;
-using ReactiveUI;
 using ReactiveUI.Binding;
 using System;
 using System.Reactive.Linq;

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ReactiveUI;
 using ReactiveUI.Binding;
-using ReactiveUI;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels.Algos.Execution;
