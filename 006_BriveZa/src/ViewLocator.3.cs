@@ -5,7 +5,6 @@ using StaticViewLocator;
 
 namespace BriveZa
 {
-    [StaticViewLocator(GenerateIDataTemplate = true, GenerateRuntimeTypeFallbackMethods = false, GeneratedAdapterResolutionMode = ViewResolutionMode.ExactThenBaseTypesThenInterfaces)]
     public partial class ViewLocator : IDataTemplate
     {
         private static bool TryCreateResolvedView(object instance, out Control view)
