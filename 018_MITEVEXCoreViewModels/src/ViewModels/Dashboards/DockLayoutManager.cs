@@ -126,8 +126,9 @@ public class DockLayoutManager : IAsyncDisposable, IDisposable
 
                     try
                     {
+                        // The layout's docks belong to the UI thread, so they are read there.
                         await using var stream = File.Create(path);
-                        await Task.Run(() => _serializer.Save(stream, layout));
+                        _serializer.Save(stream, layout);
                     }
                     finally
                     {
@@ -184,14 +185,14 @@ public class DockLayoutManager : IAsyncDisposable, IDisposable
             if (serviceProvider is not null)
             {
                 var serializer = _serializerFactory(serviceProvider);
-                return await Task.Run(() => serializer.Load<IRootDock>(stream));
+                return serializer.Load<IRootDock>(stream);
             }
 
             await _sharedSerializerSemaphore.WaitAsync();
 
             try
             {
-                return await Task.Run(() => _serializer.Load<IRootDock>(stream));
+                return _serializer.Load<IRootDock>(stream);
             }
             finally
             {

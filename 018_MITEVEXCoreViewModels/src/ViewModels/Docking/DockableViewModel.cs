@@ -7,12 +7,13 @@ namespace MITEVEX.Core.ViewModels.ViewModels.Docking;
 /// <summary>
 /// A dockable with a lifetime. The dock factory reports initialise, open, select, focus and close
 /// through <see cref="IDockableEventHandlers"/>; each becomes a call of the matching asynchronous
-/// hook, which derived view models override. Open waits for initialise to finish, and close runs
-/// once, after an open, whether the factory or the owning dashboard closes the dockable.
+/// hook, which derived view models override. Open waits for initialise to finish; open and close
+/// each run once, whether the factory or the owning dashboard closes the dockable.
 /// </summary>
 public abstract partial class DockableViewModel : DockableBase, IDockableEventHandlers, IManageDockableLifetime
 {
     private Task _initialization = Task.CompletedTask;
+    private Task? _opening;
     private Task? _closing;
 
     protected DockableViewModel(string title)
@@ -58,7 +59,11 @@ public abstract partial class DockableViewModel : DockableBase, IDockableEventHa
         _initialization = Run(OnInitialized);
     }
 
-    void IDockableEventHandlers.OnOpened() => _ = Run(async () =>
+    /// <summary>
+    /// The factory reports an open both when it initialises a dockable and when it adds one; the
+    /// dockable opens once.
+    /// </summary>
+    void IDockableEventHandlers.OnOpened() => _opening ??= Run(async () =>
     {
         await _initialization;
         await OnOpened();
