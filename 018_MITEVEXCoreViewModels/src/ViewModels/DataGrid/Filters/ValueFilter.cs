@@ -53,14 +53,21 @@ public class ValueFilter<TModel, T> : FilterBase, IValueFilter<T> where T : notn
     public override IObservable<IChangeSet<TViewModel, TKey>> Listen<TViewModel, TKey>(
         IObservable<IChangeSet<TViewModel, TKey>> stream)
     {
+        // The values the rows hold are what the filter offers to choose from.
         return stream.OnItemAdded(viewModel =>
             {
                 var value = _selector((TModel)(object)viewModel!);
+                _values.Add(value);
                 OnAdded?.Invoke(value);
             })
             .OnItemRemoved(viewModel =>
             {
                 var value = _selector((TModel)(object)viewModel!);
+                if (_allowRemove)
+                {
+                    _values.Remove(value);
+                }
+
                 OnRemoved?.Invoke(value);
             });
     }
