@@ -14,8 +14,6 @@ using TEMImage.Shared.ApplicationSettings.Service;
 using TEMImage.Shared.Database.Interfaces;
 using TEMImage.Shared.Extensions;
 using TEMImage.Shared.Interfaces;
-using TEMImage.Shared.Observation.Domain.Interfaces;
-using TEMImage.Shared.Workspace;
 
 namespace TEMImage.Features.Workspace;
 
@@ -94,7 +92,7 @@ public void RegisterFeature(IServiceCollection services)
 
     // Path port backed by the Workspace service.
     services.AddSingleton<Domain.Interfaces.IWorkspacePathPort>(sp =>
-        new WorkspacePathPortAdapter(sp.GetRequiredService<Shared.Contracts.Workspace.IWorkspacePathProviderContract>()));
+        new TEMImage.Features.Projects.Service.WorkspacePathPortAdapter(sp.GetRequiredService<Shared.Contracts.Workspace.IWorkspacePathProviderContract>()));
 }
 
 private static void RegisterSettings(IServiceCollection services)

@@ -10,7 +10,7 @@ namespace TEMImage.Features.Projects.Service;
 /// feature independent of Application/Infrastructure internals for workspace-path
 /// observation.
 /// </summary>
-public sealed class WorkspacePathPortAdapter : IWorkspacePathPort
+public sealed class WorkspacePathPortAdapter : IWorkspacePathPort, TEMImage.Features.Workspace.Domain.Interfaces.IWorkspacePathPort
 {
     /// <summary>
     /// Path state lives only in the provider; this adapter caches nothing, so reads always see the

@@ -1,6 +1,5 @@
 using TEMImage.Shared.Database.Interfaces;
 using TEMImage.Features.Workspace.Domain.Interfaces;
-using TEMImage.Features.StationWork.Domain.Entities;
 using TEMImage.Shared.Types;
 
 namespace TEMImage.Features.Workspace.Data;

@@ -6,6 +6,7 @@ using TEMImage.Features.Workspace.Domain.Interfaces;
 using TEMImage.Shared.Events.Events.Projects;
 using TEMImage.Shared.Events.Interfaces;
 using TEMImage.Shared.Interfaces;
+using IDispatcher = TEMImage.Shared.Interfaces.IDispatcher;
 
 /// <summary>
 /// Restores the last-viewed project when a workspace is opened, and persists

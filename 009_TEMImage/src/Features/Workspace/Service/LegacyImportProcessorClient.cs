@@ -32,7 +32,7 @@ public sealed class LegacyImportProcessorClient : ILegacyImportProcessor
     /// runs last for the whole project.
     /// </summary>
     public async Task ProcessImportedDataAsync(long projectId, long fileId, string source,
-        IProgress<(double Fraction, string Message)>? progress = null, CancellationToken ct = default)
+        IProgress<(double progress, string message)>? progress = null, CancellationToken ct = default)
     {
         // Contributes the share of progress from 0.7 up towards the 1.0 total.
         progress?.Report((0.7, Resources.Workspace_MigrationFilteringRaw));

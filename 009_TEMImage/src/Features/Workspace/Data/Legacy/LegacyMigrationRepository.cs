@@ -32,7 +32,7 @@ public sealed class LegacyMigrationRepository : ILegacyMigrationRepository
         await _db.ConnectAsync(targetPath, false, ct);
 
     public async Task<LegacyMigrationResult> InsertLegacyWorkspaceAsync(LegacyWorkspaceData legacy, InstrumentType instrumentType, string targetPath, string source,
-        IProgress<(double fraction, string status)>? progress = null, CancellationToken ct = default) =>
+        IProgress<(double progress, string message)>? progress = null, CancellationToken ct = default) =>
         await _db.InTransactionAsync(source, async db =>
         {
             // Used as the project name when the legacy project has none.

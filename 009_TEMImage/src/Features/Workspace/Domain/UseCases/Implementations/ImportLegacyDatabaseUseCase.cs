@@ -46,7 +46,7 @@ public sealed class ImportLegacyDatabaseUseCase : IImportLegacyDatabaseUseCase
 	public async Task<Error> ImportAsync(
 		string legacyPath,
 		string targetPath,
-		IProgress<(double Fraction, string Status)>? progress = null,
+		IProgress<(double progress, string message)>? progress = null,
 		Func<CancellationToken, Task>? onPointOfNoReturn = null,
 		CancellationToken ct = default)
 	{
@@ -135,7 +135,7 @@ public sealed class ImportLegacyDatabaseUseCase : IImportLegacyDatabaseUseCase
 	}
 
 	private static readonly TimingMetric LegacyImportMetric = new(
-		category: "Workspace",
-		metricName: "legacy_import",
-		template: "Imported legacy workspace {LegacyPath} into {TargetPath} as project {ProjectId} ({Source} station stacks)");
+		"Workspace",
+		"legacy_import",
+		"Imported legacy workspace {LegacyPath} into {TargetPath} as project {ProjectId} ({Source} station stacks)");
 }

@@ -117,7 +117,7 @@ public sealed partial class WorkspaceActionsUseCase(
         if ( !await CreateNewWorkspaceCoreAsync( string.Empty, ct ) )
             return false;
         if ( await prompts.ShouldImportAfterCreateAsync( ct ) )
-            await importDialog.ShowAsync( isImportOnly: true, ct );
+            await importDialog.ShowAsync( autoPickFolder: true, ct );
         return true;
     }
 
@@ -148,7 +148,7 @@ public sealed partial class WorkspaceActionsUseCase(
                 if ( !await CreateWorkspaceAtPathAsync( missingPath, ct ) )
                     break;
                 if ( await prompts.ShouldImportAfterCreateAsync( ct ) )
-                    await importDialog.ShowAsync( isImportOnly: true, ct );
+                    await importDialog.ShowAsync( autoPickFolder: true, ct );
                 break;
 
             case MissingWorkspaceAction.CreateNewWorkspace:
@@ -338,7 +338,7 @@ public sealed partial class WorkspaceActionsUseCase(
                 {
                     // Opened directly rather than through OpenWorkspaceCoreAsync, so no prompts
                     // repeat and history is unchanged.
-                    var reopenError = await openWorkspaceUseCase.OpenWorkspace( previousPath, isNewFile: false );
+                    var reopenError = await openWorkspaceUseCase.OpenWorkspace( previousPath, migrate: true );
                     if ( reopenError )
                     {
                         logger.LogError( reopenError.Exception,
