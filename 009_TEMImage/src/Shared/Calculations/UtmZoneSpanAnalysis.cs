@@ -37,7 +37,7 @@ public static class UtmZoneSpanAnalysis
         // meridian is closest to the centroid comes first, with ties going to the larger point
         // count.
         var zones = valid
-            .GroupBy(p => CoordinateTransform.UTMZoneFromLatLng(p.Latitude, p.Longitude).Zone)
+            .GroupBy(p => CoordinateTransform.UTMZoneFromLatLng(p.Latitude, p.Longitude).utmZone)
             .Select(g => (Zone: g.Key, Count: g.Count()))
             .Select(z =>
             {

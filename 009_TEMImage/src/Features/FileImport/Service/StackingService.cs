@@ -21,6 +21,6 @@ public class StackingService : IStackingService
     /// </summary>
     public async Task StackFilteredRawData(long fileId, double soundingDistance, CancellationToken ct = default)
     {
-        await _stackingContract.StackFilteredRawData(fileId, soundingDistance, featureName: "FileImport", ct: ct);
+        await _stackingContract.StackFilteredRawData(fileId, soundingDistance, source: "FileImport", ct: ct);
     }
 }

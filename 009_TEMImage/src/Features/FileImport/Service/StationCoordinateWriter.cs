@@ -23,6 +23,6 @@ public class StationCoordinateWriter : IStationCoordinateWriter
     /// </summary>
     public Task SetFileStationCoordinatesAsync(IReadOnlyList<FileStationCoordinate> coordinates, CancellationToken ct = default)
     {
-        return _stackingContract.SetFileStationCoordinatesAsync(coordinates, featureName: "FileImport", ct: ct);
+        return _stackingContract.SetFileStationCoordinatesAsync(coordinates, source: "FileImport", ct: ct);
     }
 }

@@ -3,7 +3,7 @@ using TEMImage.Shared.Database.Attributes;
 namespace TEMImage.Shared.Database.Tables;
 
 /// <summary>
-/// One row per measurement project. Names are unique; EPSG stays null until the import resolves
+/// One row per measurement project. Names are unique; EPSG stays 0 until the import resolves
 /// the project's coordinate system, and ProcessingSettings holds the project's settings as JSON.
 /// </summary>
 [Table( Name = DatabaseConstants.ProjectTable )]
@@ -19,8 +19,7 @@ public class ProjectsTable
 
     public bool IsChecked { get; set; }
 
-    [Column( NotNull = false )]
-    public int? EPSG { get; set; }
+    public int EPSG { get; set; }
 
     [Column( NotNull = false )]
     public string? ProcessingSettings { get; set; }

@@ -20,7 +20,7 @@ public class ProjectInfoRepository : IProjectInfoRepository
     /// Returns the project name and instrument type; the protocol table is read only when a name
     /// was found.
     /// </summary>
-    public async Task<(string name, InstrumentType type)> GetProjectInfoAsync(long projectId)
+    public async Task<(string ProjectName, InstrumentType Instrument)> GetProjectInfoAsync(long projectId)
     {
         var name = await _databaseService.Query<ProjectsTable>()
             .Where(p => p.ProjectId == projectId)

@@ -1,5 +1,6 @@
 using TEMImage.Features.FileImport.Domain.Entities;
 using TEMImage.Shared.Interfaces;
+using TEMImage.Shared.Types;
 
 namespace TEMImage.Features.FileImport.Domain.Interfaces;
 

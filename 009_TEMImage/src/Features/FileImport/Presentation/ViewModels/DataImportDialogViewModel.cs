@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Threading;
+using IDispatcher = TEMImage.Shared.Interfaces.IDispatcher;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
@@ -833,7 +834,7 @@ public partial class DataImportDialogViewModel : ObservableObject, IUpdateWithIn
                         SoundingDistance,
                         null,
                         lineSeparation,
-                        ct: _cancellationTokenSource.Token);
+                        cancellationToken: _cancellationTokenSource.Token);
                     // A failure in one extra project asks the user; Ok moves on to the next group
                     // and Cancel aborts the remaining groups through the cancellation handler.
                     if (result.IsError)
@@ -858,7 +859,7 @@ public partial class DataImportDialogViewModel : ObservableObject, IUpdateWithIn
                     ProgressMessage =
                         string.Format(Resources.Import_ProgressFormat, projectName, currentCount, maxCount);
                     currentCount += projectFiles.Count;
-                    progress.Report((ProgressValue, ProgressMessage));
+                    ((IProgress<(double Value, string Message)>)progress).Report((ProgressValue, ProgressMessage));
                 }
             }
 
@@ -1036,7 +1037,7 @@ public partial class DataImportDialogViewModel : ObservableObject, IUpdateWithIn
             else
             {
                 result = await Task.Run(() => _importer.ImportProjectAsync(folderPath, projectName, instrumentType, lineFilePath, lagSettings, importSettings, distance,
-                    progress, lineSeparation, ct: ct), ct);
+                    progress, lineSeparation, cancellationToken: ct), ct);
             }
 
             // A failed result returns early; _importSucceeded stays false, so the finally block

@@ -11,6 +11,7 @@ using Avalonia.Styling;
 using TEMImage.Shared.ApplicationSettings.Presentation.ViewLocator;
 using TEMImage.Shared.UI.Controls;
 using TEMImage.Shared.UI.Converters;
+using TEMImage.Shared.Utilities.UIConverters;
 using TEMImage.Shared.UI.Windowing;
 using ShapePath = Avalonia.Controls.Shapes.Path;
 using Strings = TEMImage.Lang.Resources;

@@ -63,7 +63,7 @@ public class FileValidationUseCase : IFileValidationUseCase
     {
         // The protocol hash comes from the header, not the file bytes, so files with the same
         // protocol get the same hash.
-        return await header.ComputeHashAsync();
+        return header.ComputeHash();
     }
 
     /// <inheritdoc/>
@@ -209,7 +209,7 @@ public class FileValidationUseCase : IFileValidationUseCase
                 throw new Exception("Failed to decode instrumentType");
             }
 
-            validFiles.Add((file, await stb.Header.ComputeHashAsync(), instrumentType));
+            validFiles.Add((file, stb.Header.ComputeHash(), instrumentType));
         }
 
         // Recomputed with the empty files so empty ones are no longer reported as receiver

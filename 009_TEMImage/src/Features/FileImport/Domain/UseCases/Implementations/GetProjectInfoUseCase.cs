@@ -32,7 +32,7 @@ public class GetProjectInfoUseCase : IGetProjectInfoUseCase
     }
 
     /// <inheritdoc/>
-    public async Task<(string ProjectName, InstrumentType Instrument)> GetProjectInformation(string path)
+    public async Task<(string name, InstrumentType instrumentType)> GetProjectInformation(string path)
     {
         // The controller settings file takes precedence; the STB file is only a fallback when it
         // is absent.
@@ -68,7 +68,7 @@ public class GetProjectInfoUseCase : IGetProjectInfoUseCase
     }
 
     /// <inheritdoc/>
-    public async Task<(string ProjectName, InstrumentType Instrument)> GetProjectInformation(long projectId)
+    public async Task<(string name, InstrumentType instrumentType)> GetProjectInformation(long projectId)
     {
         return await _projectInfoRepository.GetProjectInfoAsync(projectId);
     }

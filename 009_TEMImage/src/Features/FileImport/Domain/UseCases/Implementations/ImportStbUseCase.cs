@@ -3,7 +3,7 @@ using System.IO;
 using Microsoft.Extensions.Logging;
 using TEMImage.Features.FileImport.Domain.Calculations;
 using static TEMImage.Features.FileImport.Domain.Calculations.LineWindowGate;
-using TEMImage.Features.FileImport.Domain.Calculations.StemProjectLineSeparation;
+using static TEMImage.Features.FileImport.Domain.Calculations.StemProjectLineSeparation;
 using TEMImage.Features.FileImport.Domain.Entities;
 using TEMImage.Features.FileImport.Domain.Interfaces;
 using TEMImage.Features.FileImport.Domain.UseCases.Interfaces;
@@ -365,7 +365,7 @@ public class ImportStbUseCase : IImportStbUseCase
             // Profile coordinates are computed over all files together before the records are
             // saved, since stacking reads the saved records.
             await _calculateProfileCoordinatesUseCase.CalculateProfileCoordinates(projectId, rawData,
-                cancellationToken: cancellationToken);
+                ct: cancellationToken);
 
             progress?.Report((progresPercent, Resources.Import_Progress_Saving));
             await _dataRepository.InsertRawData(rawData, cancellationToken);
@@ -666,7 +666,7 @@ public class ImportStbUseCase : IImportStbUseCase
             progresPercent += 0.05;
 
             await _calculateProfileCoordinatesUseCase.CalculateProfileCoordinates(projectId, rawData,
-                cancellationToken: cancellationToken);
+                ct: cancellationToken);
 
             progress?.Report((progresPercent, Resources.Import_Progress_Saving));
             await _dataRepository.InsertRawData(rawData, cancellationToken);
@@ -1263,7 +1263,7 @@ public class ImportStbUseCase : IImportStbUseCase
         // Runs without seeds, and with no transaction of its own, so each step commits separately
         // as the repository does.
         await _calculateProfileCoordinatesUseCase.CalculateProfileCoordinates(projectId, data,
-            cancellationToken: cancellationToken);
+            ct: cancellationToken);
         await _dataRepository.InsertRawData(data, cancellationToken);
         await _stackingService.StackFilteredRawData(stbId, distanceThreshold, cancellationToken);
         await _filteringService.FilterProjectStationsAsync(projectId, cancellationToken);
@@ -1398,7 +1398,7 @@ public class ImportStbUseCase : IImportStbUseCase
             {
                 TransmitterMoment = datastack.HighMoment ? MomentType.HighMoment : MomentType.LowMoment,
                 TransmitterOn = datastack.TxOn,
-                ReceiverChannel = datastack.Channel == Datastack.ChannelID.Channel0 ? ChannelType.Channel0 : ChannelType.Channel1,
+                ReceiverChannel = datastack.Channel == Datastack.ChannelID.A ? ChannelType.Channel0 : ChannelType.Channel1,
                 TxCurrent = datastack.TxCurrent,
                 Temperature = datastack.TxTemp[2],
                 GpsTime = gps.Time,
@@ -1435,8 +1435,8 @@ public class ImportStbUseCase : IImportStbUseCase
         var projectEPSG = await _dataRepository.GetProjectEPSGAsync(projectId, cancellationToken);
         // rawData has at least one record here, since a file with no fixed record already returned
         // a warning above.
-        double medianLat = rawData.Select(m => m.GpsLatitude).Median();
-        double medianLong = rawData.Select(m => m.GpsLongitude).Median();
+        double medianLat = Statistics.Median(rawData.Select(m => m.GpsLatitude));
+        double medianLong = Statistics.Median(rawData.Select(m => m.GpsLongitude));
         // An existing project EPSG always wins; only the first file of a project picks the zone
         // from the median latitude and longitude of its records.
         int epsg = projectEPSG ?? CoordinateTransform.EPSGZoneFromLatLng(medianLat, medianLong);
@@ -1726,7 +1726,7 @@ public class ImportStbUseCase : IImportStbUseCase
             .ToList();
         // Only stacks with their own fix give altitudes; stacks placed at the station take this
         // median, or their own altitude when no stack had a fix.
-        double? medianAltitude = altitudes.Count > 0 ? altitudes.Median() : null;
+        double? medianAltitude = altitudes.Count > 0 ? Statistics.Median(altitudes) : null;
 
         var line = lines.FirstOrDefault(l => l.LineNumber == stationFile.LineNumber);
 
@@ -1831,7 +1831,7 @@ public class ImportStbUseCase : IImportStbUseCase
                 TransmitterMoment =
                     datastack.HighMoment ? MomentType.HighMoment : MomentType.LowMoment,
                 TransmitterOn = datastack.TxOn,
-                ReceiverChannel = datastack.Channel == Datastack.ChannelID.Channel0
+                ReceiverChannel = datastack.Channel == Datastack.ChannelID.A
                     ? ChannelType.Channel0
                     : ChannelType.Channel1,
                 TxCurrent = datastack.TxCurrent,
@@ -1858,8 +1858,8 @@ public class ImportStbUseCase : IImportStbUseCase
         }
 
         var projectEPSG = await _dataRepository.GetProjectEPSGAsync(projectId, cancellationToken);
-        double medianLat = rawData.Select(m => m.GpsLatitude).Median();
-        double medianLong = rawData.Select(m => m.GpsLongitude).Median();
+        double medianLat = Statistics.Median(rawData.Select(m => m.GpsLatitude));
+        double medianLong = Statistics.Median(rawData.Select(m => m.GpsLongitude));
         int epsg = projectEPSG ?? CoordinateTransform.EPSGZoneFromLatLng(medianLat, medianLong);
 
         var insertEPSGTask = !projectEPSG.HasValue

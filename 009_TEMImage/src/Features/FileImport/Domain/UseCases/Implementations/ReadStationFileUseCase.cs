@@ -95,6 +95,13 @@ public class ReadStationFileUseCase(ILogger<ReadStationFileUseCase> logger) : IR
     }
 
     /// <summary>
+    /// Whether the folder, or one below it, holds a station (.stn) file.
+    /// </summary>
+    public Task<bool> CheckForStationFiles(string path)
+        => Task.FromResult(Directory.Exists(path)
+            && Directory.EnumerateFiles(path, "*.stn", SearchOption.AllDirectories).Any());
+
+    /// <summary>
     /// Returns the first LineNo value only; a malformed first LineNo yields null even if a later
     /// one would parse.
     /// </summary>

@@ -1,5 +1,5 @@
 using System.Threading;
-using TEMImage.Features.FileImport.Domain.Calculations.StemProjectLineSeparation;
+using static TEMImage.Features.FileImport.Domain.Calculations.StemProjectLineSeparation;
 using TEMImage.Features.FileImport.Domain.Entities;
 using TEMImage.Features.FileImport.Domain.Interfaces;
 using TEMImage.Shared.Interfaces;
