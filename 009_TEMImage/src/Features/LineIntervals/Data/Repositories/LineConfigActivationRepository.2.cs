@@ -58,100 +58,16 @@ public sealed partial class LineConfigActivationRepository : ILineConfigActivati
     /// <summary>Clears persisted assignment columns for a project.</summary>
     private static async Task ResetRowAssignmentsAsync(IDatabaseService db, long projectId, CancellationToken ct)
     {
-        // A ConfigLineId of -1 marks a row as unassigned. Other queries select assigned rows with
-        // line_config_id >= 0.
         await db.UpdateAsync<StationStackTable>(
             s => s.ProjectId == projectId,
-            new { LineId = default(long?), ConfigLineId = -1, LineProfileCoordinate = default(double?) }, ct);
+            new { LineId = default(long?), LineProfileCoordinate = default(double?) }, ct);
         await db.UpdateAsync<StationModelTable>(
             m => m.ProjectId == projectId,
-            new { LineId = default(long?), ConfigLineId = -1, LineProfileCoordinate = default(double?) }, ct);
+            new { LineId = default(long?), LineProfileCoordinate = default(double?) }, ct);
         // Raw data has no config-line column, so only its line and coordinate are cleared.
         await db.UpdateAsync<RawDataTable>(
             r => r.ProjectId == projectId,
             new { LineId = default(long?), LineProfileCoordinate = default(double?) }, ct);
-    }
-
-    private static async Task<(IReadOnlyList<LineAssignment> Assignments, bool DataChanged)> RestoreOrAssignRawAsync(
-        IDatabaseService db,
-        long projectId,
-        LineConfigKind configKind,
-        IReadOnlyList<RawActivationRow> rawRows,
-        IReadOnlyList<AssignedLine> lines,
-        IReadOnlyDictionary<long, long> lineToConfigLine,
-        CancellationToken ct)
-    {
-        var restored = await db.Query<RawDataLineMembershipTable>()
-            .Where(m => m.ProjectId == projectId)
-            .ToListAsync(ct);
-
-        var dataChanged = false;
-        // With no lines, nothing can be assigned. Any leftover projection columns are cleared, and
-        // a change is reported only if rows were affected.
-        if (lines.Count == 0)
-        {
-            dataChanged = await ClearProjectionColumnsWithoutMembershipsAsync(db, projectId, ct) > 0;
-            return ([], dataChanged);
-        }
-
-        // Every saved membership's ConfigLineId must be a key of lineToConfigLine, or the indexer
-        // throws.
-        var restoredAssignments = restored
-            .OrderBy(m => m.ConfigLineId)
-            .ThenBy(m => m.OrderIndex)
-            .ThenBy(m => m.RawDataId)
-            .Select(m => new LineAssignment(
-                m.RawDataId,
-                lineToConfigLine[m.ConfigLineId],
-                m.ConfigLineId,
-                m.OrderIndex))
-            .ToList();
-
-        IEnumerable<LineAssignment> calculated = configKind == LineConfigKind.StationStack
-            ? CalculateStationFileCoordinates(
-                rawRows,
-                await LoadStationIdentityByFileIdAsync(db, projectId, ct),
-                lines.ToDictionary(l => l.LineNumber),
-                restoredAssignments.ToDictionary(a => a.RowId)).Values
-            : await NearestShotLineAssignment.AssignByNearestShotAsync(
-                rawRows,
-                lines,
-                await LoadAssignedShotsAsync(db, projectId, lines, ct),
-                ct);
-        // Only rows without a config line (ConfigLineId < 0) take recalculated coordinates. Rows
-        // already on a line keep their restored values.
-        var persistentRawIds = rawRows
-            .Where(r => r.ConfigLineId < 0)
-            .Select(r => r.RawDataId)
-            .ToHashSet();
-        var mergedCalculated = calculated
-            .Where(a => persistentRawIds.Contains(a.RowId))
-            .Select(a => (a.RowId, a.LineProfileCoordinate))
-            .ToList();
-
-        var assignmentByRawId = new Dictionary<long, LineAssignment>();
-        foreach (var assignment in restoredAssignments)
-            assignmentByRawId[assignment.RowId] = assignment;
-        foreach (var (rawId, coordinate) in mergedCalculated)
-        {
-            // A calculated coordinate is applied only to a row that already has a restored
-            // assignment with a positive LineId. New rows are not added here.
-            if (!assignmentByRawId.TryGetValue(rawId, out var assignment) || assignment.LineId <= 0)
-                continue;
-            assignmentByRawId[rawId] = assignment with { LineProfileCoordinate = coordinate };
-        }
-
-        // The final order is by config line, then coordinate, then RowId. A LineId missing from
-        // the map sorts as config line 0.
-        var assignments = assignmentByRawId.Values
-            .OrderBy(a => lineToConfigLine.GetValueOrDefault(a.LineId))
-            .ThenBy(a => a.LineProfileCoordinate)
-            .ThenBy(a => a.RowId)
-            .ToList();
-
-        dataChanged = await PersistLineActivationMetadataAsync(
-            db, projectId, lines, lineToConfigLine, assignments, ct);
-        return (assignments, dataChanged);
     }
 
     /// <summary>
@@ -221,23 +137,25 @@ public sealed partial class LineConfigActivationRepository : ILineConfigActivati
     /// </summary>
     private static IReadOnlyDictionary<long, LineAssignment> CalculateStationFileCoordinates(
         IReadOnlyList<RawActivationRow> rawRows,
-        IReadOnlyDictionary<long, (int FuzzyCenter, int? Height)> stationIdentityByFileId,
+        IReadOnlyDictionary<long, (int LineNumber, int? StationNumber)> stationIdentityByFileId,
         IReadOnlyDictionary<int, AssignedLine> lineByNumber,
         IReadOnlyDictionary<long, LineAssignment> authoritativeByRawId,
-        IReadOnlySet<int>? affectedLineNumbers = null)
+        IReadOnlySet<int>? affectedRowIds = null)
     {
-        // Only rows already carrying a config line (ConfigLineId >= 0) are positioned. When
-        // affectedLineNumbers is given, only those lines are positioned.
+        // Only rows of files whose station file names a line of this configuration are
+        // positioned. When affectedRowIds is given, only those rows are positioned.
         var files = rawRows
-            .Where(row => row.ConfigLineId >= 0 && (affectedLineNumbers == null || affectedLineNumbers.Contains(row.ConfigLineId)))
+            .Where(row => stationIdentityByFileId.TryGetValue(row.FileId, out var identity)
+                          && lineByNumber.ContainsKey(identity.LineNumber)
+                          && (affectedRowIds == null || affectedRowIds.Contains((int)row.RawDataId)))
             .GroupBy(row => row.FileId)
             .Select(group => new
             {
                 FileId = group.Key,
-                Height = stationIdentityByFileId[group.Key].Height,
-                Line = lineByNumber[group.First().ConfigLineId],
+                StationNumber = stationIdentityByFileId[group.Key].StationNumber,
+                Line = lineByNumber[stationIdentityByFileId[group.Key].LineNumber],
                 Rows = group.ToList(),
-                Time = group.First().Time,
+                Time = group.First().GpsTime,
                 UtmX = group.Average(row => row.UtmX),
                 UtmY = group.Average(row => row.UtmY)
             })
@@ -248,11 +166,11 @@ public sealed partial class LineConfigActivationRepository : ILineConfigActivati
         foreach (var group in files
             .GroupBy(file => file.Line.LineId))
         {
-            // Files with a height come first in ascending height, then files without one. Time and
-            // FileId break ties.
+            // Files with a station number come first in ascending station number, then files
+            // without one. Time and FileId break ties.
             var ordered = group
-                .OrderBy(file => file.Height.HasValue ? 0 : 1)
-                .ThenBy(file => file.Height)
+                .OrderBy(file => file.StationNumber.HasValue ? 0 : 1)
+                .ThenBy(file => file.StationNumber)
                 .ThenBy(file => file.Time)
                 .ThenBy(file => file.FileId)
                 .ToList();
@@ -387,147 +305,5 @@ public sealed partial class LineConfigActivationRepository : ILineConfigActivati
         // 2 + 0.25 * 4 = 3.
         var fraction = (coordinate - left.Calculated) / span;
         return left.Offset + fraction * (right.Offset - left.Offset);
-    }
-
-
-    /// <summary>
-    /// Returns station rows followed by model rows for the project. Both queries map columns in the
-    /// same order into RawActivationRow.
-    /// </summary>
-    private static async Task<IReadOnlyList<RawActivationRow>> LoadRawActivationRowsAsync(
-        IDatabaseService db,
-        long projectId,
-        CancellationToken ct)
-    {
-        var station = await db.ExecuteQuery("""
-            SELECT
-                row_0,
-                tif_file_id,
-                file_time,
-                station_lat,
-                station_lon,
-                station_center_lat,
-                station_center_lon,
-                station_width,
-                file_height,
-                station_azimuth,
-                station_magnetic_field,
-                station_skin_depth,
-                station_conductivity,
-                station_inv_conductivity,
-                line_config_id,
-                line_profile_coordinate,
-                station_reference
-            FROM station_stack
-            WHERE proj_id = @ProjectId;
-            """,
-            r => new RawActivationRow(
-                r.GetInt64(0),
-                r.GetInt64(1),
-                r.GetDateTime(2),
-                r.IsDBNull(3) ? null : r.GetDouble(3),
-                r.IsDBNull(4) ? null : r.GetDouble(4),
-                r.IsDBNull(5) ? null : r.GetDouble(5),
-                r.IsDBNull(6) ? null : r.GetDouble(6),
-                r.IsDBNull(7) ? null : r.GetDouble(7),
-                r.IsDBNull(8) ? null : r.GetDouble(8),
-                r.IsDBNull(9) ? null : r.GetDouble(9),
-                r.IsDBNull(10) ? null : r.GetDouble(10),
-                r.IsDBNull(11) ? null : r.GetDouble(11),
-                r.IsDBNull(12) ? null : r.GetDouble(12),
-                r.IsDBNull(13) ? null : r.GetDouble(13),
-                r.GetInt32(14),
-                r.IsDBNull(15) ? null : r.GetDouble(15),
-                r.IsDBNull(16) ? true : r.GetBoolean(16)),
-            ct, ("@ProjectId", projectId));
-
-        var model = await db.ExecuteQuery("""
-            SELECT
-                row_0,
-                tif_file_id,
-                file_time,
-                model_lat,
-                model_lon,
-                model_center_lat,
-                model_center_lon,
-                model_width,
-                file_height,
-                model_azimuth,
-                model_magnetic_field,
-                model_skin_depth,
-                model_conductivity,
-                model_inv_conductivity,
-                line_config_id,
-                line_profile_coordinate,
-                model_reference
-            FROM station_model
-            WHERE proj_id = @ProjectId;
-            """,
-            r => new RawActivationRow(
-                r.GetInt64(0),
-                r.GetInt64(1),
-                r.GetDateTime(2),
-                r.IsDBNull(3) ? null : r.GetDouble(3),
-                r.IsDBNull(4) ? null : r.GetDouble(4),
-                r.IsDBNull(5) ? null : r.GetDouble(5),
-                r.IsDBNull(6) ? null : r.GetDouble(6),
-                r.IsDBNull(7) ? null : r.GetDouble(7),
-                r.IsDBNull(8) ? null : r.GetDouble(8),
-                r.IsDBNull(9) ? null : r.GetDouble(9),
-                r.IsDBNull(10) ? null : r.GetDouble(10),
-                r.IsDBNull(11) ? null : r.GetDouble(11),
-                r.IsDBNull(12) ? null : r.GetDouble(12),
-                r.IsDBNull(13) ? null : r.GetDouble(13),
-                r.GetInt32(14),
-                r.IsDBNull(15) ? null : r.GetDouble(15),
-                r.IsDBNull(16) ? true : r.GetBoolean(16)),
-            ct, ("@ProjectId", projectId));
-
-        return [.. station, .. model];
-    }
-    private static async Task<IReadOnlyList<NearestShotLineAssignment.Shot>> LoadAssignedShotsAsync(
-        IDatabaseService db,
-        long projectId,
-        IReadOnlyList<AssignedLine> lines,
-        CancellationToken ct)
-    {
-        // Config line ids must be unique across lines, or ToDictionary throws.
-        var lineNumberByConfigLineId = lines.ToDictionary(l => l.ConfigLineId, l => l.LineNumber);
-        var stationShots = await db.ExecuteQuery("""
-            SELECT
-                tif_file_id,
-                file_time,
-                line_config_id,
-                line_profile_coordinate
-            FROM station_stack
-            WHERE proj_id = @ProjectId AND line_config_id >= 0;
-            """,
-            r => new NearestShotLineAssignment.Shot(
-                lineNumberByConfigLineId.GetValueOrDefault(r.GetInt32(2)),
-                r.GetInt64(0),
-                r.GetDateTime(1),
-                r.IsDBNull(3) ? null : r.GetDouble(3)),
-            ct, ("@ProjectId", projectId));
-
-        var modelShots = await db.ExecuteQuery("""
-            SELECT
-                tif_file_id,
-                file_time,
-                line_config_id,
-                line_profile_coordinate
-            FROM station_model
-            WHERE proj_id = @ProjectId AND line_config_id >= 0;
-            """,
-            r => new NearestShotLineAssignment.Shot(
-                lineNumberByConfigLineId.GetValueOrDefault(r.GetInt32(2)),
-                r.GetInt64(0),
-                r.GetDateTime(1),
-                r.IsDBNull(3) ? null : r.GetDouble(3)),
-            ct, ("@ProjectId", projectId));
-
-        // Only shots on a line in the given list are returned.
-        return stationShots.Where(s => s.LineNumber > 0)
-            .Concat(modelShots.Where(s => s.LineNumber > 0))
-            .ToList();
     }
 }

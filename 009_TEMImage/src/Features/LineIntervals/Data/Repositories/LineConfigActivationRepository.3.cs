@@ -58,7 +58,7 @@ public sealed partial class LineConfigActivationRepository : ILineConfigActivati
 
         // All rows for every line go in through one InsertAsync call after numbering is complete.
         await db.InsertAsync<LineStationTable>(
-            items: ordered,
+            models: ordered,
             ct: ct);
     }
 
@@ -95,7 +95,7 @@ public sealed partial class LineConfigActivationRepository : ILineConfigActivati
         }
 
         await db.InsertAsync<RawDataLineMembershipTable>(
-            items: ordered,
+            models: ordered,
             ct: ct);
     }
 

@@ -86,7 +86,7 @@ public sealed partial class LineConfigActivationRepository : ILineConfigActivati
             .ToList();
 
         var assignableRows = rows
-            .Select((s, i) => new AssignableRow(RowId: i, UtmX: s.AvgX, UtmY: s.AvgY, Time: s.AvgTime))
+            .Select((s, i) => new AssignableRow(Id: i, UtmX: s.AvgX, UtmY: s.AvgY, Time: s.AvgTime))
             .ToList();
 
         var assignments = NearestShotLineAssignment.Assign(assignableRows, shots);
@@ -108,7 +108,7 @@ public sealed partial class LineConfigActivationRepository : ILineConfigActivati
         await db.UpdateManyByKeyAsync<StationStackTable>(
             nameof(StationStackTable.StationId),
             [nameof(StationStackTable.LineId), nameof(StationStackTable.LineNumber), nameof(StationStackTable.LineProfileCoordinate)],
-            staged.Select(s => new object[] { s.StationId, s.LineId, s.LineNumber, s.LineProfileCoordinate }),
+            staged.Select(s => new object[] { s.RowId, s.LineId, s.LineNumber, s.LineProfileCoordinate }),
             ct);
 
         return staged;

@@ -52,12 +52,12 @@ public sealed partial class LineConfigActivationRepository : ILineConfigActivati
                 return null;
             // All stacks in the group get the first stack's coordinate, so small differences
             // within the tolerance are dropped.
-            assignments.AddRange(group.Rows.Select(station => new LineAssignment(station.StationId, station.FileId, station.GlobalProfileCoordinate, null, lineId, coordinate, station.Time)));
+            assignments.AddRange(group.Rows.Select(station => new LineAssignment(station.StationId, lineId, lineNumber, coordinate)));
         }
         return assignments;
     }
 
-    public async Task<IReadOnlyList<RawActivationRow>> LoadRawActivationRowsAsync(
+    private async Task<IReadOnlyList<RawActivationRow>> LoadRawActivationRowsAsync(
         long projectId,
         IDatabaseService db,
         CancellationToken ct)

@@ -17,7 +17,7 @@ namespace TEMImage.Features.LineIntervals.Data.Repositories;
 public sealed partial class LineConfigActivationRepository : ILineConfigActivationRepository
 {
     /// <inheritdoc />
-    public async Task<(IReadOnlyList<LineAssignment> Assignments, bool FullyPersisted)> ActivateAsync(
+    private async Task<(IReadOnlyList<LineAssignment> Assignments, bool FullyPersisted)> ActivateAsync(
         IReadOnlyList<AssignedLine> lines,
         IReadOnlyList<RawActivationRow> rawRows,
         IReadOnlyDictionary<long, long> lineToConfigLine,
@@ -45,7 +45,7 @@ public sealed partial class LineConfigActivationRepository : ILineConfigActivati
             throw new InvalidOperationException(
                 $"Line configuration membership {foreignMembership.MembershipId} belongs to another project.");
         }
-        var lineByConfigLineId = lines.ToDictionary(line => line.ConfigLineId);
+        var lineByConfigLineId = lines.ToDictionary(line => lineToConfigLine[line.LineId]);
         // Each raw row may belong to at most one line of a configuration; a second membership
         // would make the dictionary below ambiguous.
         var duplicateMembership = memberships.GroupBy(membership => membership.RawDataId).FirstOrDefault(group => group.Count() > 1);
@@ -59,24 +59,22 @@ public sealed partial class LineConfigActivationRepository : ILineConfigActivati
             membership => new LineAssignment(
                 membership.RawDataId,
                 lineByConfigLineId[membership.ConfigLineId].LineId,
-                membership.ConfigLineId,
-                membership.LineProfileCoordinate,
-                double.NaN));
+                lineByConfigLineId[membership.ConfigLineId].LineNumber,
+                membership.LineProfileCoordinate));
         // Rows without a membership can still carry a line and coordinate on the raw row itself;
-        // those are reused only when that line maps into this configuration.
+        // those are reused only when that line's configuration line belongs to this configuration.
         var persisted = rawRows.Where(row => !persistedByRawId.ContainsKey(row.RawDataId)
-            && row.LineId != null
-            && row.LineProfileCoordinate != null
-            && lineToConfigLine.ContainsKey(row.LineId.Value));
+            && row.ExistingConfigLineId != null
+            && row.ExistingLineProfileCoordinate != null
+            && lineByConfigLineId.ContainsKey(row.ExistingConfigLineId.Value));
         var persistedWithStoredCoordinates = persisted
             .ToDictionary(
                 row => row.RawDataId,
                 row => new LineAssignment(
                     row.RawDataId,
-                    row.LineId!.Value,
-                    lineToConfigLine[row.LineId.Value],
-                    row.LineProfileCoordinate!.Value,
-                    double.NaN));
+                    lineByConfigLineId[row.ExistingConfigLineId!.Value].LineId,
+                    lineByConfigLineId[row.ExistingConfigLineId.Value].LineNumber,
+                    row.ExistingLineProfileCoordinate!.Value));
         var stationFileAssignments = new Dictionary<long, LineAssignment>();
         if (configKind == LineConfigKind.Key3)
         {
@@ -92,14 +90,13 @@ public sealed partial class LineConfigActivationRepository : ILineConfigActivati
                     file => (LineNumber: file.LineNumber!.Value, file.StationNumber));
             var lineByNumber = lines.ToDictionary(line => line.LineNumber);
             // A row needs station-file verification when its file's line number has no assigned
-            // line, or the station number differs from that line's.
+            // line.
             var stationRowsMissingFromSnapshot = rawRows
                 .Where(row =>
                 {
                     if (!stationIdentityByFileId.TryGetValue(row.FileId, out var identity))
                         return false;
-                    return !lineByNumber.TryGetValue(identity.LineNumber, out var assignedLine)
-                        || identity.StationNumber != assignedLine.StationNumber;
+                    return !lineByNumber.ContainsKey(identity.LineNumber);
                 })
                 .Select(row => row.RawDataId)
                 .ToHashSet();
@@ -112,7 +109,7 @@ public sealed partial class LineConfigActivationRepository : ILineConfigActivati
                 // narrowed to int for the calculation.
                 var verificationRowIds = rawRows
                     .Where(row => stationRowsMissingFromSnapshot.Contains(row.RawDataId)
-                        && row.LineProfileCoordinate != null)
+                        && row.ExistingLineProfileCoordinate != null)
                     .Select(row => (int)row.RawDataId)
                     .ToHashSet();
                 var verifiedCoordinates = CalculateStationFileCoordinates(

@@ -65,7 +65,7 @@ public sealed partial class LineConfigActivationRepository : ILineConfigActivati
 
             // The raw rows are read before the line table is replaced so that their recorded
             // assignments can be restored afterwards.
-            var rawRows = await LoadRawActivationRowsAsync(db, projectId, ct);
+            var rawRows = await LoadRawActivationRowsAsync(projectId, db, ct);
 
             var materialised = await RematerialiseLineTableAsync(db, projectId, configLines, overlayLines, ct);
 
@@ -92,13 +92,13 @@ public sealed partial class LineConfigActivationRepository : ILineConfigActivati
             await ClearStationMembershipsAsync(db, configLines, ct);
 
             // Raw shots are restored from their snapshot where possible, otherwise assigned afresh.
-            var (rawAssignments, rawSnapshotUnchanged) = await RestoreOrAssignRawAsync(db, projectId, config.Kind, rawRows, lines, lineToConfigLine, ct);
+            var (rawAssignments, rawSnapshotUnchanged) = await ActivateAsync(lines, rawRows, lineToConfigLine, config.Kind, db, ct);
 
             // Shots are loaded after raw assignment so that station stacks and models are matched
             // against the shots' new lines.
-            var shots = await LoadAssignedShotsAsync(db, projectId, lines, ct);
-            var stackAssignments = await AssignStationStacksAsync(db, projectId, shots, ct);
-            await AssignStationModelsAsync(db, projectId, shots, ct);
+            var shots = await LoadLinesFromRawDataAsync(projectId, lines, db, ct);
+            var stackAssignments = await LoadLineAssignmentsAndRawDataAsync(projectId, shots, db, ct);
+            await AssignStationModelsToShotsAsync(projectId, shots, db, ct);
 
             // Raw memberships only need rebuilding when the snapshot could not be restored unchanged.
             if (!rawSnapshotUnchanged)
@@ -161,14 +161,14 @@ public sealed partial class LineConfigActivationRepository : ILineConfigActivati
 
             // Persisted stack assignments are reused; assigning to the nearest raw shots is the
             // fallback when they are incomplete.
-            var stackAssignments = await LoadPersistedStackAssignmentsAsync(db, projectId, lines, ct);
+            var stackAssignments = await ResolveAsync(projectId, lines, db, ct);
             // A null result means the persisted assignments do not cover every stack. Any partial
             // result is dropped in favour of a full reassignment.
             if (stackAssignments is null)
             {
                 _logger.LogDebug("Station stacks of project {ProjectId} carry no complete line assignment; assigning them to the nearest raw shots", projectId);
-                var shots = await LoadAssignedShotsAsync(db, projectId, lines, ct);
-                stackAssignments = await AssignStationStacksAsync(db, projectId, shots, ct);
+                var shots = await LoadLinesFromRawDataAsync(projectId, lines, db, ct);
+                stackAssignments = await LoadLineAssignmentsAndRawDataAsync(projectId, shots, db, ct);
             }
 
             await RebuildMembershipsAsync(db, projectId, stackAssignments, lineToConfigLine, ct);

@@ -1,4 +1,4 @@
-using TEMImage.Features.LineIntervals.Domain.Calculations.DrawnLineSelector;
+using static TEMImage.Features.LineIntervals.Domain.Calculations.DrawnLineSelector;
 using TEMImage.Features.LineIntervals.Domain.Entities;
 
 namespace TEMImage.Features.LineIntervals.Domain.Interfaces;

@@ -179,7 +179,7 @@ public sealed class LineDivisionCoordinator : IFeatureStartup
                         Lang.Resources.LineConfig_DrawnName,
                         vertices,
                         searchRadiusMeters,
-                        originalName: Lang.Resources.LineConfig_OriginalName,
+                        originalConfigName: Lang.Resources.LineConfig_OriginalName,
                         CancellationToken.None));
             }
             finally
@@ -215,7 +215,7 @@ public sealed class LineDivisionCoordinator : IFeatureStartup
                 result.Value.LineNumber,
                 null,
                 null,
-                IsActive: true,
+                isManual: true,
                 0.0,
                 0.0,
                 result.Value.ConfigLineId);

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
+using IDispatcher = TEMImage.Shared.Interfaces.IDispatcher;
 using TEMImage.Features.LineIntervals.Presentation.ViewModels;
 using TEMImage.Features.LineIntervals.Presentation.Views;
 using TEMImage.Shared.Interfaces;
