@@ -45,7 +45,7 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 		// Every call resets the statement to a full select and the default row projector.
 		// Operators such as Where and OrderBy call this recursively on their source and then edit
 		// the text it produced.
-		_sql = $"SELECT * FROM {tableName};";
+		_sql = $"SELECT {RowColumns(RowType(expression))} FROM {tableName};";
 		_projector = DefaultProjector(tableName);
 		_tableName = tableName;
 		Visit(expression);
@@ -514,7 +514,7 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 				// Only a call taking the row parameter as its sole argument is supported. The
 				// whole row is selected and the call runs in memory for each row.
 				if (methodCallExpression.Arguments.Count == 1 && methodCallExpression.Arguments[0] is ParameterExpression paramExpr && paramExpr == lambda.Parameters[0]) {
-					_sql = $"SELECT * FROM {_tableName}{fromClause}{whereClause}{otherCondition};";
+					_sql = $"SELECT {RowColumns(paramExpr.Type)} FROM {_tableName}{fromClause}{whereClause}{otherCondition};";
 					//This is so that result selectors can be applied in SQL. It coincidentally means that only in-memory
 					//evaluation will happen in the result selector.
 					Delegate compiled = lambda.Compile();
@@ -871,6 +871,23 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 			if (member.Expression == null) return expression;
 			expression = member.Expression;
 		}
+	}
+
+	/// <summary>
+	/// A whole row: every stored column, plus each coalesced property under its own name, since
+	/// such a property has no column of its own.
+	/// </summary>
+	private static string RowColumns(Type? rowType) =>
+		string.Join(", ", (rowType?.GetProperties().Where(p => p.IsCoaleced()) ?? [])
+			.Select(p => ((MemberInfo)p).ColumnName())
+			.Prepend("*"));
+
+	/// <summary>The row type of the queryable at the root of a chain of query-operator calls.</summary>
+	private static Type? RowType(Expression expression) {
+		while (expression is MethodCallExpression call && call.Arguments.Count > 0) {
+			expression = call.Arguments[0];
+		}
+		return expression.Type.IsGenericType ? expression.Type.GetGenericArguments()[0] : null;
 	}
 
 	private static Func<SQLiteDataReader, Type, object> DefaultProjector(string tableName) {
