@@ -11,7 +11,6 @@ using TEMImage.Shared.Contracts.DataStacking;
 using TEMImage.Shared.Contracts.LupusInversion;
 using TEMImage.Shared.Contracts.Map;
 using TEMImage.Shared.Contracts.Projects;
-using TEMImage.Shared.Contracts.Progress;
 using TEMImage.Shared.Contracts.Workspace;
 using TEMImage.Shared.Interfaces;
 using TEMImage.Shared.UI.Abstractions;

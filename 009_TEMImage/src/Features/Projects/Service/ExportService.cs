@@ -29,6 +29,6 @@ public class ExportService : IExportDialog
     public async Task ShowModelExportDialog(long inversionId)
     {
         // The inversion id here is passed as the inversion run id the contract expects.
-        await _exportDialogService.ShowModelExportAsync(inversionRunId: inversionId);
+        await _exportDialogService.ShowModelExportAsync(null, inversionId);
     }
 }

@@ -26,7 +26,7 @@ public sealed class ProjectModelNodeDataClient : IProjectModelNodeData
             r.InversionRunId,
             r.InversionRunName,
             r.CreatedAt,
-            r.Completed,
+            r.HasModels,
             r.SortOrder)).ToList();
     }
 

@@ -83,7 +83,7 @@ public sealed class ScopedActiveProjectService : IActiveProjectService
         // Raised outside the lock so handlers that call back into this service cannot deadlock.
         // Events from racing threads may therefore arrive out of order; compare generations to
         // keep the latest.
-        _scopedEvents.Raise(new ProjectSelectionChangedEvent(new Optional<int>(projectId), newGeneration));
+        _scopedEvents.Raise(new ProjectSelectionChangedEvent([projectId], newGeneration));
     }
 
     /// <summary>
@@ -132,7 +132,7 @@ public sealed class ScopedActiveProjectService : IActiveProjectService
         // id this way.
         if (id > 0)
         {
-            scopedBus.Raise(new ProjectSelectionChangedEvent(new Optional<int>(id), gen));
+            scopedBus.Raise(new ProjectSelectionChangedEvent([id], gen));
         }
     }
 }

@@ -42,7 +42,7 @@ public interface IProjectMapCustomizationPort
     /// Keyed by project id; the nullable members may have no stored value, so callers need a
     /// fallback for them.
     /// </summary>
-    Task<IReadOnlyDictionary<long, (int ColorArgb, int Symbol, double Size, int? StationColorArgb, int? StationSymbol, double? StationSize, int? RawOffLineColorArgb, int? HighlightColorArgb, double? HighlightSize, int? HighlightSymbol, int? RawOnColorArgb, double? RawOnSize)>> GetProjectMapCustomizationsAsync(
+    Task<IReadOnlyDictionary<long, (int ColorArgb, int Symbol, double Size, int? StationColorArgb, int? StationSymbol, double? StationSize, int? RawOffLineColorArgb, int? RawOffLineSymbol, double? RawOffLineSize, int? HighlightColorArgb, int? HighlightSymbol, double? HighlightSize)>> GetProjectMapCustomizationsAsync(
         IReadOnlyCollection<long> projectIds);
 
     /// <summary>

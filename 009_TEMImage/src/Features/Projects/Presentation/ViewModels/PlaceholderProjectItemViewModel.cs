@@ -23,7 +23,7 @@ namespace TEMImage.Features.Projects.Presentation.ViewModels
         /// </summary>
         public PlaceholderProjectItemViewModel(string message = "Loading projects...")
         {
-            Id = -1L;
+            Id = -1;
             Name = message;
             CreatedAt = DateTime.UtcNow;
             IsChecked = false;

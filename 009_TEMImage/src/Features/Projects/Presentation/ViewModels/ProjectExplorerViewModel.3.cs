@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using Mapsui.UI.Avalonia;
 using Mapsui.Nts;
 using TEMImage.Features.Projects.Domain.Interfaces;
 using TEMImage.Features.Projects.Domain.UseCases.Interfaces;

@@ -9,10 +9,8 @@ using System.Threading.Tasks;
 using TEMImage.Features.Projects.Domain.Entities;
 using TEMImage.Features.Projects.Domain.Interfaces;
 using TEMImage.Features.Projects.Domain.UseCases.Interfaces;
-using TEMImage.Features.Projects.Domain.UseCases.Queries;
 using TEMImage.Features.Projects.Domain.ValueObjects;
 using TEMImage.Features.Projects.Presentation.Dialogs;
-using TEMImage.Features.Startup.Domain.Entities;
 using TEMImage.Lang;
 using TEMImage.Shared.ApplicationSettings.Interfaces;
 using TEMImage.Shared.Events.Events.LineIntervals;
@@ -21,7 +19,6 @@ using TEMImage.Shared.Events.Interfaces;
 using TEMImage.Shared.Services.Interfaces;
 using TEMImage.Shared.Types;
 using TEMImage.Shared.UI.Settings;
-using TEMImage.Shared.UI.Utils;
 using AppResources = TEMImage.Lang.Resources;
 using CustomizationSymbolType = TEMImage.Shared.Events.Events.Projects.CustomizationOptionsChangedEvent.SymbolType;
 
@@ -71,7 +68,7 @@ namespace TEMImage.Features.Projects.Presentation.ViewModels
             ArgumentNullException.ThrowIfNull(availability);
 
             CanAutoDivideLines = availability.CanAutoDivide;
-            CanDrawLineManually = availability.CanDrawManually;
+            CanDrawLineManually = availability.CanManualDraw;
             HasAnyLineTools = availability.HasAny;
         }
 

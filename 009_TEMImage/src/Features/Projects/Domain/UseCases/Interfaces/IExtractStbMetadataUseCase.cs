@@ -5,5 +5,5 @@ namespace TEMImage.Features.Projects.Domain.UseCases.Interfaces;
 /// </summary>
 public interface IExtractStbMetadataUseCase
 {
-    Task<(double? maxFrequency, double? minFrequency, double? txArea, double? RxArea, double? currentA)?> ExecuteAsync(string folderPath);
+    Task<(double? LmNoLoop, double? LmArea, double? Freq, double? LmCurrent, double? HmCurrent)?> ExecuteAsync(string? folderPath);
 }
