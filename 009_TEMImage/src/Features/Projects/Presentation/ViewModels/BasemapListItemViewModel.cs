@@ -14,7 +14,7 @@ public sealed class BasemapListItemViewModel : ObservableObject
     private bool _isAvailable;
     private bool _isUnavailableHintDismissed;
 
-    public BasemapListItemViewModel(string name, bool isChecked, double opacity, string urlTemplate, bool isAvailable)
+    public BasemapListItemViewModel(string name, bool isChecked, double opacity, string urlTemplate, bool isAvailable = true)
     {
         Name = name;
         // Constructor writes fields directly, so no change notifications fire during construction

@@ -561,10 +561,10 @@ public sealed partial class ModelNodeViewModel : ObservableObject, IDisposable
     private async Task RemoveAsync()
     {
         var confirmed = await _dialogs.ShowConfirmAsync(
-            header: "Delete Inversion Run",
-            message: $"Are you sure you want to delete inversion run '{Name}'?",
-            confirmText: "Delete",
-            cancelText: "Cancel");
+            "Delete Inversion Run",
+            $"Are you sure you want to delete inversion run '{Name}'?",
+            "Delete",
+            "Cancel");
 
         if (!confirmed)
             return;
@@ -675,13 +675,13 @@ public sealed partial class ModelNodeViewModel : ObservableObject, IDisposable
         _suppressPersistence = true;
 
         var request = new MapPointsEditorRequest(
-            Title: Resources.MapPointsEditor_Title,
-            Color: MapColor,
-            SymbolType: (int)MapShape,
-            Size: MapSize,
-            IncludeSize: true,
-            IncludeColumnDisplay: true,
-            IncludeShape: true);
+            Resources.MapPointsEditor_Title,
+            MapColor,
+            (int)MapShape,
+            MapSize,
+            true,
+            true,
+            true);
 
         var result = await _mapPointsEditorDialog.ShowAsync(
             owner,

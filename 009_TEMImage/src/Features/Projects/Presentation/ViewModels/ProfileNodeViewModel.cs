@@ -75,8 +75,8 @@ public sealed partial class ProfileNodeViewModel : ObservableObject
         _eventSystem.Raise(new ProfileMapVisibilityChangedEvent(
             ProfileId,
             Name,
-            IsChecked: true,
-            RequestZoom: true));
+            true,
+            true));
     }
 
     private void RequestProfileLineColorChange()
@@ -114,6 +114,6 @@ public sealed partial class ProfileNodeViewModel : ObservableObject
             ProfileId,
             Name,
             value,
-            RequestZoom: false));
+            false));
     }
 }

@@ -142,7 +142,7 @@ namespace TEMImage.Features.Projects.Presentation.ViewModels
                 // Providers are announced before the reload, so listeners see the new provider
                 // before the list is rebuilt from the same options.
                 NotifyBasemapProvidersChanged();
-                ReloadBasemaps(_baseMapOptionsPort.GetOptions());
+                ReloadBasemaps(_baseMapOptionsPort.GetOptions(), preserveState: true);
                 _logger.LogDebug(
                     "Added API key for basemap {BasemapName}; basemaps: {Basemaps}",
                     basemapName,
@@ -231,7 +231,7 @@ namespace TEMImage.Features.Projects.Presentation.ViewModels
 
             // Reloads after the dialog closes whether or not a provider was added, so the list
             // reflects the current options either way.
-            ReloadBasemaps(_baseMapOptionsPort.GetOptions());
+            ReloadBasemaps(_baseMapOptionsPort.GetOptions(), preserveState: true);
         }
 
         public void ReorderBasemaps(BasemapListItemViewModel dragged, BasemapListItemViewModel target, bool insertAbove)
@@ -463,7 +463,7 @@ namespace TEMImage.Features.Projects.Presentation.ViewModels
             {
                 // Grid cells are kept and each node is detached before Dispose, so no handler
                 // fires on a disposed node.
-                node.RemoveFromUI(clearGridCells: false);
+                node.RemoveFromUI(invokeCallback: false);
                 DetachModelNodeHandlers(node);
                 node.Dispose();
                 ModelNodes.Remove(node);

@@ -725,10 +725,10 @@ namespace TEMImage.Features.Projects.Presentation.ViewModels
                 // an ellipse symbol and size 6.
                 if (persisted.TryGetValue(r.InversionRunId, out var custom))
                 {
-                    isChecked = custom.isChecked;
-                    argb = custom.argb;
-                    symbol = (ModelNodeCustomizationChangedEvent.SymbolType)custom.symbolType;
-                    size = custom.size;
+                    isChecked = custom.IsChecked;
+                    argb = custom.ColorArgb;
+                    symbol = (ModelNodeCustomizationChangedEvent.SymbolType)custom.Symbol;
+                    size = custom.Size;
                 }
                 else
                 {

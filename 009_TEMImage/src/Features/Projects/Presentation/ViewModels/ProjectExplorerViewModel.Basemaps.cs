@@ -240,7 +240,7 @@ public partial class ProjectExplorerViewModel
             // On the very first load with nothing saved the order is written without announcing a
             // change.
             var hasBasemapOrderState = preserveState || restoredPersistedState || hadExistingBasemaps;
-            PublishBasemapOrder(publishOrderChanged: hasBasemapOrderState);
+            PublishBasemapOrder(persist: hasBasemapOrderState);
         }
 
         if (providersChanged)
@@ -251,7 +251,7 @@ public partial class ProjectExplorerViewModel
         }
 
         // Runs outside the suppression block so listeners see the final state once.
-        RaiseBasemapState(notifyOpacityChanged: false);
+        RaiseBasemapState(opacityOnly: false);
     }
 
     /// <summary>
@@ -318,14 +318,14 @@ public partial class ProjectExplorerViewModel
         // notice.
         if (e.PropertyName == nameof(BasemapListItemViewModel.IsChecked))
         {
-            RaiseBasemapState(notifyOpacityChanged: false);
+            RaiseBasemapState(opacityOnly: false);
             PersistBasemapOrder();
             return;
         }
 
         if (e.PropertyName == nameof(BasemapListItemViewModel.Opacity))
         {
-            RaiseBasemapState(notifyOpacityChanged: true);
+            RaiseBasemapState(opacityOnly: true);
             PersistBasemapOrder();
         }
     }
@@ -347,7 +347,7 @@ public partial class ProjectExplorerViewModel
 
         Basemaps.Move(currentIndex, targetIndex);
         SelectedBasemap = Basemaps[targetIndex];
-        PublishBasemapOrder(publishOrderChanged: true);
+        PublishBasemapOrder(persist: true);
         // Selection and position changed, so the move buttons must re-evaluate.
         MoveBasemapUpCommand.NotifyCanExecuteChanged();
         MoveBasemapDownCommand.NotifyCanExecuteChanged();
@@ -380,7 +380,7 @@ public partial class ProjectExplorerViewModel
         _dismissedUnavailableBasemapHints.Remove(target.Name);
         _removedBasemapNames.Add(target.Name);
         SelectedBasemap = Basemaps.FirstOrDefault();
-        PublishBasemapOrder(publishOrderChanged: true);
+        PublishBasemapOrder(persist: true);
     }
 
     private async Task AddBasemapToProjectAsync()
@@ -430,7 +430,7 @@ public partial class ProjectExplorerViewModel
         item.PropertyChanged += OnBasemapPropertyChanged;
         Basemaps.Add(item);
         SelectedBasemap = item;
-        PublishBasemapOrder(publishOrderChanged: true);
+        PublishBasemapOrder(persist: true);
     }
 
     public void SetBasemapOpacity(BasemapListItemViewModel? item, double opacity)
@@ -443,7 +443,7 @@ public partial class ProjectExplorerViewModel
         item.Opacity = opacity;
         // The item's own Opacity change event is handled as well, so this call adds an extra
         // refresh without an opacity notice.
-        RaiseBasemapState(notifyOpacityChanged: false);
+        RaiseBasemapState(opacityOnly: false);
     }
 
     private async Task ResolveUnavailableBasemapAsync(BasemapListItemViewModel? missing)
@@ -523,7 +523,7 @@ public partial class ProjectExplorerViewModel
         }
 
         // The order is published before reloading so the reload starts from the new list.
-        PublishBasemapOrder(publishOrderChanged: true);
+        PublishBasemapOrder(persist: true);
         ReloadBasemaps(_baseMapOptionsPort.GetOptions(), preserveState: true);
     }
 
@@ -556,6 +556,6 @@ public partial class ProjectExplorerViewModel
             SelectedBasemap = Basemaps.FirstOrDefault();
         }
 
-        PublishBasemapOrder(publishOrderChanged: true);
+        PublishBasemapOrder(persist: true);
     }
 }

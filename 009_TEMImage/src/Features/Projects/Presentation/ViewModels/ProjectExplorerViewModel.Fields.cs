@@ -82,6 +82,8 @@ public partial class ProjectExplorerViewModel
     private ModelNodeViewModel? _selectedModelNode;
     private ProfileNodeViewModel? _selectedProfile;
     private string? _lastLoadedWorkspacePath;
+    /// <summary>The project an import just finished for; selected once the reload lists it.</summary>
+    private string? _pendingPostImportProjectName;
     private bool _disposed;
 
     private bool _suppressBasemapEvents;
@@ -97,4 +99,34 @@ public partial class ProjectExplorerViewModel
     private int _modelNodesReloadPending;
     private int _profileNodesReloadScheduled;
     private int _profileNodesReloadPending;
+
+    /// <summary>
+    /// Replaces the listed projects with a freshly loaded list, hands the new rows this view
+    /// model's handlers and keeps the active project selected.
+    /// </summary>
+    private void ApplyProjectsSnapshot(IReadOnlyList<ProjectItemViewModel> projects)
+    {
+        DetachProjectItemHandlers(Projects);
+        Projects.Clear();
+        foreach (var project in projects)
+        {
+            AttachProjectItemHandlers(project);
+            Projects.Add(project);
+        }
+        SelectedProject = Projects.FirstOrDefault(project => project.Id == ActiveProjectId);
+    }
+
+    /// <summary>Selects the project an import just finished for, once the list holds it.</summary>
+    private void TryApplyPendingPostImportSelection()
+    {
+        if (_pendingPostImportProjectName is null)
+            return;
+
+        var imported = Projects.FirstOrDefault(project => project.Id > 0 && project.Name == _pendingPostImportProjectName);
+        if (imported is null)
+            return;
+
+        _pendingPostImportProjectName = null;
+        SetActiveProject(imported.Id);
+    }
 }

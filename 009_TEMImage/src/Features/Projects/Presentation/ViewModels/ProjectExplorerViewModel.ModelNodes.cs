@@ -48,7 +48,7 @@ public partial class ProjectExplorerViewModel : ObservableObject, IProjectExplor
                 // The node is taken off the UI without raising its own removal event, since the
                 // snapshot already reflects the change; handlers are detached before disposal so
                 // no callback reaches a disposed node.
-                node.RemoveFromUI(raiseEvent: false);
+                node.RemoveFromUI(invokeCallback: false);
                 DetachModelNodeHandlers(node);
                 node.Dispose();
                 ModelNodes.RemoveAt(i);
@@ -157,8 +157,8 @@ public partial class ProjectExplorerViewModel : ObservableObject, IProjectExplor
                         new ModelNodeVisibilityChangedEvent(
                             inversionRunId,
                             node.Name,
-                            IsChecked: true,
-                            GridColorChanged: false),
+                            true,
+                            false),
                         nameof(RenameModelNodeFromPromptAsync));
                 }
             });
@@ -231,10 +231,10 @@ public partial class ProjectExplorerViewModel : ObservableObject, IProjectExplor
         if (node == null)
             return;
 
-        if (!await _dialogs.ShowConfirmAsync(title: _l["ProjectExplorer_CancelInversionTitle"],
-                        message: _l.GetString("ProjectExplorer_ConfirmCancelInversion", node.Name),
-                        confirmText: _l["Button_Yes"],
-                        closeText: _l["Button_No"]))
+        if (!await _dialogs.ShowConfirmAsync(_l["ProjectExplorer_CancelInversionTitle"],
+                        _l.GetString("ProjectExplorer_ConfirmCancelInversion", node.Name),
+                        _l["Button_Yes"],
+                        _l["Button_No"]))
         {
             return;
         }
@@ -400,8 +400,8 @@ public partial class ProjectExplorerViewModel : ObservableObject, IProjectExplor
                         new ProfileMapVisibilityChangedEvent(
                             profileId,
                             profile.Name,
-                            IsChecked: true,
-                            GridColorChanged: false),
+                            true,
+                            false),
                         nameof(RenameProfileFromPromptAsync));
                 }
             });
@@ -463,15 +463,15 @@ public partial class ProjectExplorerViewModel : ObservableObject, IProjectExplor
             ? FromArgb(originalArgb)
             : (_appearanceSettings?.Value ?? new AppearanceSettings()).Defaults.ProfileLineColor;
         var dialogRequest = new MapPointsEditorRequest(
-            Title: _l.GetString("ProjectExplorer_ChooseLineColorTitle", e.ProfileName),
-            Color: initialColor,
-            MarkerRadius: 0,
-            LineThickness: 6,
-            IsLineVisible: false,
-            IsMarkerVisible: false,
-            HideMarkerFill: false,
-            LayerName: e.ProfileName,
-            LockLineThickness: false);
+            _l.GetString("ProjectExplorer_ChooseLineColorTitle", e.ProfileName),
+            initialColor,
+            0,
+            6,
+            false,
+            false,
+            false,
+            e.ProfileName,
+            false);
         // Each preview updates the in-memory override and raises a colour event, but nothing is
         // saved until the dialog is confirmed.
         var result = await _mapPointsEditorDialog.ShowAsync(window, dialogRequest, preview =>

@@ -58,7 +58,7 @@ public partial class ProjectExplorerViewModel : ObservableObject, IProjectExplor
 
         // Only a non-empty persisted order is passed, so an empty store falls back to the order
         // the options give. Nothing is saved, because this only restores stored state.
-        ReloadBasemaps(_baseMapOptionsPort.GetOptions(), persist: false, persistedOrderByName: persisted.Count > 0 ? persisted : null);
+        ReloadBasemaps(_baseMapOptionsPort.GetOptions(), preserveState: false, persistedState: persisted.Count > 0 ? persisted : null);
         // Fire-and-forget; it returns at once on every call after the first.
         _ = PromptForMissingApiKeysAsync();
       });
@@ -176,7 +176,7 @@ public partial class ProjectExplorerViewModel : ObservableObject, IProjectExplor
           _suppressBasemapEvents = false;
         }
 
-        ReloadBasemaps(_baseMapOptionsPort.GetOptions(), persist: true);
+        ReloadBasemaps(_baseMapOptionsPort.GetOptions(), preserveState: true);
         _logger.LogDebug("Reloaded basemaps after API key entry: {Basemaps}", string.Join(", ", Basemaps.Select(b => $"{b.Name}(avail={b.IsAvailable},chk={b.IsChecked})")));
       }
     }
@@ -217,7 +217,7 @@ public partial class ProjectExplorerViewModel : ObservableObject, IProjectExplor
     }
 
     // Reload the basemap list from the current basemap options.
-    ReloadBasemaps(_baseMapOptionsPort.GetOptions(), persist: true);
+    ReloadBasemaps(_baseMapOptionsPort.GetOptions(), preserveState: true);
 
     if (e.AddNewToProject)
     {
@@ -271,7 +271,7 @@ public partial class ProjectExplorerViewModel : ObservableObject, IProjectExplor
     // stored order is pruned directly instead.
     if (removedBasemaps.Count > 0)
     {
-      PublishBasemapOrder(persistProject: true);
+      PublishBasemapOrder(persist: true);
       return;
     }
 
@@ -331,7 +331,7 @@ public partial class ProjectExplorerViewModel : ObservableObject, IProjectExplor
     // order must be saved.
     if (Basemaps.Count > existingNames.Count)
     {
-      PublishBasemapOrder(persistProject: true);
+      PublishBasemapOrder(persist: true);
     }
   }
 
@@ -369,7 +369,7 @@ public partial class ProjectExplorerViewModel : ObservableObject, IProjectExplor
           // saved ones rather than disturbing their order.
           if (Basemaps.Count == 0 && persisted.Count > 0)
           {
-            ReloadBasemaps(_baseMapOptionsPort.GetOptions(), persist: false, persistedOrderByName: persisted);
+            ReloadBasemaps(_baseMapOptionsPort.GetOptions(), preserveState: false, persistedState: persisted);
           }
 
           AddNewProvidersToProject(onlyNames);

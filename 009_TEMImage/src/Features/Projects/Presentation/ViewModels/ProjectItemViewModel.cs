@@ -59,6 +59,9 @@ namespace TEMImage.Features.Projects.Presentation.ViewModels
 
         #endregion
 
+        /// <summary>Set on a row added ahead of its project being stored; null for a stored project.</summary>
+        public long? ProjectAdditionRequestId { get; init; }
+
         #region Line Tool Properties
 
         public override bool IsLoadingPlaceholder => false;
@@ -222,20 +225,20 @@ namespace TEMImage.Features.Projects.Presentation.ViewModels
                 MapColor,
                 (int)MapShape,
                 MapSize,
-                PreferSymbol: true,
-                ShowSizeControl: true,
-                ShowPreviewAsListIcon: true,
-                Subtitle: null,
-                ShowSecondarySymbolControls: true,
-                SecondaryColor: StationMapColor,
-                SecondarySymbolType: (int)StationMapShape,
-                SecondarySize: StationMapSize,
-                TertiaryColor: RawOffLineMapColor,
-                TertiarySymbolType: (int)RawOffLineMapShape,
-                TertiarySize: RawOffLineMapSize,
-                QuaternaryColor: HighlightMapColor,
-                QuaternarySymbolType: (int)HighlightMapShape,
-                QuaternarySize: HighlightMapSize);
+                true,
+                true,
+                true,
+                null,
+                true,
+                StationMapColor,
+                (int)StationMapShape,
+                StationMapSize,
+                RawOffLineMapColor,
+                (int)RawOffLineMapShape,
+                RawOffLineMapSize,
+                HighlightMapColor,
+                (int)HighlightMapShape,
+                HighlightMapSize);
 
             // Each preview callback applies the dialog's current choices immediately, so the map
             // redraws while the user edits. Any secondary, tertiary or quaternary value the dialog
@@ -447,14 +450,14 @@ namespace TEMImage.Features.Projects.Presentation.ViewModels
 
             _eventSystem.Raise(new CustomizationOptionsChangedEvent(Id, primaryColorArgb, customColorArgb, primarySize, MapShape,
                 CustomizationTargetType.Project,
-                stationSize: StationMapSize,
-                stationShape: StationMapShape,
-                rawOffLineColorArgb: ToArgb(RawOffLineMapColor),
-                rawOffLineSize: RawOffLineMapSize,
-                rawOffLineShape: RawOffLineMapShape,
-                highlightColorArgb: ToArgb(HighlightMapColor),
-                highlightSize: HighlightMapSize,
-                highlightShape: HighlightMapShape));
+                StationMapSize,
+                StationMapShape,
+                ToArgb(RawOffLineMapColor),
+                RawOffLineMapSize,
+                RawOffLineMapShape,
+                ToArgb(HighlightMapColor),
+                HighlightMapSize,
+                HighlightMapShape));
 
             if (!_suppressPersistence)
             {
@@ -749,7 +752,7 @@ namespace TEMImage.Features.Projects.Presentation.ViewModels
             {
                 StatusMessage = AppResources.Project_InversionFailed;
                 _logger.LogError(ex, "Failed to open the inversion setup for project {ProjectId}", Id);
-                await _dialogs.ShowAsync(AppResources.Lupus_InversionFailedTitle, ex.Message, null);
+                await _dialogs.ShowAsync(AppResources.Lupus_InversionFailedTitle, ex.Message, (string?)null);
             }
         }
 
