@@ -258,7 +258,7 @@ public class ProjectRepository : IProjectRepository
 
         try
         {
-            await _db.InsertAsync(row, ct);
+            row.ProjectId = await _db.InsertAndReturnRowIdAsync(row, ct);
         }
         catch (Exception ex) when (IsUniqueConstraint(ex)) // Expected for legacy databases with duplicate project names
         {
@@ -281,8 +281,7 @@ public class ProjectRepository : IProjectRepository
             throw;
         }
 
-        // Reading ProjectId after InsertAsync relies on the insert writing the new key back into
-        // the row.
+        // The insert hands back the new key, which the row and the project take.
         project.SetId((int)row.ProjectId);
         return (int)row.ProjectId;
     }
