@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using STBReaderNET.STB;
 using Microsoft.Extensions.Logging;
-using STBReaderNET.STB;
 using TEMImage.Features.FileImport.Domain.Calculations;
 using TEMImage.Features.FileImport.Domain.Entities;
 using TEMImage.Features.FileImport.Domain.Interfaces;
