@@ -22,9 +22,6 @@ public class RawDataLineMembershipTable
              Indexed = true )]
     public long RawDataId { get; set; }
 
-    [Column( NotNull = false, Indexed = true )]
-    public long? ProjectId { get; set; }
-
     public double LineProfileCoordinate { get; set; }
 
     public int OrderIndex { get; set; }
