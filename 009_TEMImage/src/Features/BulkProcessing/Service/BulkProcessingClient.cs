@@ -72,12 +72,12 @@ public sealed class BulkProcessingClient : IBulkProcessingService
         if (IsSectionMode(groups))
         {
             var request = new SectionGateProcessingRequest(
-                projectId, ToSectionRanges(groups), moments, BulkSource);
+                projectId, ToSectionRanges(groups), moments, BulkSource, Gates: null);
             return ToResult(await _gateProcessing.FlipSignBySectionAsync(request, cancellationToken));
         }
 
         var lineRequest = new LineGateProcessingRequest(
-            projectId, ToLineNumbers(groups), moments, BulkSource);
+            projectId, ToLineNumbers(groups), moments, BulkSource, Gates: null);
         return ToResult(await _gateProcessing.FlipSignByLineAsync(lineRequest, cancellationToken));
     }
 

@@ -65,7 +65,7 @@ public class ReprocessRepository : IReprocessRepository
         }, ct);
     }
 
-    public async Task<(string ProjectName, InstrumentType InstrumentType)> GetProjectInfoAsync(long projectId, CancellationToken ct = default)
+    public async Task<(string Name, InstrumentType InstrumentType)> GetProjectInfoAsync(long projectId, CancellationToken ct = default)
     {
         var name = await _database.Query<ProjectsTable>()
             .Where(p => p.ProjectId == projectId)

@@ -41,9 +41,9 @@ public sealed class ReprocessingPipelineAdapter : IReprocessingPipeline
         bool preserveManualStationFilters = true)
         => _stacking.StackFilteredRawData(
             fileId,
-            minDistanceThresholdValue: stacking.MinDistanceThreshold,
-            minRawPerStationValue: stacking.MinRawPerStation,
-            statPowerValue: stacking.MinimumRelativeError,
+            soundingDistance: stacking.MinDistanceThreshold,
+            minRawPerStation: stacking.MinRawPerStation,
+            minimumRelativeError: stacking.MinimumRelativeError,
             source: "Reprocessing",
             ct: ct,
             preserveManualStationFilters: preserveManualStationFilters);

@@ -206,7 +206,7 @@ public sealed class BooleanFilteringRepository : IBooleanFilteringRepository
             {
                 await db.UpdateManyByKeyAsync<RawDataTable>(
                     keyColumn: nameof(RawDataTable.RawDataId),
-                    updateColumns: [nameof(RawDataTable.Filtered)],
+                    valueColumns: [nameof(RawDataTable.Filtered)],
                     rows: rawUpdates, ct);
             }
 
@@ -214,7 +214,7 @@ public sealed class BooleanFilteringRepository : IBooleanFilteringRepository
             {
                 await db.UpdateManyByKeyAsync<StationStackTable>(
                     keyColumn: nameof(StationStackTable.StationId),
-                    updateColumns: [nameof(StationStackTable.Filtered)],
+                    valueColumns: [nameof(StationStackTable.Filtered)],
                     rows: stationUpdates, ct);
             }
         }, ct);

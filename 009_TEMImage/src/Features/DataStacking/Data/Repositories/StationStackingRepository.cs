@@ -377,6 +377,52 @@ public partial class StationStackingRepository : IStationStackingRepository
     }
 
     /// <summary>
+    /// Rewrites a file's stations in place: a rebuilt station keeps the id of the stored row with
+    /// its line, station number, moment and channel, unmatched stations are added, stored rows
+    /// that no rebuilt station matches are removed, and the stations of the project's other files
+    /// are renumbered by the change on each line.
+    /// </summary>
+    private static async Task SynchronizeFileAsync(
+        IDatabaseService db,
+        long fileId,
+        List<StationStackingData> stationList,
+        Dictionary<StationManualKey, List<FilteringReason>> manualOverrides,
+        CancellationToken ct)
+    {
+        var previousRows = await db.Query<StationStackTable>()
+            .Where(row => row.FileId == fileId)
+            .ToListAsync(ct);
+        var unmatchedRows = new List<StationStackTable>(previousRows);
+
+        foreach (var station in stationList)
+        {
+            manualOverrides.TryGetValue(CreateManualKey(station), out var overrides);
+            var row = MapToTableRow(fileId, station, overrides);
+            var index = unmatchedRows.FindIndex(r =>
+                r.LineNumber == station.LineNumber &&
+                r.StationNumber == station.StationNumber &&
+                r.TransmitterMoment == station.TransmitterMoment &&
+                r.ReceiverChannel == station.ReceiverChannel);
+            if (index < 0)
+            {
+                await db.InsertAndReturnRowIdAsync(row, ct);
+                continue;
+            }
+
+            row.StationId = unmatchedRows[index].StationId;
+            unmatchedRows.RemoveAt(index);
+            await db.UpdateAsync(row, ct);
+        }
+
+        foreach (var row in unmatchedRows)
+        {
+            await db.DeleteAsync(row, ct);
+        }
+
+        await RenumberLaterFilesAsync(db, fileId, previousRows, stationList, ct);
+    }
+
+    /// <summary>
     /// Shifts the station numbers of the project's other files on each line of the given
     /// stations by the change in that line's highest station number, for every station
     /// numbered above the previous highest one.
@@ -478,6 +524,17 @@ public partial class StationStackingRepository : IStationStackingRepository
         return assigned;
     }
 
+    public async Task<IReadOnlyList<FilteredRawPoint>> GetFilteredRawPointsAsync(IEnumerable<long> rawDataIds, CancellationToken ct = default)
+    {
+        var ids = rawDataIds.Distinct().ToList();
+        return (await _db.Query<RawDataTable>()
+            .Where(data => ids.Contains(data.RawDataId))
+            .OrderBy(data => data.RawDataId)
+            .ToListAsync(ct))
+            .Select(MapRawDataToFilteredRawPoint)
+            .ToList();
+    }
+
     public Task<IReadOnlyList<StationRawContribution>> GetStationContributionsAsync(long stationId, string? source = null, CancellationToken ct = default)
     {
         source = string.IsNullOrEmpty(source) ? DefaultSource : source;
@@ -562,7 +619,8 @@ public partial class StationStackingRepository : IStationStackingRepository
             data.GlobalProfileCoordinate,
             data.UtmTime,
             data.TxCurrent,
-            data.Filtered
+            data.Filtered,
+            null
         );
     
     

@@ -519,9 +519,9 @@ public sealed class GateProcessingRepository : IGateProcessingRepository
                 -1,
                 lowCount,
                 highCount,
-                IsSectionRange: true,
-                FromGlobalCoordinate: sections[i].From,
-                ToGlobalCoordinate: sections[i].To));
+                IsSection: true,
+                From: sections[i].From,
+                To: sections[i].To));
         }
         return tallies;
     }

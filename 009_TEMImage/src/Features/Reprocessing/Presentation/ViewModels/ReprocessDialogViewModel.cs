@@ -134,9 +134,9 @@ public sealed partial class ReprocessDialogViewModel : ObservableObject
         _lowSetting.PropertyChanged += OnEditorChanged;
 
         FilterSettingsHM = SettingsEditorGenerator.BuildToggleableCategoryStack(
-            _highSetting, showNameAsHeading: false, advancedSettingNames, (int)fontSize, InputWidth);
+            _highSetting, developer: false, advancedSettingNames, (int)fontSize, InputWidth);
         FilterSettingsLM = SettingsEditorGenerator.BuildToggleableCategoryStack(
-            _lowSetting, showNameAsHeading: false, advancedSettingNames, (int)fontSize, InputWidth);
+            _lowSetting, developer: false, advancedSettingNames, (int)fontSize, InputWidth);
 
         var stacking = new InMemorySetting<StackingSettings>(settings.Stacking, "Datastacking");
         _stackingSetting = stacking;
@@ -144,7 +144,7 @@ public sealed partial class ReprocessDialogViewModel : ObservableObject
 
         // Settings that don't apply to the sTEM are hidden from the stacking editor.
         string[] nonRelevantSettingNames = _instrument.Is_sTEM() ? ["MinDistanceThreshold", "MinRawPerStation"] : null;
-        StackingSettingsEditor = SettingRowsEditor.Build(stacking, typeof(StackingSettings), showResetButton: true, nonRelevantSettingNames, fontSize, InputWidth);
+        StackingSettingsEditor = SettingRowsEditor.Build(stacking, typeof(StackingSettings), developer: true, nonRelevantSettingNames, fontSize, InputWidth);
 
         UpdateHasChanges();
     }

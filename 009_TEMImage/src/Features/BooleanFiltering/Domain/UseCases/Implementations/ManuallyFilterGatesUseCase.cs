@@ -147,7 +147,7 @@ public class ManuallyFilterGatesUseCase : IManuallyFilterGatesUseCase
         }
 
         // Saving comes before any restack, so the restack reads the updated gate state.
-        await _repo.SetFilterReason(changedPoints, reason: null, ct);
+        await _repo.SetFilterReason(changedPoints, source: null, ct);
 
         if (dataSource == SourceType.Station)
             return;
@@ -276,7 +276,7 @@ public class ManuallyFilterGatesUseCase : IManuallyFilterGatesUseCase
             "Disabling gates on {PointCount} points in project {ProjectId}, affecting {StationCount} stations",
             changedPoints.Count, projectId, affectedStations.Count);
 
-        await _repo.SetFilterReason(changedPoints, reason: null, ct);
+        await _repo.SetFilterReason(changedPoints, source: null, ct);
 
         if (dataSource == SourceType.Station)
             return;

@@ -8,7 +8,7 @@ public class TxCurrentFilterUseCase : ITxCurrentFilterUseCase
     /// The window spans both moments' tolerance bands. Example: targets 10 and 20 at 5% and 10%
     /// give bands 9.5–10.5 and 18–22, so the result is (9.5, 22).
     /// </summary>
-    public (double expectedLow, double expectedHigh) CalculateTxCurrentRange(
+    public (double MinCurrent, double MaxCurrent) CalculateTxCurrentRange(
         double lowMomentTarget, double highMomentTarget,
         double lowTolerancePercent, double highTolerancePercent)
     {

@@ -143,7 +143,7 @@ public class ReprocessProjectUseCase : IReprocessProjectUseCase
                 progress?.Report(new ReprocessProgress(ReprocessStage.StackingRaw, percent, index + 1, fileIds.Count));
                 // Without a fresh raw filter (the restack path), soundings are repackaged from the
                 // filtered raw data already stored.
-                await _pipeline.StackFilteredRawDataAsync(fileId, settings.Stacking, cancellationToken, repackageSoundings: !filterRaw);
+                await _pipeline.StackFilteredRawDataAsync(fileId, settings.Stacking, cancellationToken, preserveManualStationFilters: !filterRaw);
                 percent += perFile;
                 index++;
             }
