@@ -41,7 +41,7 @@ public class MapsFeatureRegistration : IFeatureRegistration
         services.AddSingleton<IMapCustomizationServiceContract, MapCustomizationProviderService>();
 
         services.AddSingleton<IMapService, MapService>();
-        services.AddSingleton<IMapStationIndexContract>(sp => sp.GetRequiredService<MapService>());
+        services.AddSingleton<IMapStationIndexContract>(sp => (MapService)sp.GetRequiredService<IMapService>());
 
         services.AddSingleton<IProfileDrawingPort, ProfileDrawingPortAdapter>();
         services.AddSingleton<IModelNodeDataPort, ModelNodeDataPortAdapter>();

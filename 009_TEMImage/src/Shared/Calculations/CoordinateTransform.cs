@@ -47,13 +47,7 @@ public class CoordinateTransform {
             _noTransform = true;
 
         _fromSystem = from;
-
-        // For a compound target only the head (horizontal) system is used, because the transforms
-        // below carry just X and Y.
-        if (to is CompoundCoordinateSystem cs)
-            _toSystem = cs.HeadCoordinateSystem;
-        else
-            _toSystem = to;
+        _toSystem = to;
 
         _transformation = _ctFactory.CreateFromCoordinateSystems(_fromSystem, _toSystem);
     }

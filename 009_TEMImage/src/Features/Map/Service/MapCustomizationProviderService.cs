@@ -61,17 +61,15 @@ public class MapCustomizationProviderService(
     }
 
     /// <summary>
-    /// Returns a flat tuple so callers outside the map feature need no domain types; the eighth
-    /// element nests the remaining five fields because a tuple holds seven items before its rest
-    /// slot.
+    /// Returns a flat tuple so callers outside the map feature need no domain types.
     /// </summary>
-    public async Task<IReadOnlyDictionary<long, (int, int, double, int?, int?, double?, int?, (int?, double?, int?, int?, double?))>>
+    public async Task<IReadOnlyDictionary<long, (int, int, double, int?, int?, double?, int?, int?, double?, int?, int?, double?)>>
         GetProjectMapCustomizationsAsync(IReadOnlyCollection<long> projectIds)
     {
         IReadOnlyDictionary<long, ProjectMapCustomization> customizations =
             await repository.GetProjectCustomizationsAsync(projectIds);
 
-        Dictionary<long, (int, int, double, int?, int?, double?, int?, (int?, double?, int?, int?, double?))> result = new();
+        Dictionary<long, (int, int, double, int?, int?, double?, int?, int?, double?, int?, int?, double?)> result = new();
 
         // Projects with no stored customization are absent from the result rather than mapped to
         // defaults.
@@ -85,11 +83,11 @@ public class MapCustomizationProviderService(
                 customization.StationSymbol is null ? null : (int?)customization.StationSymbol,
                 customization.StationSize,
                 customization.RawOffLineColorArgb,
-                (customization.RawOffLineSymbol is null ? null : (int?)customization.RawOffLineSymbol,
-                 customization.RawOffLineSize,
-                 customization.HighlightColorArgb,
-                 customization.HighlightSymbol is null ? null : (int?)customization.HighlightSymbol,
-                 customization.HighlightSize));
+                customization.RawOffLineSymbol is null ? null : (int?)customization.RawOffLineSymbol,
+                customization.RawOffLineSize,
+                customization.HighlightColorArgb,
+                customization.HighlightSymbol is null ? null : (int?)customization.HighlightSymbol,
+                customization.HighlightSize);
         }
 
         return result;

@@ -1,10 +1,10 @@
 namespace TEMImage.Shared.Contracts.Map;
 
 /// <summary>
-/// Maps each station row id to its line and station numbers.
+/// Maps each station number to its station row id and line row id.
 /// </summary>
 public interface IMapStationIndexContract
 {
-    Task<IReadOnlyList<(int Id, int LineNumber, int StationNumber)>> GetStationIndexMappingsAsync(
+    Task<IReadOnlyList<(int StationNumber, int StationUid, int LineUid)>> GetStationIndexMappingsAsync(
         int projectUid, CancellationToken ct = default);
 }

@@ -1,14 +1,5 @@
 namespace TEMImage.Features.DigitalElevationModel.Domain.Exceptions;
 
-/// <summary>Why a DEM file was rejected rather than read.</summary>
-public enum DemFileFailure
-{
-	/// <summary>The file could not be listed or read at all.</summary>
-	ReadError,
-	/// <summary>Its shape is wrong for its format, or it needs something this build cannot do.</summary>
-	InvalidFormat
-}
-
 /// <summary>Thrown when a DEM file is rejected. <see cref="Failure"/> says why.</summary>
 public sealed class DemFileException : Exception
 {

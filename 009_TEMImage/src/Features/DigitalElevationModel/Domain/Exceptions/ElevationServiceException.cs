@@ -1,14 +1,5 @@
 namespace TEMImage.Features.DigitalElevationModel.Domain.Exceptions;
 
-/// <summary>Why an online elevation service could not answer. The UI words each case itself, once.</summary>
-public enum ElevationServiceFailure
-{
-	/// <summary>No network, DNS failure or timeout - the service could not be reached at all.</summary>
-	Offline,
-	/// <summary>The service answered but its response could not be understood.</summary>
-	InvalidResponse
-}
-
 /// <summary>Thrown when an elevation service cannot be reached or its response cannot be read.</summary>
 public sealed class ElevationServiceException : Exception
 {

@@ -10,7 +10,7 @@ using TEMImage.Shared.UI.Windowing;
 
 namespace TEMImage.Features.DigitalElevationModel.Presentation.Views;
 
-public class DigitalElevationModelView : Window, IPreShowScreenConstrainable
+public partial class DigitalElevationModelView : Window, IPreShowScreenConstrainable
 {
     private readonly IDisposable _nativeWindowStylesRegistration;
 
@@ -125,15 +125,5 @@ public class DigitalElevationModelView : Window, IPreShowScreenConstrainable
             return;
         _hookedViewModel.RequestClose -= OnVmRequestClose;
         _hookedViewModel = null;
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.22.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }

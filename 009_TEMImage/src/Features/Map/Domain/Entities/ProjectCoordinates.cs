@@ -9,12 +9,3 @@ public sealed record ProjectCoordinates(
     IReadOnlyList<MapCoordinate> Coordinates,
     CoordinateFingerprint Fingerprint
 );
-
-/// <summary>
-/// Сигнатура числового набора
-/// </summary>
-public sealed record CoordinateFingerprint(
-    int Count,
-    long IdSum,
-    int IdHash
-);

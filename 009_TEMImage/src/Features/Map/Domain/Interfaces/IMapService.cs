@@ -6,8 +6,8 @@ namespace TEMImage.Features.Map.Domain.Interfaces;
 public interface IMapService
 {
     /// <summary>
-    /// Each tuple maps a station index to its mean and noisy stack indices.
+    /// Each tuple maps a station number to its station row id and line row id.
     /// </summary>
-    Task<IReadOnlyList<(int StationIndex, int Mean, int Noisy)>>
+    Task<IReadOnlyList<(int StationNumber, int StationUid, int LineUid)>>
         GetStationIndexMappingsAsync(int projectUid, CancellationToken ct = default);
 }

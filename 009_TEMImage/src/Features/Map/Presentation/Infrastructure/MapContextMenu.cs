@@ -1,13 +1,11 @@
 using TEMImage.Lang;
-using TEMImage.Shared.CommandSystem;
 using TEMImage.Shared.UI.ContextMenu;
 using TEMImage.Shared.UI.Docking;
-using TEMImage.Features.Map.ViewModels;
 using TEMImage.Shared.UI.ColorScale;
 using TEMImage.Shared.Localization;
 using TEMImage.Shared.UI.Components;
-using TEMImage.Shared.UI.Icons;
 using TEMImage.Shared.UI.Settings;
+using TEMImage.Features.Map.Presentation.ViewModels;
 
 namespace TEMImage.Features.Map.Presentation.Infrastructure;
 
@@ -45,7 +43,7 @@ public static class MapContextMenu
 				 .Item(Resources.ContextMenu_ZoomOut, "ZoomOutCommand",
 				       hotkey: "Ctrl+-",
 				       icon: "zoom_out_regular")
-				 .Dynamic(Resources.ContextMenu_ZoomToProject, nameof(MapViewModel.ZoomToProjects),
+				 .Dynamic(Resources.ContextMenu_ZoomToProject, nameof(MapShellViewModel.ZoomToProjects),
 				          icon: "zoom_to_project")
 				 .ItemWithAutoCommandHost(Resources.Map_Pan, new[] { "PanToolCommand" },
 				                          icon: "arrow_move_regular")
@@ -59,7 +57,7 @@ public static class MapContextMenu
 				             .CurrentModelUnitFromServiceLocator()),
 				      new[] { "CreateResistivityDepthSliceCommand" },
 				      icon: "depth_slice")
-				 .IconCheckWithAutoHost(Resources.ContextMenu_AutoCenterMap, nameof(MapViewModel.IsAutoCenterEnabled),
+				 .IconCheckWithAutoHost(Resources.ContextMenu_AutoCenterMap, nameof(MapShellViewModel.IsAutoCenterEnabled),
 				                        icon: "check_small_ext", iconSize: 12)
 				 .Separator()
 				 .ItemWithAutoCommandHost(MenuText.WithEllipsis(Resources.ContextMenu_GpsCursorAppearance),
@@ -88,27 +86,27 @@ public static class MapContextMenu
 					 .ItemWithAutoCommandHost(Resources.ContextMenu_SetMinMax, new[] { "SetMinMaxCommand" },
 						 icon: "add_subtract_circle_regular_ext"))
 				 .Submenu(Resources.ContextMenu_ColorMap, s => s
-				     .PaletteCheckWithAutoCommandHost(Resources.ColorPalette_Jet, nameof(ColorBarViewModel.IsJetPaletteSelected),
+				     .PaletteCheckWithAutoCommandHost(Resources.ColorPalette_Jet, nameof(IColorScaleMenuHost.IsJetPaletteSelected),
 				          new[] { "SetJetPaletteCommand" },
 				          PaletteFactory.GetSwatchHexColors(Shared.Types.ColorMapKind.Jet, 8))
-				     .PaletteCheckWithAutoCommandHost(Resources.ColorPalette_Turbo, nameof(ColorBarViewModel.IsTurboPaletteSelected),
+				     .PaletteCheckWithAutoCommandHost(Resources.ColorPalette_Turbo, nameof(IColorScaleMenuHost.IsTurboPaletteSelected),
 				          new[] { "SetTurboPaletteCommand" },
 				          PaletteFactory.GetSwatchHexColors(Shared.Types.ColorMapKind.Turbo, 8))
-				     .PaletteCheckWithAutoCommandHost(Resources.ColorPalette_GistNcar, nameof(ColorBarViewModel.IsGistNcarPaletteSelected),
+				     .PaletteCheckWithAutoCommandHost(Resources.ColorPalette_GistNcar, nameof(IColorScaleMenuHost.IsGistNcarPaletteSelected),
 				          new[] { "SetGistNcarPaletteCommand" },
 				          PaletteFactory.GetSwatchHexColors(Shared.Types.ColorMapKind.GistNcar, 8))
-				     .PaletteCheckWithAutoCommandHost(Resources.ColorPalette_Rainbow, nameof(ColorBarViewModel.IsRainbowPaletteSelected),
+				     .PaletteCheckWithAutoCommandHost(Resources.ColorPalette_Rainbow, nameof(IColorScaleMenuHost.IsRainbowPaletteSelected),
 				          new[] { "SetRainbowPaletteCommand" },
 				          PaletteFactory.GetSwatchHexColors(Shared.Types.ColorMapKind.Rainbow, 8))
-				     .PaletteCheckWithAutoCommandHost(Resources.ColorPalette_CertR1, nameof(ColorBarViewModel.IsCertR1PaletteSelected),
+				     .PaletteCheckWithAutoCommandHost(Resources.ColorPalette_CertR1, nameof(IColorScaleMenuHost.IsCertR1PaletteSelected),
 				          new[] { "SetCertR1PaletteCommand" },
 				          PaletteFactory.GetSwatchHexColors(Shared.Types.ColorMapKind.CertR1, 8))
-				     .PaletteCheckWithAutoCommandHost(Resources.ColorPalette_Viridis, nameof(ColorBarViewModel.IsViridisPaletteSelected),
+				     .PaletteCheckWithAutoCommandHost(Resources.ColorPalette_Viridis, nameof(IColorScaleMenuHost.IsViridisPaletteSelected),
 				          new[] { "SetViridisPaletteCommand" },
 				          PaletteFactory.GetSwatchHexColors(Shared.Types.ColorMapKind.Viridis, 8)),
 				     null, "color_palette_ext", null)
 				 .Section(s => s
-						.CheckWithAutoCommandHost(Resources.ContextMenu_FlipColorMap, nameof(ColorBarViewModel.IsColorMapFlipped),
+						.CheckWithAutoCommandHost(Resources.ContextMenu_FlipColorMap, nameof(IColorScaleMenuHost.IsColorMapFlipped),
 						     new[] { "FlipColorMapCommand" }, null, "flip_horizontal_ext", null,
 						     Avalonia.Controls.MenuItemToggleType.CheckBox, false))
 				 .Build());

@@ -168,7 +168,7 @@ internal sealed class RefreshingTileLayer : TileLayer {
 
         public ITileSchema Schema => _store.Schema;
         public string Name => _store.Name;
-        public Attribution? Attribution {
+        public Attribution Attribution {
             get;
         }
         public Task<byte[]?> GetTileAsync(TileInfo tileInfo) {

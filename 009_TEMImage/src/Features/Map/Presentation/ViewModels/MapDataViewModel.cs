@@ -26,6 +26,7 @@ using TEMImage.Shared.Events.Events.SingleSounding;
 using TEMImage.Shared.Events.Events.Map;
 using TEMImage.Shared.Events.Interfaces;
 using TEMImage.Shared.Interfaces;
+using IDispatcher = TEMImage.Shared.Interfaces.IDispatcher;
 using TEMImage.Shared.Logging;
 using TEMImage.Shared.Types;
 using TEMImage.Shared.UI.Settings;

@@ -1,11 +1,8 @@
-using TEMImage.Features.Map.Domain.Builders;
 using TEMImage.Features.Map.Domain.Entities;
 using TEMImage.Features.Map.Domain.Interfaces;
-using TEMImage.Features.Map.Domain.Models;
 using TEMImage.Features.Map.Domain.ValueObjects;
 using TEMImage.Shared.ApplicationSettings.Interfaces;
 using TEMImage.Lang;
-using TEMImage.Shared.Utils;
 
 namespace TEMImage.Features.Map.Domain.UseCases.Interfaces;
 

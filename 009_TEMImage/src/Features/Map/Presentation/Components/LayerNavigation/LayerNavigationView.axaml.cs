@@ -7,7 +7,7 @@ namespace TEMImage.Features.Map.Presentation.Components.LayerNavigation;
 /// Code-behind only loads the XAML; all state and commands come from the bound
 /// LayerNavigationViewModel.
 /// </summary>
-public class LayerNavigationView : UserControl
+public partial class LayerNavigationView : UserControl
 {
     public LayerNavigationView()
     {

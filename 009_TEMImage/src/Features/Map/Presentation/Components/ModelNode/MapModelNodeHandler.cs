@@ -2,13 +2,13 @@ using Avalonia.Threading;
 using Microsoft.Extensions.Logging;
 using TEMImage.Features.Map.Domain.Entities;
 using TEMImage.Features.Map.Domain.Interfaces;
-using TEMImage.Features.Map.Presentation.Components.Projects;
 using TEMImage.Features.Map.Settings;
 using TEMImage.Shared.ApplicationSettings.Interfaces;
 using TEMImage.Shared.Events.Events.LupusInversion;
 using TEMImage.Shared.Events.Events.Projects;
 using TEMImage.Shared.Events.Interfaces;
 using TEMImage.Shared.Interfaces;
+using IDispatcher = TEMImage.Shared.Interfaces.IDispatcher;
 using TEMImage.Shared.Types;
 
 namespace TEMImage.Features.Map.Presentation.Components.ModelNode;

@@ -10,6 +10,7 @@ using TEMImage.Shared.Events.Events.Projects;
 using TEMImage.Shared.Events.Events.ProfilePlot;
 using TEMImage.Shared.Events.Interfaces;
 using TEMImage.Shared.Interfaces;
+using IDispatcher = TEMImage.Shared.Interfaces.IDispatcher;
 using TEMImage.Shared.Types;
 
 namespace TEMImage.Features.Map.Presentation.Components.Profile;
