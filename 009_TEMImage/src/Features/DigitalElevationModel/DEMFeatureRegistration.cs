@@ -8,6 +8,8 @@ using TEMImage.Features.DigitalElevationModel.Domain.UseCases.Interfaces;
 using TEMImage.Features.DigitalElevationModel.Presentation.ViewModels;
 using TEMImage.Features.DigitalElevationModel.Presentation.Views;
 using TEMImage.Features.DigitalElevationModel.Service;
+using TEMImage.Features.DigitalElevationModel.Settings;
+using TEMImage.Shared.ApplicationSettings.Service;
 using TEMImage.Shared.Contracts.DigitalElevationModel;
 using TEMImage.Shared.Extensions;
 using TEMImage.Shared.Interfaces;
@@ -40,6 +42,7 @@ namespace TEMImage.Features.DigitalElevationModel
             // Registered as a singleton, unlike the other use cases, so one instance serves every
             // online elevation request for the application's lifetime.
             services.AddSingleton<IOnlineElevationSource, OpenElevationApiUseCase>();
+            services.RegisterSettings<OnlineElevationSettings>();
 
 
             // ViewModel & dialog

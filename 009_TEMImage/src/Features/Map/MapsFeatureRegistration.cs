@@ -6,6 +6,7 @@ using TEMImage.Features.Map.Domain.Interfaces;
 using TEMImage.Features.Map.Domain.UseCases.Implementations;
 using TEMImage.Features.Map.Domain.UseCases.Interfaces;
 using TEMImage.Features.Map.Presentation.Components.Basemap;
+using TEMImage.Features.Map.Presentation.Components.LayerNavigation;
 using TEMImage.Features.Map.Presentation.Components.ModelNode;
 using TEMImage.Features.Map.Presentation.Components.Profile;
 using TEMImage.Features.Map.Presentation.ViewModels;
@@ -57,6 +58,7 @@ public class MapsFeatureRegistration : IFeatureRegistration
         // data panel are the same object rather than two instances.
         services.AddSingleton<IMapRasterLayerSink>(sp => sp.GetRequiredService<MapDataViewModel>());
         services.AddSingleton<MapDisplayViewModel>();
+        services.AddSingleton<LayerNavigationViewModel>();
 
         // Compose the standalone Map shell wiring map + data panels.
         services.AddSingleton<MapShellViewModel>();

@@ -36,6 +36,6 @@ public class UpdaterFeatureRegistration : IFeatureRegistration
         services.AddSingleton<IUpdateDialogContract, UpdateDialogService>();
 
         // Registered as persistent, so the same dialog instance is reused across shows.
-        services.RegisterDialog<UpdateDialogView, UpdateDialogInfo>(persistent: true);
+        services.RegisterDialog<UpdateDialogView, UpdateDialogInfo>(singleton: true);
     }
 }

@@ -25,7 +25,7 @@ public sealed class BaseMapOptionsContractService : IBaseMapOptionsContract
 
     public IEnumerable<BaseMapOptionDto> GetOptions()
     {
-        // A null UrlTemplate becomes an empty string, and every option is reported with HasTiles
+        // A null UrlTemplate becomes an empty string, and every option is reported with IsAvailable
         // set to true.
         var raw = _getBaseMapOptions.Execute()
             .Select(o => new BaseMapOptionDto(
@@ -33,7 +33,7 @@ public sealed class BaseMapOptionsContractService : IBaseMapOptionsContract
                 Opacity: o.Opacity,
                 IsDefault: o.IsDefault,
                 UrlTemplate: o.UrlTemplate ?? string.Empty,
-                HasTiles: true))
+                IsAvailable: true))
             .ToList();
 
         _logger.LogDebug("Resolved {Count} basemap options: {Names}", raw.Count, string.Join(", ", raw.Select(r => r.Name)));
@@ -69,7 +69,7 @@ public sealed class BaseMapOptionsContractService : IBaseMapOptionsContract
             Opacity: provider.Opacity,
             IsDefault: provider.Id == updated.DefaultProviderId,
             UrlTemplate: provider.UrlTemplate,
-            HasTiles: true);
+            IsAvailable: true);
     }
 
     /// <summary>
@@ -89,8 +89,8 @@ public sealed class BaseMapOptionsContractService : IBaseMapOptionsContract
     {
         var analysis = TileUrlAnalysis.Analyze(urlTemplate);
         return new UrlAnalysisDto(
-            BaseDomain: analysis.BaseDomain,
+            Domain: analysis.BaseDomain,
             RequiresApiKey: analysis.RequiresApiKey,
-            MatchedKnownProvider: analysis.MatchedKnownProvider?.DisplayName);
+            KnownProviderName: analysis.MatchedKnownProvider?.DisplayName);
     }
 }

@@ -190,12 +190,12 @@ public static class SettingToPresentationExtension
                 // box.
                 if (ShouldRenderAsInlineCategoryGroup(type, propertyInfo, settingViewModels))
                 {
-                    return new GroupedSettingsViewModel(displayName, description, settingViewModels, includeGroupBox: true, useCategoryWrapPanel: true);
+                    return new GroupedSettingsViewModel(displayName, description, settingViewModels, showHeader: true, useCompactCards: true);
                 }
 
                 if (ShouldRenderAsInlineFeatureGroup(type, propertyInfo, settingViewModels))
                 {
-                    return new GroupedSettingsViewModel(displayName, description, settingViewModels, includeGroupBox: false, useCategoryWrapPanel: true);
+                    return new GroupedSettingsViewModel(displayName, description, settingViewModels, showHeader: false, useCompactCards: true);
                 }
 
                 // A group with an enable property gets a bound checkbox through the bool

@@ -16,6 +16,7 @@ using global::TEMImage.Shared.ApplicationSettings.Presentation.Views;
 using global::TEMImage.Shared.ApplicationSettings.Settings;
 
 using global::TEMImage.Shared.Localization.Service;
+using global::TEMImage.Shared.Localization.Settings;
 
 using global::TEMImage.Shared.Services.Interfaces;
 
@@ -275,7 +276,7 @@ public class ApplicationSettingService : IAppSettings, INotifyPropertyChanged, I
                 "Settings_PreferencesPage_" + pageKey + "_DisplayName",
                 pageKey);
             var description = SettingsLocalization.ResolveOptional(
-                "Settings_PreferencesPage_" + pageKey + "_Description");
+                "Settings_PreferencesPage_" + pageKey + "_Description", null);
 
             // A shared page takes the icon of its first member after ordering.
             var cat = BuildCategory(displayName, description, pageMembers[0].Icon, pageMembers, developerMode, unit);

@@ -196,7 +196,7 @@ internal sealed class GdalDemRaster : IDemRaster
         };
 
         _srs = _fileSrs == null ? null : GdalCrs.Horizontal(_fileSrs);
-        _info = WithCrs(_info, _srs, _srs == null ? DemCrsOrigin.Missing : DemCrsOrigin.FromFile, null);
+        _info = WithCrs(_info, _srs, _srs == null ? DemCrsOrigin.Missing : DemCrsOrigin.File, null);
     }
 
     public DemRasterInfo Info => _info;
@@ -277,8 +277,8 @@ internal sealed class GdalDemRaster : IDemRaster
                 srs = GdalCrs.Horizontal(_fileSrs);
             }
             var origin = srs == null ? DemCrsOrigin.Missing
-                : subject == null ? DemCrsOrigin.FromFile
-                : assumed ? DemCrsOrigin.Assumed : DemCrsOrigin.Chosen;
+                : subject == null ? DemCrsOrigin.File
+                : assumed ? DemCrsOrigin.AssumedProjectZone : DemCrsOrigin.SetByUser;
             DemRasterInfo updated;
             try { updated = WithCrs(_info, srs, origin, subject); }
             catch { srs?.Dispose(); throw; }
@@ -520,12 +520,12 @@ internal sealed class GdalDemRaster : IDemRaster
             if (WindowHasHeights(band, column, row)
                 && TryInterpolate(band, column, row, RIOResampleAlg.GRIORA_Bilinear, out var bilinear))
             {
-                return (ToMetres(bilinear), DemSampleStatus.Interpolated);
+                return (ToMetres(bilinear), DemSampleStatus.Sampled);
             }
             if (TryInterpolate(band, column, row, RIOResampleAlg.GRIORA_NearestNeighbour, out var nearest)
                 && IsHeight(nearest))
             {
-                return (ToMetres(nearest), DemSampleStatus.Interpolated);
+                return (ToMetres(nearest), DemSampleStatus.Sampled);
             }
             return (double.NaN, DemSampleStatus.NoData);
         }

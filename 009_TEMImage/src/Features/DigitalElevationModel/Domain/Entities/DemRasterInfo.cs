@@ -137,7 +137,7 @@ public sealed record DemRasterInfo {
     public string FileCrsDescription { get; init; }
 
     /// <summary>Where <see cref="CrsDefinition" />/<see cref="CrsDescription" /> came from.</summary>
-    public DemCrsOrigin CrsOrigin { get; init; } = DemCrsOrigin.None;
+    public DemCrsOrigin CrsOrigin { get; init; } = DemCrsOrigin.Missing;
 
     /// <summary>
     ///     The file's own declared CRS definition (WKT), or the guessed CRS when <see cref="CrsOrigin" /> is
@@ -171,5 +171,5 @@ public sealed record DemRasterInfo {
     public double GroundResolutionMetres { get; init; } = double.NaN;
 
     /// <summary><c>True</c> if a horizontal CRS could be resolved for this raster.</summary>
-    public bool HasCrs => CrsOrigin != DemCrsOrigin.None;
+    public bool HasCrs => CrsOrigin != DemCrsOrigin.Missing;
 }

@@ -38,7 +38,7 @@ public partial class MapShellView : UserControl
     {
         // All three bounds sources feed the same queued recalculation. They are disposed on detach
         // so a detached view holds no subscriptions.
-        _boundsSubscription = GetObservable(BoundsProperty).Subscribe(
+        _boundsSubscription = this.GetObservable(BoundsProperty).Subscribe(
             new AnonymousObserver<Rect>(_ => RequestRecalc()));
         _slotBoundsSubscription = MapColorScaleSlot.GetObservable(BoundsProperty).Subscribe(
             new AnonymousObserver<Rect>(_ => RequestRecalc()));

@@ -12,6 +12,7 @@ using Avalonia.Styling;
 using TEMImage.Features.Updater.Presentation.ViewModels;
 using TEMImage.Shared.UI.Controls;
 using TEMImage.Shared.UI.Converters;
+using TEMImage.Shared.Utilities.UIConverters;
 using TEMImage.Shared.UI.Windowing;
 using Path = Avalonia.Controls.Shapes.Path;
 using Strings = TEMImage.Lang.Resources;

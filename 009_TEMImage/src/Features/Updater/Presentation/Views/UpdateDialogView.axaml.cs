@@ -180,11 +180,11 @@ public partial class UpdateDialogView : Window
                 new Shared.UI.MessageDialogs.ViewModels.MessageDialogButtonViewModel(
                     Lang.Resources.Updater_UpdateOnExitButton,
                     DialogButtonEnum.No,
-                    IsDefault: false),
+                    isPrimary: false),
                 new Shared.UI.MessageDialogs.ViewModels.MessageDialogButtonViewModel(
                     Lang.Resources.Updater_UpdateNowButton,
                     DialogButtonEnum.Yes,
-                    IsDefault: false)
+                    isPrimary: false)
             ]);
 
         // The small modal width applies only when the theme resource exists and is a double;

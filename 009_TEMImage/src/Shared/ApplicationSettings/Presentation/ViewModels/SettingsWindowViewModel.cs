@@ -9,6 +9,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using TEMImage.Shared.ApplicationSettings.Interfaces;
+using TEMImage.Shared.ApplicationSettings.Presentation.Interfaces;
 
 
 namespace TEMImage.Shared.ApplicationSettings.Presentation.ViewModels;

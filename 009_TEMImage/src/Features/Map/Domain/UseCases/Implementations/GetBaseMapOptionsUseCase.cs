@@ -78,7 +78,7 @@ public class GetBaseMapOptionsUseCase : IGetBaseMapOptionsUseCase
 					?? [],
 				string.IsNullOrWhiteSpace(provider.Attribution) ? null : provider.Attribution.Trim(),
 				isDefault: provider.Id == settings.DefaultProviderId,
-				providerId: provider.Id);
+				id: provider.Id);
 		}
 		}
 	}
