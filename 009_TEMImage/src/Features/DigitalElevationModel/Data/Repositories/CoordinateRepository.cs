@@ -59,14 +59,14 @@ public class CoordinateRepository : ICoordinateRepository
         {
             await db.UpdateManyByKeyAsync<StationStackTable>(
                 keyColumn: nameof(StationStackTable.StationId),
-                updateColumns: [nameof(StationStackTable.DigitalElevation)],
-                rowValues: ElevationRows(coordinates, CoordinateSource.Station),
+                valueColumns: [nameof(StationStackTable.DigitalElevation)],
+                rows: ElevationRows(coordinates, CoordinateSource.Station),
                 ct: ct);
 
             await db.UpdateManyByKeyAsync<StationModelTable>(
                 keyColumn: nameof(StationModelTable.ModelId),
-                updateColumns: [nameof(StationModelTable.DigitalElevation)],
-                rowValues: ElevationRows(coordinates, CoordinateSource.Model),
+                valueColumns: [nameof(StationModelTable.DigitalElevation)],
+                rows: ElevationRows(coordinates, CoordinateSource.Model),
                 ct: ct);
 
             ct.ThrowIfCancellationRequested();
@@ -197,7 +197,7 @@ public class CoordinateRepository : ICoordinateRepository
             {
                 ProjectId = p.ProjectId,
                 ProjectName = p.Name,
-                Epsg = p.EPSG,
+                Epsg = p.EPSG ?? 0,
                 Extent = new CoordinateExtent()
             })
             .ToListAsync(ct);

@@ -24,7 +24,7 @@ namespace TEMImage.Features.DigitalElevationModel.Data.Repositories
         public async Task<int> GetProjectEpsgAsync(long projectId, CancellationToken ct = default) =>
             await _databaseService.Query<ProjectsTable>()
                 .Where(p => p.ProjectId == projectId)
-                .Select(p => p.EPSG)
+                .Select(p => p.EPSG ?? 0)
                 .FirstOrDefaultAsync(ct);
 
         /// <summary>

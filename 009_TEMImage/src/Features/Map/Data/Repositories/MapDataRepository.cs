@@ -94,10 +94,10 @@ public class MapDataRepository : IMapDataRepository
       if (_projectEPSG.TryRemove(stale, out _)) InvalidateCache(stale);
 
     foreach (var project in projects)
-      if (!_projectEPSG.TryAdd(project.ProjectId, project.EPSG) &&
-          _projectEPSG.TryGetValue(project.ProjectId, out var current) && current != project.EPSG)
+      if (!_projectEPSG.TryAdd(project.ProjectId, project.EPSG ?? 0) &&
+          _projectEPSG.TryGetValue(project.ProjectId, out var current) && current != (project.EPSG ?? 0))
       {
-        _projectEPSG[project.ProjectId] = project.EPSG;
+        _projectEPSG[project.ProjectId] = project.EPSG ?? 0;
         InvalidateCache(project.ProjectId);
       }
   }

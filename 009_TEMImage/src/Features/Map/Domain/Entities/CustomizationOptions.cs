@@ -44,5 +44,7 @@ public class CustomizationOptions
         Ellipse,
         Rectangle,
         Triangle,
+        Star,
+        Circle,
     }
 }
