@@ -67,7 +67,7 @@ public static class Gdal
         if (!File.Exists(path))
             throw new ApplicationException($"{path}: No such file or directory");
         Tiff.SetErrorHandler(new SilentErrors());
-        using var tiff = Tiff.Open(path, "r")
+        using var tiff = GeoTiff.Open(path, "r")
             ?? throw new ApplicationException($"'{path}' not recognized as being in a supported file format.");
         return GeoTiff.Read(tiff);
     }
@@ -324,6 +324,28 @@ internal static class GeoTiff
     private const int GtModelTypeGeoKey = 1024;
     private const int GtRasterTypeGeoKey = 1025;
     private const int RasterPixelIsPoint = 2;
+    private static readonly Tiff.TiffExtendProc? ParentExtender;
+
+    /// <summary>LibTiff knows the GeoTIFF and GDAL tags by number only; their field types are registered here.</summary>
+    static GeoTiff()
+    {
+        ParentExtender = Tiff.SetTagExtender(tiff =>
+        {
+            TiffFieldInfo[] fields =
+            [
+                new(TiffTag.GEOTIFF_MODELPIXELSCALETAG, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, "ModelPixelScale"),
+                new(TiffTag.GEOTIFF_MODELTIEPOINTTAG, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, "ModelTiepoint"),
+                new(TiffTag.GEOTIFF_MODELTRANSFORMATIONTAG, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, "ModelTransformation"),
+                new(TiffTag.GEOTIFF_GEOKEYDIRECTORYTAG, -1, -1, TiffType.SHORT, FieldBit.Custom, false, true, "GeoKeyDirectory"),
+                new(TiffTag.GDAL_NODATA, -1, -1, TiffType.ASCII, FieldBit.Custom, false, false, "GDALNoData"),
+            ];
+            tiff.MergeFieldInfo(fields, fields.Length);
+            ParentExtender?.Invoke(tiff);
+        });
+    }
+
+    /// <summary>Opens a file with the GeoTIFF tags known.</summary>
+    internal static Tiff? Open(string path, string mode) => Tiff.Open(path, mode);
 
     internal static Dataset Read(Tiff tiff)
     {
@@ -474,7 +496,7 @@ internal static class GeoTiff
         };
         int width = dataset.RasterXSize, height = dataset.RasterYSize, samples = bands.Length, bytes = bits / 8;
         Tiff.SetErrorHandler(null);
-        using var tiff = Tiff.Open(path, "w") ?? throw new ApplicationException($"Attempt to create new tiff file '{path}' failed.");
+        using var tiff = Open(path, "w") ?? throw new ApplicationException($"Attempt to create new tiff file '{path}' failed.");
         tiff.SetField(TiffTag.IMAGEWIDTH, width);
         tiff.SetField(TiffTag.IMAGELENGTH, height);
         tiff.SetField(TiffTag.SAMPLESPERPIXEL, samples);

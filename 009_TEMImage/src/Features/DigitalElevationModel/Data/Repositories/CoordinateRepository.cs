@@ -192,7 +192,7 @@ public class CoordinateRepository : ICoordinateRepository
     {
         // Every project is returned, including those with no fixed stations. Those keep an empty
         // CoordinateExtent because no grouped row matches them.
-        var projects = await _databaseService.Query<ProjectsTable>()
+        var projects = (await _databaseService.Query<ProjectsTable>().ToListAsync(ct))
             .Select(p => new ProjectCoordinateDetails
             {
                 ProjectId = p.ProjectId,
@@ -200,7 +200,7 @@ public class CoordinateRepository : ICoordinateRepository
                 Epsg = p.EPSG ?? 0,
                 Extent = new CoordinateExtent()
             })
-            .ToListAsync(ct);
+            .ToList();
 
         // Table and column names come from the mapping attributes, so the raw SQL follows any
         // renaming in the table classes.

@@ -24,8 +24,8 @@ namespace TEMImage.Features.DigitalElevationModel.Data.Repositories
         public async Task<int> GetProjectEpsgAsync(long projectId, CancellationToken ct = default) =>
             await _databaseService.Query<ProjectsTable>()
                 .Where(p => p.ProjectId == projectId)
-                .Select(p => p.EPSG ?? 0)
-                .FirstOrDefaultAsync(ct);
+                .Select(p => p.EPSG)
+                .FirstOrDefaultAsync(ct) ?? 0;
 
         /// <summary>
         /// A missing inversion run yields project id 0, which is then looked up as a project, so an
