@@ -14,7 +14,7 @@ public static class SettingsServiceCollectionExtensions
         where T : class, new()
     {
         services.AddSingleton<IRegisterdFeatureSettings, RegisteredFeatureSetting<T>>();
-        services.AddSingleton<ISetting<T>>(sp => sp.GetRequiredService<IAppSettings>().GetFeatureSetting<T>());
+        services.AddSingleton<ISetting<T>>(sp => sp.GetRequiredService<IAppSettings>().RegisterFeatureSetting<T>());
         services.AddSingleton<ISettingReader<T>>(sp => sp.GetRequiredService<ISetting<T>>());
         return services;
     }
