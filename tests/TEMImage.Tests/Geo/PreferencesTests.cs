@@ -1,0 +1,59 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using TEMImage.Shared.ApplicationSettings.Interfaces;
+using TEMImage.Shared.ApplicationSettings.Presentation.ViewModels;
+using TEMImage.Shared.ApplicationSettings.Presentation.Views;
+using TEMImage.Shared.ApplicationSettings.Service;
+using TEMImage.Shared.ApplicationSettings.Settings;
+using TEMImage.Shared.Localization.Settings;
+using TEMImage.Shared.UI.Settings;
+
+namespace TEMImage.Tests.Geo;
+
+public class PreferencesTests
+{
+    [AvaloniaFact]
+    public async Task A_preference_applied_in_the_settings_window_is_saved_and_read_back()
+    {
+        var folder = Directory.CreateTempSubdirectory("temimage-prefs-").FullName;
+        var path = Path.Combine(folder, "preferences.json");
+        try
+        {
+            var services = new ServiceCollection();
+            services.AddLogging();
+            services.RegisterSettings<MapPreferencesSettings>();
+            services.RegisterSettings<LanguageSettings>();
+            services.AddSingleton<IAppSettings>(sp => new ApplicationSettingService(path,
+                NullLogger<ApplicationSettingService>.Instance, sp.GetServices<IRegisterdFeatureSettings>()));
+            using var provider = services.BuildServiceProvider();
+            var preferences = provider.GetRequiredService<ISettingReader<MapPreferencesSettings>>();
+            Assert.Equal(RulerDistanceUnit.Meters, preferences.Value.RulerDistanceUnit);
+            // The program's localisation reads the language at start; the settings window compares against it.
+            _ = provider.GetRequiredService<ISettingReader<LanguageSettings>>().Value;
+
+            var owner = new Window();
+            owner.Show();
+            var shown = provider.GetRequiredService<IAppSettings>().ShowSettingsDialogAsync(owner);
+            var dialog = Assert.Single(owner.OwnedWindows.OfType<SettingsWindow>());
+            var window = (SettingsWindowViewModel)dialog.DataContext!;
+            var map = window.Categories.SelectMany(c => c.Members)
+                .Single(m => m.Detached.GetSettingType() == typeof(MapPreferencesSettings));
+            map.Detached.Value = new MapPreferencesSettings { RulerDistanceUnit = RulerDistanceUnit.Feet };
+            Assert.True(window.ApplyCommand.CanExecute(null));
+            await window.ApplyCommand.ExecuteAsync(null);
+            dialog.Close();
+            await shown;
+
+            Assert.Equal(RulerDistanceUnit.Feet, preferences.Value.RulerDistanceUnit);
+            var reopened = new ApplicationSettingService(path, NullLogger<ApplicationSettingService>.Instance,
+                [new RegisteredFeatureSetting<MapPreferencesSettings>(NullLogger<RegisteredFeatureSetting<MapPreferencesSettings>>.Instance)]);
+            Assert.Equal(RulerDistanceUnit.Feet, reopened.GetFeatureSetting<MapPreferencesSettings>().Value.RulerDistanceUnit);
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+}
