@@ -13,6 +13,7 @@ using TEMImage.Features.Map.Presentation.ViewModels;
 using TEMImage.Features.Map.Presentation.Views;
 using TEMImage.Features.Map.Service;
 using TEMImage.Features.Map.Settings;
+using TEMImage.Shared.ApplicationSettings.Interfaces;
 using TEMImage.Shared.ApplicationSettings.Service;
 using TEMImage.Shared.Contracts.Map;
 using TEMImage.Shared.Extensions;
@@ -32,6 +33,7 @@ public class MapsFeatureRegistration : IFeatureRegistration
 
         // Basemap settings (discovered by ApplicationSettings)
         services.RegisterSettings<BaseMapSettings>();
+        services.AddSingleton<ISettingReader<IBaseMapSettings>>(sp => sp.GetRequiredService<ISettingReader<BaseMapSettings>>());
         services.AddSingleton<IMapDataRepository, MapDataRepository>();
         services.AddSingleton<IMapCustomizationRepository, MapCustomizationRepository>();
         services.AddSingleton<IBaseMapLayerFactory, BaseMapLayerFactory>();
