@@ -47,6 +47,7 @@ public class CoordinateTransform {
             _noTransform = true;
 
         _fromSystem = from;
+
         _toSystem = to;
 
         _transformation = _ctFactory.CreateFromCoordinateSystems(_fromSystem, _toSystem);

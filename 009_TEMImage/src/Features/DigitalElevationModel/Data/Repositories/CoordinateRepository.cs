@@ -192,15 +192,15 @@ public class CoordinateRepository : ICoordinateRepository
     {
         // Every project is returned, including those with no fixed stations. Those keep an empty
         // CoordinateExtent because no grouped row matches them.
-        var projects = (await _databaseService.Query<ProjectsTable>().ToListAsync(ct))
+        var projects = await _databaseService.Query<ProjectsTable>()
             .Select(p => new ProjectCoordinateDetails
             {
                 ProjectId = p.ProjectId,
                 ProjectName = p.Name,
-                Epsg = p.EPSG ?? 0,
+                Epsg = p.EPSG,
                 Extent = new CoordinateExtent()
             })
-            .ToList();
+            .ToListAsync(ct);
 
         // Table and column names come from the mapping attributes, so the raw SQL follows any
         // renaming in the table classes.

@@ -25,7 +25,7 @@ namespace TEMImage.Features.DigitalElevationModel.Data.Repositories
             await _databaseService.Query<ProjectsTable>()
                 .Where(p => p.ProjectId == projectId)
                 .Select(p => p.EPSG)
-                .FirstOrDefaultAsync(ct) ?? 0;
+                .FirstOrDefaultAsync(ct);
 
         /// <summary>
         /// A missing inversion run yields project id 0, which is then looked up as a project, so an

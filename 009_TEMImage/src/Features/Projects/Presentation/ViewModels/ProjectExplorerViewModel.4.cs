@@ -2,36 +2,14 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Avalonia.Threading;
 using System;
-using TEMImage.Features.Export.UI.Dialogs;
 using TEMImage.Features.Projects.Domain.Entities;
-using TEMImage.Features.Projects.Domain.Ports;
-using TEMImage.Features.Reports.Domain.Ports;
-using TEMImage.Features.Reports.Models;
-using TEMImage.Features.Reports.UI.Dialogs;
-using TEMImage.Features.Layers.UI.Dialogs;
-using TEMImage.Features.Import.Presentation.Dialogs;
-using TEMImage.Features.Import.Presentation.Services;
-using TEMImage.Features.Import.Services;
-using TEMImage.Features.Inversion.UI.Dialogs;
-using TEMImage.Features.Inversion.Services;
-using TEMImage.Features.Processing.Dialogs;
-using TEMImage.Features.Map.UI.Dialogs;
-using TEMImage.Features.Processing.Services;
-using TEMImage.Features.Surveys.Domain.Ports;
-using TEMImage.Features.Surveys.Domain;
-using TEMImage.Features.Surveys.Domain.Entities;
-using TEMImage.Features.Surveys.UI.Dialogs;
 using TEMImage.Features.Projects.Domain.ValueObjects;
-using TEMImage.Features.Plots.Presentation.Dialogs;
-using TEMImage.Shared.UI.Dialogs;
 using TEMImage.Shared.UI.Settings;
 using TEMImage.Shared.Events;
 using TEMImage.Shared.Events.Events.FileImport;
 using TEMImage.Shared.Events.Events.Projects;
-using TEMImage.Shared.Events.Events.Surveys;
 using TEMImage.Shared.Types;
 using TEMImage.Shared.UI.Abstractions;
-using TEMImage.Shared.WorkspacePath.Abstractions;
 using Microsoft.Extensions.Logging;
 using System.Collections.Generic;
 using System.Linq;
@@ -747,10 +725,10 @@ namespace TEMImage.Features.Projects.Presentation.ViewModels
                 // an ellipse symbol and size 6.
                 if (persisted.TryGetValue(r.InversionRunId, out var custom))
                 {
-                    isChecked = custom.isChecked;
-                    argb = custom.argb;
-                    symbol = (ModelNodeCustomizationChangedEvent.SymbolType)custom.symbolType;
-                    size = custom.size;
+                    isChecked = custom.IsChecked;
+                    argb = custom.ColorArgb;
+                    symbol = (ModelNodeCustomizationChangedEvent.SymbolType)custom.Symbol;
+                    size = custom.Size;
                 }
                 else
                 {
