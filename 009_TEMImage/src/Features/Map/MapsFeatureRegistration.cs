@@ -6,12 +6,14 @@ using TEMImage.Features.Map.Domain.Interfaces;
 using TEMImage.Features.Map.Domain.UseCases.Implementations;
 using TEMImage.Features.Map.Domain.UseCases.Interfaces;
 using TEMImage.Features.Map.Presentation.Components.Basemap;
+using TEMImage.Features.Map.Presentation.Components.LayerNavigation;
 using TEMImage.Features.Map.Presentation.Components.ModelNode;
 using TEMImage.Features.Map.Presentation.Components.Profile;
 using TEMImage.Features.Map.Presentation.ViewModels;
 using TEMImage.Features.Map.Presentation.Views;
 using TEMImage.Features.Map.Service;
 using TEMImage.Features.Map.Settings;
+using TEMImage.Shared.ApplicationSettings.Interfaces;
 using TEMImage.Shared.ApplicationSettings.Service;
 using TEMImage.Shared.Contracts.Map;
 using TEMImage.Shared.Extensions;
@@ -31,6 +33,7 @@ public class MapsFeatureRegistration : IFeatureRegistration
 
         // Basemap settings (discovered by ApplicationSettings)
         services.RegisterSettings<BaseMapSettings>();
+        services.AddSingleton<ISettingReader<IBaseMapSettings>>(sp => sp.GetRequiredService<ISettingReader<BaseMapSettings>>());
         services.AddSingleton<IMapDataRepository, MapDataRepository>();
         services.AddSingleton<IMapCustomizationRepository, MapCustomizationRepository>();
         services.AddSingleton<IBaseMapLayerFactory, BaseMapLayerFactory>();
@@ -41,7 +44,7 @@ public class MapsFeatureRegistration : IFeatureRegistration
         services.AddSingleton<IMapCustomizationServiceContract, MapCustomizationProviderService>();
 
         services.AddSingleton<IMapService, MapService>();
-        services.AddSingleton<IMapStationIndexContract>(sp => sp.GetRequiredService<MapService>());
+        services.AddSingleton<IMapStationIndexContract>(sp => (MapService)sp.GetRequiredService<IMapService>());
 
         services.AddSingleton<IProfileDrawingPort, ProfileDrawingPortAdapter>();
         services.AddSingleton<IModelNodeDataPort, ModelNodeDataPortAdapter>();
@@ -57,6 +60,7 @@ public class MapsFeatureRegistration : IFeatureRegistration
         // data panel are the same object rather than two instances.
         services.AddSingleton<IMapRasterLayerSink>(sp => sp.GetRequiredService<MapDataViewModel>());
         services.AddSingleton<MapDisplayViewModel>();
+        services.AddSingleton<LayerNavigationViewModel>();
 
         // Compose the standalone Map shell wiring map + data panels.
         services.AddSingleton<MapShellViewModel>();
