@@ -6,6 +6,7 @@ using TEMImage.Features.BooleanFiltering.Domain.UseCases.Implementations;
 using TEMImage.Features.BooleanFiltering.Domain.UseCases.Interfaces;
 using TEMImage.Features.BooleanFiltering.Service;
 using TEMImage.Features.BooleanFiltering.Settings;
+using TEMImage.Shared.ApplicationSettings.Interfaces;
 using TEMImage.Shared.ApplicationSettings.Service;
 using TEMImage.Shared.Contracts.BooleanFiltering;
 using TEMImage.Shared.Interfaces;
@@ -25,6 +26,7 @@ namespace TEMImage.Features.BooleanFiltering
         {
             //our settings
             services.RegisterSettings<FilterSettings>();
+            services.AddSingleton<ISettingReader<IFilterSettings>>(sp => sp.GetRequiredService<ISettingReader<FilterSettings>>());
 
             // Register the feature's dependencies
             // Repositories
