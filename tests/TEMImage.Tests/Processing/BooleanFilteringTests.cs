@@ -1,5 +1,4 @@
 using TEMImage.Shared.Contracts.BooleanFiltering;
-using TEMImage.Shared.Contracts.DataStacking;
 using TEMImage.Shared.Types;
 
 namespace TEMImage.Tests.Processing;
@@ -11,15 +10,8 @@ public class BooleanFilteringTests
     {
         // 25 A is outside the high moment's 11 % band around its 30 A target.
         using var ws = await ProcessingWorkspace.CreateAsync(highMomentCurrent: 25);
-        var filtering = ws.Get<IBooleanFilteringContract>();
-        var stacking = ws.Get<IDataStackingImportContract>();
 
-        foreach (var fileId in ws.FileIds)
-        {
-            await filtering.FilterRawAsync(fileId, "FileImport");
-            await stacking.StackFilteredRawData(fileId, soundingDistance: 10, source: "FileImport");
-        }
-        await filtering.FilterStationAsync(ws.ProjectId, "FileImport");
+        await ws.ProcessAsImportAsync();
 
         var raw = await ws.RawAsync();
         Assert.All(raw.Where(r => r.TransmitterMoment == MomentType.High),
@@ -31,5 +23,22 @@ public class BooleanFilteringTests
             s => Assert.DoesNotContain(s.Filtered, reason => reason.IsEnabled()));
         Assert.All(stations.Where(s => s.TransmitterMoment == MomentType.Low),
             s => Assert.All(s.Filtered, reason => Assert.True(reason.IsEnabled(), reason.ToString())));
+    }
+
+    [Fact]
+    public async Task A_gate_switched_off_on_one_sounding_is_left_out_when_its_station_is_restacked()
+    {
+        using var ws = await ProcessingWorkspace.CreateAsync();
+        await ws.ProcessAsImportAsync();
+        var station = (await ws.StationsAsync()).Single(s => s is { LineNumber: 1, StationNumber: 1, TransmitterMoment: MomentType.Low });
+
+        await ws.Get<IBooleanFilteringContract>().DisableGatesAsync(ws.ProjectId,
+            [new FilterGatesDto { DataId = station.UsedRawIds[0], IsStation = false, IsHighMoment = false, Gates = [0] }]);
+
+        var raw = (await ws.RawAsync()).Single(r => r.RawDataId == station.UsedRawIds[0]);
+        Assert.Equal([FilteringReason.ManualDisable, FilteringReason.None, FilteringReason.None], raw.Filtered);
+        var restacked = (await ws.StationsAsync()).Single(s => s.StationId == station.StationId);
+        Assert.Equal([2, 3, 3], restacked.UsedPoints);
+        Assert.Equal(station.UsedRawIds, restacked.UsedRawIds);
     }
 }

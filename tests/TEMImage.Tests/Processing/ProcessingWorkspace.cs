@@ -13,6 +13,8 @@ using TEMImage.Features.Reprocessing;
 using TEMImage.Shared.ApplicationSettings.Interfaces;
 using TEMImage.Shared.ApplicationSettings.Service;
 using TEMImage.Shared.Contracts.BarWidth;
+using TEMImage.Shared.Contracts.BooleanFiltering;
+using TEMImage.Shared.Contracts.DataStacking;
 using TEMImage.Shared.Contracts.LineIntervals;
 using TEMImage.Shared.Database.Interfaces;
 using TEMImage.Shared.Database.LINQ;
@@ -140,6 +142,22 @@ public sealed class ProcessingWorkspace : IDisposable
                 });
             }
         }
+    }
+
+    /// <summary>
+    /// Filters each file's soundings, stacks them into 10 m stations and filters the stations, in
+    /// the order an import runs them.
+    /// </summary>
+    public async Task ProcessAsImportAsync()
+    {
+        var filtering = Get<IBooleanFilteringContract>();
+        var stacking = Get<IDataStackingImportContract>();
+        foreach (var fileId in FileIds)
+        {
+            await filtering.FilterRawAsync(fileId, "FileImport");
+            await stacking.StackFilteredRawData(fileId, soundingDistance: 10, source: "FileImport");
+        }
+        await filtering.FilterStationAsync(ProjectId, "FileImport");
     }
 
     public Task<List<RawDataTable>> RawAsync() => Db.Query<RawDataTable>().Where(r => r.ProjectId == ProjectId).ToListAsync();
