@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using STBReaderNET.STB;
 using Microsoft.Extensions.Logging;
-using STBReaderNET.STB;
 using TEMImage.Features.FileImport.Domain.Calculations;
 using TEMImage.Features.FileImport.Domain.Entities;
 using TEMImage.Features.FileImport.Domain.Interfaces;
@@ -63,7 +62,7 @@ public class FileValidationUseCase : IFileValidationUseCase
     {
         // The protocol hash comes from the header, not the file bytes, so files with the same
         // protocol get the same hash.
-        return await header.ComputeHashAsync();
+        return header.ComputeHash();
     }
 
     /// <inheritdoc/>
@@ -209,7 +208,7 @@ public class FileValidationUseCase : IFileValidationUseCase
                 throw new Exception("Failed to decode instrumentType");
             }
 
-            validFiles.Add((file, await stb.Header.ComputeHashAsync(), instrumentType));
+            validFiles.Add((file, stb.Header.ComputeHash(), instrumentType));
         }
 
         // Recomputed with the empty files so empty ones are no longer reported as receiver
