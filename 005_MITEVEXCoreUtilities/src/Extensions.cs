@@ -1,3 +1,5 @@
+using System.Diagnostics.CodeAnalysis;
+
 namespace MITEVEX.Core.Utilities
 {
     public static class Extensions
@@ -29,5 +31,10 @@ namespace MITEVEX.Core.Utilities
                 throw task.Exception;
             }
         }
+
+        /// <summary>
+        /// True for null or for a sequence (a string, a list, a set) without items.
+        /// </summary>
+        public static bool IsNullOrEmpty<T>([NotNullWhen(false)] this IEnumerable<T>? source) => source == null || !source.Any();
     }
 }

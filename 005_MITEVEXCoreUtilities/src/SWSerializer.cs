@@ -7,7 +7,8 @@ namespace MITEVEX.Core.Utilities
     /// The one JSON (System.Text.Json) entry point of the program: settings files, persisted algos,
     /// exchange messages and the NewDelhi API all go through it. Passing null options uses the
     /// shared defaults: property names match case-insensitively, numbers may arrive as strings, and
-    /// public fields are included.
+    /// public fields are included. Serialize and Deserialize also read as extension methods
+    /// (request.Serialize(), json.Deserialize&lt;T&gt;()).
     /// </summary>
     public static class SWSerializer
     {
@@ -23,10 +24,10 @@ namespace MITEVEX.Core.Utilities
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
         };
 
-        public static string Serialize<T>(T value, JsonSerializerOptions? options = null) =>
+        public static string Serialize<T>(this T value, JsonSerializerOptions? options = null) =>
             JsonSerializer.Serialize(value, options ?? DefaultOptions);
 
-        public static T? Deserialize<T>(string json, JsonSerializerOptions? options = null) =>
+        public static T? Deserialize<T>(this string json, JsonSerializerOptions? options = null) =>
             JsonSerializer.Deserialize<T>(json, options ?? DefaultOptions);
 
         public static object? Deserialize(string json, Type type, JsonSerializerOptions? options = null) =>

@@ -21,7 +21,7 @@ namespace MITEVEX.Models.EngineModels.Automations
         // Names other parts of the program give these values, and values only they use.
         Finished = Completed,
         Running = Monitoring,
-        Executing = 11,
+        Executing = Monitoring,
         StartRequested = 12,
         Started = 13,
         Ready = 14,
@@ -40,6 +40,6 @@ namespace MITEVEX.Models.EngineModels.Automations
         ProfitTarget = 27,
         Trailing = 28,
         Error = 29,
-        InProgress = 30
+        InProgress = Monitoring
     }
 }

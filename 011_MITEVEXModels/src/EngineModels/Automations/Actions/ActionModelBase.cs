@@ -1,11 +1,14 @@
 using MITEVEX.Engine.Utilities;
 using MITEVEX.Models.EngineModels.Automations.Actions.CreationParameters;
+using System.Text.Json.Serialization;
 
 namespace MITEVEX.Models.EngineModels.Automations.Actions;
 
 /// <summary>
-/// One action of an automation and the results of its runs.
+/// One action of an automation and the results of its runs. Saved and sent as its concrete kind.
 /// </summary>
+[JsonDerivedType(typeof(StartAlgoActionModel), nameof(StartAlgoActionModel))]
+[JsonDerivedType(typeof(PlaceOrderActionModel), nameof(PlaceOrderActionModel))]
 public abstract class ActionModelBase
 {
     public Guid Id { get; init; } = Guid.NewGuid();

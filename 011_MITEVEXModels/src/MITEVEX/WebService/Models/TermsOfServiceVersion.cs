@@ -1,0 +1,6 @@
+namespace MITEVEX.WebService.Models;
+
+public class TermsOfServiceVersion
+{
+    public int Id { get; set; }
+}
