@@ -1,6 +1,5 @@
 using MITEVEX.Core.ViewModels.ViewModels.Common;
 using MITEVEX.Core.ViewModels.ViewModels.Documents;
-using MITEVEX.Core.ViewModels.ViewModels.Financial;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Utilities;
 using MITEVEX.ViewModels.Services;
@@ -14,7 +13,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using VirtualGrid.ViewModels.Common;
 
 namespace MITEVEX.ViewModels.Helpers;
 

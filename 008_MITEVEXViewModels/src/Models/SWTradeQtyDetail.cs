@@ -4,9 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.TradingView.Contracts;
-using MITEVEX.ViewModels.Extensions;
-using MITEVEX.ViewModels.ViewModels.SW;
 using MITEVEX.WebService.Models;
 
 namespace MITEVEX.ViewModels.Models;

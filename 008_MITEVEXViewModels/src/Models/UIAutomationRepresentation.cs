@@ -16,8 +16,6 @@ using System.Reactive.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using ReactiveUI;
-using MITEVEX.ViewModels.Extensions;
-using MITEVEX.ViewModels.Utils;
 using MITEVEX.Utilities;
 
 namespace MITEVEX.ViewModels.Models

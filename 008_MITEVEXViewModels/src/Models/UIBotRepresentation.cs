@@ -6,7 +6,6 @@ using MITEVEX.Models.EngineModels.Algos.Bots;
 using MITEVEX.Models.Interfaces.Algos.Bots;
 using MITEVEX.Models.UtilitiesModels;
 using MITEVEX.ViewModels.Services;
-using MITEVEX.ViewModels.ViewModels.Algos.Bots;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,15 +1,14 @@
 using Dock.Model.Controls;
 using Dock.Model.Core;
 using Microsoft.Extensions.DependencyInjection;
-using MITEVEX.Core.Services;
 using MITEVEX.Core.ViewModels.ViewModels.Docking;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Models.Interfaces;
-using MITEVEX.ViewModels.Services.Dialogs;
 using MITEVEX.Utilities;
 using MITEVEX.Utilities.Buffers;
 using System.Text;
 using System.Threading;
+using MITEVEX.Models.EngineModels;
 
 namespace MITEVEX.ViewModels.Services
 {

@@ -14,7 +14,6 @@ using MITEVEX.Models.EngineModels.TradingFeedback;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Execution;
 using MITEVEX.Models.Logging;
-using MITEVEX.Models.Services;
 using MITEVEX.WebService.Models;
 
 namespace MITEVEX.ViewModels.Services;

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reactive.Linq;
-using MITEVEX.Models.EngineModels.TradeAccounts;
 
 namespace MITEVEX.ViewModels.Services;
 

@@ -1,11 +1,9 @@
 using DynamicData;
 using MITEVEX.Core.ViewModels.Services.Platform;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
-using MITEVEX.Core.Utilities.Settings;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
-using MITEVEX.Models.Keys;
 using MITEVEX.Models.Logging;
 using MITEVEX.Utilities;
 using MITEVEX.ViewModels.ViewModels.Orders;

@@ -1,12 +1,9 @@
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
-using MITEVEX.Core.Utilities.Settings;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.Models.EngineModels.TradeAccounts;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.UIModels;
 using MITEVEX.Utilities;
-using MITEVEX.Utilities.PositionUtilities;
 using MITEVEX.ViewModels.ViewModels.Positions;
 using MITEVEX.WebService.Models;
 using System;

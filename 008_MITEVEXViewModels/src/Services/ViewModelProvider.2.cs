@@ -12,7 +12,6 @@ using System.Linq;
 using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
-using MITEVEX.Core.ViewModels.Models;
 using MITEVEX.Models.EngineModels;
 
 namespace MITEVEX.ViewModels.Services

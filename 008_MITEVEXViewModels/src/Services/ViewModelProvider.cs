@@ -1,5 +1,4 @@
 using DynamicData;
-using MITEVEX.Utilities.BackgroundWorker;
 using System.Diagnostics.CodeAnalysis;
 
 namespace MITEVEX.ViewModels.Services

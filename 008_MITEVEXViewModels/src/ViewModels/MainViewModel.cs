@@ -19,7 +19,7 @@ using MITEVEX.Core.ViewModels.ViewModels.Documents;
 using MITEVEX.Models.DTO.Settings;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.ViewModels.Services;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.Banner;
 using MITEVEX.ViewModels.ViewModels.Dashboards;
 using MITEVEX.ViewModels.ViewModels.Docking;

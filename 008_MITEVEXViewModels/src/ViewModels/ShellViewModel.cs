@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Dock.Model.Controls;
-using Dock.Model.Mvvm.Controls;
+using Dock.Model.Avalonia.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI;
 using MITEVEX.Core.Utilities;

@@ -1,5 +1,7 @@
 using MITEVEX.Core.ViewModels.ViewModels.Charts;
 using MITEVEX.ViewModels.ViewModels.Charts;
+using LiveChartsCore;
+using LiveChartsCore.Defaults;
 
 namespace MITEVEX.ViewModels.Services.Charts;
 

@@ -2,6 +2,10 @@ using LiveChartsCore.Kernel;
 using MITEVEX.Core.ViewModels.ViewModels.Charts;
 using MITEVEX.ViewModels.ViewModels.Algos.Charting;
 using MITEVEX.ViewModels.ViewModels.Charts;
+using System.Collections.ObjectModel;
+using LiveChartsCore;
+using LiveChartsCore.Defaults;
+using LiveChartsCore.SkiaSharpView;
 
 namespace MITEVEX.ViewModels.Services.Charts;
 

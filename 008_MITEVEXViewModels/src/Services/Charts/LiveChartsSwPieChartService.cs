@@ -2,6 +2,8 @@ using LiveChartsCore.Kernel;
 using MITEVEX.Core.ViewModels.ViewModels.Charts;
 using MITEVEX.ViewModels.ViewModels.Charts;
 using MITEVEX.ViewModels.Widgets.BalanceChart;
+using LiveChartsCore;
+using LiveChartsCore.Defaults;
 
 namespace MITEVEX.ViewModels.Services.Charts;
 

@@ -2,7 +2,7 @@ namespace MITEVEX.ViewModels.ViewModels.Billing;
 
 using MITEVEX.WebService.Models;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
-using VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
+using static VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
 using VirtualGrid.Avalonia.Utils;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Avalonia.ViewModels.DataGrid;

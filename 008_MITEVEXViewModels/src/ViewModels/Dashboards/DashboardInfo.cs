@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Dock.Model.Core;
-using Dock.Model.Mvvm.Controls;
+using Dock.Model.Avalonia.Controls;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Dashboards;
 using MITEVEX.WebService.Models;

@@ -8,7 +8,6 @@ using ReactiveUI;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels.Documents;
 using MITEVEX.Core.ViewModels.ViewModels.Editing;
-using MITEVEX.Models.UserState;
 using MITEVEX.Utilities;
 using ILogger = MITEVEX.Utilities.Contracts.ILogger;
 using MITEVEX.Core.ViewModels.ViewModels;

@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using MITEVEX.Core.ViewModels.ViewModels.Dashboards;
-using MITEVEX.Core.ViewModels.ViewModels.Dashboards.Actions;
 using MITEVEX.Core.ViewModels.ViewModels.Dashboards.Templates;
 using System.Reactive;
 using System.Reactive.Disposables;
@@ -543,7 +542,7 @@ namespace MITEVEX.ViewModels.ViewModels.Dashboards
         /// Only these three properties are mirrored into the stored info. A save is queued only
         /// when the stored value actually differs, to avoid redundant writes.
         /// </summary>
-        void OnDashboardPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        void OnDashboardPropertyChanged(object? sender, global::System.ComponentModel.PropertyChangedEventArgs e)
         {
             var dashboardInfo = _dashboardManager.GetDashboardInfo<InstrumentLinkDashboardInfo>(LayoutId);
             if (dashboardInfo is null)

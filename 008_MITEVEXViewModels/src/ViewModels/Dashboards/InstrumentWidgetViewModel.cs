@@ -130,7 +130,7 @@ public abstract partial class InstrumentWidgetViewModel : WidgetViewModel
         if (_observedSelectedInstrument is not null)
             _observedSelectedInstrument.PropertyChanged += SelectedInstrumentPropertyChanged;
     }
-    private void SelectedInstrumentPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    private void SelectedInstrumentPropertyChanged(object? sender, global::System.ComponentModel.PropertyChangedEventArgs e)
     {
         // Only AccountSymbolDisplay changes re-raise the two display properties. Every other
         // instrument property is ignored.

@@ -2,7 +2,6 @@ using System;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using ReactiveUI;
-using VirtualGrid.ViewModels.DataGridSource;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.WebService.Models;
 using MITEVEX.Models.DTO.Private;

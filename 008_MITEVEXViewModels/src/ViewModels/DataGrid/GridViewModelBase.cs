@@ -5,6 +5,7 @@ using MITEVEX.Utilities;
 using MITEVEX.ViewModels.Helpers;
 using System.Threading.Tasks;
 using VirtualGrid.Avalonia.ViewModels;
+using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.DataGrid;
 

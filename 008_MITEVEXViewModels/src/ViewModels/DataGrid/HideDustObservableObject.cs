@@ -5,7 +5,7 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
-using static MITEVEX.ViewModels.Services.DesktopServices.EngineSettingsService;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 
 namespace MITEVEX.ViewModels.ViewModels.DataGrid;
 
@@ -27,7 +27,7 @@ public partial class HideDustObservableObject<T> : ObservableObject, IDisposable
     {
         _getDustProperty = getDustProperty;
 
-        OnSettingsChanged(GetEngineSettingsClone());
+        OnSettingsChanged(EngineSettingsService.GetEngineSettingsClone());
 
         this
             .ObservePropertyChanged(source => source.HideDust, notifyOnInitialValue: true)
@@ -38,19 +38,19 @@ public partial class HideDustObservableObject<T> : ObservableObject, IDisposable
                         if (_settingsChangedIsRunning)
                             return;
 
-                        var settings = GetEngineSettingsClone();
+                        var settings = EngineSettingsService.GetEngineSettingsClone();
 
                         if (settings.HideDust != HideDust)
                         {
                             settings.HideDust = HideDust;
-                            UpdateTo(settings);
+                            EngineSettingsService.UpdateTo(settings);
                         }
                     }
             )
         .Subscribe();
 
 
-        SubscribeToSettingsChanged(SWSubscribeType.AfterUpdated, OnSettingsChanged);
+        EngineSettingsService.SubscribeToSettingsChanged(SWSubscribeType.AfterUpdated, OnSettingsChanged);
     }
 
     private Task OnSettingsChanged(EngineSettingsDTO settings)
@@ -80,6 +80,6 @@ public partial class HideDustObservableObject<T> : ObservableObject, IDisposable
 
     public void Dispose()
     {
-        SubscribeToSettingsChanged(SWSubscribeType.BeforeUpdate, OnSettingsChanged);
+        EngineSettingsService.SubscribeToSettingsChanged(SWSubscribeType.BeforeUpdate, OnSettingsChanged);
     }
 }

@@ -3,7 +3,7 @@ using ReactiveUI;
 using MITEVEX.Core.ViewModels.Services;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels;
-using MITEVEX.ViewModels.Services.InstrumentsService;
+using static MITEVEX.ViewModels.Services.InstrumentsService;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Common;
 

@@ -1,4 +1,4 @@
-using MITEVEX.ViewModels.Services.InstrumentsService;
+using static MITEVEX.ViewModels.Services.InstrumentsService;
 using MITEVEX.WebService.Models;
 
 namespace MITEVEX.ViewModels.ViewModels.DevTools;

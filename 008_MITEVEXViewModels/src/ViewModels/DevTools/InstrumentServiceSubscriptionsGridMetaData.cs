@@ -9,12 +9,11 @@ using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 using VirtualGrid.Common;
 using DynamicData;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
-using MITEVEX.Core.ViewModels.ViewModels.DataGrid.Cells;
 using MITEVEX.Core.ViewModels.ViewModels.DataGrid.Columns;
 using MITEVEX.ViewModels.ViewModels.DataGrid.Cells;
-using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
+using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
 using MITEVEX.WebService.Models;
-using MITEVEX.ViewModels.Services.InstrumentsService;
+using static MITEVEX.ViewModels.Services.InstrumentsService;
 
 namespace MITEVEX.ViewModels.ViewModels.DevTools;
 

@@ -1,11 +1,10 @@
 using System.Reactive.Linq;
 using DynamicData;
 using ReactiveUI;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.DataGrid;
 using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
-using MITEVEX.ViewModels.VirtualDataGrid.ViewModels;
 using MITEVEX.WebService.Models;
 using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;

@@ -3,10 +3,9 @@
 using BalancesDoc = MITEVEX.ViewModels.ViewModels.Balances.BalancesDocumentViewModel;
 using Dock.Model.Controls;
 using Dock.Model.Core;
-using Dock.Model.Mvvm;
-using Dock.Model.Mvvm.Controls;
+using Dock.Model.Avalonia;
+using Dock.Model.Avalonia.Controls;
 using Microsoft.Extensions.DependencyInjection;
-using MITEVEX.ViewModels.ViewModels.BackTesting;
 using MITEVEX.ViewModels.ViewModels.Balances;
 using MITEVEX.ViewModels.ViewModels.DMA;
 using MITEVEX.ViewModels.ViewModels.Dashboards;

@@ -1,7 +1,6 @@
 using System;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
-using MITEVEX.Core.ViewModels.Services.Storage;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;

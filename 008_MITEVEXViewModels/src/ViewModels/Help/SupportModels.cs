@@ -3,15 +3,12 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using CommunityToolkit.Mvvm.ComponentModel;
-using MITEVEX.Core.Models;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.Models.EngineModels.Messages.Request;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;
 using MITEVEX.ViewModels.Services;
-using MITEVEX.ViewModels.Services.Interfaces;
 
 namespace MITEVEX.ViewModels.ViewModels.Help;
 

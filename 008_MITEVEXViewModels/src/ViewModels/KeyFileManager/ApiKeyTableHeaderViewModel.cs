@@ -24,6 +24,7 @@ using MITEVEX.ViewModels.Models;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.KeyFileManager.ApiKeyGrid;
 using VirtualGrid.Avalonia.ViewModels;
+using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.KeyFileManager;
 

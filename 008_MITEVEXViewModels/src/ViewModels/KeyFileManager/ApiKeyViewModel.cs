@@ -16,11 +16,9 @@ using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.Services.Platform;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
-using MITEVEX.Core.ViewModels.ViewModels.Dialogs.BasicDialogs;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.KeyFileManager.ApiKeyFields;
 using MITEVEX.Models.DTO.Private;
-using MITEVEX.Models.DTO.References;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Execution;
 using MITEVEX.Models.EngineModels;
@@ -28,6 +26,7 @@ using MITEVEX.WebService.Models;
 using MITEVEX.Utilities;
 using DynamicData;
 using DynamicData.Binding;
+using System.Reactive.Disposables;
 
 namespace MITEVEX.ViewModels.ViewModels.KeyFileManager;
 

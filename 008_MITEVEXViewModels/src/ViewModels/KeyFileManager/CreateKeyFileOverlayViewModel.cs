@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.ViewModels.Services;
-using MITEVEX.Utilities.Extensions;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
 
 namespace MITEVEX.ViewModels.ViewModels.KeyFileManager;

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using MITEVEX.Models.DTO.Private;
-using MITEVEX.Utilities.Extensions;
 
 namespace MITEVEX.ViewModels.ViewModels.KeyFileManager;
 

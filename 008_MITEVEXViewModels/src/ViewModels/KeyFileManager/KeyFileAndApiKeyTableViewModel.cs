@@ -4,6 +4,7 @@ using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.ViewModels.ViewModels.KeyFileManager.ApiKeyGrid;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
+using MITEVEX.ViewModels.Services;
 
 namespace MITEVEX.ViewModels.ViewModels.KeyFileManager;
 

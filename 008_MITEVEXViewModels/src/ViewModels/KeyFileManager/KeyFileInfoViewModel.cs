@@ -5,8 +5,6 @@ using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;
-using MITEVEX.Utilities.Defaults;
-using MITEVEX.Utilities.DTO.Private;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 
 namespace MITEVEX.ViewModels.ViewModels.KeyFileManager

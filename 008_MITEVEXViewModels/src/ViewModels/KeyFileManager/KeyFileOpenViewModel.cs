@@ -12,6 +12,7 @@ using MITEVEX.ViewModels.Services;
 using TreeDataGridCore;
 using TreeDataGridCore.Models;
 using TreeDataGridCore.Selection;
+using MITEVEX.Core.ViewModels.ViewModels;
 
 namespace MITEVEX.ViewModels.ViewModels.KeyFileManager;
 

@@ -1,5 +1,8 @@
 using System.ComponentModel.DataAnnotations;
 using MITEVEX.Models.Interfaces;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using MITEVEX.Core.ViewModels.ViewModels;
 
 namespace MITEVEX.ViewModels.ViewModels.KeyFileManager;
 

@@ -168,7 +168,7 @@ public class LogItemGridMetadata
 
     public static DataGridViewModel<LogItemViewModel, Guid, LogItemViewModelViewModel> CreateDataGrid(
         ISourceCache<LogItemViewModel, Guid> sourceCache,
-        System.Action<LogItemViewModelViewModel> configureRow)
+        global::System.Action<LogItemViewModelViewModel> configureRow)
     {
         // The configurator is passed to the options' row factory here and to the data grid view
         // model below.
@@ -186,7 +186,7 @@ public class LogItemGridMetadata
             configureRow);
     }
 
-    public static LogItemViewModelViewModel CreateRowViewModel(ICommand? toggleGroupCommand = null, System.Action<LogItemViewModelViewModel>? configureRow = null)
+    public static LogItemViewModelViewModel CreateRowViewModel(ICommand? toggleGroupCommand = null, global::System.Action<LogItemViewModelViewModel>? configureRow = null)
     {
         // The toggle command is set before the configurator runs, so the configurator can override
         // it.

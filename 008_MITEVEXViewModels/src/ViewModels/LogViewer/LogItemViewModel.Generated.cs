@@ -13,7 +13,7 @@ namespace MITEVEX.ViewModels.ViewModels.LogViewer
     /// One row of the virtualised log grid, keyed by the log entry's Guid. Every displayed value is
     /// copied in from a row projection rather than held as state of its own.
     /// </summary>
-    public  sealed class LogItemViewModelViewModel : VirtualizedRowViewModel<LogItemViewModel, System.Guid>
+    public  sealed class LogItemViewModelViewModel : VirtualizedRowViewModel<LogItemViewModel, global::System.Guid>
     {
         /// <summary>
         /// These column descriptors are static, so they are read from LogItemGridMetadata once per
@@ -29,7 +29,7 @@ namespace MITEVEX.ViewModels.ViewModels.LogViewer
         /// Called with a new projection whenever the row is shown again or refreshed. All five
         /// properties are overwritten each time, whatever replacedInstance says.
         /// </summary>
-        protected override void ApplyPresentationCore(RowPresentation<global::MITEVEX.ViewModels.ViewModels.LogViewer.LogItemViewModel, System.Guid> projection, bool replacedInstance)
+        protected override void ApplyPresentationCore(RowPresentation<global::MITEVEX.ViewModels.ViewModels.LogViewer.LogItemViewModel, global::System.Guid> projection, bool replacedInstance)
         {
            // The base runs first so its handling of the projection is done before this row's own
            // values change.
@@ -42,10 +42,10 @@ namespace MITEVEX.ViewModels.ViewModels.LogViewer
            Message = projection.GetProjectedValue<MITEVEX.ViewModels.VirtualDataGrid.Models.UnderlyingDisplayStringValue>(__MessageColumn);
         }
 
-        public System.Guid Id { get; private set; }
-        public System.Nullable<MITEVEX.Models.Logging.LoggerLevel> SeverityIndicator { get; private set; }
-        public System.Nullable<MITEVEX.Models.Logging.LoggerLevel> Severity { get; private set; }
-        public System.DateTime TimeStamp { get; private set; }
+        public global::System.Guid Id { get; private set; }
+        public global::System.Nullable<MITEVEX.Models.Logging.LoggerLevel> SeverityIndicator { get; private set; }
+        public global::System.Nullable<MITEVEX.Models.Logging.LoggerLevel> Severity { get; private set; }
+        public global::System.DateTime TimeStamp { get; private set; }
         public MITEVEX.ViewModels.VirtualDataGrid.Models.UnderlyingDisplayStringValue Message { get; private set; }
         /// <summary>
         /// Each call returns a new observable. The property is named with nameof, so renaming it

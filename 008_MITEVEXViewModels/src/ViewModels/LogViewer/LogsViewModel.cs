@@ -22,6 +22,7 @@ using ReactiveUI;
 using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Toolbox;
+using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.LogViewer;
 
@@ -48,7 +49,7 @@ public partial class LogsViewModel : ViewModelBase, IDisposable, IDockableConten
     [ObservableProperty] private bool _isOpen;
     [ObservableProperty] private bool _showPinButton = true;
     public DataGridViewModel<LogItemViewModel, Guid, LogItemViewModelViewModel> DataGrid { get; }
-    public System.Windows.Input.ICommand ToggleIsPinnedCommand { get; }
+    public global::System.Windows.Input.ICommand ToggleIsPinnedCommand { get; }
 
     public LogsViewModel()
     {

@@ -10,7 +10,6 @@ using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.Interfaces;
-using MITEVEX.Models.Interfaces.PowerPack;
 using MITEVEX.Models.SubscriptionModels;
 using MITEVEX.Utilities;
 using MITEVEX.ViewModels.Services;

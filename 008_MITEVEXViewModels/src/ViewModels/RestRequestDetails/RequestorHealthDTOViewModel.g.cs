@@ -6,7 +6,6 @@ using System;
 using System.Buffers;
 using System.Reactive.Linq;
 using ReactiveUI.Binding;
-using ReactiveUI.Binding.Extensions;
 using ReactiveUI.Binding.Observables;
 
 namespace MITEVEX.ViewModels.ViewModels.RestRequestDetails;

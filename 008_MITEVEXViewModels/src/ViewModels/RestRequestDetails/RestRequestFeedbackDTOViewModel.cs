@@ -1,19 +1,13 @@
 using System;
 using System.Collections.Generic;
 using VirtualGrid.Common;
-using VirtualGrid.Underlying;
 using VirtualGrid.Avalonia.ViewModels.Common;
-using VirtualGrid.Avalonia.ViewModels.Common.Columns;
 using VirtualGrid.Avalonia.ViewModels.DataGrid;
 using MITEVEX.Core.ViewModels.ViewModels.Common;
-using MITEVEX.Core.ViewModels.ViewModels.Common.Columns;
-using MITEVEX.Core.ViewModels.ViewModels.Common.Columns.Factories;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.ViewModels.Services;
-using MITEVEX.ViewModels.Services.Grids.Column;
 using ReactiveUI;
 using MITEVEX.Models.DTO.Public;
-using MITEVEX.Utilities.Localization;
 using MITEVEX.Utilities;
 using MITEVEX.WebService.Models;
 

@@ -3,17 +3,18 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Concurrency;
 using System.Windows.Input;
-using VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
+using static VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
 using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.DataGrid;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Cells;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Common;
+using Sentiment = VirtualGrid.Common.Sentiment;
 using MITEVEX.Core.ViewModels.ViewModels.DataGrid.Columns;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Utilities;
-using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
+using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
 using MITEVEX.WebService.Models;
 
 namespace MITEVEX.ViewModels.ViewModels.RestRequestDetails;
@@ -172,7 +173,7 @@ public class SWRateLimitGridMetaData
         ICommand toggleGroupCommand = null,
         Action<RateLimitSnapshotDTOViewModel> configureRow = null,
         Func<string, string> keyStringSelector = null,
-        System.Collections.Generic.IEqualityComparer<string> keyComparer = null)
+        global::System.Collections.Generic.IEqualityComparer<string> keyComparer = null)
     {
         if (sourceCache == null)
             throw new ArgumentNullException(nameof(sourceCache));
@@ -238,7 +239,7 @@ public class SWRateLimitGridMetaData
         IScheduler projectionScheduler = null,
         Action<RateLimitSnapshotDTOViewModel> configureRow = null,
         Func<string, string> keyStringSelector = null,
-        System.Collections.Generic.IEqualityComparer<string> keyComparer = null)
+        global::System.Collections.Generic.IEqualityComparer<string> keyComparer = null)
     {
         if (sourceCache == null)
             throw new ArgumentNullException(nameof(sourceCache));
@@ -741,7 +742,7 @@ public class SWRateLimitGridMetaData
         /// and so does an empty group. For example, {Binance, Binance} gives Binance, while
         /// {Binance, Bybit} gives null. The sequence is walked only once.
         /// </summary>
-        public static MITEVEX.WebService.Models.ExchangeName? Aggregate_SW_WebService_Models_ExchangeName_(System.Collections.Generic.IEnumerable<MITEVEX.WebService.Models.ExchangeName?> values)
+        public static MITEVEX.WebService.Models.ExchangeName? Aggregate_SW_WebService_Models_ExchangeName_(global::System.Collections.Generic.IEnumerable<MITEVEX.WebService.Models.ExchangeName?> values)
         {
             using var enumerator = values.GetEnumerator();
             if (!enumerator.MoveNext())

@@ -23,6 +23,7 @@ using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
+using MITEVEX.ViewModels.ViewModels.Trading;
 
 namespace MITEVEX.ViewModels.ViewModels.Settings
 {

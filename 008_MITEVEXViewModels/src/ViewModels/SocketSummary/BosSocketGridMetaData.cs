@@ -6,8 +6,8 @@ using System.Reactive.Concurrency;
 using System;
 using MITEVEX.Core.ViewModels.ViewModels.DataGrid.Columns;
 using MITEVEX.ViewModels.ViewModels.DataGrid.Cells;
-using VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
-using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
+using static VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
+using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
 using DynamicData;
 using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
@@ -16,6 +16,7 @@ using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Common;
 using MITEVEX.ViewModels.Models;
 using MITEVEX.WebService.Models;
+using BoolColumn = VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes.BoolColumn;
 using CellFactory = System.Func<object, VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.StandardColumnSettingsViewModel, VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.ColumnHeaderViewModel, VirtualGrid.Common.IRowViewModel, VirtualGrid.Avalonia.ViewModels.DataGrid.Cells.CellViewModelBase>;
 
 namespace MITEVEX.ViewModels.ViewModels.SocketSummary;

@@ -4,12 +4,10 @@ using MITEVEX.WebService.Models;
 using MITEVEX.Utilities;
 using VirtualGrid.Avalonia.ViewModels.Common;
 using MITEVEX.Models.Interfaces;
-using MITEVEX.ViewModels.ViewModels.DataGrid.Helpers;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using VirtualGrid.Avalonia.ViewModels.DataGrid;
 using VirtualGrid.Common;
 using MITEVEX.ViewModels.Services;
-using MITEVEX.Utilities.Extensions;
 using ReactiveUI;
 using ReactiveUI.Binding.Observables;
 

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
 using MITEVEX.Core.ViewModels.ViewModels.Docking;
 using System.Runtime.Serialization;
-using MITEVEX.ViewModels.ViewModels.DataGrid.Helpers;
 using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid;
 
 namespace MITEVEX.ViewModels.ViewModels.SocketSummary;

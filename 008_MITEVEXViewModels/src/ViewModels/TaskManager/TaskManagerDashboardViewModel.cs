@@ -12,8 +12,6 @@ using MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.TimeSync;
 using MITEVEX.Core.ViewModels.ViewModels.Dashboards;
 using MITEVEX.ViewModels.ViewModels.Dashboards;
 using MITEVEX.Models;
-using MITEVEX.Models.DTO.Common;
-using static MITEVEX.Core.ViewModels.ViewModels.Dashboards.DashboardsGlobalServices;
 using MITEVEX.Utilities;
 using static MITEVEX.Utilities.GlobalServices;
 

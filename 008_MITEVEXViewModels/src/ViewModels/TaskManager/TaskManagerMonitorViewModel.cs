@@ -33,7 +33,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager
         [ObservableProperty] public partial string OverallText { get; private set; } = "Online";
         [ObservableProperty] public partial NannyStatusLevel OverallStatus { get; private set; } = NannyStatusLevel.Muted;
         [ObservableProperty] public partial TaskManagerMonitorItemViewModel WorstItem { get; private set; }
-        public System.Windows.Input.ICommand OpenTaskManagerCommand { get; }
+        public global::System.Windows.Input.ICommand OpenTaskManagerCommand { get; }
         public TaskManagerMonitorViewModel(
             ShellViewModel shell,
             ITabManager tabManager,

@@ -7,7 +7,7 @@ namespace MITEVEX.ViewModels.ViewModels.Toasts;
 
 public sealed class OrderToastViewModel : ViewModelBase
 {
-    public OrderToastViewModel(SymbolDisplayValue instrument, decimal fillPercent, OrderState orderState, OrderType orderType, Models.EngineModels.OrderSide orderSide)
+    public OrderToastViewModel(SymbolDisplayValue instrument, decimal fillPercent, OrderState orderState, OrderType orderType, MITEVEX.Models.EngineModels.OrderSide orderSide)
     {
         this.Instrument = instrument;
         // fillPercent is a fraction scaled to a whole percentage and floored, e.g. 0.257 gives 25

@@ -6,11 +6,9 @@ using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.WebService.Billing;
 using MITEVEX.WebService.Models;
-using MITEVEX.WebService.Models.Requests;
-using MITEVEX.WebService.Models.Responses;
 
 namespace MITEVEX.ViewModels.ViewModels.WelcomeGift;
 

@@ -1,5 +1,3 @@
-using MITEVEX.Core.ViewModels.ViewModels.Filters;
-using MITEVEX.Core.ViewModels.ViewModels.TableFilters;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Utilities;
@@ -8,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using VirtualGrid.Common;
-using static MITEVEX.Core.ViewModels.ViewModels.Filters.FilterRowHelpers;
 
 namespace MITEVEX.ViewModels.VirtualDataGrid.Models
 {

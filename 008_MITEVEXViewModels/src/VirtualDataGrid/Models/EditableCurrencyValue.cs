@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using VirtualGrid.Common;
-using CurrencyDTO = MITEVEX.Models.DTO.Public.CurrencyDTO;
 
 namespace MITEVEX.ViewModels.VirtualDataGrid.Models
 {

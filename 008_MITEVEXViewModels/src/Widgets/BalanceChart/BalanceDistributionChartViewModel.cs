@@ -2,7 +2,6 @@ using DynamicData.Binding;
 using LiveChartsCore;
 using LiveChartsCore.Defaults;
 using ReactiveUI;
-using MITEVEX.Core.ViewModels.Primitives;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Charts;
 using MITEVEX.Core.ViewModels.ViewModels.Docking;

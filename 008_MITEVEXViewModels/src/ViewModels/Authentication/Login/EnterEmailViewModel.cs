@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.Input;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
-using MITEVEX.Core.Utilities.Extensions;
+using static MITEVEX.Core.Utilities.Extensions;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;

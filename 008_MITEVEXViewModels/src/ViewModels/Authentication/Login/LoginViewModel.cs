@@ -7,11 +7,11 @@ using Velopack.Sources;
 namespace MITEVEX.ViewModels.ViewModels.Authentication.Login;
 
 using System;
-using System.Collections.Generic;
-using System.Numerics;
-using System.Reactive.Linq;
-using System.Security.Cryptography;
-using System.Threading.Tasks;
+using global::System.Collections.Generic;
+using global::System.Numerics;
+using global::System.Reactive.Linq;
+using global::System.Security.Cryptography;
+using global::System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Core.ViewModels.Services.Dialogs;

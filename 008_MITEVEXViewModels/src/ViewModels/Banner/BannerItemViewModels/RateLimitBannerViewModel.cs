@@ -1,5 +1,12 @@
 using MITEVEX.Core.Utilities;
 using MITEVEX.ViewModels.ViewModels.RateLimits;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using MITEVEX.Models.DTO.Private;
+using MITEVEX.Models.Interfaces;
+using System.Collections.Concurrent;
+using System.Collections.ObjectModel;
+using System.Diagnostics.CodeAnalysis;
 
 namespace MITEVEX.ViewModels.ViewModels.Banner.BannerItemViewModels;
 
@@ -9,8 +16,8 @@ public partial class RateLimitBannerViewModel : BannerItemBaseViewModel
 
 	public ObservableCollection<WebService.Models.ExchangeName> AffectedExchanges { get; private set; } = new();
 
-	[ObservableProperty, ExcludeFromCodeCoverage] string mainText = "";
-	[ObservableProperty, ExcludeFromCodeCoverage] string subText = "";
+	[ObservableProperty][property: ExcludeFromCodeCoverage] string mainText = "";
+	[ObservableProperty][property: ExcludeFromCodeCoverage] string subText = "";
 
 	ConcurrentDictionary<WebService.Models.ExchangeName, DateTime> _ratesLow = new();
 	ConcurrentDictionary<WebService.Models.ExchangeName, DateTime> _ratesExceeded = new();

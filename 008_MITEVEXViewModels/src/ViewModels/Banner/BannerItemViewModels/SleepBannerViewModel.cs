@@ -1,4 +1,5 @@
 using MITEVEX.Models.Interfaces;
+using CommunityToolkit.Mvvm.Input;
 
 namespace MITEVEX.ViewModels.ViewModels.Banner.BannerItemViewModels;
 

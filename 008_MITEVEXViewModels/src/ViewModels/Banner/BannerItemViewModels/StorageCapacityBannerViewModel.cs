@@ -1,6 +1,8 @@
 using MITEVEX.Models.DTO.System;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
+using CommunityToolkit.Mvvm.ComponentModel;
+using System.Diagnostics.CodeAnalysis;
 
 namespace MITEVEX.ViewModels.ViewModels.Banner.BannerItemViewModels;
 
@@ -8,8 +10,8 @@ public partial class StorageCapacityBannerViewModel : BannerItemBaseViewModel
 {
     private readonly INanny<SystemPerformanceSnapshot, NannyStatus> _systemNanny;
 
-    [ObservableProperty, ExcludeFromCodeCoverage] string mainText = string.Empty;
-    [ObservableProperty, ExcludeFromCodeCoverage] string subText = string.Empty;
+    [ObservableProperty][property: ExcludeFromCodeCoverage] string mainText = string.Empty;
+    [ObservableProperty][property: ExcludeFromCodeCoverage] string subText = string.Empty;
 
     public StorageCapacityBannerViewModel(INanny<SystemPerformanceSnapshot, NannyStatus> systemNanny)
     {

@@ -2,6 +2,7 @@ using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Cells;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 using VirtualGrid.Common;
+using Sentiment = VirtualGrid.Avalonia.ViewModels.DataGrid.Cells.Sentiment;
 
 namespace MITEVEX.ViewModels.ViewModels.DataGrid.Cells;
 

@@ -1,8 +1,8 @@
 using MITEVEX.ViewModels.ViewModels.RiskMetrics;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Cells;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
-using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.CreateCellExtensions;
 using VirtualGrid.Common;
+using Sentiment = VirtualGrid.Avalonia.ViewModels.DataGrid.Cells.Sentiment;
 
 namespace MITEVEX.ViewModels.ViewModels.DataGrid.Cells;
 

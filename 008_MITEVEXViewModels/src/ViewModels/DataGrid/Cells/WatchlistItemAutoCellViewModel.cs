@@ -1,7 +1,7 @@
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Cells;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
-using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.CreateCellExtensions;
 using VirtualGrid.Common;
+using Sentiment = VirtualGrid.Avalonia.ViewModels.DataGrid.Cells.Sentiment;
 using MITEVEX.ViewModels.ViewModels.Watchlist;
 
 namespace MITEVEX.ViewModels.ViewModels.DataGrid.Cells;

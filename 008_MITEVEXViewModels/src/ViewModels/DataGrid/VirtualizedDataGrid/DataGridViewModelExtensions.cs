@@ -2,6 +2,8 @@ using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels.DataGrid.Columns;
 using MITEVEX.ViewModels.Services;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
+using VirtualGrid.Avalonia.ViewModels;
+using VirtualGrid.Common;
 
 namespace MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid;
 

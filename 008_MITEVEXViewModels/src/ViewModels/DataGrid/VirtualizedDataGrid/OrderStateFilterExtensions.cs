@@ -1,6 +1,8 @@
 using MITEVEX.Models.EngineModels;
 using MITEVEX.ViewModels.ViewModels.DataGrid.Toolbox.Filters;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
+using VirtualGrid.Avalonia.ViewModels;
+using VirtualGrid.Common;
 
 namespace MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid;
 

@@ -1,6 +1,5 @@
 using MITEVEX.Core.ViewModels;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
-using MITEVEX.Models.ExchangeEntities;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;
 using MITEVEX.WebService.Models;

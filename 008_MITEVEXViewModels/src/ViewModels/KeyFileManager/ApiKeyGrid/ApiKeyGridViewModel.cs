@@ -1,4 +1,3 @@
-using MITEVEX.Core.ViewModels.Services.Avalonia;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.DataGrid;

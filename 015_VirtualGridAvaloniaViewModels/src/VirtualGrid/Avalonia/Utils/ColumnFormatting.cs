@@ -31,5 +31,19 @@ namespace VirtualGrid.Avalonia.Utils
         Abbreviated = 9,
         [Description("Fixed decimal places")]
         FixedDecimals = 10,
+        // Names the program's grids use (other versions); their descriptions fall back to the name.
+        Currency = 11,
+        Currency2 = 12,
+        Currency8 = 13,
+        CurrencyC2 = 14,
+        Format2 = 15,
+        High2d = 16,
+        Numeric0Adaptive = 17,
+        Percentage = 18,
+        Price = 19,
+        Quantity = 20,
+        BaseSymbol = 21,
+        QuoteSymbol = 22,
+        ThreeDp = 23,
     }
 }

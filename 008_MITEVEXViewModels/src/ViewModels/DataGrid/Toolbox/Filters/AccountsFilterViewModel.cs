@@ -44,7 +44,7 @@ public partial class AccountsFilterViewModel : ToolboxRefreshFilterViewModelBase
     internal AccountsFilterViewModel(
         IObservable<IChangeSet<AccountFilterItem, string>> itemsObservable,
         TimeSpan? refreshThrottle,
-        System.Reactive.Concurrency.IScheduler? refreshScheduler)
+        global::System.Reactive.Concurrency.IScheduler? refreshScheduler)
         : base("Accounts", refreshThrottle, refreshScheduler)
     {
         // Each change set only updates _itemsById and asks for a refresh. The view is rebuilt in

@@ -1,7 +1,7 @@
 namespace MITEVEX.ViewModels.ViewModels.DataGrid.Toolbox.Filters;
 
 using System;
-using System.Collections.Generic;
+using global::System.Collections.Generic;
 
 /// <summary>
 /// Boxed TKey values compare by value. Anything else, including a TKey against another type, is

@@ -66,7 +66,7 @@ public sealed class CoinFilterViewModel<TKey> : CoinFilterViewModelBase where TK
         IObservable<IChangeSet<CoinFilterItem<TKey>, TKey>> itemsObservable,
         string title,
         TimeSpan? refreshThrottle,
-        System.Reactive.Concurrency.IScheduler? refreshScheduler)
+        global::System.Reactive.Concurrency.IScheduler? refreshScheduler)
         : base("Coin", refreshThrottle, refreshScheduler)
     {
         _title = title;

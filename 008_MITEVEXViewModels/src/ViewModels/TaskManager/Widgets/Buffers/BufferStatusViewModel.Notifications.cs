@@ -2,7 +2,6 @@ using System;
 using System.Reactive.Linq;
 using ReactiveUI.Binding.Observables;
 using VirtualGrid.Common;
-using VirtualGrid.ViewModels;
 
 namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.Buffers;
 

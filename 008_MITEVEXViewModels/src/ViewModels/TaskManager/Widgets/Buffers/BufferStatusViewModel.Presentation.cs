@@ -1,5 +1,4 @@
 using VirtualGrid.Common;
-using VirtualGrid.ViewModels;
 using MITEVEX.Models.DTO.System;
 
 namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.Buffers;

@@ -4,7 +4,7 @@ using System.Reactive.Concurrency;
 using System.Windows.Input;
 using DynamicData;
 using ReactiveUI;
-using VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
+using static VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
 using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.DataGrid;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Cells;
@@ -12,9 +12,9 @@ using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Common;
 using MITEVEX.Models.DTO.System;
-using MITEVEX.Models.DTO.TaskManager;
 using MITEVEX.ViewModels.ViewModels.DataGrid.Cells;
-using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
+using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
+using BoolColumn = VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes.BoolColumn;
 
 namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.Buffers;
 

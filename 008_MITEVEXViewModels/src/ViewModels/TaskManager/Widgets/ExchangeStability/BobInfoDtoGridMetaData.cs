@@ -3,11 +3,12 @@ using System.Windows.Input;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.WebService.Models;
 using VirtualGrid.Common;
-using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
+using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
 using MITEVEX.Core.ViewModels.ViewModels.DataGrid.Columns;
-using VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
+using static VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
 using MITEVEX.ViewModels.ViewModels.DataGrid.Cells;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
+using BoolColumn = VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes.BoolColumn;
 
 namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability
 {
@@ -270,24 +271,24 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability
 			};
 
 			/// <summary>All columns in declaration order</summary>
-			public static readonly System.Collections.Generic.IReadOnlyList<DisplayColumn<BobInfoDTO, int>> All = new DisplayColumn<BobInfoDTO, int>[]
+			public static readonly global::System.Collections.Generic.IReadOnlyList<DisplayColumn<BobInfoDTO, int>> All = new DisplayColumn<BobInfoDTO, int>[]
 			{
 				Id, ExchangeName, Site, PublicDataIsStable, PublicRestDataIsStable, PublicSocketDataIsStable, PublicRestDataStabilityChangedUTC, PublicSocketDataStabilityChangedUTC
 			};
 
 			/// <summary>Columns visible by default</summary>
-			public static readonly System.Collections.Generic.IReadOnlyList<DisplayColumn<BobInfoDTO, int>> Visible = new DisplayColumn<BobInfoDTO, int>[]
+			public static readonly global::System.Collections.Generic.IReadOnlyList<DisplayColumn<BobInfoDTO, int>> Visible = new DisplayColumn<BobInfoDTO, int>[]
 			{
 				ExchangeName, PublicDataIsStable, PublicRestDataIsStable, PublicSocketDataIsStable, PublicRestDataStabilityChangedUTC, PublicSocketDataStabilityChangedUTC
 			};
 
 			/// <summary>Columns that can be exported</summary>
-			public static readonly System.Collections.Generic.IReadOnlyList<DisplayColumn<BobInfoDTO, int>> Exportable = new DisplayColumn<BobInfoDTO, int>[]
+			public static readonly global::System.Collections.Generic.IReadOnlyList<DisplayColumn<BobInfoDTO, int>> Exportable = new DisplayColumn<BobInfoDTO, int>[]
 			{
 }; // None
 
 			/// <summary>Columns that can be sorted</summary>
-			public static readonly System.Collections.Generic.IReadOnlyList<DisplayColumn<BobInfoDTO, int>> Sortable = new DisplayColumn<BobInfoDTO, int>[]
+			public static readonly global::System.Collections.Generic.IReadOnlyList<DisplayColumn<BobInfoDTO, int>> Sortable = new DisplayColumn<BobInfoDTO, int>[]
 			{
 				ExchangeName, Site, PublicDataIsStable, PublicRestDataIsStable, PublicSocketDataIsStable, PublicRestDataStabilityChangedUTC, PublicSocketDataStabilityChangedUTC
 			};
@@ -444,7 +445,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability
 			/// and a group of all-null rows. For example, {OKX, OKX} gives OKX, while {OKX, null}
 			/// gives null.
 			/// </summary>
-			public static ExchangeName? Aggregate_SW_WebService_Models_ExchangeName_(System.Collections.Generic.IEnumerable<ExchangeName?> values)
+			public static ExchangeName? Aggregate_SW_WebService_Models_ExchangeName_(global::System.Collections.Generic.IEnumerable<ExchangeName?> values)
 			{
 				using var enumerator = values.GetEnumerator();
 				if (!enumerator.MoveNext())
@@ -465,7 +466,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability
 			/// This follows the same rule as the ExchangeName aggregator: there is one shared value
 			/// or null.
 			/// </summary>
-			public static ExchangeSite? Aggregate_SW_WebService_Models_ExchangeSite_(System.Collections.Generic.IEnumerable<ExchangeSite?> values)
+			public static ExchangeSite? Aggregate_SW_WebService_Models_ExchangeSite_(global::System.Collections.Generic.IEnumerable<ExchangeSite?> values)
 			{
 				using var enumerator = values.GetEnumerator();
 				if (!enumerator.MoveNext())
@@ -490,7 +491,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability
 		/// Creates default per-row collection options tuned for virtualization performance.
 		/// </summary>
 		public static VirtualizingRowCollectionOptions<BobInfoDTO, int, BobInfoDTOViewModel> CreateDefaultRowCollectionOptions(
-			System.Reactive.Concurrency.IScheduler? notificationScheduler = null,
+			global::System.Reactive.Concurrency.IScheduler? notificationScheduler = null,
 			ICommand? toggleGroupCommand = null,
 			Action<BobInfoDTOViewModel>? configureRow = null,
 			int pageSize = 60,
@@ -525,11 +526,11 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability
 		public static VirtualGrid.Common.VirtualGrid<BobInfoDTO, int, BobInfoDTOViewModel> CreateGrid(
 			DynamicData.ISourceCache<BobInfoDTO, int> sourceCache,
 			VirtualizingRowCollectionOptions<BobInfoDTO, int, BobInfoDTOViewModel>? options = null,
-			System.Reactive.Concurrency.IScheduler? projectionScheduler = null,
+			global::System.Reactive.Concurrency.IScheduler? projectionScheduler = null,
 			ICommand? toggleGroupCommand = null,
 			Action<BobInfoDTOViewModel>? configureRow = null,
 			Func<int, string>? keyStringSelector = null,
-			System.Collections.Generic.IEqualityComparer<int>? keyComparer = null)
+			global::System.Collections.Generic.IEqualityComparer<int>? keyComparer = null)
 		{
 			// Validate inputs
 			if (sourceCache == null)
@@ -597,10 +598,10 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability
 	public static VirtualGrid.Avalonia.ViewModels.DataGridViewModel<MITEVEX.Models.DTO.Public.BobInfoDTO, int, MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability.BobInfoDTOViewModel> CreateDataGrid(
 			DynamicData.ISourceCache<BobInfoDTO, int> sourceCache,
 			VirtualizingRowCollectionOptions<BobInfoDTO, int, BobInfoDTOViewModel>? options = null,
-			System.Reactive.Concurrency.IScheduler? projectionScheduler = null,
+			global::System.Reactive.Concurrency.IScheduler? projectionScheduler = null,
 		Action<BobInfoDTOViewModel>? configureRow = null,
 			Func<int, string>? keyStringSelector = null,
-			System.Collections.Generic.IEqualityComparer<int>? keyComparer = null)
+			global::System.Collections.Generic.IEqualityComparer<int>? keyComparer = null)
 		{
 			// This check runs before any view model is created, so a null cache leaves nothing
 			// half-built.

@@ -348,7 +348,7 @@ public class EndPointHealthGridMetaData
         /// Binance] gives Binance, while [Binance, null] and [Binance, OKX] both give null.
         /// </summary>
         public static MITEVEX.WebService.Models.ExchangeName? Aggregate_SW_WebService_Models_ExchangeName_(
-            System.Collections.Generic.IEnumerable<MITEVEX.WebService.Models.ExchangeName?> values)
+            global::System.Collections.Generic.IEnumerable<MITEVEX.WebService.Models.ExchangeName?> values)
         {
             // The using disposes the enumerator on the early returns as well.
             using var enumerator = values.GetEnumerator();

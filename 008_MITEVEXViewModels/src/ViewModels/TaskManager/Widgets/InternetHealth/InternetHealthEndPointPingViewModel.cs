@@ -11,6 +11,7 @@ using System.Reactive.Concurrency;
 using CommunityToolkit.Mvvm.ComponentModel;
 using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
+using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth;
 

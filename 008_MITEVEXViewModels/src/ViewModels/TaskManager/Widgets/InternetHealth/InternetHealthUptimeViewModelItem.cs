@@ -1,13 +1,11 @@
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
-using MITEVEX.Core.Extensions;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.DTO.System;
 using MITEVEX.Models.UtilitiesModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static MITEVEX.Core.Extensions.ColorExtensions;
 using static MITEVEX.Models.UtilitiesModels.OnlineStatus;
 
 namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth;

@@ -15,7 +15,6 @@ using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;
 using MITEVEX.ViewModels.Services.Charts;
-using MITEVEX.ViewModels.Services.Nannies;
 using MITEVEX.ViewModels.ViewModels.Charts;
 using MITEVEX.WebService.Models;
 

@@ -11,6 +11,7 @@ using MITEVEX.Models.Interfaces;
 using MITEVEX.ViewModels.ViewModels.RestRequestDetails;
 using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
+using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.RateLimits;
 

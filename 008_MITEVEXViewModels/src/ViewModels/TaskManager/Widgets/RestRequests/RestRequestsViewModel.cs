@@ -15,9 +15,10 @@ using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.RestRequestDetails;
 using MITEVEX.Core.ViewModels.ViewModels;
+using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 
 namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.RestRequests

@@ -14,7 +14,6 @@ using MITEVEX.Models.DTO.System;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;
-using MITEVEX.Utilities.Extensions;
 using MITEVEX.ViewModels.ViewModels.Charts;
 
 namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.System;

@@ -9,7 +9,6 @@ using MITEVEX.Core.ViewModels.ViewModels.Docking;
 using MITEVEX.Models.DTO.System;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
-using MITEVEX.Utilities.Extensions;
 using MITEVEX.ViewModels.ViewModels.Charts;
 
 

@@ -3,7 +3,6 @@ using DynamicData.Binding;
 using ReactiveUI;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Core.ViewModels.ViewModels;
-using MITEVEX.Core.ViewModels.ViewModels.Commands;
 using MITEVEX.Core.ViewModels.ViewModels.Docking;
 using MITEVEX.Models.DTO.System;
 using MITEVEX.Models.Interfaces;

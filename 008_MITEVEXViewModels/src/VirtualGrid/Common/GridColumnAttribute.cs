@@ -6,8 +6,8 @@ namespace VirtualGrid.Common;
 /// Specifies the behavior fo a column when it gets successfully used in the <see cref="BuildColumnAttribute"/> source generator.
 /// Indices for properties start after any already-specified indices.
 /// </summary>
-[AttributeUsage(AttributeTargets.Method, Inherited = false, AllowMultiple = false)]
-public sealed class GridCalculatedColumnAttribute : Attribute
+[AttributeUsage(AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Field, AllowMultiple = false, Inherited = false)]
+public sealed class GridColumnAttribute : Attribute
 {
     /// <summary>
     /// Specifies that the given property should create a column, and specifies the new <see cref="VirtualizedColumn.Name"/> of that column.
@@ -15,7 +15,7 @@ public sealed class GridCalculatedColumnAttribute : Attribute
     /// Indices start after any already-specified indices.
     /// </summary>
     /// <param name="name">The <see cref="VirtualizedColumn.Name"/> for the generated column.</param>
-    public GridCalculatedColumnAttribute(string name)
+    public GridColumnAttribute(string name)
     {
         // Name is stored as given; null or empty is not rejected here.
         this.Name = name;
@@ -32,27 +32,21 @@ public sealed class GridCalculatedColumnAttribute : Attribute
     public int Order { get; set; } = 0;
 
     /// <summary>
-    /// Grouping and aggregation default to off and must be turned on per column.
+    /// AllowGroup and Aggregate default to off, so grouping and aggregation must be turned on per
+    /// column.
     /// </summary>
     public bool AllowGroup { get; set; } = false;
 
     public bool Aggregate { get; set; } = false;
 
-    public string? MemberName { get; set; } = null;
-
     /// <summary>
-    /// Sorting defaults to on, unlike grouping and aggregation.
+    /// Sorting defaults to on; set this to false to keep a column out of sorting.
     /// </summary>
     public bool AllowSort { get; set; } = true;
 
     /// <summary>
-    /// Also defaults to off. Aggregate and UseDefaultAggregation are separate flags, and nothing
-    /// here makes them agree.
-    /// </summary>
-    public bool UseDefaultAggregation { get; set; } = false;
-
-    /// <summary>
-    /// All three visibility flags default to true.
+    /// All three visibility flags default to true, so a column starts shown and can be hidden or
+    /// shown again.
     /// </summary>
     public bool VisibleByDefault { get; set; } = true;
 
@@ -61,7 +55,7 @@ public sealed class GridCalculatedColumnAttribute : Attribute
     public bool CanBeShown { get; set; } = true;
 
     /// <summary>
-    /// There is no initializer, so Exportable defaults to false.
+    /// Exportable has no initializer, so it defaults to false, unlike the flags above.
     /// </summary>
     public bool Exportable { get; set; }
 
@@ -81,28 +75,6 @@ public sealed class GridCalculatedColumnAttribute : Attribute
     public Type? ColumnType { get; set; }
 
     /// <summary>
-    /// Strongly typed type which aggregates items.
-    /// Allowing you to use a name other than specifying pure convention.
-    /// </summary>
-    public Type? AggregatorType { get; set; }
-
-    /// <summary>
-    /// Name of the method on the AggregatorType.
-    /// </summary>
-    public string? AggregatorMethodName { get; set; }
-
-    /// <summary>
-    /// Strongly typed type that provides a value to group by.
-    /// Allowing you to use a name other than specifying pure convention.
-    /// </summary>
-    public Type? GroupKeySelectorType { get; set; }
-
-    /// <summary>
-    /// Name of the method on the GroupKeySelectorType.
-    /// </summary>
-    public string? GroupKeySelectorMethodName { get; set; }
-
-    /// <summary>
     /// Specifies that the generated Column (GroupCellColumnType) is one of [GroupCellColumnClass]
     /// </summary>
     public Type? GroupCellColumnType { get; set; }
@@ -120,5 +92,5 @@ public sealed class GridCalculatedColumnAttribute : Attribute
     /// <summary>
     /// Number format to show in the grid, e.g. "f2", "n2", or "txt".
     /// </summary>
-    public int Format { get; set; } = 0;
+    public global::VirtualGrid.Avalonia.Utils.ColumnFormatting Format { get; set; } = 0;
 }
