@@ -13,6 +13,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using MITEVEX.Core.ViewModels.Services.Dialogs;
 
 namespace MITEVEX.ViewModels.Helpers;
 

@@ -8,6 +8,7 @@ using MITEVEX.ViewModels.ViewModels;
 using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid;
 using MITEVEX.ViewModels.VirtualDataGrid;
 using VirtualGrid.Common;
+using MITEVEX.Core.ViewModels.Services.Dialogs;
 
 namespace MITEVEX.ViewModels.Helpers;
 public static class SWDataGridHelpers

@@ -4,6 +4,7 @@ using MITEVEX.Models.Interfaces;
 using System.Reactive.Linq;
 
 namespace MITEVEX.ViewModels.Services;
+using Models = MITEVEX.Models;
 
 public class RiskMetricsDTOSource
 {

@@ -51,7 +51,7 @@ namespace MITEVEX.ViewModels.Services
 
             // Passed to every AlgoInsightsViewModel. It shows a "not implemented" dialog and logs
             // a warning, and any failure is logged rather than thrown.
-            _createNewDMACommand = ReactiveUI.Reactive.ReactiveCommand.CreateFromTask(async () => {
+            _createNewDMACommand = ReactiveUI.ReactiveCommand.CreateFromTask(async () => {
                 try
                 {
                     await DesktopServices.WindowDialogService.Show("Not Implemented", "This feature has not been implemented. Please send a feature request.");

@@ -12,6 +12,7 @@ namespace MITEVEX.Models.EngineModels
         Upstream = UpstreamOnly,
         Local = LocalOnly,
         NewDelhi = 2,
-        Account = 3
+        Account = 3,
+        Global = 4
     }
 }

@@ -81,6 +81,7 @@ namespace MITEVEX.Models.EngineModels
         SnapshotAndDeltas = Subscribe,
         BBO = Subscribe,
         subscribe = Subscribe,
-        TillDisposed = Subscribe
+        TillDisposed = Subscribe,
+        UI = Subscribe
     }
 }

@@ -13,6 +13,10 @@ namespace MITEVEX.Models.Enums
 
         // Names other parts of the program give these values, and values only they use.
         Critical = Urgent,
-        Important = High
+        Important = High,
+        Warning_3 = High,
+        Warning_4 = Urgent,
+        Error_3 = High,
+        Error_4 = Urgent
     }
 }

@@ -241,7 +241,7 @@ public static class LiveChartsSwThemeService
             SwChartSeriesType.CoinBalance => new SolidColorPaint(ChartThemeHelper.GetCoinColor(swTag.ChartInstanceId, seriesName, _darkTheme)),
             SwChartSeriesType.ClassificationBalance => new SolidColorPaint(ChartThemeHelper.GetClassificationColor(swTag.ChartInstanceId, seriesName, _darkTheme)),
             SwChartSeriesType.UsageByUser => new SolidColorPaint(ChartThemeHelper.GetNextSeriesColorFromDefaults(swTag.ChartInstanceId, seriesName, _darkTheme)),
-            _ => new SolidColorPaint(ChartThemeHelper.GetSwSeriesColor(chartInstanceId: swTag.ChartInstanceId, seriesType: swTag.Type, swTag.SeriesId, _darkTheme)),
+            _ => new SolidColorPaint(ChartThemeHelper.GetSwSeriesColor(chartInstanceId: swTag.ChartInstanceId, swChartSeriesType: swTag.Type, swTag.SeriesId, _darkTheme)),
         };
     }
 

@@ -2,7 +2,6 @@ using System.Threading.Tasks;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 
-using ReactiveUI;
 
 using MITEVEX.ViewModels.ViewModels.Authentication.Login;
 using MITEVEX.ViewModels.ViewModels.Authentication.Registration;
@@ -12,6 +11,7 @@ using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;
 
 namespace MITEVEX.ViewModels.ViewModels.Authentication;
+using ReactiveUI;
 
 public partial class AuthenticationViewModel : ViewModelBase, IDisposable
 {

@@ -42,5 +42,13 @@ public enum SwChartSeriesType
     StorageUsed,
     StorageAvailable,
     FundingRate,
-    FundingRateAverage
+    FundingRateAverage,
+    // Series the theme service styles (other versions).
+    ScaleAlgoBreakEvenPx,
+    ScaleAlgoProfitTargetPx,
+    Equity,
+    EquityUSD,
+    FundingRateRolling12,
+    FundingRateRolling24,
+    FundingRateRolling36
 }

@@ -138,7 +138,7 @@ public abstract partial class DashboardInfoViewModel : ViewModelBase, IDisposabl
                                 $"Delete {type}",
                                 $"Are you sure you want to delete this {type}?",
                                         "Yes",
-                                        "No") == DialogResult.yes)
+                                        "No") == DialogResult.Yes)
             {
                 // The model is removed only after the user picks "Yes"; any other result leaves it
                 // in place.

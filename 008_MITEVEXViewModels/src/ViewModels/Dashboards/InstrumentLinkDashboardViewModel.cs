@@ -118,7 +118,7 @@ namespace MITEVEX.ViewModels.ViewModels.Dashboards
             AddWidgetsFlyout.ShowSearchAndCategories = true;
             CanUseLayoutTemplates = true;
 
-            ApplyBuiltInTemplateCommand = ReactiveUI.Reactive.ReactiveCommand.CreateFromTask<string>(ApplyBuiltInTemplate);
+            ApplyBuiltInTemplateCommand = ReactiveUI.ReactiveCommand.CreateFromTask<string>(ApplyBuiltInTemplate);
 
             // Only user templates are exposed; header, footer and built-in entries are filtered
             // out. Binding is marshalled to the main thread because the bound collection feeds the
@@ -197,7 +197,7 @@ namespace MITEVEX.ViewModels.ViewModels.Dashboards
             {
                 // Errors from the dialog are logged rather than rethrown, so the command does not
                 // fault. The table view model is disposed even when the dialog throws.
-                tradeTicket.Content.LoadAccountCommand = ReactiveUI.Reactive.ReactiveCommand.CreateFromTask(async () =>
+                tradeTicket.Content.LoadAccountCommand = ReactiveUI.ReactiveCommand.CreateFromTask(async () =>
                 {
                     KeyFileManager.KeyFileAndApiKeyTableViewModel? loadingAccountsVm = null;
                     try

@@ -1,5 +1,6 @@
 using static MITEVEX.ViewModels.Services.InstrumentsService;
 using MITEVEX.WebService.Models;
+using MITEVEX.ViewModels.Services;
 
 namespace MITEVEX.ViewModels.ViewModels.DevTools;
 

@@ -42,9 +42,9 @@ public partial class ConfigurableDataGridDialogViewModel : DialogViewModelBase<b
 		// Close stays disabled while EditableTitle is null, empty or whitespace, even when no edit
 		// is in progress.
 		var canClose = this.WhenAnyValue(x => x.EditableTitle, t => !string.IsNullOrWhiteSpace(t));
-		CloseCommand = ReactiveUI.Reactive.ReactiveCommand.Create(SaveAndClose, canClose);
+		CloseCommand = ReactiveUI.ReactiveCommand.Create(SaveAndClose, canClose);
 
-		StartEditNameCommand = ReactiveUI.Reactive.ReactiveCommand.Create(StartEdit);
+		StartEditNameCommand = ReactiveUI.ReactiveCommand.Create(StartEdit);
 	}
 
 	private void StartEdit()

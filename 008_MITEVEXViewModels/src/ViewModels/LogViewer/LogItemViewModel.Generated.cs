@@ -55,27 +55,27 @@ namespace MITEVEX.ViewModels.ViewModels.LogViewer
         {
            // The selector is static and casts its source back to this type, so it holds no
            // reference to this row.
-           return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::System.Guid>(this, nameof(Id), static source => ((global::MITEVEX.ViewModels.ViewModels.LogViewer.LogItemViewModelViewModel)source).Id, true);
+           return new global::ReactiveUI.Binding.Observables.PropertyObservable<global::System.Guid>(this, nameof(Id), static source => ((global::MITEVEX.ViewModels.ViewModels.LogViewer.LogItemViewModelViewModel)source).Id, true);
         }
 
         public global::System.IObservable<global::System.Nullable<MITEVEX.Models.Logging.LoggerLevel>> ObserveSeverityIndicator()
         {
-           return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::System.Nullable<MITEVEX.Models.Logging.LoggerLevel>>(this, nameof(SeverityIndicator), static source => ((global::MITEVEX.ViewModels.ViewModels.LogViewer.LogItemViewModelViewModel)source).SeverityIndicator, true);
+           return new global::ReactiveUI.Binding.Observables.PropertyObservable<global::System.Nullable<MITEVEX.Models.Logging.LoggerLevel>>(this, nameof(SeverityIndicator), static source => ((global::MITEVEX.ViewModels.ViewModels.LogViewer.LogItemViewModelViewModel)source).SeverityIndicator, true);
         }
 
         public global::System.IObservable<global::System.Nullable<MITEVEX.Models.Logging.LoggerLevel>> ObserveSeverity()
         {
-           return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::System.Nullable<MITEVEX.Models.Logging.LoggerLevel>>(this, nameof(Severity), static source => ((global::MITEVEX.ViewModels.ViewModels.LogViewer.LogItemViewModelViewModel)source).Severity, true);
+           return new global::ReactiveUI.Binding.Observables.PropertyObservable<global::System.Nullable<MITEVEX.Models.Logging.LoggerLevel>>(this, nameof(Severity), static source => ((global::MITEVEX.ViewModels.ViewModels.LogViewer.LogItemViewModelViewModel)source).Severity, true);
         }
 
         public global::System.IObservable<global::System.DateTime> ObserveTimeStamp()
         {
-           return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::System.DateTime>(this, nameof(TimeStamp), static source => ((global::MITEVEX.ViewModels.ViewModels.LogViewer.LogItemViewModelViewModel)source).TimeStamp, true);
+           return new global::ReactiveUI.Binding.Observables.PropertyObservable<global::System.DateTime>(this, nameof(TimeStamp), static source => ((global::MITEVEX.ViewModels.ViewModels.LogViewer.LogItemViewModelViewModel)source).TimeStamp, true);
         }
 
         public global::System.IObservable<MITEVEX.ViewModels.VirtualDataGrid.Models.UnderlyingDisplayStringValue> ObserveMessage()
         {
-           return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<MITEVEX.ViewModels.VirtualDataGrid.Models.UnderlyingDisplayStringValue>(this, nameof(Message), static source => ((global::MITEVEX.ViewModels.ViewModels.LogViewer.LogItemViewModelViewModel)source).Message, true);
+           return new global::ReactiveUI.Binding.Observables.PropertyObservable<MITEVEX.ViewModels.VirtualDataGrid.Models.UnderlyingDisplayStringValue>(this, nameof(Message), static source => ((global::MITEVEX.ViewModels.ViewModels.LogViewer.LogItemViewModelViewModel)source).Message, true);
         }
    }
 }

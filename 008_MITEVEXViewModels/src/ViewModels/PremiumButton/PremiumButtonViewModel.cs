@@ -117,7 +117,7 @@ Off exchange conditional ordering. Place time and price-based conditions that tr
         DesktopServices.UserService.AcknowledgedBillingPoliciesChanged += UserServiceOnAcknowledgedBillingPoliciesChanged;
         DesktopServices.Credentials.OnSignedInUserChanged += CredentialsOnSignedInUserChanged;
 
-        LoginCommand = ReactiveUI.Reactive.ReactiveCommand.CreateFromTask(async x =>
+        LoginCommand = ReactiveUI.ReactiveCommand.CreateFromTask(async x =>
         {
             try
             {
@@ -142,7 +142,7 @@ Off exchange conditional ordering. Place time and price-based conditions that tr
             }
         });
 
-        RegisterCommand = ReactiveUI.Reactive.ReactiveCommand.CreateFromTask(async x =>
+        RegisterCommand = ReactiveUI.ReactiveCommand.CreateFromTask(async x =>
         {
             try
             {

@@ -43,7 +43,7 @@ namespace MITEVEX.ViewModels.ViewModels.RestRequestDetails
 				var detailMenuItem = new MenuItemViewModel
 				{
 					Header = "Detail",
-					Command = ReactiveUI.Reactive.ReactiveCommand.CreateFromTask(async () =>
+					Command = ReactiveUI.ReactiveCommand.CreateFromTask(async () =>
 					{
 						// The text is built when the command runs, not when the menu is built, so
 						// it shows the row's values at that moment. Null values come out as empty
@@ -77,14 +77,14 @@ namespace MITEVEX.ViewModels.ViewModels.RestRequestDetails
 		public string? ErrorMessage { get; private set; }
 		public string HttpRequestorId { get; private set; }
 
-		public IObservable<long> ObserveId() => new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<long>(this, nameof(Id), self => ((RestRequestFeedbackDTOViewModel)self).Id, true);
-		public IObservable<ExchangeName?> ObserveExchange() => new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<ExchangeName?>(this, nameof(Exchange), self => ((RestRequestFeedbackDTOViewModel)self).Exchange, true);
-		public IObservable<DateTime?> ObserveStartTime() => new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<DateTime?>(this, nameof(StartTime), self => ((RestRequestFeedbackDTOViewModel)self).StartTime, true);
-		public IObservable<DateTime?> ObserveEndTime() => new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<DateTime?>(this, nameof(EndTime), self => ((RestRequestFeedbackDTOViewModel)self).EndTime, true);
-		public IObservable<double?> ObserveDuration() => new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<double?>(this, nameof(Duration), self => ((RestRequestFeedbackDTOViewModel)self).Duration, true);
-		public IObservable<string?> ObserveEndPoint() => new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string?>(this, nameof(EndPoint), self => ((RestRequestFeedbackDTOViewModel)self).EndPoint, true);
-		public IObservable<string?> ObserveErrorMessage() => new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string?>(this, nameof(ErrorMessage), self => ((RestRequestFeedbackDTOViewModel)self).ErrorMessage, true);
-		public IObservable<string> ObserveHttpRequestorId() => new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, nameof(HttpRequestorId), self => ((RestRequestFeedbackDTOViewModel)self).HttpRequestorId, true);
+		public IObservable<long> ObserveId() => new ReactiveUI.Binding.Observables.PropertyObservable<long>(this, nameof(Id), self => ((RestRequestFeedbackDTOViewModel)self).Id, true);
+		public IObservable<ExchangeName?> ObserveExchange() => new ReactiveUI.Binding.Observables.PropertyObservable<ExchangeName?>(this, nameof(Exchange), self => ((RestRequestFeedbackDTOViewModel)self).Exchange, true);
+		public IObservable<DateTime?> ObserveStartTime() => new ReactiveUI.Binding.Observables.PropertyObservable<DateTime?>(this, nameof(StartTime), self => ((RestRequestFeedbackDTOViewModel)self).StartTime, true);
+		public IObservable<DateTime?> ObserveEndTime() => new ReactiveUI.Binding.Observables.PropertyObservable<DateTime?>(this, nameof(EndTime), self => ((RestRequestFeedbackDTOViewModel)self).EndTime, true);
+		public IObservable<double?> ObserveDuration() => new ReactiveUI.Binding.Observables.PropertyObservable<double?>(this, nameof(Duration), self => ((RestRequestFeedbackDTOViewModel)self).Duration, true);
+		public IObservable<string?> ObserveEndPoint() => new ReactiveUI.Binding.Observables.PropertyObservable<string?>(this, nameof(EndPoint), self => ((RestRequestFeedbackDTOViewModel)self).EndPoint, true);
+		public IObservable<string?> ObserveErrorMessage() => new ReactiveUI.Binding.Observables.PropertyObservable<string?>(this, nameof(ErrorMessage), self => ((RestRequestFeedbackDTOViewModel)self).ErrorMessage, true);
+		public IObservable<string> ObserveHttpRequestorId() => new ReactiveUI.Binding.Observables.PropertyObservable<string>(this, nameof(HttpRequestorId), self => ((RestRequestFeedbackDTOViewModel)self).HttpRequestorId, true);
 
 		/// <summary>
 		/// Copies every displayed column from the projection into the row's properties, after the

@@ -48,7 +48,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager
             _shell = shell;
 
             // Exceptions are logged here rather than surfacing from the command.
-            OpenTaskManagerCommand = ReactiveUI.Reactive.ReactiveCommand.Create(() =>
+            OpenTaskManagerCommand = ReactiveUI.ReactiveCommand.Create(() =>
             {
               
                 try

@@ -9,6 +9,7 @@ using MITEVEX.ViewModels.ViewModels.Settings;
 using MITEVEX.ViewModels.ViewModels.SideBar;
 using MITEVEX.ViewModels.ViewModels.WelcomeGift;
 using MITEVEX.WebService.Models;
+using MITEVEX.Utilities;
 
 namespace MITEVEX.ViewModels.ViewModels.User;
 

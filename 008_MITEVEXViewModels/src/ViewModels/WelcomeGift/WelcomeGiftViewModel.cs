@@ -9,6 +9,7 @@ using MITEVEX.Utilities;
 using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.WebService.Billing;
 using MITEVEX.WebService.Models;
+using MITEVEX.ViewModels.Services;
 
 namespace MITEVEX.ViewModels.ViewModels.WelcomeGift;
 

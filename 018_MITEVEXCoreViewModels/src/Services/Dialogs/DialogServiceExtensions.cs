@@ -80,6 +80,19 @@ public static class DialogServiceExtensions
     }
 
     /// <summary>
+    /// A text message, or any content, with a single OK button.
+    /// </summary>
+    public static Task<DialogResult> ShowMessage(
+        this IOverlayDialogService service,
+        string title,
+        object content)
+    {
+        return content is string message
+            ? service.ShowMessage(title, message, "OK")
+            : service.ShowMessage(title, content, "OK", null!, null!);
+    }
+
+    /// <summary>
     /// Only the No and Cancel texts are consulted. ("OK", null, null) gives iconInformation, while
     /// ("Yes", "No", null) or any Cancel text gives iconQuestion.
     /// </summary>

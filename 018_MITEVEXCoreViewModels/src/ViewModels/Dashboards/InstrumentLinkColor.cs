@@ -14,5 +14,8 @@ public enum InstrumentLinkColor
     Orange,
     Pink,
     Teal,
-    Brown
+    Brown,
+
+    // The name other parts of the program give the unlinked value.
+    White = None
 }

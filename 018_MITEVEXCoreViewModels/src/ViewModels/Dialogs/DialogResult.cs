@@ -8,5 +8,22 @@ public enum DialogResult
     None,
     Yes,
     No,
-    Cancel
+    Cancel,
+
+    // The names other parts of the program use for the same results: the first button, the
+    // second one, and closing without either. Error is a work result that keeps its own value.
+    OK = Yes,
+    Ok = Yes,
+    Primary = Yes,
+    One = Yes,
+    First = Yes,
+    Accepted = Yes,
+    Confirmed = Yes,
+    Submitted = Yes,
+    Two = No,
+    Alternative = No,
+    Canceled = Cancel,
+    Cancelled = Cancel,
+    Closed = Cancel,
+    Error = 4,
 }

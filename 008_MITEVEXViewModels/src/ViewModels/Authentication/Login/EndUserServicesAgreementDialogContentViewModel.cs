@@ -5,12 +5,12 @@ using MITEVEX.ViewModels.ViewModels.Authentication.Registration;
 using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Subjects;
-using ReactiveUI;
 
 
 
 namespace MITEVEX.ViewModels.ViewModels.Authentication.Login
 {
+    using ReactiveUI;
     public partial class EndUserServicesAgreementDialogContentViewModel : EndUserServicesAgreementViewModel, ICanProceedDialog
     {
         public EndUserServicesAgreementDialogContentViewModel()  

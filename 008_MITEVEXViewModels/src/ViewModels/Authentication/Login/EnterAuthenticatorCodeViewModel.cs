@@ -10,13 +10,13 @@ using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using DynamicData;
 using DynamicData.Binding;
-using ReactiveUI;
 using MITEVEX.WebService.Models;
 using MITEVEX.Utilities;
 using System.Net.NetworkInformation;
 
 namespace MITEVEX.ViewModels.ViewModels.Authentication.Login
 {
+    using ReactiveUI;
     public partial class EnterAuthenticatorCodeViewModel : ViewModelBase,
                                                            IEnterOTPCode
     {

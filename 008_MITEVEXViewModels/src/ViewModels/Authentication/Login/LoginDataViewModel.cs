@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using ReactiveUI;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.DTO.System;
@@ -18,6 +17,7 @@ using WebServerTypes = MITEVEX.WebService.Models;
 
 namespace MITEVEX.ViewModels.ViewModels.Authentication.Login
 {
+    using ReactiveUI;
     public partial class LoginDataViewModel : ViewModelBase, IDisposable
     {
         #region Private Fields

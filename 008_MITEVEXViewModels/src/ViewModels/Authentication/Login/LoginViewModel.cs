@@ -3,6 +3,7 @@ using MITEVEX.ViewModels.ViewModels.Settings;
 using MITEVEX.Models.DTO.Settings;
 using MITEVEX.WebService.Models;
 using Velopack.Sources;
+using ReactiveUI;
 
 namespace MITEVEX.ViewModels.ViewModels.Authentication.Login;
 

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using ReactiveUI;
 using ReactiveUI.Binding.Generated.Interceptors;
 using MITEVEX.Core.ViewModels.Services.Platform;
 using MITEVEX.Core.ViewModels.ViewModels;
@@ -11,6 +10,7 @@ using System.Threading.Tasks;
 
 namespace MITEVEX.ViewModels.ViewModels.Authentication.Registration
 {
+    using ReactiveUI;
     public partial class CreateAccountViewModel : ViewModelBase, IRegistrationStageViewModel
     {
         private readonly IUserService _userService;

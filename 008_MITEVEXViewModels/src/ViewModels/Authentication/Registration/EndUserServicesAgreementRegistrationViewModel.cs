@@ -1,8 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using ReactiveUI;
 using ReactiveUI.Binding.Generated.Interceptors;
 
 namespace MITEVEX.ViewModels.ViewModels.Authentication.Registration;
+using ReactiveUI;
 
 public partial class EndUserServicesAgreementRegistrationViewModel : EndUserServicesAgreementViewModel, IRegistrationStageViewModel
 {

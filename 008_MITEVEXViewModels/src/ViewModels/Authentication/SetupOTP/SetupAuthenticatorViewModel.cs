@@ -4,10 +4,10 @@ using MITEVEX.WebService.Models;
 using Google.Authenticator;
 using System.Reactive.Linq;
 using System.Security.Cryptography;
-using ReactiveUI;
 using ReactiveUI.Binding.Generated;
 
 namespace MITEVEX.ViewModels.ViewModels.Authentication.SetupOTP;
+using ReactiveUI;
 
 public partial class SetupAuthenticatorViewModel : ViewModelBase, IOTPProvider
 {

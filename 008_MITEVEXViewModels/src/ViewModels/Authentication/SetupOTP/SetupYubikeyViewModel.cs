@@ -1,10 +1,10 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.WebService.Models;
-using ReactiveUI;
 using ReactiveUI.Binding.Generated;
 
 namespace MITEVEX.ViewModels.ViewModels.Authentication.SetupOTP;
+using ReactiveUI;
 
 public partial class SetupYubikeyViewModel : ViewModelBase, IOTPProvider
 {

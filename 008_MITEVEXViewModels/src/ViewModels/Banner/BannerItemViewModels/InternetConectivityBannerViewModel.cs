@@ -8,6 +8,7 @@ using static MITEVEX.Utilities.GlobalServices;
 
 namespace MITEVEX.ViewModels.ViewModels.Banner.BannerItemViewModels
 {
+    using Models = MITEVEX.Models;
     public partial class InternetConectivityBannerViewModel : BannerItemBaseViewModel
     {
         [ObservableProperty] public partial string MainText { get; private set; } = string.Empty;

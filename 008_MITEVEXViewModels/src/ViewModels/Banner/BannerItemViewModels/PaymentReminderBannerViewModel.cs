@@ -12,6 +12,7 @@ using static MITEVEX.Utilities.GlobalServices;
 
 namespace MITEVEX.ViewModels.ViewModels.Banner.BannerItemViewModels
 {
+    using Models = MITEVEX.Models;
     public partial class PaymentReminderBannerViewModel : BannerItemBaseViewModel
     {
         private readonly IBillingCredentials _billingCredentials;

@@ -6,7 +6,13 @@ using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.Interfaces;
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
-using System.Diagnostics.CodeAnalysis;
+using MITEVEX.ViewModels.Services;
+using MITEVEX.Core.ViewModels.Services.Dialogs;
+using MITEVEX.Models.EngineModels;
+using MITEVEX.Models.Enums;
+using MITEVEX.Utilities;
+using ReactiveUI;
+using System.Reactive.Linq;
 
 namespace MITEVEX.ViewModels.ViewModels.Banner.BannerItemViewModels;
 
@@ -16,8 +22,8 @@ public partial class RateLimitBannerViewModel : BannerItemBaseViewModel
 
 	public ObservableCollection<WebService.Models.ExchangeName> AffectedExchanges { get; private set; } = new();
 
-	[ObservableProperty][property: ExcludeFromCodeCoverage] string mainText = "";
-	[ObservableProperty][property: ExcludeFromCodeCoverage] string subText = "";
+	[ObservableProperty] string mainText = "";
+	[ObservableProperty] string subText = "";
 
 	ConcurrentDictionary<WebService.Models.ExchangeName, DateTime> _ratesLow = new();
 	ConcurrentDictionary<WebService.Models.ExchangeName, DateTime> _ratesExceeded = new();

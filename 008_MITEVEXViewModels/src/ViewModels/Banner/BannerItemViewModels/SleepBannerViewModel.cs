@@ -1,5 +1,10 @@
 using MITEVEX.Models.Interfaces;
 using CommunityToolkit.Mvvm.Input;
+using MITEVEX.ViewModels.Services;
+using MITEVEX.Core.ViewModels.Services.Dialogs;
+using MITEVEX.Models.Enums;
+using MITEVEX.Utilities;
+using ReactiveUI;
 
 namespace MITEVEX.ViewModels.ViewModels.Banner.BannerItemViewModels;
 

@@ -2,7 +2,8 @@ using MITEVEX.Models.DTO.System;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
 using CommunityToolkit.Mvvm.ComponentModel;
-using System.Diagnostics.CodeAnalysis;
+using MITEVEX.Models.Enums;
+using ReactiveUI;
 
 namespace MITEVEX.ViewModels.ViewModels.Banner.BannerItemViewModels;
 
@@ -10,8 +11,8 @@ public partial class StorageCapacityBannerViewModel : BannerItemBaseViewModel
 {
     private readonly INanny<SystemPerformanceSnapshot, NannyStatus> _systemNanny;
 
-    [ObservableProperty][property: ExcludeFromCodeCoverage] string mainText = string.Empty;
-    [ObservableProperty][property: ExcludeFromCodeCoverage] string subText = string.Empty;
+    [ObservableProperty] string mainText = string.Empty;
+    [ObservableProperty] string subText = string.Empty;
 
     public StorageCapacityBannerViewModel(INanny<SystemPerformanceSnapshot, NannyStatus> systemNanny)
     {

@@ -6,6 +6,7 @@ using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.Interfaces;
 
 namespace MITEVEX.ViewModels.ViewModels.KeyFileManager.ApiKeyFields;
+using Models = MITEVEX.Models;
 
 public partial class ApiKeyFieldsViewModel : ViewModelBase, IDisposable
 {

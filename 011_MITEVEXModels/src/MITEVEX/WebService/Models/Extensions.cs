@@ -2,7 +2,7 @@ namespace MITEVEX.WebService.Models;
 
 public static class Extensions
 {
-    public static bool IsEmailGuestUser(string email)
+    public static bool IsEmailGuestUser(this string email)
     {
         // A null email throws here. The lowercase copy makes both checks case-insensitive, so
         // "GuestSW12@SW" is recognised as a guest.

@@ -9,4 +9,6 @@ public class IxnorenUser
     public int IxnorenToken { get; set; }
     public string Name { get; set; }
     public List<Permission> Permissions { get; set; } = new();
+    public int? SessionId { get; set; }
+    public int SingedInDeviceId { get; set; }
 }

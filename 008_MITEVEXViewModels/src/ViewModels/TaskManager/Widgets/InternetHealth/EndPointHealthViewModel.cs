@@ -30,28 +30,28 @@ public sealed class EndPointHealthViewModel : VirtualizedRowViewModel<global::MI
     /// source back, so it captures no instance.
     /// </summary>
     public global::System.IObservable<global::System.String> ObserveEndPoint()
-        => new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::System.String>(this, nameof(EndPoint), static source => ((EndPointHealthViewModel)source).EndPoint, true);
+        => new global::ReactiveUI.Binding.Observables.PropertyObservable<global::System.String>(this, nameof(EndPoint), static source => ((EndPointHealthViewModel)source).EndPoint, true);
 
     public global::System.IObservable<global::System.Nullable<global::MITEVEX.WebService.Models.ExchangeName>> ObserveExchangeName()
-        => new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::System.Nullable<global::MITEVEX.WebService.Models.ExchangeName>>(this, nameof(ExchangeName), static source => ((EndPointHealthViewModel)source).ExchangeName, true);
+        => new global::ReactiveUI.Binding.Observables.PropertyObservable<global::System.Nullable<global::MITEVEX.WebService.Models.ExchangeName>>(this, nameof(ExchangeName), static source => ((EndPointHealthViewModel)source).ExchangeName, true);
 
     public global::System.IObservable<global::System.String> ObserveLastStatus()
-        => new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::System.String>(this, nameof(LastStatus), static source => ((EndPointHealthViewModel)source).LastStatus, true);
+        => new global::ReactiveUI.Binding.Observables.PropertyObservable<global::System.String>(this, nameof(LastStatus), static source => ((EndPointHealthViewModel)source).LastStatus, true);
 
     public global::System.IObservable<global::System.Nullable<global::System.Decimal>> ObserveLastRoundTripTime()
-        => new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::System.Nullable<global::System.Decimal>>(this, nameof(LastRoundTripTime), static source => ((EndPointHealthViewModel)source).LastRoundTripTime, true);
+        => new global::ReactiveUI.Binding.Observables.PropertyObservable<global::System.Nullable<global::System.Decimal>>(this, nameof(LastRoundTripTime), static source => ((EndPointHealthViewModel)source).LastRoundTripTime, true);
 
     public global::System.IObservable<global::System.Nullable<global::System.Decimal>> ObserveAvgRoundTripTime()
-        => new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::System.Nullable<global::System.Decimal>>(this, nameof(AvgRoundTripTime), static source => ((EndPointHealthViewModel)source).AvgRoundTripTime, true);
+        => new global::ReactiveUI.Binding.Observables.PropertyObservable<global::System.Nullable<global::System.Decimal>>(this, nameof(AvgRoundTripTime), static source => ((EndPointHealthViewModel)source).AvgRoundTripTime, true);
 
     public global::System.IObservable<global::System.Nullable<global::System.Decimal>> ObserveJitter()
-        => new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::System.Nullable<global::System.Decimal>>(this, nameof(Jitter), static source => ((EndPointHealthViewModel)source).Jitter, true);
+        => new global::ReactiveUI.Binding.Observables.PropertyObservable<global::System.Nullable<global::System.Decimal>>(this, nameof(Jitter), static source => ((EndPointHealthViewModel)source).Jitter, true);
 
     public global::System.IObservable<global::System.Nullable<global::System.Decimal>> ObservePacketLoss()
-        => new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::System.Nullable<global::System.Decimal>>(this, nameof(PacketLoss), static source => ((EndPointHealthViewModel)source).PacketLoss, true);
+        => new global::ReactiveUI.Binding.Observables.PropertyObservable<global::System.Nullable<global::System.Decimal>>(this, nameof(PacketLoss), static source => ((EndPointHealthViewModel)source).PacketLoss, true);
 
     public global::System.IObservable<global::System.Nullable<global::System.Decimal>> ObserveWorstRoundTrip()
-        => new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::System.Nullable<global::System.Decimal>>(this, nameof(WorstRoundTrip), static source => ((EndPointHealthViewModel)source).WorstRoundTrip, true);
+        => new global::ReactiveUI.Binding.Observables.PropertyObservable<global::System.Nullable<global::System.Decimal>>(this, nameof(WorstRoundTrip), static source => ((EndPointHealthViewModel)source).WorstRoundTrip, true);
 
     /// <summary>
     /// Each property is overwritten from the projection on every call, so nothing from an earlier

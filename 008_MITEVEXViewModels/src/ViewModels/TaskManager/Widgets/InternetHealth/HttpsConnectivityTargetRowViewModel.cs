@@ -32,28 +32,28 @@ public sealed class HttpsConnectivityTargetRowViewModel : VirtualizedRowViewMode
     /// Rename the property and the lambda together.
     /// </summary>
     public global::System.IObservable<global::System.String> ObserveId()
-        => new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::System.String>(this, nameof(Id), static source => ((HttpsConnectivityTargetRowViewModel)source).Id, true);
+        => new global::ReactiveUI.Binding.Observables.PropertyObservable<global::System.String>(this, nameof(Id), static source => ((HttpsConnectivityTargetRowViewModel)source).Id, true);
 
     public global::System.IObservable<global::System.Int32> ObserveOrder()
-        => new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::System.Int32>(this, nameof(Order), static source => ((HttpsConnectivityTargetRowViewModel)source).Order, true);
+        => new global::ReactiveUI.Binding.Observables.PropertyObservable<global::System.Int32>(this, nameof(Order), static source => ((HttpsConnectivityTargetRowViewModel)source).Order, true);
 
     public global::System.IObservable<global::System.String> ObserveTarget()
-        => new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::System.String>(this, nameof(Target), static source => ((HttpsConnectivityTargetRowViewModel)source).Target, true);
+        => new global::ReactiveUI.Binding.Observables.PropertyObservable<global::System.String>(this, nameof(Target), static source => ((HttpsConnectivityTargetRowViewModel)source).Target, true);
 
     public global::System.IObservable<global::System.String> ObserveCategory()
-        => new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::System.String>(this, nameof(Category), static source => ((HttpsConnectivityTargetRowViewModel)source).Category, true);
+        => new global::ReactiveUI.Binding.Observables.PropertyObservable<global::System.String>(this, nameof(Category), static source => ((HttpsConnectivityTargetRowViewModel)source).Category, true);
 
     public global::System.IObservable<global::System.String> ObserveEndpoint()
-        => new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::System.String>(this, nameof(Endpoint), static source => ((HttpsConnectivityTargetRowViewModel)source).Endpoint, true);
+        => new global::ReactiveUI.Binding.Observables.PropertyObservable<global::System.String>(this, nameof(Endpoint), static source => ((HttpsConnectivityTargetRowViewModel)source).Endpoint, true);
 
     public global::System.IObservable<global::System.String> ObserveOutcome()
-        => new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::System.String>(this, nameof(Outcome), static source => ((HttpsConnectivityTargetRowViewModel)source).Outcome, true);
+        => new global::ReactiveUI.Binding.Observables.PropertyObservable<global::System.String>(this, nameof(Outcome), static source => ((HttpsConnectivityTargetRowViewModel)source).Outcome, true);
 
     public global::System.IObservable<global::System.String> ObserveDetail()
-        => new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::System.String>(this, nameof(Detail), static source => ((HttpsConnectivityTargetRowViewModel)source).Detail, true);
+        => new global::ReactiveUI.Binding.Observables.PropertyObservable<global::System.String>(this, nameof(Detail), static source => ((HttpsConnectivityTargetRowViewModel)source).Detail, true);
 
     public global::System.IObservable<global::System.String> ObserveEvidenceTime()
-        => new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::System.String>(this, nameof(EvidenceTime), static source => ((HttpsConnectivityTargetRowViewModel)source).EvidenceTime, true);
+        => new global::ReactiveUI.Binding.Observables.PropertyObservable<global::System.String>(this, nameof(EvidenceTime), static source => ((HttpsConnectivityTargetRowViewModel)source).EvidenceTime, true);
 
     /// <summary>
     /// Every field is reassigned on each call, so a reused row carries nothing over from its

@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DynamicData;
 using DynamicData.Binding;
-using ReactiveUI;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Docking;
@@ -22,6 +21,7 @@ using static System.Environment;
 
 namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.TimeSync
 {
+    using ReactiveUI;
     [DataContract]
     public partial class TimeSyncNannyViewModel : ViewModelBase, IDockableContent
     {
