@@ -228,7 +228,7 @@ namespace MITEVEX.ViewModels.Services
                 if (!await exchange.SubscribeToAccountInstrumentsUpdated(
                     SWSubscribeType.Subscribe,
                     OnInstruments,
-                    initializeOnAdd: false))
+                    includeSnapshot: false))
                 {
                     // Throwing routes a refused subscription through the rollback below.
                     throw new InvalidOperationException("Account instrument subscription was not accepted.");
@@ -242,7 +242,7 @@ namespace MITEVEX.ViewModels.Services
                 await exchange.SubscribeToOrderDeltas(
                     SWSubscribeType.Subscribe,
                     OnOrders,
-                    initializeOnAdd: false);
+                    includeSnapshot: false);
                 if (Volatile.Read(ref _disposed) != 0)
                 {
                     return;
@@ -252,7 +252,7 @@ namespace MITEVEX.ViewModels.Services
                 await exchange.SubscribeToPositionsDeltas(
                     SWSubscribeType.Subscribe,
                     OnPositions,
-                    initializeOnAdd: false);
+                    includeSnapshot: false);
                 if (Volatile.Read(ref _disposed) != 0)
                 {
                     return;
@@ -510,7 +510,7 @@ namespace MITEVEX.ViewModels.Services
                     exchange.SubscribeToAccountInstrumentsUpdated(
                         SWSubscribeType.UnSubscribe,
                         OnInstruments,
-                        initializeOnAdd: false));
+                        includeSnapshot: false));
             }
 
             if (_ordersSubscriptionAttempted)
@@ -519,7 +519,7 @@ namespace MITEVEX.ViewModels.Services
                     exchange.SubscribeToOrderDeltas(
                         SWSubscribeType.UnSubscribe,
                         OnOrders,
-                        initializeOnAdd: false));
+                        includeSnapshot: false));
             }
 
             if (_positionsSubscriptionAttempted)
@@ -528,7 +528,7 @@ namespace MITEVEX.ViewModels.Services
                     exchange.SubscribeToPositionsDeltas(
                         SWSubscribeType.UnSubscribe,
                         OnPositions,
-                        initializeOnAdd: false));
+                        includeSnapshot: false));
             }
 
             _instrumentSubscriptionAttempted =

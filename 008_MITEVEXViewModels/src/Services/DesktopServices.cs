@@ -452,7 +452,7 @@ namespace MITEVEX.ViewModels.Services
 
             sb.AppendLine();
             sb.AppendLine("Dock state");
-            sb.AppendLine(dockFactory.GetDockStateSummary(rootDock: null));
+            sb.AppendLine(dockFactory.GetDockStateSummary(layout: null));
 
             return Task.CompletedTask;
         }

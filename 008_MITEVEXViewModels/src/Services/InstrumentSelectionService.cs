@@ -100,11 +100,11 @@ public class InstrumentSelectionService : IDisposable
 
     public AccountSymbolDisplayValue ActiveAccountSymbolDisplay => _target != null
                                                                  ? _target.ActiveAccountSymbolDisplay
-                                                                 : SelectedInstrument == null ? MockAccountSymbolDisplay : SelectedInstrument.AccountSymbolDisplay;
+                                                                 : SelectedInstrument == null ? MockAccountSymbolDisplay : SelectedInstrument.AccountSymbolDisplay.GetValueOrDefault();
 
     public SymbolDisplayValue ActiveSymbolDisplay => _target != null
                                                   ? _target.ActiveSymbolDisplay
-                                                  : SelectedInstrument == null ? MockSymbolDisplay : SelectedInstrument.SymbolDisplay;
+                                                  : SelectedInstrument == null ? MockSymbolDisplay : SelectedInstrument.SymbolDisplay.GetValueOrDefault();
 
     /// <summary>
     /// A persisted symbol alone counts as a selection, even before the instrument is restored.
@@ -249,14 +249,14 @@ public class InstrumentSelectionService : IDisposable
 
         // Mock symbol display uses From()
         MockSymbolDisplay = SymbolDisplayValue.From(
-            symbolDisplay: symbolDisplay,
-            kindDisplay: kindDisplay,
-            exchangeName: exchange,
-            currency: actualBaseCurrency,
-            kind: kind,
-            subCurrency: actualSubCurrency,
+            symbolMainText: symbolDisplay,
+            symbolSubText: kindDisplay,
+            exchange: exchange,
+            baseCurrencyDisplay: actualBaseCurrency,
+            instrumentKind: kind,
+            settlementCurrency: actualSubCurrency,
             symbolSW: PersistedSymbol,
-            apiKeyUniqueId: PersistedApiKey);
+            apiKeyUniqueID: PersistedApiKey);
 
         // Mock account symbol display uses From()
         string? balanceDisplay = null;
@@ -266,14 +266,16 @@ public class InstrumentSelectionService : IDisposable
             balanceDisplay = "Restoring...";
         }
         MockAccountSymbolDisplay = AccountSymbolDisplayValue.From(
-            symbolDisplay: symbolDisplay,
-            kindDisplay: kindDisplay,
-            exchangeName: exchange,
-            currency: actualBaseCurrency,
-            kind: kind,
-            subCurrency: actualSubCurrency,
-            balanceDisplay: balanceDisplay,
+            symbolMainText: symbolDisplay,
+            symbolSubText: kindDisplay,
+            exchange: exchange,
+            baseCurrencyDisplay: actualBaseCurrency,
+            instrumentKind: kind,
+            settlementCurrency: actualSubCurrency,
+            accountName: balanceDisplay,
             apiKeyUniqueId: PersistedApiKey,
+            leverageInCurrentMarginMode: null,
+            isHedgeMode: null,
             symbolSW: PersistedSymbol);
     }
 

@@ -225,7 +225,7 @@ public class InstrumentsService
     /// A null symbol returns null. With an account, the first instrument in its snapshot with a
     /// matching SymbolSW is returned, or null if none matches.
     /// </summary>
-    public async Task<InstrumentViewModel?> GetInstrumentViewModel(string symbolSW, ExchangeName exchangeName, ApiKeyDTO? apiKeyDTO)
+    public async Task<InstrumentViewModel?> GetInstrumentViewModel(string symbolSW, ExchangeName exchangeName, ApiKeyDTO? apiKeyDTO = null)
     {
         if (symbolSW == null) return null;
         if (apiKeyDTO == null)
@@ -757,7 +757,7 @@ public class InstrumentsService
         protected override bool CallbacksEqual(OrderbookCallback existingCallback, OrderbookCallback newCallback)
         {
             if (existingCallback.MainCallBack == newCallback.MainCallBack &&
-                newCallback.CurrencyType == existingCallback.ProxySub.CurrencyType)
+                (CurrencyType?)newCallback.CurrencyType == existingCallback.ProxySub.CurrencyType)
             {
                 return true;
             }
@@ -961,7 +961,7 @@ public class InstrumentsService
         var proxy = new SWOrderBookSubscription(
             async (snapshot) =>
                     await callBack(snapshot),
-                    instrument, currencyType);
+                    instrument, (CurrencyType)currencyType);
         var cb = new OrderbookCallback
         {
             MainCallBack = callBack,

@@ -20,6 +20,11 @@ public abstract class NotificationViewModelProvider<TViewModel, TModel, TDeltaNo
          where TModel : IHasUniqueIdentifier
          where TDeltaNotification : SWNotification<TModel>
 {
+    protected NotificationViewModelProvider(Func<TModel, TViewModel> selector, Action<TViewModel, TModel>? updater = null)
+        : base(model => model.UniqueId, selector, updater)
+    {
+    }
+
     public abstract string Name { get; }
 
     public bool IncludeProcessStats

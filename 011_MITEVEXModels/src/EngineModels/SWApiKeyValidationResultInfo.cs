@@ -11,6 +11,6 @@ public class SWApiKeyValidationResultInfo
     public string? Error { get; set; }
     public DateTime Created { get; set; }
     public string? EmailAddress { get; set; }
-    public List<string>? Permissions { get; set; }
+    public string? Permissions { get; set; }
     public long UserID { get; set; }
 }

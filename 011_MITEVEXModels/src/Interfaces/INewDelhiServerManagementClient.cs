@@ -12,7 +12,7 @@ namespace MITEVEX.Models.Interfaces
 
 		Task<List<NewDelhiServerInfo>> List(CancellationToken cancellationToken);
 
-		Task<NewDelhiServerInfo> Create(CreateNewDelhiServerRequest request, CancellationToken cancellationToken);
+		Task<NewDelhiServerInfo> Create(CreateNewDelhiServerRequest request, CancellationToken cancellationToken = default);
 
 		Task<NewDelhiServerInfo> Start(int newDelhiId, CancellationToken cancellationToken);
 

@@ -42,8 +42,16 @@ public class FlatTreeDataGridSource<TModel> : ITreeDataGridSource, Avalonia.Cont
             _selection = value;
             IsSelectionSet = true;
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Selection)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(RowSelection)));
         }
     }
+
+    /// <summary>
+    /// The selection as a row selection. Read while unset, it sets one, which the presentations
+    /// then share.
+    /// </summary>
+    public ITreeDataGridRowSelectionModel<TModel>? RowSelection =>
+        (IsSelectionSet ? _selection : Selection = new TreeDataGridRowSelectionModel<TModel>(this)) as ITreeDataGridRowSelectionModel<TModel>;
 
     internal bool IsSelectionSet { get; private set; }
 

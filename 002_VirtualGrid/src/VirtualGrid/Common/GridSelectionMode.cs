@@ -7,5 +7,8 @@ public enum GridSelectionMode
 {
     None = 0,
     Single = 1,
-    Multiple = 2
+    Multiple = 2,
+
+    // The name another part of the program gives multiple selection.
+    MultiSelect = Multiple
 }

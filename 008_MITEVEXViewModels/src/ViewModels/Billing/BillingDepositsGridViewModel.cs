@@ -59,8 +59,8 @@ public class BillingDepositsGridViewModel : GridViewModelBase, IDisposable
                 BillingDepositGridMetadata.Columns.PaymentAmount,
                 BillingDepositGridMetadata.Columns.Description,
                 BillingDepositGridMetadata.Columns.LoadedBy,
-            ], GetExportPathAsync)
-            .WithCsvExportDialog()
+            ])
+            .WithCsvExportDialog(GetExportPathAsync)
             .Connect(_sourceCache);
         Deposits.ResumeUpdates();
 

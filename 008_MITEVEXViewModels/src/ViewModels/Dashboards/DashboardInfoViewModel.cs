@@ -9,7 +9,6 @@ using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels.Documents;
 using MITEVEX.Core.ViewModels.ViewModels.Editing;
 using MITEVEX.Utilities;
-using ILogger = MITEVEX.Utilities.Contracts.ILogger;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Dashboards;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;

@@ -14,6 +14,7 @@ using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.WebService.Models;
 
 namespace MITEVEX.ViewModels.ViewModels.Dashboards;
+using ReactiveUI;
 
 public partial class DmaDashboardInfoViewModel : DashboardInfoViewModel
 {
@@ -33,7 +34,7 @@ public partial class DmaDashboardInfoViewModel : DashboardInfoViewModel
         // cannot overwrite Symbol; Take(1) keeps only the first result.
         model.WhenAnyValue(x => x.ExchangeName, x => x.SymbolSW, x => x.ApiKeyUniqueId)
             .Where(x => !string.IsNullOrEmpty(x.Property2) && x.Property1 != ExchangeName.None)
-            .Select(x => InstrumentsService.GetInstrument(x.Property2, x.Property1)
+            .Select(x => DesktopServices.InstrumentsService.GetInstrument(x.Property2, x.Property1)
                 .Take(1).Select(y => SymbolDisplayValue.From(y.Instrument, y.Instrument.SymbolSW, x.Property3)))
             .Switch()
             .BindTo(this, x => x.Symbol)

@@ -3,7 +3,6 @@ using System.Reactive.Disposables.Fluent;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;
-using ReactiveUI;
 using ReactiveUI.Binding;
 using MITEVEX.Core.ViewModels.ViewModels.Dashboards;
 using MITEVEX.Core.ViewModels.ViewModels.Docking;
@@ -12,6 +11,7 @@ using MITEVEX.Core.ViewModels.ViewModels.Editing;
 
 namespace MITEVEX.ViewModels.ViewModels.Dashboards
 {
+    using ReactiveUI;
     /// <summary>
     /// A dashboard info record for an instrument link dashboard (a dashboard of connections between two instruments)
     /// Used when using the dashboard browser to open an instrument link dashboard via the "Connection dashboards" tab.

@@ -6,6 +6,7 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using static MITEVEX.ViewModels.Services.DesktopServices;
+using MITEVEX.ViewModels.Helpers;
 
 namespace MITEVEX.ViewModels.ViewModels.DataGrid;
 

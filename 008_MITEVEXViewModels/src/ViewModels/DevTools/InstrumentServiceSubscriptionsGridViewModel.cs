@@ -10,6 +10,7 @@ using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Common;
 using InstrumentServiceSubcriptionType = MITEVEX.ViewModels.Services.InstrumentsService.InstrumentServiceSubcriptionType;
+using MITEVEX.ViewModels.Helpers;
 
 namespace MITEVEX.ViewModels.ViewModels.DevTools;
 

@@ -59,7 +59,7 @@ public partial class CheckForUpdatesViewModel : ViewModelBase, IDoWorkDialogCont
     private string _cancelText = "Cancel";
 
     public CheckForUpdatesViewModel(IAppUpdater appUpdater, 
-        IExecutionAlgoManager executionAlgoManager)
+        IExecutionAlgoManager? executionAlgoManager = null)
     {
         _appUpdater = appUpdater;
         _executionAlgoManager = executionAlgoManager;

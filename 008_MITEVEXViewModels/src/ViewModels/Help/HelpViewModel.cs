@@ -44,7 +44,7 @@ namespace MITEVEX.ViewModels.ViewModels.Help
 
             // Both dialogs share this condition, so they can run only while the user is not a
             // guest.
-            var reportIssueObservable = WhenAnyValue(x => x.IsGuest).Select(x => !x);
+            var reportIssueObservable = this.WhenAnyValue(x => x.IsGuest).Select(x => !x);
             // The bool parameter is passed through as wasUnexpectedAppClosure, which switches the
             // dialog's title and the submission type.
             ReportAnIssueDialogCommand = ReactiveCommand.CreateFromTask<bool>(ReportAnIssueDialog, reportIssueObservable);
@@ -125,8 +125,8 @@ namespace MITEVEX.ViewModels.ViewModels.Help
                 TriggerMenuClosure();
 
                 var featureRequest = new FeatureRequestViewModel(_emailService, _credentialsManager);
-                var result = await DesktopServices.WindowDialogService.ShowDialog("Request a Feature", featureRequest, new DialogSize(400, 450),
-                    primaryButtonText: "OK", closeButtonText: "Close");
+                var result = await DesktopServices.WindowDialogService.ShowDialog("Request a Feature", featureRequest, "OK", "Close",
+                    new DialogSize(400, 450));
 
                 // The request is sent only on OK. Close or any other result discards what was
                 // entered.
@@ -148,8 +148,8 @@ namespace MITEVEX.ViewModels.ViewModels.Help
                 TriggerMenuClosure();
 
                 var reportAnIssue = new ReportAnIssueViewModel(_emailService, _credentialsManager, _filePathService, _diagnosticTool, wasUnexpectedAppClosure);
-                var result = await DesktopServices.WindowDialogService.ShowDialog(reportAnIssue.Title, reportAnIssue, new DialogSize(450, 550),
-                    primaryButtonText: "Send to Developers", closeButtonText: "Cancel");
+                var result = await DesktopServices.WindowDialogService.ShowDialog(reportAnIssue.Title, reportAnIssue, "Send to Developers", "Cancel",
+                    new DialogSize(450, 550));
 
                 // Logs are sent only on the primary button. Cancel drops the report and attaches
                 // nothing.

@@ -4,6 +4,7 @@ using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.ViewModels.Services;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
+using static MITEVEX.Utilities.GlobalServices;
 
 namespace MITEVEX.ViewModels.ViewModels.KeyFileManager;
 

@@ -11,6 +11,7 @@ using MITEVEX.ViewModels.Services;
 using System.Collections.ObjectModel;
 using TreeDataGridCore;
 using TreeDataGridCore.Models;
+using static MITEVEX.Utilities.GlobalServices;
 
 namespace MITEVEX.ViewModels.ViewModels.KeyFileManager;
 

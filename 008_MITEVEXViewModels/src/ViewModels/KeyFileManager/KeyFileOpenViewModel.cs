@@ -11,7 +11,7 @@ using MITEVEX.ViewModels.Models;
 using MITEVEX.ViewModels.Services;
 using TreeDataGridCore;
 using TreeDataGridCore.Models;
-using TreeDataGridCore.Selection;
+using Avalonia.Controls.Selection;
 using MITEVEX.Core.ViewModels.ViewModels;
 
 namespace MITEVEX.ViewModels.ViewModels.KeyFileManager;

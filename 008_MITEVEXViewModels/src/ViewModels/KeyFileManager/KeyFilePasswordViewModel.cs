@@ -3,6 +3,7 @@ using MITEVEX.Models.Interfaces;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MITEVEX.Core.ViewModels.ViewModels;
+using System.Reactive.Linq;
 
 namespace MITEVEX.ViewModels.ViewModels.KeyFileManager;
 

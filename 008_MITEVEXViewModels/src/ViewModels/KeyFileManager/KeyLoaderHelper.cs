@@ -209,9 +209,9 @@ public static class KeyLoaderHelper
     {
         var builderApproveUrl = await branTheBuilder.GenerateSignBuilderCodeUrl(
             exchangeName: ExchangeName.Hyperliquid,
-            accountId: apiKeyFullDTO.Id,
-            privateKey: "",
-            referralCode: ""
+            key: apiKeyFullDTO.Id,
+            secret: "",
+            thirdEntry: ""
         );
 
         // A null URL means no browser is opened.
@@ -235,9 +235,9 @@ public static class KeyLoaderHelper
 
         var builderApproveUrl = await branTheBuilder.GenerateSignBuilderCodeUrl(
             exchangeName: ExchangeName.Lighter,
-            accountId: apiKeyFullDTO.Id,
-            privateKey: apiKeyFullDTO.Secret,
-            referralCode: apiKeyFullDTO.ThirdEntry
+            key: apiKeyFullDTO.Id,
+            secret: apiKeyFullDTO.Secret,
+            thirdEntry: apiKeyFullDTO.ThirdEntry
         );
 
         if (builderApproveUrl is null)

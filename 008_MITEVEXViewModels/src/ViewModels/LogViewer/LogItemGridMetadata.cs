@@ -295,9 +295,7 @@ public class LogItemGridMetadata
     {
         public static readonly DisplayColumn<LogItemViewModel, Guid, Guid> Id = new DisplayColumn<LogItemViewModel, Guid, Guid>(
     "Id",
-    model => LogItemGridMetadata.Id(model),
-
-    hasUnderlyingValue: true)
+    model => LogItemGridMetadata.Id(model))
     {
         ColumnHeader = "Id",
         BindingMember = "Id",
@@ -316,8 +314,7 @@ public class LogItemGridMetadata
     };
         public static readonly DisplayColumn<LogItemViewModel, Guid, global::MITEVEX.Models.Logging.LoggerLevel?> SeverityIndicator = new DisplayColumn<LogItemViewModel, Guid, global::MITEVEX.Models.Logging.LoggerLevel?>(
     "SeverityIndicator",
-    model => LogItemGridMetadata.SeverityIndicator(model),
-    hasUnderlyingValue: true)
+    model => LogItemGridMetadata.SeverityIndicator(model))
     {
         // Intentionally blank: the indicator column shows an icon, not header text.
         ColumnHeader = "",
@@ -345,8 +342,7 @@ public class LogItemGridMetadata
         /// </summary>
         public static readonly DisplayColumn<LogItemViewModel, Guid, global::MITEVEX.Models.Logging.LoggerLevel?> Severity = new DisplayColumn<LogItemViewModel, Guid, global::MITEVEX.Models.Logging.LoggerLevel?>(
     "Severity",
-    model => LogItemGridMetadata.Severity(model),
-    hasUnderlyingValue: true)
+    model => LogItemGridMetadata.Severity(model))
     {
         ColumnHeader = "Severity",
         BindingMember = "Severity",
@@ -367,8 +363,7 @@ public class LogItemGridMetadata
     };
         public static readonly DisplayColumn<LogItemViewModel, Guid, DateTime> TimeStamp = new DisplayColumn<LogItemViewModel, Guid, DateTime>(
     "TimeStamp",
-    model => LogItemGridMetadata.TimeStamp(model),
-    hasUnderlyingValue: true)
+    model => LogItemGridMetadata.TimeStamp(model))
     {
         ColumnHeader = "TimeStamp",
         BindingMember = "TimeStamp",
@@ -388,8 +383,7 @@ public class LogItemGridMetadata
     };
         public static readonly DisplayColumn<LogItemViewModel, Guid, global::MITEVEX.ViewModels.VirtualDataGrid.Models.UnderlyingDisplayStringValue> Message = new DisplayColumn<LogItemViewModel, Guid, global::MITEVEX.ViewModels.VirtualDataGrid.Models.UnderlyingDisplayStringValue>(
     "Message",
-    model => LogItemGridMetadata.Message(model),
-    hasUnderlyingValue: true)
+    model => LogItemGridMetadata.Message(model))
     {
         ColumnHeader = "Message",
         BindingMember = "Message",

@@ -179,7 +179,7 @@ namespace MITEVEX.ViewModels.ViewModels.RestRequestDetails
 
         public static class Columns
         {
-            public static readonly DisplayColumn<MITEVEX.Models.DTO.Public.RestRequestFeedbackDTO, long, long> Id = new("Id", model => SWRestRequestFeedbackGridMetaData.Id(model), initialCanBeShown: true)
+            public static readonly DisplayColumn<MITEVEX.Models.DTO.Public.RestRequestFeedbackDTO, long, long> Id = new("Id", model => SWRestRequestFeedbackGridMetaData.Id(model))
             {
                 ColumnHeader = "Id",
                 BindingMember = "Id",
@@ -197,7 +197,7 @@ namespace MITEVEX.ViewModels.ViewModels.RestRequestDetails
                 AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.RestRequestFeedbackDTOAutoCellViewModel.Create
             };
 
-            public static readonly DisplayColumn<MITEVEX.Models.DTO.Public.RestRequestFeedbackDTO, long, MITEVEX.WebService.Models.ExchangeName?> Exchange = new("Exchange", model => SWRestRequestFeedbackGridMetaData.Exchange(model), initialCanBeShown: true)
+            public static readonly DisplayColumn<MITEVEX.Models.DTO.Public.RestRequestFeedbackDTO, long, MITEVEX.WebService.Models.ExchangeName?> Exchange = new("Exchange", model => SWRestRequestFeedbackGridMetaData.Exchange(model))
             {
                 ColumnHeader = "Exchange",
                 BindingMember = "Exchange",
@@ -221,7 +221,7 @@ namespace MITEVEX.ViewModels.ViewModels.RestRequestDetails
                 AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.RestRequestFeedbackDTOAutoCellViewModel.Create
             };
 
-            public static readonly DisplayColumn<MITEVEX.Models.DTO.Public.RestRequestFeedbackDTO, long, DateTime?> StartTime = new("StartTime", model => SWRestRequestFeedbackGridMetaData.StartTime(model), initialCanBeShown: true)
+            public static readonly DisplayColumn<MITEVEX.Models.DTO.Public.RestRequestFeedbackDTO, long, DateTime?> StartTime = new("StartTime", model => SWRestRequestFeedbackGridMetaData.StartTime(model))
             {
                 ColumnHeader = "Start Time",
                 BindingMember = "StartTime",
@@ -239,7 +239,7 @@ namespace MITEVEX.ViewModels.ViewModels.RestRequestDetails
                 AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.RestRequestFeedbackDTOAutoCellViewModel.Create
             };
 
-            public static readonly DisplayColumn<MITEVEX.Models.DTO.Public.RestRequestFeedbackDTO, long, DateTime?> EndTime = new("EndTime", model => SWRestRequestFeedbackGridMetaData.EndTime(model), initialCanBeShown: true)
+            public static readonly DisplayColumn<MITEVEX.Models.DTO.Public.RestRequestFeedbackDTO, long, DateTime?> EndTime = new("EndTime", model => SWRestRequestFeedbackGridMetaData.EndTime(model))
             {
                 ColumnHeader = "End Time",
                 BindingMember = "EndTime",
@@ -257,7 +257,7 @@ namespace MITEVEX.ViewModels.ViewModels.RestRequestDetails
                 AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.RestRequestFeedbackDTOAutoCellViewModel.Create
             };
 
-            public static readonly DisplayColumn<MITEVEX.Models.DTO.Public.RestRequestFeedbackDTO, long, double?> Duration = new("Duration", model => SWRestRequestFeedbackGridMetaData.Duration(model), initialCanBeShown: true)
+            public static readonly DisplayColumn<MITEVEX.Models.DTO.Public.RestRequestFeedbackDTO, long, double?> Duration = new("Duration", model => SWRestRequestFeedbackGridMetaData.Duration(model))
             {
                 ColumnHeader = "Duration",
                 BindingMember = "Duration",
@@ -275,7 +275,7 @@ namespace MITEVEX.ViewModels.ViewModels.RestRequestDetails
                 AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.RestRequestFeedbackDTOAutoCellViewModel.Create
             };
 
-            public static readonly DisplayColumn<MITEVEX.Models.DTO.Public.RestRequestFeedbackDTO, long, string> EndPoint = new("EndPoint", model => SWRestRequestFeedbackGridMetaData.EndPoint(model), initialCanBeShown: true)
+            public static readonly DisplayColumn<MITEVEX.Models.DTO.Public.RestRequestFeedbackDTO, long, string> EndPoint = new("EndPoint", model => SWRestRequestFeedbackGridMetaData.EndPoint(model))
             {
                 ColumnHeader = "End Point",
                 BindingMember = "EndPoint",
@@ -295,7 +295,7 @@ namespace MITEVEX.ViewModels.ViewModels.RestRequestDetails
                 AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.RestRequestFeedbackDTOAutoCellViewModel.Create
             };
 
-            public static readonly DisplayColumn<MITEVEX.Models.DTO.Public.RestRequestFeedbackDTO, long, string> ErrorMessage = new("ErrorMessage", model => SWRestRequestFeedbackGridMetaData.ErrorMessage(model), initialCanBeShown: true)
+            public static readonly DisplayColumn<MITEVEX.Models.DTO.Public.RestRequestFeedbackDTO, long, string> ErrorMessage = new("ErrorMessage", model => SWRestRequestFeedbackGridMetaData.ErrorMessage(model))
             {
                 ColumnHeader = "Error",
                 BindingMember = "ErrorMessage",
@@ -314,7 +314,7 @@ namespace MITEVEX.ViewModels.ViewModels.RestRequestDetails
                 AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.RestRequestFeedbackDTOAutoCellViewModel.Create
             };
 
-            public static readonly DisplayColumn<MITEVEX.Models.DTO.Public.RestRequestFeedbackDTO, long, string> HttpRequestorId = new("HttpRequestorId", model => SWRestRequestFeedbackGridMetaData.HttpRequestorId(model), initialCanBeShown: true)
+            public static readonly DisplayColumn<MITEVEX.Models.DTO.Public.RestRequestFeedbackDTO, long, string> HttpRequestorId = new("HttpRequestorId", model => SWRestRequestFeedbackGridMetaData.HttpRequestorId(model))
             {
                 ColumnHeader = "ID",
                 BindingMember = "HttpRequestorId",

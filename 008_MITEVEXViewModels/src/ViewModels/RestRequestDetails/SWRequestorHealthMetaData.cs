@@ -114,7 +114,7 @@ public class SWRequestorHealthMetaData : ViewModelBase
             sourceCache: sourceCache,
             keySelector: item => item.HttpRequestorId,
             projectionScheduler: projectionScheduler,
-            rowCollectionOptions: better_options,
+            virtualizingOptions: better_options,
             keyStringSelector: keyStringSelector,
             keyComparer: keyComparer);
 

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ReactiveUI;
 using ReactiveUI.Binding;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.DTO.Socket;
@@ -14,6 +13,7 @@ using System.Reactive.Subjects;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 
 namespace MITEVEX.ViewModels.ViewModels.SocketSummary;
+using ReactiveUI;
 
 public partial class BosSocketDetailViewModel : ViewModelBase, IDisposable
 {

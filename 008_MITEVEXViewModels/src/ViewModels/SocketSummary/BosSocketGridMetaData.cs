@@ -366,9 +366,8 @@ public class BosSocketGridMetaData
         /// Column definition for the key column.
         /// </summary>
         public static readonly DisplayColumn<BosSocketModel, Guid, Guid> SocketId = new DisplayColumn<BosSocketModel, Guid, Guid>(
-            name: "SocketId",
-            getter: static model => BosSocketGridMetaData.SocketId(model),
-            visibleByDefault: true)
+            memberPath: "SocketId",
+            valueGetter: static model => BosSocketGridMetaData.SocketId(model))
         {
             ColumnHeader = "Id",
             BindingMember = "SocketId",
@@ -390,9 +389,8 @@ public class BosSocketGridMetaData
         /// Column definition for the <c>Exchange</c> property.
         /// </summary>
         public static readonly DisplayColumn<BosSocketModel, Guid, ExchangeName?> Exchange = new DisplayColumn<BosSocketModel, Guid, ExchangeName?>(
-            name: "Exchange",
-            getter: static model => BosSocketGridMetaData.Exchange(model),
-            visibleByDefault: true)
+            memberPath: "Exchange",
+            valueGetter: static model => BosSocketGridMetaData.Exchange(model))
         {
             ColumnHeader = "Exchange",
             BindingMember = "Exchange",
@@ -420,9 +418,8 @@ public class BosSocketGridMetaData
         /// Column definition for the <c>AccountName</c> property.
         /// </summary>
         public static readonly DisplayColumn<BosSocketModel, Guid, string?> AccountName = new DisplayColumn<BosSocketModel, Guid, string?>(
-            name: "AccountName",
-            getter: static model => BosSocketGridMetaData.AccountName(model),
-            visibleByDefault: true)
+            memberPath: "AccountName",
+            valueGetter: static model => BosSocketGridMetaData.AccountName(model))
         {
             ColumnHeader = "Acc. Name",
             BindingMember = "AccountName",
@@ -445,9 +442,8 @@ public class BosSocketGridMetaData
         /// Column definition for the <c>Site</c> property.
         /// </summary>
         public static readonly DisplayColumn<BosSocketModel, Guid, ExchangeSite?> Site = new DisplayColumn<BosSocketModel, Guid, ExchangeSite?>(
-            name: "Site",
-            getter: static model => BosSocketGridMetaData.Site(model),
-            visibleByDefault: true)
+            memberPath: "Site",
+            valueGetter: static model => BosSocketGridMetaData.Site(model))
         {
             ColumnHeader = "Site",
             BindingMember = "Site",
@@ -471,9 +467,8 @@ public class BosSocketGridMetaData
         /// Column definition for the <c>IsOnline</c> property.
         /// </summary>
         public static readonly DisplayColumn<BosSocketModel, Guid, bool?> IsOnline = new DisplayColumn<BosSocketModel, Guid, bool?>(
-            name: "IsOnline",
-            getter: static model => BosSocketGridMetaData.IsOnline(model),
-            visibleByDefault: true)
+            memberPath: "IsOnline",
+            valueGetter: static model => BosSocketGridMetaData.IsOnline(model))
         {
             ColumnHeader = "Is Online",
             BindingMember = "IsOnline",
@@ -498,9 +493,8 @@ public class BosSocketGridMetaData
         /// Column definition for the <c>IsAuthenticated</c> property.
         /// </summary>
         public static readonly DisplayColumn<BosSocketModel, Guid, bool?> IsAuthenticated = new DisplayColumn<BosSocketModel, Guid, bool?>(
-            name: "IsAuthenticated",
-            getter: static model => BosSocketGridMetaData.IsAuthenticated(model),
-            visibleByDefault: true)
+            memberPath: "IsAuthenticated",
+            valueGetter: static model => BosSocketGridMetaData.IsAuthenticated(model))
         {
             ColumnHeader = "Is Authenticated",
             BindingMember = "IsAuthenticated",
@@ -525,9 +519,8 @@ public class BosSocketGridMetaData
         /// Column definition for the <c>IsConnected</c> property.
         /// </summary>
         public static readonly DisplayColumn<BosSocketModel, Guid, bool?> IsConnected = new DisplayColumn<BosSocketModel, Guid, bool?>(
-            name: "IsConnected",
-            getter: static model => BosSocketGridMetaData.IsConnected(model),
-            visibleByDefault: true)
+            memberPath: "IsConnected",
+            valueGetter: static model => BosSocketGridMetaData.IsConnected(model))
         {
             ColumnHeader = "Is Connected",
             BindingMember = "IsConnected",
@@ -552,9 +545,8 @@ public class BosSocketGridMetaData
         /// Column definition for the <c>IsOpen</c> property.
         /// </summary>
         public static readonly DisplayColumn<BosSocketModel, Guid, bool?> IsOpen = new DisplayColumn<BosSocketModel, Guid, bool?>(
-            name: "IsOpen",
-            getter: static model => BosSocketGridMetaData.IsOpen(model),
-            visibleByDefault: true)
+            memberPath: "IsOpen",
+            valueGetter: static model => BosSocketGridMetaData.IsOpen(model))
         {
             ColumnHeader = "Is Open",
             BindingMember = "IsOpen",
@@ -579,9 +571,8 @@ public class BosSocketGridMetaData
         /// Column definition for the <c>NumberOfSubscriptions</c> property.
         /// </summary>
         public static readonly DisplayColumn<BosSocketModel, Guid, int> NumberOfSubscriptions = new DisplayColumn<BosSocketModel, Guid, int>(
-            name: "NumberOfSubscriptions",
-            getter: static model => BosSocketGridMetaData.NumberOfSubscriptions(model),
-            visibleByDefault: true)
+            memberPath: "NumberOfSubscriptions",
+            valueGetter: static model => BosSocketGridMetaData.NumberOfSubscriptions(model))
         {
             ColumnHeader = "No. Subscriptions",
             BindingMember = "NumberOfSubscriptions",
@@ -604,9 +595,8 @@ public class BosSocketGridMetaData
         /// Column definition for the <c>MessagesInLastMinute</c> property.
         /// </summary>
         public static readonly DisplayColumn<BosSocketModel, Guid, int> MessagesInLastMinute = new DisplayColumn<BosSocketModel, Guid, int>(
-            name: "MessagesInLastMinute",
-            getter: static model => BosSocketGridMetaData.MessagesInLastMinute(model),
-            visibleByDefault: true)
+            memberPath: "MessagesInLastMinute",
+            valueGetter: static model => BosSocketGridMetaData.MessagesInLastMinute(model))
         {
             ColumnHeader = "Messages / Min",
             BindingMember = "MessagesInLastMinute",
@@ -629,9 +619,8 @@ public class BosSocketGridMetaData
         /// Column definition for the <c>MessageQueueCount</c> property.
         /// </summary>
         public static readonly DisplayColumn<BosSocketModel, Guid, int> MessageQueueCount = new DisplayColumn<BosSocketModel, Guid, int>(
-            name: "MessageQueueCount",
-            getter: static model => BosSocketGridMetaData.MessageQueueCount(model),
-            visibleByDefault: true)
+            memberPath: "MessageQueueCount",
+            valueGetter: static model => BosSocketGridMetaData.MessageQueueCount(model))
         {
             ColumnHeader = "Message Queue Count",
             BindingMember = "MessageQueueCount",
@@ -654,9 +643,8 @@ public class BosSocketGridMetaData
         /// Column definition for the <c>DataPacketsInLastMinute</c> property.
         /// </summary>
         public static readonly DisplayColumn<BosSocketModel, Guid, int> DataPacketsInLastMinute = new DisplayColumn<BosSocketModel, Guid, int>(
-            name: "DataPacketsInLastMinute",
-            getter: static model => BosSocketGridMetaData.DataPacketsInLastMinute(model),
-            visibleByDefault: true)
+            memberPath: "DataPacketsInLastMinute",
+            valueGetter: static model => BosSocketGridMetaData.DataPacketsInLastMinute(model))
         {
             ColumnHeader = "Data Packets / Min",
             BindingMember = "DataPacketsInLastMinute",
@@ -679,9 +667,8 @@ public class BosSocketGridMetaData
         /// Column definition for the <c>DataQueueCount</c> property.
         /// </summary>
         public static readonly DisplayColumn<BosSocketModel, Guid, int> DataQueueCount = new DisplayColumn<BosSocketModel, Guid, int>(
-            name: "DataQueueCount",
-            getter: static model => BosSocketGridMetaData.DataQueueCount(model),
-            visibleByDefault: true)
+            memberPath: "DataQueueCount",
+            valueGetter: static model => BosSocketGridMetaData.DataQueueCount(model))
         {
             ColumnHeader = "Data Queue Count",
             BindingMember = "DataQueueCount",
@@ -704,9 +691,8 @@ public class BosSocketGridMetaData
         /// Column definition for the <c>Name</c> property.
         /// </summary>
         public static readonly DisplayColumn<BosSocketModel, Guid, string> Name = new DisplayColumn<BosSocketModel, Guid, string>(
-            name: "Name",
-            getter: static model => BosSocketGridMetaData.Name(model),
-            visibleByDefault: true)
+            memberPath: "Name",
+            valueGetter: static model => BosSocketGridMetaData.Name(model))
         {
             ColumnHeader = "Name",
             BindingMember = "Name",
@@ -729,9 +715,8 @@ public class BosSocketGridMetaData
         /// Column definition for the <c>Description</c> property.
         /// </summary>
         public static readonly DisplayColumn<BosSocketModel, Guid, string> Description = new DisplayColumn<BosSocketModel, Guid, string>(
-            name: "Description",
-            getter: static model => BosSocketGridMetaData.Description(model),
-            visibleByDefault: true)
+            memberPath: "Description",
+            valueGetter: static model => BosSocketGridMetaData.Description(model))
         {
             ColumnHeader = "Description",
             BindingMember = "Description",
@@ -754,9 +739,8 @@ public class BosSocketGridMetaData
         /// Column definition for the <c>WsBaseUrl</c> property.
         /// </summary>
         public static readonly DisplayColumn<BosSocketModel, Guid, string> WsBaseUrl = new DisplayColumn<BosSocketModel, Guid, string>(
-            name: "WsBaseUrl",
-            getter: static model => BosSocketGridMetaData.WsBaseUrl(model),
-            visibleByDefault: true)
+            memberPath: "WsBaseUrl",
+            valueGetter: static model => BosSocketGridMetaData.WsBaseUrl(model))
         {
             ColumnHeader = "WsBaseUrl",
             BindingMember = "WsBaseUrl",

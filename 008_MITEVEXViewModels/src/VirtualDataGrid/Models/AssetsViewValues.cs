@@ -45,7 +45,7 @@ namespace MITEVEX.ViewModels.VirtualDataGrid.Models
         /// </summary>
         public static SymbolDisplayValue Empty => From(symbolDisplay: null, symbolSW: null, apiKeyUniqueID: null);
 
-        public static SymbolDisplayValue From(IRequiredInstrumentPropertiesForSymbolDisplay? symbolDisplay, string? symbolSW, string? apiKeyUniqueID)
+        public static SymbolDisplayValue From(IRequiredInstrumentPropertiesForSymbolDisplay? symbolDisplay, string? symbolSW, string? apiKeyUniqueID = null)
         {
             return new(symbolDisplay?.GetSymbolMainText(),
                        symbolDisplay?.GetSymbolSubText(),

@@ -63,7 +63,7 @@ public static class DialogServiceExtensions
         object content,
         string yesText,
         string noText,
-        string cancelText,
+        string? cancelText = null,
         CancellationToken? cancellationToken = default)
     {
         var dialog = new ViewModels.Dialogs.GenericDialogViewModel(title, yesText, noText, cancelText, content);

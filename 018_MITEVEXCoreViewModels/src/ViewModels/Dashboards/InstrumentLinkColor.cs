@@ -16,6 +16,7 @@ public enum InstrumentLinkColor
     Teal,
     Brown,
 
-    // The name other parts of the program give the unlinked value.
-    White = None
+    // The names other parts of the program give the unlinked value.
+    White = None,
+    NoLink = None
 }

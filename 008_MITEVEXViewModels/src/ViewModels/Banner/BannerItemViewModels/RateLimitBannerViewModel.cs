@@ -13,6 +13,7 @@ using MITEVEX.Models.Enums;
 using MITEVEX.Utilities;
 using ReactiveUI;
 using System.Reactive.Linq;
+using DynamicData;
 
 namespace MITEVEX.ViewModels.ViewModels.Banner.BannerItemViewModels;
 

@@ -5,6 +5,7 @@ using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Models.Enums;
 using MITEVEX.Utilities;
 using ReactiveUI;
+using System.Reactive.Concurrency;
 
 namespace MITEVEX.ViewModels.ViewModels.Banner.BannerItemViewModels;
 

@@ -4,6 +4,7 @@ using MITEVEX.Models.Interfaces;
 using CommunityToolkit.Mvvm.ComponentModel;
 using MITEVEX.Models.Enums;
 using ReactiveUI;
+using System.Reactive.Concurrency;
 
 namespace MITEVEX.ViewModels.ViewModels.Banner.BannerItemViewModels;
 

@@ -121,7 +121,7 @@ public partial class ViewPaymentViewModel : ViewModelBase, IDisposable
                 case WebService.Models.PaymentStatus.PartiallyPaid:
                     // Produces text of the form "<received> of <requested> <coin> paid." using
                     // rounded display values.
-                    AmountRemainingMessage = NumberUtils.ToNiceNumber(NumberUtils.RoundDecimalForDisplay(_payment.PaymentStatusResult.CoinReceivedAmount)) + " of " + NumberUtils.ToNiceNumber(NumberUtils.RoundDecimalForDisplay(_payment.PaymentStatusResult.CoinRequestedAmount)) + " " + PaymentCoin + " paid.";
+                    AmountRemainingMessage = NumberUtils.ToNiceNumber(NumberUtils.RoundDecimalForDisplay(_payment.PaymentStatusResult.CoinReceivedAmount.GetValueOrDefault())) + " of " + NumberUtils.ToNiceNumber(NumberUtils.RoundDecimalForDisplay(_payment.PaymentStatusResult.CoinRequestedAmount.GetValueOrDefault())) + " " + PaymentCoin + " paid.";
                     // Lifted decimal subtraction gives null if either amount is null, and then
                     // CopyAmountRemaining copies nothing.
                     AmountRemaining = _payment.PaymentStatusResult.CoinRequestedAmount - _payment.PaymentStatusResult.CoinReceivedAmount;

@@ -9,6 +9,7 @@ using MITEVEX.Utilities;
 using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
+using System.Reactive.Disposables.Fluent;
 
 namespace MITEVEX.ViewModels.ViewModels.KeyFileManager.ApiKeyFields
 {

@@ -385,9 +385,8 @@ public class ApiKeyWithExchangeGridMetadata
             /// Each field's ColumnIndex matches its position in All.
             /// </summary>
             public static readonly DisplayColumn<ApiKeyWithExchange, string, string> UniqueId = new DisplayColumn<ApiKeyWithExchange, string, string>(
-                        name: "UniqueId",
-                        accessor: model => ApiKeyWithExchangeGridMetadata.UniqueId(model),
-                        pAllowGroupBy: true)
+                        memberPath: "UniqueId",
+                        valueGetter: model => ApiKeyWithExchangeGridMetadata.UniqueId(model))
                     {
                         ColumnHeader = @"UniqueId",
                         BindingMember = @"UniqueId",
@@ -406,9 +405,8 @@ public class ApiKeyWithExchangeGridMetadata
                         AutoCellWrapperFactory = new CellFactory(ApiKeyWithExchangeAutoCellViewModel.Create)
                     };
             public static readonly DisplayColumn<ApiKeyWithExchange, string, ExchangeName?> ExchangeName = new DisplayColumn<ApiKeyWithExchange, string, ExchangeName?>(
-                        name: "ExchangeName",
-                        accessor: model => ApiKeyWithExchangeGridMetadata.ExchangeName(model),
-                        pAllowGroupBy: true)
+                        memberPath: "ExchangeName",
+                        valueGetter: model => ApiKeyWithExchangeGridMetadata.ExchangeName(model))
                     {
                         ColumnHeader = @"Exchange",
                         BindingMember = @"ExchangeName",
@@ -432,9 +430,8 @@ public class ApiKeyWithExchangeGridMetadata
                         AutoCellWrapperFactory = new CellFactory(ApiKeyWithExchangeAutoCellViewModel.Create)
                     };
             public static readonly DisplayColumn<ApiKeyWithExchange, string, string> Account = new DisplayColumn<ApiKeyWithExchange, string, string>(
-                        name: "Account",
-                        accessor: model => ApiKeyWithExchangeGridMetadata.Account(model),
-                        pAllowGroupBy: true)
+                        memberPath: "Account",
+                        valueGetter: model => ApiKeyWithExchangeGridMetadata.Account(model))
                     {
                         ColumnHeader = @"Account",
                         BindingMember = @"Account",
@@ -453,9 +450,8 @@ public class ApiKeyWithExchangeGridMetadata
                         AutoCellWrapperFactory = new CellFactory(ApiKeyWithExchangeAutoCellViewModel.Create)
                     };
             public static readonly DisplayColumn<ApiKeyWithExchange, string, bool?> ApiKeyIsValid = new DisplayColumn<ApiKeyWithExchange, string, bool?>(
-                        name: "ApiKeyIsValid",
-                        accessor: model => ApiKeyWithExchangeGridMetadata.ApiKeyIsValid(model),
-                        pAllowGroupBy: true)
+                        memberPath: "ApiKeyIsValid",
+                        valueGetter: model => ApiKeyWithExchangeGridMetadata.ApiKeyIsValid(model))
                     {
                         ColumnHeader = @"Valid",
                         BindingMember = @"ApiKeyIsValid",
@@ -476,9 +472,8 @@ public class ApiKeyWithExchangeGridMetadata
                         AutoCellWrapperFactory = new CellFactory(ApiKeyWithExchangeAutoCellViewModel.Create)
                     };
             public static readonly DisplayColumn<ApiKeyWithExchange, string, string> Edit = new DisplayColumn<ApiKeyWithExchange, string, string>(
-                        name: "Edit",
-                        accessor: model => ApiKeyWithExchangeGridMetadata.Edit(model),
-                        pAllowGroupBy: true)
+                        memberPath: "Edit",
+                        valueGetter: model => ApiKeyWithExchangeGridMetadata.Edit(model))
                     {
                         ColumnHeader = @"Edit",
                         BindingMember = @"Edit",
@@ -498,9 +493,8 @@ public class ApiKeyWithExchangeGridMetadata
                         AutoCellWrapperFactory = new CellFactory(ApiKeyWithExchangeAutoCellViewModel.Create)
                     };
             public static readonly DisplayColumn<ApiKeyWithExchange, string, SWExchangeLoadingStatus?> LoadUnload = new DisplayColumn<ApiKeyWithExchange, string, SWExchangeLoadingStatus?>(
-                        name: "LoadUnload",
-                        accessor: model => ApiKeyWithExchangeGridMetadata.LoadUnload(model),
-                        pAllowGroupBy: true)
+                        memberPath: "LoadUnload",
+                        valueGetter: model => ApiKeyWithExchangeGridMetadata.LoadUnload(model))
                     {
                         ColumnHeader = @"Load / Unload",
                         BindingMember = @"LoadUnload",
@@ -523,9 +517,8 @@ public class ApiKeyWithExchangeGridMetadata
                         AutoCellWrapperFactory = new CellFactory(ApiKeyWithExchangeAutoCellViewModel.Create)
                     };
             public static readonly DisplayColumn<ApiKeyWithExchange, string, ExchangeSite?> ExchangeSite = new DisplayColumn<ApiKeyWithExchange, string, ExchangeSite?>(
-                        name: "ExchangeSite",
-                        accessor: model => ApiKeyWithExchangeGridMetadata.ExchangeSite(model),
-                        pAllowGroupBy: true)
+                        memberPath: "ExchangeSite",
+                        valueGetter: model => ApiKeyWithExchangeGridMetadata.ExchangeSite(model))
                     {
                         ColumnHeader = @"Site",
                         BindingMember = @"ExchangeSite",
@@ -545,9 +538,8 @@ public class ApiKeyWithExchangeGridMetadata
                         AutoCellWrapperFactory = new CellFactory(ApiKeyWithExchangeAutoCellViewModel.Create)
                     };
             public static readonly DisplayColumn<ApiKeyWithExchange, string, string> Description = new DisplayColumn<ApiKeyWithExchange, string, string>(
-                        name: "Description",
-                        accessor: model => ApiKeyWithExchangeGridMetadata.Description(model),
-                        pAllowGroupBy: true)
+                        memberPath: "Description",
+                        valueGetter: model => ApiKeyWithExchangeGridMetadata.Description(model))
                     {
                         ColumnHeader = @"Description",
                         BindingMember = @"Description",
@@ -566,9 +558,8 @@ public class ApiKeyWithExchangeGridMetadata
                         AutoCellWrapperFactory = new CellFactory(ApiKeyWithExchangeAutoCellViewModel.Create)
                     };
             public static readonly DisplayColumn<ApiKeyWithExchange, string, IEnumerable<string>> Tags = new DisplayColumn<ApiKeyWithExchange, string, IEnumerable<string>>(
-                        name: "Tags",
-                        accessor: model => ApiKeyWithExchangeGridMetadata.Tags(model),
-                        pAllowGroupBy: false)
+                        memberPath: "Tags",
+                        valueGetter: model => ApiKeyWithExchangeGridMetadata.Tags(model))
                     {
                         ColumnHeader = @"Tags",
                         BindingMember = @"Tags",
@@ -587,9 +578,8 @@ public class ApiKeyWithExchangeGridMetadata
                         AutoCellWrapperFactory = new CellFactory(ApiKeyWithExchangeAutoCellViewModel.Create)
                     };
             public static readonly DisplayColumn<ApiKeyWithExchange, string, string> Permissions = new DisplayColumn<ApiKeyWithExchange, string, string>(
-                        name: "Permissions",
-                        accessor: model => ApiKeyWithExchangeGridMetadata.Permissions(model),
-                        pAllowGroupBy: true)
+                        memberPath: "Permissions",
+                        valueGetter: model => ApiKeyWithExchangeGridMetadata.Permissions(model))
                     {
                         ColumnHeader = @"Permissions",
                         BindingMember = @"Permissions",
@@ -608,9 +598,8 @@ public class ApiKeyWithExchangeGridMetadata
                         AutoCellWrapperFactory = new CellFactory(ApiKeyWithExchangeAutoCellViewModel.Create)
                     };
             public static readonly DisplayColumn<ApiKeyWithExchange, string, string> ValidationResult = new DisplayColumn<ApiKeyWithExchange, string, string>(
-                        name: "ValidationResult",
-                        accessor: model => ApiKeyWithExchangeGridMetadata.ValidationResult(model),
-                        pAllowGroupBy: true)
+                        memberPath: "ValidationResult",
+                        valueGetter: model => ApiKeyWithExchangeGridMetadata.ValidationResult(model))
                     {
                         ColumnHeader = @"Validation Result",
                         BindingMember = @"ValidationResult",
@@ -629,9 +618,8 @@ public class ApiKeyWithExchangeGridMetadata
                         AutoCellWrapperFactory = new CellFactory(ApiKeyWithExchangeAutoCellViewModel.Create)
                     };
             public static readonly DisplayColumn<ApiKeyWithExchange, string, DateTime?> Expiry = new DisplayColumn<ApiKeyWithExchange, string, DateTime?>(
-                        name: "Expiry",
-                        accessor: model => ApiKeyWithExchangeGridMetadata.Expiry(model),
-                        pAllowGroupBy: true)
+                        memberPath: "Expiry",
+                        valueGetter: model => ApiKeyWithExchangeGridMetadata.Expiry(model))
                     {
                         ColumnHeader = @"Expiry",
                         BindingMember = @"Expiry",
@@ -649,9 +637,8 @@ public class ApiKeyWithExchangeGridMetadata
                         AutoCellWrapperFactory = new CellFactory(ApiKeyWithExchangeAutoCellViewModel.Create)
                     };
             public static readonly DisplayColumn<ApiKeyWithExchange, string, long?> UserId = new DisplayColumn<ApiKeyWithExchange, string, long?>(
-                        name: "UserId",
-                        accessor: model => ApiKeyWithExchangeGridMetadata.UserId(model),
-                        pAllowGroupBy: true)
+                        memberPath: "UserId",
+                        valueGetter: model => ApiKeyWithExchangeGridMetadata.UserId(model))
                     {
                         ColumnHeader = @"User ID",
                         BindingMember = @"UserId",
@@ -669,9 +656,8 @@ public class ApiKeyWithExchangeGridMetadata
                         AutoCellWrapperFactory = new CellFactory(ApiKeyWithExchangeAutoCellViewModel.Create)
                     };
             public static readonly DisplayColumn<ApiKeyWithExchange, string, string> Name = new DisplayColumn<ApiKeyWithExchange, string, string>(
-                        name: "Name",
-                        accessor: model => ApiKeyWithExchangeGridMetadata.Name(model),
-                        pAllowGroupBy: true)
+                        memberPath: "Name",
+                        valueGetter: model => ApiKeyWithExchangeGridMetadata.Name(model))
                     {
                         ColumnHeader = @"Name",
                         BindingMember = @"Name",
@@ -690,9 +676,8 @@ public class ApiKeyWithExchangeGridMetadata
                         AutoCellWrapperFactory = new CellFactory(ApiKeyWithExchangeAutoCellViewModel.Create)
                     };
             public static readonly DisplayColumn<ApiKeyWithExchange, string, DateTime?> Created = new DisplayColumn<ApiKeyWithExchange, string, DateTime?>(
-                        name: "Created",
-                        accessor: model => ApiKeyWithExchangeGridMetadata.Created(model),
-                        pAllowGroupBy: true)
+                        memberPath: "Created",
+                        valueGetter: model => ApiKeyWithExchangeGridMetadata.Created(model))
                     {
                         ColumnHeader = @"Created",
                         BindingMember = @"Created",
@@ -710,9 +695,8 @@ public class ApiKeyWithExchangeGridMetadata
                         AutoCellWrapperFactory = new CellFactory(ApiKeyWithExchangeAutoCellViewModel.Create)
                     };
             public static readonly DisplayColumn<ApiKeyWithExchange, string, bool?> LastLoaded = new DisplayColumn<ApiKeyWithExchange, string, bool?>(
-                        name: "LastLoaded",
-                        accessor: model => ApiKeyWithExchangeGridMetadata.LastLoaded(model),
-                        pAllowGroupBy: true)
+                        memberPath: "LastLoaded",
+                        valueGetter: model => ApiKeyWithExchangeGridMetadata.LastLoaded(model))
                     {
                         ColumnHeader = @"Last Loaded",
                         BindingMember = @"LastLoaded",
@@ -733,9 +717,8 @@ public class ApiKeyWithExchangeGridMetadata
                         AutoCellWrapperFactory = new CellFactory(ApiKeyWithExchangeAutoCellViewModel.Create)
                     };
             public static readonly DisplayColumn<ApiKeyWithExchange, string, SWExchangeLoadingStatus?> LoadStatus = new DisplayColumn<ApiKeyWithExchange, string, SWExchangeLoadingStatus?>(
-                        name: "LoadStatus",
-                        accessor: model => ApiKeyWithExchangeGridMetadata.LoadStatus(model),
-                        pAllowGroupBy: true)
+                        memberPath: "LoadStatus",
+                        valueGetter: model => ApiKeyWithExchangeGridMetadata.LoadStatus(model))
                     {
                         ColumnHeader = @"LoadStatus",
                         BindingMember = @"LoadStatus",
@@ -756,9 +739,8 @@ public class ApiKeyWithExchangeGridMetadata
                         AutoCellWrapperFactory = new CellFactory(ApiKeyWithExchangeAutoCellViewModel.Create)
                     };
             public static readonly DisplayColumn<ApiKeyWithExchange, string, int?> OpenOrders = new DisplayColumn<ApiKeyWithExchange, string, int?>(
-                        name: "OpenOrders",
-                        accessor: model => ApiKeyWithExchangeGridMetadata.OpenOrders(model),
-                        pAllowGroupBy: true)
+                        memberPath: "OpenOrders",
+                        valueGetter: model => ApiKeyWithExchangeGridMetadata.OpenOrders(model))
                     {
                         ColumnHeader = @"Order Count",
                         BindingMember = @"OpenOrders",
@@ -777,9 +759,8 @@ public class ApiKeyWithExchangeGridMetadata
                         AutoCellWrapperFactory = new CellFactory(ApiKeyWithExchangeAutoCellViewModel.Create)
                     };
             public static readonly DisplayColumn<ApiKeyWithExchange, string, int?> OpenPositions = new DisplayColumn<ApiKeyWithExchange, string, int?>(
-                        name: "OpenPositions",
-                        accessor: model => ApiKeyWithExchangeGridMetadata.OpenPositions(model),
-                        pAllowGroupBy: true)
+                        memberPath: "OpenPositions",
+                        valueGetter: model => ApiKeyWithExchangeGridMetadata.OpenPositions(model))
                     {
                         ColumnHeader = @"Position Count",
                         BindingMember = @"OpenPositions",
@@ -798,9 +779,8 @@ public class ApiKeyWithExchangeGridMetadata
                         AutoCellWrapperFactory = new CellFactory(ApiKeyWithExchangeAutoCellViewModel.Create)
                     };
             public static readonly DisplayColumn<ApiKeyWithExchange, string, string> LoadErrorMessage = new DisplayColumn<ApiKeyWithExchange, string, string>(
-                        name: "LoadErrorMessage",
-                        accessor: model => ApiKeyWithExchangeGridMetadata.LoadErrorMessage(model),
-                        pAllowGroupBy: true)
+                        memberPath: "LoadErrorMessage",
+                        valueGetter: model => ApiKeyWithExchangeGridMetadata.LoadErrorMessage(model))
                     {
                         ColumnHeader = @"Error",
                         BindingMember = @"LoadErrorMessage",

@@ -14,4 +14,6 @@ public class PaymentStatusResult
     public decimal? CoinReceivedAmount { get; set; }
     public int RequiredConfirmations { get; set; }
     public Dictionary<string, PaymentTransaction>? TxIDs { get; set; }
+    public string? Address { get; set; }
+    public string? Url { get; set; }
 }

@@ -7,5 +7,13 @@ public class UserAffiliates
 {
     public string? AffiliateCode { get; set; }
     public string? ReferredBy { get; set; }
-    public List<string> AffiliatedUsers { get; set; } = new();
+    public List<AffiliatedUser> AffiliatedUsers { get; set; } = new();
+}
+
+/// <summary>
+/// A user the account referred, with the credits that referral earned.
+/// </summary>
+public class AffiliatedUser
+{
+    public decimal TotalCreditsEarned { get; set; }
 }

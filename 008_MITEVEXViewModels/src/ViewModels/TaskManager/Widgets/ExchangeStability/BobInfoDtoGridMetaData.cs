@@ -73,8 +73,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability
 			/// <summary>Id column definition</summary>
 			public static readonly DisplayColumn<BobInfoDTO, int, int> Id = new(
 				"Id",
-				model => BobInfoDTOGridMetaData.Id(model),
-				allowSort: true)
+				model => BobInfoDTOGridMetaData.Id(model))
 			{
 				ColumnHeader = "Id",
 				BindingMember = "Id",
@@ -95,8 +94,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability
 			/// <summary>ExchangeName column definition</summary>
 			public static readonly DisplayColumn<BobInfoDTO, int, ExchangeName?> ExchangeName = new(
 				"ExchangeName",
-				model => BobInfoDTOGridMetaData.ExchangeName(model),
-				allowSort: true)
+				model => BobInfoDTOGridMetaData.ExchangeName(model))
 			{
 				ColumnHeader = "Exchange",
 				BindingMember = "ExchangeName",
@@ -124,8 +122,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability
 			/// <summary>Site column definition</summary>
 			public static readonly DisplayColumn<BobInfoDTO, int, ExchangeSite?> Site = new(
 				"Site",
-				model => BobInfoDTOGridMetaData.Site(model),
-				allowSort: true)
+				model => BobInfoDTOGridMetaData.Site(model))
 			{
 				ColumnHeader = "Site",
 				BindingMember = "Site",
@@ -149,8 +146,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability
 			/// <summary>PublicDataIsStable column definition</summary>
 			public static readonly DisplayColumn<BobInfoDTO, int, bool?> PublicDataIsStable = new(
 				"PublicDataIsStable",
-				model => BobInfoDTOGridMetaData.PublicDataIsStable(model),
-				allowSort: true)
+				model => BobInfoDTOGridMetaData.PublicDataIsStable(model))
 			{
 				ColumnHeader = "Public Data Is Stable",
 				BindingMember = "PublicDataIsStable",
@@ -175,8 +171,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability
 			/// <summary>PublicRestDataIsStable column definition</summary>
 			public static readonly DisplayColumn<BobInfoDTO, int, bool?> PublicRestDataIsStable = new(
 				"PublicRestDataIsStable",
-				model => BobInfoDTOGridMetaData.PublicRestDataIsStable(model),
-				allowSort: true)
+				model => BobInfoDTOGridMetaData.PublicRestDataIsStable(model))
 			{
 				ColumnHeader = "Public Rest Data Is Stable",
 				BindingMember = "PublicRestDataIsStable",
@@ -201,8 +196,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability
 			/// <summary>PublicSocketDataIsStable column definition</summary>
 			public static readonly DisplayColumn<BobInfoDTO, int, bool?> PublicSocketDataIsStable = new(
 				"PublicSocketDataIsStable",
-				model => BobInfoDTOGridMetaData.PublicSocketDataIsStable(model),
-				allowSort: true)
+				model => BobInfoDTOGridMetaData.PublicSocketDataIsStable(model))
 			{
 				ColumnHeader = "Public Socket Data Is Stable",
 				BindingMember = "PublicSocketDataIsStable",
@@ -227,8 +221,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability
 			/// <summary>PublicRestDataStabilityChangedUTC column definition</summary>
 			public static readonly DisplayColumn<BobInfoDTO, int, DateTime?> PublicRestDataStabilityChangedUTC = new(
 				"PublicRestDataStabilityChangedUTC",
-				model => BobInfoDTOGridMetaData.PublicRestDataStabilityChangedUTC(model),
-				allowSort: true)
+				model => BobInfoDTOGridMetaData.PublicRestDataStabilityChangedUTC(model))
 			{
 				ColumnHeader = "Rest Timestamp",
 				BindingMember = "PublicRestDataStabilityChangedUTC",
@@ -250,8 +243,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability
 			/// <summary>PublicSocketDataStabilityChangedUTC column definition</summary>
 			public static readonly DisplayColumn<BobInfoDTO, int, DateTime?> PublicSocketDataStabilityChangedUTC = new(
 				"PublicSocketDataStabilityChangedUTC",
-				model => BobInfoDTOGridMetaData.PublicSocketDataStabilityChangedUTC(model),
-				allowSort: true)
+				model => BobInfoDTOGridMetaData.PublicSocketDataStabilityChangedUTC(model))
 			{
 				ColumnHeader = "Socket Timestamp",
 				BindingMember = "PublicSocketDataStabilityChangedUTC",

@@ -314,8 +314,8 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
             /// </summary>
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, string> Id =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, string>(
-                    columnKey: "Id",
-                    modelValueSelector: model => HttpsConnectivityTargetGridMetaData.Id(model),
+                    memberPath: "Id",
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Id(model),
                     useCaseSensitiveFilter: true)
                 {
                     ColumnHeader = "Id",
@@ -341,8 +341,8 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
             /// </summary>
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, int> Order =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, int>(
-                    columnKey: "Order",
-                    modelValueSelector: model => HttpsConnectivityTargetGridMetaData.Order(model),
+                    memberPath: "Order",
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Order(model),
                     useCaseSensitiveFilter: true)
                 {
                     ColumnHeader = "#",
@@ -364,8 +364,8 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
 
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, string> Target =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, string>(
-                    columnKey: "Target",
-                    modelValueSelector: model => HttpsConnectivityTargetGridMetaData.Target(model),
+                    memberPath: "Target",
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Target(model),
                     useCaseSensitiveFilter: true)
                 {
                     ColumnHeader = "Target",
@@ -388,8 +388,8 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
 
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, string> Category =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, string>(
-                    columnKey: "Category",
-                    modelValueSelector: model => HttpsConnectivityTargetGridMetaData.Category(model),
+                    memberPath: "Category",
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Category(model),
                     useCaseSensitiveFilter: true)
                 {
                     ColumnHeader = "Category",
@@ -412,8 +412,8 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
 
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, string> Endpoint =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, string>(
-                    columnKey: "Endpoint",
-                    modelValueSelector: model => HttpsConnectivityTargetGridMetaData.Endpoint(model),
+                    memberPath: "Endpoint",
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Endpoint(model),
                     useCaseSensitiveFilter: true)
                 {
                     ColumnHeader = "Endpoint",
@@ -436,8 +436,8 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
 
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, string> Outcome =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, string>(
-                    columnKey: "Outcome",
-                    modelValueSelector: model => HttpsConnectivityTargetGridMetaData.Outcome(model),
+                    memberPath: "Outcome",
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Outcome(model),
                     useCaseSensitiveFilter: true)
                 {
                     ColumnHeader = "Outcome",
@@ -460,8 +460,8 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
 
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, string> Detail =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, string>(
-                    columnKey: "Detail",
-                    modelValueSelector: model => HttpsConnectivityTargetGridMetaData.Detail(model),
+                    memberPath: "Detail",
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Detail(model),
                     useCaseSensitiveFilter: true)
                 {
                     ColumnHeader = "Detail",
@@ -488,8 +488,8 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
             /// </summary>
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, string> EvidenceTime =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, string>(
-                    columnKey: "EvidenceTime",
-                    modelValueSelector: model => HttpsConnectivityTargetGridMetaData.EvidenceTime(model),
+                    memberPath: "EvidenceTime",
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.EvidenceTime(model),
                     useCaseSensitiveFilter: true)
                 {
                     ColumnHeader = "Evidence Time",
