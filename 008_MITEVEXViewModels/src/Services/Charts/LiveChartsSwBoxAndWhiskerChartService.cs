@@ -2,6 +2,7 @@ using MITEVEX.Core.ViewModels.ViewModels.Charts;
 using MITEVEX.ViewModels.ViewModels.Charts;
 using LiveChartsCore;
 using LiveChartsCore.Defaults;
+using LiveChartsCore.SkiaSharpView;
 
 namespace MITEVEX.ViewModels.Services.Charts;
 

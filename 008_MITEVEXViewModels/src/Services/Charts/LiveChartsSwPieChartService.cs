@@ -4,6 +4,7 @@ using MITEVEX.ViewModels.ViewModels.Charts;
 using MITEVEX.ViewModels.Widgets.BalanceChart;
 using LiveChartsCore;
 using LiveChartsCore.Defaults;
+using LiveChartsCore.SkiaSharpView;
 
 namespace MITEVEX.ViewModels.Services.Charts;
 

@@ -19,7 +19,6 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
 using System.Collections.Concurrent;
-using static StackWichGeneratedBindings;
 
 namespace MITEVEX.ViewModels.ViewModels.Dashboards
 {

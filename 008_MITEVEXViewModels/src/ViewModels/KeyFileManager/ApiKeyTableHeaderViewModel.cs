@@ -12,7 +12,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DynamicData;
 using DynamicData.Binding;
-using ReactiveUI;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Common;
@@ -27,6 +26,7 @@ using VirtualGrid.Avalonia.ViewModels;
 using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.KeyFileManager;
+using ReactiveUI;
 
 public partial class ApiKeyTableHeaderViewModel : ViewModelBase, IDisposable
 {
@@ -202,7 +202,7 @@ public partial class ApiKeyTableHeaderViewModel : ViewModelBase, IDisposable
         try
         {
             // Tags are capped at 25 characters by the input dialog.
-            var textInput = new TextInputViewModel(null, "Enter tag", maximumTextLength: 25);
+            var textInput = new TextInputViewModel(null, "Enter tag", maxCharacters: 25);
 
             var result = await DesktopServices.WindowDialogService.ShowDialog("New Tag", textInput, "OK", "Cancel");
             // A cancelled dialog and blank or whitespace-only text both end here without changing
@@ -237,7 +237,7 @@ public partial class ApiKeyTableHeaderViewModel : ViewModelBase, IDisposable
     {
         // ToList snapshots the selection before the await. Group rows are expanded to their
         // descendant rows, so tagging a group tags every key under it.
-        var childItems = await _apiKeys
+        var (childItems, _) = await _apiKeys
             .SelectedRows.ToList()
             .GetChildItemsForAction(_apiKeys.Grid.GetDescendantRows);
 
@@ -267,7 +267,7 @@ public partial class ApiKeyTableHeaderViewModel : ViewModelBase, IDisposable
     {
         try
         {
-            var childItems = await _apiKeys
+            var (childItems, _) = await _apiKeys
                 .SelectedRows.ToList()
                 .GetChildItemsForAction(_apiKeys.Grid.GetDescendantRows);
 
@@ -302,7 +302,7 @@ public partial class ApiKeyTableHeaderViewModel : ViewModelBase, IDisposable
     {
         try
         {
-            var childItems = await _apiKeys
+            var (childItems, _) = await _apiKeys
                 .SelectedRows.ToList()
                 .GetChildItemsForAction(_apiKeys.Grid.GetDescendantRows);
 
@@ -400,7 +400,7 @@ public partial class ApiKeyTableHeaderViewModel : ViewModelBase, IDisposable
     {
         try
         {
-            var childItems = await _apiKeys
+            var (childItems, _) = await _apiKeys
                 .SelectedRows.ToList()
                 .GetChildItemsForAction(_apiKeys.Grid.GetDescendantRows);
 
@@ -471,7 +471,7 @@ public partial class ApiKeyTableHeaderViewModel : ViewModelBase, IDisposable
     {
         try
         {
-            var childItems = await _apiKeys
+            var (childItems, _) = await _apiKeys
                 .SelectedRows.ToList()
                 .GetChildItemsForAction(_apiKeys.Grid.GetDescendantRows);
 
@@ -606,9 +606,11 @@ public partial class ApiKeyTableHeaderViewModel : ViewModelBase, IDisposable
             if (overlayDialogService is not null)
             {
                 result = await overlayDialogService.ShowMessage(
-                    message: newApiKey,
-                    primaryButtonText: "Save",
-                    cancelButtonText: "Cancel"
+                    string.Empty,
+                    newApiKey,
+                    "Save",
+                    null!,
+                    "Cancel"
                 );
             }
             else

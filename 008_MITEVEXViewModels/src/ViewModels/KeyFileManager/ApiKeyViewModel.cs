@@ -151,7 +151,7 @@ public partial class ApiKeyViewModel : ViewModelBase, IDisposable, ICanProceedDi
     public ApiKeyViewModel(IKeyFileManager keyFileManager, IBranTheBuilder branTheBuilder, IExecutionAlgoManager algoManager)
         : this(new ApiKeyFullDTO(), keyFileManager, branTheBuilder, algoManager, ExchangeName.Binance, true) { }
 
-    public ApiKeyViewModel(ApiKeyFullDTO apiKey, IKeyFileManager keyFileManager, IBranTheBuilder branTheBuilder, IExecutionAlgoManager executionAlgoManager, bool isReadOnly)
+    public ApiKeyViewModel(ApiKeyFullDTO apiKey, IKeyFileManager keyFileManager, IBranTheBuilder branTheBuilder, IExecutionAlgoManager executionAlgoManager, bool isReadOnly = false)
         : this(apiKey, keyFileManager, branTheBuilder, executionAlgoManager, apiKey.ExchangeName, true)
     {
         IsReadOnly = isReadOnly;

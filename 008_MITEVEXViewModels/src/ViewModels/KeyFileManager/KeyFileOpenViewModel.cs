@@ -13,6 +13,7 @@ using TreeDataGridCore;
 using TreeDataGridCore.Models;
 using Avalonia.Controls.Selection;
 using MITEVEX.Core.ViewModels.ViewModels;
+using MITEVEX.Models.EngineModels;
 
 namespace MITEVEX.ViewModels.ViewModels.KeyFileManager;
 
@@ -156,7 +157,7 @@ public partial class KeyFileOpenViewModel : ViewModelBase, IDisposable
             return;
 
         // Prevent loading multiple key files. Only one key file at a time
-        if (_apiKeyWithExchangeSource.AllApiKeys.Items.Any(x => x.LoadedStatus != LoadedStatus.Unloaded))
+        if (_apiKeyWithExchangeSource.AllApiKeys.Items.Any(x => x.LoadedStatus != SWExchangeLoadingStatus.Unloaded))
         {
             // Without a dialog service the refusal is still logged and nothing opens.
             var unloadDialogService = GetService<IOverlayDialogService>(OverlayScope.Local);

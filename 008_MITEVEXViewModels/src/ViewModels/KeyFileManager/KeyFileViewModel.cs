@@ -157,7 +157,7 @@ namespace MITEVEX.ViewModels.ViewModels.KeyFileManager
         {
             // Any status other than NOT_LOADED blocks the action. For example, three accounts with
             // one in any other state is enough to refuse.
-            if (_apiKeyWithExchangeSource.AllApiKeys.Items.Where(x => x.LoadedStatus != Models.ApiKeyWithExchangeLoadedStatus.NOT_LOADED).Count() > 0)
+            if (_apiKeyWithExchangeSource.AllApiKeys.Items.Where(x => x.LoadedStatus != SWExchangeLoadingStatus.NotLoaded).Count() > 0)
             {
                 await GlobalServices.Logger.Warn(message);
 

@@ -28,6 +28,7 @@ using System.Runtime.Serialization;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Toolbox;
 using System.ComponentModel;
+using System.Reactive.Disposables.Fluent;
 
 namespace MITEVEX.ViewModels.ViewModels.KeyFileManager
 {
@@ -111,7 +112,7 @@ namespace MITEVEX.ViewModels.ViewModels.KeyFileManager
                         ApiKeyWithExchangeGridMetadata.Columns.LoadErrorMessage
                     ]
                 )
-                .WithFilter(x => x.LoadedStatus != ApiKeyLoadStatus.NotLoaded)
+                .WithFilter(x => x.LoadedStatus != SWExchangeLoadingStatus.NotLoaded)
                 .Configure(x =>
                 {
                     x.ShowHeader = false;

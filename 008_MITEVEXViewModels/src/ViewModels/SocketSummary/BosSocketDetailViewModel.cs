@@ -313,4 +313,13 @@ public partial class BosSocketDetailViewModel : ViewModelBase, IDisposable
         if (_bosSocket == null) return;
         SubscribeToEvents(SWSubscribeType.Unsubscribe);
     }
+
+    /// <summary>
+    /// The binding helper writes TotalSubscriptionsSent through this method because its setter is
+    /// private.
+    /// </summary>
+    internal static void __SWBindingSet_TotalSubscriptionsSent(BosSocketDetailViewModel host, int value)
+    {
+        host.TotalSubscriptionsSent = value;
+    }
 }

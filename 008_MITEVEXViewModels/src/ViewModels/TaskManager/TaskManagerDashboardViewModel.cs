@@ -1,6 +1,5 @@
 using Dock.Model.Controls;
 using Dock.Model.Core;
-using ReactiveUI;
 using MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.Buffers;
 using MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability;
 using MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth;
@@ -16,6 +15,7 @@ using MITEVEX.Utilities;
 using static MITEVEX.Utilities.GlobalServices;
 
 namespace MITEVEX.ViewModels.ViewModels.TaskManager;
+using ReactiveUI;
 
 public class TaskManagerDashboardViewModel : DashboardViewModel
 {
@@ -34,7 +34,7 @@ public class TaskManagerDashboardViewModel : DashboardViewModel
 
     public TaskManagerDashboardViewModel(IServiceProvider provider, IDiagnosticTool diagnosticTool) : base(
         provider,
-        DashboardType.Standard,
+        DashboardType.TaskManager,
         Header,
         IconKey)
     {

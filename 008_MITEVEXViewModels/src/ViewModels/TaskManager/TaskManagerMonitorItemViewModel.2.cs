@@ -12,6 +12,8 @@ using System.Threading.Tasks;
 
 namespace MITEVEX.ViewModels.ViewModels.TaskManager
 {
+    using ReactiveUI;
+
     /// <summary>
     /// Adapts one typed nanny to the non-generic item; the constraint lets it read StatusLevel from
     /// any nanny's status type.

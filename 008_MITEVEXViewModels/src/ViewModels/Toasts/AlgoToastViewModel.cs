@@ -11,7 +11,7 @@ public class AlgoToastViewModel : ViewModelBase
 {
     public AlgoToastViewModel(AlgoNotification notification)
     {
-        this.Instrument = SymbolDisplayValue.From(notification.Symbol, userAssetQty: null, exchangeAssetQty: null);
+        this.Instrument = SymbolDisplayValue.From(notification.Symbol, null, null);
 
         // FilledPercentage is a fraction, and null counts as 0. Flooring keeps a near-complete
         // fill below 100, e.g. 0.999 gives 99 and 0.5 gives 50.

@@ -92,5 +92,5 @@ public sealed class GridColumnAttribute : Attribute
     /// <summary>
     /// Number format to show in the grid, e.g. "f2", "n2", or "txt".
     /// </summary>
-    public global::VirtualGrid.Avalonia.Utils.ColumnFormatting Format { get; set; } = 0;
+    public object? Format { get; set; }
 }

@@ -303,7 +303,7 @@ public abstract partial class BalanceDistributionChartViewModel : ViewModelBase,
         // is null.
         _processUpdatesBuffer = _bufferManager.CreateLastItemBuffer<EmptyBufferType>(
             ProcessBalanceUpdates,
-            bufferTimeInMs: 500,
+            millisecondDelayAfterEachRunAction: 500,
             name: BufferName
         );
         _funnel.SubscribeToBalances(SWSubscribeType.Subscribe, OnBalances);

@@ -631,6 +631,17 @@ public static class DataGridExtensions
     }
 
     /// <summary>
+    /// The same, with the visible columns listed one by one.
+    /// </summary>
+    public static DataGridViewModel<TModel, TKey, TRowViewModel> WithColumns<TModel, TKey, TRowViewModel>(
+        this DataGridViewModel<TModel, TKey, TRowViewModel> viewModel,
+        IEnumerable<DisplayColumn<TModel, TKey>> columns,
+        params DisplayColumn<TModel, TKey>[] visibleIds)
+        where TModel : class
+        where TRowViewModel : VirtualizedRowViewModel<TModel, TKey>
+        => viewModel.WithColumns(columns, (IEnumerable<DisplayColumn<TModel, TKey>>)visibleIds);
+
+    /// <summary>
     /// Registers a delegate that lets users choose which columns are visible.
     /// </summary>
     /// <param name="viewModel">The data grid view model.</param>

@@ -14,6 +14,7 @@ using MITEVEX.Utilities;
 using ReactiveUI;
 using System.Reactive.Linq;
 using DynamicData;
+using System.Reactive.Concurrency;
 
 namespace MITEVEX.ViewModels.ViewModels.Banner.BannerItemViewModels;
 

@@ -31,12 +31,12 @@ public sealed class ApiKeyGridViewModel : GridViewModelBase, IDisposable
             .WithColumns(ApiKeyWithExchangeGridMetadata.Columns.All,ApiKeyWithExchangeGridMetadata.Columns.Visible)
             .WithSort((ApiKeyWithExchangeGridMetadata.Columns.ExchangeName, System.ComponentModel.ListSortDirection.Ascending),(ApiKeyWithExchangeGridMetadata.Columns.Account, System.ComponentModel.ListSortDirection.Ascending))
             .WithColumnChooser()
-            .LoadConfiguration(configurationManager: dataGridConfigurationManager, tableId: _tableId)
+            .LoadConfiguration(dataGridConfigurationManager, _tableId)
             .Connect(_provider.AllApiKeys);
 
         // This uses the same table id as LoadConfiguration, so saved changes are read back the
         // next time the grid is built.
-        _autoSaveDisposable = DataGrid.AutoSaveConfiguration(configurationManager: dataGridConfigurationManager, tableId: _tableId);
+        _autoSaveDisposable = DataGrid.AutoSaveConfiguration(dataGridConfigurationManager, _tableId);
 
         DataGrid.HeaderContent = new ApiKeyTableHeaderViewModel(DataGrid, _provider);
 

@@ -277,7 +277,7 @@ public sealed partial class ApiKeyWithExchangeViewModel : VirtualizedRowViewMode
 
         // Null rows and rows without an ApiKey are dropped. Cast throws InvalidCastException if an
         // ApiKey is not an ApiKeyDTO.
-        var apiKeys = childItemsResult.selection
+        var apiKeys = childItemsResult.childItems
             .Where(x => x?.ApiKey is not null)
             .Select(x => x!.ApiKey!)
             .Cast<ApiKeyDTO>()
@@ -393,7 +393,7 @@ public sealed partial class ApiKeyWithExchangeViewModel : VirtualizedRowViewMode
                 AlgoManager is null || ApiKeyPreLoadService is null) return;
 
             var keyVM = new ApiKeyViewModel(apiKey, KeyFileManager, ApiKeyPreLoadService, AlgoManager,
-                isViewOnly: true);
+                isReadOnly: true);
 
             await DesktopServices.WindowDialogService!.ShowDialog("View Key", keyVM, "OK");
             // Disposed only after the dialog has closed, since the dialog shows this view model.

@@ -57,7 +57,7 @@ public class BufferStatusGridMetaData
     {
         PageSize = pageSize,
         MaxTrackedPages = maxTrackedPages,
-        NotificationScheduler = notificationScheduler ?? VirtualGrid.Avalonia.ViewModels.DataGridDefaults.NotificationScheduler ?? System.Reactive.Concurrency.Scheduler.Immediate,
+        NotificationScheduler = notificationScheduler ?? VirtualGrid.Avalonia.ViewModels.DataGridDefaults.NotificationScheduler ?? global::System.Reactive.Concurrency.Scheduler.Immediate,
 RowViewModelFactory = projection => CreateRowViewModel(toggleGroupCommand, configureRow)
     };
 

@@ -448,7 +448,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability
 				{
 					// The default comparer for a nullable type treats two nulls as equal and a
 					// null as unequal to any value. Enumeration stops at the first mismatch.
-					if (!System.Collections.Generic.EqualityComparer<ExchangeName?>.Default.Equals(first, enumerator.Current))
+					if (!global::System.Collections.Generic.EqualityComparer<ExchangeName?>.Default.Equals(first, enumerator.Current))
 						return null;
 				}
 
@@ -467,7 +467,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability
 				var first = enumerator.Current;
 				while (enumerator.MoveNext())
 				{
-					if (!System.Collections.Generic.EqualityComparer<ExchangeSite?>.Default.Equals(first, enumerator.Current))
+					if (!global::System.Collections.Generic.EqualityComparer<ExchangeSite?>.Default.Equals(first, enumerator.Current))
 						return null;
 				}
 
@@ -498,7 +498,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability
 				MaxTrackedPages = maxTrackedPages,
 				NotificationScheduler = notificationScheduler
 					?? VirtualGrid.Avalonia.ViewModels.DataGridDefaults.NotificationScheduler
-					?? System.Reactive.Concurrency.Scheduler.Immediate,
+					?? global::System.Reactive.Concurrency.Scheduler.Immediate,
 				RowViewModelFactory = (VirtualGrid.Common.RowPresentation<BobInfoDTO, int> projection) => CreateRowViewModel(toggleGroupCommand, configureRow)
 			};
 			// The row factory ignores the projection and builds a fresh view model on each call,

@@ -359,7 +359,7 @@ public class EndPointHealthGridMetaData
             // read.
             while (enumerator.MoveNext())
             {
-                if (!System.Collections.Generic.EqualityComparer<MITEVEX.WebService.Models.ExchangeName?>.Default.Equals(first, enumerator.Current))
+                if (!global::System.Collections.Generic.EqualityComparer<MITEVEX.WebService.Models.ExchangeName?>.Default.Equals(first, enumerator.Current))
                     return default;
             }
 

@@ -315,8 +315,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, string> Id =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, string>(
                     memberPath: "Id",
-                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Id(model),
-                    useCaseSensitiveFilter: true)
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Id(model))
                 {
                     ColumnHeader = "Id",
                     BindingMember = "Id",
@@ -342,8 +341,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, int> Order =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, int>(
                     memberPath: "Order",
-                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Order(model),
-                    useCaseSensitiveFilter: true)
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Order(model))
                 {
                     ColumnHeader = "#",
                     BindingMember = "Order",
@@ -365,8 +363,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, string> Target =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, string>(
                     memberPath: "Target",
-                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Target(model),
-                    useCaseSensitiveFilter: true)
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Target(model))
                 {
                     ColumnHeader = "Target",
                     BindingMember = "Target",
@@ -389,8 +386,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, string> Category =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, string>(
                     memberPath: "Category",
-                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Category(model),
-                    useCaseSensitiveFilter: true)
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Category(model))
                 {
                     ColumnHeader = "Category",
                     BindingMember = "Category",
@@ -413,8 +409,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, string> Endpoint =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, string>(
                     memberPath: "Endpoint",
-                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Endpoint(model),
-                    useCaseSensitiveFilter: true)
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Endpoint(model))
                 {
                     ColumnHeader = "Endpoint",
                     BindingMember = "Endpoint",
@@ -437,8 +432,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, string> Outcome =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, string>(
                     memberPath: "Outcome",
-                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Outcome(model),
-                    useCaseSensitiveFilter: true)
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Outcome(model))
                 {
                     ColumnHeader = "Outcome",
                     BindingMember = "Outcome",
@@ -461,8 +455,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, string> Detail =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, string>(
                     memberPath: "Detail",
-                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Detail(model),
-                    useCaseSensitiveFilter: true)
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Detail(model))
                 {
                     ColumnHeader = "Detail",
                     BindingMember = "Detail",
@@ -489,8 +482,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, string> EvidenceTime =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, string>(
                     memberPath: "EvidenceTime",
-                    valueGetter: model => HttpsConnectivityTargetGridMetaData.EvidenceTime(model),
-                    useCaseSensitiveFilter: true)
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.EvidenceTime(model))
                 {
                     ColumnHeader = "Evidence Time",
                     BindingMember = "EvidenceTime",

@@ -41,7 +41,7 @@ public class RateLimitNannyHistoryWidgetViewModel(RateLimitNannyHistoryViewModel
                 SWRateLimitGridMetaData.Columns.NumberOfMessagesInQueue,
                 SWRateLimitGridMetaData.Columns.TimeStampUTC
             )
-            .WithSort((SWRateLimitGridMetaData.Columns.UsedPercentage, System.ComponentModel.ListSortDirection.Descending));
+            .WithSort((SWRateLimitGridMetaData.Columns.UsedPercentage, global::System.ComponentModel.ListSortDirection.Descending));
 
         return base.OnInitialized();
     }

@@ -173,4 +173,12 @@ public partial class CPUUsageViewModel : ViewModelBase, IDockableContent
       Chart?.Dispose();
       return Task.CompletedTask;
    }
+
+    /// <summary>
+    /// The binding helper writes UpTime through this method because its setter is private.
+    /// </summary>
+    internal static void __SWBindingSet_UpTime(CPUUsageViewModel host, TimeSpan value)
+    {
+        host.UpTime = value;
+    }
 }

@@ -27,7 +27,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.System
             // Only the exact text "x => x.UpTime" binds; any other spelling, even an equivalent
             // one, throws below.
             if (expression == "x => x.UpTime")
-                return source.Bind(target, value => value, (host, value) => global::MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.System.CPUUsageViewModel.__SWBindingSet_UpTime(host, value), host => host.UpTime, "x => x.UpTime");
+                return CompatibleBinding.Bind(source, target, value => value, (host, value) => global::MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.System.CPUUsageViewModel.__SWBindingSet_UpTime(host, value), host => host.UpTime, "x => x.UpTime");
             throw new InvalidOperationException("No generated BindTo matches the selector.");
         }
     }

@@ -1,0 +1,62 @@
+using MITEVEX.Core.ViewModels.ViewModels;
+using MITEVEX.Core.ViewModels.ViewModels.Dashboards;
+using MITEVEX.ViewModels.Services;
+using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
+
+namespace MITEVEX.ViewModels.ViewModels.Dashboards;
+
+/// <summary>
+/// The link dashboard's header: its title and one entry per link colour, each showing the
+/// instrument that colour's selection holds.
+/// </summary>
+public partial class InstrumentLinkDashboardHeaderViewModel : DashboardHeaderViewModel, IDisposable
+{
+    public InstrumentLinkDashboardHeaderViewModel(
+        InstrumentLinkDashboardViewModel dashboard,
+        InstrumentLinkManager linkManager,
+        ApiKeyWithExchangeSource apiKeyWithExchangeSource,
+        DataGridConfigurationManager dataGridConfigurationManager)
+    {
+        Title = dashboard.Title;
+        ShowInstrumentLinks = true;
+        foreach (var color in Enum.GetValues<InstrumentLinkColor>().Distinct())
+        {
+            if (linkManager.GetService(color) is { } selection)
+                InstrumentLinks.Add(new DashboardInstrumentLinkViewModel(color, selection));
+        }
+    }
+
+    public bool HasInstrumentLinks => ShowInstrumentLinks && InstrumentLinks.Count > 0;
+
+    public void Dispose()
+    {
+        foreach (var link in InstrumentLinks)
+            link.Dispose();
+        InstrumentLinks.Clear();
+    }
+}
+
+/// <summary>
+/// One link colour in the dashboard header, following the instrument of its selection.
+/// </summary>
+public partial class DashboardInstrumentLinkViewModel : ViewModelBase, IDisposable
+{
+    private readonly IDisposable _subscription;
+
+    public DashboardInstrumentLinkViewModel(InstrumentLinkColor color, InstrumentSelectionService selection)
+    {
+        Color = color;
+        Selection = selection;
+        _subscription = selection.SelectedInstrumentChanged.Subscribe(_ => OnPropertyChanged(nameof(Symbol)));
+    }
+
+    public InstrumentLinkColor Color { get; }
+
+    public InstrumentLinkColor DisplayColor => Color;
+
+    public InstrumentSelectionService Selection { get; }
+
+    public string? Symbol => Selection.SelectedInstrument?.Instrument?.SymbolSW;
+
+    public void Dispose() => _subscription.Dispose();
+}
