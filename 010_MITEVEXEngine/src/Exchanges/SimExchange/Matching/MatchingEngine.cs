@@ -129,9 +129,17 @@ public class MatchingEngine : IMatchingEngine
             return Reject(result, SimExchangeOrderMatchingResultStatus.DuplicateOrder, Constant.INVALID_MESSAGE);
         }
 
-        order.OpenQuantity = order.Quantity;
-        order.FilledQuantity = Quantity.Zero;
-        order.CreatedUTC = order.UpdatedUTC = DateTime.UtcNow;
+        // A re-added (amended) order keeps what it already filled and trades only the rest.
+        order.OpenQuantity = order.Quantity.Value - order.FilledQuantity.Value;
+        if (order.OpenQuantity <= Quantity.Zero)
+        {
+            return Reject(result, SimExchangeOrderMatchingResultStatus.InvalidOrder, Constant.INVALID_SIZE);
+        }
+        order.UpdatedUTC = DateTime.UtcNow;
+        if (order.CreatedUTC == default)
+        {
+            order.CreatedUTC = order.UpdatedUTC;
+        }
         bool isMarket = order.OrderType == OrderType.Market;
 
         // A triggered stop has already decided to trade, so post-only no longer applies to it.
@@ -139,7 +147,7 @@ public class MatchingEngine : IMatchingEngine
         {
             return Reject(result, SimExchangeOrderMatchingResultStatus.PostOnlyRejected, "Post-only order would have traded on arrival.");
         }
-        if (order.TimeInForce == TimeInForce.FillOrKill && AvailableToTrade(order) < order.Quantity)
+        if (order.TimeInForce == TimeInForce.FillOrKill && AvailableToTrade(order) < order.OpenQuantity)
         {
             return Reject(result, SimExchangeOrderMatchingResultStatus.FillOrKillRejected, "Fill-or-kill order could not be filled in full.");
         }
@@ -185,10 +193,7 @@ public class MatchingEngine : IMatchingEngine
         }
 
         OrderBook.AddOrder(order);
-        if (order.State == OrderState.Received)
-        {
-            order.State = OrderState.Open;
-        }
+        order.State = order.FilledQuantity > Quantity.Zero ? OrderState.PartFilled : OrderState.Open;
         if (order.TimeInForce == TimeInForce.GoodTillDate && order.GoodTillDate is int expiry)
         {
             if (!_goodTillDateOrders.TryGetValue(expiry, out var ids))
