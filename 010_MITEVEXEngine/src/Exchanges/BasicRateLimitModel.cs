@@ -1,4 +1,3 @@
-using MITEVEX.Engine.Interfaces;
 using MITEVEX.Engine.Settings;
 using MITEVEX.Engine.Time;
 using MITEVEX.Models.DTO.Private;

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using ConcurrentCollections;
-using Nethereum.ABI.EIP712;
 using NuGet.Versioning;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Components.Orderbooks;

@@ -1,4 +1,3 @@
-using MITEVEX.Engine.Interfaces;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;

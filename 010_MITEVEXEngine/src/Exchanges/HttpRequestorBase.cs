@@ -8,7 +8,6 @@ using System.Text.Json;
 using MITEVEX.Core.Json;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Credentials;
-using MITEVEX.Engine.ExceptionsAndErrors;
 using MITEVEX.Engine.Logging;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Settings;
@@ -19,7 +18,6 @@ using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Logging;
-using MITEVEX.Utilities.SecretManagement;
 using MITEVEX.WebService.Models;
 using HttpMethod = MITEVEX.Models.EngineModels.HttpMethod;
 

@@ -1,6 +1,4 @@
 using ConcurrentCollections;
-using SW.ClientLibraries.Models.Exchanges;
-using SW.ClientLibraries.Models.Interfaces;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Utilities;
 using MITEVEX.Models.EngineModels;

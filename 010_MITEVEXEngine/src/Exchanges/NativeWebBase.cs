@@ -1,5 +1,4 @@
 using ConcurrentCollections;
-using SW.ClientLibraries.Models.Exchanges;
 using MITEVEX.Engine.Settings;
 using MITEVEX.Engine.Time;
 using MITEVEX.Engine.Utilities;

@@ -1,6 +1,3 @@
-using SW.ClientLibraries.Models.Exchanges;
-using SW.ClientLibraries.Models.Interfaces;
-using MITEVEX.Engine.Extensions;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;

@@ -13,24 +13,15 @@ using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.TradingFeedback;
 using MITEVEX.Models.Enums;
-using MITEVEX.Models.Interfaces.IMarketDataProviders;
 using MITEVEX.Utilities.Buffers;
 using ConcurrentCollections;
-using MathNet.Numerics.Distributions;
 using MITEVEX.Core;
 using MITEVEX.Core.Utilities;
-using MITEVEX.Engine.AdditionalExchangeAPImplementations;
 using MITEVEX.Engine.Components;
-using MITEVEX.Engine.ErrorManagement;
-using MITEVEX.Engine.Predictions.Interfaces;
 using MITEVEX.Engine.Time;
 using MITEVEX.Engine.Utilities;
 using PrivatePOCO = MITEVEX.Engine.Models.Private;
-using MITEVEX.Engine.Enums;
-using MITEVEX.Engine.ExchangeSystemMonitor;
-using MITEVEX.Engine.Predictions.Impl;
 using MITEVEX.Engine.ServicePackages;
-using MITEVEX.Utilities.Extensions;
 
 namespace MITEVEX.Engine.Exchanges
 {

@@ -1,8 +1,5 @@
-using ParallelPipeline;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Credentials;
-using MITEVEX.Engine.MarginManagement;
-using MITEVEX.Engine.Metrics;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
@@ -13,13 +10,9 @@ using MITEVEX.Utilities;
 using MITEVEX.WebService.Models;
 using System.Security.Cryptography;
 using MITEVEX.Engine.Algos.Bots;
-using MITEVEX.Engine.Exchanges.ExchangeManagement;
 using MITEVEX.Engine.Models.Private;
 using MITEVEX.Engine.Models.Public;
 using MITEVEX.Engine.Utilities;
-using MITEVEX.Engine.Versioning;
-using MITEVEX.Core.Messaging;
-using MITEVEX.Engine.Shared;
 using MITEVEX.Engine.Time;
 using MITEVEX.Models.DTO.Private;
 

@@ -1,15 +1,9 @@
-using MITEVEX.Engine.Configuration;
-using MITEVEX.Engine.Converters;
 using MITEVEX.Engine.Credentials;
-using MITEVEX.Engine.ExchangeMessages.ResultsNotifiers;
-using MITEVEX.Engine.ExchangeMessages.Serializers;
 using MITEVEX.Engine.Exchanges.ClientSide;
 using MITEVEX.Engine.Exchanges.CurrencyConverters;
-using MITEVEX.Engine.GarbageCollector;
 using MITEVEX.Engine.Models.Private;
 using MITEVEX.Engine.Models.Public;
 using MITEVEX.Engine.ServicePackages;
-using MITEVEX.Engine.Symbols;
 using MITEVEX.Engine.Time;
 using MITEVEX.Engine.Utilities;
 using MITEVEX.Models;

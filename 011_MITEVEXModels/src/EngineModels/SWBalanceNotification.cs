@@ -2,7 +2,6 @@ using MITEVEX.Models.DTO.Private;
 
 namespace MITEVEX.Models.EngineModels;
 
-public class SWBalanceNotification : SWNotification<SWBalanceDTO>
+public class SWBalanceNotification : SWAccountNotification<SWBalanceDTO>
 {
-    public string ApiKeyUniqueId { get; set; }
 }

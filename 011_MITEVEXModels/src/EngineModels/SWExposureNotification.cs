@@ -2,7 +2,6 @@ using MITEVEX.Models.DTO.Private;
 
 namespace MITEVEX.Models.EngineModels;
 
-public class SWExposureNotification : SWNotification<SWExposureDTO>
+public class SWExposureNotification : SWAccountNotification<SWExposureDTO>
 {
-    public string ApiKeyUniqueId { get; set; }
 }

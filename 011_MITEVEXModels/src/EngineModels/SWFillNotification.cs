@@ -2,7 +2,6 @@ using MITEVEX.Models.DTO.Private;
 
 namespace MITEVEX.Models.EngineModels;
 
-public class SWFillNotification : SWNotification<SWFillDTO>
+public class SWFillNotification : SWAccountNotification<SWFillDTO>
 {
-    public string ApiKeyUniqueId { get; set; }
 }

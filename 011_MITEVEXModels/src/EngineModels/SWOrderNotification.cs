@@ -2,7 +2,6 @@ using MITEVEX.Models.DTO.Private;
 
 namespace MITEVEX.Models.EngineModels;
 
-public class SWOrderNotification : SWNotification<SWOrderDTO>
+public class SWOrderNotification : SWAccountNotification<SWOrderDTO>
 {
-    public string ApiKeyUniqueId { get; set; }
 }

@@ -2,7 +2,6 @@ using MITEVEX.Models.DTO.Private;
 
 namespace MITEVEX.Models.EngineModels;
 
-public class SWPositionNotification : SWNotification<SWPositionDTO>
+public class SWPositionNotification : SWAccountNotification<SWPositionDTO>
 {
-    public string ApiKeyUniqueId { get; set; }
 }

@@ -1,9 +1,7 @@
 using MITEVEX.Engine.Credentials;
-using MITEVEX.Engine.Exchanges.Credentials;
 using MITEVEX.Engine.Logging;
 using MITEVEX.Engine.NewDelhi;
 using MITEVEX.Engine.ServicePackages;
-using MITEVEX.Models.Auth;
 using System;
 using System.Net.Http;
 using System.Text;

@@ -1,15 +1,8 @@
-using MITEVEX.Engine.Exchanges.Requests;
-using MITEVEX.Engine.Exchanges.Requests.Conversions;
-using MITEVEX.Engine.Exchanges.Requests.QueryResponses.RateLimits;
 using MITEVEX.Engine.Exchanges.Sockets;
 using MITEVEX.Engine.ServicePackages;
-using MITEVEX.Models.Auth;
-using MITEVEX.Models.DTO.Exceptions;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
-using MITEVEX.Models.Symbols;
-using MITEVEX.Utilities.Time;
 
 using System;
 using System.Collections.Generic;

@@ -6,7 +6,6 @@ using MITEVEX.Core.Utilities;
 using MITEVEX.Models.DTO.Algo.Bots.Spreader;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
-using MITEVEX.Models.DTO.Stats;
 using MITEVEX.Models.DTO.System;
 using MITEVEX.Models.EngineModels.Algos;
 using MITEVEX.Models.EngineModels.Algos.Bots;

@@ -1,6 +1,5 @@
 using System.Net.Http.Headers;
 using MITEVEX.Engine.Credentials;
-using MITEVEX.Engine.Exceptions;
 using MITEVEX.Engine.Logging;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.WebService.Models;

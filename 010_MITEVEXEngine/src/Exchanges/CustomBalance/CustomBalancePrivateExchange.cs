@@ -1,7 +1,5 @@
 using MITEVEX.Core.Utilities;
-using MITEVEX.Engine.Calculator;
 using MITEVEX.Engine.Credentials;
-using MITEVEX.Engine.Exchanges.Ixnoren;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Utilities;
 using MITEVEX.Models.DTO.Private;
