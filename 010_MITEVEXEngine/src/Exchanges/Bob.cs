@@ -152,28 +152,28 @@ namespace MITEVEX.Engine.Exchanges
             _swInstrumentsUpdatedBuffer = _exchangeServicePackage.BufferManager.CreateAllItemsBuffer<SWInstrumentsNotification>(PassAlongInstrumentsUpdated, $"Bob|{ExchangeName}|SWInstrumentsUpdated");
 
             _bobInfoFeed = new OriginScopedFeed<BobInfoDTO>(
-                subscribeUpstream: SubscribeToBobInfoUpstream,
+                subscribeToUpstreamChannel: SubscribeToBobInfoUpstream,
                 bufferManager: _exchangeServicePackage.BufferManager,
-                eventName: $"Bob|{ExchangeName}|BobInfoUpdated",
+                bufferName: $"Bob|{ExchangeName}|BobInfoUpdated",
                 logger: Logger,
-                snapshotProvider: GetBobInfoSnapshot,
-                keySelector: x => x.Id.ToString()
+                getSnapshot: GetBobInfoSnapshot,
+                getUpstreamCacheKey: x => x.Id.ToString()
             );
 
             _restRequestFeedbackFeed = new OriginScopedFeed<RestRequestFeedbackDTO>(
-                subscribeUpstream: SubscribeToRestRequestFeedbackUpstream,
+                subscribeToUpstreamChannel: SubscribeToRestRequestFeedbackUpstream,
                 bufferManager: _exchangeServicePackage.BufferManager,
-                eventName: $"Bob|{ExchangeName}|RestRequestFeedback",
+                bufferName: $"Bob|{ExchangeName}|RestRequestFeedback",
                 logger: Logger
             );
 
             _rateLimitFeed = new OriginScopedFeed<RateLimitSnapshotDTO>(
-                subscribeUpstream: SubscribeToRateLimitUpdatesUpstream,
+                subscribeToUpstreamChannel: SubscribeToRateLimitUpdatesUpstream,
                 bufferManager: _exchangeServicePackage.BufferManager,
-                eventName: $"Bob|{ExchangeName}|RateLimitsUpdated",
+                bufferName: $"Bob|{ExchangeName}|RateLimitsUpdated",
                 logger: Logger,
-                snapshotProvider: GetRateLimitSnapshots,
-                keySelector: x => x.RateLimitModelUniqueId
+                getSnapshot: GetRateLimitSnapshots,
+                getUpstreamCacheKey: x => x.RateLimitModelUniqueId
             );
 
             MarketDataProvider.ExchangeInstrumentsUpdated += this._marketDataProvider_ExchangeInstrumentsUpdated;
@@ -727,6 +727,7 @@ namespace MITEVEX.Engine.Exchanges
         public virtual Task<List<SWHistoricalFundingRateDTO>> GetHistoricalFundingRates(string symbolSW, DateTime startDateTimeUtc, DateTime endDateTimeUtc) { throw new NotImplementedException($"{GetType().Name} does not implement the method GetHistoricalFundingRates yet. Please log a feature request."); }
 
         public Task ForceBBOUpdateViaRest(SWInstrument swInstrument) { return ForceBBOUpdateViaRest_Internal(swInstrument); }
+
         protected abstract Task ForceBBOUpdateViaRest_Internal(SWInstrument swInstrument);
 
         #endregion
@@ -2659,6 +2660,7 @@ namespace MITEVEX.Engine.Exchanges
             return ExchangeName switch
             {
                 ExchangeName.Backtesting => new BacktestingExchange.BacktestingCurrencyConverter(this, _exchangeServicePackage),
+#if VENUES
                 ExchangeName.Binance => new Binance.BinanceCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.Bitget => new Bitget.BitgetCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.Bybit => new Bybit.BybitCurrencyConverter(this, _exchangeServicePackage),
@@ -2666,16 +2668,21 @@ namespace MITEVEX.Engine.Exchanges
                 ExchangeName.CoinGecko => new CoinGecko.CoinGeckoCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.CustomBalance => new CustomBalance.CustomBalanceCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.Deribit => new Deribit.DeribitCurrencyConverter(this, _exchangeServicePackage),
+#endif
                 ExchangeName.FTX => null,
+#if VENUES
                 ExchangeName.GateIo => new GateIO.GateIOCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.Htx => new HTX.HTXCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.KrakenSpot => new KrakenSpot.KrakenSpotCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.Okx => new OKX.OKXCurrencyConverter(this, _exchangeServicePackage),
+#endif
                 ExchangeName.SimExchange => new SimExchange.SimExchangeCurrencyConverter(this, _exchangeServicePackage),
+#if VENUES
                 ExchangeName.Valr => new VALR.VALRCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.UPbit => new UPbit.UPbitCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.HyperLiquid => new HyperLiquid.HyperLiquidCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.Lighter => new Lighter.LighterCurrencyConverter(this, _exchangeServicePackage),
+#endif
 
                 _ => throw new NotImplementedException("Please ask a developer to write code to instantiate an ExchangeCurrencyConverter for this instance of Bob: " + ExchangeName.ToString()),
             };

@@ -59,7 +59,6 @@ namespace MITEVEX.Engine.Exchanges
         bool TryGetSWInstrumentInternal(string symbolSW, out SWInstrument swInstrument);
         bool GetSWInstrumentFromUniqueExchangeSymbolInternal(UniqueExchangeSymbol ues, out SWInstrument swInstrument);
         Task ForceBBOUpdateViaRest(SWInstrument swInstrument);
-        Task<OrderBookSnapshot?> GetSWOrderBook(SWOrderBookSubscription swOrderBookSubscription, SWInstrument swInstrument, int depth);
         Task SubscribeToCurrencyConverterPrice(SWSubscribeType subscribeType, string symbolSW, Func<CurrencyConverterPrice, Task> callBack);
     }
 

@@ -9,7 +9,6 @@ using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;
 using MITEVEX.WebService.Models;
 using System.Security.Cryptography;
-using MITEVEX.Engine.Algos.Bots;
 using MITEVEX.Engine.Models.Private;
 using MITEVEX.Engine.Models.Public;
 using MITEVEX.Engine.Utilities;
@@ -193,13 +192,13 @@ namespace MITEVEX.Engine.Exchanges
                 case OrderSide.Buy:
                 case OrderSide.ReduceShort:
                     {
-                        return InstrumentHelper.RoundPriceStepSizeDown(instrument, best.Offer * (1 + maxSlippage));
+                        return InstrumentHelper.RoundPriceStepSizeDown(instrument, best.Offer!.Value * (1 + maxSlippage));
                     }
                 case OrderSide.Short:
                 case OrderSide.Sell:
                 case OrderSide.ReduceLong:
                     {
-                        return InstrumentHelper.RoundPriceStepSizeUp(instrument, best.Bid * (1 - maxSlippage));
+                        return InstrumentHelper.RoundPriceStepSizeUp(instrument, best.Bid!.Value * (1 - maxSlippage));
                     }
                 default:
                     {
@@ -574,8 +573,13 @@ namespace MITEVEX.Engine.Exchanges
         {
             string encodingVersion = "0";
 
+#if ALGOS
             bool botOrder = BotHelper.OrderCreationSourceWasAnyOfTheBotsInternal(orderCreationSource);
             bool algoOrder = _exchangeServicePackage.ExecutionAlgoManager.ExecutionAlgoHelper.OrderCreationSourceWasAnyOfTheAlgos(orderCreationSource);
+#else
+            bool botOrder = false;
+            bool algoOrder = false;
+#endif
 
             int charactersNeededForEncoding = 3;
 

@@ -15,9 +15,7 @@ using System.Timers;
 
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Exchanges.Bitget;
-using MITEVEX.Engine.Exchanges.Deribit;
 using MITEVEX.Engine.Exchanges.HyperLiquid;
-using MITEVEX.Engine.Exchanges.KrakenFutures;
 using MITEVEX.Engine.Exchanges.Lighter;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Utilities;

@@ -65,7 +65,7 @@ public abstract partial class SWExchangeBase
         var dirtyOrders = new List<SWOrder>();
         foreach (var o in ordersList)
         {
-            if (o.IsActive)
+            if (o.IsActive())
                 tempActiveCount++;
             
             if(o.IsDirty)
@@ -79,7 +79,9 @@ public abstract partial class SWExchangeBase
 
         // Client-side exchanges send dirty orders with whatever converted values they already
         // carry.
+#if CLIENTSIDE
         if (this is not MITEVEX.Engine.Exchanges.ClientSide.ClientSideSWExchange)
+#endif
         {
             await UpdateCustomCurrencyValuesOnOrders(dirtyOrders);
         }

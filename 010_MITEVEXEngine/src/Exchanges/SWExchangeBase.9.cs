@@ -154,6 +154,7 @@ namespace MITEVEX.Engine.Exchanges
             // The classification is always derived from the same base currency that was just set.
             balance.Classification = _classificationHelper.GetCoinClassification(baseCurrency);
         }
+#if OLDER_VERSION
         protected async Task<decimal?> GetSizeForQuantityInQuote(MITEVEX.Models.EngineModels.SWPlaceOrder order, SWInstrument swInstrument)
         {
             // Note that for extra accuracy currency conversions should be performed with order book snapshots but that is simpler and would be significantly more expensive to do when placing orders. 
@@ -197,6 +198,7 @@ namespace MITEVEX.Engine.Exchanges
             size = (1 / accountCurrencyConversionRate) * (midPrice * order.Quantity);
             return size;
         }
+#endif
         private async Task NotifyBPOFRemovedAndClearSubscriberDictionaries()
         {
             // The four removal notices run concurrently and are all awaited before any subscriber

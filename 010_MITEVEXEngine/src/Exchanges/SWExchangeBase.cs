@@ -5,7 +5,6 @@ using MITEVEX.Engine.Components.EngineSubWayDataMods;
 using MITEVEX.Engine.Credentials;
 using MITEVEX.Engine.Exchanges.CurrencyConverters;
 using MITEVEX.Engine.Models;
-using MITEVEX.Engine.Models.Interfaces;
 using MITEVEX.Engine.Models.Private;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Utilities;
@@ -29,8 +28,6 @@ using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Sources;
-using static MITEVEX.Engine.Models.Constants;
-using static MITEVEX.WebService.Models.Enums;
 
 namespace MITEVEX.Engine.Exchanges
 {
@@ -378,7 +375,7 @@ namespace MITEVEX.Engine.Exchanges
                                 // The whole snapshot goes out as one notification holding only
                                 // AddedOrUpdated items. Draining the buffer before and after keeps
                                 // it from interleaving with other queued items.
-                                await sWBuffer.PassValueToCallback(new T() { AddedOrUpdated = balances });
+                                await sWBuffer.PassValueToCallback(new T() { ApiKeyUniqueId = Key.UniqueId, AddedOrUpdated = balances });
                                 await sWBuffer.EnsureVIsDrained();
 
                                 await EnsureConsumerBufferHasReceivedItems<T>(subscriberDictionary, sWBuffer).ConfigureAwait(false);

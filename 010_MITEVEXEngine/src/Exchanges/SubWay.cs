@@ -1,11 +1,14 @@
 using ConcurrentCollections;
 using MITEVEX.Engine.Credentials;
 using MITEVEX.Engine.Exchanges.BacktestingExchange;
+#if VENUES
 using MITEVEX.Engine.Exchanges.Binance;
 using MITEVEX.Engine.Exchanges.Bitget;
 using MITEVEX.Engine.Exchanges.Bybit;
 using MITEVEX.Engine.Exchanges.Coinbase;
+#endif
 using MITEVEX.Engine.Exchanges.ClientSide;
+#if VENUES
 using MITEVEX.Engine.Exchanges.CoinGecko;
 using MITEVEX.Engine.Exchanges.CustomBalance;
 using MITEVEX.Engine.Exchanges.Deribit;
@@ -16,11 +19,14 @@ using MITEVEX.Engine.Exchanges.KrakenFutures;
 using MITEVEX.Engine.Exchanges.KrakenSpot;
 using MITEVEX.Engine.Exchanges.Lighter;
 using MITEVEX.Engine.Exchanges.OKX;
+#endif
 using MITEVEX.Engine.Exchanges.SimExchange;
+#if VENUES
 using MITEVEX.Engine.Exchanges.Trezor;
 using MITEVEX.Engine.Exchanges.UPbit;
 using MITEVEX.Engine.Exchanges.VALR;
 using MITEVEX.Engine.Exchanges.Zerion;
+#endif
 using MITEVEX.Engine.Logging;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Settings;
@@ -58,17 +64,23 @@ namespace MITEVEX.Engine.Exchanges
         private KeyFileManager? _keyFileManager;
         private ClassificationHelper? _classificationHelper;
         private CredentialsManager _credentialsManager;
+#if CLIENTSIDE
         private ServerConnectionManager? _serverConnectionManager;
+#endif
 
         private SWBuffer<ReloadAllDTO> _reloadProgressBuffer;
         private SWBuffer<SWExchangeLoadProgressDTO> _swExchangeLoadProgressBuffer;
+#if AUTOMATIONS
         internal MITEVEX.Engine.Automations.AutomationManager AutomationManager;
+#endif
         private SWConcDictionary<int, Bob> _bobs = new SWConcDictionary<int, Bob>();
         private SWConcDictionary<string, SWExchangeBase> _swExchanges = new SWConcDictionary<string, SWExchangeBase>();
         private ConcurrentHashSet<Func<ISWExchange, Task>> _swExchangeConstructedSubscribers = [];
         private ConcurrentHashSet<Func<IBob, Task>> _bobConstructedSubscribers = [];
+#if CLIENTSIDE
         private SWConcDictionary<int, ServerConnection> _bobServerConnections = new SWConcDictionary<int, ServerConnection>();
         private SWConcDictionary<string, ServerConnection> _keyServerConnections = new SWConcDictionary<string, ServerConnection>();
+#endif
 
         private ConcurrentHashSet<Func<ReloadAllDTO, Task>> _reloadAllProgressSubscribers_DEBUG = new ConcurrentHashSet<Func<ReloadAllDTO, Task>>();
         private ConcurrentHashSet<Func<SWExchangeLoadProgressDTO, Task>> _swExchangeLoadProgressSubscribers_DEBUG = new ConcurrentHashSet<Func<SWExchangeLoadProgressDTO, Task>>();
@@ -95,8 +107,8 @@ namespace MITEVEX.Engine.Exchanges
 
             // Every progress item first goes through this shared buffer. Its handler then fans the
             // item out to each subscriber.
-            _swExchangeLoadProgressBuffer = _bufferManager.CreateAllItemsBuffer<SWExchangeLoadProgressDTO>(PassAlongSWExchangeLoadProgress, bufferId: "SubWay|SWExchangeLoadProgress");
-            _reloadProgressBuffer = _bufferManager.CreateAllItemsBuffer<ReloadAllDTO>(PassAlongReloadAllProgress, bufferId: "SubWay|ReloadAllProgress");
+            _swExchangeLoadProgressBuffer = _bufferManager.CreateAllItemsBuffer<SWExchangeLoadProgressDTO>(PassAlongSWExchangeLoadProgress, name: "SubWay|SWExchangeLoadProgress");
+            _reloadProgressBuffer = _bufferManager.CreateAllItemsBuffer<ReloadAllDTO>(PassAlongReloadAllProgress, name: "SubWay|ReloadAllProgress");
         }
 
         /// <summary>
@@ -109,7 +121,9 @@ namespace MITEVEX.Engine.Exchanges
             _keyFileManager = keyFileManager ?? throw new ArgumentNullException(nameof(keyFileManager));
             _swFunnel = swFunnel ?? throw new ArgumentNullException(nameof(swFunnel));
             _classificationHelper = classificationHelper ?? throw new ArgumentNullException(nameof(classificationHelper));
+#if CLIENTSIDE
             _serverConnectionManager = new ServerConnectionManager(_logger, _privateRestLogger, _exchangeServicePackage, _swFunnel);
+#endif
         }
 
         public void SubscribeToReloadAllProgress(SWSubscribeType subscribeType, Func<ReloadAllDTO, Task> callback)
@@ -134,7 +148,7 @@ namespace MITEVEX.Engine.Exchanges
             {
                 // A callback that is already subscribed keeps its first buffer, because TryAdd
                 // leaves an existing entry alone.
-                SWSingleActionBuffer<ReloadAllDTO> reloadProgressBuffer = _bufferManager.CreateAllItemsBuffer(callback, bufferId: $"SubWay|SWExchangeLoadProgress|{callback.Target}");
+                SWSingleActionBuffer<ReloadAllDTO> reloadProgressBuffer = _bufferManager.CreateAllItemsBuffer(callback, name: $"SubWay|SWExchangeLoadProgress|{callback.Target}");
                 _reloadAllProgressSubscribersAndBuffers.TryAdd(callback, reloadProgressBuffer);
             }
             else
@@ -161,7 +175,7 @@ namespace MITEVEX.Engine.Exchanges
 #pragma warning restore CS0162 // Unreachable code detected
             if (subscribeType == SWSubscribeType.Subscribe)
             {
-                SWSingleActionBuffer<SWExchangeLoadProgressDTO> swExchangeLoadProgressBuffer = _bufferManager.CreateAllItemsBuffer(callback, bufferId: $"SubWay|SWExchangeLoadProgress|{callback.Target}");
+                SWSingleActionBuffer<SWExchangeLoadProgressDTO> swExchangeLoadProgressBuffer = _bufferManager.CreateAllItemsBuffer(callback, name: $"SubWay|SWExchangeLoadProgress|{callback.Target}");
                 _swExchangeLoadProgressSubscribersAndBuffers.TryAdd(callback, swExchangeLoadProgressBuffer);
             }
             else
@@ -252,6 +266,7 @@ namespace MITEVEX.Engine.Exchanges
             }
         }
 
+#if CLIENTSIDE
         // ──────────────────────────────────────────
         // Multi-server connection routing
         // ──────────────────────────────────────────
@@ -320,6 +335,7 @@ namespace MITEVEX.Engine.Exchanges
         {
             return _serverConnectionManager!.GetAllHealthyServers().Select(c => c.HttpRequestor).ToList();
         }
+#endif
 
         // ──────────────────────────────────────────
 
@@ -341,6 +357,7 @@ namespace MITEVEX.Engine.Exchanges
 
             switch (exchangeName)
             {
+#if VENUES
                 case Enums.ExchangeName.Binance:
                     return new Exchanges.Binance.BinanceSyncContext(exchangeName, _logger, _rateLimitMonitor);
                 case Enums.ExchangeName.Bybit:
@@ -363,25 +380,43 @@ namespace MITEVEX.Engine.Exchanges
                     return new Exchanges.GateIO.GateIOSyncContext(exchangeName, _logger, _rateLimitMonitor);
                 case Enums.ExchangeName.Lighter:
                     return new Exchanges.Lighter.LighterSyncContext(exchangeName, _logger, _rateLimitMonitor);
+#endif
                 default:
                     return new EmptySyncContext(exchangeName, _logger, _rateLimitMonitor);
             }
         }
 
+#if CLIENTSIDE
         private HttpRequestorBase GetHttpRequestor(bool forPrivateExchange, MITEVEX.Engine.Credentials.ApiKey key, IEngineSyncContext syncContext, ServerConnection? serverConnection = null)
+#else
+        private HttpRequestorBase GetHttpRequestor(bool forPrivateExchange, MITEVEX.Engine.Credentials.ApiKey key, IEngineSyncContext syncContext)
+#endif
         {
             if (forPrivateExchange)
             {
+#if CLIENTSIDE
                 return CreateHttpRequestor(key, syncContext, _privateRestLogger, forPrivateExchange, serverConnection);
+#else
+                return CreateHttpRequestor(key, syncContext, _privateRestLogger, forPrivateExchange);
+#endif
             }
 
+#if CLIENTSIDE
             return CreateHttpRequestor(key, syncContext, _publicRestLogger, forPrivateExchange, serverConnection);
+#else
+            return CreateHttpRequestor(key, syncContext, _publicRestLogger, forPrivateExchange);
+#endif
         }
 
+#if CLIENTSIDE
         private HttpRequestorBase CreateHttpRequestor(MITEVEX.Engine.Credentials.ApiKey key, IEngineSyncContext syncContext, Logging.RestLogger restLogger, bool forPrivateExchange, ServerConnection? serverConnection = null)
+#else
+        private HttpRequestorBase CreateHttpRequestor(MITEVEX.Engine.Credentials.ApiKey key, IEngineSyncContext syncContext, Logging.RestLogger restLogger, bool forPrivateExchange)
+#endif
         {
             if (_exchangeServicePackage == null) { throw new Exception("_exchangeServicePackage is null and should not be"); }
 
+#if CLIENTSIDE
             if (EngineStatics.ClientSide)
             {
                 // The client side always needs a server connection, because each requestor is
@@ -389,9 +424,11 @@ namespace MITEVEX.Engine.Exchanges
                 if (serverConnection == null) { throw new Exception("ServerConnection is required for client-side HttpRequestor creation"); }
                 return new ClientSideHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage, serverConnection.Config, serverConnection.RequestSigner);
             }
+#endif
 
             switch (key.ExchangeName)
             {
+#if VENUES
                 case Enums.ExchangeName.Binance:
                     return new Exchanges.Binance.BinanceSpotHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage, forPrivateExchange);
                 case Enums.ExchangeName.Bybit:
@@ -410,8 +447,10 @@ namespace MITEVEX.Engine.Exchanges
                     return new Exchanges.OKX.OKXHttpRequestor(key, syncContext, restLogger, forPrivateExchange, _exchangeServicePackage);
                 case Enums.ExchangeName.Zerion:
                     return new Exchanges.Zerion.ZerionHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
+#endif
                 case Enums.ExchangeName.SimExchange:
                     return new Exchanges.SimExchange.SimExchangeHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
+#if VENUES
                 case Enums.ExchangeName.VALR:
                     return new Exchanges.VALR.VALRHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
                 case Enums.ExchangeName.Coinbase_Advanced:
@@ -428,6 +467,7 @@ namespace MITEVEX.Engine.Exchanges
                     return new MITEVEX.Engine.Exchanges.HyperLiquid.HyperLiquidHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
                 case Enums.ExchangeName.Lighter:
                     return new MITEVEX.Engine.Exchanges.Lighter.LighterExplorerHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
+#endif
                 default:
                     throw new Exception("Unable to locate HttpRequestor for Exchange " + key.ExchangeName.ToString());
             }
@@ -446,6 +486,7 @@ namespace MITEVEX.Engine.Exchanges
             // Every configured server is connected before the bob's server is chosen, so the
             // choice covers all of them. The client side returns here, and the per-exchange
             // providers below are built only on the server side.
+#if CLIENTSIDE
             if (EngineStatics.ClientSide)
             {
                 await _serverConnectionManager!.ConnectToAllConfiguredServers();
@@ -456,6 +497,7 @@ namespace MITEVEX.Engine.Exchanges
                 return new ClientSideMarketDataProvider(bobId, clientHttpRequestor, _exchangeServicePackage, publicBobSocket, this, _swFunnel);
             }
             else
+#endif
             {
                 httpRequestor = GetHttpRequestor(false, key, syncContext);
             }
@@ -463,6 +505,7 @@ namespace MITEVEX.Engine.Exchanges
             //Startup code for Each MarketDataProvider is triggered in BobSuper's constructor (when the Exchange Service Implementation Object is created)
             switch (exchangeName)
             {
+#if VENUES
                 case Enums.ExchangeName.Binance:
                     return new Exchanges.Binance.BinanceMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.Bybit:
@@ -483,8 +526,10 @@ namespace MITEVEX.Engine.Exchanges
                     return new Exchanges.Bitget.BitgetMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.VALR:
                     return new Exchanges.VALR.VALRMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
+#endif
                 case Enums.ExchangeName.SimExchange:
                     return new Exchanges.SimExchange.SimExchangeMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
+#if VENUES
                 case Enums.ExchangeName.Custom_Balance:
                 case Enums.ExchangeName.CoinGecko:
                     return new Exchanges.CoinGecko.CoinGeckoMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
@@ -498,6 +543,7 @@ namespace MITEVEX.Engine.Exchanges
                     return new MITEVEX.Engine.Exchanges.HyperLiquid.HyperLiquidMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.Lighter:
                     return new MITEVEX.Engine.Exchanges.Lighter.LighterMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
+#endif
                 default:
                     throw new Exception($"Unable to retrieve market data provider for {exchangeName} from SubWay");
             }
@@ -540,6 +586,7 @@ namespace MITEVEX.Engine.Exchanges
                 }
                 MarketDataProviderBase marketDataProvider = await GetMarketDataProvider(exchangeName, site);
                 if (_exchangeServicePackage == null) { throw new Exception("_exchangeServicePackage is null and should not be"); }
+#if CLIENTSIDE
                 if (EngineStatics.ClientSide)
                 {
                     Models.DTO.Public.BobDTO updatedBob = await GetOrAssignServerConnectionForBob(bobId, exchangeName).HttpRequestor.CreateBobOnServerSide(bobId);
@@ -551,11 +598,13 @@ namespace MITEVEX.Engine.Exchanges
                     }
                     return clientSideBob;
                 }
+#endif
                 switch (exchangeName)
                 {
                     case Enums.ExchangeName.BacktestingExchange:
                         exchange = new BacktestingBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
+#if VENUES
                     case Enums.ExchangeName.Binance:
                         exchange = new Exchanges.Binance.BinanceBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
@@ -604,9 +653,11 @@ namespace MITEVEX.Engine.Exchanges
                     case Enums.ExchangeName.OKX:
                         exchange = new Exchanges.OKX.OKXBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
+#endif
                     case Enums.ExchangeName.SimExchange:
                         exchange = new Exchanges.SimExchange.SimExchangeBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
+#if VENUES
                     case Enums.ExchangeName.Trezor:
                         exchange = new Exchanges.Trezor.TrezorBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
@@ -622,6 +673,7 @@ namespace MITEVEX.Engine.Exchanges
                     case Enums.ExchangeName.Lighter:
                         exchange = new MITEVEX.Engine.Exchanges.Lighter.LighterBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
+#endif
                     default:
                         throw new NotImplementedException("Please ask a developer to write code to instantiate Bob for this Exchange: " + exchangeName.ToString());
                 }
@@ -694,7 +746,9 @@ namespace MITEVEX.Engine.Exchanges
             }
             // The server mapping is dropped even when no bob was cached, so the next GetBob picks
             // a server afresh.
+#if CLIENTSIDE
             _bobServerConnections.TryRemove(bobId, out _);
+#endif
         }
 
         public void UnloadAllBobs()
@@ -706,7 +760,9 @@ namespace MITEVEX.Engine.Exchanges
                     bob?.Dispose();
                 }
             }
+#if CLIENTSIDE
             _bobServerConnections.Clear();
+#endif
         }
 
         private async Task<PrivateExchangeBase> GetServerSidePrivateExchange(MITEVEX.Engine.Credentials.ApiKey key, bool initAndCache)
@@ -718,6 +774,7 @@ namespace MITEVEX.Engine.Exchanges
 
             switch (key.ExchangeName)
             {
+#if VENUES
                 case Enums.ExchangeName.Binance:
                     return new Exchanges.Binance.BinancePrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.Bitget:
@@ -743,8 +800,10 @@ namespace MITEVEX.Engine.Exchanges
                     return new Exchanges.KrakenSpot.KrakenSpotPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.OKX:
                     return new Exchanges.OKX.OKXPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
+#endif
                 case Enums.ExchangeName.SimExchange:
                     return new Exchanges.SimExchange.SimExchangePrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
+#if VENUES
                 case Enums.ExchangeName.VALR:
                     return new Exchanges.VALR.VALRPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.Trezor:
@@ -755,11 +814,13 @@ namespace MITEVEX.Engine.Exchanges
                     return new MITEVEX.Engine.Exchanges.HyperLiquid.HyperLiquidPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.Lighter:
                     return new MITEVEX.Engine.Exchanges.Lighter.LighterPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
+#endif
                 default:
                     throw new NotImplementedException($"Unable to retrieve private exchange for '{key.ExchangeName}' on accountName '{key.AccountName ?? "-no account name-"}' from SubWay");
             }
         }
 
+#if CLIENTSIDE
         private async Task<ClientSide.ClientSidePrivateExchange> GetClientSidePrivateExchange(ApiKeyDTO keyDTO, bool initAndCache)
         {
             if (_exchangeServicePackage == null) { throw new Exception("_exchangeServicePackage is null and should not be"); }
@@ -784,6 +845,7 @@ namespace MITEVEX.Engine.Exchanges
             ClientSide.IClientSidePrivateBosSocket privateBobSocket = await _serverConnectionManager!.GetBosSocket(serverConn);
             return new ClientSide.ClientSidePrivateExchange(bob, httpRequestor, _exchangeServicePackage, privateBobSocket, this, _swFunnel);
         }
+#endif
 
         internal async Task<MITEVEX.Models.EngineModels.SWApiKeyValidationResultInfo> ValidateFullApiKey(Credentials.ApiKey fullKey, ValidationParameters validationParameters)
         {
@@ -806,6 +868,7 @@ namespace MITEVEX.Engine.Exchanges
 
             switch (fullKey.ExchangeName)
             {
+#if VENUES
                 case Enums.ExchangeName.Binance:
                     return new BinanceSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
                 case Enums.ExchangeName.Bitget:
@@ -829,8 +892,10 @@ namespace MITEVEX.Engine.Exchanges
                     return new KrakenSpotSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
                 case Enums.ExchangeName.OKX:
                     return new OKXSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
+#endif
                 case Enums.ExchangeName.SimExchange:
                     return new SimExchangeSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
+#if VENUES
                 case Enums.ExchangeName.Trezor:
                     return new TrezorSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
                 case Enums.ExchangeName.VALR:
@@ -841,6 +906,7 @@ namespace MITEVEX.Engine.Exchanges
                     return new MITEVEX.Engine.Exchanges.HyperLiquid.HyperLiquidSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
                 case Enums.ExchangeName.Lighter:
                     return new MITEVEX.Engine.Exchanges.Lighter.LighterSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
+#endif
                 default:
                     throw new NotImplementedException($"Unable to retrieve SW exchange {fullKey.ExchangeName} from SubWay. This Exchange needs to be added by a developer. Please log a feature request.");
             }
@@ -887,6 +953,7 @@ namespace MITEVEX.Engine.Exchanges
                     return (swExchange?.SWExchangeInfo?.KeyValid ?? false, swExchange, validationResult);
                 }
 
+#if CLIENTSIDE
                 if (EngineStatics.ClientSide)
                 {
                     if (_exchangeServicePackage == null) { throw new Exception("_exchangeServicePackage is null and should not be"); }
@@ -918,6 +985,7 @@ namespace MITEVEX.Engine.Exchanges
                     swExchange = new ClientSide.ClientSideSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
                 }
                 else
+#endif
                 {
                     if (_keyFileManager == null) { throw new Exception("_keyFileManager is null and should not be"); }
                     ApiKey? fullKey = _keyFileManager.GetKeys().Where(x => x.UniqueId == keyDTO.UniqueId).FirstOrDefault();
@@ -946,7 +1014,7 @@ namespace MITEVEX.Engine.Exchanges
                 // LoadKey counts as a retryable failure.
                 if (!_swExchanges.TryAdd(keyDTO.UniqueId, swExchange))
                 {
-                    swExchange?.UpdateLoadingStatus(Models.EngineModels.SWExchangeLoadingStatus.Unloaded);
+                    swExchange?.UpdateLoadingStatus(SWExchangeLoadingStatus.Unloaded);
                     throw new Exception($"Unable to cache SWExchange for {keyDTO.ExchangeName} in SubWay. Please report an error from the app.");
                 }
 
@@ -965,11 +1033,13 @@ namespace MITEVEX.Engine.Exchanges
 
         public async Task<List<SWExchangeDTO>> GetSWExchangeDTOs()
         {
+#if CLIENTSIDE
             if (EngineStatics.ClientSide)
             {
                 return await GetSWExchangeDTOs_ClientSide();
             }
             else
+#endif
             {
                 return GetSWExchangeDTOs_ServerSide();
             }
@@ -988,6 +1058,7 @@ namespace MITEVEX.Engine.Exchanges
             return dtos;
         }
 
+#if CLIENTSIDE
         private async Task<List<SWExchangeDTO>> GetSWExchangeDTOs_ClientSide()
         {
             // Ensure all configured servers are connected before querying
@@ -1014,6 +1085,7 @@ namespace MITEVEX.Engine.Exchanges
             }
             return result;
         }
+#endif
 
         /// <summary>
         /// This returns true only for an exchange that is fully loaded and ready. On false, the out
@@ -1073,10 +1145,14 @@ namespace MITEVEX.Engine.Exchanges
 
         public IReadOnlyList<TradingServerConnection> GetConnectedTradingServers()
         {
+#if CLIENTSIDE
             return _serverConnectionManager?.GetAllConnections()
                 .Where(connection => connection.IsHealthy)
                 .Select(connection => new TradingServerConnection(connection.Config.NewDelhiId, connection.Config.BaseAddress))
                 .ToArray() ?? [];
+#else
+            return [];
+#endif
         }
 
         public List<ISWExchange> GetLoadedSWExchanges()
@@ -1361,7 +1437,9 @@ namespace MITEVEX.Engine.Exchanges
                 // return it once disposal starts. The progress event carries isLoading false to
                 // mark an unload.
                 _swExchanges.TryRemove(key.UniqueId, out _);
+#if CLIENTSIDE
                 _keyServerConnections.TryRemove(key.UniqueId, out _);
+#endif
                 swExchangeBase.Dispose();
                 RaiseSWExchangeLoadProgress(key, swExchangeBase, false, false);
             }
@@ -1416,6 +1494,7 @@ namespace MITEVEX.Engine.Exchanges
                     }
                 }
 
+#if CLIENTSIDE
                 // In ClientSide mode, reconnect all server connections (disposing old sockets)
                 // before InitBackgroundAsync calls BuildAndSetSocket on each bob
                 if (EngineStatics.ClientSide)
@@ -1423,6 +1502,7 @@ namespace MITEVEX.Engine.Exchanges
                     await _logger.Info("Reconnecting server connections.");
                     await _serverConnectionManager!.ReconnectAll();
                 }
+#endif
 
                 await _logger.Info("Setting up Currency Converter.");
                 await _exchangeServicePackage.TheCurrencyConverter.Init();

@@ -15,6 +15,18 @@ public class SWOrderBookUpdate
         OBUpdateType = obUpdateType;
     }
 
+    /// <summary>
+    /// A whole book sent as a snapshot update, the baseline later updates change.
+    /// </summary>
+    public SWOrderBookUpdate(OrderBookSnapshot snapshot)
+    {
+        OBUpdateType = OrderbookUpdateType.Snapshot;
+        BobId = snapshot.BobId;
+        SymbolSW = snapshot.SymbolSW;
+        Bids = snapshot.Bids.ToList();
+        Offers = snapshot.Offers.ToList();
+    }
+
     public int BobId { get; set; }
     public string SymbolSW { get; set; }
     public OrderbookUpdateType OBUpdateType { get; set; }

@@ -87,7 +87,7 @@ namespace MITEVEX.Engine.Exchanges.BacktestingExchange
             sWPlaceOrderFeedback.ClientOrderId = order.ClientOrderId;
             if (!order.ClientOrderId.IsNullOrEmpty())
             {
-                _orderCreationSource.TryAdd(order.ClientOrderId, (order.OrderCreationSource, order.SourceGuid));
+                _orderCreationSource.TryAdd(order.ClientOrderId, (order.OrderCreationSource, order.SourceGuid ?? Guid.Empty));
             }
             else
             {
@@ -272,7 +272,7 @@ namespace MITEVEX.Engine.Exchanges.BacktestingExchange
 
                 await NotifyBalancesChanged();
 
-                _positions.TryAdd(swPosition.SymbolSW, swPosition);
+                _positions.TryAdd(positionKey, swPosition);
                 await NotifyPositionsChanged();
             }
             else
@@ -337,7 +337,7 @@ namespace MITEVEX.Engine.Exchanges.BacktestingExchange
 
                         swPosition.QuantityExchange = 0;
                         swPosition.MarginInitialSettlementCurrency = 0;
-                        _positions.TryRemove(swPosition.SymbolSW, out _);
+                        _positions.TryRemove(positionKey, out _);
                         await NotifyPositionsChanged();
                     }
                     else

@@ -12,12 +12,22 @@ namespace MITEVEX.Engine.Models.Private
     /// </summary>
     public class SWBalance : CCUser, IGetDTO<SWBalanceDTO>
     {
-        private readonly SWBalanceDTO _dto = new();
+        private SWBalanceDTO _dto = new();
 
         public bool IsDirty { get; set; }
 
         [JsonIgnore]
         public object? Tag { get => _dto.Tag; set => _dto.Tag = value; }
+
+        public SWBalance() { }
+
+        /// <summary>
+        /// Starts from a copy of dto, as the client side receives it.
+        /// </summary>
+        public SWBalance(SWBalanceDTO dto)
+        {
+            _dto = dto with { };
+        }
 
         public int UniqueId
         {
@@ -247,14 +257,14 @@ namespace MITEVEX.Engine.Models.Private
                 }
             }
         }
-        public decimal BaseCurrency_NAV
+        public decimal? BaseCurrency_NAV
         {
             get => _dto.BaseCurrency_NAV;
             set
             {
-                if (!EqualityComparer<decimal>.Default.Equals(_dto.BaseCurrency_NAV, value))
+                if (!EqualityComparer<decimal?>.Default.Equals(BaseCurrency_NAV, value))
                 {
-                    _dto.BaseCurrency_NAV = value;
+                    _dto.BaseCurrency_NAV = value ?? 0;
                     IsDirty = true;
                 }
             }
@@ -355,12 +365,12 @@ namespace MITEVEX.Engine.Models.Private
                 }
             }
         }
-        public DateTime? LastUpdateTimeUTC
+        public DateTime LastUpdateTimeUTC
         {
-            get => _dto.LastUpdateTimeUTC;
+            get => _dto.LastUpdateTimeUTC ?? default;
             set
             {
-                if (!EqualityComparer<DateTime?>.Default.Equals(_dto.LastUpdateTimeUTC, value))
+                if (_dto.LastUpdateTimeUTC != value)
                 {
                     _dto.LastUpdateTimeUTC = value;
                     IsDirty = true;
@@ -374,13 +384,32 @@ namespace MITEVEX.Engine.Models.Private
         /// <summary>The key the exchange files the balance under, when it differs from the currency.</summary>
         public string? ExchangeBalanceKey { get; set; }
         public decimal? UserCurrency_Available { get; set; }
+        
+        /// <summary>
+        /// Empties the balance, for a coin the exchange no longer reports.
+        /// </summary>
+        public void SetToZero()
+        {
+            BaseCurrency_NAV = 0;
+            BaseCurrency_Available = 0;
+            BaseCurrency_WalletBalance = 0;
+            BaseCurrency_UPnl = 0;
+            UserCurrency_NAV = 0;
+            UserCurrency_Available = 0;
+            UserCurrency_UPnl = 0;
+            UserCurrency_WalletBalance = 0;
+            BTC_NAV = 0;
+            BTC_UPnl = 0;
+            USD_NAV = 0;
+            IsDirtyForCurrencyConversion = true;
+        }
 
         /// <summary>
-        /// One balance per account, currency, product kind and exchange key.
+        /// One balance per account and exchange balance key.
         /// </summary>
         public void SetBalanceHash()
         {
-            UniqueId = HashCode.Combine(ApiKeyUniqueId, BaseCurrency, ExchangeInstrumentKind, ExchangeBalanceKey);
+            UniqueId = System.HashCode.Combine(ApiKeyUniqueId, ExchangeBalanceKey);
         }
 
         /// <summary>

@@ -12,12 +12,27 @@ namespace MITEVEX.Engine.Models.Private
     /// </summary>
     public class SWFill : CCUser, IGetDTO<SWFillDTO>, ISWFill
     {
-        private readonly SWFillDTO _dto = new();
+        private SWFillDTO _dto = new();
 
         public bool IsDirty { get; set; }
 
         [JsonIgnore]
         public object? Tag { get => _dto.Tag; set => _dto.Tag = value; }
+
+        public SWFill() { }
+
+        /// <summary>
+        /// Starts from a copy of dto, as the client side receives it.
+        /// </summary>
+        public SWFill(SWFillDTO dto)
+        {
+            _dto = dto with { };
+        }
+
+        public SWFill(string userCurrency)
+        {
+            _dto.UserCurrency = userCurrency;
+        }
 
         public int HashCode
         {
@@ -313,7 +328,7 @@ namespace MITEVEX.Engine.Models.Private
         /// </summary>
         public void SetFillHash()
         {
-            UniqueId = HashCode.Combine(ApiKeyUniqueId, Id);
+            UniqueId = System.HashCode.Combine(ApiKeyUniqueId, Id);
         }
 
         /// <summary>

@@ -12,12 +12,27 @@ namespace MITEVEX.Engine.Models.Private
     /// </summary>
     public class SWOrder : CCUser, IGetDTO<SWOrderDTO>
     {
-        private readonly SWOrderDTO _dto = new();
+        private SWOrderDTO _dto = new();
 
         public bool IsDirty { get; set; }
 
         [JsonIgnore]
         public object? Tag { get => _dto.Tag; set => _dto.Tag = value; }
+
+        public SWOrder() { }
+
+        /// <summary>
+        /// Starts from a copy of dto, as the client side receives it.
+        /// </summary>
+        public SWOrder(SWOrderDTO dto)
+        {
+            _dto = dto with { };
+        }
+
+        public SWOrder(string userCurrency)
+        {
+            _dto.UserCurrency = userCurrency;
+        }
 
         public int UniqueId
         {
@@ -391,18 +406,6 @@ namespace MITEVEX.Engine.Models.Private
                 }
             }
         }
-        public bool IsActive
-        {
-            get => _dto.IsActive;
-            set
-            {
-                if (!EqualityComparer<bool>.Default.Equals(_dto.IsActive, value))
-                {
-                    _dto.IsActive = value;
-                    IsDirty = true;
-                }
-            }
-        }
         public OrderCreationSource OrderCreationSource
         {
             get => _dto.OrderCreationSource;
@@ -427,12 +430,12 @@ namespace MITEVEX.Engine.Models.Private
                 }
             }
         }
-        public DateTime? LastUpdateTimeUTC
+        public DateTime LastUpdateTimeUTC
         {
-            get => _dto.LastUpdateTimeUTC;
+            get => _dto.LastUpdateTimeUTC ?? default;
             set
             {
-                if (!EqualityComparer<DateTime?>.Default.Equals(_dto.LastUpdateTimeUTC, value))
+                if (_dto.LastUpdateTimeUTC != value)
                 {
                     _dto.LastUpdateTimeUTC = value;
                     IsDirty = true;
@@ -612,20 +615,27 @@ namespace MITEVEX.Engine.Models.Private
         public string? ExchangeFeeCurrency { get; set; }
         /// <summary>True while ExchangeFee still has to be converted into the fee fields.</summary>
         public bool FeeToBeConverted { get; set; }
+        public decimal? FilledQuantityUserCurrency { get; set; }
         public int NumberOfRefreshAttempts { get; set; }
         public DateTime LastReconTimeUTC { get; set; }
+        
+        /// <summary>
+        /// Whether the order can still trade: it is received, open, partly filled or not yet
+        /// triggered.
+        /// </summary>
+        public bool IsActive() => OrderState is OrderState.Received or OrderState.Open or OrderState.PartFilled or OrderState.Untriggered;
 
         /// <summary>
         /// One order per account and exchange order id.
         /// </summary>
         public void SetOrderHash()
         {
-            UniqueId = HashCode.Combine(ApiKeyUniqueId, Id);
+            UniqueId = System.HashCode.Combine(ApiKeyUniqueId, Id);
         }
 
         /// <summary>
         /// A copy, so later changes here do not reach subscribers that already hold it.
         /// </summary>
-        public SWOrderDTO GetDTO() => _dto with { };
+        public SWOrderDTO GetDTO() => _dto with { IsActive = IsActive() };
     }
 }

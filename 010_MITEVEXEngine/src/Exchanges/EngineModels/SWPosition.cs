@@ -12,12 +12,22 @@ namespace MITEVEX.Engine.Models.Private
     /// </summary>
     public class SWPosition : CCUser, IGetDTO<SWPositionDTO>
     {
-        private readonly SWPositionDTO _dto = new();
+        private SWPositionDTO _dto = new();
 
         public bool IsDirty { get; set; }
 
         [JsonIgnore]
         public object? Tag { get => _dto.Tag; set => _dto.Tag = value; }
+
+        public SWPosition() { }
+
+        /// <summary>
+        /// Starts from a copy of dto, as the client side receives it.
+        /// </summary>
+        public SWPosition(SWPositionDTO dto)
+        {
+            _dto = dto with { };
+        }
 
         public int UniqueId
         {
@@ -259,24 +269,24 @@ namespace MITEVEX.Engine.Models.Private
                 }
             }
         }
-        public decimal? EntryQuantityBaseCurrency
+        public decimal EntryQuantityBaseCurrency
         {
-            get => _dto.EntryQuantityBaseCurrency;
+            get => _dto.EntryQuantityBaseCurrency ?? default;
             set
             {
-                if (!EqualityComparer<decimal?>.Default.Equals(_dto.EntryQuantityBaseCurrency, value))
+                if (!EqualityComparer<decimal>.Default.Equals(EntryQuantityBaseCurrency, value))
                 {
                     _dto.EntryQuantityBaseCurrency = value;
                     IsDirty = true;
                 }
             }
         }
-        public decimal? EntryQuantityQuoteCurrency
+        public decimal EntryQuantityQuoteCurrency
         {
-            get => _dto.EntryQuantityQuoteCurrency;
+            get => _dto.EntryQuantityQuoteCurrency ?? default;
             set
             {
-                if (!EqualityComparer<decimal?>.Default.Equals(_dto.EntryQuantityQuoteCurrency, value))
+                if (!EqualityComparer<decimal>.Default.Equals(EntryQuantityQuoteCurrency, value))
                 {
                     _dto.EntryQuantityQuoteCurrency = value;
                     IsDirty = true;
@@ -863,13 +873,44 @@ namespace MITEVEX.Engine.Models.Private
         public string ExposureCurrency { get; set; } = string.Empty;
         public decimal? AbsoluteEntryQuantityInCurrentUserCurrency { get; set; }
         public decimal? AbsoluteLiquidationPercentageFromMark { get; set; }
+        
+        /// <summary>
+        /// Marks the position flat: no quantity, and no exposure, margin or profit left on it.
+        /// </summary>
+        public void SetToZero()
+        {
+            QuantityExchange = 0;
+            EntryQuantityBaseCurrency = 0;
+            EntryQuantityQuoteCurrency = 0;
+            EntryQuantityInCurrentUserCurrency = 0;
+            ExposureBaseCurrency = 0;
+            ExposureQuoteCurrency = 0;
+            ExposureUserCurrency = 0;
+            UnrealisedPnLBaseCurrency = 0;
+            UnrealisedPnLQuoteCurrency = 0;
+            UnrealisedPnLUserCurrency = 0;
+            UnrealisedPnLSettlementCurrency = 0;
+            MarginInitialBaseCurrency = 0;
+            MarginInitialQuoteCurrency = 0;
+            MarginInitialUserCurrency = 0;
+            MarginInitialSettlementCurrency = 0;
+            MarginMaintenanceBaseCurrency = 0;
+            MarginMaintenanceQuoteCurrency = 0;
+            MarginMaintenanceUserCurrency = 0;
+            MarginMaintenanceSettlementCurrency = 0;
+            MarginTotalBaseCurrency = 0;
+            MarginTotalQuoteCurrency = 0;
+            MarginTotalUserCurrency = 0;
+            MarginTotalSettlementCurrency = 0;
+            IsDirtyForCurrencyConversion = true;
+        }
 
         /// <summary>
-        /// One position per account, symbol, side and margin mode.
+        /// One position per account and exchange position id.
         /// </summary>
         public void SetPositionHash()
         {
-            UniqueId = HashCode.Combine(ApiKeyUniqueId, SymbolSW, PositionSide, MarginMode);
+            UniqueId = System.HashCode.Combine(ApiKeyUniqueId, Id);
         }
 
         /// <summary>
