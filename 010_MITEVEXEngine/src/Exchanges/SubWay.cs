@@ -381,6 +381,8 @@ namespace MITEVEX.Engine.Exchanges
                 case Enums.ExchangeName.Lighter:
                     return new Exchanges.Lighter.LighterSyncContext(exchangeName, _logger, _rateLimitMonitor);
 #endif
+                case Enums.ExchangeName.BacktestingExchange:
+                    return new BacktestingSyncContext(exchangeName, _logger, _rateLimitMonitor);
                 default:
                     return new EmptySyncContext(exchangeName, _logger, _rateLimitMonitor);
             }
@@ -450,6 +452,8 @@ namespace MITEVEX.Engine.Exchanges
 #endif
                 case Enums.ExchangeName.SimExchange:
                     return new Exchanges.SimExchange.SimExchangeHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
+                case Enums.ExchangeName.BacktestingExchange:
+                    return new BacktestingHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
 #if VENUES
                 case Enums.ExchangeName.VALR:
                     return new Exchanges.VALR.VALRHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
@@ -529,6 +533,8 @@ namespace MITEVEX.Engine.Exchanges
 #endif
                 case Enums.ExchangeName.SimExchange:
                     return new Exchanges.SimExchange.SimExchangeMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
+                case Enums.ExchangeName.BacktestingExchange:
+                    return new BacktestingMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
 #if VENUES
                 case Enums.ExchangeName.Custom_Balance:
                 case Enums.ExchangeName.CoinGecko:
@@ -803,6 +809,8 @@ namespace MITEVEX.Engine.Exchanges
 #endif
                 case Enums.ExchangeName.SimExchange:
                     return new Exchanges.SimExchange.SimExchangePrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
+                case Enums.ExchangeName.BacktestingExchange:
+                    return new BacktestingPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
 #if VENUES
                 case Enums.ExchangeName.VALR:
                     return new Exchanges.VALR.VALRPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
@@ -914,6 +922,33 @@ namespace MITEVEX.Engine.Exchanges
 
 
 
+
+        /// <summary>
+        /// A backtest's exchange for the key, on the backtesting bob of the key's site: every
+        /// instrument the bob was given trades in isolated margin at the leverage, and fills cost
+        /// the brokerage rate plus the slippage. A backtest is no account, so the exchange is not
+        /// cached with the loaded accounts; the caller disposes of it.
+        /// </summary>
+        public async Task<BacktestingSWExchange> CreateBacktestingSWExchange(MITEVEX.Engine.Credentials.ApiKey key, decimal brokerageRate, decimal slippage, decimal leverage)
+        {
+            if (key.ExchangeName != Enums.ExchangeName.BacktestingExchange) { throw new ArgumentException($"A backtest needs a {Enums.ExchangeName.BacktestingExchange} key, not {key.ExchangeName}.", nameof(key)); }
+            if (_exchangeServicePackage == null) { throw new Exception("_exchangeServicePackage is null and should not be"); }
+            if (_swFunnel == null) { throw new Exception("_swFunnel is null and should not be"); }
+            if (_classificationHelper == null) { throw new Exception("_classificationHelper is null and should not be"); }
+
+            PrivateExchangeBase privateExchange = await GetServerSidePrivateExchange(key, true);
+            BacktestingSWExchange swExchange = new BacktestingSWExchange(privateExchange, brokerageRate, slippage, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
+            swExchange.SetupAccountInstruments(privateExchange.Bob.GetSWInstruments().Select(i => new MITEVEX.Engine.Models.Private.AccountInstrument(key.UniqueId)
+            {
+                SymbolSW = i.SymbolSW,
+                AccountInstrumentTradeable = true,
+                MarginMode = MarginMode.Isolated,
+                IsolatedMarginLeverage = leverage,
+                CrossMarginLeverage = leverage,
+            }).ToList());
+            await swExchange.Init();
+            return swExchange;
+        }
 
         private async Task<(bool Loaded, SWExchangeBase SWExchange, SWApiKeyValidationResultInfo? ValidationResult)> GetSWExchangeInternal(ApiKeyDTO keyDTO)
         {
