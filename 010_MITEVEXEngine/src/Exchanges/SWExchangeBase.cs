@@ -352,7 +352,9 @@ namespace MITEVEX.Engine.Exchanges
                 // snapshot and creates no extra buffer, even when includeSnapshot is true.
                 if (!subscriberDictionary.TryGetValue(callBack, out var sWBuffer))
                 {
-                    sWBuffer = CreateLastItemSWBuffer(callBack);
+                    // Deltas build on each other, so every item is kept (and SWFunnel receives them
+                    // straight through).
+                    sWBuffer = CreateAllItemSWBuffer(callBack);
 
                     // The buffer is registered before the snapshot is read, so the subscriber
                     // already has a buffer in the dictionary while the snapshot is being taken.

@@ -809,6 +809,8 @@ namespace MITEVEX.Models.EngineModels
             _dto.PublicRestDataIsStable = true;
             _dto.PublicSocketDataIsStable = true;
             _dto.PublicDataIsStable = true;
+            // Stamped with this node's id, so the info routes as local to its subscribers.
+            _dto.NodeIds = NodeIdHelper.Append(string.Empty, MITEVEX.Engine.Settings.EngineStatics.NodeId);
         }
 
         public bool IsDirty { get; set; }

@@ -9,7 +9,10 @@ namespace MITEVEX.Engine.Components.EngineSubWayDataMods
     /// </summary>
     public class SWExchangeInfo
     {
-        private readonly SWExchangeInfoDTO _dto = new();
+        /// <summary>
+        /// Stamped with this node's id, so the info routes as local to its subscribers.
+        /// </summary>
+        private readonly SWExchangeInfoDTO _dto = new() { NodeIds = NodeIdHelper.Append(string.Empty, MITEVEX.Engine.Settings.EngineStatics.NodeId) };
         private bool _balancesLoaded;
         private bool _positionsLoaded;
         private bool _ordersLoaded;
