@@ -51,7 +51,6 @@ namespace MITEVEX.Engine.Exchanges.SimExchange
                 (HttpMethod.Get, SimExchangeEndpoints.Instruments) => server.GetInstruments(),
                 (HttpMethod.Get, SimExchangeEndpoints.Ticker) => server.GetTicker(Text(qp, "symbol")),
                 (HttpMethod.Get, SimExchangeEndpoints.OrderBook) => server.GetOrderBook(Text(qp, "symbol"), int.TryParse(Text(qp, "depth", false), out var depth) ? depth : SimExchangeServer.PublishedBookDepth),
-                (HttpMethod.Get, SimExchangeEndpoints.Trades) => server.GetTrades(Text(qp, "symbol")),
                 (HttpMethod.Get, SimExchangeEndpoints.Candles) => server.GetCandles(Text(qp, "symbol"), Time(qp, "from"), Time(qp, "to")),
                 (HttpMethod.Post, SimExchangeEndpoints.Order) => await server.PlaceOrder(account, Body<SimExchangeOrderRequest>(qp)),
                 (HttpMethod.Post, SimExchangeEndpoints.AmendOrder) => await server.AmendOrder(account, Body<SimExchangeAmendRequest>(qp)),

@@ -13,11 +13,10 @@ public static class SimExchangeCandles
 
 /// <summary>
 /// Everything the simulated exchange keeps for one listed instrument: its matching engine, its
-/// simulation, the simulated market maker's resting quotes and the recent trades and candles.
+/// simulation, the simulated market maker's resting quotes and the recent candles.
 /// </summary>
 internal class SimExchangeMarket
 {
-    private const int TradesKept = 1_000;
     private long _bookSequence;
 
     public SimExchangeMarket(Instrument instrument, MatchingEngine engine, SimulationEngine simulation)
@@ -31,11 +30,10 @@ internal class SimExchangeMarket
     public MatchingEngine Engine { get; }
     public SimulationEngine Simulation { get; }
     public List<SimExchangeOrder> SimulationQuotes { get; } = new();
-    public List<SimExchangeTradeMessage> Trades { get; } = new();
     public List<SimExchangeCandleMessage> Candles { get; } = new();
 
     /// <summary>
-    /// Adds a trade to the recent trades and folds it into the current one-minute candle, closing
+    /// Makes the trade message of a fill and folds it into the current one-minute candle, closing
     /// the previous candle when a new minute starts.
     /// </summary>
     public SimExchangeTradeMessage RecordTrade(SimExchangeFill fill)
@@ -49,12 +47,6 @@ internal class SimExchangeMarket
             TakerIsBuy = fill.Taker.IsBuy,
             TimestampUTC = fill.ExecutedUTC,
         };
-        Trades.Add(trade);
-        if (Trades.Count > TradesKept)
-        {
-            Trades.RemoveAt(0);
-        }
-
         var minute = new DateTime(fill.ExecutedUTC.Ticks - fill.ExecutedUTC.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc);
         var candle = Candles.Count > 0 ? Candles[^1] : null;
         if (candle == null || candle.StartUTC != minute)

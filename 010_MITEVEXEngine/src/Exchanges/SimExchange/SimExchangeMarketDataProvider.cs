@@ -60,12 +60,6 @@ namespace MITEVEX.Engine.Exchanges.SimExchange
 
         public Task<SimExchangeBookMessage> GetOrderBook(string symbolExchange) => Query<SimExchangeBookMessage>(SimExchangeEndpoints.OrderBook, ("symbol", symbolExchange));
 
-        public async Task<SimExchangeTradeMessage> GetLastTrade(string symbolExchange)
-        {
-            var trades = await Query<List<SimExchangeTradeMessage>>(SimExchangeEndpoints.Trades, ("symbol", symbolExchange));
-            return trades.FirstOrDefault()!;
-        }
-
         public Task<List<SimExchangeCandleMessage>> GetCandles(string symbolExchange, DateTime fromUTC, DateTime toUTC)
         {
             return Query<List<SimExchangeCandleMessage>>(SimExchangeEndpoints.Candles, ("symbol", symbolExchange), ("from", fromUTC.ToString("O")), ("to", toUTC.ToString("O")));

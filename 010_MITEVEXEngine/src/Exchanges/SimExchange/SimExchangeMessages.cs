@@ -11,7 +11,6 @@ public static class SimExchangeEndpoints
     public const string Instruments = "/api/v1/instruments";
     public const string Ticker = "/api/v1/ticker";
     public const string OrderBook = "/api/v1/orderbook";
-    public const string Trades = "/api/v1/trades";
     public const string Candles = "/api/v1/candles";
     public const string Order = "/api/v1/order";
     public const string AmendOrder = "/api/v1/order/amend";

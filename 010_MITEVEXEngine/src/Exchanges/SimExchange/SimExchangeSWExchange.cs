@@ -52,7 +52,7 @@ namespace MITEVEX.Engine.Exchanges.SimExchange
         /// <summary>
         /// Reads the account's orders, fills, balances and positions and applies them.
         /// </summary>
-        public async Task RefreshAccount()
+        private async Task RefreshAccount()
         {
             var orders = await Sim.GetOrders();
             var fills = await Sim.GetFills();
@@ -487,7 +487,7 @@ namespace MITEVEX.Engine.Exchanges.SimExchange
         /// Reads the wallets and positions again; a currency or position the exchange no longer
         /// reports is set to zero.
         /// </summary>
-        public async Task RefreshBalancesAndPositions()
+        private async Task RefreshBalancesAndPositions()
         {
             var balances = await Sim.GetBalances();
             var positions = await Sim.GetPositions();

@@ -220,8 +220,6 @@ public class SimExchangeServer : IDisposable
 
     public SimExchangeTickerMessage GetTicker(string symbol) => Locked(() => GetMarket(symbol).Ticker());
 
-    public List<SimExchangeTradeMessage> GetTrades(string symbol, int limit = 100) => Locked(() => GetMarket(symbol).Trades.TakeLast(limit).Reverse().ToList());
-
     public List<SimExchangeCandleMessage> GetCandles(string symbol, DateTime fromUTC, DateTime toUTC) => Locked(() => GetMarket(symbol).Candles.Where(c => c.StartUTC >= fromUTC && c.StartUTC <= toUTC).ToList());
 
     #endregion
