@@ -20,7 +20,7 @@ public class ClientSideHttpRequestor: HttpRequestorBase
         IEngineExchangeServicePackage exchangeServicePackage,
         IServerConfig serverConfig,
         INewDelhiRequestSigner requestSigner)
-        : base(key, syncContext, restLogger, exchangeServicePackage, includeRequestBodyInTheSignature: false)
+        : base(key, syncContext, restLogger, exchangeServicePackage, createDefaultHttpClient: false)
     {
         _requestSigner = requestSigner;
         URL_LIVE = NewDelhiStatics.GetApiRestBaseUrl(serverConfig);
