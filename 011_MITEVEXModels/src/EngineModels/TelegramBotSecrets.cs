@@ -3,7 +3,7 @@ namespace MITEVEX.Models.EngineModels;
 /// <summary>
 /// The Telegram bot's token and who may use it; stored encrypted in the engine settings.
 /// </summary>
-public class TelegramBotSecrets
+public record TelegramBotSecrets
 {
     public string BotToken { get; set; } = "";
     public List<TelegramUser> AuthorizedUsers { get; set; } = new();

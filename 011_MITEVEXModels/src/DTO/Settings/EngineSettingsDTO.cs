@@ -44,5 +44,10 @@ namespace MITEVEX.Models.DTO.Settings
 
         public string IxnorenServerPublicKeyBase64 { get; set; } = string.Empty;
         public string IxnorenServerPrivateKeyBase64 { get; set; } = string.Empty;
+
+        /// <summary>
+        /// Base address of the sign-in and billing web service.
+        /// </summary>
+        public string WebServiceBaseAddress { get; set; } = "https://billing-api.example";
     }
 }

@@ -10,4 +10,5 @@ public record TimeDataDTO
     public DateTime? PCClockTimeUTC { get; set; }
     public long? OracleDeltaMilliseconds { get; set; }
     public long? TimestampDeltaMilliseconds { get; set; }
+    public bool Valid { get; set; }
 }

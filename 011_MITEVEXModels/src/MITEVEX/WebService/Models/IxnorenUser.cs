@@ -9,4 +9,9 @@ public class IxnorenUser
     public int IxnorenToken { get; set; }
     public string Name { get; set; }
     public List<Permission> Permissions { get; set; } = new();
+    /// <summary>
+    /// Null while the login came from a device the account does not know yet.
+    /// </summary>
+    public int? SessionId { get; set; }
+    public int SingedInDeviceId { get; set; }
 }
