@@ -1,8 +1,6 @@
 using NuGet.Versioning;
-using MITEVEX.Core.Credentials;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Credentials;
-using MITEVEX.Engine.Extensions;
 using MITEVEX.Engine.NewDelhi;
 using MITEVEX.Engine.Network.Authentication;
 using MITEVEX.Engine.Time;
@@ -22,7 +20,10 @@ namespace MITEVEX.Engine.Services
 {
     public class SW_WebService : IBillingWebservice, IDisposable, INewDelhiClientKeyRegistrar
     {
-        private const string _base = "https://billing-api.example";
+        /// <summary>
+        /// The engine setting WebServiceBaseAddress, read once when the service is made.
+        /// </summary>
+        private readonly string _base;
 
         private readonly IReAuthenticationService _reAuthenticationService;
 
@@ -91,6 +92,7 @@ namespace MITEVEX.Engine.Services
 
         public SW_WebService(ILogger logger, IReAuthenticationService reAuthenticationService, IEngineSettingsService engineSettingsService)
         {
+            _base = engineSettingsService.GetEngineSettingsClone().WebServiceBaseAddress;
             // With redirects off, a 3xx response fails EnsureSuccessStatusCode instead of being
             // followed. Pooled connections are recycled every 2 minutes, so a long-lived client
             // opens fresh connections and fresh DNS lookups.

@@ -1,5 +1,8 @@
 using System.Linq;
 using System.Security.Cryptography;
+using NuGet.Versioning;
+using MITEVEX.Models.Interfaces;
+using MITEVEX.WebService.Models;
 
 namespace MITEVEX.Engine.Services;
 

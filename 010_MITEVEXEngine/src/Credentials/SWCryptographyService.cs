@@ -1,0 +1,52 @@
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
+using MITEVEX.Engine.Services;
+using MITEVEX.Models.Interfaces;
+using MITEVEX.WebService.Models;
+
+namespace MITEVEX.Engine.Credentials;
+
+/// <summary>
+/// The user's API signing keys: makes a key pair, registers its public half with the web service
+/// and keeps both halves in the engine settings, and signs requests with the private half.
+/// </summary>
+public static class SWCryptographyService
+{
+    public const string TimestampHeader = "X-SW-Timestamp";
+    public const string SignatureHeader = "X-SW-Signature";
+    public const string PublicKeyHeader = "X-SW-PublicKey";
+
+    /// <summary>
+    /// A P-256 pair as base64 SubjectPublicKeyInfo and PKCS#8. Item1 is the public key and Item2
+    /// the private key; the public key is registered before the pair is returned.
+    /// </summary>
+    public static async Task<(string, string)> GenerateECDSAKeyPair(SW_WebService webService, IEngineSettingsService engineSettingsService)
+    {
+        using var ecdsa = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var publicKey = Convert.ToBase64String(ecdsa.ExportSubjectPublicKeyInfo());
+        var privateKey = Convert.ToBase64String(ecdsa.ExportPkcs8PrivateKey());
+        if (!await webService.AddUserAPIPublicKey(publicKey, ApiKeyEncryptionAlgorithm.ECDSA))
+        {
+            throw new InvalidOperationException("The web service did not accept the public key.");
+        }
+        return (publicKey, privateKey);
+    }
+
+    /// <summary>
+    /// Signs the time, method, path and query and body with the private key in the engine settings,
+    /// and adds the time, signature and public key as headers.
+    /// </summary>
+    public static void SignECDSARequest(HttpRequestMessage request, string body, IEngineSettingsService engineSettingsService)
+    {
+        var settings = engineSettingsService.GetEngineSettingsClone();
+        using var ecdsa = ECDsa.Create();
+        ecdsa.ImportPkcs8PrivateKey(Convert.FromBase64String(settings.IxnorenServerPrivateKeyBase64), out _);
+        var timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
+        var payload = $"{timestamp}{request.Method.Method}{request.RequestUri!.PathAndQuery}{body}";
+        var signature = ecdsa.SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256);
+        request.Headers.Add(TimestampHeader, timestamp);
+        request.Headers.Add(SignatureHeader, Convert.ToBase64String(signature));
+        request.Headers.Add(PublicKeyHeader, settings.IxnorenServerPublicKeyBase64);
+    }
+}
