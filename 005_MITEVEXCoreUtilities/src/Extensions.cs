@@ -3,6 +3,11 @@ namespace MITEVEX.Core.Utilities
     public static class Extensions
     {
         /// <summary>
+        /// Reads JSON text with the program's serializer options.
+        /// </summary>
+        public static T? Deserialize<T>(this string json) => SWSerializer.Deserialize<T>(json);
+
+        /// <summary>
         /// Awaiting Task.WhenAll rethrows only the first failure; this rethrows an AggregateException
         /// holding every inner exception, so no failed task goes unreported.
         /// </summary>

@@ -3,6 +3,12 @@ using MITEVEX.Engine.Time;
 using MITEVEX.WebService.Models;
 using System.Net.Http;
 using System.Text.Json;
+using MITEVEX.Models.DTO.Public;
+using MITEVEX.Models.DTO.System;
+using MITEVEX.Models.EngineModels;
+using MITEVEX.Models.Interfaces;
+using MITEVEX.Engine.Settings;
+using MITEVEX.Core.Utilities;
 
 namespace MITEVEX.Engine.Services
 {

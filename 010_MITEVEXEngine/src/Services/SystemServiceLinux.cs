@@ -1,5 +1,6 @@
 using MITEVEX.Engine.Nannies;
 using MITEVEX.Engine.Time;
+using MITEVEX.Models.Interfaces;
 
 namespace MITEVEX.Engine.Services
 {

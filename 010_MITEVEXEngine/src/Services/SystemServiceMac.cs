@@ -1,6 +1,7 @@
 using MITEVEX.Engine.Nannies;
 using MITEVEX.Engine.Time;
 using System.Diagnostics;
+using MITEVEX.Models.Interfaces;
 
 namespace MITEVEX.Engine.Services
 {

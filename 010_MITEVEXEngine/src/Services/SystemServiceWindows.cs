@@ -2,6 +2,7 @@ using MITEVEX.Engine.Nannies;
 using MITEVEX.Engine.Time;
 using System.Diagnostics;
 using System.Security.Principal;
+using MITEVEX.Models.Interfaces;
 
 namespace MITEVEX.Engine.Services
 {
