@@ -1,11 +1,10 @@
 namespace MITEVEX.Engine.Network.Authentication;
 
 /// <summary>
-/// The sign-in service's answer to a session check-in: whether the session still stands and
-/// whether the user's billing account is blocked.
+/// The sign-in service's answer to a session check-in: whether the user's billing account is
+/// blocked.
 /// </summary>
 public class SessionCheckinResult
 {
-    public bool SessionValid { get; set; }
     public bool IsBillingAccountBlocked { get; set; }
 }
