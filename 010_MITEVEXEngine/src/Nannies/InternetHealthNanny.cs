@@ -21,7 +21,7 @@ namespace MITEVEX.Engine.Nannies
         /// <summary>
         /// Starts as Online before any monitor event arrives.
         /// </summary>
-        public override InternetStatus Status { get; protected set; } = new InternetStatus(Models.UtilitiesModels.OnlineStatus.Online, MITEVEX.Engine.Time.SWDateTime.UTCNow);
+        public override InternetStatus Status { get; protected set; } = new InternetStatus(MITEVEX.Models.UtilitiesModels.OnlineStatus.Online, MITEVEX.Engine.Time.SWDateTime.UTCNow);
 
         public override List<InternetStatus> StatusHistory { get; } = new List<InternetStatus>();
 
@@ -34,8 +34,8 @@ namespace MITEVEX.Engine.Nannies
         public InternetHealthNanny(ILogger logger, IBufferManager bufferManager, OnlineMonitor onlineMonitor, IEngineSettingsService engineSettingsService) : base(logger, bufferManager, engineSettingsService)
         {
             _onlineMonitor = onlineMonitor;
-            _onlineMonitor.SubscribeToOnlineStatusChanged(Models.EngineModels.SWSubscribeType.CallBackOnThreadPoolThread, OnlineStatusChanged);
-            _onlineMonitor.SubscribeToInternetConnectivityUpdated(Models.EngineModels.SWSubscribeType.CallBackOnThreadPoolThread, OnlineMonitor_InternetConnectivityUpdated);
+            _onlineMonitor.SubscribeToOnlineStatusChanged(MITEVEX.Models.EngineModels.SWSubscribeType.CallBackOnThreadPoolThread, OnlineStatusChanged);
+            _onlineMonitor.SubscribeToInternetConnectivityUpdated(MITEVEX.Models.EngineModels.SWSubscribeType.CallBackOnThreadPoolThread, OnlineMonitor_InternetConnectivityUpdated);
         }
 
         public override List<InternetHealthSnapshot> History => _history.ToList();

@@ -1,3 +1,7 @@
+using MITEVEX.Models.Interfaces;
+using MITEVEX.Utilities;
+using MITEVEX.Utilities.Buffers;
+
 namespace MITEVEX.Engine.ServicePackages
 {
     /// <summary>

@@ -4,6 +4,7 @@ using MITEVEX.Engine.Credentials;
 using MITEVEX.Engine.Emails;
 using MITEVEX.Engine.Exchanges;
 using MITEVEX.Engine.Nannies;
+using MITEVEX.Engine.PC;
 using MITEVEX.Engine.Services;
 using MITEVEX.Engine.Time;
 using MITEVEX.Models.DTO.System;
@@ -27,6 +28,10 @@ namespace MITEVEX.Engine.Startup
             services.AddSingleton<IBufferManager>(provider => provider.GetRequiredService<BufferManager>());
             services.AddSingleton<OnlineMonitor>();
             services.AddSingleton<SWDateTime>();
+            services.AddSingleton<PCHealthMonitor>();
+            services.AddSingleton<ConnectivityMonitor>();
+            services.AddSingleton<SleepHelper>();
+            services.AddSingleton<ISleepHelper>(provider => provider.GetRequiredService<SleepHelper>());
 
             services.AddSingleton<TimeHelper>();
             services.AddSingleton<TimeSyncNanny>();
