@@ -15,6 +15,7 @@ using Avalonia.Platform;
 using Avalonia.Styling;
 using TEMImage.Shared.UI.Controls;
 using TEMImage.Shared.UI.Windowing;
+using TEMImage.Shared.Utilities.UIConverters;
 using LangResources = TEMImage.Lang.Resources;
 using Path = Avalonia.Controls.Shapes.Path;
 
@@ -93,6 +94,18 @@ public partial class LicenseDialogView : Window, IDisposable
         resources["FourDoublesConverter"] = CreateFourDoublesConverter();
         return resources;
     }
+
+    /// <summary>
+    /// The active-licence card: a pale green container with dark green text in the light theme,
+    /// the same greens swapped in the dark theme.
+    /// </summary>
+    private static IBrush CreateActiveContainerBrush(ThemeVariant variant) =>
+        new SolidColorBrush(Color.Parse(variant == ThemeVariant.Dark ? "#FF1B5E20" : "#FFE8F5E9"));
+
+    private static IBrush CreateOnActiveContainerBrush(ThemeVariant variant) =>
+        new SolidColorBrush(Color.Parse(variant == ThemeVariant.Dark ? "#FFE8F5E9" : "#FF0B3D0B"));
+
+    private static IMultiValueConverter CreateFourDoublesConverter() => new FourDoublesConverter();
 
     private void AddStyles()
     {

@@ -11,12 +11,6 @@ namespace TEMImage.Features.Startup.Presentation.Views
 {
     public partial class StartupWelcomeWindow : Window, IStartupWelcomeDialog
     {
-        public StartupWelcomeWindow()
-        {
-            InitializeComponent();
-            AddResources();
-        }
-
         private void InitializeComponent()
         {
             AvaloniaXamlLoader.Load(this);

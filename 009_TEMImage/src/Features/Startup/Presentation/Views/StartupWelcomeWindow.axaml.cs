@@ -26,6 +26,7 @@ public partial class StartupWelcomeWindow : Window, IStartupWelcomeDialog
     {
         _nativeWindowStylesRegistration = WindowChrome.AttachNativeTaskbarStyles(this);
         InitializeComponent();
+        AddResources();
     }
 
     public StartupWelcomeWindow(StartupWelcomeViewModel viewModel)

@@ -16,7 +16,7 @@ public sealed class EnsureStartupLicenseUseCase : IEnsureStartupLicenseUseCase
     private static readonly TimingMetric ServerConfirmation = new(
         "Startup", "license_server_confirmation",
         "Asked the license server about the license",
-        LogLevel.Information, SlowThreshold: TimeSpan.FromSeconds(3));
+        LogLevel.Information, warnAfter: TimeSpan.FromSeconds(3));
 
     private readonly IStartupLicenseInfo _licenseInfo;
     private readonly ILogger<EnsureStartupLicenseUseCase> _logger;
