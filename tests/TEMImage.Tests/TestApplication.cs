@@ -1,4 +1,6 @@
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Themes.Fluent;
@@ -10,6 +12,13 @@ namespace TEMImage.Tests;
 /// <summary>A headless application with the program's theme, for the tests that need Avalonia.</summary>
 public sealed class TestApplication : Application
 {
+    public override void RegisterServices()
+    {
+        // A desktop lifetime, as the program runs under, that ends only when asked to.
+        ApplicationLifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        base.RegisterServices();
+    }
+
     public override void Initialize()
     {
         Styles.Add(new FluentTheme());

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using TEMImage.Features.Startup.Domain.Interfaces;
-using TEMImage.Features.Startup.Presentation.Adapters;
 using TEMImage.Features.Startup.Presentation.Views;
 using TEMImage.Shared.ApplicationSettings.Interfaces;
 using TEMImage.Shared.Contracts.DataImport;
