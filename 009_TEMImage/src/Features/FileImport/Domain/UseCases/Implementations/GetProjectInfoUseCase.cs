@@ -32,7 +32,7 @@ public class GetProjectInfoUseCase : IGetProjectInfoUseCase
     }
 
     /// <inheritdoc/>
-    public async Task<(string ProjectName, InstrumentType Instrument)> GetProjectInformation(string path)
+    public async Task<(string name, InstrumentType instrumentType)> GetProjectInformation(string path)
     {
         // The controller settings file takes precedence; the STB file is only a fallback when it
         // is absent.
@@ -48,7 +48,7 @@ public class GetProjectInfoUseCase : IGetProjectInfoUseCase
             var stb = _fileSearchService.FindStbFiles(path).FirstOrDefault();
             if (stb != null)
             {
-                var file = FileReaderNET.STB.STBFile.Read(stb);
+                var file = STBReaderNET.STB.STBFile.Read(stb);
                 if (!Enum.TryParse<InstrumentType>(file.Header.InstrumentInfo.InstrumentType, out var instrumentType))
                 {
                     _logger.LogWarning("Unknown instrument type {InstrumentType} in {FilePath}",
@@ -68,7 +68,7 @@ public class GetProjectInfoUseCase : IGetProjectInfoUseCase
     }
 
     /// <inheritdoc/>
-    public async Task<(string ProjectName, InstrumentType Instrument)> GetProjectInformation(long projectId)
+    public async Task<(string name, InstrumentType instrumentType)> GetProjectInformation(long projectId)
     {
         return await _projectInfoRepository.GetProjectInfoAsync(projectId);
     }
