@@ -87,10 +87,10 @@ public sealed class StartupOrchestrator
         }
         finally
         {
-            // Runs whether the dialog returns or throws, so the overlay is always hidden again and
-            // the native menu is installed.
+            // Runs whether the dialog returns or throws, so the main window is usable again, the
+            // overlay is always hidden again and the native menu is installed.
             if (mainWindow != null)
-                mainWindow.IsEnabled = false;
+                mainWindow.IsEnabled = true;
 
             var mainDocked = mainWindow as MainWindow;
             mainDocked?.InstallMacNativeMenu();
