@@ -11,7 +11,7 @@ public sealed class SignInState
     /// <summary>
     /// The terms version every user must accept; it is the only one published.
     /// </summary>
-    public static readonly TermsOfServiceVersion CurrentTerms = new() { Id = 1, Version = "1.0.0" };
+    public static readonly TermsOfServiceVersion CurrentTerms = new() { Id = 1 };
 
     /// <summary>
     /// The billing policy a user acknowledges when acknowledging the current one.
@@ -64,7 +64,8 @@ public sealed class SignInState
         return new UserExists
         {
             Exists = account != null,
-            AuthenticationConfigured = account != null && account.OtpType != OTPType.None && account.OtpKey.Length > 0
+            AuthenticationConfigured = account != null && account.OtpType != OTPType.None && account.OtpKey.Length > 0,
+            OTPType = account?.OtpType ?? OTPType.None
         };
     }
 
@@ -261,7 +262,7 @@ public sealed class SignInState
         {
             if (account.AcknowledgedBillingPolicies.All(x => x.PolicyId != CurrentBillingPolicyId))
             {
-                account.AcknowledgedBillingPolicies.Add(new AcknowledgedBillingPolicy { PolicyId = CurrentBillingPolicyId, AcknowledgedUtc = DateTime.UtcNow });
+                account.AcknowledgedBillingPolicies.Add(new AcknowledgedBillingPolicy { PolicyId = CurrentBillingPolicyId });
             }
         }
     }

@@ -5,18 +5,27 @@ using MITEVEX.WebService.Models;
 
 namespace MITEVEX.Models.Interfaces
 {
-    /// <summary>
-    /// What the program asks of the operating system: the PC clock against the time oracle, and
-    /// this machine's public IP.
-    /// </summary>
-    public interface ISystemService
-    {
-        bool CanAdjustPCTime { get; }
-        Task<bool> TrySyncPCTime();
-        Task<bool> TryOpenTimeAndDateSettings();
-        Task<string> GetDirectionsToSyncTime();
-        void SubscribeToPCTimeSyncStatusChanged(SWSubscribeType subscribeType, Func<StatusChangedDTO<NannyStatus>, Task> callback);
-        Task<(bool isInSync, long millisecondsOutOfSync)> IsPCTimeInSync();
-        Task<IpInfo> GetCurrentIP();
-    }
+	/// <summary>
+	/// What the program asks of the operating system: the clock's offset and how to correct it, and
+	/// the public IP address.
+	/// </summary>
+	public interface ISystemService
+	{
+		bool CanAdjustPCTime { get; }
+
+		Task<bool> TrySyncPCTime();
+
+		Task<bool> TryOpenTimeAndDateSettings();
+
+		Task<string> GetDirectionsToSyncTime();
+
+		Task<(bool isInSync, long millisecondsOutOfSync)> IsPCTimeInSync();
+
+		/// <summary>
+		/// Never throws; check Successful before reading the address.
+		/// </summary>
+		Task<IpInfo> GetCurrentIP();
+
+		void SubscribeToPCTimeSyncStatusChanged(SWSubscribeType subscribeType, Func<StatusChangedDTO<NannyStatus>, Task> callback);
+	}
 }

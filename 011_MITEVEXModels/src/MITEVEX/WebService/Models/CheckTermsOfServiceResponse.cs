@@ -1,7 +1,8 @@
 namespace MITEVEX.WebService.Models;
 
 /// <summary>
-/// Whether the signed-in user has accepted the terms version the running app requires.
+/// Whether the user has accepted the terms of service this version of the app requires, and which
+/// version that is.
 /// </summary>
 public class CheckTermsOfServiceResponse
 {

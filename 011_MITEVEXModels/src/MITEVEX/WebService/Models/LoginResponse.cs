@@ -1,8 +1,8 @@
 namespace MITEVEX.WebService.Models;
 
 /// <summary>
-/// The sign-in service's answer to a login: the user with its bearer token and the computer the
-/// login came from. Success false carries the reason in ResponseMessage.
+/// The web service's answer to a sign-in: on success the user and the computer signed in from,
+/// otherwise a message saying why not.
 /// </summary>
 public class LoginResponse
 {

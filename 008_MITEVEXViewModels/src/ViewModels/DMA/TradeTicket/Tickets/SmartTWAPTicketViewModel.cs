@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ReactiveUI;
-using ReactiveUI.Binding.Reactive;
-using ReactiveUI.Reactive;
+using ReactiveUI.Binding;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels.Algos.Execution;

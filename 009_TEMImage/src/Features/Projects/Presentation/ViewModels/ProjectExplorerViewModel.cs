@@ -6,25 +6,14 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using TEMImage.Features.MapRendering.BaseMap;
-using TEMImage.Features.MapRendering.Interfaces;
-using TEMImage.Features.MapRendering.ValueObjects;
-using TEMImage.Features.Projects.Application.UseCases;
 using TEMImage.Features.Projects.Domain.Entities;
 using TEMImage.Features.Projects.Domain.Interfaces;
 using TEMImage.Features.Projects.Domain.UseCases;
 using TEMImage.Features.Projects.Domain.UseCases.Interfaces;
 using TEMImage.Features.Projects.Domain.ValueObjects;
-using TEMImage.Features.Projects.Domain.ValueObjects.EM.Events;
-using TEMImage.Features.Projects.Domain.ValueObjects.EM.Results;
-using TEMImage.Features.Projects.Domain.ValueObjects.EM.Workflow;
-using TEMImage.Features.Projects.Domain.ValueObjects.Importing;
 using TEMImage.Features.Projects.Presentation.Dialogs;
-using TEMImage.Features.Projects.Presentation.Events;
-using TEMImage.Shared.Contracts.LineTools;
 using TEMImage.Shared.Contracts.Map;
 using TEMImage.Shared.Events.Events.Map;
-using TEMImage.Shared.Events.Events.ProjectExplorer;
 using TEMImage.Shared.Services.Interfaces;
 using TEMImage.Shared.UI.Abstractions;
 using TEMImage.Shared.UI.Settings;
@@ -69,7 +58,7 @@ public partial class ProjectExplorerViewModel : ObservableObject, IProjectExplor
 
         // Only a non-empty persisted order is passed, so an empty store falls back to the order
         // the options give. Nothing is saved, because this only restores stored state.
-        ReloadBasemaps(_baseMapOptionsPort.GetOptions(), persist: false, persistedOrderByName: persisted.Count > 0 ? persisted : null);
+        ReloadBasemaps(_baseMapOptionsPort.GetOptions(), preserveState: false, persistedState: persisted.Count > 0 ? persisted : null);
         // Fire-and-forget; it returns at once on every call after the first.
         _ = PromptForMissingApiKeysAsync();
       });
@@ -187,7 +176,7 @@ public partial class ProjectExplorerViewModel : ObservableObject, IProjectExplor
           _suppressBasemapEvents = false;
         }
 
-        ReloadBasemaps(_baseMapOptionsPort.GetOptions(), persist: true);
+        ReloadBasemaps(_baseMapOptionsPort.GetOptions(), preserveState: true);
         _logger.LogDebug("Reloaded basemaps after API key entry: {Basemaps}", string.Join(", ", Basemaps.Select(b => $"{b.Name}(avail={b.IsAvailable},chk={b.IsChecked})")));
       }
     }
@@ -228,7 +217,7 @@ public partial class ProjectExplorerViewModel : ObservableObject, IProjectExplor
     }
 
     // Reload the basemap list from the current basemap options.
-    ReloadBasemaps(_baseMapOptionsPort.GetOptions(), persist: true);
+    ReloadBasemaps(_baseMapOptionsPort.GetOptions(), preserveState: true);
 
     if (e.AddNewToProject)
     {
@@ -282,7 +271,7 @@ public partial class ProjectExplorerViewModel : ObservableObject, IProjectExplor
     // stored order is pruned directly instead.
     if (removedBasemaps.Count > 0)
     {
-      PublishBasemapOrder(persistProject: true);
+      PublishBasemapOrder(persist: true);
       return;
     }
 
@@ -342,7 +331,7 @@ public partial class ProjectExplorerViewModel : ObservableObject, IProjectExplor
     // order must be saved.
     if (Basemaps.Count > existingNames.Count)
     {
-      PublishBasemapOrder(persistProject: true);
+      PublishBasemapOrder(persist: true);
     }
   }
 
@@ -380,7 +369,7 @@ public partial class ProjectExplorerViewModel : ObservableObject, IProjectExplor
           // saved ones rather than disturbing their order.
           if (Basemaps.Count == 0 && persisted.Count > 0)
           {
-            ReloadBasemaps(_baseMapOptionsPort.GetOptions(), persist: false, persistedOrderByName: persisted);
+            ReloadBasemaps(_baseMapOptionsPort.GetOptions(), preserveState: false, persistedState: persisted);
           }
 
           AddNewProvidersToProject(onlyNames);
