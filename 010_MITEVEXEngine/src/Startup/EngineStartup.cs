@@ -42,6 +42,8 @@ namespace MITEVEX.Engine.Startup
                 : ActivatorUtilities.CreateInstance<SystemServiceLinux>(provider));
 
             services.AddSingleton<SW_WebService>();
+            services.AddSingleton<INewDelhiServerManagementClient, NewDelhiServerManagementClient>();
+            services.AddSingleton<IFavouriteInstrumentsService, FavouriteInstrumentsService>();
             services.AddSingleton<EmailService>();
             services.AddSingleton<CredentialsManager>();
             services.AddSingleton<ICredentialsManager>(provider => provider.GetRequiredService<CredentialsManager>());
