@@ -1,6 +1,9 @@
 using MITEVEX.Engine.Exchanges;
 using MITEVEX.Engine.Exchanges.CurrencyConverters;
 using MITEVEX.Engine.PC;
+using MITEVEX.Models.Interfaces;
+using MITEVEX.Utilities;
+using MITEVEX.Utilities.Buffers;
 
 namespace MITEVEX.Engine.ServicePackages
 {

@@ -1,5 +1,8 @@
 using MITEVEX.Engine.Exchanges;
 using MITEVEX.Engine.Exchanges.CurrencyConverters;
+using MITEVEX.Models.Interfaces;
+using MITEVEX.Utilities;
+using MITEVEX.Utilities.Buffers;
 
 namespace MITEVEX.Engine.ServicePackages
 {

@@ -5,6 +5,8 @@ using MITEVEX.Engine.Exchanges.Sockets;
 using MITEVEX.Utilities;
 using MITEVEX.Engine.NewDelhi;
 using MITEVEX.Engine.Billing;
+using MITEVEX.Models.Interfaces;
+using MITEVEX.Utilities.Buffers;
 
 namespace MITEVEX.Engine.ServicePackages
 {
