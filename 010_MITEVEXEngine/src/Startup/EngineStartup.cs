@@ -32,6 +32,12 @@ namespace MITEVEX.Engine.Startup
             services.AddSingleton<ConnectivityMonitor>();
             services.AddSingleton<SleepHelper>();
             services.AddSingleton<ISleepHelper>(provider => provider.GetRequiredService<SleepHelper>());
+            services.AddSingleton<SystemStatusNanny>();
+            services.AddSingleton<INanny<SystemPerformanceSnapshot, NannyStatus>>(provider => provider.GetRequiredService<SystemStatusNanny>());
+            services.AddSingleton<BuffersNanny>();
+            services.AddSingleton<INanny<BufferSnapshots, NannyStatus>>(provider => provider.GetRequiredService<BuffersNanny>());
+            services.AddSingleton<InternetHealthNanny>();
+            services.AddSingleton<INanny<InternetHealthSnapshot, InternetStatus>>(provider => provider.GetRequiredService<InternetHealthNanny>());
 
             services.AddSingleton<TimeHelper>();
             services.AddSingleton<TimeSyncNanny>();
