@@ -11,8 +11,8 @@ public record ApiKeyExcludingPublicAndSecret : ApiKeyDTO
     public string? Permissions { get; set; }
     public DateTime? Created { get; set; }
     public DateTime? Expiry { get; set; }
-    public long? UserID { get; set; }
+    public long UserID { get; set; }
     public bool? Valid { get; set; }
     public string? ValidationError { get; set; }
-    public bool? LastLoaded { get; set; }
+    public bool LastLoaded { get; set; }
 }

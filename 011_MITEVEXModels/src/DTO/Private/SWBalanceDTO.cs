@@ -38,7 +38,7 @@ public record SWBalanceDTO
     public decimal? UserCurrency_WalletBalance { get; set; }
     public decimal? BTC_NAV { get; set; }
     public decimal? BTC_UPnl { get; set; }
-    public DateTime? LastUpdateTimeUTC { get; set; }
+    public DateTime LastUpdateTimeUTC { get; set; }
 
     [JsonIgnore]
     public object? Tag { get; set; }

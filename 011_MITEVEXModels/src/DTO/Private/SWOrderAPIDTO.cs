@@ -40,12 +40,12 @@ public record SWOrderAPIDTO
     public decimal? FeesUserCurrency { get; set; }
     public bool PostOnly { get; set; }
     public bool ReduceOnly { get; set; }
-    public bool ExecutionAlgoOrder { get; set; }
+    public bool? ExecutionAlgoOrder { get; set; }
     public bool BotOrder { get; set; }
     public bool IsActive { get; set; }
     public OrderCreationSource OrderCreationSource { get; set; }
-    public DateTime? ExchangeOrPOCOCreationTimeUTC { get; set; }
-    public DateTime? LastUpdateTimeUTC { get; set; }
+    public DateTime ExchangeOrPOCOCreationTimeUTC { get; set; }
+    public DateTime LastUpdateTimeUTC { get; set; }
     public DateTime? OrderCompletionTimeSWUTC { get; set; }
     public bool CanAmendOrder { get; set; }
     public int InstrumentHashCode { get; set; }

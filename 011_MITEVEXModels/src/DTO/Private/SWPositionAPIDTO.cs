@@ -26,7 +26,7 @@ public record SWPositionAPIDTO
     public bool CanAdjustMargin { get; set; }
     public decimal? EntryQuantityInCurrentUserCurrency { get; set; }
     public decimal? CurrentValueUserCurrency { get; set; }
-    public decimal? EntryPriceQuoteCurrency { get; set; }
+    public decimal EntryPriceQuoteCurrency { get; set; }
     public decimal? MarkPriceQuoteCurrency { get; set; }
     public decimal? LastPriceQuoteCurrency { get; set; }
     public decimal? LiquidationPriceQuoteCurrency { get; set; }

@@ -14,6 +14,6 @@ public record SWHistoricalFundingRateDTO
     public string SymbolExchange { get; set; }
     public DateTime TimestampUTC { get; set; }
     public decimal FundingRate { get; set; }
-    public decimal? FundingAPR { get; set; }
+    public decimal FundingAPR { get; set; }
     public decimal? FundingIntervalInMinutes { get; set; }
 }

@@ -27,7 +27,7 @@ public record AlgoInfoDTO
     public DateTime? EndedUTC { get; set; }
     public bool HadUnfilledOrders { get; set; }
     public bool HadCompleted { get; set; }
-    public bool LogsSent { get; set; }
+    public DateTime? LogsSent { get; set; }
     public bool? ComputerSettingsAllowSleepWhenAlgoStarted { get; set; }
     public SWConcDictionary<string, string> UniqueOrderIds { get; set; } = new();
 }

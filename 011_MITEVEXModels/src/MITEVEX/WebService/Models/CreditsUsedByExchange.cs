@@ -7,5 +7,5 @@ public class CreditsUsedByExchange
 {
     public DateTime AsAtDate { get; set; }
     public ExchangeName Exchange { get; set; }
-    public decimal CreditsUsed { get; set; }
+    public double CreditsUsed { get; set; }
 }

@@ -7,5 +7,5 @@ public class CreditsUsedByUser
 {
     public DateTime AsAtDate { get; set; }
     public string Email { get; set; }
-    public decimal CreditsUsed { get; set; }
+    public long CreditsUsed { get; set; }
 }

@@ -51,8 +51,8 @@ public class BotLegFeedbackDTO
     public bool IsFinishedBuying { get; set; }
     public bool IsFinishedSelling { get; set; }
 
-    public decimal RPnLUserCurrencyGrossOfFees { get; set; }
-    public decimal UPnLUserCurrencyGrossOfFees { get; set; }
+    public decimal? RPnLUserCurrencyGrossOfFees { get; set; }
+    public decimal? UPnLUserCurrencyGrossOfFees { get; set; }
     public decimal ExchangeFeesPaidInUserCurrency { get; set; }
     public decimal ProfitUserCurrency { get; set; }
     public decimal MakerPercentage { get; set; }

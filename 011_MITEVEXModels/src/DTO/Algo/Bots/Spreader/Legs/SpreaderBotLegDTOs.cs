@@ -16,8 +16,8 @@ public record AnchorLegParameterDTO : BotLegParameterDTO
 /// </summary>
 public class SpreaderBotLegInfoDTO : BotLegInfoDTO
 {
-    public decimal? VolumeBeyondWhichToPlaceFinalBuyTrade { get; set; }
-    public decimal? VolumeBeyondWhichToPlaceFinalSellTrade { get; set; }
+    public decimal VolumeBeyondWhichToPlaceFinalBuyTrade { get; set; }
+    public decimal VolumeBeyondWhichToPlaceFinalSellTrade { get; set; }
 }
 
 /// <summary>
