@@ -205,7 +205,7 @@ namespace MITEVEX.Models.Interfaces
 
         Task<bool> SubscribeToRateLimitUpdates(SWSubscribeType subscribeType, Func<RateLimitSnapshotDTO, Task> callback, SWOriginScope originScope);
 
-        Task<bool> SubscribeToRestRequestFeedback(SWSubscribeType subscribeType, Func<RestRequestFeedbackDTO, Task> callBack, SWOriginScope originScope);
+        Task<bool> SubscribeToRestRequestFeedback(SWSubscribeType subscribeType, Func<RestRequestFeedbackDTO, Task> callBack, SWOriginScope originScope = SWOriginScope.LocalOnly);
         Task<bool> SubscribeToRequestorHealthUpdate(SWSubscribeType subscribeType, Func<RequestorHealthDTO, Task> callBack, SWOriginScope originScope);
 
         /// <summary>
