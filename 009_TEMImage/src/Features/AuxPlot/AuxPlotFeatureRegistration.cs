@@ -1,5 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using TEMImage.DependencyInjection;
 using TEMImage.Features.AuxPlot.Data.Repositories;
 using TEMImage.Features.AuxPlot.Domain.Interfaces;
 using TEMImage.Features.AuxPlot.Domain.UseCases.Implementations;

@@ -14,10 +14,10 @@ public sealed class Model1dWindowFeatureRegistration : IFeatureRegistration
     {
         services.AddTransient<Model1dWindowViewModel>();
 
-        // Registered with supportsAlreadyOpen so a second open request can reuse the window that
-        // is already showing instead of opening another copy.
+        // Registered as a singleton so a second open request can reuse the window that is already
+        // showing instead of opening another copy.
         services.RegisterDialog<Presentation.Windows.Model1dWindow, Model1dWindowDialogInfo>(
-            supportsAlreadyOpen: true);
+            singleton: true);
 
         // Singleton so there is one workspace subscription for the app's lifetime.
         services.AddSingleton<IModel1dWindowContract, Model1dWindowDialogService>();

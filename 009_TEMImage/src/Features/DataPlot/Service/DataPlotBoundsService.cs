@@ -79,19 +79,19 @@ internal sealed class DataPlotBoundsService : IDataPlotBoundsService
     }
 
     /// <summary>
-    /// Sounding limits are always returned as null here; this state only carries the data plot Y
-    /// limits.
+    /// Calculated limits are always returned as null here; this state only carries the custom data
+    /// plot Y limits.
     /// </summary>
     private static DataPlotBoundsState ToState(ProjectPlotBoundsOverrides? overrides) =>
         new(
-            SoundingXMin: null,
-            SoundingXMax: null,
-            SoundingDbDtYMin: null,
-            SoundingDbDtYMax: null,
-            DataPlotLowYMin: overrides?.DataPlotLowYMin,
-            DataPlotLowYMax: overrides?.DataPlotLowYMax,
-            DataPlotHighYMin: overrides?.DataPlotHighYMin,
-            DataPlotHighYMax: overrides?.DataPlotHighYMax);
+            LowCalculatedMinAbsDbDt: null,
+            LowCalculatedMaxAbsDbDt: null,
+            HighCalculatedMinAbsDbDt: null,
+            HighCalculatedMaxAbsDbDt: null,
+            LowCustomYMin: overrides?.DataPlotLowYMin,
+            LowCustomYMax: overrides?.DataPlotLowYMax,
+            HighCustomYMin: overrides?.DataPlotHighYMin,
+            HighCustomYMax: overrides?.DataPlotHighYMax);
 
     private static bool IsEmptyOverrides(ProjectPlotBoundsOverrides o)
         => o.SoundingXMin is null && o.SoundingXMax is null

@@ -11,7 +11,7 @@ public sealed class DataPlotFilteringService : IDataPlotFilteringService
 {
     private const string SourceName = "DataPlotManualFilter";
     private static readonly TimingMetric ManualFilterMetric =
-        new(Category: "DataPlot", Event: "manual_filter", Template: "Manually {Action} {GateCount} data plot gates in project {ProjectId}");
+        new(feature: "DataPlot", operation: "manual_filter", message: "Manually {Action} {GateCount} data plot gates in project {ProjectId}");
 
     private readonly IBooleanFilteringContract _filteringContract;
     private readonly ILogger<DataPlotFilteringService>? _logger;

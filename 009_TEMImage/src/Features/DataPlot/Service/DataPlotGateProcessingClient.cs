@@ -16,7 +16,7 @@ public sealed class DataPlotGateProcessingClient : IDataPlotGateProcessing
     private const string StackingSource = "DataPlotSignFlip";
 
     private static readonly TimingMetric FlipSignMetric =
-        new(Category: "DataPlot", Event: "flip_sign", Template: "Flipped the sign of {GateCount} data plot gates in project {ProjectId} ({StationCount} stations affected, restacked: {Restacked})");
+        new(feature: "DataPlot", operation: "flip_sign", message: "Flipped the sign of {GateCount} data plot gates in project {ProjectId} ({StationCount} stations affected, restacked: {Restacked})");
 
     private readonly IGateProcessingContract _gateProcessing;
     private readonly IDataStackingImportContract _stacking;
@@ -48,9 +48,9 @@ public sealed class DataPlotGateProcessingClient : IDataPlotGateProcessing
             .Select(t => new GateProcessingPointTarget(t.DataId, t.Moment, t.GateIndex, t.Timestamp, t.Source))
             .ToList();
 
-        // Rho0 is always recalculated as part of the flip.
+        // The other moment's sounding of each station is always flipped with it.
         var result = await _gateProcessing
-            .FlipSignAsync(projectId, contractTargets, recalculateRho0: true, cancellationToken);
+            .FlipSignAsync(projectId, contractTargets, expandToSibling: true, cancellationToken);
 
         // Re-stacking only runs when the flip touched raw data and also reported affected
         // stations; a flip that changed only station data is not re-stacked.

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
+using IDispatcher = TEMImage.Shared.Interfaces.IDispatcher;
 using TEMImage.Shared.Contracts.Model1dWindow;
 using TEMImage.Shared.Contracts.Workspace;
 using TEMImage.Shared.Interfaces;
@@ -43,9 +44,8 @@ public sealed class Model1dWindowDialogService : IModel1dWindowContract
             if (owner is null)
                 return;
 
-            // The returned task is discarded so the posted action does not wait for the dialog to
-            // close.
-            _ = _dialog.ShowDialog(owner, model);
+            // The window is shown modeless, so the posted action does not wait for it to close.
+            _dialog.ShowDialog(owner, model);
             _dialog.TryShowExisting(owner);
         });
     }

@@ -1,10 +1,7 @@
 using Microsoft.Extensions.Logging;
-using TEMImage.Features.DataView.Presentation.ViewModels;
-using TEMImage.Features.SoundingPlot.Domain.Helpers;
 using TEMImage.Features.SoundingPlot.Presentation.ViewModels;
 using TEMImage.Shared.Contracts.SoundingPlot;
 using TEMImage.Shared.UI.Abstractions;
-using TEMImage.Shared.Utils;
 using TEMImage.Features.SoundingPlot.Domain.UseCases.Interfaces;
 using TEMImage.Shared.Contracts.LupusInversion;
 using TEMImage.Features.SoundingPlot.Domain.Entities;

@@ -9,4 +9,7 @@ public enum CursorAxisMode
     ProfileCoordinate = 0,
     StationIndex = 1,
     GpsTimestamp = 2,
+    GpsTimeStamp = GpsTimestamp,
+    Time = GpsTimestamp,
+    Distance = ProfileCoordinate,
 }

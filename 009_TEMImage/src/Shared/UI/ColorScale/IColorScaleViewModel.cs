@@ -21,6 +21,12 @@ public interface IColorScaleViewModel : INotifyPropertyChanged
     OxyPalette CurrentPalette { get; set; }
     ModelUnit DisplayUnit { get; set; }
     ObservableCollection<ColorScaleTick> ColorScaleTicks { get; }
+    bool IsJetPaletteSelected { get; }
+    bool IsTurboPaletteSelected { get; }
+    bool IsGistNcarPaletteSelected { get; }
+    bool IsRainbowPaletteSelected { get; }
+    bool IsCertR1PaletteSelected { get; }
+    bool IsViridisPaletteSelected { get; }
     IRelayCommand FlipColorMapCommand { get; }
     LinearColorAxis CreateColorAxis();
     void UpdateColorAxis(LinearColorAxis colorAxis);

@@ -6,7 +6,6 @@ using OxyPlot.Legends;
 using OxyPlot.Series;
 using SkiaSharp;
 using System;
-using Windows_SaveLoad_Throttle;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace TEMImage.Shared.Utilities.SavePlot

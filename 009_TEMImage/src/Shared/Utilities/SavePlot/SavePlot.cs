@@ -32,6 +32,10 @@ using MessageDialog = TEMImage.Shared.UI.MessageDialogs.MessageDialog;
 
 namespace TEMImage.Shared.Utilities.SavePlot
 {
+    using HorizontalAlignment = Avalonia.Layout.HorizontalAlignment;
+    using Math = System.Math;
+    using SvgExporter = OxyPlot.SkiaSharp.SvgExporter;
+
     public static class SavePlot
     {
         private const int DefaultDpi = 300;
@@ -180,7 +184,7 @@ namespace TEMImage.Shared.Utilities.SavePlot
                 {
                     var (name, model, itemXAxisOptions) = plots[i];
                     await ExportAsync(
-                        singleFilePath ?? Path.Combine(folder!, FileNameSanitizer.Sanitize(name, "ModelPlot", clearRegexCacheAfter: false) + "." + extension),
+                        singleFilePath ?? Path.Combine(folder!, FileNameSanitizer.Sanitize(name, "ModelPlot", replaceWhitespace: false) + "." + extension),
                         model,
                         colorScale,
                         options.Value.Format,
@@ -210,7 +214,7 @@ namespace TEMImage.Shared.Utilities.SavePlot
 
         private static string CreateUniqueSubfolder(string parentFolder, string? suggestedName)
         {
-            var baseName = FileNameSanitizer.Sanitize(suggestedName, "ModelPlots", clearRegexCacheAfter: false);
+            var baseName = FileNameSanitizer.Sanitize(suggestedName, "ModelPlots", replaceWhitespace: false);
             var path = Path.Combine(parentFolder, baseName);
             // Tries the base name first, then base_2, base_3 and so on until the name is free.
             // Existing folders are never reused.
@@ -747,7 +751,7 @@ namespace TEMImage.Shared.Utilities.SavePlot
             {
                 Title = Text("ContextMenu_SavePlot"),
                 DefaultExtension = extension,
-                SuggestedFileName = FileNameSanitizer.Sanitize(suggestedFileName, Text("SavePlot_DefaultFileName"), clearRegexCacheAfter: false),
+                SuggestedFileName = FileNameSanitizer.Sanitize(suggestedFileName, Text("SavePlot_DefaultFileName"), replaceWhitespace: false),
                 ShowOverwritePrompt = true,
                 FileTypeChoices = [fileType]
             });

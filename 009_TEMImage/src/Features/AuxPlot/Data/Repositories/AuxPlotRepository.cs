@@ -106,7 +106,7 @@ ORDER BY d.UtmTime ASC, d.RawDataId ASC;";
         var coordinateOrdinal = reader.GetOrdinal("MembershipLineProfileCoordinate");
         while (await reader.ReadAsync(ct))
         {
-            var row = reader.Project<RawDataTable>();
+            var row = SQLiteRowProjector.Project<RawDataTable>(reader);
             rows.Add(row);
             // Keyed by RawDataId, so if the join returns a row twice, the last coordinate read
             // wins while the row itself is added twice.
@@ -273,7 +273,7 @@ ORDER BY d.UtmTime ASC, d.RawDataId ASC;";
             var point = new DataPoint1D(
                 X: xValue,
                 Y: r.TxCurrent,
-                Time: timestamp);
+                GpsTimestamp: timestamp);
 
             // Moments other than Low and High produce no current point, but the row still
             // contributes to the other series.

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using TEMImage.Features.AuxPlot.Presentation.ViewModels;
+using AuxPlotViewModel = TEMImage.Features.AuxPlot.Presentation.ViewModels.AuxiliaryPlotViewModel;
 using TEMImage.Lang;
 
 namespace TEMImage.Features.AuxPlot.Presentation.Infrastructure;

@@ -588,21 +588,21 @@ public sealed class DataStackRepository : IDataStackRepository
                 // index is the dictionary key. The caller's row order therefore decides every
                 // point's GateNumber.
                 list.Add(new DataPoint(
-                    Id: row.RawDataId,
-                    Measurement: measurement,
-                    ProfileCoordinate: profileCoordinate,
-                    Timestamp: timestamp,
-                    GateNumber: gateNumber,
-                    IsDisabled: isDisabled,
-                    DisabledReason: isDisabled ? reason.ToString() : null,
-                    Reason: reason,
-                    Std: stdValue,
-                    Type: moment,
-                    Latitude: row.GpsLatitude,
-                    Longitude: row.GpsLongitude,
-                    ProjectId: row.ProjectId,
-                    UtmX: row.UtmX,
-                    UtmY: row.UtmY));
+                    databaseId: row.RawDataId,
+                    dbdt: measurement,
+                    distance: profileCoordinate,
+                    gpsTimestamp: timestamp,
+                    stationIndex: gateNumber,
+                    isFiltered: isDisabled,
+                    filterReason: isDisabled ? reason.ToString() : null,
+                    filterReasonFlags: reason,
+                    std: stdValue,
+                    moment: moment,
+                    latitude: row.GpsLatitude,
+                    longitude: row.GpsLongitude,
+                    projectId: row.ProjectId,
+                    utmX: row.UtmX,
+                    utmY: row.UtmY));
             }
 
             gateNumber++;
@@ -771,26 +771,26 @@ public sealed class DataStackRepository : IDataStackRepository
                 // The display station number from the membership overrides the stored
                 // StationNumber only when the membership row has one.
                 list.Add(new DataPoint(
-                    Id: row.StationId,
-                    Measurement: measurement,
-                    ProfileCoordinate: profileCoordinate,
-                    Timestamp: timestamp,
-                    GateNumber: gateNumber,
-                    IsDisabled: isDisabled,
-                    DisabledReason: isDisabled ? reason.ToString() : null,
-                    Reason: reason,
-                    Std: stdValue,
-                    Type: moment,
-                    Latitude: row.Latitude,
-                    Longitude: row.Longitude,
-                    StationNumber: displayStationNumbers is not null
+                    databaseId: row.StationId,
+                    dbdt: measurement,
+                    distance: profileCoordinate,
+                    gpsTimestamp: timestamp,
+                    stationIndex: gateNumber,
+                    isFiltered: isDisabled,
+                    filterReason: isDisabled ? reason.ToString() : null,
+                    filterReasonFlags: reason,
+                    std: stdValue,
+                    moment: moment,
+                    latitude: row.Latitude,
+                    longitude: row.Longitude,
+                    stationNumber: displayStationNumbers is not null
                         && displayStationNumbers.TryGetValue(row.StationId, out var displayNumber)
                             ? displayNumber
                             : row.StationNumber,
-                    LineId: lineIdOverride ?? row.LineId,
-                    ProjectId: row.ProjectId,
-                    UtmX: row.UtmX,
-                    UtmY: row.UtmY));
+                    lineId: lineIdOverride ?? row.LineId,
+                    projectId: row.ProjectId,
+                    utmX: row.UtmX,
+                    utmY: row.UtmY));
             }
 
             gateNumber++;
@@ -1129,10 +1129,10 @@ public sealed class DataStackRepository : IDataStackRepository
             try
             {
                 handler(new DataStackChangeNotification(
-                    Raw: false,
-                    Stations: true,
-                    Lines: false,
-                    Database: dbChanged));
+                    rawStacksChanged: false,
+                    stationStacksChanged: true,
+                    linesChanged: false,
+                    databaseChanged: dbChanged));
             }
             catch (Exception ex)
             {
@@ -1145,10 +1145,10 @@ public sealed class DataStackRepository : IDataStackRepository
             try
             {
                 handler(new DataStackChangeNotification(
-                    Raw: true,
-                    Stations: false,
-                    Lines: false,
-                    Database: dbChanged));
+                    rawStacksChanged: true,
+                    stationStacksChanged: false,
+                    linesChanged: false,
+                    databaseChanged: dbChanged));
             }
             catch (Exception ex)
             {
@@ -1161,10 +1161,10 @@ public sealed class DataStackRepository : IDataStackRepository
             try
             {
                 handler(new DataStackChangeNotification(
-                    Raw: false,
-                    Stations: false,
-                    Lines: true,
-                    Database: dbChanged));
+                    rawStacksChanged: false,
+                    stationStacksChanged: false,
+                    linesChanged: true,
+                    databaseChanged: dbChanged));
             }
             catch (Exception ex)
             {
@@ -1179,10 +1179,10 @@ public sealed class DataStackRepository : IDataStackRepository
             try
             {
                 handler(new DataStackChangeNotification(
-                    Raw: false,
-                    Stations: true,
-                    Lines: false,
-                    Database: dbChanged));
+                    rawStacksChanged: false,
+                    stationStacksChanged: true,
+                    linesChanged: false,
+                    databaseChanged: dbChanged));
             }
             catch (Exception ex)
             {
@@ -1196,10 +1196,10 @@ public sealed class DataStackRepository : IDataStackRepository
             try
             {
                 handler(new DataStackChangeNotification(
-                    Raw: true,
-                    Stations: false,
-                    Lines: false,
-                    Database: dbChanged));
+                    rawStacksChanged: true,
+                    stationStacksChanged: false,
+                    linesChanged: false,
+                    databaseChanged: dbChanged));
             }
             catch (Exception ex)
             {

@@ -1,3 +1,4 @@
+using TEMImage.Features.DataPlot.Presentation.ViewModels;
 using TEMImage.Lang;
 using TEMImage.Shared.UI.ContextMenu;
 using TEMImage.Shared.UI.Docking;
@@ -24,25 +25,25 @@ public static class DataPlotContextMenu
             .Submenu(Resources.ContextMenu_XAxisMode, static s => s
                 .CheckWithAutoCommandHost(
                     Resources.LineSelector_XAxisDistance,
-                    nameof(TEMImage.ViewModels.DataPlotViewModel.IsXAxisDistanceModeSelected),
-                    [nameof(TEMImage.ViewModels.DataPlotViewModel.SetXAxisDistanceModeCommand)],
+                    nameof(DataPlotDisplayViewModel.IsXAxisDistanceModeSelected),
+                    [nameof(DataPlotDisplayViewModel.SetXAxisDistanceModeCommand)],
                     null, null, null, Avalonia.Controls.MenuItemToggleType.CheckBox, true)
                 .CheckWithAutoCommandHost(
                     Resources.LineSelector_XAxisTime,
-                    nameof(TEMImage.ViewModels.DataPlotViewModel.IsXAxisTimeModeSelected),
-                    [nameof(TEMImage.ViewModels.DataPlotViewModel.SetXAxisTimeModeCommand)],
+                    nameof(DataPlotDisplayViewModel.IsXAxisTimeModeSelected),
+                    [nameof(DataPlotDisplayViewModel.SetXAxisTimeModeCommand)],
                     null, null, null, Avalonia.Controls.MenuItemToggleType.CheckBox, true),
                 null, "axis_ext", null)
             .Submenu(Resources.ContextMenu_DataSelection, static s => s
                 .CheckWithAutoCommandHost(
                     Resources.ContextMenu_DataSelectionRectangle,
-                    nameof(TEMImage.ViewModels.DataPlotViewModel.IsRectangleSelectionModeSelected),
-                    [nameof(TEMImage.ViewModels.DataPlotViewModel.SetRectangleSelectionModeCommand)],
+                    nameof(DataPlotDisplayViewModel.IsRectangleSelectionModeSelected),
+                    [nameof(DataPlotDisplayViewModel.SetRectangleSelectionModeCommand)],
                     null, null, null, Avalonia.Controls.MenuItemToggleType.CheckBox, true)
                 .CheckWithAutoCommandHost(
                     Resources.ContextMenu_DataSelectionInterval,
-                    nameof(TEMImage.ViewModels.DataPlotViewModel.IsIntervalSelectionModeSelected),
-                    [nameof(TEMImage.ViewModels.DataPlotViewModel.SetIntervalSelectionModeCommand)],
+                    nameof(DataPlotDisplayViewModel.IsIntervalSelectionModeSelected),
+                    [nameof(DataPlotDisplayViewModel.SetIntervalSelectionModeCommand)],
                     null, null, null, Avalonia.Controls.MenuItemToggleType.CheckBox, true),
                 null, "raw_station", null)
             .Separator()
@@ -50,46 +51,46 @@ public static class DataPlotContextMenu
             .Separator()
             // View
                 .ItemWithAutoCommandHost(Resources.ContextMenu_ResetView,
-                    [nameof(TEMImage.ViewModels.DataPlotViewModel.ResetViewCommand)],
+                    [nameof(DataPlotDisplayViewModel.ResetViewCommand)],
                     (string?)null, (string?)null, "reset_axis_ext", false)
                 .ItemWithAutoCommandHost(Resources.ContextMenu_LogScaleOnOff,
-                    [nameof(TEMImage.ViewModels.DataPlotViewModel.ToggleLogScaleCommand)],
+                    [nameof(DataPlotDisplayViewModel.ToggleLogScaleCommand)],
                     (string?)null, (string?)null, "arrow_upright_log_ext", false)
             // Raw/Stations + Low/High moment toggles
                 .Section(
                     static s => s.ItemWithAutoCommandHost(Resources.ContextMenu_ToggleRawStation,
-                        [nameof(TEMImage.ViewModels.DataPlotViewModel.ToggleSourceCommand)],
+                        [nameof(DataPlotDisplayViewModel.ToggleSourceCommand)],
                         (string?)null, (string?)null, "raw_station", false)
                     .ItemWithAutoCommandHost(Resources.ContextMenu_ToggleLowHighMoment,
-                    [nameof(TEMImage.ViewModels.DataPlotViewModel.ToggleMomentCommand)],
+                    [nameof(DataPlotDisplayViewModel.ToggleMomentCommand)],
                         (string?)null, (string?)null, "moment_highlow_ext", false))
             .Separator()
             .Section(
                 static s =>
                     s.ItemWithAutoCommandHost(Resources.ContextMenu_CustomYAxisLimits,
-                        [nameof(TEMImage.ViewModels.DataPlotViewModel.CustomYAxisLimitsCommand)],
+                        [nameof(DataPlotDisplayViewModel.CustomYAxisLimitsCommand)],
                         (string?)null, (string?)null, "axis_ext", false)
                     // ResetYAxisBounds is meaningful only when a custom Y axis
                     // limit is active → enable-gated on HasCustomYAxisBounds.
                     .ItemWithAutoCommandHostEnabledWhen(Resources.ContextMenu_ResetYAxisToCalculated,
-                        nameof(TEMImage.ViewModels.DataPlotViewModel.HasCustomYAxisBounds),
-                        [nameof(TEMImage.ViewModels.DataPlotViewModel.ResetYAxisToCalculatedBoundsCommand)],
+                        nameof(DataPlotDisplayViewModel.HasCustomYAxisBounds),
+                        [nameof(DataPlotDisplayViewModel.ResetYAxisToCalculatedBoundsCommand)],
                         null, null, "reset_axis_ext", null)
                     .Separator()
                     .ItemWithAutoCommandHost(Resources.ContextMenu_ToggleErrorBarsDataPoints,
-                        [nameof(TEMImage.ViewModels.DataPlotViewModel.TogglePointsErrorBarsCommand)],
+                        [nameof(DataPlotDisplayViewModel.TogglePointsErrorBarsCommand)],
                         (string?)null, (string?)null, "error_bars", false))
             .Separator()
             .Section(s => s
                 .ItemWithAutoCommandHost(Resources.ContextMenu_DisableSelected,
-                    [nameof(TEMImage.ViewModels.DataPlotViewModel.DisableSelectedCommand)],
+                    [nameof(DataPlotDisplayViewModel.DisableSelectedCommand)],
                     (string?)null, (string?)null, "close_ext", false)
                 .ItemWithAutoCommandHost(Resources.ContextMenu_EnableSelected,
-                    [nameof(TEMImage.ViewModels.DataPlotViewModel.EnableSelectedCommand)],
+                    [nameof(DataPlotDisplayViewModel.EnableSelectedCommand)],
                         (string?)null, (string?)null, "plus_sign_light_ext", false)
                 .Separator()
                 .ItemWithAutoCommandHost(Resources.ContextMenu_FlipSign,
-                    [nameof(TEMImage.ViewModels.DataPlotViewModel.FlipSignCommand)],
+                    [nameof(DataPlotDisplayViewModel.FlipSignCommand)],
                     (string?)null, (string?)null, "flip_sign", false))
             .Build());
 
@@ -98,25 +99,25 @@ public static class DataPlotContextMenu
             .Submenu(Resources.ContextMenu_XAxisMode, static s => s
                 .CheckWithAutoCommandHost(
                     Resources.LineSelector_XAxisDistance,
-                    nameof(TEMImage.ViewModels.DataPlotViewModel.IsXAxisDistanceModeSelected),
-                    [nameof(TEMImage.ViewModels.DataPlotViewModel.SetXAxisDistanceModeCommand)],
+                    nameof(DataPlotDisplayViewModel.IsXAxisDistanceModeSelected),
+                    [nameof(DataPlotDisplayViewModel.SetXAxisDistanceModeCommand)],
                     null, null, null, Avalonia.Controls.MenuItemToggleType.CheckBox, true)
                 .CheckWithAutoCommandHost(
                     Resources.LineSelector_XAxisTime,
-                    nameof(TEMImage.ViewModels.DataPlotViewModel.IsXAxisTimeModeSelected),
-                    [nameof(TEMImage.ViewModels.DataPlotViewModel.SetXAxisTimeModeCommand)],
+                    nameof(DataPlotDisplayViewModel.IsXAxisTimeModeSelected),
+                    [nameof(DataPlotDisplayViewModel.SetXAxisTimeModeCommand)],
                     null, null, null, Avalonia.Controls.MenuItemToggleType.CheckBox, true),
                 null, "axis_ext", null)
             .Submenu(Resources.ContextMenu_DataSelection, static s => s
                 .CheckWithAutoCommandHost(
                     Resources.ContextMenu_DataSelectionRectangle,
-                    nameof(TEMImage.ViewModels.DataPlotViewModel.IsRectangleSelectionModeSelected),
-                    [nameof(TEMImage.ViewModels.DataPlotViewModel.SetRectangleSelectionModeCommand)],
+                    nameof(DataPlotDisplayViewModel.IsRectangleSelectionModeSelected),
+                    [nameof(DataPlotDisplayViewModel.SetRectangleSelectionModeCommand)],
                     null, null, null, Avalonia.Controls.MenuItemToggleType.CheckBox, true)
                 .CheckWithAutoCommandHost(
                     Resources.ContextMenu_DataSelectionInterval,
-                    nameof(TEMImage.ViewModels.DataPlotViewModel.IsIntervalSelectionModeSelected),
-                    [nameof(TEMImage.ViewModels.DataPlotViewModel.SetIntervalSelectionModeCommand)],
+                    nameof(DataPlotDisplayViewModel.IsIntervalSelectionModeSelected),
+                    [nameof(DataPlotDisplayViewModel.SetIntervalSelectionModeCommand)],
                     null, null, null, Avalonia.Controls.MenuItemToggleType.CheckBox, true),
                 null, "raw_station", null)
             .Separator()
@@ -124,46 +125,46 @@ public static class DataPlotContextMenu
             .Separator()
             // View
                 .ItemWithAutoCommandHost(Resources.ContextMenu_ResetView,
-                    [nameof(TEMImage.ViewModels.DataPlotViewModel.ResetViewCommand)],
+                    [nameof(DataPlotDisplayViewModel.ResetViewCommand)],
                     (string?)null, (string?)null, "reset_axis_ext", false)
                 .ItemWithAutoCommandHost(Resources.ContextMenu_LogScaleOnOff,
-                    [nameof(TEMImage.ViewModels.DataPlotViewModel.ToggleLogScaleCommand)],
+                    [nameof(DataPlotDisplayViewModel.ToggleLogScaleCommand)],
                     (string?)null, (string?)null, "arrow_upright_log_ext", false)
             // Raw/Stations + Low/High moment toggles
                 .Section(
                     static s => s.ItemWithAutoCommandHost(Resources.ContextMenu_ToggleRawStation,
-                        [nameof(TEMImage.ViewModels.DataPlotViewModel.ToggleSourceCommand)],
+                        [nameof(DataPlotDisplayViewModel.ToggleSourceCommand)],
                         (string?)null, (string?)null, "raw_station", false)
                     .ItemWithAutoCommandHost(Resources.ContextMenu_ToggleLowHighMoment,
-                    [nameof(TEMImage.ViewModels.DataPlotViewModel.ToggleMomentCommand)],
+                    [nameof(DataPlotDisplayViewModel.ToggleMomentCommand)],
                         (string?)null, (string?)null, "moment_highlow_ext", false))
             .Section(
                 static s =>
                     s.Separator()
                     .ItemWithAutoCommandHost(Resources.ContextMenu_CustomYAxisLimits,
-                        [nameof(TEMImage.ViewModels.DataPlotViewModel.CustomYAxisLimitsCommand)],
+                        [nameof(DataPlotDisplayViewModel.CustomYAxisLimitsCommand)],
                         (string?)null, (string?)null, "axis_ext", false)
                     // ResetYAxisBounds is meaningful only when a custom Y axis
                     // limit is active → enable-gated on HasCustomYAxisBounds.
                     .ItemWithAutoCommandHostEnabledWhen(Resources.ContextMenu_ResetYAxisToCalculated,
-                        nameof(TEMImage.ViewModels.DataPlotViewModel.HasCustomYAxisBounds),
-                        [nameof(TEMImage.ViewModels.DataPlotViewModel.ResetYAxisToCalculatedBoundsCommand)],
+                        nameof(DataPlotDisplayViewModel.HasCustomYAxisBounds),
+                        [nameof(DataPlotDisplayViewModel.ResetYAxisToCalculatedBoundsCommand)],
                         null, null, "reset_axis_ext", null)
                     .Separator()
                     .ItemWithAutoCommandHost(Resources.ContextMenu_ToggleErrorBarsDataPoints,
-                        [nameof(TEMImage.ViewModels.DataPlotViewModel.TogglePointsErrorBarsCommand)],
+                        [nameof(DataPlotDisplayViewModel.TogglePointsErrorBarsCommand)],
                         (string?)null, (string?)null, "error_bars", false))
             .Separator()
             .Section(s => s
                 .ItemWithAutoCommandHost(Resources.ContextMenu_DisableSelected,
-                    [nameof(TEMImage.ViewModels.DataPlotViewModel.DisableSelectedCommand)],
+                    [nameof(DataPlotDisplayViewModel.DisableSelectedCommand)],
                     (string?)null, (string?)null, "close_ext", false)
                 .ItemWithAutoCommandHost(Resources.ContextMenu_EnableSelected,
-                    [nameof(TEMImage.ViewModels.DataPlotViewModel.EnableSelectedCommand)],
+                    [nameof(DataPlotDisplayViewModel.EnableSelectedCommand)],
                         (string?)null, (string?)null, "plus_sign_light_ext", false)
                 .Separator()
                 .ItemWithAutoCommandHost(Resources.ContextMenu_FlipSign,
-                    [nameof(TEMImage.ViewModels.DataPlotViewModel.FlipSignCommand)],
+                    [nameof(DataPlotDisplayViewModel.FlipSignCommand)],
                     (string?)null, (string?)null, "flip_sign", false))
             .Build());
     }

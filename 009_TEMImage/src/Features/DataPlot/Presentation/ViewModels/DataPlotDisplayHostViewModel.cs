@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Text.Json;
 using Avalonia.Threading;
+using IDispatcher = TEMImage.Shared.Interfaces.IDispatcher;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
 using MvvmViewModel = CommunityToolkit.Mvvm.ComponentModel.ObservableObject;
@@ -15,7 +16,6 @@ using TEMImage.Shared.Events;
 using TEMImage.Shared.Events.Events.Plotting;
 using TEMImage.Shared.Events.Interfaces;
 using TEMImage.Shared.Interfaces;
-using TEMImage.Shared.Services.NLog;
 using TEMImage.Shared.Types;
 using TEMImage.Shared.UI.Plot;
 using DataPoint = TEMImage.Features.DataPlot.Domain.Entities.DataPoint;
@@ -1266,24 +1266,24 @@ public sealed class DataPlotDisplayHostViewModel :
 
         bool anyStationsSelected = false;
         bool anyPointsHit = hitsBySource.Count > 0;
-        foreach (var source in panes.Select(d => d.DisplaySource).Distinct())
+        foreach (var displaySource in panes.Select(d => d.DisplaySource).Distinct())
         {
-            if (!hitsBySource.TryGetValue(source, out var meta))
+            if (!hitsBySource.TryGetValue(displaySource, out var meta))
             {
-                // In a non-additive selection, a source with no hits loses its previous selection.
+                // In a non-additive selection, a displaySource with no hits loses its previous selection.
                 // An additive selection keeps it.
                 if (!additive)
                 {
-                    anyStationsSelected |= UpdateStationSelection(source, null);
-                    anyStationsSelected |= UpdatePointSelection(source, null);
+                    anyStationsSelected |= UpdateStationSelection(displaySource, null);
+                    anyStationsSelected |= UpdatePointSelection(displaySource, null);
                 }
                 continue;
             }
 
             var deduped = Deduplicate(meta);
-            var merged = additive ? MergeWithExisting(source, deduped) : deduped;
-            anyStationsSelected |= UpdateStationSelection(source, merged);
-            anyStationsSelected |= UpdatePointSelection(source, merged);
+            var merged = additive ? MergeWithExisting(displaySource, deduped) : deduped;
+            anyStationsSelected |= UpdateStationSelection(displaySource, merged);
+            anyStationsSelected |= UpdatePointSelection(displaySource, merged);
         }
 
         // The band follows the range recorded by the source pane and is drawn on both panes.

@@ -127,6 +127,14 @@ public sealed partial class DataPlotShellViewModel
         QueueLiveGpsUpdate(xPosition, ToCursorAxisMode(DisplayHost.SelectedXAxisMode));
     }
 
+    /// <summary>
+    /// Shows the cursor again at the pointer once an interval drag has been released.
+    /// </summary>
+    public void DataClickSelectionMouseEvent(DataPlotDisplayViewModel source, double xPosition, Avalonia.Input.PointerPoint pointer)
+    {
+        BroadcastCursorPosition(xPosition);
+    }
+
     private void PublishCursor(double? xPosition, double? liveGpsPosition)
     {
         var current = _cursorGroup.GetCurrentCursor();

@@ -1905,6 +1905,11 @@ public sealed partial class DataPlotShellViewModel : INotifyPropertyChanged, IDi
         OnPropertyChanged(nameof(HasMultipleProjects));
     }
 
+    private void OnToolbarPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        OnPropertyChanged(e.PropertyName ?? string.Empty);
+    }
+
     private async Task LoadProjectAsync(int projectId, bool clearPlotSelections = false)
     {
         try

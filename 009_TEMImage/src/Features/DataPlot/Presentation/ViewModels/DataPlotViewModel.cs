@@ -3,7 +3,6 @@ using Microsoft.Extensions.Logging;
 using System.Collections.ObjectModel;
 using TEMImage.Features.DataPlot.Domain.Entities;
 using TEMImage.Features.DataPlot.Domain.UseCases.Interfaces;
-using TEMImage.Features.WindowSectioning.Domain.Models;
 using TEMImage.Shared.ApplicationSettings.Interfaces;
 using TEMImage.Shared.Interfaces;
 using TEMImage.Shared.Logging;

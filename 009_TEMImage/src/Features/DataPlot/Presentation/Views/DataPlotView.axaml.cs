@@ -11,7 +11,7 @@ using TEMImage.Shared.UI.Plot.SkiaHost;
 
 namespace TEMImage.Features.DataPlot.Presentation.Views;
 
-public class DataPlotView : UserControl
+public partial class DataPlotView : UserControl
 {
     /// <summary>
     /// Static constructor — ensures the data plot context menu is registered
@@ -41,7 +41,7 @@ public class DataPlotView : UserControl
 
         // Re-sync the x-axis of both plots whenever the view is attached.
         var shellVm = DataContext as DataPlotShellViewModel;
-        shellVm?.DisplayHost?.SyncXAxisNow(apply: true);
+        shellVm?.DisplayHost?.SyncXAxisNow(true);
 
         _plotsGrid = this.FindControl<Grid>("PlotsGrid");
         _bottomPlot = this.FindControl<SkiaPlotView>("BottomPlotView");

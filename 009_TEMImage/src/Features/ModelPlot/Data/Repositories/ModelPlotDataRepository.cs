@@ -244,7 +244,7 @@ public class ModelPlotDataRepository : Features.ModelPlot.Domain.Interfaces.IMod
 		}
 	}
 
-	public async Task<(double? Min, double? Max)> GetDoiMinMax(long projectId, Shared.Types.PlotSection? section = null,
+	public async Task<(double? DoiMin, double? DoiMax)> GetDoiMinMax(long projectId, Shared.Types.PlotSection? section = null,
 		CancellationToken cancellationToken = default)
 	{
 		// Range across ALL inversion runs in the project, not scoped to one
@@ -270,7 +270,7 @@ public class ModelPlotDataRepository : Features.ModelPlot.Domain.Interfaces.IMod
 			cancellationToken);
 	}
 
-	public async Task<(double? Min, double? Max)> GetProfileMinMax(long projectId,
+	public async Task<(double? ProfileMin, double? ProfileMax)> GetProfileMinMax(long projectId,
 		Shared.Types.PlotSection? section = null,
 		CancellationToken cancellationToken = default)
 	{
@@ -311,7 +311,7 @@ public class ModelPlotDataRepository : Features.ModelPlot.Domain.Interfaces.IMod
 			cancellationToken);
 	}
 
-	public async Task<(double? Min, double? Max)> GetElevationMinMax(long projectId,
+	public async Task<(double? ElevationMin, double? ElevationMax)> GetElevationMinMax(long projectId,
 		Shared.Types.PlotSection? section = null,
 		CancellationToken cancellationToken = default)
 	{

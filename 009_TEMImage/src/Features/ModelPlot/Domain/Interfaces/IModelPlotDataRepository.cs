@@ -31,7 +31,7 @@ public interface IModelPlotDataRepository
     /// <summary>
     /// Gets min and max DOI values for color scale.
     /// </summary>
-    Task<(double? MinValue, double? MaxValue)> GetDoiMinMax(
+    Task<(double? DoiMin, double? DoiMax)> GetDoiMinMax(
         long projectId,
         PlotSection section = null,
         CancellationToken cancellationToken = default);
@@ -39,7 +39,7 @@ public interface IModelPlotDataRepository
     /// <summary>
     /// Gets min and max resistivity values for color scale.
     /// </summary>
-    Task<(double? MinValue, double? MaxValue)> GetProfileMinMax(
+    Task<(double? ProfileMin, double? ProfileMax)> GetProfileMinMax(
         long projectId,
         PlotSection section = null,
         CancellationToken cancellationToken = default);
@@ -47,7 +47,7 @@ public interface IModelPlotDataRepository
     /// <summary>
     /// Gets min and max elevation values for color scale.
     /// </summary>
-    Task<(double? MinValue, double? MaxValue)> GetElevationMinMax(
+    Task<(double? ElevationMin, double? ElevationMax)> GetElevationMinMax(
         long projectId,
         PlotSection section = null,
         CancellationToken cancellationToken = default);

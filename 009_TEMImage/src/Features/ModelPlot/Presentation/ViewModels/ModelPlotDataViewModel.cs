@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using Avalonia.Threading;
+using IDispatcher = TEMImage.Shared.Interfaces.IDispatcher;
 using CommunityToolkit.Mvvm.ComponentModel;
 using TEMImage.Features.ModelPlot.Domain.Entities;
 using TEMImage.Features.ModelPlot.Domain.Interfaces;
@@ -129,7 +130,7 @@ public partial class ModelPlotDataViewModel : ObservableObject
         }
     }
 
-    public async Task LoadProjectAsync(int projectId, PlotSection? section)
+    public async Task LoadProjectAsync(int projectId, PlotSection? section = null)
     {
         // The generation and the token are both captured before any await. Each later guard
         // compares against them to find out whether a newer call has taken over.
@@ -707,7 +708,7 @@ public partial class ModelPlotDataViewModel : ObservableObject
             InversionRunId: 0,
             Name: Resources.ModelPlot_NoInversion,
             CreatedAt: DateTime.MinValue,
-            CompletedAt: null);
+            FinishedAt: null);
 
     // -------------------------------------
     // Inversion selection

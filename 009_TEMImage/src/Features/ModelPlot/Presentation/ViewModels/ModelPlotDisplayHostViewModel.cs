@@ -287,8 +287,8 @@ public partial class ModelPlotDisplayHostViewModel : ObservableObject, IDisposab
         }
 
         return new SavePlotXAxisOptions(
-            AxisTitle: isGps ? Resources.ModelPlot_GpsTimeAxis : Resources.DataPlot_DistanceAxis,
-            ValueFormatter: formatter);
+            Title: isGps ? Resources.ModelPlot_GpsTimeAxis : Resources.DataPlot_DistanceAxis,
+            LabelFormatter: formatter);
     }
 
     /// <summary>Formats Distance ticks as GPS time by interpolating each tick coordinate
@@ -527,7 +527,7 @@ public partial class ModelPlotDisplayHostViewModel : ObservableObject, IDisposab
         _logger = logger;
         _oxyResourceResolver = oxyResourceResolver;
         _plotStyler = plotStyler;
-        ModelPlotVm = new ModelPlotViewModel(colorScale, oxyResourceResolver, plotStyler, dispatcher, eventSystem: events);
+        ModelPlotVm = new ModelPlotViewModel(colorScale, oxyResourceResolver, plotStyler, dispatcher, events: events);
         // The host is linked: it broadcasts view changes and decides bounds, rebuilds and
         // restacks itself (ApplySharedView/BroadcastXChange/RebuildAsync). The engine's own
         // autonomous range/selection/restack behaviour would fight the shared X axis.
@@ -707,7 +707,7 @@ public partial class ModelPlotDisplayHostViewModel : ObservableObject, IDisposab
             _oxyResourceResolver,
             _plotStyler,
             _dispatcher,
-            eventSystem: null)
+            events: null)
         {
             SuppressAutonomousRebuild = true,
             DisplayMode = ModelPlotVm.DisplayMode,
@@ -1012,7 +1012,7 @@ public partial class ModelPlotDisplayHostViewModel : ObservableObject, IDisposab
             ModelPlotVm.LeftYAxisMax = LeftYAxisMax;
             ModelPlotVm.RightYAxisMin = RightYAxisMin;
             ModelPlotVm.RightYAxisMax = RightYAxisMax;
-            var emptyModel = await ModelPlotVm.BuildPlotModelAsync([], null, createAxes: true, token: token);
+            var emptyModel = await ModelPlotVm.BuildPlotModelAsync([], null, token: token);
             emptyModel.PlotAreaBackground = _plotBackgroundColor.IsVisible() ? _plotBackgroundColor : OxyColors.Transparent;
             if (!isGpsTime && ModelPlotVm.XAxis != null)
             {

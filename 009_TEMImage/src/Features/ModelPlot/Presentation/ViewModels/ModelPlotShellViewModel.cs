@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using OxyPlot;
+using TEMImage.Shared.UI.Abstractions;
 using TEMImage.Features.ModelPlot.Domain.Entities;
 using TEMImage.Features.ModelPlot.Domain.Interfaces;
 using TEMImage.Features.ModelPlot.Domain.UseCases.Interfaces;
@@ -32,7 +33,7 @@ using SavePlotExporter = TEMImage.Shared.Utilities.SavePlot.SavePlot;
 
 namespace TEMImage.Features.ModelPlot.Presentation.ViewModels;
 
-public class ModelPlotShellViewModel : ObservableObject, IDisposable, IColorScaleMenuHost, IModelPlotContextStationTarget
+public partial class ModelPlotShellViewModel : ObservableObject, IDisposable, IColorScaleMenuHost, IModelPlotContextStationTarget
 {
     private readonly IEventSystem _events;
     private readonly IModelPlotActiveProject _activeProject;

@@ -248,15 +248,15 @@ public sealed class ProfileListRepository : IProfileListRepository
     }
 
     private static ProfileListEntry ToDomain(ProfileListTable row) => new(
-        Id: row.Id,
-        InversionRunId: row.InversionRunId,
-        ProfileName: row.ProfileName,
-        NModels: row.NModels,
-        NLayers: row.NLayers,
-        ProfileData: row.ProfileData,
-        GpsPoints: row.GpsPoints.Select(ToDomain).ToList(),
-        SortOrder: row.SortOrder,
-        LineColorArgb: row.LineColorArgb);
+        id: row.Id,
+        inversionRunId: row.InversionRunId,
+        profileName: row.ProfileName,
+        nModels: row.NModels,
+        nLayers: row.NLayers,
+        profileData: row.ProfileData,
+        gpsPoints: row.GpsPoints.Select(ToDomain).ToList(),
+        sortOrder: row.SortOrder,
+        lineColorArgb: row.LineColorArgb);
 
     private static DomainGps ToDomain(SqliteGps point) => new(
         Distance: point.Distance,

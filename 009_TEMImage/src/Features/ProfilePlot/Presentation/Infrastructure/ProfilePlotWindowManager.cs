@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Threading;
+using IDispatcher = TEMImage.Shared.Interfaces.IDispatcher;
 using Microsoft.Extensions.Logging;
 using TEMImage.Features.ProfilePlot.Domain.Entities;
 using TEMImage.Features.ProfilePlot.Domain.Interfaces;

@@ -201,7 +201,7 @@ namespace TEMImage.Features.SingleSounding.Data.Repositories
         }
 
         public async Task<IReadOnlyList<long>> GetInversionIdsForModelStationsAsync(
-            int projectId, IReadOnlyCollection<(int Line, int Station)> stations, CancellationToken ct = default)
+            int projectId, IReadOnlyCollection<(int LineNumber, int StationNumber)> stations, CancellationToken ct = default)
         {
             // An empty set returns at once without a query.
             if (stations.Count == 0) return Array.Empty<long>();

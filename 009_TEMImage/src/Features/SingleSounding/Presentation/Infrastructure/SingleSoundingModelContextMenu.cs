@@ -18,7 +18,7 @@ public static class SingleSoundingModelContextMenu
         // Items bind commands by name on the host, so the command and property strings must match
         // members of the bound view model.
         ContextMenuContainer.Register(Key, b => b
-            .ItemWithAutoCommandHost(XAxisLimitsHeader, "CustomXAxisLimitsCommand", icon: "axis_ext")
+            .ItemWithAutoCommandHost(XAxisLimitsHeader, ["CustomXAxisLimitsCommand"], icon: "axis_ext")
             .ItemWithAutoCommandHost(Resources.ContextMenu_SetDepthAxisLimits, "CustomYAxisLimitsCommand", icon: "axis_ext")
             .Separator()
             .ItemWithAutoCommandHostEnabledWhen(Resources.ContextMenu_ResetAxesToCalculated, "HasCustomModelBounds",

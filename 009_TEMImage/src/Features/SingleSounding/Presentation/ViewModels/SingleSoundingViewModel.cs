@@ -621,6 +621,24 @@ public partial class SingleSoundingViewModel : CommunityToolkit.Mvvm.ComponentMo
     }
 
     /// <summary>
+    /// Fills <see cref="Lines"/> with the project's lines; with an inversion, only the lines it
+    /// holds models for.
+    /// </summary>
+    private async System.Threading.Tasks.Task ApplyLineScopeAsync(InversionRunItem? inversion)
+    {
+        System.Collections.Generic.IEnumerable<int> scoped = _allLines;
+        if (inversion is not null && !ReferenceEquals(inversion, _noneInversion))
+        {
+            var modelLines = await _repository.GetModelLinesForInversionAsync(ProjectId, inversion.InversionRunId);
+            scoped = _allLines.Where(modelLines.Contains).ToList();
+        }
+
+        Lines.Clear();
+        foreach (var line in scoped)
+            Lines.Add(line);
+    }
+
+    /// <summary>
     /// Drops every custom model axis bound, returning the model plot to its calculated limits
     /// </summary>
     [RelayCommand(CanExecute = nameof(HasCustomModelBounds))]

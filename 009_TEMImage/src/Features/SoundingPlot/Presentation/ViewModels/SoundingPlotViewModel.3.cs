@@ -13,7 +13,6 @@ using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using TEMImage.Features.SoundingPlot.Application.UseCases;
 using TEMImage.Features.SoundingPlot.Domain.Entities;
 using TEMImage.Features.SoundingPlot.Domain.Interfaces;
 using TEMImage.Lang;

@@ -8,13 +8,8 @@ using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using TEMImage.Features.Project.Application.UseCases.Missions.SetDefaultTxCurrent;
-using TEMImage.Features.SoundingPlot.Contracts;
-using TEMImage.Features.SoundingPlot.Domain.Abstractions;
 using TEMImage.Features.SoundingPlot.Domain.Entities;
 using TEMImage.Features.SoundingPlot.Presentation.MetaData;
-using TEMImage.Features.SoundingPlot.Presentation.Services;
-using TEMImage.Features.SoundingPlot.Presentation.ViewModels.State;
 using TEMImage.Shared.Calculations;
 using TEMImage.Shared.Events.Events.SoundingPlot;
 using TEMImage.Shared.UI.Abstractions;
@@ -377,7 +372,6 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         await ExecutePlotAsync();
     }
 
-    [RelayCommand]
     private async Task ToggleSourceAsync()
     {
         // Any data-fit station list is cleared first, whichever way the source toggles.

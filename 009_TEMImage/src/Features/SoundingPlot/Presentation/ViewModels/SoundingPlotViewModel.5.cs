@@ -10,7 +10,6 @@ using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using TEMImage.Features.Projects.Domain.Interfaces;
-using TEMImage.Features.Soundings.Domain.Interfaces;
 using TEMImage.Features.SoundingPlot.Domain.Entities;
 using TEMImage.Features.SoundingPlot.Domain.Interfaces;
 using TEMImage.Features.SoundingPlot.Presentation.MetaData;

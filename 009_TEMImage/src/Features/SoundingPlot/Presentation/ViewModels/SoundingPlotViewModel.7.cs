@@ -9,12 +9,8 @@ using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using TEMImage.Features.Import.Domain;
-using TEMImage.Features.SoundingPlot.Presentation.Elements.Annotations;
 using TEMImage.Features.SoundingPlot.Presentation.MetaData;
-using TEMImage.Shared.Infrastructure.Options;
 using TEMImage.Shared.Logging;
-using TEMImage.Shared.Platform.Abstractions;
 using TEMImage.Shared.Types;
 using TEMImage.Shared.UI.Abstractions;
 
@@ -176,11 +172,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         ResetStdCommand?.NotifyCanExecuteChanged();
     }
 
-    [ObservableProperty]
-    private string _stationIdsText = string.Empty;
 
-    [ObservableProperty]
-    private string _rawDataIdsText = string.Empty;
 
     /// <summary>
     /// When auto-replot is suppressed, the toggle is recorded without drawing. In data-fit mode the
@@ -270,60 +262,22 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         ApplyMomentVisibilityToExistingPlot(forceAutoscale: false);
     }
 
-    [ObservableProperty]
-    private SourceType _selectionSource = SourceType.StationData;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasVisibleDataFitLegend))]
-    [NotifyPropertyChangedFor(nameof(ShouldShowDataFitLegend))]
-    [NotifyPropertyChangedFor(nameof(IsLowMomentInputLegendVisible))]
-    [NotifyPropertyChangedFor(nameof(IsInputDataLegendVisible))]
-    private bool _showLow = true;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasVisibleDataFitLegend))]
-    [NotifyPropertyChangedFor(nameof(ShouldShowDataFitLegend))]
-    [NotifyPropertyChangedFor(nameof(IsHighMomentInputLegendVisible))]
-    [NotifyPropertyChangedFor(nameof(IsInputDataLegendVisible))]
-    private bool _showHigh = false;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowDbDtUnitLabel))]
-    private bool _showRhoA = false;
 
-    [ObservableProperty]
-    private bool _showDataPoints = true;
 
-    [ObservableProperty]
-    private bool _showErrorBars = true;
 
-    [ObservableProperty]
-    private string? _selectedMoment;
 
-    [ObservableProperty]
-    private PlotModel _plotModel;
 
-    [ObservableProperty]
-    private bool _isSelectionMutationInProgress;
 
     partial void OnIsSelectionMutationInProgressChanged(bool value)
     {
         UpdateSelectionCommandStates();
     }
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasModelFitOverlayText))]
-    private string? _modelFitOverlayText;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasManualFilterStatusMessage))]
-    private string? _manualFilterStatusMessage;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsLowMomentInputLegendVisible))]
-    [NotifyPropertyChangedFor(nameof(IsHighMomentInputLegendVisible))]
-    [NotifyPropertyChangedFor(nameof(IsInputDataLegendVisible))]
-    private bool _showInputDataOverlay = true;
 
     partial void OnShowInputDataOverlayChanged(bool value)
     {
@@ -335,8 +289,6 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         }
     }
 
-    [ObservableProperty]
-    private bool _showDenormalizedDbDt = false;
 
     partial void OnShowDenormalizedDbDtChanged(bool value)
     {
@@ -362,11 +314,11 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
     /// A plot load slower than 1.5 seconds is reported as a hitch.
     /// </summary>
     private static readonly TimingMetric PlotLoadMetric = new(
-        categoryName: "SoundingPlot",
+        feature: "SoundingPlot",
         operation: "plot_load",
-        messageTemplate: "Loaded the sounding plot with {CurveCount} curves",
-        logLevel: LogLevel.Debug,
-        hitchThreshold: TimeSpan.FromSeconds(1.5));
+        message: "Loaded the sounding plot with {CurveCount} curves",
+        level: LogLevel.Debug,
+        warnAfter: TimeSpan.FromSeconds(1.5));
 
     /// <summary>
     /// Appends the segment <paramref name="p1"/> to <paramref name="p2"/> to a rho-A <see cref="LineSeries"/>.

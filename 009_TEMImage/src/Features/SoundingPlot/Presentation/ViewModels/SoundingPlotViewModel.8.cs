@@ -3,38 +3,21 @@ using CommunityToolkit.Mvvm.Input;
 using Mapsui;
 using Mapsui.Extensions;
 using Mapsui.Layers;
-using Mapsui.UI.Avalonia;
 using Microsoft.Extensions.Logging;
 using OxyPlot;
-using OxyPlot.Avalonia;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using System;
 using System.Collections.Generic;
 using SkiaSharp;
 using System.Runtime.CompilerServices;
-using TEMImage.Application.Contracts;
-using TEMImage.Application.Services;
-using TEMImage.Domain.Enums;
 using TEMImage.Features.SoundingPlot;
-using TEMImage.Features.SoundingPlot.Application.Services;
 using TEMImage.Features.SoundingPlot.Domain;
 using TEMImage.Features.SoundingPlot.Domain.Entities;
-using TEMImage.Features.SoundingPlot.Domain.Services;
 using TEMImage.Features.SoundingPlot.Presentation.MetaData;
-using TEMImage.Features.SoundingPlot.Presentation.Models;
-using TEMImage.Features.SoundingPlot.Presentation.Renderers;
-using TEMImage.Features.SoundingPlot.Presentation.Services;
-using TEMImage.Shared.Persistence.Abstractions;
-using TEMImage.Shared.Persistence.Data;
-using TEMImage.Features.Reporting.Application.UseCases;
 using TEMImage.Shared.UI;
 using TEMImage.Shared.UI.Abstractions;
-using TEMImage.Features.SoundingPlot.Domain.Enums;
 using TEMImage.Shared.Types;
-using TEMImage.Settings;
-using TEMImage.ViewModels;
-using TEMImage.Views;
 // 데이터뷰 플로팅
 
 
@@ -52,16 +35,6 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         MomentType Moment
     );
 
-    private enum SoundingLineSeriesKind
-    {
-        LabelLine,
-        MomentData,
-        MomentModel,
-        Fit,
-        Decay,
-        NoiseFloor,
-        NoiseData,
-    }
 
     /// <summary>
     /// Attached to line series so a series can be matched back to its curve and role by value
@@ -74,15 +47,6 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         SoundingLineSeriesKind Kind
     );
 
-    private enum SoundingScatterSeriesKind
-    {
-        MomentAvg,
-        MomentFit,
-        Noise,
-        NoiseFit,
-        DecayData,
-        DecayModel,
-    }
 
     /// <summary>
     /// Unlike the line tag this also carries the label, and as a class record it compares by value

@@ -216,7 +216,12 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
 		ConnectFiltered,
 		ErrorPositive,
 		ErrorNegative,
-		ErrorFiltered
+		ErrorFiltered,
+		UncertaintyUpper,
+		UncertaintyLower,
+		ErrorBar,
+		ErrorCap,
+		ReferenceLine
 	}
 
 	private enum SoundingScatterSeriesKind

@@ -881,7 +881,7 @@ public sealed partial class ModelPlotViewModel : ObservableObject, IDisposable
         PlotModel.Axes.Add(yRightAxis);
         YRightAxis = yRightAxis;
 
-        _plotStyler.ApplyStyling(PlotModel, updatePlot: true);
+        _plotStyler.ApplyStyling(PlotModel, runOnUiThread: true);
 
         ApplyDataFitAxisPresentation(yRightAxis);
     }
@@ -1008,7 +1008,7 @@ public sealed partial class ModelPlotViewModel : ObservableObject, IDisposable
         pm.Axes.Add(yRightAxis);
         YRightAxis = yRightAxis;
 
-        _plotStyler.ApplyStyling(pm, updatePlot: true);
+        _plotStyler.ApplyStyling(pm, runOnUiThread: true);
 
         ApplyDataFitAxisPresentation(yRightAxis);
 
@@ -1159,7 +1159,7 @@ public sealed partial class ModelPlotViewModel : ObservableObject, IDisposable
         var backgroundColor = _oxyResourceResolver.GetColor("Material.surfaceContainerLow");
         PlotModel.Background = backgroundColor;
 
-        _plotStyler.ApplyStyling(PlotModel, updatePlot: true);
+        _plotStyler.ApplyStyling(PlotModel, runOnUiThread: true);
         ApplyDataFitAxisPresentation(YRightAxis!);
 
         // RebuildModel reuses the existing PlotModel and its axes, unlike the build methods. An

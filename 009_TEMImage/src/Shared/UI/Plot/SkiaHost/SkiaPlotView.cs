@@ -74,7 +74,7 @@ namespace TEMImage.Shared.UI.Plot.SkiaHost
         /// control, so state held by the controller survives between events when no Controller is
         /// set.
         /// </summary>
-        public IController ActualController => Controller ?? _defaultController ??= new PlotController();
+        public IController ActualController => Controller ?? (_defaultController ??= new PlotController());
 
         public OxyRect ClientArea => new(0, 0, Bounds.Width, Bounds.Height);
 

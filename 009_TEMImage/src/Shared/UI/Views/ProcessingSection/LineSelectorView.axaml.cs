@@ -28,7 +28,9 @@ public partial class LineSelectorView : UserControl
 
     private void InitializeComponent()
     {
-        AvaloniaXamlLoader.Load(this);
+        // The layout is built in code (LineSelectorView.axaml.sg.cs); its item templates need no
+        // services.
+        BuildLayout(null!);
     }
 
     private void OnSizeChanged(object? sender, SizeChangedEventArgs e)

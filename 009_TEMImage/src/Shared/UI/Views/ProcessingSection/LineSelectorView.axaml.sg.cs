@@ -13,6 +13,7 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using FluentThemeAvalonia.Resources.Components.Controls.Inputs.SelectionNavigator;
 using TEMImage.Shared.UI.Converters;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace TEMImage.Shared.UI.Views.ProcessingSection
 {

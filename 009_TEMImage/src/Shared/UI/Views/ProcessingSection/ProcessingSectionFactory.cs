@@ -17,8 +17,6 @@ using TEMImage.Shared.Events.Events.SoundingPlot;
 using TEMImage.Shared.Events.Interfaces;
 using TEMImage.Shared.Events.Service;
 using TEMImage.Shared.UI.Settings;
-using TEMImage.Shared.UI.Views.PlotWindow;
-using TEMImage.Shared.UI.Views.PlotWindow.Interfaces;
 
 namespace TEMImage.Shared.UI.Views.ProcessingSection;
 
@@ -130,15 +128,15 @@ public sealed class ProcessingSectionFactory
         // Inversion and filtering results are global. Each document gets a copy on its own bus,
         // attributed to the bridge.
         _globalEvents.Subscribe<InversionCompletedEvent>(session,
-            (_, e) => session.ScopedEvents.Raise(e, source: "BridgeGlobalEvents"));
+            (_, e) => session.ScopedEvents.Raise(e, sourceMember: "BridgeGlobalEvents"));
 
         _globalEvents.Subscribe<SoundingPointFilteringChangedEvent>(session,
-            (_, e) => session.ScopedEvents.Raise(e, source: "BridgeGlobalEvents"));
+            (_, e) => session.ScopedEvents.Raise(e, sourceMember: "BridgeGlobalEvents"));
 
         // GPS cursor positions flow the other way, out of the document to global listeners such as
         // the map.
         session.ScopedEvents.Subscribe<PlotCursorLiveGpsPositionChangedEvent>(session,
-            (_, e) => _globalEvents.Raise(e, source: "BridgeGlobalEvents"));
+            (_, e) => _globalEvents.Raise(e, sourceMember: "BridgeGlobalEvents"));
     }
 
     private CursorRelayMember RegisterCursorRelayMember(ICursorSyncGroup group)

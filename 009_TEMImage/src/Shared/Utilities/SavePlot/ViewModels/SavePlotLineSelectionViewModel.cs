@@ -195,7 +195,7 @@ public sealed partial class SavePlotLineSelectionViewModel : ObservableObject
             (this.IsXAxisTimeMode || HasValidRange(this.XAxisMinimum, this.XAxisMaximum)) &&
             HasValidRange(this.YAxisMinimum, this.YAxisMaximum);
 
-        errorMessage = isValid ? string.Empty : Resources.SavePlot_InvalidAxisLimits ?? string.Empty;
+        errorMessage = isValid ? string.Empty : Resources.ResourceManager.GetString("SavePlot_InvalidAxisLimits", Resources.Culture) ?? string.Empty;
         return isValid;
     }
 

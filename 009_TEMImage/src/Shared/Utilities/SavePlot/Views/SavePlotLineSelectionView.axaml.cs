@@ -51,7 +51,7 @@ public partial class SavePlotLineSelectionView : Window
         {
             await MessageDialog.Show(
                 this,
-                Resources.Dialog_ErrorTitle,
+                TEMImage.Lang.Resources.Dialog_ErrorTitle,
                 validationError!,
                 [new MessageDialogButtonViewModel(DialogButtonEnum.Ok)]);
             return;

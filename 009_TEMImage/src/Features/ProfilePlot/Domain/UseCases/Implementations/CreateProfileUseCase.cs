@@ -2,6 +2,7 @@ using TEMImage.Features.ProfilePlot.Domain.Entities;
 using TEMImage.Features.ProfilePlot.Domain.Interfaces;
 using TEMImage.Features.ProfilePlot.Domain.UseCases.Interfaces;
 using TEMImage.Features.ProfilePlot.Domain.UseCases.Requests;
+using TEMImage.Features.ProfilePlot.Domain.ValueObjects;
 using TEMImage.Shared.Types;
 using Microsoft.Extensions.Logging;
 

@@ -15,7 +15,7 @@ public sealed class UtmToLatLongUseCase(ISingleSoundingRepository repository) : 
     private CoordinateTransform? _transformer;
 
     /// <inheritdoc />
-    public async Task<(double latitude, double longitude)> ExecuteAsync(
+    public async Task<(double Latitude, double Longitude)> ExecuteAsync(
         int projectId,
         double utmX,
         double utmY,

@@ -76,16 +76,16 @@ public sealed class ShowSoundingPlotUseCase : Interfaces.IShowSoundingPlotUseCas
             double? txCurrent = stack.TxCurrent;
 
             list.Add(new Entities.SoundingCurve(
-                DbId: stack.StationId,
-                Source: Shared.Types.SourceType.StationStack,
-                Name: $"Station {stack.StationId}",
-                Times: times,
-                Values: values,
-                Std: sd,
-                TransmitterMoment: stack.TransmitterMoment,
-                PhysicalStationKey: stack.PhysicalStationKey,
-                Filtered: filtered,
-                TxCurrent: txCurrent));
+                curveId: stack.StationId,
+                source: Shared.Types.SourceType.StationStack,
+                label: $"Station {stack.StationId}",
+                gateTimes: times,
+                dbDt: values,
+                std: sd,
+                moment: stack.TransmitterMoment,
+                stationKey: stack.PhysicalStationKey,
+                filtered: filtered,
+                txCurrent: txCurrent));
         }
 
         return list;
@@ -137,16 +137,16 @@ public sealed class ShowSoundingPlotUseCase : Interfaces.IShowSoundingPlotUseCas
             double? txCurrent = raw.TxCurrent;
 
             list.Add(new Entities.SoundingCurve(
-                DbId: raw.RawDataId,
-                Source: Shared.Types.SourceType.RawStack,
-                Name: name,
-                Times: times,
-                Values: values,
-                Std: sd,
-                TransmitterMoment: raw.Moment,
-                PhysicalStationKey: physKey,
-                Filtered: filtered,
-                TxCurrent: txCurrent));
+                curveId: raw.RawDataId,
+                source: Shared.Types.SourceType.RawStack,
+                label: name,
+                gateTimes: times,
+                dbDt: values,
+                std: sd,
+                moment: raw.Moment,
+                stationKey: physKey,
+                filtered: filtered,
+                txCurrent: txCurrent));
         }
 
         return list;
