@@ -11,6 +11,9 @@ public sealed record SoundingAxisOverrides(
     double? SoundingRhoaYMax,
     DateTime UpdatedAtUtc)
 {
+    /// <summary>No stored overrides: every bound unset.</summary>
+    public static SoundingAxisOverrides None { get; } = new(null, null, null, null, null, null, DateTime.MinValue);
+
     /// <summary>
     /// An axis override applies only when both ends are set and max exceeds min; a lone bound or an
     /// inverted or zero-width range is ignored.

@@ -20,10 +20,11 @@ public static class SoundingPlotContextMenu
     static SoundingPlotContextMenu()
     {
         // Command and property names are given with nameof on SoundingPlotViewModel, so renaming a
-        // member there fails the build instead of silently breaking the menu binding.
+        // member there fails the build instead of silently breaking the menu binding. The close
+        // item's HideCommand belongs to the sounding plot dock that hosts the plot.
         ContextMenuContainer.Register(SourceKey, static b => b
             .Section(DockMenuSection.Compose)
-            .Item(Resources.Button_Close, nameof(Features.SoundingPlot.Presentation.ViewModels.SoundingPlotViewModel.HideCommand), null, null, null, "delete_cross_ext", false)
+            .Item(Resources.Button_Close, "HideCommand", null, null, null, "delete_cross_ext", false)
             .Separator()
             .ItemWithAutoCommandHost(Resources.ContextMenu_ResetView, [nameof(Features.SoundingPlot.Presentation.ViewModels.SoundingPlotViewModel.ResetViewCommand)], null, null, "reset_axis_ext")
             .Separator()

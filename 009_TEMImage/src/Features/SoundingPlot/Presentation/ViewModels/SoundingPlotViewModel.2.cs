@@ -257,9 +257,8 @@ namespace TEMImage.Features.SoundingPlot.Presentation.ViewModels
             _scatterSeriesByKey.Clear();
             _scatterPointsByKey.Clear();
             _interactionSuspendedSeries.Clear();
-            // notifyOthers is true so that linked views drop their selection of points that are no
-            // longer plotted.
-            ClearSelectionInternal(notifyOthers: true);
+            // The redraw below invalidates the plot once for the cleared series and selection.
+            ClearSelectionInternal(suppressPlotInvalidation: true);
 
             PlotModel.Subtitle = null;
             PlotModel.InvalidatePlot(updateData: true);

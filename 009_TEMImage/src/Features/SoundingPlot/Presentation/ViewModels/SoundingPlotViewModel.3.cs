@@ -89,7 +89,7 @@ namespace TEMImage.Features.SoundingPlot.Presentation.ViewModels
 
             // With no calculated bounds, an all-null bounds record is used so GetXAxisBounds can
             // still supply defaults.
-            SoundingPlotBounds calculated = await EnsureCalculatedBoundsAsync(forceRecalc: false)
+            SoundingPlotBounds calculated = await EnsureCalculatedBoundsAsync(forceRefresh: false)
                 ?? new SoundingPlotBounds(null, null, null, null, null, null, null, null, null, null);
             SoundingAxisOverrides? overrides = await _plotBounds.TryGetOverridesAsync(ProjectId);
 
@@ -100,9 +100,9 @@ namespace TEMImage.Features.SoundingPlot.Presentation.ViewModels
                 "Maximum gate time (s)",
                 overrides?.SoundingXMin ?? _customXMin ?? xMin,
                 overrides?.SoundingXMax ?? _customXMax ?? xMax,
-                minBound: 1e-30,
-                maxBound: 1e30,
-                messageText: "Supports expressions like 1e-6 or 10*e^-14",
+                allowedMin: 1e-30,
+                allowedMax: 1e30,
+                hintText: "Supports expressions like 1e-6 or 10*e^-14",
                 minWatermark: "e.g. 1e-6",
                 maxWatermark: "e.g. 1e-2");
             // If either value is missing, the dialog was treated as cancelled. Nothing is stored
@@ -169,9 +169,9 @@ namespace TEMImage.Features.SoundingPlot.Presentation.ViewModels
                 ShowRhoA
                     ? overrides?.SoundingRhoaYMax ?? _customRhoaYMax ?? calculatedMax
                     : overrides?.SoundingDbDtYMax ?? _customDbDtYMax ?? calculatedMax,
-                minBound: 1e-30,
-                maxBound: 1e30,
-                messageText: Resources.SoundingPlot_ExpressionHint);
+                allowedMin: 1e-30,
+                allowedMax: 1e30,
+                hintText: Resources.SoundingPlot_ExpressionHint);
             if (newMin is null || newMax is null)
             {
                 return;
@@ -243,7 +243,7 @@ namespace TEMImage.Features.SoundingPlot.Presentation.ViewModels
             HasCustomBounds = ComputeHasCustomBounds(_persistedOverrides);
 
             // forceRecalc is used so the reset uses freshly computed bounds, not the cached ones.
-            SoundingPlotBounds calculated = await EnsureCalculatedBoundsAsync(forceRecalc: true)
+            SoundingPlotBounds calculated = await EnsureCalculatedBoundsAsync(forceRefresh: true)
                 ?? new SoundingPlotBounds(null, null, null, null, null, null, null, null, null, null);
             // Marshal the axis updates back onto the UI thread.
             _dispatcher.Post(() =>
@@ -418,7 +418,7 @@ namespace TEMImage.Features.SoundingPlot.Presentation.ViewModels
             // same project reuse them.
             if (_calculatedBounds is null)
             {
-                await EnsureCalculatedBoundsAsync(forceRecalc: false).ConfigureAwait(false);
+                await EnsureCalculatedBoundsAsync(forceRefresh: false).ConfigureAwait(false);
             }
 
             // With no station ids, the fit is drawn over the panel's already loaded input data.
@@ -579,13 +579,13 @@ namespace TEMImage.Features.SoundingPlot.Presentation.ViewModels
                     if (errorSeries.Points.Count > 0)
                     {
                         PlotModel!.Series.Add(errorSeries);
-                        RegisterLineSeries(errorSeries);
+                        RegisterLineSeries([errorSeries]);
                     }
 
                     if (dataPointSeries.Points.Count > 0)
                     {
                         PlotModel!.Series.Add(dataPointSeries);
-                        RegisterScatterSeries(dataPointSeries);
+                        RegisterScatterSeries([dataPointSeries]);
                     }
 
                     seriesGroupBase += 1;

@@ -122,8 +122,8 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         if (xMin == null || xMax == null)
         {
             var xBounds = GetActiveProjectXAxisBounds(_calculatedBounds);
-            xMin = xBounds.MinTime;
-            xMax = xBounds.MaxTime;
+            xMin = xBounds.XMin;
+            xMax = xBounds.XMax;
         }
 
         var custom = GetCustomYAxisBounds();
@@ -144,8 +144,8 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         else
         {
             var yBounds = GetActiveDataPlotYAxisBounds();
-            yMin = yBounds.yMin;
-            yMax = yBounds.yMax;
+            yMin = yBounds.YMin;
+            yMax = yBounds.YMax;
         }
 
         ApplyAxisLimits(xMin, xMax, yMin, yMax);

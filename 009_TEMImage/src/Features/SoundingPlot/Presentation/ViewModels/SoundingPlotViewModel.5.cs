@@ -270,7 +270,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
             // other end is unfiltered.
             if (involvesFiltered)
             {
-                AppendToLine(filteredLine, ref previousFiltered, current, nextPoint);
+                ExpandPointedDashEndpoints(filteredLine, ref previousFiltered, current, nextPoint);
                 hasFilteredLine = true;
                 continue;
             }
@@ -279,12 +279,12 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
             {
                 if (cur.Sign >= 0)
                 {
-                    AppendToLine(positiveLine, ref previousPositive, current, nextPoint);
+                    ExpandPointedDashEndpoints(positiveLine, ref previousPositive, current, nextPoint);
                     hasPositiveLine = true;
                 }
                 else
                 {
-                    AppendToLine(negativeLine, ref previousNegative, current, nextPoint);
+                    ExpandPointedDashEndpoints(negativeLine, ref previousNegative, current, nextPoint);
                     hasNegativeLine = true;
                 }
                 continue;
@@ -297,23 +297,23 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
             var middle = new DataPoint(geometricMiddleX, geometricMiddleY);
             if (cur.Sign >= 0)
             {
-                AppendToLine(positiveLine, ref previousPositive, current, middle);
+                ExpandPointedDashEndpoints(positiveLine, ref previousPositive, current, middle);
                 hasPositiveLine = true;
             }
             else
             {
-                AppendToLine(negativeLine, ref previousNegative, current, middle);
+                ExpandPointedDashEndpoints(negativeLine, ref previousNegative, current, middle);
                 hasNegativeLine = true;
             }
 
             if (next.Sign >= 0)
             {
-                AppendToLine(positiveLine, ref previousPositive, middle, nextPoint);
+                ExpandPointedDashEndpoints(positiveLine, ref previousPositive, middle, nextPoint);
                 hasPositiveLine = true;
             }
             else
             {
-                AppendToLine(negativeLine, ref previousNegative, middle, nextPoint);
+                ExpandPointedDashEndpoints(negativeLine, ref previousNegative, middle, nextPoint);
                 hasNegativeLine = true;
             }
         }
@@ -516,7 +516,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         SoundingAxisOverrides? overrides = null;
         try
         {
-            var bounds = await EnsureCalculatedBoundsAsync(force: false).ConfigureAwait(false);
+            var bounds = await EnsureCalculatedBoundsAsync(forceRefresh: false).ConfigureAwait(false);
             calculatedBounds = bounds;
             var lookedUpOverrides = await _plotBounds.TryGetOverridesAsync(ProjectId).ConfigureAwait(false);
             overrides = lookedUpOverrides;

@@ -41,14 +41,20 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
     private async System.Threading.Tasks.Task PlotAsync(bool preserveView = false)
     {
         // Each call takes a fresh generation number; results are published only if no later call
-        // has bumped it by the time they reach the UI thread.
-        int generation = Interlocked.Increment(ref _plotGeneration);
+        // has bumped it by the time they reach the UI thread. The render steps share their state
+        // through one render object.
+        var render = new abl
+        {
+            ixs = this,
+            preserveView = preserveView,
+            generation = Interlocked.Increment(ref _plotGeneration),
+        };
         OperationTiming loadTiming = PlotLoadMetric.Start();
-        Avalonia.Application app = Avalonia.Application.Current
+        render.app = Avalonia.Application.Current
             ?? throw new InvalidOperationException("Application.Current is null; cannot resolve theme resources.");
         // Resolve UI-thread-bound plot colours on the UI thread only when the theme variant has
         // changed since the palette was last resolved.
-        if (_resolvedThemeVariant != app.ActualThemeVariant)
+        if (_resolvedThemeVariant != render.app.ActualThemeVariant)
         {
             await _dispatcher.InvokeAsync(ResolveThemeResources);
         }
@@ -56,217 +62,90 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         List<long> stationIds = ParseStationIds();
         List<long> rawDataIds = ParseRawDataIds();
 
-        // Snapshot the station data fits so the lambdas below see a stable value.
-        IReadOnlyList<ModelDataFit>? stationDataFits = _dataFitStationIds.Count > 0 ? _lastDataFits : null;
-        bool denormalize = ShowDenormalizedDbDt && !ShowRhoA;
+        // Snapshot the station data fits so the render steps see a stable value.
+        render.stationDataFits = _dataFitStationIds.Count > 0 ? _lastDataFits : null;
+        render.denormalize = ShowDenormalizedDbDt && !ShowRhoA;
 
         // Checked after the ID parsing and theme resolution, so those still run for a negative
         // project ID, but nothing is fetched or cleared.
         if (ProjectId < 0) return;
 
-        List<SoundingCurve> curves;
+        IReadOnlyList<SoundingCurve> fetched;
 
         // The raw-stack path is taken only when item IDs were entered; with raw-stack selected but
         // no item IDs, the station path runs instead.
         if (SelectionSource == SourceType.RawStack && rawDataIds.Count > 0)
         {
-            // Raw stack is keyed by DAQ item, not station: the stationIds filter has no meaning here,
-            // so the dedupe-per-station-by-recency logic must be bypassed. Issue one fetch per caller-
-            // supplied item instead.
-            IReadOnlyList<SoundingCurve> fetched = await Task.Run(async () =>
-            {
-                // Background raw-stack requests can still fan out across items on the Avalonia thread pool after this Task.Run returns.
-                RuntimeSafetyDiagnostics.RecordThreadPoolPromotion(
-                    "SoundingPlot.PlotAsync.RawStackFetch",
-                    "Background raw-stack sounding query can fan out across items on the Avalonia thread pool after this task is scheduled.");
-                return await _dataSource.GetSoundingCurvesByRawDataIdsAsync(ProjectId, rawDataIds)
-                    .ConfigureAwait(false);
-            }).ConfigureAwait(false);
-            curves = fetched.ToList();
+            fetched = await Task.Run(() => _soundingPlotUseCase.ExecuteRawAsync(ProjectId, rawDataIds)).ConfigureAwait(false);
         }
-        else
+        else if (stationIds.Count == 0)
         {
             // With no stations, the plot is cleared to its empty state rather than left showing
             // the previous curves.
-            if (stationIds.Count == 0)
+            await _dispatcher.InvokeAsync(() =>
             {
-                await _dispatcher.InvokeAsync(() => ApplyEmptyPlotState(plotHasData: false));
-                return;
-            }
-
-            IReadOnlyList<SoundingCurve> fetched = await Task.Run(async () =>
-            {
-                // Background sounding-curve queries can still fan out to I/O work after the task starts, so keep this explicit.
-                RuntimeSafetyDiagnostics.RecordThreadPoolPromotion(
-                    "SoundingPlot.PlotAsync.CurveFetch",
-                    "Background sounding-curve query can fan out to I/O work on the Avalonia thread pool after this task is scheduled.");
-                return await _dataSource.GetSoundingCurvesAsync(ProjectId, stationIds)
-                    .ConfigureAwait(false);
-            }).ConfigureAwait(false);
-            curves = fetched.ToList();
-        }
-
-        // For predicted-data tabs, if no Curve rows arrived, fall back to plotting the locally
-        // available input data so the preview still opens.
-        if (stationDataFits != null && curves.Count == 0)
-        {
-            IReadOnlyDictionary<MomentType, double> inputDataTxCurrents =
-                await LoadInputDataTxCurrentsAsync(ProjectId).ConfigureAwait(false);
-            await _dispatcher.InvokeAsync(() => PlotInputDataInsteadAsync(inputDataTxCurrents));
+                PreparePlotForRender(render.app);
+                PlotModel.InvalidatePlot(true);
+            });
             return;
         }
+        else
+        {
+            fetched = await Task.Run(() => _soundingPlotUseCase.ExecuteAsync(ProjectId, stationIds)).ConfigureAwait(false);
+        }
+        render.curves = fetched.ToList();
 
-        SoundingPlotBounds? calculatedBounds = null;
-        SoundingAxisOverrides? overrides = null;
+        // For predicted-data tabs, if no curve rows arrived, fall back to plotting the locally
+        // available input data so the preview still opens.
+        if (render.stationDataFits != null && render.curves.Count == 0)
+        {
+            var fallback = new InputDataFallback
+            {
+                render = render,
+                inputDataTxCurrents = await LoadInputDataTxCurrentsAsync(ProjectId).ConfigureAwait(false),
+            };
+            await _dispatcher.InvokeAsync(fallback.FallBackIfCurrent);
+            return;
+        }
 
         // A failure in either the bounds or the override lookup falls back to the last cached
         // bounds with no overrides, so plotting continues.
         try
         {
-            calculatedBounds = await EnsureCalculatedBoundsAsync().ConfigureAwait(false);
-            overrides = await _plotBounds.TryGetOverridesAsync(ProjectId).ConfigureAwait(false);
+            render.calculatedBounds = await EnsureCalculatedBoundsAsync().ConfigureAwait(false);
+            render.overrides = await _plotBounds.TryGetOverridesAsync(ProjectId).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Failed to look up the axis bound overrides for project {ProjectId}; plotting with the fallback bounds", ProjectId);
-            calculatedBounds = _calculatedBounds;
-            overrides = null;
+            render.calculatedBounds = _calculatedBounds;
+            render.overrides = null;
         }
 
-        // Build every series on the thread pool. Curve series building is pure CPU
-        // (Math.Sqrt / Math.Log per sample over thousands of gates) and must not run on the UI
-        // thread.
-        List<BuiltCurveSeriesSet> builtCurveSets = await Task.Run(() =>
-        {
-            var sets = new List<BuiltCurveSeriesSet>(curves.Count);
-            foreach (SoundingCurve curve in curves)
-            {
-                // Negative-polarity raw-stack curves are left out of the plot; they are still
-                // counted in the Tx current ranges collected below.
-                bool skip = curve.Source == SourceType.RawStack &&
-                    curve.DataPolarity == TEMImage.Shared.Types.DataPolarity.Negative;
-                if (skip) continue;
-
-                BuiltCurveSeriesSet set = BuildCurveSeries(curve, kind: SoundingResultSeriesKind.Observed);
-                sets.Add(set);
-            }
-            // Log a single roll-up line for the worker-thread series build instead of one line
-            // per curve so the hot path stays quiet.
-            int totalCurveSets = sets.Count;
-            // Summed from the built sets after skipped curves are removed, so the totals can be
-            // lower than the number of curves fetched.
-            int totalTime = sets.Sum(s => s.TotalPoints);
-            int validTime = sets.Sum(s => s.ValidPoints);
-            int emptyCurveSets = sets.Count(s => s.IsEmpty);
-            // Resolved through the app host because this runs on a worker thread inside Task.Run,
-            // apart from the view-model's own logger.
-            ILogger pipelineLogger = Program.AppHost.Services.GetRequiredService<ILoggerFactory>()
-                .CreateLogger(LogCategory.Core.CreatePipelineCategory(
-                    nameof(SoundingPlotViewModel),
-                    nameof(PlotAsync)));
-            AppLoggerEvents.LogPlotPhase(
-                pipelineLogger,
-                $"[PlotAsync-BUILD] curves={totalCurveSets} validPoints={validTime} totalPoints={totalTime} emptyCurves={emptyCurveSets}");
-            return sets;
-        }).ConfigureAwait(false);
-
-        // Computed off the UI thread from all fetched curves, before the dispatcher publish that
-        // uses them.
-        IReadOnlyList<(double TxMoment, double TxArea, double TxCurrent)> txCurrentRanges =
-            CollectTxCurrentRanges(curves);
-        Func<MomentType, double?>? stationTxCurrentOf = denormalize
-            ? StationTxCurrentOf(CollectStationTxCurrents(curves))
+        // Build every series on the thread pool. Curve series building is pure CPU and must not
+        // run on the UI thread.
+        render.builtCurveSets = await Task.Run(render.BuildCurveSeriesSets).ConfigureAwait(false);
+        render.txCurrentRanges = CollectTxCurrentRanges(render.curves);
+        render.stationTxCurrentOf = render.denormalize
+            ? StationTxCurrentOf(CollectStationTxCurrents(render.curves))
             : null;
-
-        (double? XMin, double? XMax, double? YMin, double? YMax) axisLimits = default;
-        DataFitColors dataFitColors = default;
 
         // Publish the built series + axis state to the UI thread. PlotModel property sets stay on
         // the UI thread so the OxyPlot invalidation flow runs there.
         await _dispatcher.InvokeAsync(() =>
         {
-            // A newer PlotAsync call has started since this one began; dropping the stale result
-            // keeps an older fetch from overwriting the newer plot.
-            if (generation != Volatile.Read(ref _plotGeneration))
-            {
-                return;
-            }
-            PreparePlotForRender(app);
-            // Reset here so a stale station list from an earlier render cannot trigger the
-            // input-data fallback on the next call.
-            _dataFitStationIds = new List<long>();
-            _plottedTxCurrents = new Dictionary<MomentType, (double Current, double Area)>();
-            foreach (BuiltCurveSeriesSet set in builtCurveSets)
-            {
-                RegisterLineSeries(set.ErrorBarSeries);
-                RegisterScatterSeries(set.PointSeries);
-                RegisterLineSeries(set.ResidualSeries);
-
-                var lineSeries = new List<LineSeries>(set.BucketSeries);
-                lineSeries.Add(set.HullSeries);
-
-                // Error bars are added to the plot after the buckets and hull, so they draw on top
-                // of those.
-                lineSeries.AddRange(set.ErrorBarSeries);
-
-                foreach (OxyPlot.Series.LineSeries series in set.BucketSeries)
-                {
-                    // Bucket and hull lines go on the log Y axis; error-bar, point and residual
-                    // series keep their own axis keys.
-                    series.YAxisKey = _logYAxis.Key;
-                }
-
-                set.HullSeries.YAxisKey = _logYAxis.Key;
-
-                PlotModel.Series.AddRange(lineSeries.Cast<Series>());
-                PlotModel.Series.AddRange(set.PointSeries.Cast<Series>());
-                PlotModel.Series.AddRange(set.ResidualSeries.Cast<Series>());
-                _pointSeries.AddRange(set.PointSeries);
-            }
-
-            // Snapshot taken before the input-data overlay is added, so overlay series are not in
-            // this list.
-            _interactionSuspendedSeries.AddRange(PlotModel.Series);
-            // The input-data overlay is added only in denormalized dB/dt mode and only when no
-            // axis overrides are stored.
-            if (denormalize && overrides == null && stationTxCurrentOf != null)
-            {
-                (_, _dataFitStationIds) = AddInputDataOverlayTo(
-                    PlotModel, ProjectId, stationDataFits, stationTxCurrentOf, txCurrentRanges,
-                    ShowLow, ShowHigh);
-            }
-
-            // A preserved view pins the current visible ranges, so the redraw keeps the user's
-            // zoom and pan.
-            if (preserveView)
-            {
-                PinCurrentAxisView();
-                PlotModel.InvalidatePlot(true);
-            }
-            else if (calculatedBounds != null)
-            {
-                ApplyCalculatedBounds(calculatedBounds);
-            }
-            else
-            {
-                PlotModel.ResetAllAxes();
-                PlotModel.InvalidatePlot(true);
-            }
+            render.PrepareAxisLimits();
+            render.AddSeriesToPlot();
+            render.ApplyAxesAndRefresh();
         });
 
-        // Checked again after the UI publish so a superseded call does not log its timing or queue
-        // the follow-up work.
-        if (generation != Volatile.Read(ref _plotGeneration))
+        // Checked again after the UI publish so a superseded call does not log its timing.
+        if (render.generation != Volatile.Read(ref _plotGeneration))
         {
             return;
         }
 
-        loadTiming.Log(_logger, curves.Count);
-
-        // Follow-up work after the first render and the per-half Tx current header suffix
-        // run on later dispatcher ticks.
-        _dispatcher.Post(AfterInitialRenderSettled);
-        _dispatcher.Post(PopulateTxCurrentHeadersAfterInitialLayout);
+        loadTiming.Log(_logger, render.curves.Count);
     }
 
     #endregion
@@ -318,7 +197,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         _scatterPointsByKey.Clear();
         _interactionSuspendedSeries.Clear();
         _plottedTxCurrents = new Dictionary<MomentType, (double Current, double Area)>();
-        ClearSelectionInternal(preserveAnnotation: true);
+        ClearSelectionInternal(suppressPlotInvalidation: true);
     }
 
     private void RegisterLineSeries(IEnumerable<LineSeries> lineSeries)
@@ -484,11 +363,11 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         (double minY, double) xBounds = GetActiveProjectXAxisBounds(_calculatedBounds);
         double xMin = xBounds.minY;
         double xMax = xBounds.Item2;
-        // The 1e3 factor is passed to ApplyNavigationAxisBounds as-is for both axes.
-        ApplyNavigationAxisBounds(xAxis, xMin, xMax, 1e3);
+        // The 1e3 factor is passed to PadLogAxisToData as-is for both axes.
+        PadLogAxisToData(xAxis, xMin, xMax, 1e3);
 
         (double? yMin, double? yMax) = GetNavigationYAxisBounds();
-        ApplyNavigationAxisBounds(yAxis, yMin, yMax, 1e3);
+        PadLogAxisToData(yAxis, yMin, yMax, 1e3);
     }
 
     private (double? YMin, double? YMax) GetNavigationYAxisBounds()
@@ -511,8 +390,8 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
     {
         Axis? bottom = PlotModel.Axes.FirstOrDefault(a => a.Position == AxisPosition.Bottom);
         Axis? left = PlotModel.Axes.FirstOrDefault(a => a.Position == AxisPosition.Left);
-        ApplyAxisLimit(bottom, xMin, xMax, allowCustom: true);
-        ApplyAxisLimit(left, yMin, yMax, allowCustom: true);
+        ApplyStoredAxisRange(bottom, xMin, xMax, requirePositive: true);
+        ApplyStoredAxisRange(left, yMin, yMax, requirePositive: true);
     }
 
     #endregion

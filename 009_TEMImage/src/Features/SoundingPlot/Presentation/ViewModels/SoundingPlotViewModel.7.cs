@@ -191,7 +191,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         }
         else
         {
-            this.RequestReplot(forceAutoscale: false, source: nameof(this.OnShowLowChanged));
+            this.RequestReplot(preserveView: true, caller: nameof(this.OnShowLowChanged));
         }
     }
 
@@ -208,7 +208,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         }
         else
         {
-            this.RequestReplot(forceAutoscale: false, source: nameof(this.OnShowHighChanged));
+            this.RequestReplot(preserveView: true, caller: nameof(this.OnShowHighChanged));
         }
     }
 
@@ -229,7 +229,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         }
         else
         {
-            this.RequestReplot(forceAutoscale: false, source: nameof(this.OnShowRhoAChanged));
+            this.RequestReplot(preserveView: true, caller: nameof(this.OnShowRhoAChanged));
         }
     }
 
@@ -249,7 +249,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
 
         // The existing plot is adjusted in place rather than rebuilt, and the current zoom is
         // kept.
-        ApplyMomentVisibilityToExistingPlot(forceAutoscale: false);
+        ApplyMomentVisibilityToExistingPlot(fastInvalidate: true);
     }
 
     partial void OnShowErrorBarsChanged(bool value)
@@ -259,7 +259,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
             return;
         }
 
-        ApplyMomentVisibilityToExistingPlot(forceAutoscale: false);
+        ApplyMomentVisibilityToExistingPlot(fastInvalidate: true);
     }
 
 
@@ -285,7 +285,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         // the axes. Unlike the other toggles, it does not check the suppression flag.
         if (IsDataFitOnStationData)
         {
-            RequestReplot(forceAutoscale: true, source: nameof(OnShowInputDataOverlayChanged));
+            RequestReplot(preserveView: false, caller: nameof(OnShowInputDataOverlayChanged));
         }
     }
 
@@ -306,7 +306,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         }
         else
         {
-            this.RequestReplot(forceAutoscale: false, source: nameof(this.OnShowDenormalizedDbDtChanged));
+            this.RequestReplot(preserveView: true, caller: nameof(this.OnShowDenormalizedDbDtChanged));
         }
     }
 

@@ -19,6 +19,9 @@ public partial class SoundingPlotViewModel
 {
     #region Plot Rendering
 
+    /// <summary>Connector segments whose ends lie closer than this on the time axis share a vertex.</summary>
+    private const double GeometricConnectorEpsilon = 1e-12;
+
     /// <summary>
     /// Build plot series for RAW/STACK curves.
     /// </summary>
@@ -385,11 +388,11 @@ public partial class SoundingPlotViewModel
             Source: curve.Source,
             Moment: curve.Moment,
             GateIndex: point.Idx,
-            Gate: point.Gate,
-            Yp: point.Yp, // Displayed value
-            DbDt: point.DbDt, // Raw dB/dt
+            X: point.Gate,
+            Y: point.Yp, // Displayed value
+            RawValue: point.DbDt, // Raw dB/dt
             Std: point.Std,
-            Filter: filter);
+            FilterReason: filter);
     }
     #endregion
 

@@ -170,7 +170,7 @@ namespace TEMImage.Features.SoundingPlot.Presentation.ViewModels
         }
         #endregion
 
-        public void ClearSelection() => ClearSelectionInternal(declareUpserts: false);
+        public void ClearSelection() => ClearSelectionInternal();
 
         #region Apply Selection
 

@@ -86,6 +86,8 @@ namespace TEMImage.Features.SoundingPlot.Presentation.ViewModels
         [NotifyPropertyChangedFor(nameof(ShowDbDtUnitLabel))]
         private bool _showRhoA;
 
+        private const string DefaultMoment = "Low";
+
         [ObservableProperty]
         private string _selectedMoment = DefaultMoment;
 
@@ -376,7 +378,7 @@ namespace TEMImage.Features.SoundingPlot.Presentation.ViewModels
                     // later queued saves can still proceed and the plot is reloaded from storage
                     // either way.
                     _manualFilterPersistGate.Release();
-                    _dispatcher.Post(() => RequestReplot(autoRange: true));
+                    _dispatcher.Post(() => RequestReplot(preserveView: false));
                 }
             }
             catch (Exception ex)
@@ -412,8 +414,8 @@ namespace TEMImage.Features.SoundingPlot.Presentation.ViewModels
                     _dispatcher.Post(() =>
                     {
                         ManualFilterStatusMessage = null;
-                        ClearSelectionInternal(updateStatus: true);
-                        RequestReplot(autoRange: true);
+                        ClearSelectionInternal();
+                        RequestReplot(preserveView: false);
                     });
                 }
             }
@@ -465,7 +467,7 @@ namespace TEMImage.Features.SoundingPlot.Presentation.ViewModels
                 return; // Not this view's project/station context.
             }
 
-            RequestReplot(autoRange: true);
+            RequestReplot(preserveView: false);
         }
     }
 }
