@@ -149,14 +149,16 @@ public sealed class PlotWorkspace : IDisposable
             ProjectId = Survey.ProjectId, InversionRunName = "Run 1", InversionRunCreateAt = DateTime.UtcNow,
             InversionRunFinishedAt = DateTime.UtcNow, InversionInput = Encoding.UTF8.GetBytes("{}"), InversionOutput = [], InversionLog = [],
         });
-        foreach (var station in await Survey.StationsAsync())
+        // One model a station, from its low- and high-moment stacks together.
+        foreach (var stacks in (await Survey.StationsAsync()).GroupBy(s => (s.LineNumber, s.StationNumber)))
         {
+            var station = stacks.First();
             await db.InsertAsync(new StationModelTable
             {
                 ProjectId = Survey.ProjectId, InversionId = InversionRunId, LineId = station.LineId,
                 StationNumber = station.StationNumber, LineNumber = station.LineNumber,
                 LineProfileCoordinate = station.LineProfileCoordinate, GlobalProfileCoordinate = station.GlobalProfileCoordinate,
-                UtmX = station.UtmX, UtmY = station.UtmY, Elevation = 20, UsedStations = [station.StationId],
+                UtmX = station.UtmX, UtmY = station.UtmY, Elevation = 20, UsedStations = stacks.Select(s => s.StationId).ToList(),
                 Resistivities = [100, 20, 500], Thicknesses = [10, 30], DOI = 60, DataFit = 1.1, Time = station.Time,
             });
         }

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using OxyPlot.Annotations;
 using OxyPlot.Series;
 using TEMImage.Features.DataPlot.Presentation.Components;
 using TEMImage.Shared.Contracts.Projects;
@@ -22,23 +23,44 @@ public class PlottingWindowTests
         Assert.True(condition(), "timed out");
     }
 
+    /// <summary>Opens a plotting window on the workspace's project, as the main window's menu does.</summary>
+    internal static async Task<ProcessingSectionViewModel> OpenPlottingWindowAsync(PlotWorkspace workspace)
+    {
+        var opened = new List<Window>();
+        using var _ = Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => opened.Add(window));
+        workspace.Get<IActiveProjectService>().Select(workspace.ProjectId);
+        workspace.Get<PlottingWindowManager>().OpenNew();
+        await UntilAsync(() => opened.OfType<PlottingSectionWindow>().Any());
+        return (ProcessingSectionViewModel)opened.OfType<PlottingSectionWindow>().Single().DataContext!;
+    }
+
     [AvaloniaFact]
     public async Task A_new_plotting_window_shows_the_data_plot_of_the_selected_project()
     {
         using var workspace = await PlotWorkspace.CreateAsync();
-        var opened = new List<Window>();
-        using var _ = Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => opened.Add(window));
-        workspace.Get<IActiveProjectService>().Select(workspace.ProjectId);
 
-        workspace.Get<PlottingWindowManager>().OpenNew();
+        var section = await OpenPlottingWindowAsync(workspace);
 
-        await UntilAsync(() => opened.OfType<PlottingSectionWindow>().Any());
-        var section = (ProcessingSectionViewModel)opened.OfType<PlottingSectionWindow>().Single().DataContext!;
         var raw = section.DataPlotVM.TopDisplay.Plot;
         var stations = section.DataPlotVM.BottomDisplay.Plot;
         await UntilAsync(() => stations.Series.OfType<GateLineSeries>().Any(s => s.Points.Count > 0));
         Assert.Equal(3, stations.Series.OfType<GateLineSeries>().Count());
         Assert.Contains(raw.Series.OfType<GateLineSeries>(), s => s.Points.Count > 0);
         Assert.Equal(1, workspace.Get<PlottingWindowManager>().OpenWindowCount);
+    }
+
+    [AvaloniaFact]
+    public async Task The_plotting_window_shows_the_aux_data_and_the_inversion_models()
+    {
+        using var workspace = await PlotWorkspace.CreateAsync();
+        var section = await OpenPlottingWindowAsync(workspace);
+        var models = section.ModelVM.Data;
+        await UntilAsync(() => models.AvailableInversions.Any(i => i.InversionRunId == workspace.InversionRunId));
+
+        models.SelectedInversion = models.AvailableInversions.Single(i => i.InversionRunId == workspace.InversionRunId);
+
+        var modelPlot = section.ModelVM.DisplayHost.ModelPlotVm;
+        await UntilAsync(() => modelPlot.HasPlotData && modelPlot.PlotModel.Annotations.OfType<RectangleAnnotation>().Any());
+        await UntilAsync(() => section.AuxPlotVM.AuxPlotModel.Series.OfType<LineSeries>().Any(s => s.Points.Count > 0));
     }
 }

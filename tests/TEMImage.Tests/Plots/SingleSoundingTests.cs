@@ -1,0 +1,57 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using OxyPlot.Series;
+using TEMImage.Features.Model1dWindow.Presentation.ViewModels;
+using TEMImage.Features.SingleSounding.Presentation.ViewModels;
+using TEMImage.Features.SingleSounding.Presentation.Windows;
+using TEMImage.Features.SoundingPlot.Presentation.ViewModels;
+using TEMImage.Shared.Contracts.Model1dWindow;
+using TEMImage.Shared.Contracts.SingleSounding;
+using TEMImage.Shared.Interfaces;
+using static TEMImage.Tests.Plots.PlottingWindowTests;
+using Model1dWindow = TEMImage.Features.Model1dWindow.Presentation.Windows.Model1dWindow;
+
+namespace TEMImage.Tests.Plots;
+
+public class SingleSoundingTests
+{
+    [AvaloniaFact]
+    public async Task The_single_sounding_window_shows_a_stations_decay_curves_and_its_model()
+    {
+        using var workspace = await PlotWorkspace.CreateAsync();
+        var station = (await workspace.Survey.StationsAsync()).First(s => s.LineNumber == 1);
+        var opened = new List<Window>();
+        using var _ = Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => opened.Add(window));
+
+        await workspace.Get<ISingleSoundingDialogContract>().ShowForStationAsync(
+            workspace.ProjectId, workspace.InversionRunId, 1, station.StationNumber);
+
+        await UntilAsync(() => opened.OfType<SingleSoundingWindow>().Any());
+        var sounding = (SingleSoundingViewModel)opened.OfType<SingleSoundingWindow>().Single().DataContext!;
+        await UntilAsync(() => sounding.HasModel && sounding.Model1dPlot?.Series.Count > 0);
+        var decay = (SoundingPlotViewModel)sounding.DecayPlot;
+        await UntilAsync(() => decay.PlotModel.Series.OfType<ScatterSeries>().Any(s => s.Points.Count > 0));
+        Assert.Equal(station.StationNumber, sounding.SelectedStation?.StationNumber);
+    }
+
+    /// <summary>
+    /// The 1D model window is owned by the main window; the contract's open request is the
+    /// registered dialog shown over it.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task The_1D_model_window_opens_with_a_model_and_takes_more()
+    {
+        using var workspace = await PlotWorkspace.CreateAsync();
+        workspace.MainWindow.Show();
+        var dialog = workspace.Get<IDialog<Model1dWindowDialogInfo>>();
+
+        dialog.ShowDialog(workspace.MainWindow, new Model1dWindowDialogInfo([100, 20, 500], [10, 30], 60, "L1 S1"));
+        dialog.TryUpdate(new Model1dWindowDialogInfo([50, 5, 300], [8, 25], 55, "L1 S2"));
+
+        var window = workspace.MainWindow.OwnedWindows.OfType<Model1dWindow>().Single();
+        var models = (Model1dWindowViewModel)window.DataContext!;
+        Assert.Equal(["L1 S1", "L1 S2"], models.Models.Select(m => m.Label));
+        Assert.Equal(2, models.ResistivityPlotModel.Series.Count);
+        Assert.True(window.IsVisible);
+    }
+}
