@@ -1,6 +1,8 @@
 using Avalonia.Headless.XUnit;
+using OxyPlot.Axes;
 using OxyPlot.Series;
 using TEMImage.Features.SoundingPlot.Presentation.ViewModels;
+using TEMImage.Shared.Contracts.PlotBounds;
 using TEMImage.Shared.Contracts.SoundingPlot;
 using TEMImage.Shared.UI.Abstractions;
 using static TEMImage.Tests.Plots.PlottingWindowTests;
@@ -20,5 +22,27 @@ public class SoundingPlotTests
         var plot = (SoundingPlotViewModel)workspace.Get<ISoundingPlotHostViewModel>();
         await UntilAsync(() => plot.PlotModel.Series.OfType<ScatterSeries>().Sum(s => s.Points.Count) >= stations.Count * 3);
         Assert.Equal(string.Join(",", stations.Select(s => s.StationId).Distinct()), plot.StationIdsText);
+    }
+
+    [AvaloniaFact]
+    public async Task Plot_bounds_are_calculated_and_stored_and_custom_limits_come_back_in_the_plot()
+    {
+        using var workspace = await PlotWorkspace.CreateAsync();
+        var bounds = workspace.Get<IProjectPlotBoundsContract>();
+
+        // Gate centre times snapped out to whole decades.
+        var calculated = await bounds.GetOrCalculateAndStoreAsync(workspace.ProjectId);
+        await bounds.SetOverridesAsync(workspace.ProjectId,
+            new ProjectPlotBoundsOverrides(2e-5, 5e-4, 1e-10, 1e-4, null, null, null, null, null, null, DateTime.UtcNow));
+        var stations = (await workspace.Survey.StationsAsync()).Select(s => s.StationId).ToArray();
+        await workspace.Get<ISoundingPlotServiceContract>().OpenForStationsAsync(workspace.ProjectId, stations);
+
+        Assert.Equal((1e-5, 1e-3), (calculated.LowMinTime, calculated.HighMaxTime));
+        Assert.Equal(calculated.HighMaxTime, (await bounds.TryGetStoredAsync(workspace.ProjectId)).HighMaxTime);
+        var plot = (SoundingPlotViewModel)workspace.Get<ISoundingPlotHostViewModel>();
+        var time = plot.PlotModel.Axes.Single(a => a.Position == AxisPosition.Bottom);
+        await UntilAsync(() => plot.PlotModel.Series.Count > 0 && Math.Abs(time.ActualMaximum - 5e-4) < 1e-9);
+        Assert.Equal(2e-5, time.ActualMinimum, 9);
+        Assert.True(plot.HasCustomBounds);
     }
 }
