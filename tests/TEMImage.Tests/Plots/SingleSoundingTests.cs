@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using OxyPlot.Series;
 using TEMImage.Features.Model1dWindow.Presentation.ViewModels;
@@ -7,7 +8,6 @@ using TEMImage.Features.SingleSounding.Presentation.Windows;
 using TEMImage.Features.SoundingPlot.Presentation.ViewModels;
 using TEMImage.Shared.Contracts.Model1dWindow;
 using TEMImage.Shared.Contracts.SingleSounding;
-using TEMImage.Shared.Interfaces;
 using static TEMImage.Tests.Plots.PlottingWindowTests;
 using Model1dWindow = TEMImage.Features.Model1dWindow.Presentation.Windows.Model1dWindow;
 
@@ -34,24 +34,30 @@ public class SingleSoundingTests
         Assert.Equal(station.StationNumber, sounding.SelectedStation?.StationNumber);
     }
 
-    /// <summary>
-    /// The 1D model window is owned by the main window; the contract's open request is the
-    /// registered dialog shown over it.
-    /// </summary>
     [AvaloniaFact]
     public async Task The_1D_model_window_opens_with_a_model_and_takes_more()
     {
         using var workspace = await PlotWorkspace.CreateAsync();
-        workspace.MainWindow.Show();
-        var dialog = workspace.Get<IDialog<Model1dWindowDialogInfo>>();
+        var lifetime = (IClassicDesktopStyleApplicationLifetime)Avalonia.Application.Current!.ApplicationLifetime!;
+        lifetime.MainWindow = workspace.MainWindow;
+        try
+        {
+            workspace.MainWindow.Show();
+            var windows = workspace.Get<IModel1dWindowContract>();
 
-        dialog.ShowDialog(workspace.MainWindow, new Model1dWindowDialogInfo([100, 20, 500], [10, 30], 60, "L1 S1"));
-        dialog.TryUpdate(new Model1dWindowDialogInfo([50, 5, 300], [8, 25], 55, "L1 S2"));
+            windows.OpenWithModel(new Model1dWindowDialogInfo([100, 20, 500], [10, 30], 60, "L1 S1"));
+            windows.AddModelIfOpen(new Model1dWindowDialogInfo([50, 5, 300], [8, 25], 55, "L1 S2"));
 
-        var window = workspace.MainWindow.OwnedWindows.OfType<Model1dWindow>().Single();
-        var models = (Model1dWindowViewModel)window.DataContext!;
-        Assert.Equal(["L1 S1", "L1 S2"], models.Models.Select(m => m.Label));
-        Assert.Equal(2, models.ResistivityPlotModel.Series.Count);
-        Assert.True(window.IsVisible);
+            await UntilAsync(() => workspace.MainWindow.OwnedWindows.OfType<Model1dWindow>().Any());
+            var models = (Model1dWindowViewModel)workspace.MainWindow.OwnedWindows.OfType<Model1dWindow>().Single().DataContext!;
+            await UntilAsync(() => models.Models.Count == 2);
+            Assert.Equal(["L1 S1", "L1 S2"], models.Models.Select(m => m.Label));
+            Assert.Equal(2, models.ResistivityPlotModel.Series.Count);
+        }
+        finally
+        {
+            lifetime.MainWindow = null;
+            workspace.MainWindow.Close();
+        }
     }
 }

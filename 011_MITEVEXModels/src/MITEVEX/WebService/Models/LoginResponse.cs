@@ -8,6 +8,7 @@ public class LoginResponse
 {
     public bool Success { get; set; }
     public string? ResponseMessage { get; set; }
+    public string? AccessToken { get; set; }
     public IxnorenUser? User { get; set; }
     public Computer? Computer { get; set; }
 }
