@@ -11,10 +11,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using TEMImage.Features.SoundingPlot.Domain.Entities;
-using TEMImage.Features.SoundingPlot.Domain.Repositories;
 using TEMImage.Features.SoundingPlot.Presentation.MetaData;
 using TEMImage.Shared.Calculations;
-using TEMImage.Shared.Math;
 using TEMImage.Shared.Types;
 using TEMImage.Shared.UI.Abstractions;
 using TEMImage.Shared.UI.Plot;
@@ -172,7 +170,7 @@ namespace TEMImage.Features.SoundingPlot.Presentation.ViewModels
         }
         #endregion
 
-        public void ClearSelection() => ClearSelectionInternal(declareUpserts: false);
+        public void ClearSelection() => ClearSelectionInternal();
 
         #region Apply Selection
 
