@@ -11,7 +11,7 @@ public record ApiKeyExcludingPublicAndSecret : ApiKeyDTO
     public string? Permissions { get; set; }
     public DateTime? Created { get; set; }
     public DateTime? Expiry { get; set; }
-    public long UserID { get; set; }
+    public long? UserID { get; set; }
     public bool? Valid { get; set; }
     public string? ValidationError { get; set; }
     public bool LastLoaded { get; set; }
