@@ -424,7 +424,7 @@ namespace MITEVEX.Engine.Credentials
             Id = key.Id,
             Secret = key.Secret,
             ThirdEntry = key.ThirdEntry,
-            UserID = key.UserID,
+            UserID = key.UserID ?? 0,
             CustomBalances = _content.CustomBalances.TryGetValue(key.UniqueId, out var balances) ? SWSerializer.Serialize(balances) : null
         };
 
