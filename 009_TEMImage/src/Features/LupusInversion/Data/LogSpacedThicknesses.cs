@@ -1,6 +1,5 @@
 using System.Text.Json;
 using TEMImage.Features.LupusInversion.Domain.Entities;
-using TEMImage.Features.LupusInversion.Domain.Interfaces;
 using TEMImage.Shared.Types;
 
 namespace TEMImage.Features.LupusInversion.Data;

@@ -1,6 +1,4 @@
 using System.Text.Json;
-using TEMImage.Data;
-using TEMImage.Data.Sources;
 using TEMImage.Features.LupusInversion.Domain.Entities;
 
 namespace TEMImage.Features.LupusInversion.Data;

@@ -364,6 +364,20 @@ public class LupusInversionRepository : ILupusInversionRepository
         return await GetLineStationsAsync(lineIds, projectId, epsg, ct);
     }
 
+    public async Task<ICollection<StationStack>> GetStationsFromId(IEnumerable<long> stationIds, CancellationToken ct = default)
+    {
+        var ids = stationIds.Distinct().ToList();
+        var rows = await ProjectResolvedStationRows(db.Query<StationStackTable>()
+                .Where(s => ids.Contains(s.StationId)))
+            .ToListAsync(ct);
+        var stations = new List<StationStack>(rows.Count);
+        foreach (var row in rows)
+        {
+            stations.Add(ToStationStack(row, await GetProjectEpsgAsync(row.ProjectId, ct)));
+        }
+        return stations;
+    }
+
     /// <summary>
     /// Resolves an ordered list of lines into one station stack each (the points selected
     /// for that line when <paramref name="requestedLineIds"/> is empty, or the points as
@@ -450,7 +464,6 @@ public class LupusInversionRepository : ILupusInversionRepository
                 epsg,
                 lineIdOverride: line.LineId,
                 lineNumberOverride: line.LineNumber,
-                lineProfileCoordinateOverride: line.DistanceToStart,
                 stationNumberOverride: 1);
     }
 
@@ -610,7 +623,7 @@ public class LupusInversionRepository : ILupusInversionRepository
                 InversionName = r.InversionRunName,
                 StartTime = r.InversionRunCreateAt,
                 FinishedAt = r.InversionRunFinishedAt,
-                State = withOutputSet.Contains(r.InversionRunId) ? InversionRunState.Valid : InversionRunState.Error,
+                State = withOutputSet.Contains(r.InversionRunId) ? InversionRunState.Finished : InversionRunState.Failed,
                 OutputFilePath = outputPath,
                 RunFolderPath = Path.GetDirectoryName(outputPath) ?? string.Empty,
                 MaximumIterations = await ReadMaximumIterationsAsync(r.InversionRunId, ct).ConfigureAwait(false),

@@ -1244,7 +1244,7 @@ public class InversionJobManager : IInversionJobManager
     /// Returns the in-memory run, its current progress and when the last iteration was detected;
     /// throws if the run is unknown.
     /// </summary>
-    public (InversionRun Inversion, InversionProgress Progress, DateTime? LastIterationDetectedAt) GetInversionRunFromId(long inversionId)
+    public (InversionRun Run, InversionProgress Progress, DateTime? CompletedAt) GetInversionRunFromId(long inversionId)
     {
         // ContainsKey followed by the indexer is not atomic: a concurrent removal in between makes
         // the indexer throw KeyNotFoundException.

@@ -134,7 +134,7 @@ public class InversionMonitor(
                             eventSystem.Raise(new InversionProgressEvent(
                                 run.InversionId,
                                 ProcessState.Failed,
-                                Error: "Inversion failed see log for more details"));
+                                error: "Inversion failed see log for more details"));
                         }
                     }
                 }

@@ -37,6 +37,16 @@ public static class PaletteFactory
         return OxyPalette.Interpolate(Math.Max(2, n), colors);
     }
 
+    /// <summary>
+    /// The palette a map layer is drawn with: the smooth 256-step palette, or with
+    /// <paramref name="discreteBands"/> one colour for each of <see cref="DiscreteBandCount"/> bands.
+    /// </summary>
+    public static OxyPalette CreateDisplayPalette(double min, double max, ColorMapKind colorMapKind, bool isFlipped, bool discreteBands) =>
+        CreatePalette(min, max, colorMapKind, isFlipped, discreteBands ? DiscreteBandCount : 256);
+
+    /// <summary>Number of colour bands of a discrete display palette.</summary>
+    public const int DiscreteBandCount = 12;
+
     /// <summary>A few colours of the map, evenly spaced, as "#RRGGBB" for menu swatches.</summary>
     public static IReadOnlyList<string> GetSwatchHexColors(ColorMapKind colorMapKind, int count = 6)
     {

@@ -7,7 +7,6 @@ using TEMImage.Features.Export.Domain.Interfaces;
 using TEMImage.Shared.Database.Interfaces;
 using TEMImage.Shared.Database.LINQ;
 using TEMImage.Shared.Database.Tables;
-using TEMImage.Shared.Models;
 using TEMImage.Shared.Types;
 
 namespace TEMImage.Features.Export.Data.Repositories;

@@ -1,5 +1,6 @@
 using System.Text;
 using TEMImage.Features.Export.Domain.Entities;
+using TEMImage.Features.Export.Infrastructure.Services.Serializers.RType;
 using TEMImage.Shared.Types;
 
 namespace TEMImage.Features.Export.Domain.Formatting

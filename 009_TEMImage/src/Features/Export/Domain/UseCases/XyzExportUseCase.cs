@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Entities;
+using Infrastructure.Services.Serializers.RType;
 using Formatting;
 
 using Interfaces;
@@ -191,12 +192,12 @@ public class XyzExportUseCase(
                     Select(r => ModelUnitConversion.ToDisplay(r, modelUnit))
                     .ToArray();
                 ExportFormatter.AppendValues(builder, converted, maxLayers, valueColumnSpacing.GetContentWidth(),
-                    lastDataValue: string.Empty, format: @"E5", formatSpecialValues: true);
+                    dummyValue: string.Empty, format: @"E5", writeNaNAsDummy: true);
             }
             else
             {
                 ExportFormatter.AppendValues(builder, m.Resistivity, maxLayers, valueColumnSpacing.GetContentWidth(),
-                    lastDataValue: string.Empty, format: @"E5", formatSpecialValues: false);
+                    dummyValue: string.Empty, format: @"E5", writeNaNAsDummy: false);
             }
 
             // Thickness
@@ -206,7 +207,7 @@ public class XyzExportUseCase(
             if (thickSpacing is not null)
             {
                 ExportFormatter.AppendValues(builder, m.Thickness, maxLayers - 1, thickSpacing.GetContentWidth(),
-                    lastDataValue: string.Empty, format: @"F3");
+                    dummyValue: string.Empty, format: @"F3");
             }
 
             // Depth tops (running sum of thickness, blank for last layers)
@@ -226,11 +227,11 @@ public class XyzExportUseCase(
                     if (i < dCount)
                     {
                         string val = ExportFormatter.Double(running, @"F3");
-                        builder.Append(ExportFormatter.PadCenter(content: val, totalWidth: depthSpacing.GetContentWidth()));
+                        builder.Append(ExportFormatter.PadCenter(text: val, width: depthSpacing.GetContentWidth()));
                     }
                     else
                     {
-                        builder.Append(ExportFormatter.PadCenter(content: string.Empty, totalWidth: depthSpacing.GetContentWidth()));
+                        builder.Append(ExportFormatter.PadCenter(text: string.Empty, width: depthSpacing.GetContentWidth()));
                     }
 
                     // The thickness is added after the top is written, so layer i gets the depth

@@ -8,9 +8,9 @@ namespace TEMImage.Features.LupusInversion.Domain.Entities
         /// </summary>
         public static double GetLateralConstraintValue(this Constraints constraint, ConstraintMode mode)
         {
-            // Lateral strength depends on the mode; only linf and SCI are supported and any other
+            // Lateral strength depends on the mode; only LCI and SCI are supported and any other
             // mode throws.
-            if (mode == ConstraintMode.linf)
+            if (mode == ConstraintMode.LCI)
             {
                 return constraint switch
                 {
@@ -21,8 +21,8 @@ namespace TEMImage.Features.LupusInversion.Domain.Entities
                     };
             }else if (mode == ConstraintMode.SCI)
             {
-                // SCI uses larger values than linf at every level, for example Normal gives 1.5
-                // here against 1.3 for linf.
+                // SCI uses larger values than LCI at every level, for example Normal gives 1.5
+                // here against 1.3 for LCI.
                 return constraint switch
                 {
                     Constraints.Loose => 1.8,

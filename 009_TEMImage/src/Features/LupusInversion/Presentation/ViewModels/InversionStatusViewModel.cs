@@ -140,7 +140,7 @@ public partial class InversionStatusViewModel : ObservableObject, IUpdateWithInf
             Position = OxyPlot.Axes.AxisPosition.Bottom,
             Title = Resources.Lupus_PlotAxisIteration,
             MajorGridlineStyle = OxyPlot.LineStyle.Solid,
-            MinorGridlineStyle = OxyPlot.LineStyle.Hidden,
+            MinorGridlineStyle = OxyPlot.LineStyle.None,
             Minimum = 0,
             Maximum = InitialIterationAxisMax,
             MajorStep = 1,

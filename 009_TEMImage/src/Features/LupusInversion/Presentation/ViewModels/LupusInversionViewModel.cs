@@ -22,6 +22,8 @@ using TEMImage.Shared.UI.Settings;
 using TEMImage.Lang;
 using InstrumentType = TEMImage.Shared.Types.InstrumentType;
 using TEMImage.Shared.Calculations;
+using IDispatcher = TEMImage.Shared.Interfaces.IDispatcher;
+using LupusRunSettings = TEMImage.Features.LupusInversion.Settings.LupusInversionSettings;
 
 namespace TEMImage.Features.LupusInversion.Presentation.ViewModels;
 
@@ -370,7 +372,7 @@ public partial class LupusInversionViewModel : ObservableObject, IUpdateWithInfo
                 // Unsupported property type; skip silently.
             }
         }
-        return new GroupBoxSettingsViewModel(title, settings: settings);
+        return new GroupBoxSettingsViewModel(title, string.Empty, settings: settings);
     }
 
     /// <summary>

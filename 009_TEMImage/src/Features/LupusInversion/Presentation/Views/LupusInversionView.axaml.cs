@@ -28,7 +28,7 @@ namespace TEMImage.Features.LupusInversion.Presentation.Views
 
             // Implement the "select many" listbox toggle ourselves: a plain click toggles the
             // clicked item without clearing earlier selections.
-            var lines = FindControl<ListBox>("LinesListBox");
+            var lines = this.FindControl<ListBox>("LinesListBox");
             // Tunnel routing with handledEventsToo lets this handler see the press before
             // ListBoxItem handles it, so the native selection never runs for plain clicks.
             lines?.AddHandler(

@@ -90,7 +90,7 @@ public sealed class BuildMeanResistivityGridStackUseCase : IBuildMeanResistivity
                     UtmZ: raw.UtmZ,
                     Resistivities: raw.Resistivities.ToArray(),
                     Thicknesses: raw.Thicknesses.ToArray(),
-                    Doi: raw.Doi,
+                    DoiMeters: raw.Doi,
                     Epsg: epsg));
             }
 
@@ -177,13 +177,13 @@ public sealed class BuildMeanResistivityGridStackUseCase : IBuildMeanResistivity
                         layer,
                         nx,
                         ny,
-                        rangeM: Math.Max(1.0, request.Kriging.RangeMeters),
+                        rangeMeters: Math.Max(1.0, request.Kriging.RangeMeters),
                         maxNeighbors: Math.Clamp(request.Kriging.MaxNeighbors, 4, 256),
-                        sillDefault: Math.Max(1e-12, request.Kriging.Sill),
-                        nuggetDefault: Math.Max(0.0, nuggetEffect),
-                        desiredResM: request.GridResolutionMeters,
-                        useLogTransform: request.UseLogTransform,
-                        variogramType: request.Kriging.Variogram,
+                        sill: Math.Max(1e-12, request.Kriging.Sill),
+                        nugget: Math.Max(0.0, nuggetEffect),
+                        desiredResMeters: request.GridResolutionMeters,
+                        useLog: request.UseLogTransform,
+                        variogram: request.Kriging.Variogram,
                         searchRadiusMeters: Math.Max(0.0, request.Kriging.SearchRadiusMeters));
                 }
                 else
@@ -196,8 +196,8 @@ public sealed class BuildMeanResistivityGridStackUseCase : IBuildMeanResistivity
                         power: request.Idw.Power,
                         searchRadiusMeters: request.Idw.SearchRadiusMeters,
                         minNeighbors: request.Idw.MinNeighbors,
-                        desiredResM: request.GridResolutionMeters,
-                        useLogTransform: request.UseLogTransform);
+                        desiredResMeters: request.GridResolutionMeters,
+                        useLog: request.UseLogTransform);
                 }
 
                 // Counted before the empty-grid check, so layers that are dropped later still
@@ -218,7 +218,7 @@ public sealed class BuildMeanResistivityGridStackUseCase : IBuildMeanResistivity
                     continue;
 
                 var payload = new MeanResistivityGridLayerPayload(
-                    Layer: layer,
+                    LayerIndex: layer,
                     CenterDepthMeters: layerCenterDepths[layer],
                     Grid: rawGrid,
                     MinX: r.MinX,
@@ -226,9 +226,9 @@ public sealed class BuildMeanResistivityGridStackUseCase : IBuildMeanResistivity
                     MaxX: r.MaxX,
                     MaxY: r.MaxY,
                     Epsg: primaryEpsg,
-                    GridResolutionMeters: request.GridResolutionMeters,
-                    GridMin: gridMin,
-                    GridMax: gridMax);
+                    ResolutionMeters: request.GridResolutionMeters,
+                    LogMin: gridMin,
+                    LogMax: gridMax);
 
                 bool handled;
                 try
@@ -260,9 +260,9 @@ public sealed class BuildMeanResistivityGridStackUseCase : IBuildMeanResistivity
                 }
 
                 layers.Add(new MeanResistivityGridLayer(
-                    Layer: layer,
+                    LayerIndex: layer,
                     CenterDepthMeters: layerCenterDepths[layer],
-                    Values: MeanResistivityGridUtilities.Flatten(rawGrid),
+                    LogValues: MeanResistivityGridUtilities.Flatten(rawGrid),
                     MinX: r.MinX,
                     MinY: r.MinY,
                     MaxX: r.MaxX,
@@ -294,10 +294,10 @@ public sealed class BuildMeanResistivityGridStackUseCase : IBuildMeanResistivity
                 MaxX: rangeMaxX,
                 MaxY: rangeMaxY,
                 Epsg: primaryEpsg,
-                GridResolutionMeters: request.GridResolutionMeters,
+                ResolutionMeters: request.GridResolutionMeters,
                 Method: request.Method.ToString(),
                 ParametersJson: parametersJson ?? string.Empty,
-                LayerCenterDepths: layerCenterDepths,
+                LayerCenters: layerCenterDepths,
                 Layers: layers);
         }, ct).ConfigureAwait(false);
     }

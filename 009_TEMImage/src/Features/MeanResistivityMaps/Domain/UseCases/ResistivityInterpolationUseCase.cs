@@ -183,8 +183,8 @@ public sealed class ResistivityInterpolationUseCase : IResistivityInterpolationU
             resultMaxY,
             ny,
             power: power,
-            searchRadiusMeters: effectiveSearchRadius,
-            minNeighbors: Math.Max(1, minNeighbors));
+            radius: effectiveSearchRadius,
+            minPoints: Math.Max(1, minNeighbors));
 
         var filledCells = 0;
 
@@ -333,7 +333,7 @@ public sealed class ResistivityInterpolationUseCase : IResistivityInterpolationU
         {
             var exp = OrdinaryKriging2D.ComputeExperimentalVariogram(
                 samples,
-                numLags: 20,
+                numBins: 20,
                 maxDistance: maxDistance);
 
             // Whatever variogram the caller requests, the fit always uses the exponential model
@@ -342,7 +342,7 @@ public sealed class ResistivityInterpolationUseCase : IResistivityInterpolationU
             model = OrdinaryKriging2D.FitVariogram(
                 exp,
                 OrdinaryKriging2D.VariogramModelType.Exponential,
-                nugget: 1e-10);
+                fixedNugget: 1e-10);
             fittedVariogram = true;
 
             _logger.LogTrace(

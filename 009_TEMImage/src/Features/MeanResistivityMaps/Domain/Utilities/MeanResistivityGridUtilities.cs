@@ -262,10 +262,10 @@ public static class MeanResistivityGridUtilities
             Ny: 0,
             MinX: 0, MinY: 0, MaxX: 0, MaxY: 0,
             Epsg: 0,
-            GridResolutionMeters: 0,
+            ResolutionMeters: 0,
             Method: string.Empty,
             ParametersJson: string.Empty,
-            LayerCenterDepths: Array.Empty<double>(),
+            LayerCenters: Array.Empty<double>(),
             Layers: Array.Empty<MeanResistivityGridLayer>());
     }
 }

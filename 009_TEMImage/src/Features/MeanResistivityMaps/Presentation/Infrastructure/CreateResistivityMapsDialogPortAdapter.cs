@@ -8,7 +8,6 @@ using TEMImage.Features.MeanResistivityMaps.Presentation.ViewModels;
 using TEMImage.Features.MeanResistivityMaps.Presentation.Views;
 using TEMImage.Features.MeanResistivityMaps.Settings;
 using TEMImage.Shared.ApplicationSettings.Interfaces;
-using TEMImage.Shared.UI.Extensions;
 using TEMImage.Shared.UI.Settings;
 
 namespace TEMImage.Features.MeanResistivityMaps.Presentation.Infrastructure;

@@ -6,7 +6,7 @@ using TEMImage.Shared.UI.Windowing;
 
 namespace TEMImage.Features.MeanResistivityMaps.Presentation.Views;
 
-public class CreateResistivityMapsDialog : Window
+public partial class CreateResistivityMapsDialog : Window
 {
     private readonly IDisposable _nativeWindowStylesRegistration;
     private readonly CreateResistivityMapsDialogViewModel _viewModel;
@@ -37,15 +37,5 @@ public class CreateResistivityMapsDialog : Window
     private void OnRequestClose(object? dialogResult)
     {
         WindowChrome.Close(this);
-    }
-
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.22.0")]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }

@@ -103,10 +103,10 @@ public partial class MeanResistivityMapsProgressWindow : Window
 
         var dialog = ServiceLocator.Get<IMessageDialog>();
         var confirmed = await dialog.ShowConfirmAsync(
-            Resources.MeanRes_CancelOperation,
-            Resources.MeanRes_CancelConfirm,
-            Resources.Button_Yes,
-            Resources.Button_No);
+            Lang.Resources.MeanRes_CancelOperation,
+            Lang.Resources.MeanRes_CancelConfirm,
+            Lang.Resources.Button_Yes,
+            Lang.Resources.Button_No);
 
         if (!confirmed)
         {

@@ -396,8 +396,8 @@ namespace TEMImage.Features.LupusInversion.Domain.UseCases.Implementations
                     TimeOpen = timeOpenValues,
                     TimeClose = timeCloseValues,
                     ResponseType = 2,
-                    GateShape = s.ReceiverChannel == ReceiverChannel.ChannelA ? protocol.Source.GateShapeChannelA : protocol.Source.GateShapeChannelB,
-                    GateShapePar1 = s.ReceiverChannel == ReceiverChannel.ChannelA ? protocol.Source.GateShapeChannelAParameter1 : protocol.Source.GateShapeChannelBParameter1,
+                    GateShape = s.ReceiverChannel == ChannelType.A ? protocol.Source.GateShapeChannelA : protocol.Source.GateShapeChannelB,
+                    GateShapePar1 = s.ReceiverChannel == ChannelType.A ? protocol.Source.GateShapeChannelAParameter1 : protocol.Source.GateShapeChannelBParameter1,
                     LowPassFilter = lp,
                     Waveform = new Waveform
                     {

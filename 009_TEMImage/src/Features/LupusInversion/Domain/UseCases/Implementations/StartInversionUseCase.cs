@@ -2,6 +2,7 @@ using TEMImage.Features.LupusInversion.Domain.Entities;
 using TEMImage.Features.LupusInversion.Domain.Interface;
 using TEMImage.Features.LupusInversion.Domain.UseCases.Interfaces;
 using Microsoft.Extensions.Logging;
+using TEMImage.Shared.Types;
 
 namespace TEMImage.Features.LupusInversion.Domain.UseCases.Implementations;
 

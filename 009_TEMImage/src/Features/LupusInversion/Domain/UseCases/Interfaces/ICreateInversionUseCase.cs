@@ -9,7 +9,7 @@ public interface ICreateInversionUseCase
     /// <summary>
     /// An empty run name is allowed; the returned process is not started yet.
     /// </summary>
-    Task<(InversionRun, IInversionProcess)> CreateInversionFromSection(
+    Task<(InversionRun Run, IInversionProcess Process)> CreateInversionFromSection(
         long projectId, 
         IList<PlotSection> sections,
         ILupusRunSettings settings,
@@ -19,7 +19,7 @@ public interface ICreateInversionUseCase
     /// <summary>
     /// Rebuilds run and process from a stored run, reusing its saved input.
     /// </summary>
-    Task<(InversionRun, IInversionProcess)> CreateInversionFromExisting(
+    Task<(InversionRun Run, IInversionProcess Process)> CreateInversionFromExisting(
         long inversionRunId, 
         CancellationToken ct = default);
 }

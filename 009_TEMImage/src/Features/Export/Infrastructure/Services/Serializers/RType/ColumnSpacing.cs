@@ -1,10 +1,11 @@
 namespace TEMImage.Features.Export.Infrastructure.Services.Serializers.RType;
 
-public record ColumnSpacing(int Width, bool DoubleSpace = false, bool IsComment = false)
+public record ColumnSpacing(int Width, bool DoubleSpace = false, bool IsComment = false, bool alignRight = false)
 {
     public int Width { get; set; } = Width;
     public bool DoubleSpace { get; set; } = DoubleSpace;
     public bool IsComment { get; set; } = IsComment;
+    public bool AlignRight { get; set; } = alignRight;
 
     /// <summary>
     /// Computes the content width including the comment marker and mandatory spacing.
