@@ -19,11 +19,14 @@ using CustomWindowChrome = TEMImage.Shared.UI.Components.CustomWindowChrome.Cust
 using GroupBox = TEMImage.Shared.UI.GroupBox.GroupBox;
 using GroupBoxMode = TEMImage.Shared.UI.GroupBox.GroupBoxMode;
 using Strings = TEMImage.Lang.Resources;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace TEMImage.Features.LupusInversion.Presentation.Views
 {
 	public partial class InversionStatusView : Avalonia.Controls.Window, TEMImage.Shared.UI.WIndowSizing.IPreShowScreenConstrainable
 	{
+		private void InitializeComponent() => BuildLayout();
+
 		private void BuildLayout()
 		{
 			var nameScope = new NameScope();
@@ -50,7 +53,7 @@ namespace TEMImage.Features.LupusInversion.Presentation.Views
 			// key, and the dynamic height binding above picks it up once it is added. The window
 			// therefore opens 700 units tall unless this entry is changed.
 			Resources.Add(DesiredHeightResourceKey, 700.0);
-			Resources.Add("FourDoublesConverter", CreateFourDoublesConverter());
+			Resources.Add("FourDoublesConverter", StatusTemplates.CreateFourDoublesConverter());
 			// The converter is read back here because the FourDoubles helper below captures this
 			// variable. The Resources.Add above must stay ahead of this lookup, or every margin
 			// built with FourDoubles gets a null converter.
@@ -264,11 +267,11 @@ namespace TEMImage.Features.LupusInversion.Presentation.Views
 			var sectionsList = new ItemsControl();
 			sectionsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Sections"));
 			sectionsList.Classes.Add("inversion-status-lines");
-			// The panel comes from CreateSectionsItemsPanel, and each PlotSection item is built by
-			// CreateSectionItem.
-			sectionsList.ItemsPanel = new FuncTemplate<Panel?>(CreateSectionsItemsPanel);
+			// The panel comes from StatusTemplates.CreateItemsPanel, and each PlotSection item is built by
+			// StatusTemplates.CreateStatusRow.
+			sectionsList.ItemsPanel = new FuncTemplate<Panel?>(StatusTemplates.CreateItemsPanel);
 			sectionsList.Bind(MarginProperty, FourDoubles("Space.Zero", "Space.Zero", "Space.Medium", "Space.Zero"));
-			sectionsList.ItemTemplate = new FuncDataTemplate<PlotSection>((section, _) => CreateSectionItem(section));
+			sectionsList.ItemTemplate = new FuncDataTemplate<PlotSection>((_, _) => StatusTemplates.CreateStatusRow());
 
 			// The list is capped at 220 units so a long section list scrolls inside its card
 			// instead of pushing the other groups down.

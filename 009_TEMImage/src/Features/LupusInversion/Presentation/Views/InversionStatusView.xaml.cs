@@ -59,18 +59,18 @@ namespace TEMImage.Features.LupusInversion.Presentation.Views
                 sectionPanel.Children.Add(fromText);
                 // From and To are separate text blocks so each takes its own format string; the
                 // range format supplies the joining text between them.
-                fromText.Bind(TextBlock.TextProperty, new Binding("From") { StringFormat = Resources.Lupus_SectionFormat });
+                fromText.Bind(TextBlock.TextProperty, new Binding("From") { StringFormat = Lang.Resources.Lupus_SectionFormat });
                 fromText.FontWeight = FontWeight.SemiBold;
 
                 var toText = new TextBlock();
                 sectionPanel.Children.Add(toText);
-                toText.Bind(TextBlock.TextProperty, new Binding("To") { StringFormat = Resources.Lupus_SectionRangeFormat });
+                toText.Bind(TextBlock.TextProperty, new Binding("To") { StringFormat = Lang.Resources.Lupus_SectionRangeFormat });
                 toText.FontWeight = FontWeight.SemiBold;
 
                 var soundingsText = new TextBlock();
                 root.Children.Add(soundingsText);
                 Grid.SetColumn(soundingsText, 1);
-                soundingsText.Bind(TextBlock.TextProperty, new Binding("StationCount") { StringFormat = Resources.Lupus_SoundingsCountSpaceFormat });
+                soundingsText.Bind(TextBlock.TextProperty, new Binding("StationCount") { StringFormat = Lang.Resources.Lupus_SoundingsCountSpaceFormat });
                 soundingsText.Classes.Add("secondary");
                 soundingsText.TextTrimming = TextTrimming.CharacterEllipsis;
                 soundingsText.Bind(Visual.IsVisibleProperty, new Binding("IsSection"));
@@ -78,7 +78,7 @@ namespace TEMImage.Features.LupusInversion.Presentation.Views
                 var lineText = new TextBlock();
                 root.Children.Add(lineText);
                 Grid.SetColumn(lineText, 0);
-                lineText.Bind(TextBlock.TextProperty, new Binding("LineNumber") { StringFormat = Resources.Lupus_LineFormat });
+                lineText.Bind(TextBlock.TextProperty, new Binding("LineNumber") { StringFormat = Lang.Resources.Lupus_LineFormat });
                 lineText.FontWeight = FontWeight.SemiBold;
                 // The leading "!" negates IsSection, making this the inverse of the section
                 // panel's visibility.
@@ -89,7 +89,7 @@ namespace TEMImage.Features.LupusInversion.Presentation.Views
                 Grid.SetColumn(modelsText, 1);
                 // Binds the same StationCount as the soundings text, shown with the model wording
                 // for line entries.
-                modelsText.Bind(TextBlock.TextProperty, new Binding("StationCount") { StringFormat = Resources.Lupus_ModelCountFormat });
+                modelsText.Bind(TextBlock.TextProperty, new Binding("StationCount") { StringFormat = Lang.Resources.Lupus_ModelCountFormat });
                 modelsText.Classes.Add("secondary");
                 modelsText.TextTrimming = TextTrimming.CharacterEllipsis;
                 modelsText.Bind(Visual.IsVisibleProperty, new Binding("!IsSection"));
