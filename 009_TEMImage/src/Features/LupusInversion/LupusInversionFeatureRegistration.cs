@@ -9,6 +9,7 @@ using TEMImage.Features.LupusInversion.Presentation.ViewModels;
 using TEMImage.Features.LupusInversion.Presentation.Views;
 using TEMImage.Features.LupusInversion.Service;
 using TEMImage.Features.LupusInversion.Settings;
+using TEMImage.Shared.ApplicationSettings.Interfaces;
 using TEMImage.Shared.ApplicationSettings.Service;
 using TEMImage.Shared.Contracts.LupusInversion;
 using TEMImage.Shared.Extensions;
@@ -51,6 +52,8 @@ namespace TEMImage.Features.LupusInversion
 
             // Settings
             services.RegisterSettings<LupusInversionSettings>();
+            services.AddSingleton<ISettingReader<ILupusRunSettings>>(sp => sp.GetRequiredService<ISettingReader<LupusInversionSettings>>());
+            services.AddSingleton<ISettingReader<ILupusExecutableSettings>>(sp => sp.GetRequiredService<ISettingReader<LupusInversionSettings>>());
 
             // Views
             services.RegisterDialog<LupusInversionView, InversionDialogInfo>();

@@ -379,10 +379,11 @@ public class LupusInversionRepository : ILupusInversionRepository
     }
 
     /// <summary>
-    /// Resolves an ordered list of lines into one station stack each (the points selected
-    /// for that line when <paramref name="requestedLineIds"/> is empty, or the points as
-    /// re-collected at that line in the given order otherwise). Stations inherit the line
-    /// ordering from the data set (<see cref="LineStationTable.OrderIndex"/>).
+    /// Resolves an ordered list of lines into their station stacks (every line of the project
+    /// when <paramref name="requestedLineIds"/> is empty, else the requested lines in the given
+    /// order). Stations inherit the line ordering from the data set
+    /// (<see cref="LineStationTable.OrderIndex"/>), or lie along the line's profile when the line
+    /// has no configuration line.
     /// </summary>
     private async Task<ICollection<StationStack>> GetLineStationsAsync(IReadOnlyCollection<long> requestedLineIds, long projectId, int epsg, CancellationToken ct)
     {
@@ -408,14 +409,12 @@ public class LupusInversionRepository : ILupusInversionRepository
         // Keyed by station id; ToDictionary throws on a duplicate id.
         var stationsById = resolvedStations.ToDictionary(row => row.StationId);
 
-        // With no requested ids, every line of the project is returned in ascending line id order,
-        // but only lines whose id appears as a key in lineMemberships.
+        // With no requested ids, every line of the project is returned in ascending line id order.
         if (requestedLineIds.Count == 0)
         {
-            // Each line's own essential data set, in the order the points were collected on the line.
+            // Each line's own stations, in the order the points were collected on the line.
             return lines.Keys.Order()
-                .Where(lineMemberships.ContainsKey)
-                .Select(id => ToStationStack(lines[id]))
+                .SelectMany(id => LineStationStacks(lines[id]))
                 .ToList();
         }
 
@@ -431,7 +430,7 @@ public class LupusInversionRepository : ILupusInversionRepository
                 throw new ArgumentOutOfRangeException(nameof(requestedLineIds), lineId, $"Project {projectId} has no line with id {lineId}");
             }
 
-            created.Add(ToStationStack(line));
+            created.AddRange(LineStationStacks(line));
         }
 
         return created;
@@ -440,10 +439,11 @@ public class LupusInversionRepository : ILupusInversionRepository
         IEnumerable<StationStackTable> LineStations(LineTable line)
         {
             // A line without a config line id, or whose config line has no membership rows, yields
-            // no stations.
+            // its own stations along its profile.
             if (!line.ConfigLineId.HasValue || !lineMemberships.TryGetValue(line.ConfigLineId.Value, out var memberships))
             {
-                return [];
+                return resolvedStations.Where(row => row.LineId == line.LineId)
+                    .OrderBy(row => row.LineProfileCoordinate ?? row.GlobalProfileCoordinate).ThenBy(row => row.Time).ThenBy(row => row.StationId);
             }
 
             // Memberships are walked by OrderIndex. Station ids that are not among the project's
@@ -454,17 +454,13 @@ public class LupusInversionRepository : ILupusInversionRepository
                 .Cast<StationStackTable>();
         }
 
-        // Each line collapses to one StationStack. The chosen station is the one with the smallest
-        // line profile coordinate (the global coordinate when that is null), with ties broken by
-        // time and then station id. Its line id, line number and profile coordinate are replaced
-        // by the line's own values, and its station number is forced to 1.
-        StationStack ToStationStack(LineTable line) =>
-            LupusInversionRepository.ToStationStack(
-                LineStations(line).OrderBy(row => row.LineProfileCoordinate ?? row.GlobalProfileCoordinate).ThenBy(row => row.Time).ThenBy(row => row.StationId).First(),
+        // Every station of the line, its line id and line number replaced by the line's own values.
+        IEnumerable<StationStack> LineStationStacks(LineTable line) =>
+            LineStations(line).Select(row => LupusInversionRepository.ToStationStack(
+                row,
                 epsg,
                 lineIdOverride: line.LineId,
-                lineNumberOverride: line.LineNumber,
-                stationNumberOverride: 1);
+                lineNumberOverride: line.LineNumber));
     }
 
     /// <summary>
@@ -582,8 +578,9 @@ public class LupusInversionRepository : ILupusInversionRepository
             return Array.Empty<InversionRun>();
         }
 
-        // Runs with a stored output blob count as succeeded; only their ids are fetched,
-        // so the output blobs stay out of the overview query.
+        // Runs with a stored output blob count as succeeded, finished runs without one as failed,
+        // and unfinished runs are still under way; only their ids are fetched, so the output
+        // blobs stay out of the overview query.
         var withOutput = await db.Query<InversionRunTable>()
             .Where(r => r.InversionOutput.Length > 0)
             .Select(r => r.InversionRunId)
@@ -623,7 +620,8 @@ public class LupusInversionRepository : ILupusInversionRepository
                 InversionName = r.InversionRunName,
                 StartTime = r.InversionRunCreateAt,
                 FinishedAt = r.InversionRunFinishedAt,
-                State = withOutputSet.Contains(r.InversionRunId) ? InversionRunState.Finished : InversionRunState.Failed,
+                State = withOutputSet.Contains(r.InversionRunId) ? InversionRunState.Finished
+                    : r.InversionRunFinishedAt is null ? InversionRunState.None : InversionRunState.Failed,
                 OutputFilePath = outputPath,
                 RunFolderPath = Path.GetDirectoryName(outputPath) ?? string.Empty,
                 MaximumIterations = await ReadMaximumIterationsAsync(r.InversionRunId, ct).ConfigureAwait(false),
