@@ -93,7 +93,14 @@ public sealed class LicenseClientContext : IDisposable
             license.Dispose();
         }
 
-        System.IO.Directory.Delete(Directory, recursive: true);
+        try
+        {
+            System.IO.Directory.Delete(Directory, recursive: true);
+        }
+        catch (IOException)
+        {
+            // A disposed client's last state write may still land; the temporary folder is left behind.
+        }
     }
 }
 
