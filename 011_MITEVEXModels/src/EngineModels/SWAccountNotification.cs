@@ -1,7 +1,8 @@
 namespace MITEVEX.Models.EngineModels;
 
 /// <summary>
-/// A change to one account's data: ApiKeyUniqueId names the account.
+/// A change to one account's items (orders, fills, positions, balances, exposures), naming the
+/// API key it belongs to.
 /// </summary>
 public class SWAccountNotification<T> : SWNotification<T>
 {

@@ -14,5 +14,5 @@ public record ApiKeyExcludingPublicAndSecret : ApiKeyDTO
     public long? UserID { get; set; }
     public bool? Valid { get; set; }
     public string? ValidationError { get; set; }
-    public bool? LastLoaded { get; set; }
+    public bool LastLoaded { get; set; }
 }

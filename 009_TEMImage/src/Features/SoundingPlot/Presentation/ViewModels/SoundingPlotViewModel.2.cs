@@ -12,17 +12,14 @@ using System.Threading.Tasks;
 using TEMImage.Features.SoundingPlot.Domain.Entities;
 using TEMImage.Features.SoundingPlot.Domain.Interfaces;
 using TEMImage.Features.SoundingPlot.Domain.UseCases.Interfaces;
-using TEMImage.Features.SoundingPlot.Presentation.FancyAxisCustomization;
 using TEMImage.Features.SoundingPlot.Presentation.MetaData;
 using TEMImage.Shared.ApplicationSettings.Interfaces;
-using TEMImage.Shared.Bootstrapping.ContextMenu;
 using TEMImage.Shared.Events.Events.DataPlot;
 using TEMImage.Shared.Events.Events.SoundingPlot;
 using TEMImage.Shared.Events.Interfaces;
 using TEMImage.Shared.Interfaces;
 using TEMImage.Shared.Services.Interfaces;
 using TEMImage.Shared.Types;
-using TEMImage.Shared.Types.Abstractions;
 using TEMImage.Shared.UI.Abstractions;
 using TEMImage.Shared.UI.Settings;
 using Avalonia;
@@ -260,9 +257,8 @@ namespace TEMImage.Features.SoundingPlot.Presentation.ViewModels
             _scatterSeriesByKey.Clear();
             _scatterPointsByKey.Clear();
             _interactionSuspendedSeries.Clear();
-            // notifyOthers is true so that linked views drop their selection of points that are no
-            // longer plotted.
-            ClearSelectionInternal(notifyOthers: true);
+            // The redraw below invalidates the plot once for the cleared series and selection.
+            ClearSelectionInternal(suppressPlotInvalidation: true);
 
             PlotModel.Subtitle = null;
             PlotModel.InvalidatePlot(updateData: true);

@@ -8,13 +8,8 @@ using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using TEMImage.Features.Project.Application.UseCases.Missions.SetDefaultTxCurrent;
-using TEMImage.Features.SoundingPlot.Contracts;
-using TEMImage.Features.SoundingPlot.Domain.Abstractions;
 using TEMImage.Features.SoundingPlot.Domain.Entities;
 using TEMImage.Features.SoundingPlot.Presentation.MetaData;
-using TEMImage.Features.SoundingPlot.Presentation.Services;
-using TEMImage.Features.SoundingPlot.Presentation.ViewModels.State;
 using TEMImage.Shared.Calculations;
 using TEMImage.Shared.Events.Events.SoundingPlot;
 using TEMImage.Shared.UI.Abstractions;
@@ -127,8 +122,8 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         if (xMin == null || xMax == null)
         {
             var xBounds = GetActiveProjectXAxisBounds(_calculatedBounds);
-            xMin = xBounds.MinTime;
-            xMax = xBounds.MaxTime;
+            xMin = xBounds.XMin;
+            xMax = xBounds.XMax;
         }
 
         var custom = GetCustomYAxisBounds();
@@ -149,8 +144,8 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         else
         {
             var yBounds = GetActiveDataPlotYAxisBounds();
-            yMin = yBounds.yMin;
-            yMax = yBounds.yMax;
+            yMin = yBounds.YMin;
+            yMax = yBounds.YMax;
         }
 
         ApplyAxisLimits(xMin, xMax, yMin, yMax);
@@ -377,7 +372,6 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         await ExecutePlotAsync();
     }
 
-    [RelayCommand]
     private async Task ToggleSourceAsync()
     {
         // Any data-fit station list is cleared first, whichever way the source toggles.

@@ -7,10 +7,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TEMImage.Features.SoundingPlot.Domain.Entities;
-using TEMImage.Features.SoundingPlot.Domain.Repositories;
 using TEMImage.Features.SoundingPlot.Presentation.MetaData;
 using TEMImage.Shared.Calculations;
-using TEMImage.Shared.Math;
 using TEMImage.Shared.Types;
 using TEMImage.Shared.UI.Abstractions;
 using TEMImage.Shared.UI.Plot;
@@ -20,6 +18,9 @@ namespace TEMImage.Features.SoundingPlot.Presentation.ViewModels;
 public partial class SoundingPlotViewModel
 {
     #region Plot Rendering
+
+    /// <summary>Connector segments whose ends lie closer than this on the time axis share a vertex.</summary>
+    private const double GeometricConnectorEpsilon = 1e-12;
 
     /// <summary>
     /// Build plot series for RAW/STACK curves.
@@ -387,11 +388,11 @@ public partial class SoundingPlotViewModel
             Source: curve.Source,
             Moment: curve.Moment,
             GateIndex: point.Idx,
-            Gate: point.Gate,
-            Yp: point.Yp, // Displayed value
-            DbDt: point.DbDt, // Raw dB/dt
+            X: point.Gate,
+            Y: point.Yp, // Displayed value
+            RawValue: point.DbDt, // Raw dB/dt
             Std: point.Std,
-            Filter: filter);
+            FilterReason: filter);
     }
     #endregion
 
