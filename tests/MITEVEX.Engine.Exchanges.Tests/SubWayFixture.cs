@@ -1,60 +1,82 @@
+using Microsoft.Extensions.DependencyInjection;
+using MITEVEX.Engine.Billing;
 using MITEVEX.Engine.Credentials;
+using MITEVEX.Engine.Emails;
 using MITEVEX.Engine.Exchanges.CurrencyConverters;
 using MITEVEX.Engine.Exchanges.SimExchange;
 using MITEVEX.Engine.Logging;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Services;
-using MITEVEX.Models.DTO.Settings;
-using MITEVEX.Models.EngineModels;
+using MITEVEX.Engine.Settings;
+using MITEVEX.Engine.Startup;
+using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.Interfaces;
-using MITEVEX.Models.Logging;
 using MITEVEX.Utilities;
 using MITEVEX.Utilities.Buffers;
+using MITEVEX.Utilities.FilePathService;
 using MITEVEX.WebService.Models;
 
 namespace MITEVEX.Engine.Exchanges.Tests;
 
 /// <summary>
-/// SubWay with the services the engine hands it, as the engine joins them at start-up, on the
-/// simulated exchange's test site. Its simulated market is halted, so only the market maker's
-/// resting quotes and the tests' own accounts trade.
+/// The engine's services joined as the trading program joins them at start-up, SubWay given its
+/// exchange services, its key file and its funnel, on the simulated exchange's test site. The
+/// simulated market is halted, so only the market maker's resting quotes and the tests' own
+/// accounts trade.
 /// </summary>
 public sealed class SubWayFixture : IDisposable
 {
     public const ExchangeSite Site = ExchangeSite.Test;
+    private readonly ServiceProvider _services;
+    private readonly string _keyFilePath = Path.Combine(Path.GetTempPath(), $"SimExchangeKeys-{Guid.NewGuid():N}.json");
 
     public SubWayFixture()
     {
-        var logger = new TestLogger();
-        var bufferManager = new BufferManager(logger);
-        var onlineMonitor = new OnlineMonitor(logger, bufferManager);
-        Credentials = new CredentialsManager();
-        Credentials.CateredFor.Add(ExchangeName.SimExchange);
-        SubWay = new SubWay(logger, bufferManager, new PrivateRestLogger(), new PublicRestLogger(), new RateLimitMonitor(bufferManager, logger), Credentials, onlineMonitor);
-        var settings = new UsdSettings();
-        Funnel = new SWFunnel(logger, SubWay, settings);
-        var classificationHelper = new ClassificationHelper();
-        Funnel.PopulateServices(classificationHelper);
-        var package = new ExchangeServicePackage
-        {
-            Logger = logger,
-            OnlineMonitor = onlineMonitor,
-            BufferManager = bufferManager,
-            EngineSettingsService = settings,
-            TheCurrencyConverter = new TheCurrencyConverter(logger, SubWay),
-            SyncSendCoordinator = new SyncSendCoordinator(),
-            JsonErrors = new JsonErrors(),
-            ExchangeErrorHelper = new ExchangeErrorHelper(new SW_WebService(), logger),
-            BosSocketTracker = new BosSocketTracker(),
-        };
-        Keys = new KeyFileManager();
-        SubWay.PopulateServices(package, Keys, Funnel, classificationHelper);
+        var services = new ServiceCollection();
+        EngineStartup.AddEngineServices(services);
+        services.AddSingleton<Logger>();
+        services.AddSingleton<ILogger>(provider => provider.GetRequiredService<Logger>());
+        services.AddSingleton<IEngineSettingsService, EngineSettingsService>();
+        services.AddSingleton<IUserService, UserService>();
+        services.AddSingleton<IEmailService, EmailService>();
+        services.AddSingleton<IFilePathService, FilePathService>();
+        services.AddSingleton<IReAuthenticationService, NoReAuthentication>();
+        services.AddSingleton<IAppVersionProvider, AppVersion>();
+
+        // The exchange core. The algo manager, the diagnostic tool and the trading-server
+        // authenticator serve the algos, the venues' sockets and the client side, which these
+        // jobs do not reach.
+        services.AddSingleton<PrivateRestLogger>();
+        services.AddSingleton<PublicRestLogger>();
+        services.AddSingleton<RateLimitMonitor>();
+        services.AddSingleton<SubWay>();
+        services.AddSingleton<SWFunnel>();
+        services.AddSingleton<TheCurrencyConverter>();
+        services.AddSingleton<BosSocketTracker>();
+        services.AddSingleton<ExchangeErrorHelper>();
+        services.AddSingleton<SyncSendCoordinator>();
+        services.AddSingleton<JsonErrors>();
+        services.AddSingleton(provider => new ExchangeServicePackage(
+            provider.GetRequiredService<ILogger>(), provider.GetRequiredService<OnlineMonitor>(), provider.GetRequiredService<TheCurrencyConverter>(),
+            provider.GetRequiredService<IBufferManager>(), null!, provider.GetRequiredService<BosSocketTracker>(), provider.GetRequiredService<ExchangeErrorHelper>(),
+            provider.GetRequiredService<SyncSendCoordinator>(), provider.GetRequiredService<IEngineSettingsService>(), provider.GetRequiredService<Cashier>(),
+            provider.GetRequiredService<SW_WebService>(), provider.GetRequiredService<JsonErrors>(), null!, provider.GetRequiredService<EngineSideBillingPolicy>(), null!));
+        _services = services.BuildServiceProvider();
+
+        // As the program's start-up does once the services exist.
+        Funnel = _services.GetRequiredService<SWFunnel>();
+        SubWay = _services.GetRequiredService<SubWay>();
+        Keys = _services.GetRequiredService<KeyFileManager>();
+        SubWay.PopulateServices(_services.GetRequiredService<ExchangeServicePackage>(), Keys, Funnel, _services.GetRequiredService<ClassificationHelper>());
+        Funnel.PopulateServices(_services.GetRequiredService<IClassificationHelper>());
+        _services.GetRequiredService<Logger>().InjectCircularDependencies(_services.GetRequiredService<BufferManager>(), _services.GetRequiredService<OnlineMonitor>(), Funnel);
+        EngineStartup.SetupEngineEnvironment();
+        Keys.New(_keyFilePath).GetAwaiter().GetResult();
     }
 
     public SubWay SubWay { get; }
     public SWFunnel Funnel { get; }
     public KeyFileManager Keys { get; }
-    public CredentialsManager Credentials { get; }
 
     public async Task<SimExchangeBob> GetSimExchangeBob()
     {
@@ -67,14 +89,14 @@ public sealed class SubWayFixture : IDisposable
     }
 
     /// <summary>
-    /// A new account on the simulated exchange, loaded through SubWay as the app loads a key.
+    /// A new account on the simulated exchange: its key added to the key file and loaded through
+    /// SubWay, as the app loads a key.
     /// </summary>
     public async Task<SimExchangeSWExchange> LoadAccount()
     {
         await GetSimExchangeBob();
-        var key = new ApiKey { ExchangeName = ExchangeName.SimExchange, Site = Site, AccountName = "Test", UniqueId = Guid.NewGuid().ToString("N") };
-        Keys.Keys.Add(key);
-        await SubWay.LoadKey(key.GetApiKeyDTO());
+        var key = await Keys.AddKey(new ApiKeyFullDTO { ExchangeName = ExchangeName.SimExchange, Site = Site, AccountName = "Test", Id = "simulated", Secret = "simulated" });
+        await SubWay.LoadKey(key);
         Assert.True(SubWay.TryGetSWExchangeInternal(key.UniqueId, out var swExchange), "The account did not load.");
         return (SimExchangeSWExchange)swExchange;
     }
@@ -94,32 +116,20 @@ public sealed class SubWayFixture : IDisposable
     public void Dispose()
     {
         SubWay.UnloadAllBobs();
+        _services.Dispose();
+        File.Delete(_keyFilePath);
     }
 
-    private sealed class UsdSettings : IEngineSettingsService
+    private sealed class NoReAuthentication : IReAuthenticationService
     {
-        public string GetUserBaseCurrency() => "USD";
-        public EngineSettingsDTO GetEngineSettingsClone() => new();
-        public bool UpdateTo(EngineSettingsDTO newEngineSettings) => true;
-        public bool SubscribeToSettingsChanged(SWSubscribeType subscribeType, Func<EngineSettingsDTO, Task> callback) => true;
+        public Task RequestReAuthentication() => Task.CompletedTask;
     }
 
-    private sealed class TestLogger : ILogger
+    private sealed class AppVersion : IAppVersionProvider
     {
-        public event EventHandler<SWLogEvent>? OnLog;
-        public bool SubscribeToLogEvents(SWSubscribeType subscribe, Func<SWLogEvent, Task> callback) => true;
-        public List<SWLogEvent> GetHistoricalLogEventArgs() => new();
-        public List<SWAppFeedback> GetHistoricalAppFeedbackEventArgs() => new();
-        public Task Debug(string message) => Task.CompletedTask;
-        public Task Info(string message) => Task.CompletedTask;
-        public Task Warn(string message) => Task.CompletedTask;
-        public Task Error(string message, string callingMemberName = "") => Task.CompletedTask;
-        public Task Error(Exception exception, string callingMemberName = "") => Task.CompletedTask;
-        public Task Error_UI(Exception exception, string callingMemberName = "") => Task.CompletedTask;
-        public Task LogDebugMessageOnce(string message, object? o = null) => Task.CompletedTask;
-        public Task LogInfoMessageOnce(string message, object? o = null) => Task.CompletedTask;
-        public Task LogWarningMessageOnce(string message, object? o = null) => Task.CompletedTask;
-        public Task LogErrorMessageOnce(string message, string callingMemberName = "") => Task.CompletedTask;
+        public NuGet.Versioning.SemanticVersion GetCurrentVersion() => new(1, 0, 0);
+        public string GetCurrentVersionString() => "1.0.0";
+        public int ApplicationId => 1;
     }
 }
 

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Text;
 using ConcurrentCollections;
 using MITEVEX.Engine.Exchanges.Sockets;
+using MITEVEX.Engine.Network.Authentication;
 using MITEVEX.Engine.Services;
 using MITEVEX.Engine.Utilities;
 using MITEVEX.Models.DTO.Socket;

@@ -463,7 +463,7 @@ namespace MITEVEX.Engine.Exchanges
         {
             // An error already on the response is reused and enriched rather than replaced.
             qrb.ExchangeError ??= new ExchangeError();
-            qrb.ExchangeError.ApiKey = Key;
+            qrb.ExchangeError.ApiKey = Key.GetApiKeyDTO();
             qrb.ExchangeError.CallingMethodName = callingMemberName;
             qrb.ExchangeError.Base_URL = BASE_URL;
 

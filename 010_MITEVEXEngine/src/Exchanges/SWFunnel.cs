@@ -84,7 +84,7 @@ namespace MITEVEX.Engine.Exchanges
             {
                 return;
             }
-            string id = progress.ApiKeyDTO.UniqueId;
+            string id = progress.ChangedApiKey.UniqueId;
             if (!_followedAccounts.TryRemove(id))
             {
                 return;

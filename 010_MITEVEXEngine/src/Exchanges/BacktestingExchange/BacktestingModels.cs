@@ -18,17 +18,11 @@ namespace MITEVEX.Engine.Exchanges.BacktestingExchange
     public record SummaryStat(string Name, decimal Value);
 
     /// <summary>
-    /// A backtest position, which also remembers its stop loss. Its entry price is always known.
+    /// A backtest position, which also remembers its stop loss.
     /// </summary>
     public class SWBacktestingPosition : SWPosition
     {
         public decimal StopLossPercentage { get; set; }
         public decimal StopLossPrice { get; set; }
-
-        public new decimal EntryPriceQuoteCurrency
-        {
-            get => base.EntryPriceQuoteCurrency ?? 0m;
-            set => base.EntryPriceQuoteCurrency = value;
-        }
     }
 }

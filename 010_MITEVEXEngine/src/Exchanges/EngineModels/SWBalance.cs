@@ -367,10 +367,10 @@ namespace MITEVEX.Engine.Models.Private
         }
         public DateTime LastUpdateTimeUTC
         {
-            get => _dto.LastUpdateTimeUTC ?? default;
+            get => _dto.LastUpdateTimeUTC;
             set
             {
-                if (_dto.LastUpdateTimeUTC != value)
+                if (!EqualityComparer<DateTime>.Default.Equals(_dto.LastUpdateTimeUTC, value))
                 {
                     _dto.LastUpdateTimeUTC = value;
                     IsDirty = true;

@@ -382,12 +382,12 @@ namespace MITEVEX.Engine.Models.Private
                 }
             }
         }
-        public bool ExecutionAlgoOrder
+        public bool? ExecutionAlgoOrder
         {
             get => _dto.ExecutionAlgoOrder;
             set
             {
-                if (!EqualityComparer<bool>.Default.Equals(_dto.ExecutionAlgoOrder, value))
+                if (!EqualityComparer<bool?>.Default.Equals(_dto.ExecutionAlgoOrder, value))
                 {
                     _dto.ExecutionAlgoOrder = value;
                     IsDirty = true;
@@ -418,12 +418,12 @@ namespace MITEVEX.Engine.Models.Private
                 }
             }
         }
-        public DateTime? ExchangeOrPOCOCreationTimeUTC
+        public DateTime ExchangeOrPOCOCreationTimeUTC
         {
             get => _dto.ExchangeOrPOCOCreationTimeUTC;
             set
             {
-                if (!EqualityComparer<DateTime?>.Default.Equals(_dto.ExchangeOrPOCOCreationTimeUTC, value))
+                if (!EqualityComparer<DateTime>.Default.Equals(_dto.ExchangeOrPOCOCreationTimeUTC, value))
                 {
                     _dto.ExchangeOrPOCOCreationTimeUTC = value;
                     IsDirty = true;
@@ -432,10 +432,10 @@ namespace MITEVEX.Engine.Models.Private
         }
         public DateTime LastUpdateTimeUTC
         {
-            get => _dto.LastUpdateTimeUTC ?? default;
+            get => _dto.LastUpdateTimeUTC;
             set
             {
-                if (_dto.LastUpdateTimeUTC != value)
+                if (!EqualityComparer<DateTime>.Default.Equals(_dto.LastUpdateTimeUTC, value))
                 {
                     _dto.LastUpdateTimeUTC = value;
                     IsDirty = true;

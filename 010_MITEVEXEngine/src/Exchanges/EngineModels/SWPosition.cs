@@ -209,12 +209,12 @@ namespace MITEVEX.Engine.Models.Private
                 }
             }
         }
-        public decimal? EntryPriceQuoteCurrency
+        public decimal EntryPriceQuoteCurrency
         {
             get => _dto.EntryPriceQuoteCurrency;
             set
             {
-                if (!EqualityComparer<decimal?>.Default.Equals(_dto.EntryPriceQuoteCurrency, value))
+                if (!EqualityComparer<decimal>.Default.Equals(_dto.EntryPriceQuoteCurrency, value))
                 {
                     _dto.EntryPriceQuoteCurrency = value;
                     IsDirty = true;

@@ -584,7 +584,7 @@ namespace MITEVEX.Engine.Exchanges.SimExchange
                 position.QuantityExchange = message.Quantity;
                 position.Delta = message.Quantity;
                 position.Leverage = message.Leverage;
-                position.EntryPriceQuoteCurrency = message.Quantity == 0 ? null : message.EntryPrice;
+                position.EntryPriceQuoteCurrency = message.EntryPrice;
                 position.MarkPriceQuoteCurrency = message.MarkPrice;
                 position.LastPriceQuoteCurrency = message.MarkPrice;
                 position.LiquidationPriceQuoteCurrency = message.LiquidationPrice;

@@ -1199,7 +1199,7 @@ namespace MITEVEX.Engine.Exchanges.Sockets
                 var response = new QueryResponseBase();
                 response.ExchangeError = new ExchangeError();
                 response.ExchangeError.CallingMethodName = callerMemberName;
-                response.ExchangeError.ApiKey = Key;
+                response.ExchangeError.ApiKey = Key.GetApiKeyDTO();
                 response.ExchangeError.Exception = exception;
                 response.ExchangeError.ExchangeErrorJson = json;
                 response.ExchangeError.ExchangeErrorMessage =
