@@ -20,6 +20,7 @@ using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Components;
 using MITEVEX.Engine.Time;
 using MITEVEX.Engine.Utilities;
+using MITEVEX.Engine.Models.Public;
 using PrivatePOCO = MITEVEX.Engine.Models.Private;
 using MITEVEX.Engine.ServicePackages;
 
