@@ -33,7 +33,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         /// editor.
         /// </summary>
         private readonly ApiKeyWithExchangeSource _apiKeyWithExchangeSource;
-        private readonly System.Reactive.Disposables.CompositeDisposable _disposables = new();
+        private readonly global::System.Reactive.Disposables.CompositeDisposable _disposables = new();
         private readonly IObservableCache<SWBalanceDTO, int> _balanceViewModelCache;
 
         public ObservableCollection<MenuItemViewModel> CustomBalanceAccountMenuItems { get; } = [];

@@ -11,7 +11,7 @@ using MITEVEX.Utilities;
 using MITEVEX.WebService.Models;
 using MITEVEX.Core.ViewModels;
 using MITEVEX.ViewModels.ViewModels.DataGrid.Cells;
-using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
+using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
 using MITEVEX.ViewModels.VirtualDataGrid;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.Core.ViewModels.ViewModels.DataGrid.Columns;

@@ -15,7 +15,7 @@ using MITEVEX.Models.DTO.Settings;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Utilities;
 using MITEVEX.ViewModels.Services.Charts;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 
 
 namespace MITEVEX.ViewModels.ViewModels.Charts;

@@ -282,8 +282,8 @@ public class CoinGeckoCoinPickerGridMetadata
     /// Creates default runtime configuration for the generated coin picker grid.
     /// </summary>
     public static VirtualizingRowCollectionOptions<global::MITEVEX.Models.EngineModels.CoinGeckoMarketCoin, string, CoinGeckoMarketCoinViewModel> CreateDefaultRowCollectionOptions(
-        System.Reactive.Concurrency.IScheduler? notificationScheduler = null,
-        System.Windows.Input.ICommand? toggleGroupCommand = null,
+        global::System.Reactive.Concurrency.IScheduler? notificationScheduler = null,
+        global::System.Windows.Input.ICommand? toggleGroupCommand = null,
         Action<CoinGeckoMarketCoinViewModel>? configureRow = null,
         int pageSize = 60,
         int maxTrackedPages = 3)
@@ -293,7 +293,7 @@ public class CoinGeckoCoinPickerGridMetadata
             MaxTrackedPages = maxTrackedPages,
             NotificationScheduler = notificationScheduler
                 ?? VirtualGrid.Avalonia.ViewModels.DataGridDefaults.NotificationScheduler
-                ?? System.Reactive.Concurrency.Scheduler.Immediate,
+                ?? global::System.Reactive.Concurrency.Scheduler.Immediate,
             RowViewModelFactory = projection => CreateRowViewModel(toggleGroupCommand, configureRow)
         };
 
@@ -309,8 +309,8 @@ public class CoinGeckoCoinPickerGridMetadata
     public static VirtualGrid.Common.VirtualGrid<global::MITEVEX.Models.EngineModels.CoinGeckoMarketCoin, string, CoinGeckoMarketCoinViewModel> CreateGrid(
         ISourceCache<global::MITEVEX.Models.EngineModels.CoinGeckoMarketCoin, string> sourceCache,
         VirtualGrid.Common.VirtualizingRowCollectionOptions<global::MITEVEX.Models.EngineModels.CoinGeckoMarketCoin, string, CoinGeckoMarketCoinViewModel>? options = null,
-        System.Reactive.Concurrency.IScheduler? projectionScheduler = null,
-        System.Windows.Input.ICommand? toggleGroupCommand = null,
+        global::System.Reactive.Concurrency.IScheduler? projectionScheduler = null,
+        global::System.Windows.Input.ICommand? toggleGroupCommand = null,
         Action<CoinGeckoMarketCoinViewModel>? configureRow = null,
         Func<string, string>? keyStringSelector = null,
         IEqualityComparer<string>? keyComparer = null)
@@ -361,7 +361,7 @@ public class CoinGeckoCoinPickerGridMetadata
     public static DataGridViewModel<global::MITEVEX.Models.EngineModels.CoinGeckoMarketCoin, string, CoinGeckoMarketCoinViewModel> CreateDataGrid(
         DynamicData.ISourceCache<global::MITEVEX.Models.EngineModels.CoinGeckoMarketCoin, string> sourceCache,
         VirtualGrid.Common.VirtualizingRowCollectionOptions<global::MITEVEX.Models.EngineModels.CoinGeckoMarketCoin, string, CoinGeckoMarketCoinViewModel>? options = null,
-        System.Reactive.Concurrency.IScheduler? projectionScheduler = null,
+        global::System.Reactive.Concurrency.IScheduler? projectionScheduler = null,
         Action<CoinGeckoMarketCoinViewModel>? configureRow = null,
         Func<string, string>? keyStringSelector = null,
         IEqualityComparer<string>? keyComparer = null)
@@ -405,7 +405,7 @@ public class CoinGeckoCoinPickerGridMetadata
     }
 
     public static CoinGeckoMarketCoinViewModel CreateRowViewModel(
-        System.Windows.Input.ICommand? toggleGroupCommand = null,
+        global::System.Windows.Input.ICommand? toggleGroupCommand = null,
         Action<CoinGeckoMarketCoinViewModel>? configureRow = null)
     {
         var rowViewModel = new CoinGeckoMarketCoinViewModel

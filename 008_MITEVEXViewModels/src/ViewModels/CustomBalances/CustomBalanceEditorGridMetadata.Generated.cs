@@ -136,29 +136,29 @@ public class CustomBalanceEditorGridMetadata
 
         public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.ViewModels.CustomBalances.CustomBalanceEditorRow, global::System.Guid, MITEVEX.ViewModels.VirtualDataGrid.Models.DeleteActionValue> Delete = new VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.ViewModels.CustomBalances.CustomBalanceEditorRow, global::System.Guid, MITEVEX.ViewModels.VirtualDataGrid.Models.DeleteActionValue>(nameof(Delete), model => CustomBalanceEditorGridMetadata.Delete(model), visible: true) { ColumnHeader = "", BindingMember = nameof(Delete), MemberPath = nameof(Delete), ViewModelAccessorDelegate = ColumnAccessors.Delegates.Delete, ViewModelPropertyName = nameof(Delete), ColumnIndex = 4, AllowGroupBy = false, AllowSortBy = false, CanBeHidden = true, CanBeShown = true, Exportable = false, Aggregate = false, IsEnum = false, ColumnWidth = VirtualGrid.Common.GridLength.Parse("45"), ColumnType = typeof(MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns.DeleteActionColumn), CellSettingsType = typeof(VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.StandardColumnSettingsViewModel), CellSettingsFactory = () => new VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.StandardColumnSettingsViewModel(), CellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.DeleteActionValueCellWithSettings.Create, AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.CustomBalanceEditorRowAutoCellViewModel.Create };
 
-        public static readonly System.Collections.Generic.IReadOnlyList<VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.ViewModels.CustomBalances.CustomBalanceEditorRow, global::System.Guid>> All = new VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.ViewModels.CustomBalances.CustomBalanceEditorRow, global::System.Guid>[] { Id, Coin, Balance, Description, Delete };
+        public static readonly global::System.Collections.Generic.IReadOnlyList<VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.ViewModels.CustomBalances.CustomBalanceEditorRow, global::System.Guid>> All = new VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.ViewModels.CustomBalances.CustomBalanceEditorRow, global::System.Guid>[] { Id, Coin, Balance, Description, Delete };
 
-        public static readonly System.Collections.Generic.IReadOnlyList<VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.ViewModels.CustomBalances.CustomBalanceEditorRow, global::System.Guid>> Visible = new VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.ViewModels.CustomBalances.CustomBalanceEditorRow, global::System.Guid>[] { Coin, Balance, Description, Delete };
+        public static readonly global::System.Collections.Generic.IReadOnlyList<VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.ViewModels.CustomBalances.CustomBalanceEditorRow, global::System.Guid>> Visible = new VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.ViewModels.CustomBalances.CustomBalanceEditorRow, global::System.Guid>[] { Coin, Balance, Description, Delete };
 
-        public static readonly System.Collections.Generic.IReadOnlyList<VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.ViewModels.CustomBalances.CustomBalanceEditorRow, global::System.Guid>> Exportable = new VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.ViewModels.CustomBalances.CustomBalanceEditorRow, global::System.Guid>[] { };
+        public static readonly global::System.Collections.Generic.IReadOnlyList<VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.ViewModels.CustomBalances.CustomBalanceEditorRow, global::System.Guid>> Exportable = new VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.ViewModels.CustomBalances.CustomBalanceEditorRow, global::System.Guid>[] { };
 
         public static VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.ViewModels.CustomBalances.CustomBalanceEditorRow, global::System.Guid> Key { get; } = Id;
     }
 
     public static class ColumnAccessors
     {
-        public static readonly System.Func<CustomBalanceEditorRowViewModel, global::System.Guid> Id = Delegates.Id;
-        public static readonly System.Func<CustomBalanceEditorRowViewModel, MITEVEX.ViewModels.VirtualDataGrid.Models.CoinGeckoCoinIdentityValue> Coin = Delegates.Coin;
-        public static readonly System.Func<CustomBalanceEditorRowViewModel, MITEVEX.ViewModels.VirtualDataGrid.Models.EditableCurrencyValue?> Balance = Delegates.Balance;
-        public static readonly System.Func<CustomBalanceEditorRowViewModel, MITEVEX.ViewModels.VirtualDataGrid.Models.EditableTextValue> Description = Delegates.Description;
-        public static readonly System.Func<CustomBalanceEditorRowViewModel, MITEVEX.ViewModels.VirtualDataGrid.Models.DeleteActionValue> Delete = Delegates.Delete;
+        public static readonly global::System.Func<CustomBalanceEditorRowViewModel, global::System.Guid> Id = Delegates.Id;
+        public static readonly global::System.Func<CustomBalanceEditorRowViewModel, MITEVEX.ViewModels.VirtualDataGrid.Models.CoinGeckoCoinIdentityValue> Coin = Delegates.Coin;
+        public static readonly global::System.Func<CustomBalanceEditorRowViewModel, MITEVEX.ViewModels.VirtualDataGrid.Models.EditableCurrencyValue?> Balance = Delegates.Balance;
+        public static readonly global::System.Func<CustomBalanceEditorRowViewModel, MITEVEX.ViewModels.VirtualDataGrid.Models.EditableTextValue> Description = Delegates.Description;
+        public static readonly global::System.Func<CustomBalanceEditorRowViewModel, MITEVEX.ViewModels.VirtualDataGrid.Models.DeleteActionValue> Delete = Delegates.Delete;
         public static class Delegates
         {
-            public static readonly System.Func<CustomBalanceEditorRowViewModel, global::System.Guid> Id = vm => vm.Id;
-            public static readonly System.Func<CustomBalanceEditorRowViewModel, MITEVEX.ViewModels.VirtualDataGrid.Models.CoinGeckoCoinIdentityValue> Coin = vm => vm.Coin;
-            public static readonly System.Func<CustomBalanceEditorRowViewModel, MITEVEX.ViewModels.VirtualDataGrid.Models.EditableCurrencyValue?> Balance = vm => vm.Balance;
-            public static readonly System.Func<CustomBalanceEditorRowViewModel, MITEVEX.ViewModels.VirtualDataGrid.Models.EditableTextValue> Description = vm => vm.Description;
-            public static readonly System.Func<CustomBalanceEditorRowViewModel, MITEVEX.ViewModels.VirtualDataGrid.Models.DeleteActionValue> Delete = vm => vm.Delete;
+            public static readonly global::System.Func<CustomBalanceEditorRowViewModel, global::System.Guid> Id = vm => vm.Id;
+            public static readonly global::System.Func<CustomBalanceEditorRowViewModel, MITEVEX.ViewModels.VirtualDataGrid.Models.CoinGeckoCoinIdentityValue> Coin = vm => vm.Coin;
+            public static readonly global::System.Func<CustomBalanceEditorRowViewModel, MITEVEX.ViewModels.VirtualDataGrid.Models.EditableCurrencyValue?> Balance = vm => vm.Balance;
+            public static readonly global::System.Func<CustomBalanceEditorRowViewModel, MITEVEX.ViewModels.VirtualDataGrid.Models.EditableTextValue> Description = vm => vm.Description;
+            public static readonly global::System.Func<CustomBalanceEditorRowViewModel, MITEVEX.ViewModels.VirtualDataGrid.Models.DeleteActionValue> Delete = vm => vm.Delete;
         }
     }
 }

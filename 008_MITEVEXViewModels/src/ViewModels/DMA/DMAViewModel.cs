@@ -275,7 +275,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA
                                 vm = new KeyFileAndApiKeyTableViewModel(_apiKeyWithExchangeSource, _dataGridConfigurationManager);
                                 await DesktopServices.WindowDialogService.ShowDialog("API Keys", vm, new DialogSize(980, 575));
                             }
-                            catch (System.Exception ex)
+                            catch (global::System.Exception ex)
                             {
                                 await GlobalServices.Logger.Error_UI(ex);
                             }
@@ -415,7 +415,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA
 
                 return InstrumentRequested(parameters.Exchange, parameters.SymbolSW, parameters.ApiKeyUniqueId);
             }
-            catch (System.Exception ex)
+            catch (global::System.Exception ex)
             {
                 // Exceptions raised inside the awaited overload surface through the returned task,
                 // not this catch.
@@ -472,7 +472,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA
                     this);
 
             }
-            catch (System.Exception ex)
+            catch (global::System.Exception ex)
             {
                 await GlobalServices.Logger.Error_UI(ex);
             }
@@ -706,7 +706,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA
             }
         }
 
-        void OnDashboardPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        void OnDashboardPropertyChanged(object? sender, global::System.ComponentModel.PropertyChangedEventArgs e)
         {
             // Only the two template properties are handled here. Exchange, symbol and key are
             // saved through the WhenAnyValue pipeline in the constructor.

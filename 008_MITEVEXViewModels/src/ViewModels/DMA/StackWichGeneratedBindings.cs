@@ -16,7 +16,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA
         /// <param name="property">Property selector.</param>
         /// <param name="expression">Expression text captured by the generator.</param>
         /// <returns>An <see cref="IDisposable"/> representing the binding.</returns>
-        internal static IDisposable BindTo(this System.IObservable<bool> source, global::MITEVEX.ViewModels.ViewModels.DMA.FilterDMAWidgetViewModel target, Expression<Func<global::MITEVEX.ViewModels.ViewModels.DMA.FilterDMAWidgetViewModel, bool>> property, [CallerArgumentExpression(nameof(property))] string expression = "")
+        internal static IDisposable BindTo(this global::System.IObservable<bool> source, global::MITEVEX.ViewModels.ViewModels.DMA.FilterDMAWidgetViewModel target, Expression<Func<global::MITEVEX.ViewModels.ViewModels.DMA.FilterDMAWidgetViewModel, bool>> property, [CallerArgumentExpression(nameof(property))] string expression = "")
         {
             ArgumentNullException.ThrowIfNull(source);
             ArgumentNullException.ThrowIfNull(target);
@@ -61,7 +61,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA
         /// <param name="property">Property selector.</param>
         /// <param name="expression">Expression text captured by the generator.</param>
         /// <returns>An <see cref="IDisposable"/> representing the binding.</returns>
-        internal static IDisposable BindTo(this System.IObservable<string> source, global::MITEVEX.ViewModels.ViewModels.DMA.FilterDMAWidgetViewModel target, Expression<Func<global::MITEVEX.ViewModels.ViewModels.DMA.FilterDMAWidgetViewModel, string>> property, [CallerArgumentExpression(nameof(property))] string expression = "")
+        internal static IDisposable BindTo(this global::System.IObservable<string> source, global::MITEVEX.ViewModels.ViewModels.DMA.FilterDMAWidgetViewModel target, Expression<Func<global::MITEVEX.ViewModels.ViewModels.DMA.FilterDMAWidgetViewModel, string>> property, [CallerArgumentExpression(nameof(property))] string expression = "")
         {
             ArgumentNullException.ThrowIfNull(source);
             ArgumentNullException.ThrowIfNull(target);

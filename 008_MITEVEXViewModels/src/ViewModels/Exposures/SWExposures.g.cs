@@ -4,7 +4,7 @@ using DynamicData;
 using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Common;
-using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
+using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using ReactiveUI;
 
@@ -190,7 +190,7 @@ public partial class SWExposureGridMetadata
     public static VirtualizingRowCollectionOptions<MITEVEX.Models.DTO.Private.SWExposureDTO, int, SWExposureDTOViewModel>
         CreateDefaultRowCollectionOptions(
             IScheduler? notificationScheduler = null,
-            System.Windows.Input.ICommand? toggleGroupCommand = null,
+            global::System.Windows.Input.ICommand? toggleGroupCommand = null,
             Action<SWExposureDTOViewModel>? configureRow = null,
             int pageSize = 60,
             int maxTrackedPages = 3)
@@ -212,10 +212,10 @@ public partial class SWExposureGridMetadata
             ISourceCache<MITEVEX.Models.DTO.Private.SWExposureDTO, int> sourceCache,
             VirtualizingRowCollectionOptions<MITEVEX.Models.DTO.Private.SWExposureDTO, int, SWExposureDTOViewModel>? options = null,
             IScheduler? projectionScheduler = null,
-            System.Windows.Input.ICommand? toggleGroupCommand = null,
+            global::System.Windows.Input.ICommand? toggleGroupCommand = null,
             Action<SWExposureDTOViewModel>? configureRow = null,
             Func<int, string>? keyStringSelector = null,
-            System.Collections.Generic.IEqualityComparer<int>? keyComparer = null)
+            global::System.Collections.Generic.IEqualityComparer<int>? keyComparer = null)
     {
         if (sourceCache == null)
         {
@@ -267,7 +267,7 @@ public partial class SWExposureGridMetadata
             IScheduler? projectionScheduler = null,
             Action<SWExposureDTOViewModel>? configureRow = null,
             Func<int, string>? keyStringSelector = null,
-            System.Collections.Generic.IEqualityComparer<int>? keyComparer = null)
+            global::System.Collections.Generic.IEqualityComparer<int>? keyComparer = null)
     {
         if (sourceCache == null)
         {
@@ -307,7 +307,7 @@ public partial class SWExposureGridMetadata
     }
 
     public static SWExposureDTOViewModel CreateRowViewModel(
-        System.Windows.Input.ICommand? toggleGroupCommand = null,
+        global::System.Windows.Input.ICommand? toggleGroupCommand = null,
         Action<SWExposureDTOViewModel>? configureRow = null)
     {
         var rowViewModel = new SWExposureDTOViewModel();

@@ -85,14 +85,14 @@ internal sealed class OrderSnapshotModel : IDisposable
 	/// constructor starts no timer, so Snapshots then only ever holds Empty.
 	/// </summary>
 	public OrderSnapshotModel(
-		System.Reactive.Concurrency.IScheduler publicationScheduler,
+		global::System.Reactive.Concurrency.IScheduler publicationScheduler,
 		TimeSpan publicationInterval)
 	{
 		ArgumentNullException.ThrowIfNull(publicationScheduler);
 		if (publicationInterval <= TimeSpan.Zero)
 			throw new ArgumentOutOfRangeException(nameof(publicationInterval));
 
-		_publicationSubscription = System.Reactive.Linq.Observable
+		_publicationSubscription = global::System.Reactive.Linq.Observable
 			.Interval(publicationInterval, publicationScheduler)
 			.Subscribe(_ => PublishIfChanged());
 	}

@@ -11,6 +11,7 @@ using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;
 using MITEVEX.WebService.Models;
 using VirtualGrid.Avalonia.ViewModels;
+using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.Orders
 {

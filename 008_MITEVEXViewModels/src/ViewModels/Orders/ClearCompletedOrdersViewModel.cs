@@ -6,6 +6,7 @@ using MITEVEX.ViewModels.Services;
 using MITEVEX.Models.DTO.Private;
 using VirtualGrid.Avalonia.ViewModels;
 using MITEVEX.Utilities;
+using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.Orders;
 

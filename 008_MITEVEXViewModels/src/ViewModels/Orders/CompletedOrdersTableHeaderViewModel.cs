@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.DTO.Private;
 using VirtualGrid.Avalonia.ViewModels;
+using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.Orders;
 

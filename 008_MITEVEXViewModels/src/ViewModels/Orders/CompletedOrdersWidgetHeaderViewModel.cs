@@ -3,6 +3,7 @@ using MITEVEX.Models.DTO.Private;
 using MITEVEX.ViewModels.ViewModels.DMA;
 using VirtualGrid.Avalonia.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
+using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.Orders;
 

@@ -7,6 +7,7 @@ using MITEVEX.ViewModels.Interfaces;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.DMA;
 using VirtualGrid.Avalonia.ViewModels;
+using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.Orders
 {

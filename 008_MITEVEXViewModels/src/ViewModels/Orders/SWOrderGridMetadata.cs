@@ -6,9 +6,9 @@ using MITEVEX.Utilities;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.VirtualDataGrid;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
-using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
+using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
 using MITEVEX.WebService.Models;
-using VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
+using static VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
 using VirtualGrid.Common;
 using PositionSide = MITEVEX.Models.EngineModels.PositionSide;
 

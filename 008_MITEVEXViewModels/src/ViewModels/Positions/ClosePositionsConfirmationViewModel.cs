@@ -6,7 +6,7 @@ using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.UIModels;
 using MITEVEX.Secrets.Models;
 using MITEVEX.Utilities;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.ViewModels.ViewModels.Algos.Parameters;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeConfirmation;

@@ -7,7 +7,7 @@ using ReactiveUI;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.AccountSettings;
 using MITEVEX.ViewModels.ViewModels.Positions.ClosingPositions;
 using MITEVEX.ViewModels.ViewModels.Portfolio;

@@ -13,7 +13,7 @@ using MITEVEX.ViewModels.ViewModels.Positions.ClosingPositions;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Settings;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.ViewModels.ViewModels.Watchlists;
 using MITEVEX.WebService.Models;

@@ -485,7 +485,7 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
     #endregion
     #region ICanRequestToTrade
     [ObservableProperty]
-    public partial System.Windows.Input.ICommand? RequestInstrumentCommand { get; set; }
+    public partial global::System.Windows.Input.ICommand? RequestInstrumentCommand { get; set; }
     public string RequestInstrumentMenuHeader { get; set; }
     #endregion ICanRequestToTrade
 

@@ -9,8 +9,9 @@ using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Settings;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.ViewModels.Services;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using VirtualGrid.Avalonia.ViewModels;
+using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.Positions;
 

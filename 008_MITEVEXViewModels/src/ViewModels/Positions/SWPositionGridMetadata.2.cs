@@ -4,7 +4,7 @@ using MITEVEX.TradingView.Contracts;
 using MITEVEX.Utilities;
 using MITEVEX.ViewModels.VirtualDataGrid;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
-using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
+using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
 using MITEVEX.ViewModels.ViewModels.General;
 using DynamicData;
 using ReactiveUI;

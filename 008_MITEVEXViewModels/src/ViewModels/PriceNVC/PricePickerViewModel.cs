@@ -3,7 +3,7 @@ using DynamicData;
 using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 using MITEVEX.Core.Utilities;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.Settings;
 using MITEVEX.ViewModels.ViewModels.Settings.Generic;
 using MITEVEX.Core.ViewModels.ViewModels;

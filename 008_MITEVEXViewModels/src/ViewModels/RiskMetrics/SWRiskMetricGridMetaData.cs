@@ -13,7 +13,7 @@ using VirtualGrid.Common;
 using ReactiveUI;
 using MITEVEX.Core.ViewModels.ViewModels.DataGrid.Cells;
 using MITEVEX.Core.ViewModels.ViewModels.DataGrid.Columns;
-using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
+using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
 using MITEVEX.ViewModels.ViewModels.DataGrid.Cells;
 using MITEVEX.ViewModels.VirtualDataGrid;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;

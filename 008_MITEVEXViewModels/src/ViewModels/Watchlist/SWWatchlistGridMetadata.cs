@@ -12,7 +12,7 @@ using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Common;
 using MITEVEX.Core.ViewModels.ViewModels.DataGrid.Columns;
 using MITEVEX.ViewModels.ViewModels.DataGrid.Cells;
-using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
+using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
 using MITEVEX.ViewModels.VirtualDataGrid;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.Models.DTO.Public;
@@ -20,6 +20,7 @@ using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.UIModels;
 using MITEVEX.Models.UIModels.Watchlist;
 using MITEVEX.WebService.Models;
+using Sentiment = VirtualGrid.Common.Sentiment;
 
 namespace MITEVEX.ViewModels.ViewModels.Watchlist;
 

@@ -32,6 +32,7 @@ using VirtualGrid.Common.Utilities;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Utilities;
 using SkiaSharp;
+using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding;
 

@@ -1,3 +1,4 @@
+using Sentiment = VirtualGrid.Common.Sentiment;
 namespace MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding
 {
     using System;
@@ -11,7 +12,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding
 	using DataGridDefaults = VirtualGrid.Avalonia.ViewModels.DataGridDefaults;
 	using VirtualGrid.Avalonia.ViewModels.DataGrid.Cells;
 	using MITEVEX.ViewModels.ViewModels.DataGrid.Cells;
-	using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
+	using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
 	using VirtualGrid.Common;
     using DynamicData;
 	using ReactiveUI;
@@ -347,15 +348,15 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding
             /// These are the same delegate instances as in Delegates, kept under both names for
             /// callers.
             /// </summary>
-            public static readonly System.Func<SWHistoricalFundingRateDTOViewModel, System.DateTime> TimestampUTC = Delegates.TimestampUTC;
-            public static readonly System.Func<SWHistoricalFundingRateDTOViewModel, decimal> FundingRate = Delegates.FundingRate;
-            public static readonly System.Func<SWHistoricalFundingRateDTOViewModel, decimal> FundingAPR = Delegates.FundingAPR;
+            public static readonly global::System.Func<SWHistoricalFundingRateDTOViewModel, global::System.DateTime> TimestampUTC = Delegates.TimestampUTC;
+            public static readonly global::System.Func<SWHistoricalFundingRateDTOViewModel, decimal> FundingRate = Delegates.FundingRate;
+            public static readonly global::System.Func<SWHistoricalFundingRateDTOViewModel, decimal> FundingAPR = Delegates.FundingAPR;
 
             public static class Delegates
             {
-                public static readonly System.Func<SWHistoricalFundingRateDTOViewModel, System.DateTime> TimestampUTC = (vm) => vm.TimestampUTC;
-                public static readonly System.Func<SWHistoricalFundingRateDTOViewModel, decimal> FundingRate = (vm) => vm.FundingRate;
-                public static readonly System.Func<SWHistoricalFundingRateDTOViewModel, decimal> FundingAPR = (vm) => vm.FundingAPR;
+                public static readonly global::System.Func<SWHistoricalFundingRateDTOViewModel, global::System.DateTime> TimestampUTC = (vm) => vm.TimestampUTC;
+                public static readonly global::System.Func<SWHistoricalFundingRateDTOViewModel, decimal> FundingRate = (vm) => vm.FundingRate;
+                public static readonly global::System.Func<SWHistoricalFundingRateDTOViewModel, decimal> FundingAPR = (vm) => vm.FundingAPR;
             }
         }
     }

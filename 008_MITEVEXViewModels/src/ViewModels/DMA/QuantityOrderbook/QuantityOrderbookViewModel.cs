@@ -19,7 +19,7 @@ using MITEVEX.Models.UIModels;
 using MITEVEX.Utilities;
 using MITEVEX.Utilities.Algos;
 using MITEVEX.ViewModels.Services;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.Algos;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeConfirmation;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.AccountInstrumentInformation;

@@ -8,7 +8,7 @@ using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.UIModels;
 using MITEVEX.Services.Private;
 using MITEVEX.Utilities;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.Algos.Parameters;
 using MITEVEX.ViewModels.ViewModels.DMA.Algos;
 using MITEVEX.ViewModels.ViewModels.DMA.Orders;

@@ -14,7 +14,7 @@ using MITEVEX.Models.EngineModels.Orders.OrderGroups.OpenOrderGroups;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Execution;
 using MITEVEX.Models.UIModels;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers;
 using MITEVEX.ViewModels.ViewModels.PriceNVC;
 using MITEVEX.ViewModels.ViewModels.TradingSessionModels.Items.Orders.Managers;

@@ -6,7 +6,7 @@ using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.UIModels;
 using MITEVEX.Utilities;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets

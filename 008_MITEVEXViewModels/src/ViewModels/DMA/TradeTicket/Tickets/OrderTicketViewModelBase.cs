@@ -5,7 +5,7 @@ using System.Reactive.Linq;
 using ReactiveUI;
 using MITEVEX.Models.UIModels;
 using MITEVEX.Utilities;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
 

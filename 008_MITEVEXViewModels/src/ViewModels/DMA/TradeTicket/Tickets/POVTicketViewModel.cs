@@ -12,7 +12,7 @@ using System.Reactive.Linq;
 using System.Reactive.Disposables.Fluent;
 using MITEVEX.ViewModels.MessageBus.Local;
 using MITEVEX.Models.DTO.Public;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using System.Collections.ObjectModel;
 using MITEVEX.ViewModels.ViewModels.PriceNVC;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers;

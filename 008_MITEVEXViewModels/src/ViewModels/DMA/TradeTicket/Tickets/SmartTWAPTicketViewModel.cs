@@ -7,7 +7,7 @@ using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Execution;
 using MITEVEX.Models.UIModels;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers;
 using MITEVEX.ViewModels.ViewModels.PriceNVC;
 using System.Reactive.Disposables.Fluent;

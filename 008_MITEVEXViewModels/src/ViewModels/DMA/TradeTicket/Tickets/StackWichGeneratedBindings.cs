@@ -12,7 +12,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
 /// </summary>
 internal static class StackWichGeneratedBindings
 {
-    internal static IDisposable BindTo(this IObservable<string> source, BusyBastardTicketViewModel target, Expression<Func<BusyBastardTicketViewModel, string>> property, [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(property))] string expression = "")
+    internal static IDisposable BindTo(this IObservable<string> source, BusyBastardTicketViewModel target, Expression<Func<BusyBastardTicketViewModel, string>> property, [global::System.Runtime.CompilerServices.CallerArgumentExpression(nameof(property))] string expression = "")
     {
         // Null checks run before the selector text is compared, so a null argument throws
         // ArgumentNullException even when the selector would not match.
@@ -38,7 +38,7 @@ internal static class StackWichGeneratedBindings
         throw new InvalidOperationException("No generated BindTo matches the selector.");
     }
 
-    internal static IDisposable BindTo(this IObservable<string> source, LimitOrderTicketViewModel target, Expression<Func<LimitOrderTicketViewModel, string>> property, [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(property))] string expression = "")
+    internal static IDisposable BindTo(this IObservable<string> source, LimitOrderTicketViewModel target, Expression<Func<LimitOrderTicketViewModel, string>> property, [global::System.Runtime.CompilerServices.CallerArgumentExpression(nameof(property))] string expression = "")
     {
         ArgumentNullException.ThrowIfNull(source);
         ArgumentNullException.ThrowIfNull(target);
@@ -57,7 +57,7 @@ internal static class StackWichGeneratedBindings
         throw new InvalidOperationException("No generated BindTo matches the selector.");
     }
 
-    internal static IDisposable BindTo(this IObservable<string> source, MarketOrderTicketViewModel target, Expression<Func<MarketOrderTicketViewModel, string>> property, [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(property))] string expression = "")
+    internal static IDisposable BindTo(this IObservable<string> source, MarketOrderTicketViewModel target, Expression<Func<MarketOrderTicketViewModel, string>> property, [global::System.Runtime.CompilerServices.CallerArgumentExpression(nameof(property))] string expression = "")
     {
         ArgumentNullException.ThrowIfNull(source);
         ArgumentNullException.ThrowIfNull(target);
@@ -78,7 +78,7 @@ internal static class StackWichGeneratedBindings
     /// Order and algo tickets get separate overloads for the same flag, and both write through the
     /// setter on TicketViewModelBase.
     /// </summary>
-    internal static IDisposable BindTo(this IObservable<bool> source, OrderTicketViewModelBase target, Expression<Func<OrderTicketViewModelBase, bool>> property, [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(property))] string expression = "")
+    internal static IDisposable BindTo(this IObservable<bool> source, OrderTicketViewModelBase target, Expression<Func<OrderTicketViewModelBase, bool>> property, [global::System.Runtime.CompilerServices.CallerArgumentExpression(nameof(property))] string expression = "")
     {
         ArgumentNullException.ThrowIfNull(source);
         ArgumentNullException.ThrowIfNull(target);
@@ -95,7 +95,7 @@ internal static class StackWichGeneratedBindings
         throw new InvalidOperationException("No generated BindTo matches the selector.");
     }
 
-    internal static IDisposable BindTo(this IObservable<bool> source, AlgoTicketViewModelBase target, Expression<Func<AlgoTicketViewModelBase, bool>> property, [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(property))] string expression = "")
+    internal static IDisposable BindTo(this IObservable<bool> source, AlgoTicketViewModelBase target, Expression<Func<AlgoTicketViewModelBase, bool>> property, [global::System.Runtime.CompilerServices.CallerArgumentExpression(nameof(property))] string expression = "")
     {
         ArgumentNullException.ThrowIfNull(source);
         ArgumentNullException.ThrowIfNull(target);
@@ -116,7 +116,7 @@ internal static class StackWichGeneratedBindings
     /// For algo tickets TradeText binds on the base type, while order tickets each need their
     /// concrete type.
     /// </summary>
-    internal static IDisposable BindTo(this IObservable<string> source, AlgoTicketViewModelBase target, Expression<Func<AlgoTicketViewModelBase, string>> property, [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(property))] string expression = "")
+    internal static IDisposable BindTo(this IObservable<string> source, AlgoTicketViewModelBase target, Expression<Func<AlgoTicketViewModelBase, string>> property, [global::System.Runtime.CompilerServices.CallerArgumentExpression(nameof(property))] string expression = "")
     {
         ArgumentNullException.ThrowIfNull(source);
         ArgumentNullException.ThrowIfNull(target);

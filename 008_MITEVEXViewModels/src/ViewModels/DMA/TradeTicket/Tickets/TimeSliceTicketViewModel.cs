@@ -9,7 +9,7 @@ using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.Interfaces.Algos.Execution;
 using MITEVEX.Models.UIModels;
 using MITEVEX.Utilities;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers;
 using MITEVEX.ViewModels.ViewModels.PriceNVC;
 using MITEVEX.WebService.Models;

@@ -11,7 +11,7 @@ using MITEVEX.Models.EngineModels.Algos.Execution.TrailingOrders;
 using MITEVEX.Models.Interfaces.Algos.Execution;
 using MITEVEX.Models.UIModels;
 using MITEVEX.Utilities.Algos;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers;
 using MITEVEX.ViewModels.ViewModels.PriceNVC;
 using MITEVEX.WebService.Models;
@@ -61,7 +61,7 @@ public partial class WickCatcherTicketViewModel : AlgoTicketViewModelBase
 
     public string PriceSensitivityInformation { get; } = "Defines how sensitive the algo is to market price changes, determining when to place or adjust orders based on the movement of the market price.";
 
-    private readonly System.Reactive.Subjects.Subject<TradingDefaultsSettingsDTO> _settingsSubject = new();
+    private readonly global::System.Reactive.Subjects.Subject<TradingDefaultsSettingsDTO> _settingsSubject = new();
 
     public WickCatcherTicketViewModel(TicketDataViewModel ticketData, TicketsPurpose purpose, IExecutionAlgoHelper algoHelper)
         : base(ticketData, purpose, algoHelper)
