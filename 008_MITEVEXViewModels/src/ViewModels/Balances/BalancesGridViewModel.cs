@@ -13,7 +13,6 @@ using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.DataGrid;
 using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid;
-using MITEVEX.Models.EngineModels.SubTypes;
 
 namespace MITEVEX.ViewModels.ViewModels.Balances;
 

@@ -8,7 +8,6 @@ using DynamicData.Binding;
 using LiveChartsCore;
 using LiveChartsCore.Kernel;
 using ReactiveUI;
-using MITEVEX.Core.ViewModels.Extensions;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Charts;
 using MITEVEX.Models.DTO.Settings;

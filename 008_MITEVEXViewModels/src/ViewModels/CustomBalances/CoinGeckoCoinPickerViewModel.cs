@@ -1,4 +1,3 @@
-using MITEVEX.ViewModels.ViewModels.Common;
 using System.Linq;
 
 using System.Reactive.Linq;

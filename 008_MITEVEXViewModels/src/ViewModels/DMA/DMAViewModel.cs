@@ -40,7 +40,6 @@ using MITEVEX.ViewModels.ViewModels.DMA.QuantityOrderbook;
 using MITEVEX.ViewModels.ViewModels.DMA.RecentTrades;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket;
 using MITEVEX.ViewModels.ViewModels.Dashboards;
-using MITEVEX.ViewModels.ViewModels.Documents;
 using MITEVEX.ViewModels.ViewModels.Instruments;
 using MITEVEX.ViewModels.ViewModels.KeyFileManager;
 using MITEVEX.ViewModels.ViewModels.Orderbook;

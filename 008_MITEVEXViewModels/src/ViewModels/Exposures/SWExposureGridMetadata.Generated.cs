@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Windows.Input;
-using VirtualGrid.ViewModels;
 using ReactiveUI;
 
 #nullable enable

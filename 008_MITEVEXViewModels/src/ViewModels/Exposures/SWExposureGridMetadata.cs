@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using VirtualGrid.Common;
-using VirtualGrid.ViewModels.Exposures;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.Models.EngineModels;

@@ -5,7 +5,6 @@ using ReactiveUI.Binding;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.Utilities.Helpers;
 
 namespace MITEVEX.ViewModels.ViewModels.Orderbook;
 

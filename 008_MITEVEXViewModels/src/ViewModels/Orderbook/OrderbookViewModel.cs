@@ -4,7 +4,6 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Runtime.Serialization;
 using CommunityToolkit.Mvvm.ComponentModel;
-using MITEVEX.Core.ViewModels.Extensions;
 using MITEVEX.Core.ViewModels.Services.Platform;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.DTO.Public;

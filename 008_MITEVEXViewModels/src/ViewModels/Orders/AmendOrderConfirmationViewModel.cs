@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using MITEVEX.ViewModels.Controls.Orders;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
@@ -8,11 +7,8 @@ using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.Models.ExtensionMethods;
-using MITEVEX.ViewModels.ViewModels.DMA.DMA.Trading;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
-using MITEVEX.Models.Algo;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeConfirmation;
 using MITEVEX.WebService.Models;
 using AccountInstrumentDTO = MITEVEX.Models.DTO.Private.AccountInstrumentDTO;

@@ -14,7 +14,6 @@ using MITEVEX.ViewModels.ViewModels.DMA;
 using MITEVEX.ViewModels.ViewModels.Orders;
 using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Common;
-using VirtualGrid.ViewModels;
 using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.Orders

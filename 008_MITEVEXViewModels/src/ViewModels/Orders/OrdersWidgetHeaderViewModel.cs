@@ -3,7 +3,6 @@ using DynamicData;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.Interfaces;
-using MITEVEX.ViewModels.Interfaces;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.DMA;
 using VirtualGrid.Avalonia.ViewModels;

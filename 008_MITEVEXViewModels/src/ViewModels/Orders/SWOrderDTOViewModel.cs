@@ -8,7 +8,6 @@ using ReactiveUI;
 using ReactiveUI.Binding;
 using static MITEVEX.Core.ViewModels.Services.DesktopServices;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
-using MITEVEX.Core.ViewModels.ViewModels.Orders;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Utilities;
 using MITEVEX.ViewModels.Helpers;
@@ -20,7 +19,6 @@ using VirtualGrid.Avalonia.ViewModels.Common;
 using VirtualGrid.Avalonia.ViewModels.DataGrid;
 using VirtualGrid.Common;
 using MITEVEX.Core.ViewModels.ViewModels.Common;
-using MITEVEX.Core.ViewModels.ViewModels.Desktop;
 using EngineModels = MITEVEX.Models.EngineModels;
 #endregion
 

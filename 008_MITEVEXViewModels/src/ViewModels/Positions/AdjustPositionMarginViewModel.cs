@@ -9,7 +9,6 @@ using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.ViewModels.Services;
-using MITEVEX.Models.DTO.Private.Sendables;
 using System.Reactive.Linq;
 using DynamicData;
 using MITEVEX.Utilities;

@@ -4,7 +4,6 @@ using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.UIModels;
-using MITEVEX.Secrets.Models;
 using MITEVEX.Utilities;
 using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;

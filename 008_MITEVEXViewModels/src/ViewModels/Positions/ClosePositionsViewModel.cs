@@ -8,8 +8,6 @@ using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
 using static MITEVEX.ViewModels.Services.DesktopServices;
-using MITEVEX.ViewModels.ViewModels.AccountSettings;
-using MITEVEX.ViewModels.ViewModels.Positions.ClosingPositions;
 using MITEVEX.ViewModels.ViewModels.Portfolio;
 using System;
 using System.Collections.Generic;

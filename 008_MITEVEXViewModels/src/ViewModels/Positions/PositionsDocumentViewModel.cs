@@ -1,21 +1,16 @@
 using DynamicData;
 using MITEVEX.Core.ViewModels.ViewModels.Documents;
 using MITEVEX.ViewModels.Helpers;
-using MITEVEX.ViewModels.VirtualDataGrid.Mappings;
 using MITEVEX.ViewModels.ViewModels.Dashboards;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeConfirmation;
 using MITEVEX.ViewModels.ViewModels.Positions;
 using MITEVEX.ViewModels.ViewModels.Portfolio;
 using MITEVEX.ViewModels.ViewModels.Trading;
-using MITEVEX.ViewModels.ViewModels.Trading.PlaceTrades;
-using MITEVEX.Models.ClientServerComms.Messages;
-using MITEVEX.ViewModels.ViewModels.Positions.ClosingPositions;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Settings;
 using MITEVEX.Models.EngineModels;
 using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
-using MITEVEX.ViewModels.ViewModels.Watchlists;
 using MITEVEX.WebService.Models;
 using System;
 using System.ComponentModel;
@@ -23,10 +18,7 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using VirtualGrid.Avalonia.ViewModels.Common;
-using VirtualGrid.Avalonia.ViewModels.DataGrid.Common;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
-using MITEVEX.ViewModels.Algorithms.PickingHoldingTime.Manager;
-using MITEVEX.ViewModels.Algorithms.TimeSlicing.Manager;
 
 namespace MITEVEX.ViewModels.ViewModels.Positions;
 

@@ -33,7 +33,6 @@ using MITEVEX.Utilities.Algos;
 using PositionUtils = MITEVEX.Utilities.PositionUtilities.PositionUtils;
 using ConstructAlgoParametersForClosingPositionResult = MITEVEX.Utilities.PositionUtilities.ConstructAlgoParametersForClosingPositionResult;
 using CreateCloseWithAlgoActionsResult = MITEVEX.Utilities.PositionUtilities.CreateCloseWithAlgoActionsResult;
-using MITEVEX.ViewModels.Extensions;
 using MITEVEX.ViewModels.Helpers;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.Algos;
@@ -46,7 +45,6 @@ using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.Common;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
-using MITEVEX.ViewModels.ViewModels.CommonGrids;
 using VirtualGrid.Common;
 
 namespace MITEVEX.ViewModels.ViewModels.Positions;

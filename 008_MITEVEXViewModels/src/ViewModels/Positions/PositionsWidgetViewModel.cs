@@ -1,4 +1,3 @@
-using MITEVEX.Core.ViewModels.ViewModels.TradingView;
 using MITEVEX.Models.Enums;
 using System;
 using System.ComponentModel;
@@ -6,7 +5,6 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.Dashboards;
-using MITEVEX.ViewModels.ViewModels.Markets;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Toolbox;

@@ -5,7 +5,6 @@ using MITEVEX.Utilities;
 using MITEVEX.ViewModels.VirtualDataGrid;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
-using MITEVEX.ViewModels.ViewModels.General;
 using DynamicData;
 using ReactiveUI;
 using System;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.Utilities.Extensions;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.WebService.Models;
 using VirtualGrid.Common;

@@ -3,18 +3,13 @@ using System.Reactive.Subjects;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
 using VirtualGrid.Common;
-using MITEVEX.Core.ViewModels.Mappings;
-using MITEVEX.Infrastructure.ViewModels.Services;
 using MITEVEX.Models.DTO;
 using MITEVEX.Core.ViewModels.ViewModels.DataGrid.Columns;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.Infrastructure.ViewModels.Helpers;
 using MITEVEX.ViewModels.VirtualDataGrid;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.WebService.Models;
-using VirtualGrid.ViewModels;
-using VirtualGrid.ViewModels.DataGrid.Columns;
 
 namespace MITEVEX.ViewModels.ViewModels.Positions;
 

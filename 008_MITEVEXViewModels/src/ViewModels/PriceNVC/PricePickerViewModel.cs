@@ -5,7 +5,6 @@ using ReactiveUI.SourceGenerators;
 using MITEVEX.Core.Utilities;
 using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.Settings;
-using MITEVEX.ViewModels.ViewModels.Settings.Generic;
 using MITEVEX.Core.ViewModels.ViewModels;
 using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;

@@ -11,7 +11,6 @@ using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Common;
 using ReactiveUI;
-using MITEVEX.Core.ViewModels.ViewModels.DataGrid.Cells;
 using MITEVEX.Core.ViewModels.ViewModels.DataGrid.Columns;
 using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
 using MITEVEX.ViewModels.ViewModels.DataGrid.Cells;

@@ -5,7 +5,6 @@ using Dock.Model.Core.Events;
 using DynamicData;
 using DynamicData.Binding;
 using ReactiveUI;
-using MITEVEX.ViewModels.Mvvm.Helpers;
 using MITEVEX.ViewModels.ViewModels.Algos;
 using MITEVEX.ViewModels.ViewModels.Automations;
 using MITEVEX.ViewModels.ViewModels.DMA;

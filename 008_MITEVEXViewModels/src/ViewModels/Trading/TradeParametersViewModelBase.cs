@@ -9,7 +9,6 @@ using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.Instruments;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.Utilities;
-using MITEVEX.Utilities.UI;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;

@@ -18,7 +18,6 @@ using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.GeneralFeedback;
 using MITEVEX.Models.Interfaces;
-using MITEVEX.ViewModels.ViewModels.LogIn.Interfaces;
 using SWExchangeLoadingStatus = MITEVEX.Models.EngineModels.SWExchangeLoadingStatus;
 
 namespace MITEVEX.ViewModels.ViewModels.WalletTransfers;

@@ -9,7 +9,6 @@ using MITEVEX.TradingView.Contracts;
 using MITEVEX.Utilities;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.WalletTransfers.Models;
-using MITEVEX.WebService.DTO;
 using MITEVEX.WebService.Models;
 using System;
 using System.Collections.Generic;

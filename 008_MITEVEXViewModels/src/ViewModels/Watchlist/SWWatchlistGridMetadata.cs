@@ -298,7 +298,7 @@ public class SWWatchlistGridMetadata
                 Aggregate = true,
                 IsEnum = false,
                 Aggregation = SymbolValue.Aggregate,
-                GroupKeySelector = (Models.UIModels.Watchlist.WatchlistItem model) => SymbolValue.GetGroupKey(SWWatchlistGridMetadata.SymbolSW(model)),
+                GroupKeySelector = (MITEVEX.Models.UIModels.Watchlist.WatchlistItem model) => SymbolValue.GetGroupKey(SWWatchlistGridMetadata.SymbolSW(model)),
                 CellSettingsType = typeof(SymbolColumnSettingsViewModel),
                 CellSettingsFactory = () => new SymbolColumnSettingsViewModel(),
                 CellWrapperFactory = SymbolValueCellWithSettings.Create,
@@ -323,7 +323,7 @@ public class SWWatchlistGridMetadata
                 Aggregate = true,
                 IsEnum = false,
                 Aggregation = SymbolValue.Aggregate,
-                GroupKeySelector = (Models.UIModels.Watchlist.WatchlistItem model) => SymbolValue.GetGroupKey(SWWatchlistGridMetadata.SymbolExchange(model)),
+                GroupKeySelector = (MITEVEX.Models.UIModels.Watchlist.WatchlistItem model) => SymbolValue.GetGroupKey(SWWatchlistGridMetadata.SymbolExchange(model)),
                 CellSettingsType = typeof(SymbolColumnSettingsViewModel),
                 CellSettingsFactory = () => new SymbolColumnSettingsViewModel(),
                 CellWrapperFactory = SymbolValueCellWithSettings.Create,
@@ -348,7 +348,7 @@ public class SWWatchlistGridMetadata
                 Aggregate = true,
                 IsEnum = false,
                 Aggregation = SymbolDisplayValue.Aggregate,
-                GroupKeySelector = (Models.UIModels.Watchlist.WatchlistItem model) => SymbolDisplayValue.GetGroupKey(SWWatchlistGridMetadata.SymbolDisplay(model)),
+                GroupKeySelector = (MITEVEX.Models.UIModels.Watchlist.WatchlistItem model) => SymbolDisplayValue.GetGroupKey(SWWatchlistGridMetadata.SymbolDisplay(model)),
                 CellSettingsType = typeof(SymbolColumnSettingsViewModel),
                 CellSettingsFactory = () => new SymbolColumnSettingsViewModel(),
                 CellWrapperFactory = SymbolDisplayValueCellWithSettings.Create,
@@ -1047,7 +1047,7 @@ public class SWWatchlistGridMetadata
         CreateDefaultRowCollectionOptions();
 
     /// <summary>
-    /// Creates a <see cref="VirtualGrid{T, TKey, TViewModel}"/> instance for running a UI-less <see cref="Models.UIModels.Watchlist.WatchlistItem"/> grid engine using the watchlist metadata defined on <see cref="SWWatchlistGridMetadata"/>.
+    /// Creates a <see cref="VirtualGrid{T, TKey, TViewModel}"/> instance for running a UI-less <see cref="MITEVEX.Models.UIModels.Watchlist.WatchlistItem"/> grid engine using the watchlist metadata defined on <see cref="SWWatchlistGridMetadata"/>.
     /// </summary>
     /// <param name="sourceCache">The backing cache that supplies the data source (see DynamicData.Cache.ISourceCache).</param>
     /// <param name="options">Optional row collection options; the defaults are used when omitted.</param>
@@ -1056,9 +1056,9 @@ public class SWWatchlistGridMetadata
     /// <param name="configureRow">Optional callback executed for each <see cref="WatchlistItemViewModel"/> created by this grid.</param>
     /// <param name="keyStringSelector">Optional function that maps <see cref="int"/> keys to string identifiers.</param>
     /// <param name="keyComparer">Optional equality comparer used when resolving key identity.</param>
-    public static VirtualGrid<Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel> CreateGrid(
-        DynamicData.ISourceCache<Models.UIModels.Watchlist.WatchlistItem, int> sourceCache,
-        VirtualizingRowCollectionOptions<Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel>? options = null,
+    public static VirtualGrid<MITEVEX.Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel> CreateGrid(
+        DynamicData.ISourceCache<MITEVEX.Models.UIModels.Watchlist.WatchlistItem, int> sourceCache,
+        VirtualizingRowCollectionOptions<MITEVEX.Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel>? options = null,
         IScheduler? projectionScheduler = null,
         ICommand? toggleGroupCommand = null,
         Action<WatchlistItemViewModel>? configureRow = null,
@@ -1080,7 +1080,7 @@ public class SWWatchlistGridMetadata
         // it.
         if (options != null && (toggleGroupCommand != null || configureRow != null))
         {
-            effectiveOptions = new VirtualizingRowCollectionOptions<Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel>
+            effectiveOptions = new VirtualizingRowCollectionOptions<MITEVEX.Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel>
             {
                 PageSize = options.PageSize,
                 FocusPageRadius = options.FocusPageRadius,
@@ -1114,7 +1114,7 @@ public class SWWatchlistGridMetadata
         // The key selector must return the same value as the UniqueId key column, or row identity
         // and the Id column disagree. keyStringSelector and keyComparer are passed through even
         // when they are null.
-        var grid = new VirtualGrid<Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel>(
+        var grid = new VirtualGrid<MITEVEX.Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel>(
             sourceCache,
             item => item.UniqueId,
             projectionScheduler,
@@ -1129,9 +1129,9 @@ public class SWWatchlistGridMetadata
         return grid;
     }
 
-    public static DataGridViewModel<Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel> CreateDataGrid(
-        DynamicData.ISourceCache<Models.UIModels.Watchlist.WatchlistItem, int> sourceCache,
-        VirtualizingRowCollectionOptions<Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel>? options = null,
+    public static DataGridViewModel<MITEVEX.Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel> CreateDataGrid(
+        DynamicData.ISourceCache<MITEVEX.Models.UIModels.Watchlist.WatchlistItem, int> sourceCache,
+        VirtualizingRowCollectionOptions<MITEVEX.Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel>? options = null,
         IScheduler? projectionScheduler = null,
         Action<WatchlistItemViewModel> configureRow = null,
         Func<int, string>? keyStringSelector = null,
@@ -1150,9 +1150,9 @@ public class SWWatchlistGridMetadata
         return viewModel;
     }
     
-    public static DataGridViewModel<Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel> CreateDataGrid()
+    public static DataGridViewModel<MITEVEX.Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel> CreateDataGrid()
     {
-        var viewModel = new DataGridViewModel<Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel>();
+        var viewModel = new DataGridViewModel<MITEVEX.Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel>();
         
         viewModel.DefaultAllColumns = Columns.All;
         viewModel.DefaultVisibleColumns = Columns.Visible;

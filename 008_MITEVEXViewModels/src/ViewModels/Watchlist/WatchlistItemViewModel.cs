@@ -1,9 +1,7 @@
 using ReactiveUI;
 using ReactiveUI.Binding.Observables;
-using MITEVEX.Core.ViewModels.Extensions;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;
-using MITEVEX.Utilities.Extensions;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.Core.ViewModels.ViewModels.Common;
 using MITEVEX.ViewModels.Helpers;

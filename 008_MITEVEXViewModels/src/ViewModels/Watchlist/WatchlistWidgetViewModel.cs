@@ -1,7 +1,6 @@
 using MITEVEX.Core.ViewModels.ViewModels.Common;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.UIModels.Watchlist;
-using MITEVEX.ViewModels.Interfaces;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.Dashboards;
 using MITEVEX.ViewModels.ViewModels.Instruments;

@@ -442,7 +442,7 @@ public partial class TradingViewChartContentViewModel : ViewModelBase
             return;
         }
 
-        if (_chart.State is TradingViewChartState.Created or TradingViewChartState.Faulted)
+        if (_chart.State is TradingViewChartState.NotInitialized or TradingViewChartState.Faulted)
         {
             // A faulted chart is reinitialized only on an explicit retry (manual or memory
             // recovery), so a new selection does not restart a chart that failed.
@@ -456,7 +456,7 @@ public partial class TradingViewChartContentViewModel : ViewModelBase
             long errorDisplayVersion = Interlocked.Increment(ref _errorDisplayVersion);
             await initializingChart.InitializeAsync(new TradingViewChartOptions
             {
-                EngineMode = TradingViewEngineMode.TradingPlatform,
+                EngineMode = TradingViewEngineMode.Native,
                 DocumentUrl = _documentUrl,
                 NativeLibraryPath = _nativeLibraryPath,
                 CompilationCacheDirectory = _cacheDirectory,

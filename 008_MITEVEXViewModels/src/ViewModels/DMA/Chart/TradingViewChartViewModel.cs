@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Docking;
-using MITEVEX.Utilities.Extensions;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.Chart;
 

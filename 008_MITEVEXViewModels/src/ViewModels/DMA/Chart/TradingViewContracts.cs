@@ -33,4 +33,60 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.Chart {
         string? QuantityUnit,
         string? BaseCurrency,
         string? QuoteCurrency);
+
+    /// <summary>
+    /// Decimal forms of the chart's broker records (TradingViewBroker*): the projector computes in
+    /// decimal, and the broker converts to the chart's doubles.
+    /// </summary>
+    public sealed record TradingViewAccountProjection(
+        string Id,
+        string Name,
+        string Symbol,
+        bool TradingEnabled,
+        string? TradingDisabledReason,
+        decimal? PriceStep,
+        decimal? QuantityStep,
+        decimal? MinimumQuantity,
+        decimal? MaximumQuantity,
+        string? QuantityUnit,
+        string? BaseCurrency,
+        string? QuoteCurrency,
+        bool SupportsPositionClose);
+
+    public sealed record TradingViewOrderProjection(
+        string Id,
+        string Symbol,
+        string Type,
+        string Side,
+        decimal Quantity,
+        decimal FilledQuantity,
+        string Status,
+        decimal? LimitPrice,
+        decimal? StopPrice,
+        long UpdateTime,
+        bool CanModifyPrice,
+        bool CanCancel,
+        string? AccountName,
+        string? Description);
+
+    public sealed record TradingViewPositionProjection(
+        string Id,
+        string Symbol,
+        string Side,
+        decimal Quantity,
+        decimal AveragePrice,
+        decimal ProfitLoss,
+        long UpdateTime,
+        bool CanClose,
+        string? AccountName,
+        string? Description);
+
+    public sealed record TradingViewExecutionProjection(string Key, string Symbol, decimal Price, decimal Quantity, string Side, long Time);
+
+    /// <summary>
+    /// DeletedKeys name executions by their Key, the same value Upserts carry.
+    /// </summary>
+    public sealed record TradingViewExecutionDelta(
+        IReadOnlyList<TradingViewExecutionProjection> Upserts,
+        IReadOnlyList<string> DeletedKeys);
 }

@@ -322,7 +322,7 @@ public static class TradingViewTradingProjector
     /// Null means the instrument permits trading. Otherwise all problems are joined, for example
     /// "price step size is missing; quantity step size is missing."
     /// </summary>
-    public static string? GetTradingDisabledReason(Models.DTO.Private.AccountInstrumentDTO? accountInstrument)
+    public static string? GetTradingDisabledReason(MITEVEX.Models.DTO.Private.AccountInstrumentDTO? accountInstrument)
     {
         if (accountInstrument == null)
         {

@@ -13,7 +13,6 @@ using ReactiveUI.Binding;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Dashboards;
-using MITEVEX.Core.ViewModels.ViewModels.Dashboards.DataGrid;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.Instruments;
 using MITEVEX.Utilities;

@@ -8,7 +8,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.RecentTrades
     {
         [ObservableProperty] public partial decimal Price { get; private set; }
         [ObservableProperty] public partial decimal Quantity { get; private set; }
-        [ObservableProperty] public partial Models.EngineModels.BuySell Side { get; private set; }
+        [ObservableProperty] public partial MITEVEX.Models.EngineModels.BuySell Side { get; private set; }
 
         [ObservableProperty] public partial DateTime TimeStamp { get; private set; }
         
@@ -22,7 +22,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.RecentTrades
         /// The caller supplies the tick direction and both precisions. The item only stores them
         /// and never computes them.
         /// </summary>
-        public RecentTradesViewModelItem(Models.DTO.Public.SWTradeDTO trade, bool isIncrease, bool isDecrease, int pricePrecision, int quantityPrecision)
+        public RecentTradesViewModelItem(MITEVEX.Models.DTO.Public.SWTradeDTO trade, bool isIncrease, bool isDecrease, int pricePrecision, int quantityPrecision)
         {
             this.Price = trade.Price;
             this.Quantity = trade.Volume;

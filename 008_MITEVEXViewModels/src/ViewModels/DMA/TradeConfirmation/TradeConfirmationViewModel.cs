@@ -6,18 +6,11 @@ using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.UIModels;
-using MITEVEX.Services.Private;
 using MITEVEX.Utilities;
 using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.Algos.Parameters;
-using MITEVEX.ViewModels.ViewModels.DMA.Algos;
-using MITEVEX.ViewModels.ViewModels.DMA.Orders;
-using MITEVEX.ViewModels.ViewModels.DMA.TradeConfirmationDialog;
 using MITEVEX.ViewModels.ViewModels.Instruments;
 using MITEVEX.ViewModels.ViewModels.Trading;
-using VirtualGrid.Common.Comparers.Sorting;
-using VirtualGrid.Common.Comparers.Sorting.Property;
-using VirtualGrid.Common.Comparers.Sorting.Property.KeySelectors;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeConfirmation;
 

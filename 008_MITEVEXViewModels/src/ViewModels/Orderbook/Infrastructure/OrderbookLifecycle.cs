@@ -1,7 +1,6 @@
 using System.Reactive.Linq;
 using System.Threading.Channels;
 using MITEVEX.Core.ViewModels.Services.Platform;
-using MITEVEX.Models.Api.WebSocket.Message.Orderbook;
 
 namespace MITEVEX.ViewModels.ViewModels.Orderbook.Infrastructure;
 

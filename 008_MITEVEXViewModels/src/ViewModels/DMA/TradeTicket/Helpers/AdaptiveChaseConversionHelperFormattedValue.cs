@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 using ReactiveUI;
 using MITEVEX.Models.Enums;
 using MITEVEX.ViewModels.ViewModels;
-using MITEVEX.ViewModels.ViewModels.Parameters;
 using DynamicData;
 using System.Reactive.Linq;
 

@@ -1,4 +1,3 @@
-using MITEVEX.Core.ViewModels.Extensions;
 using System.Reactive.Linq;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers

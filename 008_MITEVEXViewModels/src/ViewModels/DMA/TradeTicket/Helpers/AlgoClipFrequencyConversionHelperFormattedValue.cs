@@ -1,4 +1,3 @@
-using MITEVEX.Core.ViewModels.Extensions;
 using MITEVEX.Core.Utilities;
 using System.Reactive.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;

@@ -1,4 +1,3 @@
-using MITEVEX.Core.ViewModels.Extensions;
 using System.Reactive.Linq;
 using MITEVEX.Models.EngineModels;
 using ReactiveUI;

@@ -2,7 +2,6 @@ using MITEVEX.Core.Utilities;
 using System.Reactive.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ReactiveUI;
-using TreeDataGrid.Core;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers
 {

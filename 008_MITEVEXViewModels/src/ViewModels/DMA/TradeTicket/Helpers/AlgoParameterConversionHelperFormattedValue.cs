@@ -1,11 +1,9 @@
-using MITEVEX.Core.ViewModels.Extensions;
 using MITEVEX.Core.Utilities;
 using System.Reactive.Linq;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Utilities;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ReactiveUI;
-using TreeDataGrid.Core;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers
 {

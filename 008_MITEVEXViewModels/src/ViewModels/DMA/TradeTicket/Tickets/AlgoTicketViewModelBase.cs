@@ -11,16 +11,12 @@ using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.Models.EngineModels.Algos.Configuration;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Execution;
 using MITEVEX.Models.UIModels;
-using MITEVEX.Models.UIModels.ExecutionScheduleUIModels;
 using MITEVEX.Utilities;
-using MITEVEX.Utilities.Extensions;
 using MITEVEX.ViewModels.Services;
-using MITEVEX.WS.Models.WebSocket.Messages;
 using MITEVEX.WebService.Models;
 
 

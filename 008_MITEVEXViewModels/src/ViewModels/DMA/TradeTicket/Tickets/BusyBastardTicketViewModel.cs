@@ -2,8 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using ReactiveUI;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.Algos.Execution;
-using MITEVEX.Models.EngineModels.Algos.Parameters;
-using MITEVEX.Models.EngineModels.Instruments;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos;
 using MITEVEX.Models.Interfaces.Algos.Execution;

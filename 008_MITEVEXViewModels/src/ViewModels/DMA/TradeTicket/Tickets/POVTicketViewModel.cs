@@ -10,7 +10,6 @@ using ReactiveUI.Binding;
 using System;
 using System.Reactive.Linq;
 using System.Reactive.Disposables.Fluent;
-using MITEVEX.ViewModels.MessageBus.Local;
 using MITEVEX.Models.DTO.Public;
 using static MITEVEX.ViewModels.Services.DesktopServices;
 using System.Collections.ObjectModel;

@@ -1,7 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using MITEVEX.Models.Messages;
-using MITEVEX.Models.Orders;
-using MITEVEX.Utilities.Extensions;
 using System.Reactive.Linq;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets

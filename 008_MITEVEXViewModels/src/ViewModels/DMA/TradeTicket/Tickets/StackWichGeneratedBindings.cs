@@ -1,8 +1,6 @@
 using System;
 using System.Linq.Expressions;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
-using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets.Algo;
-using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets.Order;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
 

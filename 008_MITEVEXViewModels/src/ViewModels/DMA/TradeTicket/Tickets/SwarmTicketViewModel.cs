@@ -11,11 +11,7 @@ using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Execution;
 using MITEVEX.Models.UIModels;
-using MITEVEX.Models.UIModels.Interfaces;
-using MITEVEX.Utilities.Extensions;
-using MITEVEX.ViewModels.Extensions;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers;
-using MITEVEX.ViewModels.ViewModels.Interfaces;
 using MITEVEX.WebService.Models;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;

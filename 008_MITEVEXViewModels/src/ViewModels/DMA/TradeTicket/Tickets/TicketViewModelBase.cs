@@ -15,7 +15,6 @@ using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
-using MITEVEX.Models.QueryOptions;
 using MITEVEX.Models.UIModels;
 using MITEVEX.ViewModels.Models;
 using MITEVEX.WebService.Models;
