@@ -37,6 +37,7 @@
         VWAP = 18,
         Custom = 19,
         WicElimination = 20,
-        MarketWicker = 21
+        MarketWicker = 21,
+        TheWickCatcher = WickCatcher
     }
 }
