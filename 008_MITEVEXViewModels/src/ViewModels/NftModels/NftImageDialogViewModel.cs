@@ -237,7 +237,7 @@ namespace MITEVEX.ViewModels.ViewModels.NftModels
             }
 
             var decodeResult = (_imageDecoder ?? PlatformServices.ImageDecoder).Decode(imageStream, MaxImagePixels, MaxDecodedImageDimension);
-            if (decodeResult.Status == ImageDecodeStatus.UnsupportedImage)
+            if (decodeResult.Status == ImageDecodeStatus.UnsupportedFormat)
             {
                 StatusMessage = "Could not load NFT image: the image format is not supported.";
                 return ImageLoadResult.Failed;
