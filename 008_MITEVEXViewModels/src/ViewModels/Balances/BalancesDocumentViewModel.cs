@@ -24,7 +24,7 @@ public class BalancesDocumentViewModel : DocumentViewModel<BalancesGridViewModel
     {
         Content.DataGrid
             .WithColumns(SWBalanceGridMetadata.Columns.All, SWBalanceGridMetadata.Columns.Visible)
-            .WithSort((SWBalanceGridMetadata.Columns.UserCurrencyNav, System.ComponentModel.ListSortDirection.Descending));
+            .WithSort((SWBalanceGridMetadata.Columns.UserCurrencyNav, global::System.ComponentModel.ListSortDirection.Descending));
 
         await base.OnInitialized();
     }

@@ -3,8 +3,8 @@
 namespace MITEVEX.ViewModels.ViewModels.DMA
 {
     using System;
-    using System.Linq.Expressions;
-    using System.Runtime.CompilerServices;
+    using global::System.Linq.Expressions;
+    using global::System.Runtime.CompilerServices;
     internal static class StackWichGeneratedBindings
     {
         #region FilterDMAWidgetViewModel

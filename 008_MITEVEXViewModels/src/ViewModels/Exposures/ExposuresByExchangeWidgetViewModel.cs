@@ -40,7 +40,7 @@ public class ExposuresByExchangeWidgetViewModel : WidgetViewModel<ExposuresGridV
                 SWExposureGridMetadata.Columns.EEFromUPnLUc,
                 ])
             .WithGroups([SWExposureGridMetadata.Columns.Exchange, SWExposureGridMetadata.Columns.Coin])
-            .WithSort((SWExposureGridMetadata.Columns.Perc_EE, System.ComponentModel.ListSortDirection.Descending));
+            .WithSort((SWExposureGridMetadata.Columns.Perc_EE, global::System.ComponentModel.ListSortDirection.Descending));
 
         await base.OnInitialized();
     }

@@ -25,7 +25,7 @@ public class ExposuresDocumentViewModel : DocumentViewModel<ExposuresGridViewMod
                 SWExposureGridMetadata.Columns.All,
                 SWExposureGridMetadata.Columns.Visible
             )
-            .WithSort((SWExposureGridMetadata.Columns.Perc_EE, System.ComponentModel.ListSortDirection.Descending));
+            .WithSort((SWExposureGridMetadata.Columns.Perc_EE, global::System.ComponentModel.ListSortDirection.Descending));
 
         await base.OnInitialized();
     }

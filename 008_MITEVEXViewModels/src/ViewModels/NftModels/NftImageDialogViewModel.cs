@@ -213,7 +213,7 @@ namespace MITEVEX.ViewModels.ViewModels.NftModels
             var initialCapacity = contentLength.HasValue && contentLength.Value > 0 && contentLength.Value <= MaxImageDownloadBytes
                 ? (int)contentLength.Value
                 : 0;
-            using var imageStream = new System.IO.MemoryStream(initialCapacity);
+            using var imageStream = new global::System.IO.MemoryStream(initialCapacity);
             var buffer = new byte[81920];
             while (true)
             {

@@ -15,7 +15,7 @@ using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.Orders
 {
-    public class CancelOrdersViewModel : ViewModelBase
+    public partial class CancelOrdersViewModel : ViewModelBase
     {
         private readonly OrdersDTOSource _ordersSource;
         private readonly DataGridViewModel<SWOrderDTO, int, SWOrderDTOViewModel> _grid;

@@ -53,7 +53,7 @@ public class CompletedOrdersWidgetViewModel : InstrumentAwareWidgetViewModel<Ord
                 SWOrderGridMetadata.Columns.ExecutionAlgoOrder,
                 SWOrderGridMetadata.Columns.BotOrder,
                 SWOrderGridMetadata.Columns.FilledPercentage])
-            .WithSort((SWOrderGridMetadata.Columns.CreationTime, System.ComponentModel.ListSortDirection.Descending))
+            .WithSort((SWOrderGridMetadata.Columns.CreationTime, global::System.ComponentModel.ListSortDirection.Descending))
             .WithFilter(OrdersGridViewModel.ShowInCompletedOrders);
                 
 

@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace MITEVEX.ViewModels.ViewModels.Trading;
 
-using System.Windows.Input;
+using global::System.Windows.Input;
 
 public partial class QuantityOrderbookQuantityViewModelItem : ObservableObject
 {

@@ -65,13 +65,13 @@ public partial class AddWatchlistItemViewModel : ViewModelBase, IDoWorkDialogCon
     {
         // 1. Setup inline filtering rules (reacts to property changes)
         var symbolFilter = this.WhenAnyValue(x => x.FilterSymbol)
-            .Select(filter => (System.Func<InstrumentViewModel, bool>)(x => InstrumentMatches(x, filter)));
+            .Select(filter => (global::System.Func<InstrumentViewModel, bool>)(x => InstrumentMatches(x, filter)));
 
         var exchangeFilter = this.WhenAnyValue(x => x.FilterExchange)
-            .Select(filter => (System.Func<InstrumentViewModel, bool>)(x => filter is null || filter.Filter is ExchangeName.All || x.ExchangeName == filter.Filter));
+            .Select(filter => (global::System.Func<InstrumentViewModel, bool>)(x => filter is null || filter.Filter is ExchangeName.All || x.ExchangeName == filter.Filter));
 
         var kindFilter = this.WhenAnyValue(x => x.FilterInstrumentKind)
-                  .Select(filter => (System.Func<InstrumentViewModel, bool>)(x => x.InstrumentKind.IsInFilter(filter)));
+                  .Select(filter => (global::System.Func<InstrumentViewModel, bool>)(x => x.InstrumentKind.IsInFilter(filter)));
 
         var quoteCurrencyFilter =
             this.WhenAnyValue(x => x.FilterUSDT, x => x.FilterUSDC, x => x.FilterOtherCoins)
@@ -79,7 +79,7 @@ public partial class AddWatchlistItemViewModel : ViewModelBase, IDoWorkDialogCon
                 {
                     var (usdt, usdc, other) = tuple;
 
-                    return (System.Func<InstrumentViewModel, bool>)(x =>
+                    return (global::System.Func<InstrumentViewModel, bool>)(x =>
                     {
                         // If none are selected? Return everything
                         if ((!usdt && !usdc && !other))
@@ -160,7 +160,7 @@ public partial class AddWatchlistItemViewModel : ViewModelBase, IDoWorkDialogCon
             .ObserveOn(RxApp.MainThreadScheduler)
             .SortAndBind(
                 Instruments,
-                SortExpressionComparer<InstrumentViewModel>.Descending(x => (System.IComparable)x.IsFavourite)
+                SortExpressionComparer<InstrumentViewModel>.Descending(x => (global::System.IComparable)x.IsFavourite)
                     .ThenBy(x => x.SymbolExchange)
                     .ThenBy(x => x.ExchangeName.ToString()));
 

@@ -224,7 +224,7 @@ public class SWWatchlistGridMetadata
                 Aggregate = true,
                 IsEnum = true,
                 EnumComparer = EnumComparers.Compare_SW_WebService_Models_ExchangeName_,
-                Aggregation = (System.Collections.Generic.IEnumerable<ExchangeName?> values) => EnumAggregators.Aggregate_SW_WebService_Models_ExchangeName_(values),
+                Aggregation = (global::System.Collections.Generic.IEnumerable<ExchangeName?> values) => EnumAggregators.Aggregate_SW_WebService_Models_ExchangeName_(values),
                 ColumnType = typeof(ExchangeColumn),
                 CellSettingsType = typeof(ExchangeColumnSettingsViewModel),
                 CellSettingsFactory = () => new ExchangeColumnSettingsViewModel(),
@@ -250,7 +250,7 @@ public class SWWatchlistGridMetadata
                 Aggregate = true,
                 IsEnum = true,
                 EnumComparer = EnumComparers.Compare_SW_WebService_Models_ExchangeSite_,
-                Aggregation = (System.Collections.Generic.IEnumerable<ExchangeSite?> values) => EnumAggregators.Aggregate_SW_WebService_Models_ExchangeSite_(values),
+                Aggregation = (global::System.Collections.Generic.IEnumerable<ExchangeSite?> values) => EnumAggregators.Aggregate_SW_WebService_Models_ExchangeSite_(values),
                 AutoCellWrapperFactory = WatchlistItemAutoCellViewModel.Create
             };
 
@@ -272,7 +272,7 @@ public class SWWatchlistGridMetadata
                 Aggregate = true,
                 IsEnum = true,
                 EnumComparer = EnumComparers.Compare_SW_Models_EngineModels_InstrumentKind_,
-                Aggregation = (System.Collections.Generic.IEnumerable<InstrumentKind?> values) => EnumAggregators.Aggregate_SW_Models_EngineModels_InstrumentKind_(values),
+                Aggregation = (global::System.Collections.Generic.IEnumerable<InstrumentKind?> values) => EnumAggregators.Aggregate_SW_Models_EngineModels_InstrumentKind_(values),
                 AutoCellWrapperFactory = WatchlistItemAutoCellViewModel.Create
             };
 

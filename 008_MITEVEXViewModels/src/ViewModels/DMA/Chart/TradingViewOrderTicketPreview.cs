@@ -131,7 +131,7 @@ public static class TradingViewOrderTicketPreviewProjector
                 var count = group.Count();
                 var countSuffix = count > 1 ? $" ×{count}" : string.Empty;
                 return new TradingViewOrderTicketPreviewLine(
-                    Id: $"scale-level:{price.ToString("G29", System.Globalization.CultureInfo.InvariantCulture)}",
+                    Id: $"scale-level:{price.ToString("G29", global::System.Globalization.CultureInfo.InvariantCulture)}",
                     Role: TradingViewOrderTicketPreviewRoles.ScaleLevel,
                     Side: side,
                     Price: price,

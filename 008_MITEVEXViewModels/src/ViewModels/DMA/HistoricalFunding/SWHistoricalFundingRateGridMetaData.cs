@@ -2,9 +2,9 @@ using Sentiment = VirtualGrid.Common.Sentiment;
 namespace MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding
 {
     using System;
-	using System.Collections.Generic;
-    using System.Reactive.Concurrency;
-    using System.Windows.Input;
+	using global::System.Collections.Generic;
+    using global::System.Reactive.Concurrency;
+    using global::System.Windows.Input;
     using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 	using VirtualGrid.Avalonia.ViewModels;
 	using MITEVEX.Models.DTO.Public;

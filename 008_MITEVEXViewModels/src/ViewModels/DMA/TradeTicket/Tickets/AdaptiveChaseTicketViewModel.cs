@@ -263,7 +263,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets
             MaxClipSize.ValueInDefaultCurrency = tradeActionParams.MaxOrderSize;
         }
 
-        public override async Task<(bool Result, TradeAction TradeAction)> TryGetTradeAction()
+        public override async Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction()
         {
             var errorCount = 0;
             var errorMessage = string.Empty;

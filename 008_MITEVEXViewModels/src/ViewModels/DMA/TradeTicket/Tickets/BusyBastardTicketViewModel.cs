@@ -113,7 +113,7 @@ public partial class BusyBastardTicketViewModel : AlgoTicketViewModelBase
         MaxNumberOfActiveOrders = algoParams.MaxNumActiveOrders;
     }
 
-    public override async Task<(bool success, TradeAction action)> TryGetTradeAction()
+    public override async Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction()
     {
         int errorCount = 0;
         string strError = string.Empty;

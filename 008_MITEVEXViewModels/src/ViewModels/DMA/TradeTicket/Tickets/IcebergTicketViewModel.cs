@@ -94,7 +94,7 @@ public partial class IcebergTicketViewModel : AlgoTicketViewModelBase
         RandomiseClips = icebergParams.SizeVariability > 0;
     }
 
-    public override async Task<(bool, TradeAction?)> TryGetTradeAction()
+    public override async Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction()
     {
         // Field checks keep going after a failure, so every invalid field is flagged in one pass
         // and the count is reported together.

@@ -199,7 +199,7 @@ public partial class LimitChaseTicketViewModel : AlgoTicketViewModelBase
     /// Account, instrument and side failures return at once. The field checks after them all run,
     /// so every bad field is flagged and counted in one pass before a single message is shown.
     /// </summary>
-    public override async Task<(bool Validated, TradeAction? TradeAction)> TryGetTradeAction()
+    public override async Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction()
     {
         const int MIN_CHASE_SPEED_SECONDS = 3;
         const int MAX_CHASE_SPEED_SECONDS = 60;

@@ -148,7 +148,7 @@ public partial class LimitOrderTicketViewModel : OrderTicketViewModelBase
         TicketData.IsPostOnly = placeLimitOrder.PostOnly;
     }
 
-    public override async Task<(bool, TradeAction)> TryGetTradeAction()
+    public override async Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction()
     {
         var errorCount = 0;
         var errorMessage = string.Empty;

@@ -90,7 +90,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets
             MaxSlippage.UseParameter = true;
             MaxSlippage.ParameterValue = orderTradeAction.MaxSlippageInPercent;
         }
-        public async override Task<(bool success, TradeAction? ticket)> TryGetTradeAction()
+        public async override Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction()
         {
             int errorCount = 0;
             string errorMessage = string.Empty;

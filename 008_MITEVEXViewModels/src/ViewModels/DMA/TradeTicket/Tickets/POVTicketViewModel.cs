@@ -168,7 +168,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets
         /// checks all run so that every failure is flagged in one pass, and algo-level validation
         /// runs only after they all pass.
         /// </summary>
-        public override async Task<(bool, TradeAction?)> TryGetTradeAction()
+        public override async Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction()
         {
             int errorCount = 0;
             var errorMessage = "";

@@ -87,7 +87,7 @@ public partial class QuickTradeTicketViewModel : OrderTicketViewModelBase
         throw new NotImplementedException("\"SetupFromTradeAction\" shouldn't be called as quick trade ticket has its own trading buttons");
     }
 
-    public override Task<(bool, TradeAction)> TryGetTradeAction()
+    public override Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction()
     {
         throw new NotImplementedException("\"TryGetTradeAction\" shouldn't be called as quick trade ticket has its own trading buttons");
     }

@@ -259,7 +259,7 @@ public partial class ScaleTicketViewModel : AlgoTicketViewModelBase
     /// Account, instrument and side failures return at once. Quantity, clip and bound errors are
     /// collected first, so they are all reported together.
     /// </summary>
-    public override async Task<(bool succeed, TradeAction? tradeAction)> TryGetTradeAction()
+    public override async Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction()
     {
         string errorMessage = string.Empty;
         int errorCount = 0;

@@ -145,7 +145,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets
             WouldFillPrice.ParameterValue = smartTWAPParams.WouldFillPrice;
         }
 
-        public override async Task<(bool success, TradeAction? tradeAction)> TryGetTradeAction()
+        public override async Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction()
         {
             int errorCount = 0;
             string errorMessage = string.Empty;

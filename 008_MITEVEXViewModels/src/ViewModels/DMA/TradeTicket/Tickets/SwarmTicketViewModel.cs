@@ -84,7 +84,7 @@ public partial class SwarmTicketViewModel : AlgoTicketViewModelBase {
         RandomiseClips = swarmParams.SizeVariability > 0;
     }
 
-    public override async Task<(bool success, TradeAction? tradeAction)> TryGetTradeAction() {
+    public override async Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction() {
         var errorCount = 0;
         var errorMessage = string.Empty;
 

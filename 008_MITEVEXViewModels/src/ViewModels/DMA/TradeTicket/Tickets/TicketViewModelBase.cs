@@ -102,7 +102,7 @@ public abstract partial class TicketViewModelBase
     public abstract bool HasOwnTradeButtons { get; }
     public abstract OrderCreationSource? TicketCreationSource { get; }
     public abstract string TicketDescription { get; }
-    public abstract Task<(bool allParametersPresent, TradeAction)> TryGetTradeAction();
+    public abstract Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction();
     public abstract void SetupFromTradeAction(TradeAction tradeAction);
 
     #endregion

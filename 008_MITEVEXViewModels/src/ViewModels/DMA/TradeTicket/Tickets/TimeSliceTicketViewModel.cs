@@ -134,7 +134,7 @@ public partial class TimeSliceTicketViewModel : AlgoTicketViewModelBase
         WouldFillPrice.ParameterValue = timeSlicePars.WouldFillPrice;
     }
     
-    public override async Task<(bool returnTradeAction, TradeAction tradeAction)> TryGetTradeAction()
+    public override async Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction()
     {
         var errorMessage = string.Empty;
         var errorCount = 0;

@@ -171,7 +171,7 @@ public partial class WickCatcherTicketViewModel : AlgoTicketViewModelBase
             MaxClipSize.ValueInDefaultCurrency = wickCatcherParams.MaxOrderSize.Value;
     }
 
-    public override async Task<(bool, TradeAction?)> TryGetTradeAction()
+    public override async Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction()
     {
         var errorCount = 0;
         var errorMessage = string.Empty;
