@@ -65,13 +65,13 @@ public class PlaceOrderTradeAction : TradeAction
 /// </summary>
 public class PlaceOrderTradeActionWithCorrectlySizedOrders : PlaceOrderTradeAction
 {
-    public PlaceOrderTradeActionWithCorrectlySizedOrders(ApiKeyDTO apiKeyDTO, AccountInstrumentDTO accountInstrument, SWPlaceOrder order, IEnumerable<SWPlaceOrder> correctlySizedOrders)
+    public PlaceOrderTradeActionWithCorrectlySizedOrders(ApiKeyDTO apiKeyDTO, AccountInstrumentDTO accountInstrument, SWPlaceOrder order, List<SWPlaceOrder> correctlySizedOrders)
         : base(apiKeyDTO, accountInstrument, order)
     {
-        CorrectlySizedOrders = correctlySizedOrders.ToList();
+        CorrectlySizedOrders = correctlySizedOrders;
     }
 
-    public IReadOnlyList<SWPlaceOrder> CorrectlySizedOrders { get; }
+    public List<SWPlaceOrder> CorrectlySizedOrders { get; }
 }
 
 public class AlgoTradeAction : TradeAction
@@ -101,7 +101,7 @@ public class AlgoTradeAction : TradeAction
 
 public class ClosePositionPlaceOrderTradeAction : PlaceOrderTradeActionWithCorrectlySizedOrders
 {
-    public ClosePositionPlaceOrderTradeAction(ApiKeyDTO apiKeyDTO, AccountInstrumentDTO accountInstrument, SWPlaceOrder order, IEnumerable<SWPlaceOrder> correctlySizedOrders, SWPositionDTO position)
+    public ClosePositionPlaceOrderTradeAction(ApiKeyDTO apiKeyDTO, AccountInstrumentDTO accountInstrument, SWPlaceOrder order, List<SWPlaceOrder> correctlySizedOrders, SWPositionDTO position)
         : base(apiKeyDTO, accountInstrument, order, correctlySizedOrders)
     {
         Position = position;

@@ -261,8 +261,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, int> UniqueId =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, int>(
                 "UniqueId",
-                model => SWBalanceGridMetadata.UniqueId(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.UniqueId(model))
             {
                 ColumnHeader = "Id",
                 BindingMember = "UniqueId",
@@ -283,8 +282,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, ExchangeName?> Exchange =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, ExchangeName?>(
                 "Exchange",
-                model => SWBalanceGridMetadata.Exchange(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.Exchange(model))
             {
                 ColumnHeader = "Exchange",
                 BindingMember = "Exchange",
@@ -311,8 +309,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, ExchangeSite?> Site =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, ExchangeSite?>(
                 "Site",
-                model => SWBalanceGridMetadata.Site(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.Site(model))
             {
                 ColumnHeader = "Site",
                 BindingMember = "Site",
@@ -335,8 +332,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, string> AccountName =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, string>(
                 "AccountName",
-                model => SWBalanceGridMetadata.AccountName(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.AccountName(model))
             {
                 ColumnHeader = "Acc. Name",
                 BindingMember = "AccountName",
@@ -358,8 +354,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, string> AssetType =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, string>(
                 "AssetType",
-                model => SWBalanceGridMetadata.AssetType(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.AssetType(model))
             {
                 ColumnHeader = "Asset Type",
                 BindingMember = "AssetType",
@@ -381,8 +376,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, string> Coin =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, string>(
                 "Coin",
-                model => SWBalanceGridMetadata.Coin(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.Coin(model))
             {
                 ColumnHeader = "Coin",
                 BindingMember = "Coin",
@@ -408,8 +402,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> PriceInUserCurrency =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(
                 "PriceInUserCurrency",
-                model => SWBalanceGridMetadata.PriceInUserCurrency(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.PriceInUserCurrency(model))
             {
                 ColumnHeader = "Price",
                 BindingMember = "PriceInUserCurrency",
@@ -434,8 +427,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> UserCurrencyNav =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(
                 "UserCurrencyNav",
-                model => SWBalanceGridMetadata.UserCurrencyNav(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.UserCurrencyNav(model))
             {
                 ColumnHeader = "NAV",
                 BindingMember = "UserCurrencyNav",
@@ -462,8 +454,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> UserCurrencyUPnl =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(
                 "UserCurrencyUPnl",
-                model => SWBalanceGridMetadata.UserCurrencyUPnl(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.UserCurrencyUPnl(model))
             {
                 ColumnHeader = "UPnL",
                 BindingMember = "UserCurrencyUPnl",
@@ -490,8 +481,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> BaseCurrencyWalletBalance =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(
                 "BaseCurrencyWalletBalance",
-                model => SWBalanceGridMetadata.BaseCurrencyWalletBalance(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.BaseCurrencyWalletBalance(model))
             {
                 ColumnHeader = "Wallet Balance (Coin)",
                 BindingMember = "BaseCurrencyWalletBalance",
@@ -516,8 +506,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> BaseCurrencyUPnl =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(
                 "BaseCurrencyUPnl",
-                model => SWBalanceGridMetadata.BaseCurrencyUPnl(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.BaseCurrencyUPnl(model))
             {
                 ColumnHeader = "UPnL (Coin)",
                 BindingMember = "BaseCurrencyUPnl",
@@ -543,8 +532,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> BaseCurrencyNav =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(
                 "BaseCurrencyNav",
-                model => SWBalanceGridMetadata.BaseCurrencyNav(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.BaseCurrencyNav(model))
             {
                 ColumnHeader = "NAV (Coin)",
                 BindingMember = "BaseCurrencyNav",
@@ -570,8 +558,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> BtcUPnl =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(
                 "BtcUPnl",
-                model => SWBalanceGridMetadata.BtcUPnl(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.BtcUPnl(model))
             {
                 ColumnHeader = "UPnL (BTC)",
                 BindingMember = "BtcUPnl",
@@ -597,8 +584,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> BtcNav =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(
                 "BtcNav",
-                model => SWBalanceGridMetadata.BtcNav(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.BtcNav(model))
             {
                 ColumnHeader = "NAV (BTC)",
                 BindingMember = "BtcNav",
@@ -624,8 +610,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> BaseCurrencyAvailable =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(
                 "BaseCurrencyAvailable",
-                model => SWBalanceGridMetadata.BaseCurrencyAvailable(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.BaseCurrencyAvailable(model))
             {
                 ColumnHeader = "Available (Coin)",
                 BindingMember = "BaseCurrencyAvailable",
@@ -650,8 +635,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, string> UserCurrency =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, string>(
                 "UserCurrency",
-                model => SWBalanceGridMetadata.UserCurrency(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.UserCurrency(model))
             {
                 ColumnHeader = "User Currency",
                 BindingMember = "UserCurrency",
@@ -673,8 +657,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, string> BaseCurrency =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, string>(
                 "BaseCurrency",
-                model => SWBalanceGridMetadata.BaseCurrency(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.BaseCurrency(model))
             {
                 ColumnHeader = "Curr (Base)",
                 BindingMember = "BaseCurrency",
@@ -696,8 +679,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> UserCurrencyWalletBalance =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(
                 "UserCurrencyWalletBalance",
-                model => SWBalanceGridMetadata.UserCurrencyWalletBalance(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.UserCurrencyWalletBalance(model))
             {
                 ColumnHeader = "Wallet Balance",
                 BindingMember = "UserCurrencyWalletBalance",
@@ -723,8 +705,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, DateTime> LastUpdateTimeUtc =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, DateTime>(
                 "LastUpdateTimeUtc",
-                model => SWBalanceGridMetadata.LastUpdateTimeUtc(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.LastUpdateTimeUtc(model))
             {
                 ColumnHeader = "Reception Time UTC",
                 BindingMember = "LastUpdateTimeUtc",
@@ -745,8 +726,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, string> Classification =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, string>(
                 "Classification",
-                model => SWBalanceGridMetadata.Classification(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.Classification(model))
             {
                 ColumnHeader = "Classification",
                 BindingMember = "Classification",
@@ -768,8 +748,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, string> Network =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, string>(
                 "Network",
-                model => SWBalanceGridMetadata.Network(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.Network(model))
             {
                 ColumnHeader = "Network",
                 BindingMember = "Network",
@@ -791,8 +770,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, string> Protocol =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, string>(
                 "Protocol",
-                model => SWBalanceGridMetadata.Protocol(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.Protocol(model))
             {
                 ColumnHeader = "Protocol",
                 BindingMember = "Protocol",
@@ -814,8 +792,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         public static readonly DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, string> ApiKeyUniqueId =
             new DisplayColumn<MITEVEX.Models.DTO.Private.SWBalanceDTO, int, string>(
                 "ApiKeyUniqueId",
-                model => SWBalanceGridMetadata.ApiKeyUniqueId(model),
-                visibleByDefault: true)
+                model => SWBalanceGridMetadata.ApiKeyUniqueId(model))
             {
                 ColumnHeader = "API Key UniqueId",
                 BindingMember = "ApiKeyUniqueId",

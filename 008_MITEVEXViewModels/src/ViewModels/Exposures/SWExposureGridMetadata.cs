@@ -68,25 +68,5 @@ public partial class SWExposureGridMetadata
         public static readonly DisplayColumn<SWExposureDTO, int, string> AssetType;
 
         public static readonly DisplayColumn<SWExposureDTO, int, string> ApiKeyUniqueId;
-
-        /// <summary>
-        /// Static readonly, so each list reference is fixed once the type is initialised; list
-        /// items are typed by row and key only, leaving out each column's value type.
-        /// </summary>
-        public static readonly IReadOnlyList<DisplayColumn<SWExposureDTO, int>> All;
-
-        public static readonly IReadOnlyList<DisplayColumn<SWExposureDTO, int>> Visible;
-
-        public static readonly IReadOnlyList<DisplayColumn<SWExposureDTO, int>> Exportable;
-
-        public static readonly IReadOnlyList<DisplayColumn<SWExposureDTO, int>> Groupable;
-
-        public static readonly IReadOnlyList<DisplayColumn<SWExposureDTO, int>> Sortable;
-
-        /// <summary>
-        /// Getter-only and static, so the key column can be set only during type initialisation and
-        /// cannot be swapped afterwards.
-        /// </summary>
-        public static DisplayColumn<SWExposureDTO, int> Key { get; }
     }
 }

@@ -33,7 +33,7 @@ public partial class SWOrderGridMetadata
         /// written as SWOrderGridMetadata.X(model) because, inside Columns, the bare name X refers
         /// to the column property of the same name.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, int> UniqueId { get; } = new("UniqueId", model => SWOrderGridMetadata.UniqueId(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, int> UniqueId { get; } = new("UniqueId", model => SWOrderGridMetadata.UniqueId(model))
         {
             ColumnHeader = "Id",
             BindingMember = "UniqueId",
@@ -56,7 +56,7 @@ public partial class SWOrderGridMetadata
         /// EnumAggregators entry for the same enum type, and each helper name is specific to that
         /// enum. Exchange is the only enum column here with a custom ColumnType and cell settings.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, ExchangeName?> Exchange { get; } = new("Exchange", model => SWOrderGridMetadata.Exchange(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, ExchangeName?> Exchange { get; } = new("Exchange", model => SWOrderGridMetadata.Exchange(model))
         {
             ColumnHeader = "Exchange",
             BindingMember = "Exchange",
@@ -80,7 +80,7 @@ public partial class SWOrderGridMetadata
             AutoCellWrapperFactory = SWOrderDTOAutoCellViewModel.Create,
         };
 
-        public static DisplayColumn<SWOrderDTO, int, string> AccountName { get; } = new("AccountName", model => SWOrderGridMetadata.AccountName(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, string> AccountName { get; } = new("AccountName", model => SWOrderGridMetadata.AccountName(model))
         {
             ColumnHeader = "Acc. Name",
             BindingMember = "AccountName",
@@ -99,7 +99,7 @@ public partial class SWOrderGridMetadata
             AutoCellWrapperFactory = SWOrderDTOAutoCellViewModel.Create,
         };
 
-        public static DisplayColumn<SWOrderDTO, int, ExchangeSite?> Site { get; } = new("Site", model => SWOrderGridMetadata.Site(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, ExchangeSite?> Site { get; } = new("Site", model => SWOrderGridMetadata.Site(model))
         {
             ColumnHeader = "Site",
             BindingMember = "Site",
@@ -125,7 +125,7 @@ public partial class SWOrderGridMetadata
         /// same member as the value accessor, or group headers and row values come from different
         /// fields.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, SymbolValue> SymbolSW { get; } = new("SymbolSW", model => SWOrderGridMetadata.SymbolSW(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, SymbolValue> SymbolSW { get; } = new("SymbolSW", model => SWOrderGridMetadata.SymbolSW(model))
         {
             ColumnHeader = "Symbol (MITEVEX)",
             BindingMember = "SymbolSW",
@@ -152,7 +152,7 @@ public partial class SWOrderGridMetadata
         /// This uses the same key-based grouping as SymbolSW, but the key is read from
         /// SymbolExchange.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, SymbolValue> SymbolExchange { get; } = new("SymbolExchange", model => SWOrderGridMetadata.SymbolExchange(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, SymbolValue> SymbolExchange { get; } = new("SymbolExchange", model => SWOrderGridMetadata.SymbolExchange(model))
         {
             ColumnHeader = "Symbol (Exch)",
             BindingMember = "SymbolExchange",
@@ -180,7 +180,7 @@ public partial class SWOrderGridMetadata
         /// wrapper are the SymbolDisplayValue variants. Replacing them with the SymbolValue helpers
         /// would not fit this column's value type.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, SymbolDisplayValue> SymbolDisplay { get; } = new("SymbolDisplay", model => SWOrderGridMetadata.SymbolDisplay(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, SymbolDisplayValue> SymbolDisplay { get; } = new("SymbolDisplay", model => SWOrderGridMetadata.SymbolDisplay(model))
         {
             ColumnHeader = "Symbol",
             BindingMember = "SymbolDisplay",
@@ -207,7 +207,7 @@ public partial class SWOrderGridMetadata
         /// This is a string column that can be sorted but not grouped, and its aggregation comes
         /// from the generic AggregationHelpers.Aggregate.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, string> Id { get; } = new("Id", model => SWOrderGridMetadata.Id(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, string> Id { get; } = new("Id", model => SWOrderGridMetadata.Id(model))
         {
             ColumnHeader = "Id",
             BindingMember = "Id",
@@ -226,7 +226,7 @@ public partial class SWOrderGridMetadata
             AutoCellWrapperFactory = SWOrderDTOAutoCellViewModel.Create,
         };
 
-        public static DisplayColumn<SWOrderDTO, int, InstrumentKind?> Type { get; } = new("Type", model => SWOrderGridMetadata.Type(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, InstrumentKind?> Type { get; } = new("Type", model => SWOrderGridMetadata.Type(model))
         {
             ColumnHeader = "Type",
             BindingMember = "Type",
@@ -250,7 +250,7 @@ public partial class SWOrderGridMetadata
         /// Only the cell value feeds the sentiment; the static lambda discards the first two
         /// arguments.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, BuySell?> BuySell { get; } = new("BuySell", model => SWOrderGridMetadata.BuySell(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, BuySell?> BuySell { get; } = new("BuySell", model => SWOrderGridMetadata.BuySell(model))
         {
             ColumnHeader = "Buy/Sell",
             BindingMember = "BuySell",
@@ -275,7 +275,7 @@ public partial class SWOrderGridMetadata
         /// The sentiment is computed from this column's own value through OrderSideSentiment, not
         /// from the projection.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, OrderSide?> OrderSide { get; } = new("OrderSide", model => SWOrderGridMetadata.OrderSide(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, OrderSide?> OrderSide { get; } = new("OrderSide", model => SWOrderGridMetadata.OrderSide(model))
         {
             ColumnHeader = "Order Side",
             BindingMember = "OrderSide",
@@ -304,7 +304,7 @@ public partial class SWOrderGridMetadata
         /// sentiment goes through SWOrderGridMetadata.BuySell with the projection as well as the
         /// value.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, MITEVEX.Models.EngineModels.PositionSide?> PositionSide { get; } = new("PositionSide", model => SWOrderGridMetadata.PositionSide(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, MITEVEX.Models.EngineModels.PositionSide?> PositionSide { get; } = new("PositionSide", model => SWOrderGridMetadata.PositionSide(model))
         {
             ColumnHeader = "Position Side",
             BindingMember = "PositionSide",
@@ -332,7 +332,7 @@ public partial class SWOrderGridMetadata
         /// CellSettingsFactory builds a new settings object on every call, so no two cells or
         /// columns share one mutable instance.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, EditableCurrencyValue?> QuantityExchange { get; } = new("QuantityExchange", model => SWOrderGridMetadata.QuantityExchange(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, EditableCurrencyValue?> QuantityExchange { get; } = new("QuantityExchange", model => SWOrderGridMetadata.QuantityExchange(model))
         {
             ColumnHeader = "Qty (exch)",
             BindingMember = "QuantityExchange",
@@ -365,7 +365,7 @@ public partial class SWOrderGridMetadata
         /// column type is EditableCurrencyColumn, where QuantityExchange uses
         /// PrivateEditableCurrencyColumn.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, EditableCurrencyValue?> Price { get; } = new("Price", model => SWOrderGridMetadata.Price(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, EditableCurrencyValue?> Price { get; } = new("Price", model => SWOrderGridMetadata.Price(model))
         {
             ColumnHeader = "Price",
             BindingMember = "Price",
@@ -396,7 +396,7 @@ public partial class SWOrderGridMetadata
         /// group rows show no combined fill price. Its settings use ColumnFormatting.Price, not
         /// Quantity.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, CurrencyValue> AveragePrice { get; } = new("AveragePrice", model => SWOrderGridMetadata.AveragePrice(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, CurrencyValue> AveragePrice { get; } = new("AveragePrice", model => SWOrderGridMetadata.AveragePrice(model))
         {
             ColumnHeader = "Fill Price",
             BindingMember = "AveragePrice",
@@ -424,7 +424,7 @@ public partial class SWOrderGridMetadata
         /// This uses the same Quantity format as FilledQuantity, and its values combine through
         /// CurrencyValue.Aggregate.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, CurrencyValue> FilledQuantityQuote { get; } = new("FilledQuantityQuote", model => SWOrderGridMetadata.FilledQuantityQuote(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, CurrencyValue> FilledQuantityQuote { get; } = new("FilledQuantityQuote", model => SWOrderGridMetadata.FilledQuantityQuote(model))
         {
             ColumnHeader = "Filled Quantity Quote",
             BindingMember = "FilledQuantityQuote",
@@ -449,7 +449,7 @@ public partial class SWOrderGridMetadata
             AutoCellWrapperFactory = SWOrderDTOAutoCellViewModel.Create,
         };
 
-        public static DisplayColumn<SWOrderDTO, int, CurrencyValue> FilledQuantity { get; } = new("FilledQuantity", model => SWOrderGridMetadata.FilledQuantity(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, CurrencyValue> FilledQuantity { get; } = new("FilledQuantity", model => SWOrderGridMetadata.FilledQuantity(model))
         {
             ColumnHeader = "Filled Quantity",
             BindingMember = "FilledQuantity",
@@ -474,7 +474,7 @@ public partial class SWOrderGridMetadata
             AutoCellWrapperFactory = SWOrderDTOAutoCellViewModel.Create,
         };
 
-        public static DisplayColumn<SWOrderDTO, int, ExchangeInstrumentKind?> ExchangeInstrumentKind { get; } = new("ExchangeInstrumentKind", model => SWOrderGridMetadata.ExchangeInstrumentKind(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, ExchangeInstrumentKind?> ExchangeInstrumentKind { get; } = new("ExchangeInstrumentKind", model => SWOrderGridMetadata.ExchangeInstrumentKind(model))
         {
             ColumnHeader = "Type (Exch)",
             BindingMember = "ExchangeInstrumentKind",
@@ -494,7 +494,7 @@ public partial class SWOrderGridMetadata
             AutoCellWrapperFactory = SWOrderDTOAutoCellViewModel.Create,
         };
 
-        public static DisplayColumn<SWOrderDTO, int, OrderType?> OrderType { get; } = new("OrderType", model => SWOrderGridMetadata.OrderType(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, OrderType?> OrderType { get; } = new("OrderType", model => SWOrderGridMetadata.OrderType(model))
         {
             ColumnHeader = "Order Type",
             BindingMember = "OrderType",
@@ -514,7 +514,7 @@ public partial class SWOrderGridMetadata
             AutoCellWrapperFactory = SWOrderDTOAutoCellViewModel.Create,
         };
 
-        public static DisplayColumn<SWOrderDTO, int, OrderState?> OrderState { get; } = new("OrderState", model => SWOrderGridMetadata.OrderState(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, OrderState?> OrderState { get; } = new("OrderState", model => SWOrderGridMetadata.OrderState(model))
         {
             ColumnHeader = "Order State",
             BindingMember = "OrderState",
@@ -538,7 +538,7 @@ public partial class SWOrderGridMetadata
         /// TimeInForce is an enum column with AllowGroupBy = false, so it is left out of Groupable
         /// but kept in Sortable.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, TimeInForce?> TimeInForce { get; } = new("TimeInForce", model => SWOrderGridMetadata.TimeInForce(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, TimeInForce?> TimeInForce { get; } = new("TimeInForce", model => SWOrderGridMetadata.TimeInForce(model))
         {
             ColumnHeader = "Time in Force",
             BindingMember = "TimeInForce",
@@ -563,7 +563,7 @@ public partial class SWOrderGridMetadata
         /// this column on group rows. ReduceOnly, ExecutionAlgoOrder and BotOrder use the same
         /// pairing.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, bool?> PostOnly { get; } = new("PostOnly", model => SWOrderGridMetadata.PostOnly(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, bool?> PostOnly { get; } = new("PostOnly", model => SWOrderGridMetadata.PostOnly(model))
         {
             ColumnHeader = "Post Only",
             BindingMember = "PostOnly",
@@ -584,7 +584,7 @@ public partial class SWOrderGridMetadata
             AutoCellWrapperFactory = SWOrderDTOAutoCellViewModel.Create,
         };
 
-        public static DisplayColumn<SWOrderDTO, int, bool?> ReduceOnly { get; } = new("ReduceOnly", model => SWOrderGridMetadata.ReduceOnly(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, bool?> ReduceOnly { get; } = new("ReduceOnly", model => SWOrderGridMetadata.ReduceOnly(model))
         {
             ColumnHeader = "Reduce Only",
             BindingMember = "ReduceOnly",
@@ -605,7 +605,7 @@ public partial class SWOrderGridMetadata
             AutoCellWrapperFactory = SWOrderDTOAutoCellViewModel.Create,
         };
 
-        public static DisplayColumn<SWOrderDTO, int, bool?> ExecutionAlgoOrder { get; } = new("ExecutionAlgoOrder", model => SWOrderGridMetadata.ExecutionAlgoOrder(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, bool?> ExecutionAlgoOrder { get; } = new("ExecutionAlgoOrder", model => SWOrderGridMetadata.ExecutionAlgoOrder(model))
         {
             ColumnHeader = "Algo Order",
             BindingMember = "ExecutionAlgoOrder",
@@ -626,7 +626,7 @@ public partial class SWOrderGridMetadata
             AutoCellWrapperFactory = SWOrderDTOAutoCellViewModel.Create,
         };
 
-        public static DisplayColumn<SWOrderDTO, int, bool?> BotOrder { get; } = new("BotOrder", model => SWOrderGridMetadata.BotOrder(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, bool?> BotOrder { get; } = new("BotOrder", model => SWOrderGridMetadata.BotOrder(model))
         {
             ColumnHeader = "Bot Order",
             BindingMember = "BotOrder",
@@ -647,7 +647,7 @@ public partial class SWOrderGridMetadata
             AutoCellWrapperFactory = SWOrderDTOAutoCellViewModel.Create,
         };
 
-        public static DisplayColumn<SWOrderDTO, int, CurrencyValue> TriggerPrice { get; } = new("TriggerPrice", model => SWOrderGridMetadata.TriggerPrice(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, CurrencyValue> TriggerPrice { get; } = new("TriggerPrice", model => SWOrderGridMetadata.TriggerPrice(model))
         {
             ColumnHeader = "Trigger Price",
             BindingMember = "TriggerPrice",
@@ -676,7 +676,7 @@ public partial class SWOrderGridMetadata
         /// This enum column can be sorted but not grouped, unlike most enum columns here. Its
         /// comparer and aggregator still have to match TriggerReferencePrice.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, TriggerReferencePrice?> TriggerReferencePrice { get; } = new("TriggerReferencePrice", model => SWOrderGridMetadata.TriggerReferencePrice(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, TriggerReferencePrice?> TriggerReferencePrice { get; } = new("TriggerReferencePrice", model => SWOrderGridMetadata.TriggerReferencePrice(model))
         {
             ColumnHeader = "Trigger Reference Price",
             BindingMember = "TriggerReferencePrice",
@@ -696,7 +696,7 @@ public partial class SWOrderGridMetadata
             AutoCellWrapperFactory = SWOrderDTOAutoCellViewModel.Create,
         };
 
-        public static DisplayColumn<SWOrderDTO, int, CurrencyValue> TriggerOffsetPrice { get; } = new("TriggerOffsetPrice", model => SWOrderGridMetadata.TriggerOffsetPrice(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, CurrencyValue> TriggerOffsetPrice { get; } = new("TriggerOffsetPrice", model => SWOrderGridMetadata.TriggerOffsetPrice(model))
         {
             ColumnHeader = "Trigger Offset Price",
             BindingMember = "TriggerOffsetPrice",
@@ -726,7 +726,7 @@ public partial class SWOrderGridMetadata
         /// CurrencyColumnSettingsViewModel apply. FeesBaseCurrency and FeesUserCurrency work the
         /// same way.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, CurrencyValue> FeesQuoteCurrency { get; } = new("FeesQuoteCurrency", model => SWOrderGridMetadata.FeesQuoteCurrency(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, CurrencyValue> FeesQuoteCurrency { get; } = new("FeesQuoteCurrency", model => SWOrderGridMetadata.FeesQuoteCurrency(model))
         {
             ColumnHeader = "Fee (Quote)",
             BindingMember = "FeesQuoteCurrency",
@@ -748,7 +748,7 @@ public partial class SWOrderGridMetadata
             AutoCellWrapperFactory = SWOrderDTOAutoCellViewModel.Create,
         };
 
-        public static DisplayColumn<SWOrderDTO, int, CurrencyValue> FeesBaseCurrency { get; } = new("FeesBaseCurrency", model => SWOrderGridMetadata.FeesBaseCurrency(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, CurrencyValue> FeesBaseCurrency { get; } = new("FeesBaseCurrency", model => SWOrderGridMetadata.FeesBaseCurrency(model))
         {
             ColumnHeader = "Fee (Base)",
             BindingMember = "FeesBaseCurrency",
@@ -773,7 +773,7 @@ public partial class SWOrderGridMetadata
         /// <summary>
         /// Among the fee columns, only this one sets ColumnType to UserCurrencyColumn.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, CurrencyValue> FeesUserCurrency { get; } = new("FeesUserCurrency", model => SWOrderGridMetadata.FeesUserCurrency(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, CurrencyValue> FeesUserCurrency { get; } = new("FeesUserCurrency", model => SWOrderGridMetadata.FeesUserCurrency(model))
         {
             ColumnHeader = "Fee",
             BindingMember = "FeesUserCurrency",
@@ -796,7 +796,7 @@ public partial class SWOrderGridMetadata
             AutoCellWrapperFactory = SWOrderDTOAutoCellViewModel.Create,
         };
 
-        public static DisplayColumn<SWOrderDTO, int, string> QuantityExchangeUnit { get; } = new("QuantityExchangeUnit", model => SWOrderGridMetadata.QuantityExchangeUnit(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, string> QuantityExchangeUnit { get; } = new("QuantityExchangeUnit", model => SWOrderGridMetadata.QuantityExchangeUnit(model))
         {
             ColumnHeader = "Qty (Exch) Unit",
             BindingMember = "QuantityExchangeUnit",
@@ -815,7 +815,7 @@ public partial class SWOrderGridMetadata
             AutoCellWrapperFactory = SWOrderDTOAutoCellViewModel.Create,
         };
 
-        public static DisplayColumn<SWOrderDTO, int, string> QuoteCurrency { get; } = new("QuoteCurrency", model => SWOrderGridMetadata.QuoteCurrency(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, string> QuoteCurrency { get; } = new("QuoteCurrency", model => SWOrderGridMetadata.QuoteCurrency(model))
         {
             ColumnHeader = "Curr (Quote)",
             BindingMember = "QuoteCurrency",
@@ -834,7 +834,7 @@ public partial class SWOrderGridMetadata
             AutoCellWrapperFactory = SWOrderDTOAutoCellViewModel.Create,
         };
 
-        public static DisplayColumn<SWOrderDTO, int, string> BaseCurrency { get; } = new("BaseCurrency", model => SWOrderGridMetadata.BaseCurrency(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, string> BaseCurrency { get; } = new("BaseCurrency", model => SWOrderGridMetadata.BaseCurrency(model))
         {
             ColumnHeader = "Curr (Base)",
             BindingMember = "BaseCurrency",
@@ -853,7 +853,7 @@ public partial class SWOrderGridMetadata
             AutoCellWrapperFactory = SWOrderDTOAutoCellViewModel.Create,
         };
 
-        public static DisplayColumn<SWOrderDTO, int, string> ClientOrderId { get; } = new("ClientOrderId", model => SWOrderGridMetadata.ClientOrderId(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, string> ClientOrderId { get; } = new("ClientOrderId", model => SWOrderGridMetadata.ClientOrderId(model))
         {
             ColumnHeader = "Order ID",
             BindingMember = "ClientOrderId",
@@ -878,7 +878,7 @@ public partial class SWOrderGridMetadata
         /// AutoColumn type uses the same auto cell factory for CellWrapperFactory and
         /// AutoCellWrapperFactory.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, OrderActionText?> ActionText { get; } = new("ActionText", model => SWOrderGridMetadata.ActionText(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, OrderActionText?> ActionText { get; } = new("ActionText", model => SWOrderGridMetadata.ActionText(model))
         {
             ColumnHeader = "Cancel",
             BindingMember = "ActionText",
@@ -904,7 +904,7 @@ public partial class SWOrderGridMetadata
         /// Aggregation is set, so group rows get no combined value. Sentiment goes through
         /// SWOrderGridMetadata.BuySell with the projection, as PositionSide does.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, decimal?> FilledPercentage { get; } = new("FilledPercentage", model => SWOrderGridMetadata.FilledPercentage(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, decimal?> FilledPercentage { get; } = new("FilledPercentage", model => SWOrderGridMetadata.FilledPercentage(model))
         {
             ColumnHeader = "Filled %",
             BindingMember = "FilledPercentage",
@@ -930,7 +930,7 @@ public partial class SWOrderGridMetadata
         /// <summary>
         /// CreationTime and LastUpdateTimeUtc are not aggregated, so group rows leave them blank.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, DateTime?> CreationTime { get; } = new("CreationTime", model => SWOrderGridMetadata.CreationTime(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, DateTime?> CreationTime { get; } = new("CreationTime", model => SWOrderGridMetadata.CreationTime(model))
         {
             ColumnHeader = "Creation Time UTC",
             BindingMember = "CreationTime",
@@ -952,7 +952,7 @@ public partial class SWOrderGridMetadata
         /// The header "Reception Time UTC" differs from the member name, so searching by header
         /// will not find this column.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, DateTime?> LastUpdateTimeUtc { get; } = new("LastUpdateTimeUtc", model => SWOrderGridMetadata.LastUpdateTimeUtc(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, DateTime?> LastUpdateTimeUtc { get; } = new("LastUpdateTimeUtc", model => SWOrderGridMetadata.LastUpdateTimeUtc(model))
         {
             ColumnHeader = "Reception Time UTC",
             BindingMember = "LastUpdateTimeUtc",
@@ -973,7 +973,7 @@ public partial class SWOrderGridMetadata
         /// <summary>
         /// Rows can be grouped by this string column, and it appears in Groupable.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, string> ApiKeyUniqueId { get; } = new("ApiKeyUniqueId", model => SWOrderGridMetadata.ApiKeyUniqueId(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, string> ApiKeyUniqueId { get; } = new("ApiKeyUniqueId", model => SWOrderGridMetadata.ApiKeyUniqueId(model))
         {
             ColumnHeader = "API Key UniqueId",
             BindingMember = "ApiKeyUniqueId",
@@ -996,7 +996,7 @@ public partial class SWOrderGridMetadata
         /// The header stays exactly as written, "OrderCreationSourceStr", and differs from the
         /// member name.
         /// </summary>
-        public static DisplayColumn<SWOrderDTO, int, string> OrderCreationSource { get; } = new("OrderCreationSource", model => SWOrderGridMetadata.OrderCreationSource(model), isSortable: true)
+        public static DisplayColumn<SWOrderDTO, int, string> OrderCreationSource { get; } = new("OrderCreationSource", model => SWOrderGridMetadata.OrderCreationSource(model))
         {
             ColumnHeader = "OrderCreationSourceStr",
             BindingMember = "OrderCreationSource",

@@ -251,7 +251,7 @@ public class SWRiskMetricGridMetaData
         /// ColumnIndex values run 0 to 11 in the same order as the All list. Keep them in step when
         /// columns move.
         /// </summary>
-        public static readonly DisplayColumn<NotionalRiskMetric, string, string> ApiKeyUniqueId = new("ApiKeyUniqueId", model => SWRiskMetricGridMetaData.ApiKeyUniqueId(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, string> ApiKeyUniqueId = new("ApiKeyUniqueId", model => SWRiskMetricGridMetaData.ApiKeyUniqueId(model))
                 {
                     ColumnHeader = "Id",
                     BindingMember = ColumnNames.ApiKeyUniqueId,
@@ -269,7 +269,7 @@ public class SWRiskMetricGridMetaData
                     Aggregation = AggregationHelpers.Aggregate,
                     AutoCellWrapperFactory = NotionalRiskMetricAutoCellViewModel.Create
                 };
-        public static readonly DisplayColumn<NotionalRiskMetric, string, string> AccountName = new("AccountName", model => SWRiskMetricGridMetaData.AccountName(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, string> AccountName = new("AccountName", model => SWRiskMetricGridMetaData.AccountName(model))
                 {
                     ColumnHeader = "Acc. Name",
                     BindingMember = ColumnNames.AccountName,
@@ -291,7 +291,7 @@ public class SWRiskMetricGridMetaData
         /// This is an enum column. Sorting uses the text-based comparer and totals use the
         /// all-equal aggregator, both defined below.
         /// </summary>
-        public static readonly DisplayColumn<NotionalRiskMetric, string, ExchangeName?> Exchange = new("Exchange", model => SWRiskMetricGridMetaData.Exchange(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, ExchangeName?> Exchange = new("Exchange", model => SWRiskMetricGridMetaData.Exchange(model))
                 {
                     ColumnHeader = "Exchange",
                     BindingMember = ColumnNames.Exchange,
@@ -317,7 +317,7 @@ public class SWRiskMetricGridMetaData
         /// <summary>
         /// There is no ColumnType, so this is a plain decimal cell with decimal settings.
         /// </summary>
-        public static readonly DisplayColumn<NotionalRiskMetric, string, decimal> CustomLeverageNumber = new("CustomLeverageNumber", model => SWRiskMetricGridMetaData.CustomLeverageNumber(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, decimal> CustomLeverageNumber = new("CustomLeverageNumber", model => SWRiskMetricGridMetaData.CustomLeverageNumber(model))
                 {
                     ColumnHeader = "Leverage",
                     BindingMember = ColumnNames.CustomLeverageNumber,
@@ -338,7 +338,7 @@ public class SWRiskMetricGridMetaData
                     CellWrapperFactory = DecimalCellWithSettings.Create,
                     AutoCellWrapperFactory = NotionalRiskMetricAutoCellViewModel.Create
                 };
-        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> DerivativeNotional = new("DerivativeNotional", model => SWRiskMetricGridMetaData.DerivativeNotional(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> DerivativeNotional = new("DerivativeNotional", model => SWRiskMetricGridMetaData.DerivativeNotional(model))
                 {
                     ColumnHeader = "Derivative Value",
                     BindingMember = ColumnNames.DerivativeNotional,
@@ -361,7 +361,7 @@ public class SWRiskMetricGridMetaData
                     CellWrapperFactory = CurrencyValueCellWithSettings.Create,
                     AutoCellWrapperFactory = NotionalRiskMetricAutoCellViewModel.Create
                 };
-        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> UPnL = new("UPnL", model => SWRiskMetricGridMetaData.UPnL(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> UPnL = new("UPnL", model => SWRiskMetricGridMetaData.UPnL(model))
                 {
                     ColumnHeader = "UPnL",
                     BindingMember = ColumnNames.UPnL,
@@ -384,7 +384,7 @@ public class SWRiskMetricGridMetaData
                     CellWrapperFactory = CurrencyValueCellWithSettings.Create,
                     AutoCellWrapperFactory = NotionalRiskMetricAutoCellViewModel.Create
                 };
-        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> SpotBalance = new("SpotBalance", model => SWRiskMetricGridMetaData.SpotBalance(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> SpotBalance = new("SpotBalance", model => SWRiskMetricGridMetaData.SpotBalance(model))
                 {
                     ColumnHeader = "Spot Balance",
                     BindingMember = ColumnNames.SpotBalance,
@@ -407,7 +407,7 @@ public class SWRiskMetricGridMetaData
                     CellWrapperFactory = CurrencyValueCellWithSettings.Create,
                     AutoCellWrapperFactory = NotionalRiskMetricAutoCellViewModel.Create
                 };
-        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> StableBalance = new("StableBalance", model => SWRiskMetricGridMetaData.StableBalance(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> StableBalance = new("StableBalance", model => SWRiskMetricGridMetaData.StableBalance(model))
                 {
                     ColumnHeader = "Stable Balance",
                     BindingMember = ColumnNames.StableBalance,
@@ -430,7 +430,7 @@ public class SWRiskMetricGridMetaData
                     CellWrapperFactory = CurrencyValueCellWithSettings.Create,
                     AutoCellWrapperFactory = NotionalRiskMetricAutoCellViewModel.Create
                 };
-        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> FiatBalance = new("FiatBalance", model => SWRiskMetricGridMetaData.FiatBalance(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> FiatBalance = new("FiatBalance", model => SWRiskMetricGridMetaData.FiatBalance(model))
                 {
                     ColumnHeader = "Fiat Balance",
                     BindingMember = ColumnNames.FiatBalance,
@@ -456,7 +456,7 @@ public class SWRiskMetricGridMetaData
         /// The percentage column type and settings change only the display. The cell wrapper is the
         /// ordinary decimal one.
         /// </summary>
-        public static readonly DisplayColumn<NotionalRiskMetric, string, decimal> CrossMarginRatio = new("CrossMarginRatio", model => SWRiskMetricGridMetaData.CrossMarginRatio(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, decimal> CrossMarginRatio = new("CrossMarginRatio", model => SWRiskMetricGridMetaData.CrossMarginRatio(model))
                 {
                     ColumnHeader = "Cross Margin Ratio",
                     BindingMember = ColumnNames.CrossMarginRatio,
@@ -481,7 +481,7 @@ public class SWRiskMetricGridMetaData
         /// This column is totalled with CurrencyValue.Aggregate like the other currency columns,
         /// but it is not coloured by sign.
         /// </summary>
-        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> CrossMaintenanceMargin = new("CrossMaintenanceMargin", model => SWRiskMetricGridMetaData.CrossMaintenanceMargin(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> CrossMaintenanceMargin = new("CrossMaintenanceMargin", model => SWRiskMetricGridMetaData.CrossMaintenanceMargin(model))
                 {
                     ColumnHeader = "Cross Maintenance Margin",
                     BindingMember = ColumnNames.CrossMaintenanceMargin,
@@ -503,7 +503,7 @@ public class SWRiskMetricGridMetaData
                     CellWrapperFactory = CurrencyValueCellWithSettings.Create,
                     AutoCellWrapperFactory = NotionalRiskMetricAutoCellViewModel.Create
                 };
-        public static readonly DisplayColumn<NotionalRiskMetric, string, decimal> CrossAccountLeverage = new("CrossAccountLeverage", model => SWRiskMetricGridMetaData.CrossAccountLeverage(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, decimal> CrossAccountLeverage = new("CrossAccountLeverage", model => SWRiskMetricGridMetaData.CrossAccountLeverage(model))
                 {
                     ColumnHeader = "Cross Account Leverage",
                     BindingMember = ColumnNames.CrossAccountLeverage,
