@@ -7,6 +7,16 @@ namespace MITEVEX.Models.EngineModels.Algos;
 /// </summary>
 public class ValidationFeedback
 {
+    public ValidationFeedback()
+    {
+    }
+
+    public ValidationFeedback(string propertyName, string message)
+    {
+        PropertyName = propertyName;
+        Message = message;
+    }
+
     public string PropertyName { get; set; }
     public string Message {get; set;}
     public ValidationFeedbackType ValidationFeedbackType { get; set; }
