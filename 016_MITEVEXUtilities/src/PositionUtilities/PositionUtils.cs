@@ -10,73 +10,39 @@ using MITEVEX.WebService.Models;
 namespace MITEVEX.Utilities.PositionUtilities;
 
 /// <summary>
-/// What closing a position with an algo needs: the position, its account and instrument, the
-/// saved close template and the signed quantity to trade (opposite in sign to the position).
-/// </summary>
-public class ClosePositionWithAlgoParameters
-{
-    public AccountInstrumentDTO AccountInstrument { get; set; } = null!;
-    public SWPositionDTO Position { get; set; } = null!;
-    public ApiKeyDTO ApiKey { get; set; } = null!;
-    public ClosePositionWithAlgoConfiguration ClosePositionWithAlgoConfiguration { get; set; } = null!;
-    public decimal MinValueInDefaultQuantityCurrency { get; set; }
-    public decimal Quantity { get; set; }
-}
-
-/// <summary>
-/// The adaptive chase close also carries its clip sizes and chase distance, already rounded to
-/// the instrument's steps.
-/// </summary>
-public class ClosePositionWithAdaptiveChaseParameters : ClosePositionWithAlgoParameters
-{
-    public decimal MaxOrderSize { get; set; }
-    public decimal MinOrderSize { get; set; }
-    public decimal ChaseDistance { get; set; }
-}
-
-public class ConstructAlgoParametersForClosingPositionResult
-{
-    public ExecutionAlgoParameters? AlgoParameters { get; set; }
-    public List<ValidationFeedback> ValidationFeedbacks { get; set; } = [];
-    public string? ErrorMessage { get; set; }
-    public bool HasError => !string.IsNullOrWhiteSpace(ErrorMessage);
-}
-
-public class CreateCloseWithAlgoActionsResult
-{
-    public SWPositionDTO Position { get; set; } = null!;
-    public ClosePositionAlgoTradeAction? ClosePositionAlgoTradeAction { get; set; }
-    public List<ValidationFeedback> ValidationFeedback { get; set; } = [];
-}
-
-/// <summary>
-/// Building the orders and algos that close positions, shared by the positions grid, the chart's
-/// close command and the Telegram controller.
+/// Builds what closing positions takes: market orders sized to the instrument's limits, or the
+/// parameters of a TWAP or AdaptiveChase algo checked by the algo's own validation.
 /// </summary>
 public static class PositionUtils
 {
+    /// <summary>
+    /// Positions by the API key they belong to.
+    /// </summary>
     public static Dictionary<string, List<SWPositionDTO>> GroupByUniqueAccountId(IEnumerable<SWPositionDTO> positions) =>
-        positions.GroupBy(position => position.ApiKeyUniqueId).ToDictionary(group => group.Key, group => group.ToList());
+        positions.GroupBy(x => x.ApiKeyUniqueId).ToDictionary(g => g.Key, g => g.ToList());
 
     /// <summary>
-    /// The mark price, else the last price; false when neither is known and positive.
+    /// The position's mark price, else its last price, else its entry price.
     /// </summary>
     public static bool TryGetPrice(SWPositionDTO position, out decimal? price)
     {
-        price = position.MarkPriceQuoteCurrency is > 0 ? position.MarkPriceQuoteCurrency : position.LastPriceQuoteCurrency;
-        if (price is > 0)
-            return true;
-        price = null;
-        return false;
+        price = position.MarkPriceQuoteCurrency ?? position.LastPriceQuoteCurrency ?? position.EntryPriceQuoteCurrency;
+        return price is > 0;
     }
 
-    public static async Task<decimal?> GetMinValueInDefaultCurrency(ITheCurrencyConverter currencyConverter, AccountInstrumentDTO accountInstrument, SWPositionDTO position) =>
-        TryGetPrice(position, out var price)
-            ? await currencyConverter.GetMinimumValueInDefaultQuantityCurrency(accountInstrument, price!.Value)
-            : null;
+    /// <summary>
+    /// The instrument's minimum order value as a quantity at the position's price; null without a
+    /// price or a minimum.
+    /// </summary>
+    public static async Task<decimal?> GetMinValueInDefaultCurrency(ITheCurrencyConverter currencyConverter, AccountInstrumentDTO accountInstrument, SWPositionDTO position)
+    {
+        if (!TryGetPrice(position, out var price))
+            return null;
+        return await currencyConverter.GetMinimumValueInDefaultQuantityCurrency(accountInstrument, price!.Value);
+    }
 
     /// <summary>
-    /// One market close per position whose instrument the account holds; the others are skipped.
+    /// One close-at-market action per position whose instrument the account has loaded.
     /// </summary>
     public static async Task<List<ClosePositionPlaceOrderTradeAction>> CreateCloseAtMarketActions(decimal percentageToClose, List<SWPositionDTO> positions, ISWExchange swExchange,
         OrderCreationSource creationSource, ITheCurrencyConverter currencyConverter, IBob bob)
@@ -91,91 +57,133 @@ public static class PositionUtils
     }
 
     /// <summary>
-    /// A market order for the given fraction of the position, in the opposite direction and
-    /// rounded to the quantity step, split into orders the instrument's size limits accept.
+    /// A market order for percentageToClose (0.5 is half) of the position, against it and rounded
+    /// down to the quantity step, reduce-only where the instrument allows it outside hedge mode,
+    /// and the orders it is split into. A quantity that rounds to zero gives no sized orders.
     /// </summary>
     public static async Task<ClosePositionPlaceOrderTradeAction> CreateCloseAtMarketAction(SWPositionDTO position, ApiKeyDTO apiKey, AccountInstrumentDTO accountInstrument,
         decimal percentageToClose, OrderCreationSource creationSource, ITheCurrencyConverter currencyConverter, IBob bob)
     {
-        var quantity = percentageToClose >= 1m
-            ? -position.QuantityExchange
-            : accountInstrument.RoundToQuantityStepSize(-position.QuantityExchange * percentageToClose);
+        decimal quantity = accountInstrument.RoundQuantityStepSizeDown(-position.QuantityExchange * percentageToClose);
+        var parameters = new UpdateTradeActionParameters(quantity < 0 ? BuySell.Sell : BuySell.Buy, quantity, true, accountInstrument.HedgeMode);
         var order = new SWPlaceMarketOrder
         {
             SymbolSW = position.SymbolSW,
             Quantity = quantity,
-            OrderSide = ExchangeUtils.GetOrderSide(quantity >= 0 ? BuySell.Buy : BuySell.Sell, accountInstrument.HedgeMode ? position.PositionSide : PositionSide.BOTH),
-            MarginMode = position.MarginMode,
-            ReduceOnly = accountInstrument is { ReduceOnlyMarketSupported: true, HedgeMode: false },
-            OrderCreationSource = creationSource,
+            OrderSide = parameters.GetOrderSide(),
+            ReduceOnly = accountInstrument.ReduceOnlyMarketSupported && !accountInstrument.HedgeMode,
+            MarginMode = accountInstrument.MarginModeRequired ? accountInstrument.MarginMode : MarginMode.Undetermined,
         };
-        var action = new ClosePositionPlaceOrderTradeAction(apiKey, accountInstrument, order, [], position);
-        action.CorrectlySizedOrders.AddRange(await GetCorrectlySizedOrders(action, position, currencyConverter, bob));
+        order.AddOrderCreationSource(creationSource);
+
+        var action = new ClosePositionPlaceOrderTradeAction(apiKey, accountInstrument, order, new List<SWPlaceOrder>(), position);
+        if (quantity != 0)
+            action.CorrectlySizedOrders.AddRange(await GetCorrectlySizedOrders(action, position, currencyConverter, bob));
         return action;
     }
 
-    public static Task<List<SWPlaceOrder>> GetCorrectlySizedOrders(ClosePositionPlaceOrderTradeAction action, SWPositionDTO position, ITheCurrencyConverter currencyConverter, IBob bob)
+    /// <summary>
+    /// The action's order split to the instrument's quantity and value limits, priced from the
+    /// latest price the Bob has, else from the position.
+    /// </summary>
+    public static Task<List<SWPlaceOrder>> GetCorrectlySizedOrders(PlaceOrderTradeAction action, SWPositionDTO position, ITheCurrencyConverter currencyConverter, IBob bob)
     {
-        decimal? price = bob.TryGetSWPrice(position.SymbolSW, out var swPrice) ? swPrice.MarkPrice ?? swPrice.LastPrice : null;
-        if (price is not > 0)
-            TryGetPrice(position, out price);
+        decimal? GetPrice()
+        {
+            if (bob != null && bob.TryGetSWPrice(position.SymbolSW, out var swPrice) && (swPrice.LastPrice ?? swPrice.MarkPrice) is decimal latest)
+                return latest;
+            return TryGetPrice(position, out var price) ? price : null;
+        }
+
         return ExchangeUtils.GetCorrectlySizedOrders(currencyConverter, action.AccountInstrument, action.Order,
-            () => Task.FromResult(price),
-            () => Task.FromResult(price * Math.Abs(action.Order.Quantity)),
+            () => Task.FromResult(GetPrice()),
+            () => Task.FromResult(GetPrice() is decimal p ? Math.Abs(action.Order.Quantity) * p : (decimal?)null),
             () => Task.FromResult<OrderBookSnapshot?>(null));
     }
 
-    public static Task<ConstructAlgoParametersForClosingPositionResult> ConstructTWAPAlgoParameters(IExecutionAlgoHelper executionAlgoHelper, ClosePositionWithAlgoParameters input,
-        OrderCreationSource creationSource = OrderCreationSource.FromEngine_ClosePositionsAlgo)
+    /// <summary>
+    /// SmartTWAP parameters from a TWAP configuration (duration and allowed deviation).
+    /// </summary>
+    public static Task<ConstructAlgoParametersForClosingPositionResult> ConstructTWAPAlgoParameters(IExecutionAlgoHelper executionAlgoHelper,
+        ClosePositionWithAlgoParameters input, OrderCreationSource creationSource = OrderCreationSource.SW)
     {
-        var configuration = (ClosePositionWithTWAPConfiguration)input.ClosePositionWithAlgoConfiguration;
+        if (input.ClosePositionWithAlgoConfiguration is not ClosePositionWithTWAPConfiguration twap)
+            return Task.FromResult(ConstructAlgoParametersForClosingPositionResult.Failed($"{input.ClosePositionWithAlgoConfiguration?.DisplayName} is not a TWAP configuration."));
+
         var parameters = new SmartTWAPParams
         {
-            TotalTimeSpanInSeconds = configuration.TotalTimeSpanInSeconds,
-            DeviationPercent = configuration.Deviation,
+            TotalTimeSpanInSeconds = twap.TotalTimeSpanInSeconds,
+            DeviationPercent = twap.Deviation,
         };
-        return ValidateAsync(executionAlgoHelper, ExecutionAlgoName.SmartTWAP, SetupCloseParameters(parameters, input), creationSource);
+        return ValidateAsync(executionAlgoHelper, ExecutionAlgoName.SmartTWAP, Fill(parameters, input), creationSource);
     }
 
-    public static Task<ConstructAlgoParametersForClosingPositionResult> ConstructAdaptiveChaseAlgoParameters(IExecutionAlgoHelper executionAlgoHelper, ClosePositionWithAlgoParameters input,
-        OrderCreationSource creationSource = OrderCreationSource.FromEngine_ClosePositionsAlgo)
+    /// <summary>
+    /// AdaptiveChase parameters from the clip sizes and chase distance worked out for the close.
+    /// </summary>
+    public static Task<ConstructAlgoParametersForClosingPositionResult> ConstructAdaptiveChaseAlgoParameters(IExecutionAlgoHelper executionAlgoHelper,
+        ClosePositionWithAlgoParameters input, OrderCreationSource creationSource = OrderCreationSource.SW)
     {
-        if (input is not ClosePositionWithAdaptiveChaseParameters adaptive)
-            return Task.FromResult(new ConstructAlgoParametersForClosingPositionResult { ErrorMessage = "The adaptive chase close has no clip sizes or chase distance." });
+        if (input is not ClosePositionWithAdaptiveChaseParameters chase)
+            return Task.FromResult(ConstructAlgoParametersForClosingPositionResult.Failed("AdaptiveChase needs clip sizes and a chase distance."));
+
         var parameters = new AdaptiveChaseParams
         {
-            MaxOrderSize = adaptive.MaxOrderSize,
-            MinOrderSize = adaptive.MinOrderSize,
-            ChaseDistance = adaptive.ChaseDistance,
+            MinOrderSize = chase.MinOrderSize,
+            MaxOrderSize = chase.MaxOrderSize,
+            ChaseDistance = chase.ChaseDistance,
         };
-        return ValidateAsync(executionAlgoHelper, ExecutionAlgoName.AdaptiveChase, SetupCloseParameters(parameters, input), creationSource);
+        return ValidateAsync(executionAlgoHelper, ExecutionAlgoName.AdaptiveChase, Fill(parameters, input), creationSource);
     }
 
-    private static ExecutionAlgoParameters SetupCloseParameters(ExecutionAlgoParameters parameters, ClosePositionWithAlgoParameters input)
+    /// <summary>
+    /// The fields every close algo shares; the side closes the position.
+    /// </summary>
+    private static ExecutionAlgoParameters Fill(ExecutionAlgoParameters parameters, ClosePositionWithAlgoParameters input)
     {
+        var update = new UpdateTradeActionParameters(input.Quantity < 0 ? BuySell.Sell : BuySell.Buy, input.Quantity, true, input.AccountInstrument.HedgeMode);
         parameters.ApiKeyDTO = input.ApiKey;
-        parameters.SymbolSW = input.Position.SymbolSW;
-        parameters.TotalOrderQuantity = input.Quantity;
-        parameters.OrderSide = ExchangeUtils.GetOrderSide(input.Quantity >= 0 ? BuySell.Buy : BuySell.Sell,
-            input.AccountInstrument.HedgeMode ? input.Position.PositionSide : PositionSide.BOTH);
-        parameters.ReduceOnly = input.AccountInstrument.PositionMode != PositionMode.Hedge;
+        parameters.SymbolSW = input.AccountInstrument.SymbolSW;
+        parameters.TotalOrderQuantity = update.GetOrderVolumeBasedOnBuySell();
+        parameters.OrderSide = update.GetOrderSide();
+        parameters.ReduceOnly = input.AccountInstrument.ReduceOnlyMarketSupported && !input.AccountInstrument.HedgeMode;
         parameters.MinValueInDefaultQuantityCurrency = input.MinValueInDefaultQuantityCurrency;
         return parameters;
     }
 
-    /// <summary>
-    /// Errors and unmet requirements fail the result with their messages; warnings pass with it.
-    /// </summary>
     private static async Task<ConstructAlgoParametersForClosingPositionResult> ValidateAsync(IExecutionAlgoHelper executionAlgoHelper, ExecutionAlgoName algoName,
         ExecutionAlgoParameters parameters, OrderCreationSource creationSource)
     {
         var feedback = await executionAlgoHelper.GetValdidationFeedBack(algoName, parameters, creationSource);
-        var failures = feedback.Where(x => x.ValidationFeedbackType != ValidationFeedbackType.Warning).ToList();
         return new ConstructAlgoParametersForClosingPositionResult
         {
-            AlgoParameters = failures.Count == 0 ? parameters : null,
+            AlgoParameters = parameters,
             ValidationFeedbacks = feedback,
-            ErrorMessage = failures.Count == 0 ? null : string.Join(Environment.NewLine, failures.Select(x => x.Message)),
+            ErrorMessage = feedback.FirstOrDefault(x => x.ValidationFeedbackType == ValidationFeedbackType.Error)?.Message,
         };
     }
+}
+
+/// <summary>
+/// The parameters built for a close algo and what validation said of them. HasError is set by an
+/// error message or by any Error feedback.
+/// </summary>
+public class ConstructAlgoParametersForClosingPositionResult
+{
+    public ExecutionAlgoParameters? AlgoParameters { get; init; }
+    public List<ValidationFeedback> ValidationFeedbacks { get; init; } = new();
+    public string? ErrorMessage { get; init; }
+    public bool HasError => ErrorMessage != null || ValidationFeedbacks.Any(x => x.ValidationFeedbackType == ValidationFeedbackType.Error);
+
+    internal static ConstructAlgoParametersForClosingPositionResult Failed(string message) => new() { ErrorMessage = message };
+}
+
+/// <summary>
+/// For one position: the close algo action, or none with the feedback saying why.
+/// </summary>
+public class CreateCloseWithAlgoActionsResult
+{
+    public SWPositionDTO Position { get; init; }
+    public ClosePositionAlgoTradeAction? ClosePositionAlgoTradeAction { get; init; }
+    public List<ValidationFeedback> ValidationFeedback { get; init; } = new();
 }
