@@ -42,11 +42,11 @@ public class CoinGeckoCoinPickerGridMetadata
         SentimentCalculatorMethodName = "PositiveNegative")]
     private static decimal? Change(global::MITEVEX.Models.EngineModels.CoinGeckoMarketCoin coin) => coin.PriceChangePercentage24H;
 
-    [GridCalculatedColumn("24h volume", AllowSort = true, AllowGroup = false, ColumnWidth = "150", ColumnType = typeof(global::MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns.CurrencyColumn), Format = 9)]
+    [GridCalculatedColumn("24h volume", AllowSort = true, AllowGroup = false, ColumnWidth = "150", ColumnType = typeof(global::MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns.CurrencyColumn), Format = ColumnFormatting.Abbreviated)]
     private static global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue Volume(global::MITEVEX.Models.EngineModels.CoinGeckoMarketCoin coin)
         => new("USD", coin.TotalVolume);
 
-    [GridCalculatedColumn("Market cap", AllowSort = true, AllowGroup = false, ColumnWidth = "150", ColumnType = typeof(global::MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns.CurrencyColumn), Format = 9)]
+    [GridCalculatedColumn("Market cap", AllowSort = true, AllowGroup = false, ColumnWidth = "150", ColumnType = typeof(global::MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns.CurrencyColumn), Format = ColumnFormatting.Abbreviated)]
     private static global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue MarketCap(global::MITEVEX.Models.EngineModels.CoinGeckoMarketCoin coin)
         => new("USD", coin.MarketCap);
 

@@ -2,7 +2,6 @@ using System.CodeDom.Compiler;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Dock.Model.Core;
-using Dock.Model.Mvvm.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI;
 using System;
@@ -47,7 +46,6 @@ using MITEVEX.ViewModels.ViewModels.Orders;
 using MITEVEX.ViewModels.ViewModels.Positions;
 using MITEVEX.ViewModels.ViewModels.Watchlist;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
-using MITEVEX.TradingView.Contracts;
 using MITEVEX.WebService.Models;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA

@@ -3,7 +3,6 @@ using VirtualGrid.Common;
 
 namespace MITEVEX.ViewModels.ViewModels.Exposures;
 
-[VirtualGridMetadata(typeof(MITEVEX.Models.DTO.Private.SWExposureDTO), GenerateViewModel = true)]
 public partial class SWExposureGridMetadata
 {
     /// <summary>

@@ -9,6 +9,7 @@ using MITEVEX.WebService.Models;
 using System.Collections.Generic;
 using System.Linq;
 using AccountInstrumentDTO = MITEVEX.Models.DTO.Private.AccountInstrumentDTO;
+using MITEVEX.Models.EngineModels;
 
 namespace MITEVEX.ViewModels.ViewModels.Orders
 {

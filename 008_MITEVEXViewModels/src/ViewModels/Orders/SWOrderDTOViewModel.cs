@@ -6,7 +6,6 @@ using System.Reactive.Linq;
 using System.Windows.Input;
 using ReactiveUI;
 using ReactiveUI.Binding;
-using static MITEVEX.Core.ViewModels.Services.DesktopServices;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Utilities;

@@ -5,7 +5,6 @@ using CommunityToolkit.Diagnostics;
 using DynamicData;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.TradingView.Contracts;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.WebService.Models;

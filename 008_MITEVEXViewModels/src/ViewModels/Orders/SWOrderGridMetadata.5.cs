@@ -2,7 +2,6 @@ using VirtualGrid.Common;
 
 namespace MITEVEX.ViewModels.ViewModels.Orders;
 
-[VirtualGridMetadata(typeof(MITEVEX.Models.DTO.Private.SWOrderDTO), GenerateViewModel = true)]
 public partial class SWOrderGridMetadata
 {
     private static partial class EnumComparers

@@ -11,6 +11,8 @@ using MITEVEX.WebService.Models;
 using static VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
 using VirtualGrid.Common;
 using PositionSide = MITEVEX.Models.EngineModels.PositionSide;
+using VirtualGrid.Avalonia.Utils;
+using BoolColumn = VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes.BoolColumn;
 
 namespace MITEVEX.ViewModels.ViewModels.Orders;
 
@@ -66,7 +68,7 @@ public partial class SWOrderGridMetadata
     [GridColumn("Position Side", AllowSort = true, AllowGroup = true, ColumnType = typeof(MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns.PositionSide), VisibleByDefault = false, SentimentCalculatorType = typeof(SWOrderGridMetadata), SentimentCalculatorMethodName = nameof(BuySell))]
     static private PositionSide? PositionSide(SWOrderDTO dto) => dto.PositionSide;
 
-    [GridCalculatedColumn("Qty (exch)", AllowSort = true, ColumnType = typeof(PrivateEditableCurrencyColumn), Format = 3, SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.PositiveNegative))]
+    [GridCalculatedColumn("Qty (exch)", AllowSort = true, ColumnType = typeof(PrivateEditableCurrencyColumn), Format = ColumnFormatting.RemoveTrailingZeros, SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.PositiveNegative))]
     static private EditableCurrencyValue? QuantityExchange(SWOrderDTO dto)
     {
         try
@@ -102,7 +104,7 @@ public partial class SWOrderGridMetadata
         }
     }
 
-    [GridCalculatedColumn("Price", AllowSort = true, ColumnType = typeof(EditableCurrencyColumn), Format = 3, Aggregate = false, AggregatorType = typeof(SWOrderGridMetadata), AggregatorMethodName = nameof(AggregatePrice))]
+    [GridCalculatedColumn("Price", AllowSort = true, ColumnType = typeof(EditableCurrencyColumn), Format = ColumnFormatting.RemoveTrailingZeros, Aggregate = false, AggregatorType = typeof(SWOrderGridMetadata), AggregatorMethodName = nameof(AggregatePrice))]
     static private EditableCurrencyValue? Price(SWOrderDTO dto)
     {
         try
@@ -130,13 +132,13 @@ public partial class SWOrderGridMetadata
         }
     }
 
-    [GridCalculatedColumn("Fill Price", AllowSort = true, Aggregate = false, Format = 1)]
+    [GridCalculatedColumn("Fill Price", AllowSort = true, Aggregate = false, Format = ColumnFormatting.SignificantDigits)]
     static private CurrencyValue? AveragePrice(SWOrderDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.AveragePrice);
 
-    [GridCalculatedColumn("Filled Quantity Quote", AllowSort = true, Format = 3, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), VisibleByDefault = false)]
+    [GridCalculatedColumn("Filled Quantity Quote", AllowSort = true, Format = ColumnFormatting.RemoveTrailingZeros, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), VisibleByDefault = false)]
     static private CurrencyValue? FilledQuantityQuote(SWOrderDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.FilledQuantityQuote);
 
-    [GridCalculatedColumn("Filled Quantity", AllowSort = true, Format = 3, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate))]
+    [GridCalculatedColumn("Filled Quantity", AllowSort = true, Format = ColumnFormatting.RemoveTrailingZeros, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate))]
     static private CurrencyValue? FilledQuantity(SWOrderDTO dto) => CurrencyValue.From(dto.QuantityExchangeUnit, dto.FilledQuantity);
 
     [GridColumn("Type (Exch)", AllowSort = true, AllowGroup = true, VisibleByDefault = false)]
@@ -166,13 +168,13 @@ public partial class SWOrderGridMetadata
     [GridColumn("Bot Order", AllowSort = true, AllowGroup = true, ColumnType = typeof(BoolColumn), GroupCellColumnType = typeof(TextColumn))]
     static private bool? BotOrder(SWOrderDTO dto) => dto.BotOrder;
 
-    [GridCalculatedColumn("Trigger Price", AllowSort = true, VisibleByDefault = false, Format = 3)]
+    [GridCalculatedColumn("Trigger Price", AllowSort = true, VisibleByDefault = false, Format = ColumnFormatting.RemoveTrailingZeros)]
     static private CurrencyValue? TriggerPrice(SWOrderDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.TriggerPrice);
 
-    [GridColumn("Trigger Reference Price", AllowSort = true, VisibleByDefault = false, Format = 3)]
+    [GridColumn("Trigger Reference Price", AllowSort = true, VisibleByDefault = false, Format = ColumnFormatting.RemoveTrailingZeros)]
     static private TriggerReferencePrice? TriggerReferencePrice(SWOrderDTO dto) => dto.TriggerReferencePrice;
 
-    [GridCalculatedColumn("Trigger Offset Price", AllowSort = true, VisibleByDefault = false, Format = 3)]
+    [GridCalculatedColumn("Trigger Offset Price", AllowSort = true, VisibleByDefault = false, Format = ColumnFormatting.RemoveTrailingZeros)]
     static private CurrencyValue? TriggerOffsetPrice(SWOrderDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.TriggerOffsetPrice);
 
     [GridCalculatedColumn("Fee (Quote)", AllowSort = true, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), VisibleByDefault = false)]

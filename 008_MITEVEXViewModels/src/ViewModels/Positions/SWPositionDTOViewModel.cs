@@ -1,3 +1,16 @@
+using System.Windows.Input;
+using ReactiveUI;
+using MITEVEX.Core.ViewModels.Services.Dialogs;
+using MITEVEX.Models.DTO.Private;
+using MITEVEX.Models.EngineModels;
+using MITEVEX.ViewModels.Helpers;
+using MITEVEX.ViewModels.Services;
+using MITEVEX.ViewModels.VirtualDataGrid.Models;
+using MITEVEX.WebService.Models;
+using VirtualGrid.Avalonia.ViewModels.Common;
+using VirtualGrid.Avalonia.ViewModels.DataGrid;
+using VirtualGrid.Common;
+
 namespace MITEVEX.ViewModels.ViewModels.Positions;
 
 /// <summary>

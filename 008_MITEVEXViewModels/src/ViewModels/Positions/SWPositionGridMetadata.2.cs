@@ -1,6 +1,5 @@
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.TradingView.Contracts;
 using MITEVEX.Utilities;
 using MITEVEX.ViewModels.VirtualDataGrid;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
@@ -15,13 +14,13 @@ using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Common;
+using PositionSide = MITEVEX.Models.EngineModels.PositionSide;
 
 namespace MITEVEX.ViewModels.ViewModels.Positions;
 
 /// <summary>
 /// Grid component mapping for <see cref="SWPositionDTO"/>.
 /// </summary>
-[VirtualGridMetadata(typeof(SWPositionDTO), GenerateViewModel = true)]
 public partial class SWPositionGridMetadata
 {
     /// <summary>
@@ -29,34 +28,34 @@ public partial class SWPositionGridMetadata
     /// UserCurrencyColumn. Every column here casts to SWPositionAPIDTO and throws for any other
     /// SWPositionDTO.
     /// </summary>
-    [GridCalculatedColumn("Init Margin", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(Aggregate), AggregatorType = typeof(CurrencyValue), ColumnType = typeof(UserCurrencyColumn))]
+    [GridCalculatedColumn("Init Margin", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue), ColumnType = typeof(UserCurrencyColumn))]
     private static CurrencyValue MarginInitialUserCurrency(SWPositionDTO dto) => CurrencyValue.From(((SWPositionAPIDTO)dto).UserCurrency, ((SWPositionAPIDTO)dto).MarginInitialUserCurrency);
 
-    [GridCalculatedColumn("Init Margin (Settle)", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(Aggregate), AggregatorType = typeof(CurrencyValue))]
+    [GridCalculatedColumn("Init Margin (Settle)", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue))]
     private static CurrencyValue MarginInitialSettlementCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.SettlementCurrency, ((SWPositionAPIDTO)dto).MarginInitialSettlementCurrency);
 
-    [GridCalculatedColumn("Maint Margin (Base)", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(Aggregate), AggregatorType = typeof(CurrencyValue))]
+    [GridCalculatedColumn("Maint Margin (Base)", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue))]
     private static CurrencyValue MarginMaintenanceBaseCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.BaseCurrency, ((SWPositionAPIDTO)dto).MarginMaintenanceBaseCurrency);
 
-    [GridCalculatedColumn("Maint Margin (Quote)", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(Aggregate), AggregatorType = typeof(CurrencyValue))]
+    [GridCalculatedColumn("Maint Margin (Quote)", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue))]
     private static CurrencyValue MarginMaintenanceQuoteCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.QuoteCurrency, ((SWPositionAPIDTO)dto).MarginMaintenanceQuoteCurrency);
 
-    [GridCalculatedColumn("Maint Margin", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(Aggregate), AggregatorType = typeof(CurrencyValue), ColumnType = typeof(UserCurrencyColumn))]
+    [GridCalculatedColumn("Maint Margin", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue), ColumnType = typeof(UserCurrencyColumn))]
     private static CurrencyValue MarginMaintenanceUserCurrency(SWPositionDTO dto) => CurrencyValue.From(((SWPositionAPIDTO)dto).UserCurrency, ((SWPositionAPIDTO)dto).MarginMaintenanceUserCurrency);
 
-    [GridCalculatedColumn("Maint Margin (Settle)", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(Aggregate), AggregatorType = typeof(CurrencyValue))]
+    [GridCalculatedColumn("Maint Margin (Settle)", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue))]
     private static CurrencyValue MarginMaintenanceSettlementCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.SettlementCurrency, ((SWPositionAPIDTO)dto).MarginMaintenanceSettlementCurrency);
 
-    [GridCalculatedColumn("Total Margin (Base)", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(Aggregate), AggregatorType = typeof(CurrencyValue))]
+    [GridCalculatedColumn("Total Margin (Base)", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue))]
     private static CurrencyValue MarginTotalBaseCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.BaseCurrency, ((SWPositionAPIDTO)dto).MarginTotalBaseCurrency);
 
-    [GridCalculatedColumn("Total Margin (Quote)", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(Aggregate), AggregatorType = typeof(CurrencyValue))]
+    [GridCalculatedColumn("Total Margin (Quote)", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue))]
     private static CurrencyValue MarginTotalQuoteCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.QuoteCurrency, ((SWPositionAPIDTO)dto).MarginTotalQuoteCurrency);
 
-    [GridCalculatedColumn("Total Margin", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(Aggregate), AggregatorType = typeof(CurrencyValue), ColumnType = typeof(UserCurrencyColumn))]
+    [GridCalculatedColumn("Total Margin", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue), ColumnType = typeof(UserCurrencyColumn))]
     private static CurrencyValue MarginTotalUserCurrency(SWPositionDTO dto) => CurrencyValue.From(((SWPositionAPIDTO)dto).UserCurrency, ((SWPositionAPIDTO)dto).MarginTotalUserCurrency);
 
-    [GridCalculatedColumn("Total Margin (Settle)", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(Aggregate), AggregatorType = typeof(CurrencyValue))]
+    [GridCalculatedColumn("Total Margin (Settle)", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue))]
     private static CurrencyValue MarginTotalSettlementCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.SettlementCurrency, ((SWPositionAPIDTO)dto).MarginTotalSettlementCurrency);
 
     /// <summary>
@@ -88,7 +87,7 @@ public partial class SWPositionGridMetadata
     /// The value is tagged with the exchange quantity unit rather than a currency, so it aggregates
     /// per unit.
     /// </summary>
-    [GridCalculatedColumn("Open Interest", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(Aggregate), AggregatorType = typeof(CurrencyValue))]
+    [GridCalculatedColumn("Open Interest", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue))]
     private static CurrencyValue InstrumentOpenInterest(SWPositionDTO dto) => CurrencyValue.From(((SWPositionAPIDTO)dto).QuantityExchangeUnit, ((SWPositionAPIDTO)dto).InstrumentOpenInterest);
 
     [GridColumn("API Key UniqueId", AllowSort = true, AllowGroup = true, VisibleByDefault = false)]

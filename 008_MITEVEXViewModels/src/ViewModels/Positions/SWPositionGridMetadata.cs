@@ -8,6 +8,8 @@ using MITEVEX.Models.EngineModels;
 using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Common;
+using VirtualGrid.Avalonia.Utils;
+using PositionSide = MITEVEX.Models.EngineModels.PositionSide;
 
 
 namespace MITEVEX.ViewModels.ViewModels.Positions;
@@ -69,7 +71,7 @@ public partial class SWPositionGridMetadata
     /// The currency label is the exchange quantity unit, not a currency code. Totals are built by
     /// CurrencyValue.Aggregate from these per-row units.
     /// </summary>
-    [GridCalculatedColumn("Qty (exch)", Format = 3, AllowSort = true, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.PositiveNegative))]
+    [GridCalculatedColumn("Qty (exch)", Format = ColumnFormatting.RemoveTrailingZeros, AllowSort = true, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.PositiveNegative))]
     private static CurrencyValue QuantityExchange(SWPositionDTO dto) => CurrencyValue.From(dto.QuantityExchangeUnit, dto.QuantityExchange);
 
     /// <summary>
@@ -86,13 +88,13 @@ public partial class SWPositionGridMetadata
     /// The entry price is tagged with the quote currency. It is not totalled, because adding prices
     /// across positions gives no meaningful number.
     /// </summary>
-    [GridCalculatedColumn("Entry Price", Format = 3, AllowSort = true, Aggregate = false)]
+    [GridCalculatedColumn("Entry Price", Format = ColumnFormatting.RemoveTrailingZeros, AllowSort = true, Aggregate = false)]
     private static CurrencyValue EntryPriceQuoteCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.EntryPriceQuoteCurrency);
 
     /// <summary>
     /// Like the entry price, the mark price is kept out of totals.
     /// </summary>
-    [GridCalculatedColumn("Mark Price", Format = 3, AllowSort = true, Aggregate = false)]
+    [GridCalculatedColumn("Mark Price", Format = ColumnFormatting.RemoveTrailingZeros, AllowSort = true, Aggregate = false)]
     private static CurrencyValue MarkPriceQuoteCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.MarkPriceQuoteCurrency);
 
     [GridCalculatedColumn("UPnL", ColumnType = typeof(UserCurrencyColumn), AllowSort = true, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.PositiveNegative))]
@@ -103,7 +105,7 @@ public partial class SWPositionGridMetadata
     /// totalled, because a sum of prices across positions has no meaning. This price uses Format =
     /// 1, while the other price columns use 3.
     /// </summary>
-    [GridCalculatedColumn("Liq Price", Format = 1, AllowSort = true, Aggregate = false, SentimentCalculatorType = typeof(SWPositionGridMetadata), SentimentCalculatorMethodName = nameof(NegativeLow))]
+    [GridCalculatedColumn("Liq Price", Format = ColumnFormatting.SignificantDigits, AllowSort = true, Aggregate = false, SentimentCalculatorType = typeof(SWPositionGridMetadata), SentimentCalculatorMethodName = nameof(NegativeLow))]
     private static CurrencyValue LiquidationPriceQuoteCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.LiquidationPriceQuoteCurrency);
 
     /// <summary>
@@ -189,7 +191,7 @@ public partial class SWPositionGridMetadata
     /// The last price follows the same rule as the entry and mark prices: it is tagged with the
     /// quote currency and has no total.
     /// </summary>
-    [GridCalculatedColumn("Last Price", Format = 3, AllowSort = true, VisibleByDefault = false, Aggregate = false)]
+    [GridCalculatedColumn("Last Price", Format = ColumnFormatting.RemoveTrailingZeros, AllowSort = true, VisibleByDefault = false, Aggregate = false)]
     private static CurrencyValue LastPriceQuoteCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.LastPriceQuoteCurrency);
 
     [GridCalculatedColumn("UPnL (Base)", AllowSort = true, VisibleByDefault = false, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.PositiveNegative))]

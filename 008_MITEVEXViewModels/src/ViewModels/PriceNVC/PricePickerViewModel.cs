@@ -23,14 +23,14 @@ namespace MITEVEX.ViewModels.ViewModels.PriceNVC;
 public partial class PricePickerViewModel : ViewModelBase, IDisposable
 {
     private readonly SWInstrumentDTO _selectedInstrument = null!;
-    [ObservableProperty][property: ExcludeFromCodeCoverage] private bool _isPricePickerOpen = false;
-    [ObservableProperty, ExcludeFromCodeCoverage] public partial decimal? BestBid { get; private set; }
-    [ObservableProperty, ExcludeFromCodeCoverage] public partial decimal? BestOffer { get; private set; }
-    [ObservableProperty, ExcludeFromCodeCoverage] public partial decimal IncrementSize { get; private set; } = 1;
-    [ObservableProperty, ExcludeFromCodeCoverage] public partial decimal? Spread { get; private set; }
-    [ObservableProperty][property: ExcludeFromCodeCoverage] private IRelayCommand<decimal>? _setPriceCommand;
-    [ObservableProperty][property: ExcludeFromCodeCoverage] private IAsyncRelayCommand<decimal?>? _selectAndExecuteButtonCommand;
-    [ObservableProperty][property: ExcludeFromCodeCoverage] private bool _showSelectAndExecuteButtons = false;
+    [ObservableProperty] private bool _isPricePickerOpen = false;
+    [ObservableProperty] public partial decimal? BestBid { get; private set; }
+    [ObservableProperty] public partial decimal? BestOffer { get; private set; }
+    [ObservableProperty] public partial decimal IncrementSize { get; private set; } = 1;
+    [ObservableProperty] public partial decimal? Spread { get; private set; }
+    [ObservableProperty] private IRelayCommand<decimal>? _setPriceCommand;
+    [ObservableProperty] private IAsyncRelayCommand<decimal?>? _selectAndExecuteButtonCommand;
+    [ObservableProperty] private bool _showSelectAndExecuteButtons = false;
     public ObservableCollection<decimal> PriceIncrements { get; private set; } = [];
     public ObservableCollection<PricePickerViewModelItem> Bids { get; private set; } = [];
     public ObservableCollection<PricePickerViewModelItem> Offers { get; private set; } = [];
@@ -231,9 +231,9 @@ public partial class PricePickerViewModel : ViewModelBase, IDisposable
 
 public partial class PricePickerViewModelItem : ObservableObject
 {
-    [ObservableProperty][property: ExcludeFromCodeCoverage] private decimal _distanceFromBest;
-    [ObservableProperty][property: ExcludeFromCodeCoverage] private decimal? _price;
-    [ObservableProperty][property: ExcludeFromCodeCoverage] private decimal _incrementSize = 0.01m;
+    [ObservableProperty] private decimal _distanceFromBest;
+    [ObservableProperty] private decimal? _price;
+    [ObservableProperty] private decimal _incrementSize = 0.01m;
 
     public PricePickerViewModelItem(decimal distanceFromBest, decimal? price, decimal incrementSize)
     {

@@ -30,23 +30,18 @@ namespace MITEVEX.ViewModels.ViewModels.Trade
         private DMAViewModel _lastSelectedDMAViewModel;
 
         [ObservableProperty]
-        [property: ExcludeFromCodeCoverage]
         private bool isAlgoDetailsOpen;
 
         [ObservableProperty]
-        [property: ExcludeFromCodeCoverage]
         private bool isAlgoManagerOpen;
 
         [ObservableProperty]
-        [property: ExcludeFromCodeCoverage]
         private bool isAutomationsOpen;
 
         [ObservableProperty]
-        [property: ExcludeFromCodeCoverage]
         private bool isDMAOpen;
 
         [ObservableProperty]
-        [property: ExcludeFromCodeCoverage]
         private bool isWatchlistOpen;
 
         public TradeViewModel(IServiceProvider provider,

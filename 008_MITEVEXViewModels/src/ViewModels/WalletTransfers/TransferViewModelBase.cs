@@ -5,7 +5,6 @@ using MITEVEX.Models;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
-using MITEVEX.TradingView.Contracts;
 using MITEVEX.Utilities;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.WalletTransfers.Models;

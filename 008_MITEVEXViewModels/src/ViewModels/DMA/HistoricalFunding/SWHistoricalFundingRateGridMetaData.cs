@@ -1,4 +1,3 @@
-using Sentiment = VirtualGrid.Common.Sentiment;
 namespace MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding
 {
     using System;
@@ -14,6 +13,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding
 	using MITEVEX.ViewModels.ViewModels.DataGrid.Cells;
 	using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
 	using VirtualGrid.Common;
+	using Sentiment = VirtualGrid.Common.Sentiment;
     using DynamicData;
 	using ReactiveUI;
     

@@ -8,6 +8,7 @@ using MITEVEX.Models.UIModels;
 using MITEVEX.Utilities;
 using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers;
+using MITEVEX.WebService.Models;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets
 {

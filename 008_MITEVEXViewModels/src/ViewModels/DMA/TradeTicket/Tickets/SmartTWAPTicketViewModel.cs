@@ -20,8 +20,8 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets
     {
         #region Parameters
         public override TradeTicketType TicketType => TradeTicketType.SmartTWAPTicket;
-        public override WebService.OrderCreationSource? TicketCreationSource =>
-            WebService.OrderCreationSource.TicketSmartTWAP;
+        public override WebService.Models.OrderCreationSource? TicketCreationSource =>
+            WebService.Models.OrderCreationSource.TicketSmartTWAP;
 
         public override bool HasOwnTradeButtons => false;
 
