@@ -79,10 +79,10 @@ namespace MITEVEX.Core.Utilities
         public static decimal RoundToNearestValue(decimal? value, decimal nearestValue) =>
             Math.Round((value ?? 0) / nearestValue) * nearestValue;
 
-        public static decimal RoundDownToNearestValue(decimal? value, decimal nearestValue) =>
+        public static decimal RoundDownToNearestValue(this decimal? value, decimal nearestValue) =>
             Math.Floor((value ?? 0) / nearestValue) * nearestValue;
 
-        public static decimal RoundUpToNearestValue(decimal? value, decimal nearestValue) =>
+        public static decimal RoundUpToNearestValue(this decimal? value, decimal nearestValue) =>
             Math.Ceiling((value ?? 0) / nearestValue) * nearestValue;
 
         /// <summary>

@@ -17,7 +17,7 @@ public static class SWDataGridHelpers
     /// contributes getDescendants of its key. A mixed selection shows a dialog and returns an empty
     /// list with a count of 0. groupCount is the number of selected groups.
     /// </summary>
-    public static async Task<(List<T> childItems, int groupCount)> GetChildItemsForAction<T, TKey>(IReadOnlyList<RowPresentation<T, TKey>> selection, Func<ProjectionKey<TKey>, IReadOnlyList<T>> getDescendants) where T: class, new()
+    public static async Task<(List<T> childItems, int groupCount)> GetChildItemsForAction<T, TKey>(this IReadOnlyList<RowPresentation<T, TKey>> selection, Func<ProjectionKey<TKey>, IReadOnlyList<T>> getDescendants) where T: class, new()
     {
         List<RowPresentation<T, TKey>> items = new();
         List<RowPresentation<T, TKey>> groups = new();

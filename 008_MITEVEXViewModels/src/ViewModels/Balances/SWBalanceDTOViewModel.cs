@@ -18,6 +18,7 @@ using MITEVEX.ViewModels.Helpers;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.ViewModels.ViewModels.WalletTransfers;
 using MITEVEX.WebService.Models;
+using MITEVEX.ViewModels.ViewModels.NftModels;
 
 namespace MITEVEX.ViewModels.ViewModels.Balances;
 

@@ -61,52 +61,52 @@ public sealed class SWExposureDTOViewModel : VirtualizedRowViewModel<MITEVEX.Mod
     /// </summary>
     public global::System.IObservable<int> ObserveUniqueId()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<int>(this, "UniqueId", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).UniqueId, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<int>(this, "UniqueId", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).UniqueId, true);
     }
 
     public global::System.IObservable<global::MITEVEX.WebService.Models.ExchangeName?> ObserveExchange()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::MITEVEX.WebService.Models.ExchangeName?>(this, "Exchange", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).Exchange, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<global::MITEVEX.WebService.Models.ExchangeName?>(this, "Exchange", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).Exchange, true);
     }
 
     public global::System.IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.SymbolValue?> ObserveSymbolSW()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.SymbolValue?>(this, "SymbolSW", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).SymbolSW, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.SymbolValue?>(this, "SymbolSW", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).SymbolSW, true);
     }
 
     public global::System.IObservable<global::MITEVEX.WebService.Models.ExchangeSite?> ObserveSite()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::MITEVEX.WebService.Models.ExchangeSite?>(this, "Site", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).Site, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<global::MITEVEX.WebService.Models.ExchangeSite?>(this, "Site", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).Site, true);
     }
 
     public global::System.IObservable<string> ObserveCoin()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, "Coin", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).Coin, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "Coin", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).Coin, true);
     }
 
     public global::System.IObservable<global::MITEVEX.Models.EngineModels.SWDataType?> ObserveDataType()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::MITEVEX.Models.EngineModels.SWDataType?>(this, "DataType", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).DataType, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<global::MITEVEX.Models.EngineModels.SWDataType?>(this, "DataType", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).DataType, true);
     }
 
     public global::System.IObservable<string> ObserveClassification()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, "Classification", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).Classification, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "Classification", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).Classification, true);
     }
 
     public global::System.IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> ObserveEffectiveExposure()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(this, "EffectiveExposure", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).EffectiveExposure, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(this, "EffectiveExposure", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).EffectiveExposure, true);
     }
 
     public global::System.IObservable<string> ObserveUnderlying()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, "Underlying", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).Underlying, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "Underlying", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).Underlying, true);
     }
 
     public global::System.IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> ObserveEeFromWalletBalance()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(this, "EeFromWalletBalance", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).EeFromWalletBalance, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(this, "EeFromWalletBalance", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).EeFromWalletBalance, true);
     }
 
     public global::System.IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> ObserveEEFromNav()
@@ -114,64 +114,64 @@ public sealed class SWExposureDTOViewModel : VirtualizedRowViewModel<MITEVEX.Mod
         // Casing is not uniform across these names. EEFromNav sits next to EeFromNavUc, and
         // EeFromWalletBalanceUC next to EeFromPositionsUc. Copy the string from the property
         // declaration rather than retyping it.
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(this, "EEFromNav", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).EEFromNav, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(this, "EEFromNav", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).EEFromNav, true);
     }
 
     public global::System.IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> ObserveEeFromWalletBalanceUC()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(this, "EeFromWalletBalanceUC", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).EeFromWalletBalanceUC, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(this, "EeFromWalletBalanceUC", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).EeFromWalletBalanceUC, true);
     }
 
     public global::System.IObservable<global::MITEVEX.Models.EngineModels.PositionSide?> ObserveSide()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::MITEVEX.Models.EngineModels.PositionSide?>(this, "Side", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).Side, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<global::MITEVEX.Models.EngineModels.PositionSide?>(this, "Side", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).Side, true);
     }
 
     public global::System.IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> ObserveEEFromUPnLUc()
     {
         // The string keeps the capital EE of EEFromUPnLUc, while its base-currency twin is
         // EeFromUPnL.
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(this, "EEFromUPnLUc", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).EEFromUPnLUc, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(this, "EEFromUPnLUc", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).EEFromUPnLUc, true);
     }
 
     public global::System.IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> ObserveEeFromNavUc()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(this, "EeFromNavUc", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).EeFromNavUc, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(this, "EeFromNavUc", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).EeFromNavUc, true);
     }
 
     public global::System.IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> ObserveEeFromPositions()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(this, "EeFromPositions", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).EeFromPositions, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(this, "EeFromPositions", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).EeFromPositions, true);
     }
 
     public global::System.IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> ObserveEeFromPositionsUc()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(this, "EeFromPositionsUc", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).EeFromPositionsUc, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(this, "EeFromPositionsUc", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).EeFromPositionsUc, true);
     }
 
     public global::System.IObservable<string> ObserveAccountName()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, "AccountName", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).AccountName, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "AccountName", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).AccountName, true);
     }
 
     public global::System.IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.SymbolValue?> ObserveSymbolExchange()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.SymbolValue?>(this, "SymbolExchange", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).SymbolExchange, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.SymbolValue?>(this, "SymbolExchange", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).SymbolExchange, true);
     }
 
     public global::System.IObservable<string> ObserveUserCurrency()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, "UserCurrency", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).UserCurrency, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "UserCurrency", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).UserCurrency, true);
     }
 
     public global::System.IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> ObserveEeFromUPnL()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(this, "EeFromUPnL", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).EeFromUPnL, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(this, "EeFromUPnL", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).EeFromUPnL, true);
     }
 
     public global::System.IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> ObserveEffectiveExposureUc()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(this, "EffectiveExposureUc", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).EffectiveExposureUc, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(this, "EffectiveExposureUc", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).EffectiveExposureUc, true);
     }
 
     /// <summary>
@@ -179,17 +179,17 @@ public sealed class SWExposureDTOViewModel : VirtualizedRowViewModel<MITEVEX.Mod
     /// </summary>
     public global::System.IObservable<decimal?> ObservePerc_EE()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<decimal?>(this, "Perc_EE", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).Perc_EE, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<decimal?>(this, "Perc_EE", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).Perc_EE, true);
     }
 
     public global::System.IObservable<string> ObserveAssetType()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, "AssetType", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).AssetType, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "AssetType", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).AssetType, true);
     }
 
     public global::System.IObservable<string> ObserveApiKeyUniqueId()
     {
-        return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, "ApiKeyUniqueId", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).ApiKeyUniqueId, true);
+        return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "ApiKeyUniqueId", source => ((global::MITEVEX.ViewModels.ViewModels.Exposures.SWExposureDTOViewModel)source).ApiKeyUniqueId, true);
     }
 
     /// <summary>

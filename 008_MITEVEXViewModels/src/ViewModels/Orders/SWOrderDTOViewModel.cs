@@ -550,26 +550,26 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 	/// </summary>
 	public IObservable<int> ObserveUniqueId()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<int>(this, "UniqueId",
+		return new ReactiveUI.Binding.Observables.PropertyObservable<int>(this, "UniqueId",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).UniqueId, true);
 	}
 
 	public IObservable<global::MITEVEX.WebService.Models.ExchangeName?> ObserveExchange()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::MITEVEX.WebService.Models.ExchangeName?>(
+		return new ReactiveUI.Binding.Observables.PropertyObservable<global::MITEVEX.WebService.Models.ExchangeName?>(
 			this, "Exchange",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).Exchange, true);
 	}
 
 	public IObservable<string> ObserveAccountName()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, "AccountName",
+		return new ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "AccountName",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).AccountName, true);
 	}
 
 	public IObservable<global::MITEVEX.WebService.Models.ExchangeSite?> ObserveSite()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.WebService.Models.ExchangeSite?>(
 			this, "Site", static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).Site,
 			true);
@@ -577,7 +577,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.SymbolValue> ObserveSymbolSW()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.ViewModels.VirtualDataGrid.Models.SymbolValue>(
 			this, "SymbolSW",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).SymbolSW, true);
@@ -585,7 +585,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.SymbolValue> ObserveSymbolExchange()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.ViewModels.VirtualDataGrid.Models.SymbolValue>(this, "SymbolExchange",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).SymbolExchange,
 			true);
@@ -593,7 +593,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.SymbolDisplayValue> ObserveSymbolDisplay()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.ViewModels.VirtualDataGrid.Models.SymbolDisplayValue>(
 			this, "SymbolDisplay",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).SymbolDisplay,
@@ -602,13 +602,13 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<string> ObserveId()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, "Id",
+		return new ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "Id",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).Id, true);
 	}
 
 	public IObservable<global::MITEVEX.Models.EngineModels.InstrumentKind?> ObserveType()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.Models.EngineModels.InstrumentKind?>(
 			this, "Type",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).Type, true);
@@ -616,7 +616,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<global::MITEVEX.Models.EngineModels.BuySell?> ObserveBuySell()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.Models.EngineModels.BuySell?>(
 			this, "BuySell",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).BuySell, true);
@@ -624,7 +624,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<global::MITEVEX.Models.EngineModels.OrderSide?> ObserveOrderSide()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.Models.EngineModels.OrderSide?>(
 			this, "OrderSide",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).OrderSide, true);
@@ -632,7 +632,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<global::MITEVEX.Models.EngineModels.PositionSide?> ObservePositionSide()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.Models.EngineModels.PositionSide?>(
 			this, "PositionSide",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).PositionSide,
@@ -642,7 +642,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 	public IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.EditableCurrencyValue?>
 		ObserveQuantityExchange()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.ViewModels.VirtualDataGrid.Models.EditableCurrencyValue?>(
 			this, "QuantityExchange",
 			static (source) =>
@@ -651,7 +651,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.EditableCurrencyValue?> ObservePrice()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.ViewModels.VirtualDataGrid.Models.EditableCurrencyValue?>(
 			this, "Price",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).Price, true);
@@ -659,7 +659,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> ObserveAveragePrice()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(
 			this, "AveragePrice",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).AveragePrice,
@@ -668,7 +668,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> ObserveFilledQuantityQuote()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(
 			this, "FilledQuantityQuote",
 			static (source) =>
@@ -677,7 +677,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> ObserveFilledQuantity()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(
 			this, "FilledQuantity",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).FilledQuantity,
@@ -686,7 +686,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<global::MITEVEX.WebService.Models.ExchangeInstrumentKind?> ObserveExchangeInstrumentKind()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.WebService.Models.ExchangeInstrumentKind?>(
 			this, "ExchangeInstrumentKind",
 			static (source) =>
@@ -695,7 +695,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<global::MITEVEX.Models.EngineModels.OrderType?> ObserveOrderType()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.Models.EngineModels.OrderType?>(
 			this, "OrderType",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).OrderType, true);
@@ -703,7 +703,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<global::MITEVEX.Models.EngineModels.OrderState?> ObserveOrderState()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.Models.EngineModels.OrderState?>(
 			this, "OrderState",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).OrderState, true);
@@ -711,7 +711,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<global::MITEVEX.Models.EngineModels.TimeInForce?> ObserveTimeInForce()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.Models.EngineModels.TimeInForce?>(
 			this, "TimeInForce",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).TimeInForce, true);
@@ -719,32 +719,32 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<bool?> ObservePostOnly()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<bool?>(this, "PostOnly",
+		return new ReactiveUI.Binding.Observables.PropertyObservable<bool?>(this, "PostOnly",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).PostOnly, true);
 	}
 
 	public IObservable<bool?> ObserveReduceOnly()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<bool?>(this, "ReduceOnly",
+		return new ReactiveUI.Binding.Observables.PropertyObservable<bool?>(this, "ReduceOnly",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).ReduceOnly, true);
 	}
 
 	public IObservable<bool?> ObserveExecutionAlgoOrder()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<bool?>(this, "ExecutionAlgoOrder",
+		return new ReactiveUI.Binding.Observables.PropertyObservable<bool?>(this, "ExecutionAlgoOrder",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).ExecutionAlgoOrder,
 			true);
 	}
 
 	public IObservable<bool?> ObserveBotOrder()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<bool?>(this, "BotOrder",
+		return new ReactiveUI.Binding.Observables.PropertyObservable<bool?>(this, "BotOrder",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).BotOrder, true);
 	}
 
 	public IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> ObserveTriggerPrice()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(
 			this, "TriggerPrice",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).TriggerPrice, true);
@@ -752,7 +752,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<global::MITEVEX.Models.EngineModels.TriggerReferencePrice?> ObserveTriggerReferencePrice()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.Models.EngineModels.TriggerReferencePrice?>(
 			this, "TriggerReferencePrice",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source)
@@ -761,7 +761,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> ObserveTriggerOffsetPrice()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(
 			this, "TriggerOffsetPrice",
 			static (source) =>
@@ -770,7 +770,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> ObserveFeesQuoteCurrency()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(
 			this, "FeesQuoteCurrency",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).FeesQuoteCurrency,
@@ -779,7 +779,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> ObserveFeesBaseCurrency()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(
 			this, "FeesBaseCurrency",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).FeesBaseCurrency,
@@ -788,7 +788,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue> ObserveFeesUserCurrency()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<
+		return new ReactiveUI.Binding.Observables.PropertyObservable<
 			global::MITEVEX.ViewModels.VirtualDataGrid.Models.CurrencyValue>(
 			this, "FeesUserCurrency",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).FeesUserCurrency,
@@ -797,70 +797,70 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public IObservable<string> ObserveQuantityExchangeUnit()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, "QuantityExchangeUnit",
+		return new ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "QuantityExchangeUnit",
 			static (source) =>
 				((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).QuantityExchangeUnit, true);
 	}
 
 	public IObservable<string> ObserveQuoteCurrency()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, "QuoteCurrency",
+		return new ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "QuoteCurrency",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).QuoteCurrency,
 			true);
 	}
 
 	public IObservable<string> ObserveBaseCurrency()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, "BaseCurrency",
+		return new ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "BaseCurrency",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).BaseCurrency,
 			true);
 	}
 
 	public IObservable<string> ObserveClientOrderId()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, "ClientOrderId",
+		return new ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "ClientOrderId",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).ClientOrderId,
 			true);
 	}
 
 	public IObservable<OrderActionText?> ObserveActionText()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<OrderActionText?>(
+		return new ReactiveUI.Binding.Observables.PropertyObservable<OrderActionText?>(
 			this, "ActionText",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).ActionText, true);
 	}
 
 	public IObservable<decimal?> ObserveFilledPercentage()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<decimal?>(this, "FilledPercentage",
+		return new ReactiveUI.Binding.Observables.PropertyObservable<decimal?>(this, "FilledPercentage",
 			static (source) =>
 				((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).FilledPercentage, true);
 	}
 
 	public IObservable<DateTime?> ObserveCreationTime()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<DateTime?>(this, "CreationTime",
+		return new ReactiveUI.Binding.Observables.PropertyObservable<DateTime?>(this, "CreationTime",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).CreationTime,
 			true);
 	}
 
 	public IObservable<DateTime?> ObserveLastUpdateTimeUtc()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<DateTime?>(this, "LastUpdateTimeUtc",
+		return new ReactiveUI.Binding.Observables.PropertyObservable<DateTime?>(this, "LastUpdateTimeUtc",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).LastUpdateTimeUtc,
 			true);
 	}
 
 	public IObservable<string> ObserveApiKeyUniqueId()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, "ApiKeyUniqueId",
+		return new ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "ApiKeyUniqueId",
 			static (source) => ((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).ApiKeyUniqueId,
 			true);
 	}
 
 	public IObservable<string> ObserveOrderCreationSource()
 	{
-		return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, "OrderCreationSource",
+		return new ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "OrderCreationSource",
 			static (source) =>
 				((global::MITEVEX.ViewModels.ViewModels.Orders.SWOrderDTOViewModel)source).OrderCreationSource, true);
 	}

@@ -10,6 +10,7 @@ using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.ViewModels.ViewModels.Algos.Parameters;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeConfirmation;
 using MITEVEX.ViewModels.ViewModels.Trading;
+using MITEVEX.ViewModels.Services;
 
 namespace MITEVEX.ViewModels.ViewModels.Positions;
 

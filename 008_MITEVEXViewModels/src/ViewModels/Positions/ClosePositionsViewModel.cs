@@ -20,6 +20,7 @@ using System.Reactive.Threading.Tasks;
 using System.Text.Json;
 using System.Threading.Tasks;
 using VirtualGrid.Avalonia.ViewModels.Common;
+using MITEVEX.ViewModels.Services;
 
 namespace MITEVEX.ViewModels.ViewModels.Positions;
 

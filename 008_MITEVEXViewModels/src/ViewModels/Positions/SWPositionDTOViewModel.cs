@@ -1,9 +1,12 @@
 using System.Windows.Input;
 using ReactiveUI;
+using ReactiveUI.Binding.Observables;
+using MITEVEX.Core.ViewModels.ViewModels.Common;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.ViewModels.Helpers;
+using MITEVEX.Utilities;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.WebService.Models;
@@ -84,19 +87,19 @@ public sealed class SWPositionDTOViewModel : VirtualizedRowViewModel<SWPositionD
                     "Close Position(s)",
                     async () => (await selection.GetChildItemsForAction(_gridViewModel.DataGrid.Grid.GetDescendantRows)).Item1,
                     closeAlgoConfigs,
-                    useAlgoTrading: false,
-                    iconResourceName: "iconClosePositions"),
+                    useAutomation: false,
+                    icon: "iconClosePositions"),
             });
 
-            // Same rows and algo parameters as the plain close item. Only useAlgoTrading is true.
+            // Same rows and algo parameters as the plain close item. Only useAutomation is true.
             items = items.Concat(new[]
             {
                 _gridViewModel.CreateClosePositionsMenuItem(
                     "Close with Automation",
                     async () => (await selection.GetChildItemsForAction(_gridViewModel.DataGrid.Grid.GetDescendantRows)).Item1,
                     closeAlgoConfigs,
-                    useAlgoTrading: true,
-                    iconResourceName: "iconAutomations"),
+                    useAutomation: true,
+                    icon: "iconAutomations"),
             });
 
             // -------------- Trade instrument ---------------
@@ -241,19 +244,19 @@ public sealed class SWPositionDTOViewModel : VirtualizedRowViewModel<SWPositionD
         private set;
     }
 
-    public SymbolValue? SymbolSW
+    public SymbolValue SymbolSW
     {
         get;
         private set;
     }
 
-    public SymbolValue? SymbolExchange
+    public SymbolValue SymbolExchange
     {
         get;
         private set;
     }
 
-    public SymbolDisplayValue? SymbolDisplay
+    public SymbolDisplayValue SymbolDisplay
     {
         get;
         private set;
@@ -271,43 +274,43 @@ public sealed class SWPositionDTOViewModel : VirtualizedRowViewModel<SWPositionD
         private set;
     }
 
-    public CurrencyValue? QuantityExchange
+    public CurrencyValue QuantityExchange
     {
         get;
         private set;
     }
 
-    public CurrencyValue? EntryQuantityInCurrentUserCurrency
+    public CurrencyValue EntryQuantityInCurrentUserCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? CurrentValueUserCurrency
+    public CurrencyValue CurrentValueUserCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? EntryPriceQuoteCurrency
+    public CurrencyValue EntryPriceQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarkPriceQuoteCurrency
+    public CurrencyValue MarkPriceQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? UnrealisedPnLUserCurrency
+    public CurrencyValue UnrealisedPnLUserCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? LiquidationPriceQuoteCurrency
+    public CurrencyValue LiquidationPriceQuoteCurrency
     {
         get;
         private set;
@@ -390,175 +393,175 @@ public sealed class SWPositionDTOViewModel : VirtualizedRowViewModel<SWPositionD
         private set;
     }
 
-    public CurrencyValue? EntryQuantityBaseCurrency
+    public CurrencyValue EntryQuantityBaseCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? EntryQuantityQuoteCurrency
+    public CurrencyValue EntryQuantityQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? ExposureBaseCurrency
+    public CurrencyValue ExposureBaseCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? ExposureQuoteCurrency
+    public CurrencyValue ExposureQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? ExposureUserCurrency
+    public CurrencyValue ExposureUserCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? LastPriceQuoteCurrency
+    public CurrencyValue LastPriceQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? UnrealisedPnLBaseCurrency
+    public CurrencyValue UnrealisedPnLBaseCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? UnrealisedPnLQuoteCurrency
+    public CurrencyValue UnrealisedPnLQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? UnrealisedPnLSettlementCurrency
+    public CurrencyValue UnrealisedPnLSettlementCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? RealisedPnLBaseCurrency
+    public CurrencyValue RealisedPnLBaseCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? RealisedPnLQuoteCurrency
+    public CurrencyValue RealisedPnLQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? RealisedPnLUserCurrency
+    public CurrencyValue RealisedPnLUserCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? RealisedPnLSettlementCurrency
+    public CurrencyValue RealisedPnLSettlementCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? TotalPnLBaseCurrency
+    public CurrencyValue TotalPnLBaseCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? TotalPnLQuoteCurrency
+    public CurrencyValue TotalPnLQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? TotalPnLUserCurrency
+    public CurrencyValue TotalPnLUserCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? TotalPnLSettlementCurrency
+    public CurrencyValue TotalPnLSettlementCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginInitialBaseCurrency
+    public CurrencyValue MarginInitialBaseCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginInitialQuoteCurrency
+    public CurrencyValue MarginInitialQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginInitialUserCurrency
+    public CurrencyValue MarginInitialUserCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginInitialSettlementCurrency
+    public CurrencyValue MarginInitialSettlementCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginMaintenanceBaseCurrency
+    public CurrencyValue MarginMaintenanceBaseCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginMaintenanceQuoteCurrency
+    public CurrencyValue MarginMaintenanceQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginMaintenanceUserCurrency
+    public CurrencyValue MarginMaintenanceUserCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginMaintenanceSettlementCurrency
+    public CurrencyValue MarginMaintenanceSettlementCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginTotalBaseCurrency
+    public CurrencyValue MarginTotalBaseCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginTotalQuoteCurrency
+    public CurrencyValue MarginTotalQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginTotalUserCurrency
+    public CurrencyValue MarginTotalUserCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginTotalSettlementCurrency
+    public CurrencyValue MarginTotalSettlementCurrency
     {
         get;
         private set;
@@ -603,7 +606,7 @@ public sealed class SWPositionDTOViewModel : VirtualizedRowViewModel<SWPositionD
         private set;
     }
 
-    public CurrencyValue? InstrumentOpenInterest
+    public CurrencyValue InstrumentOpenInterest
     {
         get;
         private set;
@@ -633,18 +636,18 @@ public sealed class SWPositionDTOViewModel : VirtualizedRowViewModel<SWPositionD
     private static readonly DisplayColumn<SWPositionDTO, int, ExchangeName?> __ExchangeColumn = SWPositionGridMetadata.Columns.Exchange;
     private static readonly DisplayColumn<SWPositionDTO, int, ExchangeSite?> __SiteColumn = SWPositionGridMetadata.Columns.Site;
     private static readonly DisplayColumn<SWPositionDTO, int, string?> __AccountNameColumn = SWPositionGridMetadata.Columns.AccountName;
-    private static readonly DisplayColumn<SWPositionDTO, int, SymbolValue?> __SymbolSWColumn = SWPositionGridMetadata.Columns.SymbolSW;
-    private static readonly DisplayColumn<SWPositionDTO, int, SymbolValue?> __SymbolExchangeColumn = SWPositionGridMetadata.Columns.SymbolExchange;
-    private static readonly DisplayColumn<SWPositionDTO, int, SymbolDisplayValue?> __SymbolDisplayColumn = SWPositionGridMetadata.Columns.SymbolDisplay;
+    private static readonly DisplayColumn<SWPositionDTO, int, SymbolValue> __SymbolSWColumn = SWPositionGridMetadata.Columns.SymbolSW;
+    private static readonly DisplayColumn<SWPositionDTO, int, SymbolValue> __SymbolExchangeColumn = SWPositionGridMetadata.Columns.SymbolExchange;
+    private static readonly DisplayColumn<SWPositionDTO, int, SymbolDisplayValue> __SymbolDisplayColumn = SWPositionGridMetadata.Columns.SymbolDisplay;
     private static readonly DisplayColumn<SWPositionDTO, int, PositionSide?> __SideColumn = SWPositionGridMetadata.Columns.Side;
     private static readonly DisplayColumn<SWPositionDTO, int, InstrumentKind?> __TypeColumn = SWPositionGridMetadata.Columns.Type;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __QuantityExchangeColumn = SWPositionGridMetadata.Columns.QuantityExchange;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __EntryQuantityInCurrentUserCurrencyColumn = SWPositionGridMetadata.Columns.EntryQuantityInCurrentUserCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __CurrentValueUserCurrencyColumn = SWPositionGridMetadata.Columns.CurrentValueUserCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __EntryPriceQuoteCurrencyColumn = SWPositionGridMetadata.Columns.EntryPriceQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarkPriceQuoteCurrencyColumn = SWPositionGridMetadata.Columns.MarkPriceQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __UnrealisedPnLUserCurrencyColumn = SWPositionGridMetadata.Columns.UnrealisedPnLUserCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __LiquidationPriceQuoteCurrencyColumn = SWPositionGridMetadata.Columns.LiquidationPriceQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __QuantityExchangeColumn = SWPositionGridMetadata.Columns.QuantityExchange;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __EntryQuantityInCurrentUserCurrencyColumn = SWPositionGridMetadata.Columns.EntryQuantityInCurrentUserCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __CurrentValueUserCurrencyColumn = SWPositionGridMetadata.Columns.CurrentValueUserCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __EntryPriceQuoteCurrencyColumn = SWPositionGridMetadata.Columns.EntryPriceQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarkPriceQuoteCurrencyColumn = SWPositionGridMetadata.Columns.MarkPriceQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __UnrealisedPnLUserCurrencyColumn = SWPositionGridMetadata.Columns.UnrealisedPnLUserCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __LiquidationPriceQuoteCurrencyColumn = SWPositionGridMetadata.Columns.LiquidationPriceQuoteCurrency;
     private static readonly DisplayColumn<SWPositionDTO, int, string?> __LiquidationPercentageFromMarkColumn = SWPositionGridMetadata.Columns.LiquidationPercentageFromMark;
     private static readonly DisplayColumn<SWPositionDTO, int, MarginMode?> __MarginModeColumn = SWPositionGridMetadata.Columns.MarginMode;
     private static readonly DisplayColumn<SWPositionDTO, int, decimal?> __LeverageColumn = SWPositionGridMetadata.Columns.Leverage;
@@ -656,42 +659,42 @@ public sealed class SWPositionDTOViewModel : VirtualizedRowViewModel<SWPositionD
     private static readonly DisplayColumn<SWPositionDTO, int, string?> __SettlementCurrencyColumn = SWPositionGridMetadata.Columns.SettlementCurrency;
     private static readonly DisplayColumn<SWPositionDTO, int, string?> __QuantityExchangeUnitColumn = SWPositionGridMetadata.Columns.QuantityExchangeUnit;
     private static readonly DisplayColumn<SWPositionDTO, int, decimal> __MultiplierColumn = SWPositionGridMetadata.Columns.Multiplier;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __EntryQuantityBaseCurrencyColumn = SWPositionGridMetadata.Columns.EntryQuantityBaseCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __EntryQuantityQuoteCurrencyColumn = SWPositionGridMetadata.Columns.EntryQuantityQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __ExposureBaseCurrencyColumn = SWPositionGridMetadata.Columns.ExposureBaseCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __ExposureQuoteCurrencyColumn = SWPositionGridMetadata.Columns.ExposureQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __ExposureUserCurrencyColumn = SWPositionGridMetadata.Columns.ExposureUserCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __LastPriceQuoteCurrencyColumn = SWPositionGridMetadata.Columns.LastPriceQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __UnrealisedPnLBaseCurrencyColumn = SWPositionGridMetadata.Columns.UnrealisedPnLBaseCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __UnrealisedPnLQuoteCurrencyColumn = SWPositionGridMetadata.Columns.UnrealisedPnLQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __UnrealisedPnLSettlementCurrencyColumn = SWPositionGridMetadata.Columns.UnrealisedPnLSettlementCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __RealisedPnLBaseCurrencyColumn = SWPositionGridMetadata.Columns.RealisedPnLBaseCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __RealisedPnLQuoteCurrencyColumn = SWPositionGridMetadata.Columns.RealisedPnLQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __RealisedPnLUserCurrencyColumn = SWPositionGridMetadata.Columns.RealisedPnLUserCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __RealisedPnLSettlementCurrencyColumn = SWPositionGridMetadata.Columns.RealisedPnLSettlementCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __TotalPnLBaseCurrencyColumn = SWPositionGridMetadata.Columns.TotalPnLBaseCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __TotalPnLQuoteCurrencyColumn = SWPositionGridMetadata.Columns.TotalPnLQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __TotalPnLUserCurrencyColumn = SWPositionGridMetadata.Columns.TotalPnLUserCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __TotalPnLSettlementCurrencyColumn = SWPositionGridMetadata.Columns.TotalPnLSettlementCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginInitialBaseCurrencyColumn = SWPositionGridMetadata.Columns.MarginInitialBaseCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginInitialQuoteCurrencyColumn = SWPositionGridMetadata.Columns.MarginInitialQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginInitialUserCurrencyColumn = SWPositionGridMetadata.Columns.MarginInitialUserCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginInitialSettlementCurrencyColumn = SWPositionGridMetadata.Columns.MarginInitialSettlementCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginMaintenanceBaseCurrencyColumn = SWPositionGridMetadata.Columns.MarginMaintenanceBaseCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginMaintenanceQuoteCurrencyColumn = SWPositionGridMetadata.Columns.MarginMaintenanceQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginMaintenanceUserCurrencyColumn = SWPositionGridMetadata.Columns.MarginMaintenanceUserCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginMaintenanceSettlementCurrencyColumn = SWPositionGridMetadata.Columns.MarginMaintenanceSettlementCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginTotalBaseCurrencyColumn = SWPositionGridMetadata.Columns.MarginTotalBaseCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginTotalQuoteCurrencyColumn = SWPositionGridMetadata.Columns.MarginTotalQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginTotalUserCurrencyColumn = SWPositionGridMetadata.Columns.MarginTotalUserCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginTotalSettlementCurrencyColumn = SWPositionGridMetadata.Columns.MarginTotalSettlementCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __EntryQuantityBaseCurrencyColumn = SWPositionGridMetadata.Columns.EntryQuantityBaseCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __EntryQuantityQuoteCurrencyColumn = SWPositionGridMetadata.Columns.EntryQuantityQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __ExposureBaseCurrencyColumn = SWPositionGridMetadata.Columns.ExposureBaseCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __ExposureQuoteCurrencyColumn = SWPositionGridMetadata.Columns.ExposureQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __ExposureUserCurrencyColumn = SWPositionGridMetadata.Columns.ExposureUserCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __LastPriceQuoteCurrencyColumn = SWPositionGridMetadata.Columns.LastPriceQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __UnrealisedPnLBaseCurrencyColumn = SWPositionGridMetadata.Columns.UnrealisedPnLBaseCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __UnrealisedPnLQuoteCurrencyColumn = SWPositionGridMetadata.Columns.UnrealisedPnLQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __UnrealisedPnLSettlementCurrencyColumn = SWPositionGridMetadata.Columns.UnrealisedPnLSettlementCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __RealisedPnLBaseCurrencyColumn = SWPositionGridMetadata.Columns.RealisedPnLBaseCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __RealisedPnLQuoteCurrencyColumn = SWPositionGridMetadata.Columns.RealisedPnLQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __RealisedPnLUserCurrencyColumn = SWPositionGridMetadata.Columns.RealisedPnLUserCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __RealisedPnLSettlementCurrencyColumn = SWPositionGridMetadata.Columns.RealisedPnLSettlementCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __TotalPnLBaseCurrencyColumn = SWPositionGridMetadata.Columns.TotalPnLBaseCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __TotalPnLQuoteCurrencyColumn = SWPositionGridMetadata.Columns.TotalPnLQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __TotalPnLUserCurrencyColumn = SWPositionGridMetadata.Columns.TotalPnLUserCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __TotalPnLSettlementCurrencyColumn = SWPositionGridMetadata.Columns.TotalPnLSettlementCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginInitialBaseCurrencyColumn = SWPositionGridMetadata.Columns.MarginInitialBaseCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginInitialQuoteCurrencyColumn = SWPositionGridMetadata.Columns.MarginInitialQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginInitialUserCurrencyColumn = SWPositionGridMetadata.Columns.MarginInitialUserCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginInitialSettlementCurrencyColumn = SWPositionGridMetadata.Columns.MarginInitialSettlementCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginMaintenanceBaseCurrencyColumn = SWPositionGridMetadata.Columns.MarginMaintenanceBaseCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginMaintenanceQuoteCurrencyColumn = SWPositionGridMetadata.Columns.MarginMaintenanceQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginMaintenanceUserCurrencyColumn = SWPositionGridMetadata.Columns.MarginMaintenanceUserCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginMaintenanceSettlementCurrencyColumn = SWPositionGridMetadata.Columns.MarginMaintenanceSettlementCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginTotalBaseCurrencyColumn = SWPositionGridMetadata.Columns.MarginTotalBaseCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginTotalQuoteCurrencyColumn = SWPositionGridMetadata.Columns.MarginTotalQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginTotalUserCurrencyColumn = SWPositionGridMetadata.Columns.MarginTotalUserCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginTotalSettlementCurrencyColumn = SWPositionGridMetadata.Columns.MarginTotalSettlementCurrency;
     private static readonly DisplayColumn<SWPositionDTO, int, DateTime> __LastUpdateTimeUtcColumn = SWPositionGridMetadata.Columns.LastUpdateTimeUtc;
     private static readonly DisplayColumn<SWPositionDTO, int, BuySell?> __BuySellColumn = SWPositionGridMetadata.Columns.BuySell;
     private static readonly DisplayColumn<SWPositionDTO, int, decimal?> __ROIExchangeColumn = SWPositionGridMetadata.Columns.ROIExchange;
     private static readonly DisplayColumn<SWPositionDTO, int, decimal?> __ROMSWColumn = SWPositionGridMetadata.Columns.ROMSW;
     private static readonly DisplayColumn<SWPositionDTO, int, decimal?> __RONColumn = SWPositionGridMetadata.Columns.RON;
     private static readonly DisplayColumn<SWPositionDTO, int, decimal?> __PercentageOfOpenInterestColumn = SWPositionGridMetadata.Columns.PercentageOfOpenInterest;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __InstrumentOpenInterestColumn = SWPositionGridMetadata.Columns.InstrumentOpenInterest;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __InstrumentOpenInterestColumn = SWPositionGridMetadata.Columns.InstrumentOpenInterest;
     private static readonly DisplayColumn<SWPositionDTO, int, string?> __ApiKeyUniqueIdColumn = SWPositionGridMetadata.Columns.ApiKeyUniqueId;
     private static readonly DisplayColumn<SWPositionDTO, int, bool?> __CanAdjustMarginColumn = SWPositionGridMetadata.Columns.CanAdjustMargin;
 

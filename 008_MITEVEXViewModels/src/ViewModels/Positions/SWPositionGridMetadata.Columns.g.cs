@@ -578,7 +578,7 @@ public partial class SWPositionGridMetadata
             AutoCellWrapperFactory = global::MITEVEX.ViewModels.ViewModels.DataGrid.Cells.SWPositionDTOAutoCellViewModel.Create,
         };
 
-        public static readonly global::VirtualGrid.Common.DisplayColumn<SWPositionDTO, int, global::MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns.PositionSide?> Side = new("Side", valueGetter: static model => SWPositionGridMetadata.Side(model), supportsDefaultComparison: false)
+        public static readonly global::VirtualGrid.Common.DisplayColumn<SWPositionDTO, int, global::MITEVEX.Models.EngineModels.PositionSide?> Side = new("Side", valueGetter: static model => SWPositionGridMetadata.Side(model), supportsDefaultComparison: true)
         {
             ColumnHeader = "Side",
             BindingMember = "Side",
@@ -591,8 +591,10 @@ public partial class SWPositionGridMetadata
             CanBeHidden = true,
             CanBeShown = true,
             Exportable = false,
-            Aggregate = false,
-            IsEnum = false,
+            Aggregate = true,
+            IsEnum = true,
+            EnumComparer = EnumComparers.Compare_SW_Models_EngineModels_PositionSide_,
+            Aggregation = EnumAggregators.Aggregate_SW_Models_EngineModels_PositionSide_,
             AutoCellWrapperFactory = global::MITEVEX.ViewModels.ViewModels.DataGrid.Cells.SWPositionDTOAutoCellViewModel.Create,
         };
 

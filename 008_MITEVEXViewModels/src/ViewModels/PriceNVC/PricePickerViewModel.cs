@@ -17,6 +17,7 @@ using MITEVEX.Utilities;
 using ReactiveUI.Binding.Generated;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm;
+using MITEVEX.ViewModels.Services;
 
 namespace MITEVEX.ViewModels.ViewModels.PriceNVC;
 
@@ -211,7 +212,7 @@ public partial class PricePickerViewModel : ViewModelBase, IDisposable
         }
     }
 
-    private decimal GetSpread(BBODTO bboDTO)
+    private decimal? GetSpread(BBODTO bboDTO)
     {
         // Example: offer 100.05 and bid 100.00 give 0.05.
         return bboDTO.Offer - bboDTO.Bid;

@@ -8,7 +8,7 @@ namespace MITEVEX.Models.DTO.Private;
 /// <summary>
 /// One coin balance of one account.
 /// </summary>
-public record SWBalanceDTO
+public record SWBalanceDTO : CCUserRecord
 {
     public int UniqueId { get; set; }
     public string ApiKeyUniqueId { get; set; }

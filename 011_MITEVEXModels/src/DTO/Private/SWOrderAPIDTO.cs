@@ -9,7 +9,7 @@ namespace MITEVEX.Models.DTO.Private;
 /// The order fields the NewDelhi API and socket carry. SWOrderDTO adds the instrument fields a
 /// client fills in from its own instrument list.
 /// </summary>
-public record SWOrderAPIDTO
+public record SWOrderAPIDTO : CCUserRecord
 {
     public int UniqueId { get; set; }
     public string ApiKeyUniqueId { get; set; }

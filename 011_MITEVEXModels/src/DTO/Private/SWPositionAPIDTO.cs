@@ -9,7 +9,7 @@ namespace MITEVEX.Models.DTO.Private;
 /// The position fields the NewDelhi API and socket carry. SWPositionDTO adds the instrument
 /// fields a client fills in from its own instrument list.
 /// </summary>
-public record SWPositionAPIDTO
+public record SWPositionAPIDTO : CCUserRecord
 {
     public int UniqueId { get; set; }
     public string ApiKeyUniqueId { get; set; }
@@ -24,6 +24,8 @@ public record SWPositionAPIDTO
     public decimal? Leverage { get; set; }
     public decimal Delta { get; set; }
     public bool CanAdjustMargin { get; set; }
+    public decimal? MaxMarginIncrease { get; set; }
+    public decimal? MaxMarginDecrease { get; set; }
     public decimal? EntryQuantityInCurrentUserCurrency { get; set; }
     public decimal? CurrentValueUserCurrency { get; set; }
     public decimal EntryPriceQuoteCurrency { get; set; }

@@ -8,5 +8,6 @@ public enum DialogResult
     None,
     Yes,
     No,
-    Cancel
+    Cancel,
+    Error
 }
