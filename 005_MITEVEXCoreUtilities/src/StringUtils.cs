@@ -8,7 +8,7 @@ namespace MITEVEX.Core.Utilities
         /// <summary>
         /// "OpenLong" gives "Open Long"; runs of capitals stay together ("BTCUsd" gives "BTC Usd").
         /// </summary>
-        public static string SeparateStringOnCapitalLetters(string text)
+        public static string SeparateStringOnCapitalLetters(this string text)
         {
             if (string.IsNullOrEmpty(text))
                 return text ?? "";

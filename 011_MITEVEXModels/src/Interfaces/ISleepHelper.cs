@@ -13,6 +13,6 @@ namespace MITEVEX.Models.Interfaces
 		/// <summary>
 		/// Callers must handle a null first item as well as true and false.
 		/// </summary>
-		Task<(bool?, int, ACLineStatus)> ComputerIsSetToSleep();
+		Task<(bool? ComputerIsSetToSleep, int SleepAfterSeconds, ACLineStatus ACLineStatus)> ComputerIsSetToSleep();
 	}
 }

@@ -152,9 +152,8 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
                     SWPositionGridMetadata.Columns.ROMSW,
                     SWPositionGridMetadata.Columns.RON,
                     SWPositionGridMetadata.Columns.ROIExchange
-                ],
-                GetExportPathAsync)
-            .WithCsvExportDialog();
+                ])
+            .WithCsvExportDialog(GetExportPathAsync);
 
         // The header is initialized in InitializeAsync and disposed in StopAsync if it implements
         // IDisposable.
@@ -313,7 +312,7 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
             createParameters.ActionParameters.Add(actionParameters);
         }
 
-        var vm = new AddEditAutomationViewModel(createParameters, null, _automationSource, showCondition: true, automationControlsEnabled: false, _dataGridConfigurationManager);
+        var vm = new AddEditAutomationViewModel(createParameters, null, _automationSource, clone: false, wasRunning: false, _dataGridConfigurationManager);
         var config = new WindowDialogConfig
         {
             Title = "Add Automation",
@@ -402,7 +401,7 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
         if (algoTradeActions.Count > 0)
         {
             var sleepState = await DesktopServices.SleepHelper.ComputerIsSetToSleep();
-            if (!await UIAlgoRepresentationViewModel.ConfirmRiskIfNeeded(UIAlgoRepresentationViewModel.IsRiskState(sleepState.SleepTimer, sleepState.ACLineStatus), true)) return;
+            if (!await UIAlgoRepresentationViewModel.ConfirmRiskIfNeeded(UIAlgoRepresentationViewModel.IsRiskState(sleepState.ComputerIsSetToSleep, sleepState.ACLineStatus), true)) return;
         }
         if (DesktopServices.UISettingsService.GetUISettingsClone().ConfirmCloseAtMarket)
         {
@@ -455,7 +454,7 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
             createParameters.ActionParameters.Add(actionParameters);
         }
         
-        var vm = new AddEditAutomationViewModel(createParameters, null, _automationSource, showCondition: true, automationControlsEnabled: false, _dataGridConfigurationManager);
+        var vm = new AddEditAutomationViewModel(createParameters, null, _automationSource, clone: false, wasRunning: false, _dataGridConfigurationManager);
         var config = new WindowDialogConfig
         {
             Title = "Add Automation",
@@ -750,7 +749,7 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
         var sleepState = await DesktopServices.SleepHelper.ComputerIsSetToSleep();
         // Sleep risk is reported after a successful Create and before Start, and only when the
         // computer is in the risk state.
-        if (UIAlgoRepresentationViewModel.IsRiskState(sleepState.SleepTimer, sleepState.ACLineStatus))
+        if (UIAlgoRepresentationViewModel.IsRiskState(sleepState.ComputerIsSetToSleep, sleepState.ACLineStatus))
         {
             var algoInfo = sessionAlgo.GetAlgoInfo();
             UIAlgoRepresentationViewModel.ReportSleepRiskStart(algoInfo.ExchangeName, algoInfo.AlgoName, algoInfo.AccountName);

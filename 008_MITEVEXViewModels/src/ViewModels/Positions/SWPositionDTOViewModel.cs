@@ -702,202 +702,202 @@ public sealed class SWPositionDTOViewModel : VirtualizedRowViewModel<SWPositionD
     /// Each Observe method builds a new observable on every call, with nothing cached. The property
     /// is identified by nameof, so renaming a property keeps the observable bound to it. The
     /// selector casts the source back to this type, so it must only be used with this instance.
-    /// startWithCurrentValue asks for the present value as the first emission.
+    /// Each observable emits the present value first, then only changed values.
     /// </summary>
     public IObservable<int> ObserveUniqueId() =>
-        new PropertyObservable<int>(this, nameof(UniqueId), source => ((SWPositionDTOViewModel)source).UniqueId, startWithCurrentValue: true);
+        new PropertyObservable<int>(this, nameof(UniqueId), source => ((SWPositionDTOViewModel)source).UniqueId, distinctUntilChanged: true);
 
     public IObservable<ExchangeName?> ObserveExchange() =>
-        new PropertyObservable<ExchangeName?>(this, nameof(Exchange), source => ((SWPositionDTOViewModel)source).Exchange, startWithCurrentValue: true);
+        new PropertyObservable<ExchangeName?>(this, nameof(Exchange), source => ((SWPositionDTOViewModel)source).Exchange, distinctUntilChanged: true);
 
     public IObservable<ExchangeSite?> ObserveSite() =>
-        new PropertyObservable<ExchangeSite?>(this, nameof(Site), source => ((SWPositionDTOViewModel)source).Site, startWithCurrentValue: true);
+        new PropertyObservable<ExchangeSite?>(this, nameof(Site), source => ((SWPositionDTOViewModel)source).Site, distinctUntilChanged: true);
 
     public IObservable<string?> ObserveAccountName() =>
-        new PropertyObservable<string?>(this, nameof(AccountName), source => ((SWPositionDTOViewModel)source).AccountName, startWithCurrentValue: true);
+        new PropertyObservable<string?>(this, nameof(AccountName), source => ((SWPositionDTOViewModel)source).AccountName, distinctUntilChanged: true);
 
     public IObservable<SymbolValue?> ObserveSymbolSW() =>
-        new PropertyObservable<SymbolValue?>(this, nameof(SymbolSW), source => ((SWPositionDTOViewModel)source).SymbolSW, startWithCurrentValue: true);
+        new PropertyObservable<SymbolValue?>(this, nameof(SymbolSW), source => ((SWPositionDTOViewModel)source).SymbolSW, distinctUntilChanged: true);
 
     public IObservable<SymbolValue?> ObserveSymbolExchange() =>
-        new PropertyObservable<SymbolValue?>(this, nameof(SymbolExchange), source => ((SWPositionDTOViewModel)source).SymbolExchange, startWithCurrentValue: true);
+        new PropertyObservable<SymbolValue?>(this, nameof(SymbolExchange), source => ((SWPositionDTOViewModel)source).SymbolExchange, distinctUntilChanged: true);
 
     public IObservable<SymbolDisplayValue?> ObserveSymbolDisplay() =>
-        new PropertyObservable<SymbolDisplayValue?>(this, nameof(SymbolDisplay), source => ((SWPositionDTOViewModel)source).SymbolDisplay, startWithCurrentValue: true);
+        new PropertyObservable<SymbolDisplayValue?>(this, nameof(SymbolDisplay), source => ((SWPositionDTOViewModel)source).SymbolDisplay, distinctUntilChanged: true);
 
     public IObservable<PositionSide?> ObserveSide() =>
-        new PropertyObservable<PositionSide?>(this, nameof(Side), source => ((SWPositionDTOViewModel)source).Side, startWithCurrentValue: true);
+        new PropertyObservable<PositionSide?>(this, nameof(Side), source => ((SWPositionDTOViewModel)source).Side, distinctUntilChanged: true);
 
     public IObservable<InstrumentKind?> ObserveType() =>
-        new PropertyObservable<InstrumentKind?>(this, nameof(Type), source => ((SWPositionDTOViewModel)source).Type, startWithCurrentValue: true);
+        new PropertyObservable<InstrumentKind?>(this, nameof(Type), source => ((SWPositionDTOViewModel)source).Type, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveQuantityExchange() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(QuantityExchange), source => ((SWPositionDTOViewModel)source).QuantityExchange, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(QuantityExchange), source => ((SWPositionDTOViewModel)source).QuantityExchange, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveEntryQuantityInCurrentUserCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(EntryQuantityInCurrentUserCurrency), source => ((SWPositionDTOViewModel)source).EntryQuantityInCurrentUserCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(EntryQuantityInCurrentUserCurrency), source => ((SWPositionDTOViewModel)source).EntryQuantityInCurrentUserCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveCurrentValueUserCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(CurrentValueUserCurrency), source => ((SWPositionDTOViewModel)source).CurrentValueUserCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(CurrentValueUserCurrency), source => ((SWPositionDTOViewModel)source).CurrentValueUserCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveEntryPriceQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(EntryPriceQuoteCurrency), source => ((SWPositionDTOViewModel)source).EntryPriceQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(EntryPriceQuoteCurrency), source => ((SWPositionDTOViewModel)source).EntryPriceQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarkPriceQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarkPriceQuoteCurrency), source => ((SWPositionDTOViewModel)source).MarkPriceQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarkPriceQuoteCurrency), source => ((SWPositionDTOViewModel)source).MarkPriceQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveUnrealisedPnLUserCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(UnrealisedPnLUserCurrency), source => ((SWPositionDTOViewModel)source).UnrealisedPnLUserCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(UnrealisedPnLUserCurrency), source => ((SWPositionDTOViewModel)source).UnrealisedPnLUserCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveLiquidationPriceQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(LiquidationPriceQuoteCurrency), source => ((SWPositionDTOViewModel)source).LiquidationPriceQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(LiquidationPriceQuoteCurrency), source => ((SWPositionDTOViewModel)source).LiquidationPriceQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<string?> ObserveLiquidationPercentageFromMark() =>
-        new PropertyObservable<string?>(this, nameof(LiquidationPercentageFromMark), source => ((SWPositionDTOViewModel)source).LiquidationPercentageFromMark, startWithCurrentValue: true);
+        new PropertyObservable<string?>(this, nameof(LiquidationPercentageFromMark), source => ((SWPositionDTOViewModel)source).LiquidationPercentageFromMark, distinctUntilChanged: true);
 
     public IObservable<MarginMode?> ObserveMarginMode() =>
-        new PropertyObservable<MarginMode?>(this, nameof(MarginMode), source => ((SWPositionDTOViewModel)source).MarginMode, startWithCurrentValue: true);
+        new PropertyObservable<MarginMode?>(this, nameof(MarginMode), source => ((SWPositionDTOViewModel)source).MarginMode, distinctUntilChanged: true);
 
     public IObservable<decimal?> ObserveLeverage() =>
-        new PropertyObservable<decimal?>(this, nameof(Leverage), source => ((SWPositionDTOViewModel)source).Leverage, startWithCurrentValue: true);
+        new PropertyObservable<decimal?>(this, nameof(Leverage), source => ((SWPositionDTOViewModel)source).Leverage, distinctUntilChanged: true);
 
     public IObservable<DateTime?> ObserveExpiryDateTime() =>
-        new PropertyObservable<DateTime?>(this, nameof(ExpiryDateTime), source => ((SWPositionDTOViewModel)source).ExpiryDateTime, startWithCurrentValue: true);
+        new PropertyObservable<DateTime?>(this, nameof(ExpiryDateTime), source => ((SWPositionDTOViewModel)source).ExpiryDateTime, distinctUntilChanged: true);
 
     public IObservable<decimal> ObserveDelta() =>
-        new PropertyObservable<decimal>(this, nameof(Delta), source => ((SWPositionDTOViewModel)source).Delta, startWithCurrentValue: true);
+        new PropertyObservable<decimal>(this, nameof(Delta), source => ((SWPositionDTOViewModel)source).Delta, distinctUntilChanged: true);
 
     public IObservable<string?> ObserveBaseCurrency() =>
-        new PropertyObservable<string?>(this, nameof(BaseCurrency), source => ((SWPositionDTOViewModel)source).BaseCurrency, startWithCurrentValue: true);
+        new PropertyObservable<string?>(this, nameof(BaseCurrency), source => ((SWPositionDTOViewModel)source).BaseCurrency, distinctUntilChanged: true);
 
     public IObservable<string?> ObserveQuoteCurrency() =>
-        new PropertyObservable<string?>(this, nameof(QuoteCurrency), source => ((SWPositionDTOViewModel)source).QuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<string?>(this, nameof(QuoteCurrency), source => ((SWPositionDTOViewModel)source).QuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<string?> ObserveUserCurrency() =>
-        new PropertyObservable<string?>(this, nameof(UserCurrency), source => ((SWPositionDTOViewModel)source).UserCurrency, startWithCurrentValue: true);
+        new PropertyObservable<string?>(this, nameof(UserCurrency), source => ((SWPositionDTOViewModel)source).UserCurrency, distinctUntilChanged: true);
 
     public IObservable<string?> ObserveSettlementCurrency() =>
-        new PropertyObservable<string?>(this, nameof(SettlementCurrency), source => ((SWPositionDTOViewModel)source).SettlementCurrency, startWithCurrentValue: true);
+        new PropertyObservable<string?>(this, nameof(SettlementCurrency), source => ((SWPositionDTOViewModel)source).SettlementCurrency, distinctUntilChanged: true);
 
     public IObservable<string?> ObserveQuantityExchangeUnit() =>
-        new PropertyObservable<string?>(this, nameof(QuantityExchangeUnit), source => ((SWPositionDTOViewModel)source).QuantityExchangeUnit, startWithCurrentValue: true);
+        new PropertyObservable<string?>(this, nameof(QuantityExchangeUnit), source => ((SWPositionDTOViewModel)source).QuantityExchangeUnit, distinctUntilChanged: true);
 
     public IObservable<decimal> ObserveMultiplier() =>
-        new PropertyObservable<decimal>(this, nameof(Multiplier), source => ((SWPositionDTOViewModel)source).Multiplier, startWithCurrentValue: true);
+        new PropertyObservable<decimal>(this, nameof(Multiplier), source => ((SWPositionDTOViewModel)source).Multiplier, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveEntryQuantityBaseCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(EntryQuantityBaseCurrency), source => ((SWPositionDTOViewModel)source).EntryQuantityBaseCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(EntryQuantityBaseCurrency), source => ((SWPositionDTOViewModel)source).EntryQuantityBaseCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveEntryQuantityQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(EntryQuantityQuoteCurrency), source => ((SWPositionDTOViewModel)source).EntryQuantityQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(EntryQuantityQuoteCurrency), source => ((SWPositionDTOViewModel)source).EntryQuantityQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveExposureBaseCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(ExposureBaseCurrency), source => ((SWPositionDTOViewModel)source).ExposureBaseCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(ExposureBaseCurrency), source => ((SWPositionDTOViewModel)source).ExposureBaseCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveExposureQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(ExposureQuoteCurrency), source => ((SWPositionDTOViewModel)source).ExposureQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(ExposureQuoteCurrency), source => ((SWPositionDTOViewModel)source).ExposureQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveExposureUserCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(ExposureUserCurrency), source => ((SWPositionDTOViewModel)source).ExposureUserCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(ExposureUserCurrency), source => ((SWPositionDTOViewModel)source).ExposureUserCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveLastPriceQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(LastPriceQuoteCurrency), source => ((SWPositionDTOViewModel)source).LastPriceQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(LastPriceQuoteCurrency), source => ((SWPositionDTOViewModel)source).LastPriceQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveUnrealisedPnLBaseCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(UnrealisedPnLBaseCurrency), source => ((SWPositionDTOViewModel)source).UnrealisedPnLBaseCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(UnrealisedPnLBaseCurrency), source => ((SWPositionDTOViewModel)source).UnrealisedPnLBaseCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveUnrealisedPnLQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(UnrealisedPnLQuoteCurrency), source => ((SWPositionDTOViewModel)source).UnrealisedPnLQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(UnrealisedPnLQuoteCurrency), source => ((SWPositionDTOViewModel)source).UnrealisedPnLQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveUnrealisedPnLSettlementCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(UnrealisedPnLSettlementCurrency), source => ((SWPositionDTOViewModel)source).UnrealisedPnLSettlementCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(UnrealisedPnLSettlementCurrency), source => ((SWPositionDTOViewModel)source).UnrealisedPnLSettlementCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveRealisedPnLBaseCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(RealisedPnLBaseCurrency), source => ((SWPositionDTOViewModel)source).RealisedPnLBaseCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(RealisedPnLBaseCurrency), source => ((SWPositionDTOViewModel)source).RealisedPnLBaseCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveRealisedPnLQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(RealisedPnLQuoteCurrency), source => ((SWPositionDTOViewModel)source).RealisedPnLQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(RealisedPnLQuoteCurrency), source => ((SWPositionDTOViewModel)source).RealisedPnLQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveRealisedPnLUserCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(RealisedPnLUserCurrency), source => ((SWPositionDTOViewModel)source).RealisedPnLUserCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(RealisedPnLUserCurrency), source => ((SWPositionDTOViewModel)source).RealisedPnLUserCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveRealisedPnLSettlementCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(RealisedPnLSettlementCurrency), source => ((SWPositionDTOViewModel)source).RealisedPnLSettlementCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(RealisedPnLSettlementCurrency), source => ((SWPositionDTOViewModel)source).RealisedPnLSettlementCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveTotalPnLBaseCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(TotalPnLBaseCurrency), source => ((SWPositionDTOViewModel)source).TotalPnLBaseCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(TotalPnLBaseCurrency), source => ((SWPositionDTOViewModel)source).TotalPnLBaseCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveTotalPnLQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(TotalPnLQuoteCurrency), source => ((SWPositionDTOViewModel)source).TotalPnLQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(TotalPnLQuoteCurrency), source => ((SWPositionDTOViewModel)source).TotalPnLQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveTotalPnLUserCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(TotalPnLUserCurrency), source => ((SWPositionDTOViewModel)source).TotalPnLUserCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(TotalPnLUserCurrency), source => ((SWPositionDTOViewModel)source).TotalPnLUserCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveTotalPnLSettlementCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(TotalPnLSettlementCurrency), source => ((SWPositionDTOViewModel)source).TotalPnLSettlementCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(TotalPnLSettlementCurrency), source => ((SWPositionDTOViewModel)source).TotalPnLSettlementCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginInitialBaseCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginInitialBaseCurrency), source => ((SWPositionDTOViewModel)source).MarginInitialBaseCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginInitialBaseCurrency), source => ((SWPositionDTOViewModel)source).MarginInitialBaseCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginInitialQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginInitialQuoteCurrency), source => ((SWPositionDTOViewModel)source).MarginInitialQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginInitialQuoteCurrency), source => ((SWPositionDTOViewModel)source).MarginInitialQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginInitialUserCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginInitialUserCurrency), source => ((SWPositionDTOViewModel)source).MarginInitialUserCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginInitialUserCurrency), source => ((SWPositionDTOViewModel)source).MarginInitialUserCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginInitialSettlementCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginInitialSettlementCurrency), source => ((SWPositionDTOViewModel)source).MarginInitialSettlementCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginInitialSettlementCurrency), source => ((SWPositionDTOViewModel)source).MarginInitialSettlementCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginMaintenanceBaseCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginMaintenanceBaseCurrency), source => ((SWPositionDTOViewModel)source).MarginMaintenanceBaseCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginMaintenanceBaseCurrency), source => ((SWPositionDTOViewModel)source).MarginMaintenanceBaseCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginMaintenanceQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginMaintenanceQuoteCurrency), source => ((SWPositionDTOViewModel)source).MarginMaintenanceQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginMaintenanceQuoteCurrency), source => ((SWPositionDTOViewModel)source).MarginMaintenanceQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginMaintenanceUserCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginMaintenanceUserCurrency), source => ((SWPositionDTOViewModel)source).MarginMaintenanceUserCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginMaintenanceUserCurrency), source => ((SWPositionDTOViewModel)source).MarginMaintenanceUserCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginMaintenanceSettlementCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginMaintenanceSettlementCurrency), source => ((SWPositionDTOViewModel)source).MarginMaintenanceSettlementCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginMaintenanceSettlementCurrency), source => ((SWPositionDTOViewModel)source).MarginMaintenanceSettlementCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginTotalBaseCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginTotalBaseCurrency), source => ((SWPositionDTOViewModel)source).MarginTotalBaseCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginTotalBaseCurrency), source => ((SWPositionDTOViewModel)source).MarginTotalBaseCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginTotalQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginTotalQuoteCurrency), source => ((SWPositionDTOViewModel)source).MarginTotalQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginTotalQuoteCurrency), source => ((SWPositionDTOViewModel)source).MarginTotalQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginTotalUserCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginTotalUserCurrency), source => ((SWPositionDTOViewModel)source).MarginTotalUserCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginTotalUserCurrency), source => ((SWPositionDTOViewModel)source).MarginTotalUserCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginTotalSettlementCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginTotalSettlementCurrency), source => ((SWPositionDTOViewModel)source).MarginTotalSettlementCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginTotalSettlementCurrency), source => ((SWPositionDTOViewModel)source).MarginTotalSettlementCurrency, distinctUntilChanged: true);
 
     public IObservable<DateTime> ObserveLastUpdateTimeUtc() =>
-        new PropertyObservable<DateTime>(this, nameof(LastUpdateTimeUtc), source => ((SWPositionDTOViewModel)source).LastUpdateTimeUtc, startWithCurrentValue: true);
+        new PropertyObservable<DateTime>(this, nameof(LastUpdateTimeUtc), source => ((SWPositionDTOViewModel)source).LastUpdateTimeUtc, distinctUntilChanged: true);
 
     public IObservable<BuySell?> ObserveBuySell() =>
-        new PropertyObservable<BuySell?>(this, nameof(BuySell), source => ((SWPositionDTOViewModel)source).BuySell, startWithCurrentValue: true);
+        new PropertyObservable<BuySell?>(this, nameof(BuySell), source => ((SWPositionDTOViewModel)source).BuySell, distinctUntilChanged: true);
 
     public IObservable<decimal?> ObserveROIExchange() =>
-        new PropertyObservable<decimal?>(this, nameof(ROIExchange), source => ((SWPositionDTOViewModel)source).ROIExchange, startWithCurrentValue: true);
+        new PropertyObservable<decimal?>(this, nameof(ROIExchange), source => ((SWPositionDTOViewModel)source).ROIExchange, distinctUntilChanged: true);
 
     public IObservable<decimal?> ObserveROMSW() =>
-        new PropertyObservable<decimal?>(this, nameof(ROMSW), source => ((SWPositionDTOViewModel)source).ROMSW, startWithCurrentValue: true);
+        new PropertyObservable<decimal?>(this, nameof(ROMSW), source => ((SWPositionDTOViewModel)source).ROMSW, distinctUntilChanged: true);
 
     public IObservable<decimal?> ObserveRON() =>
-        new PropertyObservable<decimal?>(this, nameof(RON), source => ((SWPositionDTOViewModel)source).RON, startWithCurrentValue: true);
+        new PropertyObservable<decimal?>(this, nameof(RON), source => ((SWPositionDTOViewModel)source).RON, distinctUntilChanged: true);
 
     public IObservable<decimal?> ObservePercentageOfOpenInterest() =>
-        new PropertyObservable<decimal?>(this, nameof(PercentageOfOpenInterest), source => ((SWPositionDTOViewModel)source).PercentageOfOpenInterest, startWithCurrentValue: true);
+        new PropertyObservable<decimal?>(this, nameof(PercentageOfOpenInterest), source => ((SWPositionDTOViewModel)source).PercentageOfOpenInterest, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveInstrumentOpenInterest() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(InstrumentOpenInterest), source => ((SWPositionDTOViewModel)source).InstrumentOpenInterest, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(InstrumentOpenInterest), source => ((SWPositionDTOViewModel)source).InstrumentOpenInterest, distinctUntilChanged: true);
 
     public IObservable<string?> ObserveApiKeyUniqueId() =>
-        new PropertyObservable<string?>(this, nameof(ApiKeyUniqueId), source => ((SWPositionDTOViewModel)source).ApiKeyUniqueId, startWithCurrentValue: true);
+        new PropertyObservable<string?>(this, nameof(ApiKeyUniqueId), source => ((SWPositionDTOViewModel)source).ApiKeyUniqueId, distinctUntilChanged: true);
 
     public IObservable<bool?> ObserveCanAdjustMargin() =>
-        new PropertyObservable<bool?>(this, nameof(CanAdjustMargin), source => ((SWPositionDTOViewModel)source).CanAdjustMargin, startWithCurrentValue: true);
+        new PropertyObservable<bool?>(this, nameof(CanAdjustMargin), source => ((SWPositionDTOViewModel)source).CanAdjustMargin, distinctUntilChanged: true);
 
     /// <summary>
     /// Calls the base first, then copies every projected column into its property. The

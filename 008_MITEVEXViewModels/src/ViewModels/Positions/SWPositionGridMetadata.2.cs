@@ -65,7 +65,7 @@ public partial class SWPositionGridMetadata
     private static DateTime LastUpdateTimeUtc(SWPositionDTO dto) => ((SWPositionAPIDTO)dto).LastUpdateTimeUTC;
 
     [GridColumn("Buy/Sell", AllowSort = true, AllowGroup = true, VisibleByDefault = false, SentimentCalculatorType = typeof(VirtualDataGrid.SentimentCalculators), SentimentCalculatorMethodName = nameof(VirtualDataGrid.SentimentCalculators.BuySellSentiment))]
-    private static BuySell? BuySell(SWPositionDTO dto) => ((SWPositionAPIDTO)dto).QuantityExchange >= 0m ? Models.EngineModels.BuySell.Buy : Models.EngineModels.BuySell.Sell;
+    private static BuySell? BuySell(SWPositionDTO dto) => ((SWPositionAPIDTO)dto).QuantityExchange >= 0m ? MITEVEX.Models.EngineModels.BuySell.Buy : MITEVEX.Models.EngineModels.BuySell.Sell;
 
     /// <summary>
     /// Aggregate = false on the percentage columns keeps these per-position ratios out of group

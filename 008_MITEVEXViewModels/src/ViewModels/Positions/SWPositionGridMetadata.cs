@@ -38,17 +38,17 @@ public partial class SWPositionGridMetadata
     private static string AccountName(SWPositionDTO dto) => dto.AccountName;
 
     /// <summary>
-    /// The MITEVEX symbol is passed as both symbol and displaySymbol.
+    /// The MITEVEX symbol is passed as both symbol and symbolSW.
     /// </summary>
     [GridCalculatedColumn("Symbol (MITEVEX)", AllowSort = true, AllowGroup = true, VisibleByDefault = false, CellSettingsType = typeof(SymbolColumnSettingsViewModel))]
-    private static SymbolValue SymbolSW(SWPositionDTO dto) => SymbolValue.From(dto.SWDisplayBaseCurrency, symbol: dto.SymbolSW, displaySymbol: dto.SymbolSW, dto.ExchangeName, dto.ApiKeyUniqueId);
+    private static SymbolValue SymbolSW(SWPositionDTO dto) => SymbolValue.From(dto.SWDisplayBaseCurrency, symbol: dto.SymbolSW, symbolSW: dto.SymbolSW, dto.ExchangeName, dto.ApiKeyUniqueId);
 
     /// <summary>
-    /// This differs from the column above only in the symbol argument. displaySymbol stays
-    /// dto.SymbolSW in both, so both columns are built from the same display symbol.
+    /// This differs from the column above only in the symbol argument. symbolSW stays
+    /// dto.SymbolSW in both, so both columns are built from the same MITEVEX symbol.
     /// </summary>
     [GridCalculatedColumn("Symbol (Exch)", AllowSort = true, AllowGroup = true, VisibleByDefault = false, CellSettingsType = typeof(SymbolColumnSettingsViewModel))]
-    private static SymbolValue SymbolExchange(SWPositionDTO dto) => SymbolValue.From(dto.SWDisplayBaseCurrency, symbol: dto.SymbolExchange, displaySymbol: dto.SymbolSW, dto.ExchangeName, dto.ApiKeyUniqueId);
+    private static SymbolValue SymbolExchange(SWPositionDTO dto) => SymbolValue.From(dto.SWDisplayBaseCurrency, symbol: dto.SymbolExchange, symbolSW: dto.SymbolSW, dto.ExchangeName, dto.ApiKeyUniqueId);
 
     /// <summary>
     /// This is the only symbol column shown by default. It is built from the whole DTO rather than

@@ -431,7 +431,7 @@ public partial class TradeTicketViewModel : ViewModelBase, IDockableContent
         // The sleep state is read once and used both for the risk confirmation and for the report
         // made before starting.
         var state = await DesktopServices.SleepHelper.ComputerIsSetToSleep();
-        if (!await UIAlgoRepresentationViewModel.ConfirmRiskIfNeeded(UIAlgoRepresentationViewModel.IsRiskState(state.IsSetToSleep, state.acLineStatus), start))
+        if (!await UIAlgoRepresentationViewModel.ConfirmRiskIfNeeded(UIAlgoRepresentationViewModel.IsRiskState(state.ComputerIsSetToSleep, state.ACLineStatus), start))
             return;
         if (DesktopServices.UISettingsService.GetUISettingsClone().ConfirmAlgoCreation)
         {
@@ -476,7 +476,7 @@ public partial class TradeTicketViewModel : ViewModelBase, IDockableContent
             return;
         // A sleep-risk start is reported only when the algo is actually started, not when it is
         // only created.
-        if(UIAlgoRepresentationViewModel.IsRiskState(state.IsSetToSleep, state.acLineStatus))
+        if(UIAlgoRepresentationViewModel.IsRiskState(state.ComputerIsSetToSleep, state.ACLineStatus))
             UIAlgoRepresentationViewModel.ReportSleepRiskStart(algoTradeAction.ExchangeName, algoTradeAction.AlgoName);
         await Task.Run(async () => await session.Start());
     }

@@ -4,6 +4,7 @@ using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.SubscriptionModels;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.Algos.Execution;
+using MITEVEX.WebService.Models;
 
 namespace MITEVEX.Models.Interfaces.Algos.Execution;
 
@@ -23,6 +24,7 @@ public interface ISessionAlgo : IDisposable
     List<SWOrderDTO> GetOrders();
     List<SWFillDTO> GetFills();
     string GetSerialisedAlgoToPersist();
+    Task<AlgoCreationFeedback> Create(ExecutionAlgoParameters prms, OrderCreationSource creationSource);
     Task Start();
     Task Stop(AlgorithmStopReason stopReason);
     Task<AlgoInfoDTO> CancelAllOpenOrdersForAlgoInTerminalStateAndReturnAlgoInfo();

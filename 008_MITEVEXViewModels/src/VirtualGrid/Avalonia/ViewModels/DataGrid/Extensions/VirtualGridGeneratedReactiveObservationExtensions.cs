@@ -20,6 +20,6 @@ public static class VirtualGridGeneratedReactiveObservationExtensions
         System.ArgumentNullException.ThrowIfNull(source);
         // The name string and the getter must name the same property, so a rename must update
         // both.
-        return new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<int>(source, "LeafCount", static candidate => ((DataGridViewModel<TModel, TKey, TRowViewModel>)candidate).LeafCount, true);
+        return new ReactiveUI.Binding.Observables.PropertyObservable<int>(source, "LeafCount", static candidate => ((DataGridViewModel<TModel, TKey, TRowViewModel>)candidate).LeafCount, true);
     }
 }
