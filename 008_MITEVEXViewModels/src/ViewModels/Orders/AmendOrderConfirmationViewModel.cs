@@ -42,6 +42,32 @@ namespace MITEVEX.ViewModels.ViewModels.Orders
         public string WarningMessage { get; private set; }
 
         /// <summary>
+        /// The order as it stands, with the new quantity or the new price (whichever is being
+        /// edited; the other is null).
+        /// </summary>
+        public AmendOrderConfirmationViewModel(SWOrderDTO order, decimal price, decimal? quantityEdit, decimal? priceEdit = null)
+        {
+            OrderSide = order.OrderSide;
+            BuySell = order.BuySell;
+            ExchangeNameString = order.ExchangeName.ToString();
+            AccountName = order.AccountName;
+            SymbolDisplay = AccountSymbolDisplayValue.From(order, order.SymbolSW);
+            TimeInForce = order.TimeInForce;
+            PostOnly = order.PostOnly;
+            ReduceOnly = order.ReduceOnly;
+            Quantity = order.QuantityExchange;
+            QuantityEdit = quantityEdit;
+            QuantityCurrency = order.QuantityExchangeUnit;
+            EditingQuantity = quantityEdit is not null;
+            Price = price;
+            PriceEdit = priceEdit;
+            QuoteCurrency = order.QuoteCurrency;
+            EditingPrice = priceEdit is not null;
+            _instrumentKind = order.ExchangeInstrumentKind;
+            WarningMessage = string.Empty;
+        }
+
+        /// <summary>
         /// Captions for the dialog's two buttons. Each pairs with the work method below it.
         /// </summary>
         public string YesText => "Confirm";

@@ -29,7 +29,7 @@ public partial class ClearCompletedOrdersViewModel : ViewModelBase
         try
         {
             var x = await _grid.SelectedRows!.ToList().GetChildItemsForAction(_grid.Grid.GetDescendantRows);
-            _ordersSource.MarkAsClearedFromCompletedOrders(x.Orders);
+            _ordersSource.MarkAsClearedFromCompletedOrders(x.childItems);
         }
         catch (Exception exception)
         {

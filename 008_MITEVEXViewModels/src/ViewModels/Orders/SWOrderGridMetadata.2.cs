@@ -15,6 +15,7 @@ using ReactiveUI;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
 using MITEVEX.ViewModels.ViewModels.Orders;
 using MITEVEX.Models.Interfaces;
+using MITEVEX.Utilities;
 
 namespace MITEVEX.ViewModels.ViewModels.Orders;
 
@@ -72,7 +73,7 @@ public partial class SWOrderGridMetadata
                 }
             }
 
-            return EditableCurrencyValue.CreateIfNotNullOrZero(code, amount);
+            return EditableCurrencyValue.CreateIfNotNullOrZero(code, amount, false, _ => Task.CompletedTask, 0);
         }
         catch (Exception ex)
         {
@@ -99,7 +100,7 @@ public partial class SWOrderGridMetadata
 
         if (order.CanAmendOrder)
         {
-            if (order.OrderState is OrderState.Open or OrderState.PartiallyFilledClosed or OrderState.PartiallyFilledOpen or OrderState.Triggered)
+            if (order.OrderState is MITEVEX.Models.EngineModels.OrderState.Open or MITEVEX.Models.EngineModels.OrderState.PartiallyFilledClosed or MITEVEX.Models.EngineModels.OrderState.PartiallyFilledOpen or MITEVEX.Models.EngineModels.OrderState.Triggered)
             {
                 return true;
             }
@@ -132,7 +133,7 @@ public partial class SWOrderGridMetadata
             // notification and no exception is raised.
             if (!DesktopServices.Subway.TryGetSWExchange(dto.ApiKeyUniqueId, out ISWExchange? swExchange))
             {
-                DesktopServices.NotificationService.PushManualNotification(Models.Logging.LoggerLevel.Error,
+                DesktopServices.NotificationService.PushManualNotification(MITEVEX.Models.Logging.LoggerLevel.Error,
                     dto.ExchangeName, "Amend Order Failed", "Could not amend order as SWExchange could not be found.", DateTime.Now);
 
                 return;
@@ -153,8 +154,8 @@ public partial class SWOrderGridMetadata
                         editAmountMatchingOrderDirection);
 
                     DialogResult result = await DesktopServices.WindowDialogService.ShowOptionalConfirmationDialog(
-                        dialogIdentifier: null,
-                        dialogContentViewModel: viewModel,
+                        string.Empty,
+                        viewModel,
                         "ConfirmOrderAmendment",
                         "Don't show on order amendment again.");
 
@@ -193,7 +194,7 @@ public partial class SWOrderGridMetadata
 
             if (!DesktopServices.Subway.TryGetSWExchange(dto.ApiKeyUniqueId, out ISWExchange? swExchange))
             {
-                DesktopServices.NotificationService.PushManualNotification(Models.Logging.LoggerLevel.Error,
+                DesktopServices.NotificationService.PushManualNotification(MITEVEX.Models.Logging.LoggerLevel.Error,
                     dto.ExchangeName, "Amend Order Failed", "Could not amend order as SWExchange could not be found.", DateTime.Now);
 
                 return;
@@ -207,8 +208,8 @@ public partial class SWOrderGridMetadata
                     // new price goes in the last argument.
                     AmendOrderConfirmationViewModel viewModel = new AmendOrderConfirmationViewModel(dto, dto.Price.Value, null, editPrice);
                     DialogResult result = await DesktopServices.WindowDialogService.ShowOptionalConfirmationDialog(
-                        dialogIdentifier: null,
-                        dialogContentViewModel: viewModel,
+                        string.Empty,
+                        viewModel,
                         "ConfirmOrderAmendment",
                         "Don't show on order amendment again.");
 

@@ -16,6 +16,7 @@ using VirtualGrid.Avalonia.ViewModels.DataGrid.Cells;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 using VirtualGrid.Common;
 using Sentiment = VirtualGrid.Common.Sentiment;
+using BoolColumn = VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes.BoolColumn;
 
 namespace MITEVEX.ViewModels.ViewModels.Orders;
 

@@ -84,7 +84,7 @@ public partial class SWOrderGridMetadata
             // The return value is ignored. The null check on exchange below decides whether the
             // instrument lookup runs.
             DesktopServices.Subway.TryGetSWExchange(dto.ApiKeyUniqueId, out var exchange);
-            if (exchange != null && exchange?.IBob.TryGetSWInstrument(dto.SymbolSW, ref instrument) == true)
+            if (exchange != null && exchange?.IBob.TryGetSWInstrument(dto.SymbolSW, out instrument) == true)
             {
                 // Quantity edits are rounded to the instrument's quantity step, not its price
                 // step.
@@ -93,7 +93,7 @@ public partial class SWOrderGridMetadata
 
             // If the instrument isn't found, the step falls back to 0.000000001 so editing still
             // works. Here no instrument is passed, unlike in Price.
-            return EditableCurrencyValue.CreateIfNotNullOrZero(dto.QuantityExchangeUnit, dto.QuantityExchange, OrderIsInEditableState(dto), GetEditQuantityTask(dto), tickSize ?? 0.000000001M, null, 0, null, dto.BuySell, coloured: true);
+            return EditableCurrencyValue.CreateIfNotNullOrZero(dto.QuantityExchangeUnit, dto.QuantityExchange, OrderIsInEditableState(dto), GetEditQuantityTask(dto), tickSize ?? 0.000000001M, null, 0, null, dto.BuySell);
         }
         catch (Exception ex)
         {
@@ -115,14 +115,14 @@ public partial class SWOrderGridMetadata
             SWInstrumentDTO? instrument = null;
 
             DesktopServices.Subway.TryGetSWExchange(dto.ApiKeyUniqueId, out var exchange);
-            if (exchange != null && exchange?.IBob.TryGetSWInstrument(dto.SymbolSW, ref instrument) == true)
+            if (exchange != null && exchange?.IBob.TryGetSWInstrument(dto.SymbolSW, out instrument) == true)
             {
                 // Price edits are rounded to the instrument's price step.
                 tickSize = instrument?.PriceStepSize;
             }
 
             // The instrument itself is passed along with the step, unlike in QuantityExchange.
-            return EditableCurrencyValue.CreateIfNotNullOrZero(dto.QuoteCurrency, dto.Price, OrderIsInEditableState(dto), GetEditPriceTask(dto), tickSize ?? 0.000000001M, instrument, 0, null, dto.BuySell, coloured: true);
+            return EditableCurrencyValue.CreateIfNotNullOrZero(dto.QuoteCurrency, dto.Price, OrderIsInEditableState(dto), GetEditPriceTask(dto), tickSize ?? 0.000000001M, instrument, 0, null, dto.BuySell);
         }
         catch (Exception ex)
         {
@@ -133,13 +133,13 @@ public partial class SWOrderGridMetadata
     }
 
     [GridCalculatedColumn("Fill Price", AllowSort = true, Aggregate = false, Format = ColumnFormatting.SignificantDigits)]
-    static private CurrencyValue? AveragePrice(SWOrderDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.AveragePrice);
+    static private CurrencyValue AveragePrice(SWOrderDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.AveragePrice);
 
     [GridCalculatedColumn("Filled Quantity Quote", AllowSort = true, Format = ColumnFormatting.RemoveTrailingZeros, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), VisibleByDefault = false)]
-    static private CurrencyValue? FilledQuantityQuote(SWOrderDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.FilledQuantityQuote);
+    static private CurrencyValue FilledQuantityQuote(SWOrderDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.FilledQuantityQuote);
 
     [GridCalculatedColumn("Filled Quantity", AllowSort = true, Format = ColumnFormatting.RemoveTrailingZeros, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate))]
-    static private CurrencyValue? FilledQuantity(SWOrderDTO dto) => CurrencyValue.From(dto.QuantityExchangeUnit, dto.FilledQuantity);
+    static private CurrencyValue FilledQuantity(SWOrderDTO dto) => CurrencyValue.From(dto.QuantityExchangeUnit, dto.FilledQuantity);
 
     [GridColumn("Type (Exch)", AllowSort = true, AllowGroup = true, VisibleByDefault = false)]
     static private ExchangeInstrumentKind? ExchangeInstrumentKind(SWOrderDTO dto) => dto.ExchangeInstrumentKind;
@@ -169,22 +169,22 @@ public partial class SWOrderGridMetadata
     static private bool? BotOrder(SWOrderDTO dto) => dto.BotOrder;
 
     [GridCalculatedColumn("Trigger Price", AllowSort = true, VisibleByDefault = false, Format = ColumnFormatting.RemoveTrailingZeros)]
-    static private CurrencyValue? TriggerPrice(SWOrderDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.TriggerPrice);
+    static private CurrencyValue TriggerPrice(SWOrderDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.TriggerPrice);
 
     [GridColumn("Trigger Reference Price", AllowSort = true, VisibleByDefault = false, Format = ColumnFormatting.RemoveTrailingZeros)]
     static private TriggerReferencePrice? TriggerReferencePrice(SWOrderDTO dto) => dto.TriggerReferencePrice;
 
     [GridCalculatedColumn("Trigger Offset Price", AllowSort = true, VisibleByDefault = false, Format = ColumnFormatting.RemoveTrailingZeros)]
-    static private CurrencyValue? TriggerOffsetPrice(SWOrderDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.TriggerOffsetPrice);
+    static private CurrencyValue TriggerOffsetPrice(SWOrderDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.TriggerOffsetPrice);
 
     [GridCalculatedColumn("Fee (Quote)", AllowSort = true, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), VisibleByDefault = false)]
-    static private CurrencyValue? FeesQuoteCurrency(SWOrderDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.FeesQuoteCurrency);
+    static private CurrencyValue FeesQuoteCurrency(SWOrderDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.FeesQuoteCurrency);
 
     [GridCalculatedColumn("Fee (Base)", AllowSort = true, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), VisibleByDefault = false)]
-    static private CurrencyValue? FeesBaseCurrency(SWOrderDTO dto) => CurrencyValue.From(dto.BaseCurrency, dto.FeesBaseCurrency);
+    static private CurrencyValue FeesBaseCurrency(SWOrderDTO dto) => CurrencyValue.From(dto.BaseCurrency, dto.FeesBaseCurrency);
 
     [GridCalculatedColumn("Fee", AllowSort = true, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), VisibleByDefault = false, ColumnType = typeof(UserCurrencyColumn))]
-    static private CurrencyValue? FeesUserCurrency(SWOrderDTO dto) => CurrencyValue.From(dto.UserCurrency, dto.FeesUserCurrency);
+    static private CurrencyValue FeesUserCurrency(SWOrderDTO dto) => CurrencyValue.From(dto.UserCurrency, dto.FeesUserCurrency);
 
     [GridColumn("Qty (Exch) Unit", AllowSort = true, AllowGroup = true, VisibleByDefault = false)]
     static private string QuantityExchangeUnit(SWOrderDTO dto) => dto.QuantityExchangeUnit;

@@ -245,6 +245,26 @@ public class SWRiskMetricGridMetaData
 
     #region Column Definitions
 
+    /// <summary>
+    /// The member names the columns bind to: each column's binding member, member path and view
+    /// model property carry its own name.
+    /// </summary>
+    private static class ColumnNames
+    {
+        public const string ApiKeyUniqueId = nameof(ApiKeyUniqueId);
+        public const string AccountName = nameof(AccountName);
+        public const string Exchange = nameof(Exchange);
+        public const string CustomLeverageNumber = nameof(CustomLeverageNumber);
+        public const string DerivativeNotional = nameof(DerivativeNotional);
+        public const string SpotBalance = nameof(SpotBalance);
+        public const string StableBalance = nameof(StableBalance);
+        public const string FiatBalance = nameof(FiatBalance);
+        public const string UPnL = nameof(UPnL);
+        public const string CrossAccountLeverage = nameof(CrossAccountLeverage);
+        public const string CrossMaintenanceMargin = nameof(CrossMaintenanceMargin);
+        public const string CrossMarginRatio = nameof(CrossMarginRatio);
+    }
+
     public static class Columns
     {
         /// <summary>

@@ -57,21 +57,21 @@ public class SWWatchlistGridMetadata
     {
         // The MITEVEX symbol is passed as both the second and third arguments. SymbolExchange
         // below differs only in the second argument, which there takes the exchange's own symbol.
-        return SymbolValue.From(dto.SWDisplayBaseCurrency, dto.SymbolSW, dto.SymbolSW, dto.ExchangeName);
+        return SymbolValue.From(dto.SWDisplayBaseCurrency, dto.SymbolSW, dto.SymbolSW, dto.ExchangeName, null);
     }
     
     [GridCalculatedColumn("Symbol (Exch)", AllowSort = true, AllowGroup = true, VisibleByDefault = false,
         CellSettingsType = typeof(SymbolColumnSettingsViewModel))]
     private static SymbolValue SymbolExchange(WatchlistItem dto)
     {
-        return SymbolValue.From(dto.SWDisplayBaseCurrency, dto.SymbolExchange, dto.SymbolSW, dto.ExchangeName);
+        return SymbolValue.From(dto.SWDisplayBaseCurrency, dto.SymbolExchange, dto.SymbolSW, dto.ExchangeName, null);
     }
     
     [GridCalculatedColumn("Symbol", AllowSort = true, AllowGroup = true,
         CellSettingsType = typeof(SymbolColumnSettingsViewModel))]
     private static SymbolDisplayValue SymbolDisplay(WatchlistItem dto)
     {
-        return SymbolDisplayValue.From(dto, dto.SymbolSW);
+        return SymbolDisplayValue.From(dto, dto.SymbolSW, null);
     }
     
     [GridColumn("Underlying", AllowGroup = true)]
@@ -179,12 +179,11 @@ public class SWWatchlistGridMetadata
     public static class Columns
     {
         /// <summary>
-        /// The object initializer runs after the constructor, so AllowSortBy = false overrides
-        /// allowSortBy: true. This matches the attribute and keeps the Id column out of Sortable.
+        /// AllowSortBy = false matches the attribute and keeps the Id column out of Sortable.
         /// </summary>
         public static readonly DisplayColumn<WatchlistItem, int, int> UniqueId =
             new DisplayColumn<WatchlistItem, int, int>(nameof(UniqueId),
-                model => SWWatchlistGridMetadata.UniqueId(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.UniqueId(model))
             {
                 ColumnHeader = "Id",
                 BindingMember = "UniqueId",
@@ -208,7 +207,7 @@ public class SWWatchlistGridMetadata
         /// </summary>
         public static readonly DisplayColumn<WatchlistItem, int, ExchangeName?> ExchangeName =
             new DisplayColumn<WatchlistItem, int, ExchangeName?>(nameof(ExchangeName),
-                model => SWWatchlistGridMetadata.ExchangeName(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.ExchangeName(model))
             {
                 ColumnHeader = "Exchange",
                 BindingMember = "ExchangeName",
@@ -234,7 +233,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, ExchangeSite?> Site =
             new DisplayColumn<WatchlistItem, int, ExchangeSite?>(nameof(Site),
-                model => SWWatchlistGridMetadata.Site(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.Site(model))
             {
                 ColumnHeader = "Site",
                 BindingMember = "Site",
@@ -256,7 +255,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, InstrumentKind?> Type =
             new DisplayColumn<WatchlistItem, int, InstrumentKind?>(nameof(Type),
-                model => SWWatchlistGridMetadata.Type(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.Type(model))
             {
                 ColumnHeader = "Type",
                 BindingMember = "Type",
@@ -282,7 +281,7 @@ public class SWWatchlistGridMetadata
         /// </summary>
         public static readonly DisplayColumn<WatchlistItem, int, SymbolValue> SymbolSW =
             new DisplayColumn<WatchlistItem, int, SymbolValue>(nameof(SymbolSW),
-                model => SWWatchlistGridMetadata.SymbolSW(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.SymbolSW(model))
             {
                 ColumnHeader = "Symbol (MITEVEX)",
                 BindingMember = "SymbolSW",
@@ -307,7 +306,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, SymbolValue> SymbolExchange =
             new DisplayColumn<WatchlistItem, int, SymbolValue>(nameof(SymbolExchange),
-                model => SWWatchlistGridMetadata.SymbolExchange(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.SymbolExchange(model))
             {
                 ColumnHeader = "Symbol (Exch)",
                 BindingMember = "SymbolExchange",
@@ -332,7 +331,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, SymbolDisplayValue> SymbolDisplay =
             new DisplayColumn<WatchlistItem, int, SymbolDisplayValue>(nameof(SymbolDisplay),
-                model => SWWatchlistGridMetadata.SymbolDisplay(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.SymbolDisplay(model))
             {
                 ColumnHeader = "Symbol",
                 BindingMember = "SymbolDisplay",
@@ -357,7 +356,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, string> Underlying =
             new DisplayColumn<WatchlistItem, int, string>(nameof(Underlying),
-                model => SWWatchlistGridMetadata.Underlying(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.Underlying(model))
             {
                 ColumnHeader = "Underlying",
                 BindingMember = "Underlying",
@@ -382,7 +381,7 @@ public class SWWatchlistGridMetadata
         /// </summary>
         public static readonly DisplayColumn<WatchlistItem, int, CurrencyValue> LastPrice =
             new DisplayColumn<WatchlistItem, int, CurrencyValue>(nameof(LastPrice),
-                model => SWWatchlistGridMetadata.LastPrice(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.LastPrice(model))
             {
                 ColumnHeader = "Last Price",
                 BindingMember = "LastPrice",
@@ -407,7 +406,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, CurrencyValue> MarkPrice =
             new DisplayColumn<WatchlistItem, int, CurrencyValue>(nameof(MarkPrice),
-                model => SWWatchlistGridMetadata.MarkPrice(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.MarkPrice(model))
             {
                 ColumnHeader = "Mark Price",
                 BindingMember = "MarkPrice",
@@ -431,7 +430,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, CurrencyValue> IndexPrice =
             new DisplayColumn<WatchlistItem, int, CurrencyValue>(nameof(IndexPrice),
-                model => SWWatchlistGridMetadata.IndexPrice(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.IndexPrice(model))
             {
                 ColumnHeader = "Index Price",
                 BindingMember = "IndexPrice",
@@ -455,7 +454,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, decimal?> Change24H =
             new DisplayColumn<WatchlistItem, int, decimal?>(nameof(Change24H),
-                model => SWWatchlistGridMetadata.Change24H(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.Change24H(model))
             {
                 ColumnHeader = "24H Change",
                 BindingMember = "Change24H",
@@ -480,7 +479,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, CurrencyValue> Volume24HrInDefaultCurrency =
             new DisplayColumn<WatchlistItem, int, CurrencyValue>(nameof(Volume24HrInDefaultCurrency),
-                model => SWWatchlistGridMetadata.Volume24HrInDefaultCurrency(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.Volume24HrInDefaultCurrency(model))
             {
                 ColumnHeader = "24H Volume",
                 BindingMember = "Volume24HrInDefaultCurrency",
@@ -504,7 +503,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, CurrencyValue> Volume24HInUserCurrency =
             new DisplayColumn<WatchlistItem, int, CurrencyValue>(nameof(Volume24HInUserCurrency),
-                model => SWWatchlistGridMetadata.Volume24HInUserCurrency(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.Volume24HInUserCurrency(model))
             {
                 ColumnHeader = "24H Volume",
                 BindingMember = "Volume24HInUserCurrency",
@@ -529,7 +528,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, CurrencyValue> High24H =
             new DisplayColumn<WatchlistItem, int, CurrencyValue>(nameof(High24H),
-                model => SWWatchlistGridMetadata.High24H(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.High24H(model))
             {
                 ColumnHeader = "24H High",
                 BindingMember = "High24H",
@@ -553,7 +552,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, CurrencyValue> Low24H =
             new DisplayColumn<WatchlistItem, int, CurrencyValue>(nameof(Low24H),
-                model => SWWatchlistGridMetadata.Low24H(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.Low24H(model))
             {
                 ColumnHeader = "24H Low",
                 BindingMember = "Low24H",
@@ -577,7 +576,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, CurrencyValue> OpenInterestInDefaultQuantityCurrency =
             new DisplayColumn<WatchlistItem, int, CurrencyValue>(nameof(OpenInterestInDefaultQuantityCurrency),
-                model => SWWatchlistGridMetadata.OpenInterestInDefaultQuantityCurrency(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.OpenInterestInDefaultQuantityCurrency(model))
             {
                 ColumnHeader = "Open Interest",
                 BindingMember = "OpenInterestInDefaultQuantityCurrency",
@@ -601,7 +600,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, CurrencyValue> OpenInterestInUserCurrency =
             new DisplayColumn<WatchlistItem, int, CurrencyValue>(nameof(OpenInterestInUserCurrency),
-                model => SWWatchlistGridMetadata.OpenInterestInUserCurrency(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.OpenInterestInUserCurrency(model))
             {
                 ColumnHeader = "Open Interest",
                 BindingMember = "OpenInterestInUserCurrency",
@@ -626,7 +625,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, decimal?> Funding =
             new DisplayColumn<WatchlistItem, int, decimal?>(nameof(Funding),
-                model => SWWatchlistGridMetadata.Funding(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.Funding(model))
             {
                 ColumnHeader = "Funding",
                 BindingMember = "Funding",
@@ -651,7 +650,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, DateTime?> FundingTime =
             new DisplayColumn<WatchlistItem, int, DateTime?>(nameof(FundingTime),
-                model => SWWatchlistGridMetadata.FundingTime(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.FundingTime(model))
             {
                 ColumnHeader = "Funding Time",
                 BindingMember = "FundingTime",
@@ -671,7 +670,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, decimal?> FundingAPR =
             new DisplayColumn<WatchlistItem, int, decimal?>(nameof(FundingAPR),
-                model => SWWatchlistGridMetadata.FundingAPR(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.FundingAPR(model))
             {
                 ColumnHeader = "Funding APR",
                 BindingMember = "FundingAPR",
@@ -1029,12 +1028,11 @@ public class SWWatchlistGridMetadata
             PageSize = pageSize,
             MaxTrackedPages = maxTrackedPages,
             NotificationScheduler = notificationScheduler ?? DataGridDefaults.NotificationScheduler ?? Scheduler.Immediate,
+            // The projection is ignored. Every row gets a fresh view model with the same command and
+            // callback, whatever item it shows.
+            RowViewModelFactory = (projection) =>
+                CreateRowViewModel(toggleGroupCommand, configureRow),
         };
-
-        // The projection is ignored. Every row gets a fresh view model with the same command and
-        // callback, whatever item it shows.
-        options.RowViewModelFactory = (projection) =>
-            CreateRowViewModel(toggleGroupCommand, configureRow);
 
         return options;
      }

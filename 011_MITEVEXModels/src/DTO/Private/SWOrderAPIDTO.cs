@@ -32,6 +32,7 @@ public record SWOrderAPIDTO : CCUserRecord
     public decimal? AveragePrice { get; set; }
     public decimal? FilledQuantity { get; set; }
     public decimal? FilledQuantityQuote { get; set; }
+    public decimal? FilledQuantityUserCurrency { get; set; }
     public decimal? TriggerPrice { get; set; }
     public TriggerReferencePrice? TriggerReferencePrice { get; set; }
     public decimal? TriggerOffsetPrice { get; set; }

@@ -8,4 +8,9 @@ public enum GridElementSize
     Small = 0,
     Medium = 1,
     Large = 2,
+
+    // Names other parts of the program give these sizes.
+    Tiny = Small,
+    Compact = Small,
+    Normal = Medium,
 }
