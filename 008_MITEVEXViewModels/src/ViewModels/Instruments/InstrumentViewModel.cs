@@ -82,10 +82,10 @@ public partial class InstrumentViewModel:ViewModelBase
     public partial ApiKeyDTO? ApiKey { get; private set; }
 
     [ObservableProperty]
-    public partial AccountSymbolDisplayValue? AccountSymbolDisplay { get; private set; }
+    public partial AccountSymbolDisplayValue AccountSymbolDisplay { get; private set; }
 
     [ObservableProperty]
-    public partial SymbolDisplayValue? SymbolDisplay { get; private set; }
+    public partial SymbolDisplayValue SymbolDisplay { get; private set; }
 
     public AccountInstrumentDTO? AccountInstrument { get; set; }
 

@@ -294,7 +294,7 @@ public partial class OrderbookDataViewModel : ViewModelBase, IAsyncDisposable
 
         while (_currentObSubs.Count > topIndex)
         {
-            await InstrumentsService.SubscribeToSWFullOrderBook(SWSubscribeType.Unsubscribe,
+            await DesktopServices.InstrumentsService.SubscribeToSWFullOrderBook(SWSubscribeType.Unsubscribe,
                 _currentObSubs[0].instrument, _currentObSubs[0].callback,
                 _currentObSubs[0].currencyType);
             _currentObSubs.RemoveAt(0);
@@ -302,7 +302,7 @@ public partial class OrderbookDataViewModel : ViewModelBase, IAsyncDisposable
 
         while (_currentTradeSubs.Count > topIndex)
         {
-            await InstrumentsService.SubscribeToSWTrades(SWSubscribeType.Unsubscribe,
+            await DesktopServices.InstrumentsService.SubscribeToSWTrades(SWSubscribeType.Unsubscribe,
                 _currentTradeSubs[0].instrument, _currentTradeSubs[0].callback);
             _currentTradeSubs.RemoveAt(0);
         }
@@ -400,7 +400,7 @@ public partial class OrderbookDataViewModel : ViewModelBase, IAsyncDisposable
         // The entry is recorded before the subscribe call, so a later cleanup will also try to
         // unsubscribe it if the subscribe call threw.
         _currentObSubs.Add((instrument, currencyType, callback));
-        await InstrumentsService.SubscribeToSWFullOrderBook(SWSubscribeType.Subscribe, instrument, callback,
+        await DesktopServices.InstrumentsService.SubscribeToSWFullOrderBook(SWSubscribeType.Subscribe, instrument, callback,
                                                             currencyType);
     }
 
@@ -411,7 +411,7 @@ public partial class OrderbookDataViewModel : ViewModelBase, IAsyncDisposable
         var generation = Volatile.Read(in _tradeGeneration);
         Func<SWTradeDTO, Task> callback = trade
             => TradeCallback(trade, generation);
-        await InstrumentsService.SubscribeToSWTrades(SWSubscribeType.Subscribe, instrument, callback);
+        await DesktopServices.InstrumentsService.SubscribeToSWTrades(SWSubscribeType.Subscribe, instrument, callback);
         _currentTradeSubs.Add((instrument, callback));
     }
 

@@ -13,6 +13,7 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using static MITEVEX.ViewModels.Services.DesktopServices;
+using ReactiveUI;
 
 namespace MITEVEX.ViewModels.ViewModels.Trading;
 
@@ -86,7 +87,7 @@ public abstract partial class TradeParametersViewModelBase : ViewModelBase, IDis
 
                 SymbolDisplay = AccountSymbolDisplayValue.From(x.Instrument, keyDTO.AccountName, keyDTO.UniqueId, symbolSW: x.SymbolSW);
                 // Subscribe to BBO so that the quantity can be translated into the user currency.
-                InstrumentsService.SubcribeToBBO(SWSubscribeType.Subscribe, x.Instrument, OnBBOChanged);
+                DesktopServices.InstrumentsService.SubcribeToBBO(SWSubscribeType.Subscribe, x.Instrument, OnBBOChanged);
             })
             .Subscribe()
             .DisposeWith(_disposables);
@@ -214,7 +215,7 @@ public abstract partial class TradeParametersViewModelBase : ViewModelBase, IDis
 
         // The price callback supplies GetPriceForParameters(bestBid) with an empty message. Only
         // ReturnedValue is kept.
-        return (await InstrumentsService.ConvertCurrency(instrumentDTO, instrumentDTO.DefaultQuantityCurrencyType, CurrencyType.UserChosen, quantityInDefaultQuantityCurrency, () => Task.FromResult<(decimal? ReturnedValue, string SubjectMessage)>((GetPriceForParameters(bestBid), string.Empty)))).ReturnedValue;
+        return (await DesktopServices.InstrumentsService.ConvertCurrency(instrumentDTO, instrumentDTO.DefaultQuantityCurrencyType, CurrencyType.UserChosen, quantityInDefaultQuantityCurrency, () => Task.FromResult<(decimal? ReturnedValue, string SubjectMessage)>((GetPriceForParameters(bestBid), string.Empty)))).ReturnedValue;
     }
 
     /// <summary>
@@ -257,7 +258,7 @@ public abstract partial class TradeParametersViewModelBase : ViewModelBase, IDis
         _disposables.Dispose();
         if (_instrument != null)
         {
-            InstrumentsService.SubcribeToBBO(SWSubscribeType.Unsubscribe, _instrument, OnBBOChanged);
+            DesktopServices.InstrumentsService.SubcribeToBBO(SWSubscribeType.Unsubscribe, _instrument, OnBBOChanged);
         }
     }
 }

@@ -11,14 +11,14 @@ namespace MITEVEX.Core.ViewModels.Services.Dialogs;
 public static class DialogServiceExtensions
 {
     /// <summary>
-    /// Single-button message. Passing null for No and Cancel makes GetIcon choose the information
-    /// icon.
+    /// Single-button message, an OK button unless a text is given. Passing null for No and Cancel
+    /// makes GetIcon choose the information icon.
     /// </summary>
     public static Task<DialogResult> ShowMessage(
         this IOverlayDialogService service,
-        string title,
-        string message,
-        string yesText,
+        string title = "",
+        string message = "",
+        string yesText = "OK",
         CancellationToken? cancellationToken = default)
     {
         return service.ShowMessage(title, message, yesText, null, null, cancellationToken);

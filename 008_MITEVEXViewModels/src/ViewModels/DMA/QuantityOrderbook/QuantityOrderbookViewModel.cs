@@ -258,7 +258,7 @@ public partial class QuantityOrderbookViewModel : ViewModelBase, IDockableConten
             }
             if (_selectionService.SelectedExchangeAccount is { } account)
             {
-                foreach (var template in TradingDefaultsSettingsService.GetTradingDefaultsClone().ClosePositionsAlgoParams.Values.OrderBy(x => x.DisplayName))
+                foreach (var template in DesktopServices.TradingDefaultsSettingsService.GetTradingDefaultsClone().ClosePositionsAlgoParams.Values.OrderBy(x => x.DisplayName))
                 {
                     // Only templates whose algo is permissioned for the account's exchange are
                     // offered; they are sorted by display name.
@@ -312,7 +312,7 @@ public partial class QuantityOrderbookViewModel : ViewModelBase, IDockableConten
 
     private static AdaptiveChaseParams BuildAdaptiveChaseParameters(ClosePositionWithAdaptiveChaseConfiguration template, AccountInstrumentDTO instrument, decimal quantity, decimal minValueInDefaultQuantityCurrency, decimal referencePrice)
     {
-        var settings = TradingDefaultsSettingsService.GetTradingDefaultsClone();
+        var settings = DesktopServices.TradingDefaultsSettingsService.GetTradingDefaultsClone();
         var maxClipSize = AlgoUIHelper.GetAdaptiveChaseMaxClipSizeFromAggressionLevel(settings, template.MaxSizeAggressionLevel);
         var minClipSize = AlgoUIHelper.GetAdaptiveChaseMinClipSizeFromAggressionLevel(settings, template.MinSizeAggressionLevel);
         var chaseLevel = AlgoUIHelper.GetAdaptiveChaseOrderbookLevelFromAggressionLevel(settings, template.ChaseAggressionLevel);
@@ -336,7 +336,7 @@ public partial class QuantityOrderbookViewModel : ViewModelBase, IDockableConten
         ensureCurrent();
         // The template is read from current settings, so one deleted since the options were built
         // stops the trade here.
-        var template = option.TemplateId is { } templateId && TradingDefaultsSettingsService.GetTradingDefaultsClone().ClosePositionsAlgoParams.TryGetValue(templateId, out var found) ? found : throw new Exception("The selected algo template is no longer available");
+        var template = option.TemplateId is { } templateId && DesktopServices.TradingDefaultsSettingsService.GetTradingDefaultsClone().ClosePositionsAlgoParams.TryGetValue(templateId, out var found) ? found : throw new Exception("The selected algo template is no longer available");
         var parameters = await BuildAlgoParameters(template, instrument, account, quantity, buySell, referencePrice, reduceOnly);
         ensureCurrent();
         var validation = await _executionAlgoHelper.GetValdidationFeedBack(option.AlgoName, parameters, OrderCreationSource.QuantityOrderbook);
@@ -430,7 +430,7 @@ public partial class QuantityOrderbookViewModel : ViewModelBase, IDockableConten
         // Sleep risk is only reported after the algo was created successfully.
         if (UIAlgoRepresentationViewModel.IsRiskState(sleepState.Item1, sleepState.Item3))
         {
-            UIAlgoRepresentationViewModel.ReportSleepRiskStart(tradeAction.ExchangeName, tradeAction.AlgoName);
+            UIAlgoRepresentationViewModel.ReportSleepRiskStart(tradeAction.ExchangeName, tradeAction.AlgoName, tradeAction.ApiKeyDTO.AccountName);
         }
         ensureCurrent();
         await Task.Run(() => { ensureCurrent(); return algo.Start(); });
@@ -508,7 +508,7 @@ public partial class QuantityOrderbookViewModel : ViewModelBase, IDockableConten
         }
         // Conversion uses the limit price for limit orders and the best price otherwise.
         Func<Task<(decimal?, string)>> getPrice = () => Task.FromResult((price ?? bbo, string.Empty));
-        var converted = (await InstrumentsService.ConvertCurrency(accountInstrument, CurrencyType.User, accountInstrument.DefaultQuantityCurrencyType, quantityInUserCurrency, getPrice));
+        var converted = (await DesktopServices.InstrumentsService.ConvertCurrency(accountInstrument, CurrencyType.User, accountInstrument.DefaultQuantityCurrencyType, quantityInUserCurrency, getPrice));
         ensureCurrent();
         var convertedQuantity = converted.ReturnedValue ?? throw new Exception($"Could not convert from {userCurrency} to {accountInstrument.GetDefaultQuantityCurrency()}. Full path: {converted.Path}");
         var quantity = InstrumentHelper.RoundToQuantityStepSize(instrument, convertedQuantity);
@@ -518,12 +518,12 @@ public partial class QuantityOrderbookViewModel : ViewModelBase, IDockableConten
             return;
         }
 
-        Func<Task<decimal?>> getConvertedPrice = async () => (await InstrumentsService.ConvertCurrency(accountInstrument, CurrencyType.User, CurrencyType.Quantity, quantityInUserCurrency, getPrice)).ReturnedValue;
+        Func<Task<decimal?>> getConvertedPrice = async () => (await DesktopServices.InstrumentsService.ConvertCurrency(accountInstrument, CurrencyType.User, CurrencyType.Quantity, quantityInUserCurrency, getPrice)).ReturnedValue;
         Func<Task<decimal?>> minimumPriceInDefaultQuantityCurrency = () => Task.FromResult<decimal?>(price ?? bbo);
         // Snapshot subscriptions go into _tradeSubscriptions so DisposeDataAsync tears them down
         // when the context is replaced.
         Func<Task<OrderBookSnapshot>> requestOrderBookTopSnapshot = () => FirstOrderbookSnapshot.ReadAsync(
-            (type, callback) => InstrumentsService.SubscribeToSWFullOrderBook(type, accountInstrument, callback, accountInstrument.DefaultQuantityCurrencyType),
+            (type, callback) => DesktopServices.InstrumentsService.SubscribeToSWFullOrderBook(type, accountInstrument, callback, accountInstrument.DefaultQuantityCurrencyType),
             _tradeSubscriptions, ensureCurrent);
 
         SWPlaceOrder order = option.Kind is QuantityOrderbookOrderKind.Limit
@@ -605,12 +605,12 @@ public partial class QuantityOrderbookViewModel : ViewModelBase, IDockableConten
         // The services use explicit subscribe and unsubscribe calls; the matching unsubscription
         // is tied to the returned disposable.
         UISettingsService.SubscribeToSettingsChanged(SWSubscribeType.SubscribeForever, OnUISettingsUpdated);
-        TradingDefaultsSettingsService.SubscribeToSettingsChanged(SWSubscribeType.SubscribeForever, OnTradingDefaultsUpdated);
+        DesktopServices.TradingDefaultsSettingsService.SubscribeToSettingsChanged(SWSubscribeType.SubscribeForever, OnTradingDefaultsUpdated);
         EngineSettingsService.SubscribeToSettingsChanged(SWSubscribeType.SubscribeForever, OnEngineSettingsUpdated);
         disposables.Add(Disposable.Create(() =>
         {
             UISettingsService.SubscribeToSettingsChanged(SWSubscribeType.UnsubscribeForever, OnUISettingsUpdated);
-            TradingDefaultsSettingsService.SubscribeToSettingsChanged(SWSubscribeType.UnsubscribeForever, OnTradingDefaultsUpdated);
+            DesktopServices.TradingDefaultsSettingsService.SubscribeToSettingsChanged(SWSubscribeType.UnsubscribeForever, OnTradingDefaultsUpdated);
             EngineSettingsService.SubscribeToSettingsChanged(SWSubscribeType.UnsubscribeForever, OnEngineSettingsUpdated);
         }));
         // Emits once on subscribe, so resuming always runs an initial select.

@@ -14,7 +14,7 @@ using MITEVEX.ViewModels.ViewModels.Trading;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeConfirmation;
 
-public class TradeConfirmationViewModel : ViewModelBase, IDoWorkDialogContent
+public class TradeConfirmationViewModel : ViewModelBase, IDoWorkDialogContent, IDisposable
 {
     public string OrderTitle { get; private set; }
     public bool IsAlgoAction { get; private set; }

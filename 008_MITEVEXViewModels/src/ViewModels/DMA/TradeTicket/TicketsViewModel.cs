@@ -28,6 +28,7 @@ using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
 using MITEVEX.ViewModels.ViewModels.Instruments;
 using MITEVEX.WebService.Models;
 using MITEVEX.Models.EngineModels;
+using MITEVEX.Models.EngineModels.Algos.Execution;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket;
 

@@ -477,7 +477,7 @@ public partial class TradeTicketViewModel : ViewModelBase, IDockableContent
         // A sleep-risk start is reported only when the algo is actually started, not when it is
         // only created.
         if(UIAlgoRepresentationViewModel.IsRiskState(state.ComputerIsSetToSleep, state.ACLineStatus))
-            UIAlgoRepresentationViewModel.ReportSleepRiskStart(algoTradeAction.ExchangeName, algoTradeAction.AlgoName);
+            UIAlgoRepresentationViewModel.ReportSleepRiskStart(algoTradeAction.ExchangeName, algoTradeAction.AlgoName, algoTradeAction.ApiKeyDTO.AccountName);
         await Task.Run(async () => await session.Start());
     }
 

@@ -63,6 +63,7 @@ public enum OrderCreationSource : UInt64
   POVAlgo = POV,
   ScaleAlgo = Scale,
   SmartTWAPAlgo = SmartTWAP,
+  TicketSmartTWAP = SmartTWAP,
   SwarmAlgo = Swarm,
   TimeSliceAlgo = TimeSlice,
   WickCatcherAlgo = WickCatcher,

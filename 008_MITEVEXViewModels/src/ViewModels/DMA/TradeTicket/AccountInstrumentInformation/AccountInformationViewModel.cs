@@ -189,7 +189,7 @@ public partial class AccountInformationViewModel : ViewModelBase, IDisposable
             ApiKeyDTO? apiKey = workingInstrument.ApiKey;
             if (apiKey != null)
             {
-                await InstrumentsService.RefreshActiveInterestAsync(apiKey);
+                await DesktopServices.InstrumentsService.RefreshActiveInterestAsync(apiKey);
             }
             // The refresh above awaits. If the panel was disposed or the selection moved
             // meanwhile, the dialog is skipped, so it never opens for an instrument no longer
