@@ -16,7 +16,7 @@ namespace MITEVEX.Core.Utilities
         /// <summary>
         /// Group separators and up to 14 decimals without trailing zeros; null gives "".
         /// </summary>
-        public static string ToNiceNumber(decimal? number) =>
+        public static string ToNiceNumber(this decimal? number) =>
             number?.ToString("#,#0.##############") ?? "";
 
         public static string AbbreviateNumber(decimal? number) => AbbreviateNumber(number, 2);
@@ -101,7 +101,7 @@ namespace MITEVEX.Core.Utilities
         /// <summary>
         /// 8 decimals below 0.0001, 4 below 1, 2 below 1000, none above.
         /// </summary>
-        public static int GetDecimalPlacesForDisplay(decimal value)
+        public static int GetDecimalPlacesForDisplay(this decimal value)
         {
             decimal magnitude = Math.Abs(value);
             if (magnitude < 0.0001m)

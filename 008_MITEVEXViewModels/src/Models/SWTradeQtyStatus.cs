@@ -9,5 +9,8 @@ public enum SWTradeQtyStatus
     Good,
     Warning,
     MaxSizeWarning,
-    Error
+    Error,
+
+    // The ticket's name for a quantity not yet checked.
+    NotValidated = None
 }

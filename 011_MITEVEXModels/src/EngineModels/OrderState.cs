@@ -34,6 +34,9 @@ namespace MITEVEX.Models.EngineModels
         Accepted = 19,
         OrderBook = 20,
         Terminal = 21,
-        AllCancelled = 22
+        AllCancelled = 22,
+        PartiallyFilledOpen = PartFilled,
+        PartiallyFilledClosed = 23,
+        Triggered = 24
     }
 }

@@ -7,5 +7,8 @@ public enum GridSelectionMode
 {
     None = 0,
     Single = 1,
-    Multiple = 2
+    Multiple = 2,
+
+    // The coin picker's name for single selection.
+    SingleToggle = Single
 }

@@ -191,7 +191,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
                 // An existing account is edited with the exchange fixed, so it stays a Custom
                 // Balance key.
                 editor = isNew
-                    ? new ApiKeyViewModel(keyFileManager, _apiKeyWithExchangeSource.ApiKeyPreLoadService, _apiKeyWithExchangeSource.AlgoManager, WebService.Models.ExchangeName.BalanceCustom)
+                    ? new ApiKeyViewModel(keyFileManager, _apiKeyWithExchangeSource.ApiKeyPreLoadService, _apiKeyWithExchangeSource.AlgoManager, WebService.Models.ExchangeName.BalanceCustom, canChangeExchange: false)
                     : new ApiKeyViewModel(existing!, keyFileManager, _apiKeyWithExchangeSource.ApiKeyPreLoadService, _apiKeyWithExchangeSource.AlgoManager, false)
                     {
                         CanChangeExchange = false,

@@ -5,6 +5,7 @@ using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.Dashboards;
+using VirtualGrid.Common;
 
 namespace MITEVEX.ViewModels.ViewModels.Balances
 {
@@ -31,7 +32,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
                     x.IsRowSmall = true;
                 })
                 .WithColumns(SWBalanceGridMetadata.Columns.All,
-                    new[]
+                    new DisplayColumn<SWBalanceDTO, int>[]
                     {
                         SWBalanceGridMetadata.Columns.Coin,
                         SWBalanceGridMetadata.Columns.AssetType,

@@ -68,7 +68,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA
             DashboardManager dashboardManager,
             ITabManager tabManager,
             DataGridConfigurationManager dataGridConfigurationManager)
-            : base(provider.CreateScope(), DashboardType.Template, "DMA", "iconDma")
+            : base(provider.CreateScope(), DashboardType.Dma, "DMA", "iconDma")
         {
             _selectionService = ServiceProvider.GetRequiredService<InstrumentSelectionService>();
             _apiKeyWithExchangeSource = apiKeyWithExchangeSource;

@@ -42,7 +42,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA
             var settings = UISettingsService.GetUISettingsClone();
             FilterOnAccount = settings.FilterOnAccountOnDMA;
             FilterOnSymbol = settings.FilterOnSymbolOnDMA;
-            UISettingsService.SubscribeToSettingsChanged(EngineModels.SWSubscribeType.OnLongRunningThread, OnSettingsChanged);
+            UISettingsService.SubscribeToSettingsChanged(MITEVEX.Models.EngineModels.SWSubscribeType.OnLongRunningThread, OnSettingsChanged);
 
             // Repeated values are dropped, and the property is set on the UI thread because
             // OnSettingsChanged runs on a long-running thread.
@@ -102,7 +102,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA
         public void Dispose()
         {
             _disposables.Dispose();
-            UISettingsService.SubscribeToSettingsChanged(EngineModels.SWSubscribeType.Unsubscribe, OnSettingsChanged);
+            UISettingsService.SubscribeToSettingsChanged(MITEVEX.Models.EngineModels.SWSubscribeType.Unsubscribe, OnSettingsChanged);
         }
 
         /// <summary>

@@ -41,15 +41,14 @@ public class ExposuresGridViewModel : GridViewModelBase, IDockableContent
 
         // Zero rows are dropped before any user filter runs. Only Position rows get a side:
         // negative EE_FromPositions is Short, zero or more is Long, and other rows count as Both.
-        // Classification is filtered twice, once with EE_FromNAV_UC (null read as 0) and once with
-        // no value.
+        // The coin filter weighs coins by EE_FromNAV_UC (null read as 0); classification is also
+        // filtered on its own.
         DataGrid = SWExposureGridMetadata.CreateDataGrid()
             .WithPrefilter(x => x.IsNonZero())
             .WithFilter(_hideDustObservableObject.IsAboveDustLevel, _hideDustObservableObject.ReevaluateFilter)
             .WithAccountsFilter(apiKeyWithExchangeSource, x => x.ApiKeyUniqueId)
             .WithSideFilter(x => x is {DataType: SWDataType.Position } ? x.EE_FromPositions < 0 ? PositionSide.Short : PositionSide.Long : PositionSide.Both, "Position Side")                
-            .WithCoinFilter(x => x.Underlying, x => x.Coin)
-            .WithClassificationFilter(x => x.Classification, x => x.EE_FromNAV_UC.GetValueOrDefault())
+            .WithCoinFilter(x => x.Underlying, x => x.Coin, x => x.Classification, x => x.EE_FromNAV_UC.GetValueOrDefault())
             .WithClassificationFilter(x => x.Classification, null)
             .WithDataTypeFilter(x => x.DataType)
             .WithColumnChooser()

@@ -252,8 +252,8 @@ public partial class SWExposureGridMetadata
         var grid = new VirtualGrid<MITEVEX.Models.DTO.Private.SWExposureDTO, int, SWExposureDTOViewModel>(
             sourceCache: sourceCache,
             keySelector: static item => item.UniqueId,
-            scheduler: projectionScheduler,
-            options: finalOptions,
+            projectionScheduler: projectionScheduler,
+            virtualizingOptions: finalOptions,
             keyStringSelector: keyStringSelector,
             keyComparer: keyComparer);
         grid.SetDisplayColumns(SWExposureGridMetadata.Columns.All);

@@ -117,7 +117,7 @@ public partial class InstrumentViewModel:ViewModelBase
         Instrument = instrument;
         SymbolSW = instrument.SymbolSW;
         SymbolExchange = instrument.SymbolExchange;
-        SymbolDisplay = SymbolDisplayValue.From(instrument, instrument.SymbolSW);
+        SymbolDisplay = SymbolDisplayValue.From(instrument, instrument.SymbolSW, null);
         AccountSymbolDisplay = AccountSymbolDisplayValue.From(instrument, instrument.SymbolSW);
         ExchangeName = instrument.ExchangeName;
         Site = instrument.ExchangeSite;

@@ -78,7 +78,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 					case OrderActionText.Cancel:
 						// The single row is wrapped in a collection so that one-row and multi-row
 						// cancels share the same CancelOrders call.
-						await _ordersDTOSource.CancelOrders([Row], OrderCreationSource.Orders);
+						await _ordersDTOSource.CancelOrders([Row], MITEVEX.WebService.Models.OrderCreationSource.Orders);
 						break;
 					case OrderActionText.Clear:
 						// Clear and Remove are synchronous calls on the order source. Only Cancel
@@ -253,7 +253,7 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 									selection, _gridViewModel.DataGrid.Grid.GetDescendantRows);
 								// Unlike Clear and Remove below, cancelling goes through an
 								// awaited call to the order source.
-								await _ordersDTOSource.CancelOrders(selectedOrders, OrderCreationSource.Orders);
+								await _ordersDTOSource.CancelOrders(selectedOrders, MITEVEX.WebService.Models.OrderCreationSource.Orders);
 							}
 							catch (Exception ex)
 							{

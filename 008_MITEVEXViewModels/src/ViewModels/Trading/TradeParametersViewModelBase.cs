@@ -14,6 +14,7 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using static MITEVEX.ViewModels.Services.DesktopServices;
 using ReactiveUI;
+using System.Reactive.Disposables.Fluent;
 
 namespace MITEVEX.ViewModels.ViewModels.Trading;
 
@@ -85,7 +86,7 @@ public abstract partial class TradeParametersViewModelBase : ViewModelBase, IDis
                 QuantityStepSize = x.Instrument.QuantityStepSize ?? 1;
                 PriceStepSize = x.Instrument.PriceStepSize ?? 1;
 
-                SymbolDisplay = AccountSymbolDisplayValue.From(x.Instrument, keyDTO.AccountName, keyDTO.UniqueId, symbolSW: x.SymbolSW);
+                SymbolDisplay = AccountSymbolDisplayValue.From(x.Instrument, keyDTO.AccountName, keyDTO.UniqueId, null, null, x.SymbolSW);
                 // Subscribe to BBO so that the quantity can be translated into the user currency.
                 DesktopServices.InstrumentsService.SubcribeToBBO(SWSubscribeType.Subscribe, x.Instrument, OnBBOChanged);
             })

@@ -176,11 +176,11 @@ public partial class TradingViewChartContentViewModel : ViewModelBase
         // Connect emits the current contents at once. The chart is still null then, so that first
         // publish does nothing.
         ordersSource.Cache.Connect()
-            .Subscribe(_ => _ = PublishTradingStateAsync())
+            .Subscribe(changes => _ = PublishTradingStateAsync())
             .DisposeWith(_disposeAll);
 
         _positionsSource.Cache.Connect()
-            .Subscribe(_ => _ = PublishTradingStateAsync())
+            .Subscribe(changes => _ = PublishTradingStateAsync())
             .DisposeWith(_disposeAll);
 
         // The ticket preview service may be null; StopAsync applies the same check.

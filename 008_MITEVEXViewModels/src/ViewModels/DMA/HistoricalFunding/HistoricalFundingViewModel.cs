@@ -97,9 +97,9 @@ public partial class HistoricalFundingViewModel : ViewModelBase, IDisposable
         this.FundingRateChart = new CartesianChartViewModel(
             chartData.ToObservableChangeSet(),
             MITEVEX.ViewModels.Services.Charts.LiveChartsSwCartesianChartService.CreateSeries,
-            sectionChangeset: chartSectionData.ToObservableChangeSet(),
-            sectionFactory: MITEVEX.ViewModels.Services.Charts.LiveChartsSwCartesianChartService.CreateRectangularSection,
-            yLabeler: yFormatter);
+            chartSectionSource: chartSectionData.ToObservableChangeSet(),
+            sectionCreator: MITEVEX.ViewModels.Services.Charts.LiveChartsSwCartesianChartService.CreateRectangularSection,
+            yAxisLabeler: yFormatter);
 
         this.FundingRateChartLegend = new SwCartesianChartLegendViewModel(
             this.FundingRateChart,

@@ -233,7 +233,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding
 			/// </summary>
 			public static readonly DisplayColumn<SWHistoricalFundingRateDTO, DateTime, DateTime> TimestampUTC = new(
 				$"TimestampUTC",
-				model => SWHistoricalFundingRateGridMetaData.TimestampUTC(model), isVisible: true)
+				model => SWHistoricalFundingRateGridMetaData.TimestampUTC(model))
 			{
 				ColumnHeader = "Timestamp (UTC)",
 				BindingMember = $"TimestampUTC",
@@ -253,7 +253,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding
 
 			public static readonly DisplayColumn<SWHistoricalFundingRateDTO, DateTime, decimal> FundingRate = new(
 				$"FundingRate",
-				model => SWHistoricalFundingRateGridMetaData.FundingRate(model), isVisible: true)
+				model => SWHistoricalFundingRateGridMetaData.FundingRate(model))
 			{
 				ColumnHeader = "Funding Rate",
 				BindingMember = $"FundingRate",
@@ -278,7 +278,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding
 
 			public static readonly DisplayColumn<SWHistoricalFundingRateDTO, DateTime, decimal> FundingAPR = new(
 				$"FundingAPR",
-				model => SWHistoricalFundingRateGridMetaData.FundingAPR(model), isVisible: true)
+				model => SWHistoricalFundingRateGridMetaData.FundingAPR(model))
 			{
 				ColumnHeader = "Funding APR",
 				BindingMember = $"FundingAPR",

@@ -568,7 +568,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket
                 type,
                 instrument,
                 OrderbookCallback,
-                instrument.DefaultQuantityCurrencyType);
+                (OrderbookQuantityCurrencyType)instrument.DefaultQuantityCurrencyType);
             DesktopServices.InstrumentsService.SubscribeToMetaData(type, instrument, MetaDataCallback);
             DesktopServices.InstrumentsService.SubcribeToBBO(type, instrument, OnBBOCallback);
 
@@ -830,8 +830,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket
                         CurrencyAlternate,
                         MinOrderValue,
                         SelectedInstrument.ExchangeName,
-                        SelectedInstrument.Site,
-                        0)).ReturnedValue;
+                        SelectedInstrument.Site)).ReturnedValue;
 
                     if (minValueSelectedCurrency != null
                     && quantityDefaultInSelectedCurrency < minValueSelectedCurrency)
@@ -855,8 +854,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket
                         CurrencyAlternate,
                         MaxOrderValue,
                         SelectedInstrument.ExchangeName,
-                        SelectedInstrument.Site,
-                        0)).ReturnedValue;
+                        SelectedInstrument.Site)).ReturnedValue;
 
                     if (maxValueSelectedCurrency != null &&
                         quantityDefaultInSelectedCurrency > maxValueSelectedCurrency)

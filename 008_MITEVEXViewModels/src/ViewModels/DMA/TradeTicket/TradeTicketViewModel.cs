@@ -37,6 +37,7 @@ using MITEVEX.Utilities;
 using MITEVEX.WebService.Models;
 using MITEVEX.Models.Interfaces;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
+using MITEVEX.Models.DTO.Settings;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket;
 
@@ -88,7 +89,7 @@ public partial class TradeTicketViewModel : ViewModelBase, IDockableContent
         _automationSource = automationSource;
         _automationGridConfigurationManager = automationGridConfigurationManager;
         _tradingViewPreview = tradingViewPreview;
-        Tickets = new TicketsViewModel(automationSource.CurrencyConverter, algoHelper, selectionService);
+        Tickets = new TicketsViewModel(automationSource.CurrencyConverter, algoHelper, selectionService, TicketsPurpose.DMA);
         AccountInformation = new AccountInformationViewModel(selectionService, Tickets.SetQuantityCommand);
         InstrumentInformation = new InstrumentInformationViewModel(selectionService, Tickets.SetQuantityCommand);
         // Single() throws unless Tickets holds exactly one limit ticket and exactly one scale
@@ -353,7 +354,7 @@ public partial class TradeTicketViewModel : ViewModelBase, IDockableContent
                 // shown. A declined confirmation leaves them tagged but unplaced.
                 placeOrderAction.CorrectlySizedOrders.ForEach(x => x.AddOrderCreationSource(OrderCreationSource.UnknownDMA));
                 var showConfirmation = DesktopServices.UISettingsService.GetUISettingsClone().ConfirmOrderPlacement;
-                await ConfirmAndPlaceOrder(placeOrderAction, showConfirmation, nameof(UIState.ConfirmOrderPlacement), "Don't show on place order again");
+                await ConfirmAndPlaceOrder(placeOrderAction, showConfirmation, nameof(UISettingsDTO.ConfirmOrderPlacement), "Don't show on place order again");
             }
         }
         catch (Exception e)
@@ -443,7 +444,7 @@ public partial class TradeTicketViewModel : ViewModelBase, IDockableContent
                 var result = await overlayDialogService.ShowOptionalConfirmationDialog(
                     string.Empty,
                     confirmTradeAction,
-                    nameof(UIState.ConfirmAlgoCreation),
+                    nameof(UISettingsDTO.ConfirmAlgoCreation),
                     "Don't show on algo creation again",
                     confirmationButtonText,
                     "Cancel");
