@@ -31,7 +31,7 @@ public abstract partial class AlgoParameterConversionHelperBase : ObservableObje
         // Rebuilds the picker whenever either unit changes. When both units are the same string,
         // that unit is listed once.
         this.WhenAnyValue(x => x.DefaultCurrency, x => x.AlternateCurrency)
-            .Do(x => UpdateAvailableCurrencies(x.Item1, x.Item2))
+            .Do(x => UpdateAvailableCurrencies(x.Property1, x.Property2))
             .Subscribe();
 
 

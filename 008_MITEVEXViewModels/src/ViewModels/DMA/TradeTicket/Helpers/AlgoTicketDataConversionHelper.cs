@@ -91,7 +91,7 @@ public abstract partial class AlgoTicketDataConversionHelper : AlgoParameterConv
             decimal? rawChaseDistanceInQuoteCurrency = null;
 
             var priceResult = await TicketData.GetPriceForValidation();
-            var currentPrice = priceResult.refData;
+            var currentPrice = priceResult.price;
 
             // Without a non-zero price nothing is written. This keeps the division below from
             // dividing by zero.

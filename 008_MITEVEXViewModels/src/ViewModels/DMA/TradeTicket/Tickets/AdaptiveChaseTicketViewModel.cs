@@ -95,7 +95,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets
                     var neutralMaxClipSize = MaxClipSize?.ValueInAlternateCurrency;
                     var maxClipSizeStrategy = MaxClipSize?.Strategy ?? AggressionLevel.Neutral;
                     var maxClipSizeStrategies = GetMaxClipSizeStrategies(settingsDto);
-                    MaxClipSize = new AdaptiveChaseClipSizeHelper(x, maxClipSizeStrategies, maxSize: true);
+                    MaxClipSize = new AdaptiveChaseClipSizeHelper(x, maxClipSizeStrategies, isMaxClipSize: true);
                     MaxClipSize.Strategy = maxClipSizeStrategy;
                     if (maxClipSizeStrategy == AggressionLevel.Custom)
                     {
@@ -297,7 +297,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets
             if (!ValidateQuantity(adaptiveChaseParams.TotalOrderQuantity))
             {
                 isQuantityValid = false;
-                errorMessage = UpdateValidationMessage(nameof(OrderManagmentAlgoViewModel.TotalOrderQuantity), string.Empty);
+                errorMessage = UpdateValidationMessage(nameof(AdaptiveChaseParams.TotalOrderQuantity), string.Empty);
                 errorCount++;
             }
             

@@ -146,7 +146,7 @@ public abstract class AlgoTicketViewModelBase : TicketViewModelBase
         var warnings = feedback.Where(f => f.ValidationFeedbackType == ValidationFeedbackType.ConsideredWrong).ToList();
         // Considered-wrong feedback on SleepSettings is dropped here, so it never reaches the user
         // or blocks the start.
-        warnings = warnings.Where(item => item.PropertyName != nameof(SleepSettings)).ToList();
+        warnings = warnings.Where(item => item.PropertyName != "SleepSettings").ToList();
         // Without an overlay service, warnings are never shown and the method returns true, so the
         // algo starts without confirmation.
         if (warnings.Count > 0)

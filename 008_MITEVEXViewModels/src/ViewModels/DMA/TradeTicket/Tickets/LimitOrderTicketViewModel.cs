@@ -14,6 +14,7 @@ using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.UIModels;
 using MITEVEX.ViewModels.ViewModels.PriceNVC;
 using MITEVEX.WebService.Models;
+using MITEVEX.Utilities;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
 

@@ -9,6 +9,8 @@ using MITEVEX.Utilities;
 using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers;
 using MITEVEX.WebService.Models;
+using System.Reactive.Linq;
+using System.Reactive.Disposables.Fluent;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets
 {
@@ -131,7 +133,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets
             var quantity = GetQuantityToTrade(TicketData.SelectedBuySell);
             if (!ValidateQuantity(quantity))
             {
-                errorMessage = UpdateValidationMessage(nameof(Quantity), "");
+                errorMessage = UpdateValidationMessage(nameof(SWPlaceOrder.Quantity), "");
                 errorCount++;
             }
 

@@ -193,13 +193,12 @@ public partial class ScaleTicketViewModel : AlgoTicketViewModelBase
         .DisposeWith(_disposable);
 
         //Redo breakpoints if book changes
-        this
+        Observable.Switch(this
         .WhenAnyValue(x => x.TicketData)
         .WhereNotNull()
         .Select(x => x.WhenAnyValue(e => e.BestBid)
                       .Where(e => e is not null)
-                      .Take(1)) // RELEVANT ONLY FOR INITIAL LOAD!
-        .Switch()
+                      .Take(1))) // RELEVANT ONLY FOR INITIAL LOAD!
         .ObserveOn(RxApp.MainThreadScheduler)
         .Do(SetLimitPricesIfNotSet)
         .Subscribe()
@@ -396,12 +395,12 @@ public partial class ScaleTicketViewModel : AlgoTicketViewModelBase
             // Index 0 holds clip quantities and index 1 holds clip prices, paired by position.
             var prices = _executionAlgoHelper.GetScaleAlgoTradeQuantitiesAndPrices(
                 instrument: TicketData.SelectedInstrument.Instrument,
-                totalOrderQuantity: totalOrderQuantity!.Value,
-                individualOrderQuantity: individualQuantity!.Value,
+                totalOrderQty: totalOrderQuantity!.Value,
+                individualOrderQty: individualQuantity!.Value,
                 lowerPrice: lowerPriceBound!.Value,
                 upperPrice: upperPriceBound!.Value,
-                distributionFactor: priceDistribution ?? 0,
-                minOrderValue: TicketData.MinValueInDefaultQuantityCurrency.GetValueOrDefault());
+                scaleFactor: priceDistribution ?? 0,
+                minValueInDefaultCurrency: TicketData.MinValueInDefaultQuantityCurrency.GetValueOrDefault());
 
             PreviewPriceLevels = Array.AsReadOnly(prices[1].ToArray());
 
