@@ -113,7 +113,7 @@ namespace MITEVEX.Core.Utilities
             return 0;
         }
 
-        public static decimal RoundDecimalForDisplay(decimal value) =>
+        public static decimal RoundDecimalForDisplay(this decimal value) =>
             Math.Sign(value) * Math.Round(Math.Abs(value), GetDecimalPlacesForDisplay(value));
 
         /// <summary>

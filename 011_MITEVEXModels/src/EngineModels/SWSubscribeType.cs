@@ -57,6 +57,7 @@ namespace MITEVEX.Models.EngineModels
         WhileStopped = UnSubscribe,
         SUBSCRIBE = Subscribe,
         ConstantlyFromAnotherThread = Subscribe,
+        OnLongRunningThread = Subscribe,
         CallBackOnThreadPoolThread = Subscribe,
         OnData = Subscribe,
         Always = Subscribe,

@@ -96,7 +96,7 @@ public class SwCartesianChartLegendViewModel : ViewModelBase, IDisposable
 
                 foreach (var seriesType in _expectedSeriesTypesInOrder)
                 {
-                    var legendItem = new SwCartesianChartLegendItemViewModel([], seriesType, seriesType.GetNameForSeries(), IsDarkTheme, Chart.InstanceId, false);
+                    var legendItem = new SwCartesianChartLegendItemViewModel([], seriesType, ChartThemeHelper.GetNameForSeries(seriesType), IsDarkTheme, Chart.InstanceId, false);
                     legendItem.ThemeLegendItem(IsDarkTheme);
                     LegendItems.Add(legendItem);
                 }
@@ -120,7 +120,7 @@ public class SwCartesianChartLegendViewModel : ViewModelBase, IDisposable
 
                 foreach (var seriesType in _expectedPlotlineTypesInOrder)
                 {
-                    var legendItem = new SwCartesianChartLegendItemViewModel([], seriesType, seriesType.GetNameForSeries(), IsDarkTheme, Chart.InstanceId, true);
+                    var legendItem = new SwCartesianChartLegendItemViewModel([], seriesType, ChartThemeHelper.GetNameForSeries(seriesType), IsDarkTheme, Chart.InstanceId, true);
                     legendItem.ThemeLegendItem(IsDarkTheme);
                     LegendItems.Add(legendItem);
                 }
@@ -150,7 +150,7 @@ public class SwCartesianChartLegendViewModel : ViewModelBase, IDisposable
                     // ToList takes a snapshot so the sections can be restyled while the collection
                     // changes.
                     foreach (var item in Chart.SectionCollection.ToList())
-                        item.StyleRectangularSection(IsDarkTheme);
+                        LiveChartsSwThemeService.StyleRectangularSection(item, IsDarkTheme);
 
                     ThemeChartLegendItems();
                 }
@@ -238,7 +238,7 @@ public class SwCartesianChartLegendViewModel : ViewModelBase, IDisposable
     protected virtual void AddLegendItem(ISeries<LiveChartsCore.Defaults.DateTimePoint> series)
     {
         // Untagged or excluded series never get a legend item.
-        if (series.Tag is not SwChartTag swChartTag || swChartTag.Type.CheckIsItemExcluded()) return;
+        if (series.Tag is not SwChartTag swChartTag || ChartThemeHelper.CheckIsItemExcluded(swChartTag.Type)) return;
 
         // Taken outside the queued block. A null series name falls back to the type name for a new
         // item, but the lookup below still compares against the raw series.Name.
@@ -328,8 +328,8 @@ public class SwCartesianChartLegendViewModel : ViewModelBase, IDisposable
     private void AddSingleSectionToLegendItems(CoreSection coreSection)
     {
         if (coreSection.Tag is not SwChartTag swChartTag) return;
-        if (swChartTag.Type.CheckIsItemExcluded()) return;
-        var name = swChartTag.Type.GetNameForSeries();
+        if (ChartThemeHelper.CheckIsItemExcluded(swChartTag.Type)) return;
+        var name = ChartThemeHelper.GetNameForSeries(swChartTag.Type);
 
         RxApp.MainThreadScheduler.Schedule(_ =>
         {

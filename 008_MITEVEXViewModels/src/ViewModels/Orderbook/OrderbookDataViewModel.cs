@@ -26,6 +26,8 @@ using MITEVEX.ViewModels.ViewModels.Orderbook.Helpers;
 using MITEVEX.WebService.Models;
 using static MITEVEX.ViewModels.Services.DesktopServices;
 using Task = System.Threading.Tasks.Task;
+using System.Reactive.Linq;
+using DynamicData.Binding;
 
 namespace MITEVEX.ViewModels.ViewModels.Orderbook;
 
@@ -313,6 +315,56 @@ public partial class OrderbookDataViewModel : ViewModelBase, IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// Starts a snapshot publisher for the current instrument and feeds it the display settings
+    /// (grouping and both depths) as they change. TerminateSubject stops both.
+    /// </summary>
+    private void InitializeSubject()
+    {
+        TerminateSubject();
+        var publisher = new OrderbookSnapshotPublisher(_orderSnapshotModel, GetDisplaySettings(), _snapshotScheduler,
+            _uiScheduler, ApplySnapshot,
+            detectPriceDecimals: SelectedInstrument?.ExchangeName == ExchangeName.HyperLiquid);
+        _snapshotPublisher = publisher;
+        _currentSubscriptions = new CompositeDisposable(
+            this.WhenAnyValue(x => x.PriceGrouping)
+                .CombineLatest(Buy.WhenAnyValue(x => x.DisplayDepth), Sell.WhenAnyValue(x => x.DisplayDepth))
+                .Skip(1)
+                .Subscribe(_ => publisher.SetSettings(GetDisplaySettings())));
+    }
+
+    /// <summary>
+    /// Wires the data to the engine settings and to its own selections: a new instrument or unit
+    /// queues a resubscription, the grouping choice sets the price grouping and decimals, and the
+    /// book's size and depths refresh the grouping options and the largest shown quantity.
+    /// </summary>
+    private void InitializeBindings()
+    {
+        if (_initialized || _busyBeingDisposed)
+        {
+            return;
+        }
+        _initialized = true;
+        _userCurrency = EngineSettingsService.GetUserBaseCurrency() ?? string.Empty;
+        EngineSettingsService.SubscribeToSettingsChanged(SWSubscribeType.Subscribe, OnEngineSettingsChanged);
+
+        _lifetimeSubscriptions.Add(this.WhenAnyValue(x => x.SelectedInstrument, x => x.SelectedQuantityUnit)
+            .Subscribe(values =>
+            {
+                UpdateTotalQtyCurrency(values.Property2);
+                QueueQuantityChange(ToQuantityCurrencyType(values.Property2));
+            }));
+        _lifetimeSubscriptions.Add(this.WhenAnyValue(x => x.SelectedGrouping).Subscribe(ApplySelectedGrouping));
+        _lifetimeSubscriptions.Add(this.WhenAnyValue(x => x.PriceGrouping).Subscribe(UpdatePriceDecimals));
+        _lifetimeSubscriptions.Add(Buy.Entries.ToObservableChangeSet()
+            .Select(_ => Buy.Entries.Count)
+            .DistinctUntilChanged()
+            .Subscribe(RefreshGroupingOptions));
+        _lifetimeSubscriptions.Add(Buy.WhenAnyValue(x => x.DisplayDepth)
+            .CombineLatest(Sell.WhenAnyValue(x => x.DisplayDepth), (buy, sell) => new PropertyValues<int, int>(buy, sell))
+            .Subscribe(RefreshMaxDomQty));
+    }
+
     private void TerminateSubject()
     {
         _snapshotPublisher?.Dispose();
@@ -336,7 +388,7 @@ public partial class OrderbookDataViewModel : ViewModelBase, IAsyncDisposable
         {
             PriceStepSize = NumberUtils.GetDecimals(SelectedInstrument.PriceStepSize);
             List<QtyUnitOption> currencyList = [];
-            var t = SelectedInstrument.DefaultQuantityCurrencyType;
+            var t = (OrderbookQuantityCurrencyType)SelectedInstrument.DefaultQuantityCurrencyType;
             // The default unit is added first. AddCurrency skips a currency string that is already
             // listed, so the default keeps its flag. If the user currency equals, say, the quote
             // currency, no separate User option is offered.
@@ -1013,7 +1065,7 @@ public partial class OrderbookDataViewModel : ViewModelBase, IAsyncDisposable
         }
         if (SelectedInstrument != null)
         {
-            return SelectedInstrument.DefaultQuantityCurrencyType;
+            return (OrderbookQuantityCurrencyType)SelectedInstrument.DefaultQuantityCurrencyType;
         }
         return null;
     }

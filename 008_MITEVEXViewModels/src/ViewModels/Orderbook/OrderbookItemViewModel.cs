@@ -66,9 +66,9 @@ public partial class OrderbookItemViewModel : ViewModelBase
 
     public void Update(OrderbookItem model)
     {
-        // On Blofin, when grouping equals the instrument's step size, a present override sets the
+        // On HyperLiquid, when grouping equals the instrument's step size, a present override sets the
         // price decimals.
-        if (_data.SelectedInstrument?.ExchangeName is MITEVEX.WebService.Models.ExchangeName.Blofin
+        if (_data.SelectedInstrument?.ExchangeName is MITEVEX.WebService.Models.ExchangeName.HyperLiquid
             && _data.PriceGrouping == _data.SelectedInstrument.PriceStepSize
             && _data.PriceStepSizeOverride.HasValue)
         {

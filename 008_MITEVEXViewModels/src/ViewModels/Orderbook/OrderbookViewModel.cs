@@ -36,7 +36,7 @@ namespace MITEVEX.ViewModels.ViewModels.Orderbook
 			: this(
 				instrumentSelectionService.SelectedInstrumentChanged.Select(x => x?.Instrument),
 				entryClicked: (entry, data) => instrumentSelectionService.NotifyDataClicked(entry.Price, data.InstrumentQuoteCurrency, entry.Quantity,
-					entry.Total, data.SelectedQuantityUnit?.QtyCurrency, entry.Side, dataComponent: InstrumentSelectionService.DataComponent.Orderbook,
+					entry.Total, data.SelectedQuantityUnit?.QtyCurrency, entry.Side, source: InstrumentSelectionService.DataComponent.Orderbook,
 					(InstrumentSelectionService.DataOrigin)entry.CellTypeClicked),
 				createData: () => new OrderbookDataViewModel(clock),
 				PlatformServices.Dispatcher,

@@ -29,10 +29,10 @@ public partial class InternalTransferViewModel : TransferViewModelBase
     /// and only those two reload coins.
     /// </summary>
     [ObservableProperty]
-    private ExchangeInstrumentKind? _uiFromInstrument;
+    public partial ExchangeInstrumentKind? UIFromInstrument { get; set; }
 
     [ObservableProperty]
-    private ExchangeInstrumentKind? _uiToInstrument;
+    public partial ExchangeInstrumentKind? UIToInstrument { get; set; }
 
     [ObservableProperty]
     private ExchangeInstrumentKind? _fromInstrument;

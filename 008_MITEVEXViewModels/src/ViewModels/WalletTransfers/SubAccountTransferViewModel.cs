@@ -387,7 +387,7 @@ public partial class SubAccountTransferViewModel : TransferViewModelBase
             _swExchange = UISWExchange;
             // Existing balances are not requested here, because UpdateCoins builds the initial
             // list from GetBalances.
-            await _swExchange.SubscribeToBalanceDeltas(SWSubscribeType.Post, UpdateFromSubscription, getExistingBalances: false);
+            await _swExchange.SubscribeToBalanceDeltas(SWSubscribeType.Post, UpdateFromSubscription, includeSnapshot: false);
 
             _allowsSubToSubTransfers = ExchangeAllowsSubToSubTransfers();
             
@@ -1239,7 +1239,7 @@ public partial class SubAccountTransferViewModel : TransferViewModelBase
     {
         // Dispose makes the same Pre call used when switching exchanges, before the caches it
         // feeds are disposed.
-        _swExchange?.SubscribeToBalanceDeltas(SWSubscribeType.Pre, UpdateFromSubscription, getExistingBalances: false);
+        _swExchange?.SubscribeToBalanceDeltas(SWSubscribeType.Pre, UpdateFromSubscription, includeSnapshot: false);
         _endDialogSource?.Cancel();
         _endDialogSource?.Dispose();
         _coinSourceCache.Dispose();

@@ -77,7 +77,7 @@ public partial class AddWatchlistItemViewModel : ViewModelBase, IDoWorkDialogCon
             this.WhenAnyValue(x => x.FilterUSDT, x => x.FilterUSDC, x => x.FilterOtherCoins)
                 .Select(tuple =>
                 {
-                    var (usdt, usdc, other) = tuple;
+                    var (usdt, usdc, other) = (tuple.Property1, tuple.Property2, tuple.Property3);
 
                     return (global::System.Func<InstrumentViewModel, bool>)(x =>
                     {

@@ -15,7 +15,12 @@ public partial class WatchListInstrumentHelper<T> : ObservableObject
     /// The view model binds this to its exchange's instruments that pass the symbol, kind and quote
     /// filters.
     /// </summary>
-    public ObservableCollectionExtended<InstrumentViewModel> FilterInstruments { get; }
+    public ObservableCollectionExtended<InstrumentViewModel> FilterInstruments { get; } = new();
+
+    public WatchListInstrumentHelper(T filter)
+    {
+        Filter = filter;
+    }
 }
 
 public class ExchangeFilterHelper : WatchListInstrumentHelper<WebService.Models.ExchangeName>

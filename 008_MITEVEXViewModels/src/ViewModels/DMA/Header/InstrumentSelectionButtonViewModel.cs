@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ReactiveUI;
 using ReactiveUI.Binding;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels;
@@ -21,6 +20,7 @@ using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.Header
 {
+    using ReactiveUI;
     public partial class InstrumentSelectionButtonViewModel : ViewModelBase, IDisposable
     {
         private readonly CompositeDisposable _disposables = new();

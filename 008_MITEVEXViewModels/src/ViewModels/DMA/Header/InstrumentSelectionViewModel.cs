@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DynamicData;
 using DynamicData.Binding;
-using ReactiveUI;
 using ReactiveUI.Binding;
 using System.Collections.ObjectModel;
 using System.Reactive.Disposables;
@@ -27,6 +26,7 @@ using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.Header
 {
+    using ReactiveUI;
     public partial class InstrumentSelectionViewModel : DialogViewModelBase<InstrumentViewModel>, IDisposable
     {
         private readonly CompositeDisposable _disposeAll = new();

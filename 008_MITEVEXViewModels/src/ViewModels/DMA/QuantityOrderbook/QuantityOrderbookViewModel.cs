@@ -523,7 +523,7 @@ public partial class QuantityOrderbookViewModel : ViewModelBase, IDockableConten
         // Snapshot subscriptions go into _tradeSubscriptions so DisposeDataAsync tears them down
         // when the context is replaced.
         Func<Task<OrderBookSnapshot>> requestOrderBookTopSnapshot = () => FirstOrderbookSnapshot.ReadAsync(
-            (type, callback) => DesktopServices.InstrumentsService.SubscribeToSWFullOrderBook(type, accountInstrument, callback, accountInstrument.DefaultQuantityCurrencyType),
+            (type, callback) => DesktopServices.InstrumentsService.SubscribeToSWFullOrderBook(type, accountInstrument, callback, (OrderbookQuantityCurrencyType)accountInstrument.DefaultQuantityCurrencyType),
             _tradeSubscriptions, ensureCurrent);
 
         SWPlaceOrder order = option.Kind is QuantityOrderbookOrderKind.Limit

@@ -1215,3 +1215,17 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket
         #endregion
     }
 }
+
+namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket
+{
+    public partial class TicketDataViewModel
+    {
+        /// <summary>
+        /// Lets the generated BindTo code in TradeTicket.SWBindings set a property whose setter is private.
+        /// </summary>
+        internal static void __SWBindingSet_IsPostOnlySupported(TicketDataViewModel host, bool value)
+        {
+            host.IsPostOnlySupported = value;
+        }
+    }
+}

@@ -533,7 +533,7 @@ public partial class TicketsViewModel :
                     // to the market ticket. Any other order type, or a missing ticket, throws.
                     TicketViewModelBase? ticketToSelect = placeOrder.Order switch
                     {
-                        SWPlaceLimitOrder => TradeTickets.OfType<LimitOrderTicketViewModel>().FirstOrDefault(),
+                        SWPlaceLimitOrder => (TicketViewModelBase?)TradeTickets.OfType<LimitOrderTicketViewModel>().FirstOrDefault(),
                         SWPlaceMarketOrder or SWPlaceMaxPercentSlippageIOCLimitOrder => TradeTickets.OfType<MarketOrderTicketViewModel>().FirstOrDefault(),
                         _ => null
                     } ?? throw new NotSupportedException($"Unexpected TradeAction type: {tradeAction.GetType().Name}");
@@ -550,7 +550,7 @@ public partial class TicketsViewModel :
                     }
                     TicketViewModelBase? ticketToSelect = algoAction switch
                     {
-                        { AlgoName: ExecutionAlgoName.SmartTWAP } => TradeTickets.OfType<SmartTWAPTicketViewModel>().FirstOrDefault(),
+                        { AlgoName: ExecutionAlgoName.SmartTWAP } => (TicketViewModelBase?)TradeTickets.OfType<SmartTWAPTicketViewModel>().FirstOrDefault(),
                         { AlgoName: ExecutionAlgoName.AdaptiveChase } => TradeTickets.OfType<AdaptiveChaseTicketViewModel>().FirstOrDefault(),
                         { AlgoName: ExecutionAlgoName.LimitChase } => TradeTickets.OfType<LimitChaseTicketViewModel>().FirstOrDefault(),
                         { AlgoName: ExecutionAlgoName.TimeSlice } => TradeTickets.OfType<TimeSliceTicketViewModel>().FirstOrDefault(),

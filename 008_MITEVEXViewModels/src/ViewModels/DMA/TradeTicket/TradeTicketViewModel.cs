@@ -548,3 +548,14 @@ public partial class TradeTicketViewModel : ViewModelBase, IDockableContent
         return Task.CompletedTask;
     }
 }
+
+public partial class TradeTicketViewModel
+{
+    /// <summary>
+    /// Lets the generated BindTo code in TradeTicket.SWBindings set a property whose setter is private.
+    /// </summary>
+    internal static void __SWBindingSet_IsSelectedTicketAlgoTicket(TradeTicketViewModel host, bool value)
+    {
+        host.IsSelectedTicketAlgoTicket = value;
+    }
+}

@@ -252,3 +252,14 @@ public partial class AccountInformationViewModel : ViewModelBase, IDisposable
         UISettingsService.SubscribeToSettingsChanged(SWSubscribeType.Unsubscribe, UpdateSettings);
     }
 }
+
+public partial class AccountInformationViewModel
+{
+    /// <summary>
+    /// Lets the generated BindTo code set a property whose setter is private.
+    /// </summary>
+    internal static void __SWBindingSet_SelectedInstrument(AccountInformationViewModel host, InstrumentViewModel value)
+    {
+        host.SelectedInstrument = value;
+    }
+}

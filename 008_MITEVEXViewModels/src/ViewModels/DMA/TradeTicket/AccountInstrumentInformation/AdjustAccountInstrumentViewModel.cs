@@ -157,7 +157,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.AccountInstrumentInforma
             var subway = DesktopServices.Subway;
             // The exchange connection is looked up by the instrument's API key. Without one,
             // nothing can be changed.
-            if(!subway.TryGetSWExchange(accountInstrument.ApiKeyUniqueId, out Models.Interfaces.ISWExchange? account)) 
+            if(!subway.TryGetSWExchange(accountInstrument.ApiKeyUniqueId, out MITEVEX.Models.Interfaces.ISWExchange? account)) 
             {
                 throw new Exception("Cannot find account associated with instrument");
             }

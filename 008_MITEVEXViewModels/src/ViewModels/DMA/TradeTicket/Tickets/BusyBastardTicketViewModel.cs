@@ -196,3 +196,14 @@ public partial class BusyBastardTicketViewModel : AlgoTicketViewModelBase
         return (true, algoAction);
     }
 }
+
+public partial class BusyBastardTicketViewModel
+{
+    /// <summary>
+    /// Lets the generated BindTo code set a property whose setter is private.
+    /// </summary>
+    internal static void __SWBindingSet_Aggression(BusyBastardTicketViewModel host, string value)
+    {
+        host.Aggression = value;
+    }
+}
