@@ -11,10 +11,11 @@ using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;
 using MITEVEX.WebService.Models;
 using VirtualGrid.Avalonia.ViewModels;
+using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.Orders
 {
-    public class CancelOrdersViewModel : ViewModelBase
+    public partial class CancelOrdersViewModel : ViewModelBase
     {
         private readonly OrdersDTOSource _ordersSource;
         private readonly DataGridViewModel<SWOrderDTO, int, SWOrderDTOViewModel> _grid;

@@ -6,6 +6,7 @@ using MITEVEX.ViewModels.Services;
 using MITEVEX.Models.DTO.Private;
 using VirtualGrid.Avalonia.ViewModels;
 using MITEVEX.Utilities;
+using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.Orders;
 
@@ -28,7 +29,7 @@ public partial class ClearCompletedOrdersViewModel : ViewModelBase
         try
         {
             var x = await _grid.SelectedRows!.ToList().GetChildItemsForAction(_grid.Grid.GetDescendantRows);
-            _ordersSource.MarkAsClearedFromCompletedOrders(x.Orders);
+            _ordersSource.MarkAsClearedFromCompletedOrders(x.childItems);
         }
         catch (Exception exception)
         {

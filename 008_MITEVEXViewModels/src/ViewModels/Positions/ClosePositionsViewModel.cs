@@ -7,9 +7,7 @@ using ReactiveUI;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.ViewModels.Services.DesktopServices;
-using MITEVEX.ViewModels.ViewModels.AccountSettings;
-using MITEVEX.ViewModels.ViewModels.Positions.ClosingPositions;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.Portfolio;
 using System;
 using System.Collections.Generic;
@@ -22,6 +20,7 @@ using System.Reactive.Threading.Tasks;
 using System.Text.Json;
 using System.Threading.Tasks;
 using VirtualGrid.Avalonia.ViewModels.Common;
+using MITEVEX.ViewModels.Services;
 
 namespace MITEVEX.ViewModels.ViewModels.Positions;
 

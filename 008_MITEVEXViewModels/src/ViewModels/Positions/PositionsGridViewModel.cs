@@ -33,7 +33,6 @@ using MITEVEX.Utilities.Algos;
 using PositionUtils = MITEVEX.Utilities.PositionUtilities.PositionUtils;
 using ConstructAlgoParametersForClosingPositionResult = MITEVEX.Utilities.PositionUtilities.ConstructAlgoParametersForClosingPositionResult;
 using CreateCloseWithAlgoActionsResult = MITEVEX.Utilities.PositionUtilities.CreateCloseWithAlgoActionsResult;
-using MITEVEX.ViewModels.Extensions;
 using MITEVEX.ViewModels.Helpers;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.Algos;
@@ -46,7 +45,6 @@ using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.Common;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
-using MITEVEX.ViewModels.ViewModels.CommonGrids;
 using VirtualGrid.Common;
 
 namespace MITEVEX.ViewModels.ViewModels.Positions;
@@ -154,9 +152,8 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
                     SWPositionGridMetadata.Columns.ROMSW,
                     SWPositionGridMetadata.Columns.RON,
                     SWPositionGridMetadata.Columns.ROIExchange
-                ],
-                GetExportPathAsync)
-            .WithCsvExportDialog();
+                ])
+            .WithCsvExportDialog(GetExportPathAsync);
 
         // The header is initialized in InitializeAsync and disposed in StopAsync if it implements
         // IDisposable.
@@ -315,7 +312,7 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
             createParameters.ActionParameters.Add(actionParameters);
         }
 
-        var vm = new AddEditAutomationViewModel(createParameters, null, _automationSource, showCondition: true, automationControlsEnabled: false, _dataGridConfigurationManager);
+        var vm = new AddEditAutomationViewModel(createParameters, null, _automationSource, clone: false, wasRunning: false, _dataGridConfigurationManager);
         var config = new WindowDialogConfig
         {
             Title = "Add Automation",
@@ -404,7 +401,7 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
         if (algoTradeActions.Count > 0)
         {
             var sleepState = await DesktopServices.SleepHelper.ComputerIsSetToSleep();
-            if (!await UIAlgoRepresentationViewModel.ConfirmRiskIfNeeded(UIAlgoRepresentationViewModel.IsRiskState(sleepState.SleepTimer, sleepState.ACLineStatus), true)) return;
+            if (!await UIAlgoRepresentationViewModel.ConfirmRiskIfNeeded(UIAlgoRepresentationViewModel.IsRiskState(sleepState.ComputerIsSetToSleep, sleepState.ACLineStatus), true)) return;
         }
         if (DesktopServices.UISettingsService.GetUISettingsClone().ConfirmCloseAtMarket)
         {
@@ -457,7 +454,7 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
             createParameters.ActionParameters.Add(actionParameters);
         }
         
-        var vm = new AddEditAutomationViewModel(createParameters, null, _automationSource, showCondition: true, automationControlsEnabled: false, _dataGridConfigurationManager);
+        var vm = new AddEditAutomationViewModel(createParameters, null, _automationSource, clone: false, wasRunning: false, _dataGridConfigurationManager);
         var config = new WindowDialogConfig
         {
             Title = "Add Automation",
@@ -485,7 +482,7 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
     #endregion
     #region ICanRequestToTrade
     [ObservableProperty]
-    public partial System.Windows.Input.ICommand? RequestInstrumentCommand { get; set; }
+    public partial global::System.Windows.Input.ICommand? RequestInstrumentCommand { get; set; }
     public string RequestInstrumentMenuHeader { get; set; }
     #endregion ICanRequestToTrade
 
@@ -752,7 +749,7 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
         var sleepState = await DesktopServices.SleepHelper.ComputerIsSetToSleep();
         // Sleep risk is reported after a successful Create and before Start, and only when the
         // computer is in the risk state.
-        if (UIAlgoRepresentationViewModel.IsRiskState(sleepState.SleepTimer, sleepState.ACLineStatus))
+        if (UIAlgoRepresentationViewModel.IsRiskState(sleepState.ComputerIsSetToSleep, sleepState.ACLineStatus))
         {
             var algoInfo = sessionAlgo.GetAlgoInfo();
             UIAlgoRepresentationViewModel.ReportSleepRiskStart(algoInfo.ExchangeName, algoInfo.AlgoName, algoInfo.AccountName);

@@ -3,9 +3,8 @@ using DynamicData;
 using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 using MITEVEX.Core.Utilities;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.Settings;
-using MITEVEX.ViewModels.ViewModels.Settings.Generic;
 using MITEVEX.Core.ViewModels.ViewModels;
 using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
@@ -18,20 +17,21 @@ using MITEVEX.Utilities;
 using ReactiveUI.Binding.Generated;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm;
+using MITEVEX.ViewModels.Services;
 
 namespace MITEVEX.ViewModels.ViewModels.PriceNVC;
 
 public partial class PricePickerViewModel : ViewModelBase, IDisposable
 {
     private readonly SWInstrumentDTO _selectedInstrument = null!;
-    [ObservableProperty][property: ExcludeFromCodeCoverage] private bool _isPricePickerOpen = false;
-    [ObservableProperty, ExcludeFromCodeCoverage] public partial decimal? BestBid { get; private set; }
-    [ObservableProperty, ExcludeFromCodeCoverage] public partial decimal? BestOffer { get; private set; }
-    [ObservableProperty, ExcludeFromCodeCoverage] public partial decimal IncrementSize { get; private set; } = 1;
-    [ObservableProperty, ExcludeFromCodeCoverage] public partial decimal? Spread { get; private set; }
-    [ObservableProperty][property: ExcludeFromCodeCoverage] private IRelayCommand<decimal>? _setPriceCommand;
-    [ObservableProperty][property: ExcludeFromCodeCoverage] private IAsyncRelayCommand<decimal?>? _selectAndExecuteButtonCommand;
-    [ObservableProperty][property: ExcludeFromCodeCoverage] private bool _showSelectAndExecuteButtons = false;
+    [ObservableProperty] private bool _isPricePickerOpen = false;
+    [ObservableProperty] public partial decimal? BestBid { get; private set; }
+    [ObservableProperty] public partial decimal? BestOffer { get; private set; }
+    [ObservableProperty] public partial decimal IncrementSize { get; private set; } = 1;
+    [ObservableProperty] public partial decimal? Spread { get; private set; }
+    [ObservableProperty] private IRelayCommand<decimal>? _setPriceCommand;
+    [ObservableProperty] private IAsyncRelayCommand<decimal?>? _selectAndExecuteButtonCommand;
+    [ObservableProperty] private bool _showSelectAndExecuteButtons = false;
     public ObservableCollection<decimal> PriceIncrements { get; private set; } = [];
     public ObservableCollection<PricePickerViewModelItem> Bids { get; private set; } = [];
     public ObservableCollection<PricePickerViewModelItem> Offers { get; private set; } = [];
@@ -212,7 +212,7 @@ public partial class PricePickerViewModel : ViewModelBase, IDisposable
         }
     }
 
-    private decimal GetSpread(BBODTO bboDTO)
+    private decimal? GetSpread(BBODTO bboDTO)
     {
         // Example: offer 100.05 and bid 100.00 give 0.05.
         return bboDTO.Offer - bboDTO.Bid;
@@ -232,9 +232,9 @@ public partial class PricePickerViewModel : ViewModelBase, IDisposable
 
 public partial class PricePickerViewModelItem : ObservableObject
 {
-    [ObservableProperty][property: ExcludeFromCodeCoverage] private decimal _distanceFromBest;
-    [ObservableProperty][property: ExcludeFromCodeCoverage] private decimal? _price;
-    [ObservableProperty][property: ExcludeFromCodeCoverage] private decimal _incrementSize = 0.01m;
+    [ObservableProperty] private decimal _distanceFromBest;
+    [ObservableProperty] private decimal? _price;
+    [ObservableProperty] private decimal _incrementSize = 0.01m;
 
     public PricePickerViewModelItem(decimal distanceFromBest, decimal? price, decimal incrementSize)
     {

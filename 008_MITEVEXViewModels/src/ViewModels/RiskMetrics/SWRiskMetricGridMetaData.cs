@@ -11,9 +11,8 @@ using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Common;
 using ReactiveUI;
-using MITEVEX.Core.ViewModels.ViewModels.DataGrid.Cells;
 using MITEVEX.Core.ViewModels.ViewModels.DataGrid.Columns;
-using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
+using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
 using MITEVEX.ViewModels.ViewModels.DataGrid.Cells;
 using MITEVEX.ViewModels.VirtualDataGrid;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
@@ -246,13 +245,33 @@ public class SWRiskMetricGridMetaData
 
     #region Column Definitions
 
+    /// <summary>
+    /// The member names the columns bind to: each column's binding member, member path and view
+    /// model property carry its own name.
+    /// </summary>
+    private static class ColumnNames
+    {
+        public const string ApiKeyUniqueId = nameof(ApiKeyUniqueId);
+        public const string AccountName = nameof(AccountName);
+        public const string Exchange = nameof(Exchange);
+        public const string CustomLeverageNumber = nameof(CustomLeverageNumber);
+        public const string DerivativeNotional = nameof(DerivativeNotional);
+        public const string SpotBalance = nameof(SpotBalance);
+        public const string StableBalance = nameof(StableBalance);
+        public const string FiatBalance = nameof(FiatBalance);
+        public const string UPnL = nameof(UPnL);
+        public const string CrossAccountLeverage = nameof(CrossAccountLeverage);
+        public const string CrossMaintenanceMargin = nameof(CrossMaintenanceMargin);
+        public const string CrossMarginRatio = nameof(CrossMarginRatio);
+    }
+
     public static class Columns
     {
         /// <summary>
         /// ColumnIndex values run 0 to 11 in the same order as the All list. Keep them in step when
         /// columns move.
         /// </summary>
-        public static readonly DisplayColumn<NotionalRiskMetric, string, string> ApiKeyUniqueId = new("ApiKeyUniqueId", model => SWRiskMetricGridMetaData.ApiKeyUniqueId(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, string> ApiKeyUniqueId = new("ApiKeyUniqueId", model => SWRiskMetricGridMetaData.ApiKeyUniqueId(model))
                 {
                     ColumnHeader = "Id",
                     BindingMember = ColumnNames.ApiKeyUniqueId,
@@ -270,7 +289,7 @@ public class SWRiskMetricGridMetaData
                     Aggregation = AggregationHelpers.Aggregate,
                     AutoCellWrapperFactory = NotionalRiskMetricAutoCellViewModel.Create
                 };
-        public static readonly DisplayColumn<NotionalRiskMetric, string, string> AccountName = new("AccountName", model => SWRiskMetricGridMetaData.AccountName(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, string> AccountName = new("AccountName", model => SWRiskMetricGridMetaData.AccountName(model))
                 {
                     ColumnHeader = "Acc. Name",
                     BindingMember = ColumnNames.AccountName,
@@ -292,7 +311,7 @@ public class SWRiskMetricGridMetaData
         /// This is an enum column. Sorting uses the text-based comparer and totals use the
         /// all-equal aggregator, both defined below.
         /// </summary>
-        public static readonly DisplayColumn<NotionalRiskMetric, string, ExchangeName?> Exchange = new("Exchange", model => SWRiskMetricGridMetaData.Exchange(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, ExchangeName?> Exchange = new("Exchange", model => SWRiskMetricGridMetaData.Exchange(model))
                 {
                     ColumnHeader = "Exchange",
                     BindingMember = ColumnNames.Exchange,
@@ -318,7 +337,7 @@ public class SWRiskMetricGridMetaData
         /// <summary>
         /// There is no ColumnType, so this is a plain decimal cell with decimal settings.
         /// </summary>
-        public static readonly DisplayColumn<NotionalRiskMetric, string, decimal> CustomLeverageNumber = new("CustomLeverageNumber", model => SWRiskMetricGridMetaData.CustomLeverageNumber(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, decimal> CustomLeverageNumber = new("CustomLeverageNumber", model => SWRiskMetricGridMetaData.CustomLeverageNumber(model))
                 {
                     ColumnHeader = "Leverage",
                     BindingMember = ColumnNames.CustomLeverageNumber,
@@ -339,7 +358,7 @@ public class SWRiskMetricGridMetaData
                     CellWrapperFactory = DecimalCellWithSettings.Create,
                     AutoCellWrapperFactory = NotionalRiskMetricAutoCellViewModel.Create
                 };
-        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> DerivativeNotional = new("DerivativeNotional", model => SWRiskMetricGridMetaData.DerivativeNotional(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> DerivativeNotional = new("DerivativeNotional", model => SWRiskMetricGridMetaData.DerivativeNotional(model))
                 {
                     ColumnHeader = "Derivative Value",
                     BindingMember = ColumnNames.DerivativeNotional,
@@ -362,7 +381,7 @@ public class SWRiskMetricGridMetaData
                     CellWrapperFactory = CurrencyValueCellWithSettings.Create,
                     AutoCellWrapperFactory = NotionalRiskMetricAutoCellViewModel.Create
                 };
-        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> UPnL = new("UPnL", model => SWRiskMetricGridMetaData.UPnL(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> UPnL = new("UPnL", model => SWRiskMetricGridMetaData.UPnL(model))
                 {
                     ColumnHeader = "UPnL",
                     BindingMember = ColumnNames.UPnL,
@@ -385,7 +404,7 @@ public class SWRiskMetricGridMetaData
                     CellWrapperFactory = CurrencyValueCellWithSettings.Create,
                     AutoCellWrapperFactory = NotionalRiskMetricAutoCellViewModel.Create
                 };
-        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> SpotBalance = new("SpotBalance", model => SWRiskMetricGridMetaData.SpotBalance(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> SpotBalance = new("SpotBalance", model => SWRiskMetricGridMetaData.SpotBalance(model))
                 {
                     ColumnHeader = "Spot Balance",
                     BindingMember = ColumnNames.SpotBalance,
@@ -408,7 +427,7 @@ public class SWRiskMetricGridMetaData
                     CellWrapperFactory = CurrencyValueCellWithSettings.Create,
                     AutoCellWrapperFactory = NotionalRiskMetricAutoCellViewModel.Create
                 };
-        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> StableBalance = new("StableBalance", model => SWRiskMetricGridMetaData.StableBalance(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> StableBalance = new("StableBalance", model => SWRiskMetricGridMetaData.StableBalance(model))
                 {
                     ColumnHeader = "Stable Balance",
                     BindingMember = ColumnNames.StableBalance,
@@ -431,7 +450,7 @@ public class SWRiskMetricGridMetaData
                     CellWrapperFactory = CurrencyValueCellWithSettings.Create,
                     AutoCellWrapperFactory = NotionalRiskMetricAutoCellViewModel.Create
                 };
-        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> FiatBalance = new("FiatBalance", model => SWRiskMetricGridMetaData.FiatBalance(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> FiatBalance = new("FiatBalance", model => SWRiskMetricGridMetaData.FiatBalance(model))
                 {
                     ColumnHeader = "Fiat Balance",
                     BindingMember = ColumnNames.FiatBalance,
@@ -457,7 +476,7 @@ public class SWRiskMetricGridMetaData
         /// The percentage column type and settings change only the display. The cell wrapper is the
         /// ordinary decimal one.
         /// </summary>
-        public static readonly DisplayColumn<NotionalRiskMetric, string, decimal> CrossMarginRatio = new("CrossMarginRatio", model => SWRiskMetricGridMetaData.CrossMarginRatio(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, decimal> CrossMarginRatio = new("CrossMarginRatio", model => SWRiskMetricGridMetaData.CrossMarginRatio(model))
                 {
                     ColumnHeader = "Cross Margin Ratio",
                     BindingMember = ColumnNames.CrossMarginRatio,
@@ -482,7 +501,7 @@ public class SWRiskMetricGridMetaData
         /// This column is totalled with CurrencyValue.Aggregate like the other currency columns,
         /// but it is not coloured by sign.
         /// </summary>
-        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> CrossMaintenanceMargin = new("CrossMaintenanceMargin", model => SWRiskMetricGridMetaData.CrossMaintenanceMargin(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, CurrencyValue> CrossMaintenanceMargin = new("CrossMaintenanceMargin", model => SWRiskMetricGridMetaData.CrossMaintenanceMargin(model))
                 {
                     ColumnHeader = "Cross Maintenance Margin",
                     BindingMember = ColumnNames.CrossMaintenanceMargin,
@@ -504,7 +523,7 @@ public class SWRiskMetricGridMetaData
                     CellWrapperFactory = CurrencyValueCellWithSettings.Create,
                     AutoCellWrapperFactory = NotionalRiskMetricAutoCellViewModel.Create
                 };
-        public static readonly DisplayColumn<NotionalRiskMetric, string, decimal> CrossAccountLeverage = new("CrossAccountLeverage", model => SWRiskMetricGridMetaData.CrossAccountLeverage(model), CanHide: true)
+        public static readonly DisplayColumn<NotionalRiskMetric, string, decimal> CrossAccountLeverage = new("CrossAccountLeverage", model => SWRiskMetricGridMetaData.CrossAccountLeverage(model))
                 {
                     ColumnHeader = "Cross Account Leverage",
                     BindingMember = ColumnNames.CrossAccountLeverage,

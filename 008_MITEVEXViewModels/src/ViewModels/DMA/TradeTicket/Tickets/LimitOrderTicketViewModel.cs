@@ -14,6 +14,7 @@ using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.UIModels;
 using MITEVEX.ViewModels.ViewModels.PriceNVC;
 using MITEVEX.WebService.Models;
+using MITEVEX.Utilities;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
 
@@ -148,7 +149,7 @@ public partial class LimitOrderTicketViewModel : OrderTicketViewModelBase
         TicketData.IsPostOnly = placeLimitOrder.PostOnly;
     }
 
-    public override async Task<(bool, TradeAction)> TryGetTradeAction()
+    public override async Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction()
     {
         var errorCount = 0;
         var errorMessage = string.Empty;
