@@ -10,7 +10,7 @@ using MITEVEX.Utilities.Buffers;
 using MITEVEX.ViewModels.Helpers;
 using MITEVEX.ViewModels.Models;
 using MITEVEX.ViewModels.Services;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.DataGrid;
 using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid;
 using System.Runtime.Serialization;

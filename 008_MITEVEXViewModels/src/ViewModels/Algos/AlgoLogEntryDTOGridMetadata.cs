@@ -11,12 +11,13 @@ using System.Reactive.Subjects;
 using MITEVEX.Models.DTO.Algo.Execution;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 using VirtualGrid.Common;
-using VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
+using static VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
 using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.DataGrid;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Cells;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
+using Sentiment = VirtualGrid.Common.Sentiment;
 
 namespace MITEVEX.ViewModels.ViewModels.Algos;
 

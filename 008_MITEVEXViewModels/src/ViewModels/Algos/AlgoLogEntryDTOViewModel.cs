@@ -4,7 +4,6 @@ using System;
 using ReactiveUI.Binding;
 using MITEVEX.Models.DTO.Algo.Execution;
 using MITEVEX.Models.EngineModels.Algos.Execution;
-using MITEVEX.Models.DataGrid.Columns.Algos.Execution;
 using VirtualGrid.Common;
 
 /// <summary>

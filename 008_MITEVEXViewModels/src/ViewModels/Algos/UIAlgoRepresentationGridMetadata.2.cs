@@ -15,7 +15,6 @@ using CellFactory = System.Func<object, VirtualGrid.Avalonia.ViewModels.DataGrid
 
 namespace MITEVEX.ViewModels.ViewModels.Algos;
 
-[VirtualGridMetadata(typeof(UIAlgoRepresentation), GenerateViewModel = true)]
 public partial class UIAlgoRepresentationGridMetadata
 {
     public static partial class Columns

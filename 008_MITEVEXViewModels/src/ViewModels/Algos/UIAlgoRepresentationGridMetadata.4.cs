@@ -8,7 +8,6 @@ namespace MITEVEX.ViewModels.ViewModels.Algos;
 /// <summary>
 /// This class defines the structure of your grid columns and the ViewModel.
 /// </summary>
-[VirtualGridMetadataAttribute(typeof(UIAlgoRepresentation), GenerateViewModel = true)]
 public partial class UIAlgoRepresentationGridMetadata
 {
     /// <summary>

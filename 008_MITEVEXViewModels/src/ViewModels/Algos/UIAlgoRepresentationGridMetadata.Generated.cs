@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using DynamicData;
 using VirtualGrid.Common;
-using VirtualGrid.ViewModels;
 
 namespace MITEVEX.ViewModels.ViewModels.Algos
 {

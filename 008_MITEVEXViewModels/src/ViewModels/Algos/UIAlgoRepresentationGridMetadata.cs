@@ -5,10 +5,13 @@ using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.ViewModels.Models;
 using MITEVEX.ViewModels.VirtualDataGrid;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
-using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
+using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
 using MITEVEX.Utilities.Algos;
 using MITEVEX.WebService.Models;
-using VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
+using static VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
+using VirtualGrid.Avalonia.Utils;
+using BoolColumn = MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns.BoolColumn;
+using PercentageColumn = MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns.PercentageColumn;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 using VirtualGrid.Common;
 
@@ -20,7 +23,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos;
 /// visibility.
 /// </summary>
 [VirtualGridMetadata(typeof(UIAlgoRepresentation), GenerateViewModel = true)]
-public class UIAlgoRepresentationGridMetadata
+public partial class UIAlgoRepresentationGridMetadata
 {
     /// <summary>
     /// Row identity for the grid. It is hidden and cannot be sorted or grouped.
@@ -61,30 +64,30 @@ public class UIAlgoRepresentationGridMetadata
     /// Given in the exchange currency, while Filled Quantity is given in the base currency. The two
     /// are only directly comparable when those currencies match.
     /// </summary>
-    [GridCalculatedColumn("Total Order Volume", AllowSort = true, Format = 3, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.PositiveNegative))]
+    [GridCalculatedColumn("Total Order Volume", AllowSort = true, Format = ColumnFormatting.RemoveTrailingZeros, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.PositiveNegative))]
     private static CurrencyValue TotalOrderVolume(UIAlgoRepresentation dto) => CurrencyValue.From(dto.ExchangeCurrency, dto.TotalOrderVolume);
     
     /// <summary>
     /// Uses the user currency captured when the algo was created, not the current one. All "(User)"
     /// columns do the same.
     /// </summary>
-    [GridCalculatedColumn("Total Order Volume (User)", AllowSort = true, VisibleByDefault = true, Format = 1, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.PositiveNegative))]
+    [GridCalculatedColumn("Total Order Volume (User)", AllowSort = true, VisibleByDefault = true, Format = ColumnFormatting.SignificantDigits, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.PositiveNegative))]
     private static CurrencyValue TotalOrderVolumeUser(UIAlgoRepresentation dto) => CurrencyValue.From(dto.UserCurrencyAtTimeOfCreation, dto.TotalOrderVolumeUser);
 
-    [GridCalculatedColumn("Volume Placed", AllowSort = true, VisibleByDefault = false, Format = 3, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.PositiveNegative))]
+    [GridCalculatedColumn("Volume Placed", AllowSort = true, VisibleByDefault = false, Format = ColumnFormatting.RemoveTrailingZeros, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.PositiveNegative))]
     private static CurrencyValue VolumePlaced(UIAlgoRepresentation dto) => CurrencyValue.From(dto.ExchangeCurrency, dto.VolumePlaced);
 
     /// <summary>
     /// Filled cells take their sentiment from this class's OrderSide method, so they are coloured
     /// by the row's side rather than by the sign of the quantity.
     /// </summary>
-    [GridCalculatedColumn("Filled Quantity", AllowSort = true, Format = 3, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), SentimentCalculatorType = typeof(UIAlgoRepresentationGridMetadata), SentimentCalculatorMethodName = nameof(UIAlgoRepresentationGridMetadata.OrderSide))]
+    [GridCalculatedColumn("Filled Quantity", AllowSort = true, Format = ColumnFormatting.RemoveTrailingZeros, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), SentimentCalculatorType = typeof(UIAlgoRepresentationGridMetadata), SentimentCalculatorMethodName = nameof(UIAlgoRepresentationGridMetadata.OrderSide))]
     private static CurrencyValue FilledQuantity(UIAlgoRepresentation dto) => CurrencyValue.From(dto.BaseCurrency, dto.FilledQuantity);
 
-    [GridCalculatedColumn("Filled Quantity (User)", AllowSort = true, VisibleByDefault = false, Format = 1, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.PositiveNegative))]
+    [GridCalculatedColumn("Filled Quantity (User)", AllowSort = true, VisibleByDefault = false, Format = ColumnFormatting.SignificantDigits, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.PositiveNegative))]
     private static CurrencyValue FilledQuantityUser(UIAlgoRepresentation dto) => CurrencyValue.From(dto.UserCurrencyAtTimeOfCreation, dto.FilledQuantityUser);
 
-    [GridCalculatedColumn("Avg Exec Price", AllowSort = true, Format = 1)]
+    [GridCalculatedColumn("Avg Exec Price", AllowSort = true, Format = ColumnFormatting.SignificantDigits)]
     private static CurrencyValue AverageExecutionPrice(UIAlgoRepresentation dto) => CurrencyValue.From(dto.QuoteCurrency, dto.AverageExecutionPrice);
 
     /// <summary>
@@ -175,7 +178,7 @@ private static AlgoButtonText? ActionText(UIAlgoRepresentation dto) => dto switc
     [GridColumn("Archived", AllowSort = true, AllowGroup = true, VisibleByDefault = false, ColumnType = typeof(BoolColumn), GroupCellColumnType = typeof(TextColumn))]
     private static bool? Archived(UIAlgoRepresentation dto) => dto.Archived;
     
-    [GridCalculatedColumn("Arrival Price", Format = 3, AllowSort = true, VisibleByDefault = false)]
+    [GridCalculatedColumn("Arrival Price", Format = ColumnFormatting.RemoveTrailingZeros, AllowSort = true, VisibleByDefault = false)]
     private static CurrencyValue ArrivalPrice(UIAlgoRepresentation dto) => CurrencyValue.From(dto.QuoteCurrency, dto.ArrivalPrice);
 
     /// <summary>
@@ -183,25 +186,25 @@ private static AlgoButtonText? ActionText(UIAlgoRepresentation dto) => dto switc
     /// time, as its weight, and _bps as its unit label. The other benchmark and fee bps columns use
     /// the same weight.
     /// </summary>
-    [GridCalculatedColumn("Arrival Slippage (bps)", AllowSort = true, ColumnType = typeof(CurrencyWeightedColumn), Format = 1, SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.InversePositiveNegative))]
+    [GridCalculatedColumn("Arrival Slippage (bps)", AllowSort = true, ColumnType = typeof(CurrencyWeightedColumn), Format = ColumnFormatting.SignificantDigits, SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.InversePositiveNegative))]
     private static CurrencyValueWeighted ArrivalSlippageBps(UIAlgoRepresentation dto) => CurrencyValueWeighted.From(dto.UserCurrencyAtTimeOfCreation, dto.FilledQuantityUser, _bps, dto.ArrivalSlippageBps);
 
-    [GridCalculatedColumn("Sweep Price", Format = 1, AllowSort = true, VisibleByDefault = false)]
+    [GridCalculatedColumn("Sweep Price", Format = ColumnFormatting.SignificantDigits, AllowSort = true, VisibleByDefault = false)]
     private static CurrencyValue SweepPrice(UIAlgoRepresentation dto) => CurrencyValue.From(dto.QuoteCurrency, dto.SweepPrice);
 
-    [GridCalculatedColumn("Sweep Slippage (bps)", AllowSort = true, ColumnType = typeof(CurrencyWeightedColumn), Format = 1, SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.InversePositiveNegative))]
+    [GridCalculatedColumn("Sweep Slippage (bps)", AllowSort = true, ColumnType = typeof(CurrencyWeightedColumn), Format = ColumnFormatting.SignificantDigits, SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.InversePositiveNegative))]
     private static CurrencyValueWeighted SweepSlippageBps(UIAlgoRepresentation dto) => CurrencyValueWeighted.From(dto.UserCurrencyAtTimeOfCreation, dto.FilledQuantityUser, _bps, dto.SweepSlippageBps);
 
-    [GridCalculatedColumn("Market VWAP", Format = 1, AllowSort = true, VisibleByDefault = false)]
+    [GridCalculatedColumn("Market VWAP", Format = ColumnFormatting.SignificantDigits, AllowSort = true, VisibleByDefault = false)]
     private static CurrencyValue MarketVWAP(UIAlgoRepresentation dto) => CurrencyValue.From(dto.QuoteCurrency, dto.MarketVWAP);
 
-    [GridCalculatedColumn("VWAP Slippage (bps)", AllowSort = true, ColumnType = typeof(CurrencyWeightedColumn), Format = 1, SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.InversePositiveNegative))]
+    [GridCalculatedColumn("VWAP Slippage (bps)", AllowSort = true, ColumnType = typeof(CurrencyWeightedColumn), Format = ColumnFormatting.SignificantDigits, SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.InversePositiveNegative))]
     private static CurrencyValueWeighted VwapSlippageBps(UIAlgoRepresentation dto) => CurrencyValueWeighted.From(dto.UserCurrencyAtTimeOfCreation, dto.FilledQuantityUser, _bps, dto.VwapSlippageBps);
 
-    [GridCalculatedColumn("Market TWAP", Format = 1, AllowSort = true, VisibleByDefault = false)]
+    [GridCalculatedColumn("Market TWAP", Format = ColumnFormatting.SignificantDigits, AllowSort = true, VisibleByDefault = false)]
     private static CurrencyValue MarketTWAP(UIAlgoRepresentation dto) => CurrencyValue.From(dto.QuoteCurrency, dto.MarketTWAP);
 
-    [GridCalculatedColumn("TWAP Slippage (bps)", AllowSort = true, ColumnType = typeof(CurrencyWeightedColumn), Format = 1, SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.InversePositiveNegative))]
+    [GridCalculatedColumn("TWAP Slippage (bps)", AllowSort = true, ColumnType = typeof(CurrencyWeightedColumn), Format = ColumnFormatting.SignificantDigits, SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.InversePositiveNegative))]
     private static CurrencyValueWeighted TwapSlippageBps(UIAlgoRepresentation dto) => CurrencyValueWeighted.From(dto.UserCurrencyAtTimeOfCreation, dto.FilledQuantityUser, _bps, dto.TwapSlippageBps);
 
     [GridCalculatedColumn("Exchange Fees (User)", AllowSort = true)]

@@ -1,6 +1,5 @@
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
-using MITEVEX.Core.ViewModels.ViewModels.Reporting;
 using MITEVEX.ViewModels.Helpers;
 using MITEVEX.ViewModels.Models;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
@@ -10,15 +9,10 @@ using VirtualGrid.Avalonia.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Windows.Input;
-using MITEVEX.Core.ViewModels.ViewModels.Navigations;
-using MITEVEX.ViewModels.Actions;
 using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid;
-using MITEVEX.ViewModels.Models.Charts;
-using MITEVEX.Models.Charts;
 using Action = MITEVEX.ViewModels.Actions.Action;
 using System.Threading.Tasks;
 using System.Reactive.Linq;
-using MITEVEX.Core.ViewModels.Factories;
 using MITEVEX.ViewModels.Services;
 using System.Runtime.Serialization;
 

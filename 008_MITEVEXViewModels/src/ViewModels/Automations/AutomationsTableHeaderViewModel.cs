@@ -21,6 +21,7 @@ using VirtualGrid.Common;
 using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
+using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.Automations;
 

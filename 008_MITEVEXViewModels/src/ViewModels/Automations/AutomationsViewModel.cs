@@ -1,13 +1,10 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using DynamicData;
-using MITEVEX.Core.ViewModels.Helpers.Bootstrap;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Docking;
-using MITEVEX.Core.ViewModels.ViewModels.Profiles;
 using MITEVEX.Models.Interfaces.Automations;
 using MITEVEX.ViewModels.Helpers;
 using MITEVEX.ViewModels.Models;
-using MITEVEX.ViewModels.Repositories;
 using MITEVEX.ViewModels.Services;
 using System;
 using System.ComponentModel;
@@ -19,6 +16,7 @@ using System.Windows.Input;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Common;
+using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.Automations;
 

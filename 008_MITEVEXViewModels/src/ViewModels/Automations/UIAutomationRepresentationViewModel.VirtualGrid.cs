@@ -7,7 +7,7 @@ namespace MITEVEX.ViewModels.ViewModels.Automations
     using global::MITEVEX.ViewModels.ViewModels.DataGrid.Cells;
     using global::DynamicData;
     using global::ReactiveUI;
-    using global::VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
+    using static global::VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
     using global::VirtualGrid.Avalonia.ViewModels;
     using global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
     using global::VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;

@@ -1,6 +1,6 @@
 using MITEVEX.Core.ViewModels.ViewModels.Documents;
 using MITEVEX.Utilities;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 
 
 namespace MITEVEX.ViewModels.ViewModels.BotsProto;

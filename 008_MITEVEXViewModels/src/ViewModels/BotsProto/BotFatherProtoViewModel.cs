@@ -7,7 +7,6 @@ using MITEVEX.Core.ViewModels.ViewModels.Docking;
 using MITEVEX.Core.ViewModels.ViewModels.Documents;
 using MITEVEX.Models.DTO.Algo.Bots;
 using MITEVEX.Models.EngineModels.Algos.Bots;
-using MITEVEX.Models.FilterQueries.Algos.Bots;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Bots;
 using MITEVEX.ViewModels.Services;

@@ -8,6 +8,7 @@ using System.ComponentModel;
 using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.DataGrid;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
+using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.BotsProto
 {

@@ -25,7 +25,6 @@ using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.Algos;
 using MITEVEX.Models.EngineModels.Algos.Bots;
-using MITEVEX.Models.Extensions;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Bots;
 using MITEVEX.ViewModels.ViewModels.Orderbook;

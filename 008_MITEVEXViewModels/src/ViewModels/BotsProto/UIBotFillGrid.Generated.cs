@@ -103,15 +103,15 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
         /// Format = 3 here corresponds to ColumnFormatting.ThreeDp in the generated FilledQuantity
         /// column below.
         /// </summary>
-        [GridColumn("Filled Qty", AllowSort = true, Format = 3)]
+        [GridColumn("Filled Qty", AllowSort = true, Format = ColumnFormatting.RemoveTrailingZeros)]
         private static decimal? FilledQuantity(UIBotFill fill) 
             => fill.Fill.FilledQuantity;
 
-        [GridColumn("Filled Qty (quote)", AllowSort = true, Format = 3)]
+        [GridColumn("Filled Qty (quote)", AllowSort = true, Format = ColumnFormatting.RemoveTrailingZeros)]
         private static decimal? FilledQuantityQuote(UIBotFill fill) 
             => fill.Fill.FilledQuantityQuote;
 
-        [GridColumn("Filled Qty (user)", AllowSort = true, Format = 3)]
+        [GridColumn("Filled Qty (user)", AllowSort = true, Format = ColumnFormatting.RemoveTrailingZeros)]
         private static decimal? FilledQuantityUserCurrency(UIBotFill fill) 
             => fill.Fill.FilledQuantityUserCurrency;
 
@@ -123,7 +123,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
         private static string? UserCurrency(UIBotFill fill) 
             => fill.Fill.UserCurrency;
 
-        [GridColumn("Price", AllowSort = true, Format = 3)]
+        [GridColumn("Price", AllowSort = true, Format = ColumnFormatting.RemoveTrailingZeros)]
         private static decimal? Price(UIBotFill fill) 
             => fill.Fill.Price;
 

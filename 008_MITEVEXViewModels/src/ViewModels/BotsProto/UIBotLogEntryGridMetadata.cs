@@ -1,5 +1,5 @@
 using DynamicData;
-using global::VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
+using static global::VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
 using global::VirtualGrid.Avalonia.ViewModels;
 using global::VirtualGrid.Avalonia.ViewModels.DataGrid;
 using global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
@@ -12,6 +12,7 @@ using MITEVEX.ViewModels.Models;
 using MITEVEX.ViewModels.ViewModels.DataGrid.Cells;
 using System.Reactive.Concurrency;
 using System.Windows.Input;
+using Sentiment = VirtualGrid.Common.Sentiment;
 
 namespace MITEVEX.ViewModels.ViewModels.BotsProto
 {
@@ -23,7 +24,7 @@ public class UIBotLogEntryGridMetadata
     /// is hidden and cannot be sorted or grouped.
     /// </summary>
     [KeyColumn]
-    [GridColumn(header: "Id", AllowSort = false, AllowGroup = false, VisibleByDefault = false)]
+    [GridColumn("Id", AllowSort = false, AllowGroup = false, VisibleByDefault = false)]
     private static Guid Id(UIBotLogEntry entry) => entry.Id;
 
     [GridCalculatedColumn("Time (UTC)", ColumnType = typeof(TextColumn))]

@@ -5,7 +5,7 @@ using System.Windows.Input;
 
 using DynamicData;
 
-using VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
+using static VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
 using VirtualGrid.Avalonia.Utils;
 using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.DataGrid;
@@ -19,6 +19,7 @@ using MITEVEX.Models.EngineModels;
 using MITEVEX.ViewModels.Models;
 using MITEVEX.ViewModels.ViewModels.DataGrid.Cells;
 using MITEVEX.WebService.Models;
+using Sentiment = VirtualGrid.Common.Sentiment;
 
 namespace MITEVEX.ViewModels.ViewModels.BotsProto;
 
@@ -58,16 +59,16 @@ public class UIBotOrderGridMetadata
 	[GridColumn("State", AllowSort = true, AllowGroup = true)]
 	private static OrderState? OrderState(UIBotOrder order) => ((SWOrderAPIDTO)order.Order).OrderState;
 
-	[GridColumn("Qty (exch)", AllowSort = true, Format = (int)ColumnFormatting.High2d)]
+	[GridColumn("Qty (exch)", AllowSort = true, Format = ColumnFormatting.High2d)]
 	private static decimal? QuantityExchange(UIBotOrder order) => ((SWOrderAPIDTO)order.Order).QuantityExchange;
 
 	[GridColumn("Qty Currency", AllowSort = true, AllowGroup = true)]
 	private static string? QuantityExchangeUnit(UIBotOrder order) => ((SWOrderAPIDTO)order.Order).QuantityExchangeUnit;
 
-	[GridColumn("Filled", AllowSort = true, Format = (int)ColumnFormatting.High2d)]
+	[GridColumn("Filled", AllowSort = true, Format = ColumnFormatting.High2d)]
 	private static decimal? FilledQuantity(UIBotOrder order) => ((SWOrderAPIDTO)order.Order).FilledQuantity;
 
-	[GridColumn("Average Price", AllowSort = true, Format = (int)ColumnFormatting.High2d)]
+	[GridColumn("Average Price", AllowSort = true, Format = ColumnFormatting.High2d)]
 	private static decimal? AveragePrice(UIBotOrder order) => ((SWOrderAPIDTO)order.Order).AveragePrice;
 
 	/// <summary>

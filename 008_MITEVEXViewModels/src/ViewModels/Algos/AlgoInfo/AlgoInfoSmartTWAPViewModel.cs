@@ -9,7 +9,6 @@ using MITEVEX.Core.Utilities;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.UIModels;
 using MITEVEX.ViewModels.Models;
-using MITEVEX.ViewModels.Formatters;
 using MITEVEX.Utilities;
 
 namespace MITEVEX.ViewModels.ViewModels.Algos.AlgoInfo

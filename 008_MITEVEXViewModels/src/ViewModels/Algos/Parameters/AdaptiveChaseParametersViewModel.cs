@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.ComponentModel;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.ViewModels.ViewModels.Trading;
 

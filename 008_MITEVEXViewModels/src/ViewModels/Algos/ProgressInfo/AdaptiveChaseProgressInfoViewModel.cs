@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.ComponentModel;
 using MITEVEX.Models.DTO.Algo.Execution;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.ViewModels.ViewModels.Trading;

@@ -1,6 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
 using MITEVEX.Models.DTO.Algo.Execution;
 using MITEVEX.Models.DTO.Private;
-using MITEVEX.Models.DTO.Private.Extensions;
+using static MITEVEX.Models.DTO.Private.Extensions;
 
 namespace MITEVEX.ViewModels.ViewModels.Algos.ProgressInfo;
 

@@ -1,5 +1,6 @@
+using CommunityToolkit.Mvvm.ComponentModel;
 using MITEVEX.Models.DTO.Private;
-using MITEVEX.Models.DTO.Private.Extensions;
+using static MITEVEX.Models.DTO.Private.Extensions;
 using MITEVEX.Utilities.Algos;
 using MITEVEX.Models.DTO.Algo.Execution;
 

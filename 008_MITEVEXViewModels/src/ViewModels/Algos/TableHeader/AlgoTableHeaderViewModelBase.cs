@@ -1,10 +1,8 @@
 using CommunityToolkit.Mvvm.Input;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
-using MITEVEX.Models.BasicAlgos.Execution;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.ViewModels.Helpers;
 using MITEVEX.ViewModels.Models;
-using MITEVEX.ViewModels.ViewModels.Algos.Table;
 using MITEVEX.Utilities;
 using MITEVEX.Utilities.Algos;
 using System;
@@ -15,14 +13,11 @@ using VirtualGrid.Common;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
 using MITEVEX.ViewModels.Services;
-using MITEVEX.Utilities.Exceptions;
 using MITEVEX.Core.ViewModels.Services.Platform;
 using System.Threading.Channels;
 using MITEVEX.ViewModels.ViewModels.Algos.TableHeader;
-using MITEVEX.ViewModels.Services.AlgosProvider;
 using System.ComponentModel.DataAnnotations;
-using MITEVEX.ViewModels.ViewModels.Algos.TableClientAPIAlgo;
-using MITEVEX.ViewModels.ViewModels.Algos.TableClientAPIAlgo.CommonSettings;
+using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.Algos.TableHeader;
 

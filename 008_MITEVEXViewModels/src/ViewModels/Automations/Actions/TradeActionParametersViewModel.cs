@@ -17,7 +17,7 @@ using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.UIModels;
 using MITEVEX.Utilities;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.Instruments;
 using MITEVEX.ViewModels.ViewModels.Automations.Actions;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;

@@ -11,7 +11,6 @@ using MITEVEX.ViewModels.ViewModels.DMA.TradeConfirmation;
 using MITEVEX.ViewModels.ViewModels.Trading;
 using MITEVEX.Utilities;
 
-using static MITEVEX.Models.EngineModels.Automations.ExtensionMethods;
 
 namespace MITEVEX.ViewModels.ViewModels.Automations.Actions
 {

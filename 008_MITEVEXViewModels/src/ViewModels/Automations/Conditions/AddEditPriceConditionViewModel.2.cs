@@ -1,13 +1,10 @@
 using System.Reactive.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MITEVEX.Extensions;
 using MITEVEX.Models.EngineModels.Automations.Conditions;
-using MITEVEX.Models.EngineModels.Res_Cache;
 using MITEVEX.ViewModels.Helpers;
 using MITEVEX.ViewModels.ViewModels.Instruments;
 using MITEVEX.ViewModels.ViewModels.PriceNVC;
-using static MITEVEX.Models.EngineModels.Res_Cache.FetchResponseDTO;
 using FetchResponse = MITEVEX.Models.EngineModels.Res_Cache.FetchResponseDTO;
 
 namespace MITEVEX.ViewModels.ViewModels.Automations.Conditions;

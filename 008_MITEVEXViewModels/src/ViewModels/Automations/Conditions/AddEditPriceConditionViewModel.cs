@@ -1,12 +1,10 @@
 using ReactiveUI.Binding;
-using ReactiveUI.Binding.Interceptors;
 using ReactiveUI;
 using CommunityToolkit.Mvvm.ComponentModel;
 using DynamicData;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using MITEVEX.Core.ViewModels.ViewModels;
-using MITEVEX.Models.Automations;
 using MITEVEX.Models.DTO.Public;
 using System.Reactive.Subjects;
 using MITEVEX.Models.EngineModels;

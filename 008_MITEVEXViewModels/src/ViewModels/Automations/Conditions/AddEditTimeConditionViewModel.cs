@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.ComponentModel;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Core.ViewModels.ViewModels;
-using MITEVEX.ExchangeWorker;
 using MITEVEX.Models.EngineModels.Automations;
 using MITEVEX.Models.EngineModels.Automations.Conditions.CreationParameters;
 using MITEVEX.Utilities;

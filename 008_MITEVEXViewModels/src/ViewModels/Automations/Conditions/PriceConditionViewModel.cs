@@ -10,8 +10,6 @@ using MITEVEX.Core.Utilities;
 using System.Reactive.Disposables;
 using MITEVEX.Models.DTO.Public;
 using Instrument = MITEVEX.Models.DTO.Public.SWInstrumentDTO;
-using MITEVEX.Utilities.DesktopServices;
-using MITEVEX.ViewModels.ViewModels.History;
 
 namespace MITEVEX.ViewModels.ViewModels.Automations.Conditions;
 

@@ -7,7 +7,6 @@ using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.EngineModels.Automations.Conditions.CreationParameters;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
-using MITEVEX.ViewModels.ViewModels.Blacklist;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels.Automations;
 using TimeZoneInfo = System.TimeZoneInfo;

@@ -20,6 +20,7 @@ using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.FilterFlyout;
 using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
+using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.Automations.Feedback;
 

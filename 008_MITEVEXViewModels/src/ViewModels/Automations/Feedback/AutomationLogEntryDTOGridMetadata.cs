@@ -12,6 +12,7 @@ using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Common;
 using MITEVEX.Models.EngineModels.Automations;
 using MITEVEX.ViewModels.ViewModels.DataGrid.Cells;
+using Sentiment = VirtualGrid.Common.Sentiment;
 
 [VirtualGridMetadata(typeof(AutomationLogItemBase), GenerateViewModel = true)]
 public class AutomationLogEntryDTOGridMetadata

@@ -3,7 +3,6 @@ using System;
 using ReactiveUI.Binding.Observables;
 using MITEVEX.Models.EngineModels.Automations;
 using VirtualGrid.Common;
-using VirtualGrid.ViewModels;
 
 namespace MITEVEX.ViewModels.ViewModels.Automations.Feedback;
 

@@ -4,6 +4,6 @@ using VirtualGrid.Common;
 
 namespace MITEVEX.ViewModels.ViewModels.Automations.Feedback;
 
-public sealed partial class AutomationLogItemBaseViewModel : VirtualizedRowViewModel<Models.EngineModels.Automations.AutomationLogItemBase, Guid>
+public sealed partial class AutomationLogItemBaseViewModel : VirtualizedRowViewModel<MITEVEX.Models.EngineModels.Automations.AutomationLogItemBase, Guid>
 {
 }

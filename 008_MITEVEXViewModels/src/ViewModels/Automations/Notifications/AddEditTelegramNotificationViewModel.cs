@@ -6,13 +6,11 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ReactiveUI;
 using MITEVEX.Core.ViewModels.ViewModels;
-using MITEVEX.Core.ViewModels.Delegates;
 using MITEVEX.Models.EngineModels.Automations;
 using MITEVEX.Models.EngineModels.Automations.Notifications;
 using MITEVEX.Models.EngineModels.Automations.Notifications.CreationParameters;
 using MA = MITEVEX.Models.EngineModels.Automations;
 using MITEVEX.ViewModels.ViewModels;
-using MITEVEX.Models.Extensions;
 using MITEVEX.Models;
 
 namespace MITEVEX.ViewModels.ViewModels.Automations.Notifications

@@ -5,13 +5,11 @@ using System.Reactive.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ReactiveUI;
 using MITEVEX.Core.ViewModels.ViewModels;
-using MITEVEX.Core.ViewModels.Delegates;
 using MITEVEX.Models.EngineModels.Automations;
 using MITEVEX.Models.EngineModels.Automations.Notifications;
 using MITEVEX.Models.EngineModels.Automations.Notifications.CreationParameters;
 using MA = MITEVEX.Models.EngineModels.Automations;
 using MITEVEX.ViewModels.ViewModels;
-using MITEVEX.Models.Extensions;
 using MITEVEX.Models;
 
 namespace MITEVEX.ViewModels.ViewModels.Automations.Notifications

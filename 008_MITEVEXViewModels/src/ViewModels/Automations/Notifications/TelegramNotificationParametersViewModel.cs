@@ -18,7 +18,7 @@ namespace MITEVEX.ViewModels.ViewModels.Automations.Notifications
         /// <summary>
         /// With automation parameters, an empty custom message previews the generated text instead.
         /// </summary>
-        public TelegramNotificationParametersViewModel(Models.EngineModels.Automations.AutomationParameters automationParameters, string customNotificationMessage,
+        public TelegramNotificationParametersViewModel(MITEVEX.Models.EngineModels.Automations.AutomationParameters automationParameters, string customNotificationMessage,
             TelegramNotificationParameters parameters) : base(parameters, customNotificationMessage)
         {
             UpdateMessagePreview(automationParameters);

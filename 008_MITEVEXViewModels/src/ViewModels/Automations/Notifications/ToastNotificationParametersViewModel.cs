@@ -17,7 +17,7 @@ namespace MITEVEX.ViewModels.ViewModels.Automations.Notifications
         /// <summary>
         /// With automation parameters, an empty custom message previews the generated text instead.
         /// </summary>
-        public ToastNotificationParametersViewModel(Models.EngineModels.Automations.AutomationParameters automationParameters, string customNotificationMessage,
+        public ToastNotificationParametersViewModel(MITEVEX.Models.EngineModels.Automations.AutomationParameters automationParameters, string customNotificationMessage,
             ToastNotificationParameters parameters) : base(parameters, customNotificationMessage)
         {
             UpdateMessagePreview(automationParameters);

@@ -20,7 +20,7 @@ namespace MITEVEX.ViewModels.ViewModels.Automations.Notifications
             UpdateMessagePreview();
         }
 
-        public WebhookNotificationParametersViewModel(Models.EngineModels.Automations.AutomationParameters automationParameters, string customWebhookNotificationMessage, WebhookNotificationParameters parameters) : base(parameters,
+        public WebhookNotificationParametersViewModel(MITEVEX.Models.EngineModels.Automations.AutomationParameters automationParameters, string customWebhookNotificationMessage, WebhookNotificationParameters parameters) : base(parameters,
     customWebhookNotificationMessage)
         {
             WebhookParameters = parameters;
