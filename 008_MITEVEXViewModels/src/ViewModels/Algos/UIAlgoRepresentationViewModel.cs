@@ -44,7 +44,7 @@ using VirtualGrid.Avalonia.ViewModels.DataGrid;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
 using VirtualGrid.Common;
 using Environment = System.Environment;
-using ReactiveCommand = ReactiveUI.Reactive.ReactiveCommand;
+using ReactiveCommand = ReactiveUI.ReactiveCommand;
 
 namespace MITEVEX.ViewModels.ViewModels.Algos;
 

@@ -4,5 +4,5 @@ namespace MITEVEX.ViewModels.ViewModels.Automations.Actions;
 
 public interface IAddEditActionViewModel
 {
-    Task<(bool success, ActionParametersViewModelBase viewModel)> TryCreateActionParameters();
+    Task<(bool IsValid, ActionParametersViewModelBase? Parameters)> TryCreateActionParameters();
 }
