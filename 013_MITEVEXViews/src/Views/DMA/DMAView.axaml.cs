@@ -12,7 +12,7 @@ namespace MITEVEX.Views.Views.DMA;
 /// Markup hosts the dashboard in an overlay dialog host and injects its service into the data
 /// context.
 /// </summary>
-public class DMAView : UserControl
+public partial class DMAView : UserControl
 {
     public DMAView()
     {

@@ -10,21 +10,11 @@ using MITEVEX.Core.Views.Behaviors;
 
 namespace MITEVEX.Views.Views.KeyFileManager
 {
-    public class KeyFileOpenView : UserControl
+    public partial class KeyFileOpenView : UserControl
     {
         public KeyFileOpenView()
         {
             InitializeComponent();
-        }
-
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.12.0")]
-        [ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
         }
     }
 }

@@ -6,7 +6,7 @@ namespace MITEVEX.Views.Views.Authentication.Login;
 /// <summary>
 /// Expects an EnterEmailViewModel DataContext; its markup bindings are compiled against that type.
 /// </summary>
-public class EnterEmailView : UserControl
+public partial class EnterEmailView : UserControl
 {
     public EnterEmailView()
     {

@@ -10,7 +10,7 @@ namespace MITEVEX.Views.Views.Automations.Cells;
 /// <summary>
 /// The markup reads Value.LoadState, Value.State and Value.StateUpdatedAt from the data context.
 /// </summary>
-public class UIAutomationRepresentationNameCellView : UserControl
+public partial class UIAutomationRepresentationNameCellView : UserControl
 {
     public UIAutomationRepresentationNameCellView()
     {
@@ -18,15 +18,4 @@ public class UIAutomationRepresentationNameCellView : UserControl
         // empty.
         InitializeComponent();
     }
-
-	/// <summary>For Avalonia.CodeGenerator internal use only.</summary>
-	[global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.12.0")]
-	[global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-	public void InitializeComponent(bool loadXaml = true)
-	{
-		if (loadXaml)
-		{
-			global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-		}
-	}
 }

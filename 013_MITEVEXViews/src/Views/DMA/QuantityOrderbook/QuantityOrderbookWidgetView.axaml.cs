@@ -3,20 +3,10 @@ using Avalonia.Markup.Xaml;
 
 namespace MITEVEX.Views.Views.DMA.QuantityOrderbook;
 
-public class QuantityOrderbookWidgetView : UserControl
+public partial class QuantityOrderbookWidgetView : UserControl
 {
     public QuantityOrderbookWidgetView()
     {
         InitializeComponent();
-    }
-
-    [System.CodeDom.Compiler.GeneratedCode (
-        "Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator",
-        "11.3.12.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if( loadXaml )
-            AvaloniaXamlLoader.Load( this );
     }
 }

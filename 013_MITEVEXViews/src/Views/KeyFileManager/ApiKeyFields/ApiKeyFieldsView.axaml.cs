@@ -2,7 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 namespace MITEVEX.Views.Views.KeyFileManager.ApiKeyFields
 {
-    public class ApiKeyFieldsView : UserControl
+    public partial class ApiKeyFieldsView : UserControl
     {
         public ApiKeyFieldsView()
         {

@@ -6,7 +6,7 @@ namespace MITEVEX.Views.VirtualDataGrid.Cells.Views;
 /// <summary>
 /// Bool cell. Its XAML binds Value by reflection, so the DataContext must expose Value.
 /// </summary>
-public class BoolCellView : UserControl
+public partial class BoolCellView : UserControl
 {
     public BoolCellView()
     {

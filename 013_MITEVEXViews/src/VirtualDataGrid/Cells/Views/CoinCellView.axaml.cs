@@ -6,7 +6,7 @@ namespace MITEVEX.Views.VirtualDataGrid.Cells.Views;
 /// <summary>
 /// Coin cell. Its XAML binds Value, and Column.ShowIcon controls whether the icon shows.
 /// </summary>
-public class CoinCellView : UserControl
+public partial class CoinCellView : UserControl
 {
     public CoinCellView()
     {

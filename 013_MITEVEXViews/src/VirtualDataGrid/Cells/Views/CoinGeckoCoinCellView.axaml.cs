@@ -6,7 +6,7 @@ namespace MITEVEX.Views.VirtualDataGrid.Cells.Views;
 /// <summary>
 /// Its XAML binds Value.Name and Value.Symbol, and Symbol drives both the icon and the label.
 /// </summary>
-public class CoinGeckoCoinCellView : UserControl
+public partial class CoinGeckoCoinCellView : UserControl
 {
     public CoinGeckoCoinCellView()
     {

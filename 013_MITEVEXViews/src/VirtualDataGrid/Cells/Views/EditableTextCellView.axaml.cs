@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace MITEVEX.Views.VirtualDataGrid.Cells.Views;
 
-public class EditableTextCellView : UserControl
+public partial class EditableTextCellView : UserControl
 {
     public EditableTextCellView() 
     {

@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace MITEVEX.Views.VirtualDataGrid.Cells.Views;
 
-public class ExchangeCellView : UserControl
+public partial class ExchangeCellView : UserControl
 {
     public ExchangeCellView() 
     {

@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace MITEVEX.Views.VirtualDataGrid.Cells.Views;
 
-public class IconCellView : UserControl
+public partial class IconCellView : UserControl
 {
     public IconCellView() 
     {

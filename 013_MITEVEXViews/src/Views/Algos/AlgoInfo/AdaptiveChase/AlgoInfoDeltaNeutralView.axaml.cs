@@ -8,7 +8,7 @@ using VirtualGrid.Common;
 
 namespace MITEVEX.Views.Views.Algos.AlgoInfo.AdaptiveChase
 {
-    public class AlgoInfoAdaptiveChaseView : UserControl
+    public partial class AlgoInfoAdaptiveChaseView : UserControl
     { 
         public AlgoInfoAdaptiveChaseView()
         {

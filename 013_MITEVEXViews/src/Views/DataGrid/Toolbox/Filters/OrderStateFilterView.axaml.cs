@@ -4,20 +4,11 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace MITEVEX.Views.Views.DataGrid.Toolbox.Filters;
 
-public class OrderStateFilterView : UserControl
+public partial class OrderStateFilterView : UserControl
 {
     public OrderStateFilterView()
     {
         // Loads the markup, where each item becomes a check box bound to its selected flag.
         InitializeComponent(true);
-    }
-    
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }

@@ -4,21 +4,12 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace MITEVEX.Views.Views.DataGrid.Toolbox.Filters;
 
-public class SideFilterView : UserControl
+public partial class SideFilterView : UserControl
 {
     public SideFilterView()
     {
         // Loads the markup; Long and Short share one radio group, so checking one unchecks the
         // other.
         InitializeComponent(true);
-    }
-    
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }

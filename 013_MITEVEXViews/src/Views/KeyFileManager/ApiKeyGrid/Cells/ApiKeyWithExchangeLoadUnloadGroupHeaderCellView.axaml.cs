@@ -2,7 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 namespace MITEVEX.Views.Views.KeyFileManager.ApiKeyGrid.Cells
 {
-    public class ApiKeyWithExchangeLoadUnloadGroupHeaderCellView : UserControl
+    public partial class ApiKeyWithExchangeLoadUnloadGroupHeaderCellView : UserControl
     {
         public ApiKeyWithExchangeLoadUnloadGroupHeaderCellView()
         {
