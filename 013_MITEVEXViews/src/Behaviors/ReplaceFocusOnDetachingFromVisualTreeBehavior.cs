@@ -6,6 +6,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using MITEVEX.Core.Views.Behaviors;
 using MITEVEX.Utilities;
+using VirtualGrid.Avalonia.Behaviors;
 
 namespace MITEVEX.Views.Behaviors;
 

@@ -7,6 +7,7 @@ using MITEVEX.Utilities;
 using VirtualGrid.Common;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Utilities.Algos;
+using VirtualGrid.Avalonia.Behaviors;
 
 namespace MITEVEX.Views.Behaviors;
 

@@ -4,7 +4,6 @@ using Avalonia.Reactive;
 using CommunityToolkit.Mvvm.Input;
 using ReactiveUI;
 using MITEVEX.Models.DTO.Public;
-using MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.PriceNVC;
 using MITEVEX.Utilities;
 using System;

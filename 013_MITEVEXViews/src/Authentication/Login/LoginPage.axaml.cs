@@ -8,7 +8,6 @@ using Avalonia.Platform;
 using Avalonia.VisualTree;
 using MITEVEX.ViewModels.ViewModels.Authentication;
 using MITEVEX.ViewModels.ViewModels.Authentication.Login;
-using MITEVEX.Core.Views.Authentication.Login;
 
 namespace MITEVEX.Views.Authentication.Login;
 

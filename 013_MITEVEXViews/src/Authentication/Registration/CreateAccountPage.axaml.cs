@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using MITEVEX.ViewModels.ViewModels.Authentication.Registration;
-using MITEVEX.Core.Views.Authentication.Login;
 
 namespace MITEVEX.Views.Authentication.Registration;
 

@@ -10,7 +10,6 @@ using LoadingIndicators.Avalonia;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.ViewModels.ViewModels.Authentication;
 using MITEVEX.ViewModels.ViewModels.Authentication.Registration;
-using MITEVEX.Utilities.Controls;
 
 namespace MITEVEX.Views.Authentication.Registration;
 

@@ -4,6 +4,7 @@ using Avalonia.Interactivity;
 using MITEVEX.Core.Views.Behaviors;
 using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;
+using VirtualGrid.Avalonia.Behaviors;
 
 namespace MITEVEX.Views.Behaviors.Docking
 {

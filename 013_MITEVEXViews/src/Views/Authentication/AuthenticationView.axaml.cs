@@ -9,11 +9,9 @@ using System.Reactive.Linq;
 using Avalonia.Media.Imaging;
 using ReactiveUI;
 using Avalonia.Interactivity;
-using MITEVEX.ViewModels.Pages;
 using Avalonia.Collections;
 using Avalonia.Controls.Templates;
 using Avalonia.Threading;
-using MITEVEX.ViewModels.Pages.Authentication;
 
 namespace MITEVEX.Views.Views.Authentication;
 

@@ -6,15 +6,9 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Reactive;
-
-using MITEVEX.Core.Views.Primitives;
 using MITEVEX.Core.Views.AttachedProperties;
-using MITEVEX.Core.Views.Controls.StockChartControls;
 using MITEVEX.Core.Views.Controls;
 using MITEVEX.Views.Views.Automations;
-using MITEVEX.Core.ViewModels.Core;
-using MITEVEX.Core.Views.Core;
-using MITEVEX.Core.Views.Content;
 
 
 namespace MITEVEX.Views.Views.Automations;

@@ -1,8 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Input;
-using MITEVEX.Core.Utilities.Extensions;
-using MITEVEX.Core.ViewModels.Controls.SuperGrid.GridRowViewModels.Headers;
-using MITEVEX.Views.Utilities;
 
 
 namespace MITEVEX.Views.Views.Balances;

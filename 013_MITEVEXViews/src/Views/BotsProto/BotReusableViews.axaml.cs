@@ -1,10 +1,8 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using MITEVEX.Core.ViewModels.Interfaces.UIBob;
 using MITEVEX.Core.Views.Views;
 using MITEVEX.ViewModels.ViewModels.BotsProto;
 using MITEVEX.ViewModels.ViewModels.FilterFlyout;
-using MITEVEX.ViewModels.ViewModels.VirtualGridHelpers;
 using MITEVEX.TradingView;
 
 namespace MITEVEX.Views.Views.BotsProto;

@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using MITEVEX.ViewModels.BotsProto;
 
 namespace MITEVEX.Views.Views.BotsProto;
 

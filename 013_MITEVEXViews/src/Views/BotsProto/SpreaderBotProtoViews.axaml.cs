@@ -1,5 +1,4 @@
 using Avalonia.Layout;
-using MITEVEX.Core.ViewModels.ViewModels.Grids;
 using MITEVEX.ViewModels.ViewModels.BotsProto;
 using MITEVEX.Core.Views.Views;
 using VirtualGrid.Avalonia.Views;

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using MITEVEX.ViewModels.DMA;
 using System.CodeDom.Compiler;
 using System.Diagnostics.CodeAnalysis;
 

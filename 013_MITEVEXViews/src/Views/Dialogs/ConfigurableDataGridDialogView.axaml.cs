@@ -26,7 +26,7 @@ public partial class ConfigurableDataGridDialogView : UserControl
         };
     }
 
-    private void Vm_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    private void Vm_PropertyChanged(object? sender, global::System.ComponentModel.PropertyChangedEventArgs e)
     {
         if (e.PropertyName != nameof(ConfigurableDataGridDialogViewModel.IsEditingName)) return;
         // Only the switch into editing needs focus; leaving edit mode has nothing to do here.

@@ -10,7 +10,6 @@ using MITEVEX.Core.Utilities;
 using MITEVEX.Core.Views.Behaviors;
 using MITEVEX.Core.Views.Controls;
 using MITEVEX.Views;
-using MITEVEX.ViewModels.Utilities;
 
 namespace MITEVEX.Views.Views.KeyFileManager;
 

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Avalonia.Xaml.Interactivity;
 using MITEVEX.Core.Views.Behaviors;
-using MITEVEX.ViewModels.Windows;
 using VirtualGrid.Avalonia.Views.DataGrid;
 
 namespace MITEVEX.Views.Views.Orders;

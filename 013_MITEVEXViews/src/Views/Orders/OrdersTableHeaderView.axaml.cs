@@ -1,7 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
-using MITEVEX.Core.ViewModels.Utilities.Extensions;
-using MITEVEX.Models.Orders;
 
 namespace MITEVEX.Views.Views.Orders;
 

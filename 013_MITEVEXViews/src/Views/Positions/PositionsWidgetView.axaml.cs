@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
-using MITEVEX.ViewModels.Common;
 
 namespace MITEVEX.Views.Views.Positions;
 

@@ -1,8 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
-using MITEVEX.Core.ViewModels.Gui;
-using MITEVEX.Utilities.Functions;
 using MITEVEX.ViewModels;
 
 namespace MITEVEX.Views.Views.PremiumButton;

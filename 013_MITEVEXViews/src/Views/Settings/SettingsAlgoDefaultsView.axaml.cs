@@ -1,6 +1,4 @@
 using Avalonia.Controls;
-using MITEVEX.Core.ViewModels.Popups;
-using MITEVEX.Core.ViewModels.Settings;
 
 namespace MITEVEX.Views.Views.Settings;
 

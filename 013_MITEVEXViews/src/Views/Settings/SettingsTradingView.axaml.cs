@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using LoadingIndicators.Avalonia;
-using MITEVEX.Core.ViewModels.Args;
 using MITEVEX.Core.Views.Controls;
 using MITEVEX.ViewModels.ViewModels.Settings;
 using MITEVEX.Views.Views.Settings;

@@ -8,7 +8,6 @@ using Avalonia.Markup.Xaml;
 using DynamicData.Binding;
 using ReactiveUI;
 using MITEVEX.Core.Views.Controls;
-using MITEVEX.Models.Trades;
 using MITEVEX.ViewModels.ViewModels.Trade;
 using MITEVEX.ViewModels.ViewModels.Instruments;
 using MITEVEX.Views.Views.Dashboards;

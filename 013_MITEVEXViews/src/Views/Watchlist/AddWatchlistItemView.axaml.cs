@@ -7,7 +7,6 @@ using Avalonia.Data;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using MITEVEX.Core.Views.Controls;
-using MITEVEX.Models.Persisted.Profile.Watchlist;
 using MITEVEX.ViewModels.ViewModels.Instruments;
 using MITEVEX.ViewModels.ViewModels.Watchlist;
 using MITEVEX.Views;

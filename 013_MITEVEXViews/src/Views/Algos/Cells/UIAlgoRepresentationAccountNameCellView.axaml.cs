@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using MITEVEX.Core.ViewModels.Grid;
 
 namespace MITEVEX.Views.Views.Algos.Cells;
 

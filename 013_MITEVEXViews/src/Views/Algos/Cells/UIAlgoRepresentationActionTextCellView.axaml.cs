@@ -1,7 +1,5 @@
 using Avalonia.Controls;
 using MITEVEX.Core.Views.Converters;
-using MITEVEX.ViewModels.AlgoLive;
-using MITEVEX.ViewModels.AlgoRepresentation;
 
 namespace MITEVEX.Views.Views.Algos.Cells;
 

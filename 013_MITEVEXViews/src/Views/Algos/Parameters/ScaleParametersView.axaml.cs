@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
-using MITEVEX.Core.ViewModels.Algos.Parameters.Scale;
 
 namespace MITEVEX.Views.Views.Algos.Parameters;
 

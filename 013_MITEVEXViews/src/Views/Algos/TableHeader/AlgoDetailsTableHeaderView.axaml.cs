@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using MITEVEX.Core.Views;
-using MITEVEX.ViewModels.Algos.TableHeader;
 
 
 namespace MITEVEX.Views.Views.Algos.TableHeader;

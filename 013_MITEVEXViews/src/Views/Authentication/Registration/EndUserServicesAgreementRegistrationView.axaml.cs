@@ -1,8 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using MITEVEX.Core.ViewModels.Authentication.Registration;
-using MITEVEX.ViewModels.Components;
-using MITEVEX.ViewModels.Helpers.Enums;
 
 namespace MITEVEX.Views.Views.Authentication.Registration
 {

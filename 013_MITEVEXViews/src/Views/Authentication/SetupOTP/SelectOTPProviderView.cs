@@ -14,21 +14,11 @@ using global::Avalonia.Layout;
 using global::Avalonia.Media.Immutable;
 using global::MITEVEX.WebService.Models;
 namespace MITEVEX.Views.Views.Authentication.SetupOTP;
-public class SelectOTPProviderView : global::Avalonia.Controls.UserControl
+public partial class SelectOTPProviderView : global::Avalonia.Controls.UserControl
 {
     public SelectOTPProviderView()
     {
         InitializeComponent(true);
 
-    }
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.12.0")]
-    [ExcludeFromCodeCoverage]
-
-    public void InitializeComponent([global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "Rider is not smart enough to realize, that this method is always called from ctor")] bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
     }
 }

@@ -17,15 +17,10 @@ using CommunityToolkit.Mvvm;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Input;
-using MITEVEX.ViewModels.Automations;
-using MITEVEX.ViewModels.Pages;
 using MITEVEX.ViewModels;
-using MITEVEX.ViewModels.Pages.Screener;
-using MITEVEX.ViewModels.Utils;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Models;
 using MITEVEX.TradingView;
-using MITEVEX.TradingView.Contracts;
 using MITEVEX.Utilities;
 
 namespace MITEVEX.Views.Views.Automations.Actions;

@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
-using MITEVEX.ViewModels.Automations;
 using MITEVEX.Views.Behaviors;
 
 namespace MITEVEX.Views.Views.Automations.Cells;

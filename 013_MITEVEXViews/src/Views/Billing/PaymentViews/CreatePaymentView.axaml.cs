@@ -1,6 +1,4 @@
 using Avalonia.Controls;
-using MITEVEX.ViewModels.ViewModels.Billing.PaymentVMs;
-using MITEVEX.Views.Views.Billing.BillingViews;
 
 namespace MITEVEX.Views.Views.Billing.PaymentViews;
 

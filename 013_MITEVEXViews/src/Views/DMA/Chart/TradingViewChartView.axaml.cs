@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using MITEVEX.ViewModels.Models.DMA.Chart;
 
 namespace MITEVEX.Views.Views.DMA.Chart;
 

@@ -83,9 +83,9 @@ public static class TradingViewProductRuntime
 
     private static string NativeLibraryFileName()
     {
-        if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows)) return "sytaza_native_engine.dll";
+        if (global::System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(global::System.Runtime.InteropServices.OSPlatform.Windows)) return "sytaza_native_engine.dll";
         // Platforms other than Windows and macOS get the .so name.
-        return System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.OSX) ? "libsytaza_native_engine.dylib" : "libsytaza_native_engine.so";
+        return global::System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(global::System.Runtime.InteropServices.OSPlatform.OSX) ? "libsytaza_native_engine.dylib" : "libsytaza_native_engine.so";
     }
 }
 

@@ -11,7 +11,7 @@ public partial class DepositsAndWithdrawsWidgetHeaderView : UserControl
         InitializeComponent();
     }
 
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.12.0")]
+    [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.12.0")]
     [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
     public void InitializeComponent(bool loadXaml = true)
     {

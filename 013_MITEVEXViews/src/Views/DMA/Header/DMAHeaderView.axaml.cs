@@ -1,6 +1,4 @@
 using Avalonia.Controls;
-using MITEVEX.ViewModels.DMA;
-using MITEVEX.ViewModels.Header;
 
 namespace MITEVEX.Views.Views.DMA.Header;
 

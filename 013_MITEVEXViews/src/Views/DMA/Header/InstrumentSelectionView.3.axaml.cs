@@ -9,22 +9,14 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using LoadingIndicators.Avalonia;
-using MITEVEX.Core.Utilities.Messages;
-using MITEVEX.Core.ViewModels.DMA;
 using MITEVEX.Core.Views;
 using MITEVEX.Core.Views.Controls;
-using MITEVEX.Models.API.Alerts.DMA;
-using MITEVEX.Models.Chart.Account;
-using MITEVEX.Models.Chart.Instruments;
-using MITEVEX.Models.Models.Exchanges;
 using MITEVEX.Utilities;
 using MITEVEX.ViewModels;
-using MITEVEX.ViewModels.ModelViews.ExCoAccount;
 using System;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
-using MITEVEX.Core.ViewModels.BrokerageAccounts;
 
 namespace MITEVEX.Views.Views.DMA.Header;
 

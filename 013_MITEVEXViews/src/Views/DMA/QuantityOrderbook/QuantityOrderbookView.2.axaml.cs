@@ -13,12 +13,10 @@ using Avalonia.Styling;
 using Avalonia.Xaml.Interactivity;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Core.Views.Behaviors;
-using MITEVEX.Core.Views.CustomControls;
 using MITEVEX.ViewModels.ViewModels.DMA.QuantityOrderbook;
-using MITEVEX.Views.Extensions;
 using MITEVEX.Views.Views.DMA.TradeTicket.AccountInstrumentInformation;
 using System.Linq;
-using DecimalBlock = MITEVEX.Core.Views.Controls.DecimalBlock;
+using DecimalBlock = VirtualGrid.Avalonia.Controls.DecimalBlock;
 
 namespace MITEVEX.Views.Views.DMA.QuantityOrderbook;
 
@@ -232,7 +230,7 @@ public partial class QuantityOrderbookView : UserControl
 
         var levelsControl = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<QuantityOrderbookViewModelItem>((_, _) => BuildItemRow())
+            ItemTemplate = new FuncDataTemplate<QuantityOrderbookViewModelItem>((_, nameScope) => BuildRow(nameScope))
         };
         DockPanel.SetDock(levelsControl, Avalonia.Controls.Dock.Top);
         levelsControl.Bind(ItemsControl.ItemsSourceProperty, new Binding("Orderbook.Levels"));

@@ -8,14 +8,12 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using MITEVEX.Core.Utilities;
-using MITEVEX.Core.ViewModels.DMA.QuantityOrderbook;
-using MITEVEX.Core.ViewModels.Trading;
 using MITEVEX.Core.Views.Converters;
 using MITEVEX.Views.Views.Orderbook.Controls;
 using VirtualGrid.Avalonia.Controls;
 using VirtualGrid.Avalonia.Converters;
 using VirtualGrid.Common;
-using DecimalBlock = MITEVEX.Core.Views.Controls.DecimalBlock;
+using DecimalBlock = VirtualGrid.Avalonia.Controls.DecimalBlock;
 
 namespace MITEVEX.Views.Views.DMA.QuantityOrderbook;
 
@@ -23,7 +21,7 @@ public partial class QuantityOrderbookView : UserControl
 {
     public QuantityOrderbookView()
     {
-        InitializeComponent();
+        PopulateLayout();
     }
 
     /// <summary>

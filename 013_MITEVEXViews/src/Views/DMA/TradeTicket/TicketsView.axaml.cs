@@ -7,6 +7,6 @@ public partial class TicketsView : UserControl
     public TicketsView()
     {
         // Loads the paired markup layout; without this call the view renders empty.
-        InitializeComponent(loadXaml: true);
+        InitializeComponent();
     }
 }

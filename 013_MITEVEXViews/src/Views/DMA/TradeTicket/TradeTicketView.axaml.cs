@@ -1,18 +1,11 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
-using MITEVEX.Core.Utilities.ClientDispatcher;
-using MITEVEX.Core.ViewModels.Interfaces;
-using MITEVEX.Core.ViewModels.Interfaces.Services.Dialogs;
-using MITEVEX.Core.ViewModels.ViewModels.Trade;
 using MITEVEX.Core.Views.Behaviors;
 using MITEVEX.TradingView;
-using MITEVEX.Utilities.Constants;
-using MITEVEX.Utilities.Util;
-using MITEVEX.ViewModels.Contracts;
 using MITEVEX.ViewModels.ViewModels.DMA;
 using MITEVEX.Views.Views.DMA.TradeTicket.AccountInstrumentInformation;
-using Observable = System.Reactive.Linq.Observable;
+using Observable = global::System.Reactive.Linq.Observable;
 using PlacementMode = Avalonia.Controls.PlacementMode;
 
 namespace MITEVEX.Views.Views.DMA.TradeTicket

@@ -7,6 +7,7 @@ using MITEVEX.Core.Views.Behaviors;
 using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;
 using System.Windows.Input;
+using VirtualGrid.Avalonia.Behaviors;
 
 namespace MITEVEX.Views.Views.Orderbook.Behaviors
 {

@@ -7,6 +7,7 @@ using Avalonia.VisualTree;
 
 using MITEVEX.Core.Views.Behaviors;
 using MITEVEX.ViewModels.ViewModels.Servers;
+using VirtualGrid.Avalonia.Behaviors;
 
 namespace MITEVEX.Views.Views.Servers.Behaviors;
 
@@ -15,7 +16,7 @@ namespace MITEVEX.Views.Views.Servers.Behaviors;
 /// </summary>
 public class ServersMonitoringBehavior : LegacyAttachedToVisualTreeBehavior<ServersView>
 {
-    protected override void OnAttachedToVisualTree(System.Reactive.Disposables.CompositeDisposable disposables)
+    protected override void OnAttachedToVisualTree(global::System.Reactive.Disposables.CompositeDisposable disposables)
     {
         var view = this.AssociatedObject;
         if (view is null)
@@ -48,7 +49,7 @@ public class ServersMonitoringBehavior : LegacyAttachedToVisualTreeBehavior<Serv
         if (window != null)
             window.PropertyChanged += OnPropertyChanged;
 
-        System.Reactive.Disposables.Disposable.Create(() =>
+        global::System.Reactive.Disposables.Disposable.Create(() =>
             {
                 view.DataContextChanged -= OnDataContextChanged;
                 if (window != null)

@@ -11,14 +11,4 @@ public partial class SWExchangeLoadStateCellView : UserControl
    {
       InitializeComponent();
    }
-
-   [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.12.0")]
-   [ExcludeFromCodeCoverage]
-   public void InitializeComponent(bool loadXaml = true)
-   {
-      if (loadXaml)
-      {
-         AvaloniaXamlLoader.Load(this);
-      }
-   }
 }

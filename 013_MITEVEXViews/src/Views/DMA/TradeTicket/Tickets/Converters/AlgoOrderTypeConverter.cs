@@ -10,7 +10,7 @@ namespace MITEVEX.Views.Views.DMA.TradeTicket.Tickets.Converters;
 /// </summary>
 public class AlgoOrderTypeConverter<T> : IValueConverter
 {
-    public object Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
+    public object Convert(object? value, Type targetType, object? parameter, global::System.Globalization.CultureInfo culture)
     {
         if (typeof(T) == typeof(TimeSliceOrderTypes) && value is TimeSliceOrderTypes tsVal)
         {
@@ -40,7 +40,7 @@ public class AlgoOrderTypeConverter<T> : IValueConverter
     /// <summary>
     /// One-way only: labels are never parsed back into enum members.
     /// </summary>
-    public object ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
+    public object ConvertBack(object? value, Type targetType, object? parameter, global::System.Globalization.CultureInfo culture)
     {
         throw new NotSupportedException();
     }
