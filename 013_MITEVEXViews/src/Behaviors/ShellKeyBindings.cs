@@ -23,20 +23,20 @@ internal static class ShellKeyBindings
 
         return shortcut switch
         {
-            ShellShortcut.FocusChart => new KeyGesture(Key.E, mod),
-            ShellShortcut.FocusProductsPanel => new KeyGesture(Key.B, mod),
-            ShellShortcut.FocusAuxPanel => new KeyGesture(Key.P, mod),
-            ShellShortcut.FocusQuickOrder => new KeyGesture(Key.O, mod),
+            ShellShortcut.Exposures => new KeyGesture(Key.E, mod),
+            ShellShortcut.Balances => new KeyGesture(Key.B, mod),
+            ShellShortcut.Positions => new KeyGesture(Key.P, mod),
+            ShellShortcut.Orders => new KeyGesture(Key.O, mod),
             // this and main menu show / hide
-            ShellShortcut.OpenQuickSearch => new KeyGesture(Key.G, mod),
-            ShellShortcut.OpenSettings => new KeyGesture(Key.U, mod),
-            ShellShortcut.OpenMainMenu => new KeyGesture(Key.G, mod),
-            ShellShortcut.ReopenClosedTab => new KeyGesture(Key.T, mod | KeyModifiers.Alt),
-            ShellShortcut.NewTab => new KeyGesture(Key.T, mod),
-            ShellShortcut.CloseTab => new KeyGesture(Key.W, mod),
+            ShellShortcut.Algos => new KeyGesture(Key.G, mod),
+            ShellShortcut.Automations => new KeyGesture(Key.U, mod),
+            ShellShortcut.Dma => new KeyGesture(Key.G, mod),
+            ShellShortcut.NewDma => new KeyGesture(Key.T, mod | KeyModifiers.Alt),
+            ShellShortcut.SelectOrCreateDma => new KeyGesture(Key.T, mod),
+            ShellShortcut.Watchlist => new KeyGesture(Key.W, mod),
             ShellShortcut.NextTab => isMacOS ? new KeyGesture(Key.OemCloseBrackets, mod | KeyModifiers.Shift) : new KeyGesture(Key.Tab, KeyModifiers.Control),
             ShellShortcut.PreviousTab => isMacOS ? new KeyGesture(Key.OemOpenBrackets, mod | KeyModifiers.Shift) : new KeyGesture(Key.Tab, KeyModifiers.Control | KeyModifiers.Shift),
-            ShellShortcut.Cancel => new KeyGesture(Key.K, mod),
+            ShellShortcut.KeyFileManager => new KeyGesture(Key.K, mod),
             _ => throw new ArgumentOutOfRangeException(nameof(shortcut), shortcut, null),
         };
     }
