@@ -16,7 +16,7 @@ namespace MITEVEX.Core.Utilities
         /// <summary>
         /// Group separators and up to 14 decimals without trailing zeros; null gives "".
         /// </summary>
-        public static string ToNiceNumber(decimal? number) =>
+        public static string ToNiceNumber(this decimal? number) =>
             number?.ToString("#,#0.##############") ?? "";
 
         public static string AbbreviateNumber(decimal? number) => AbbreviateNumber(number, 2);
@@ -79,10 +79,10 @@ namespace MITEVEX.Core.Utilities
         public static decimal RoundToNearestValue(decimal? value, decimal nearestValue) =>
             Math.Round((value ?? 0) / nearestValue) * nearestValue;
 
-        public static decimal RoundDownToNearestValue(decimal? value, decimal nearestValue) =>
+        public static decimal RoundDownToNearestValue(this decimal? value, decimal nearestValue) =>
             Math.Floor((value ?? 0) / nearestValue) * nearestValue;
 
-        public static decimal RoundUpToNearestValue(decimal? value, decimal nearestValue) =>
+        public static decimal RoundUpToNearestValue(this decimal? value, decimal nearestValue) =>
             Math.Ceiling((value ?? 0) / nearestValue) * nearestValue;
 
         /// <summary>
@@ -101,7 +101,7 @@ namespace MITEVEX.Core.Utilities
         /// <summary>
         /// 8 decimals below 0.0001, 4 below 1, 2 below 1000, none above.
         /// </summary>
-        public static int GetDecimalPlacesForDisplay(decimal value)
+        public static int GetDecimalPlacesForDisplay(this decimal value)
         {
             decimal magnitude = Math.Abs(value);
             if (magnitude < 0.0001m)
@@ -113,7 +113,7 @@ namespace MITEVEX.Core.Utilities
             return 0;
         }
 
-        public static decimal RoundDecimalForDisplay(decimal value) =>
+        public static decimal RoundDecimalForDisplay(this decimal value) =>
             Math.Sign(value) * Math.Round(Math.Abs(value), GetDecimalPlacesForDisplay(value));
 
         /// <summary>

@@ -9,10 +9,8 @@ using Microsoft.Extensions.Logging.Abstractions;
 using MITEVEX.Engine.Credentials;
 using MITEVEX.Engine.Models.Private;
 using MITEVEX.Engine.Models.Public;
-using MITEVEX.Engine.Services.ClassificationServices;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Utilities;
-using MITEVEX.EventPipeline.Services.EventDeliveryService;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
@@ -20,15 +18,11 @@ using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.SubscriptionModels;
 using MITEVEX.Utilities;
 using MITEVEX.Utilities.Buffers;
-using MITEVEX.ActionManagers.Managers;
 using MITEVEX.Engine.Components;
 using Log = log4net.Repository.Hierarchy.Logger;
 using System;
 using MITEVEX.Engine.Time;
-using MITEVEX.Engine.Services.OrderService;
-using MITEVEX.Engine.Utilities.InstrumentsMagagers;
 using MITEVEX.WebService.Models;
-using MITEVEX.Models.Utilities;
 using MITEVEX.Engine.Services;
 using System.Collections.Immutable;
 
@@ -160,6 +154,7 @@ namespace MITEVEX.Engine.Exchanges
             // The classification is always derived from the same base currency that was just set.
             balance.Classification = _classificationHelper.GetCoinClassification(baseCurrency);
         }
+#if OLDER_VERSION
         protected async Task<decimal?> GetSizeForQuantityInQuote(MITEVEX.Models.EngineModels.SWPlaceOrder order, SWInstrument swInstrument)
         {
             // Note that for extra accuracy currency conversions should be performed with order book snapshots but that is simpler and would be significantly more expensive to do when placing orders. 
@@ -203,6 +198,7 @@ namespace MITEVEX.Engine.Exchanges
             size = (1 / accountCurrencyConversionRate) * (midPrice * order.Quantity);
             return size;
         }
+#endif
         private async Task NotifyBPOFRemovedAndClearSubscriberDictionaries()
         {
             // The four removal notices run concurrently and are all awaited before any subscriber

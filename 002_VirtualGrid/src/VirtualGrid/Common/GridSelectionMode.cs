@@ -10,5 +10,7 @@ public enum GridSelectionMode
     Multiple = 2,
 
     // The name another part of the program gives multiple selection.
-    MultiSelect = Multiple
+    MultiSelect = Multiple,
+    // The coin picker's name for single selection.
+    SingleToggle = Single
 }

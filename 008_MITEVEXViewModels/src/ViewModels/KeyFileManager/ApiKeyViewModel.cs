@@ -435,7 +435,7 @@ public partial class ApiKeyViewModel : ViewModelBase, IDisposable, ICanProceedDi
             Expiry = model.Expiry;
             Name = model.Name;
             Permissions = model.Permissions;
-            UserId = model.UserID;
+            UserId = model.UserID ?? 0;
             LastLoaded = model.LastLoaded;
             // The tag list is rebuilt from the key file's known tags. A tag is preselected when
             // the model's groups contain it.

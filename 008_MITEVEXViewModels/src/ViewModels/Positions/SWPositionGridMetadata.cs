@@ -5,9 +5,11 @@ using MITEVEX.WebService.Models;
 using MITEVEX.ViewModels.VirtualDataGrid;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
+using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Common;
+using VirtualGrid.Avalonia.Utils;
+using PositionSide = MITEVEX.Models.EngineModels.PositionSide;
 
 
 namespace MITEVEX.ViewModels.ViewModels.Positions;
@@ -36,17 +38,17 @@ public partial class SWPositionGridMetadata
     private static string AccountName(SWPositionDTO dto) => dto.AccountName;
 
     /// <summary>
-    /// The MITEVEX symbol is passed as both symbol and displaySymbol.
+    /// The MITEVEX symbol is passed as both symbol and symbolSW.
     /// </summary>
     [GridCalculatedColumn("Symbol (MITEVEX)", AllowSort = true, AllowGroup = true, VisibleByDefault = false, CellSettingsType = typeof(SymbolColumnSettingsViewModel))]
-    private static SymbolValue SymbolSW(SWPositionDTO dto) => SymbolValue.From(dto.SWDisplayBaseCurrency, symbol: dto.SymbolSW, displaySymbol: dto.SymbolSW, dto.ExchangeName, dto.ApiKeyUniqueId);
+    private static SymbolValue SymbolSW(SWPositionDTO dto) => SymbolValue.From(dto.SWDisplayBaseCurrency, symbol: dto.SymbolSW, symbolSW: dto.SymbolSW, dto.ExchangeName, dto.ApiKeyUniqueId);
 
     /// <summary>
-    /// This differs from the column above only in the symbol argument. displaySymbol stays
-    /// dto.SymbolSW in both, so both columns are built from the same display symbol.
+    /// This differs from the column above only in the symbol argument. symbolSW stays
+    /// dto.SymbolSW in both, so both columns are built from the same MITEVEX symbol.
     /// </summary>
     [GridCalculatedColumn("Symbol (Exch)", AllowSort = true, AllowGroup = true, VisibleByDefault = false, CellSettingsType = typeof(SymbolColumnSettingsViewModel))]
-    private static SymbolValue SymbolExchange(SWPositionDTO dto) => SymbolValue.From(dto.SWDisplayBaseCurrency, symbol: dto.SymbolExchange, displaySymbol: dto.SymbolSW, dto.ExchangeName, dto.ApiKeyUniqueId);
+    private static SymbolValue SymbolExchange(SWPositionDTO dto) => SymbolValue.From(dto.SWDisplayBaseCurrency, symbol: dto.SymbolExchange, symbolSW: dto.SymbolSW, dto.ExchangeName, dto.ApiKeyUniqueId);
 
     /// <summary>
     /// This is the only symbol column shown by default. It is built from the whole DTO rather than
@@ -69,7 +71,7 @@ public partial class SWPositionGridMetadata
     /// The currency label is the exchange quantity unit, not a currency code. Totals are built by
     /// CurrencyValue.Aggregate from these per-row units.
     /// </summary>
-    [GridCalculatedColumn("Qty (exch)", Format = 3, AllowSort = true, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.PositiveNegative))]
+    [GridCalculatedColumn("Qty (exch)", Format = ColumnFormatting.RemoveTrailingZeros, AllowSort = true, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.PositiveNegative))]
     private static CurrencyValue QuantityExchange(SWPositionDTO dto) => CurrencyValue.From(dto.QuantityExchangeUnit, dto.QuantityExchange);
 
     /// <summary>
@@ -86,13 +88,13 @@ public partial class SWPositionGridMetadata
     /// The entry price is tagged with the quote currency. It is not totalled, because adding prices
     /// across positions gives no meaningful number.
     /// </summary>
-    [GridCalculatedColumn("Entry Price", Format = 3, AllowSort = true, Aggregate = false)]
+    [GridCalculatedColumn("Entry Price", Format = ColumnFormatting.RemoveTrailingZeros, AllowSort = true, Aggregate = false)]
     private static CurrencyValue EntryPriceQuoteCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.EntryPriceQuoteCurrency);
 
     /// <summary>
     /// Like the entry price, the mark price is kept out of totals.
     /// </summary>
-    [GridCalculatedColumn("Mark Price", Format = 3, AllowSort = true, Aggregate = false)]
+    [GridCalculatedColumn("Mark Price", Format = ColumnFormatting.RemoveTrailingZeros, AllowSort = true, Aggregate = false)]
     private static CurrencyValue MarkPriceQuoteCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.MarkPriceQuoteCurrency);
 
     [GridCalculatedColumn("UPnL", ColumnType = typeof(UserCurrencyColumn), AllowSort = true, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.PositiveNegative))]
@@ -103,7 +105,7 @@ public partial class SWPositionGridMetadata
     /// totalled, because a sum of prices across positions has no meaning. This price uses Format =
     /// 1, while the other price columns use 3.
     /// </summary>
-    [GridCalculatedColumn("Liq Price", Format = 1, AllowSort = true, Aggregate = false, SentimentCalculatorType = typeof(SWPositionGridMetadata), SentimentCalculatorMethodName = nameof(NegativeLow))]
+    [GridCalculatedColumn("Liq Price", Format = ColumnFormatting.SignificantDigits, AllowSort = true, Aggregate = false, SentimentCalculatorType = typeof(SWPositionGridMetadata), SentimentCalculatorMethodName = nameof(NegativeLow))]
     private static CurrencyValue LiquidationPriceQuoteCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.LiquidationPriceQuoteCurrency);
 
     /// <summary>
@@ -189,7 +191,7 @@ public partial class SWPositionGridMetadata
     /// The last price follows the same rule as the entry and mark prices: it is tagged with the
     /// quote currency and has no total.
     /// </summary>
-    [GridCalculatedColumn("Last Price", Format = 3, AllowSort = true, VisibleByDefault = false, Aggregate = false)]
+    [GridCalculatedColumn("Last Price", Format = ColumnFormatting.RemoveTrailingZeros, AllowSort = true, VisibleByDefault = false, Aggregate = false)]
     private static CurrencyValue LastPriceQuoteCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.LastPriceQuoteCurrency);
 
     [GridCalculatedColumn("UPnL (Base)", AllowSort = true, VisibleByDefault = false, AggregatorType = typeof(CurrencyValue), AggregatorMethodName = nameof(CurrencyValue.Aggregate), SentimentCalculatorType = typeof(SentimentCalculators), SentimentCalculatorMethodName = nameof(SentimentCalculators.PositiveNegative))]

@@ -12,7 +12,7 @@ using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Common;
 using MITEVEX.Core.ViewModels.ViewModels.DataGrid.Columns;
 using MITEVEX.ViewModels.ViewModels.DataGrid.Cells;
-using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
+using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
 using MITEVEX.ViewModels.VirtualDataGrid;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.Models.DTO.Public;
@@ -20,6 +20,7 @@ using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.UIModels;
 using MITEVEX.Models.UIModels.Watchlist;
 using MITEVEX.WebService.Models;
+using Sentiment = VirtualGrid.Common.Sentiment;
 
 namespace MITEVEX.ViewModels.ViewModels.Watchlist;
 
@@ -56,21 +57,21 @@ public class SWWatchlistGridMetadata
     {
         // The MITEVEX symbol is passed as both the second and third arguments. SymbolExchange
         // below differs only in the second argument, which there takes the exchange's own symbol.
-        return SymbolValue.From(dto.SWDisplayBaseCurrency, dto.SymbolSW, dto.SymbolSW, dto.ExchangeName);
+        return SymbolValue.From(dto.SWDisplayBaseCurrency, dto.SymbolSW, dto.SymbolSW, dto.ExchangeName, null);
     }
     
     [GridCalculatedColumn("Symbol (Exch)", AllowSort = true, AllowGroup = true, VisibleByDefault = false,
         CellSettingsType = typeof(SymbolColumnSettingsViewModel))]
     private static SymbolValue SymbolExchange(WatchlistItem dto)
     {
-        return SymbolValue.From(dto.SWDisplayBaseCurrency, dto.SymbolExchange, dto.SymbolSW, dto.ExchangeName);
+        return SymbolValue.From(dto.SWDisplayBaseCurrency, dto.SymbolExchange, dto.SymbolSW, dto.ExchangeName, null);
     }
     
     [GridCalculatedColumn("Symbol", AllowSort = true, AllowGroup = true,
         CellSettingsType = typeof(SymbolColumnSettingsViewModel))]
     private static SymbolDisplayValue SymbolDisplay(WatchlistItem dto)
     {
-        return SymbolDisplayValue.From(dto, dto.SymbolSW);
+        return SymbolDisplayValue.From(dto, dto.SymbolSW, null);
     }
     
     [GridColumn("Underlying", AllowGroup = true)]
@@ -178,12 +179,11 @@ public class SWWatchlistGridMetadata
     public static class Columns
     {
         /// <summary>
-        /// The object initializer runs after the constructor, so AllowSortBy = false overrides
-        /// allowSortBy: true. This matches the attribute and keeps the Id column out of Sortable.
+        /// AllowSortBy = false matches the attribute and keeps the Id column out of Sortable.
         /// </summary>
         public static readonly DisplayColumn<WatchlistItem, int, int> UniqueId =
             new DisplayColumn<WatchlistItem, int, int>(nameof(UniqueId),
-                model => SWWatchlistGridMetadata.UniqueId(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.UniqueId(model))
             {
                 ColumnHeader = "Id",
                 BindingMember = "UniqueId",
@@ -207,7 +207,7 @@ public class SWWatchlistGridMetadata
         /// </summary>
         public static readonly DisplayColumn<WatchlistItem, int, ExchangeName?> ExchangeName =
             new DisplayColumn<WatchlistItem, int, ExchangeName?>(nameof(ExchangeName),
-                model => SWWatchlistGridMetadata.ExchangeName(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.ExchangeName(model))
             {
                 ColumnHeader = "Exchange",
                 BindingMember = "ExchangeName",
@@ -223,7 +223,7 @@ public class SWWatchlistGridMetadata
                 Aggregate = true,
                 IsEnum = true,
                 EnumComparer = EnumComparers.Compare_SW_WebService_Models_ExchangeName_,
-                Aggregation = (System.Collections.Generic.IEnumerable<ExchangeName?> values) => EnumAggregators.Aggregate_SW_WebService_Models_ExchangeName_(values),
+                Aggregation = (global::System.Collections.Generic.IEnumerable<ExchangeName?> values) => EnumAggregators.Aggregate_SW_WebService_Models_ExchangeName_(values),
                 ColumnType = typeof(ExchangeColumn),
                 CellSettingsType = typeof(ExchangeColumnSettingsViewModel),
                 CellSettingsFactory = () => new ExchangeColumnSettingsViewModel(),
@@ -233,7 +233,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, ExchangeSite?> Site =
             new DisplayColumn<WatchlistItem, int, ExchangeSite?>(nameof(Site),
-                model => SWWatchlistGridMetadata.Site(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.Site(model))
             {
                 ColumnHeader = "Site",
                 BindingMember = "Site",
@@ -249,13 +249,13 @@ public class SWWatchlistGridMetadata
                 Aggregate = true,
                 IsEnum = true,
                 EnumComparer = EnumComparers.Compare_SW_WebService_Models_ExchangeSite_,
-                Aggregation = (System.Collections.Generic.IEnumerable<ExchangeSite?> values) => EnumAggregators.Aggregate_SW_WebService_Models_ExchangeSite_(values),
+                Aggregation = (global::System.Collections.Generic.IEnumerable<ExchangeSite?> values) => EnumAggregators.Aggregate_SW_WebService_Models_ExchangeSite_(values),
                 AutoCellWrapperFactory = WatchlistItemAutoCellViewModel.Create
             };
 
         public static readonly DisplayColumn<WatchlistItem, int, InstrumentKind?> Type =
             new DisplayColumn<WatchlistItem, int, InstrumentKind?>(nameof(Type),
-                model => SWWatchlistGridMetadata.Type(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.Type(model))
             {
                 ColumnHeader = "Type",
                 BindingMember = "Type",
@@ -271,7 +271,7 @@ public class SWWatchlistGridMetadata
                 Aggregate = true,
                 IsEnum = true,
                 EnumComparer = EnumComparers.Compare_SW_Models_EngineModels_InstrumentKind_,
-                Aggregation = (System.Collections.Generic.IEnumerable<InstrumentKind?> values) => EnumAggregators.Aggregate_SW_Models_EngineModels_InstrumentKind_(values),
+                Aggregation = (global::System.Collections.Generic.IEnumerable<InstrumentKind?> values) => EnumAggregators.Aggregate_SW_Models_EngineModels_InstrumentKind_(values),
                 AutoCellWrapperFactory = WatchlistItemAutoCellViewModel.Create
             };
 
@@ -281,7 +281,7 @@ public class SWWatchlistGridMetadata
         /// </summary>
         public static readonly DisplayColumn<WatchlistItem, int, SymbolValue> SymbolSW =
             new DisplayColumn<WatchlistItem, int, SymbolValue>(nameof(SymbolSW),
-                model => SWWatchlistGridMetadata.SymbolSW(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.SymbolSW(model))
             {
                 ColumnHeader = "Symbol (MITEVEX)",
                 BindingMember = "SymbolSW",
@@ -297,7 +297,7 @@ public class SWWatchlistGridMetadata
                 Aggregate = true,
                 IsEnum = false,
                 Aggregation = SymbolValue.Aggregate,
-                GroupKeySelector = (Models.UIModels.Watchlist.WatchlistItem model) => SymbolValue.GetGroupKey(SWWatchlistGridMetadata.SymbolSW(model)),
+                GroupKeySelector = (MITEVEX.Models.UIModels.Watchlist.WatchlistItem model) => SymbolValue.GetGroupKey(SWWatchlistGridMetadata.SymbolSW(model)),
                 CellSettingsType = typeof(SymbolColumnSettingsViewModel),
                 CellSettingsFactory = () => new SymbolColumnSettingsViewModel(),
                 CellWrapperFactory = SymbolValueCellWithSettings.Create,
@@ -306,7 +306,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, SymbolValue> SymbolExchange =
             new DisplayColumn<WatchlistItem, int, SymbolValue>(nameof(SymbolExchange),
-                model => SWWatchlistGridMetadata.SymbolExchange(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.SymbolExchange(model))
             {
                 ColumnHeader = "Symbol (Exch)",
                 BindingMember = "SymbolExchange",
@@ -322,7 +322,7 @@ public class SWWatchlistGridMetadata
                 Aggregate = true,
                 IsEnum = false,
                 Aggregation = SymbolValue.Aggregate,
-                GroupKeySelector = (Models.UIModels.Watchlist.WatchlistItem model) => SymbolValue.GetGroupKey(SWWatchlistGridMetadata.SymbolExchange(model)),
+                GroupKeySelector = (MITEVEX.Models.UIModels.Watchlist.WatchlistItem model) => SymbolValue.GetGroupKey(SWWatchlistGridMetadata.SymbolExchange(model)),
                 CellSettingsType = typeof(SymbolColumnSettingsViewModel),
                 CellSettingsFactory = () => new SymbolColumnSettingsViewModel(),
                 CellWrapperFactory = SymbolValueCellWithSettings.Create,
@@ -331,7 +331,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, SymbolDisplayValue> SymbolDisplay =
             new DisplayColumn<WatchlistItem, int, SymbolDisplayValue>(nameof(SymbolDisplay),
-                model => SWWatchlistGridMetadata.SymbolDisplay(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.SymbolDisplay(model))
             {
                 ColumnHeader = "Symbol",
                 BindingMember = "SymbolDisplay",
@@ -347,7 +347,7 @@ public class SWWatchlistGridMetadata
                 Aggregate = true,
                 IsEnum = false,
                 Aggregation = SymbolDisplayValue.Aggregate,
-                GroupKeySelector = (Models.UIModels.Watchlist.WatchlistItem model) => SymbolDisplayValue.GetGroupKey(SWWatchlistGridMetadata.SymbolDisplay(model)),
+                GroupKeySelector = (MITEVEX.Models.UIModels.Watchlist.WatchlistItem model) => SymbolDisplayValue.GetGroupKey(SWWatchlistGridMetadata.SymbolDisplay(model)),
                 CellSettingsType = typeof(SymbolColumnSettingsViewModel),
                 CellSettingsFactory = () => new SymbolColumnSettingsViewModel(),
                 CellWrapperFactory = SymbolDisplayValueCellWithSettings.Create,
@@ -356,7 +356,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, string> Underlying =
             new DisplayColumn<WatchlistItem, int, string>(nameof(Underlying),
-                model => SWWatchlistGridMetadata.Underlying(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.Underlying(model))
             {
                 ColumnHeader = "Underlying",
                 BindingMember = "Underlying",
@@ -381,7 +381,7 @@ public class SWWatchlistGridMetadata
         /// </summary>
         public static readonly DisplayColumn<WatchlistItem, int, CurrencyValue> LastPrice =
             new DisplayColumn<WatchlistItem, int, CurrencyValue>(nameof(LastPrice),
-                model => SWWatchlistGridMetadata.LastPrice(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.LastPrice(model))
             {
                 ColumnHeader = "Last Price",
                 BindingMember = "LastPrice",
@@ -406,7 +406,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, CurrencyValue> MarkPrice =
             new DisplayColumn<WatchlistItem, int, CurrencyValue>(nameof(MarkPrice),
-                model => SWWatchlistGridMetadata.MarkPrice(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.MarkPrice(model))
             {
                 ColumnHeader = "Mark Price",
                 BindingMember = "MarkPrice",
@@ -430,7 +430,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, CurrencyValue> IndexPrice =
             new DisplayColumn<WatchlistItem, int, CurrencyValue>(nameof(IndexPrice),
-                model => SWWatchlistGridMetadata.IndexPrice(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.IndexPrice(model))
             {
                 ColumnHeader = "Index Price",
                 BindingMember = "IndexPrice",
@@ -454,7 +454,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, decimal?> Change24H =
             new DisplayColumn<WatchlistItem, int, decimal?>(nameof(Change24H),
-                model => SWWatchlistGridMetadata.Change24H(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.Change24H(model))
             {
                 ColumnHeader = "24H Change",
                 BindingMember = "Change24H",
@@ -479,7 +479,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, CurrencyValue> Volume24HrInDefaultCurrency =
             new DisplayColumn<WatchlistItem, int, CurrencyValue>(nameof(Volume24HrInDefaultCurrency),
-                model => SWWatchlistGridMetadata.Volume24HrInDefaultCurrency(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.Volume24HrInDefaultCurrency(model))
             {
                 ColumnHeader = "24H Volume",
                 BindingMember = "Volume24HrInDefaultCurrency",
@@ -503,7 +503,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, CurrencyValue> Volume24HInUserCurrency =
             new DisplayColumn<WatchlistItem, int, CurrencyValue>(nameof(Volume24HInUserCurrency),
-                model => SWWatchlistGridMetadata.Volume24HInUserCurrency(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.Volume24HInUserCurrency(model))
             {
                 ColumnHeader = "24H Volume",
                 BindingMember = "Volume24HInUserCurrency",
@@ -528,7 +528,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, CurrencyValue> High24H =
             new DisplayColumn<WatchlistItem, int, CurrencyValue>(nameof(High24H),
-                model => SWWatchlistGridMetadata.High24H(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.High24H(model))
             {
                 ColumnHeader = "24H High",
                 BindingMember = "High24H",
@@ -552,7 +552,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, CurrencyValue> Low24H =
             new DisplayColumn<WatchlistItem, int, CurrencyValue>(nameof(Low24H),
-                model => SWWatchlistGridMetadata.Low24H(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.Low24H(model))
             {
                 ColumnHeader = "24H Low",
                 BindingMember = "Low24H",
@@ -576,7 +576,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, CurrencyValue> OpenInterestInDefaultQuantityCurrency =
             new DisplayColumn<WatchlistItem, int, CurrencyValue>(nameof(OpenInterestInDefaultQuantityCurrency),
-                model => SWWatchlistGridMetadata.OpenInterestInDefaultQuantityCurrency(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.OpenInterestInDefaultQuantityCurrency(model))
             {
                 ColumnHeader = "Open Interest",
                 BindingMember = "OpenInterestInDefaultQuantityCurrency",
@@ -600,7 +600,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, CurrencyValue> OpenInterestInUserCurrency =
             new DisplayColumn<WatchlistItem, int, CurrencyValue>(nameof(OpenInterestInUserCurrency),
-                model => SWWatchlistGridMetadata.OpenInterestInUserCurrency(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.OpenInterestInUserCurrency(model))
             {
                 ColumnHeader = "Open Interest",
                 BindingMember = "OpenInterestInUserCurrency",
@@ -625,7 +625,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, decimal?> Funding =
             new DisplayColumn<WatchlistItem, int, decimal?>(nameof(Funding),
-                model => SWWatchlistGridMetadata.Funding(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.Funding(model))
             {
                 ColumnHeader = "Funding",
                 BindingMember = "Funding",
@@ -650,7 +650,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, DateTime?> FundingTime =
             new DisplayColumn<WatchlistItem, int, DateTime?>(nameof(FundingTime),
-                model => SWWatchlistGridMetadata.FundingTime(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.FundingTime(model))
             {
                 ColumnHeader = "Funding Time",
                 BindingMember = "FundingTime",
@@ -670,7 +670,7 @@ public class SWWatchlistGridMetadata
 
         public static readonly DisplayColumn<WatchlistItem, int, decimal?> FundingAPR =
             new DisplayColumn<WatchlistItem, int, decimal?>(nameof(FundingAPR),
-                model => SWWatchlistGridMetadata.FundingAPR(model), allowSortBy: true)
+                model => SWWatchlistGridMetadata.FundingAPR(model))
             {
                 ColumnHeader = "Funding APR",
                 BindingMember = "FundingAPR",
@@ -1028,12 +1028,11 @@ public class SWWatchlistGridMetadata
             PageSize = pageSize,
             MaxTrackedPages = maxTrackedPages,
             NotificationScheduler = notificationScheduler ?? DataGridDefaults.NotificationScheduler ?? Scheduler.Immediate,
+            // The projection is ignored. Every row gets a fresh view model with the same command and
+            // callback, whatever item it shows.
+            RowViewModelFactory = (projection) =>
+                CreateRowViewModel(toggleGroupCommand, configureRow),
         };
-
-        // The projection is ignored. Every row gets a fresh view model with the same command and
-        // callback, whatever item it shows.
-        options.RowViewModelFactory = (projection) =>
-            CreateRowViewModel(toggleGroupCommand, configureRow);
 
         return options;
      }
@@ -1046,7 +1045,7 @@ public class SWWatchlistGridMetadata
         CreateDefaultRowCollectionOptions();
 
     /// <summary>
-    /// Creates a <see cref="VirtualGrid{T, TKey, TViewModel}"/> instance for running a UI-less <see cref="Models.UIModels.Watchlist.WatchlistItem"/> grid engine using the watchlist metadata defined on <see cref="SWWatchlistGridMetadata"/>.
+    /// Creates a <see cref="VirtualGrid{T, TKey, TViewModel}"/> instance for running a UI-less <see cref="MITEVEX.Models.UIModels.Watchlist.WatchlistItem"/> grid engine using the watchlist metadata defined on <see cref="SWWatchlistGridMetadata"/>.
     /// </summary>
     /// <param name="sourceCache">The backing cache that supplies the data source (see DynamicData.Cache.ISourceCache).</param>
     /// <param name="options">Optional row collection options; the defaults are used when omitted.</param>
@@ -1055,9 +1054,9 @@ public class SWWatchlistGridMetadata
     /// <param name="configureRow">Optional callback executed for each <see cref="WatchlistItemViewModel"/> created by this grid.</param>
     /// <param name="keyStringSelector">Optional function that maps <see cref="int"/> keys to string identifiers.</param>
     /// <param name="keyComparer">Optional equality comparer used when resolving key identity.</param>
-    public static VirtualGrid<Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel> CreateGrid(
-        DynamicData.ISourceCache<Models.UIModels.Watchlist.WatchlistItem, int> sourceCache,
-        VirtualizingRowCollectionOptions<Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel>? options = null,
+    public static VirtualGrid<MITEVEX.Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel> CreateGrid(
+        DynamicData.ISourceCache<MITEVEX.Models.UIModels.Watchlist.WatchlistItem, int> sourceCache,
+        VirtualizingRowCollectionOptions<MITEVEX.Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel>? options = null,
         IScheduler? projectionScheduler = null,
         ICommand? toggleGroupCommand = null,
         Action<WatchlistItemViewModel>? configureRow = null,
@@ -1079,7 +1078,7 @@ public class SWWatchlistGridMetadata
         // it.
         if (options != null && (toggleGroupCommand != null || configureRow != null))
         {
-            effectiveOptions = new VirtualizingRowCollectionOptions<Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel>
+            effectiveOptions = new VirtualizingRowCollectionOptions<MITEVEX.Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel>
             {
                 PageSize = options.PageSize,
                 FocusPageRadius = options.FocusPageRadius,
@@ -1113,7 +1112,7 @@ public class SWWatchlistGridMetadata
         // The key selector must return the same value as the UniqueId key column, or row identity
         // and the Id column disagree. keyStringSelector and keyComparer are passed through even
         // when they are null.
-        var grid = new VirtualGrid<Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel>(
+        var grid = new VirtualGrid<MITEVEX.Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel>(
             sourceCache,
             item => item.UniqueId,
             projectionScheduler,
@@ -1128,9 +1127,9 @@ public class SWWatchlistGridMetadata
         return grid;
     }
 
-    public static DataGridViewModel<Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel> CreateDataGrid(
-        DynamicData.ISourceCache<Models.UIModels.Watchlist.WatchlistItem, int> sourceCache,
-        VirtualizingRowCollectionOptions<Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel>? options = null,
+    public static DataGridViewModel<MITEVEX.Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel> CreateDataGrid(
+        DynamicData.ISourceCache<MITEVEX.Models.UIModels.Watchlist.WatchlistItem, int> sourceCache,
+        VirtualizingRowCollectionOptions<MITEVEX.Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel>? options = null,
         IScheduler? projectionScheduler = null,
         Action<WatchlistItemViewModel> configureRow = null,
         Func<int, string>? keyStringSelector = null,
@@ -1149,9 +1148,9 @@ public class SWWatchlistGridMetadata
         return viewModel;
     }
     
-    public static DataGridViewModel<Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel> CreateDataGrid()
+    public static DataGridViewModel<MITEVEX.Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel> CreateDataGrid()
     {
-        var viewModel = new DataGridViewModel<Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel>();
+        var viewModel = new DataGridViewModel<MITEVEX.Models.UIModels.Watchlist.WatchlistItem, int, WatchlistItemViewModel>();
         
         viewModel.DefaultAllColumns = Columns.All;
         viewModel.DefaultVisibleColumns = Columns.Visible;

@@ -8,7 +8,7 @@ namespace MITEVEX.Models.DTO.Private;
 /// <summary>
 /// One coin balance of one account.
 /// </summary>
-public record SWBalanceDTO
+public record SWBalanceDTO : CCUserRecord
 {
     public int UniqueId { get; set; }
     public string ApiKeyUniqueId { get; set; }
@@ -38,7 +38,7 @@ public record SWBalanceDTO
     public decimal? UserCurrency_WalletBalance { get; set; }
     public decimal? BTC_NAV { get; set; }
     public decimal? BTC_UPnl { get; set; }
-    public DateTime? LastUpdateTimeUTC { get; set; }
+    public DateTime LastUpdateTimeUTC { get; set; }
 
     [JsonIgnore]
     public object? Tag { get; set; }

@@ -9,7 +9,7 @@ namespace MITEVEX.Models.DTO.Private;
 /// The order fields the NewDelhi API and socket carry. SWOrderDTO adds the instrument fields a
 /// client fills in from its own instrument list.
 /// </summary>
-public record SWOrderAPIDTO
+public record SWOrderAPIDTO : CCUserRecord
 {
     public int UniqueId { get; set; }
     public string ApiKeyUniqueId { get; set; }
@@ -32,6 +32,7 @@ public record SWOrderAPIDTO
     public decimal? AveragePrice { get; set; }
     public decimal? FilledQuantity { get; set; }
     public decimal? FilledQuantityQuote { get; set; }
+    public decimal? FilledQuantityUserCurrency { get; set; }
     public decimal? TriggerPrice { get; set; }
     public TriggerReferencePrice? TriggerReferencePrice { get; set; }
     public decimal? TriggerOffsetPrice { get; set; }
@@ -40,12 +41,12 @@ public record SWOrderAPIDTO
     public decimal? FeesUserCurrency { get; set; }
     public bool PostOnly { get; set; }
     public bool ReduceOnly { get; set; }
-    public bool ExecutionAlgoOrder { get; set; }
+    public bool? ExecutionAlgoOrder { get; set; }
     public bool BotOrder { get; set; }
     public bool IsActive { get; set; }
     public OrderCreationSource OrderCreationSource { get; set; }
-    public DateTime? ExchangeOrPOCOCreationTimeUTC { get; set; }
-    public DateTime? LastUpdateTimeUTC { get; set; }
+    public DateTime ExchangeOrPOCOCreationTimeUTC { get; set; }
+    public DateTime LastUpdateTimeUTC { get; set; }
     public DateTime? OrderCompletionTimeSWUTC { get; set; }
     public bool CanAmendOrder { get; set; }
     public int InstrumentHashCode { get; set; }

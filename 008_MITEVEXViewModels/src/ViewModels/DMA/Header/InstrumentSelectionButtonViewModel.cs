@@ -8,12 +8,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ReactiveUI;
 using ReactiveUI.Binding;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Dashboards;
-using MITEVEX.Core.ViewModels.ViewModels.Dashboards.DataGrid;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.Instruments;
 using MITEVEX.Utilities;
@@ -22,6 +20,7 @@ using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.Header
 {
+    using ReactiveUI;
     public partial class InstrumentSelectionButtonViewModel : ViewModelBase, IDisposable
     {
         private readonly CompositeDisposable _disposables = new();

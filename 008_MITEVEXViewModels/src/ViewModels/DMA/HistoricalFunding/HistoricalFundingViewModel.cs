@@ -7,7 +7,6 @@ using ReactiveUI;
 using MITEVEX.ViewModels.ViewModels.Charts;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Charts;
-using MITEVEX.ViewModels.ViewModels.Contract;
 using MITEVEX.ViewModels.ViewModels.Instruments;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.Models.DTO.Public;
@@ -25,13 +24,10 @@ using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Toolbox;
 using VirtualGrid.Common;
-using VirtualGrid.Common.Contracts;
-using VirtualGrid.Common.Providers;
-using VirtualGrid.Common.Services;
-using VirtualGrid.Common.Utilities;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Utilities;
 using SkiaSharp;
+using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding;
 
@@ -101,9 +97,9 @@ public partial class HistoricalFundingViewModel : ViewModelBase, IDisposable
         this.FundingRateChart = new CartesianChartViewModel(
             chartData.ToObservableChangeSet(),
             MITEVEX.ViewModels.Services.Charts.LiveChartsSwCartesianChartService.CreateSeries,
-            sectionChangeset: chartSectionData.ToObservableChangeSet(),
-            sectionFactory: MITEVEX.ViewModels.Services.Charts.LiveChartsSwCartesianChartService.CreateRectangularSection,
-            yLabeler: yFormatter);
+            chartSectionSource: chartSectionData.ToObservableChangeSet(),
+            sectionCreator: MITEVEX.ViewModels.Services.Charts.LiveChartsSwCartesianChartService.CreateRectangularSection,
+            yAxisLabeler: yFormatter);
 
         this.FundingRateChartLegend = new SwCartesianChartLegendViewModel(
             this.FundingRateChart,

@@ -28,6 +28,7 @@ using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
 using MITEVEX.ViewModels.ViewModels.Instruments;
 using MITEVEX.WebService.Models;
 using MITEVEX.Models.EngineModels;
+using MITEVEX.Models.EngineModels.Algos.Execution;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket;
 
@@ -532,7 +533,7 @@ public partial class TicketsViewModel :
                     // to the market ticket. Any other order type, or a missing ticket, throws.
                     TicketViewModelBase? ticketToSelect = placeOrder.Order switch
                     {
-                        SWPlaceLimitOrder => TradeTickets.OfType<LimitOrderTicketViewModel>().FirstOrDefault(),
+                        SWPlaceLimitOrder => (TicketViewModelBase?)TradeTickets.OfType<LimitOrderTicketViewModel>().FirstOrDefault(),
                         SWPlaceMarketOrder or SWPlaceMaxPercentSlippageIOCLimitOrder => TradeTickets.OfType<MarketOrderTicketViewModel>().FirstOrDefault(),
                         _ => null
                     } ?? throw new NotSupportedException($"Unexpected TradeAction type: {tradeAction.GetType().Name}");
@@ -549,7 +550,7 @@ public partial class TicketsViewModel :
                     }
                     TicketViewModelBase? ticketToSelect = algoAction switch
                     {
-                        { AlgoName: ExecutionAlgoName.SmartTWAP } => TradeTickets.OfType<SmartTWAPTicketViewModel>().FirstOrDefault(),
+                        { AlgoName: ExecutionAlgoName.SmartTWAP } => (TicketViewModelBase?)TradeTickets.OfType<SmartTWAPTicketViewModel>().FirstOrDefault(),
                         { AlgoName: ExecutionAlgoName.AdaptiveChase } => TradeTickets.OfType<AdaptiveChaseTicketViewModel>().FirstOrDefault(),
                         { AlgoName: ExecutionAlgoName.LimitChase } => TradeTickets.OfType<LimitChaseTicketViewModel>().FirstOrDefault(),
                         { AlgoName: ExecutionAlgoName.TimeSlice } => TradeTickets.OfType<TimeSliceTicketViewModel>().FirstOrDefault(),

@@ -12,7 +12,7 @@ public class Computer
     public bool IsBlocked { get; set; }
 
     /// <summary>
-    /// Marks the computer authorised once the user has confirmed it.
+    /// Marks this copy authorised once the sign-in service has confirmed it.
     /// </summary>
     public void Authorize() => IsAuthorized = true;
 }

@@ -189,7 +189,7 @@ public partial class AccountInformationViewModel : ViewModelBase, IDisposable
             ApiKeyDTO? apiKey = workingInstrument.ApiKey;
             if (apiKey != null)
             {
-                await InstrumentsService.RefreshActiveInterestAsync(apiKey);
+                await DesktopServices.InstrumentsService.RefreshActiveInterestAsync(apiKey);
             }
             // The refresh above awaits. If the panel was disposed or the selection moved
             // meanwhile, the dialog is skipped, so it never opens for an instrument no longer
@@ -250,5 +250,16 @@ public partial class AccountInformationViewModel : ViewModelBase, IDisposable
         _selectedAccount?.SubscribeToPositionsDeltas(SWSubscribeType.Unsubscribe, OnPositions);
         _positions.Dispose();
         UISettingsService.SubscribeToSettingsChanged(SWSubscribeType.Unsubscribe, UpdateSettings);
+    }
+}
+
+public partial class AccountInformationViewModel
+{
+    /// <summary>
+    /// Lets the generated BindTo code set a property whose setter is private.
+    /// </summary>
+    internal static void __SWBindingSet_SelectedInstrument(AccountInformationViewModel host, InstrumentViewModel value)
+    {
+        host.SelectedInstrument = value;
     }
 }

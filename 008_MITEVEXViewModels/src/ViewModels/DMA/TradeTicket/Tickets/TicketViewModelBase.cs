@@ -15,7 +15,6 @@ using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
-using MITEVEX.Models.QueryOptions;
 using MITEVEX.Models.UIModels;
 using MITEVEX.ViewModels.Models;
 using MITEVEX.WebService.Models;
@@ -103,7 +102,7 @@ public abstract partial class TicketViewModelBase
     public abstract bool HasOwnTradeButtons { get; }
     public abstract OrderCreationSource? TicketCreationSource { get; }
     public abstract string TicketDescription { get; }
-    public abstract Task<(bool allParametersPresent, TradeAction)> TryGetTradeAction();
+    public abstract Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction();
     public abstract void SetupFromTradeAction(TradeAction tradeAction);
 
     #endregion
