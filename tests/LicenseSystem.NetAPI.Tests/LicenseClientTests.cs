@@ -136,6 +136,10 @@ public sealed class LicenseClientTests : IClassFixture<LicenseServerFixture>, ID
         Assert.Equal(LicenseExitCheckInResult.NotLastInstance, await first.CheckInWhenLastInstanceAsync());
         Assert.Equal(text, _context.Storage.ReadLicenseText());
 
+        // The first instance exits; a running one would fetch the file again while the check-in
+        // has it moved aside, and the refusing server would take it away.
+        first.Dispose();
+
         Assert.Equal(LicenseExitCheckInResult.Failed, await second.CheckInWhenLastInstanceAsync());
         Assert.Equal(text, _context.Storage.ReadLicenseText());
     }
