@@ -251,7 +251,7 @@ public class UIAlgoRepresentation : IRequiredInstrumentPropertiesForSymbolDispla
             EndTime = newEnd;
         }
 
-        if (algoInfo.CreatedUTC?.ToLocalTime() is { } newCreated && newCreated != CreationTime)
+        if (algoInfo.CreatedUTC.ToLocalTime() is var newCreated && newCreated != CreationTime)
         {
             CreationTime = newCreated;
         }

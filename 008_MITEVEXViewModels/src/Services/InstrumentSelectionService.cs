@@ -100,11 +100,11 @@ public class InstrumentSelectionService : IDisposable
 
     public AccountSymbolDisplayValue ActiveAccountSymbolDisplay => _target != null
                                                                  ? _target.ActiveAccountSymbolDisplay
-                                                                 : SelectedInstrument == null ? MockAccountSymbolDisplay : SelectedInstrument.AccountSymbolDisplay.GetValueOrDefault();
+                                                                 : SelectedInstrument == null ? MockAccountSymbolDisplay : SelectedInstrument.AccountSymbolDisplay;
 
     public SymbolDisplayValue ActiveSymbolDisplay => _target != null
                                                   ? _target.ActiveSymbolDisplay
-                                                  : SelectedInstrument == null ? MockSymbolDisplay : SelectedInstrument.SymbolDisplay.GetValueOrDefault();
+                                                  : SelectedInstrument == null ? MockSymbolDisplay : SelectedInstrument.SymbolDisplay;
 
     /// <summary>
     /// A persisted symbol alone counts as a selection, even before the instrument is restored.

@@ -295,9 +295,9 @@ public class NotificationService : INotificationService
                 if (notify)
                 {
                     var notification = new NotificationInfo(order.ExchangeName, LoggerLevel.Info,
-                        "Order State Changed", "Some Description", order.LastUpdateTimeUTC.GetValueOrDefault());
+                        "Order State Changed", "Some Description", order.LastUpdateTimeUTC);
                     _appOrderStateChangedSubject.OnNext(new OrderUpdateNotification(order, order.UniqueId, order.OrderState,
-                        order.OrderType, order.ExecutionAlgoOrder, filledPercentage, order.OrderSide, notification));
+                        order.OrderType, order.ExecutionAlgoOrder ?? false, filledPercentage, order.OrderSide, notification));
                 }
             }
         }

@@ -4,6 +4,7 @@ using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.UIModels;
 using MITEVEX.Utilities;
+using MITEVEX.Utilities.PositionUtilities;
 using MITEVEX.ViewModels.ViewModels.Positions;
 using MITEVEX.WebService.Models;
 using System;

@@ -151,7 +151,7 @@ namespace MITEVEX.ViewModels.Services
         private void DoAutomationNotification(AutomationNotification notification)
         {
             var vm = new AutomationToastViewModel(notification.Name, notification.Message);
-            _toastService.Show(ToastKind.Automation, vm, severity: ToastSeverity.Automation!);
+            _toastService.Show(ToastKind.Automation, vm, severity: ToastSeverity.Barney);
         }
 
         private void DoAlgoNotification(AlgoNotification notification)
@@ -187,7 +187,7 @@ namespace MITEVEX.ViewModels.Services
             var sev = ToastSeverity.Success;
             // Keyed by order id, so each state change of one order replaces its earlier toast.
             // Severity is Success whatever the order state.
-            _toastService.Show(ToastKind.Order, vm, severity: sev, replaceKey: $"{notification.OrderId}");
+            _toastService.Show(ToastKind.Order, vm, severity: sev, id: $"{notification.OrderId}");
         }
 
         /// <summary>

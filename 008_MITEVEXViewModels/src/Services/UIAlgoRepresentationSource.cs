@@ -56,8 +56,7 @@ public partial class UIAlgoRepresentationSource
 
 		// With returnInitialUpdate, keys already present arrive as Add changes. Cached algos whose
 		// key matches an added key get it attached, and those whose key was removed are detached.
-		ApiKeyWithExchangeSource.AllApiKeys.Connect(null,
-			returnInitialUpdate: true)
+		ApiKeyWithExchangeSource.AllApiKeys.Connect()
 			.Subscribe(x =>
 			{
 				var algos = Cache.Items.ToList();
@@ -82,8 +81,7 @@ public partial class UIAlgoRepresentationSource
 
 		// Any change to a loaded key, whatever its reason, re-pushes the matching algos under the
 		// same Guid. The cache then emits an update so their rows refresh.
-		ApiKeyWithExchangeSource.LoadedApiKeys.Connect(null,
-			returnInitialUpdate: true)
+		ApiKeyWithExchangeSource.LoadedApiKeys.Connect()
 			.Subscribe(x =>
 			{
 				var apiUniqueIds = new List<UIAlgoRepresentation>();

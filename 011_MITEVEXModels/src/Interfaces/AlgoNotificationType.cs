@@ -10,12 +10,14 @@ namespace MITEVEX.Models.Interfaces
         Error = 2,
         ErrorCleared = 3,
         Added = 4,
+        Try_Handoff_Order = 5,
 
         // Names other parts of the program give these values.
         State = StateChanged,
         Update = ProgressUpdate,
         ErrorRemoved = ErrorCleared,
         Inserted = Added,
-        Created = Added
+        Created = Added,
+        Exception = Error
     }
 }

@@ -32,11 +32,11 @@ public partial class DmaDashboardInfoViewModel : DashboardInfoViewModel
         // Looks up the instrument only when the symbol is non-empty and an exchange is set. Switch
         // drops an in-flight lookup whenever exchange, symbol or key changes, so an older result
         // cannot overwrite Symbol; Take(1) keeps only the first result.
-        model.WhenAnyValue(x => x.ExchangeName, x => x.SymbolSW, x => x.ApiKeyUniqueId)
+        var lookups = model.WhenAnyValue(x => x.ExchangeName, x => x.SymbolSW, x => x.ApiKeyUniqueId)
             .Where(x => !string.IsNullOrEmpty(x.Property2) && x.Property1 != ExchangeName.None)
             .Select(x => DesktopServices.InstrumentsService.GetInstrument(x.Property2, x.Property1)
-                .Take(1).Select(y => SymbolDisplayValue.From(y.Instrument, y.Instrument.SymbolSW, x.Property3)))
-            .Switch()
+                .Take(1).Select(y => SymbolDisplayValue.From(y.Instrument, y.Instrument.SymbolSW, x.Property3)));
+        Observable.Switch(lookups)
             .BindTo(this, x => x.Symbol)
             .DisposeWith(subscriptions!);
 
@@ -68,6 +68,14 @@ public partial class DmaDashboardInfoViewModel : DashboardInfoViewModel
 
     [ObservableProperty]
     public partial SymbolDisplayValue Symbol { get; private set; }
+
+    // Setters for the generated one-way bindings in TelroRelGeneratedBindings.cs, which cannot
+    // reach the private setters.
+    internal static void __SWBindingSet_Symbol(DmaDashboardInfoViewModel host, SymbolDisplayValue value) => host.Symbol = value;
+
+    internal static void __SWBindingSet_ExchangeName(DmaDashboardInfoViewModel host, ExchangeName value) => host.ExchangeName = value;
+
+    internal static void __SWBindingSet_SymbolSW(DmaDashboardInfoViewModel host, string value) => host.SymbolSW = value;
 
     /// <summary>
     /// The DMA view model receives the values current at this moment; later changes to this entry

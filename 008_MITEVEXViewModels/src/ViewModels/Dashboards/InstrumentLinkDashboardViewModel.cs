@@ -361,7 +361,7 @@ namespace MITEVEX.ViewModels.ViewModels.Dashboards
             service.PersistedApiKey = apiKeyId;
 
             // Get the account if available
-            Models.DTO.Private.ApiKeyDTO? apiKey = null;
+            MITEVEX.Models.DTO.Private.ApiKeyDTO? apiKey = null;
             var accountInstrumentsLoaded = false;
             // This can be true while apiKey stays null, when no loaded SWExchange has the stored
             // UniqueId. That case falls into the pending branch below, the same as an account that
@@ -387,7 +387,7 @@ namespace MITEVEX.ViewModels.ViewModels.Dashboards
                 // Only the exchange is selected, without broadcast, so the account choice is not
                 // forced before its metadata exists. The instrument is then selected with
                 // broadcast so linked widgets still receive it.
-                await service.Select(exchange, useBroadcast: false, useStoredPending: true);
+                await service.Select(exchange, selectDefaultInstrument: false, preservePersistedSelection: true);
                 cancellationToken.ThrowIfCancellationRequested();
 
                 // Try to select the stored instrument if available
@@ -397,7 +397,7 @@ namespace MITEVEX.ViewModels.ViewModels.Dashboards
                     cancellationToken.ThrowIfCancellationRequested();
                     if (instrument is not null)
                     {
-                        await service.Select(instrument, useBroadcast: true);
+                        await service.Select(instrument);
                         cancellationToken.ThrowIfCancellationRequested();
                     }
                 }
@@ -407,11 +407,11 @@ namespace MITEVEX.ViewModels.ViewModels.Dashboards
             // Account is loaded (or pending has no API key) - select everything normally.
             if (apiKey is not null)
             {
-                await service.Select(apiKey, useBroadcast: false, useStoredPending: true);
+                await service.Select(apiKey, selectDefaultInstrument: false, preservePersistedSelection: true);
             }
             else
             {
-                await service.Select(exchange, useBroadcast: false, useStoredPending: true);
+                await service.Select(exchange, selectDefaultInstrument: false, preservePersistedSelection: true);
             }
             // Checked after each awaited select, because the restoration can be stopped while a
             // select is in flight.
@@ -491,8 +491,8 @@ namespace MITEVEX.ViewModels.ViewModels.Dashboards
 
                     // A cleared account writes ApiKey null and Exchange Unknown but keeps Symbol,
                     // so the stored instrument survives the account change.
-                    var apiKeyId = exchangeAccount?.ApiKey?.UniqueId;
-                    var exchange = exchangeAccount?.Exchange ?? WebService.Models.ExchangeName.Unknown;
+                    var apiKeyId = exchangeAccount?.apiKey?.UniqueId;
+                    var exchange = exchangeAccount?.exchange ?? WebService.Models.ExchangeName.Unknown;
                     UpdateSelection(existing =>
                     {
                         existing.ApiKey = apiKeyId;

@@ -222,7 +222,7 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
                 // On failure the error is logged and IP and IPLocation keep their previous values.
                 // The location reads "City, Country".
                 var ipInfo = await Ioc.Default.GetRequiredService<MITEVEX.Models.Interfaces.ISystemService>().GetCurrentIP();
-                IP = ipInfo.Ip;
+                Ip = ipInfo.Ip;
                 IPLocation = ipInfo.City + ", " + ipInfo.Country;
             }
             catch (Exception ex)
@@ -490,7 +490,7 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
         private static void ResetToastPlacementCore()
         {
             var options = Ioc.Default.GetRequiredService<ToastOptions>();
-            options.Placement = ToastPlacement.TopLeft;
+            options.Placement = ToastPlacement.BottomRight;
             Ioc.Default.GetRequiredService<IToastService>().ResetPlacement();
         }
 
@@ -594,22 +594,25 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
         private TradingDefaultsSettingsDTO GetNewTradingDefaultsSettingsDTOFromObservables()
         {
             var value = DesktopServices.TradingDefaultsSettingsService.GetTradingDefaultsClone();
-            value.AdaptiveChasePassiveOrderbookLevel = AdaptiveChasePassiveOrderbookLevel;
-            value.AdaptiveChasePassiveMinClipSize = AdaptiveChasePassiveMinClipSize;
-            value.AdaptiveChasePassiveMaxClipSize = AdaptiveChasePassiveMaxClipSize;
-            value.AdaptiveChaseNeutralOrderbookLevel = AdaptiveChaseNeutralOrderbookLevel;
-            value.AdaptiveChaseNeutralMinClipSize = AdaptiveChaseNeutralMinClipSize;
-            value.AdaptiveChaseNeutralMaxClipSize = AdaptiveChaseNeutralMaxClipSize;
-            value.AdaptiveChaseAggressiveOrderbookLevel = AdaptiveChaseAggressiveOrderbookLevel;
-            value.AdaptiveChaseAggressiveMinClipSize = AdaptiveChaseAggressiveMinClipSize;
-            value.AdaptiveChaseAggressiveMaxClipSize = AdaptiveChaseAggressiveMaxClipSize;
-            value.AdaptiveChaseCustomOrderbookLevel = AdaptiveChaseCustomOrderbookLevel;
-            value.AdaptiveChaseCustomMinClipSize = AdaptiveChaseCustomMinClipSize;
-            value.AdaptiveChaseCustomMaxClipSize = AdaptiveChaseCustomMaxClipSize;
-            value.LimitChaseMinClipSize = LimitChaseMinClipSize;
-            value.LimitChaseMaxClipSize = LimitChaseMaxClipSize;
-            value.WickCatcherMinClipSize = WickCatcherMinClipSize;
-            value.WickCatcherMaxClipSize = WickCatcherMaxClipSize;
+            value = value with
+            {
+                AdaptiveChasePassiveOrderbookLevel = AdaptiveChasePassiveOrderbookLevel,
+                AdaptiveChasePassiveMinClipSize = AdaptiveChasePassiveMinClipSize,
+                AdaptiveChasePassiveMaxClipSize = AdaptiveChasePassiveMaxClipSize,
+                AdaptiveChaseNeutralOrderbookLevel = AdaptiveChaseNeutralOrderbookLevel,
+                AdaptiveChaseNeutralMinClipSize = AdaptiveChaseNeutralMinClipSize,
+                AdaptiveChaseNeutralMaxClipSize = AdaptiveChaseNeutralMaxClipSize,
+                AdaptiveChaseAggressiveOrderbookLevel = AdaptiveChaseAggressiveOrderbookLevel,
+                AdaptiveChaseAggressiveMinClipSize = AdaptiveChaseAggressiveMinClipSize,
+                AdaptiveChaseAggressiveMaxClipSize = AdaptiveChaseAggressiveMaxClipSize,
+                AdaptiveChaseCustomOrderbookLevel = AdaptiveChaseCustomOrderbookLevel,
+                AdaptiveChaseCustomMinClipSize = AdaptiveChaseCustomMinClipSize,
+                AdaptiveChaseCustomMaxClipSize = AdaptiveChaseCustomMaxClipSize,
+                LimitChaseMinClipSize = LimitChaseMinClipSize,
+                LimitChaseMaxClipSize = LimitChaseMaxClipSize,
+                WickCatcherMinClipSize = WickCatcherMinClipSize,
+                WickCatcherMaxClipSize = WickCatcherMaxClipSize,
+            };
 
             value.ClosePositionsAlgoParams.Clear();
             foreach (var item in ClosePositionsAlgoParams)
