@@ -15,7 +15,9 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
         /// </summary>
         [ObservableProperty] private List<ExecutionAlgoName> _executionAlgoOptions = Enum.GetValues(typeof(ExecutionAlgoName)).Cast<ExecutionAlgoName>().Where(e => e == ExecutionAlgoName.AdaptiveChase || e == ExecutionAlgoName.SmartTWAP).ToList();
         [ObservableProperty] private ExecutionAlgoName _selectedExecutionAlgoName = ExecutionAlgoName.AdaptiveChase;
-        [ObservableProperty] private string _algoTemplateName = "New AdaptiveChase";
+        [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(Text))]
+        private string _algoTemplateName = "New AdaptiveChase";
         [ObservableProperty] private ClosePositionWithAlgoViewModelBase? _closePositionWithAlgo;
 
         public ClosePositionWithAlgoTemplateViewModel()
@@ -52,6 +54,11 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
                 AlgoTemplateName = "Unknown";
             }
         }
+
+        /// <summary>
+        /// What the template list shows for this template.
+        /// </summary>
+        public string Text => AlgoTemplateName;
 
         public void Dispose()
         {

@@ -1068,7 +1068,44 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
         public void Dispose()
         {
             _ipUpdateDisposable.Dispose();
+            foreach (var page in _pages)
+            {
+                page.Dispose();
+            }
+            _pages.Clear();
         }
+
+        private readonly List<SettingsPageViewModel> _pages = [];
+
+        private T Page<T>(ref T? field, Func<SettingsViewModel, T> create) where T : SettingsPageViewModel
+        {
+            if (field == null)
+            {
+                field = create(this);
+                _pages.Add(field);
+            }
+            return field;
+        }
+
+        private MITEVEX.ViewModels.Settings.SettingsGeneralViewModel? _generalPage;
+        private MITEVEX.ViewModels.Settings.SettingsInputBoxesViewModel? _inputBoxesPage;
+        private SettingsTradingViewModel? _tradingPage;
+        private MITEVEX.Core.ViewModels.Popups.AlgoDefaultsViewModel? _algoDefaultsPage;
+        private MITEVEX.ViewModels.Settings.SettingsTradeConfirmationsViewModel? _tradeConfirmationsPage;
+        private SettingsToastNotificationsViewModel? _toastNotificationsPage;
+        private MITEVEX.ViewModels.Settings.SettingsTelegramBotViewModel? _telegramBotPage;
+        private MITEVEX.ViewModels.Settings.SettingsHotKeysViewModel? _hotKeysPage;
+
+        // The dialog's pages, each made on first use and disposed with this view model. Each
+        // page's view takes its page as DataContext.
+        public MITEVEX.ViewModels.Settings.SettingsGeneralViewModel GeneralPage => Page(ref _generalPage, x => new(x));
+        public MITEVEX.ViewModels.Settings.SettingsInputBoxesViewModel InputBoxesPage => Page(ref _inputBoxesPage, x => new(x));
+        public SettingsTradingViewModel TradingPage => Page(ref _tradingPage, x => new(x));
+        public MITEVEX.Core.ViewModels.Popups.AlgoDefaultsViewModel AlgoDefaultsPage => Page(ref _algoDefaultsPage, x => new(x));
+        public MITEVEX.ViewModels.Settings.SettingsTradeConfirmationsViewModel TradeConfirmationsPage => Page(ref _tradeConfirmationsPage, x => new(x));
+        public SettingsToastNotificationsViewModel ToastNotificationsPage => Page(ref _toastNotificationsPage, x => new(x));
+        public MITEVEX.ViewModels.Settings.SettingsTelegramBotViewModel TelegramBotPage => Page(ref _telegramBotPage, x => new(x));
+        public MITEVEX.ViewModels.Settings.SettingsHotKeysViewModel HotKeysPage => Page(ref _hotKeysPage, x => new(x));
 
         public string YesText => "OK";
         public string CancelText => "Cancel";
