@@ -55,6 +55,12 @@ public abstract class InstrumentAwareWidgetViewModel : InstrumentWidgetViewModel
 
     public bool EnableLinkStateOverlay { get; set; } = true;
 
+    /// <summary>
+    /// What the widget shows over its content while it is unlinked, or linked to a colour with no
+    /// instrument yet. Widgets that set EnableLinkStateOverlay false never show it.
+    /// </summary>
+    public LinkedWidgetStateOverlayViewModel LinkStateOverlay => field ??= new LinkedWidgetStateOverlayViewModel(this);
+
     protected override void OnPropertyChanged(PropertyChangedEventArgs e)
     {
         base.OnPropertyChanged(e);

@@ -79,6 +79,11 @@ public partial class PremiumButtonViewModel : ViewModelBase, IDisposable
     public ICommand LoginCommand { get; }
     public ICommand RegisterCommand { get; }
 
+    /// <summary>
+    /// The register-or-log-in prompt shown to guests.
+    /// </summary>
+    public GuestRegisterPromptViewModel GuestRegisterPrompt => field ??= new GuestRegisterPromptViewModel(this);
+
     public CancellationToken CancellationToken => _cancellationTokenSource.Token;
 
     private readonly CancellationTokenSource _cancellationTokenSource = new();
