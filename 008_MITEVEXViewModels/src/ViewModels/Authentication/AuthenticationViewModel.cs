@@ -26,7 +26,7 @@ public partial class AuthenticationViewModel : ViewModelBase, IDisposable
 	public partial ViewModelBase CurrentView { get; private set; }
 
 	[ObservableProperty]
-	Task waitForInitialise;
+	public partial Task WaitForInitialise { get; set; }
 
 	public event Action AuthenticatedEvent;
 

@@ -15,7 +15,7 @@ namespace MITEVEX.ViewModels.ViewModels.Billing;
 
 public partial class UsageByExchangeViewModel : ViewModelBase, IDisposable
 {
-	[ObservableProperty] private DateTime _selectedPeriod;
+	[ObservableProperty] public partial DateTime SelectedPeriod { get; set; }
 
 	/// <summary>
 	/// Exchanges whose share of the total is at or below this percentage are merged into the

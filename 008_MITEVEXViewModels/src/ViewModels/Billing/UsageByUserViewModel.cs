@@ -15,7 +15,7 @@ namespace MITEVEX.ViewModels.ViewModels.Billing;
 
 public partial class UsageByUserViewModel : ViewModelBase, IDisposable
 {
-	[ObservableProperty] private DateTime _selectedPeriod;
+	[ObservableProperty] public partial DateTime SelectedPeriod { get; set; }
 
 	private readonly IBillingWebservice _billingWebService;
 

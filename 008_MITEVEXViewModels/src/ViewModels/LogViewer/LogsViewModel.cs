@@ -43,7 +43,7 @@ public partial class LogsViewModel : ViewModelBase, IDisposable, IDockableConten
     private readonly CompositeDisposable _disposables = [];
     private bool _isDisposed;
 
-    [ObservableProperty] private string _searchText = "";
+    [ObservableProperty] public partial string SearchText { get; set; } = "";
     [ObservableProperty] private LogItemViewModel? _selectedRow;
     [ObservableProperty] private bool _isPinned;
     [ObservableProperty] private bool _isOpen;

@@ -31,16 +31,16 @@ namespace MITEVEX.ViewModels.ViewModels.PremiumButton;
 public partial class PremiumButtonViewModel : ViewModelBase, IDisposable
 {
     [ObservableProperty]
-    bool isGuest;
+    public partial bool IsGuest { get; set; }
 
     [ObservableProperty]
-    bool hasTrialVolume;
+    public partial bool HasTrialVolume { get; set; }
 
     [ObservableProperty]
-    bool trialVolumeExpired;
+    public partial bool TrialVolumeExpired { get; set; }
 
     [ObservableProperty]
-    bool isGuestOrTrial;
+    public partial bool IsGuestOrTrial { get; set; }
 
     [ObservableProperty]
     string trialVolume;

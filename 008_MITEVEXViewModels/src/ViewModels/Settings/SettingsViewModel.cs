@@ -59,9 +59,9 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
         /// Stays empty if GetBob returns null or fails.
         /// </summary>
         [ObservableProperty] private List<string> currencies = new List<string>();
-        [ObservableProperty] private string selectedUserCurrency = "USD";
-        [ObservableProperty] private bool privacyMode = false;
-        [ObservableProperty] private bool darkTheme;
+        [ObservableProperty] public partial string SelectedUserCurrency { get; set; } = "USD";
+        [ObservableProperty] public partial bool PrivacyMode { get; set; } = false;
+        [ObservableProperty] public partial bool DarkTheme { get; set; }
         [ObservableProperty] private bool acknowledgedOrdersOnCompletion = false;
         [ObservableProperty] private bool hideDust;
         [ObservableProperty] private decimal dustLimit;
@@ -85,7 +85,7 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
         /// Percent. The DTO holds a fraction.
         /// </summary>
         [ObservableProperty] private decimal maxSlippageForMarketOrders;
-        [ObservableProperty] private bool isSimpleQuickTradingView;
+        [ObservableProperty] public partial bool IsSimpleQuickTradingView { get; set; }
         [ObservableProperty] private decimal adaptiveChasePassiveOrderbookLevel;
         [ObservableProperty] private decimal adaptiveChasePassiveMinClipSize;
         [ObservableProperty] private decimal adaptiveChasePassiveMaxClipSize;
@@ -112,11 +112,11 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
         [ObservableProperty] private bool confirmAutomationCreation = false;
         [ObservableProperty] private int maxToastNotificationCount;
         [ObservableProperty] private bool toastNotificationDoNotDisturb = false;
-        [ObservableProperty] private bool telegramIsEnabled = false;
-        [ObservableProperty] private string telegramBotToken = "";
+        [ObservableProperty] public partial bool TelegramIsEnabled { get; set; } = false;
+        [ObservableProperty] public partial string TelegramBotToken { get; set; } = "";
         [ObservableProperty] private bool telegramAutoPing;
         [ObservableProperty] private PingMetric telegramSelectedAutoPingOption;
-        [ObservableProperty] private bool telegramPrivacyMode = true;
+        [ObservableProperty] public partial bool TelegramPrivacyMode { get; set; } = true;
         [ObservableProperty] private bool telegramTradeQuickFillAddsToCurrentValue = false;
         [ObservableProperty] private decimal telegramQuantityPreset1;
         [ObservableProperty] private decimal telegramQuantityPreset2;

@@ -26,8 +26,8 @@ namespace MITEVEX.ViewModels.ViewModels.Authentication.Login
 
        
 
-        [ObservableProperty] string rawAuthenticatorCode;
-        [ObservableProperty] string oTPCode;
+        [ObservableProperty] public partial string RawAuthenticatorCode { get; set; }
+        [ObservableProperty] public partial string OTPCode { get; set; }
         public EnterAuthenticatorCodeViewModel(LoginDataViewModel loginData,
                                                Func<string, Task> requestLogin)
         {

@@ -29,7 +29,7 @@ namespace MITEVEX.ViewModels.ViewModels.Authentication.Login
         private readonly OnlineMonitor _onlineMonitor;
 
         [ObservableProperty]
-        private string _email;
+        public partial string Email { get; set; }
         [ObservableProperty]
         public partial string MaskedEmail { get; private set; }
 

@@ -16,19 +16,19 @@ namespace MITEVEX.ViewModels.ViewModels.Authentication.Registration
         private readonly IUserService _userService;
 
         [ObservableProperty]
-        private string? _email;
+        public partial string? Email { get; set; }
 
         [ObservableProperty]
-        private string? _name;
+        public partial string? Name { get; set; }
 
         [ObservableProperty]
-        private string? _surname;
+        public partial string? Surname { get; set; }
 
         [ObservableProperty]
         private string? _affiliateCode;
 
         [ObservableProperty]
-        private bool _canNavigateNext;
+        public partial bool CanNavigateNext { get; set; }
 
         [ObservableProperty]
         private OperationFeedback? _authenticationFeedback = new();

@@ -11,7 +11,7 @@ public partial class EndUserServicesAgreementViewModel : ViewModelBase
     public string EndUserServiceAgreementHTML { get; }
 
     [ObservableProperty]
-    private bool _termsOfServiceAccepted;
+    public partial bool TermsOfServiceAccepted { get; set; }
 
     /// <summary>
     /// These are fixed values shown alongside the agreement, not values read from the HTML.

@@ -12,7 +12,7 @@ namespace MITEVEX.ViewModels.ViewModels.Banner.BannerItemViewModels
         /// Priority orders banners against each other; subclasses set it from their own state.
         /// </summary>
         [ObservableProperty] private BannerPriority priority;
-        [ObservableProperty] private bool isVisible;
+        [ObservableProperty] public partial bool IsVisible { get; set; }
         [ObservableProperty] private bool showCloseButton = true;
 
         public ICommand CloseCommand { get; } 

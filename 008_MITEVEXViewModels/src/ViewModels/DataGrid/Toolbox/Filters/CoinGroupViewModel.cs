@@ -21,7 +21,7 @@ public partial class CoinGroupViewModel : ViewModelBase
     private bool _isExpanded;
 
     [ObservableProperty]
-    private bool? _isChecked;
+    public partial bool? IsChecked { get; set; }
 
     [ObservableProperty]
     private int _selectedCount;

@@ -26,7 +26,7 @@ public partial class CoinOptionViewModel : ViewModelBase
     public IReadOnlyList<string> CoinIds => _coinIds;
 
     [ObservableProperty]
-    private bool? _isChecked;
+    public partial bool? IsChecked { get; set; }
 
     public void UpdateCoinIds(IReadOnlyList<string> coinIds)
     {
