@@ -54,6 +54,13 @@ public sealed class Desk : IAsyncDisposable
         SignInServiceUrl = url;
         SignInState = signInService.Services.GetRequiredService<SignInState>();
 
+        // Each desk starts from the program's own defaults.
+        foreach (var path in new[] { FilePathService.GetEngineSettingsFilePath(), FilePathService.GetUISettingsFilePath(),
+                     FilePathService.GetTelegramSettingsFilePath(), FilePathService.GetTradingDefaultsSettingsFilePath(), FilePathService.GetLayoutFilePath() })
+        {
+            File.Delete(path);
+        }
+
         var services = new ServiceCollection();
         EngineStartup.AddEngineServices(services);
         services.AddSingleton<Logger>();

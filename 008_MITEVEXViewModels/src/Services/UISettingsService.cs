@@ -28,7 +28,7 @@ namespace MITEVEX.ViewModels.Services
             _logger = logger;
 
             var path = _filePathService.GetUISettingsFilePath();
-            _settings = Load(path) ?? GetUISettingsDefaults();
+            _settings = WithDefaultLists(Load(path)) ?? GetUISettingsDefaults();
             if (!File.Exists(path))
             {
                 try
@@ -49,13 +49,23 @@ namespace MITEVEX.ViewModels.Services
         /// </summary>
         public UISettingsDTO GetUISettingsClone() => Copy(_settings);
 
-        public UISettingsDTO GetUISettingsDefaults() => new();
+        /// <summary>
+        /// The built-in values. The lists are filled, since their readers index into them: five
+        /// quick-fill amounts, no price increments (an unused button is 0), and the quantity order
+        /// book's rows, in the user currency.
+        /// </summary>
+        public UISettingsDTO GetUISettingsDefaults() => new()
+        {
+            QuickTradeQuantities = [1_000m, 5_000m, 10_000m, 50_000m, 100_000m],
+            PricingWidgetIncrement = [],
+            QuantityOrderbookQuantities = [1_000m, 10_000m, 100_000m, 250_000m],
+        };
 
         public async Task<bool> UpdateTo(UISettingsDTO settings)
         {
             try
             {
-                _settings = Copy(settings);
+                _settings = WithDefaultLists(Copy(settings))!;
                 File.WriteAllText(_filePathService.GetUISettingsFilePath(), JsonConvert.SerializeObject(_settings));
                 _changes.Enqueue(GetUISettingsClone());
                 return true;
@@ -79,6 +89,22 @@ namespace MITEVEX.ViewModels.Services
             PricingWidgetIncrement = settings.PricingWidgetIncrement?.ToList(),
             QuantityOrderbookQuantities = settings.QuantityOrderbookQuantities?.ToList(),
         };
+
+        /// <summary>
+        /// A list left out of a file or an update takes its built-in value.
+        /// </summary>
+        private UISettingsDTO? WithDefaultLists(UISettingsDTO? settings)
+        {
+            if (settings == null)
+                return null;
+            var defaults = GetUISettingsDefaults();
+            return settings with
+            {
+                QuickTradeQuantities = settings.QuickTradeQuantities ?? defaults.QuickTradeQuantities,
+                PricingWidgetIncrement = settings.PricingWidgetIncrement ?? defaults.PricingWidgetIncrement,
+                QuantityOrderbookQuantities = settings.QuantityOrderbookQuantities ?? defaults.QuantityOrderbookQuantities,
+            };
+        }
 
         private static UISettingsDTO? Load(string path)
         {

@@ -1,0 +1,68 @@
+using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
+using MITEVEX.Models.Interfaces;
+using MITEVEX.Utilities.FilePathService;
+using MITEVEX.ViewModels.ViewModels.Settings;
+
+namespace MITEVEX.ViewModels.Tests;
+
+/// <summary>
+/// The settings dialog: values changed on its pages are saved on Save and Close, kept on disk, and
+/// shown again when the dialog reopens; Cancel puts the earlier values back.
+/// </summary>
+public class SettingsTests
+{
+    private static SettingsViewModel Settings(GenericDialogViewModel dialog) => Assert.IsType<SettingsViewModel>(dialog.Content);
+
+    [Fact]
+    public async Task ValuesChangedOnThePagesAreSavedAndShownAgain()
+    {
+        await using var desk = await Desk.StartAsync();
+        desk.Dialogs.Answer = async dialog =>
+        {
+            var settings = Settings(dialog);
+            Assert.Equal(SettingsViewPage.TradeConfirmations, settings.SelectedPage);
+            settings.GeneralPage.PrivacyMode = true;
+            settings.InputBoxesPage.QuickFillIncrement1 = 5m;
+            settings.TradingPage.DefaultMaxSlippage = 2m; // per cent
+            settings.AlgoDefaultsPage.LimitChaseMinClip = 0.07m;
+            settings.TradeConfirmationsPage.ConfirmQuickTrade = false;
+            settings.ToastNotificationsPage.MaxToastCount = 20;
+            settings.TelegramBotPage.TelegramBotToken = "123:abc";
+            settings.HotKeysPage.IsHotKeysEnabled = false;
+            await dialog.YesCommand.ExecuteAsync(null);
+            return null;
+        };
+
+        await SettingsViewModel.ShowUserSettingsDialog(SettingsViewPage.TradeConfirmations);
+
+        var ui = desk.Get<IUISettingsService>().GetUISettingsClone();
+        Assert.True(ui.PrivacyMode);
+        Assert.Equal(5m, ui.QuickTradeQuantities![0]);
+        Assert.Equal(0.02m, ui.MaxSlippageForMarketOrders);
+        Assert.False(ui.ConfirmQuickTrade);
+        // At most eight toasts show at once.
+        Assert.Equal(8, ui.MaxToastNotificationCount);
+        Assert.False(ui.HotKeysEnabled);
+        Assert.Equal(0.07m, desk.Get<ITradingDefaultsSettingsService>().GetTradingDefaultsClone().LimitChaseMinClipSize);
+        Assert.Equal("123:abc", desk.Get<IEngineSettingsService>().GetEngineSettingsClone().TelegramSecrets.BotToken);
+        Assert.Contains("\"PrivacyMode\":true", File.ReadAllText(FilePathService.GetUISettingsFilePath()));
+
+        // Reopened, the dialog shows the saved values; Cancel leaves them as they are.
+        desk.Dialogs.Answer = async dialog =>
+        {
+            var settings = Settings(dialog);
+            Assert.True(settings.GeneralPage.PrivacyMode);
+            Assert.Equal(8, settings.ToastNotificationsPage.MaxToastCount);
+            Assert.Equal(0.07m, settings.AlgoDefaultsPage.LimitChaseMinClip);
+            settings.TradeConfirmationsPage.ConfirmOrderPlacement = false;
+            // The dialog's second button, "Cancel".
+            Assert.Equal("Cancel", dialog.NoText);
+            await dialog.NoCommand.ExecuteAsync(null);
+            return null;
+        };
+        await SettingsViewModel.ShowUserSettingsDialog();
+
+        Assert.True(desk.Get<IUISettingsService>().GetUISettingsClone().ConfirmOrderPlacement);
+        Assert.Equal(2, desk.Dialogs.Shown.Count);
+    }
+}
