@@ -89,6 +89,7 @@ public sealed class Desk : IAsyncDisposable
         services.AddSingleton(Stub<ITheCurrencyConverter>.Create());
         services.AddSingleton(Stub<IDiagnosticTool>.Create());
         services.AddSingleton(Stub<INotificationService>.Create());
+        services.AddSingleton(Stub<MITEVEX.Models.Interfaces.Algos.Execution.IExecutionAlgoHelper>.Create(("GetAlgoDescription", () => "An execution algo.")));
         services.AddSingleton<IFactory>(new Dock.Model.Avalonia.Factory());
         services.AddSingleton<IServiceProvider>(provider => provider);
         configure?.Invoke(services);
@@ -130,6 +131,25 @@ public sealed class Desk : IAsyncDisposable
         var secret = Base32Encoding.ToString(KeyGeneration.GenerateRandomKey(20));
         SignInState.Register(SignInState.CurrentTerms.Id, email, "Ada", "Lovelace", OTPType.GoogleAuthenticator, secret);
         return secret;
+    }
+
+    /// <summary>
+    /// Signs the user in through the engine, from a computer already named and authorised, as the
+    /// sign-in window leaves things.
+    /// </summary>
+    public async Task<IxnorenUser> SignIn(string email)
+    {
+        var secret = AddAuthenticatorUser(email);
+        var userService = Get<IUserService>();
+        var device = Get<IDeviceIdBuilder>().GetCurrentDevice(await userService.GetDeviceComponents());
+        await userService.Login(email, CurrentCode(secret), device);
+        var computer = await userService.AddComputer(email, "Desk", device);
+        var key = Guid.NewGuid();
+        SignInState.SetAuthorisationKey(email, computer.ComputerId, key);
+        SignInState.AuthoriseWithKey(key);
+        var response = await userService.Login(email, CurrentCode(secret), device);
+        Get<ICredentialsManager>().SetSignedInUser(response.User!);
+        return response.User!;
     }
 
     /// <summary>
