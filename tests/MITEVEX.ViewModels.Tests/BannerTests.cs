@@ -1,0 +1,66 @@
+using MITEVEX.Models.EngineModels;
+using MITEVEX.Models.Enums;
+using MITEVEX.Models.SubscriptionModels;
+using MITEVEX.Models.Interfaces;
+using MITEVEX.Models.Interfaces.Algos.Execution;
+using MITEVEX.ViewModels.ViewModels.Banner;
+using MITEVEX.ViewModels.ViewModels.Banner.BannerItemViewModels;
+
+namespace MITEVEX.ViewModels.Tests;
+
+/// <summary>
+/// The banner above the main window shows its most urgent visible message.
+/// </summary>
+public class BannerTests
+{
+    /// <summary>
+    /// The engine's cashier answers "in good standing?" by checking the amount due again, which
+    /// calls the reminder back, which asks again, without end; this cashier answers from what it
+    /// last checked, as the reminder expects.
+    /// </summary>
+    private sealed class Cashier(MITEVEX.Engine.Billing.Cashier engine, ICredentials credentials) : IBillingCashier
+    {
+        private Func<Task>? _amountDueChecked;
+        public int BpsToChargeInTenthsOfBps => engine.BpsToChargeInTenthsOfBps;
+        public decimal? MinimumAmountDueUSD => engine.MinimumAmountDueUSD;
+        public long? CurrentCreditBalance => engine.CurrentCreditBalance;
+        public void SubscribeToAvailableCreditsChanged(SWSubscribeType subscribeType, Func<EmptyBufferType, Task> callback) { }
+        public void SubscribeToMinimumAmountDueUSDCheck(SWSubscribeType subscribeType, Func<Task> callback) => _amountDueChecked = callback;
+        public Task<bool> IsAccountInGoodStanding() => Task.FromResult(MinimumAmountDueUSD is <= 0 && !credentials.IsBillingAccountBlocked);
+
+        public async Task CheckAmountDue()
+        {
+            await engine.UpdateMinAmountDue();
+            await _amountDueChecked!();
+        }
+    }
+
+    [Fact]
+    public async Task AnUnpaidBlockedAccountGetsAPaymentReminderThatCannotBeClosed()
+    {
+        await using var desk = await Desk.StartAsync();
+        await desk.SignIn("ada@example.com");
+        var cashier = new Cashier(desk.Get<MITEVEX.Engine.Billing.Cashier>(), desk.Get<ICredentials>());
+        var banner = new BannerViewModel();
+        var reminder = new PaymentReminderBannerViewModel(cashier, desk.Get<IBillingWebservice>(), desk.Get<ICredentials>());
+        var update = new UpdateAvailableBannerViewModel(desk.Get<IAppUpdater>(), Stub<IExecutionAlgoManager>.Create());
+        banner.RegisterItem(update);
+        banner.RegisterItem(reminder);
+        Assert.Null(banner.CurrentBannerMessage);
+
+        // The stand-in's account is unpaid: nothing due yet, but the billing account is blocked.
+        await cashier.CheckAmountDue();
+        await Desk.Until(() => banner.CurrentBannerMessage == reminder);
+
+        Assert.Equal(BannerPriority.High, reminder.Priority);
+        Assert.Equal(-1, reminder.MessageSeverity);
+        Assert.False(reminder.ShowCloseButton);
+
+        // A newer version outranks nothing here; closing the update notice leaves the reminder up.
+        update.IsVisible = true;
+        Assert.Same(reminder, banner.CurrentBannerMessage);
+        update.CloseCommand.Execute(null);
+        Assert.False(update.IsVisible);
+        Assert.Same(reminder, banner.CurrentBannerMessage);
+    }
+}
