@@ -65,6 +65,7 @@ public sealed class Desk : IAsyncDisposable
         EngineStartup.AddEngineServices(services);
         services.AddSingleton<Logger>();
         services.AddSingleton<ILogger>(provider => provider.GetRequiredService<Logger>());
+        services.AddSingleton<Microsoft.Extensions.Logging.ILogger>(provider => provider.GetRequiredService<Logger>());
         services.AddSingleton<IEmailService>(provider => provider.GetRequiredService<EmailService>());
         services.AddSingleton<IEngineSettingsService, EngineSettingsService>();
         services.AddSingleton<IUISettingsService, UISettingsService>();
