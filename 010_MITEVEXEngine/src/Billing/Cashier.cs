@@ -1,6 +1,8 @@
 using ConcurrentCollections;
 using MITEVEX.Engine.Services;
+using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
+using MITEVEX.Models.EngineModels.TradingFeedback;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.SubscriptionModels;
 
@@ -121,6 +123,26 @@ public class Cashier : IBillingCashier, IDisposable
             catch (Exception)
             {
             }
+        }
+    }
+
+    /// <summary>
+    /// An order the exchange accepted uses up credits, so the balance is read again; an order with
+    /// no exchange id was not placed. A failed read is logged and the previous balance kept.
+    /// </summary>
+    public async Task NewOrderPlacementFeedback(SWPlaceOrderFeedback feedback, ISWInstrument? instrument)
+    {
+        if (string.IsNullOrEmpty(feedback.ExchangeOrderId))
+        {
+            return;
+        }
+        try
+        {
+            await UpdateAvailableCredits();
+        }
+        catch (Exception exception)
+        {
+            await _logger.Error(exception, nameof(NewOrderPlacementFeedback));
         }
     }
 

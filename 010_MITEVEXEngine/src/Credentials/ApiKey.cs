@@ -19,6 +19,8 @@ namespace MITEVEX.Engine.Credentials
         public string? ThirdEntry { get; set; }
         public long UserID { get; set; }
         public string? CustomBalances { get; set; }
+        /// <summary>What an exchange reports about the key's account, by name, such as its account kind.</summary>
+        public Dictionary<string, string> AdditionalInformation { get; set; } = new();
 
         /// <summary>
         /// The first eight characters of UniqueId, enough to tell keys apart in log names.

@@ -22,7 +22,7 @@ namespace MITEVEX.Models.EngineModels
         S = Short,
         BothSides = Net,
         NotApplicable = None,
-        Flat = None,
+        Flat = Net,
         Neutral = Net
     }
 }

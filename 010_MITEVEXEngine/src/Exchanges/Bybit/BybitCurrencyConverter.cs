@@ -55,14 +55,14 @@ public class BybitCurrencyConverter : ExchangeCurrencyConverter
         {
             string key = GetKey(price.BaseCurrency, price.QuoteCurrency);
             // A zero volume is skipped, so the node keeps whatever volume it already had.
-            if (price.BaseCurrency24HrVolume != default(decimal))
+            if (price.BaseCurrency24HrVolume is decimal volume && volume != default)
             {
                 // Prices for pairs with no node in the graph are ignored.
                 if (_exchangeRateNodes.TryGetValue(key, out ExchangeRateNode? node))
                 {
                     if (node != null)
                     {
-                        node.BaseCurrency24HrVolume = price.BaseCurrency24HrVolume;
+                        node.BaseCurrency24HrVolume = volume;
                     }
                 }
             }

@@ -5,19 +5,13 @@ using System.Threading.Tasks;
 using MITEVEX.Engine.Logging;
 using MITEVEX.WebService.Models;
 using System.Text;
-using static MITEVEX.Core.Utilities.SWSerializationHandler;
 using HttpMethod = MITEVEX.Models.EngineModels.HttpMethod;
-using static MITEVEX.Engine.Constants.EngineModels;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Engine.Models.Private;
 using MITEVEX.Engine.Utilities;
 using System.Linq;
-using MITEVEX.Models.EngineModels.HttpWebSockets;
-using ExchangeRateLimitTopic = MITEVEX.WebService.Models.ExchangeRateLimitTopic;
-using MITEVEX.Engine.Communication.Rest;
 using MITEVEX.Core.Utilities;
-using MITEVEX.Core.Networking;
 using Microsoft.Extensions.Logging.Abstractions;
 using MITEVEX.Engine.Credentials;
 using MITEVEX.Engine.Time;
@@ -42,7 +36,7 @@ namespace MITEVEX.Engine.Exchanges.Bybit
         public BybitHttpRequestor(
             ApiKey key, IEngineSyncContext syncContext, RestLogger restLogger, bool isPrivate,
             IEngineExchangeServicePackage exchangeServicePackage
-            ) : base(key, syncContext, restLogger, exchangeServicePackage, blockUntilRuntimeRateLimitsInitialized: true)
+            ) : base(key, syncContext, restLogger, exchangeServicePackage)
         {
             // The API key header is kept out of request logs.
             PrivateHeadersToRedactFromLogs = new HashSet<string>
@@ -51,6 +45,12 @@ namespace MITEVEX.Engine.Exchanges.Bybit
             };
             URL_TEST = "https://api-testnet.bybit.com";
             URL_LIVE = "https://api.bybit.com";
+            // A configured base address (a stand-in exchange) replaces both hosts.
+            string baseAddress = exchangeServicePackage.EngineSettingsService.GetEngineSettingsClone().BybitRestBaseAddress;
+            if (!string.IsNullOrEmpty(baseAddress))
+            {
+                URL_TEST = URL_LIVE = baseAddress.TrimEnd('/');
+            }
             // Stops HttpClient from waiting for a 100-continue reply before sending a POST body.
             _httpClient.DefaultRequestHeaders.ExpectContinue = false;
             _isPrivate = isPrivate;

@@ -19,24 +19,24 @@ namespace MITEVEX.Engine.Exchanges.Bybit
             // all public market sockets share it.
             MaximumMessageProcessDelay = 20000;
         }
-        public async Task SubscribeToTickers(Models.EngineModels.SWSubscribeType subscribeType, string symbolExchange)
+        public async Task SubscribeToTickers(MITEVEX.Models.EngineModels.SWSubscribeType subscribeType, string symbolExchange)
         {
             await Subscribe(subscribeType, Bybit_Public_Socket_Topics.tickers + "." + symbolExchange);
         }
 
-        public async Task SubscribeToTrades(Models.EngineModels.SWSubscribeType subscribeType, string symbolExchange)
+        public async Task SubscribeToTrades(MITEVEX.Models.EngineModels.SWSubscribeType subscribeType, string symbolExchange)
         {
             await Subscribe(subscribeType, Bybit_Public_Socket_Topics.publicTrade + "." + symbolExchange);
         }
 
-        public async Task SubscribeToOrderBook_L1000(Models.EngineModels.SWSubscribeType subscribeType, string symbolExchange)
+        public async Task SubscribeToOrderBook_L1000(MITEVEX.Models.EngineModels.SWSubscribeType subscribeType, string symbolExchange)
         {
             // The depth of 1000 is fixed here. The topic segments are name, depth and symbol,
             // joined by dots.
             await Subscribe(subscribeType, Bybit_Public_Socket_Topics.orderbook + ".1000." + symbolExchange);
         }
 
-        public async Task SubscribeToKline(Models.EngineModels.SWSubscribeType subscribeType, string symbolExchange, string interval)
+        public async Task SubscribeToKline(MITEVEX.Models.EngineModels.SWSubscribeType subscribeType, string symbolExchange, string interval)
         {
             // The interval goes before the symbol and is passed through unchecked, so it must
             // already match the exchange's interval format.

@@ -1,17 +1,16 @@
 using log4net.Repository.Hierarchy;
-using Nethereum.Util;
 using Org.BouncyCastle.Crypto.Parameters;
 using MITEVEX.Core.Utilities;
-using MITEVEX.Engine.Exchanges.Services.Utilities;
+using MITEVEX.Engine.Exchanges.Bybit.Response;
 using MITEVEX.Engine.Models.Private;
 using MITEVEX.Engine.Models.Public;
 using MITEVEX.Engine.Time;
 using MITEVEX.Models.DTO.Private;
+using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.TradingFeedback;
 using MITEVEX.WebService.Models;
 using System.Collections.Concurrent;
-using static MITEVEX.Engine.Models.Comparers;
 
 namespace MITEVEX.Engine.Exchanges.Bybit
 {
@@ -161,13 +160,13 @@ namespace MITEVEX.Engine.Exchanges.Bybit
         protected override async Task AssignClientIdToOrder(SWPlaceOrder order, ExchangeInstrumentKind exchangeInstrumentKind, SWPlaceOrderFeedback sWPlaceOrderFeedback)
         {
             // Ids are up to 36 characters, with dashes kept.
-            order.ClientOrderId = await GetBaseClientOrderId(false, 36, removeDashesAndUse24CharsOnly: false, order.OrderCreationSource);
+            order.ClientOrderId = await GetBaseClientOrderId(false, 36, is128BitHexString: false, order.OrderCreationSource);
             sWPlaceOrderFeedback.ClientOrderId = order.ClientOrderId;
             if (!order.ClientOrderId.IsNullOrEmpty())
             {
                 // The creation source and source guid are recorded under the client id; if the id
                 // is already there, the first entry is kept.
-                _ = _orderCreationSource.TryAdd(order.ClientOrderId, (order.OrderCreationSource, order.SourceGuid));
+                _ = _orderCreationSource.TryAdd(order.ClientOrderId, (order.OrderCreationSource, order.SourceGuid ?? Guid.Empty));
             }
             else
             {
@@ -501,7 +500,7 @@ namespace MITEVEX.Engine.Exchanges.Bybit
                     swFeedback.TradeState = TradeState.Completed;
                     swFeedback.ClientOrderId = bybitOrder.OrderLinkId;
                     swFeedback.ExchangeOrderId = bybitOrder.OrderId;
-                    swFeedback.ExchangeFeedback = bybitOrder;
+                    swFeedback.ExchangeFeedback = bybitOrder.Serialize();
                     // Without an account instrument the order cannot be checked, so it is reported
                     // as completed but not added.
                     if (TryGetAccountInstrument(swFeedback.SymbolSW, out var accountInstrument))

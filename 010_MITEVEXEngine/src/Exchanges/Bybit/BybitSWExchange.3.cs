@@ -1,5 +1,4 @@
 using MITEVEX.Core.Utilities;
-using MITEVEX.Core.Web;
 using MITEVEX.Engine.Models.Private;
 using MITEVEX.Engine.Models.Public;
 using MITEVEX.Engine.Utilities;
@@ -195,7 +194,7 @@ namespace MITEVEX.Engine.Exchanges.Bybit
                 {
                     // For a spot market buy, the quantity set just above is replaced by the
                     // converted value.
-                    decimal? convertedQuantity = (await _exchangeServicePackage.TheCurrencyConverter.ConvertCurrency(swInstrument.BaseCurrency, swInstrument.QuoteCurrency, swOrder.Quantity, ExchangeName.Bybit, PrivateExchange.Requestor.Key.Site, ConversionKind.BaseToQuote)).ReturnedValue;
+                    decimal? convertedQuantity = (await _exchangeServicePackage.TheCurrencyConverter.ConvertCurrency(swInstrument.BaseCurrency, swInstrument.QuoteCurrency, swOrder.Quantity, ExchangeName.Bybit, PrivateExchange.Requestor.Key.Site)).ReturnedValue;
 
                     // A failed conversion throws, so no order is built or sent.
                     if (convertedQuantity == null)

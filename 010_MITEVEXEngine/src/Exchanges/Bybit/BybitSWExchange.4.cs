@@ -1,13 +1,9 @@
 using ConcurrentCollections;
 using MITEVEX.Core.Utilities;
-using MITEVEX.Engine.Clients.SW;
-using MITEVEX.Engine.Factories;
 using MITEVEX.Engine.Models.Public;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
-using MITEVEX.Models.DTO.Public.SystemStatus;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.Models.EngineModels.FeebackForce;
 using MITEVEX.Models.EngineModels.GeneralFeedback;
 using MITEVEX.Models.SubscriptionModels;
 using MITEVEX.Utilities.Buffers;

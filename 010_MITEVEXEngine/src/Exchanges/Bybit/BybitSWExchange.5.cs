@@ -3,10 +3,10 @@ using MITEVEX.Engine.Models.Private;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.SubscriptionModels;
-using MITEVEX.Models.WebModels;
 using MITEVEX.Utilities;
 using MITEVEX.Utilities.Buffers;
 using MITEVEX.WebService.Models;
+using MarginLeverageAdjustmentLevel = MITEVEX.Models.EngineModels.AdjustmentLevel;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -153,7 +153,7 @@ namespace MITEVEX.Engine.Exchanges.Bybit
         /// Creates missing balance rows, applies only replies newer than each row, and removes rows
         /// for coins the exchange no longer reports when the whole reply was current.
         /// </summary>
-        private async Task UpdateBalances(ExchangeInstrumentKind exchangeInstrumentKind, Bybit_WalletBalance walletBalance, bool enforceRecon)
+        private async Task UpdateBalances(ExchangeInstrumentKind exchangeInstrumentKind, Bybit_WalletBalance walletBalance, bool enforceRecon = false)
         {
             var coinsFromRest = walletBalance.Coins.Select(b => b.Coin).ToHashSet();
 
@@ -168,7 +168,7 @@ namespace MITEVEX.Engine.Exchanges.Bybit
                 {
                     usd_balance_nb = GetNewSWBalance(usd_key);
                     SetBaseCurrencyOnSWBalance(usd_balance_nb, "USD");
-                    await SetSWBalanceDisplayBaseCurrency(usd_balance_nb, setToExchangeBaseCurrency: false);
+                    await SetSWBalanceDisplayBaseCurrency(usd_balance_nb);
                     usd_balance_nb.ExchangeInstrumentKind = exchangeInstrumentKind;
                     _balances.TryAdd(usd_key, usd_balance_nb);
                 }
@@ -192,7 +192,7 @@ namespace MITEVEX.Engine.Exchanges.Bybit
                 {
                     balance_nb = GetNewSWBalance(balance_key);
                     SetBaseCurrencyOnSWBalance(balance_nb, coinBalance.Coin);
-                    await SetSWBalanceDisplayBaseCurrency(balance_nb, setToExchangeBaseCurrency: false);
+                    await SetSWBalanceDisplayBaseCurrency(balance_nb);
                     balance_nb.ExchangeInstrumentKind = exchangeInstrumentKind;
                     _balances.TryAdd(balance_key, balance_nb);
                 }
@@ -263,7 +263,7 @@ namespace MITEVEX.Engine.Exchanges.Bybit
                     {
                         balance_nb = GetNewSWBalance(marginKey);
                         SetBaseCurrencyOnSWBalance(balance_nb, coinBalance.Coin);
-                        await SetSWBalanceDisplayBaseCurrency(balance_nb, setToExchangeBaseCurrency: false);
+                        await SetSWBalanceDisplayBaseCurrency(balance_nb);
                         balance_nb.ExchangeInstrumentKind = exchangeInstrumentKind;
                         _balances.TryAdd(marginKey, balance_nb);
                     }
@@ -349,7 +349,7 @@ namespace MITEVEX.Engine.Exchanges.Bybit
         /// Builds or refreshes USDT contract positions, keeps price and metadata subscriptions in
         /// step with open size, and zeroes positions no longer reported.
         /// </summary>
-        private async Task UpdateLinearPositions(List<Bybit_Position> positions, bool enforceRecon)
+        private async Task UpdateLinearPositions(List<Bybit_Position> positions, bool enforceRecon = false)
         {
             // Once the exchange info is disposed, no position, subscription or notification work
             // is done.
@@ -366,7 +366,7 @@ namespace MITEVEX.Engine.Exchanges.Bybit
                 var usEx = new UniqueExchangeSymbol(bp.Symbol, eik);
                 if (!GetAccountInstrumentFromUniqueExchangeSymbolInternal(usEx, out var account_instrument))
                 {
-                    await Logger.LogWarningMessageOnce($"Unable to look up AccountInstrument from symbolExchange { usEx.SymbolExchange} for exchangeInstrumentKind { eik} on { ((ApiKeyDTO)Key).ExchangeName}. This position will not be shown.", bp);
+                    await Logger.LogWarningMessageOnce($"Unable to look up AccountInstrument from symbolExchange { usEx.SymbolExchange} for exchangeInstrumentKind { eik} on { Key.ExchangeName}. This position will not be shown.", bp);
                     continue;
                 }
 
@@ -514,7 +514,7 @@ namespace MITEVEX.Engine.Exchanges.Bybit
         /// Same flow as the linear update for coin-settled contracts, with the size taken as a
         /// quote amount.
         /// </summary>
-        private async Task UpdateInversePositions(List<Bybit_Position> positions, bool enforceRecon)
+        private async Task UpdateInversePositions(List<Bybit_Position> positions, bool enforceRecon = false)
         {
             if (_swExchangeInfo.IsDisposed)
                 return;
@@ -534,7 +534,7 @@ namespace MITEVEX.Engine.Exchanges.Bybit
                 var us = new UniqueExchangeSymbol(bp.Symbol, eik);
                 if (!GetAccountInstrumentFromUniqueExchangeSymbolInternal(us, out var account_instrument))
                 {
-                    await Logger.LogWarningMessageOnce($"Unable to look up AccountInstrument from symbolExchange { us.SymbolExchange} for exchangeInstrumentKind { eik} on { ((ApiKeyDTO)Key).ExchangeName}. This position will not be shown.", bp);
+                    await Logger.LogWarningMessageOnce($"Unable to look up AccountInstrument from symbolExchange { us.SymbolExchange} for exchangeInstrumentKind { eik} on { Key.ExchangeName}. This position will not be shown.", bp);
                     continue;
                 }
 

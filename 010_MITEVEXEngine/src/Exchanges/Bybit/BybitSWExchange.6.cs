@@ -5,21 +5,16 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using MITEVEX.Core.Utilities;
-using MITEVEX.Core.Utilities.Extensions;
 using MITEVEX.Engine;
 using MITEVEX.Engine.Exchanges;
 using MITEVEX.Engine.Models.Private;
 using MITEVEX.Engine.Time;
 using MITEVEX.Engine.Utilities;
-using MITEVEX.Models.Constants;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Utilities;
-using MITEVEX.Utilities.JsonConverters;
-using MITEVEX.Utilities.Network;
 using MITEVEX.WebService.Models;
 using static MITEVEX.Engine.Models.Private.SWOrderExtensions;
-using static MITEVEX.Engine.Models.Private.SWPositionExtensions;
 using SWInstrument = MITEVEX.Engine.Models.Public.SWInstrument;
 
 namespace MITEVEX.Engine.Exchanges.Bybit;
@@ -241,7 +236,7 @@ public partial class BybitSWExchange : SWExchangeBase
             // updates keep the first match.
             if (swOrder.ExecutionAlgoOrder == null)
             {
-                (swOrder.ExecutionAlgoOrder, swOrder.BotOrder) = ExtractAlgoAndBotOrderFromClientOrderId(swOrder.ClientOrderId);
+                (swOrder.ExecutionAlgoOrder, swOrder.BotOrder) = ExtractAlgoAndBotOrderFromClientOrderId(swOrder.ClientOrderId) is var (algo, bot) ? (algo, bot ?? false) : default;
             }
 
             swOrder.Price = order.Price;
@@ -424,7 +419,7 @@ public partial class BybitSWExchange : SWExchangeBase
 
             if (swOrder.ExecutionAlgoOrder == null)
             {
-                (swOrder.ExecutionAlgoOrder, swOrder.BotOrder) = ExtractAlgoAndBotOrderFromClientOrderId(swOrder.ClientOrderId);
+                (swOrder.ExecutionAlgoOrder, swOrder.BotOrder) = ExtractAlgoAndBotOrderFromClientOrderId(swOrder.ClientOrderId) is var (algo, bot) ? (algo, bot ?? false) : default;
             }
 
             swOrder.Price = order.Price;
@@ -556,7 +551,7 @@ public partial class BybitSWExchange : SWExchangeBase
 
             if (swOrder.ExecutionAlgoOrder == null)
             {
-                (swOrder.ExecutionAlgoOrder, swOrder.BotOrder) = ExtractAlgoAndBotOrderFromClientOrderId(swOrder.ClientOrderId);
+                (swOrder.ExecutionAlgoOrder, swOrder.BotOrder) = ExtractAlgoAndBotOrderFromClientOrderId(swOrder.ClientOrderId) is var (algo, bot) ? (algo, bot ?? false) : default;
             }
 
             swOrder.Price = order.Price;

@@ -1,20 +1,11 @@
 using log4net.Plugin;
 using Microsoft.Extensions.Logging;
 using MySqlConnector;
-using Nethereum.Signer;
-using MITEVEX.Core.Errors;
-using MITEVEX.Engine.Exchanges.Extensions;
-using MITEVEX.Engine.Interfaces;
-using MITEVEX.Engine.Models.Abstract.EngineManager;
-using MITEVEX.Engine.Models.Exchanges;
-using MITEVEX.Engine.Models.Exchanges.Bob.Event_Args;
-using MITEVEX.Models.API;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.TradingFeedback;
 using MITEVEX.Models.Enums;
-using Enums = MITEVEX.Engine.Models.Enums;
 using MITEVEX.Utilities;
 using MITEVEX.WebService.Models;
 using System;
@@ -28,14 +19,9 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using System.Timers;
 using System.Xml.Serialization;
-using Orders = MITEVEX.WebService.Models.Orders;
-using MITEVEX.Models.Error;
 using MITEVEX.Utilities.Buffers;
 using MITEVEX.Engine.Models.Private;
-using Utilities = MITEVEX.Core.Utilities.Utilities;
-using Constants = MITEVEX.Core.Utilities.Constants;
 using System.Collections.Immutable;
-using MITEVEX.Models.EngineModels.InstrumentModels;
 using System.Data.Common;
 
 namespace MITEVEX.Engine.Exchanges.Bybit;
@@ -262,10 +248,10 @@ public partial class BybitSWExchange : SWExchangeBase
         const string marginCurrency = "USD";
         ab.AvailableBalance1Currency = marginCurrency;
 
-        var balance = GetBalanceForCurrency(marginCurrency);
+        var balance = GetBalanceForCurrency(marginCurrency, null);
         if (balance != null)
         {
-            UpdateBalanceInfo(ab, balance);
+            UpdateBalanceInfo(ab, balance, false);
             CalculateNetModeBalances(ab, instrument, balance);
         }
 
@@ -279,7 +265,7 @@ public partial class BybitSWExchange : SWExchangeBase
         var balance = GetBalanceForCurrency(instrument.SettlementCurrency, balanceKind);
         if (balance != null)
         {
-            UpdateBalanceInfo(ab, balance);
+            UpdateBalanceInfo(ab, balance, false);
             CalculateNetModeBalances(ab, instrument, balance);
         }
 
@@ -293,7 +279,7 @@ public partial class BybitSWExchange : SWExchangeBase
         var balance = GetBalanceForCurrency(instrument.SettlementCurrency, ExchangeInstrumentKind.UnifiedNonSpot);
         if (balance != null)
         {
-            UpdateBalanceInfo(ab, balance);
+            UpdateBalanceInfo(ab, balance, false);
             CalculateNetModeBalances(ab, instrument, balance);
         }
 
@@ -309,7 +295,7 @@ public partial class BybitSWExchange : SWExchangeBase
         var balance = GetBalanceForCurrency(instrument.SettlementCurrency, _accountConfig.ContractWalletKind);
         if (balance != null)
         {
-            UpdateBalanceInfo(ab, balance);
+            UpdateBalanceInfo(ab, balance, false);
             CalculateNetModeBalances(ab, instrument, balance);
         }
 

@@ -1,14 +1,11 @@
 using MITEVEX.Core.Utilities;
-using MITEVEX.Engine.Exceptions;
 using MITEVEX.Engine.Models.Private;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Time;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.SubscriptionModels;
-using MITEVEX.Models.SWExceptions;
 using MITEVEX.Utilities.Buffers;
-using MITEVEX.Utilities.Enums;
 using MITEVEX.WebService.Models;
 
 namespace MITEVEX.Engine.Exchanges.Bybit

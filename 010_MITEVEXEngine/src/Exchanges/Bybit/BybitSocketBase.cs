@@ -1,5 +1,4 @@
 using MITEVEX.Core.Utilities;
-using MITEVEX.Engine.Configs.Exchanges;
 using MITEVEX.Engine.Credentials;
 using MITEVEX.Engine.Exchanges.Binance;
 using MITEVEX.Engine.Exchanges.Sockets;
@@ -29,6 +28,15 @@ namespace MITEVEX.Engine.Exchanges.Bybit
         /// </summary>
         protected override TimeSpan? PingInterval =>
             TimeSpan.FromSeconds(5);
+
+        /// <summary>
+        /// The stream address, on the configured base address (a stand-in exchange) when one is set.
+        /// </summary>
+        protected string StreamUrl(string url)
+        {
+            string baseAddress = _exchangeServicePackage.EngineSettingsService.GetEngineSettingsClone().BybitWebSocketBaseAddress;
+            return string.IsNullOrEmpty(baseAddress) ? url : baseAddress.TrimEnd('/') + new Uri(url).AbsolutePath;
+        }
 
         protected override BosSocketRequestBase CreatePingRequest()
         {
@@ -297,9 +305,9 @@ namespace MITEVEX.Engine.Exchanges.Bybit
         {
         }
 
-        public override string WsUrlTest => "wss://stream-testnet.bybit.com/v5/private";
+        public override string WsUrlTest => StreamUrl("wss://stream-testnet.bybit.com/v5/private");
 
-        public override string WsUrlLive => "wss://stream.bybit.com/v5/private";
+        public override string WsUrlLive => StreamUrl("wss://stream.bybit.com/v5/private");
 
         public async Task SubscribeToWallet(SWSubscribeType subscribeType)
         {

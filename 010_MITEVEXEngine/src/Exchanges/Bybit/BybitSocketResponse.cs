@@ -1,4 +1,3 @@
-using MITEVEX.Engine.Configs.Exchanges;
 using MITEVEX.Engine.Exchanges.Sockets;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Time;

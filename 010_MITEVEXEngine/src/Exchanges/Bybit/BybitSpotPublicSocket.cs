@@ -23,7 +23,7 @@ namespace MITEVEX.Engine.Exchanges.Bybit
         /// <summary>
         /// The test and live URLs differ only by host. Both must stay on the /spot path.
         /// </summary>
-        public override string WsUrlTest => "wss://stream-testnet.bybit.com/v5/public/spot";
-        public override string WsUrlLive => "wss://stream.bybit.com/v5/public/spot";
+        public override string WsUrlTest => StreamUrl("wss://stream-testnet.bybit.com/v5/public/spot");
+        public override string WsUrlLive => StreamUrl("wss://stream.bybit.com/v5/public/spot");
     }
 }

@@ -1,4 +1,4 @@
-namespace MITEVEX.Engine.Exchanges.Bybit;
+namespace MITEVEX.Engine.Exchanges.Bybit.Response;
 
 /// <summary>
 /// CONTRACT is 0 and so the default; there is no NONE member.

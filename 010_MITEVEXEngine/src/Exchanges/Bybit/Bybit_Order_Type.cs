@@ -1,4 +1,4 @@
-namespace MITEVEX.Engine.Exchanges.Bybit;
+namespace MITEVEX.Engine.Exchanges.Bybit.Request;
 
 /// <summary>
 /// Limit is 0, so an uninitialised value reads as a limit order.

@@ -1,4 +1,4 @@
-namespace MITEVEX.Engine.Exchanges.Bybit;
+namespace MITEVEX.Engine.Exchanges.Bybit.Response;
 
 /// <summary>
 /// Buy is 0, so a default value reads as a buy.

@@ -1,4 +1,4 @@
-namespace MITEVEX.Engine.Exchanges.Bybit;
+namespace MITEVEX.Engine.Exchanges.Bybit.Request;
 
 /// <summary>
 /// GTC is 0 and the default; PostOnly is spelled out, unlike the others.

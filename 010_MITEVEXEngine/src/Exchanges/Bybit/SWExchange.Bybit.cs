@@ -1,3 +1,4 @@
+using MITEVEX.Engine.Exchanges.Bybit.Response;
 using MITEVEX.Engine.Models.Private;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.WebService.Models;
@@ -14,7 +15,7 @@ namespace MITEVEX.Engine.Exchanges.Bybit
         /// and writes them onto the matching AccountInstrument. Symbols with no usable record or no
         /// known instrument are skipped, leaving their settings unchanged.
         /// </summary>
-        private async Task UpdateAccountInstrumentsPositionConfiguration(
+        private async Task ApplyPositionSymbolInfo(
             string category,
             List<Bybit_Position_Symbol_Info> items
         )

@@ -305,6 +305,10 @@ namespace MITEVEX.Engine.Models.Private
                 }
             }
         }
+        /// <summary>Realised PnL and the margins the exchange reports for the coin, in the coin.</summary>
+        public decimal? BaseCurrency_RPnl { get; set; }
+        public decimal? BaseCurrency_InitialMargin { get; set; }
+        public decimal? BaseCurrency_VariationMargin { get; set; }
         public decimal? UserCurrency_NAV
         {
             get => _dto.UserCurrency_NAV;

@@ -612,6 +612,10 @@ namespace MITEVEX.Engine.Models.Private
         }
         /// <summary>The fee as the exchange reported it, in ExchangeFeeCurrency.</summary>
         public decimal? ExchangeFee { get; set; }
+        /// <summary>When the exchange says it received the order, and its own state and time-in-force texts.</summary>
+        public DateTime? TimeReceivedAsReportedByExchange { get; set; }
+        public string? OrderStateString { get; set; }
+        public string? TimeInForceString { get; set; }
         public string? ExchangeFeeCurrency { get; set; }
         /// <summary>True while ExchangeFee still has to be converted into the fee fields.</summary>
         public bool FeeToBeConverted { get; set; }

@@ -185,6 +185,32 @@ namespace MITEVEX.Engine.Models.Private
                 }
             }
         }
+        public decimal? MaxMarginIncrease
+        {
+            get => _dto.MaxMarginIncrease;
+            set
+            {
+                if (!EqualityComparer<decimal?>.Default.Equals(_dto.MaxMarginIncrease, value))
+                {
+                    _dto.MaxMarginIncrease = value;
+                    IsDirty = true;
+                }
+            }
+        }
+        public decimal? MaxMarginDecrease
+        {
+            get => _dto.MaxMarginDecrease;
+            set
+            {
+                if (!EqualityComparer<decimal?>.Default.Equals(_dto.MaxMarginDecrease, value))
+                {
+                    _dto.MaxMarginDecrease = value;
+                    IsDirty = true;
+                }
+            }
+        }
+        /// <summary>Whether the position's leverage may be changed, as its margin mode allows.</summary>
+        public bool CanEditLeverage { get; set; }
         public decimal? EntryQuantityInCurrentUserCurrency
         {
             get => _dto.EntryQuantityInCurrentUserCurrency;

@@ -49,5 +49,12 @@ namespace MITEVEX.Models.DTO.Settings
         /// Base address of the sign-in and billing web service.
         /// </summary>
         public string WebServiceBaseAddress { get; set; } = "https://billing-api.example";
+
+        /// <summary>
+        /// Base addresses that replace Bybit's own REST and stream hosts when set (a stand-in
+        /// exchange); empty means the exchange's own.
+        /// </summary>
+        public string BybitRestBaseAddress { get; set; } = string.Empty;
+        public string BybitWebSocketBaseAddress { get; set; } = string.Empty;
     }
 }
