@@ -128,7 +128,8 @@ public partial class LineConfigManagerViewModel : ObservableObject
             SettingsEditor = SettingsEditorGenerator.BuildLabelInputRows(
                 _lineToolsSettings,
                 typeof(LineToolsSettings),
-                hiddenPropertyNames: hiddenSettings);
+                developer: false,
+                ignore: hiddenSettings);
             // Raised by hand because SettingsEditor is a plain property with no generated
             // notification.
             OnPropertyChanged(nameof(SettingsEditor));
