@@ -27,6 +27,23 @@ static class Program
     [STAThread]
     public static void Main(string[] args)
     {
+        StartHost(args);
+
+        // Run the Avalonia application; the host is disposed on exit.
+        using (AppHost)
+        {
+            // The app ends when the main window closes, after which the host and its singletons
+            // are disposed.
+            BuildAvaloniaApp().StartWithClassicDesktopLifetime(args, ShutdownMode.OnMainWindowClose);
+        }
+    }
+
+    /// <summary>
+    /// Main's start up to the UI: the update hooks, culture and exception logging, then the host
+    /// and the services the App takes its main window from (<see cref="AppHost"/>).
+    /// </summary>
+    internal static IHost StartHost(string[] args)
+    {
         TEMImage.Shared.Logging.StartupTimeline.Mark("entered Main");
 
         // Velopack built-in hooks: First-run for fresh installs, Restarted only after an actual Velopack restart marker.
@@ -119,14 +136,7 @@ static class Program
 
         // Record the current application version.
         AppHost.Services.GetRequiredService<SettingsVersionHistory>().RecordCurrentVersion();
-
-        // Run the Avalonia application; the host is disposed on exit.
-        using (AppHost)
-        {
-            // The app ends when the main window closes, after which the host and its singletons
-            // are disposed.
-            BuildAvaloniaApp().StartWithClassicDesktopLifetime(args, ShutdownMode.OnMainWindowClose);
-        }
+        return AppHost;
     }
 
     public static AppBuilder BuildAvaloniaApp()

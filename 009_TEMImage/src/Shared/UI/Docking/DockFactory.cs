@@ -67,9 +67,9 @@ public sealed class DockFactory : Factory, ISoundingPlotDockHost
 
     public override IRootDock CreateLayout()
     {
-        _projectExplorer ??= _services.GetService<IProjectExplorerHostViewModel>() is { } explorer ? new ProjectExplorerDock(explorer, this) : null;
-        _plottingSection ??= _services.GetService<ProcessingSectionViewModel>() is { } processing ? new PlottingSectionDock(processing, new ProcessingSectionView(), this) : null;
-        _map ??= _services.GetService<IMapShellHostViewModel>() is { } map && _services.GetService<MapShellView>() is { } mapView ? new CustomMapDock(map, mapView, this) : null;
+        _projectExplorer ??= _services.GetService<IProjectExplorerHostViewModel>() is { } explorer ? WithTemplatedView(new ProjectExplorerDock(explorer, this)) : null;
+        _plottingSection ??= _services.GetService<ProcessingSectionViewModel>() is { } processing ? WithTemplatedView(new PlottingSectionDock(processing, new ProcessingSectionView(), this)) : null;
+        _map ??= _services.GetService<IMapShellHostViewModel>() is { } map && _services.GetService<MapShellView>() is { } mapView ? WithTemplatedView(new CustomMapDock(map, mapView, this)) : null;
 
         _homes.Clear();
         var explorerDock = ToolDock("ProjectExplorerDock", 0.22, _projectExplorer);
@@ -86,6 +86,21 @@ public sealed class DockFactory : Factory, ISoundingPlotDockHost
         root.ActiveDockable = main;
         _layout = root;
         return root;
+    }
+
+    /// <summary>
+    /// A Dock.Model.Avalonia tool shows the control its Content builds: each panel's view comes
+    /// from the application's data template for the panel's type, with the panel as its context.
+    /// </summary>
+    private static T WithTemplatedView<T>(T dock) where T : Tool
+    {
+        dock.Content = new Func<IServiceProvider, object>(_ =>
+        {
+            var view = Avalonia.Application.Current!.DataTemplates.First(template => template.Match(dock)).Build(dock)!;
+            view.DataContext = dock;
+            return new Avalonia.Controls.Templates.TemplateResult<Control>(view, null!);
+        });
+        return dock;
     }
 
     public override void InitLayout(IDockable layout)
