@@ -5,10 +5,9 @@ using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-using MITEVEX.Core.Json;
+
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Credentials;
-using MITEVEX.Engine.ExceptionsAndErrors;
 using MITEVEX.Engine.Logging;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Settings;
@@ -19,7 +18,6 @@ using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Logging;
-using MITEVEX.Utilities.SecretManagement;
 using MITEVEX.WebService.Models;
 using HttpMethod = MITEVEX.Models.EngineModels.HttpMethod;
 
@@ -465,7 +463,7 @@ namespace MITEVEX.Engine.Exchanges
         {
             // An error already on the response is reused and enriched rather than replaced.
             qrb.ExchangeError ??= new ExchangeError();
-            qrb.ExchangeError.ApiKey = Key;
+            qrb.ExchangeError.ApiKey = Key.GetApiKeyDTO();
             qrb.ExchangeError.CallingMethodName = callingMemberName;
             qrb.ExchangeError.Base_URL = BASE_URL;
 

@@ -13,7 +13,6 @@ using MITEVEX.Core.Utilities;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Common;
-using MITEVEX.Models.DTO.Engine;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Settings;
 using MITEVEX.Models.EngineModels;
@@ -33,7 +32,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
         /// editor.
         /// </summary>
         private readonly ApiKeyWithExchangeSource _apiKeyWithExchangeSource;
-        private readonly System.Reactive.Disposables.CompositeDisposable _disposables = new();
+        private readonly global::System.Reactive.Disposables.CompositeDisposable _disposables = new();
         private readonly IObservableCache<SWBalanceDTO, int> _balanceViewModelCache;
 
         public ObservableCollection<MenuItemViewModel> CustomBalanceAccountMenuItems { get; } = [];
@@ -192,7 +191,7 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
                 // An existing account is edited with the exchange fixed, so it stays a Custom
                 // Balance key.
                 editor = isNew
-                    ? new ApiKeyViewModel(keyFileManager, _apiKeyWithExchangeSource.ApiKeyPreLoadService, _apiKeyWithExchangeSource.AlgoManager, WebService.Models.ExchangeName.BalanceCustom)
+                    ? new ApiKeyViewModel(keyFileManager, _apiKeyWithExchangeSource.ApiKeyPreLoadService, _apiKeyWithExchangeSource.AlgoManager, WebService.Models.ExchangeName.BalanceCustom, canChangeExchange: false)
                     : new ApiKeyViewModel(existing!, keyFileManager, _apiKeyWithExchangeSource.ApiKeyPreLoadService, _apiKeyWithExchangeSource.AlgoManager, false)
                     {
                         CanChangeExchange = false,

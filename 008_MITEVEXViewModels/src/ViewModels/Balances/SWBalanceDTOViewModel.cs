@@ -18,6 +18,7 @@ using MITEVEX.ViewModels.Helpers;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.ViewModels.ViewModels.WalletTransfers;
 using MITEVEX.WebService.Models;
+using MITEVEX.ViewModels.ViewModels.NftModels;
 
 namespace MITEVEX.ViewModels.ViewModels.Balances;
 
@@ -264,8 +265,8 @@ public sealed class SWBalanceDTOViewModel : VirtualizedRowViewModel<SWBalanceDTO
     public string AccountName { get; private set; } = default!;
     public string AssetType { get; private set; } = default!;
     public string Coin { get; private set; } = default!;
-    public CurrencyValue? PriceInUserCurrency { get; private set; } = default!;
-    public CurrencyValue? UserCurrencyNav { get; private set; } = default!;
+    public CurrencyValue PriceInUserCurrency { get; private set; } = default!;
+    public CurrencyValue UserCurrencyNav { get; private set; } = default!;
     public CurrencyValue UserCurrencyUPnl { get; private set; } = default!;
     public CurrencyValue BaseCurrencyWalletBalance { get; private set; } = default!;
     public CurrencyValue BaseCurrencyUPnl { get; private set; } = default!;
@@ -275,7 +276,7 @@ public sealed class SWBalanceDTOViewModel : VirtualizedRowViewModel<SWBalanceDTO
     public CurrencyValue BaseCurrencyAvailable { get; private set; } = default!;
     public string? UserCurrency { get; private set; } = default!;
     public string BaseCurrency { get; private set; } = default!;
-    public CurrencyValue? UserCurrencyWalletBalance { get; private set; } = default!;
+    public CurrencyValue UserCurrencyWalletBalance { get; private set; } = default!;
     public DateTime LastUpdateTimeUtc { get; private set; } = default!;
     public string? Classification { get; private set; } = default!;
     public string Network { get; private set; } = default!;
@@ -368,20 +369,18 @@ public sealed class SWBalanceDTOViewModel : VirtualizedRowViewModel<SWBalanceDTO
         AccountName = projection.GetProjectedValue<string>(__AccountNameColumn);
         AssetType = projection.GetProjectedValue<string>(__AssetTypeColumn);
         Coin = projection.GetProjectedValue<string>(__CoinColumn);
-        PriceInUserCurrency = projection.GetProjectedValue<CurrencyValue?>(__PriceInUserCurrencyColumn);
-        UserCurrencyNav = projection.GetProjectedValue<CurrencyValue?>(__UserCurrencyNavColumn);
-        // These columns are typed CurrencyValue?, but the properties are not nullable. The ! only
-        // silences the compiler, so a null projected value is stored as null.
-        UserCurrencyUPnl = projection.GetProjectedValue<CurrencyValue?>(__UserCurrencyUPnlColumn)!;
-        BaseCurrencyWalletBalance = projection.GetProjectedValue<CurrencyValue?>(__BaseCurrencyWalletBalanceColumn)!;
-        BaseCurrencyUPnl = projection.GetProjectedValue<CurrencyValue?>(__BaseCurrencyUPnlColumn)!;
-        BaseCurrencyNav = projection.GetProjectedValue<CurrencyValue?>(__BaseCurrencyNavColumn)!;
-        BtcUPnl = projection.GetProjectedValue<CurrencyValue?>(__BtcUPnlColumn)!;
-        BtcNav = projection.GetProjectedValue<CurrencyValue?>(__BtcNavColumn)!;
-        BaseCurrencyAvailable = projection.GetProjectedValue<CurrencyValue?>(__BaseCurrencyAvailableColumn)!;
+        PriceInUserCurrency = projection.GetProjectedValue<CurrencyValue>(__PriceInUserCurrencyColumn);
+        UserCurrencyNav = projection.GetProjectedValue<CurrencyValue>(__UserCurrencyNavColumn);
+        UserCurrencyUPnl = projection.GetProjectedValue<CurrencyValue>(__UserCurrencyUPnlColumn);
+        BaseCurrencyWalletBalance = projection.GetProjectedValue<CurrencyValue>(__BaseCurrencyWalletBalanceColumn);
+        BaseCurrencyUPnl = projection.GetProjectedValue<CurrencyValue>(__BaseCurrencyUPnlColumn);
+        BaseCurrencyNav = projection.GetProjectedValue<CurrencyValue>(__BaseCurrencyNavColumn);
+        BtcUPnl = projection.GetProjectedValue<CurrencyValue>(__BtcUPnlColumn);
+        BtcNav = projection.GetProjectedValue<CurrencyValue>(__BtcNavColumn);
+        BaseCurrencyAvailable = projection.GetProjectedValue<CurrencyValue>(__BaseCurrencyAvailableColumn);
         UserCurrency = projection.GetProjectedValue<string?>(__UserCurrencyColumn);
         BaseCurrency = projection.GetProjectedValue<string>(__BaseCurrencyColumn);
-        UserCurrencyWalletBalance = projection.GetProjectedValue<CurrencyValue?>(__UserCurrencyWalletBalanceColumn);
+        UserCurrencyWalletBalance = projection.GetProjectedValue<CurrencyValue>(__UserCurrencyWalletBalanceColumn);
         LastUpdateTimeUtc = projection.GetProjectedValue<DateTime>(__LastUpdateTimeUtcColumn);
         Classification = projection.GetProjectedValue<string?>(__ClassificationColumn);
         Network = projection.GetProjectedValue<string>(__NetworkColumn);
@@ -399,18 +398,18 @@ public sealed class SWBalanceDTOViewModel : VirtualizedRowViewModel<SWBalanceDTO
     private static readonly DisplayColumn<SWBalanceDTO, int, string> __AccountNameColumn = SWBalanceGridMetadata.Columns.AccountName;
     private static readonly DisplayColumn<SWBalanceDTO, int, string> __AssetTypeColumn = SWBalanceGridMetadata.Columns.AssetType;
     private static readonly DisplayColumn<SWBalanceDTO, int, string> __CoinColumn = SWBalanceGridMetadata.Columns.Coin;
-    private static readonly DisplayColumn<SWBalanceDTO, int, CurrencyValue?> __PriceInUserCurrencyColumn = SWBalanceGridMetadata.Columns.PriceInUserCurrency;
-    private static readonly DisplayColumn<SWBalanceDTO, int, CurrencyValue?> __UserCurrencyNavColumn = SWBalanceGridMetadata.Columns.UserCurrencyNav;
-    private static readonly DisplayColumn<SWBalanceDTO, int, CurrencyValue?> __UserCurrencyUPnlColumn = SWBalanceGridMetadata.Columns.UserCurrencyUPnl;
-    private static readonly DisplayColumn<SWBalanceDTO, int, CurrencyValue?> __BaseCurrencyWalletBalanceColumn = SWBalanceGridMetadata.Columns.BaseCurrencyWalletBalance;
-    private static readonly DisplayColumn<SWBalanceDTO, int, CurrencyValue?> __BaseCurrencyUPnlColumn = SWBalanceGridMetadata.Columns.BaseCurrencyUPnl;
-    private static readonly DisplayColumn<SWBalanceDTO, int, CurrencyValue?> __BaseCurrencyNavColumn = SWBalanceGridMetadata.Columns.BaseCurrencyNav;
-    private static readonly DisplayColumn<SWBalanceDTO, int, CurrencyValue?> __BtcUPnlColumn = SWBalanceGridMetadata.Columns.BtcUPnl;
-    private static readonly DisplayColumn<SWBalanceDTO, int, CurrencyValue?> __BtcNavColumn = SWBalanceGridMetadata.Columns.BtcNav;
-    private static readonly DisplayColumn<SWBalanceDTO, int, CurrencyValue?> __BaseCurrencyAvailableColumn = SWBalanceGridMetadata.Columns.BaseCurrencyAvailable;
+    private static readonly DisplayColumn<SWBalanceDTO, int, CurrencyValue> __PriceInUserCurrencyColumn = SWBalanceGridMetadata.Columns.PriceInUserCurrency;
+    private static readonly DisplayColumn<SWBalanceDTO, int, CurrencyValue> __UserCurrencyNavColumn = SWBalanceGridMetadata.Columns.UserCurrencyNav;
+    private static readonly DisplayColumn<SWBalanceDTO, int, CurrencyValue> __UserCurrencyUPnlColumn = SWBalanceGridMetadata.Columns.UserCurrencyUPnl;
+    private static readonly DisplayColumn<SWBalanceDTO, int, CurrencyValue> __BaseCurrencyWalletBalanceColumn = SWBalanceGridMetadata.Columns.BaseCurrencyWalletBalance;
+    private static readonly DisplayColumn<SWBalanceDTO, int, CurrencyValue> __BaseCurrencyUPnlColumn = SWBalanceGridMetadata.Columns.BaseCurrencyUPnl;
+    private static readonly DisplayColumn<SWBalanceDTO, int, CurrencyValue> __BaseCurrencyNavColumn = SWBalanceGridMetadata.Columns.BaseCurrencyNav;
+    private static readonly DisplayColumn<SWBalanceDTO, int, CurrencyValue> __BtcUPnlColumn = SWBalanceGridMetadata.Columns.BtcUPnl;
+    private static readonly DisplayColumn<SWBalanceDTO, int, CurrencyValue> __BtcNavColumn = SWBalanceGridMetadata.Columns.BtcNav;
+    private static readonly DisplayColumn<SWBalanceDTO, int, CurrencyValue> __BaseCurrencyAvailableColumn = SWBalanceGridMetadata.Columns.BaseCurrencyAvailable;
     private static readonly DisplayColumn<SWBalanceDTO, int, string?> __UserCurrencyColumn = SWBalanceGridMetadata.Columns.UserCurrency;
     private static readonly DisplayColumn<SWBalanceDTO, int, string> __BaseCurrencyColumn = SWBalanceGridMetadata.Columns.BaseCurrency;
-    private static readonly DisplayColumn<SWBalanceDTO, int, CurrencyValue?> __UserCurrencyWalletBalanceColumn = SWBalanceGridMetadata.Columns.UserCurrencyWalletBalance;
+    private static readonly DisplayColumn<SWBalanceDTO, int, CurrencyValue> __UserCurrencyWalletBalanceColumn = SWBalanceGridMetadata.Columns.UserCurrencyWalletBalance;
     private static readonly DisplayColumn<SWBalanceDTO, int, DateTime> __LastUpdateTimeUtcColumn = SWBalanceGridMetadata.Columns.LastUpdateTimeUtc;
     private static readonly DisplayColumn<SWBalanceDTO, int, string?> __ClassificationColumn = SWBalanceGridMetadata.Columns.Classification;
     private static readonly DisplayColumn<SWBalanceDTO, int, string> __NetworkColumn = SWBalanceGridMetadata.Columns.Network;

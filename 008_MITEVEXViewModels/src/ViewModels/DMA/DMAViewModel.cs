@@ -2,7 +2,6 @@ using System.CodeDom.Compiler;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Dock.Model.Core;
-using Dock.Model.Mvvm.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI;
 using System;
@@ -40,7 +39,6 @@ using MITEVEX.ViewModels.ViewModels.DMA.QuantityOrderbook;
 using MITEVEX.ViewModels.ViewModels.DMA.RecentTrades;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket;
 using MITEVEX.ViewModels.ViewModels.Dashboards;
-using MITEVEX.ViewModels.ViewModels.Documents;
 using MITEVEX.ViewModels.ViewModels.Instruments;
 using MITEVEX.ViewModels.ViewModels.KeyFileManager;
 using MITEVEX.ViewModels.ViewModels.Orderbook;
@@ -48,7 +46,6 @@ using MITEVEX.ViewModels.ViewModels.Orders;
 using MITEVEX.ViewModels.ViewModels.Positions;
 using MITEVEX.ViewModels.ViewModels.Watchlist;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
-using MITEVEX.TradingView.Contracts;
 using MITEVEX.WebService.Models;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA
@@ -71,7 +68,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA
             DashboardManager dashboardManager,
             ITabManager tabManager,
             DataGridConfigurationManager dataGridConfigurationManager)
-            : base(provider.CreateScope(), DashboardType.Template, "DMA", "iconDma")
+            : base(provider.CreateScope(), DashboardType.Dma, "DMA", "iconDma")
         {
             _selectionService = ServiceProvider.GetRequiredService<InstrumentSelectionService>();
             _apiKeyWithExchangeSource = apiKeyWithExchangeSource;
@@ -275,7 +272,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA
                                 vm = new KeyFileAndApiKeyTableViewModel(_apiKeyWithExchangeSource, _dataGridConfigurationManager);
                                 await DesktopServices.WindowDialogService.ShowDialog("API Keys", vm, new DialogSize(980, 575));
                             }
-                            catch (System.Exception ex)
+                            catch (global::System.Exception ex)
                             {
                                 await GlobalServices.Logger.Error_UI(ex);
                             }
@@ -415,7 +412,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA
 
                 return InstrumentRequested(parameters.Exchange, parameters.SymbolSW, parameters.ApiKeyUniqueId);
             }
-            catch (System.Exception ex)
+            catch (global::System.Exception ex)
             {
                 // Exceptions raised inside the awaited overload surface through the returned task,
                 // not this catch.
@@ -472,7 +469,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA
                     this);
 
             }
-            catch (System.Exception ex)
+            catch (global::System.Exception ex)
             {
                 await GlobalServices.Logger.Error_UI(ex);
             }
@@ -706,7 +703,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA
             }
         }
 
-        void OnDashboardPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        void OnDashboardPropertyChanged(object? sender, global::System.ComponentModel.PropertyChangedEventArgs e)
         {
             // Only the two template properties are handled here. Exchange, symbol and key are
             // saved through the WhenAnyValue pipeline in the constructor.

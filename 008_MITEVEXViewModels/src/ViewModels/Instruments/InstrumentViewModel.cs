@@ -82,10 +82,10 @@ public partial class InstrumentViewModel:ViewModelBase
     public partial ApiKeyDTO? ApiKey { get; private set; }
 
     [ObservableProperty]
-    public partial AccountSymbolDisplayValue? AccountSymbolDisplay { get; private set; }
+    public partial AccountSymbolDisplayValue AccountSymbolDisplay { get; private set; }
 
     [ObservableProperty]
-    public partial SymbolDisplayValue? SymbolDisplay { get; private set; }
+    public partial SymbolDisplayValue SymbolDisplay { get; private set; }
 
     public AccountInstrumentDTO? AccountInstrument { get; set; }
 
@@ -117,7 +117,7 @@ public partial class InstrumentViewModel:ViewModelBase
         Instrument = instrument;
         SymbolSW = instrument.SymbolSW;
         SymbolExchange = instrument.SymbolExchange;
-        SymbolDisplay = SymbolDisplayValue.From(instrument, instrument.SymbolSW);
+        SymbolDisplay = SymbolDisplayValue.From(instrument, instrument.SymbolSW, null);
         AccountSymbolDisplay = AccountSymbolDisplayValue.From(instrument, instrument.SymbolSW);
         ExchangeName = instrument.ExchangeName;
         Site = instrument.ExchangeSite;

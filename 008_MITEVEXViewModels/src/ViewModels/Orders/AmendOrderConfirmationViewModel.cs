@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using MITEVEX.ViewModels.Controls.Orders;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
@@ -8,11 +7,8 @@ using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.Models.ExtensionMethods;
-using MITEVEX.ViewModels.ViewModels.DMA.DMA.Trading;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
-using MITEVEX.Models.Algo;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeConfirmation;
 using MITEVEX.WebService.Models;
 using AccountInstrumentDTO = MITEVEX.Models.DTO.Private.AccountInstrumentDTO;
@@ -44,6 +40,32 @@ namespace MITEVEX.ViewModels.ViewModels.Orders
         public string QuoteCurrency { get; private set; }
         public bool EditingPrice { get; private set; }
         public string WarningMessage { get; private set; }
+
+        /// <summary>
+        /// The order as it stands, with the new quantity or the new price (whichever is being
+        /// edited; the other is null).
+        /// </summary>
+        public AmendOrderConfirmationViewModel(SWOrderDTO order, decimal price, decimal? quantityEdit, decimal? priceEdit = null)
+        {
+            OrderSide = order.OrderSide;
+            BuySell = order.BuySell;
+            ExchangeNameString = order.ExchangeName.ToString();
+            AccountName = order.AccountName;
+            SymbolDisplay = AccountSymbolDisplayValue.From(order, order.SymbolSW);
+            TimeInForce = order.TimeInForce;
+            PostOnly = order.PostOnly;
+            ReduceOnly = order.ReduceOnly;
+            Quantity = order.QuantityExchange;
+            QuantityEdit = quantityEdit;
+            QuantityCurrency = order.QuantityExchangeUnit;
+            EditingQuantity = quantityEdit is not null;
+            Price = price;
+            PriceEdit = priceEdit;
+            QuoteCurrency = order.QuoteCurrency;
+            EditingPrice = priceEdit is not null;
+            _instrumentKind = order.ExchangeInstrumentKind;
+            WarningMessage = string.Empty;
+        }
 
         /// <summary>
         /// Captions for the dialog's two buttons. Each pairs with the work method below it.

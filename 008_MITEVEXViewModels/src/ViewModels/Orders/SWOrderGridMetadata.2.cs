@@ -5,20 +5,17 @@ using CommunityToolkit.Diagnostics;
 using DynamicData;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.TradingView.Contracts;
 using MITEVEX.ViewModels.Services;
-using MITEVEX.ViewModels.Tools.SWTools.OrdersTool.NotifyGridRowPropertyChanged;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.WebService.Models;
 using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Common;
-using VirtualGrid.ViewModels;
-using MITEVEX.ViewModels.Tools.SWTools.OrdersTool;
 using ReactiveUI;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
 using MITEVEX.ViewModels.ViewModels.Orders;
 using MITEVEX.Models.Interfaces;
+using MITEVEX.Utilities;
 
 namespace MITEVEX.ViewModels.ViewModels.Orders;
 
@@ -76,7 +73,7 @@ public partial class SWOrderGridMetadata
                 }
             }
 
-            return EditableCurrencyValue.CreateIfNotNullOrZero(code, amount);
+            return EditableCurrencyValue.CreateIfNotNullOrZero(code, amount, false, _ => Task.CompletedTask, 0);
         }
         catch (Exception ex)
         {
@@ -103,7 +100,7 @@ public partial class SWOrderGridMetadata
 
         if (order.CanAmendOrder)
         {
-            if (order.OrderState is OrderState.Open or OrderState.PartiallyFilledClosed or OrderState.PartiallyFilledOpen or OrderState.Triggered)
+            if (order.OrderState is MITEVEX.Models.EngineModels.OrderState.Open or MITEVEX.Models.EngineModels.OrderState.PartiallyFilledClosed or MITEVEX.Models.EngineModels.OrderState.PartiallyFilledOpen or MITEVEX.Models.EngineModels.OrderState.Triggered)
             {
                 return true;
             }
@@ -136,7 +133,7 @@ public partial class SWOrderGridMetadata
             // notification and no exception is raised.
             if (!DesktopServices.Subway.TryGetSWExchange(dto.ApiKeyUniqueId, out ISWExchange? swExchange))
             {
-                DesktopServices.NotificationService.PushManualNotification(Models.Logging.LoggerLevel.Error,
+                DesktopServices.NotificationService.PushManualNotification(MITEVEX.Models.Logging.LoggerLevel.Error,
                     dto.ExchangeName, "Amend Order Failed", "Could not amend order as SWExchange could not be found.", DateTime.Now);
 
                 return;
@@ -157,8 +154,8 @@ public partial class SWOrderGridMetadata
                         editAmountMatchingOrderDirection);
 
                     DialogResult result = await DesktopServices.WindowDialogService.ShowOptionalConfirmationDialog(
-                        dialogIdentifier: null,
-                        dialogContentViewModel: viewModel,
+                        string.Empty,
+                        viewModel,
                         "ConfirmOrderAmendment",
                         "Don't show on order amendment again.");
 
@@ -197,7 +194,7 @@ public partial class SWOrderGridMetadata
 
             if (!DesktopServices.Subway.TryGetSWExchange(dto.ApiKeyUniqueId, out ISWExchange? swExchange))
             {
-                DesktopServices.NotificationService.PushManualNotification(Models.Logging.LoggerLevel.Error,
+                DesktopServices.NotificationService.PushManualNotification(MITEVEX.Models.Logging.LoggerLevel.Error,
                     dto.ExchangeName, "Amend Order Failed", "Could not amend order as SWExchange could not be found.", DateTime.Now);
 
                 return;
@@ -211,8 +208,8 @@ public partial class SWOrderGridMetadata
                     // new price goes in the last argument.
                     AmendOrderConfirmationViewModel viewModel = new AmendOrderConfirmationViewModel(dto, dto.Price.Value, null, editPrice);
                     DialogResult result = await DesktopServices.WindowDialogService.ShowOptionalConfirmationDialog(
-                        dialogIdentifier: null,
-                        dialogContentViewModel: viewModel,
+                        string.Empty,
+                        viewModel,
                         "ConfirmOrderAmendment",
                         "Don't show on order amendment again.");
 
@@ -239,472 +236,6 @@ public partial class SWOrderGridMetadata
     /// Backup increment size for numeric editors when the underlying symbol data does not specify an increment (9 decimal places).
     /// </summary>
     private static readonly decimal _backupIncrementSize = 0.000000001m;
-    public static partial class Columns
-    {
-        public static DisplayColumn<SWOrderDTO, int> Key { get; } = DisplayColumn<SWOrderDTO, int, int>.CreateKey();
-
-        public static readonly DisplayColumn<SWOrderDTO, int, int> UniqueId = DisplayColumn<SWOrderDTO, int, int>.Create(
-                id: nameof(UniqueId),
-                getter: static item => item.UniqueId,
-                setter: null,
-                isEditableSelector: null);
-
-        /// <summary>
-        /// The id is "ExchangeName", not the field name Exchange. Code that looks the column up by
-        /// id must use this string.
-        /// </summary>
-        public static readonly DisplayColumn<SWOrderDTO, int, ExchangeName?> Exchange = DisplayColumn<SWOrderDTO, int, ExchangeName?>.Create(
-                id: "ExchangeName",
-                getter: static item => item.ExchangeName,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, string> AccountName = DisplayColumn<SWOrderDTO, int, string>.Create(
-                id: "AccountName",
-                getter: static item => item.AccountName,
-                setter: null,
-                isEditableSelector: null);
-
-        /// <summary>
-        /// The id is "ExchangeSite", not the field name Site.
-        /// </summary>
-        public static readonly DisplayColumn<SWOrderDTO, int, ExchangeSite?> Site = DisplayColumn<SWOrderDTO, int, ExchangeSite?>.Create(
-            id: "ExchangeSite",
-            getter: static dto => dto.ExchangeSite,
-            setter: null);
-
-        #region Symbol
-
-        /// <summary>
-        /// The id is "Symbol", not the field name SymbolSW.
-        /// </summary>
-        public static readonly DisplayColumn<SWOrderDTO, int, SymbolValue> SymbolSW = DisplayColumn<SWOrderDTO, int, SymbolValue>.Create(
-                id: "Symbol",
-                getter: static item => item.Symbol,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, SymbolValue> SymbolExchange = DisplayColumn<SWOrderDTO, int, SymbolValue>.Create(
-                id: "SymbolExchange",
-                getter: static item => item.SymbolExchange,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, SymbolDisplayValue> SymbolDisplay = DisplayColumn<SWOrderDTO, int, SymbolDisplayValue>.Create(
-                id: "SymbolDisplay",
-                getter: static item => item.SymbolDisplay,
-                setter: null,
-                isEditableSelector: null);
-        #endregion Symbol
-
-        /// <summary>
-        /// The id is "OrderId", not the field name Id.
-        /// </summary>
-        public static readonly DisplayColumn<SWOrderDTO, int, string> Id = DisplayColumn<SWOrderDTO, int, string>.Create(
-                id: "OrderId",
-                getter: static item => item.Id,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, InstrumentKind?> Type = DisplayColumn<SWOrderDTO, int, InstrumentKind?>.Create(
-                id: "Type",
-                getter: static item => item.Type,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, BuySell?> BuySell = DisplayColumn<SWOrderDTO, int, BuySell?>.Create(
-                id: "BuySell",
-                getter: static item => item.BuySell,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, OrderSide?> OrderSide = DisplayColumn<SWOrderDTO, int, OrderSide?>.Create(
-                id: "OrderSide",
-                getter: static item => item.OrderSide,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, PositionSide?> PositionSide = DisplayColumn<SWOrderDTO, int, PositionSide?>.Create(
-                id: "PositionSide",
-                getter: static item => item.PositionSide,
-                setter: null,
-                isEditableSelector: null);
-
-        /// <summary>
-        /// Quantity is displayed in exchange convention (positive for buy, negative for sell).
-        /// </summary>
-        public static readonly DisplayColumn<SWOrderDTO, int, EditableCurrencyValue?> QuantityExchange = DisplayColumn<SWOrderDTO, int, EditableCurrencyValue?>.Create(
-            id: nameof(QuantityExchange),
-            getter: static item => item.QuantityExchangeEditableWrapper,
-            setter: static (item, value) =>
-            {
-                // The current value is read before the apply, because the apply may overwrite it.
-                // That way a failed apply restores what the row showed before the edit.
-                decimal? previousValue = item.QuantityExchange;
-
-                // Revert the change if the new value could not be applied.
-                if (!item.ApplyQuantityExchange(value))
-                {
-                    item.UpdateProperty(nameof(item.QuantityExchange), previousValue);
-                }
-            },
-            isEditableSelector: static item => OrderIsInEditableState(item));
-
-        public static readonly DisplayColumn<SWOrderDTO, int, EditableCurrencyValue?> Price = DisplayColumn<SWOrderDTO, int, EditableCurrencyValue?>.Create(
-            id: nameof(Price),
-            getter: static item => item.PriceEditableWrapper,
-            setter: static (item, value) =>
-            {
-                // Captured before ApplyPrice for the same reason as the quantity: a failed apply
-                // puts back the pre-edit price.
-                decimal? previousValue = item.Price;
-
-                // Revert the change if the new value could not be applied.
-                if (!item.ApplyPrice(value))
-                {
-                    item.UpdateProperty(nameof(item.Price), previousValue);
-                }
-            },
-            isEditableSelector: static item => OrderIsInEditableState(item));
-
-        public static readonly DisplayColumn<SWOrderDTO, int, CurrencyValue> AveragePrice = DisplayColumn<SWOrderDTO, int, CurrencyValue>.Create(
-            id: nameof(AveragePrice),
-            getter: static item => item.AveragePriceReadonlyWrapper,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, CurrencyValue> FilledQuantityQuote = DisplayColumn<SWOrderDTO, int, CurrencyValue>.Create(
-            id: nameof(FilledQuantityQuote),
-            getter: static item => item.FilledQuantityQuoteReadonlyWrapper,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, CurrencyValue> FilledQuantity = DisplayColumn<SWOrderDTO, int, CurrencyValue>.Create(
-            id: nameof(FilledQuantity),
-            getter: static item => item.FilledQuantityReadonlyWrapper,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, ExchangeInstrumentKind?> ExchangeInstrumentKind = DisplayColumn<SWOrderDTO, int, ExchangeInstrumentKind?>.Create(
-            id: nameof(ExchangeInstrumentKind),
-            getter: static item => item.ExchangeInstrumentKind,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, OrderType?> OrderType = DisplayColumn<SWOrderDTO, int, OrderType?>.Create(
-            id: nameof(OrderType),
-            getter: static item => item.OrderType,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, OrderState?> OrderState = DisplayColumn<SWOrderDTO, int, OrderState?>.Create(
-            id: nameof(OrderState),
-            getter: static item => item.OrderState,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, TimeInForce?> TimeInForce = DisplayColumn<SWOrderDTO, int, TimeInForce?>.Create(
-            id: "TimeInForce",
-            getter: static item => item.TimeInForce,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, bool?> PostOnly = DisplayColumn<SWOrderDTO, int, bool?>.Create(
-            id: nameof(PostOnly),
-            getter: static item => item.PostOnly,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, bool?> ReduceOnly = DisplayColumn<SWOrderDTO, int, bool?>.Create(
-            id: nameof(ReduceOnly),
-            getter: static item => item.ReduceOnly,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, bool?> ExecutionAlgoOrder = DisplayColumn<SWOrderDTO, int, bool?>.Create(
-            id: nameof(ExecutionAlgoOrder),
-            getter: static item => item.ExecutionAlgoOrder,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, bool?> BotOrder = DisplayColumn<SWOrderDTO, int, bool?>.Create(
-            id: nameof(BotOrder),
-            getter: static item => item.BotOrder,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, CurrencyValue> TriggerPrice = DisplayColumn<SWOrderDTO, int, CurrencyValue>.Create(
-            id: nameof(TriggerPrice),
-            getter: static item => item.TriggerPriceReadonlyWrapper,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, TriggerReferencePrice?> TriggerReferencePrice = DisplayColumn<SWOrderDTO, int, TriggerReferencePrice?>.Create(
-            id: nameof(TriggerReferencePrice),
-            getter: static item => item.TriggerReferencePrice,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, CurrencyValue> TriggerOffsetPrice = DisplayColumn<SWOrderDTO, int, CurrencyValue>.Create(
-            id: nameof(TriggerOffsetPrice),
-            getter: static item => item.TriggerOffsetPriceReadonlyWrapper,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, CurrencyValue> FeesQuoteCurrency = DisplayColumn<SWOrderDTO, int, CurrencyValue>.Create(
-            id: nameof(FeesQuoteCurrency),
-            getter: static item => item.FeesQuoteCurrencyReadonlyWrapper,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, CurrencyValue> FeesBaseCurrency = DisplayColumn<SWOrderDTO, int, CurrencyValue>.Create(
-            id: nameof(FeesBaseCurrency),
-            getter: static item => item.FeesBaseCurrencyReadonlyWrapper,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, CurrencyValue> FeesUserCurrency = DisplayColumn<SWOrderDTO, int, CurrencyValue>.Create(
-            id: nameof(FeesUserCurrency),
-            getter: static item => item.FeesUserCurrencyReadonlyWrapper,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, string> QuantityExchangeUnit = DisplayColumn<SWOrderDTO, int, string>.Create(
-            id: nameof(QuantityExchangeUnit),
-            getter: static item => item.QuantityExchangeUnit,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, string> QuoteCurrency = DisplayColumn<SWOrderDTO, int, string>.Create(
-            id: nameof(QuoteCurrency),
-            getter: static item => item.QuoteCurrency,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, string> BaseCurrency = DisplayColumn<SWOrderDTO, int, string>.Create(
-            id: nameof(BaseCurrency),
-            getter: static item => item.BaseCurrency,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, string> ClientOrderId = DisplayColumn<SWOrderDTO, int, string>.Create(
-            id: nameof(ClientOrderId),
-            getter: static item => item.ClientOrderId,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, OrderActionText?> ActionText = DisplayColumn<SWOrderDTO, int, OrderActionText?>.Create(
-            id: nameof(ActionText),
-            getter: static item => item.ActionText,
-                setter: null,
-                isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, decimal?> FilledPercentage = DisplayColumn<SWOrderDTO, int, decimal?>.Create(
-            id: nameof(FilledPercentage),
-            getter: static item => item.FilledPercentage,
-            setter: null,
-            isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, DateTime?> CreationTime = DisplayColumn<SWOrderDTO, int, DateTime?>.Create(
-            id: nameof(CreationTime),
-            getter: static item => item.CreationTime,
-            setter: null,
-            isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, DateTime?> LastUpdateTimeUtc = DisplayColumn<SWOrderDTO, int, DateTime?>.Create(
-            id: nameof(LastUpdateTimeUtc),
-            getter: static item => item.LastUpdateTimeUtc,
-            setter: null,
-            isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, string> ApiKeyUniqueId = DisplayColumn<SWOrderDTO, int, string>.Create(
-            id: nameof(ApiKeyUniqueId),
-            getter: static item => item.ApiKeyUniqueId,
-            setter: null,
-            isEditableSelector: null);
-
-        public static readonly DisplayColumn<SWOrderDTO, int, string> OrderCreationSource = DisplayColumn<SWOrderDTO, int, string>.Create(
-            id: nameof(OrderCreationSource),
-            getter: static item => item.OrderCreationSource,
-            setter: null,
-            isEditableSelector: null);
-
-        /// <summary>
-        /// This is the full column set handed to the grid and used as DefaultAllColumns. Its order
-        /// is the default column order, with Key first. Sortable refers to this same list, so an
-        /// entry added here also becomes sortable.
-        /// </summary>
-        public static readonly IReadOnlyList<DisplayColumn<SWOrderDTO, int>> All =
-        [
-            Key,
-            UniqueId,
-            ExchangeInstrumentKind,
-            OrderState,
-            AccountName,
-            OrderCreationSource,
-            OrderType,
-            ReduceOnly,
-            PostOnly,
-            SymbolSW,
-            SymbolExchange,
-            SymbolDisplay,
-            ActionText,
-            Id,
-            Type,
-            OrderSide,
-            PositionSide,
-            BuySell,
-            QuantityExchangeUnit,
-            QuantityExchange,
-            Price,
-            AveragePrice,
-            FilledPercentage,
-            FilledQuantity,
-            FilledQuantityQuote,
-            TimeInForce,
-            ExecutionAlgoOrder,
-            BotOrder,
-            TriggerReferencePrice,
-            TriggerPrice,
-            TriggerOffsetPrice,
-            QuoteCurrency,
-            BaseCurrency,
-            FeesBaseCurrency,
-            FeesQuoteCurrency,
-            FeesUserCurrency,
-            CreationTime,
-            LastUpdateTimeUtc,
-            ClientOrderId,
-            ApiKeyUniqueId,
-            Exchange,
-            Site,
-        ];
-
-        /// <summary>
-        /// These are the columns shown by default. Key, UniqueId, Id, Type and ApiKeyUniqueId are
-        /// in All but not here, so they start hidden and have to be switched on.
-        /// </summary>
-        public static readonly IReadOnlyList<DisplayColumn<SWOrderDTO, int>> Visible =
-        [
-            Exchange,
-            AccountName,
-            OrderCreationSource,
-            ExchangeInstrumentKind,
-            OrderState,
-            OrderType,
-            ReduceOnly,
-            PostOnly,
-            SymbolSW,
-            SymbolExchange,
-            SymbolDisplay,
-            ActionText,
-            QuantityExchangeUnit,
-            QuantityExchange,
-            Price,
-            FilledPercentage,
-            FilledQuantity,
-            FilledQuantityQuote,
-            BuySell,
-            OrderSide,
-            PositionSide,
-            QuoteCurrency,
-            BaseCurrency,
-            AveragePrice,
-            TimeInForce,
-            ExecutionAlgoOrder,
-            TriggerReferencePrice,
-            TriggerPrice,
-            TriggerOffsetPrice,
-            FeesBaseCurrency,
-            FeesQuoteCurrency,
-            FeesUserCurrency,
-            CreationTime,
-            LastUpdateTimeUtc,
-            ClientOrderId,
-            BotOrder,
-            Site,
-        ];
-
-        /// <summary>
-        /// This is the set offered for export. Key is not in it.
-        /// </summary>
-        public static readonly IReadOnlyList<DisplayColumn<SWOrderDTO, int>> Exportable =
-        [
-            UniqueId,
-            ClientOrderId,
-            PostOnly,
-            ReduceOnly,
-            OrderState,
-            OrderType,
-            OrderCreationSource,
-            Id,
-            CreationTime,
-            LastUpdateTimeUtc,
-            ExchangeInstrumentKind,
-            SymbolSW,
-            SymbolExchange,
-            SymbolDisplay,
-            QuantityExchange,
-            QuoteCurrency,
-            BaseCurrency,
-            Price,
-            TimeInForce,
-            FilledPercentage,
-            FilledQuantity,
-            FilledQuantityQuote,
-            AveragePrice,
-            FeesBaseCurrency,
-            FeesQuoteCurrency,
-            FeesUserCurrency,
-            TriggerPrice,
-            TriggerReferencePrice,
-            TriggerOffsetPrice,
-            Exchange,
-            AccountName,
-            ApiKeyUniqueId,
-            ActionText,
-            QuantityExchangeUnit,
-            ExchangeInstrumentKind,
-            BuySell,
-            OrderSide,
-            PositionSide,
-            ExecutionAlgoOrder,
-            BotOrder,
-            Site,
-        ];
-
-        /// <summary>
-        /// Columns restricted to simple property bindings so custom bindings can offer a little more freedom.
-        /// </summary>
-        public static readonly IReadOnlyList<DisplayColumn<SWOrderDTO, int>> Groupable =
-        [
-            ExchangeInstrumentKind,
-            OrderState,
-            AccountName,
-            OrderCreationSource,
-            OrderType,
-            ReduceOnly,
-            PostOnly,
-            SymbolSW,
-            SymbolExchange,
-            SymbolDisplay,
-            Type,
-            OrderSide,
-            PositionSide,
-            BuySell,
-            QuoteCurrency,
-            BaseCurrency,
-            TimeInForce,
-            ExecutionAlgoOrder,
-            BotOrder,
-            Exchange,
-        ];
-
-        /// <summary>
-        /// All displayable columns that currently have bindings configured.
-        /// </summary>
-        public static readonly IReadOnlyList<DisplayColumn<SWOrderDTO, int>> Sortable = All;
-    }
 
     public static VirtualizingRowCollectionOptions<SWOrderDTO, int, SWOrderDTOViewModel> CreateDefaultRowCollectionOptions(
         IScheduler? notificationScheduler = null,

@@ -4,13 +4,13 @@ using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.UIModels;
-using MITEVEX.Secrets.Models;
 using MITEVEX.Utilities;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.ViewModels.ViewModels.Algos.Parameters;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeConfirmation;
 using MITEVEX.ViewModels.ViewModels.Trading;
+using MITEVEX.ViewModels.Services;
 
 namespace MITEVEX.ViewModels.ViewModels.Positions;
 

@@ -18,7 +18,6 @@ using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.GeneralFeedback;
 using MITEVEX.Models.Interfaces;
-using MITEVEX.ViewModels.ViewModels.LogIn.Interfaces;
 using SWExchangeLoadingStatus = MITEVEX.Models.EngineModels.SWExchangeLoadingStatus;
 
 namespace MITEVEX.ViewModels.ViewModels.WalletTransfers;
@@ -30,10 +29,10 @@ public partial class InternalTransferViewModel : TransferViewModelBase
     /// and only those two reload coins.
     /// </summary>
     [ObservableProperty]
-    private ExchangeInstrumentKind? _uiFromInstrument;
+    public partial ExchangeInstrumentKind? UIFromInstrument { get; set; }
 
     [ObservableProperty]
-    private ExchangeInstrumentKind? _uiToInstrument;
+    public partial ExchangeInstrumentKind? UIToInstrument { get; set; }
 
     [ObservableProperty]
     private ExchangeInstrumentKind? _fromInstrument;

@@ -1,9 +1,7 @@
 using MITEVEX.Engine.Credentials;
-using MITEVEX.Engine.Exchanges.Credentials;
 using MITEVEX.Engine.Logging;
 using MITEVEX.Engine.NewDelhi;
 using MITEVEX.Engine.ServicePackages;
-using MITEVEX.Models.Auth;
 using System;
 using System.Net.Http;
 using System.Text;
@@ -22,7 +20,7 @@ public class ClientSideHttpRequestor: HttpRequestorBase
         IEngineExchangeServicePackage exchangeServicePackage,
         IServerConfig serverConfig,
         INewDelhiRequestSigner requestSigner)
-        : base(key, syncContext, restLogger, exchangeServicePackage, includeRequestBodyInTheSignature: false)
+        : base(key, syncContext, restLogger, exchangeServicePackage, createDefaultHttpClient: false)
     {
         _requestSigner = requestSigner;
         URL_LIVE = NewDelhiStatics.GetApiRestBaseUrl(serverConfig);

@@ -176,11 +176,11 @@ public partial class TradingViewChartContentViewModel : ViewModelBase
         // Connect emits the current contents at once. The chart is still null then, so that first
         // publish does nothing.
         ordersSource.Cache.Connect()
-            .Subscribe(_ => _ = PublishTradingStateAsync())
+            .Subscribe(changes => _ = PublishTradingStateAsync())
             .DisposeWith(_disposeAll);
 
         _positionsSource.Cache.Connect()
-            .Subscribe(_ => _ = PublishTradingStateAsync())
+            .Subscribe(changes => _ = PublishTradingStateAsync())
             .DisposeWith(_disposeAll);
 
         // The ticket preview service may be null; StopAsync applies the same check.
@@ -442,7 +442,7 @@ public partial class TradingViewChartContentViewModel : ViewModelBase
             return;
         }
 
-        if (_chart.State is TradingViewChartState.Created or TradingViewChartState.Faulted)
+        if (_chart.State is TradingViewChartState.NotInitialized or TradingViewChartState.Faulted)
         {
             // A faulted chart is reinitialized only on an explicit retry (manual or memory
             // recovery), so a new selection does not restart a chart that failed.
@@ -456,7 +456,7 @@ public partial class TradingViewChartContentViewModel : ViewModelBase
             long errorDisplayVersion = Interlocked.Increment(ref _errorDisplayVersion);
             await initializingChart.InitializeAsync(new TradingViewChartOptions
             {
-                EngineMode = TradingViewEngineMode.TradingPlatform,
+                EngineMode = TradingViewEngineMode.Native,
                 DocumentUrl = _documentUrl,
                 NativeLibraryPath = _nativeLibraryPath,
                 CompilationCacheDirectory = _cacheDirectory,

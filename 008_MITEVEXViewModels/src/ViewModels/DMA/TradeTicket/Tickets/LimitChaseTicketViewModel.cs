@@ -7,17 +7,13 @@ using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.DTO.Settings;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.Models.EngineModels.Accounts;
 using MITEVEX.Models.EngineModels.Algos.Execution;
-using MITEVEX.Models.EngineModels.Algos.Execution.Arguments;
-using MITEVEX.Models.EngineModels.Orders.OrderGroups.OpenOrderGroups;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Execution;
 using MITEVEX.Models.UIModels;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers;
 using MITEVEX.ViewModels.ViewModels.PriceNVC;
-using MITEVEX.ViewModels.ViewModels.TradingSessionModels.Items.Orders.Managers;
 using MITEVEX.WebService.Models;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
@@ -203,7 +199,7 @@ public partial class LimitChaseTicketViewModel : AlgoTicketViewModelBase
     /// Account, instrument and side failures return at once. The field checks after them all run,
     /// so every bad field is flagged and counted in one pass before a single message is shown.
     /// </summary>
-    public override async Task<(bool Validated, TradeAction? TradeAction)> TryGetTradeAction()
+    public override async Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction()
     {
         const int MIN_CHASE_SPEED_SECONDS = 3;
         const int MAX_CHASE_SPEED_SECONDS = 60;

@@ -10,9 +10,8 @@ using ReactiveUI.Binding;
 using System;
 using System.Reactive.Linq;
 using System.Reactive.Disposables.Fluent;
-using MITEVEX.ViewModels.MessageBus.Local;
 using MITEVEX.Models.DTO.Public;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using System.Collections.ObjectModel;
 using MITEVEX.ViewModels.ViewModels.PriceNVC;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers;
@@ -169,7 +168,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets
         /// checks all run so that every failure is flagged in one pass, and algo-level validation
         /// runs only after they all pass.
         /// </summary>
-        public override async Task<(bool, TradeAction?)> TryGetTradeAction()
+        public override async Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction()
         {
             int errorCount = 0;
             var errorMessage = "";

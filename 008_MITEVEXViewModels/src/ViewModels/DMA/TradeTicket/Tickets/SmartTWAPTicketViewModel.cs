@@ -7,7 +7,7 @@ using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Execution;
 using MITEVEX.Models.UIModels;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers;
 using MITEVEX.ViewModels.ViewModels.PriceNVC;
 using System.Reactive.Disposables.Fluent;
@@ -20,8 +20,8 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets
     {
         #region Parameters
         public override TradeTicketType TicketType => TradeTicketType.SmartTWAPTicket;
-        public override WebService.OrderCreationSource? TicketCreationSource =>
-            WebService.OrderCreationSource.TicketSmartTWAP;
+        public override WebService.Models.OrderCreationSource? TicketCreationSource =>
+            WebService.Models.OrderCreationSource.TicketSmartTWAP;
 
         public override bool HasOwnTradeButtons => false;
 
@@ -145,7 +145,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets
             WouldFillPrice.ParameterValue = smartTWAPParams.WouldFillPrice;
         }
 
-        public override async Task<(bool success, TradeAction? tradeAction)> TryGetTradeAction()
+        public override async Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction()
         {
             int errorCount = 0;
             string errorMessage = string.Empty;
