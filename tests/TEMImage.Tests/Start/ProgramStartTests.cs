@@ -31,8 +31,8 @@ public sealed class ProgramStartCollection;
 
 /// <summary>
 /// The program's start as Program joins it: <c>Program.StartHost</c> (Main up to the desktop
-/// lifetime) builds the host, and the App starts its main window from it under a desktop lifetime
-/// of its own, as <c>StartWithClassicDesktopLifetime</c> does. The licence address points at the
+/// lifetime) builds the host, and the App starts its main window from it under the session's
+/// desktop lifetime, as <c>StartWithClassicDesktopLifetime</c> has it do. The licence address points at the
 /// refusing licence server stand-in and the program's folders at a folder of the test's own.
 /// </summary>
 [Collection(nameof(ProgramStartCollection))]
@@ -40,6 +40,7 @@ public sealed class ProgramStartTests : IAsyncDisposable
 {
     private readonly string _directory = Path.Combine(Path.GetTempPath(), "temimage-start-tests", Guid.NewGuid().ToString("N"));
     private readonly Dictionary<string, string?> _savedVariables = [];
+    private readonly string[] _savedPaths = [ApplicationPaths.ApplicationFileDirectory, ApplicationPaths.ApplicationSettingsPath, ApplicationPaths.LogDirectory];
     private readonly TestLifetime _lifetime = (TestLifetime)Application.Current!.ApplicationLifetime!;
     private WebApplication? _server;
     private IHost? _host;
@@ -152,6 +153,7 @@ public sealed class ProgramStartTests : IAsyncDisposable
         NLog.LogManager.Configuration = null;
         if (_server is not null)
             await _server.DisposeAsync();
+        (ApplicationPaths.ApplicationFileDirectory, ApplicationPaths.ApplicationSettingsPath, ApplicationPaths.LogDirectory) = (_savedPaths[0], _savedPaths[1], _savedPaths[2]);
         foreach (var (name, value) in _savedVariables)
             Environment.SetEnvironmentVariable(name, value);
         if (Directory.Exists(_directory))
