@@ -27,6 +27,11 @@ namespace MITEVEX.Engine.Credentials
         /// </summary>
         public string GetAPIKeyUniqueIdSubString() => UniqueId.Length > 8 ? UniqueId[..8] : UniqueId;
 
+        /// <summary>
+        /// The key as listed, without its credentials; the exchanges' code casts a key to it.
+        /// </summary>
+        public static explicit operator ApiKeyDTO(ApiKey key) => key.GetApiKeyDTO();
+
         public ApiKeyDTO GetApiKeyDTO() => new()
         {
             UniqueId = UniqueId,

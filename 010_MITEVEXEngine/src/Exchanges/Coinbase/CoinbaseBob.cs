@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using ConcurrentCollections;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Components.Orderbooks;
-using MITEVEX.Engine.Engines;
 using MITEVEX.Engine.EngineModels.Public;
 using MITEVEX.Engine.Models.Public;
 using MITEVEX.Engine.ServicePackages;
@@ -287,7 +286,7 @@ internal class CoinbaseBob : Bob
                 // fresh snapshot.
                 orderBook = new DoublyLinkedListDictionaryOrderBook(Id, ExchangeName, ExchangeSite,
                     swInstrument.SymbolExchange, swInstrument.ExchangeInstrumentKind, swInstrument.SymbolSW,
-                    swInstrument.DefaultQuantityCurrencyType, useSlowValidation: true,
+                    swInstrument.DefaultQuantityCurrencyType, false,
                     RefreshFullOrderBook, Logger);
                 _fullOrderBooks.TryAdd(swInstrument.SymbolSW, orderBook);
             }
@@ -355,7 +354,7 @@ internal class CoinbaseBob : Bob
         // a repeated price is not sent again.
         if (swPrice.IsDirty)
         {
-            await NotifyChanged(swPriceSubscribers, swPrice);
+            await NotifyChanged(swPriceSubscribers, swPrice.GetDTO());
             swPrice.IsDirty = false;
         }
     }
@@ -769,7 +768,7 @@ internal class CoinbaseBob : Bob
         if (!GetSWInstrumentFromUniqueExchangeSymbolInternal(uniqueExchangeSymbol, out swInstrument))
         {
             await Logger.LogWarningMessageOnce(
-                $"Could not retrieve swInstrument from UniqueExchangeSymbol {uniqueExchangeSymbol?.ToString()} on Exchange {ExchangeName.ToString()}");
+                $"Could not retrieve swInstrument from UniqueExchangeSymbol {uniqueExchangeSymbol.ToString()} on Exchange {ExchangeName.ToString()}");
             return null;
         }
 

@@ -1,11 +1,8 @@
 using System.Diagnostics.CodeAnalysis;
 using ConcurrentCollections;
-using Deribit.Models;
-using Deribit.Models.Enum;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Components.Orderbooks;
 using MITEVEX.Engine.EngineModels.Public;
-using MITEVEX.Engine.Interfaces;
 using MITEVEX.Engine.Models.Public;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Utilities;
@@ -138,10 +135,10 @@ namespace MITEVEX.Engine.Exchanges.Deribit
                         switch (deribitInstrument.Option_Type.ToLower())
                         {
                             case "call":
-                                swInstrument.OptionKind = Models.EngineModels.OptionKind.Call;
+                                swInstrument.OptionKind = MITEVEX.Models.EngineModels.OptionKind.Call;
                                 break;
                             case "put":
-                                swInstrument.OptionKind = Models.EngineModels.OptionKind.Put;
+                                swInstrument.OptionKind = MITEVEX.Models.EngineModels.OptionKind.Put;
                                 break;
                             default:
                                 await this.Logger.LogWarningMessageOnce($"Unknown option type in Deribit: {deribitInstrument.Option_Type}. This SWInstrument will not be shown.");
@@ -167,7 +164,7 @@ namespace MITEVEX.Engine.Exchanges.Deribit
                         swInstrument.SettlementCurrency = deribitInstrument.Settlement_Currency;
                         if(deribitInstrument.Settlement_Period == "perpetual")
                         {
-                            swInstrument.InstrumentKind = Models.EngineModels.InstrumentKind.Perpetual;
+                            swInstrument.InstrumentKind = MITEVEX.Models.EngineModels.InstrumentKind.Perpetual;
                             // A USD quote gives "BTCPERP"-style symbols. Any other quote is spelt
                             // out, for example ETH with USDC gives "ETHUSDCPERP".
                             if(swInstrument.QuoteCurrency == "USD")
@@ -217,13 +214,13 @@ namespace MITEVEX.Engine.Exchanges.Deribit
                         // the quote currency. Any other value skips the instrument.
                         if(deribitInstrument.Future_Type == "linear")
                         {
-                            swInstrument.ExposureCurrencyType = Models.EngineModels.CurrencyType.InBaseCurrency;
-                            swInstrument.DefaultQuantityCurrencyType = Models.EngineModels.CurrencyType.InBaseCurrency;
+                            swInstrument.ExposureCurrencyType = MITEVEX.Models.EngineModels.CurrencyType.InBaseCurrency;
+                            swInstrument.DefaultQuantityCurrencyType = MITEVEX.Models.EngineModels.CurrencyType.InBaseCurrency;
                         }
                         else if(deribitInstrument.Future_Type == "reversed")
                         {
-                            swInstrument.ExposureCurrencyType = Models.EngineModels.CurrencyType.InQuoteCurrency;
-                            swInstrument.DefaultQuantityCurrencyType = Models.EngineModels.CurrencyType.InQuoteCurrency;
+                            swInstrument.ExposureCurrencyType = MITEVEX.Models.EngineModels.CurrencyType.InQuoteCurrency;
+                            swInstrument.DefaultQuantityCurrencyType = MITEVEX.Models.EngineModels.CurrencyType.InQuoteCurrency;
                         }
                         else
                         {
@@ -253,8 +250,8 @@ namespace MITEVEX.Engine.Exchanges.Deribit
                             this.SetSymbolSW(swInstrument);
                             this.SetDisplayCurrenciesAndMultiplier(swInstrument, swInstrument.BaseCurrency, swInstrument.QuoteCurrency);
 
-                            swInstrument.ExposureCurrencyType = Models.EngineModels.CurrencyType.InBaseCurrency;
-                            swInstrument.DefaultQuantityCurrencyType = Models.EngineModels.CurrencyType.InBaseCurrency;
+                            swInstrument.ExposureCurrencyType = MITEVEX.Models.EngineModels.CurrencyType.InBaseCurrency;
+                            swInstrument.DefaultQuantityCurrencyType = MITEVEX.Models.EngineModels.CurrencyType.InBaseCurrency;
                             swInstrument.SWInstrumentTradeable = deribitInstrument.Is_Active;
                             swInstrument.SymbolTradingView = $"{swInstrument.BaseCurrency}{swInstrument.QuoteCurrency}";
 
@@ -518,7 +515,7 @@ namespace MITEVEX.Engine.Exchanges.Deribit
                 // notifying.
                 if (swPrice.IsDirty)
                 {
-                    await this.NotifyChanged(swPriceSubscribers, swPrice);
+                    await this.NotifyChanged(swPriceSubscribers, swPrice.GetDTO());
                     swPrice.IsDirty = false;
                 }
             }
@@ -611,16 +608,16 @@ namespace MITEVEX.Engine.Exchanges.Deribit
                 // Perpetuals and futures fill open interest and funding. Futures add the implied
                 // funding cost. Spot fills 24-hour stats only. Options change nothing here but are
                 // still notified.
-                if (swInstrument.InstrumentKind == Models.EngineModels.InstrumentKind.Perpetual)
+                if (swInstrument.InstrumentKind == MITEVEX.Models.EngineModels.InstrumentKind.Perpetual)
                 {
                     await PopulateOpenInterestAndFundingRates(swTradeMetadatum, swInstrument, intervalTicker);
                 }
-                else if (swInstrument.InstrumentKind == Models.EngineModels.InstrumentKind.Future)
+                else if (swInstrument.InstrumentKind == MITEVEX.Models.EngineModels.InstrumentKind.Future)
                 {
                     await PopulateOpenInterestAndFundingRates(swTradeMetadatum, swInstrument, intervalTicker);
                     PopulateImpliedFundingCost(swTradeMetadatum, swInstrument, intervalTicker);
                 }
-                else if (swInstrument.InstrumentKind == Models.EngineModels.InstrumentKind.Spot)
+                else if (swInstrument.InstrumentKind == MITEVEX.Models.EngineModels.InstrumentKind.Spot)
                 {
                     // PriceChange is a percentage, for example 2.5 becomes 0.025.
                     swTradeMetadatum.Change24Hr = intervalTicker.Stats.PriceChange / 100;
@@ -929,7 +926,7 @@ namespace MITEVEX.Engine.Exchanges.Deribit
 
                 foreach (var bid in bids.Where(b => b.Action == "change"))
                 {
-                    var success = await orderBook.UpdateBid(new OrderBookEntry() { Price = bid.Price, Size = bid.Size }, timeStamp);
+                    var success = await orderBook.InsertOrUpdateBid(new OrderBookEntry() { Price = bid.Price, Size = bid.Size }, timeStamp);
                     if (!success)
                     {
                         return;
@@ -938,7 +935,7 @@ namespace MITEVEX.Engine.Exchanges.Deribit
 
                 foreach (var offer in offers.Where(b => b.Action == "change"))
                 {
-                    var success = await orderBook.UpdateOffer(new OrderBookEntry() { Price = offer.Price, Size = offer.Size }, timeStamp);
+                    var success = await orderBook.InsertOrUpdateOffer(new OrderBookEntry() { Price = offer.Price, Size = offer.Size }, timeStamp);
                     if (!success)
                     {
                         return;
@@ -947,7 +944,7 @@ namespace MITEVEX.Engine.Exchanges.Deribit
 
                 foreach (var bid in bids.Where(b => b.Action == "new"))
                 {
-                    var success = await orderBook.InsertBid(new OrderBookEntry() { Price = bid.Price, Size = bid.Size }, timeStamp);
+                    var success = await orderBook.InsertOrUpdateBid(new OrderBookEntry() { Price = bid.Price, Size = bid.Size }, timeStamp);
                     if (!success)
                     {
                         return;
@@ -956,7 +953,7 @@ namespace MITEVEX.Engine.Exchanges.Deribit
 
                 foreach (var offer in offers.Where(b => b.Action == "new"))
                 {
-                    var success = await orderBook.InsertOffer(new OrderBookEntry() { Price = offer.Price, Size = offer.Size }, timeStamp);
+                    var success = await orderBook.InsertOrUpdateOffer(new OrderBookEntry() { Price = offer.Price, Size = offer.Size }, timeStamp);
                     if (!success)
                     {
                         return;

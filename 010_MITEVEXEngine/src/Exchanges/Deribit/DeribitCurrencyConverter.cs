@@ -56,12 +56,12 @@ namespace MITEVEX.Engine.Exchanges.Deribit
                 // This part is to check if the BaseCurrency 24 hr volumne has been already populated, mainly for Crypto.com.
                 // $CRX has two perpetual markets. Since Crypto.com do not split the 24HrVolume by BaseCurrency, this part helps to prevent 
                 // $CRX's 24HrVolume from being double counted.
-                if (price.BaseCurrency24HrVolume != 0m &&
+                if (price.BaseCurrency24HrVolume is decimal volume && volume != 0m &&
                    _exchangeRateNodes.TryGetValue(key, out exchangeRateNode))
                 {
                     // This assignment overwrites rather than adds. A zero volume is never written,
                     // and prices whose pair has no spot node here are ignored.
-                    exchangeRateNode.BaseCurrency24HrVolume = price.BaseCurrency24HrVolume;
+                    exchangeRateNode.BaseCurrency24HrVolume = volume;
                 }
             }
 

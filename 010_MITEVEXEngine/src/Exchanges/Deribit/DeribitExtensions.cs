@@ -41,5 +41,22 @@ namespace MITEVEX.Engine.Exchanges.Deribit
 
             return list;
         }
+
+        private const string _deliveryMonthSymbols = "FGHJKMNQUVXZ";
+
+        /// <summary>
+        /// The futures month code of the date: F for January through Z for December.
+        /// </summary>
+        public static char GetDeliveryMonthSymbol(this DateTime date) => _deliveryMonthSymbols[date.Month - 1];
+
+        /// <summary>
+        /// Leaves the set holding exactly the given items.
+        /// </summary>
+        public static void UpdateToOnly<T>(this ConcurrentCollections.ConcurrentHashSet<T> set, IEnumerable<T> items)
+        {
+            var keep = items.ToHashSet();
+            foreach (var item in set.Where(i => !keep.Contains(i)).ToList()) set.TryRemove(item);
+            foreach (var item in keep) set.Add(item);
+        }
     }
 }

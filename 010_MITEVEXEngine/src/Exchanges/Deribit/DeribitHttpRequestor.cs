@@ -1,12 +1,10 @@
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Credentials;
-using MITEVEX.Engine.Exchanges.REST;
 using MITEVEX.Engine.Logging;
 using MITEVEX.Engine.Models;
 using MITEVEX.Engine.Models.Private;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Models.DTO.Private;
-using MITEVEX.Models.DTO.Public.Chart;
 using MITEVEX.WebService.Models;
 using System;
 using System.Collections.Generic;

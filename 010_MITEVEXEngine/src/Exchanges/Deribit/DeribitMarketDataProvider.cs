@@ -6,6 +6,7 @@ using MITEVEX.Engine.Utilities;
 using MITEVEX.Models;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
+using HttpMethod = MITEVEX.Models.EngineModels.HttpMethod;
 
 namespace MITEVEX.Engine.Exchanges.Deribit {
     /// <summary>

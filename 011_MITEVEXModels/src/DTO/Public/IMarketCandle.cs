@@ -7,12 +7,12 @@ namespace MITEVEX.Models.DTO.Public;
 /// </summary>
 public interface IMarketCandle
 {
-    Interval Interval { get; }
-    DateTime StartDateTimeUTC { get; }
-    decimal Open { get; }
-    decimal High { get; }
-    decimal Low { get; }
-    decimal Close { get; }
-    decimal Volume { get; }
-    bool? Final { get; }
+    Interval Interval { get; set; }
+    DateTime StartDateTimeUTC { get; set; }
+    decimal Open { get; set; }
+    decimal High { get; set; }
+    decimal Low { get; set; }
+    decimal Close { get; set; }
+    decimal Volume { get; set; }
+    bool? Final { get; set; }
 }
