@@ -159,11 +159,7 @@ namespace MITEVEX.ViewModels.ViewModels.Watchlist
             }
         }
 
-        /// <summary>
-        /// Left empty so that double-tapping a row does nothing in this widget.
-        /// </summary>
-        protected override void OnGridRowDoubleTapped(object sender, VirtualGrid.Avalonia.ViewModels.RowDoubleTappedEventArgs e)
-        {
-        }
+        // Double-tapping a row does nothing in this widget. The widget base has no row
+        // double-tap handler, so nothing needs to be overridden for that.
     }
 }
