@@ -1,27 +1,18 @@
 using ConcurrentCollections;
-using MathNet.Numerics.LinearAlgebra.Factorization;
-using Microsoft.Diagnostics.Runtime;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Components;
 using MITEVEX.Engine.Components.EngineSubWayDataMods;
 using MITEVEX.Engine.Credentials;
 using MITEVEX.Engine.Exchanges.CurrencyConverters;
 using MITEVEX.Engine.Models;
-using MITEVEX.Engine.Models.Interfaces;
 using MITEVEX.Engine.Models.Private;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Utilities;
-using MITEVEX.Engine.WebSocket;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.TradingFeedback;
 using MITEVEX.Models.Interfaces;
-using MITEVEX.Models.Utilities;
-using MITEVEX.Models.Utilities.DataStructures;
-using MITEVEX.Models.Utilities.Enums;
-using MITEVEX.Models.Utilities.ExtensionMethods;
-using MITEVEX.Models.Utilities.IntAccessObjects;
 using MITEVEX.Utilities.Buffers;
 using MITEVEX.WebService.Models;
 using System;
@@ -37,8 +28,6 @@ using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Sources;
-using static MITEVEX.Engine.Models.Constants;
-using static MITEVEX.WebService.Models.Enums;
 
 namespace MITEVEX.Engine.Exchanges
 {
@@ -363,7 +352,9 @@ namespace MITEVEX.Engine.Exchanges
                 // snapshot and creates no extra buffer, even when includeSnapshot is true.
                 if (!subscriberDictionary.TryGetValue(callBack, out var sWBuffer))
                 {
-                    sWBuffer = CreateLastItemSWBuffer(callBack);
+                    // Deltas build on each other, so every item is kept (and SWFunnel receives them
+                    // straight through).
+                    sWBuffer = CreateAllItemSWBuffer(callBack);
 
                     // The buffer is registered before the snapshot is read, so the subscriber
                     // already has a buffer in the dictionary while the snapshot is being taken.
@@ -386,7 +377,7 @@ namespace MITEVEX.Engine.Exchanges
                                 // The whole snapshot goes out as one notification holding only
                                 // AddedOrUpdated items. Draining the buffer before and after keeps
                                 // it from interleaving with other queued items.
-                                await sWBuffer.PassValueToCallback(new T() { AddedOrUpdated = balances });
+                                await sWBuffer.PassValueToCallback(new T() { ApiKeyUniqueId = Key.UniqueId, AddedOrUpdated = balances });
                                 await sWBuffer.EnsureVIsDrained();
 
                                 await EnsureConsumerBufferHasReceivedItems<T>(subscriberDictionary, sWBuffer).ConfigureAwait(false);
