@@ -41,7 +41,7 @@ public partial class CoinGeckoCoinPickerViewModel : ViewModelBase, ICanProceedDi
     public DataGridViewModel<CoinGeckoMarketCoin, string, CoinGeckoMarketCoinViewModel> DataGrid { get; }
 
     [ObservableProperty]
-    private string _searchText = "";
+    public partial string SearchText { get; set; } = "";
 
     [ObservableProperty]
     private bool _canProceed;

@@ -25,16 +25,16 @@ namespace MITEVEX.ViewModels.ViewModels.DMA
 
 
         [ObservableProperty]
-        bool filterOnAccount;
+        public partial bool FilterOnAccount { get; set; }
 
         [ObservableProperty]
-        bool filterOnSymbol;
+        public partial bool FilterOnSymbol { get; set; }
 
         [ObservableProperty]
         public partial string FilterText { get; private set; }
 
         [ObservableProperty]
-        bool isVisible;
+        public partial bool IsVisible { get; set; }
         public FilterDMAWidgetViewModel()
         {
             // Starting values come from the stored settings before any subscription exists, so the

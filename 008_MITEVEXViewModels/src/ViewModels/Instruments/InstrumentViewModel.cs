@@ -28,16 +28,16 @@ public partial class InstrumentViewModel:ViewModelBase
     private bool _isFavourite;
     
     [ObservableProperty] 
-    private bool _isActiveInterest;
+    public partial bool IsActiveInterest { get; set; }
 
     [ObservableProperty] 
     private bool _isHedgeMode;
     
     [ObservableProperty]
-    private MarginMode _marginMode;
+    public partial MarginMode MarginMode { get; set; }
     
     [ObservableProperty]
-    private PositionMode _positionMode;
+    public partial PositionMode PositionMode { get; set; }
 
     [ObservableProperty]
     private decimal? _isolatedMarginLeverage;
@@ -56,7 +56,7 @@ public partial class InstrumentViewModel:ViewModelBase
     public bool IsNotTradeableOnAccount { get; private set; }
 
     [ObservableProperty]
-    private decimal? _leverageSelected;
+    public partial decimal? LeverageSelected { get; set; }
 
     public bool IsAccountInstrument { get; private set; }
     

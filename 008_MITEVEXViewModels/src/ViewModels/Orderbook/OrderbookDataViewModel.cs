@@ -104,28 +104,28 @@ public partial class OrderbookDataViewModel : ViewModelBase, IAsyncDisposable
     private decimal? _bboSpreadInBasisPoints;
 
     [ObservableProperty]
-    private decimal? _lastPrice;
+    public partial decimal? LastPrice { get; set; }
 
     [ObservableProperty]
     private bool? _isLastPriceUp;
 
     [ObservableProperty]
-    private bool _isShaded;
+    public partial bool IsShaded { get; set; }
 
     [ObservableProperty]
-    private QtyUnitOption? _selectedQuantityUnit;
+    public partial QtyUnitOption? SelectedQuantityUnit { get; set; }
 
     [ObservableProperty]
     private string? _totalQtyCurrency = "Total";
 
     [ObservableProperty]
-    private int _qtyDecimals;
+    public partial int QtyDecimals { get; set; }
 
     [ObservableProperty]
-    private PriceGroupingViewModel? _selectedGrouping;
+    public partial PriceGroupingViewModel? SelectedGrouping { get; set; }
 
     [ObservableProperty]
-    private decimal? _priceGrouping;
+    public partial decimal? PriceGrouping { get; set; }
 
     [ObservableProperty]
     private int? _priceStepSizeOverride;
@@ -134,13 +134,13 @@ public partial class OrderbookDataViewModel : ViewModelBase, IAsyncDisposable
     private int _priceStepSize;
 
     [ObservableProperty]
-    private int _priceDecimals;
+    public partial int PriceDecimals { get; set; }
 
     [ObservableProperty]
     private bool? _pauseSnapshotProcessing = false;
 
     [ObservableProperty]
-    private int _significantQtyDecimals;
+    public partial int SignificantQtyDecimals { get; set; }
 
     public OrderbookDataViewModel(IClock clock)
         : this(clock, RxApp.MainThreadScheduler, TaskPoolScheduler.Default)

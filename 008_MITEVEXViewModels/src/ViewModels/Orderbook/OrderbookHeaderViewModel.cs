@@ -12,13 +12,13 @@ namespace MITEVEX.ViewModels.ViewModels.Orderbook;
 
 public partial class OrderbookHeaderViewModel : ViewModelBase, IDisposable
 {
-    [ObservableProperty] private OrderbookLayout _layout;
+    [ObservableProperty] public partial OrderbookLayout Layout { get; set; }
 
-    [ObservableProperty] private bool _isStacked;
+    [ObservableProperty] public partial bool IsStacked { get; set; }
 
-    [ObservableProperty] private OrderbookDataViewModel? _data;
+    [ObservableProperty] public partial OrderbookDataViewModel? Data { get; set; }
 
-    [ObservableProperty] private PriceGroupingViewModel? _selectedGrouping;
+    [ObservableProperty] public partial PriceGroupingViewModel? SelectedGrouping { get; set; }
 
     public OrderbookHeaderViewModel()
         : this(PlatformServices.Dispatcher)

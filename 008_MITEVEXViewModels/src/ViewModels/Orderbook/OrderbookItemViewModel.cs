@@ -32,19 +32,19 @@ public partial class OrderbookItemViewModel : ViewModelBase
     private double _progress;
 
     [ObservableProperty]
-    private bool _isVisible = true;
+    public partial bool IsVisible { get; set; } = true;
 
     [ObservableProperty]
-    private int _priceDecimals;
+    public partial int PriceDecimals { get; set; }
 
     [ObservableProperty]
-    private int _qtyDecimals;
+    public partial int QtyDecimals { get; set; }
 
     [ObservableProperty]
-    private int _significantQtyDecimals;
+    public partial int SignificantQtyDecimals { get; set; }
 
     [ObservableProperty]
-    private bool _isShaded;
+    public partial bool IsShaded { get; set; }
 
     public OrderbookItemViewModel(OrderbookItem orderBookEntry, BuySell side, OrderbookDataViewModel data)
     {

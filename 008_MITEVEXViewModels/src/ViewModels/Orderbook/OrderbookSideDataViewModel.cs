@@ -15,7 +15,7 @@ public partial class OrderbookSideDataViewModel : ViewModelBase
     private OrderbookItemViewModel? _selectedEntry;
 
     [ObservableProperty]
-    private int _displayDepth;
+    public partial int DisplayDepth { get; set; }
 
     /// <summary>
     /// Exposed only as IObservable, so subscribers cannot push entries.

@@ -27,7 +27,7 @@ namespace MITEVEX.ViewModels.ViewModels.Orders
 
         public OrdersGridViewModel OrdersGrid { get; }
 
-        [ObservableProperty] bool autoClearOnCompleted;
+        [ObservableProperty] public partial bool AutoClearOnCompleted { get; set; }
         [ObservableProperty] public partial CancelOrdersViewModel? CancelOrders { get; private set; }
 
         IDisposable? _disposable;

@@ -24,7 +24,7 @@ namespace MITEVEX.ViewModels.ViewModels.PriceNVC;
 public partial class PricePickerViewModel : ViewModelBase, IDisposable
 {
     private readonly SWInstrumentDTO _selectedInstrument = null!;
-    [ObservableProperty] private bool _isPricePickerOpen = false;
+    [ObservableProperty] public partial bool IsPricePickerOpen { get; set; } = false;
     [ObservableProperty] public partial decimal? BestBid { get; private set; }
     [ObservableProperty] public partial decimal? BestOffer { get; private set; }
     [ObservableProperty] public partial decimal IncrementSize { get; private set; } = 1;

@@ -7,7 +7,7 @@ using global::System.Windows.Input;
 public partial class QuantityOrderbookQuantityViewModelItem : ObservableObject
 {
     [ObservableProperty] private decimal? _quantity;
-    [ObservableProperty] private string _userCurrency;
+    [ObservableProperty] public partial string UserCurrency { get; set; }
 
     /// <summary>
     /// The owner supplies the remove command, and this item only exposes it for binding. Quantity

@@ -35,10 +35,10 @@ public partial class InternalTransferViewModel : TransferViewModelBase
     public partial ExchangeInstrumentKind? UIToInstrument { get; set; }
 
     [ObservableProperty]
-    private ExchangeInstrumentKind? _fromInstrument;
+    public partial ExchangeInstrumentKind? FromInstrument { get; set; }
 
     [ObservableProperty]
-    private ExchangeInstrumentKind? _toInstrument;
+    public partial ExchangeInstrumentKind? ToInstrument { get; set; }
 
     /// <summary>
     /// Last applied values. The instrument handlers use them to return the replaced item to the

@@ -30,8 +30,8 @@ public partial class SubAccountTransferViewModel : TransferViewModelBase
     private SubAccountTransferSelection? _prevToAccount;
     private bool _allowsSubToSubTransfers;
     
-    [ObservableProperty] private SubAccountTransferSelection? _toAccount;
-    [ObservableProperty] private SubAccountTransferSelection? _fromAccount;
+    [ObservableProperty] public partial SubAccountTransferSelection? ToAccount { get; set; }
+    [ObservableProperty] public partial SubAccountTransferSelection? FromAccount { get; set; }
     
     private Dictionary<string, MenuItemTransferSelection> _fromAccountDict = new();
     

@@ -24,32 +24,32 @@ public partial class AddWatchlistItemViewModel : ViewModelBase, IDoWorkDialogCon
     private readonly IFavouriteInstrumentsService _favouriteInstrumentsService;
 
     [ObservableProperty]
-    private string filterSymbol;
+    public partial string FilterSymbol { get; set; }
 
     [ObservableProperty]
-    private bool filterUSDT;
+    public partial bool FilterUSDT { get; set; }
 
     [ObservableProperty]
-    private bool filterUSDC;
+    public partial bool FilterUSDC { get; set; }
 
     [ObservableProperty]
-    private bool filterOtherCoins;
+    public partial bool FilterOtherCoins { get; set; }
 
     [ObservableProperty]
-    private InstrumentKindFilter filterInstrumentKind;
+    public partial InstrumentKindFilter FilterInstrumentKind { get; set; }
 
     [ObservableProperty]
-    private ExchangeFilterHelper filterExchange;
+    public partial ExchangeFilterHelper FilterExchange { get; set; }
 
     public ObservableCollection<ExchangeFilterHelper> Exchanges { get; } = [];
     public ObservableCollection<InstrumentKindFilter> InstrumentKinds { get; } = [];
     public ObservableCollectionExtended<InstrumentViewModel> Instruments { get; } = [];
 
     [ObservableProperty]
-    private int loadedExchangesCount;
+    public partial int LoadedExchangesCount { get; set; }
 
     [ObservableProperty]
-    private int tradeableExchangesCount;
+    public partial int TradeableExchangesCount { get; set; }
 
     [ObservableProperty]
     private bool isFullyLoaded;

@@ -57,25 +57,25 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.Header
         public partial bool IsLoadingInstruments { get; private set; }
 
         [ObservableProperty]
-        private string searchText = string.Empty;
+        public partial string SearchText { get; set; } = string.Empty;
 
         [ObservableProperty]
-        private bool filterUSDT;
+        public partial bool FilterUSDT { get; set; }
 
         [ObservableProperty]
-        private bool filterUSDC;
+        public partial bool FilterUSDC { get; set; }
 
         [ObservableProperty]
-        private bool filterOtherCoins;
+        public partial bool FilterOtherCoins { get; set; }
 
         [ObservableProperty]
-        private bool filterFavourites;
+        public partial bool FilterFavourites { get; set; }
 
         [ObservableProperty]
-        private InstrumentKindFilter filterKind = InstrumentKindFilter.All;
+        public partial InstrumentKindFilter FilterKind { get; set; } = InstrumentKindFilter.All;
 
         [ObservableProperty]
-        private AccountSelectionViewModelItem? filterExchangeAccount;
+        public partial AccountSelectionViewModelItem? FilterExchangeAccount { get; set; }
 
         public ObservableCollectionExtended<AccountSelectionViewModelItem> ExchangeAccounts { get; } = [];
         public ObservableCollection<InstrumentKindFilter> Filters { get; } = new(Enum.GetValues<InstrumentKindFilter>());

@@ -49,9 +49,9 @@ public partial class HistoricalFundingViewModel : ViewModelBase, IDisposable
 
     public ObservableCollection<FundingTimeSpans> FundingSpans { get; }
 
-    [ObservableProperty] FundingTimeSpans selectedTimeSpan = FundingTimeSpans.OneMonth;
-    [ObservableProperty] DateTime startTime;
-    [ObservableProperty] DateTime endTime = DateTime.UtcNow;
+    [ObservableProperty] public partial FundingTimeSpans SelectedTimeSpan { get; set; } = FundingTimeSpans.OneMonth;
+    [ObservableProperty] public partial DateTime StartTime { get; set; }
+    [ObservableProperty] public partial DateTime EndTime { get; set; } = DateTime.UtcNow;
     [ObservableProperty] public partial string CustomButtonText { get; private set; } = "Custom";
     public DataGridViewModel<SWHistoricalFundingRateDTO, DateTime, SWHistoricalFundingRateDTOViewModel> DataGrid { get; }
     public CartesianChartViewModel FundingRateChart { get; }
@@ -61,7 +61,7 @@ public partial class HistoricalFundingViewModel : ViewModelBase, IDisposable
     public FundingRateMetricViewModelItem Average { get; }
     public FundingRateMetricViewModelItem Min { get; }
     public FundingRateMetricViewModelItem Max { get; }
-    [ObservableProperty] bool isCustom;
+    [ObservableProperty] public partial bool IsCustom { get; set; }
 
     public HistoricalFundingViewModel(InstrumentViewModel instrument)
     {

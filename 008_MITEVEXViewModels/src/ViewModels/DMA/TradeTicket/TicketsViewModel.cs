@@ -59,9 +59,9 @@ public partial class TicketsViewModel :
     /// </summary>
     public ICommand QuickFillQuantityCommand => IncrementQuantitiesOnQuickFill ? IncrementQuantityCommand : SetQuantityCommand;
     [ObservableProperty]
-    private TicketViewModelBase? selectedTradeTicket;
+    public partial TicketViewModelBase? SelectedTradeTicket { get; set; }
     [ObservableProperty]
-    private TicketDataViewModel? ticketData;
+    public partial TicketDataViewModel? TicketData { get; set; }
     [ObservableProperty]
     public partial bool UserCanTradeTicketType { get; private set; } = true;
     [ObservableProperty]

@@ -74,7 +74,7 @@ public partial class TradeTicketViewModel : ViewModelBase, IDockableContent
     private ICommand? loadAccountCommand;
 
     [ObservableProperty] 
-    private string? tradeText;
+    public partial string? TradeText { get; set; }
     [ObservableProperty] 
     private string? addToAutomationText;
     [ObservableProperty] 

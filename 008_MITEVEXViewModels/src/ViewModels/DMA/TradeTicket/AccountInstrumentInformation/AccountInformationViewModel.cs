@@ -52,7 +52,7 @@ public partial class AccountInformationViewModel : ViewModelBase, IDisposable
         // A new predicate is emitted on every instrument change, and the cache is filtered again
         // with it. A null instrument or a spot pair shows no positions. Zero-quantity positions
         // are hidden, and the side must fit the instrument's position mode.
-        IObservable<Func<SWPositionDTO, bool>> positionFilter = from instrument in this.WhenAnyValue((Expression<Func<AccountInformationViewModel, InstrumentViewModel>>)((AccountInformationViewModel x) => x.SelectedInstrument))
+        IObservable<Func<SWPositionDTO, bool>> positionFilter = from instrument in this.WhenAnyValue(x => x.SelectedInstrument)
                                                                 select (Func<SWPositionDTO, bool>)((SWPositionDTO position) => instrument != null && instrument.InstrumentKind != InstrumentKind.SpotPair && ((SWPositionAPIDTO)position).SymbolSW == instrument.SymbolSW && ((SWPositionAPIDTO)position).QuantityExchange != 0m && PositionSideMatchesMode(((SWPositionAPIDTO)position).PositionSide, instrument.PositionMode));
         // Filter, map to items, move to the main thread, then sort by PositionSide into the bound
         // collection. ObserveOn must come before SortAndBind because the bound collection is read
@@ -62,8 +62,8 @@ public partial class AccountInformationViewModel : ViewModelBase, IDisposable
         {
             await SelectAccount(x);
         }))), _disposables);
-        DisposableExtensions.DisposeWith(global::System.Reactive.Linq.Observable.ObserveOn<InstrumentViewModel>(dmaSelection.SelectedInstrumentChanged, global::ReactiveUI.RxApp.MainThreadScheduler).BindTo(this, (Expression<Func<AccountInformationViewModel, InstrumentViewModel>>)(x => x.SelectedInstrument)), _disposables);
-        DisposableExtensions.DisposeWith(global::System.ObservableExtensions.Subscribe(global::System.Reactive.Linq.Observable.Select(this.WhenAnyValue((Expression<Func<AccountInformationViewModel, InstrumentViewModel>>)((AccountInformationViewModel x) => x.SelectedInstrument)), (Func<InstrumentViewModel, global::System.Threading.Tasks.Task>)(async (InstrumentViewModel x) =>
+        DisposableExtensions.DisposeWith(global::System.Reactive.Linq.Observable.ObserveOn<InstrumentViewModel>(dmaSelection.SelectedInstrumentChanged, global::ReactiveUI.RxApp.MainThreadScheduler).BindTo(this, x => x.SelectedInstrument), _disposables);
+        DisposableExtensions.DisposeWith(global::System.ObservableExtensions.Subscribe(global::System.Reactive.Linq.Observable.Select(this.WhenAnyValue(x => x.SelectedInstrument), (Func<InstrumentViewModel, global::System.Threading.Tasks.Task>)(async (InstrumentViewModel x) =>
         {
             await UpdateAvailableBalances();
         }))), _disposables);

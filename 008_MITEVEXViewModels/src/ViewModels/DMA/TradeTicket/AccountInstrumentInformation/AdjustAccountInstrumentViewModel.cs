@@ -23,13 +23,13 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.AccountInstrumentInforma
 
         [ObservableProperty] PositionMode postionMode;
 
-        [ObservableProperty] MarginMode marginMode;
+        [ObservableProperty] public partial MarginMode MarginMode { get; set; }
 
         [ObservableProperty] decimal? leverageIsolated;
 
         [ObservableProperty] decimal? leverageCross;
 
-        [ObservableProperty] decimal? leverageSelected;
+        [ObservableProperty] public partial decimal? LeverageSelected { get; set; }
 
         [ObservableProperty] bool canAdjustPositionMode;
 
@@ -37,7 +37,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.AccountInstrumentInforma
 
         [ObservableProperty] bool canAdjustLeverage;
 
-        [ObservableProperty] ExchangeName exchange;
+        [ObservableProperty] public partial ExchangeName Exchange { get; set; }
 
         [ObservableProperty] string symbolExchange;
 

@@ -20,7 +20,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers;
 public abstract partial class AdaptiveChaseConversionHelperFormattedValue : AlgoParameterConversionHelperFormattedValue
 {
     protected Dictionary<AggressionLevel, decimal> _strategyValues = new();
-    [ObservableProperty] private AggressionLevel strategy = AggressionLevel.Aggressive;
+    [ObservableProperty] public partial AggressionLevel Strategy { get; set; } = AggressionLevel.Aggressive;
 
     protected AdaptiveChaseConversionHelperFormattedValue(TicketDataViewModel ticketData,
         Dictionary<AggressionLevel, decimal> strategyValues) : base(ticketData)

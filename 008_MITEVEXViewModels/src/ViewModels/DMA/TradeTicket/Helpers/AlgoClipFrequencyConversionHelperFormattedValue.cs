@@ -8,7 +8,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers
     public partial class AlgoClipFrequencyConversionHelperFormattedValue : AlgoParameterConversionHelperFormattedValue
     {
         [ObservableProperty]
-        private TimeSpan? _clipFrequency = null;
+        public partial TimeSpan? ClipFrequency { get; set; } = null;
 
         /// <summary>
         /// The two units are minutes and seconds rather than currencies, so no ticket data is

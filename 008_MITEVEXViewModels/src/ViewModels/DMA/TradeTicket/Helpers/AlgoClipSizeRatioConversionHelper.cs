@@ -10,7 +10,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers
         private readonly bool _isMaxClipSize;
 
         [ObservableProperty]
-        private decimal _percentageOfTotalQuantity = 0;
+        public partial decimal PercentageOfTotalQuantity { get; set; } = 0;
 
         public AlgoClipSizeRatioConversionHelper(TicketDataViewModel ticketData, bool isMaxClipSize) : base(ticketData)
         {

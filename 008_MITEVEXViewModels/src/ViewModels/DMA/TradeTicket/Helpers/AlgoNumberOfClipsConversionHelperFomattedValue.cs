@@ -10,7 +10,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers
     public partial class AlgoNumberOfClipsConversionHelperFomattedValue : AlgoClipSizeConversionHelperFormattedValue
     {
         [ObservableProperty]
-        private int? _numberOfClips = null;
+        public partial int? NumberOfClips { get; set; } = null;
 
         [ObservableProperty]
         public partial int? NumberOfClipsToBeUsedInAlgo { get; private set; }

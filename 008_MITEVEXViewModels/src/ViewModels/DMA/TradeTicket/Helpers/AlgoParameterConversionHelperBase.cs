@@ -13,12 +13,12 @@ public abstract partial class AlgoParameterConversionHelperBase : ObservableObje
     /// </summary>
     protected bool _changing;
 
-    [ObservableProperty] private string _selectedCurrency;
-    [ObservableProperty] private decimal? _valueInDefaultCurrency;
-    [ObservableProperty] private decimal? _valueInAlternateCurrency;
-    [ObservableProperty] private decimal? _valueInSelectedCurrency;
-    [ObservableProperty] private string _defaultCurrency;
-    [ObservableProperty] private string _alternateCurrency;
+    [ObservableProperty] public partial string SelectedCurrency { get; set; }
+    [ObservableProperty] public partial decimal? ValueInDefaultCurrency { get; set; }
+    [ObservableProperty] public partial decimal? ValueInAlternateCurrency { get; set; }
+    [ObservableProperty] public partial decimal? ValueInSelectedCurrency { get; set; }
+    [ObservableProperty] public partial string DefaultCurrency { get; set; }
+    [ObservableProperty] public partial string AlternateCurrency { get; set; }
     [ObservableProperty] private decimal? _incrementSizeDefaultCurrency;
     [ObservableProperty] private decimal? _incrementSizeAlternateCurrency;
     [ObservableProperty] private decimal? _incrementSizeSelected;

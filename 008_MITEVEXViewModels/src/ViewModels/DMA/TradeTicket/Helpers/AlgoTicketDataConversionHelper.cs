@@ -9,8 +9,8 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers;
 
 public abstract partial class AlgoTicketDataConversionHelper : AlgoParameterConversionHelperBase
 {
-    [ObservableProperty] private bool _isParameterValid = true;
-    [ObservableProperty] private TicketDataViewModel _ticketData;
+    [ObservableProperty] public partial bool IsParameterValid { get; set; } = true;
+    [ObservableProperty] public partial TicketDataViewModel TicketData { get; set; }
 
     protected AlgoTicketDataConversionHelper(TicketDataViewModel ticketData)
     {

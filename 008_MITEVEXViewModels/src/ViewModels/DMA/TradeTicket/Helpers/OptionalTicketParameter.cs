@@ -11,9 +11,9 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers;
 
 public partial class OptionalTicketParameter<T> : ObservableObject
 {
-    [ObservableProperty] private bool useParameter;
-    [ObservableProperty] private T parameterValue;
-    [ObservableProperty] private bool isParameterValid;
+    [ObservableProperty] public partial bool UseParameter { get; set; }
+    [ObservableProperty] public partial T ParameterValue { get; set; }
+    [ObservableProperty] public partial bool IsParameterValid { get; set; }
 
     public OptionalTicketParameter()
     {

@@ -41,20 +41,20 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets
         public string ChaseDistanceInformation { get; } = "The distance in quote currency from best bid/offer where a reference price gets struck. When the top of the book reaches this reference price, a new order gets placed nearer the middle of the book and the old order gets cancelled.";
         public string StrategyInformation { get; } = "Set how aggressive the algo will be.\r\n\r\nYou can customize the parameters in the advanced section.";
         
-        [ObservableProperty] private AggressionLevel algoStrategy = AggressionLevel.Neutral;
-        [ObservableProperty] private OptionalPriceTicketParameter priceLimit = new();
-        [ObservableProperty] private OptionalPriceTicketParameter wouldFillPrice = new();
+        [ObservableProperty] public partial AggressionLevel AlgoStrategy { get; set; } = AggressionLevel.Neutral;
+        [ObservableProperty] public partial OptionalPriceTicketParameter PriceLimit { get; set; } = new();
+        [ObservableProperty] public partial OptionalPriceTicketParameter WouldFillPrice { get; set; } = new();
         
         public ObservableCollection<string> LockoutPeriodOptions { get; } = new ObservableCollection<string>([_seconds, _minutes, _hours]);
         [ObservableProperty] private string selectedLockoutPeriodOption = _seconds;  
-        [ObservableProperty] private OptionalTicketParameter<decimal?> lockoutPeriod = new();
+        [ObservableProperty] public partial OptionalTicketParameter<decimal?> LockoutPeriod { get; set; } = new();
         
         [ObservableProperty]
-        private AdaptiveChaseDistanceHelper chaseDistance;
+        public partial AdaptiveChaseDistanceHelper ChaseDistance { get; set; }
         [ObservableProperty]
-        private AdaptiveChaseClipSizeHelper maxClipSize;
+        public partial AdaptiveChaseClipSizeHelper MaxClipSize { get; set; }
         [ObservableProperty]
-        private AdaptiveChaseClipSizeHelper minClipSize;
+        public partial AdaptiveChaseClipSizeHelper MinClipSize { get; set; }
 
 
         public ObservableCollection<AggressionLevel> AvailableStrategies { get; } = [];

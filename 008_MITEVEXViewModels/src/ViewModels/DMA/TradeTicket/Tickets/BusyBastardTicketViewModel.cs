@@ -17,13 +17,13 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
 public partial class BusyBastardTicketViewModel : AlgoTicketViewModelBase
 {
     [ObservableProperty]
-    TimeSpan totalTimeSpan = TimeSpan.Zero;
+    public partial TimeSpan TotalTimeSpan { get; set; } = TimeSpan.Zero;
 
     [ObservableProperty]
     public partial bool IsTotalTimeSpanValid { get; private set; } = true;
 
     [ObservableProperty]
-    decimal deviation = 0.05M;
+    public partial decimal Deviation { get; set; } = 0.05M;
 
     public ObservableCollection<decimal> QuickFillNumberOfOrders { get; } = new ObservableCollection<decimal>([1M, 2, 3, 4, 5]);
 
@@ -31,13 +31,13 @@ public partial class BusyBastardTicketViewModel : AlgoTicketViewModelBase
     public partial string Aggression { get; private set; }
 
     [ObservableProperty]
-    int? nmmberOfOrdersPerInterval;
+    public partial int? NmmberOfOrdersPerInterval { get; set; }
 
     [ObservableProperty]
     public partial bool IsNmmberOfOrdersPerIntervalValid { get; private set; } = true;
 
     [ObservableProperty]
-    int? maxNumberOfActiveOrders;
+    public partial int? MaxNumberOfActiveOrders { get; set; }
 
     [ObservableProperty]
     public partial bool IsMaxNumberOfActiveOrdersValid { get; private set; } = true;

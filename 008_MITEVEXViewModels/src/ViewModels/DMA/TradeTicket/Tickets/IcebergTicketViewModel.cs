@@ -17,9 +17,9 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
 public partial class IcebergTicketViewModel : AlgoTicketViewModelBase
 {
     [ObservableProperty] private PricePickerViewModel? _limitPriceViewModel;
-    [ObservableProperty] private bool _isLimitPriceValid = true;
+    [ObservableProperty] public partial bool IsLimitPriceValid { get; set; } = true;
 
-    [ObservableProperty] private AlgoNumberOfClipsConversionHelperFomattedValue _clipHelper;
+    [ObservableProperty] public partial AlgoNumberOfClipsConversionHelperFomattedValue ClipHelper { get; set; }
 
     [ObservableProperty] private bool _randomiseClips;
 

@@ -32,16 +32,16 @@ public partial class LimitChaseTicketViewModel : AlgoTicketViewModelBase
     public override string TicketDescription { get; }
 
     #region ChaseDistance --------------------------------------------------------------------------------------------------
-    [ObservableProperty] decimal? _ChaseDistance;
+    [ObservableProperty] public partial decimal? ChaseDistance { get; set; }
 
-    [ObservableProperty] bool _IsChaseDistanceValid = true;
+    [ObservableProperty] public partial bool IsChaseDistanceValid { get; set; } = true;
 
     public string ChaseDistanceInformation { get; } = "The Chase Distance in a limit chase algo defines the maximum allowed deviation from the current best bid/offer. \r\n\r\nFor buy orders, the algo adjusts the price upward to stay within the chase distance, while for sell orders, it adjusts downward.";
     #endregion -----------------------------------------------------------------------------------------------------
 
     #region ChaseSpeed -----------------------------------------------------------------------------------------------------
-    [ObservableProperty] decimal? _ChaseSpeed;
-    [ObservableProperty] bool _IsChaseSpeedValid = true;
+    [ObservableProperty] public partial decimal? ChaseSpeed { get; set; }
+    [ObservableProperty] public partial bool IsChaseSpeedValid { get; set; } = true;
 
     public string ChaseSpeedInformation { get; } = "The number of seconds between each price refresh.";
     #endregion -----------------------------------------------------------------------------------------------------
@@ -66,7 +66,7 @@ public partial class LimitChaseTicketViewModel : AlgoTicketViewModelBase
     [ObservableProperty] public partial AlgoClipSizeRatioConversionHelper MinClipSize { get; private set; }
     [ObservableProperty] public partial AlgoClipSizeRatioConversionHelper MaxClipSize { get; private set; }
 
-    [ObservableProperty] bool _UseMultipleClips = false;
+    [ObservableProperty] public partial bool UseMultipleClips { get; set; } = false;
 
     #endregion -------------------------------------------------------------------------------------------------------
 

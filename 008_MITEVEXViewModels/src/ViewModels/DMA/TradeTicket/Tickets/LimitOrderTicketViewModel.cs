@@ -30,7 +30,7 @@ public partial class LimitOrderTicketViewModel : OrderTicketViewModelBase
     [ObservableProperty] public partial PricePickerViewModel LimitPriceViewModel { get; private set; }
     [ObservableProperty] public partial bool IsLimitPriceValid { get; private set; }
 
-    [ObservableProperty] private TimeInForce _selectedTimeInForce;
+    [ObservableProperty] public partial TimeInForce SelectedTimeInForce { get; set; }
     public ObservableCollection<TimeInForce> TimeInForces { get; } = new();
 
     public override bool HasOwnTradeButtons => false;

@@ -33,28 +33,28 @@ public abstract partial class TicketViewModelBase
 
 
     [ObservableProperty]
-    private TicketDataViewModel ticketData;
+    public partial TicketDataViewModel TicketData { get; set; }
 
     [ObservableProperty]
     public partial string TradeText { get; protected set; }
 
     [ObservableProperty]
-    private bool isReduceOnlySupported;
+    public partial bool IsReduceOnlySupported { get; set; }
 
     [ObservableProperty]
-    private bool isPostOnlySupported;
+    public partial bool IsPostOnlySupported { get; set; }
 
     [ObservableProperty]
-    private decimal? maxOrderQuantity;
+    public partial decimal? MaxOrderQuantity { get; set; }
 
     [ObservableProperty]
-    private decimal? maxOrderValue;
+    public partial decimal? MaxOrderValue { get; set; }
 
     [ObservableProperty]
-    private decimal? minOrderQuantity;
+    public partial decimal? MinOrderQuantity { get; set; }
 
     [ObservableProperty]
-    private decimal? minOrderValue;
+    public partial decimal? MinOrderValue { get; set; }
 
     [ObservableProperty]
     public partial bool IsTicketEnabledForUserOnExchange { get; protected set; }

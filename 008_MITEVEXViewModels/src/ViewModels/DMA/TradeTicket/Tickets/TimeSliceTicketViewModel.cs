@@ -18,7 +18,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
 
 public partial class TimeSliceTicketViewModel : AlgoTicketViewModelBase
 {
-    [ObservableProperty] private TimeSpan _totalTimeSpan = TimeSpan.Zero;
+    [ObservableProperty] public partial TimeSpan TotalTimeSpan { get; set; } = TimeSpan.Zero;
     [ObservableProperty] public partial bool IsTotalTimeSpanValid { get; private set; } = true;
     [ObservableProperty] public partial AlgoNumberOfClipsConversionHelperFomattedValue ClipHelper { get; private set; }
     [ObservableProperty]

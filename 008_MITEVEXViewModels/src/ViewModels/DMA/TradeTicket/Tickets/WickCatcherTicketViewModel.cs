@@ -26,7 +26,7 @@ public partial class WickCatcherTicketViewModel : AlgoTicketViewModelBase
     public override string TicketDescription { get; }
 
     [ObservableProperty]
-    private decimal? _StalkDistance;
+    public partial decimal? StalkDistance { get; set; }
 
     [ObservableProperty]
     public partial bool IsStalkDistanceValid { get; private set; } = true;
@@ -34,7 +34,7 @@ public partial class WickCatcherTicketViewModel : AlgoTicketViewModelBase
     public string StalkSpeedInformation { get; } = "The number of seconds between each price refresh.";
 
     [ObservableProperty]
-    private decimal? _StalkSpeed;
+    public partial decimal? StalkSpeed { get; set; }
 
     [ObservableProperty]
     public partial bool IsStalkSpeedValid { get; private set; } = true;
@@ -45,7 +45,7 @@ public partial class WickCatcherTicketViewModel : AlgoTicketViewModelBase
     public partial OptionalPriceTicketParameter PriceLimit { get; private set; } = new OptionalPriceTicketParameter();
 
     [ObservableProperty]
-    private bool _UseMultipleClips;
+    public partial bool UseMultipleClips { get; set; }
 
     [ObservableProperty]
     public partial AlgoClipSizeRatioConversionHelper MinClipSize { get; private set; }
