@@ -230,7 +230,7 @@ public partial class AlgoInsightsViewModel : ViewModelBase, IDisposable
         {
             // Clones only this algorithm at its full quantity. CloneRemaining passes true to clone
             // only what is left.
-            await AlgoGrid.AlgoProvider.TryCloneAlgos([Algo], isViewingRemainingCloneType: false);
+            await AlgoGrid.AlgoProvider.TryCloneAlgos([Algo], outstandingVolumeOnly: false);
         }
         catch (Exception ex) { await GlobalServices.Logger.Error_UI(ex); }
     }
@@ -240,7 +240,7 @@ public partial class AlgoInsightsViewModel : ViewModelBase, IDisposable
     {
         try
         {
-            await AlgoGrid.AlgoProvider.TryCloneAlgos([Algo], isViewingRemainingCloneType: true);
+            await AlgoGrid.AlgoProvider.TryCloneAlgos([Algo], outstandingVolumeOnly: true);
         }
         catch (Exception ex) { await GlobalServices.Logger.Error_UI(ex); }
     }

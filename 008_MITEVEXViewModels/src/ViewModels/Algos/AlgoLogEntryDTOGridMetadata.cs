@@ -147,7 +147,7 @@ public class AlgoLogEntryDTOGridMetadata
             sourceCache,
             item => item.Id,
             projectionScheduler: projectionScheduler,
-            options: resolvedOptions,
+            virtualizingOptions: resolvedOptions,
             keyStringSelector: keyStringSelector,
             keyComparer: keyComparer);
 
@@ -171,7 +171,7 @@ public class AlgoLogEntryDTOGridMetadata
         // GridFactory reads RowConfigurator when it runs, so the configurator is set before
         // Connect.
         viewModel.SetRowConfigurator(configureRow);
-        viewModel.WithColumns(all: Columns.All, visible: Columns.Visible);
+        viewModel.WithColumns(allColumns: Columns.All, visibleColumns: Columns.Visible);
         viewModel.Connect(sourceCache);
         return viewModel;
     }

@@ -37,20 +37,20 @@ public sealed class AlgoLogEntryDTOViewModel : VirtualizedRowViewModel<AlgoLogEn
     /// property.
     /// </summary>
     public IObservable<Guid> ObserveId()
-        => new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<Guid>(
-            this, nameof(Id), static source => ((AlgoLogEntryDTOViewModel)source).Id, beforeChange: true);
+        => new ReactiveUI.Binding.Observables.PropertyObservable<Guid>(
+            this, nameof(Id), static source => ((AlgoLogEntryDTOViewModel)source).Id, true);
 
     public IObservable<string> ObserveDateTime()
-        => new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(
-            this, nameof(DateTime), static source => ((AlgoLogEntryDTOViewModel)source).DateTime, beforeChange: true);
+        => new ReactiveUI.Binding.Observables.PropertyObservable<string>(
+            this, nameof(DateTime), static source => ((AlgoLogEntryDTOViewModel)source).DateTime, true);
 
     public IObservable<AlgoEventType?> ObserveAlgoEventType()
-        => new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<AlgoEventType?>(
-            this, nameof(AlgoEventType), static source => ((AlgoLogEntryDTOViewModel)source).AlgoEventType, beforeChange: true);
+        => new ReactiveUI.Binding.Observables.PropertyObservable<AlgoEventType?>(
+            this, nameof(AlgoEventType), static source => ((AlgoLogEntryDTOViewModel)source).AlgoEventType, true);
 
     public IObservable<string> ObserveEntry()
-        => new ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(
-            this, nameof(Entry), static source => ((AlgoLogEntryDTOViewModel)source).Entry, beforeChange: true);
+        => new ReactiveUI.Binding.Observables.PropertyObservable<string>(
+            this, nameof(Entry), static source => ((AlgoLogEntryDTOViewModel)source).Entry, true);
 
     /// <summary>
     /// Runs for a fresh row and for a reused instance alike. All four properties are overwritten

@@ -243,7 +243,7 @@ public partial class AlgoMetricsViewModel : ViewModelBase, IDisposable
             var from = string.IsNullOrWhiteSpace(algoFeedback.UserCurrencyAtTimeOfCreation)
                        ? EngineSettingsService.GetUserBaseCurrency()
                        : algoFeedback.UserCurrencyAtTimeOfCreation;
-            feesAmount = ((decimal?)algoFeedback.ExchangeFeesPaidInUserCurrency.Value.RoundDecimalForDisplay()).ToNiceNumber() + " " + from;
+            feesAmount = MITEVEX.Core.Utilities.NumberUtils.ToNiceNumber(MITEVEX.Core.Utilities.NumberUtils.RoundDecimalForDisplay(algoFeedback.ExchangeFeesPaidInUserCurrency.Value)) + " " + from;
         }
 
         string feesBasis = "-";

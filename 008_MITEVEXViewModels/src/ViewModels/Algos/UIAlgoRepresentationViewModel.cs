@@ -368,7 +368,7 @@ public sealed partial class UIAlgoRepresentationViewModel
             }
         });
 
-        ViewErrorsCommand = ReactiveUI.Reactive.ReactiveCommand.CreateFromTask(async () =>
+        ViewErrorsCommand = ReactiveUI.ReactiveCommand.CreateFromTask(async () =>
         {
             try
             {
@@ -600,7 +600,7 @@ public sealed partial class UIAlgoRepresentationViewModel
                     {
                         Header = "Details",
                         IconResourceName = "iconInformation",
-                        Command = ReactiveUI.Reactive.ReactiveCommand.CreateFromTask(async () =>
+                        Command = ReactiveUI.ReactiveCommand.CreateFromTask(async () =>
                         {
                             // The details view model is disposed in the finally block once Show
                             // completes, whether it returned or threw. Dispose errors are logged
@@ -820,7 +820,7 @@ public sealed partial class UIAlgoRepresentationViewModel
     /// </summary>
     private ICommand CreateCommandForSelectedAlgos(Func<List<UIAlgoRepresentation>, Task> task)
     {
-        return ReactiveUI.Reactive.ReactiveCommand.CreateFromTask(async () =>
+        return ReactiveUI.ReactiveCommand.CreateFromTask(async () =>
         {
             if (_executionAlgoManager is null || AlgoGridViewModel is null)
             {
@@ -850,7 +850,7 @@ public sealed partial class UIAlgoRepresentationViewModel
     /// </summary>
     private ICommand CreateCommandForSelectedAlgos(Func<List<ISessionAlgo>, Task> task)
     {
-        return ReactiveUI.Reactive.ReactiveCommand.CreateFromTask(async () =>
+        return ReactiveUI.ReactiveCommand.CreateFromTask(async () =>
         {
             if (_executionAlgoManager is null || AlgoGridViewModel is null)
             {
@@ -1054,18 +1054,18 @@ public sealed partial class UIAlgoRepresentationViewModel
     public Guid AlgoGuid { get; private set; }
     public ExchangeName? Exchange { get; private set; }
     public string? AccountName { get; private set; }
-    public SymbolValue? SymbolSW { get; private set; }
-    public SymbolValue? SymbolExchange { get; private set; }
-    public SymbolDisplayValue? SymbolDisplay { get; private set; }
+    public SymbolValue SymbolSW { get; private set; }
+    public SymbolValue SymbolExchange { get; private set; }
+    public SymbolDisplayValue SymbolDisplay { get; private set; }
     public InstrumentKind? InstrumentKind { get; private set; }
     public ExecutionAlgoName? AlgoName { get; private set; }
     public OrderSide? OrderSide { get; private set; }
-    public CurrencyValue? TotalOrderVolume { get; private set; }
-    public CurrencyValue? TotalOrderVolumeUser { get; private set; }
-    public CurrencyValue? VolumePlaced { get; private set; }
-    public CurrencyValue? FilledQuantity { get; private set; }
-    public CurrencyValue? FilledQuantityUser { get; private set; }
-    public CurrencyValue? AverageExecutionPrice { get; private set; }
+    public CurrencyValue TotalOrderVolume { get; private set; }
+    public CurrencyValue TotalOrderVolumeUser { get; private set; }
+    public CurrencyValue VolumePlaced { get; private set; }
+    public CurrencyValue FilledQuantity { get; private set; }
+    public CurrencyValue FilledQuantityUser { get; private set; }
+    public CurrencyValue AverageExecutionPrice { get; private set; }
     public decimal? FilledPercentage { get; private set; }
     public AlgorithmState? LastKnownState { get; private set; }
     public string? DisplayState { get; private set; }
@@ -1073,16 +1073,16 @@ public sealed partial class UIAlgoRepresentationViewModel
     public DateTime? StartTime { get; private set; }
     public DateTime? EndTime { get; private set; }
     public bool? Archived { get; private set; }
-    public CurrencyValue? ArrivalPrice { get; private set; }
-    public CurrencyValueWeighted? ArrivalSlippageBps { get; private set; }
-    public CurrencyValue? SweepPrice { get; private set; }
-    public CurrencyValueWeighted? SweepSlippageBps { get; private set; }
-    public CurrencyValue? MarketVWAP { get; private set; }
-    public CurrencyValueWeighted? VwapSlippageBps { get; private set; }
-    public CurrencyValue? MarketTWAP { get; private set; }
-    public CurrencyValueWeighted? TwapSlippageBps { get; private set; }
-    public CurrencyValue? ExchangeFeesUser { get; private set; }
-    public CurrencyValueWeighted? ExchangeFeesBps { get; private set; }
+    public CurrencyValue ArrivalPrice { get; private set; }
+    public CurrencyValueWeighted ArrivalSlippageBps { get; private set; }
+    public CurrencyValue SweepPrice { get; private set; }
+    public CurrencyValueWeighted SweepSlippageBps { get; private set; }
+    public CurrencyValue MarketVWAP { get; private set; }
+    public CurrencyValueWeighted VwapSlippageBps { get; private set; }
+    public CurrencyValue MarketTWAP { get; private set; }
+    public CurrencyValueWeighted TwapSlippageBps { get; private set; }
+    public CurrencyValue ExchangeFeesUser { get; private set; }
+    public CurrencyValueWeighted ExchangeFeesBps { get; private set; }
     public decimal? MakerPercentage { get; private set; }
     public decimal? ParticipationRate { get; private set; }
     public string? BaseCurrency { get; private set; }
@@ -1127,19 +1127,19 @@ public sealed partial class UIAlgoRepresentationViewModel
         return ObserveProperty<string?>(nameof(AccountName), x => x.AccountName);
     }
 
-    public IObservable<SymbolValue?> ObserveSymbolSW()
+    public IObservable<SymbolValue> ObserveSymbolSW()
     {
-        return ObserveProperty<SymbolValue?>(nameof(SymbolSW), x => x.SymbolSW);
+        return ObserveProperty<SymbolValue>(nameof(SymbolSW), x => x.SymbolSW);
     }
 
-    public IObservable<SymbolValue?> ObserveSymbolExchange()
+    public IObservable<SymbolValue> ObserveSymbolExchange()
     {
-        return ObserveProperty<SymbolValue?>(nameof(SymbolExchange), x => x.SymbolExchange);
+        return ObserveProperty<SymbolValue>(nameof(SymbolExchange), x => x.SymbolExchange);
     }
 
-    public IObservable<SymbolDisplayValue?> ObserveSymbolDisplay()
+    public IObservable<SymbolDisplayValue> ObserveSymbolDisplay()
     {
-        return ObserveProperty<SymbolDisplayValue?>(nameof(SymbolDisplay), x => x.SymbolDisplay);
+        return ObserveProperty<SymbolDisplayValue>(nameof(SymbolDisplay), x => x.SymbolDisplay);
     }
 
     public IObservable<InstrumentKind?> ObserveInstrumentKind()
@@ -1157,34 +1157,34 @@ public sealed partial class UIAlgoRepresentationViewModel
         return ObserveProperty<OrderSide?>(nameof(OrderSide), x => x.OrderSide);
     }
 
-    public IObservable<CurrencyValue?> ObserveTotalOrderVolume()
+    public IObservable<CurrencyValue> ObserveTotalOrderVolume()
     {
-        return ObserveProperty<CurrencyValue?>(nameof(TotalOrderVolume), x => x.TotalOrderVolume);
+        return ObserveProperty<CurrencyValue>(nameof(TotalOrderVolume), x => x.TotalOrderVolume);
     }
 
-    public IObservable<CurrencyValue?> ObserveTotalOrderVolumeUser()
+    public IObservable<CurrencyValue> ObserveTotalOrderVolumeUser()
     {
-        return ObserveProperty<CurrencyValue?>(nameof(TotalOrderVolumeUser), x => x.TotalOrderVolumeUser);
+        return ObserveProperty<CurrencyValue>(nameof(TotalOrderVolumeUser), x => x.TotalOrderVolumeUser);
     }
 
-    public IObservable<CurrencyValue?> ObserveVolumePlaced()
+    public IObservable<CurrencyValue> ObserveVolumePlaced()
     {
-        return ObserveProperty<CurrencyValue?>(nameof(VolumePlaced), x => x.VolumePlaced);
+        return ObserveProperty<CurrencyValue>(nameof(VolumePlaced), x => x.VolumePlaced);
     }
 
-    public IObservable<CurrencyValue?> ObserveFilledQuantity()
+    public IObservable<CurrencyValue> ObserveFilledQuantity()
     {
-        return ObserveProperty<CurrencyValue?>(nameof(FilledQuantity), x => x.FilledQuantity);
+        return ObserveProperty<CurrencyValue>(nameof(FilledQuantity), x => x.FilledQuantity);
     }
 
-    public IObservable<CurrencyValue?> ObserveFilledQuantityUser()
+    public IObservable<CurrencyValue> ObserveFilledQuantityUser()
     {
-        return ObserveProperty<CurrencyValue?>(nameof(FilledQuantityUser), x => x.FilledQuantityUser);
+        return ObserveProperty<CurrencyValue>(nameof(FilledQuantityUser), x => x.FilledQuantityUser);
     }
 
-    public IObservable<CurrencyValue?> ObserveAverageExecutionPrice()
+    public IObservable<CurrencyValue> ObserveAverageExecutionPrice()
     {
-        return ObserveProperty<CurrencyValue?>(nameof(AverageExecutionPrice), x => x.AverageExecutionPrice);
+        return ObserveProperty<CurrencyValue>(nameof(AverageExecutionPrice), x => x.AverageExecutionPrice);
     }
 
     public IObservable<decimal?> ObserveFilledPercentage()
@@ -1222,54 +1222,54 @@ public sealed partial class UIAlgoRepresentationViewModel
         return ObserveProperty<bool?>(nameof(Archived), x => x.Archived);
     }
 
-    public IObservable<CurrencyValue?> ObserveArrivalPrice()
+    public IObservable<CurrencyValue> ObserveArrivalPrice()
     {
-        return ObserveProperty<CurrencyValue?>(nameof(ArrivalPrice), x => x.ArrivalPrice);
+        return ObserveProperty<CurrencyValue>(nameof(ArrivalPrice), x => x.ArrivalPrice);
     }
 
-    public IObservable<CurrencyValueWeighted?> ObserveArrivalSlippageBps()
+    public IObservable<CurrencyValueWeighted> ObserveArrivalSlippageBps()
     {
-        return ObserveProperty<CurrencyValueWeighted?>(nameof(ArrivalSlippageBps), x => x.ArrivalSlippageBps);
+        return ObserveProperty<CurrencyValueWeighted>(nameof(ArrivalSlippageBps), x => x.ArrivalSlippageBps);
     }
 
-    public IObservable<CurrencyValue?> ObserveSweepPrice()
+    public IObservable<CurrencyValue> ObserveSweepPrice()
     {
-        return ObserveProperty<CurrencyValue?>(nameof(SweepPrice), x => x.SweepPrice);
+        return ObserveProperty<CurrencyValue>(nameof(SweepPrice), x => x.SweepPrice);
     }
 
-    public IObservable<CurrencyValueWeighted?> ObserveSweepSlippageBps()
+    public IObservable<CurrencyValueWeighted> ObserveSweepSlippageBps()
     {
-        return ObserveProperty<CurrencyValueWeighted?>(nameof(SweepSlippageBps), x => x.SweepSlippageBps);
+        return ObserveProperty<CurrencyValueWeighted>(nameof(SweepSlippageBps), x => x.SweepSlippageBps);
     }
 
-    public IObservable<CurrencyValue?> ObserveMarketVWAP()
+    public IObservable<CurrencyValue> ObserveMarketVWAP()
     {
-        return ObserveProperty<CurrencyValue?>(nameof(MarketVWAP), x => x.MarketVWAP);
+        return ObserveProperty<CurrencyValue>(nameof(MarketVWAP), x => x.MarketVWAP);
     }
 
-    public IObservable<CurrencyValueWeighted?> ObserveVwapSlippageBps()
+    public IObservable<CurrencyValueWeighted> ObserveVwapSlippageBps()
     {
-        return ObserveProperty<CurrencyValueWeighted?>(nameof(VwapSlippageBps), x => x.VwapSlippageBps);
+        return ObserveProperty<CurrencyValueWeighted>(nameof(VwapSlippageBps), x => x.VwapSlippageBps);
     }
 
-    public IObservable<CurrencyValue?> ObserveMarketTWAP()
+    public IObservable<CurrencyValue> ObserveMarketTWAP()
     {
-        return ObserveProperty<CurrencyValue?>(nameof(MarketTWAP), x => x.MarketTWAP);
+        return ObserveProperty<CurrencyValue>(nameof(MarketTWAP), x => x.MarketTWAP);
     }
 
-    public IObservable<CurrencyValueWeighted?> ObserveTwapSlippageBps()
+    public IObservable<CurrencyValueWeighted> ObserveTwapSlippageBps()
     {
-        return ObserveProperty<CurrencyValueWeighted?>(nameof(TwapSlippageBps), x => x.TwapSlippageBps);
+        return ObserveProperty<CurrencyValueWeighted>(nameof(TwapSlippageBps), x => x.TwapSlippageBps);
     }
 
-    public IObservable<CurrencyValue?> ObserveExchangeFeesUser()
+    public IObservable<CurrencyValue> ObserveExchangeFeesUser()
     {
-        return ObserveProperty<CurrencyValue?>(nameof(ExchangeFeesUser), x => x.ExchangeFeesUser);
+        return ObserveProperty<CurrencyValue>(nameof(ExchangeFeesUser), x => x.ExchangeFeesUser);
     }
 
-    public IObservable<CurrencyValueWeighted?> ObserveExchangeFeesBps()
+    public IObservable<CurrencyValueWeighted> ObserveExchangeFeesBps()
     {
-        return ObserveProperty<CurrencyValueWeighted?>(nameof(ExchangeFeesBps), x => x.ExchangeFeesBps);
+        return ObserveProperty<CurrencyValueWeighted>(nameof(ExchangeFeesBps), x => x.ExchangeFeesBps);
     }
 
     public IObservable<decimal?> ObserveMakerPercentage()
@@ -1430,13 +1430,13 @@ public sealed partial class UIAlgoRepresentationViewModel
     private static readonly DisplayColumn<UIAlgoRepresentation, Guid, string?> __AccountNameColumn =
         UIAlgoRepresentationGridMetadata.Columns.AccountName;
 
-    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, SymbolValue?> __SymbolSWColumn =
+    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, SymbolValue> __SymbolSWColumn =
         UIAlgoRepresentationGridMetadata.Columns.SymbolSW;
 
-    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, SymbolValue?> __SymbolExchangeColumn =
+    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, SymbolValue> __SymbolExchangeColumn =
         UIAlgoRepresentationGridMetadata.Columns.SymbolExchange;
 
-    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, SymbolDisplayValue?> __SymbolDisplayColumn =
+    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, SymbolDisplayValue> __SymbolDisplayColumn =
         UIAlgoRepresentationGridMetadata.Columns.SymbolDisplay;
 
     private static readonly DisplayColumn<UIAlgoRepresentation, Guid, InstrumentKind?> __InstrumentKindColumn =
@@ -1448,22 +1448,22 @@ public sealed partial class UIAlgoRepresentationViewModel
     private static readonly DisplayColumn<UIAlgoRepresentation, Guid, OrderSide?> __OrderSideColumn =
         UIAlgoRepresentationGridMetadata.Columns.OrderSide;
 
-    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue?> __TotalOrderVolumeColumn =
+    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue> __TotalOrderVolumeColumn =
         UIAlgoRepresentationGridMetadata.Columns.TotalOrderVolume;
 
-    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue?> __TotalOrderVolumeUserColumn =
+    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue> __TotalOrderVolumeUserColumn =
         UIAlgoRepresentationGridMetadata.Columns.TotalOrderVolumeUser;
 
-    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue?> __VolumePlacedColumn =
+    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue> __VolumePlacedColumn =
         UIAlgoRepresentationGridMetadata.Columns.VolumePlaced;
 
-    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue?> __FilledQuantityColumn =
+    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue> __FilledQuantityColumn =
         UIAlgoRepresentationGridMetadata.Columns.FilledQuantity;
 
-    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue?> __FilledQuantityUserColumn =
+    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue> __FilledQuantityUserColumn =
         UIAlgoRepresentationGridMetadata.Columns.FilledQuantityUser;
 
-    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue?> __AverageExecutionPriceColumn =
+    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue> __AverageExecutionPriceColumn =
         UIAlgoRepresentationGridMetadata.Columns.AverageExecutionPrice;
 
     private static readonly DisplayColumn<UIAlgoRepresentation, Guid, decimal?> __FilledPercentageColumn =
@@ -1487,34 +1487,34 @@ public sealed partial class UIAlgoRepresentationViewModel
     private static readonly DisplayColumn<UIAlgoRepresentation, Guid, bool?> __ArchivedColumn =
         UIAlgoRepresentationGridMetadata.Columns.Archived;
 
-    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue?> __ArrivalPriceColumn =
+    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue> __ArrivalPriceColumn =
         UIAlgoRepresentationGridMetadata.Columns.ArrivalPrice;
 
-    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValueWeighted?>
+    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValueWeighted>
         __ArrivalSlippageBpsColumn = UIAlgoRepresentationGridMetadata.Columns.ArrivalSlippageBps;
 
-    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue?> __SweepPriceColumn =
+    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue> __SweepPriceColumn =
         UIAlgoRepresentationGridMetadata.Columns.SweepPrice;
 
-    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValueWeighted?>
+    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValueWeighted>
         __SweepSlippageBpsColumn = UIAlgoRepresentationGridMetadata.Columns.SweepSlippageBps;
 
-    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue?> __MarketVWAPColumn =
+    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue> __MarketVWAPColumn =
         UIAlgoRepresentationGridMetadata.Columns.MarketVWAP;
 
-    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValueWeighted?> __VwapSlippageBpsColumn =
+    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValueWeighted> __VwapSlippageBpsColumn =
         UIAlgoRepresentationGridMetadata.Columns.VwapSlippageBps;
 
-    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue?> __MarketTWAPColumn =
+    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue> __MarketTWAPColumn =
         UIAlgoRepresentationGridMetadata.Columns.MarketTWAP;
 
-    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValueWeighted?>
+    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValueWeighted>
         __TwapSlippageBpsColumn = UIAlgoRepresentationGridMetadata.Columns.TwapSlippageBps;
 
-    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue?> __ExchangeFeesUserColumn =
+    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValue> __ExchangeFeesUserColumn =
         UIAlgoRepresentationGridMetadata.Columns.ExchangeFeesUser;
 
-    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValueWeighted?> __ExchangeFeesBpsColumn =
+    private static readonly DisplayColumn<UIAlgoRepresentation, Guid, CurrencyValueWeighted> __ExchangeFeesBpsColumn =
         UIAlgoRepresentationGridMetadata.Columns.ExchangeFeesBps;
 
     private static readonly DisplayColumn<UIAlgoRepresentation, Guid, decimal?> __MakerPercentageColumn =

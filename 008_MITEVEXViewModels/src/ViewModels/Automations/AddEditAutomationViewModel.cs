@@ -18,6 +18,7 @@ using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
 using MITEVEX.Models.DTO.Private;
+using MITEVEX.Models.DTO.Settings;
 using MITEVEX.Models.EngineModels.Automations;
 using MITEVEX.Models.EngineModels.Automations.Actions.CreationParameters;
 using MITEVEX.Models.EngineModels.Automations.Conditions.CreationParameters;
@@ -838,7 +839,7 @@ public partial class AddEditAutomationViewModel : ViewModelBase, IDoWorkDialogCo
                     newParameters.NotificationParameters, newParameters.ExpiryDateUtc);
                 
                 var res = await overlayDialogService.ShowOptionalConfirmationDialog("Automation Confirmation", confirmAutomationCreationViewModel,
-                    nameof(UISettings.ConfirmAutomationCreation), "Don't show this again");
+                    nameof(UISettingsDTO.ConfirmAutomationCreation), "Don't show this again");
 
                 if (res != DialogResult.Yes)
                 {

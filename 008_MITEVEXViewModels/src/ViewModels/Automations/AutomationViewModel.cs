@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DynamicData;
 using DynamicData.Binding;
-using ReactiveUI;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.DTO.Settings;
@@ -30,6 +29,7 @@ using System.Reactive.Subjects;
 using System.Windows.Input;
 
 namespace MITEVEX.ViewModels.ViewModels.Automations;
+using ReactiveUI;
 
 public partial class AutomationViewModel : ViewModelBase, IDisposable
 {

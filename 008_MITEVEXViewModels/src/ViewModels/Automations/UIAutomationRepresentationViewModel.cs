@@ -463,11 +463,11 @@ namespace MITEVEX.ViewModels.ViewModels.Automations
                             if (_automationGridViewModel?.AutomationProvider.AutomationManager is null)
                                 return;
 
-                            var inputBox = new SendLogsDialogViewModel(userEmail: null, "Automation");
+                            var inputBox = new SendLogsDialogViewModel(userText: null, "Automation");
 
                             // Logs are sent only when the user picks the primary button.
                             // Cancelling or closing the dialog sends nothing.
-                            if (await DesktopServices.WindowDialogService.ShowDialog("Report an Issue", inputBox, "Send to Developers", "Cancel", size: new DialogSize(450, 550)) is DialogResult.Primary)
+                            if (await DesktopServices.WindowDialogService.ShowDialog("Report an Issue", inputBox, "Send to Developers", "Cancel", initialSize: new DialogSize(450, 550)) is DialogResult.Primary)
                             {
                                 // SendLogs reports success as a bool, and the user is shown the
                                 // matching result dialog.

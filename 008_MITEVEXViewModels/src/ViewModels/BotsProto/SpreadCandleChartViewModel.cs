@@ -92,25 +92,18 @@ public partial class SpreadCandleChartViewModel : ViewModelBase
             linkedCancellation.Token.ThrowIfCancellationRequested();
 
             _bridge = new SpreadChartBridge(this);
-            TradingViewChartSessionOptions options = new(
-                "SpreaderBotProtoChart",
-                "tv.charting-host.example/spreader/spreadcandles.html",
-                nativeLibraryPath,
-                compilationCacheDirectory,
-                "MITEVEX.Spreader.TradingView")
-            {
-                OnDiagnostic = OnChartDiagnostic
-            };
 
-            // The bridge is created first because the session factory needs it as its data source.
-            _session = sessionFactory.Create(_bridge, options);
+            // The bridge is created first because the session needs it as its data source.
+            _session = sessionFactory.CreateCandleChartSession();
+            if (_session is ITradingViewDiagnosticsSource diagnostics)
+                diagnostics.Diagnostic += OnChartDiagnostic;
             // Any earlier error state is cleared before initialization. A failing InitializeAsync
             // leaves these values and propagates the exception to the caller.
             IsChartLoaded = true;
             ChartError = false;
             ChartErrorText = string.Empty;
 
-            await _session.InitializeAsync(linkedCancellation.Token);
+            await _session.InitializeAsync(ChartUrl, nativeLibraryPath!, compilationCacheDirectory!, _bridge, linkedCancellation.Token);
             // The bot may have been attached before the session existed. This push covers that
             // order.
             await PushBotAsync();

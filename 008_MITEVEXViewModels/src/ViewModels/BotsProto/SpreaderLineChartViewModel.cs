@@ -71,39 +71,36 @@ public partial class SpreaderLineChartViewModel : MITEVEX.Core.ViewModels.ViewMo
             // held.
             await DisposeChartSessionAsync();
 
-            var session = await sessionFactory.CreateSessionAsync(new SpreaderLineChartSessionOptions
-            {
-                ChartUrl = ChartUrl,
-                NativeLibraryPath = nativeLibraryPath,
-                CompilationCacheDirectory = compilationCacheDirectory,
-                Theme = _isDarkTheme ? "Dark" : "Light",
-            }, linkedCancellation.Token);
+            var session = sessionFactory.CreateLineChartSession();
 
             _session = session;
-            ((TradingViewChartSession)session).Diagnostic += OnChartDiagnostic;
+            if (session is ITradingViewDiagnosticsSource diagnostics)
+                diagnostics.Diagnostic += OnChartDiagnostic;
 
             // The new session gets the current bot name, history, theme and cap once it has this
             // data source.
-            await session.AttachDataSourceAsync(this, linkedCancellation.Token);
+            await session.InitializeAsync(ChartUrl, nativeLibraryPath, compilationCacheDirectory, this, linkedCancellation.Token);
             await PushBotMetadataAsync();
             await PushAllDataAsync();
             await PushThemeAsync();
             await PushMaxPointsAsync();
 
-            await PlatformServices.Dispatcher.InvokeOnUIThreadAsync(() =>
+            await PlatformServices.Dispatcher.InvokeAsync(() =>
             {
                 IsChartLoaded = true;
                 ChartError = false;
+                return true;
             });
         }
         catch (Exception ex)
         {
             await MITEVEX.Utilities.GlobalServices.Logger.Error_UI(ex, nameof(AttachChartAsync));
-            await PlatformServices.Dispatcher.InvokeOnUIThreadAsync(() =>
+            await PlatformServices.Dispatcher.InvokeAsync(() =>
             {
                 IsChartLoaded = false;
                 ChartErrorText = "The spread line chart failed to start.\n" + ex.Message;
                 ChartError = true;
+                return true;
             });
             // The UI error state is set first, then the exception is rethrown so the caller still
             // sees the failure.

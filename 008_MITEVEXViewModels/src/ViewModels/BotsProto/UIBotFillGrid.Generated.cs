@@ -161,7 +161,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
             /// of the rows under any group header with AggregationHelpers.
             /// </summary>
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, string> RowKey = 
-                new("RowKey", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.RowKey(model), isKey: true)
+                new("RowKey", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.RowKey(model))
                 {
                     ColumnHeader = "Fill Id",
                     BindingMember = "RowKey",
@@ -180,7 +180,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
                     AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotFillAutoCellViewModel.Create
                 };
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, string> ExecutionTimeUTC = 
-                new("ExecutionTimeUTC", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.ExecutionTimeUTC(model), isKey: true)
+                new("ExecutionTimeUTC", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.ExecutionTimeUTC(model))
                 {
                     ColumnHeader = "Time (UTC)",
                     BindingMember = "ExecutionTimeUTC",
@@ -200,7 +200,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
                     AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotFillAutoCellViewModel.Create
                 };
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, string> LegName = 
-                new("LegName", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.LegName(model), isKey: true)
+                new("LegName", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.LegName(model))
                 {
                     ColumnHeader = "Leg",
                     BindingMember = "LegName",
@@ -219,7 +219,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
                     AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotFillAutoCellViewModel.Create
                 };
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, string> LegGuid = 
-                new("LegGuid", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.LegGuid(model), isKey: true)
+                new("LegGuid", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.LegGuid(model))
                 {
                     ColumnHeader = "Leg Guid",
                     BindingMember = "LegGuid",
@@ -244,7 +244,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
             /// value.
             /// </summary>
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, MITEVEX.WebService.Models.ExchangeName?> ExchangeName = 
-                new("ExchangeName", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.ExchangeName(model), isKey: true)
+                new("ExchangeName", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.ExchangeName(model))
                 {
                     ColumnHeader = "Exchange",
                     BindingMember = "ExchangeName",
@@ -264,7 +264,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
                     AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotFillAutoCellViewModel.Create
                 };
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, MITEVEX.WebService.Models.ExchangeSite?> ExchangeSite = 
-                new("ExchangeSite", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.ExchangeSite(model), isKey: true)
+                new("ExchangeSite", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.ExchangeSite(model))
                 {
                     ColumnHeader = "Site",
                     BindingMember = "ExchangeSite",
@@ -284,7 +284,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
                     AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotFillAutoCellViewModel.Create
                 };
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, MITEVEX.WebService.Models.ExchangeInstrumentKind?> ExchangeInstrumentKind = 
-                new("ExchangeInstrumentKind", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.ExchangeInstrumentKind(model), isKey: true)
+                new("ExchangeInstrumentKind", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.ExchangeInstrumentKind(model))
                 {
                     ColumnHeader = "Exch. Instr. Kind",
                     BindingMember = "ExchangeInstrumentKind",
@@ -304,7 +304,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
                     AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotFillAutoCellViewModel.Create
                 };
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, string> SymbolSW = 
-                new("SymbolSW", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.SymbolSW(model), isKey: true)
+                new("SymbolSW", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.SymbolSW(model))
                 {
                     ColumnHeader = "Symbol (MITEVEX)",
                     BindingMember = "SymbolSW",
@@ -323,7 +323,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
                     AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotFillAutoCellViewModel.Create
                 };
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, string> SymbolExchange = 
-                new("SymbolExchange", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.SymbolExchange(model), isKey: true)
+                new("SymbolExchange", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.SymbolExchange(model))
                 {
                     ColumnHeader = "Symbol (Exch)",
                     BindingMember = "SymbolExchange",
@@ -342,7 +342,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
                     AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotFillAutoCellViewModel.Create
                 };
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, MITEVEX.Models.EngineModels.BuySell?> BuySell = 
-                new("BuySell", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.BuySell(model), isKey: true)
+                new("BuySell", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.BuySell(model))
                 {
                     ColumnHeader = "Buy/Sell",
                     BindingMember = "BuySell",
@@ -367,7 +367,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
             /// values is handled by AggregationHelpers rather than by EnumAggregators.
             /// </summary>
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, bool?> IsMaker = 
-                new("IsMaker", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.IsMaker(model), isKey: true)
+                new("IsMaker", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.IsMaker(model))
                 {
                     ColumnHeader = "Maker",
                     BindingMember = "IsMaker",
@@ -390,7 +390,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
             /// come from DecimalCellWithSettings, configured by the settings factory.
             /// </summary>
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, decimal?> FilledQuantity = 
-                new("FilledQuantity", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.FilledQuantity(model), isKey: true)
+                new("FilledQuantity", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.FilledQuantity(model))
                 {
                     ColumnHeader = "Filled Qty",
                     BindingMember = "FilledQuantity",
@@ -415,7 +415,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
                     AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotFillAutoCellViewModel.Create
                 };
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, decimal?> FilledQuantityQuote = 
-                new("FilledQuantityQuote", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.FilledQuantityQuote(model), isKey: true)
+                new("FilledQuantityQuote", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.FilledQuantityQuote(model))
                 {
                     ColumnHeader = "Filled Qty (quote)",
                     BindingMember = "FilledQuantityQuote",
@@ -440,7 +440,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
                     AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotFillAutoCellViewModel.Create
                 };
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, decimal?> FilledQuantityUserCurrency = 
-                new("FilledQuantityUserCurrency", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.FilledQuantityUserCurrency(model), isKey: true)
+                new("FilledQuantityUserCurrency", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.FilledQuantityUserCurrency(model))
                 {
                     ColumnHeader = "Filled Qty (user)",
                     BindingMember = "FilledQuantityUserCurrency",
@@ -465,7 +465,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
                     AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotFillAutoCellViewModel.Create
                 };
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, string> QuantityExchangeUnit = 
-                new("QuantityExchangeUnit", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.QuantityExchangeUnit(model), isKey: true)
+                new("QuantityExchangeUnit", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.QuantityExchangeUnit(model))
                 {
                     ColumnHeader = "Qty Currency",
                     BindingMember = "QuantityExchangeUnit",
@@ -484,7 +484,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
                     AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotFillAutoCellViewModel.Create
                 };
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, string> UserCurrency = 
-                new("UserCurrency", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.UserCurrency(model), isKey: true)
+                new("UserCurrency", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.UserCurrency(model))
                 {
                     ColumnHeader = "User Currency",
                     BindingMember = "UserCurrency",
@@ -503,7 +503,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
                     AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotFillAutoCellViewModel.Create
                 };
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, decimal?> Price = 
-                new("Price", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.Price(model), isKey: true)
+                new("Price", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.Price(model))
                 {
                     ColumnHeader = "Price",
                     BindingMember = "Price",
@@ -528,7 +528,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
                     AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotFillAutoCellViewModel.Create
                 };
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, string> OrderId = 
-                new("OrderId", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.OrderId(model), isKey: true)
+                new("OrderId", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.OrderId(model))
                 {
                     ColumnHeader = "Order Id",
                     BindingMember = "OrderId",
@@ -547,7 +547,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
                     AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotFillAutoCellViewModel.Create
                 };
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, string> ClientOrderId = 
-                new("ClientOrderId", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.ClientOrderId(model), isKey: true)
+                new("ClientOrderId", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.ClientOrderId(model))
                 {
                     ColumnHeader = "Client Order Id",
                     BindingMember = "ClientOrderId",
@@ -566,7 +566,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
                     AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotFillAutoCellViewModel.Create
                 };
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, string> AccountName = 
-                new("AccountName", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.AccountName(model), isKey: true)
+                new("AccountName", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.AccountName(model))
                 {
                     ColumnHeader = "Acc. Name",
                     BindingMember = "AccountName",
@@ -585,7 +585,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
                     AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotFillAutoCellViewModel.Create
                 };
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, string> ApiKeyUniqueId = 
-                new("ApiKeyUniqueId", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.ApiKeyUniqueId(model), isKey: true)
+                new("ApiKeyUniqueId", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.ApiKeyUniqueId(model))
                 {
                     ColumnHeader = "Api Key Id",
                     BindingMember = "ApiKeyUniqueId",
@@ -604,7 +604,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
                     AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotFillAutoCellViewModel.Create
                 };
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, string> SourceGuid = 
-                new("SourceGuid", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.SourceGuid(model), isKey: true)
+                new("SourceGuid", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.SourceGuid(model))
                 {
                     ColumnHeader = "Source Guid",
                     BindingMember = "SourceGuid",
@@ -628,7 +628,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
             /// applies to this int column.
             /// </summary>
             public static readonly VirtualGrid.Common.DisplayColumn<MITEVEX.ViewModels.Models.UIBotFill, string, int?> HashCode = 
-                new("HashCode", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.HashCode(model), isKey: true)
+                new("HashCode", model => MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillGridMetadata.HashCode(model))
                 {
                     ColumnHeader = "Hash Code",
                     BindingMember = "HashCode",

@@ -200,117 +200,117 @@ private static readonly global::VirtualGrid.Common.DisplayColumn<global::MITEVEX
         // Observable wrappers for generated columns.
         public global::System.IObservable<string> ObserveRowKey()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, nameof(RowKey), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).RowKey, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, nameof(RowKey), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).RowKey, true);
         }
 
         public global::System.IObservable<string> ObserveExecutionTimeUTC()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, nameof(ExecutionTimeUTC), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).ExecutionTimeUTC, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, nameof(ExecutionTimeUTC), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).ExecutionTimeUTC, true);
         }
 
         public global::System.IObservable<string> ObserveLegName()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, nameof(LegName), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).LegName, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, nameof(LegName), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).LegName, true);
         }
 
         public global::System.IObservable<string> ObserveLegGuid()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, nameof(LegGuid), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).LegGuid, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, nameof(LegGuid), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).LegGuid, true);
         }
 
         public global::System.IObservable<MITEVEX.WebService.Models.ExchangeName?> ObserveExchangeName()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<MITEVEX.WebService.Models.ExchangeName?>(this, nameof(ExchangeName), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).ExchangeName, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<MITEVEX.WebService.Models.ExchangeName?>(this, nameof(ExchangeName), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).ExchangeName, true);
         }
 
         public global::System.IObservable<MITEVEX.WebService.Models.ExchangeSite?> ObserveExchangeSite()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<MITEVEX.WebService.Models.ExchangeSite?>(this, nameof(ExchangeSite), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).ExchangeSite, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<MITEVEX.WebService.Models.ExchangeSite?>(this, nameof(ExchangeSite), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).ExchangeSite, true);
         }
 
         public global::System.IObservable<MITEVEX.WebService.Models.ExchangeInstrumentKind?> ObserveExchangeInstrumentKind()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<MITEVEX.WebService.Models.ExchangeInstrumentKind?>(this, nameof(ExchangeInstrumentKind), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).ExchangeInstrumentKind, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<MITEVEX.WebService.Models.ExchangeInstrumentKind?>(this, nameof(ExchangeInstrumentKind), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).ExchangeInstrumentKind, true);
         }
 
         public global::System.IObservable<string> ObserveSymbolSW()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, nameof(SymbolSW), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).SymbolSW, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, nameof(SymbolSW), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).SymbolSW, true);
         }
 
         public global::System.IObservable<string> ObserveSymbolExchange()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, nameof(SymbolExchange), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).SymbolExchange, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, nameof(SymbolExchange), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).SymbolExchange, true);
         }
 
         public global::System.IObservable<MITEVEX.Models.EngineModels.BuySell?> ObserveBuySell()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<MITEVEX.Models.EngineModels.BuySell?>(this, nameof(BuySell), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).BuySell, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<MITEVEX.Models.EngineModels.BuySell?>(this, nameof(BuySell), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).BuySell, true);
         }
 
         public global::System.IObservable<bool?> ObserveIsMaker()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<bool?>(this, nameof(IsMaker), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).IsMaker, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<bool?>(this, nameof(IsMaker), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).IsMaker, true);
         }
 
         public global::System.IObservable<decimal?> ObserveFilledQuantity()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<decimal?>(this, nameof(FilledQuantity), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).FilledQuantity, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<decimal?>(this, nameof(FilledQuantity), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).FilledQuantity, true);
         }
 
         public global::System.IObservable<decimal?> ObserveFilledQuantityQuote()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<decimal?>(this, nameof(FilledQuantityQuote), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).FilledQuantityQuote, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<decimal?>(this, nameof(FilledQuantityQuote), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).FilledQuantityQuote, true);
         }
 
         public global::System.IObservable<decimal?> ObserveFilledQuantityUserCurrency()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<decimal?>(this, nameof(FilledQuantityUserCurrency), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).FilledQuantityUserCurrency, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<decimal?>(this, nameof(FilledQuantityUserCurrency), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).FilledQuantityUserCurrency, true);
         }
 
         public global::System.IObservable<string> ObserveQuantityExchangeUnit()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, nameof(QuantityExchangeUnit), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).QuantityExchangeUnit, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, nameof(QuantityExchangeUnit), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).QuantityExchangeUnit, true);
         }
 
         public global::System.IObservable<string> ObserveUserCurrency()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, nameof(UserCurrency), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).UserCurrency, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, nameof(UserCurrency), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).UserCurrency, true);
         }
 
         public global::System.IObservable<decimal?> ObservePrice()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<decimal?>(this, nameof(Price), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).Price, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<decimal?>(this, nameof(Price), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).Price, true);
         }
 
         public global::System.IObservable<string> ObserveOrderId()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, nameof(OrderId), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).OrderId, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, nameof(OrderId), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).OrderId, true);
         }
 
         public global::System.IObservable<string> ObserveClientOrderId()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, nameof(ClientOrderId), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).ClientOrderId, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, nameof(ClientOrderId), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).ClientOrderId, true);
         }
 
         public global::System.IObservable<string> ObserveAccountName()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, nameof(AccountName), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).AccountName, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, nameof(AccountName), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).AccountName, true);
         }
 
         public global::System.IObservable<string> ObserveApiKeyUniqueId()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, nameof(ApiKeyUniqueId), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).ApiKeyUniqueId, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, nameof(ApiKeyUniqueId), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).ApiKeyUniqueId, true);
         }
 
         public global::System.IObservable<string> ObserveSourceGuid()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, nameof(SourceGuid), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).SourceGuid, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, nameof(SourceGuid), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).SourceGuid, true);
         }
 
         public global::System.IObservable<int?> ObserveHashCode()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<int?>(this, nameof(HashCode), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).HashCode, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<int?>(this, nameof(HashCode), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotFillViewModel)source).HashCode, true);
         }
 
 

@@ -48,22 +48,22 @@ private static readonly global::VirtualGrid.Common.DisplayColumn<global::MITEVEX
         // Observable wrappers for generated columns.
         public global::System.IObservable<global::System.Guid> ObserveId()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<global::System.Guid>(this, nameof(Id), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotLogEntryViewModel)source).Id, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<global::System.Guid>(this, nameof(Id), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotLogEntryViewModel)source).Id, true);
         }
 
         public global::System.IObservable<string> ObserveDateTime()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, nameof(DateTime), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotLogEntryViewModel)source).DateTime, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, nameof(DateTime), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotLogEntryViewModel)source).DateTime, true);
         }
 
         public global::System.IObservable<MITEVEX.Models.EngineModels.Algos.Bots.BotLogEntryType?> ObserveBotLogEntryType()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<MITEVEX.Models.EngineModels.Algos.Bots.BotLogEntryType?>(this, nameof(BotLogEntryType), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotLogEntryViewModel)source).BotLogEntryType, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<MITEVEX.Models.EngineModels.Algos.Bots.BotLogEntryType?>(this, nameof(BotLogEntryType), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotLogEntryViewModel)source).BotLogEntryType, true);
         }
 
         public global::System.IObservable<string> ObserveEntry()
         {
-            return new global::ReactiveUI.Binding.Reactive.Observables.PropertyObservable<string>(this, nameof(Entry), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotLogEntryViewModel)source).Entry, true);
+            return new global::ReactiveUI.Binding.Observables.PropertyObservable<string>(this, nameof(Entry), static source => ((global::MITEVEX.ViewModels.ViewModels.BotsProto.UIBotLogEntryViewModel)source).Entry, true);
         }
 
 

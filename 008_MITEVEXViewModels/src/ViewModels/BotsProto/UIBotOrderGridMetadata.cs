@@ -266,8 +266,7 @@ public class UIBotOrderGridMetadata
 		/// </summary>
 		public static readonly DisplayColumn<UIBotOrder, string, string> RowKey = new DisplayColumn<UIBotOrder, string, string>(
 			"RowKey",
-			(UIBotOrder model) => UIBotOrderGridMetadata.RowKey(model),
-			isKey: true)
+			(UIBotOrder model) => UIBotOrderGridMetadata.RowKey(model))
 		{
 			ColumnHeader = "Id",
 			BindingMember = "RowKey",
@@ -288,8 +287,7 @@ public class UIBotOrderGridMetadata
 
 		public static readonly DisplayColumn<UIBotOrder, string, string> DateTime = new DisplayColumn<UIBotOrder, string, string>(
 			"DateTime",
-			(UIBotOrder model) => UIBotOrderGridMetadata.DateTime(model),
-			isKey: true)
+			(UIBotOrder model) => UIBotOrderGridMetadata.DateTime(model))
 		{
 			ColumnHeader = "Time (UTC)",
 			BindingMember = "DateTime",
@@ -311,8 +309,7 @@ public class UIBotOrderGridMetadata
 
 		public static readonly DisplayColumn<UIBotOrder, string, string> LegName = new DisplayColumn<UIBotOrder, string, string>(
 			"LegName",
-			(UIBotOrder model) => UIBotOrderGridMetadata.LegName(model),
-			isKey: true)
+			(UIBotOrder model) => UIBotOrderGridMetadata.LegName(model))
 		{
 			ColumnHeader = "Leg",
 			BindingMember = "LegName",
@@ -333,8 +330,7 @@ public class UIBotOrderGridMetadata
 
 		public static readonly DisplayColumn<UIBotOrder, string, ExchangeName?> ExchangeName = new DisplayColumn<UIBotOrder, string, ExchangeName?>(
 			"ExchangeName",
-			(UIBotOrder model) => UIBotOrderGridMetadata.ExchangeName(model),
-			isKey: true)
+			(UIBotOrder model) => UIBotOrderGridMetadata.ExchangeName(model))
 		{
 			ColumnHeader = "Exchange",
 			BindingMember = "ExchangeName",
@@ -356,8 +352,7 @@ public class UIBotOrderGridMetadata
 
 		public static readonly DisplayColumn<UIBotOrder, string, string> SymbolSW = new DisplayColumn<UIBotOrder, string, string>(
 			"SymbolSW",
-			(UIBotOrder model) => UIBotOrderGridMetadata.SymbolSW(model),
-			isKey: true)
+			(UIBotOrder model) => UIBotOrderGridMetadata.SymbolSW(model))
 		{
 			ColumnHeader = "Symbol (MITEVEX)",
 			BindingMember = "SymbolSW",
@@ -378,8 +373,7 @@ public class UIBotOrderGridMetadata
 
 		public static readonly DisplayColumn<UIBotOrder, string, PositionSide?> PositionSide = new DisplayColumn<UIBotOrder, string, PositionSide?>(
 			"PositionSide",
-			(UIBotOrder model) => UIBotOrderGridMetadata.PositionSide(model),
-			isKey: true)
+			(UIBotOrder model) => UIBotOrderGridMetadata.PositionSide(model))
 		{
 			ColumnHeader = "Side",
 			BindingMember = "PositionSide",
@@ -402,8 +396,7 @@ public class UIBotOrderGridMetadata
 
 		public static readonly DisplayColumn<UIBotOrder, string, OrderState?> OrderState = new DisplayColumn<UIBotOrder, string, OrderState?>(
 			"OrderState",
-			(UIBotOrder model) => UIBotOrderGridMetadata.OrderState(model),
-			isKey: true)
+			(UIBotOrder model) => UIBotOrderGridMetadata.OrderState(model))
 		{
 			ColumnHeader = "State",
 			BindingMember = "OrderState",
@@ -429,8 +422,7 @@ public class UIBotOrderGridMetadata
 		/// </summary>
 		public static readonly DisplayColumn<UIBotOrder, string, decimal?> QuantityExchange = new DisplayColumn<UIBotOrder, string, decimal?>(
 			"QuantityExchange",
-			(UIBotOrder model) => UIBotOrderGridMetadata.QuantityExchange(model),
-			isKey: true)
+			(UIBotOrder model) => UIBotOrderGridMetadata.QuantityExchange(model))
 		{
 			ColumnHeader = "Qty (exch)",
 			BindingMember = "QuantityExchange",
@@ -453,8 +445,7 @@ public class UIBotOrderGridMetadata
 
 		public static readonly DisplayColumn<UIBotOrder, string, string?> QuantityExchangeUnit = new DisplayColumn<UIBotOrder, string, string?>(
 			"QuantityExchangeUnit",
-			(UIBotOrder model) => UIBotOrderGridMetadata.QuantityExchangeUnit(model),
-			isKey: true)
+			(UIBotOrder model) => UIBotOrderGridMetadata.QuantityExchangeUnit(model))
 		{
 			ColumnHeader = "Qty Currency",
 			BindingMember = "QuantityExchangeUnit",
@@ -475,8 +466,7 @@ public class UIBotOrderGridMetadata
 
 		public static readonly DisplayColumn<UIBotOrder, string, decimal?> FilledQuantity = new DisplayColumn<UIBotOrder, string, decimal?>(
 			"FilledQuantity",
-			(UIBotOrder model) => UIBotOrderGridMetadata.FilledQuantity(model),
-			isKey: true)
+			(UIBotOrder model) => UIBotOrderGridMetadata.FilledQuantity(model))
 		{
 			ColumnHeader = "Filled",
 			BindingMember = "FilledQuantity",
@@ -499,8 +489,7 @@ public class UIBotOrderGridMetadata
 
 		public static readonly DisplayColumn<UIBotOrder, string, decimal?> AveragePrice = new DisplayColumn<UIBotOrder, string, decimal?>(
 			"AveragePrice",
-			(UIBotOrder model) => UIBotOrderGridMetadata.AveragePrice(model),
-			isKey: true)
+			(UIBotOrder model) => UIBotOrderGridMetadata.AveragePrice(model))
 		{
 			ColumnHeader = "Average Price",
 			BindingMember = "AveragePrice",

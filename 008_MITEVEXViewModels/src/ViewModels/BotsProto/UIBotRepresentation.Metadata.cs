@@ -65,9 +65,8 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
             /// Represents the BotGuid column.
             /// </summary>
             public static readonly DisplayColumn<global::MITEVEX.ViewModels.Models.UIBotRepresentation, Guid, Guid> BotGuid = new DisplayColumn<global::MITEVEX.ViewModels.Models.UIBotRepresentation, Guid, Guid>(
-                propertyName: "BotGuid",
-                accessor: model => UIBotRepresentationGridMetadata.BotGuid(model),
-                isKey: true)
+                memberPath: "BotGuid",
+                valueGetter: model => UIBotRepresentationGridMetadata.BotGuid(model))
             {
                 // ColumnIndex values 0 to 7 follow the order of Columns.All. Keep them in step
                 // when a column is added or moved.
@@ -92,9 +91,8 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
             /// Represents the BotName column.
             /// </summary>
             public static readonly DisplayColumn<global::MITEVEX.ViewModels.Models.UIBotRepresentation, Guid, global::MITEVEX.Models.EngineModels.Algos.Bots.BotName> BotName = new DisplayColumn<global::MITEVEX.ViewModels.Models.UIBotRepresentation, Guid, global::MITEVEX.Models.EngineModels.Algos.Bots.BotName>(
-                propertyName: "BotName",
-                accessor: model => UIBotRepresentationGridMetadata.BotName(model),
-                isKey: true)
+                memberPath: "BotName",
+                valueGetter: model => UIBotRepresentationGridMetadata.BotName(model))
             {
                 // Sorting and group aggregation for this enum column go through EnumComparers and
                 // EnumAggregators below, so it orders by member name rather than numeric value.
@@ -121,9 +119,8 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
             /// Represents the State column.
             /// </summary>
             public static readonly DisplayColumn<global::MITEVEX.ViewModels.Models.UIBotRepresentation, Guid, global::MITEVEX.Models.EngineModels.Algos.Bots.BotState> State = new DisplayColumn<global::MITEVEX.ViewModels.Models.UIBotRepresentation, Guid, global::MITEVEX.Models.EngineModels.Algos.Bots.BotState>(
-                propertyName: "State",
-                accessor: model => UIBotRepresentationGridMetadata.State(model),
-                isKey: true)
+                memberPath: "State",
+                valueGetter: model => UIBotRepresentationGridMetadata.State(model))
             {
                 ColumnHeader = "State",
                 BindingMember = "State",
@@ -148,9 +145,8 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
             /// Represents the OnlineStatus column.
             /// </summary>
             public static readonly DisplayColumn<global::MITEVEX.ViewModels.Models.UIBotRepresentation, Guid, global::MITEVEX.Models.UtilitiesModels.OnlineStatus> OnlineStatus = new DisplayColumn<global::MITEVEX.ViewModels.Models.UIBotRepresentation, Guid, global::MITEVEX.Models.UtilitiesModels.OnlineStatus>(
-                propertyName: "OnlineStatus",
-                accessor: model => UIBotRepresentationGridMetadata.OnlineStatus(model),
-                isKey: true)
+                memberPath: "OnlineStatus",
+                valueGetter: model => UIBotRepresentationGridMetadata.OnlineStatus(model))
             {
                 ColumnHeader = "Online",
                 BindingMember = "OnlineStatus",
@@ -175,9 +171,8 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
             /// Represents the Legs column.
             /// </summary>
             public static readonly DisplayColumn<global::MITEVEX.ViewModels.Models.UIBotRepresentation, Guid, int> Legs = new DisplayColumn<global::MITEVEX.ViewModels.Models.UIBotRepresentation, Guid, int>(
-                propertyName: "Legs",
-                accessor: model => UIBotRepresentationGridMetadata.Legs(model),
-                isKey: true)
+                memberPath: "Legs",
+                valueGetter: model => UIBotRepresentationGridMetadata.Legs(model))
             {
                 // The leg count is sortable only; no grouping or aggregation is configured for it.
                 ColumnHeader = "Legs",
@@ -201,9 +196,8 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
             /// Represents the Exchanges column.
             /// </summary>
             public static readonly DisplayColumn<global::MITEVEX.ViewModels.Models.UIBotRepresentation, Guid, string> Exchanges = new DisplayColumn<global::MITEVEX.ViewModels.Models.UIBotRepresentation, Guid, string>(
-                propertyName: "Exchanges",
-                accessor: model => UIBotRepresentationGridMetadata.Exchanges(model),
-                isKey: true)
+                memberPath: "Exchanges",
+                valueGetter: model => UIBotRepresentationGridMetadata.Exchanges(model))
             {
                 // Exchanges and Symbols are plain strings, so they use the string aggregator
                 // instead of an enum comparer and aggregator.
@@ -229,9 +223,8 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
             /// Represents the Symbols column.
             /// </summary>
             public static readonly DisplayColumn<global::MITEVEX.ViewModels.Models.UIBotRepresentation, Guid, string> Symbols = new DisplayColumn<global::MITEVEX.ViewModels.Models.UIBotRepresentation, Guid, string>(
-                propertyName: "Symbols",
-                accessor: model => UIBotRepresentationGridMetadata.Symbols(model),
-                isKey: true)
+                memberPath: "Symbols",
+                valueGetter: model => UIBotRepresentationGridMetadata.Symbols(model))
             {
                 ColumnHeader = "Symbols",
                 BindingMember = "Symbols",
@@ -255,9 +248,8 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
             /// Represents the Started column.
             /// </summary>
             public static readonly DisplayColumn<global::MITEVEX.ViewModels.Models.UIBotRepresentation, Guid, DateTime?> Started = new DisplayColumn<global::MITEVEX.ViewModels.Models.UIBotRepresentation, Guid, DateTime?>(
-                propertyName: "Started",
-                accessor: model => UIBotRepresentationGridMetadata.Started(model),
-                isKey: true)
+                memberPath: "Started",
+                valueGetter: model => UIBotRepresentationGridMetadata.Started(model))
             {
                 // The model's StartedUTC is exposed under the name Started in the header, the
                 // binding and the view-model property. The value can be null; the column sorts but

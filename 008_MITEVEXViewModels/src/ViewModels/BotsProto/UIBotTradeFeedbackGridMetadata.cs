@@ -215,9 +215,7 @@ public class UIBotTradeFeedbackGridMetadata
     {
         public static readonly DisplayColumn<UIBotTradeFeedback, Guid, Guid> Id = new DisplayColumn<UIBotTradeFeedback, Guid, Guid>(
             "Id",
-            static model => UIBotTradeFeedbackGridMetadata.Id(model),
-            allowSortBy: false,
-            allowGroupBy: false)
+            static model => UIBotTradeFeedbackGridMetadata.Id(model))
         {
             ColumnHeader = "Id", BindingMember = "Id", MemberPath = "Id", ViewModelAccessorDelegate = ColumnAccessors.Delegates.Id, ViewModelPropertyName = "Id", ColumnIndex = 0, AllowGroupBy = false, AllowSortBy = false, CanBeHidden = false, CanBeShown = false, Exportable = false, Aggregate = false, IsEnum = false, AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotTradeFeedbackAutoCellViewModel.Create
         };
@@ -228,27 +226,21 @@ public class UIBotTradeFeedbackGridMetadata
         /// </summary>
         public static readonly DisplayColumn<UIBotTradeFeedback, Guid, string> DateTime = new DisplayColumn<UIBotTradeFeedback, Guid, string>(
             "DateTime",
-            static model => UIBotTradeFeedbackGridMetadata.DateTime(model),
-            allowSortBy: true,
-            allowGroupBy: false)
+            static model => UIBotTradeFeedbackGridMetadata.DateTime(model))
         {
             ColumnHeader = "Time (UTC)", BindingMember = "DateTime", MemberPath = "DateTime", ViewModelAccessorDelegate = ColumnAccessors.Delegates.DateTime, ViewModelPropertyName = "DateTime", ColumnIndex = 1, AllowGroupBy = false, AllowSortBy = true, CanBeHidden = false, CanBeShown = false, Exportable = false, Aggregate = true, IsEnum = false, Aggregation = AggregationHelpers.Aggregate, ColumnType = typeof(VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes.TextColumn), AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotTradeFeedbackAutoCellViewModel.Create
         };
 
         public static readonly DisplayColumn<UIBotTradeFeedback, Guid, string> LegName = new DisplayColumn<UIBotTradeFeedback, Guid, string>(
             "LegName",
-            static model => UIBotTradeFeedbackGridMetadata.LegName(model),
-            allowSortBy: true,
-            allowGroupBy: true)
+            static model => UIBotTradeFeedbackGridMetadata.LegName(model))
         {
             ColumnHeader = "Leg", BindingMember = "LegName", MemberPath = "LegName", ViewModelAccessorDelegate = ColumnAccessors.Delegates.LegName, ViewModelPropertyName = "LegName", ColumnIndex = 2, AllowGroupBy = true, AllowSortBy = true, CanBeHidden = false, CanBeShown = false, Exportable = false, Aggregate = true, IsEnum = false, Aggregation = AggregationHelpers.Aggregate, ColumnType = typeof(VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes.TextColumn), AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotTradeFeedbackAutoCellViewModel.Create
         };
 
         public static readonly DisplayColumn<UIBotTradeFeedback, Guid, string> TradeFeedback = new DisplayColumn<UIBotTradeFeedback, Guid, string>(
             "TradeFeedback",
-            static model => UIBotTradeFeedbackGridMetadata.TradeFeedback(model),
-            allowSortBy: true,
-            allowGroupBy: false)
+            static model => UIBotTradeFeedbackGridMetadata.TradeFeedback(model))
         {
             ColumnHeader = "Feedback", BindingMember = "TradeFeedback", MemberPath = "TradeFeedback", ViewModelAccessorDelegate = ColumnAccessors.Delegates.TradeFeedback, ViewModelPropertyName = "TradeFeedback", ColumnIndex = 3, AllowGroupBy = false, AllowSortBy = true, CanBeHidden = false, CanBeShown = false, Exportable = false, Aggregate = true, IsEnum = false, Aggregation = AggregationHelpers.Aggregate, ColumnType = typeof(VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes.TextColumn), AutoCellWrapperFactory = MITEVEX.ViewModels.ViewModels.DataGrid.Cells.UIBotTradeFeedbackAutoCellViewModel.Create
         };

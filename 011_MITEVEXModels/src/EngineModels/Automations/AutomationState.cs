@@ -40,6 +40,7 @@ namespace MITEVEX.Models.EngineModels.Automations
         ProfitTarget = 27,
         Trailing = 28,
         Error = 29,
-        InProgress = Monitoring
+        InProgress = Monitoring,
+        Loading = 30
     }
 }

@@ -1,3 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.Automations;
@@ -12,6 +13,11 @@ public interface IAutomationManager
     bool SubscribeToAutomationAddUpdateRemove(SWSubscribeType subscribe, Func<AutomationAddedOrRemoved, Task> callback);
 
     Task<List<IAutomationWorker>> GetAutomationWorkers();
+
+    /// <summary>
+    /// The worker of the automation that started the algo; false when no automation did.
+    /// </summary>
+    bool TryGetAutomationWorkerFromAlgoGuid(Guid algoGuid, [MaybeNullWhen(false)] out IAutomationWorker worker);
 
     Task<List<AutomationModelOverview>> GetAutomationOverviews();
 

@@ -285,7 +285,7 @@ public class AlgoMainChartViewModel : ViewModelBase, IDisposable
                     await _algo.SubscribeToFeedbackNotifications(SWSubscribeType.Subscribe, OnFeedbackNotification);
                     // The trade buffer is created before the trade subscription. OnTrades drops
                     // any trade that arrives while the buffer is still null.
-                    _tradesBuffer = _bufferManager.CreateLastItemBuffer<SWTradeDTO>(PopulateLastPriceFromTradeData, cacheKey: "AlgoChartGeneral_Trades");
+                    _tradesBuffer = _bufferManager.CreateLastItemBuffer<SWTradeDTO>(PopulateLastPriceFromTradeData, 0, name: "AlgoChartGeneral_Trades");
                     await _algo.SubscribeToOrderDeltaNotifications(SWSubscribeType.Subscribe, OnAlgoOrderDeltaFeedback);
                     await InitializeBobTradeSubscription();
                 }

@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using MITEVEX.Core.Utilities;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.ViewModels.ViewModels.Trading;
 
@@ -31,7 +32,7 @@ public partial class AdaptiveChaseParametersViewModel : AlgoParametersViewModelB
         PriceLimit = algoParam.LimitPrice;
         WouldFillPrice = algoParam.WouldFillPrice;
         // Both a missing period and a null formatted string become "".
-        LockoutPeriod = algoParam.LockoutPeriod.HasValue ? algoParam.LockoutPeriod.Value.GetTimeStringFromSpan() ?? "" : string.Empty;
+        LockoutPeriod = algoParam.LockoutPeriod.HasValue ? TimeUtils.GetTimeStringFromSpan(algoParam.LockoutPeriod.Value) ?? "" : string.Empty;
         IsPostOnly = algoParam.PostOnly;
 
         // The lambda reads MinClipSize and MaxClipSize. If the stream emits on subscription, they

@@ -43,7 +43,7 @@ public abstract partial class AlgoTableHeaderViewModelBase : ViewModelBase
             if (action is null)
             {
                 await GlobalServices.Logger.Error_UI(new Exception("This action is not supported."),
-                    callerName: nameof(ValidateSelection));
+                    callingMemberName: nameof(ValidateSelection));
                 return false;
             }
             var selectedAlgosCount = selection.Count();
@@ -61,7 +61,7 @@ public abstract partial class AlgoTableHeaderViewModelBase : ViewModelBase
                 message = $"Are you sure you want to {action} {selectedAlgosCount} algos?";
 
             var sleepState = await DesktopServices.SleepHelper.ComputerIsSetToSleep();
-            var sleepRisk = UIAlgoRepresentationViewModel.IsRiskState(sleepState.isSleeping, sleepState.onAC);
+            var sleepRisk = UIAlgoRepresentationViewModel.IsRiskState(sleepState.Item1, sleepState.Item3);
             if (!await UIAlgoRepresentationViewModel.ConfirmRiskIfNeeded(sleepRisk, status == AlgoButtonText.Start))
                 return false;
 
@@ -74,7 +74,7 @@ public abstract partial class AlgoTableHeaderViewModelBase : ViewModelBase
         }
         catch (Exception e)
         {
-            await GlobalServices.Logger.Error_UI(e, callerName: nameof(ValidateSelection));
+            await GlobalServices.Logger.Error_UI(e, callingMemberName: nameof(ValidateSelection));
             return false;
         }
     }
@@ -92,7 +92,7 @@ public abstract partial class AlgoTableHeaderViewModelBase : ViewModelBase
             if (command is null)
             {
                 await GlobalServices.Logger.Error_UI(new Exception("This action is not supported."),
-                    callerName: nameof(ActionSelectedAlgosWithChecks));
+                    callingMemberName: nameof(ActionSelectedAlgosWithChecks));
                 return;
             }
 
@@ -125,7 +125,7 @@ public abstract partial class AlgoTableHeaderViewModelBase : ViewModelBase
                 logStr = logStr.Insert(0, $"You have {actualGroupsForAction} group/s selected.{Environment.NewLine}");
 
             var sleepState = await DesktopServices.SleepHelper.ComputerIsSetToSleep();
-            var sleepRisk = UIAlgoRepresentationViewModel.IsRiskState(sleepState.isSleeping, sleepState.onAC);
+            var sleepRisk = UIAlgoRepresentationViewModel.IsRiskState(sleepState.Item1, sleepState.Item3);
             // The sleep-risk dialog comes before the count confirmation. Declining it aborts, and
             // the count question is never shown.
             if (!await UIAlgoRepresentationViewModel.ConfirmRiskIfNeeded(sleepRisk, status == AlgoButtonText.Start))
@@ -144,7 +144,7 @@ public abstract partial class AlgoTableHeaderViewModelBase : ViewModelBase
                         if (x.SessionAlgo is null)
                         {
                             await GlobalServices.Logger.LogErrorMessageOnce($"Algo {x.AlgoGuid} does not have a DTO assigned to it. This should not have happened.",
-                    callerName: nameof(ActionSelectedAlgosWithChecks));
+                    callingMemberName: nameof(ActionSelectedAlgosWithChecks));
                         }
                         // sleepRisk is computed once before the loop, so every started algo gets
                         // its own sleep-risk report.
@@ -164,7 +164,7 @@ public abstract partial class AlgoTableHeaderViewModelBase : ViewModelBase
         }
         catch (Exception e)
         {
-            await GlobalServices.Logger.Error_UI(e, callerName: nameof(ActionSelectedAlgosWithChecks));
+            await GlobalServices.Logger.Error_UI(e, callingMemberName: nameof(ActionSelectedAlgosWithChecks));
         }
     }
 
@@ -186,7 +186,7 @@ public abstract partial class AlgoTableHeaderViewModelBase : ViewModelBase
         }
         catch (Exception e)
         {
-            await GlobalServices.Logger.Error_UI(e, callerName: nameof(StartSelected));
+            await GlobalServices.Logger.Error_UI(e, callingMemberName: nameof(StartSelected));
         }
     }
 
@@ -207,7 +207,7 @@ public abstract partial class AlgoTableHeaderViewModelBase : ViewModelBase
                 {
                     if (algo.IsDataRow && algo.Row.SessionAlgo is not null)
                     {
-                        if (UIAlgoRepresentationViewModel.IsRiskState(sleepState.isSleeping, sleepState.onAC))
+                        if (UIAlgoRepresentationViewModel.IsRiskState(sleepState.Item1, sleepState.Item3))
                         {
                             var info = algo.Row?.SessionAlgo.GetAlgoInfo();
                             UIAlgoRepresentationViewModel.ReportSleepRiskStart(info.ExchangeName, info.AlgoName, null);
@@ -219,7 +219,7 @@ public abstract partial class AlgoTableHeaderViewModelBase : ViewModelBase
         }
         catch (Exception e)
         {
-            await GlobalServices.Logger.Error_UI(e, callerName: nameof(StartAll));
+            await GlobalServices.Logger.Error_UI(e, callingMemberName: nameof(StartAll));
         }
     }
 
@@ -233,7 +233,7 @@ public abstract partial class AlgoTableHeaderViewModelBase : ViewModelBase
         }
         catch (Exception e)
         {
-            await GlobalServices.Logger.Error_UI(e, callerName: nameof(StopSelected));
+            await GlobalServices.Logger.Error_UI(e, callingMemberName: nameof(StopSelected));
         }
     }
 
@@ -254,7 +254,7 @@ public abstract partial class AlgoTableHeaderViewModelBase : ViewModelBase
         }
         catch (Exception e)
         {
-            await GlobalServices.Logger.Error_UI(e, callerName: nameof(StopAll));
+            await GlobalServices.Logger.Error_UI(e, callingMemberName: nameof(StopAll));
         }
     }
 
@@ -279,7 +279,7 @@ public abstract partial class AlgoTableHeaderViewModelBase : ViewModelBase
         }
         catch (Exception e)
         {
-            await GlobalServices.Logger.Error_UI(e, callerName: nameof(ArchiveCompleted));
+            await GlobalServices.Logger.Error_UI(e, callingMemberName: nameof(ArchiveCompleted));
         }
     }
 
@@ -299,7 +299,7 @@ public abstract partial class AlgoTableHeaderViewModelBase : ViewModelBase
         }
         catch (Exception e)
         {
-            await GlobalServices.Logger.Error_UI(e, callerName: nameof(DeleteArchived));
+            await GlobalServices.Logger.Error_UI(e, callingMemberName: nameof(DeleteArchived));
         }
     }
 

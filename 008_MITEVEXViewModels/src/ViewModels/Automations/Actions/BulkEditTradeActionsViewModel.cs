@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using DynamicData.Binding;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
@@ -106,6 +107,35 @@ public partial class BulkEditTradeActionsViewModel : ViewModelBase, IDoWorkDialo
     public ObservableCollection<TradeActionType> EditTradeActionTypes { get; private set; }
 
     public ObservableCollection<TradeActionSide> EditTradeActionSides { get; private set; }
+
+    /// <summary>
+    /// Edits the automation's own action list: the types offered are a market order and each
+    /// close-position algo of the trading defaults. The totals and minimum volumes follow the list.
+    /// </summary>
+    public BulkEditTradeActionsViewModel(ObservableCollection<ActionParametersViewModelBase> actions,
+                                         ITheCurrencyConverter currencyConverter,
+                                         IExecutionAlgoHelper executionAlgoHelper)
+    {
+        Actions = actions;
+        _currencyConverter = currencyConverter;
+        _executionAlgoHelper = executionAlgoHelper;
+        UserCurrency = DesktopServices.EngineSettingsService.GetUserBaseCurrency();
+
+        EditTradeActionTypes = [new TradeActionType { Name = "Market" },
+            .. DesktopServices.TradingDefaultsSettingsService.GetTradingDefaultsClone().ClosePositionsAlgoParams.Values
+                .Select(x => new TradeActionType { Guid = x.Guid, Name = x.DisplayName, IsAlgo = true })];
+        EditTradeActionSides = [.. Enum.GetValues<TradeActionSide>()];
+        EditTradeActionType = EditTradeActionTypes[0];
+
+        _actionsChangedObservable = Actions.ToObservableChangeSet().Subscribe(_ =>
+        {
+            var tradeActions = Actions.OfType<TradeActionParametersViewModel>().ToList();
+            TotalBuyVolume = tradeActions.Where(x => x.BuySell == BuySell.Buy).Sum(x => x.OrderVolumeInUserCurrency ?? 0);
+            TotalSellVolume = tradeActions.Where(x => x.BuySell == BuySell.Sell).Sum(x => x.OrderVolumeInUserCurrency ?? 0);
+            ShowVolumes = tradeActions.Count > 0;
+            UpdateMinVolumes();
+        });
+    }
 
     /// <summary>
     /// Rebuilds every action with the enabled edits applied. Returns null on an empty list, on any

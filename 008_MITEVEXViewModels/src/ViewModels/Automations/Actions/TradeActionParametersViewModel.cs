@@ -22,10 +22,10 @@ using MITEVEX.ViewModels.ViewModels.Instruments;
 using MITEVEX.ViewModels.ViewModels.Automations.Actions;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.WebService.Models;
-using ReactiveUI;
 using MITEVEX.Core.Utilities;
 
 namespace MITEVEX.ViewModels.ViewModels.Automations.Actions;
+using ReactiveUI;
 
 public partial class TradeActionParametersViewModel : ActionParametersViewModelBase
 {
@@ -268,7 +268,7 @@ public partial class TradeActionParametersViewModel : ActionParametersViewModelB
     // Nothing is produced until a first non-null best bid arrives, so the volume in user currency
     // stays empty until market data comes in. After that it is recalculated whenever the volume,
     // the user currency or the bid changes, and the result is rounded to four significant places.
-    this.WhenAnyValue(x => x.OrderVolume, x => x.UserCurrency).CombineLatest(this.WhenAnyValue(x => x.BestBid).WhereNotNull()).SelectMany(async x => await this.GetUserCurrencyFromDefaultQuantityCurrency(x.Item1.Property1, x.Item2.Value)).Select(x => x.RoundToSignificantPlaces(4)).ObserveOn(RxApp.MainThreadScheduler).BindTo(this, x => x.OrderVolumeInUserCurrency).DisposeWith(_disposables);
+    this.WhenAnyValue(x => x.OrderVolume, x => x.UserCurrency).CombineLatest(this.WhenAnyValue(x => x.BestBid).WhereNotNull()).SelectMany(async x => await this.GetUserCurrencyFromDefaultQuantityCurrency(x.Item1.Property1, x.Item2.Value)).Select(x => VirtualGrid.Avalonia.Utils.NumberUtils.RoundToSignificantPlaces(x, 4)).ObserveOn(RxApp.MainThreadScheduler).BindTo(this, x => x.OrderVolumeInUserCurrency).DisposeWith(_disposables);
     this.WhenAnyValue(x => x.MinQuantity, x => x.UserCurrency).CombineLatest(this.WhenAnyValue(x => x.BestBid).WhereNotNull()).SelectMany(async x => await this.GetUserCurrencyFromDefaultQuantityCurrency(x.Item1.Property1, x.Item2.Value)).ObserveOn(RxApp.MainThreadScheduler).BindTo(this, x => x.MinQuantityInUserCurrency).DisposeWith(_disposables);
 
     // MinValue and UserCurrency only act as triggers here. The conversion itself reads MinValue

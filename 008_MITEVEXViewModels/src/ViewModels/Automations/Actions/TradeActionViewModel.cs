@@ -10,6 +10,9 @@ using MITEVEX.ViewModels.ViewModels.Algos.Parameters;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeConfirmation;
 using MITEVEX.ViewModels.ViewModels.Trading;
 using MITEVEX.Utilities;
+using MITEVEX.Engine.Utilities;
+
+using static MITEVEX.Models.EngineModels.Automations.ExtensionMethods;
 
 
 namespace MITEVEX.ViewModels.ViewModels.Automations.Actions
@@ -70,7 +73,7 @@ namespace MITEVEX.ViewModels.ViewModels.Automations.Actions
 				switch (TradeActionParameters.Parameters)
 				{
 					case MITEVEX.Models.EngineModels.Automations.Actions.CreationParameters.PlaceOrderActionParameters placeOrderActionParameters:
-						parameters = OrderParametersViewModelBase.Create(placeOrderActionParameters.PlaceOrder, new ObservableValue<decimal>(placeOrderActionParameters.PlaceOrder.Quantity), placeOrderActionParameters.GetDisplaySymbol(), placeOrderActionParameters.Account);
+						parameters = OrderParametersViewModelBase.Create(placeOrderActionParameters.PlaceOrder, [placeOrderActionParameters.PlaceOrder.Quantity], placeOrderActionParameters.GetDisplaySymbol(), placeOrderActionParameters.Account);
 						break;
 					case MITEVEX.Models.EngineModels.Automations.Actions.CreationParameters.StartAlgoActionParameters startAlgoActionParameters:
 						parameters = AlgoParametersViewModelBase.Create(startAlgoActionParameters.AlgoParameters);

@@ -93,7 +93,6 @@ public class AutomationChartViewModel : ViewModelBase, IDisposable
             LiveChartsSwCartesianChartService.CreateSeries,
             _allChartSections.ToObservableChangeSet(),
             LiveChartsSwCartesianChartService.CreateRectangularSection,
-            tooltipTextFormatter: null,
             yAxisLabeler: LiveChartsAxisFormatHelper.GetDefaultYAxisLabeler(0.01m, true, rangePercentage),
             yAxisNames: ["Distance to trigger (%)"]);
 

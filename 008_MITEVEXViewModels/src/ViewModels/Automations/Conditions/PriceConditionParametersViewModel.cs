@@ -34,7 +34,7 @@ public partial class PriceConditionParametersViewModel : ConditionParametersView
 		    .WhereNotNull().Take(1)
 		    .Subscribe((x)=>
 	    {
-		    SymbolDisplay = SymbolDisplayValue.From(x.Instrument, parameters.SymbolSW);
+		    SymbolDisplay = SymbolDisplayValue.From(x.Instrument, parameters.SymbolSW, null);
 		    SetTriggerString(parameters);
 	    });
     }
@@ -46,7 +46,7 @@ public partial class PriceConditionParametersViewModel : ConditionParametersView
 	    : base(parameters)
     {
 	    PriceParameters = parameters;
-	    SymbolDisplay = SymbolDisplayValue.From(instrument, instrument.SymbolSW);
+	    SymbolDisplay = SymbolDisplayValue.From(instrument, instrument.SymbolSW, null);
 	    
 	    SetTriggerString(parameters);
     }

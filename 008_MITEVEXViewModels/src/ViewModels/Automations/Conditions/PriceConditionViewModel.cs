@@ -33,7 +33,7 @@ public partial class PriceConditionViewModel : ConditionViewModelBase
 	    StatusString = model.Type switch
 	    {
 		    ConditionType.LastPrice => $"Last Price",
-		    ConditionType.BBOPrice => $"{((BBOBasedConditionModel)model).BBOPriceParameters.BBOSide.ToString().SeparateStringOnCapitalLetters()}",
+		    ConditionType.BBOPrice => $"{((BBOBasedConditionModel)model).BBOPriceParameters.BBOSide.ToString().SeparateOnCapitalLetters()}",
 		    ConditionType.SweepPrice => $"Sweep Price",
 		    _ => $"unknown"
 	    };
@@ -98,7 +98,7 @@ public partial class PriceConditionViewModel : ConditionViewModelBase
 	    StatusString = model.Type switch
 	    {
 		    ConditionType.LastPrice => $"Last Price",
-		    ConditionType.BBOPrice => $"{((BBOBasedConditionModel)model).BBOPriceParameters.BBOSide.ToString().SeparateStringOnCapitalLetters()}",
+		    ConditionType.BBOPrice => $"{((BBOBasedConditionModel)model).BBOPriceParameters.BBOSide.ToString().SeparateOnCapitalLetters()}",
 		    ConditionType.SweepPrice => $"Sweep Price",
 		    _ => $"unknown"
 	    };

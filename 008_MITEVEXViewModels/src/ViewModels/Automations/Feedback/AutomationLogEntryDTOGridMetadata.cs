@@ -235,8 +235,7 @@ public class AutomationLogEntryDTOGridMetadata
         /// </summary>
         public static readonly DisplayColumn<AutomationLogItemBase, Guid, Guid> LogId = new(
             "LogId",
-            model => AutomationLogEntryDTOGridMetadata.LogId(model),
-            allowGroupBy: true)
+            model => AutomationLogEntryDTOGridMetadata.LogId(model))
         {
             ColumnHeader = "Id",
             BindingMember = "LogId",
@@ -257,8 +256,7 @@ public class AutomationLogEntryDTOGridMetadata
 
         public static readonly DisplayColumn<AutomationLogItemBase, Guid, string> LogEntryUtc = new(
             "LogEntryUtc",
-            model => AutomationLogEntryDTOGridMetadata.LogEntryUtc(model),
-            allowGroupBy: true)
+            model => AutomationLogEntryDTOGridMetadata.LogEntryUtc(model))
         {
             ColumnHeader = "Time",
             BindingMember = "LogEntryUtc",
@@ -280,8 +278,7 @@ public class AutomationLogEntryDTOGridMetadata
 
         public static readonly DisplayColumn<AutomationLogItemBase, Guid, AutomationLogType?> AutomationLogType = new(
             "AutomationLogType",
-            model => AutomationLogEntryDTOGridMetadata.AutomationLogType(model),
-            allowGroupBy: true)
+            model => AutomationLogEntryDTOGridMetadata.AutomationLogType(model))
         {
             ColumnHeader = "Event Type",
             BindingMember = "AutomationLogType",
@@ -304,8 +301,7 @@ public class AutomationLogEntryDTOGridMetadata
 
         public static readonly DisplayColumn<AutomationLogItemBase, Guid, AutomationLogLevel?> LogLevel = new(
             "LogLevel",
-            model => AutomationLogEntryDTOGridMetadata.LogLevel(model),
-            allowGroupBy: true)
+            model => AutomationLogEntryDTOGridMetadata.LogLevel(model))
         {
             ColumnHeader = "Severity",
             BindingMember = "LogLevel",
@@ -328,8 +324,7 @@ public class AutomationLogEntryDTOGridMetadata
 
         public static readonly DisplayColumn<AutomationLogItemBase, Guid, string> Message = new(
             "Message",
-            model => AutomationLogEntryDTOGridMetadata.Message(model),
-            allowGroupBy: true)
+            model => AutomationLogEntryDTOGridMetadata.Message(model))
         {
             ColumnHeader = "Message",
             BindingMember = "Message",

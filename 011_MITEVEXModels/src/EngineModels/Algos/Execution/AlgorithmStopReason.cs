@@ -17,6 +17,7 @@ namespace MITEVEX.Models.EngineModels.Algos.Execution
         // Names other parts of the program give these values, and values only they use.
         StoppedByUserFromPresentation = Manually,
         User = Manually,
+        USER = Manually,
         SystemSleep = PCWentToSleep,
         StopRequestedByUser = Manually,
         HaltAndSweepInvoked = HaltAndSweepRemaining,
