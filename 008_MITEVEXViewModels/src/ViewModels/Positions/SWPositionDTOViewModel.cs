@@ -1,3 +1,19 @@
+using System.Windows.Input;
+using ReactiveUI;
+using ReactiveUI.Binding.Observables;
+using MITEVEX.Core.ViewModels.ViewModels.Common;
+using MITEVEX.Core.ViewModels.Services.Dialogs;
+using MITEVEX.Models.DTO.Private;
+using MITEVEX.Models.EngineModels;
+using MITEVEX.ViewModels.Helpers;
+using MITEVEX.Utilities;
+using MITEVEX.ViewModels.Services;
+using MITEVEX.ViewModels.VirtualDataGrid.Models;
+using MITEVEX.WebService.Models;
+using VirtualGrid.Avalonia.ViewModels.Common;
+using VirtualGrid.Avalonia.ViewModels.DataGrid;
+using VirtualGrid.Common;
+
 namespace MITEVEX.ViewModels.ViewModels.Positions;
 
 /// <summary>
@@ -71,19 +87,19 @@ public sealed class SWPositionDTOViewModel : VirtualizedRowViewModel<SWPositionD
                     "Close Position(s)",
                     async () => (await selection.GetChildItemsForAction(_gridViewModel.DataGrid.Grid.GetDescendantRows)).Item1,
                     closeAlgoConfigs,
-                    useAlgoTrading: false,
-                    iconResourceName: "iconClosePositions"),
+                    useAutomation: false,
+                    icon: "iconClosePositions"),
             });
 
-            // Same rows and algo parameters as the plain close item. Only useAlgoTrading is true.
+            // Same rows and algo parameters as the plain close item. Only useAutomation is true.
             items = items.Concat(new[]
             {
                 _gridViewModel.CreateClosePositionsMenuItem(
                     "Close with Automation",
                     async () => (await selection.GetChildItemsForAction(_gridViewModel.DataGrid.Grid.GetDescendantRows)).Item1,
                     closeAlgoConfigs,
-                    useAlgoTrading: true,
-                    iconResourceName: "iconAutomations"),
+                    useAutomation: true,
+                    icon: "iconAutomations"),
             });
 
             // -------------- Trade instrument ---------------
@@ -228,19 +244,19 @@ public sealed class SWPositionDTOViewModel : VirtualizedRowViewModel<SWPositionD
         private set;
     }
 
-    public SymbolValue? SymbolSW
+    public SymbolValue SymbolSW
     {
         get;
         private set;
     }
 
-    public SymbolValue? SymbolExchange
+    public SymbolValue SymbolExchange
     {
         get;
         private set;
     }
 
-    public SymbolDisplayValue? SymbolDisplay
+    public SymbolDisplayValue SymbolDisplay
     {
         get;
         private set;
@@ -258,43 +274,43 @@ public sealed class SWPositionDTOViewModel : VirtualizedRowViewModel<SWPositionD
         private set;
     }
 
-    public CurrencyValue? QuantityExchange
+    public CurrencyValue QuantityExchange
     {
         get;
         private set;
     }
 
-    public CurrencyValue? EntryQuantityInCurrentUserCurrency
+    public CurrencyValue EntryQuantityInCurrentUserCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? CurrentValueUserCurrency
+    public CurrencyValue CurrentValueUserCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? EntryPriceQuoteCurrency
+    public CurrencyValue EntryPriceQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarkPriceQuoteCurrency
+    public CurrencyValue MarkPriceQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? UnrealisedPnLUserCurrency
+    public CurrencyValue UnrealisedPnLUserCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? LiquidationPriceQuoteCurrency
+    public CurrencyValue LiquidationPriceQuoteCurrency
     {
         get;
         private set;
@@ -377,175 +393,175 @@ public sealed class SWPositionDTOViewModel : VirtualizedRowViewModel<SWPositionD
         private set;
     }
 
-    public CurrencyValue? EntryQuantityBaseCurrency
+    public CurrencyValue EntryQuantityBaseCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? EntryQuantityQuoteCurrency
+    public CurrencyValue EntryQuantityQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? ExposureBaseCurrency
+    public CurrencyValue ExposureBaseCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? ExposureQuoteCurrency
+    public CurrencyValue ExposureQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? ExposureUserCurrency
+    public CurrencyValue ExposureUserCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? LastPriceQuoteCurrency
+    public CurrencyValue LastPriceQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? UnrealisedPnLBaseCurrency
+    public CurrencyValue UnrealisedPnLBaseCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? UnrealisedPnLQuoteCurrency
+    public CurrencyValue UnrealisedPnLQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? UnrealisedPnLSettlementCurrency
+    public CurrencyValue UnrealisedPnLSettlementCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? RealisedPnLBaseCurrency
+    public CurrencyValue RealisedPnLBaseCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? RealisedPnLQuoteCurrency
+    public CurrencyValue RealisedPnLQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? RealisedPnLUserCurrency
+    public CurrencyValue RealisedPnLUserCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? RealisedPnLSettlementCurrency
+    public CurrencyValue RealisedPnLSettlementCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? TotalPnLBaseCurrency
+    public CurrencyValue TotalPnLBaseCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? TotalPnLQuoteCurrency
+    public CurrencyValue TotalPnLQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? TotalPnLUserCurrency
+    public CurrencyValue TotalPnLUserCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? TotalPnLSettlementCurrency
+    public CurrencyValue TotalPnLSettlementCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginInitialBaseCurrency
+    public CurrencyValue MarginInitialBaseCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginInitialQuoteCurrency
+    public CurrencyValue MarginInitialQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginInitialUserCurrency
+    public CurrencyValue MarginInitialUserCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginInitialSettlementCurrency
+    public CurrencyValue MarginInitialSettlementCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginMaintenanceBaseCurrency
+    public CurrencyValue MarginMaintenanceBaseCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginMaintenanceQuoteCurrency
+    public CurrencyValue MarginMaintenanceQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginMaintenanceUserCurrency
+    public CurrencyValue MarginMaintenanceUserCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginMaintenanceSettlementCurrency
+    public CurrencyValue MarginMaintenanceSettlementCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginTotalBaseCurrency
+    public CurrencyValue MarginTotalBaseCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginTotalQuoteCurrency
+    public CurrencyValue MarginTotalQuoteCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginTotalUserCurrency
+    public CurrencyValue MarginTotalUserCurrency
     {
         get;
         private set;
     }
 
-    public CurrencyValue? MarginTotalSettlementCurrency
+    public CurrencyValue MarginTotalSettlementCurrency
     {
         get;
         private set;
@@ -590,7 +606,7 @@ public sealed class SWPositionDTOViewModel : VirtualizedRowViewModel<SWPositionD
         private set;
     }
 
-    public CurrencyValue? InstrumentOpenInterest
+    public CurrencyValue InstrumentOpenInterest
     {
         get;
         private set;
@@ -620,18 +636,18 @@ public sealed class SWPositionDTOViewModel : VirtualizedRowViewModel<SWPositionD
     private static readonly DisplayColumn<SWPositionDTO, int, ExchangeName?> __ExchangeColumn = SWPositionGridMetadata.Columns.Exchange;
     private static readonly DisplayColumn<SWPositionDTO, int, ExchangeSite?> __SiteColumn = SWPositionGridMetadata.Columns.Site;
     private static readonly DisplayColumn<SWPositionDTO, int, string?> __AccountNameColumn = SWPositionGridMetadata.Columns.AccountName;
-    private static readonly DisplayColumn<SWPositionDTO, int, SymbolValue?> __SymbolSWColumn = SWPositionGridMetadata.Columns.SymbolSW;
-    private static readonly DisplayColumn<SWPositionDTO, int, SymbolValue?> __SymbolExchangeColumn = SWPositionGridMetadata.Columns.SymbolExchange;
-    private static readonly DisplayColumn<SWPositionDTO, int, SymbolDisplayValue?> __SymbolDisplayColumn = SWPositionGridMetadata.Columns.SymbolDisplay;
+    private static readonly DisplayColumn<SWPositionDTO, int, SymbolValue> __SymbolSWColumn = SWPositionGridMetadata.Columns.SymbolSW;
+    private static readonly DisplayColumn<SWPositionDTO, int, SymbolValue> __SymbolExchangeColumn = SWPositionGridMetadata.Columns.SymbolExchange;
+    private static readonly DisplayColumn<SWPositionDTO, int, SymbolDisplayValue> __SymbolDisplayColumn = SWPositionGridMetadata.Columns.SymbolDisplay;
     private static readonly DisplayColumn<SWPositionDTO, int, PositionSide?> __SideColumn = SWPositionGridMetadata.Columns.Side;
     private static readonly DisplayColumn<SWPositionDTO, int, InstrumentKind?> __TypeColumn = SWPositionGridMetadata.Columns.Type;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __QuantityExchangeColumn = SWPositionGridMetadata.Columns.QuantityExchange;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __EntryQuantityInCurrentUserCurrencyColumn = SWPositionGridMetadata.Columns.EntryQuantityInCurrentUserCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __CurrentValueUserCurrencyColumn = SWPositionGridMetadata.Columns.CurrentValueUserCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __EntryPriceQuoteCurrencyColumn = SWPositionGridMetadata.Columns.EntryPriceQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarkPriceQuoteCurrencyColumn = SWPositionGridMetadata.Columns.MarkPriceQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __UnrealisedPnLUserCurrencyColumn = SWPositionGridMetadata.Columns.UnrealisedPnLUserCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __LiquidationPriceQuoteCurrencyColumn = SWPositionGridMetadata.Columns.LiquidationPriceQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __QuantityExchangeColumn = SWPositionGridMetadata.Columns.QuantityExchange;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __EntryQuantityInCurrentUserCurrencyColumn = SWPositionGridMetadata.Columns.EntryQuantityInCurrentUserCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __CurrentValueUserCurrencyColumn = SWPositionGridMetadata.Columns.CurrentValueUserCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __EntryPriceQuoteCurrencyColumn = SWPositionGridMetadata.Columns.EntryPriceQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarkPriceQuoteCurrencyColumn = SWPositionGridMetadata.Columns.MarkPriceQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __UnrealisedPnLUserCurrencyColumn = SWPositionGridMetadata.Columns.UnrealisedPnLUserCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __LiquidationPriceQuoteCurrencyColumn = SWPositionGridMetadata.Columns.LiquidationPriceQuoteCurrency;
     private static readonly DisplayColumn<SWPositionDTO, int, string?> __LiquidationPercentageFromMarkColumn = SWPositionGridMetadata.Columns.LiquidationPercentageFromMark;
     private static readonly DisplayColumn<SWPositionDTO, int, MarginMode?> __MarginModeColumn = SWPositionGridMetadata.Columns.MarginMode;
     private static readonly DisplayColumn<SWPositionDTO, int, decimal?> __LeverageColumn = SWPositionGridMetadata.Columns.Leverage;
@@ -643,42 +659,42 @@ public sealed class SWPositionDTOViewModel : VirtualizedRowViewModel<SWPositionD
     private static readonly DisplayColumn<SWPositionDTO, int, string?> __SettlementCurrencyColumn = SWPositionGridMetadata.Columns.SettlementCurrency;
     private static readonly DisplayColumn<SWPositionDTO, int, string?> __QuantityExchangeUnitColumn = SWPositionGridMetadata.Columns.QuantityExchangeUnit;
     private static readonly DisplayColumn<SWPositionDTO, int, decimal> __MultiplierColumn = SWPositionGridMetadata.Columns.Multiplier;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __EntryQuantityBaseCurrencyColumn = SWPositionGridMetadata.Columns.EntryQuantityBaseCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __EntryQuantityQuoteCurrencyColumn = SWPositionGridMetadata.Columns.EntryQuantityQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __ExposureBaseCurrencyColumn = SWPositionGridMetadata.Columns.ExposureBaseCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __ExposureQuoteCurrencyColumn = SWPositionGridMetadata.Columns.ExposureQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __ExposureUserCurrencyColumn = SWPositionGridMetadata.Columns.ExposureUserCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __LastPriceQuoteCurrencyColumn = SWPositionGridMetadata.Columns.LastPriceQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __UnrealisedPnLBaseCurrencyColumn = SWPositionGridMetadata.Columns.UnrealisedPnLBaseCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __UnrealisedPnLQuoteCurrencyColumn = SWPositionGridMetadata.Columns.UnrealisedPnLQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __UnrealisedPnLSettlementCurrencyColumn = SWPositionGridMetadata.Columns.UnrealisedPnLSettlementCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __RealisedPnLBaseCurrencyColumn = SWPositionGridMetadata.Columns.RealisedPnLBaseCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __RealisedPnLQuoteCurrencyColumn = SWPositionGridMetadata.Columns.RealisedPnLQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __RealisedPnLUserCurrencyColumn = SWPositionGridMetadata.Columns.RealisedPnLUserCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __RealisedPnLSettlementCurrencyColumn = SWPositionGridMetadata.Columns.RealisedPnLSettlementCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __TotalPnLBaseCurrencyColumn = SWPositionGridMetadata.Columns.TotalPnLBaseCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __TotalPnLQuoteCurrencyColumn = SWPositionGridMetadata.Columns.TotalPnLQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __TotalPnLUserCurrencyColumn = SWPositionGridMetadata.Columns.TotalPnLUserCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __TotalPnLSettlementCurrencyColumn = SWPositionGridMetadata.Columns.TotalPnLSettlementCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginInitialBaseCurrencyColumn = SWPositionGridMetadata.Columns.MarginInitialBaseCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginInitialQuoteCurrencyColumn = SWPositionGridMetadata.Columns.MarginInitialQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginInitialUserCurrencyColumn = SWPositionGridMetadata.Columns.MarginInitialUserCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginInitialSettlementCurrencyColumn = SWPositionGridMetadata.Columns.MarginInitialSettlementCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginMaintenanceBaseCurrencyColumn = SWPositionGridMetadata.Columns.MarginMaintenanceBaseCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginMaintenanceQuoteCurrencyColumn = SWPositionGridMetadata.Columns.MarginMaintenanceQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginMaintenanceUserCurrencyColumn = SWPositionGridMetadata.Columns.MarginMaintenanceUserCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginMaintenanceSettlementCurrencyColumn = SWPositionGridMetadata.Columns.MarginMaintenanceSettlementCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginTotalBaseCurrencyColumn = SWPositionGridMetadata.Columns.MarginTotalBaseCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginTotalQuoteCurrencyColumn = SWPositionGridMetadata.Columns.MarginTotalQuoteCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginTotalUserCurrencyColumn = SWPositionGridMetadata.Columns.MarginTotalUserCurrency;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __MarginTotalSettlementCurrencyColumn = SWPositionGridMetadata.Columns.MarginTotalSettlementCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __EntryQuantityBaseCurrencyColumn = SWPositionGridMetadata.Columns.EntryQuantityBaseCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __EntryQuantityQuoteCurrencyColumn = SWPositionGridMetadata.Columns.EntryQuantityQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __ExposureBaseCurrencyColumn = SWPositionGridMetadata.Columns.ExposureBaseCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __ExposureQuoteCurrencyColumn = SWPositionGridMetadata.Columns.ExposureQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __ExposureUserCurrencyColumn = SWPositionGridMetadata.Columns.ExposureUserCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __LastPriceQuoteCurrencyColumn = SWPositionGridMetadata.Columns.LastPriceQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __UnrealisedPnLBaseCurrencyColumn = SWPositionGridMetadata.Columns.UnrealisedPnLBaseCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __UnrealisedPnLQuoteCurrencyColumn = SWPositionGridMetadata.Columns.UnrealisedPnLQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __UnrealisedPnLSettlementCurrencyColumn = SWPositionGridMetadata.Columns.UnrealisedPnLSettlementCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __RealisedPnLBaseCurrencyColumn = SWPositionGridMetadata.Columns.RealisedPnLBaseCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __RealisedPnLQuoteCurrencyColumn = SWPositionGridMetadata.Columns.RealisedPnLQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __RealisedPnLUserCurrencyColumn = SWPositionGridMetadata.Columns.RealisedPnLUserCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __RealisedPnLSettlementCurrencyColumn = SWPositionGridMetadata.Columns.RealisedPnLSettlementCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __TotalPnLBaseCurrencyColumn = SWPositionGridMetadata.Columns.TotalPnLBaseCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __TotalPnLQuoteCurrencyColumn = SWPositionGridMetadata.Columns.TotalPnLQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __TotalPnLUserCurrencyColumn = SWPositionGridMetadata.Columns.TotalPnLUserCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __TotalPnLSettlementCurrencyColumn = SWPositionGridMetadata.Columns.TotalPnLSettlementCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginInitialBaseCurrencyColumn = SWPositionGridMetadata.Columns.MarginInitialBaseCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginInitialQuoteCurrencyColumn = SWPositionGridMetadata.Columns.MarginInitialQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginInitialUserCurrencyColumn = SWPositionGridMetadata.Columns.MarginInitialUserCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginInitialSettlementCurrencyColumn = SWPositionGridMetadata.Columns.MarginInitialSettlementCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginMaintenanceBaseCurrencyColumn = SWPositionGridMetadata.Columns.MarginMaintenanceBaseCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginMaintenanceQuoteCurrencyColumn = SWPositionGridMetadata.Columns.MarginMaintenanceQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginMaintenanceUserCurrencyColumn = SWPositionGridMetadata.Columns.MarginMaintenanceUserCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginMaintenanceSettlementCurrencyColumn = SWPositionGridMetadata.Columns.MarginMaintenanceSettlementCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginTotalBaseCurrencyColumn = SWPositionGridMetadata.Columns.MarginTotalBaseCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginTotalQuoteCurrencyColumn = SWPositionGridMetadata.Columns.MarginTotalQuoteCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginTotalUserCurrencyColumn = SWPositionGridMetadata.Columns.MarginTotalUserCurrency;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __MarginTotalSettlementCurrencyColumn = SWPositionGridMetadata.Columns.MarginTotalSettlementCurrency;
     private static readonly DisplayColumn<SWPositionDTO, int, DateTime> __LastUpdateTimeUtcColumn = SWPositionGridMetadata.Columns.LastUpdateTimeUtc;
     private static readonly DisplayColumn<SWPositionDTO, int, BuySell?> __BuySellColumn = SWPositionGridMetadata.Columns.BuySell;
     private static readonly DisplayColumn<SWPositionDTO, int, decimal?> __ROIExchangeColumn = SWPositionGridMetadata.Columns.ROIExchange;
     private static readonly DisplayColumn<SWPositionDTO, int, decimal?> __ROMSWColumn = SWPositionGridMetadata.Columns.ROMSW;
     private static readonly DisplayColumn<SWPositionDTO, int, decimal?> __RONColumn = SWPositionGridMetadata.Columns.RON;
     private static readonly DisplayColumn<SWPositionDTO, int, decimal?> __PercentageOfOpenInterestColumn = SWPositionGridMetadata.Columns.PercentageOfOpenInterest;
-    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue?> __InstrumentOpenInterestColumn = SWPositionGridMetadata.Columns.InstrumentOpenInterest;
+    private static readonly DisplayColumn<SWPositionDTO, int, CurrencyValue> __InstrumentOpenInterestColumn = SWPositionGridMetadata.Columns.InstrumentOpenInterest;
     private static readonly DisplayColumn<SWPositionDTO, int, string?> __ApiKeyUniqueIdColumn = SWPositionGridMetadata.Columns.ApiKeyUniqueId;
     private static readonly DisplayColumn<SWPositionDTO, int, bool?> __CanAdjustMarginColumn = SWPositionGridMetadata.Columns.CanAdjustMargin;
 
@@ -686,202 +702,202 @@ public sealed class SWPositionDTOViewModel : VirtualizedRowViewModel<SWPositionD
     /// Each Observe method builds a new observable on every call, with nothing cached. The property
     /// is identified by nameof, so renaming a property keeps the observable bound to it. The
     /// selector casts the source back to this type, so it must only be used with this instance.
-    /// startWithCurrentValue asks for the present value as the first emission.
+    /// Each observable emits the present value first, then only changed values.
     /// </summary>
     public IObservable<int> ObserveUniqueId() =>
-        new PropertyObservable<int>(this, nameof(UniqueId), source => ((SWPositionDTOViewModel)source).UniqueId, startWithCurrentValue: true);
+        new PropertyObservable<int>(this, nameof(UniqueId), source => ((SWPositionDTOViewModel)source).UniqueId, distinctUntilChanged: true);
 
     public IObservable<ExchangeName?> ObserveExchange() =>
-        new PropertyObservable<ExchangeName?>(this, nameof(Exchange), source => ((SWPositionDTOViewModel)source).Exchange, startWithCurrentValue: true);
+        new PropertyObservable<ExchangeName?>(this, nameof(Exchange), source => ((SWPositionDTOViewModel)source).Exchange, distinctUntilChanged: true);
 
     public IObservable<ExchangeSite?> ObserveSite() =>
-        new PropertyObservable<ExchangeSite?>(this, nameof(Site), source => ((SWPositionDTOViewModel)source).Site, startWithCurrentValue: true);
+        new PropertyObservable<ExchangeSite?>(this, nameof(Site), source => ((SWPositionDTOViewModel)source).Site, distinctUntilChanged: true);
 
     public IObservable<string?> ObserveAccountName() =>
-        new PropertyObservable<string?>(this, nameof(AccountName), source => ((SWPositionDTOViewModel)source).AccountName, startWithCurrentValue: true);
+        new PropertyObservable<string?>(this, nameof(AccountName), source => ((SWPositionDTOViewModel)source).AccountName, distinctUntilChanged: true);
 
     public IObservable<SymbolValue?> ObserveSymbolSW() =>
-        new PropertyObservable<SymbolValue?>(this, nameof(SymbolSW), source => ((SWPositionDTOViewModel)source).SymbolSW, startWithCurrentValue: true);
+        new PropertyObservable<SymbolValue?>(this, nameof(SymbolSW), source => ((SWPositionDTOViewModel)source).SymbolSW, distinctUntilChanged: true);
 
     public IObservable<SymbolValue?> ObserveSymbolExchange() =>
-        new PropertyObservable<SymbolValue?>(this, nameof(SymbolExchange), source => ((SWPositionDTOViewModel)source).SymbolExchange, startWithCurrentValue: true);
+        new PropertyObservable<SymbolValue?>(this, nameof(SymbolExchange), source => ((SWPositionDTOViewModel)source).SymbolExchange, distinctUntilChanged: true);
 
     public IObservable<SymbolDisplayValue?> ObserveSymbolDisplay() =>
-        new PropertyObservable<SymbolDisplayValue?>(this, nameof(SymbolDisplay), source => ((SWPositionDTOViewModel)source).SymbolDisplay, startWithCurrentValue: true);
+        new PropertyObservable<SymbolDisplayValue?>(this, nameof(SymbolDisplay), source => ((SWPositionDTOViewModel)source).SymbolDisplay, distinctUntilChanged: true);
 
     public IObservable<PositionSide?> ObserveSide() =>
-        new PropertyObservable<PositionSide?>(this, nameof(Side), source => ((SWPositionDTOViewModel)source).Side, startWithCurrentValue: true);
+        new PropertyObservable<PositionSide?>(this, nameof(Side), source => ((SWPositionDTOViewModel)source).Side, distinctUntilChanged: true);
 
     public IObservable<InstrumentKind?> ObserveType() =>
-        new PropertyObservable<InstrumentKind?>(this, nameof(Type), source => ((SWPositionDTOViewModel)source).Type, startWithCurrentValue: true);
+        new PropertyObservable<InstrumentKind?>(this, nameof(Type), source => ((SWPositionDTOViewModel)source).Type, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveQuantityExchange() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(QuantityExchange), source => ((SWPositionDTOViewModel)source).QuantityExchange, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(QuantityExchange), source => ((SWPositionDTOViewModel)source).QuantityExchange, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveEntryQuantityInCurrentUserCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(EntryQuantityInCurrentUserCurrency), source => ((SWPositionDTOViewModel)source).EntryQuantityInCurrentUserCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(EntryQuantityInCurrentUserCurrency), source => ((SWPositionDTOViewModel)source).EntryQuantityInCurrentUserCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveCurrentValueUserCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(CurrentValueUserCurrency), source => ((SWPositionDTOViewModel)source).CurrentValueUserCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(CurrentValueUserCurrency), source => ((SWPositionDTOViewModel)source).CurrentValueUserCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveEntryPriceQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(EntryPriceQuoteCurrency), source => ((SWPositionDTOViewModel)source).EntryPriceQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(EntryPriceQuoteCurrency), source => ((SWPositionDTOViewModel)source).EntryPriceQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarkPriceQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarkPriceQuoteCurrency), source => ((SWPositionDTOViewModel)source).MarkPriceQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarkPriceQuoteCurrency), source => ((SWPositionDTOViewModel)source).MarkPriceQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveUnrealisedPnLUserCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(UnrealisedPnLUserCurrency), source => ((SWPositionDTOViewModel)source).UnrealisedPnLUserCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(UnrealisedPnLUserCurrency), source => ((SWPositionDTOViewModel)source).UnrealisedPnLUserCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveLiquidationPriceQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(LiquidationPriceQuoteCurrency), source => ((SWPositionDTOViewModel)source).LiquidationPriceQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(LiquidationPriceQuoteCurrency), source => ((SWPositionDTOViewModel)source).LiquidationPriceQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<string?> ObserveLiquidationPercentageFromMark() =>
-        new PropertyObservable<string?>(this, nameof(LiquidationPercentageFromMark), source => ((SWPositionDTOViewModel)source).LiquidationPercentageFromMark, startWithCurrentValue: true);
+        new PropertyObservable<string?>(this, nameof(LiquidationPercentageFromMark), source => ((SWPositionDTOViewModel)source).LiquidationPercentageFromMark, distinctUntilChanged: true);
 
     public IObservable<MarginMode?> ObserveMarginMode() =>
-        new PropertyObservable<MarginMode?>(this, nameof(MarginMode), source => ((SWPositionDTOViewModel)source).MarginMode, startWithCurrentValue: true);
+        new PropertyObservable<MarginMode?>(this, nameof(MarginMode), source => ((SWPositionDTOViewModel)source).MarginMode, distinctUntilChanged: true);
 
     public IObservable<decimal?> ObserveLeverage() =>
-        new PropertyObservable<decimal?>(this, nameof(Leverage), source => ((SWPositionDTOViewModel)source).Leverage, startWithCurrentValue: true);
+        new PropertyObservable<decimal?>(this, nameof(Leverage), source => ((SWPositionDTOViewModel)source).Leverage, distinctUntilChanged: true);
 
     public IObservable<DateTime?> ObserveExpiryDateTime() =>
-        new PropertyObservable<DateTime?>(this, nameof(ExpiryDateTime), source => ((SWPositionDTOViewModel)source).ExpiryDateTime, startWithCurrentValue: true);
+        new PropertyObservable<DateTime?>(this, nameof(ExpiryDateTime), source => ((SWPositionDTOViewModel)source).ExpiryDateTime, distinctUntilChanged: true);
 
     public IObservable<decimal> ObserveDelta() =>
-        new PropertyObservable<decimal>(this, nameof(Delta), source => ((SWPositionDTOViewModel)source).Delta, startWithCurrentValue: true);
+        new PropertyObservable<decimal>(this, nameof(Delta), source => ((SWPositionDTOViewModel)source).Delta, distinctUntilChanged: true);
 
     public IObservable<string?> ObserveBaseCurrency() =>
-        new PropertyObservable<string?>(this, nameof(BaseCurrency), source => ((SWPositionDTOViewModel)source).BaseCurrency, startWithCurrentValue: true);
+        new PropertyObservable<string?>(this, nameof(BaseCurrency), source => ((SWPositionDTOViewModel)source).BaseCurrency, distinctUntilChanged: true);
 
     public IObservable<string?> ObserveQuoteCurrency() =>
-        new PropertyObservable<string?>(this, nameof(QuoteCurrency), source => ((SWPositionDTOViewModel)source).QuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<string?>(this, nameof(QuoteCurrency), source => ((SWPositionDTOViewModel)source).QuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<string?> ObserveUserCurrency() =>
-        new PropertyObservable<string?>(this, nameof(UserCurrency), source => ((SWPositionDTOViewModel)source).UserCurrency, startWithCurrentValue: true);
+        new PropertyObservable<string?>(this, nameof(UserCurrency), source => ((SWPositionDTOViewModel)source).UserCurrency, distinctUntilChanged: true);
 
     public IObservable<string?> ObserveSettlementCurrency() =>
-        new PropertyObservable<string?>(this, nameof(SettlementCurrency), source => ((SWPositionDTOViewModel)source).SettlementCurrency, startWithCurrentValue: true);
+        new PropertyObservable<string?>(this, nameof(SettlementCurrency), source => ((SWPositionDTOViewModel)source).SettlementCurrency, distinctUntilChanged: true);
 
     public IObservable<string?> ObserveQuantityExchangeUnit() =>
-        new PropertyObservable<string?>(this, nameof(QuantityExchangeUnit), source => ((SWPositionDTOViewModel)source).QuantityExchangeUnit, startWithCurrentValue: true);
+        new PropertyObservable<string?>(this, nameof(QuantityExchangeUnit), source => ((SWPositionDTOViewModel)source).QuantityExchangeUnit, distinctUntilChanged: true);
 
     public IObservable<decimal> ObserveMultiplier() =>
-        new PropertyObservable<decimal>(this, nameof(Multiplier), source => ((SWPositionDTOViewModel)source).Multiplier, startWithCurrentValue: true);
+        new PropertyObservable<decimal>(this, nameof(Multiplier), source => ((SWPositionDTOViewModel)source).Multiplier, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveEntryQuantityBaseCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(EntryQuantityBaseCurrency), source => ((SWPositionDTOViewModel)source).EntryQuantityBaseCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(EntryQuantityBaseCurrency), source => ((SWPositionDTOViewModel)source).EntryQuantityBaseCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveEntryQuantityQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(EntryQuantityQuoteCurrency), source => ((SWPositionDTOViewModel)source).EntryQuantityQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(EntryQuantityQuoteCurrency), source => ((SWPositionDTOViewModel)source).EntryQuantityQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveExposureBaseCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(ExposureBaseCurrency), source => ((SWPositionDTOViewModel)source).ExposureBaseCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(ExposureBaseCurrency), source => ((SWPositionDTOViewModel)source).ExposureBaseCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveExposureQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(ExposureQuoteCurrency), source => ((SWPositionDTOViewModel)source).ExposureQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(ExposureQuoteCurrency), source => ((SWPositionDTOViewModel)source).ExposureQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveExposureUserCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(ExposureUserCurrency), source => ((SWPositionDTOViewModel)source).ExposureUserCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(ExposureUserCurrency), source => ((SWPositionDTOViewModel)source).ExposureUserCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveLastPriceQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(LastPriceQuoteCurrency), source => ((SWPositionDTOViewModel)source).LastPriceQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(LastPriceQuoteCurrency), source => ((SWPositionDTOViewModel)source).LastPriceQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveUnrealisedPnLBaseCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(UnrealisedPnLBaseCurrency), source => ((SWPositionDTOViewModel)source).UnrealisedPnLBaseCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(UnrealisedPnLBaseCurrency), source => ((SWPositionDTOViewModel)source).UnrealisedPnLBaseCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveUnrealisedPnLQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(UnrealisedPnLQuoteCurrency), source => ((SWPositionDTOViewModel)source).UnrealisedPnLQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(UnrealisedPnLQuoteCurrency), source => ((SWPositionDTOViewModel)source).UnrealisedPnLQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveUnrealisedPnLSettlementCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(UnrealisedPnLSettlementCurrency), source => ((SWPositionDTOViewModel)source).UnrealisedPnLSettlementCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(UnrealisedPnLSettlementCurrency), source => ((SWPositionDTOViewModel)source).UnrealisedPnLSettlementCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveRealisedPnLBaseCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(RealisedPnLBaseCurrency), source => ((SWPositionDTOViewModel)source).RealisedPnLBaseCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(RealisedPnLBaseCurrency), source => ((SWPositionDTOViewModel)source).RealisedPnLBaseCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveRealisedPnLQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(RealisedPnLQuoteCurrency), source => ((SWPositionDTOViewModel)source).RealisedPnLQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(RealisedPnLQuoteCurrency), source => ((SWPositionDTOViewModel)source).RealisedPnLQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveRealisedPnLUserCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(RealisedPnLUserCurrency), source => ((SWPositionDTOViewModel)source).RealisedPnLUserCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(RealisedPnLUserCurrency), source => ((SWPositionDTOViewModel)source).RealisedPnLUserCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveRealisedPnLSettlementCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(RealisedPnLSettlementCurrency), source => ((SWPositionDTOViewModel)source).RealisedPnLSettlementCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(RealisedPnLSettlementCurrency), source => ((SWPositionDTOViewModel)source).RealisedPnLSettlementCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveTotalPnLBaseCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(TotalPnLBaseCurrency), source => ((SWPositionDTOViewModel)source).TotalPnLBaseCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(TotalPnLBaseCurrency), source => ((SWPositionDTOViewModel)source).TotalPnLBaseCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveTotalPnLQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(TotalPnLQuoteCurrency), source => ((SWPositionDTOViewModel)source).TotalPnLQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(TotalPnLQuoteCurrency), source => ((SWPositionDTOViewModel)source).TotalPnLQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveTotalPnLUserCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(TotalPnLUserCurrency), source => ((SWPositionDTOViewModel)source).TotalPnLUserCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(TotalPnLUserCurrency), source => ((SWPositionDTOViewModel)source).TotalPnLUserCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveTotalPnLSettlementCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(TotalPnLSettlementCurrency), source => ((SWPositionDTOViewModel)source).TotalPnLSettlementCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(TotalPnLSettlementCurrency), source => ((SWPositionDTOViewModel)source).TotalPnLSettlementCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginInitialBaseCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginInitialBaseCurrency), source => ((SWPositionDTOViewModel)source).MarginInitialBaseCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginInitialBaseCurrency), source => ((SWPositionDTOViewModel)source).MarginInitialBaseCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginInitialQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginInitialQuoteCurrency), source => ((SWPositionDTOViewModel)source).MarginInitialQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginInitialQuoteCurrency), source => ((SWPositionDTOViewModel)source).MarginInitialQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginInitialUserCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginInitialUserCurrency), source => ((SWPositionDTOViewModel)source).MarginInitialUserCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginInitialUserCurrency), source => ((SWPositionDTOViewModel)source).MarginInitialUserCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginInitialSettlementCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginInitialSettlementCurrency), source => ((SWPositionDTOViewModel)source).MarginInitialSettlementCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginInitialSettlementCurrency), source => ((SWPositionDTOViewModel)source).MarginInitialSettlementCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginMaintenanceBaseCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginMaintenanceBaseCurrency), source => ((SWPositionDTOViewModel)source).MarginMaintenanceBaseCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginMaintenanceBaseCurrency), source => ((SWPositionDTOViewModel)source).MarginMaintenanceBaseCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginMaintenanceQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginMaintenanceQuoteCurrency), source => ((SWPositionDTOViewModel)source).MarginMaintenanceQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginMaintenanceQuoteCurrency), source => ((SWPositionDTOViewModel)source).MarginMaintenanceQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginMaintenanceUserCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginMaintenanceUserCurrency), source => ((SWPositionDTOViewModel)source).MarginMaintenanceUserCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginMaintenanceUserCurrency), source => ((SWPositionDTOViewModel)source).MarginMaintenanceUserCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginMaintenanceSettlementCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginMaintenanceSettlementCurrency), source => ((SWPositionDTOViewModel)source).MarginMaintenanceSettlementCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginMaintenanceSettlementCurrency), source => ((SWPositionDTOViewModel)source).MarginMaintenanceSettlementCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginTotalBaseCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginTotalBaseCurrency), source => ((SWPositionDTOViewModel)source).MarginTotalBaseCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginTotalBaseCurrency), source => ((SWPositionDTOViewModel)source).MarginTotalBaseCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginTotalQuoteCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginTotalQuoteCurrency), source => ((SWPositionDTOViewModel)source).MarginTotalQuoteCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginTotalQuoteCurrency), source => ((SWPositionDTOViewModel)source).MarginTotalQuoteCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginTotalUserCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginTotalUserCurrency), source => ((SWPositionDTOViewModel)source).MarginTotalUserCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginTotalUserCurrency), source => ((SWPositionDTOViewModel)source).MarginTotalUserCurrency, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveMarginTotalSettlementCurrency() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(MarginTotalSettlementCurrency), source => ((SWPositionDTOViewModel)source).MarginTotalSettlementCurrency, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(MarginTotalSettlementCurrency), source => ((SWPositionDTOViewModel)source).MarginTotalSettlementCurrency, distinctUntilChanged: true);
 
     public IObservable<DateTime> ObserveLastUpdateTimeUtc() =>
-        new PropertyObservable<DateTime>(this, nameof(LastUpdateTimeUtc), source => ((SWPositionDTOViewModel)source).LastUpdateTimeUtc, startWithCurrentValue: true);
+        new PropertyObservable<DateTime>(this, nameof(LastUpdateTimeUtc), source => ((SWPositionDTOViewModel)source).LastUpdateTimeUtc, distinctUntilChanged: true);
 
     public IObservable<BuySell?> ObserveBuySell() =>
-        new PropertyObservable<BuySell?>(this, nameof(BuySell), source => ((SWPositionDTOViewModel)source).BuySell, startWithCurrentValue: true);
+        new PropertyObservable<BuySell?>(this, nameof(BuySell), source => ((SWPositionDTOViewModel)source).BuySell, distinctUntilChanged: true);
 
     public IObservable<decimal?> ObserveROIExchange() =>
-        new PropertyObservable<decimal?>(this, nameof(ROIExchange), source => ((SWPositionDTOViewModel)source).ROIExchange, startWithCurrentValue: true);
+        new PropertyObservable<decimal?>(this, nameof(ROIExchange), source => ((SWPositionDTOViewModel)source).ROIExchange, distinctUntilChanged: true);
 
     public IObservable<decimal?> ObserveROMSW() =>
-        new PropertyObservable<decimal?>(this, nameof(ROMSW), source => ((SWPositionDTOViewModel)source).ROMSW, startWithCurrentValue: true);
+        new PropertyObservable<decimal?>(this, nameof(ROMSW), source => ((SWPositionDTOViewModel)source).ROMSW, distinctUntilChanged: true);
 
     public IObservable<decimal?> ObserveRON() =>
-        new PropertyObservable<decimal?>(this, nameof(RON), source => ((SWPositionDTOViewModel)source).RON, startWithCurrentValue: true);
+        new PropertyObservable<decimal?>(this, nameof(RON), source => ((SWPositionDTOViewModel)source).RON, distinctUntilChanged: true);
 
     public IObservable<decimal?> ObservePercentageOfOpenInterest() =>
-        new PropertyObservable<decimal?>(this, nameof(PercentageOfOpenInterest), source => ((SWPositionDTOViewModel)source).PercentageOfOpenInterest, startWithCurrentValue: true);
+        new PropertyObservable<decimal?>(this, nameof(PercentageOfOpenInterest), source => ((SWPositionDTOViewModel)source).PercentageOfOpenInterest, distinctUntilChanged: true);
 
     public IObservable<CurrencyValue?> ObserveInstrumentOpenInterest() =>
-        new PropertyObservable<CurrencyValue?>(this, nameof(InstrumentOpenInterest), source => ((SWPositionDTOViewModel)source).InstrumentOpenInterest, startWithCurrentValue: true);
+        new PropertyObservable<CurrencyValue?>(this, nameof(InstrumentOpenInterest), source => ((SWPositionDTOViewModel)source).InstrumentOpenInterest, distinctUntilChanged: true);
 
     public IObservable<string?> ObserveApiKeyUniqueId() =>
-        new PropertyObservable<string?>(this, nameof(ApiKeyUniqueId), source => ((SWPositionDTOViewModel)source).ApiKeyUniqueId, startWithCurrentValue: true);
+        new PropertyObservable<string?>(this, nameof(ApiKeyUniqueId), source => ((SWPositionDTOViewModel)source).ApiKeyUniqueId, distinctUntilChanged: true);
 
     public IObservable<bool?> ObserveCanAdjustMargin() =>
-        new PropertyObservable<bool?>(this, nameof(CanAdjustMargin), source => ((SWPositionDTOViewModel)source).CanAdjustMargin, startWithCurrentValue: true);
+        new PropertyObservable<bool?>(this, nameof(CanAdjustMargin), source => ((SWPositionDTOViewModel)source).CanAdjustMargin, distinctUntilChanged: true);
 
     /// <summary>
     /// Calls the base first, then copies every projected column into its property. The

@@ -9,7 +9,7 @@ namespace MITEVEX.Models.DTO.Private;
 /// The order fields the NewDelhi API and socket carry. SWOrderDTO adds the instrument fields a
 /// client fills in from its own instrument list.
 /// </summary>
-public record SWOrderAPIDTO
+public record SWOrderAPIDTO : CCUserRecord
 {
     public int UniqueId { get; set; }
     public string ApiKeyUniqueId { get; set; }
@@ -32,6 +32,7 @@ public record SWOrderAPIDTO
     public decimal? AveragePrice { get; set; }
     public decimal? FilledQuantity { get; set; }
     public decimal? FilledQuantityQuote { get; set; }
+    public decimal? FilledQuantityUserCurrency { get; set; }
     public decimal? TriggerPrice { get; set; }
     public TriggerReferencePrice? TriggerReferencePrice { get; set; }
     public decimal? TriggerOffsetPrice { get; set; }

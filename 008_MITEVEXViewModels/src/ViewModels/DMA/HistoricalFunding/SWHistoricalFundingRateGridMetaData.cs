@@ -1,9 +1,9 @@
 namespace MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding
 {
     using System;
-	using System.Collections.Generic;
-    using System.Reactive.Concurrency;
-    using System.Windows.Input;
+	using global::System.Collections.Generic;
+    using global::System.Reactive.Concurrency;
+    using global::System.Windows.Input;
     using VirtualGrid.Avalonia.ViewModels.DataGrid.Columns;
 	using VirtualGrid.Avalonia.ViewModels;
 	using MITEVEX.Models.DTO.Public;
@@ -11,8 +11,9 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding
 	using DataGridDefaults = VirtualGrid.Avalonia.ViewModels.DataGridDefaults;
 	using VirtualGrid.Avalonia.ViewModels.DataGrid.Cells;
 	using MITEVEX.ViewModels.ViewModels.DataGrid.Cells;
-	using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
+	using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
 	using VirtualGrid.Common;
+	using Sentiment = VirtualGrid.Common.Sentiment;
     using DynamicData;
 	using ReactiveUI;
     
@@ -232,7 +233,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding
 			/// </summary>
 			public static readonly DisplayColumn<SWHistoricalFundingRateDTO, DateTime, DateTime> TimestampUTC = new(
 				$"TimestampUTC",
-				model => SWHistoricalFundingRateGridMetaData.TimestampUTC(model), isVisible: true)
+				model => SWHistoricalFundingRateGridMetaData.TimestampUTC(model))
 			{
 				ColumnHeader = "Timestamp (UTC)",
 				BindingMember = $"TimestampUTC",
@@ -252,7 +253,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding
 
 			public static readonly DisplayColumn<SWHistoricalFundingRateDTO, DateTime, decimal> FundingRate = new(
 				$"FundingRate",
-				model => SWHistoricalFundingRateGridMetaData.FundingRate(model), isVisible: true)
+				model => SWHistoricalFundingRateGridMetaData.FundingRate(model))
 			{
 				ColumnHeader = "Funding Rate",
 				BindingMember = $"FundingRate",
@@ -277,7 +278,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding
 
 			public static readonly DisplayColumn<SWHistoricalFundingRateDTO, DateTime, decimal> FundingAPR = new(
 				$"FundingAPR",
-				model => SWHistoricalFundingRateGridMetaData.FundingAPR(model), isVisible: true)
+				model => SWHistoricalFundingRateGridMetaData.FundingAPR(model))
 			{
 				ColumnHeader = "Funding APR",
 				BindingMember = $"FundingAPR",
@@ -347,15 +348,15 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding
             /// These are the same delegate instances as in Delegates, kept under both names for
             /// callers.
             /// </summary>
-            public static readonly System.Func<SWHistoricalFundingRateDTOViewModel, System.DateTime> TimestampUTC = Delegates.TimestampUTC;
-            public static readonly System.Func<SWHistoricalFundingRateDTOViewModel, decimal> FundingRate = Delegates.FundingRate;
-            public static readonly System.Func<SWHistoricalFundingRateDTOViewModel, decimal> FundingAPR = Delegates.FundingAPR;
+            public static readonly global::System.Func<SWHistoricalFundingRateDTOViewModel, global::System.DateTime> TimestampUTC = Delegates.TimestampUTC;
+            public static readonly global::System.Func<SWHistoricalFundingRateDTOViewModel, decimal> FundingRate = Delegates.FundingRate;
+            public static readonly global::System.Func<SWHistoricalFundingRateDTOViewModel, decimal> FundingAPR = Delegates.FundingAPR;
 
             public static class Delegates
             {
-                public static readonly System.Func<SWHistoricalFundingRateDTOViewModel, System.DateTime> TimestampUTC = (vm) => vm.TimestampUTC;
-                public static readonly System.Func<SWHistoricalFundingRateDTOViewModel, decimal> FundingRate = (vm) => vm.FundingRate;
-                public static readonly System.Func<SWHistoricalFundingRateDTOViewModel, decimal> FundingAPR = (vm) => vm.FundingAPR;
+                public static readonly global::System.Func<SWHistoricalFundingRateDTOViewModel, global::System.DateTime> TimestampUTC = (vm) => vm.TimestampUTC;
+                public static readonly global::System.Func<SWHistoricalFundingRateDTOViewModel, decimal> FundingRate = (vm) => vm.FundingRate;
+                public static readonly global::System.Func<SWHistoricalFundingRateDTOViewModel, decimal> FundingAPR = (vm) => vm.FundingAPR;
             }
         }
     }

@@ -18,32 +18,26 @@ using MITEVEX.Models.UIModels;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeConfirmation;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.Algos;
-using MITEVEX.ViewModels.ViewModels.DMA.AccountInstrumentSelections;
 using MITEVEX.ViewModels.ViewModels.DMA.Chart;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.AccountInstrumentInformation;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.InstrumentInformation;
-using MITEVEX.ViewModels.ViewModels.Helper;
 using MITEVEX.ViewModels.ViewModels.Instruments;
-using MITEVEX.ViewModels.ViewModels.Orders.TicketViewModels;
 using MITEVEX.ViewModels.ViewModels.Trading;
 using MITEVEX.ViewModels.ViewModels.Automations;
 using MITEVEX.ViewModels.ViewModels.Automations.Actions;
 using MITEVEX.Models;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.Models.EngineModels.UIModels;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.Interfaces.Algos;
 using MITEVEX.Models.Interfaces.Algos.Execution;
-using MITEVEX.Models.Interfaces.OpenAccount;
 using MITEVEX.Models.DTO.Private;
-using MITEVEX.Models.PublicAPIResponses;
-using MITEVEX.Models.Settings;
 using MITEVEX.Utilities;
 using MITEVEX.WebService.Models;
 using MITEVEX.Models.Interfaces;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
+using MITEVEX.Models.DTO.Settings;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket;
 
@@ -95,7 +89,7 @@ public partial class TradeTicketViewModel : ViewModelBase, IDockableContent
         _automationSource = automationSource;
         _automationGridConfigurationManager = automationGridConfigurationManager;
         _tradingViewPreview = tradingViewPreview;
-        Tickets = new TicketsViewModel(automationSource.CurrencyConverter, algoHelper, selectionService);
+        Tickets = new TicketsViewModel(automationSource.CurrencyConverter, algoHelper, selectionService, TicketsPurpose.DMA);
         AccountInformation = new AccountInformationViewModel(selectionService, Tickets.SetQuantityCommand);
         InstrumentInformation = new InstrumentInformationViewModel(selectionService, Tickets.SetQuantityCommand);
         // Single() throws unless Tickets holds exactly one limit ticket and exactly one scale
@@ -360,7 +354,7 @@ public partial class TradeTicketViewModel : ViewModelBase, IDockableContent
                 // shown. A declined confirmation leaves them tagged but unplaced.
                 placeOrderAction.CorrectlySizedOrders.ForEach(x => x.AddOrderCreationSource(OrderCreationSource.UnknownDMA));
                 var showConfirmation = DesktopServices.UISettingsService.GetUISettingsClone().ConfirmOrderPlacement;
-                await ConfirmAndPlaceOrder(placeOrderAction, showConfirmation, nameof(UIState.ConfirmOrderPlacement), "Don't show on place order again");
+                await ConfirmAndPlaceOrder(placeOrderAction, showConfirmation, nameof(UISettingsDTO.ConfirmOrderPlacement), "Don't show on place order again");
             }
         }
         catch (Exception e)
@@ -438,7 +432,7 @@ public partial class TradeTicketViewModel : ViewModelBase, IDockableContent
         // The sleep state is read once and used both for the risk confirmation and for the report
         // made before starting.
         var state = await DesktopServices.SleepHelper.ComputerIsSetToSleep();
-        if (!await UIAlgoRepresentationViewModel.ConfirmRiskIfNeeded(UIAlgoRepresentationViewModel.IsRiskState(state.IsSetToSleep, state.acLineStatus), start))
+        if (!await UIAlgoRepresentationViewModel.ConfirmRiskIfNeeded(UIAlgoRepresentationViewModel.IsRiskState(state.ComputerIsSetToSleep, state.ACLineStatus), start))
             return;
         if (DesktopServices.UISettingsService.GetUISettingsClone().ConfirmAlgoCreation)
         {
@@ -450,7 +444,7 @@ public partial class TradeTicketViewModel : ViewModelBase, IDockableContent
                 var result = await overlayDialogService.ShowOptionalConfirmationDialog(
                     string.Empty,
                     confirmTradeAction,
-                    nameof(UIState.ConfirmAlgoCreation),
+                    nameof(UISettingsDTO.ConfirmAlgoCreation),
                     "Don't show on algo creation again",
                     confirmationButtonText,
                     "Cancel");
@@ -483,8 +477,8 @@ public partial class TradeTicketViewModel : ViewModelBase, IDockableContent
             return;
         // A sleep-risk start is reported only when the algo is actually started, not when it is
         // only created.
-        if(UIAlgoRepresentationViewModel.IsRiskState(state.IsSetToSleep, state.acLineStatus))
-            UIAlgoRepresentationViewModel.ReportSleepRiskStart(algoTradeAction.ExchangeName, algoTradeAction.AlgoName);
+        if(UIAlgoRepresentationViewModel.IsRiskState(state.ComputerIsSetToSleep, state.ACLineStatus))
+            UIAlgoRepresentationViewModel.ReportSleepRiskStart(algoTradeAction.ExchangeName, algoTradeAction.AlgoName, algoTradeAction.ApiKeyDTO.AccountName);
         await Task.Run(async () => await session.Start());
     }
 
@@ -552,5 +546,16 @@ public partial class TradeTicketViewModel : ViewModelBase, IDockableContent
         InstrumentInformation.Dispose();
         _disposable.Dispose();
         return Task.CompletedTask;
+    }
+}
+
+public partial class TradeTicketViewModel
+{
+    /// <summary>
+    /// Lets the generated BindTo code in TradeTicket.SWBindings set a property whose setter is private.
+    /// </summary>
+    internal static void __SWBindingSet_IsSelectedTicketAlgoTicket(TradeTicketViewModel host, bool value)
+    {
+        host.IsSelectedTicketAlgoTicket = value;
     }
 }

@@ -11,16 +11,12 @@ using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.Models.EngineModels.Algos.Configuration;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Execution;
 using MITEVEX.Models.UIModels;
-using MITEVEX.Models.UIModels.ExecutionScheduleUIModels;
 using MITEVEX.Utilities;
-using MITEVEX.Utilities.Extensions;
 using MITEVEX.ViewModels.Services;
-using MITEVEX.WS.Models.WebSocket.Messages;
 using MITEVEX.WebService.Models;
 
 
@@ -150,7 +146,7 @@ public abstract class AlgoTicketViewModelBase : TicketViewModelBase
         var warnings = feedback.Where(f => f.ValidationFeedbackType == ValidationFeedbackType.ConsideredWrong).ToList();
         // Considered-wrong feedback on SleepSettings is dropped here, so it never reaches the user
         // or blocks the start.
-        warnings = warnings.Where(item => item.PropertyName != nameof(SleepSettings)).ToList();
+        warnings = warnings.Where(item => item.PropertyName != "SleepSettings").ToList();
         // Without an overlay service, warnings are never shown and the method returns true, so the
         // algo starts without confirmation.
         if (warnings.Count > 0)

@@ -6,8 +6,11 @@ using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.UIModels;
 using MITEVEX.Utilities;
-using MITEVEX.ViewModels.Services.DesktopServices;
+using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers;
+using MITEVEX.WebService.Models;
+using System.Reactive.Linq;
+using System.Reactive.Disposables.Fluent;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets
 {
@@ -90,7 +93,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets
             MaxSlippage.UseParameter = true;
             MaxSlippage.ParameterValue = orderTradeAction.MaxSlippageInPercent;
         }
-        public async override Task<(bool success, TradeAction? ticket)> TryGetTradeAction()
+        public async override Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction()
         {
             int errorCount = 0;
             string errorMessage = string.Empty;
@@ -130,7 +133,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets
             var quantity = GetQuantityToTrade(TicketData.SelectedBuySell);
             if (!ValidateQuantity(quantity))
             {
-                errorMessage = UpdateValidationMessage(nameof(Quantity), "");
+                errorMessage = UpdateValidationMessage(nameof(SWPlaceOrder.Quantity), "");
                 errorCount++;
             }
 

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ReactiveUI;
 using ReactiveUI.Binding;
-using MITEVEX.Core.Logging;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
@@ -14,7 +13,6 @@ using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.UIModels;
 using MITEVEX.Utilities;
 using MITEVEX.ViewModels.Services;
-using MITEVEX.ViewModels.ViewModels.DMA.Order.BatchOrder;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeConfirmation;
 using MITEVEX.WebService.Models;
 using System;
@@ -89,7 +87,7 @@ public partial class QuickTradeTicketViewModel : OrderTicketViewModelBase
         throw new NotImplementedException("\"SetupFromTradeAction\" shouldn't be called as quick trade ticket has its own trading buttons");
     }
 
-    public override Task<(bool, TradeAction)> TryGetTradeAction()
+    public override Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction()
     {
         throw new NotImplementedException("\"TryGetTradeAction\" shouldn't be called as quick trade ticket has its own trading buttons");
     }

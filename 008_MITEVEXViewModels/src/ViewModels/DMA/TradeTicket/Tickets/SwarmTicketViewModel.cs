@@ -11,11 +11,7 @@ using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Execution;
 using MITEVEX.Models.UIModels;
-using MITEVEX.Models.UIModels.Interfaces;
-using MITEVEX.Utilities.Extensions;
-using MITEVEX.ViewModels.Extensions;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers;
-using MITEVEX.ViewModels.ViewModels.Interfaces;
 using MITEVEX.WebService.Models;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
@@ -88,7 +84,7 @@ public partial class SwarmTicketViewModel : AlgoTicketViewModelBase {
         RandomiseClips = swarmParams.SizeVariability > 0;
     }
 
-    public override async Task<(bool success, TradeAction? tradeAction)> TryGetTradeAction() {
+    public override async Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction() {
         var errorCount = 0;
         var errorMessage = string.Empty;
 
