@@ -83,6 +83,7 @@ public partial class AlgoManagerViewModel : ViewModelBase, IDockableContent, ICa
         _bufferManager = bufferManager;
         _classificationHelper = classificationHelper;
         _automationProvider = automationProvider;
+        _tabManager = tabManager;
         _diagnosticTool = diagnosticTool;
         AlgoGrid = new AlgoGridViewModel(algoSource, ordersDTOSource, dataGridConfigurationManager,
                    bufferManager, apiKeyWithExchangeSource, classificationHelper, automationProvider, tabManager, diagnosticTool)

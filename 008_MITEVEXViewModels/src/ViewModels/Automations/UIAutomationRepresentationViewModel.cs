@@ -1,4 +1,3 @@
-using ReactiveUI;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels.Common;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
@@ -22,6 +21,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace MITEVEX.ViewModels.ViewModels.Automations
 {
+    using ReactiveUI;
     [Projectable]
     public sealed partial class UIAutomationRepresentationViewModel : VirtualizedRowViewModel<UIAutomationRepresentation, Guid>, IMenuItemsProvider
     {

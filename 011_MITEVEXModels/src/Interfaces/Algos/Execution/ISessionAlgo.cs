@@ -27,6 +27,10 @@ public interface ISessionAlgo : IDisposable
     Task<AlgoCreationFeedback> Create(ExecutionAlgoParameters prms, OrderCreationSource creationSource);
     Task Start();
     Task Stop(AlgorithmStopReason stopReason);
+    /// <summary>
+    /// Marks the algo's failed orders as seen, so they stop being reported as new.
+    /// </summary>
+    Task AcknowledgeFailedAlgoOrders();
     Task<AlgoInfoDTO> CancelAllOpenOrdersForAlgoInTerminalStateAndReturnAlgoInfo();
     Task<SendAlgoLogsFeedback> SendAlgoLogs(string userExplanation = null);
     Task<bool> SubscribeToLogNotifications(SWSubscribeType subscribe, Func<AlgoLogEntryDTO, Task> callback);
