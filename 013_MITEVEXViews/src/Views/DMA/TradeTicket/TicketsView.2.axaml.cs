@@ -117,9 +117,9 @@ public partial class TicketsView : UserControl
         var infoButton = new Button();
         Avalonia.Controls.DockPanel.SetDock(infoButton, Avalonia.Controls.Dock.Right);
         infoButton.Classes.Add("btnRoundCorners");
-        infoButton.Bind(Button.CommandProperty, new Binding("ShowInfoCommand"));
+        infoButton.Bind(Button.CommandProperty, new Binding("ShowTicketDescriptionCommand"));
         infoButton.VerticalAlignment = VerticalAlignment.Stretch;
-        infoButton.Bind(ToolTip.TipProperty, new Binding("SelectedTicket.Description"));
+        infoButton.Bind(ToolTip.TipProperty, new Binding("SelectedTradeTicket.TicketDescription"));
         infoButton.Content = new PathIcon
         {
             Data = FindStaticResource("iconInformation") as Geometry,
@@ -128,8 +128,8 @@ public partial class TicketsView : UserControl
         headerPanel.Children.Add(infoButton);
 
         var ticketComboBox = new ComboBox();
-        ticketComboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tickets"));
-        ticketComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedTicket") { Mode = BindingMode.TwoWay });
+        ticketComboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("TradeTickets"));
+        ticketComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedTradeTicket") { Mode = BindingMode.TwoWay });
         ticketComboBox.Width = 120;
         ticketComboBox.VerticalAlignment = VerticalAlignment.Stretch;
         Avalonia.Controls.DockPanel.SetDock(ticketComboBox, Avalonia.Controls.Dock.Right);
@@ -140,22 +140,21 @@ public partial class TicketsView : UserControl
                 new Setter(InputElement.IsEnabledProperty, new MultiBinding
                 {
                     Converter = BoolConverters.And,
-                    Bindings = { new Binding("IsSupported"), new Binding("IsAvailable") }
+                    Bindings = { new Binding("IsTicketEnabledForPurpose"), new Binding("IsTicketEnabledForUserOnExchange") }
                 }),
-                new Setter(Visual.IsVisibleProperty, new Binding("IsSupported"))
+                new Setter(Visual.IsVisibleProperty, new Binding("IsTicketEnabledForPurpose"))
             }
         });
-        ticketComboBox.ItemTemplate = CreateTicketItemTemplate();
+        ticketComboBox.ItemTemplate = TitleTemplate;
         headerPanel.Children.Add(ticketComboBox);
 
         var sideListBox = new ListBox();
-        sideListBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Trade.BuySell"));
+        sideListBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("TicketData.SelectedBuySell"));
         sideListBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("BuySellOptions"));
         sideListBox.Background = FindStaticResource("swNumericValueControlBorderBrush") as IBrush;
         sideListBox.CornerRadius = new CornerRadius(5);
-        sideListBox.Bind(InputElement.IsEnabledProperty, new Binding("!SelectedTicket.IsSideLocked"));
-        sideListBox.BindClass("sell", new Binding("Trade.BuySell") { Converter = ObjectConverters.Equal, ConverterParameter = BuySell.Sell }, null);
-        sideListBox.BindClass("buy", new Binding("Trade.BuySell") { Converter = ObjectConverters.Equal, ConverterParameter = BuySell.Buy }, null);
+        sideListBox.BindClass("sell", new Binding("TicketData.SelectedBuySell") { Converter = ObjectConverters.Equal, ConverterParameter = BuySell.Sell }, null);
+        sideListBox.BindClass("buy", new Binding("TicketData.SelectedBuySell") { Converter = ObjectConverters.Equal, ConverterParameter = BuySell.Buy }, null);
         sideListBox.Styles.Add(new Style(x => x.OfType<ListBox>().Class("buy").Descendant().OfType<ListBoxItem>().Class(":selected").Template().OfType<ContentPresenter>().Name("PART_ContentPresenter"))
         {
             Setters = { new Setter(ContentPresenter.BackgroundProperty, new DynamicResourceExtension("swButtonBuyBrush")) }
@@ -185,15 +184,15 @@ public partial class TicketsView : UserControl
                 new Setter(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Center)
             }
         });
-        sideListBox.ItemsPanel = CreateBuySellItemsPanel();
+        sideListBox.ItemsPanel = TicketsPanelTemplate;
         headerPanel.Children.Add(sideListBox);
 
         // Upgrade banner
         var premiumPanel = new Panel();
-        premiumPanel.Bind(Visual.IsVisibleProperty, new Binding("!HasPremiumAccess"));
+        premiumPanel.Bind(Visual.IsVisibleProperty, new Binding("!UserCanTradeTicketType"));
         var premiumBanner = new PremiumBannerView { Margin = new Thickness(0, 0, 0, 5) };
-        premiumBanner.Bind(Visual.IsVisibleProperty, new Binding("IsBannerVisible"));
-        premiumBanner.Bind(StyledElement.DataContextProperty, new Binding("PremiumBanner"));
+        premiumBanner.Bind(Visual.IsVisibleProperty, new Binding("!UserCanTradeTicketType"));
+        premiumBanner.Bind(StyledElement.DataContextProperty, new Binding("PremiumButton"));
         premiumPanel.Children.Add(premiumBanner);
         rootPanel.Children.Add(premiumPanel);
 
@@ -220,30 +219,30 @@ public partial class TicketsView : UserControl
         parametersGrid.Children.Add(quantityPanel);
 
         var quantityInput = new NVC();
-        quantityInput.Bind(NVC.IncrementSizeProperty, new Binding("Trade.QuantityIncrement"));
-        quantityInput.Bind(NVC.SelectedItemProperty, new Binding("Trade.QuantityCurrency"));
-        quantityInput.Bind(NVC.ValueProperty, new Binding("Trade.Quantity") { Mode = BindingMode.TwoWay });
-        quantityInput.Bind(NVC.WatermarkProperty, new Binding("Trade.QuantityWatermark") { Converter = (IValueConverter)DisplayFormatConverter.SplitStringOnCaptialLetters });
-        quantityInput.Bind(InputElement.IsEnabledProperty, new Binding("Trade.CanEditQuantity"));
-        quantityInput.Bind(NVC.ShowIncrementButtonsProperty, new Binding("ShowIncrementButtons"));
-        quantityInput.BindClass("isHighlighted", new Binding("Trade.IsQuantityHighlighted"), null);
-        quantityInput.BindClass("isError", new Binding("Trade.QuantityFeedback.Status") { Converter = ObjectConverters.Equal, ConverterParameter = SWTradeQtyStatus.Error }, null);
+        quantityInput.Bind(NVC.IncrementSizeProperty, new Binding("TicketData.IncrementSizeDefault"));
+        quantityInput.Bind(NVC.SelectedItemProperty, new Binding("TicketData.CurrencyDefault"));
+        quantityInput.Bind(NVC.ValueProperty, new Binding("TicketData.QuantityDefault") { Mode = BindingMode.TwoWay });
+        quantityInput.Bind(NVC.WatermarkProperty, new Binding("TicketData.CurrencyDefault") { Converter = (IValueConverter)DisplayFormatConverter.SplitStringOnCaptialLetters });
+        quantityInput.Bind(InputElement.IsEnabledProperty, new Binding("TicketData.IsDefaultQuantityEntryAllowed"));
+        quantityInput.Bind(NVC.ShowIncrementButtonsProperty, new Binding("ShowQuantityIncrementButtons"));
+        quantityInput.BindClass("isHighlighted", new Binding("TicketData.IsLastSetCurrencyDefaultCurrency"), null);
+        quantityInput.BindClass("isError", new Binding("TicketData.FeedbackDefault.Status") { Converter = ObjectConverters.Equal, ConverterParameter = SWTradeQtyStatus.Error }, null);
         quantityPanel.Children.Add(quantityInput);
 
         parametersGrid.Children.Add(CreateFeedbackText("Trade.QuantityFeedback", 2));
 
         var notionalInput = new NVC();
         Grid.SetRow(notionalInput, 3);
-        notionalInput.Bind(NVC.IncrementSizeProperty, new Binding("Trade.NotionalIncrement"));
+        notionalInput.Bind(NVC.IncrementSizeProperty, new Binding("TicketData.IncrementSizeAlternate"));
         notionalInput.ShowApproximateSign = true;
-        notionalInput.Bind(NVC.ValueProperty, new Binding("Trade.Notional") { Mode = BindingMode.TwoWay });
-        notionalInput.Bind(InputElement.IsEnabledProperty, new Binding("Trade.CanEditNotional"));
-        notionalInput.Bind(NVC.ItemsProperty, new Binding("Trade.NotionalCurrencies"));
+        notionalInput.Bind(NVC.ValueProperty, new Binding("TicketData.QuantityAlternate") { Mode = BindingMode.TwoWay });
+        notionalInput.Bind(InputElement.IsEnabledProperty, new Binding("TicketData.IsAlternateQuantityEntryAllowed"));
+        notionalInput.Bind(NVC.ItemsProperty, new Binding("TicketData.AlternateCurrencies"));
         notionalInput.ShowIncrementButtons = false;
-        notionalInput.Bind(NVC.SelectedItemProperty, new Binding("Trade.NotionalCurrency") { Mode = BindingMode.TwoWay });
-        notionalInput.Bind(NVC.WatermarkProperty, new Binding("Trade.NotionalWatermark") { Converter = (IValueConverter)DisplayFormatConverter.SplitStringOnCaptialLetters });
-        notionalInput.BindClass("isHighlighted", new Binding("Trade.IsNotionalHighlighted"), null);
-        notionalInput.BindClass("isError", new Binding("Trade.NotionalFeedback.Status") { Converter = ObjectConverters.Equal, ConverterParameter = SWTradeQtyStatus.Error }, null);
+        notionalInput.Bind(NVC.SelectedItemProperty, new Binding("TicketData.CurrencyAlternate") { Mode = BindingMode.TwoWay });
+        notionalInput.Bind(NVC.WatermarkProperty, new Binding("TicketData.CurrencyAlternate") { Converter = (IValueConverter)DisplayFormatConverter.SplitStringOnCaptialLetters });
+        notionalInput.BindClass("isHighlighted", new Binding("TicketData.IsLastSetCurrencyAlternateCurrency"), null);
+        notionalInput.BindClass("isError", new Binding("TicketData.FeedbackAlternate.Status") { Converter = ObjectConverters.Equal, ConverterParameter = SWTradeQtyStatus.Error }, null);
         parametersGrid.Children.Add(notionalInput);
 
         parametersGrid.Children.Add(CreateFeedbackText("Trade.NotionalFeedback", 4));
@@ -258,7 +257,7 @@ public partial class TicketsView : UserControl
             BorderThickness = new Thickness(1)
         };
         Grid.SetRow(quickValuesBorder, 5);
-        quickValuesBorder.Bind(InputElement.IsEnabledProperty, new Binding("Trade.CanEditNotional"));
+        quickValuesBorder.Bind(InputElement.IsEnabledProperty, new Binding("TicketData.IsAlternateQuantityEntryAllowed"));
         quickValuesBorder.Styles.Add(new Style(x => x.OfType<Border>())
         {
             Setters = { new Setter(Border.BackgroundProperty, new DynamicResourceExtension("swNumericValueControlBackgroundBrush")) },
@@ -286,7 +285,7 @@ public partial class TicketsView : UserControl
                 new Setter(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Center),
                 new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Center),
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(0)),
-                new Setter(InputElement.IsEnabledProperty, new Binding("Trade.CanEditNotional"))
+                new Setter(InputElement.IsEnabledProperty, new Binding("TicketData.IsAlternateQuantityEntryAllowed"))
             },
             Children =
             {
@@ -332,17 +331,17 @@ public partial class TicketsView : UserControl
 
         // Metrics, selected ticket details and validation message
         var preTradeMetrics = new PreTradeMetricsView();
-        preTradeMetrics.Bind(StyledElement.DataContextProperty, new Binding("Trade.PreTradeMetrics"));
+        preTradeMetrics.Bind(StyledElement.DataContextProperty, new Binding("TicketData.PreTradeMetrics"));
         rootPanel.Children.Add(preTradeMetrics);
 
         var ticketContent = new ContentControl();
-        ticketContent.Bind(ContentControl.ContentProperty, new Binding("SelectedTicket"));
+        ticketContent.Bind(ContentControl.ContentProperty, new Binding("SelectedTradeTicket"));
         ticketContent.Margin = new Thickness(0, 10, 0, 10);
         ticketContent.HorizontalAlignment = HorizontalAlignment.Stretch;
         rootPanel.Children.Add(ticketContent);
 
         var validationText = new TextBlock();
-        validationText.Bind(TextBlock.TextProperty, new Binding("SelectedTicket.ValidationMessage") { TargetNullValue = null });
+        validationText.Bind(TextBlock.TextProperty, new Binding("SelectedTradeTicket.ValidationErrorMessage") { TargetNullValue = null });
         validationText.Foreground = FindStaticResource("swStateColorErrorBrush") as IBrush;
         validationText.Margin = new Thickness(0, 0, 0, 10);
         validationText.Bind(Visual.IsVisibleProperty, new MultiBinding
@@ -350,8 +349,8 @@ public partial class TicketsView : UserControl
             Converter = BoolConverters.And,
             Bindings =
             {
-                new Binding("SelectedTicket") { Converter = ObjectConverters.IsNotNull },
-                new Binding("!SelectedTicket.IsValid")
+                new Binding("SelectedTradeTicket") { Converter = ObjectConverters.IsNotNull },
+                new Binding("!SelectedTradeTicket.IsTicketParametersValid")
             }
         });
         rootPanel.Children.Add(validationText);
@@ -374,10 +373,10 @@ public partial class TicketsView : UserControl
         {
             var button = new Button();
             button.Bind(Control.TagProperty, new Binding(valuePath));
-            button.Bind(Button.CommandProperty, new Binding("SetQuickValueCommand"));
+            button.Bind(Button.CommandProperty, new Binding("QuickFillQuantityCommand"));
             button.Bind(Button.CommandParameterProperty, new Binding("Tag") { RelativeSource = new RelativeSource(RelativeSourceMode.Self) });
-            button.BindClass("incrementValue", new Binding("IsIncrementMode"), null);
-            button.BindClass("setValue", new Binding("!IsIncrementMode"), null);
+            button.BindClass("incrementValue", new Binding("IncrementQuantitiesOnQuickFill"), null);
+            button.BindClass("setValue", new Binding("!IncrementQuantitiesOnQuickFill"), null);
             return button;
         }
 

@@ -12,9 +12,9 @@ public partial class TicketsView : UserControl
     private static readonly FuncDataTemplate<object> TitleTemplate = new FuncDataTemplate<object>((item, scope) =>
     {
         var textBlock = new TextBlock();
-        // Resolved by name against each item at runtime, so items need a TitleBarText property.
+        // Resolved by name against each item at runtime, so items need a TicketType property.
         // The converter splits it into words at capital letters.
-        textBlock.Bind(TextBlock.TextProperty, new Binding("TitleBarText")
+        textBlock.Bind(TextBlock.TextProperty, new Binding("TicketType")
         {
             Converter = (IValueConverter)DisplayFormatConverter.SplitStringOnCaptialLetters
         });
