@@ -1,15 +1,9 @@
-using MITEVEX.Engine.Configuration;
-using MITEVEX.Engine.Converters;
 using MITEVEX.Engine.Credentials;
-using MITEVEX.Engine.ExchangeMessages.ResultsNotifiers;
-using MITEVEX.Engine.ExchangeMessages.Serializers;
 using MITEVEX.Engine.Exchanges.ClientSide;
 using MITEVEX.Engine.Exchanges.CurrencyConverters;
-using MITEVEX.Engine.GarbageCollector;
 using MITEVEX.Engine.Models.Private;
 using MITEVEX.Engine.Models.Public;
 using MITEVEX.Engine.ServicePackages;
-using MITEVEX.Engine.Symbols;
 using MITEVEX.Engine.Time;
 using MITEVEX.Engine.Utilities;
 using MITEVEX.Models;
@@ -159,7 +153,9 @@ public abstract partial class SWExchangeBase : ISWExchange
 
         var allBalances = _balances.ValuesList;
         // Client-side exchanges skip conversion and send the values as they already stand.
+#if CLIENTSIDE
         if (this is not ClientSideSWExchange)
+#endif
         {
             await UpdateCustomCurrencyValuesOnBalances(allBalances);
         }
@@ -353,7 +349,9 @@ public abstract partial class SWExchangeBase : ISWExchange
         // currency lookups.
         await NotifySWExchangeInfoChanged();
 
+#if CLIENTSIDE
         if (this is not ClientSideSWExchange)
+#endif
         {
             await UpdateCustomCurrencyValuesOnPositions(positionList);
             // Custom calculations run after the currency update, which lets them use the freshly

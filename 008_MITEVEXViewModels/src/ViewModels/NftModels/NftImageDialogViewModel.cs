@@ -213,7 +213,7 @@ namespace MITEVEX.ViewModels.ViewModels.NftModels
             var initialCapacity = contentLength.HasValue && contentLength.Value > 0 && contentLength.Value <= MaxImageDownloadBytes
                 ? (int)contentLength.Value
                 : 0;
-            using var imageStream = new System.IO.MemoryStream(initialCapacity);
+            using var imageStream = new global::System.IO.MemoryStream(initialCapacity);
             var buffer = new byte[81920];
             while (true)
             {
@@ -237,7 +237,7 @@ namespace MITEVEX.ViewModels.ViewModels.NftModels
             }
 
             var decodeResult = (_imageDecoder ?? PlatformServices.ImageDecoder).Decode(imageStream, MaxImagePixels, MaxDecodedImageDimension);
-            if (decodeResult.Status == ImageDecodeStatus.UnsupportedImage)
+            if (decodeResult.Status == ImageDecodeStatus.UnsupportedFormat)
             {
                 StatusMessage = "Could not load NFT image: the image format is not supported.";
                 return ImageLoadResult.Failed;

@@ -5,7 +5,6 @@ using Dock.Model.Core.Events;
 using DynamicData;
 using DynamicData.Binding;
 using ReactiveUI;
-using MITEVEX.ViewModels.Mvvm.Helpers;
 using MITEVEX.ViewModels.ViewModels.Algos;
 using MITEVEX.ViewModels.ViewModels.Automations;
 using MITEVEX.ViewModels.ViewModels.DMA;
@@ -31,23 +30,18 @@ namespace MITEVEX.ViewModels.ViewModels.Trade
         private DMAViewModel _lastSelectedDMAViewModel;
 
         [ObservableProperty]
-        [property: ExcludeFromCodeCoverage]
         private bool isAlgoDetailsOpen;
 
         [ObservableProperty]
-        [property: ExcludeFromCodeCoverage]
         private bool isAlgoManagerOpen;
 
         [ObservableProperty]
-        [property: ExcludeFromCodeCoverage]
         private bool isAutomationsOpen;
 
         [ObservableProperty]
-        [property: ExcludeFromCodeCoverage]
         private bool isDMAOpen;
 
         [ObservableProperty]
-        [property: ExcludeFromCodeCoverage]
         private bool isWatchlistOpen;
 
         public TradeViewModel(IServiceProvider provider,

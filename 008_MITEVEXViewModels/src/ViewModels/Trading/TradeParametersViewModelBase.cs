@@ -9,11 +9,12 @@ using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.Instruments;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.Utilities;
-using MITEVEX.Utilities.UI;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using static MITEVEX.ViewModels.Services.DesktopServices;
+using ReactiveUI;
+using System.Reactive.Disposables.Fluent;
 
 namespace MITEVEX.ViewModels.ViewModels.Trading;
 
@@ -85,9 +86,9 @@ public abstract partial class TradeParametersViewModelBase : ViewModelBase, IDis
                 QuantityStepSize = x.Instrument.QuantityStepSize ?? 1;
                 PriceStepSize = x.Instrument.PriceStepSize ?? 1;
 
-                SymbolDisplay = AccountSymbolDisplayValue.From(x.Instrument, keyDTO.AccountName, keyDTO.UniqueId, symbolSW: x.SymbolSW);
+                SymbolDisplay = AccountSymbolDisplayValue.From(x.Instrument, keyDTO.AccountName, keyDTO.UniqueId, null, null, x.SymbolSW);
                 // Subscribe to BBO so that the quantity can be translated into the user currency.
-                InstrumentsService.SubcribeToBBO(SWSubscribeType.Subscribe, x.Instrument, OnBBOChanged);
+                DesktopServices.InstrumentsService.SubcribeToBBO(SWSubscribeType.Subscribe, x.Instrument, OnBBOChanged);
             })
             .Subscribe()
             .DisposeWith(_disposables);
@@ -215,7 +216,7 @@ public abstract partial class TradeParametersViewModelBase : ViewModelBase, IDis
 
         // The price callback supplies GetPriceForParameters(bestBid) with an empty message. Only
         // ReturnedValue is kept.
-        return (await InstrumentsService.ConvertCurrency(instrumentDTO, instrumentDTO.DefaultQuantityCurrencyType, CurrencyType.UserChosen, quantityInDefaultQuantityCurrency, () => Task.FromResult<(decimal? ReturnedValue, string SubjectMessage)>((GetPriceForParameters(bestBid), string.Empty)))).ReturnedValue;
+        return (await DesktopServices.InstrumentsService.ConvertCurrency(instrumentDTO, instrumentDTO.DefaultQuantityCurrencyType, CurrencyType.UserChosen, quantityInDefaultQuantityCurrency, () => Task.FromResult<(decimal? ReturnedValue, string SubjectMessage)>((GetPriceForParameters(bestBid), string.Empty)))).ReturnedValue;
     }
 
     /// <summary>
@@ -258,7 +259,7 @@ public abstract partial class TradeParametersViewModelBase : ViewModelBase, IDis
         _disposables.Dispose();
         if (_instrument != null)
         {
-            InstrumentsService.SubcribeToBBO(SWSubscribeType.Unsubscribe, _instrument, OnBBOChanged);
+            DesktopServices.InstrumentsService.SubcribeToBBO(SWSubscribeType.Unsubscribe, _instrument, OnBBOChanged);
         }
     }
 }

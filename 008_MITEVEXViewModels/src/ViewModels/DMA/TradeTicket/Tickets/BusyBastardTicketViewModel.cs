@@ -2,8 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using ReactiveUI;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.Algos.Execution;
-using MITEVEX.Models.EngineModels.Algos.Parameters;
-using MITEVEX.Models.EngineModels.Instruments;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos;
 using MITEVEX.Models.Interfaces.Algos.Execution;
@@ -115,7 +113,7 @@ public partial class BusyBastardTicketViewModel : AlgoTicketViewModelBase
         MaxNumberOfActiveOrders = algoParams.MaxNumActiveOrders;
     }
 
-    public override async Task<(bool success, TradeAction action)> TryGetTradeAction()
+    public override async Task<(bool IsValid, TradeAction? TradeAction)> TryGetTradeAction()
     {
         int errorCount = 0;
         string strError = string.Empty;
@@ -196,5 +194,16 @@ public partial class BusyBastardTicketViewModel : AlgoTicketViewModelBase
         var algoAction = new AlgoTradeAction(ExecutionAlgoName.None, busyBastardParams, instrument);
 
         return (true, algoAction);
+    }
+}
+
+public partial class BusyBastardTicketViewModel
+{
+    /// <summary>
+    /// Lets the generated BindTo code set a property whose setter is private.
+    /// </summary>
+    internal static void __SWBindingSet_Aggression(BusyBastardTicketViewModel host, string value)
+    {
+        host.Aggression = value;
     }
 }
