@@ -73,8 +73,8 @@ public class BuySellSentimentBehavior : SentimentBehavior<BuySell>
     {
         return value switch
         {
-            BuySell.Buy => Sentiment.Positive_Medium,
-            BuySell.Sell => Sentiment.Negative_Medium,
+            BuySell.Buy => Sentiment.Positive,
+            BuySell.Sell => Sentiment.Negative,
             _ => Sentiment.Neutral
         };
     }
@@ -88,8 +88,8 @@ public class OrderSideSentimentBehavior : SentimentBehavior<OrderSide>
         var buySell = ExchangeUtils.GetBuySellFromOrderSide(value);
         return buySell switch
         {
-            BuySell.Buy => Sentiment.Positive_Medium,
-            BuySell.Sell => Sentiment.Negative_Medium,
+            BuySell.Buy => Sentiment.Positive,
+            BuySell.Sell => Sentiment.Negative,
             _ => Sentiment.Neutral
         };
     }
@@ -118,18 +118,18 @@ public class DecimalSentimentBehavior : SentimentBehavior<decimal?>
         {
             return value switch
             {
-                > decimal.Zero => Sentiment.Positive_Medium,
-                < decimal.Zero => Sentiment.Negative_Medium,
+                > decimal.Zero => Sentiment.Positive,
+                < decimal.Zero => Sentiment.Negative,
                 _ => Sentiment.Neutral
             };
         }
 
-        // Inverted scale for values where a rise is bad: -5 becomes Positive_Medium, 5 becomes
-        // Negative_Medium.
+        // Inverted scale for values where a rise is bad: -5 becomes Positive, 5 becomes
+        // Negative.
         return value switch
         {
-            > decimal.Zero => Sentiment.Negative_Medium,
-            < decimal.Zero => Sentiment.Positive_Medium,
+            > decimal.Zero => Sentiment.Negative,
+            < decimal.Zero => Sentiment.Positive,
             _ => Sentiment.Neutral
         };
     }
@@ -141,10 +141,10 @@ public class AlgoButtonTextSentimentBehavior : SentimentBehavior<AlgoButtonText?
     {
         return value switch
         {
-            AlgoButtonText.Play => Sentiment.Positive_Medium,
-            AlgoButtonText.Stop => Sentiment.Negative_Medium,
-            AlgoButtonText.Pause => Sentiment.Negative_Low,
-            AlgoButtonText.StopToPause => Sentiment.Negative_Low,
+            AlgoButtonText.Play => Sentiment.Positive,
+            AlgoButtonText.Stop => Sentiment.Negative,
+            AlgoButtonText.Pause => Sentiment.NegativeLow,
+            AlgoButtonText.StopToPause => Sentiment.NegativeLow,
             _ => Sentiment.Neutral
         };
     }

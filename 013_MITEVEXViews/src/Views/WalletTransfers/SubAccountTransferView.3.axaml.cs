@@ -1,5 +1,8 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Styling;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Layout;
@@ -11,6 +14,38 @@ namespace MITEVEX.Views.Views.WalletTransfers;
 
 public partial class SubAccountTransferView : UserControl
 {
+    /// <summary>
+    /// The view's own classes: the account and coin boxes, the info buttons and their icon.
+    /// </summary>
+    private static Styles CreateViewStyles() => new()
+    {
+        new Style(x => x.OfType<ComboBox>().Class("transferBox"))
+        {
+            Setters =
+            {
+                new Setter(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Stretch),
+                new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(5))
+            }
+        },
+        new Style(x => x.OfType<Button>().Class("infoButton"))
+        {
+            Setters =
+            {
+                new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent),
+                new Setter(TemplatedControl.PaddingProperty, new Thickness(2))
+            }
+        },
+        new Style(x => x.OfType<PathIcon>().Class("infoIcon"))
+        {
+            Setters =
+            {
+                new Setter(Layoutable.WidthProperty, 14d),
+                new Setter(Layoutable.HeightProperty, 14d),
+                new Setter(PathIcon.DataProperty, new DynamicResourceExtension("iconInformation"))
+            }
+        }
+    };
+
     private Control BuildAccountItem()
     {
         var panel = new StackPanel
