@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace MITEVEX.Views.Views.Algos.TableHeader;
+
+public partial class AlgoDetailsTableWidgetHeaderView : UserControl
+{
+    public AlgoDetailsTableWidgetHeaderView()
+    {
+        InitializeComponent();
+    }
+}

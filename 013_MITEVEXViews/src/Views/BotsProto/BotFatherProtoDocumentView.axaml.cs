@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace MITEVEX.Views.Views.BotsProto;
+
+public partial class BotFatherProtoDocumentView : UserControl
+{
+    public BotFatherProtoDocumentView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace MITEVEX.Views.Views.Settings;
+
+public partial class ClosePositionWithAdaptiveChaseView : UserControl
+{
+    public ClosePositionWithAdaptiveChaseView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace MITEVEX.Views.Views.TaskManager.Widgets.InternetHealth;
+
+public partial class InternetHealthUptimeWidgetView : UserControl
+{
+    public InternetHealthUptimeWidgetView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace MITEVEX.Views.Widgets;
+
+public partial class NotionalRiskMetricWidgetView : UserControl
+{
+    public NotionalRiskMetricWidgetView()
+    {
+        InitializeComponent();
+    }
+}
