@@ -20,12 +20,12 @@ public class FundingTimeSpanConverter : IValueConverter
         // falling back to a label.
         return fundingTimeSpans switch
         {
-            HistoricalFundingViewModel.FundingTimeSpans.Interval1Day => "1D",
-            HistoricalFundingViewModel.FundingTimeSpans.Interval1Week => "1W",
-            HistoricalFundingViewModel.FundingTimeSpans.Interval1Month => "1M",
-            HistoricalFundingViewModel.FundingTimeSpans.Interval3Months => "3M",
-            HistoricalFundingViewModel.FundingTimeSpans.Interval1Year => "1Y",
-            HistoricalFundingViewModel.FundingTimeSpans.Interval1Custom => "Custom",
+            HistoricalFundingViewModel.FundingTimeSpans.OneDay => "1D",
+            HistoricalFundingViewModel.FundingTimeSpans.OneWeek => "1W",
+            HistoricalFundingViewModel.FundingTimeSpans.OneMonth => "1M",
+            HistoricalFundingViewModel.FundingTimeSpans.ThreeMonths => "3M",
+            HistoricalFundingViewModel.FundingTimeSpans.OneYear => "1Y",
+            HistoricalFundingViewModel.FundingTimeSpans.Custom => "Custom",
             
             _ => throw new NotImplementedException()
         };
