@@ -20,11 +20,11 @@ public class FeedbackStateToBrushConverter : IValueConverter
         {
             switch (feedbackState)
             {
-                case MITEVEX.ViewModels.Models.SWTradeQtyStatus.Default: return DefaultBrush;
+                case MITEVEX.ViewModels.Models.SWTradeQtyStatus.None: return DefaultBrush;
                 case MITEVEX.ViewModels.Models.SWTradeQtyStatus.Error: return ErrorBrush;
                 case MITEVEX.ViewModels.Models.SWTradeQtyStatus.Warning: return WarningBrush;
-                // Warning2 shares the warning brush.
-                case MITEVEX.ViewModels.Models.SWTradeQtyStatus.Warning2: return WarningBrush;
+                // MaxSizeWarning shares the warning brush.
+                case MITEVEX.ViewModels.Models.SWTradeQtyStatus.MaxSizeWarning: return WarningBrush;
                 case MITEVEX.ViewModels.Models.SWTradeQtyStatus.Good: return GoodBrush;
                 // Unknown enum values and non-status input both fall back to DefaultBrush.
                 default: return DefaultBrush;

@@ -15,10 +15,10 @@ public partial class SpreaderLineChartView : UserControl
         // ChartHost is assigned by InitializeComponent, so this must follow it or a null host
         // would be passed. The attachment is not stored in a field here.
         new ChartViewAttachment<SpreaderLineChartViewModel, SpreaderChartPresentation>(
-            host: this,
-            chartHost: ChartHost,
-            createPresentation: () => new SpreaderChartPresentation(TradingViewProductRuntime.CreateSpreaderSessionFactory()),
-            attachAsync: (model, presentation, configuration) => model.AttachChartAsync(
+            owner: this,
+            host: ChartHost,
+            create: () => new SpreaderChartPresentation(TradingViewProductRuntime.CreateSpreaderSessionFactory()),
+            initialize: (model, presentation, configuration) => model.AttachChartAsync(
                 presentation,
                 configuration.NativeLibraryPath,
                 configuration.CompilationCacheDirectory),

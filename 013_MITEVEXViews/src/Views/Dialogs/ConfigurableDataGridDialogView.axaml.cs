@@ -36,7 +36,7 @@ public partial class ConfigurableDataGridDialogView : UserControl
         // because focusing it while it is still hidden would not take.
         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
-            if (FindControl<TextBox>("TitleTextBox") is { } tb)
+            if (this.FindControl<TextBox>("TitleTextBox") is { } tb)
             {
                 tb.Focus();
                 var len = tb.Text?.Length ?? 0;

@@ -75,7 +75,7 @@ public partial class SubAccountTransferView : UserControl
             Content = CreateButtonCaption("Transfer")
         };
         // Docked first so the inner DockPanel, added last, fills the space above the button.
-        DockPanel.SetDock(transferButton, Dock.Bottom);
+        DockPanel.SetDock(transferButton, global::Avalonia.Controls.Dock.Bottom);
         transferButton.Bind(Button.CommandProperty, new Binding("TransferCommand"));
         // The button is enabled only when both bindings below yield true, combined by AllTrue. A
         // missing coin or a non-positive amount disables it.
@@ -180,7 +180,7 @@ public partial class SubAccountTransferView : UserControl
             }
         };
         // Fields sit at the top. The warning, added after them, takes the remaining height.
-        DockPanel.SetDock(fields, Dock.Top);
+        DockPanel.SetDock(fields, global::Avalonia.Controls.Dock.Top);
 
         var warning = new Border
         {
@@ -304,7 +304,7 @@ public partial class SubAccountTransferView : UserControl
             }
         };
         // Docked bottom before the result border, which, as the last child, fills the space above.
-        DockPanel.SetDock(summary, Dock.Bottom);
+        DockPanel.SetDock(summary, global::Avalonia.Controls.Dock.Bottom);
         BindResource(summary, Border.BackgroundProperty, "swWidgetBackground");
 
         var error = new Border
@@ -319,7 +319,7 @@ public partial class SubAccountTransferView : UserControl
         };
         // MaxHeight 80 together with the ScrollViewer in CreateMessageContent lets a long error
         // scroll instead of growing the panel.
-        DockPanel.SetDock(error, Dock.Bottom);
+        DockPanel.SetDock(error, global::Avalonia.Controls.Dock.Bottom);
         // Shown only when ErrorMessage is non-empty, so a successful transfer shows no error box.
         error.Bind(Visual.IsVisibleProperty, new Binding("ErrorMessage") { Converter = StringConverters.IsNotNullOrEmpty });
         BindResource(error, Border.BackgroundProperty, "swErrorBackgroundBrush");
@@ -428,7 +428,7 @@ public partial class SubAccountTransferView : UserControl
             Classes = { "infoButton" },
             Content = new PathIcon { Classes = { "infoIcon" } }
         };
-        DockPanel.SetDock(button, Dock.Right);
+        DockPanel.SetDock(button, global::Avalonia.Controls.Dock.Right);
         button.Bind(Button.CommandProperty, new Binding(commandPath));
         button.Bind(ToolTip.TipProperty, new Binding(tipPath));
         return button;
@@ -445,7 +445,7 @@ public partial class SubAccountTransferView : UserControl
             Margin = new Thickness(10),
             VerticalAlignment = VerticalAlignment.Center
         };
-        DockPanel.SetDock(icon, Dock.Left);
+        DockPanel.SetDock(icon, global::Avalonia.Controls.Dock.Left);
         BindResource(icon, PathIcon.DataProperty, "iconInfo");
 
         var text = new TextBlock
@@ -475,7 +475,7 @@ public partial class SubAccountTransferView : UserControl
             FontSize = 12,
             Text = label
         };
-        DockPanel.SetDock(caption, Dock.Left);
+        DockPanel.SetDock(caption, global::Avalonia.Controls.Dock.Left);
 
         var value = new TextBlock
         {

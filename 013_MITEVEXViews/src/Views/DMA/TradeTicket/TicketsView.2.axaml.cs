@@ -54,7 +54,7 @@ public partial class TicketsView : UserControl
         {
             Setters = { new Setter(Layoutable.MarginProperty, new Thickness(10, 5, 0, 0)) }
         });
-        Styles.Add(new Style(x => Selectors.Or(x.OfType<NVC>().Class("optionalNVC"), x.OfType<PriceNVC>().Class("optionalNVC")))
+        Styles.Add(new Style(x => Selectors.Or(x.OfType<NVC>().Class("optionalNVC"), x.OfType<MITEVEX.Views.Controls.PriceNVC>().Class("optionalNVC")))
         {
             Setters =
             {
