@@ -2,7 +2,6 @@ using System.Threading.Tasks;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 
-using ReactiveUI;
 
 using MITEVEX.ViewModels.ViewModels.Authentication.Login;
 using MITEVEX.ViewModels.ViewModels.Authentication.Registration;
@@ -12,6 +11,7 @@ using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;
 
 namespace MITEVEX.ViewModels.ViewModels.Authentication;
+using ReactiveUI;
 
 public partial class AuthenticationViewModel : ViewModelBase, IDisposable
 {
@@ -26,7 +26,7 @@ public partial class AuthenticationViewModel : ViewModelBase, IDisposable
 	public partial ViewModelBase CurrentView { get; private set; }
 
 	[ObservableProperty]
-	Task waitForInitialise;
+	public partial Task WaitForInitialise { get; set; }
 
 	public event Action AuthenticatedEvent;
 

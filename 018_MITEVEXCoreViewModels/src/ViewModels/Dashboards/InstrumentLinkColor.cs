@@ -14,5 +14,9 @@ public enum InstrumentLinkColor
     Orange,
     Pink,
     Teal,
-    Brown
+    Brown,
+
+    // The names other parts of the program give the unlinked value.
+    White = None,
+    NoLink = None
 }
