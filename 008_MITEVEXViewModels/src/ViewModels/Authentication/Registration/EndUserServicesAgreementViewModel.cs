@@ -27,7 +27,7 @@ public partial class EndUserServicesAgreementViewModel : ViewModelBase
     /// </summary>
     public EndUserServicesAgreementViewModel()
     {
-        Uri resource = new("avares://SW.Views/Assets/EULA.html");
+        Uri resource = new("avares://MITEVEX.Views/Assets/EULA.html");
         if(!PlatformServices.Assets.Exists(resource))
         {
             throw new Exception("Could not find end user services agreement");
