@@ -119,11 +119,11 @@ public partial class QuantityOrderbookViewModel : ViewModelBase, IDockableConten
         var version = Volatile.Read(ref _contextVersion);
         var instrument = _selectionService.SelectedInstrument?.Instrument;
         var currency = EngineSettingsService.GetUserBaseCurrency();
-        var quantities = UISettingsService.GetUISettingsClone().QuantityOrderbookQuantities;
+        var quantities = DesktopServices.UISettingsService.GetUISettingsClone().QuantityOrderbookQuantities;
         // Null or empty settings fall back to the defaults, so the book always has rows to show.
         if (quantities is null || quantities.Count is 0)
         {
-            quantities = UISettingsService.GetUISettingsDefaults().QuantityOrderbookQuantities.ToList();
+            quantities = DesktopServices.UISettingsService.GetUISettingsDefaults().QuantityOrderbookQuantities.ToList();
         }
         // Sorted so that a reorder in settings is not seen as a change: [10, 1, 5] and [5, 10, 1]
         // both give [1, 5, 10]. Duplicates are kept.
@@ -405,7 +405,7 @@ public partial class QuantityOrderbookViewModel : ViewModelBase, IDockableConten
         {
             return;
         }
-        if (UISettingsService.GetUISettingsClone().ConfirmAlgoCreation && GetService<IOverlayDialogService>(OverlayScope.Desktop) is { } algoDialog)
+        if (DesktopServices.UISettingsService.GetUISettingsClone().ConfirmAlgoCreation && GetService<IOverlayDialogService>(OverlayScope.Desktop) is { } algoDialog)
         {
             using var confirmation = new TradeConfirmationViewModel(tradeAction);
             if (await algoDialog.ShowOptionalConfirmationDialog(string.Empty, confirmation, "ConfirmAlgoCreation", "Don't show on algo creation again", "Start " + option.DisplayName, "Cancel") is not DialogResult.First)
@@ -561,7 +561,7 @@ public partial class QuantityOrderbookViewModel : ViewModelBase, IDockableConten
                                                                         order,
                                                                         correctlySizedOrders);
 
-        if (UISettingsService.GetUISettingsClone().ConfirmOrderPlacement &&
+        if (DesktopServices.UISettingsService.GetUISettingsClone().ConfirmOrderPlacement &&
             GetService<IOverlayDialogService>(OverlayScope.Desktop) is { } orderPlacementDialogService)
         {
             using var confirmTradeAction = new TradeConfirmationViewModel(processedOrderTradeAction);
@@ -604,12 +604,12 @@ public partial class QuantityOrderbookViewModel : ViewModelBase, IDockableConten
             _selectionService.SelectedExchangeAccountChanged.Subscribe(_ => changed()));
         // The services use explicit subscribe and unsubscribe calls; the matching unsubscription
         // is tied to the returned disposable.
-        UISettingsService.SubscribeToSettingsChanged(SWSubscribeType.SubscribeForever, OnUISettingsUpdated);
+        DesktopServices.UISettingsService.SubscribeToSettingsChanged(SWSubscribeType.SubscribeForever, OnUISettingsUpdated);
         DesktopServices.TradingDefaultsSettingsService.SubscribeToSettingsChanged(SWSubscribeType.SubscribeForever, OnTradingDefaultsUpdated);
         EngineSettingsService.SubscribeToSettingsChanged(SWSubscribeType.SubscribeForever, OnEngineSettingsUpdated);
         disposables.Add(Disposable.Create(() =>
         {
-            UISettingsService.SubscribeToSettingsChanged(SWSubscribeType.UnsubscribeForever, OnUISettingsUpdated);
+            DesktopServices.UISettingsService.SubscribeToSettingsChanged(SWSubscribeType.UnsubscribeForever, OnUISettingsUpdated);
             DesktopServices.TradingDefaultsSettingsService.SubscribeToSettingsChanged(SWSubscribeType.UnsubscribeForever, OnTradingDefaultsUpdated);
             EngineSettingsService.SubscribeToSettingsChanged(SWSubscribeType.UnsubscribeForever, OnEngineSettingsUpdated);
         }));

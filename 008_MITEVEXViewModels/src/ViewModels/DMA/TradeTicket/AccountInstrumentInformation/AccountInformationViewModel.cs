@@ -75,8 +75,8 @@ public partial class AccountInformationViewModel : ViewModelBase, IDisposable
         }))), _disposables);
         // Subscribing before taking the clone means a change made between the two is not lost. The
         // direct call then applies the current value.
-        UISettingsService.SubscribeToSettingsChanged(SWSubscribeType.Subscribe, UpdateSettings);
-        UISettingsDTO uISettingsClone = UISettingsService.GetUISettingsClone();
+        DesktopServices.UISettingsService.SubscribeToSettingsChanged(SWSubscribeType.Subscribe, UpdateSettings);
+        UISettingsDTO uISettingsClone = DesktopServices.UISettingsService.GetUISettingsClone();
         UpdateSettings(uISettingsClone);
     }
 
@@ -249,7 +249,7 @@ public partial class AccountInformationViewModel : ViewModelBase, IDisposable
         _selectedAccount?.SubscribeToBalanceDeltas(SWSubscribeType.Unsubscribe, OnBalances);
         _selectedAccount?.SubscribeToPositionsDeltas(SWSubscribeType.Unsubscribe, OnPositions);
         _positions.Dispose();
-        UISettingsService.SubscribeToSettingsChanged(SWSubscribeType.Unsubscribe, UpdateSettings);
+        DesktopServices.UISettingsService.SubscribeToSettingsChanged(SWSubscribeType.Unsubscribe, UpdateSettings);
     }
 }
 
