@@ -19,11 +19,18 @@ namespace MITEVEX.Engine.Credentials
         public string? ThirdEntry { get; set; }
         public long UserID { get; set; }
         public string? CustomBalances { get; set; }
+        /// <summary>What an exchange reports about the key's account, by name, such as its account kind.</summary>
+        public Dictionary<string, string> AdditionalInformation { get; set; } = new();
 
         /// <summary>
         /// The first eight characters of UniqueId, enough to tell keys apart in log names.
         /// </summary>
         public string GetAPIKeyUniqueIdSubString() => UniqueId.Length > 8 ? UniqueId[..8] : UniqueId;
+
+        /// <summary>
+        /// The key as listed, without its credentials; the exchanges' code casts a key to it.
+        /// </summary>
+        public static explicit operator ApiKeyDTO(ApiKey key) => key.GetApiKeyDTO();
 
         public ApiKeyDTO GetApiKeyDTO() => new()
         {

@@ -9,7 +9,6 @@ using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels.Documents;
 using MITEVEX.Core.ViewModels.ViewModels.Editing;
 using MITEVEX.Utilities;
-using ILogger = MITEVEX.Utilities.Contracts.ILogger;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Dashboards;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
@@ -138,7 +137,7 @@ public abstract partial class DashboardInfoViewModel : ViewModelBase, IDisposabl
                                 $"Delete {type}",
                                 $"Are you sure you want to delete this {type}?",
                                         "Yes",
-                                        "No") == DialogResult.yes)
+                                        "No") == DialogResult.Yes)
             {
                 // The model is removed only after the user picks "Yes"; any other result leaves it
                 // in place.
