@@ -61,7 +61,7 @@ public class RateLimitChartViewModel : ViewModelBase, IDockableContent
             _warningSection.ToObservableChangeSet(), LiveChartsSwCartesianChartService.CreateRectangularSection,
             yVale => yVale.ToString("P0"), x => $"{Math.Round((DateTime.Now - LiveCharts.AsDate(x)).TotalSeconds)}s ago");
 
-        Chart.SetChartParameters(minYAxis: 0, maxYAxis: refreshRateSeconds);
+        Chart.SetChartParameters(yAxisMin: 0, yAxisMax: refreshRateSeconds);
 
         Legend = new SwCartesianChartLegendViewModel(Chart, _series);
 
