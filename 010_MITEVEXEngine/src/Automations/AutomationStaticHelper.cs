@@ -17,8 +17,12 @@ internal static class AutomationStaticHelper
             case AutomationLogLevel.Verbose:
                 // If you set Verbose to log to file, it doesn't make sense to not log chatty actions, otherwise there is no point!
                 return LoggerLevel.Debug;
+            case AutomationLogLevel.Debug:
+                return LoggerLevel.Debug;
             case AutomationLogLevel.Minimal:
+            case AutomationLogLevel.Info:
                 return LoggerLevel.Information;
+            case AutomationLogLevel.Warn:
             case AutomationLogLevel.Standard:
                 return LoggerLevel.Warning;
             case AutomationLogLevel.Critical:

@@ -19,11 +19,18 @@ namespace MITEVEX.Engine.Credentials
         public string? ThirdEntry { get; set; }
         public long UserID { get; set; }
         public string? CustomBalances { get; set; }
+        public bool Valid { get; set; }
+        public DateTime Created { get; set; }
 
         /// <summary>
         /// The first eight characters of UniqueId, enough to tell keys apart in log names.
         /// </summary>
         public string GetAPIKeyUniqueIdSubString() => UniqueId.Length > 8 ? UniqueId[..8] : UniqueId;
+
+        /// <summary>
+        /// The key without its credentials.
+        /// </summary>
+        public static explicit operator ApiKeyDTO(ApiKey key) => key.GetApiKeyDTO();
 
         public ApiKeyDTO GetApiKeyDTO() => new()
         {

@@ -1,4 +1,5 @@
 using MITEVEX.Core.Utilities;
+using MITEVEX.Engine.Algos.Bots;
 using MITEVEX.Engine.Credentials;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Models.DTO.Public;
@@ -23,7 +24,7 @@ namespace MITEVEX.Engine.Exchanges
         /// Every order is started before any is awaited, so the placements run concurrently.
         /// Results come back in input order, and an empty list gives an empty result.
         /// </summary>
-        protected virtual async Task<List<SWPlaceOrderFeedback>> PlaceBatchOrder_Internal(List<(SWPlaceOrder, AccountInstrument)> ordersWithAccountInstruments)
+        protected virtual async Task<List<SWPlaceOrderFeedback>> PlaceBatchOrder_Internal(List<(SWPlaceOrder order, AccountInstrument accountInstrument)> ordersWithAccountInstruments)
         {
             var tasks = new List<Task<SWPlaceOrderFeedback>>();
 
@@ -573,13 +574,8 @@ namespace MITEVEX.Engine.Exchanges
         {
             string encodingVersion = "0";
 
-#if ALGOS
             bool botOrder = BotHelper.OrderCreationSourceWasAnyOfTheBotsInternal(orderCreationSource);
             bool algoOrder = _exchangeServicePackage.ExecutionAlgoManager.ExecutionAlgoHelper.OrderCreationSourceWasAnyOfTheAlgos(orderCreationSource);
-#else
-            bool botOrder = false;
-            bool algoOrder = false;
-#endif
 
             int charactersNeededForEncoding = 3;
 

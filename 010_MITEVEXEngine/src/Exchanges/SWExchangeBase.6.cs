@@ -153,9 +153,7 @@ public abstract partial class SWExchangeBase : ISWExchange
 
         var allBalances = _balances.ValuesList;
         // Client-side exchanges skip conversion and send the values as they already stand.
-#if CLIENTSIDE
         if (this is not ClientSideSWExchange)
-#endif
         {
             await UpdateCustomCurrencyValuesOnBalances(allBalances);
         }
@@ -349,9 +347,7 @@ public abstract partial class SWExchangeBase : ISWExchange
         // currency lookups.
         await NotifySWExchangeInfoChanged();
 
-#if CLIENTSIDE
         if (this is not ClientSideSWExchange)
-#endif
         {
             await UpdateCustomCurrencyValuesOnPositions(positionList);
             // Custom calculations run after the currency update, which lets them use the freshly

@@ -79,9 +79,7 @@ public abstract partial class SWExchangeBase
 
         // Client-side exchanges send dirty orders with whatever converted values they already
         // carry.
-#if CLIENTSIDE
         if (this is not MITEVEX.Engine.Exchanges.ClientSide.ClientSideSWExchange)
-#endif
         {
             await UpdateCustomCurrencyValuesOnOrders(dirtyOrders);
         }

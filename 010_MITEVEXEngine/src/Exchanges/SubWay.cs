@@ -64,23 +64,17 @@ namespace MITEVEX.Engine.Exchanges
         private KeyFileManager? _keyFileManager;
         private ClassificationHelper? _classificationHelper;
         private CredentialsManager _credentialsManager;
-#if CLIENTSIDE
         private ServerConnectionManager? _serverConnectionManager;
-#endif
 
         private SWBuffer<ReloadAllDTO> _reloadProgressBuffer;
         private SWBuffer<SWExchangeLoadProgressDTO> _swExchangeLoadProgressBuffer;
-#if AUTOMATIONS
         internal MITEVEX.Engine.Automations.AutomationManager AutomationManager;
-#endif
         private SWConcDictionary<int, Bob> _bobs = new SWConcDictionary<int, Bob>();
         private SWConcDictionary<string, SWExchangeBase> _swExchanges = new SWConcDictionary<string, SWExchangeBase>();
         private ConcurrentHashSet<Func<ISWExchange, Task>> _swExchangeConstructedSubscribers = [];
         private ConcurrentHashSet<Func<IBob, Task>> _bobConstructedSubscribers = [];
-#if CLIENTSIDE
         private SWConcDictionary<int, ServerConnection> _bobServerConnections = new SWConcDictionary<int, ServerConnection>();
         private SWConcDictionary<string, ServerConnection> _keyServerConnections = new SWConcDictionary<string, ServerConnection>();
-#endif
 
         private ConcurrentHashSet<Func<ReloadAllDTO, Task>> _reloadAllProgressSubscribers_DEBUG = new ConcurrentHashSet<Func<ReloadAllDTO, Task>>();
         private ConcurrentHashSet<Func<SWExchangeLoadProgressDTO, Task>> _swExchangeLoadProgressSubscribers_DEBUG = new ConcurrentHashSet<Func<SWExchangeLoadProgressDTO, Task>>();
@@ -121,9 +115,7 @@ namespace MITEVEX.Engine.Exchanges
             _keyFileManager = keyFileManager ?? throw new ArgumentNullException(nameof(keyFileManager));
             _swFunnel = swFunnel ?? throw new ArgumentNullException(nameof(swFunnel));
             _classificationHelper = classificationHelper ?? throw new ArgumentNullException(nameof(classificationHelper));
-#if CLIENTSIDE
             _serverConnectionManager = new ServerConnectionManager(_logger, _privateRestLogger, _exchangeServicePackage, _swFunnel);
-#endif
         }
 
         public void SubscribeToReloadAllProgress(SWSubscribeType subscribeType, Func<ReloadAllDTO, Task> callback)
@@ -266,7 +258,6 @@ namespace MITEVEX.Engine.Exchanges
             }
         }
 
-#if CLIENTSIDE
         // ──────────────────────────────────────────
         // Multi-server connection routing
         // ──────────────────────────────────────────
@@ -335,7 +326,6 @@ namespace MITEVEX.Engine.Exchanges
         {
             return _serverConnectionManager!.GetAllHealthyServers().Select(c => c.HttpRequestor).ToList();
         }
-#endif
 
         // ──────────────────────────────────────────
 
@@ -388,37 +378,20 @@ namespace MITEVEX.Engine.Exchanges
             }
         }
 
-#if CLIENTSIDE
         private HttpRequestorBase GetHttpRequestor(bool forPrivateExchange, MITEVEX.Engine.Credentials.ApiKey key, IEngineSyncContext syncContext, ServerConnection? serverConnection = null)
-#else
-        private HttpRequestorBase GetHttpRequestor(bool forPrivateExchange, MITEVEX.Engine.Credentials.ApiKey key, IEngineSyncContext syncContext)
-#endif
         {
             if (forPrivateExchange)
             {
-#if CLIENTSIDE
                 return CreateHttpRequestor(key, syncContext, _privateRestLogger, forPrivateExchange, serverConnection);
-#else
-                return CreateHttpRequestor(key, syncContext, _privateRestLogger, forPrivateExchange);
-#endif
             }
 
-#if CLIENTSIDE
             return CreateHttpRequestor(key, syncContext, _publicRestLogger, forPrivateExchange, serverConnection);
-#else
-            return CreateHttpRequestor(key, syncContext, _publicRestLogger, forPrivateExchange);
-#endif
         }
 
-#if CLIENTSIDE
         private HttpRequestorBase CreateHttpRequestor(MITEVEX.Engine.Credentials.ApiKey key, IEngineSyncContext syncContext, Logging.RestLogger restLogger, bool forPrivateExchange, ServerConnection? serverConnection = null)
-#else
-        private HttpRequestorBase CreateHttpRequestor(MITEVEX.Engine.Credentials.ApiKey key, IEngineSyncContext syncContext, Logging.RestLogger restLogger, bool forPrivateExchange)
-#endif
         {
             if (_exchangeServicePackage == null) { throw new Exception("_exchangeServicePackage is null and should not be"); }
 
-#if CLIENTSIDE
             if (EngineStatics.ClientSide)
             {
                 // The client side always needs a server connection, because each requestor is
@@ -426,7 +399,6 @@ namespace MITEVEX.Engine.Exchanges
                 if (serverConnection == null) { throw new Exception("ServerConnection is required for client-side HttpRequestor creation"); }
                 return new ClientSideHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage, serverConnection.Config, serverConnection.RequestSigner);
             }
-#endif
 
             switch (key.ExchangeName)
             {
@@ -490,7 +462,6 @@ namespace MITEVEX.Engine.Exchanges
             // Every configured server is connected before the bob's server is chosen, so the
             // choice covers all of them. The client side returns here, and the per-exchange
             // providers below are built only on the server side.
-#if CLIENTSIDE
             if (EngineStatics.ClientSide)
             {
                 await _serverConnectionManager!.ConnectToAllConfiguredServers();
@@ -501,7 +472,6 @@ namespace MITEVEX.Engine.Exchanges
                 return new ClientSideMarketDataProvider(bobId, clientHttpRequestor, _exchangeServicePackage, publicBobSocket, this, _swFunnel);
             }
             else
-#endif
             {
                 httpRequestor = GetHttpRequestor(false, key, syncContext);
             }
@@ -752,9 +722,7 @@ namespace MITEVEX.Engine.Exchanges
             }
             // The server mapping is dropped even when no bob was cached, so the next GetBob picks
             // a server afresh.
-#if CLIENTSIDE
             _bobServerConnections.TryRemove(bobId, out _);
-#endif
         }
 
         public void UnloadAllBobs()
@@ -766,9 +734,7 @@ namespace MITEVEX.Engine.Exchanges
                     bob?.Dispose();
                 }
             }
-#if CLIENTSIDE
             _bobServerConnections.Clear();
-#endif
         }
 
         private async Task<PrivateExchangeBase> GetServerSidePrivateExchange(MITEVEX.Engine.Credentials.ApiKey key, bool initAndCache)
@@ -828,7 +794,6 @@ namespace MITEVEX.Engine.Exchanges
             }
         }
 
-#if CLIENTSIDE
         private async Task<ClientSide.ClientSidePrivateExchange> GetClientSidePrivateExchange(ApiKeyDTO keyDTO, bool initAndCache)
         {
             if (_exchangeServicePackage == null) { throw new Exception("_exchangeServicePackage is null and should not be"); }
@@ -853,7 +818,6 @@ namespace MITEVEX.Engine.Exchanges
             ClientSide.IClientSidePrivateBosSocket privateBobSocket = await _serverConnectionManager!.GetBosSocket(serverConn);
             return new ClientSide.ClientSidePrivateExchange(bob, httpRequestor, _exchangeServicePackage, privateBobSocket, this, _swFunnel);
         }
-#endif
 
         internal async Task<MITEVEX.Models.EngineModels.SWApiKeyValidationResultInfo> ValidateFullApiKey(Credentials.ApiKey fullKey, ValidationParameters validationParameters)
         {
@@ -988,7 +952,6 @@ namespace MITEVEX.Engine.Exchanges
                     return (swExchange?.SWExchangeInfo?.KeyValid ?? false, swExchange, validationResult);
                 }
 
-#if CLIENTSIDE
                 if (EngineStatics.ClientSide)
                 {
                     if (_exchangeServicePackage == null) { throw new Exception("_exchangeServicePackage is null and should not be"); }
@@ -1020,7 +983,6 @@ namespace MITEVEX.Engine.Exchanges
                     swExchange = new ClientSide.ClientSideSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
                 }
                 else
-#endif
                 {
                     if (_keyFileManager == null) { throw new Exception("_keyFileManager is null and should not be"); }
                     ApiKey? fullKey = _keyFileManager.GetKeys().Where(x => x.UniqueId == keyDTO.UniqueId).FirstOrDefault();
@@ -1068,13 +1030,11 @@ namespace MITEVEX.Engine.Exchanges
 
         public async Task<List<SWExchangeDTO>> GetSWExchangeDTOs()
         {
-#if CLIENTSIDE
             if (EngineStatics.ClientSide)
             {
                 return await GetSWExchangeDTOs_ClientSide();
             }
             else
-#endif
             {
                 return GetSWExchangeDTOs_ServerSide();
             }
@@ -1093,7 +1053,6 @@ namespace MITEVEX.Engine.Exchanges
             return dtos;
         }
 
-#if CLIENTSIDE
         private async Task<List<SWExchangeDTO>> GetSWExchangeDTOs_ClientSide()
         {
             // Ensure all configured servers are connected before querying
@@ -1120,7 +1079,6 @@ namespace MITEVEX.Engine.Exchanges
             }
             return result;
         }
-#endif
 
         /// <summary>
         /// This returns true only for an exchange that is fully loaded and ready. On false, the out
@@ -1180,14 +1138,10 @@ namespace MITEVEX.Engine.Exchanges
 
         public IReadOnlyList<TradingServerConnection> GetConnectedTradingServers()
         {
-#if CLIENTSIDE
             return _serverConnectionManager?.GetAllConnections()
                 .Where(connection => connection.IsHealthy)
                 .Select(connection => new TradingServerConnection(connection.Config.NewDelhiId, connection.Config.BaseAddress))
                 .ToArray() ?? [];
-#else
-            return [];
-#endif
         }
 
         public List<ISWExchange> GetLoadedSWExchanges()
@@ -1472,9 +1426,7 @@ namespace MITEVEX.Engine.Exchanges
                 // return it once disposal starts. The progress event carries isLoading false to
                 // mark an unload.
                 _swExchanges.TryRemove(key.UniqueId, out _);
-#if CLIENTSIDE
                 _keyServerConnections.TryRemove(key.UniqueId, out _);
-#endif
                 swExchangeBase.Dispose();
                 RaiseSWExchangeLoadProgress(key, swExchangeBase, false, false);
             }
@@ -1529,7 +1481,6 @@ namespace MITEVEX.Engine.Exchanges
                     }
                 }
 
-#if CLIENTSIDE
                 // In ClientSide mode, reconnect all server connections (disposing old sockets)
                 // before InitBackgroundAsync calls BuildAndSetSocket on each bob
                 if (EngineStatics.ClientSide)
@@ -1537,7 +1488,6 @@ namespace MITEVEX.Engine.Exchanges
                     await _logger.Info("Reconnecting server connections.");
                     await _serverConnectionManager!.ReconnectAll();
                 }
-#endif
 
                 await _logger.Info("Setting up Currency Converter.");
                 await _exchangeServicePackage.TheCurrencyConverter.Init();

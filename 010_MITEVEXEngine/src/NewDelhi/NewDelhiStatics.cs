@@ -14,8 +14,9 @@ namespace MITEVEX.Engine.NewDelhi
         static NewDelhiStatics()
         {
             // Keyed by enum names through the default comparer, so lookups must match exactly:
-            // "BINANCE_PRIVATE" is found, "binance_private" is not.
-            Enum.GetValues<SWChannel>().Cast<SWChannel>().ToList().ForEach(c => NewDelhiChannels.Add(c.ToString(), c));
+            // "BINANCE_PRIVATE" is found, "binance_private" is not. Every name of a value that has
+            // several is a key.
+            Enum.GetNames<SWChannel>().ToList().ForEach(n => NewDelhiChannels.TryAdd(n, Enum.Parse<SWChannel>(n)));
         }
 
         public static string GetApiRestBaseUrl(IServerConfig config)

@@ -5,6 +5,7 @@ using MITEVEX.Engine.Exchanges.Sockets;
 using MITEVEX.Utilities;
 using MITEVEX.Engine.NewDelhi;
 using MITEVEX.Engine.Billing;
+using MITEVEX.Engine.Services;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities.Buffers;
 

@@ -4,6 +4,7 @@ using MITEVEX.Engine.Exchanges;
 using MITEVEX.Engine.Exchanges.CurrencyConverters;
 using MITEVEX.Engine.Services;
 using MITEVEX.Models.Interfaces;
+using MITEVEX.Utilities;
 
 namespace MITEVEX.Engine.ServicePackages
 {
@@ -14,6 +15,8 @@ namespace MITEVEX.Engine.ServicePackages
     {
         TheCurrencyConverter TheCurrencyConverter { get; }
         ExecutionAlgoManager ExecutionAlgoManager { get; }
+        BosSocketTracker BosSocketTracker { get; }
+        IDiagnosticTool DiagnosticTool { get; }
         ExchangeErrorHelper ExchangeErrorHelper { get; }
         SyncSendCoordinator SyncSendCoordinator { get; }
         IEngineSettingsService EngineSettingsService { get; }

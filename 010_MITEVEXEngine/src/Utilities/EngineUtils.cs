@@ -1,5 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
+using MITEVEX.Models.EngineModels.Algos.Execution;
+using MITEVEX.Models.Logging;
 
 namespace MITEVEX.Engine.Utilities;
 
@@ -31,5 +33,39 @@ public static class EngineUtils
         var iv = cipherBytes[..ivLength];
         var plainBytes = aes.DecryptCbc(cipherBytes[ivLength..], iv);
         return Encoding.UTF8.GetString(plainBytes);
+    }
+
+    /// <summary>
+    /// The level an algo's log entry is written at: warnings and exceptions as such, debug entries
+    /// as debug, everything else as information.
+    /// </summary>
+    public static LoggerLevel GetLoggerLevel(AlgoEventType algoEventType) => algoEventType switch
+    {
+        AlgoEventType.Warning => LoggerLevel.Warning,
+        AlgoEventType.Exception => LoggerLevel.Error,
+        AlgoEventType.Debug => LoggerLevel.Debug,
+        _ => LoggerLevel.Info
+    };
+
+    /// <summary>
+    /// A draw from the normal distribution with the mean and standard deviation given (Box-Muller).
+    /// </summary>
+    public static decimal NextGaussian(this Random random, decimal mean, decimal standardDeviation)
+    {
+        double u1 = 1.0 - random.NextDouble();
+        double u2 = random.NextDouble();
+        double standardNormal = Math.Sqrt(-2.0 * Math.Log(u1)) * Math.Cos(2.0 * Math.PI * u2);
+        return mean + standardDeviation * (decimal)standardNormal;
+    }
+
+    /// <summary>
+    /// The text of a gzip-compressed UTF-8 frame, as the trading server sends its socket data.
+    /// </summary>
+    public static string Decompress(byte[] data)
+    {
+        using var input = new MemoryStream(data);
+        using var gzip = new System.IO.Compression.GZipStream(input, System.IO.Compression.CompressionMode.Decompress);
+        using var reader = new StreamReader(gzip, Encoding.UTF8);
+        return reader.ReadToEnd();
     }
 }

@@ -422,7 +422,7 @@ public class AdaptiveChase
 
             await _executionAlgoManager.AddAlgo(this);
 
-            _algoInfoBase.State = AlgorithmState.Initialized;
+            _algoInfoBase.State = AlgorithmState.Ready;
 
             await AddLogEntryAndNotify(_algoInfoBase);
             await AddLogEntryAndNotify(_adaptiveChaseFeedback, false, false);
@@ -826,8 +826,8 @@ public class AdaptiveChase
     {
         try
         {
-            // Returns without re-arming. A Terminal or sleeping algo's timer therefore stays idle.
-            if (_algoInfoBase.State is AlgorithmState.Terminal or AlgorithmState.Sleep)
+            // Returns without re-arming. A completed or sleeping algo's timer therefore stays idle.
+            if (_algoInfoBase.State is AlgorithmState.Completed or AlgorithmState.Sleep)
             {
                 return;
             }
@@ -1164,13 +1164,13 @@ public class AdaptiveChase
         // For perpetuals on this exchange, the algo finishes once the reserved total is filled, so
         // the reserve is never traded.
         var bybitFinishCondition = ((ExecutionAlgoParameters)_algoParams).ApiKeyDTO.ExchangeName == ExchangeName.Bybit &&
-                                 _accountInstrumentAtCreation.ExchangeInstrumentKind == InstrumentKind.Perpetual &&
+                                 _accountInstrumentAtCreation.InstrumentKind == InstrumentKind.Perpetual &&
                                  Math.Abs(_adaptiveChaseFeedback.FilledVolume) >= Math.Abs(_adaptiveChaseFeedback.TotalVolumeLessReservedVolume);
 
         // For buy-side perpetuals on this exchange, the algo finishes as soon as the final trade
         // is placed successfully, whatever has filled.
         var huobiFinishCondition = ((ExecutionAlgoParameters)_algoParams).ApiKeyDTO.ExchangeName == ExchangeName.HTX &&
-                                    _accountInstrumentAtCreation.ExchangeInstrumentKind == InstrumentKind.Perpetual &&
+                                    _accountInstrumentAtCreation.InstrumentKind == InstrumentKind.Perpetual &&
                                     _algoParams.BuySell == BuySell.Buy && // this condition is here as a short circuit for the sell side.
                                     _finalTradeHasBeenPlacedSuccessfully;
 
@@ -1199,15 +1199,15 @@ public class AdaptiveChase
 
     private async Task TerminateAdaptiveChase()
     {
-        if (_algoInfoBase.State != AlgorithmState.Terminal)
+        if (_algoInfoBase.State != AlgorithmState.Completed)
         {
-            // The timer is stopped before the state becomes Terminal, so no new tick starts during
+            // The timer is stopped before the state becomes Completed, so no new tick starts during
             // termination. Open orders are cancelled last.
             _timer?.Change(Timeout.Infinite, Timeout.Infinite);
 
             await Task.Delay(100);
 
-            _algoInfoBase.State = AlgorithmState.Terminal;
+            _algoInfoBase.State = AlgorithmState.Completed;
             _algoInfoBase.EndedUTC = _clock.UTCNow;
 
             await AddLogEntryAndNotify(_algoInfoBase);

@@ -10,7 +10,6 @@ using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.Algos;
-using MITEVEX.Models.EngineModels.Algos.Aggregates;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.Enums;
 using MITEVEX.Models.Interfaces;

@@ -1,7 +1,6 @@
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Algos.Execution.Models;
 using MITEVEX.Engine.Exchanges;
-using MITEVEX.Engine.Orders;
 using MITEVEX.Models;
 using MITEVEX.Models.DTO.Algo.Execution;
 using MITEVEX.Models.DTO.Private;
@@ -155,7 +154,7 @@ namespace MITEVEX.Engine.Algos.Execution
 
                 await _executionAlgoManager.AddAlgo(this);
 
-                _algoInfoBase.State = AlgorithmState.StartingUp;
+                _algoInfoBase.State = AlgorithmState.Ready;
                 await AddLogEntryAndNotify(_algoInfoBase);
                 await AddLogEntryAndNotify(_icebergFeedback, true, false);
                 return new AlgoCreationFeedback(GetAlgoGuid().ToString());

@@ -1,15 +1,14 @@
+using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Algos.Execution.Models;
-using MITEVEX.Engine.Loggers;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Time;
-using MITEVEX.Engine.AccountManaging;
 using MITEVEX.Models;
 using MITEVEX.Models.DTO.Algo.Execution;
 using MITEVEX.Models.DTO.Private;
+using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.Algos;
 using MITEVEX.Models.EngineModels.Algos.Execution;
-using MITEVEX.Models.EngineModels.Clients;
 using MITEVEX.Models.EngineModels.TradingFeedback;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;
@@ -174,7 +173,7 @@ namespace MITEVEX.Engine.Algos.Execution
 
                 // Only an Inactive algo may be created. A repeat call returns an error without
                 // validating or placing anything.
-                if (_algoInfoBase.State != AlgorithmState.Inactive)
+                if (_algoInfoBase.State != AlgorithmState.Created)
                 {
                     string errorMessage = $"Cannot create {_algoInfoBase.AlgoName} Algo more than once.";
                     await AddWarningLogEntryAndNotify(errorMessage, false);
@@ -233,9 +232,9 @@ namespace MITEVEX.Engine.Algos.Execution
                 await _executionAlgoManager.AddAlgo(this);
 
                 // The algo is marked Active only after the manager has registered it.
-                _algoInfoBase.State = AlgorithmState.Active;
+                _algoInfoBase.State = AlgorithmState.Ready;
                 await AddLogEntryAndNotify(_algoInfoBase);
-                await AddLogEntryAndNotify(_scaleFeedback, sendToClient: true);
+                await AddLogEntryAndNotify(_scaleFeedback, writeToLogs: true);
 
                 return new AlgoCreationFeedback(GetAlgoGuid().ToString());
             }

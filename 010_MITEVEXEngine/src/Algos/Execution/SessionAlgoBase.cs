@@ -585,9 +585,9 @@ namespace MITEVEX.Engine.Algos.Execution
 		{
 			try
 			{
-				if (_algoInfoBase.State != AlgorithmState.Created)
+				if (_algoInfoBase.State != AlgorithmState.Ready)
 				{
-					await AddWarningLogEntryAndNotify($"{_algoInfoBase.AlgoName.ToString()} Algo was not in a '{AlgorithmState.Created.ToString()}' state - can only start an algo when its state is '{AlgorithmState.Created.ToString()}'.");
+					await AddWarningLogEntryAndNotify($"{_algoInfoBase.AlgoName.ToString()} Algo was not in a '{AlgorithmState.Ready.ToString()}' state - can only start an algo when its state is '{AlgorithmState.Ready.ToString()}'.");
 					return;
 				}
 
@@ -611,7 +611,7 @@ namespace MITEVEX.Engine.Algos.Execution
 				//Bob Subscriptions
 				await _swExchange.Bob.SubscribeToSWFullOrderBook(SWSubscribeType.Subscribe, _accountInstrumentAtCreation.SymbolSW, sub);
 				await _swExchange.Bob.SubscribeToSWTrades(SWSubscribeType.Subscribe, _algoInfoBase.SymbolSW, OnTrades);
-				await _swExchange.Bob.SubscribeToBobInfo(SWSubscribeType.Subscribe, OnBobInfo);
+				await _swExchange.Bob.SubscribeToBobInfo(SWSubscribeType.Subscribe, OnBobInfo, SWOriginScope.LocalOnly);
 
 				// Algo Specific Work
 				await AlgoSpecificStartupWork();
@@ -1262,7 +1262,7 @@ namespace MITEVEX.Engine.Algos.Execution
 
 					if (_swExchange?.Bob != null)
 					{
-						await _swExchange.Bob.SubscribeToBobInfo(SWSubscribeType.Unsubscribe, OnBobInfo);
+						await _swExchange.Bob.SubscribeToBobInfo(SWSubscribeType.Unsubscribe, OnBobInfo, SWOriginScope.LocalOnly);
 					}
 					await AddInfoLogEntryAndNotify("Unsubscribed from BobInfo.");
 				}
@@ -1827,7 +1827,7 @@ namespace MITEVEX.Engine.Algos.Execution
 
 			if (maxValueInQuoteCurrency != null)
 			{
-				var convertedQ = await (_algosServicePackage.TheCurrencyConverter.ConvertCurrency(
+				var convertedQ = (await _algosServicePackage.TheCurrencyConverter.ConvertCurrency(
 				_accountInstrumentAtCreation.GetDefaultQuantityCurrency(),
 				_accountInstrumentAtCreation.QuoteCurrency,
 				(decimal?)placeOrder.Quantity,
@@ -2318,6 +2318,7 @@ namespace MITEVEX.Engine.Algos.Execution
 		/// </summary>
 		private async Task ProcessOrderPlacementFeedback(SWPlaceOrderFeedback swPlaceOrderFeedback)
 		{
+			_algoFeedbackBase.TotalNumberOfOrdersPlaced++;
 			switch (swPlaceOrderFeedback.TradeState)
 			{
 				case TradeState.Successful:

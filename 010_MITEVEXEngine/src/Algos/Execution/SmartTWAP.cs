@@ -11,14 +11,12 @@ using MITEVEX.Engine.Algos.Execution.Models;
 using MITEVEX.Models.DTO.Algo.Execution;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
-using MITEVEX.Models.DTO.Utility;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.Algos;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.EngineModels.TradingFeedback;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;
-using Telegram.BotAPI.AvailableTypes;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Core.Utilities;
 
@@ -204,7 +202,7 @@ namespace MITEVEX.Engine.Algos.Execution
 
                 // A second Create on the same instance finds a state other than Requested and is
                 // refused.
-                if (_algoInfoBase.State != AlgorithmState.Requested)
+                if (_algoInfoBase.State != AlgorithmState.Created)
                 {
                     var warning = $"Cannot create {_algoInfoBase.AlgoName.ToString()} Algo more than once.";
                     await AddWarningLogEntryAndNotify(warning, false);
@@ -264,7 +262,7 @@ namespace MITEVEX.Engine.Algos.Execution
                 _dataCaptureAndFeedbackTimer = new Timer(DataCaptureAndFeedback_Timer_Tick);
                 _timer = new Timer(Timer_Tick);
                 await _executionAlgoManager.AddAlgo(this);
-                _algoInfoBase.State = AlgorithmState.Waiting;
+                _algoInfoBase.State = AlgorithmState.Ready;
                 await AddLogEntryAndNotify(_algoInfoBase);
                 await AddLogEntryAndNotify(_smartTwapFeedback);
                 return new AlgoCreationFeedback(GetAlgoGuid().ToString());
@@ -1668,7 +1666,7 @@ namespace MITEVEX.Engine.Algos.Execution
                 {
                     try
                     {
-                        await AddWarningLogEntryAndNotify($"Cannot Dispose of {_algoInfoBase.AlgoName.ToString()} Algo when it is in a '{disallowedState.ToString()}' state. Please stop it or wait for completion, then try again.", includeFeedback: false);
+                        await AddWarningLogEntryAndNotify($"Cannot Dispose of {_algoInfoBase.AlgoName.ToString()} Algo when it is in a '{disallowedState.ToString()}' state. Please stop it or wait for completion, then try again.", onceOnly: false);
                     }
                     catch (Exception ex)
                     {

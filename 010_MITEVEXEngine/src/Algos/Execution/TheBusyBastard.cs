@@ -1,17 +1,14 @@
 using ConcurrentCollections;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Algos.Execution.Models;
-using MITEVEX.Engine.Constants;
 using MITEVEX.Engine.Exchanges;
 using MITEVEX.Engine.ServicePackages;
-using MITEVEX.Engine.SharedStatics;
 using MITEVEX.Models.DTO.Algo.Execution;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.Algos;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.EngineModels.TradingFeedback;
-using MITEVEX.Models.ExchangeIntegration;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;
 using MITEVEX.WebService.Models;

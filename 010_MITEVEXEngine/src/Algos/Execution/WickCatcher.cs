@@ -1,5 +1,3 @@
-using Lighter.Signer.Net.Models;
-using MathNet.Numerics.Random;
 using MySqlConnector;
 using System;
 using MITEVEX.Core.Utilities;
@@ -230,7 +228,7 @@ namespace MITEVEX.Engine.Algos.Execution
 
                 // Create proceeds only while the state is Paused. Any other state is treated as a
                 // second creation and refused.
-                if (_algoInfoBase.State != AlgorithmState.Paused)
+                if (_algoInfoBase.State != AlgorithmState.Created)
                 {
                     var errorMessage = "Cannot create " + _algoInfoBase.AlgoName.ToString() + " Algo more than once.";
 
@@ -301,7 +299,7 @@ namespace MITEVEX.Engine.Algos.Execution
 
                 await _executionAlgoManager.AddAlgo(this);
 
-                _algoInfoBase.State = AlgorithmState.Started;
+                _algoInfoBase.State = AlgorithmState.Ready;
                 await AddLogEntryAndNotify(_algoInfoBase);
 
                 await AddLogEntryAndNotify(_wickCatcherFeedback, true, false);
@@ -593,7 +591,7 @@ namespace MITEVEX.Engine.Algos.Execution
                 // A buy rests below the bid by StalkDistance, rounded down to the price step and
                 // capped at LimitPrice. For example, a bid of 100 with stalk 0.01 gives 99; with a
                 // limit of 98.5 it gives 98.5.
-                var targetPrice = _accountInstrumentAtCreation.RoundPriceStepSizeDown(bbo.Bid * (1 - _algoParams.StalkDistance));
+                var targetPrice = _accountInstrumentAtCreation.RoundPriceStepSizeDown(bbo.Bid!.Value * (1 - _algoParams.StalkDistance));
                 if (_algoParams.LimitPrice != null)
                 {
                     targetPrice = Math.Min(targetPrice, _algoParams.LimitPrice.Value);
@@ -605,7 +603,7 @@ namespace MITEVEX.Engine.Algos.Execution
                 // A sell rests above the offer by StalkDistance, rounded up and floored at
                 // LimitPrice. For example, an offer of 100 with stalk 0.01 gives 101; with a limit
                 // of 102 it gives 102.
-                var targetPrice = _accountInstrumentAtCreation.RoundPriceStepSizeUp(bbo.Offer * (1 + _algoParams.StalkDistance));
+                var targetPrice = _accountInstrumentAtCreation.RoundPriceStepSizeUp(bbo.Offer!.Value * (1 + _algoParams.StalkDistance));
                 if (_algoParams.LimitPrice != null)
                 {
                     targetPrice = Math.Max(targetPrice, _algoParams.LimitPrice.Value);

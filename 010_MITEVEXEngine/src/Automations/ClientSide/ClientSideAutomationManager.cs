@@ -73,6 +73,37 @@ namespace MITEVEX.Engine.Automations.ClientSide
             return _requestor.StartAutomationProcesses(automationId);
         }
 
+        public Task<AutomationRevisionValidationResult> ValidateParameters(Guid automationId, AutomationParameters parameters)
+        {
+            return _requestor.ValidateRevision(automationId, new AutomationModelRevision { Parameters = parameters });
+        }
+
+        // The trading server's routes cover creating, starting, disabling, removing and reading an
+        // automation; these three it does not offer.
+        public Task UpdateAutomation(Guid automationId, AutomationParameters parameters)
+        {
+            throw new NotSupportedException("The trading server has no route to update an automation.");
+        }
+
+        public Task ForceRunActions(Guid automationId, bool forceCompletion = false)
+        {
+            throw new NotSupportedException("The trading server has no route to run an automation's actions.");
+        }
+
+        public Task<bool> SendLogs(Guid automationId, string userText)
+        {
+            return Task.FromResult(false);
+        }
+
+        /// <summary>
+        /// The automations run on the server, which keeps the accounts they need.
+        /// </summary>
+        public bool CanUnloadOrReloadKeysBecauseOfRunningAutomations(List<ApiKeyDTO> apiKeyDTOs, out string message)
+        {
+            message = "";
+            return true;
+        }
+
         public List<ApiKeyDTO> GetNecessaryAccounts(Guid automationId)
         {
             return [];

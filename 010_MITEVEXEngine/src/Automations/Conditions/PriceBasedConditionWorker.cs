@@ -32,7 +32,7 @@ internal class PriceBasedConditionWorker(IFilePerProcessLogger<AutomationLogItem
 
         // Trades go through this buffer before reaching NumberChangeCallBack, so the feed callback
         // only enqueues.
-        _tradesBuffer = AutomationServicePackage.BufferManager.CreateAllItemsBuffer(TradesBufferMethod, "Automations|Trades");
+        _tradesBuffer = AutomationServicePackage.BufferManager.CreateAllItemsBuffer<SWTradeDTO>(TradesBufferMethod, "Automations|Trades");
 
         AddLogEntry($"Subscribing to Trade feed for {pricedBasedConditionModel.Instrument.SymbolSW}", AutomationLogLevel.Info);
 

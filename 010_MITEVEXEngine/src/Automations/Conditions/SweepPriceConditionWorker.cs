@@ -35,7 +35,7 @@ internal class SweepPriceConditionWorker : PriceOverTimeBasedConditionWorker
             return;
         }
 
-        _orderBookSnapshotBuffer = AutomationServicePackage.BufferManager.CreateAllItemsBuffer(OrderBookSnapshotBufferMethod, "Automations|OrderBook");
+        _orderBookSnapshotBuffer = AutomationServicePackage.BufferManager.CreateAllItemsBuffer<OrderBookSnapshot>(OrderBookSnapshotBufferMethod, "Automations|OrderBook");
 
         AddLogEntry($"Subscribing to Order Book feed for {_sweepPriceConditionModel.Instrument.SymbolSW}", AutomationLogLevel.Info);
 

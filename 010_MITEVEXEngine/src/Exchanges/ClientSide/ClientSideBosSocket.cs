@@ -1,3 +1,4 @@
+using MITEVEX.Core.Utilities;
 using NuGet.Versioning;
 using MITEVEX.Engine.Automations.ClientSide;
 using MITEVEX.Engine.Credentials;
@@ -696,11 +697,9 @@ namespace MITEVEX.Engine.Exchanges.ClientSide
 
             if (message.PublicRestRequestFeedback is not null)
             {
-                // Feedback rows without a BobId are dropped. The rest go to their bob's provider
-                // as one list.
+                // The rows go to their bob's provider as one list.
                 var feedbacksByBob = message.PublicRestRequestFeedback
-                    .Where(x => x.BobId.HasValue)
-                    .GroupBy(x => x.BobId!.Value);
+                    .GroupBy(x => x.BobId);
                 foreach (var group in feedbacksByBob)
                 {
                     if (_marketDataProviders.TryGetValue(group.Key, out var marketDataProvider))
@@ -863,7 +862,7 @@ namespace MITEVEX.Engine.Exchanges.ClientSide
 
         private async Task HandleBotData(SWSocketMessage message, HashSet<string> topics)
         {
-            if (message.BotLogs is not null && message.BotLogs.BotGuid is not null)
+            if (message.BotLogs is not null && message.BotLogs.BotGuid != Guid.Empty)
             {
                 if (_botPipeLines.TryGetValue(message.BotLogs.BotGuid.ToString(), out var pipeline))
                 {

@@ -63,9 +63,9 @@ public class ClientSideHttpRequestor: HttpRequestorBase
     /// <summary>
     /// Replies with a 2xx status are never checked for error content.
     /// </summary>
-    protected override void BuildExchangeErrorIfThereIsInformationInResultDespite2xxStatusCode<T>(QueryResponseBase<T?> qrb, QueryParameters qp) { }
+    protected override void BuildExchangeErrorIfThereIsInformationInResultDespite2xxStatusCode<T>(QueryResponseBase<T> qrb, QueryParameters qp) { }
 
-    protected override void BuildExchangeErrorIfThereIsInformationInResultGivenNon2xxStatusCode<T>(QueryResponseBase<T?> qrb, QueryParameters qp)
+    protected override void BuildExchangeErrorIfThereIsInformationInResultGivenNon2xxStatusCode<T>(QueryResponseBase<T> qrb, QueryParameters qp)
     {
         // The raw error text is stored unchanged as the error JSON. It is only logged, never
         // parsed.

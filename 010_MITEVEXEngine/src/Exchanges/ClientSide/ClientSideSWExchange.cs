@@ -7,8 +7,6 @@ using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.GeneralFeedback;
-using MITEVEX.Models.EngineModels.SWOrderBookUpdate.Enums;
-using MITEVEX.Models.EngineModels.SWOrderBookUpdate.Output;
 using MITEVEX.Models.EngineModels.TradingFeedback;
 using MITEVEX.Utilities;
 using MITEVEX.WebService.Models;

@@ -95,7 +95,7 @@ namespace MITEVEX.Engine.Exchanges.ClientSide
 
                 string resultJson = await response.Content.ReadAsStringAsync();
                 // An empty list still counts as success. Only a null result throws.
-                var exchanges = SWDeserializer.Deserialize<List<SWExchangeDTO>>(resultJson);
+                var exchanges = SWSerializer.Deserialize<List<SWExchangeDTO>>(resultJson);
 
                 if (exchanges == null)
                 {

@@ -7,6 +7,11 @@ namespace MITEVEX.Engine
     {
         public static bool IsNullOrEmpty(this string? value) => string.IsNullOrEmpty(value);
 
+        /// <summary>
+        /// The start of the interval the time falls in, for an interval given in ticks.
+        /// </summary>
+        public static DateTime Trim(this DateTime dateTime, long intervalTicks) => new(dateTime.Ticks - dateTime.Ticks % intervalTicks, dateTime.Kind);
+
         public static bool IsNullOrEmpty<T>(this IEnumerable<T>? items) => items == null || !items.Any();
 
         /// <summary>

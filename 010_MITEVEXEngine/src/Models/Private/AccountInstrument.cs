@@ -201,6 +201,8 @@ namespace MITEVEX.Engine.Models.Private
                 }
             }
         }
+        public bool GetIsHedgeMode() => PositionMode == PositionMode.Hedge;
+
         /// <summary>
         /// Returns a shallow copy of the DTO. HedgeMode is replaced with the computed value,
         /// because the stored DTO field is never written by this class.

@@ -18,11 +18,9 @@ using MITEVEX.Models.EngineModels.Algos;
 using MITEVEX.Models.EngineModels.Algos.Bots;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.EngineModels.TradingFeedback;
-using MITEVEX.Models.EngineModels.TradingRequest;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Bots;
 using MITEVEX.Models.SubscriptionModels;
-using MITEVEX.Models.WebSocketModels;
 using MITEVEX.Utilities;
 using MITEVEX.Utilities.Buffers;
 
@@ -2973,7 +2971,7 @@ new()
         }
 
         var maxValue = InstrumentHelper
-                            .GetMaxValueWithSafetyMarginBasedOnOrderTypeInMaxValueCurrency(ai);
+                            .GetMaxValueWithSafetyMarginBasedOnOrderTypeInMaxValueCurrency(ai, OrderType.Limit, TimeInForce.GTC);
 
         if (maxValue != null)
         {

@@ -20,7 +20,7 @@ namespace MITEVEX.Engine.Algos.Execution.ClientSide;
 /// <summary>
 /// Client-side handle for an execution algo that runs on the server. HTTP calls drive creation,
 /// start, stop and log upload. Socket channel messages arrive through the pipeline methods and are
-/// forwarded to the local notification buffers. The state moves from Instantiated to Created to
+/// forwarded to the local notification buffers. The state moves from Created to Ready to
 /// Running, and then to Finished or Shelved.
 /// </summary>
 public class ClientSideAlgo<TParams, TFeedback, TExpectations> : SessionAlgoBase<TParams, TFeedback, TExpectations>, IClientSideAlgoPipeline<ExecutionAlgoFeedbackDTO>
@@ -83,7 +83,7 @@ public class ClientSideAlgo<TParams, TFeedback, TExpectations> : SessionAlgoBase
 
             // A repeated Create fails here, before the params are replaced or the server is
             // called.
-            if (_algoInfoBase.State != AlgorithmState.Instantiated)
+            if (_algoInfoBase.State != AlgorithmState.Created)
             {
                 var warning = "Cannot create " + _algoInfoBase.AlgoName + " Algo more than once.";
                 await AddWarningLogEntryAndNotify(warning);
@@ -112,7 +112,7 @@ public class ClientSideAlgo<TParams, TFeedback, TExpectations> : SessionAlgoBase
 
             await SetUserCurrencyTotalOrderAmountAtCreation();
 
-            _algoInfoBase.State = AlgorithmState.Created;
+            _algoInfoBase.State = AlgorithmState.Ready;
 
             var creationFeedback = await _newDelhiHttpRequestor.CreateAlgo(prms, _algoInfoBase.AlgoName);
             // A null or malformed guid string from the server throws here and is caught below. In
@@ -144,7 +144,7 @@ public class ClientSideAlgo<TParams, TFeedback, TExpectations> : SessionAlgoBase
     {
         try
         {
-            var req = AlgorithmState.Created;
+            var req = AlgorithmState.Ready;
             if (_algoInfoBase.State != req)
             {
                 await AddWarningLogEntryAndNotify(_algoInfoBase.AlgoName + " Algo was not in a '" + req + "' state - can only start an algo when its state is '" + req + "'.");
@@ -212,7 +212,7 @@ public class ClientSideAlgo<TParams, TFeedback, TExpectations> : SessionAlgoBase
 
             await CancelAllOpenOrdersInternal();
 
-            StopPublicAndOnlineMonitorSubscriptions(isAlgoKill: false);
+            StopPublicAndOnlineMonitorSubscriptions(ignoreExceptionsWhenUnsubscribing: false);
         }
         catch (Exception ex)
         {
@@ -323,6 +323,14 @@ public class ClientSideAlgo<TParams, TFeedback, TExpectations> : SessionAlgoBase
         return base.GetFeedbackBase();
     }
 
+    /// <summary>
+    /// The server's feedback when it is of the algo's own kind, else the feedback built here.
+    /// </summary>
+    public override TFeedback GetFeedback()
+    {
+        return GetFeedbackBase() as TFeedback ?? (TFeedback)base.GetFeedbackBase();
+    }
+
     public override AlgoInfoDTO GetAlgoInfo()
     {
         // Until the first info message arrives, the locally held info from the base is returned.
@@ -362,7 +370,7 @@ public class ClientSideAlgo<TParams, TFeedback, TExpectations> : SessionAlgoBase
         {
             _algoInfoBase = new Models.InternalAlgoInfo(_clock, persisted.AlgoInfo.AlgoGuid, persisted.AlgoInfo);
 
-            // A restored algo is never treated as running. Start requires Created and Stop
+            // A restored algo is never treated as running. Start requires Ready and Stop
             // requires Running, so this state cannot be started or stopped, and no channels are
             // subscribed on this path.
             if (_algoInfoBase.State == AlgorithmState.Running)
@@ -529,6 +537,126 @@ public class ClientSideScale : ClientSideAlgo<ScaleParams, ScaleFeedbackDTO, Alg
         ExecutionAlgoManager executionAlgoManager,
         ExecutionAlgoHelper executionAlgoHelper)
         : base(logger, clock, fileContents, ExecutionAlgoName.Scale, algosServicePackage, clientSideAlgoBosSocket, newDelhiHttpRequestor, executionAlgoManager, executionAlgoHelper)
+    {
+    }
+}
+
+public class ClientSideAdaptiveChase : ClientSideAlgo<AdaptiveChaseParams, AdaptiveChaseFeedbackDTO, AlgoExpectations>
+{
+    internal ClientSideAdaptiveChase(ILogger logger, IClock clock,
+        AlgosServicePackage algosServicePackage,
+        IClientSideAlgoBosSocket clientSideAlgoBosSocket,
+        NewDelhiHttpRequestor newDelhiHttpRequestor,
+        ExecutionAlgoManager executionAlgoManager,
+        ExecutionAlgoHelper executionAlgoHelper)
+        : base(logger, clock, ExecutionAlgoName.AdaptiveChase, algosServicePackage, clientSideAlgoBosSocket, newDelhiHttpRequestor, executionAlgoManager, executionAlgoHelper)
+    {
+        _algoFeedbackBase = new Models.AdaptiveChaseFeedback(clock, GetAlgoGuid());
+    }
+
+    internal ClientSideAdaptiveChase(ILogger logger, IClock clock, string fileContents,
+        AlgosServicePackage algosServicePackage,
+        IClientSideAlgoBosSocket clientSideAlgoBosSocket,
+        NewDelhiHttpRequestor newDelhiHttpRequestor,
+        ExecutionAlgoManager executionAlgoManager,
+        ExecutionAlgoHelper executionAlgoHelper)
+        : base(logger, clock, fileContents, ExecutionAlgoName.AdaptiveChase, algosServicePackage, clientSideAlgoBosSocket, newDelhiHttpRequestor, executionAlgoManager, executionAlgoHelper)
+    {
+    }
+}
+
+public class ClientSideSmartTWAP : ClientSideAlgo<SmartTWAPParams, SmartTWAPFeedbackDTO, SmartTWAPExpectations>
+{
+    internal ClientSideSmartTWAP(ILogger logger, IClock clock,
+        AlgosServicePackage algosServicePackage,
+        IClientSideAlgoBosSocket clientSideAlgoBosSocket,
+        NewDelhiHttpRequestor newDelhiHttpRequestor,
+        ExecutionAlgoManager executionAlgoManager,
+        ExecutionAlgoHelper executionAlgoHelper)
+        : base(logger, clock, ExecutionAlgoName.SmartTWAP, algosServicePackage, clientSideAlgoBosSocket, newDelhiHttpRequestor, executionAlgoManager, executionAlgoHelper)
+    {
+        _algoFeedbackBase = new Models.SmartTWAPFeedback(clock, GetAlgoGuid());
+    }
+
+    internal ClientSideSmartTWAP(ILogger logger, IClock clock, string fileContents,
+        AlgosServicePackage algosServicePackage,
+        IClientSideAlgoBosSocket clientSideAlgoBosSocket,
+        NewDelhiHttpRequestor newDelhiHttpRequestor,
+        ExecutionAlgoManager executionAlgoManager,
+        ExecutionAlgoHelper executionAlgoHelper)
+        : base(logger, clock, fileContents, ExecutionAlgoName.SmartTWAP, algosServicePackage, clientSideAlgoBosSocket, newDelhiHttpRequestor, executionAlgoManager, executionAlgoHelper)
+    {
+    }
+}
+
+public class ClientSideSwarm : ClientSideAlgo<SwarmParams, SwarmFeedbackDTO, AlgoExpectations>
+{
+    internal ClientSideSwarm(ILogger logger, IClock clock,
+        AlgosServicePackage algosServicePackage,
+        IClientSideAlgoBosSocket clientSideAlgoBosSocket,
+        NewDelhiHttpRequestor newDelhiHttpRequestor,
+        ExecutionAlgoManager executionAlgoManager,
+        ExecutionAlgoHelper executionAlgoHelper)
+        : base(logger, clock, ExecutionAlgoName.Swarm, algosServicePackage, clientSideAlgoBosSocket, newDelhiHttpRequestor, executionAlgoManager, executionAlgoHelper)
+    {
+        _algoFeedbackBase = new Models.SwarmFeedback(clock, GetAlgoGuid());
+    }
+
+    internal ClientSideSwarm(ILogger logger, IClock clock, string fileContents,
+        AlgosServicePackage algosServicePackage,
+        IClientSideAlgoBosSocket clientSideAlgoBosSocket,
+        NewDelhiHttpRequestor newDelhiHttpRequestor,
+        ExecutionAlgoManager executionAlgoManager,
+        ExecutionAlgoHelper executionAlgoHelper)
+        : base(logger, clock, fileContents, ExecutionAlgoName.Swarm, algosServicePackage, clientSideAlgoBosSocket, newDelhiHttpRequestor, executionAlgoManager, executionAlgoHelper)
+    {
+    }
+}
+
+public class ClientSideTimeSlice : ClientSideAlgo<TimeSliceParams, TimeSliceFeedbackDTO, AlgoExpectations>
+{
+    internal ClientSideTimeSlice(ILogger logger, IClock clock,
+        AlgosServicePackage algosServicePackage,
+        IClientSideAlgoBosSocket clientSideAlgoBosSocket,
+        NewDelhiHttpRequestor newDelhiHttpRequestor,
+        ExecutionAlgoManager executionAlgoManager,
+        ExecutionAlgoHelper executionAlgoHelper)
+        : base(logger, clock, ExecutionAlgoName.TimeSlice, algosServicePackage, clientSideAlgoBosSocket, newDelhiHttpRequestor, executionAlgoManager, executionAlgoHelper)
+    {
+        _algoFeedbackBase = new Models.TimeSliceFeedback(clock, GetAlgoGuid());
+    }
+
+    internal ClientSideTimeSlice(ILogger logger, IClock clock, string fileContents,
+        AlgosServicePackage algosServicePackage,
+        IClientSideAlgoBosSocket clientSideAlgoBosSocket,
+        NewDelhiHttpRequestor newDelhiHttpRequestor,
+        ExecutionAlgoManager executionAlgoManager,
+        ExecutionAlgoHelper executionAlgoHelper)
+        : base(logger, clock, fileContents, ExecutionAlgoName.TimeSlice, algosServicePackage, clientSideAlgoBosSocket, newDelhiHttpRequestor, executionAlgoManager, executionAlgoHelper)
+    {
+    }
+}
+
+public class ClientSideWickCatcher : ClientSideAlgo<WickCatcherParams, WickCatcherFeedbackDTO, AlgoExpectations>
+{
+    internal ClientSideWickCatcher(ILogger logger, IClock clock,
+        AlgosServicePackage algosServicePackage,
+        IClientSideAlgoBosSocket clientSideAlgoBosSocket,
+        NewDelhiHttpRequestor newDelhiHttpRequestor,
+        ExecutionAlgoManager executionAlgoManager,
+        ExecutionAlgoHelper executionAlgoHelper)
+        : base(logger, clock, ExecutionAlgoName.WickCatcher, algosServicePackage, clientSideAlgoBosSocket, newDelhiHttpRequestor, executionAlgoManager, executionAlgoHelper)
+    {
+        _algoFeedbackBase = new Models.WickCatcherFeedback(clock, GetAlgoGuid());
+    }
+
+    internal ClientSideWickCatcher(ILogger logger, IClock clock, string fileContents,
+        AlgosServicePackage algosServicePackage,
+        IClientSideAlgoBosSocket clientSideAlgoBosSocket,
+        NewDelhiHttpRequestor newDelhiHttpRequestor,
+        ExecutionAlgoManager executionAlgoManager,
+        ExecutionAlgoHelper executionAlgoHelper)
+        : base(logger, clock, fileContents, ExecutionAlgoName.WickCatcher, algosServicePackage, clientSideAlgoBosSocket, newDelhiHttpRequestor, executionAlgoManager, executionAlgoHelper)
     {
     }
 }

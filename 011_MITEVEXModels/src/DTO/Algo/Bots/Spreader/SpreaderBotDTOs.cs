@@ -59,18 +59,18 @@ public class SpreaderBotFeedbackDTO : BotFeedbackDTO
     public decimal AnchorBuyQuantityRemainingUserCurrency { get; set; }
     public decimal AnchorSellQuantityRemainingUserCurrency { get; set; }
     public decimal AnchorNetFilledQuantityUserCurrency { get; set; }
-    public decimal AnchorUPnLUserCurrencyGrossOfFees { get; set; }
+    public decimal? AnchorUPnLUserCurrencyGrossOfFees { get; set; }
 
     public decimal ContraFilledQuantityBuysUserCurrency { get; set; }
     public decimal ContraFilledQuantitySellsUserCurrency { get; set; }
     public decimal ContraBuyQuantityRemainingUserCurrency { get; set; }
     public decimal ContraSellQuantityRemainingUserCurrency { get; set; }
     public decimal ContraNetFilledQuantityUserCurrency { get; set; }
-    public decimal ContraUPnLUserCurrencyGrossOfFees { get; set; }
+    public decimal? ContraUPnLUserCurrencyGrossOfFees { get; set; }
 
     public decimal? AverageSpreadPurchasePriceInBps { get; set; }
     public decimal? AverageSpreadSalePriceInBps { get; set; }
-    public decimal NetFilledQuantityUserCurrency { get; set; }
+    public decimal? NetFilledQuantityUserCurrency { get; set; }
     public int NumberOfPairTrades { get; set; }
     public bool FinalBuyTradeHasBeenPlaced { get; set; }
     public bool FinalSellTradeHasBeenPlaced { get; set; }
