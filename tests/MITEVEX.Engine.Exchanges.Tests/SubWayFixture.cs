@@ -43,24 +43,6 @@ public sealed class SubWayFixture : IDisposable
         services.AddSingleton<IReAuthenticationService, NoReAuthentication>();
         services.AddSingleton<IAppVersionProvider, AppVersion>();
 
-        // The exchange core. The algo manager, the diagnostic tool and the trading-server
-        // authenticator serve the algos, the venues' sockets and the client side, which these
-        // jobs do not reach.
-        services.AddSingleton<PrivateRestLogger>();
-        services.AddSingleton<PublicRestLogger>();
-        services.AddSingleton<RateLimitMonitor>();
-        services.AddSingleton<SubWay>();
-        services.AddSingleton<SWFunnel>();
-        services.AddSingleton<TheCurrencyConverter>();
-        services.AddSingleton<BosSocketTracker>();
-        services.AddSingleton<ExchangeErrorHelper>();
-        services.AddSingleton<SyncSendCoordinator>();
-        services.AddSingleton<JsonErrors>();
-        services.AddSingleton(provider => new ExchangeServicePackage(
-            provider.GetRequiredService<ILogger>(), provider.GetRequiredService<OnlineMonitor>(), provider.GetRequiredService<TheCurrencyConverter>(),
-            provider.GetRequiredService<IBufferManager>(), null!, provider.GetRequiredService<BosSocketTracker>(), provider.GetRequiredService<ExchangeErrorHelper>(),
-            provider.GetRequiredService<SyncSendCoordinator>(), provider.GetRequiredService<IEngineSettingsService>(), provider.GetRequiredService<Cashier>(),
-            provider.GetRequiredService<SW_WebService>(), provider.GetRequiredService<JsonErrors>(), null!, provider.GetRequiredService<EngineSideBillingPolicy>(), null!));
         _services = services.BuildServiceProvider();
 
         // As the program's start-up does once the services exist.

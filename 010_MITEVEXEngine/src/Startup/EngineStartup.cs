@@ -1,14 +1,25 @@
 using Microsoft.Extensions.DependencyInjection;
+using MITEVEX.Engine.Algos.Bots;
+using MITEVEX.Engine.Algos.Execution;
+using MITEVEX.Engine.Automations;
 using MITEVEX.Engine.Billing;
 using MITEVEX.Engine.Credentials;
 using MITEVEX.Engine.Emails;
 using MITEVEX.Engine.Exchanges;
+using MITEVEX.Engine.Exchanges.CurrencyConverters;
+using MITEVEX.Engine.Logging;
+using MITEVEX.Engine.NewDelhi;
 using MITEVEX.Engine.Nannies;
 using MITEVEX.Engine.PC;
+using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Services;
 using MITEVEX.Engine.Time;
 using MITEVEX.Models.DTO.System;
 using MITEVEX.Models.Interfaces;
+using MITEVEX.Models.Interfaces.Algos.Bots;
+using MITEVEX.Models.Interfaces.Algos.Execution;
+using MITEVEX.Models.Interfaces.Automations;
+using MITEVEX.Engine.UserInterface;
 using MITEVEX.Utilities;
 using MITEVEX.Utilities.Buffers;
 using MITEVEX.Utilities.FilePathService;
@@ -69,6 +80,53 @@ namespace MITEVEX.Engine.Startup
             services.AddSingleton<KeyFileManager>();
             services.AddSingleton<ClassificationHelper>();
             services.AddSingleton<IClassificationHelper>(provider => provider.GetRequiredService<ClassificationHelper>());
+
+            // The exchanges. SubWay gets its exchange services, key file and funnel from
+            // PopulateServices once the program has them all.
+            services.AddSingleton<PrivateRestLogger>();
+            services.AddSingleton<PublicRestLogger>();
+            services.AddSingleton<RateLimitMonitor>();
+            services.AddSingleton<IRateLimitMonitor>(provider => provider.GetRequiredService<RateLimitMonitor>());
+            services.AddSingleton<RateLimitNanny>();
+            services.AddSingleton<INanny<RateLimitSnapshot, RateLimitStatus>>(provider => provider.GetRequiredService<RateLimitNanny>());
+            services.AddSingleton<SubWay>();
+            services.AddSingleton<ISubWay>(provider => provider.GetRequiredService<SubWay>());
+            services.AddSingleton<SWFunnel>();
+            services.AddSingleton<ISWFunnel>(provider => provider.GetRequiredService<SWFunnel>());
+            services.AddSingleton<TheCurrencyConverter>();
+            services.AddSingleton<ITheCurrencyConverter>(provider => provider.GetRequiredService<TheCurrencyConverter>());
+            services.AddSingleton<BosSocketTracker>();
+            services.AddSingleton<IBosSocketTracker>(provider => provider.GetRequiredService<BosSocketTracker>());
+            services.AddSingleton<ExchangeErrorHelper>();
+            services.AddSingleton<SyncSendCoordinator>();
+            services.AddSingleton<JsonErrors>();
+            services.AddSingleton<IJsonErrors>(provider => provider.GetRequiredService<JsonErrors>());
+            services.AddSingleton<DiagnosticTool>();
+            services.AddSingleton<IDiagnosticTool>(provider => provider.GetRequiredService<DiagnosticTool>());
+            // The trading-server authenticator serves the client side; it is handed in when the
+            // program registers one.
+            services.AddSingleton(provider => new ExchangeServicePackage(
+                provider.GetRequiredService<ILogger>(), provider.GetRequiredService<OnlineMonitor>(), provider.GetRequiredService<TheCurrencyConverter>(),
+                provider.GetRequiredService<IBufferManager>(), provider.GetRequiredService<ExecutionAlgoManager>(), provider.GetRequiredService<BosSocketTracker>(),
+                provider.GetRequiredService<ExchangeErrorHelper>(), provider.GetRequiredService<SyncSendCoordinator>(), provider.GetRequiredService<IEngineSettingsService>(),
+                provider.GetRequiredService<Cashier>(), provider.GetRequiredService<SW_WebService>(), provider.GetRequiredService<JsonErrors>(),
+                provider.GetRequiredService<IDiagnosticTool>(), provider.GetRequiredService<EngineSideBillingPolicy>(), provider.GetService<INewDelhiConnectionAuthenticator>()!));
+
+            // Execution algos, bots and automations.
+            services.AddSingleton<AlgosServicePackage>();
+            services.AddSingleton<ExecutionAlgoManager>();
+            services.AddSingleton<IExecutionAlgoManager>(provider => provider.GetRequiredService<ExecutionAlgoManager>());
+            services.AddSingleton(provider => provider.GetRequiredService<ExecutionAlgoManager>().ExecutionAlgoHelper);
+            services.AddSingleton<IExecutionAlgoHelper>(provider => provider.GetRequiredService<ExecutionAlgoHelper>());
+            services.AddSingleton<BotServicePackage>();
+            services.AddSingleton<BotFather>();
+            services.AddSingleton<IBotFather>(provider => provider.GetRequiredService<BotFather>());
+            services.AddSingleton<BotHelper>();
+            services.AddSingleton<IBotHelper>(provider => provider.GetRequiredService<BotHelper>());
+            services.AddSingleton<EngineRequiredUserInterface>();
+            services.AddSingleton<AutomationServicePackage>();
+            services.AddSingleton<AutomationManager>();
+            services.AddSingleton<IAutomationManager>(provider => provider.GetRequiredService<AutomationManager>());
         }
 
         /// <summary>
