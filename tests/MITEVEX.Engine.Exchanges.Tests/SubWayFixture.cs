@@ -58,6 +58,11 @@ public sealed class SubWayFixture : IDisposable
 
     public SubWay SubWay { get; }
     public SWFunnel Funnel { get; }
+
+    /// <summary>
+    /// A service as the program registers it.
+    /// </summary>
+    public T Get<T>() where T : notnull => _services.GetRequiredService<T>();
     public KeyFileManager Keys { get; }
 
     public async Task<SimExchangeBob> GetSimExchangeBob()

@@ -1,0 +1,124 @@
+using System.Collections.Concurrent;
+using MITEVEX.Engine.Algos.Execution;
+using MITEVEX.Engine.Exchanges.SimExchange;
+using MITEVEX.Engine.Exchanges.Tests;
+using MITEVEX.Models.DTO.Algo.Execution;
+using MITEVEX.Models.DTO.Public;
+using MITEVEX.Models.EngineModels;
+using MITEVEX.Models.EngineModels.Algos.Execution;
+using MITEVEX.Models.Interfaces.Algos.Execution;
+using MITEVEX.Utilities.PositionUtilities;
+using MITEVEX.WebService.Models;
+
+namespace MITEVEX.Engine.Algos.Tests;
+
+/// <summary>
+/// Execution algos made, started, edited and stopped through the algo helper and manager the
+/// program registers, on accounts of the simulated exchange's test site.
+/// </summary>
+[Collection(SubWayCollection.Name)]
+public class ExecutionAlgoTests
+{
+    private readonly SubWayFixture _fixture;
+
+    public ExecutionAlgoTests(SubWayFixture fixture)
+    {
+        _fixture = fixture;
+    }
+
+    private IExecutionAlgoHelper Helper => _fixture.Get<IExecutionAlgoHelper>();
+    private IExecutionAlgoManager Manager => _fixture.Get<IExecutionAlgoManager>();
+
+    private async Task<ISessionAlgo> CreateAlgo(ExecutionAlgoName name, ExecutionAlgoParameters parameters, OrderCreationSource source = OrderCreationSource.Manual)
+    {
+        var (instantiated, algo, _) = await Helper.InstantiateSessionAlgo(name, parameters.ApiKeyDTO.UniqueId);
+        Assert.True(instantiated);
+        var created = await algo!.Create(parameters, source);
+        Assert.True(created.Success, created.ErrorMessage);
+        return algo;
+    }
+
+    private static async Task<decimal> BestBid(SimExchangeSWExchange account, string symbolSW)
+    {
+        var received = new TaskCompletionSource<OrderBookSnapshot>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var instrument = account.Bob.GetSWInstruments().Single(i => i.SymbolSW == symbolSW);
+        var subscription = new SWOrderBookSubscription(book => { received.TrySetResult(book); return Task.CompletedTask; }, instrument, CurrencyType.Base);
+        await account.Bob.SubscribeToSWFullOrderBook(SWSubscribeType.Subscribe, symbolSW, subscription);
+        var book = await received.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        await account.Bob.SubscribeToSWFullOrderBook(SWSubscribeType.Unsubscribe, symbolSW, subscription);
+        return book.Bids[0].Price!.Value;
+    }
+
+    [Fact]
+    public async Task A_wick_catcher_rests_its_order_logs_it_is_edited_through_a_clone_and_stops()
+    {
+        var account = await _fixture.LoadAccount();
+        string spot = account.Bob.GetSWInstruments().Single(i => i.SymbolExchange == "BTCUSDT").SymbolSW;
+        decimal bid = await BestBid(account, spot);
+        var parameters = new WickCatcherParams
+        {
+            ApiKeyDTO = account.SWExchangeInfo.KeyDTO, SymbolSW = spot, OrderSide = OrderSide.Buy, TotalOrderQuantity = 0.01m,
+            StalkDistance = 0.01m, PriceSensitivity = 0.001m, TimeIntervalSeconds = 3,
+        };
+        var algo = await CreateAlgo(ExecutionAlgoName.WickCatcher, parameters);
+        var logs = new ConcurrentQueue<AlgoLogEntryDTO>();
+        await algo.SubscribeToLogNotifications(SWSubscribeType.Subscribe, log => { logs.Enqueue(log); return Task.CompletedTask; });
+        Assert.True(Manager.TryGetSessionAlgo(algo.GetAlgoGuid(), out _));
+
+        await algo.Start();
+
+        await SubWayFixture.Eventually(() => algo.GetOrders().Any(o => o.IsActive), "The algo placed no order.");
+        var child = account.GetOrders().Single(o => o.SourceGuid == algo.GetAlgoGuid());
+        Assert.Equal((0.01m, OrderState.Open), (child.QuantityExchange, child.OrderState));
+        Assert.InRange(child.Price!.Value, bid * 0.985m, bid * 0.99m);
+        Assert.Contains(algo.GetExchangeOrderIds(), id => id == child.Id);
+        await SubWayFixture.Eventually(() => logs.Any(l => l.AlgoEventType == AlgoEventType.TradeNotification), "No placement reached the log.");
+
+        // Editing is stopping the algo and starting a clone of what is outstanding with the new
+        // settings.
+        await algo.Stop(AlgorithmStopReason.StoppedByManual);
+        Assert.Equal(AlgorithmState.Stopped, algo.GetAlgoInfo().State);
+        await SubWayFixture.Eventually(() => !account.GetOrders().Single(o => o.Id == child.Id).IsActive, "Stopping left the order open.");
+        var edited = (WickCatcherParams)await Helper.CloneAlgoParameters(algo, outstandingVolumeOnly: true);
+        edited.StalkDistance = 0.02m;
+        var editedAlgo = await CreateAlgo(ExecutionAlgoName.WickCatcher, edited, OrderCreationSource.StopEditing);
+        await editedAlgo.Start();
+        await SubWayFixture.Eventually(() => editedAlgo.GetOrders().Any(o => o.IsActive), "The edited algo placed no order.");
+        Assert.InRange(editedAlgo.GetOrders().Single(o => o.IsActive).Price!.Value, bid * 0.975m, bid * 0.98m);
+
+        await editedAlgo.Stop(AlgorithmStopReason.StoppedByManual);
+        await SubWayFixture.Eventually(() => account.GetOrders().Where(o => o.SourceGuid == editedAlgo.GetAlgoGuid()).All(o => !o.IsActive), "Stopping left the edited algo's order open.");
+        var cached = await Manager.GetCachedHistoricalAlgos();
+        Assert.Contains(cached, c => c.Info.AlgoGuid == algo.GetAlgoGuid() && c.Info.State == AlgorithmState.Stopped);
+        Assert.Contains(cached, c => c.Info.AlgoGuid == editedAlgo.GetAlgoGuid());
+    }
+
+    [Fact]
+    public async Task An_adaptive_chase_closes_a_short_perpetual_position()
+    {
+        var account = await _fixture.LoadAccount();
+        var perpetual = account.GetAccountInstruments().Single(i => i.SymbolExchange == "BTCUSDT-PERP");
+        await account.PlaceOrder(new SWPlaceMarketOrder { SymbolSW = perpetual.SymbolSW, Quantity = -0.1m });
+        var position = account.GetPositions().Single(p => p.SymbolSW == perpetual.SymbolSW);
+        decimal bid = await BestBid(account, perpetual.SymbolSW);
+
+        var close = await PositionUtils.ConstructAdaptiveChaseAlgoParameters(Helper, new ClosePositionWithAdaptiveChaseParameters
+        {
+            Position = position, ApiKey = account.SWExchangeInfo.KeyDTO, AccountInstrument = perpetual, Quantity = -position.QuantityExchange,
+            MinOrderSize = 0.01m, MaxOrderSize = 0.05m, ChaseDistance = 1m,
+        });
+        Assert.False(close.HasError, close.ErrorMessage);
+        var parameters = (AdaptiveChaseParams)close.AlgoParameters!;
+        Assert.Equal((0.1m, true), (parameters.TotalOrderQuantity, parameters.ReduceOnly));
+        // The remainder is taken at once when it can be swept within 2% of the bid.
+        parameters.WouldFillPrice = bid * 1.02m;
+
+        var algo = await CreateAlgo(ExecutionAlgoName.AdaptiveChase, parameters, OrderCreationSource.Positions);
+        await algo.Start();
+
+        await SubWayFixture.Eventually(() => account.GetPositions().All(p => p.SymbolSW != perpetual.SymbolSW || p.QuantityExchange == 0), "The position is still open.");
+        await SubWayFixture.Eventually(() => algo.GetAlgoInfo().State == AlgorithmState.Completed, "The algo did not complete.");
+        Assert.Equal(0.1m, algo.GetFeedbackBase().FilledVolume);
+        Assert.All(account.GetOrders().Where(o => o.SourceGuid == algo.GetAlgoGuid()), o => Assert.False(o.IsActive));
+    }
+}
