@@ -34,9 +34,20 @@ internal abstract class BaseConditionWorker
     public AutomationModel? AutomationModel { get; set; }
 
     /// <summary>
-    /// The value the condition last compared: a price, or the seconds left until a time.
+    /// The value the condition last compared: a price, or the seconds left until a time. Each new
+    /// value works the condition out again.
     /// </summary>
-    public object? LastValue { get; protected set; }
+    public object? LastValue
+    {
+        get => _lastValue;
+        protected set
+        {
+            _lastValue = value;
+            UpdateConditionIsMet();
+        }
+    }
+
+    private object? _lastValue;
 
     /// <summary>
     /// Null until the condition has a value to judge.
