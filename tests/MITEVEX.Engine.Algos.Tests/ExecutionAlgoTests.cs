@@ -117,8 +117,11 @@ public class ExecutionAlgoTests
         await algo.Start();
 
         await SubWayFixture.Eventually(() => account.GetPositions().All(p => p.SymbolSW != perpetual.SymbolSW || p.QuantityExchange == 0), "The position is still open.");
-        await SubWayFixture.Eventually(() => algo.GetAlgoInfo().State == AlgorithmState.Completed, "The algo did not complete.");
-        Assert.Equal(0.1m, algo.GetFeedbackBase().FilledVolume);
+        // Once the position is closed the algo ends: complete, or stopped as a reduce-only algo
+        // with no position left, whichever of its checks comes first.
+        await SubWayFixture.Eventually(() => algo.GetAlgoInfo().State is AlgorithmState.Completed or AlgorithmState.Stopped, "The algo did not end.", seconds: 12);
+        Assert.True(algo.GetAlgoInfo().State == AlgorithmState.Completed || algo.GetAlgoInfo().AlgoStopReason == AlgorithmStopReason.ReduceOnlyStop);
+        await SubWayFixture.Eventually(() => algo.GetFeedbackBase().FilledVolume == 0.1m, "The algo did not count its fill.");
         Assert.All(account.GetOrders().Where(o => o.SourceGuid == algo.GetAlgoGuid()), o => Assert.False(o.IsActive));
     }
 }

@@ -89,11 +89,11 @@ public sealed class SubWayFixture : IDisposable
     }
 
     /// <summary>
-    /// Waits up to five seconds for a condition that a stream makes true.
+    /// Waits up to five seconds, or the seconds given, for a condition that a stream makes true.
     /// </summary>
-    public static async Task Eventually(Func<bool> condition, string what)
+    public static async Task Eventually(Func<bool> condition, string what, int seconds = 5)
     {
-        for (int i = 0; i < 250 && !condition(); i++)
+        for (int i = 0; i < seconds * 50 && !condition(); i++)
         {
             await Task.Delay(20);
         }
