@@ -593,8 +593,8 @@ public class SpreaderBot : Bot, ISpreaderBot
 
     /// <summary>
     /// Checks run in a fixed order. Structural problems return at once, while warnings and some
-    /// errors add to the list and checking goes on. Create treats any result that is not Success,
-    /// warnings included, as a failure.
+    /// errors add to the list and checking goes on. Create treats any result that is not Success
+    /// (a warning) as a failure.
     /// </summary>
     internal static async Task<List<ValidationFeedback>> Validate(BotParametersDTO prms, ISubWay subWay, ITheCurrencyConverter theCurrencyConverter, string userBaseCurrency)
     {
@@ -872,8 +872,8 @@ new()
                 return new BotCreationFeedback(new Exception(errorMessage));
             }
 
-            // Any feedback that is not Success aborts creation with the first message, warnings
-            // included.
+            // Any feedback that is not Success (a warning) aborts creation with the first
+            // message.
             _ = (await Validate(parameters, _botServicePackage.SubWay, _botServicePackage.TheCurrencyConverter, _botServicePackage.EngineSettingsService.GetUserBaseCurrency()))
                                                 .Where(f => f.ValidationFeedbackType != ValidationFeedbackType.Success)
                                                 .ToList()

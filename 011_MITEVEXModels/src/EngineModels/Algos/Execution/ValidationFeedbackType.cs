@@ -17,7 +17,7 @@ namespace MITEVEX.Models.EngineModels.Algos.Execution
         Blocker = Error,
         Warn = Warning,
         Critical = Error,
-        Success = 4,
+        Success = Warning,
         ConsideredWrong = 5,
         Ok = 6,
         Info = 7,
