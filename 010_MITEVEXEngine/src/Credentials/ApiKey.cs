@@ -21,6 +21,8 @@ namespace MITEVEX.Engine.Credentials
         public string? CustomBalances { get; set; }
         public bool Valid { get; set; }
         public DateTime Created { get; set; }
+        /// <summary>What an exchange reports about the key's account, by name, such as its account kind.</summary>
+        public Dictionary<string, string> AdditionalInformation { get; set; } = new();
 
         /// <summary>
         /// The first eight characters of UniqueId, enough to tell keys apart in log names.
@@ -28,7 +30,7 @@ namespace MITEVEX.Engine.Credentials
         public string GetAPIKeyUniqueIdSubString() => UniqueId.Length > 8 ? UniqueId[..8] : UniqueId;
 
         /// <summary>
-        /// The key without its credentials.
+        /// The key as listed, without its credentials; the exchanges' code casts a key to it.
         /// </summary>
         public static explicit operator ApiKeyDTO(ApiKey key) => key.GetApiKeyDTO();
 

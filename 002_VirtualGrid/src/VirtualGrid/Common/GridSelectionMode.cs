@@ -9,6 +9,8 @@ public enum GridSelectionMode
     Single = 1,
     Multiple = 2,
 
+    // The name another part of the program gives multiple selection.
+    MultiSelect = Multiple,
     // The coin picker's name for single selection.
     SingleToggle = Single
 }

@@ -63,7 +63,7 @@ public static class DialogServiceExtensions
         object content,
         string yesText,
         string noText,
-        string cancelText,
+        string? cancelText = null,
         CancellationToken? cancellationToken = default)
     {
         var dialog = new ViewModels.Dialogs.GenericDialogViewModel(title, yesText, noText, cancelText, content);
@@ -77,6 +77,19 @@ public static class DialogServiceExtensions
         }
 
         return await dialog.ShowDialogAsync(service);
+    }
+
+    /// <summary>
+    /// A text message, or any content, with a single OK button.
+    /// </summary>
+    public static Task<DialogResult> ShowMessage(
+        this IOverlayDialogService service,
+        string title,
+        object content)
+    {
+        return content is string message
+            ? service.ShowMessage(title, message, "OK")
+            : service.ShowMessage(title, content, "OK", null!, null!);
     }
 
     /// <summary>
