@@ -52,6 +52,11 @@ public class SpreaderBotTests
         Assert.True(await bot.StartMonitoringOnly());
         Assert.True(await bot.StartRunning());
 
+        // The halted books move only when someone trades: another account's trade brings the
+        // running bot a fresh book.
+        var other = await _fixture.LoadAccount();
+        await other.PlaceOrder(new SWPlaceMarketOrder { SymbolSW = spot.SymbolSW, Quantity = 0.001m });
+
         await SubWayFixture.Eventually(() => bot.GetBotFillsSnapshot().BotLegFills.All(l => l.Fills.Count > 0), "The bot did not trade both legs.", seconds: 10);
         Assert.True(await bot.Stop(BotStopReason.Manually));
         var spotBuys = contraAccount.GetFills().Where(f => f.SymbolSW == spot.SymbolSW).Sum(f => f.FilledQuantity);
