@@ -1,9 +1,7 @@
 using ReactiveUI.Binding;
-using ReactiveUI;
 using CommunityToolkit.Mvvm.ComponentModel;
 using DynamicData;
 using System.Reactive.Disposables.Fluent;
-using System.Reactive.Linq;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.DTO.Public;
 using System.Reactive.Subjects;
@@ -18,6 +16,8 @@ using MITEVEX.WebService.Models;
 
 namespace MITEVEX.ViewModels.ViewModels.Automations.Conditions
 {
+    using ReactiveUI;
+    using System.Reactive.Linq;
     public partial class AddEditPriceConditionViewModel : ViewModelBase, IAddEditConditionViewModel, IDisposable
     {
         private readonly System.Reactive.Disposables.CompositeDisposable _disposable = new();
