@@ -1,5 +1,11 @@
 using MITEVEX.Models.Interfaces;
 using CommunityToolkit.Mvvm.Input;
+using MITEVEX.ViewModels.Services;
+using MITEVEX.Core.ViewModels.Services.Dialogs;
+using MITEVEX.Models.Enums;
+using MITEVEX.Utilities;
+using ReactiveUI;
+using System.Reactive.Concurrency;
 
 namespace MITEVEX.ViewModels.ViewModels.Banner.BannerItemViewModels;
 
