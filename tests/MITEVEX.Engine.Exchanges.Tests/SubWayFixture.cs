@@ -43,24 +43,6 @@ public sealed class SubWayFixture : IDisposable
         services.AddSingleton<IReAuthenticationService, NoReAuthentication>();
         services.AddSingleton<IAppVersionProvider, AppVersion>();
 
-        // The exchange core. The algo manager, the diagnostic tool and the trading-server
-        // authenticator serve the algos, the venues' sockets and the client side, which these
-        // jobs do not reach.
-        services.AddSingleton<PrivateRestLogger>();
-        services.AddSingleton<PublicRestLogger>();
-        services.AddSingleton<RateLimitMonitor>();
-        services.AddSingleton<SubWay>();
-        services.AddSingleton<SWFunnel>();
-        services.AddSingleton<TheCurrencyConverter>();
-        services.AddSingleton<BosSocketTracker>();
-        services.AddSingleton<ExchangeErrorHelper>();
-        services.AddSingleton<SyncSendCoordinator>();
-        services.AddSingleton<JsonErrors>();
-        services.AddSingleton(provider => new ExchangeServicePackage(
-            provider.GetRequiredService<ILogger>(), provider.GetRequiredService<OnlineMonitor>(), provider.GetRequiredService<TheCurrencyConverter>(),
-            provider.GetRequiredService<IBufferManager>(), null!, provider.GetRequiredService<BosSocketTracker>(), provider.GetRequiredService<ExchangeErrorHelper>(),
-            provider.GetRequiredService<SyncSendCoordinator>(), provider.GetRequiredService<IEngineSettingsService>(), provider.GetRequiredService<Cashier>(),
-            provider.GetRequiredService<SW_WebService>(), provider.GetRequiredService<JsonErrors>(), null!, provider.GetRequiredService<EngineSideBillingPolicy>(), null!));
         _services = services.BuildServiceProvider();
 
         // As the program's start-up does once the services exist.
@@ -76,6 +58,11 @@ public sealed class SubWayFixture : IDisposable
 
     public SubWay SubWay { get; }
     public SWFunnel Funnel { get; }
+
+    /// <summary>
+    /// A service as the program registers it.
+    /// </summary>
+    public T Get<T>() where T : notnull => _services.GetRequiredService<T>();
     public KeyFileManager Keys { get; }
 
     public async Task<SimExchangeBob> GetSimExchangeBob()
@@ -102,11 +89,11 @@ public sealed class SubWayFixture : IDisposable
     }
 
     /// <summary>
-    /// Waits up to five seconds for a condition that a stream makes true.
+    /// Waits up to five seconds, or the seconds given, for a condition that a stream makes true.
     /// </summary>
-    public static async Task Eventually(Func<bool> condition, string what)
+    public static async Task Eventually(Func<bool> condition, string what, int seconds = 5)
     {
-        for (int i = 0; i < 250 && !condition(); i++)
+        for (int i = 0; i < seconds * 50 && !condition(); i++)
         {
             await Task.Delay(20);
         }
