@@ -9,7 +9,7 @@ public partial class GuestRegisterPromptView : UserControl
 {
     public GuestRegisterPromptView()
     {
-        // Loads the XAML, whose bindings expect a GuestRegisterPromptViewModel DataContext.
+        // Loads the XAML, whose bindings expect the PremiumButtonViewModel DataContext it inherits.
         InitializeComponent();
     }
 }
