@@ -31,16 +31,16 @@ namespace MITEVEX.ViewModels.ViewModels.PremiumButton;
 public partial class PremiumButtonViewModel : ViewModelBase, IDisposable
 {
     [ObservableProperty]
-    bool isGuest;
+    public partial bool IsGuest { get; set; }
 
     [ObservableProperty]
-    bool hasTrialVolume;
+    public partial bool HasTrialVolume { get; set; }
 
     [ObservableProperty]
-    bool trialVolumeExpired;
+    public partial bool TrialVolumeExpired { get; set; }
 
     [ObservableProperty]
-    bool isGuestOrTrial;
+    public partial bool IsGuestOrTrial { get; set; }
 
     [ObservableProperty]
     string trialVolume;
@@ -78,6 +78,11 @@ public partial class PremiumButtonViewModel : ViewModelBase, IDisposable
 
     public ICommand LoginCommand { get; }
     public ICommand RegisterCommand { get; }
+
+    /// <summary>
+    /// The register-or-log-in prompt shown to guests.
+    /// </summary>
+    public GuestRegisterPromptViewModel GuestRegisterPrompt => field ??= new GuestRegisterPromptViewModel(this);
 
     public CancellationToken CancellationToken => _cancellationTokenSource.Token;
 
@@ -117,7 +122,7 @@ Off exchange conditional ordering. Place time and price-based conditions that tr
         DesktopServices.UserService.AcknowledgedBillingPoliciesChanged += UserServiceOnAcknowledgedBillingPoliciesChanged;
         DesktopServices.Credentials.OnSignedInUserChanged += CredentialsOnSignedInUserChanged;
 
-        LoginCommand = ReactiveUI.Reactive.ReactiveCommand.CreateFromTask(async x =>
+        LoginCommand = ReactiveUI.ReactiveCommand.CreateFromTask(async x =>
         {
             try
             {
@@ -142,7 +147,7 @@ Off exchange conditional ordering. Place time and price-based conditions that tr
             }
         });
 
-        RegisterCommand = ReactiveUI.Reactive.ReactiveCommand.CreateFromTask(async x =>
+        RegisterCommand = ReactiveUI.ReactiveCommand.CreateFromTask(async x =>
         {
             try
             {

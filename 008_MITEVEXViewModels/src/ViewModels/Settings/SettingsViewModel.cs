@@ -59,9 +59,9 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
         /// Stays empty if GetBob returns null or fails.
         /// </summary>
         [ObservableProperty] private List<string> currencies = new List<string>();
-        [ObservableProperty] private string selectedUserCurrency = "USD";
-        [ObservableProperty] private bool privacyMode = false;
-        [ObservableProperty] private bool darkTheme;
+        [ObservableProperty] public partial string SelectedUserCurrency { get; set; } = "USD";
+        [ObservableProperty] public partial bool PrivacyMode { get; set; } = false;
+        [ObservableProperty] public partial bool DarkTheme { get; set; }
         [ObservableProperty] private bool acknowledgedOrdersOnCompletion = false;
         [ObservableProperty] private bool hideDust;
         [ObservableProperty] private decimal dustLimit;
@@ -85,7 +85,7 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
         /// Percent. The DTO holds a fraction.
         /// </summary>
         [ObservableProperty] private decimal maxSlippageForMarketOrders;
-        [ObservableProperty] private bool isSimpleQuickTradingView;
+        [ObservableProperty] public partial bool IsSimpleQuickTradingView { get; set; }
         [ObservableProperty] private decimal adaptiveChasePassiveOrderbookLevel;
         [ObservableProperty] private decimal adaptiveChasePassiveMinClipSize;
         [ObservableProperty] private decimal adaptiveChasePassiveMaxClipSize;
@@ -112,11 +112,11 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
         [ObservableProperty] private bool confirmAutomationCreation = false;
         [ObservableProperty] private int maxToastNotificationCount;
         [ObservableProperty] private bool toastNotificationDoNotDisturb = false;
-        [ObservableProperty] private bool telegramIsEnabled = false;
-        [ObservableProperty] private string telegramBotToken = "";
+        [ObservableProperty] public partial bool TelegramIsEnabled { get; set; } = false;
+        [ObservableProperty] public partial string TelegramBotToken { get; set; } = "";
         [ObservableProperty] private bool telegramAutoPing;
         [ObservableProperty] private PingMetric telegramSelectedAutoPingOption;
-        [ObservableProperty] private bool telegramPrivacyMode = true;
+        [ObservableProperty] public partial bool TelegramPrivacyMode { get; set; } = true;
         [ObservableProperty] private bool telegramTradeQuickFillAddsToCurrentValue = false;
         [ObservableProperty] private decimal telegramQuantityPreset1;
         [ObservableProperty] private decimal telegramQuantityPreset2;
@@ -222,7 +222,7 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
                 // On failure the error is logged and IP and IPLocation keep their previous values.
                 // The location reads "City, Country".
                 var ipInfo = await Ioc.Default.GetRequiredService<MITEVEX.Models.Interfaces.ISystemService>().GetCurrentIP();
-                IP = ipInfo.Ip;
+                Ip = ipInfo.Ip;
                 IPLocation = ipInfo.City + ", " + ipInfo.Country;
             }
             catch (Exception ex)
@@ -490,7 +490,7 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
         private static void ResetToastPlacementCore()
         {
             var options = Ioc.Default.GetRequiredService<ToastOptions>();
-            options.Placement = ToastPlacement.TopLeft;
+            options.Placement = ToastPlacement.BottomRight;
             Ioc.Default.GetRequiredService<IToastService>().ResetPlacement();
         }
 
@@ -594,22 +594,25 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
         private TradingDefaultsSettingsDTO GetNewTradingDefaultsSettingsDTOFromObservables()
         {
             var value = DesktopServices.TradingDefaultsSettingsService.GetTradingDefaultsClone();
-            value.AdaptiveChasePassiveOrderbookLevel = AdaptiveChasePassiveOrderbookLevel;
-            value.AdaptiveChasePassiveMinClipSize = AdaptiveChasePassiveMinClipSize;
-            value.AdaptiveChasePassiveMaxClipSize = AdaptiveChasePassiveMaxClipSize;
-            value.AdaptiveChaseNeutralOrderbookLevel = AdaptiveChaseNeutralOrderbookLevel;
-            value.AdaptiveChaseNeutralMinClipSize = AdaptiveChaseNeutralMinClipSize;
-            value.AdaptiveChaseNeutralMaxClipSize = AdaptiveChaseNeutralMaxClipSize;
-            value.AdaptiveChaseAggressiveOrderbookLevel = AdaptiveChaseAggressiveOrderbookLevel;
-            value.AdaptiveChaseAggressiveMinClipSize = AdaptiveChaseAggressiveMinClipSize;
-            value.AdaptiveChaseAggressiveMaxClipSize = AdaptiveChaseAggressiveMaxClipSize;
-            value.AdaptiveChaseCustomOrderbookLevel = AdaptiveChaseCustomOrderbookLevel;
-            value.AdaptiveChaseCustomMinClipSize = AdaptiveChaseCustomMinClipSize;
-            value.AdaptiveChaseCustomMaxClipSize = AdaptiveChaseCustomMaxClipSize;
-            value.LimitChaseMinClipSize = LimitChaseMinClipSize;
-            value.LimitChaseMaxClipSize = LimitChaseMaxClipSize;
-            value.WickCatcherMinClipSize = WickCatcherMinClipSize;
-            value.WickCatcherMaxClipSize = WickCatcherMaxClipSize;
+            value = value with
+            {
+                AdaptiveChasePassiveOrderbookLevel = AdaptiveChasePassiveOrderbookLevel,
+                AdaptiveChasePassiveMinClipSize = AdaptiveChasePassiveMinClipSize,
+                AdaptiveChasePassiveMaxClipSize = AdaptiveChasePassiveMaxClipSize,
+                AdaptiveChaseNeutralOrderbookLevel = AdaptiveChaseNeutralOrderbookLevel,
+                AdaptiveChaseNeutralMinClipSize = AdaptiveChaseNeutralMinClipSize,
+                AdaptiveChaseNeutralMaxClipSize = AdaptiveChaseNeutralMaxClipSize,
+                AdaptiveChaseAggressiveOrderbookLevel = AdaptiveChaseAggressiveOrderbookLevel,
+                AdaptiveChaseAggressiveMinClipSize = AdaptiveChaseAggressiveMinClipSize,
+                AdaptiveChaseAggressiveMaxClipSize = AdaptiveChaseAggressiveMaxClipSize,
+                AdaptiveChaseCustomOrderbookLevel = AdaptiveChaseCustomOrderbookLevel,
+                AdaptiveChaseCustomMinClipSize = AdaptiveChaseCustomMinClipSize,
+                AdaptiveChaseCustomMaxClipSize = AdaptiveChaseCustomMaxClipSize,
+                LimitChaseMinClipSize = LimitChaseMinClipSize,
+                LimitChaseMaxClipSize = LimitChaseMaxClipSize,
+                WickCatcherMinClipSize = WickCatcherMinClipSize,
+                WickCatcherMaxClipSize = WickCatcherMaxClipSize,
+            };
 
             value.ClosePositionsAlgoParams.Clear();
             foreach (var item in ClosePositionsAlgoParams)
@@ -1065,7 +1068,44 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
         public void Dispose()
         {
             _ipUpdateDisposable.Dispose();
+            foreach (var page in _pages)
+            {
+                page.Dispose();
+            }
+            _pages.Clear();
         }
+
+        private readonly List<SettingsPageViewModel> _pages = [];
+
+        private T Page<T>(ref T? field, Func<SettingsViewModel, T> create) where T : SettingsPageViewModel
+        {
+            if (field == null)
+            {
+                field = create(this);
+                _pages.Add(field);
+            }
+            return field;
+        }
+
+        private MITEVEX.ViewModels.Settings.SettingsGeneralViewModel? _generalPage;
+        private MITEVEX.ViewModels.Settings.SettingsInputBoxesViewModel? _inputBoxesPage;
+        private SettingsTradingViewModel? _tradingPage;
+        private MITEVEX.Core.ViewModels.Popups.AlgoDefaultsViewModel? _algoDefaultsPage;
+        private MITEVEX.ViewModels.Settings.SettingsTradeConfirmationsViewModel? _tradeConfirmationsPage;
+        private SettingsToastNotificationsViewModel? _toastNotificationsPage;
+        private MITEVEX.ViewModels.Settings.SettingsTelegramBotViewModel? _telegramBotPage;
+        private MITEVEX.ViewModels.Settings.SettingsHotKeysViewModel? _hotKeysPage;
+
+        // The dialog's pages, each made on first use and disposed with this view model. Each
+        // page's view takes its page as DataContext.
+        public MITEVEX.ViewModels.Settings.SettingsGeneralViewModel GeneralPage => Page(ref _generalPage, x => new(x));
+        public MITEVEX.ViewModels.Settings.SettingsInputBoxesViewModel InputBoxesPage => Page(ref _inputBoxesPage, x => new(x));
+        public SettingsTradingViewModel TradingPage => Page(ref _tradingPage, x => new(x));
+        public MITEVEX.Core.ViewModels.Popups.AlgoDefaultsViewModel AlgoDefaultsPage => Page(ref _algoDefaultsPage, x => new(x));
+        public MITEVEX.ViewModels.Settings.SettingsTradeConfirmationsViewModel TradeConfirmationsPage => Page(ref _tradeConfirmationsPage, x => new(x));
+        public SettingsToastNotificationsViewModel ToastNotificationsPage => Page(ref _toastNotificationsPage, x => new(x));
+        public MITEVEX.ViewModels.Settings.SettingsTelegramBotViewModel TelegramBotPage => Page(ref _telegramBotPage, x => new(x));
+        public MITEVEX.ViewModels.Settings.SettingsHotKeysViewModel HotKeysPage => Page(ref _hotKeysPage, x => new(x));
 
         public string YesText => "OK";
         public string CancelText => "Cancel";

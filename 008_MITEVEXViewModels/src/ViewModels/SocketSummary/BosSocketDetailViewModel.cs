@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ReactiveUI;
 using ReactiveUI.Binding;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Models.DTO.Socket;
@@ -14,6 +13,7 @@ using System.Reactive.Subjects;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 
 namespace MITEVEX.ViewModels.ViewModels.SocketSummary;
+using ReactiveUI;
 
 public partial class BosSocketDetailViewModel : ViewModelBase, IDisposable
 {
@@ -312,5 +312,14 @@ public partial class BosSocketDetailViewModel : ViewModelBase, IDisposable
 
         if (_bosSocket == null) return;
         SubscribeToEvents(SWSubscribeType.Unsubscribe);
+    }
+
+    /// <summary>
+    /// The binding helper writes TotalSubscriptionsSent through this method because its setter is
+    /// private.
+    /// </summary>
+    internal static void __SWBindingSet_TotalSubscriptionsSent(BosSocketDetailViewModel host, int value)
+    {
+        host.TotalSubscriptionsSent = value;
     }
 }

@@ -10,13 +10,13 @@ using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using DynamicData;
 using DynamicData.Binding;
-using ReactiveUI;
 using MITEVEX.WebService.Models;
 using MITEVEX.Utilities;
 using System.Net.NetworkInformation;
 
 namespace MITEVEX.ViewModels.ViewModels.Authentication.Login
 {
+    using ReactiveUI;
     public partial class EnterAuthenticatorCodeViewModel : ViewModelBase,
                                                            IEnterOTPCode
     {
@@ -26,8 +26,8 @@ namespace MITEVEX.ViewModels.ViewModels.Authentication.Login
 
        
 
-        [ObservableProperty] string rawAuthenticatorCode;
-        [ObservableProperty] string oTPCode;
+        [ObservableProperty] public partial string RawAuthenticatorCode { get; set; }
+        [ObservableProperty] public partial string OTPCode { get; set; }
         public EnterAuthenticatorCodeViewModel(LoginDataViewModel loginData,
                                                Func<string, Task> requestLogin)
         {
