@@ -310,7 +310,7 @@ namespace MITEVEX.Views.Behaviors
                 Command = item.Command,
                 CommandParameter = item.CommandParameter,
                 IsChecked = item.IsChecked,
-                ToggleType = item.OptionType,
+                ToggleType = (MenuItemToggleType)VirtualGrid.Avalonia.Converters.Convert.OptionType.Convert(item.OptionType, typeof(MenuItemToggleType), null, System.Globalization.CultureInfo.InvariantCulture),
                 Icon = VirtualGrid.Avalonia.Converters.Convert.IconName.Convert(item.IconResourceName, typeof(object), null, System.Globalization.CultureInfo.InvariantCulture)
             };
 

@@ -4,6 +4,7 @@ using Avalonia.Reactive;
 using CommunityToolkit.Mvvm.Input;
 using ReactiveUI;
 using MITEVEX.Models.DTO.Public;
+using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.PriceNVC;
 using MITEVEX.Utilities;
 using System;
@@ -188,7 +189,7 @@ namespace MITEVEX.Views.Controls
                             PricePickerViewModel = new PricePickerViewModel(SWInstrumentDTO);
                             // The select-and-execute buttons run AcceptEditCommand, so picking a
                             // price closes the popup and passes that value straight to EditTask.
-                            if (UISettingsService.GetUISettingsClone().PricingWidgetShowSelectAndExecute)
+                            if (DesktopServices.UISettingsService.GetUISettingsClone().PricingWidgetShowSelectAndExecute)
                             {
                                 PricePickerViewModel.ShowSelectAndExecuteButtons = true;
                                 PricePickerViewModel.SelectAndExecuteButtonCommand = AcceptEditCommand;

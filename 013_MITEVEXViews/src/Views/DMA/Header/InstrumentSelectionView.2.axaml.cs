@@ -45,11 +45,11 @@ public partial class InstrumentSelectionView : UserControl
 		MaxWidth = 550;
 		MaxHeight = 850;
 		OverlayDialogHost.SetUseDefaultChrome(this, false);
-		this.BindClass("dialogMode", new Binding("DialogMode"), null);
+		this.BindClass("dialogMode", new Binding("IsDialogMode"), null);
 
 		Resources.Add("FavoritesEmpty", CreateFavoritesEmptyIcon());
 		Resources.Add("LbTemplate", CreateInstrumentItemTemplate());
-		Resources.Add("lbPearl", CreateAccountItemTemplate());
+		Resources.Add("lbPearl", new FuncDataTemplate<object>((_, _) => BuildAccountItem()));
 
 		var content = new DockPanel
 		{
@@ -65,7 +65,7 @@ public partial class InstrumentSelectionView : UserControl
 		content.Children.Add(CreateSectionHeader("SIMILAR INSTRUMENTS", new Thickness(5, 0, 0, 0)));
 
 		var closeItemsList = CreateInstrumentList("lbCloseItems", nameScope);
-		closeItemsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("SimilarInstruments"));
+		closeItemsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("CloseInstruments"));
 		DockPanel.SetDock(closeItemsList, DockSide.Top);
 		content.Children.Add(closeItemsList);
 
@@ -74,7 +74,7 @@ public partial class InstrumentSelectionView : UserControl
 			Text = "No Matches",
 			Margin = new Thickness(20, 0, 0, 0)
 		};
-		noMatches.Bind(IsVisibleProperty, new Binding("!SimilarInstruments.Count"));
+		noMatches.Bind(IsVisibleProperty, new Binding("!CloseInstruments.Count"));
 		noMatches.Bind(TextBlock.ForegroundProperty, DynamicResource("swForegroundSecondary2"));
 		DockPanel.SetDock(noMatches, DockSide.Top);
 		content.Children.Add(noMatches);
@@ -94,18 +94,18 @@ public partial class InstrumentSelectionView : UserControl
 			SpeedRatio = 1.2
 		};
 		loadingIndicator.Bind(TemplatedControl.ForegroundProperty, DynamicResource("swForegroundSecondary2"));
-		loadingIndicator.Bind(LoadingIndicator.IsActiveProperty, new Binding("IsLoading"));
-		loadingIndicator.Bind(IsVisibleProperty, new Binding("IsLoading"));
+		loadingIndicator.Bind(LoadingIndicator.IsActiveProperty, new Binding("IsLoadingInstruments"));
+		loadingIndicator.Bind(IsVisibleProperty, new Binding("IsLoadingInstruments"));
 		DockPanel.SetDock(loadingIndicator, DockSide.Top);
 		content.Children.Add(loadingIndicator);
 
 		var loadingText = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center };
-		loadingText.Bind(TextBlock.TextProperty, new Binding("SelectedAccount.Name")
+		loadingText.Bind(TextBlock.TextProperty, new Binding("FilterExchangeAccount.DisplayName")
 		{
 			StringFormat = "Loading {0} Instruments...",
 			TargetNullValue = null
 		});
-		loadingText.Bind(IsVisibleProperty, new Binding("IsLoading"));
+		loadingText.Bind(IsVisibleProperty, new Binding("IsLoadingInstruments"));
 		DockPanel.SetDock(loadingText, DockSide.Top);
 		content.Children.Add(loadingText);
 
@@ -123,7 +123,7 @@ public partial class InstrumentSelectionView : UserControl
 			Converter = BoolConverters.And,
 			Bindings =
 			{
-				new Binding("!IsLoading"),
+				new Binding("!IsLoadingInstruments"),
 				new Binding("!Instruments.Count")
 			}
 		});
@@ -132,7 +132,7 @@ public partial class InstrumentSelectionView : UserControl
 		var itemsList = CreateInstrumentList("lbItems", nameScope);
 		itemsList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedInstrument") { Mode = BindingMode.OneWay });
 		itemsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Instruments"));
-		itemsList.Bind(IsVisibleProperty, new Binding("!IsLoading"));
+		itemsList.Bind(IsVisibleProperty, new Binding("!IsLoadingInstruments"));
 		content.Children.Add(itemsList);
 
 		var border = new Border
@@ -255,18 +255,18 @@ public partial class InstrumentSelectionView : UserControl
 
 		// ShowAccounts chooses the heading, and exactly one of the two is visible.
 		var accountsHeader = CreateSectionHeader("ACCOUNTS", new Thickness(10, 10, 0, 10));
-		accountsHeader.Bind(IsVisibleProperty, new Binding("ShowAccounts"));
+		accountsHeader.Bind(IsVisibleProperty, new Binding("IsAccountAware"));
 		panel.Children.Add(accountsHeader);
 
 		var exchangesHeader = CreateSectionHeader("EXCHANGES", new Thickness(10, 10, 0, 10));
-		exchangesHeader.Bind(IsVisibleProperty, new Binding("!ShowAccounts"));
+		exchangesHeader.Bind(IsVisibleProperty, new Binding("!IsAccountAware"));
 		panel.Children.Add(exchangesHeader);
 
 		var accountsList = new ListBox();
-		accountsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Accounts"));
+		accountsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("ExchangeAccounts"));
 		// ListBox.SelectedItem binds two-way by default, so picking an account writes
 		// SelectedAccount back.
-		accountsList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedAccount"));
+		accountsList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("FilterExchangeAccount"));
 		accountsList.Classes.Add("exchangeAccount");
 		accountsList.SetValue(ItemsControl.ItemTemplateProperty, FindStaticResource("lbPearl"));
 		DockPanel.SetDock(accountsList, DockSide.Top);
@@ -278,9 +278,9 @@ public partial class InstrumentSelectionView : UserControl
 			Margin = new Thickness(0, 5, 0, 5),
 			HorizontalAlignment = HorizontalAlignment.Stretch
 		};
-		loadAccountsButton.Bind(Button.CommandProperty, new Binding("LoadAccountsCommand"));
+		loadAccountsButton.Bind(Button.CommandProperty, new Binding("LoadAccountCommand"));
 		// The load button appears only under the ACCOUNTS heading, never in exchange mode.
-		loadAccountsButton.Bind(IsVisibleProperty, new Binding("ShowAccounts"));
+		loadAccountsButton.Bind(IsVisibleProperty, new Binding("IsAccountAware"));
 		loadAccountsButton.Classes.Add("btnRoundCorners");
 		DockPanel.SetDock(loadAccountsButton, DockSide.Top);
 		panel.Children.Add(loadAccountsButton);
@@ -330,9 +330,9 @@ public partial class InstrumentSelectionView : UserControl
 		};
 		Grid.SetColumn(closeButton, 1);
 		closeButton.Classes.Add("btnRoundCorners");
-		closeButton.Bind(Button.CommandProperty, new Binding("CloseCommand"));
+		closeButton.Bind(Button.CommandProperty, new Binding("CancelCommand"));
 		// The close button is shown only in dialog mode, where CloseCommand has a host to close.
-		closeButton.Bind(IsVisibleProperty, new Binding("DialogMode"));
+		closeButton.Bind(IsVisibleProperty, new Binding("IsDialogMode"));
 		grid.Children.Add(closeButton);
 
 		return grid;
@@ -385,12 +385,12 @@ public partial class InstrumentSelectionView : UserControl
 
 		var instrumentTypes = new ListBox
 		{
-			ItemsPanel = new FuncTemplate<Panel?>(() => CreateFilterItemsPanel())
+			ItemsPanel = new FuncTemplate<Panel?>(() => BuildItemsPanel())
 		};
-		instrumentTypes.Bind(ItemsControl.ItemsSourceProperty, new Binding("InstrumentTypes"));
+		instrumentTypes.Bind(ItemsControl.ItemsSourceProperty, new Binding("Filters"));
 		// Two-way so that clicking a group updates SelectedInstrumentType, and a change in the
 		// view model moves the highlight.
-		instrumentTypes.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedInstrumentType") { Mode = BindingMode.TwoWay });
+		instrumentTypes.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("FilterKind") { Mode = BindingMode.TwoWay });
 		instrumentTypes.Styles.Add(new Style(x => x.OfType<ListBoxItem>())
 		{
 			Setters =
@@ -425,11 +425,11 @@ public partial class InstrumentSelectionView : UserControl
 			VerticalAlignment = VerticalAlignment.Center
 		});
 
-		panel.Children.Add(CreateFilterToggle(favouritesContent, "ShowFavourites", "favourites"));
+		panel.Children.Add(CreateFilterToggle(favouritesContent, "FilterFavourites", "favourites"));
 		panel.Children.Add(CreateVerticalSeparator());
-		panel.Children.Add(CreateFilterToggle("USDT", "ShowUsdt", "usdt"));
-		panel.Children.Add(CreateFilterToggle("USDC", "ShowUsdc", "usdc"));
-		panel.Children.Add(CreateFilterToggle("Other", "ShowOtherCoins", "otherCoins"));
+		panel.Children.Add(CreateFilterToggle("USDT", "FilterUSDT", "usdt"));
+		panel.Children.Add(CreateFilterToggle("USDC", "FilterUSDC", "usdc"));
+		panel.Children.Add(CreateFilterToggle("Other", "FilterOtherCoins", "otherCoins"));
 
 		return panel;
 	}

@@ -1,6 +1,8 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Input;
@@ -13,6 +15,7 @@ using MITEVEX.Core.Views;
 using MITEVEX.Core.Views.Controls;
 using MITEVEX.Utilities;
 using MITEVEX.ViewModels;
+using MITEVEX.ViewModels.ViewModels.Instruments;
 using System;
 using System.Linq;
 using System.Reactive.Linq;
@@ -90,4 +93,35 @@ public partial class InstrumentSelectionView : UserControl
     {
         return new StackPanel { Orientation = Orientation.Horizontal };
     }
+
+    /// <summary>
+    /// The icon of the empty state shown when no instrument matches: the outline star of the
+    /// favourites filter.
+    /// </summary>
+    private object? CreateFavoritesEmptyIcon() => this.FindResource("iconFavoritesOutline");
+
+    /// <summary>
+    /// One instrument row: its exchange icon, its symbol and the star that makes it a favourite.
+    /// </summary>
+    private static IDataTemplate CreateInstrumentItemTemplate() =>
+        new FuncDataTemplate<InstrumentViewModel>((_, _) =>
+        {
+            var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
+
+            var icon = new ExCoIcon { Width = 16, Height = 16, Margin = new Thickness(10, 0, 10, 0) };
+            icon[!ExCoIcon.ExchangeNameProperty] = new Binding(nameof(InstrumentViewModel.ExchangeName));
+            grid.Children.Add(icon);
+
+            var symbol = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+            symbol[!TextBlock.TextProperty] = new Binding(nameof(InstrumentViewModel.SymbolExchange));
+            Grid.SetColumn(symbol, 1);
+            grid.Children.Add(symbol);
+
+            var favourite = new CheckBox();
+            favourite[!ToggleButton.IsCheckedProperty] = new Binding(nameof(InstrumentViewModel.IsFavourite)) { Mode = BindingMode.TwoWay };
+            Grid.SetColumn(favourite, 2);
+            grid.Children.Add(favourite);
+
+            return grid;
+        });
 }
