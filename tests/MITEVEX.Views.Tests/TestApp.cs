@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Headless;
+using Avalonia.Media;
 using Avalonia.Themes.Fluent;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(MITEVEX.Views.Tests.TestApp))]
@@ -18,5 +19,10 @@ public class TestApp : Application
     public override void Initialize()
     {
         Styles.Add(new FluentTheme());
+        // The program's theme resources that the views under test read, in their plainest form.
+        foreach (var brush in new[] { "swDebugBackgroundBrush", "swStateColorDebugBrush", "swErrorBackgroundBrush", "swStateColorErrorBrush", "swColorTextDefaultBrush" })
+            Resources[brush] = Brushes.Gray;
+        foreach (var icon in new[] { "valleNoLogo", "IxnorenLogo", "iconInformation" })
+            Resources[icon] = Geometry.Parse("M0,0 L10,10");
     }
 }
