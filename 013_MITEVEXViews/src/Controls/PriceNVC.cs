@@ -2,6 +2,7 @@ using System;
 using System.Reactive.Linq;
 
 using Avalonia;
+using CommunityToolkit.Mvvm.Input;
 
 using MITEVEX.ViewModels.ViewModels.PriceNVC;
 
@@ -31,7 +32,7 @@ public class PriceNVC: NVC
         this.GetObservable(PricePickerViewModelProperty).Do(x =>
         {
             if (x != null)
-                x.SetPriceCommand = SetValueCommand;
+                x.SetPriceCommand = new RelayCommand<decimal>(price => SetValueCommand.Execute(price));
         }).Subscribe();
     }
 }
