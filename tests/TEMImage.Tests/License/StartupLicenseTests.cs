@@ -35,7 +35,7 @@ namespace TEMImage.Tests.License;
 /// The start's licence check, joined as the program joins it (the licence feature's registration,
 /// the start's licence port and use case), against the refusing licence server stand-in.
 /// </summary>
-public sealed class StartupLicenseTests : IAsyncDisposable
+public sealed class StartupLicenseTests : IAsyncLifetime
 {
     private const string CheckoutRefusal = "This product key is not valid: no license can be checked out with it.";
     private readonly string _directory = Path.Combine(Path.GetTempPath(), "temimage-license-tests", Guid.NewGuid().ToString("N"));
@@ -119,7 +119,9 @@ public sealed class StartupLicenseTests : IAsyncDisposable
         Assert.Equal("TEMI-0000-TEST", provider.GetRequiredService<ISettingReader<LicenseSettings>>().Value.ProductKey);
     }
 
-    public async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         if (_server is not null)
             await _server.DisposeAsync();

@@ -4,6 +4,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using CommunityToolkit.Mvvm.Messaging;
 using LicenseServer;
 using LicenseSystem.NetAPI.EndPoints;
 using Microsoft.AspNetCore.Builder;
@@ -25,18 +26,13 @@ using TEMImage.Shared.Utilities;
 
 namespace TEMImage.Tests.Start;
 
-/// <summary>The program's start changes process-wide state (its host, folders, licence address): run alone.</summary>
-[CollectionDefinition(nameof(ProgramStartCollection), DisableParallelization = true)]
-public sealed class ProgramStartCollection;
-
 /// <summary>
 /// The program's start as Program joins it: <c>Program.StartHost</c> (Main up to the desktop
 /// lifetime) builds the host, and the App starts its main window from it under the session's
 /// desktop lifetime, as <c>StartWithClassicDesktopLifetime</c> has it do. The licence address points at the
 /// refusing licence server stand-in and the program's folders at a folder of the test's own.
 /// </summary>
-[Collection(nameof(ProgramStartCollection))]
-public sealed class ProgramStartTests : IAsyncDisposable
+public sealed class ProgramStartTests : IAsyncLifetime
 {
     private readonly string _directory = Path.Combine(Path.GetTempPath(), "temimage-start-tests", Guid.NewGuid().ToString("N"));
     private readonly Dictionary<string, string?> _savedVariables = [];
@@ -141,15 +137,22 @@ public sealed class ProgramStartTests : IAsyncDisposable
         Assert.True(_lifetime.ShutdownRequests > shutdownRequests);
     }
 
-    public async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         foreach (var window in _mainWindow?.OwnedWindows.Append(_mainWindow).ToList() ?? [])
             window.Close();
         Dispatcher.UIThread.RunJobs();
         _lifetime.MainWindow = null;
         _host?.Dispose();
-        // Later tests find no program host through the service locator, as before this start.
+        // Later tests find no program host through the service locator or Program (whose host each
+        // later test's App would start its main window and features from), as before this start.
         ServiceLocator.SetProvider(new ServiceCollection().BuildServiceProvider());
+        typeof(Program).GetProperty(nameof(Program.AppHost))!.SetValue(null, null);
+        // Nor do the start's feature services, still alive until collected, hear later tests' events
+        // on the process-wide messenger the program's event system sends on.
+        WeakReferenceMessenger.Default.Reset();
         NLog.LogManager.Configuration = null;
         if (_server is not null)
             await _server.DisposeAsync();
