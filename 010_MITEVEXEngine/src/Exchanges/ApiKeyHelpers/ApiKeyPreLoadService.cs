@@ -43,7 +43,7 @@ namespace MITEVEX.Engine.Exchanges.ApiKeyHelpers
         /// On failure returns false and a message, preferring the exchange's own message over its
         /// code or the raw response body.
         /// </summary>
-        public async Task<(bool success, string message)> ChangeLighterAccountTier(string apiKey, string secret, string accountId, string tier)
+        public async Task<(bool success, string error)> ChangeLighterAccountTier(string apiKey, string secret, string accountId, string tier)
         {
             if (!long.TryParse(accountId, out long accountIndex))
             {

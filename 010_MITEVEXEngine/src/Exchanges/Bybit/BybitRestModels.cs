@@ -32,23 +32,6 @@ namespace MITEVEX.Engine.Exchanges.Bybit
         public string? NextPageCursor { get; set; }
     }
 
-    /// <summary>
-    /// Reads a JSON string, number or boolean as its text, as the exchange sends some flags either way.
-    /// </summary>
-    public class BybitScalarAsStringConverter : JsonConverter<string>
-    {
-        public override string? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) => reader.TokenType switch
-        {
-            JsonTokenType.String => reader.GetString(),
-            JsonTokenType.True => "true",
-            JsonTokenType.False => "false",
-            JsonTokenType.Null => null,
-            _ => JsonDocument.ParseValue(ref reader).RootElement.GetRawText(),
-        };
-
-        public override void Write(Utf8JsonWriter writer, string value, JsonSerializerOptions options) => writer.WriteStringValue(value);
-    }
-
     public class Bybit_Order
     {
         [JsonPropertyName("category")]
@@ -66,7 +49,7 @@ namespace MITEVEX.Engine.Exchanges.Bybit
         [JsonPropertyName("side")]
         public string Side { get; set; } = "";
         [JsonPropertyName("positionIdx")]
-        [JsonConverter(typeof(BybitScalarAsStringConverter))]
+        [JsonConverter(typeof(JsonScalarAsStringConverter))]
         public string PositionIndex { get; set; } = "0";
         [JsonPropertyName("orderStatus")]
         public string OrderStatus { get; set; } = "";
@@ -87,7 +70,7 @@ namespace MITEVEX.Engine.Exchanges.Bybit
         [JsonPropertyName("stopOrderType")]
         public string? StopOrderType { get; set; }
         [JsonPropertyName("reduceOnly")]
-        [JsonConverter(typeof(BybitScalarAsStringConverter))]
+        [JsonConverter(typeof(JsonScalarAsStringConverter))]
         public string ReduceOnly { get; set; } = "false";
         [JsonPropertyName("createdTime")]
         public long? CreatedTime { get; set; }
@@ -102,7 +85,7 @@ namespace MITEVEX.Engine.Exchanges.Bybit
         [JsonPropertyName("symbol")]
         public string Symbol { get; set; } = "";
         [JsonPropertyName("positionIdx")]
-        [JsonConverter(typeof(BybitScalarAsStringConverter))]
+        [JsonConverter(typeof(JsonScalarAsStringConverter))]
         public string PositionIndex { get; set; } = "0";
         [JsonPropertyName("side")]
         public string? Side { get; set; }

@@ -14,7 +14,7 @@ namespace MITEVEX.Engine.Exchanges.Deribit
 
     public class Deribit_Error
     {
-        [JsonPropertyName("code")] [JsonConverter(typeof(Bybit.BybitScalarAsStringConverter))] public string Code { get; set; } = "";
+        [JsonPropertyName("code")] [JsonConverter(typeof(JsonScalarAsStringConverter))] public string Code { get; set; } = "";
         [JsonPropertyName("message")] public string Message { get; set; } = "";
         [JsonPropertyName("data")] public JsonElement? Data { get; set; }
     }

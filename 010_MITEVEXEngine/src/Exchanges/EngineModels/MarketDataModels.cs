@@ -491,6 +491,14 @@ namespace MITEVEX.Models.EngineModels
             ContinuouslyCompoundedImpliedFundingCostPerYear = (decimal)Math.Log(1 + (double)rate) * n;
         }
 
+        public void PopulatePredictedAPR(ISWInstrument swInstrument)
+        {
+            if (PredictedFundingRate is decimal rate && FundingPeriodsPerYear(swInstrument) is decimal n)
+            {
+                PredictedFundingAPR = rate * n;
+            }
+        }
+
         public void PopulateLastAPR(ISWInstrument swInstrument)
         {
             if (LastFundingRate is decimal rate && FundingPeriodsPerYear(swInstrument) is decimal n)

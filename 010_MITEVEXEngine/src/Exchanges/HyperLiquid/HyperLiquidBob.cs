@@ -8,7 +8,6 @@ using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Components;
 using MITEVEX.Engine.Components.Orderbooks;
 using MITEVEX.Engine.EngineModels.Public;
-using MITEVEX.Engine.EngineModels.Services.EngineExchangeServicePackages;
 using MITEVEX.Engine.Models.Public;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Time;
@@ -21,8 +20,7 @@ using MITEVEX.Models.SubscriptionModels;
 using MITEVEX.Utilities;
 using MITEVEX.Utilities.Buffers;
 using MITEVEX.WebService.Models;
-using ExtensionMethods = MITEVEX.Engine.Models.Public.ExtensionMethods;
-using IGetDTO = MITEVEX.Models.DTO.IGetDTO;
+using SWExchangeName = MITEVEX.WebService.Models.ExchangeName;
 
 #endregion
 
@@ -611,8 +609,8 @@ public class HyperLiquidBob : Bob
             if (exchangeOrderBook.Fast)
                 depth = 5;
 
-            ob = new ArrayOrderBook(swOrderBook.BobId, swOrderBook.ExchangeName, swOrderBook.ExchangeSite, swInstrument.SymbolExchange,
-                swInstrument.ExchangeInstrumentKind, swInstrument.SymbolSW, depth, swInstrument.DefaultQuantityCurrencyType, false, null, Logger);
+            ob = new FixedSizedDoublyLinkedListDictionaryOrderBook(swOrderBook.BobId, swOrderBook.ExchangeName, swOrderBook.ExchangeSite, swInstrument.SymbolExchange,
+                swInstrument.ExchangeInstrumentKind, swInstrument.SymbolSW, depth, swInstrument.DefaultQuantityCurrencyType, false, null, Logger, true);
             ob = obsAtFast.GetOrAdd(exchangeOrderBook.Fast, ob);
         }
 
@@ -1204,7 +1202,7 @@ public class HyperLiquidBob : Bob
             }
 
             price.LastPrice = trade.Price;
-            await NotifyChanged(buffers, price);
+            await NotifyChanged(buffers, price.GetDTO());
         }
     }
 
@@ -1221,7 +1219,7 @@ public class HyperLiquidBob : Bob
 
             price.MarkPrice = assetContext.MarkPrice;
             price.IndexPrice = assetContext.OraclePrice;
-            await NotifyChanged(buffers, price);
+            await NotifyChanged(buffers, price.GetDTO());
         }
     }
 
@@ -1277,7 +1275,7 @@ public class HyperLiquidBob : Bob
 
         if (_bboSubscribers.TryGetValue(swInstrument.SymbolSW, out var bboBuffers))
         {
-            await NotifyChanged(bboBuffers, bbo);
+            await NotifyChanged(bboBuffers, bbo.GetDTO());
         }
     }
 

@@ -9,7 +9,6 @@ using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.WebService.Models;
-using MITEVEX.Models.Constants;
 
 
 namespace MITEVEX.Engine.Exchanges.HyperLiquid;
@@ -53,9 +52,9 @@ public class HyperLiquidCurrencyConverter : ExchangeCurrencyConverter
         {
             string thisNodeKey = GetKey(price.BaseCurrency, price.QuoteCurrency);
             // A zero volume is skipped. Prices whose pair has no node are ignored.
-            if (price.BaseCurrency24HrVolume != 0 && _exchangeRateNodes.TryGetValue(thisNodeKey, out ExchangeRateNode node))
+            if (price.BaseCurrency24HrVolume is decimal volume && volume != 0 && _exchangeRateNodes.TryGetValue(thisNodeKey, out ExchangeRateNode node))
             {
-                node.BaseCurrency24HrVolume = price.BaseCurrency24HrVolume;
+                node.BaseCurrency24HrVolume = volume;
             }
         }
 

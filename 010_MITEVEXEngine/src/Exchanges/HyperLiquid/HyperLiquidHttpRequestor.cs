@@ -3,7 +3,7 @@ using MITEVEX.Engine.Credentials;
 using MITEVEX.Engine.Logging;
 using MITEVEX.Engine.Models.Private;
 using MITEVEX.Engine.ServicePackages;
-using MITEVEX.Models.Constants;
+using MITEVEX.Models.EngineModels;
 using MITEVEX.WebService.Models;
 using System.Net;
 using System.Text;
@@ -17,7 +17,7 @@ public class HyperLiquidHttpRequestor : HttpRequestorBase
     public static string HyperLiquidLiveUrl = "https://api.hyperliquid.xyz";
     public static string HyperLiquidTestUrl = "https://api.hyperliquid-testnet.xyz";
 
-    public HyperLiquidHttpRequestor(ApiKey key, IEngineSyncContext syncContext, RestLogger restLogger, IEngineExchangeServicePackage exchangeServicePackage) : base(key, syncContext, restLogger, exchangeServicePackage, sendQueriesAsContent: true)
+    public HyperLiquidHttpRequestor(ApiKey key, IEngineSyncContext syncContext, RestLogger restLogger, IEngineExchangeServicePackage exchangeServicePackage) : base(key, syncContext, restLogger, exchangeServicePackage)
     {
         URL_LIVE = HyperLiquidLiveUrl;
         URL_TEST = HyperLiquidTestUrl;
@@ -29,7 +29,7 @@ public class HyperLiquidHttpRequestor : HttpRequestorBase
 
     protected override async Task<HttpResponseMessage> Request(QueryParameters qp)
     {
-        HttpRequestMessage request = CreateStandardRequestMessage(qp, isPost: false);
+        HttpRequestMessage request = CreateStandardRequestMessage(qp, excludePostParams: true);
         try
         {
             AddHeadersToRequestIfPresent(request, qp);
@@ -66,12 +66,12 @@ public class HyperLiquidHttpRequestor : HttpRequestorBase
         if (qp.EndPoint == "/info")
         {
             var type = qp.Parameters.Where(kvp => kvp.Key == "type").FirstOrDefault();
-            if (type != null && type.Value != null)
+            if (type.Value != null)
             {
                 info += "type: " + type.Value;
             }
             type = qp.Parameters.Where(kvp => kvp.Key == "dex").FirstOrDefault();
-            if (type != null && type.Value != null)
+            if (type.Value != null)
             {
                 info += " dex: " + type.Value;
             }

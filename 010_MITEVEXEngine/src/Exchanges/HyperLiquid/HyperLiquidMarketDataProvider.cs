@@ -1,17 +1,14 @@
 using ConcurrentCollections;
-using Lighter.Net;
-using Nethereum.Util;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine;
 using MITEVEX.Engine.Exchanges;
-using MITEVEX.Engine.Exchanges.Generic;
 using MITEVEX.Engine.Exchanges.HyperLiquid;
 using MITEVEX.Engine.Exchanges.Sockets;
 using MITEVEX.Engine.Logging;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Time;
 using MITEVEX.Engine.Utilities;
-using MITEVEX.Models.DTO.WebService;
+using MITEVEX.Models;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.WebService.Models;
@@ -365,7 +362,7 @@ namespace MITEVEX.Engine.Exchanges.HyperLiquid
 
             // Element 0 of the response is the metadata and element 1 the asset contexts. The same
             // layout is used for perps.
-            HyperLiquidSpotInstrumentResponse instruments = SWSerializer.Deserialize<HyperLiquidSpotInstrumentResponse>(spotMetaAndAssetCtxs.Result[0]);
+            HyperLiquidSpotInstrumentResponse instruments = SWSerializer.Deserialize<HyperLiquidSpotInstrumentResponse>(spotMetaAndAssetCtxs.Result[0].GetRawText());
 
             this.SpotInstruments = instruments;
 
@@ -405,7 +402,7 @@ namespace MITEVEX.Engine.Exchanges.HyperLiquid
             // populate step sizes as well
             try
             {
-                List<HyperLiquidAssetContext> assetContexts = SWSerializer.Deserialize<List<HyperLiquidAssetContext>>(spotMetaAndAssetCtxs.Result[1]);
+                List<HyperLiquidAssetContext> assetContexts = SWSerializer.Deserialize<List<HyperLiquidAssetContext>>(spotMetaAndAssetCtxs.Result[1].GetRawText());
 
                 foreach (var assetContext in assetContexts)
                 {
@@ -431,10 +428,10 @@ namespace MITEVEX.Engine.Exchanges.HyperLiquid
                     await GetPerpsMetaAndAssetContexts(dex?.Name);
 
                 HyperLiquidPerpInstrumentResponse instruments = SWSerializer.Deserialize<HyperLiquidPerpInstrumentResponse>(
-                    perpMetaAndAssetCtx.Result[0]);
+                    perpMetaAndAssetCtx.Result[0].GetRawText());
 
                 List<HyperLiquidAssetContext> assetContexts = SWSerializer.Deserialize<List<HyperLiquidAssetContext>>(
-                    perpMetaAndAssetCtx.Result[1]);
+                    perpMetaAndAssetCtx.Result[1].GetRawText());
 
                 // The perp index restarts at 0 for each dex's universe, so the asset ID is a
                 // position within that dex only.

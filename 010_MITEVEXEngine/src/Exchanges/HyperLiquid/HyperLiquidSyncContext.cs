@@ -1,5 +1,4 @@
 using MITEVEX.Models.Interfaces;
-using MITEVEX.Models.POCO;
 using MITEVEX.Engine;
 using MITEVEX.Utilities;
 using MITEVEX.WebService.Models;

@@ -5,16 +5,10 @@ using MITEVEX.Engine.Models.Public;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Time;
 using MITEVEX.Engine.Utilities;
-using MITEVEX.ExchangeConnectivity.Kraken_Spot.Models.Responses.Socket;
-using MITEVEX.ExchangeConnectivity.Kraken_Spot.Models.Responses.Socket.Private;
-using MITEVEX.ExchangeConnectivity.Kraken_Spot.Providers;
-using MITEVEX.Main;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.Models.Exceptions;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.SubscriptionModels;
-using MITEVEX.Utilities.ObjectPool;
 using MITEVEX.WebService.Models;
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
@@ -314,7 +308,7 @@ namespace MITEVEX.Engine.Exchanges.KrakenSpot
                 if (_swPriceSubscribers.TryGetValue(swMarginInstrument.SymbolSW, out var subsMargin))
                     if (swMarginPrice.IsDirty)
                     {
-                        await NotifyChanged(subsMargin, swMarginPrice);
+                        await NotifyChanged(subsMargin, swMarginPrice.GetDTO());
                         swMarginPrice.IsDirty = false;
                     }
 
@@ -337,7 +331,7 @@ namespace MITEVEX.Engine.Exchanges.KrakenSpot
             if (_swPriceSubscribers.TryGetValue(swSpotInstrument.SymbolSW, out var subsSpot))
                 if (swSpotPrice.IsDirty)
                 {
-                    await NotifyChanged(subsSpot, swSpotPrice);
+                    await NotifyChanged(subsSpot, swSpotPrice.GetDTO());
                     swSpotPrice.IsDirty = false;
                 }
         }

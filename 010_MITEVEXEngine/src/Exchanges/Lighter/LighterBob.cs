@@ -1,15 +1,8 @@
 using ConcurrentCollections;
-using MITEVEX.Core.Logging.Events;
-using MITEVEX.Core.MongoDb;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Components.Orderbooks;
 using MITEVEX.Engine.EngineModels.Public;
-using MITEVEX.Engine.ExchangeModels.Mappings.Rest;
-using MITEVEX.Engine.ExchangeModels.Mappings.Ws;
-using MITEVEX.Engine.Models.ExchangeSpecific;
-using MITEVEX.Engine.Models.Misc;
 using MITEVEX.Engine.Models.Public;
-using MITEVEX.Engine.Notifications.QueueItems;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Settings;
 using MITEVEX.Engine.Time;
@@ -489,7 +482,7 @@ namespace MITEVEX.Engine.Exchanges.Lighter
                 // so the next message starts clean.
                 if (swPrice.IsDirty)
                 {
-                    await NotifyChanged(swPriceSubscribers, swPrice);
+                    await NotifyChanged(swPriceSubscribers, swPrice.GetDTO());
                     swPrice.IsDirty = false;
                 }
             }

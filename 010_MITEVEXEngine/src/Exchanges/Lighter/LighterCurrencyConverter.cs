@@ -36,9 +36,9 @@ public class LighterCurrencyConverter : ExchangeCurrencyConverter
         {
             var key = GetKey(volume24h.BaseCurrency, volume24h.QuoteCurrency);
             // A zero volume is skipped, and pairs with no perpetual node are ignored.
-            if (volume24h.BaseCurrency24HrVolume != 0m && _exchangeRateNodes.TryGetValue(key, out var exchangeRateNode))
+            if (volume24h.BaseCurrency24HrVolume is decimal volume && volume != 0m && _exchangeRateNodes.TryGetValue(key, out var exchangeRateNode))
             {
-                exchangeRateNode.BaseCurrency24HrVolume = volume24h.BaseCurrency24HrVolume;
+                exchangeRateNode.BaseCurrency24HrVolume = volume;
             }  
         }
         CurrencyConverterState = CurrencyConverterState.Initialised;

@@ -1,5 +1,3 @@
-using Lighter.Signer.Net.Services;
-using MITEVEX.Engine.Exchanges.TradingPairs;
 using MITEVEX.Core.Utilities;
 
 namespace MITEVEX.Engine.Exchanges.Lighter;

@@ -1,6 +1,4 @@
 using ConcurrentCollections;
-using MITEVEX.Core.Models.Extensions;
-using MITEVEX.Core.Models.Interfaces;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Exchanges.Sockets;
 using MITEVEX.Engine.ServicePackages;
@@ -14,6 +12,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using HttpMethod = MITEVEX.Models.EngineModels.HttpMethod;
 
 namespace MITEVEX.Engine.Exchanges.Lighter
 {

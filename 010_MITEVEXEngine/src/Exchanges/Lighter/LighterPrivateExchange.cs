@@ -1,5 +1,4 @@
 using ConcurrentCollections;
-using StarkExCrypto;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Exchanges.ApiKeyHelpers;
 using MITEVEX.Engine.Time;
@@ -100,7 +99,7 @@ namespace MITEVEX.Engine.Exchanges.Lighter
             }
 
             this.AccountIndex = accountIndex;
-            _mainNetRequestor = new LighterMainnetHttpRequestor((ApiKeyDTO)this.Requestor.Key, this.Requestor.SyncContext, Requestor.RestLogger, _exchangeServicePackage);
+            _mainNetRequestor = new LighterMainnetHttpRequestor(this.Requestor.Key, this.Requestor.SyncContext, Requestor.RestLogger, _exchangeServicePackage);
             _lighterPrivateDataWebSocket = new LighterPrivateDataWebSocket(this.ProcessWebSocketMessage, _lighterAuthManager.AuthTokenProvider, this.Requestor.Key, this.Logger, _exchangeServicePackage, _sWFunnel);
         }
 
@@ -241,12 +240,12 @@ namespace MITEVEX.Engine.Exchanges.Lighter
                 60 * 1000,
                 this._syncContext.DefaultPercentageQueueLengthToNotify);
             await this.Requestor.SyncContext.CreateBasicRateLimitModel(
-            rateLimitScope: RateLimitScope.sharedByUser,
-            uniqueId: ((ApiKeyDTO)Requestor.Key).UniqueId,
-            httpRequestorId: this._mainNetRequestor.HttpRequestorId,
+            scope: RateLimitScope.sharedByUser,
+            apiKeyUniqueId: ((ApiKeyDTO)Requestor.Key).UniqueId,
+            requestorId: this._mainNetRequestor.HttpRequestorId,
             topic: "VolumeQuota",
-            quotaSeconds: 15000000,
-            defaultQuotaSupply: 99.99933333333333333333333333m);
+            limit: 15000000,
+            percQueueLengthToNotify: this._syncContext.DefaultPercentageQueueLengthToNotify);
         }
 
         /// <summary>
@@ -273,12 +272,12 @@ namespace MITEVEX.Engine.Exchanges.Lighter
                 60 * 1000,
                 this._syncContext.DefaultPercentageQueueLengthToNotify);
             await this.Requestor.SyncContext.CreateBasicRateLimitModel(
-            rateLimitScope: RateLimitScope.sharedByUser,
-            uniqueId: ((ApiKeyDTO)Requestor.Key).UniqueId,
-            httpRequestorId: this._mainNetRequestor.HttpRequestorId,
+            scope: RateLimitScope.sharedByUser,
+            apiKeyUniqueId: ((ApiKeyDTO)Requestor.Key).UniqueId,
+            requestorId: this._mainNetRequestor.HttpRequestorId,
             topic: "VolumeQuota",
-            quotaSeconds: 15000000,
-            defaultQuotaSupply: 99.99933333333333333333333333m);
+            limit: 15000000,
+            percQueueLengthToNotify: this._syncContext.DefaultPercentageQueueLengthToNotify);
         }
 
         /// <summary>
@@ -445,7 +444,7 @@ namespace MITEVEX.Engine.Exchanges.Lighter
         {
             QueryParameters qp = new QueryParameters
             {
-                Method = Models.EngineModels.HttpMethod.GET,
+                Method = MITEVEX.Models.EngineModels.HttpMethod.GET,
                 EndPoint = "/api/v1/account"
             };
             qp.Parameters.Add("by", "index");
@@ -459,7 +458,7 @@ namespace MITEVEX.Engine.Exchanges.Lighter
         {
             QueryParameters qp = new QueryParameters
             {
-                Method = Models.EngineModels.HttpMethod.GET,
+                Method = MITEVEX.Models.EngineModels.HttpMethod.GET,
                 EndPoint = "/api/v1/account"
             };
             qp.Parameters.Add("by", "l1_address");
@@ -478,7 +477,7 @@ namespace MITEVEX.Engine.Exchanges.Lighter
             string authToken = await this._lighterAuthManager.AuthTokenProvider.RequestAuthToken();
             QueryParameters qp = new QueryParameters
             {
-                Method = Models.EngineModels.HttpMethod.GET,
+                Method = MITEVEX.Models.EngineModels.HttpMethod.GET,
                 EndPoint = "/api/v1/accountLimits",
             };
             qp.Parameters.Add("account_index", AccountIndex);
@@ -511,7 +510,7 @@ namespace MITEVEX.Engine.Exchanges.Lighter
         {
             QueryParameters qp = new QueryParameters
             {
-                Method = Models.EngineModels.HttpMethod.GET,
+                Method = MITEVEX.Models.EngineModels.HttpMethod.GET,
                 EndPoint = "/api/v1/apikeys"
             };
             qp.Parameters.Add("account_index", AccountIndex);
@@ -536,7 +535,7 @@ namespace MITEVEX.Engine.Exchanges.Lighter
         {
             QueryParameters qp = new QueryParameters
             {
-                Method = Models.EngineModels.HttpMethod.GET,
+                Method = MITEVEX.Models.EngineModels.HttpMethod.GET,
                 EndPoint = "/api/v1/getMakerOnlyApiKeys"
             };
             qp.Parameters.Add("account_index", AccountIndex);
@@ -787,6 +786,11 @@ namespace MITEVEX.Engine.Exchanges.Lighter
         /// Routes each message by channel. A message that deserializes to null is logged once and
         /// dropped. An unknown channel is logged and otherwise ignored.
         /// </summary>
+        public override Task<Dictionary<string, List<object>>> GetHistoricalTrades(HistoricalTradesParams historicalTradesParams)
+        {
+            throw new NotImplementedException($"{GetType().Name} does not read historical trades yet. Please log a feature request.");
+        }
+
         private async Task ProcessWebSocketMessage(string pureChannel, string message, LighterWebSocketMessageBase? lwb)
         {
             switch (pureChannel)
@@ -1084,7 +1088,7 @@ namespace MITEVEX.Engine.Exchanges.Lighter
         {
             QueryParameters qp = new QueryParameters
             {
-                Method = Models.EngineModels.HttpMethod.POST,
+                Method = MITEVEX.Models.EngineModels.HttpMethod.POST,
                 EndPoint = "/api/v1/sendTx"
             };
             qp.Parameters.Add("tx_type", signedTx.TxType);
@@ -1109,7 +1113,7 @@ namespace MITEVEX.Engine.Exchanges.Lighter
         {
             QueryParameters qp = new QueryParameters
             {
-                Method = Models.EngineModels.HttpMethod.POST,
+                Method = MITEVEX.Models.EngineModels.HttpMethod.POST,
                 EndPoint = "/api/v1/sendTxBatch"
             };
             // Builds JSON array text from the numeric types, in the same order as tx_infos.
@@ -1268,7 +1272,7 @@ namespace MITEVEX.Engine.Exchanges.Lighter
         {
             QueryParameters qp = new QueryParameters
             {
-                Method = Models.EngineModels.HttpMethod.GET,
+                Method = MITEVEX.Models.EngineModels.HttpMethod.GET,
                 EndPoint = "/api/v1/nextNonce"
             };
             qp.Parameters.Add("account_index", AccountIndex);
@@ -1283,7 +1287,7 @@ namespace MITEVEX.Engine.Exchanges.Lighter
             string authToken = await this._lighterAuthManager.AuthTokenProvider.RequestAuthToken();
             QueryParameters qp = new QueryParameters
             {
-                Method = Models.EngineModels.HttpMethod.GET,
+                Method = MITEVEX.Models.EngineModels.HttpMethod.GET,
                 EndPoint = "/api/v1/accountActiveOrders"
             };
             qp.Parameters.Add("account_index", AccountIndex);
@@ -1305,7 +1309,7 @@ namespace MITEVEX.Engine.Exchanges.Lighter
             string authToken = await this._lighterAuthManager.AuthTokenProvider.RequestAuthToken();
             QueryParameters qp = new QueryParameters
             {
-                Method = Models.EngineModels.HttpMethod.GET,
+                Method = MITEVEX.Models.EngineModels.HttpMethod.GET,
                 EndPoint = "/api/v1/accountInactiveOrders"
             };
             qp.Parameters.Add("account_index", AccountIndex);
@@ -1347,7 +1351,7 @@ namespace MITEVEX.Engine.Exchanges.Lighter
             string authToken = await this._lighterAuthManager.AuthTokenProvider.RequestAuthToken();
             QueryParameters qp = new QueryParameters
             {
-                Method = Models.EngineModels.HttpMethod.GET,
+                Method = MITEVEX.Models.EngineModels.HttpMethod.GET,
                 EndPoint = "/api/v1/trades"
             };
             qp.Parameters.Add("account_index", AccountIndex);
@@ -1446,7 +1450,7 @@ namespace MITEVEX.Engine.Exchanges.Lighter
             string authToken = await this._lighterAuthManager.AuthTokenProvider.RequestAuthToken();
             QueryParameters qp = new QueryParameters
             {
-                Method = Models.EngineModels.HttpMethod.GET,
+                Method = MITEVEX.Models.EngineModels.HttpMethod.GET,
                 EndPoint = "/api/v1/tx"
             };
             qp.Parameters.Add("by", "hash");

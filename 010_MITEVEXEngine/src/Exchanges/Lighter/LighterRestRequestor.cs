@@ -1,10 +1,11 @@
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Credentials;
 using MITEVEX.Engine.Logging;
-using MITEVEX.Engine.Exchanges.Base.Exceptions;
 using MITEVEX.Engine.Exchanges;
 using System.Net.Http;
 using MITEVEX.Engine.ServicePackages;
+
+using StringObjectPair = System.Collections.Generic.KeyValuePair<string, object>;
 
 namespace MITEVEX.Engine.Exchanges.Lighter;
 
