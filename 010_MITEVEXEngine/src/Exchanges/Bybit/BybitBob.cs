@@ -128,20 +128,29 @@ namespace MITEVEX.Engine.Exchanges.Bybit
 
         #region Subscriptions
 
+        private readonly SWConcDictionary<string, Delegate> _handlers = new();
+
+        /// <summary>
+        /// One handler per instrument and feed, so an unsubscription removes the very handler its
+        /// subscription added.
+        /// </summary>
+        private Func<T, Task> Handler<T>(string feed, SWInstrument swInstrument, Func<SWInstrument, T, Task> onMessage)
+            => (Func<T, Task>)_handlers.GetOrAdd($"{feed}|{swInstrument.SymbolSW}", _ => (Func<T, Task>)(m => onMessage(swInstrument, m)));
+
         protected override Task SubscribeToPricesInternal(SWSubscribeType subscribeType, SWInstrument swInstrument)
-            => Provider.SubscribeToTicker(subscribeType, Category(swInstrument), swInstrument.SymbolExchange, t => OnTickerForPrices(swInstrument, t));
+            => Provider.SubscribeToTicker(subscribeType, Category(swInstrument), swInstrument.SymbolExchange, Handler<Bybit_Ticker>("prices", swInstrument, OnTickerForPrices));
 
         protected override Task SubscribeToBBOInternal(SWSubscribeType subscribeType, SWInstrument swInstrument)
-            => Provider.SubscribeToTicker(subscribeType, Category(swInstrument), swInstrument.SymbolExchange, t => OnTickerForBBO(swInstrument, t));
+            => Provider.SubscribeToTicker(subscribeType, Category(swInstrument), swInstrument.SymbolExchange, Handler<Bybit_Ticker>("bbo", swInstrument, OnTickerForBBO));
 
         protected override Task SubscribeToTradeMetadataInternal(SWSubscribeType subscribeType, SWInstrument swInstrument)
-            => Provider.SubscribeToTicker(subscribeType, Category(swInstrument), swInstrument.SymbolExchange, t => OnTickerForTradeMetadata(swInstrument, t));
+            => Provider.SubscribeToTicker(subscribeType, Category(swInstrument), swInstrument.SymbolExchange, Handler<Bybit_Ticker>("metadata", swInstrument, OnTickerForTradeMetadata));
 
         protected override Task SubscribeToCurrencyConverterPriceInternal(SWSubscribeType subscribeType, SWInstrument swInstrument)
-            => Provider.SubscribeToTicker(subscribeType, Category(swInstrument), swInstrument.SymbolExchange, t => OnTickerForCurrencyConverter(swInstrument, t));
+            => Provider.SubscribeToTicker(subscribeType, Category(swInstrument), swInstrument.SymbolExchange, Handler<Bybit_Ticker>("converter", swInstrument, OnTickerForCurrencyConverter));
 
         protected override Task SubscribeToTradesInternal(SWSubscribeType subscribeType, SWInstrument swInstrument)
-            => Provider.SubscribeToTrades(subscribeType, Category(swInstrument), swInstrument.SymbolExchange, t => OnTrade(swInstrument, t));
+            => Provider.SubscribeToTrades(subscribeType, Category(swInstrument), swInstrument.SymbolExchange, Handler<Bybit_PublicTrade>("trades", swInstrument, OnTrade));
 
         /// <summary>
         /// The book exists before the subscription, so the first snapshot has somewhere to land, and
@@ -153,17 +162,17 @@ namespace MITEVEX.Engine.Exchanges.Bybit
             {
                 _fullOrderBooks.TryAdd(swInstrument.SymbolSW, new DoublyLinkedListDictionaryOrderBook(Id, ExchangeName, ExchangeSite, swInstrument.SymbolExchange, swInstrument.ExchangeInstrumentKind, swInstrument.SymbolSW,
                     swInstrument.DefaultQuantityCurrencyType, false, RefreshOrderBook, Logger));
-                await Provider.SubscribeToOrderBook(subscribeType, Category(swInstrument), swInstrument.SymbolExchange, b => OnBook(swInstrument, b));
+                await Provider.SubscribeToOrderBook(subscribeType, Category(swInstrument), swInstrument.SymbolExchange, Handler<Bybit_OrderBook>("book", swInstrument, OnBook));
             }
             else
             {
-                await Provider.SubscribeToOrderBook(subscribeType, Category(swInstrument), swInstrument.SymbolExchange, b => OnBook(swInstrument, b));
+                await Provider.SubscribeToOrderBook(subscribeType, Category(swInstrument), swInstrument.SymbolExchange, Handler<Bybit_OrderBook>("book", swInstrument, OnBook));
                 _fullOrderBooks.TryRemove(swInstrument.SymbolSW, out _);
             }
         }
 
         protected override Task SubscribeToMarketCandlesInternal(SWSubscribeType subscribeType, SWInstrument swInstrument, SWCandleSubscription sWCandleSubscription, ExchangeCandleSubscription exchangeCandleSubcription)
-            => Provider.SubscribeToKlines(subscribeType, Category(swInstrument), exchangeCandleSubcription, k => OnKline(swInstrument, k));
+            => Provider.SubscribeToKlines(subscribeType, Category(swInstrument), exchangeCandleSubcription, Handler<Bybit_Kline>("klines", swInstrument, OnKline));
 
         protected override void PopulateCandleIntervalMappings()
         {

@@ -54,9 +54,9 @@ namespace MITEVEX.Engine.Exchanges.OKX
 
                 // A zero volume is skipped, so the node keeps its current value. Pairs with no
                 // node are ignored.
-                if (ccpv.BaseCurrency24HrVolume != 0 && _exchangeRateNodes.TryGetValue(key, out var node))
+                if (ccpv.BaseCurrency24HrVolume is decimal volume && volume != 0 && _exchangeRateNodes.TryGetValue(key, out var node))
                 {
-                    node.BaseCurrency24HrVolume = ccpv.BaseCurrency24HrVolume!;
+                    node.BaseCurrency24HrVolume = volume;
                 }
             }
 

@@ -2,13 +2,11 @@ using System.Net;
 using System.Text;
 using MITEVEX.WebService.Models;
 using MITEVEX.Engine.Credentials;
-using MITEVEX.Engine.Exchanges.RateLimits;
 using MITEVEX.Engine.Logging;
 using MITEVEX.Engine.Models.Private;
 using MITEVEX.Engine.Time;
 using MITEVEX.Engine.Utilities;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.Engine.Http;
 using MITEVEX.Engine.ServicePackages;
 
 namespace MITEVEX.Engine.Exchanges.OKX

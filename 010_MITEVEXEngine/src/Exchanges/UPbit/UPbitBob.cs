@@ -431,7 +431,7 @@ namespace MITEVEX.Engine.Exchanges.UPbit {
         protected override Task SubscribeToFullOrderBookInternal(SWSubscribeType subscribeType, SWInstrument swInstrument) {
             // ensure a sw order book exists
             if (!_fullOrderBooks.TryGetValue(swInstrument.SymbolSW, out OrderBookBase fullOrderBook)) {
-                fullOrderBook = new DoublyLinkedListDictionaryOrderBook(Id, ExchangeName, ExchangeSite, swInstrument.SymbolExchange, swInstrument.ExchangeInstrumentKind, swInstrument.SymbolSW, swInstrument.DefaultQuantityCurrencyType, false, logger: Logger);
+                fullOrderBook = new DoublyLinkedListDictionaryOrderBook(Id, ExchangeName, ExchangeSite, swInstrument.SymbolExchange, swInstrument.ExchangeInstrumentKind, swInstrument.SymbolSW, swInstrument.DefaultQuantityCurrencyType, false, null, Logger);
                 _fullOrderBooks.TryAdd(swInstrument.SymbolSW, fullOrderBook);
             }
 
@@ -1038,7 +1038,7 @@ namespace MITEVEX.Engine.Exchanges.UPbit {
             }
 
             if (!obAllLevels.TryGetValue(ou.Level!.Value, out OrderBookBase orderBookAtLevel)) {
-                orderBookAtLevel = new DoublyLinkedListDictionaryOrderBook(orderBook.BobId, orderBook.ExchangeName, orderBook.ExchangeSite, swInstrument.SymbolExchange, swInstrument.ExchangeInstrumentKind, swInstrument.SymbolSW, swInstrument.DefaultQuantityCurrencyType, false, logger: Logger);
+                orderBookAtLevel = new DoublyLinkedListDictionaryOrderBook(orderBook.BobId, orderBook.ExchangeName, orderBook.ExchangeSite, swInstrument.SymbolExchange, swInstrument.ExchangeInstrumentKind, swInstrument.SymbolSW, swInstrument.DefaultQuantityCurrencyType, false, null, Logger);
                 orderBookAtLevel = obAllLevels.GetOrAdd(ou.Level.Value, orderBookAtLevel);
             }
 

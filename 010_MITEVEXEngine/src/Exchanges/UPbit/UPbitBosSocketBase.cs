@@ -18,9 +18,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.IdentityModel.Tokens;
-using MITEVEX.Engine.Funnels;
 using MITEVEX.Engine.ServicePackages;
-using MITEVEX.Models.Interfaces.Telegram;
 using MITEVEX.WebService.Models;
 
 namespace MITEVEX.Engine.Exchanges.UPbit

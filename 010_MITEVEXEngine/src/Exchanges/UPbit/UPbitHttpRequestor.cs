@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading.Tasks;
-using MITEVEX.Engine.Exchanges.ServiceLocation;
 using MITEVEX.Engine.Credentials;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -23,7 +22,6 @@ using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
 
 using MITEVEX.Engine.Models.Private;
-using MITEVEX.WebService.Models.UPbit;
 using MITEVEX.Core.Utilities;
 
 namespace MITEVEX.Engine.Exchanges.UPbit

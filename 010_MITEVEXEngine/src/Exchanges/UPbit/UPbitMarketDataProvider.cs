@@ -2,8 +2,6 @@ using ConcurrentCollections;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Utilities;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.Models.Utilities;
-using SW.SharedConcepts;
 using MITEVEX.Utilities;
 using System;
 using System.Collections.Generic;
@@ -13,6 +11,7 @@ using System.Linq;
 using System.Reflection.Emit;
 using System.Threading;
 using System.Threading.Tasks;
+using HttpMethod = MITEVEX.Models.EngineModels.HttpMethod;
 
 namespace MITEVEX.Engine.Exchanges.UPbit
 {
@@ -501,63 +500,63 @@ namespace MITEVEX.Engine.Exchanges.UPbit
         public async Task SubscribeToTicker(SWSubscribeType subscribeType, string symbolExchange, Func<IUPbitTickerSocketMessage, Task> callBack)
         {
             await SubscribeToMarketDataTopic(
-                subscribers: _tickerSubscribers,
+                subscriberDictionary: _tickerSubscribers,
                 subscribeType: subscribeType,
                 symbolExchange: symbolExchange,
                 callBack: callBack,
-                subscribeToBos: _upbitBosSocket.SubscribeToTickerFeed,
-                refreshHandler: null,
-                cache: _tickers
+                websocketSubscriptionMethod: _upbitBosSocket.SubscribeToTickerFeed,
+                restSnapshotMethod: null,
+                dataDictionary: _tickers
                 );
         }
 
         public async Task SubscribeToTrades(SWSubscribeType subscribeType, string symbolExchange, Func<IUPbitTradeSocketMessage, Task> handleTradesMessage)
         {
             await SubscribeToMarketDataTopic(
-                subscribers: _tradeSubscribers,
+                subscriberDictionary: _tradeSubscribers,
                 subscribeType: subscribeType,
                 symbolExchange: symbolExchange,
                 callBack: handleTradesMessage,
-                subscribeToBos: _upbitBosSocket.SubscribeToTradeFeed,
-                refreshHandler: null,
-                cache: null
+                websocketSubscriptionMethod: _upbitBosSocket.SubscribeToTradeFeed,
+                restSnapshotMethod: null,
+                dataDictionary: null
                 );
         }
 
         public async Task SubscribeToOrderbookSmallestLevel(SWSubscribeType subscribeType, string symbolExchange, Func<IUPbitOrderbookSocketMessage, Task> handleOrderBookMessage)
         {
             await SubscribeToMarketDataTopic(
-                subscribers: _minOrderbookSubscribers,
+                subscriberDictionary: _minOrderbookSubscribers,
                 subscribeType: subscribeType,
                 symbolExchange: symbolExchange,
                 callBack: handleOrderBookMessage,
-                subscribeToBos: _upbitBosSocket.SubscribeToOrderbookSmallestLevel,
-                refreshHandler: null,
-                cache: null
+                websocketSubscriptionMethod: _upbitBosSocket.SubscribeToOrderbookSmallestLevel,
+                restSnapshotMethod: null,
+                dataDictionary: null
                 );
         }
 
         public async Task SubscribeToOrderbookAllLevels(SWSubscribeType subscribeType, string symbolExchange, Func<IUPbitOrderbookSocketMessage, Task> handleOrderBookMessage)
         {
             await SubscribeToMarketDataTopic(
-                subscribers: _fullOrderbookSubscribers,
+                subscriberDictionary: _fullOrderbookSubscribers,
                 subscribeType: subscribeType,
                 symbolExchange: symbolExchange,
                 callBack: handleOrderBookMessage,
-                subscribeToBos: _upbitBosSocket.SubscribeToOrderbookAllLevels,
-                refreshHandler: null,
-                cache: null
+                websocketSubscriptionMethod: _upbitBosSocket.SubscribeToOrderbookAllLevels,
+                restSnapshotMethod: null,
+                dataDictionary: null
                 );
         }
 
         public async Task SubscribeToCandles(SWSubscribeType subscribeType, ExchangeCandleSubscription exchangeCandleSubscription, Func<IUPbitCandleSocketMessage, Task> callBack)
         {
             await SubscribeToMarketCandles(
-                subscribers: _candleSubscribers,
+                subscriberDictionary: _candleSubscribers,
                 subscribeType: subscribeType,
                 exchangeCandleSubscription: exchangeCandleSubscription,
                 callBack: callBack,
-                subscribeToBos: _upbitBosSocket.SubscribeToCandleFeed
+                websocketSubscriptionMethod: _upbitBosSocket.SubscribeToCandleFeed
                 );
         }
 

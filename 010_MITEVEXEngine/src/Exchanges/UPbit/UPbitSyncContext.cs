@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Design;
 using System.Threading.Tasks;
+using HttpMethod = MITEVEX.Models.EngineModels.HttpMethod;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
