@@ -296,7 +296,6 @@ public class NotificationService : INotificationService
                 {
                     var notification = new NotificationInfo(order.ExchangeName, LoggerLevel.Info,
                         "Order State Changed", "Some Description", order.LastUpdateTimeUTC);
-                    // A null ExecutionAlgoOrder is reported as false.
                     _appOrderStateChangedSubject.OnNext(new OrderUpdateNotification(order, order.UniqueId, order.OrderState,
                         order.OrderType, order.ExecutionAlgoOrder ?? false, filledPercentage, order.OrderSide, notification));
                 }

@@ -19,7 +19,6 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
 using System.Collections.Concurrent;
-using static StackWichGeneratedBindings;
 
 namespace MITEVEX.ViewModels.ViewModels.Dashboards
 {
@@ -118,7 +117,7 @@ namespace MITEVEX.ViewModels.ViewModels.Dashboards
             AddWidgetsFlyout.ShowSearchAndCategories = true;
             CanUseLayoutTemplates = true;
 
-            ApplyBuiltInTemplateCommand = ReactiveUI.Reactive.ReactiveCommand.CreateFromTask<string>(ApplyBuiltInTemplate);
+            ApplyBuiltInTemplateCommand = ReactiveUI.ReactiveCommand.CreateFromTask<string>(ApplyBuiltInTemplate);
 
             // Only user templates are exposed; header, footer and built-in entries are filtered
             // out. Binding is marshalled to the main thread because the bound collection feeds the
@@ -197,7 +196,7 @@ namespace MITEVEX.ViewModels.ViewModels.Dashboards
             {
                 // Errors from the dialog are logged rather than rethrown, so the command does not
                 // fault. The table view model is disposed even when the dialog throws.
-                tradeTicket.Content.LoadAccountCommand = ReactiveUI.Reactive.ReactiveCommand.CreateFromTask(async () =>
+                tradeTicket.Content.LoadAccountCommand = ReactiveUI.ReactiveCommand.CreateFromTask(async () =>
                 {
                     KeyFileManager.KeyFileAndApiKeyTableViewModel? loadingAccountsVm = null;
                     try
@@ -362,7 +361,7 @@ namespace MITEVEX.ViewModels.ViewModels.Dashboards
             service.PersistedApiKey = apiKeyId;
 
             // Get the account if available
-            Models.DTO.Private.ApiKeyDTO? apiKey = null;
+            MITEVEX.Models.DTO.Private.ApiKeyDTO? apiKey = null;
             var accountInstrumentsLoaded = false;
             // This can be true while apiKey stays null, when no loaded SWExchange has the stored
             // UniqueId. That case falls into the pending branch below, the same as an account that
@@ -388,7 +387,7 @@ namespace MITEVEX.ViewModels.ViewModels.Dashboards
                 // Only the exchange is selected, without broadcast, so the account choice is not
                 // forced before its metadata exists. The instrument is then selected with
                 // broadcast so linked widgets still receive it.
-                await service.Select(exchange, useBroadcast: false, useStoredPending: true);
+                await service.Select(exchange, selectDefaultInstrument: false, preservePersistedSelection: true);
                 cancellationToken.ThrowIfCancellationRequested();
 
                 // Try to select the stored instrument if available
@@ -398,7 +397,7 @@ namespace MITEVEX.ViewModels.ViewModels.Dashboards
                     cancellationToken.ThrowIfCancellationRequested();
                     if (instrument is not null)
                     {
-                        await service.Select(instrument, useBroadcast: true);
+                        await service.Select(instrument);
                         cancellationToken.ThrowIfCancellationRequested();
                     }
                 }
@@ -408,11 +407,11 @@ namespace MITEVEX.ViewModels.ViewModels.Dashboards
             // Account is loaded (or pending has no API key) - select everything normally.
             if (apiKey is not null)
             {
-                await service.Select(apiKey, useBroadcast: false, useStoredPending: true);
+                await service.Select(apiKey, selectDefaultInstrument: false, preservePersistedSelection: true);
             }
             else
             {
-                await service.Select(exchange, useBroadcast: false, useStoredPending: true);
+                await service.Select(exchange, selectDefaultInstrument: false, preservePersistedSelection: true);
             }
             // Checked after each awaited select, because the restoration can be stopped while a
             // select is in flight.
@@ -492,8 +491,8 @@ namespace MITEVEX.ViewModels.ViewModels.Dashboards
 
                     // A cleared account writes ApiKey null and Exchange Unknown but keeps Symbol,
                     // so the stored instrument survives the account change.
-                    var apiKeyId = exchangeAccount?.ApiKey?.UniqueId;
-                    var exchange = exchangeAccount?.Exchange ?? WebService.Models.ExchangeName.Unknown;
+                    var apiKeyId = exchangeAccount?.apiKey?.UniqueId;
+                    var exchange = exchangeAccount?.exchange ?? WebService.Models.ExchangeName.Unknown;
                     UpdateSelection(existing =>
                     {
                         existing.ApiKey = apiKeyId;

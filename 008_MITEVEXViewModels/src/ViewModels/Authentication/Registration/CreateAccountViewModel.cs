@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using ReactiveUI;
 using ReactiveUI.Binding.Generated.Interceptors;
 using MITEVEX.Core.ViewModels.Services.Platform;
 using MITEVEX.Core.ViewModels.ViewModels;
@@ -11,24 +10,25 @@ using System.Threading.Tasks;
 
 namespace MITEVEX.ViewModels.ViewModels.Authentication.Registration
 {
+    using ReactiveUI;
     public partial class CreateAccountViewModel : ViewModelBase, IRegistrationStageViewModel
     {
         private readonly IUserService _userService;
 
         [ObservableProperty]
-        private string? _email;
+        public partial string? Email { get; set; }
 
         [ObservableProperty]
-        private string? _name;
+        public partial string? Name { get; set; }
 
         [ObservableProperty]
-        private string? _surname;
+        public partial string? Surname { get; set; }
 
         [ObservableProperty]
         private string? _affiliateCode;
 
         [ObservableProperty]
-        private bool _canNavigateNext;
+        public partial bool CanNavigateNext { get; set; }
 
         [ObservableProperty]
         private OperationFeedback? _authenticationFeedback = new();

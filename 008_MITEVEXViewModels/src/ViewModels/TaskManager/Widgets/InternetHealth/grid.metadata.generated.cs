@@ -314,9 +314,8 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
             /// </summary>
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, string> Id =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, string>(
-                    columnKey: "Id",
-                    modelValueSelector: model => HttpsConnectivityTargetGridMetaData.Id(model),
-                    useCaseSensitiveFilter: true)
+                    memberPath: "Id",
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Id(model))
                 {
                     ColumnHeader = "Id",
                     BindingMember = "Id",
@@ -341,9 +340,8 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
             /// </summary>
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, int> Order =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, int>(
-                    columnKey: "Order",
-                    modelValueSelector: model => HttpsConnectivityTargetGridMetaData.Order(model),
-                    useCaseSensitiveFilter: true)
+                    memberPath: "Order",
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Order(model))
                 {
                     ColumnHeader = "#",
                     BindingMember = "Order",
@@ -364,9 +362,8 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
 
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, string> Target =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, string>(
-                    columnKey: "Target",
-                    modelValueSelector: model => HttpsConnectivityTargetGridMetaData.Target(model),
-                    useCaseSensitiveFilter: true)
+                    memberPath: "Target",
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Target(model))
                 {
                     ColumnHeader = "Target",
                     BindingMember = "Target",
@@ -388,9 +385,8 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
 
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, string> Category =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, string>(
-                    columnKey: "Category",
-                    modelValueSelector: model => HttpsConnectivityTargetGridMetaData.Category(model),
-                    useCaseSensitiveFilter: true)
+                    memberPath: "Category",
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Category(model))
                 {
                     ColumnHeader = "Category",
                     BindingMember = "Category",
@@ -412,9 +408,8 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
 
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, string> Endpoint =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, string>(
-                    columnKey: "Endpoint",
-                    modelValueSelector: model => HttpsConnectivityTargetGridMetaData.Endpoint(model),
-                    useCaseSensitiveFilter: true)
+                    memberPath: "Endpoint",
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Endpoint(model))
                 {
                     ColumnHeader = "Endpoint",
                     BindingMember = "Endpoint",
@@ -436,9 +431,8 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
 
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, string> Outcome =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, string>(
-                    columnKey: "Outcome",
-                    modelValueSelector: model => HttpsConnectivityTargetGridMetaData.Outcome(model),
-                    useCaseSensitiveFilter: true)
+                    memberPath: "Outcome",
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Outcome(model))
                 {
                     ColumnHeader = "Outcome",
                     BindingMember = "Outcome",
@@ -460,9 +454,8 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
 
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, string> Detail =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, string>(
-                    columnKey: "Detail",
-                    modelValueSelector: model => HttpsConnectivityTargetGridMetaData.Detail(model),
-                    useCaseSensitiveFilter: true)
+                    memberPath: "Detail",
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.Detail(model))
                 {
                     ColumnHeader = "Detail",
                     BindingMember = "Detail",
@@ -488,9 +481,8 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
             /// </summary>
             public static readonly DisplayColumn<HttpsConnectivityTargetRow, string, string> EvidenceTime =
                 new DisplayColumn<HttpsConnectivityTargetRow, string, string>(
-                    columnKey: "EvidenceTime",
-                    modelValueSelector: model => HttpsConnectivityTargetGridMetaData.EvidenceTime(model),
-                    useCaseSensitiveFilter: true)
+                    memberPath: "EvidenceTime",
+                    valueGetter: model => HttpsConnectivityTargetGridMetaData.EvidenceTime(model))
                 {
                     ColumnHeader = "Evidence Time",
                     BindingMember = "EvidenceTime",
