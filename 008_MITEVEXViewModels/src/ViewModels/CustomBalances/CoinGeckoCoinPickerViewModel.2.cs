@@ -106,13 +106,12 @@ public partial class CoinGeckoCoinPickerViewModel : ViewModelBase, ICanProceedDi
         // Skip(1) ignores the initial empty value, because the constructor already loads page 1.
         // Queries of 2 or more characters wait 750 ms, and shorter ones pass at once. Switch drops
         // any pending timer when the text changes again.
-        _searchSubscription = this.WhenAnyValue(x => x.SearchText)
+        _searchSubscription = Observable.Switch(this.WhenAnyValue(x => x.SearchText)
             .Skip(1)
             .Select(value => value.Trim().ToLowerInvariant())
             .Select(query => query.Length >= 2
                 ? Observable.Timer(SearchDelay, RxApp.MainThreadScheduler).Select(_ => query)
-                : Observable.Return(query))
-            .Switch()
+                : Observable.Return(query)))
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(query => _ = ApplySearchTextAsync(query));
 

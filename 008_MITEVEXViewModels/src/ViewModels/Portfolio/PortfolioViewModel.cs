@@ -229,10 +229,7 @@ public partial class PortfolioViewModel :
     /// Shared initial size for both transfer dialogs.
     /// </summary>
     private readonly DialogSize _walletTransferSize = new DialogSize(400, 500);
-    /// <summary>
-    /// Explicit implementation, so this runs only through IDisposable.
-    /// </summary>
-    void IDisposable.Dispose()
+    public void Dispose()
     {
         _tabManager.DocumentAdded -= OnDocumentCountChanged;
         _tabManager.DocumentRemoved -= OnDocumentCountChanged;

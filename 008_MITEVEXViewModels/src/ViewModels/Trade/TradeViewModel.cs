@@ -181,10 +181,7 @@ namespace MITEVEX.ViewModels.ViewModels.Trade
             TriggerMenuClosure();
         }
 
-        /// <summary>
-        /// This is an explicit interface member, so it is only reachable through IDisposable.
-        /// </summary>
-        void IDisposable.Dispose()
+        public void Dispose()
         {
             _tabManager.DocumentActivated -= OnDocumentActivated;
             _tabManager.DocumentClosed -= OnDocumentClosed;

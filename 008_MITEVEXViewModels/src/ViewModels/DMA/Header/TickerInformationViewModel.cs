@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ReactiveUI;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels;
@@ -17,6 +16,7 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.Header;
+using ReactiveUI;
 
 public partial class TickerInformationViewModel : ViewModelBase, IAsyncDisposable
 {

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using DynamicData;
 using DynamicData.Binding;
 using LiveChartsCore.Defaults;
-using ReactiveUI;
 using MITEVEX.ViewModels.ViewModels.Charts;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Charts;
@@ -30,6 +29,7 @@ using SkiaSharp;
 using ViewModelBase = MITEVEX.Core.ViewModels.ViewModels.ViewModelBase;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding;
+using ReactiveUI;
 
 public partial class HistoricalFundingViewModel : ViewModelBase, IDisposable
 {
@@ -284,7 +284,7 @@ public partial class HistoricalFundingViewModel : ViewModelBase, IDisposable
         // Choosing a preset changes StartTime and EndTime one after the other. The throttle turns
         // both changes into a single fetch, and Switch drops a fetch that is still running when a
         // newer range arrives.
-        dateRangeObservable
+        Observable.Switch(dateRangeObservable
             .Throttle(TimeSpan.FromMilliseconds(100))
             .Select(range => Observable.Create<List<SWHistoricalFundingRateDTO>>(async (observer, ct) =>
                 {
@@ -327,8 +327,7 @@ public partial class HistoricalFundingViewModel : ViewModelBase, IDisposable
                         await GlobalServices.Logger.Error_UI(e);
                     }
                     return Disposable.Empty;
-                }))
-            .Switch()
+                })))
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(chunk =>
                        {

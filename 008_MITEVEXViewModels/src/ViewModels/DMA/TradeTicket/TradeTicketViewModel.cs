@@ -83,7 +83,7 @@ public partial class TradeTicketViewModel : ViewModelBase, IDockableContent
     public partial bool IsSelectedTicketAlgoTicket { get; private set; }
 
     
-    public TradeTicketViewModel(IExecutionAlgoHelper algoHelper, InstrumentSelectionService selectionService, UIAutomationRepresentationSource automationSource, DataGridConfigurationManager automationGridConfigurationManager, TradingViewOrderTicketPreviewService? tradingViewPreview)
+    public TradeTicketViewModel(IExecutionAlgoHelper algoHelper, InstrumentSelectionService selectionService, UIAutomationRepresentationSource automationSource, DataGridConfigurationManager automationGridConfigurationManager, TradingViewOrderTicketPreviewService? tradingViewPreview = null)
     {
         _algoHelper = algoHelper;
         _automationSource = automationSource;

@@ -31,12 +31,11 @@ public class AdaptiveChaseClipSizeHelper : AdaptiveChaseConversionHelperFormatte
         this.WhenAnyValue(x => x.TicketData.QuantityDefault)
             .Do(x => SetDefaultValueForStrategy(Strategy))
             .Subscribe();
-        this.WhenAnyValue(x => x.TicketData)
+        Observable.Switch(this.WhenAnyValue(x => x.TicketData)
             .WhereNotNull()
             .Where(x => x.SelectedInstrument is not null)
             .Do(x => InitClipSize(x))
-            .Select(x => x.WhenAnyValue(x => x.BestBid).WhereNotNull().Take(1))
-            .Switch()
+            .Select(x => x.WhenAnyValue(x => x.BestBid).WhereNotNull().Take(1)))
             .ObserveOn(RxApp.MainThreadScheduler)
             .Select(async x =>
             {

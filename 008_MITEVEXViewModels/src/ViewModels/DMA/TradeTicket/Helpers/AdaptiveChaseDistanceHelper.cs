@@ -21,12 +21,11 @@ public class AdaptiveChaseDistanceHelper : AdaptiveChaseConversionHelperFormatte
         // Initialised at once; the pipeline below does it again whenever TicketData changes with
         // an instrument selected.
         InitChaseDistance(ticketData);
-        this.WhenAnyValue(x => x.TicketData)
+        Observable.Switch(this.WhenAnyValue(x => x.TicketData)
             .WhereNotNull()
             .Where(x => x.SelectedInstrument is not null)
             .Do(x => InitChaseDistance(x))
-            .Select(x => x.WhenAnyValue(x => x.BestBid).WhereNotNull().Take(1))
-            .Switch()
+            .Select(x => x.WhenAnyValue(x => x.BestBid).WhereNotNull().Take(1)))
             .ObserveOn(RxApp.MainThreadScheduler)
             .Select(async x =>
             {

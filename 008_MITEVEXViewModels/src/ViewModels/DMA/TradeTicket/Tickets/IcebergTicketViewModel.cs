@@ -16,7 +16,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
 
 public partial class IcebergTicketViewModel : AlgoTicketViewModelBase
 {
-    [ObservableProperty] private PricePickerViewModel? _limitPriceViewModel;
+    [ObservableProperty] public partial PricePickerViewModel? LimitPriceViewModel { get; set; }
     [ObservableProperty] public partial bool IsLimitPriceValid { get; set; } = true;
 
     [ObservableProperty] public partial AlgoNumberOfClipsConversionHelperFomattedValue ClipHelper { get; set; }
@@ -33,7 +33,7 @@ public partial class IcebergTicketViewModel : AlgoTicketViewModelBase
         // rebuilt, keeping the entered clip count and requiring at least 2 clips. Switch drops the
         // previous ticket's BestBid stream, so a late bid from an old ticket cannot set the new
         // limit price.
-        this.WhenAnyValue(x => x.TicketData)
+        Observable.Switch(this.WhenAnyValue(x => x.TicketData)
             .Do(_ => LimitPriceViewModel?.Dispose())
             .WhereNotNull()
             .Do(x => ClipHelper = new AlgoNumberOfClipsConversionHelperFomattedValue(x)
@@ -44,8 +44,7 @@ public partial class IcebergTicketViewModel : AlgoTicketViewModelBase
             .Do(x => LimitPriceViewModel = new PricePickerViewModel(x.SelectedInstrument?.Instrument))
             .Select(x => x.WhenAnyValue(x => x.BestBid)
                 .WhereNotNull()
-                .Take(1))
-            .Switch()
+                .Take(1)))
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(SetLimitPriceIfNotSet)
             .DisposeWith(_disposable);

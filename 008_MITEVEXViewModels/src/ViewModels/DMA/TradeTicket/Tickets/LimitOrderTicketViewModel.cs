@@ -106,10 +106,9 @@ public partial class LimitOrderTicketViewModel : OrderTicketViewModelBase
             }).DisposeWith(_disposable);
         
         // watch for changes to the ticket data. When it it first set, set all the input controls as per the data in the symbol/ticket
-        this.WhenAnyValue(x => x.TicketData)
+        Observable.Switch(this.WhenAnyValue(x => x.TicketData)
             .WhereNotNull()
-            .Select(x => x.WhenAnyValue(e => e.BestBid).Where(e => e.HasValue).Take(1))
-            .Switch()
+            .Select(x => x.WhenAnyValue(e => e.BestBid).Where(e => e.HasValue).Take(1)))
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(SetLimitPriceIfNotSet)
             .DisposeWith(_disposable);
