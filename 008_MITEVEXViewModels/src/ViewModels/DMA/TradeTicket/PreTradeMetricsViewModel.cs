@@ -7,10 +7,10 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.DTO.Public;
-using ReactiveUI;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket
 {
+    using ReactiveUI;
     public partial class PreTradeMetricsViewModel : ViewModelBase, IDisposable
     {
         /// <summary>

@@ -20,7 +20,6 @@ using MITEVEX.Models.DTO.Settings;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.UIModels;
 using MITEVEX.Utilities;
-using ReactiveUI;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.Algos.AlgoInfo;
 using MITEVEX.ViewModels.ViewModels.Algos.AlgoInfo.AdaptiveChase;
@@ -31,6 +30,7 @@ using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket;
+using ReactiveUI;
 
 public partial class TicketsViewModel : 
     ViewModelBase, 
