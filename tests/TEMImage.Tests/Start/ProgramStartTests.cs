@@ -16,12 +16,15 @@ using TEMImage.Features.License.Presentation.ViewModels;
 using TEMImage.Features.License.Presentation.Views;
 using TEMImage.Features.Map.Presentation.Views;
 using TEMImage.Features.Projects.Presentation.Views;
+using TEMImage.Features.SoundingPlot.Presentation.Views;
 using TEMImage.Features.Startup.Presentation.Adapters;
 using TEMImage.Features.Startup.Presentation.ViewModels;
 using TEMImage.Features.Startup.Presentation.Views;
 using TEMImage.Shared.Paths;
+using TEMImage.Shared.UI.Abstractions;
 using TEMImage.Shared.UI.Docking;
 using TEMImage.Shared.UI.Pages.Main;
+using TEMImage.Shared.UI.Plot.SkiaHost;
 using TEMImage.Shared.Utilities;
 
 namespace TEMImage.Tests.Start;
@@ -102,6 +105,10 @@ public sealed class ProgramStartTests : IAsyncLifetime
         await WaitForAsync(() => mainWindow.GetVisualDescendants().OfType<ProjectExplorerDockHost>().FirstOrDefault());
         await WaitForAsync(() => mainWindow.GetVisualDescendants().OfType<PlottingSectionDockViewHost>().FirstOrDefault());
         await WaitForAsync(() => mainWindow.GetVisualDescendants().OfType<MapDockViewHost>().FirstOrDefault());
+        // Opening soundings docks the sounding plot pane beside the map, its plot bound to the pane's view model.
+        var soundingPlot = _host!.Services.GetRequiredService<ISoundingPlotDockHost>().EnsureSoundingPlotDock();
+        var pane = await WaitForAsync(() => mainWindow.GetVisualDescendants().OfType<SoundingPlotView>().FirstOrDefault());
+        Assert.Same(((TEMImage.Features.SoundingPlot.Presentation.ViewModels.SoundingPlotViewModel)soundingPlot).PlotModel, pane.GetVisualDescendants().OfType<SkiaPlotView>().Single().Model);
     }
 
     /// <summary>

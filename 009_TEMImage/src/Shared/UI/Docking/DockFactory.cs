@@ -192,7 +192,7 @@ public sealed class DockFactory : Factory, ISoundingPlotDockHost
     {
         if (_soundingPlot is null)
         {
-            _soundingPlot = new SoundingPlotDock(_services.GetRequiredService<ISoundingPlotHostViewModel>(), this);
+            _soundingPlot = WithTemplatedView(new SoundingPlotDock(_services.GetRequiredService<ISoundingPlotHostViewModel>(), this));
         }
 
         if (!IsSoundingPlotDockOpen && _mapDock is not null)
