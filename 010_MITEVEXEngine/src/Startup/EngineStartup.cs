@@ -89,6 +89,10 @@ namespace MITEVEX.Engine.Startup
             services.AddSingleton<IRateLimitMonitor>(provider => provider.GetRequiredService<RateLimitMonitor>());
             services.AddSingleton<RateLimitNanny>();
             services.AddSingleton<INanny<RateLimitSnapshot, RateLimitStatus>>(provider => provider.GetRequiredService<RateLimitNanny>());
+            services.AddSingleton<StabilityNanny>();
+            services.AddSingleton<INanny<StabilitySnapshots, NannyStatus>>(provider => provider.GetRequiredService<StabilityNanny>());
+            services.AddSingleton<RestRequestsDurationNanny>();
+            services.AddSingleton<INanny<RestRequestDurationSnapshot, NannyStatus>>(provider => provider.GetRequiredService<RestRequestsDurationNanny>());
             services.AddSingleton<SubWay>();
             services.AddSingleton<ISubWay>(provider => provider.GetRequiredService<SubWay>());
             services.AddSingleton<SWFunnel>();
