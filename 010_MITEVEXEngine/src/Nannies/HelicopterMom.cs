@@ -42,13 +42,13 @@ namespace MITEVEX.Engine.Nannies
 
             // Each callback ignores its argument and recomputes from every watcher's current
             // Status.
-            _buffersNanny.SubscribeToStatusChanged(Models.EngineModels.SWSubscribeType.CallBackOnThreadPoolThread, OnBuffersStatusChanged);
-            _rateLimitNanny.SubscribeToStatusChanged(Models.EngineModels.SWSubscribeType.CallBackOnThreadPoolThread, OnRateLimitsStatusChanged);
-            _internetHealthNanny.SubscribeToStatusChanged(Models.EngineModels.SWSubscribeType.CallBackOnThreadPoolThread, OnInternetStatusChanged);
-            _systemStatusNanny.SubscribeToStatusChanged(Models.EngineModels.SWSubscribeType.CallBackOnThreadPoolThread, OnSystemStatusChanged);
-            _timeSyncNanny.SubscribeToStatusChanged(Models.EngineModels.SWSubscribeType.CallBackOnThreadPoolThread, OnTimeSyncStatusChanged);
-            _securityNanny.SubscribeToStatusChanged(Models.EngineModels.SWSubscribeType.CallBackOnThreadPoolThread, OnSecurityStatusChanged);
-            _stabilityNanny.SubscribeToStatusChanged(Models.EngineModels.SWSubscribeType.CallBackOnThreadPoolThread, OnStabilityStatusChanged);
+            _buffersNanny.SubscribeToStatusChanged(MITEVEX.Models.EngineModels.SWSubscribeType.CallBackOnThreadPoolThread, OnBuffersStatusChanged);
+            _rateLimitNanny.SubscribeToStatusChanged(MITEVEX.Models.EngineModels.SWSubscribeType.CallBackOnThreadPoolThread, OnRateLimitsStatusChanged);
+            _internetHealthNanny.SubscribeToStatusChanged(MITEVEX.Models.EngineModels.SWSubscribeType.CallBackOnThreadPoolThread, OnInternetStatusChanged);
+            _systemStatusNanny.SubscribeToStatusChanged(MITEVEX.Models.EngineModels.SWSubscribeType.CallBackOnThreadPoolThread, OnSystemStatusChanged);
+            _timeSyncNanny.SubscribeToStatusChanged(MITEVEX.Models.EngineModels.SWSubscribeType.CallBackOnThreadPoolThread, OnTimeSyncStatusChanged);
+            _securityNanny.SubscribeToStatusChanged(MITEVEX.Models.EngineModels.SWSubscribeType.CallBackOnThreadPoolThread, OnSecurityStatusChanged);
+            _stabilityNanny.SubscribeToStatusChanged(MITEVEX.Models.EngineModels.SWSubscribeType.CallBackOnThreadPoolThread, OnStabilityStatusChanged);
 
             // The first level is the overall one, followed by rate limit, buffers, internet,
             // system, time sync, security and stability. DetermineStatus passes them in the same

@@ -93,6 +93,9 @@ namespace MITEVEX.Engine.Startup
             services.AddSingleton<INanny<StabilitySnapshots, NannyStatus>>(provider => provider.GetRequiredService<StabilityNanny>());
             services.AddSingleton<RestRequestsDurationNanny>();
             services.AddSingleton<INanny<RestRequestDurationSnapshot, NannyStatus>>(provider => provider.GetRequiredService<RestRequestsDurationNanny>());
+            services.AddSingleton<SecurityChecker>();
+            services.AddSingleton<SecurityNanny>();
+            services.AddSingleton<HelicopterMom>();
             services.AddSingleton<SubWay>();
             services.AddSingleton<ISubWay>(provider => provider.GetRequiredService<SubWay>());
             services.AddSingleton<SWFunnel>();
