@@ -18,6 +18,7 @@ namespace MITEVEX.Models.EngineModels.Algos.Bots
         Running_I = Running,
         AssetsNotAssigned = 6,
         Error = 7,
-        Initiated = 8
+        // The engine's bots name the state the view models call Ready Initiated.
+        Initiated = Ready
     }
 }

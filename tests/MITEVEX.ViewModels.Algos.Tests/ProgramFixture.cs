@@ -1,0 +1,158 @@
+using Avalonia;
+using Avalonia.Headless;
+using Microsoft.Extensions.DependencyInjection;
+using MITEVEX.Core.Views.Services.Dialogs;
+using MITEVEX.Core.Views.Services.Platform;
+using MITEVEX.Core.ViewModels.Services.Dialogs;
+using MITEVEX.Engine.Emails;
+using MITEVEX.Engine.Exchanges.SimExchange;
+using MITEVEX.Engine.Logging;
+using MITEVEX.Engine.ServicePackages;
+using MITEVEX.Engine.Services;
+using MITEVEX.Engine.Settings;
+using MITEVEX.Engine.Startup;
+using MITEVEX.Engine.Time;
+using MITEVEX.Models.DTO.Private;
+using MITEVEX.Models.Interfaces;
+using MITEVEX.Utilities;
+using MITEVEX.Utilities.Buffers;
+using MITEVEX.Utilities.FilePathService;
+using MITEVEX.ViewModels.Services;
+using MITEVEX.ViewModels.ViewModels.BotsProto;
+using MITEVEX.ViewModels.ViewModels.Orderbook;
+using MITEVEX.WebService.Models;
+
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(MITEVEX.ViewModels.Algos.Tests.TestApp))]
+
+namespace MITEVEX.ViewModels.Algos.Tests;
+
+/// <summary>
+/// A headless application, so the view models post to a real UI dispatcher.
+/// </summary>
+public class TestApp : Application
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}
+
+/// <summary>
+/// The trading program's services joined as its start-up joins them (engine services, the UI
+/// services and the view models these jobs open, then DesktopServices), on the simulated
+/// exchange's test site with its market halted.
+/// </summary>
+public sealed class ProgramFixture : IDisposable
+{
+    public const ExchangeSite Site = ExchangeSite.Test;
+    private readonly ServiceProvider _services;
+    private readonly string _keyFilePath = Path.Combine(Path.GetTempPath(), $"ViewModelKeys-{Guid.NewGuid():N}.json");
+
+    public ProgramFixture()
+    {
+        AvaloniaPlatformServices.Initialize();
+
+        var services = new ServiceCollection();
+        EngineStartup.AddEngineServices(services);
+        services.AddSingleton<Logger>();
+        services.AddSingleton<ILogger>(provider => provider.GetRequiredService<Logger>());
+        services.AddSingleton<Microsoft.Extensions.Logging.ILogger>(provider => provider.GetRequiredService<Logger>());
+        services.AddSingleton<IEngineSettingsService, EngineSettingsService>();
+        services.AddSingleton<IUISettingsService, UISettingsService>();
+        services.AddSingleton<ITradingDefaultsSettingsService, TradingDefaultsSettingsService>();
+        services.AddSingleton<ITelegramSettingsService, TelegramSettingsService>();
+        services.AddSingleton<IUserService, UserService>();
+        services.AddSingleton<IEmailService, EmailService>();
+        services.AddSingleton<IFilePathService, FilePathService>();
+        services.AddSingleton<IReAuthenticationService, NoReAuthentication>();
+        services.AddSingleton<IAppVersionProvider, AppVersion>();
+        services.AddSingleton<INotificationService, NotificationService>();
+        services.AddSingleton<IWindowDialogService, GlobalWindowDialogService>();
+        services.AddSingleton<Dock.Model.Core.IFactory>(new Dock.Model.Avalonia.Factory());
+        // The engine's clock, which the order books and the spreader take.
+        services.AddSingleton<IClock, SWClock>();
+        services.AddScoped<InstrumentSelectionService>();
+
+        services.AddTransient<OrderbookViewModel>();
+        services.AddTransient<SpreadCandleChartViewModel>();
+        services.AddTransient<SpreaderLineChartViewModel>();
+        services.AddTransient<SpreaderBotProtoViewModel>();
+        services.AddTransient<SpreaderBotProtoDocumentViewModel>();
+        _services = services.BuildServiceProvider();
+        _logger = _services.GetRequiredService<Logger>();
+
+        // As the program's start-up does once the services exist.
+        SubWay = _services.GetRequiredService<MITEVEX.Engine.Exchanges.SubWay>();
+        var funnel = _services.GetRequiredService<MITEVEX.Engine.Exchanges.SWFunnel>();
+        Keys = _services.GetRequiredService<MITEVEX.Engine.Credentials.KeyFileManager>();
+        SubWay.PopulateServices(_services.GetRequiredService<ExchangeServicePackage>(), Keys, funnel, _services.GetRequiredService<MITEVEX.Engine.Exchanges.ClassificationHelper>());
+        funnel.PopulateServices(_services.GetRequiredService<IClassificationHelper>());
+        _services.GetRequiredService<Logger>().InjectCircularDependencies(_services.GetRequiredService<BufferManager>(), _services.GetRequiredService<OnlineMonitor>(), funnel);
+        EngineStartup.SetupEngineEnvironment();
+        DesktopServices.Initialize(_services);
+        CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.ConfigureServices(_services);
+        Keys.New(_keyFilePath).GetAwaiter().GetResult();
+    }
+
+    public MITEVEX.Engine.Exchanges.SubWay SubWay { get; }
+    public MITEVEX.Engine.Credentials.KeyFileManager Keys { get; }
+
+    /// <summary>
+    /// A service as the program registers it.
+    /// </summary>
+    public T Get<T>() where T : notnull => _services.GetRequiredService<T>();
+
+    /// <summary>
+    /// A new account on the simulated exchange: its key added to the key file and loaded through
+    /// SubWay, as the app loads a key.
+    /// </summary>
+    public async Task<SimExchangeSWExchange> LoadAccount()
+    {
+        var bob = (SimExchangeBob)await SubWay.GetBob(ExchangeName.SimExchange, Site);
+        foreach (var instrument in bob.GetCurrentSimExchangeConfig().SimExchangeInstruments)
+            await bob.SetSimulationTradingHaltedOnSimExchange(instrument.SimulationConfiguration.Symbol, true);
+        var key = await Keys.AddKey(new ApiKeyFullDTO { ExchangeName = ExchangeName.SimExchange, Site = Site, AccountName = $"Test {Guid.NewGuid():N}"[..9], Id = "simulated", Secret = "simulated" });
+        await SubWay.LoadKey(key);
+        Assert.True(SubWay.TryGetSWExchangeInternal(key.UniqueId, out var swExchange), "The account did not load.");
+        return (SimExchangeSWExchange)swExchange;
+    }
+
+    /// <summary>
+    /// Waits, running the UI dispatcher's jobs, until a condition that a stream makes true holds.
+    /// </summary>
+    public static async Task Eventually(Func<bool> condition, string what, int seconds = 5)
+    {
+        for (int i = 0; i < seconds * 50 && !condition(); i++)
+        {
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.True(condition(), $"{what} Warnings logged: {string.Join(Environment.NewLine, _logger?.GetHistoricalLogEventArgs().Where(e => e.LogLevel >= MITEVEX.Models.Logging.LoggerLevel.Warning).Select(e => e.Message) ?? [])}");
+    }
+
+    private static Logger? _logger;
+
+    public void Dispose()
+    {
+        SubWay.UnloadAllBobs();
+        _services.Dispose();
+        File.Delete(_keyFilePath);
+    }
+
+    private sealed class NoReAuthentication : IReAuthenticationService
+    {
+        public Task RequestReAuthentication() => Task.CompletedTask;
+    }
+
+    private sealed class AppVersion : IAppVersionProvider
+    {
+        public NuGet.Versioning.SemanticVersion GetCurrentVersion() => new(1, 0, 0);
+        public string GetCurrentVersionString() => "1.0.0";
+        public int ApplicationId => 1;
+    }
+}
+
+[CollectionDefinition(Name)]
+public class ProgramCollection : ICollectionFixture<ProgramFixture>
+{
+    public const string Name = "Program";
+}
