@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Services;
 using MITEVEX.Models;

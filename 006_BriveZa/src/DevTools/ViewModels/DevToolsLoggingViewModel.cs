@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 using ReactiveUI;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Models.Interfaces;

@@ -5,7 +5,7 @@ using Avalonia.Markup.Xaml;
 
 namespace BriveZa.DevTools.Views;
 
-public class DevToolsDirectoriesView : UserControl
+public partial class DevToolsDirectoriesView : UserControl
 {
     public DevToolsDirectoriesView()
     {

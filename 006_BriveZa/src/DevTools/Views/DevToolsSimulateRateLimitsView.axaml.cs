@@ -4,7 +4,7 @@ using Avalonia.Markup.Xaml;
 namespace BriveZa.DevTools.Views;
 
 
-public class DevToolsSimulateRateLimitsView : UserControl
+public partial class DevToolsSimulateRateLimitsView : UserControl
 {
     public DevToolsSimulateRateLimitsView()
     {

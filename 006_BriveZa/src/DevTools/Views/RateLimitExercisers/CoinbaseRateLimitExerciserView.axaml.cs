@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.Input;
 using Avalonia.Controls;
-using BriveZa.ViewModels.RateLimitExercisers;
+using BriveZa.DevTools.ViewModels.RateLimitExercisers;
 
 namespace BriveZa.DevTools.Views.RateLimitExercisers;
 

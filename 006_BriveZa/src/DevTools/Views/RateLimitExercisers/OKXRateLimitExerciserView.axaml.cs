@@ -5,7 +5,7 @@ using Avalonia.Markup.Xaml;
 
 namespace BriveZa.DevTools.Views.RateLimitExercisers;
 
-public class OKXRateLimitExerciserView : UserControl {
+public partial class OKXRateLimitExerciserView : UserControl {
     public OKXRateLimitExerciserView() {
         this.InitializeComponent();
     }
