@@ -37,12 +37,14 @@ using MITEVEX.ViewModels.ViewModels.Help;
 using MITEVEX.ViewModels.VirtualDataGrid.Models;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Models.DTO.Settings;
+using MITEVEX.Models.EngineModels;
+using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.Interfaces.Algos.Execution;
 using MITEVEX.Utilities;
 using MITEVEX.Core.ViewModels.ViewModels.Dashboards.Templates;
 using MITEVEX.Engine.PC;
-using MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
+using static MITEVEX.ViewModels.ViewModels.DataGrid.VirtualizedDataGrid.IxnorenColumns;
 
 namespace BriveZa
 {
@@ -113,6 +115,43 @@ namespace BriveZa
             
             // Initialize single column display (code-behind)
             RegisterColumnPresentations();
+        }
+
+        /// <summary>
+        /// Shows the authentication window as the main window. The main view model is created and
+        /// starts loading the saved layout at once; the login waits for that load, and
+        /// Authentication_AuthenticatedEvent then swaps in the main window.
+        /// </summary>
+        public override void OnFrameworkInitializationCompleted()
+        {
+            if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            {
+                // The authentication window is closed only after the main window is shown, so the
+                // program ends when the user closes the last window, not on the swap.
+                desktop.ShutdownMode = ShutdownMode.OnLastWindowClose;
+                desktop.ShutdownRequested += DesktopOnShutdownRequested;
+
+                IUISettingsService uiSettingsService = _serviceProvider.GetRequiredService<IUISettingsService>();
+                _uiSettingsClone = uiSettingsService.GetUISettingsClone();
+                UpdateSettingsFromUserSettings(_uiSettingsClone);
+                uiSettingsService.SubscribeToSettingsChanged(SWSubscribeType.Subscribe, UpdateSettingsFromUserSettings);
+
+                _tradingViewPrewarmTask = TryPrewarmTradingViewNativeEngineAsync();
+
+                _mainViewModel = _serviceProvider.GetRequiredService<MainViewModel>();
+                _initialisationTask = _mainViewModel.PreInitializeAsync();
+
+                AuthenticationViewModel authenticationViewModel = _serviceProvider.GetRequiredService<AuthenticationViewModel>();
+                authenticationViewModel.WaitForInitialise = _initialisationTask;
+                authenticationViewModel.AuthenticatedEvent += Authentication_AuthenticatedEvent;
+
+                _authenticationWindow = new AuthenticationWindow { DataContext = authenticationViewModel };
+                SetWindowSettings(_authenticationWindow, FilePathService.GetAuthenticationWindowSettingsFilePath(), defaultToMaximised: false);
+                _authenticationWindow.Closing += AuthenticationWindowOnClosing;
+                desktop.MainWindow = _authenticationWindow;
+            }
+
+            base.OnFrameworkInitializationCompleted();
         }
 
         /// <summary>

@@ -217,6 +217,22 @@ partial class Program
     }
 
     /// <summary>
+    /// The App singleton from the provider on the desktop platform. AfterSetup runs the start-up
+    /// steps that need the dispatcher, before App.OnFrameworkInitializationCompleted shows the
+    /// authentication window.
+    /// </summary>
+    public static AppBuilder BuildAvaloniaApp(IServiceProvider serviceProvider)
+        => AppBuilder.Configure(() => serviceProvider.GetRequiredService<App>())
+            .UsePlatformDetect()
+            .LogToTrace()
+            .AfterSetup(builder =>
+            {
+                // As for the already-running window: reactive work is posted to the UI thread.
+                RxApp.MainThreadScheduler = AvaloniaDispatcherScheduler.Instance;
+                AfterSetup(builder, serviceProvider);
+            });
+
+    /// <summary>
     /// The caller owns the returned provider and must dispose it.
     /// </summary>
     public static ServiceProvider Initialize()
