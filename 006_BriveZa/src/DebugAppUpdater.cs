@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 using MITEVEX.Engine.Services;
 using MITEVEX.Models;
 using MITEVEX.Models.Interfaces;

@@ -50,7 +50,7 @@ public sealed class DeferredVelopackLogger : IVelopackLogger
         {
             VelopackLogLevel.Trace => LogLevel.Trace,
             VelopackLogLevel.Debug => LogLevel.Debug,
-            VelopackLogLevel.Info => LogLevel.Information,
+            VelopackLogLevel.Information => LogLevel.Information,
             VelopackLogLevel.Warning => LogLevel.Warning,
             VelopackLogLevel.Error => LogLevel.Error,
             VelopackLogLevel.Critical => LogLevel.Critical,

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
-using MITEVEX.Models.DTO.Core;
 using MITEVEX.Utilities;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.DevTools;

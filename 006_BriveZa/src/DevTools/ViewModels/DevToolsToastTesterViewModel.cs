@@ -2,7 +2,6 @@ using System;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using BriveZa.DevTools.Features;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.Services.Toasts;
 using MITEVEX.Models.DTO.Public;
@@ -113,9 +112,9 @@ public partial class DevToolsToastTesterViewModel : DevToolViewModelBase
         var toast = new OrderToastViewModel(
             DemoFillInstrumentDisplay,
             _fillProgress,
-            state: _fillProgress >= 1m ? OrderState.Filled : OrderState.PartialFill,
+            orderState: _fillProgress >= 1m ? OrderState.Filled : OrderState.PartialFill,
             orderType: OrderType.Limit,
-            side: OrderSide.Buy);
+            orderSide: OrderSide.Buy);
         // The fixed id is passed on every click, so each click refers to the same demo toast. The
         // current progress travels as callback state to the details handler.
         _toasts.Show(
