@@ -1,4 +1,3 @@
-using MITEVEX.Engine.Controllers;
 using MITEVEX.Engine.Services;
 using MITEVEX.Engine.Utilities;
 using MITEVEX.Models.DTO.Public;

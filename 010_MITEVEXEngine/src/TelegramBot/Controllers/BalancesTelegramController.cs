@@ -1,8 +1,5 @@
 using System.Collections.Concurrent;
 using System.Linq.Expressions;
-using SW.API.Telegram;
-using MITEVEX.Core.Database.DBBase;
-using MITEVEX.Core.Database.Models;
 using MITEVEX.Engine.TelegramBot.UI;
 using MITEVEX.Models.DTO.Settings;
 using MITEVEX.Models.Interfaces;

@@ -1,5 +1,4 @@
 using ConcurrentCollections;
-using MITEVEX.Core.Utilities.Numbers.Internal.UltraPrecision;
 using MITEVEX.Engine.TelegramBot.Telemetry;
 using MITEVEX.Engine.Utilities;
 using MITEVEX.Models.Interfaces;

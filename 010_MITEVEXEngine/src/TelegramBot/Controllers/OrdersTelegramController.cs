@@ -1,4 +1,3 @@
-using MITEVEX.Engine.TelegramBot.Formatting;
 using MITEVEX.Engine.TelegramBot.UI;
 using MITEVEX.Engine.TelegramBot.Telemetry;
 using MITEVEX.Engine.TelegramBot.Trade;

@@ -22,7 +22,7 @@ public sealed partial class TradeTelegramController : BaseTelegramController
     /// When an algo is given, its own minimums replace the instrument's. If neither a quantity nor
     /// a value minimum exists, a generic positive-quantity rule is shown.
     /// </summary>
-    private async Task<string> GetMinimumOrderRequirementMessageAsync(Models.DTO.Private.AccountInstrumentDTO instrument, Models.EngineModels.Algos.Execution.ExecutionAlgoName? algoName = null)
+    private async Task<string> GetMinimumOrderRequirementMessageAsync(MITEVEX.Models.DTO.Private.AccountInstrumentDTO instrument, MITEVEX.Models.EngineModels.Algos.Execution.ExecutionAlgoName? algoName = null)
     {
         var userCurrency = _engineSettingsService.GetUserBaseCurrency();
         var requirements = new List<string>();
@@ -53,18 +53,18 @@ public sealed partial class TradeTelegramController : BaseTelegramController
     /// the multiplier currency and then scaled by the multiplier (1 when unset). For example, 2
     /// contracts at 0.01 BTC with BTC at 50000 gives 100000 × 0.01 = 1000.
     /// </summary>
-    private async Task<decimal?> TryConvertMinimumQuantityToUserCurrencyAsync(Models.DTO.Private.AccountInstrumentDTO instrument, decimal minimumQuantity, string userCurrency)
+    private async Task<decimal?> TryConvertMinimumQuantityToUserCurrencyAsync(MITEVEX.Models.DTO.Private.AccountInstrumentDTO instrument, decimal minimumQuantity, string userCurrency)
     {
-        var quantityCurrency = instrument.DefaultQuantityCurrencyType == Models.EngineModels.CurrencyType.Contracts ? instrument.GetMultiplierCurrency() : instrument.GetDefaultQuantityCurrency();
+        var quantityCurrency = instrument.DefaultQuantityCurrencyType == MITEVEX.Models.EngineModels.CurrencyType.Contracts ? instrument.GetMultiplierCurrency() : instrument.GetDefaultQuantityCurrency();
         var convertedQuantity = await TryConvertToUserCurrencyAsync(instrument, quantityCurrency, minimumQuantity, userCurrency);
-        return convertedQuantity.HasValue && instrument.DefaultQuantityCurrencyType == Models.EngineModels.CurrencyType.Contracts ? convertedQuantity.Value * (instrument.Multiplier ?? 1) : convertedQuantity;
+        return convertedQuantity.HasValue && instrument.DefaultQuantityCurrencyType == MITEVEX.Models.EngineModels.CurrencyType.Contracts ? convertedQuantity.Value * (instrument.Multiplier ?? 1) : convertedQuantity;
     }
 
     /// <summary>
     /// Conversion failures are logged and turned into null, so the message drops the "≈" part
     /// instead of failing.
     /// </summary>
-    private async Task<decimal?> TryConvertToUserCurrencyAsync(Models.DTO.Private.AccountInstrumentDTO instrument, string fromCurrency, decimal value, string userCurrency)
+    private async Task<decimal?> TryConvertToUserCurrencyAsync(MITEVEX.Models.DTO.Private.AccountInstrumentDTO instrument, string fromCurrency, decimal value, string userCurrency)
     {
         try
         {
@@ -120,7 +120,7 @@ public sealed partial class TradeTelegramController : BaseTelegramController
     /// Requires session.Exchange to be set. Favourites come first, then symbols with positions or
     /// orders on this API key, then the rest by display name.
     /// </summary>
-    private List<Models.DTO.Private.AccountInstrumentDTO> GetFilteredInstruments(TradeSession session)
+    private List<MITEVEX.Models.DTO.Private.AccountInstrumentDTO> GetFilteredInstruments(TradeSession session)
     {
         var apiKey = session.Exchange!.SWExchangeInfo.KeyDTO.UniqueId;
         var activeSymbols = _sWFunnel.GetPositions().SelectMany(x => x.AddedOrUpdated).Where(x => x.ApiKeyUniqueId == apiKey).Select(x => x.SymbolSW)
@@ -139,11 +139,11 @@ public sealed partial class TradeTelegramController : BaseTelegramController
     /// <summary>
     /// Index instruments are grouped with spot. Any other filter value matches every kind.
     /// </summary>
-    private static bool MatchesKind(Models.DTO.Private.AccountInstrumentDTO instrument, InstrumentFilter filter) => filter switch
+    private static bool MatchesKind(MITEVEX.Models.DTO.Private.AccountInstrumentDTO instrument, InstrumentFilter filter) => filter switch
     {
-        InstrumentFilter.Perps => instrument.InstrumentKind == Models.EngineModels.InstrumentKind.Perpetual,
-        InstrumentFilter.Spot => instrument.InstrumentKind is Models.EngineModels.InstrumentKind.Spot or Models.EngineModels.InstrumentKind.Index,
-        InstrumentFilter.Futures => instrument.InstrumentKind == Models.EngineModels.InstrumentKind.Future,
+        InstrumentFilter.Perps => instrument.InstrumentKind == MITEVEX.Models.EngineModels.InstrumentKind.Perpetual,
+        InstrumentFilter.Spot => instrument.InstrumentKind is MITEVEX.Models.EngineModels.InstrumentKind.Spot or MITEVEX.Models.EngineModels.InstrumentKind.Index,
+        InstrumentFilter.Futures => instrument.InstrumentKind == MITEVEX.Models.EngineModels.InstrumentKind.Future,
         _ => true
     };
 
@@ -151,16 +151,16 @@ public sealed partial class TradeTelegramController : BaseTelegramController
     /// With no currency toggle on, nothing is filtered out. Spot and index instruments are judged
     /// by quote currency, others by settlement currency, and the toggles are OR'd.
     /// </summary>
-    private static bool MatchesCurrency(Models.DTO.Private.AccountInstrumentDTO instrument, TradeSession session)
+    private static bool MatchesCurrency(MITEVEX.Models.DTO.Private.AccountInstrumentDTO instrument, TradeSession session)
     {
         if (!session.USDT && !session.USDC && !session.Other)
             return true;
 
-        var currency = instrument.InstrumentKind is Models.EngineModels.InstrumentKind.Spot or Models.EngineModels.InstrumentKind.Index ? instrument.QuoteCurrency : instrument.SettlementCurrency;
+        var currency = instrument.InstrumentKind is MITEVEX.Models.EngineModels.InstrumentKind.Spot or MITEVEX.Models.EngineModels.InstrumentKind.Index ? instrument.QuoteCurrency : instrument.SettlementCurrency;
         return session.USDT && currency == "USDT" || session.USDC && currency == "USDC" || session.Other && currency is not "USDT" and not "USDC";
     }
 
-    private static bool MatchesSearch(Models.DTO.Private.AccountInstrumentDTO instrument, string search)
+    private static bool MatchesSearch(MITEVEX.Models.DTO.Private.AccountInstrumentDTO instrument, string search)
         => string.IsNullOrWhiteSpace(search) || Matches(TelegramInstrumentFormatter.Format(instrument), search)
             || Matches(instrument.SymbolExchange, search) || Matches(instrument.SymbolSW, search);
 
@@ -224,11 +224,11 @@ public sealed partial class TradeTelegramController : BaseTelegramController
     /// Only fully loaded accounts whose exchange has full-trade permission are listed, sorted by
     /// exchange name and then account name.
     /// </summary>
-    private List<Models.Interfaces.ISWExchange> GetEligibleAccounts()
+    private List<MITEVEX.Models.Interfaces.ISWExchange> GetEligibleAccounts()
     {
         var eligibleExchanges = _credentialsManager.GetPermissionedFullTradeExchanges().ToHashSet();
         return TelegramDataProvider.GetLoadedExchanges(_subWay)
-            .Where(account => account.SWExchangeInfo.LoadingStatus == Models.EngineModels.SWExchangeLoadingStatus.Loaded)
+            .Where(account => account.SWExchangeInfo.LoadingStatus == MITEVEX.Models.EngineModels.SWExchangeLoadingStatus.Loaded)
             .Where(account => eligibleExchanges.Contains(account.SWExchangeInfo.KeyDTO.ExchangeName))
             .OrderBy(account => account.SWExchangeInfo.KeyDTO.ExchangeName.ToString(), StringComparer.OrdinalIgnoreCase)
             .ThenBy(account => account.SWExchangeInfo.KeyDTO.AccountName, StringComparer.OrdinalIgnoreCase)
@@ -239,8 +239,8 @@ public sealed partial class TradeTelegramController : BaseTelegramController
     /// Checked again on each use, so an account that stopped being loaded or lost permission after
     /// it was selected is rejected.
     /// </summary>
-    private bool IsEligibleAccount(Models.Interfaces.ISWExchange account)
-        => account.SWExchangeInfo.LoadingStatus == Models.EngineModels.SWExchangeLoadingStatus.Loaded &&
+    private bool IsEligibleAccount(MITEVEX.Models.Interfaces.ISWExchange account)
+        => account.SWExchangeInfo.LoadingStatus == MITEVEX.Models.EngineModels.SWExchangeLoadingStatus.Loaded &&
             _credentialsManager.GetPermissionedFullTradeExchanges().Contains(account.SWExchangeInfo.KeyDTO.ExchangeName);
 
     private bool TicketIsAvailable(TradeSession session, TicketType ticket)
@@ -248,7 +248,7 @@ public sealed partial class TradeTelegramController : BaseTelegramController
             IsEligibleAccount(session.Exchange) &&
             _tickets.Get(ticket).IsAvailable(_credentialsManager, session.Exchange.SWExchangeInfo.KeyDTO.ExchangeName);
 
-    private bool AlgoTicketIsAvailable(TradeSession session, Models.EngineModels.Algos.Execution.ExecutionAlgoName algoName)
+    private bool AlgoTicketIsAvailable(TradeSession session, MITEVEX.Models.EngineModels.Algos.Execution.ExecutionAlgoName algoName)
         => session.Exchange is not null &&
             IsEligibleAccount(session.Exchange) &&
             _tickets.IsAvailable(_credentialsManager, algoName, session.Exchange.SWExchangeInfo.KeyDTO.ExchangeName);
@@ -256,7 +256,7 @@ public sealed partial class TradeTelegramController : BaseTelegramController
     /// <summary>
     /// Only eligible accounts can be looked up by id.
     /// </summary>
-    private bool TryGetAccount(string id, out Models.Interfaces.ISWExchange account)
+    private bool TryGetAccount(string id, out MITEVEX.Models.Interfaces.ISWExchange account)
     {
         account = GetEligibleAccounts().FirstOrDefault(x => x.SWExchangeInfo.KeyDTO.UniqueId == id)!;
         return account is not null;

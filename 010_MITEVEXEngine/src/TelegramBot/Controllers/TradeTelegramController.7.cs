@@ -14,7 +14,7 @@ namespace MITEVEX.Engine.TelegramBot.Controllers
         /// Routes one button press by its callback path. Presses that don't come from a message in
         /// a chat are ignored, and each branch returns after handling so at most one action runs.
         /// </summary>
-        public override async Task ProcessInputControllerUpdate(Update update, CallbackQueryCallbackData data, string path)
+        public override async Task HandleCallbackQuery(CallbackQuery update, string path, CallbackQueryCallbackData data)
         {
             if (update.Message?.Chat is not { } chat)
                 return;

@@ -1,4 +1,3 @@
-using Lighter.Signer.Net;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -6,13 +5,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using Telegram.BotAPI.AvailableMethods;
 using Telegram.BotAPI.AvailableTypes;
-using MITEVEX.Utilities.Extensions;
 using MITEVEX.Models;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
-using MITEVEX.Models.EngineEntities;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.Models.Exceptions;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Execution;
 using MITEVEX.Utilities;

@@ -56,5 +56,10 @@ namespace MITEVEX.Models.DTO.Settings
         /// </summary>
         public string BybitRestBaseAddress { get; set; } = string.Empty;
         public string BybitWebSocketBaseAddress { get; set; } = string.Empty;
+
+        /// <summary>
+        /// Base address of the Telegram Bot API server the Telegram bot talks to.
+        /// </summary>
+        public string TelegramBotApiBaseAddress { get; set; } = "https://api.telegram.org";
     }
 }
