@@ -68,4 +68,37 @@ public static class EngineUtils
         using var reader = new StreamReader(gzip, Encoding.UTF8);
         return reader.ReadToEnd();
     }
+
+    /// <summary>
+    /// The sign of a fiat currency code, such as "$" for USD; any other code comes back as given.
+    /// </summary>
+    public static string ConvertToSymbolWherePossible(this string currency) => currency?.ToUpperInvariant() switch
+    {
+        "USD" => "$",
+        "EUR" => "€",
+        "GBP" => "£",
+        "JPY" or "CNY" => "¥",
+        "INR" => "₹",
+        "KRW" => "₩",
+        "CHF" => "CHF ",
+        "AUD" => "A$",
+        "CAD" => "C$",
+        _ => currency ?? string.Empty
+    };
+
+    /// <summary>
+    /// At most maxLength characters of the text.
+    /// </summary>
+    public static string Truncate(this string text, int maxLength) =>
+        text.Length <= maxLength ? text : text[..maxLength];
+
+    /// <summary>
+    /// The text cut or padded with spaces on the right to exactly width characters, for columns.
+    /// </summary>
+    public static string TruncateAndStuff(this string text, int width) => text.Truncate(width).PadRight(width);
+
+    /// <summary>
+    /// The text padded with spaces on the left to width characters.
+    /// </summary>
+    public static string RightAlign(this string text, int width) => text.PadLeft(width);
 }

@@ -30,6 +30,7 @@ namespace MITEVEX.Models.EngineModels
         Fiat = 10,
         PremiumIndex = 11,
         SpotIndex = 12,
-        ExpiringOption = 13
+        ExpiringOption = 13,
+        Index = 14
     }
 }

@@ -18,6 +18,7 @@ namespace MITEVEX.Models.EngineModels
 
         // Names other parts of the program give these values, and values only they use.
         Active = Open,
+        New = Open,
         PartialFill = PartFilled,
         PartiallyFilled = PartFilled,
         Complete = Filled,

@@ -693,9 +693,9 @@ public class AlgorithmsTelegramController : BaseTelegramController
         {
             ("Placed", feedback.TotalNumberOfOrdersPlaced.ToString()),
             ("Failed", feedback.NumberOfFailedOrders.ToString()),
-            ("Open", orders.Count(x => x.OrderState is Models.EngineModels.OrderState.New or Models.EngineModels.OrderState.PartiallyFilled).ToString()),
-            ("Filled", orders.Count(x => x.OrderState == Models.EngineModels.OrderState.Filled).ToString()),
-            ("Cancelled", orders.Count(x => x.OrderState == Models.EngineModels.OrderState.Cancelled).ToString())
+            ("Open", orders.Count(x => x.OrderState is MITEVEX.Models.EngineModels.OrderState.New or MITEVEX.Models.EngineModels.OrderState.PartiallyFilled).ToString()),
+            ("Filled", orders.Count(x => x.OrderState == MITEVEX.Models.EngineModels.OrderState.Filled).ToString()),
+            ("Cancelled", orders.Count(x => x.OrderState == MITEVEX.Models.EngineModels.OrderState.Cancelled).ToString())
         });
     }
 
@@ -728,8 +728,8 @@ public class AlgorithmsTelegramController : BaseTelegramController
     /// </summary>
     private static string GetParameterLabel(PropertyInfo property) => property.Name switch
     {
-        nameof(TWAPOrderParameters.TotalTimeSpanInSeconds) => "Total Time Span",
-        nameof(LimitTWAPOrderParameters.DeviationPercent) => "Deviation",
+        nameof(SmartTWAPParams.TotalTimeSpanInSeconds) => "Total Time Span",
+        nameof(SmartTWAPParams.DeviationPercent) => "Deviation",
         _ => property.GetCustomAttribute<System.ComponentModel.DisplayNameAttribute>()?.DisplayName
              ?? property.Name
     };
@@ -748,8 +748,8 @@ public class AlgorithmsTelegramController : BaseTelegramController
     /// </summary>
     private static string FormatParameterValue(PropertyInfo property, object value) => property.Name switch
     {
-        nameof(TWAPOrderParameters.TotalTimeSpanInSeconds) when value is int seconds => FormatTimeSpan(seconds),
-        nameof(LimitTWAPOrderParameters.DeviationPercent) when value is decimal percentage => FormatPercent(percentage),
+        nameof(SmartTWAPParams.TotalTimeSpanInSeconds) when value is int seconds => FormatTimeSpan(seconds),
+        nameof(SmartTWAPParams.DeviationPercent) when value is decimal percentage => FormatPercent(percentage),
         _ when value is decimal decimalValue => FormatMagnitude(decimalValue),
         _ => Display(value)
     };
@@ -820,7 +820,7 @@ public class AlgorithmsTelegramController : BaseTelegramController
     {
         public required AlgoInfoDTO Info { get; init; }
         public decimal Quantity { get; init; }
-        public decimal Value { get; init; }
+        public decimal? Value { get; init; }
         public decimal FilledPercent { get; init; }
         public decimal? AverageExecutionPrice { get; init; }
         public required string QuoteCurrency { get; init; }

@@ -4,6 +4,7 @@ using MITEVEX.Engine.TelegramBot.UI;
 using MITEVEX.Models.DTO.Settings;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Engine.Utilities;
+using MITEVEX.Utilities;
 using Telegram.BotAPI.AvailableTypes;
 
 namespace MITEVEX.Engine.TelegramBot.Controllers
@@ -184,7 +185,7 @@ namespace MITEVEX.Engine.TelegramBot.Controllers
         };
 
         private static string GroupName(TelegramBalance balance, BalanceGroup group) => group switch {
-            BalanceGroup.Exchange => balance.ExchangeName.GetShortExchangeName(),
+            BalanceGroup.Exchange => balance.ExchangeName.ToFriendlyName(),
             BalanceGroup.Account => balance.AccountName,
             _ => balance.BaseCurrencyToDisplay
         };

@@ -379,7 +379,7 @@ namespace MITEVEX.Engine.TelegramBot.Controllers
             }
             catch (Exception ex)
             {
-                await logger.Error(ex, nameof(CancelOrderAsync));
+                await _logger.Error(ex, nameof(CancelOrderAsync));
                 failure = "An unexpected error occurred while cancelling the order.";
             }
 
@@ -482,7 +482,7 @@ namespace MITEVEX.Engine.TelegramBot.Controllers
             }
             catch (Exception ex)
             {
-                await logger.Error(ex, nameof(CancelAllOrdersAsync));
+                await _logger.Error(ex, nameof(CancelAllOrdersAsync));
                 // If the batch call throws, every live order is counted as failed, because which
                 // ones went through is unknown.
                 failedCount = liveOrders.Count;

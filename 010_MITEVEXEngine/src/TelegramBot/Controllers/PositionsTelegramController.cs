@@ -735,7 +735,7 @@ namespace MITEVEX.Engine.TelegramBot.Controllers
         /// property that contains "Size" or "Quantity", ignoring case. Such positions can be
         /// offered a market close instead of being skipped.
         /// </summary>
-        private static bool IsMinimumAlgoFailure(IEnumerable<ValidationFeedback> feedback) => feedback.Any(x => x.ValidationFeedbackType == Models.EngineModels.Algos.Execution.ValidationFeedbackType.Error && (x.PropertyName.Contains("Size", StringComparison.OrdinalIgnoreCase) || x.PropertyName.Contains("Quantity", StringComparison.OrdinalIgnoreCase)));
+        private static bool IsMinimumAlgoFailure(IEnumerable<ValidationFeedback> feedback) => feedback.Any(x => x.ValidationFeedbackType == MITEVEX.Models.EngineModels.Algos.Execution.ValidationFeedbackType.Error && (x.PropertyName.Contains("Size", StringComparison.OrdinalIgnoreCase) || x.PropertyName.Contains("Quantity", StringComparison.OrdinalIgnoreCase)));
 
         private async Task ConfirmBulkCloseAsync(long chatId, BulkCloseSession session)
         {
@@ -786,7 +786,7 @@ namespace MITEVEX.Engine.TelegramBot.Controllers
                 }
                 catch (Exception ex)
                 {
-                    await Logger.Error(ex, nameof(ConfirmBulkCloseAsync));
+                    await _logger.Error(ex, nameof(ConfirmBulkCloseAsync));
                     failures++;
                 }
             }
@@ -819,7 +819,7 @@ namespace MITEVEX.Engine.TelegramBot.Controllers
                 }
                 catch (Exception ex)
                 {
-                    await Logger.Error(ex, nameof(ConfirmBulkCloseAsync));
+                    await _logger.Error(ex, nameof(ConfirmBulkCloseAsync));
                     failures++;
                 }
             }
@@ -884,7 +884,7 @@ namespace MITEVEX.Engine.TelegramBot.Controllers
             }
             catch (Exception ex)
             {
-                await Logger.Error(ex, nameof(CloseAtMarketAsync));
+                await _logger.Error(ex, nameof(CloseAtMarketAsync));
                 failure = "An unexpected error occurred while submitting the market close.";
             }
 
@@ -985,7 +985,7 @@ namespace MITEVEX.Engine.TelegramBot.Controllers
             }
             catch (Exception ex)
             {
-                await Logger.Error(ex, nameof(CloseWithAlgoAsync));
+                await _logger.Error(ex, nameof(CloseWithAlgoAsync));
                 await ShowResultAsync(chatId, detailsSession.Position, "Close algo", true, false, "An unexpected error occurred while starting the close algo.");
             }
         }

@@ -94,7 +94,7 @@ public sealed partial class TradeTelegramController : BaseTelegramController
         var sellPrice = source == "bid" || source.StartsWith("bidp", StringComparison.Ordinal);
         if (!buyPrice && !sellPrice)
             return false;
-        var bbo = buyPrice ? session.Bbo.Offer : session.Bbo.Bid;
+        var bbo = (buyPrice ? session.Bbo.Offer : session.Bbo.Bid) ?? 0;
         if (bbo <= 0)
             return false;
         var offset = source switch

@@ -170,7 +170,7 @@ namespace MITEVEX.Engine.TelegramBot.Controllers
                     DirectLimitPriceButtons(session),
                     instrument.SupportedTimeInForce.Where(x => x is TimeInForce.GoodTillMinutes or TimeInForce.GoodTillVolumeClockTime or TimeInForce.GoodTillBlock)
                         .OrderBy(x => x switch { TimeInForce.GoodTillMinutes => 0, TimeInForce.GoodTillVolumeClockTime => 1, _ => 2 })
-                        .Select(x => new InlineKeyboardButton((session.ExpiryTimeInMinutes == x ? "✓ " : string.Empty) + TicketValueFormatter.FormatTimeInForce(x)) { CallbackData = new CallbackQueryCallbackData("trade/tif", x.ToString()).ToString() }).ToList(),
+                        .Select(x => new InlineKeyboardButton((session.SelectedTimeInForce == x ? "✓ " : string.Empty) + TicketValueFormatter.FormatTimeInForce(x)) { CallbackData = new CallbackQueryCallbackData("trade/tif", x.ToString()).ToString() }).ToList(),
                     new List<InlineKeyboardButton>{new InlineKeyboardButton((session.ReduceOnly ? "✓ " : string.Empty) + "Reduce Only") { CallbackData = new CallbackQueryCallbackData("trade/flag", "reduce").ToString() }, new InlineKeyboardButton((session.PostOnly ? "✓ " : string.Empty) + "Post Only") { CallbackData = new CallbackQueryCallbackData("trade/flag", "post").ToString() }}
                 }.Where(x => x.Count > 0));
             }

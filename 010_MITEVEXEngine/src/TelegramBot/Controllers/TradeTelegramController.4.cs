@@ -72,7 +72,7 @@ public sealed partial class TradeTelegramController : BaseTelegramController
         }
         catch (Exception ex)
         {
-            await fyk.Error(ex, nameof(TryConvertToUserCurrencyAsync));
+            await _logger.Error(ex, nameof(TryConvertToUserCurrencyAsync));
             return null;
         }
     }

@@ -78,9 +78,9 @@ namespace MITEVEX.Engine.TelegramBot.Controllers
                     ReduceOnly = !instrument.HedgeMode && session.ReduceOnly,
                     PostOnly = session.PostOnly,
                     MinValueInDefaultQuantityCurrency = minValue ?? 0m,
-                    MaxOrderSize = instrument.RoundToQuantityStepSize(AlgoUIHelper.GetAdaptiveChaseMaxClipSizeFromAggressionLevel(tradingDefaults, aggressionLevel).GetMaxClipSizeFromMaxOrderSizePercentageOfTotal(signedQuantity, minValue ?? 0m, instrument)),
-                    MinOrderSize = instrument.RoundToQuantityStepSize(AlgoUIHelper.GetAdaptiveChaseMinClipSizeFromAggressionLevel(tradingDefaults, aggressionLevel).GetMinClipSizeFromAggressionLevel(signedQuantity, minValue ?? 0m, instrument)),
-                    ChaseDistance = instrument.RoundPriceStepSizeUp(AlgoUIHelper.GetAdaptiveChaseOrderbookLevelFromAggressionLevel(tradingDefaults, aggressionLevel).GetOrderbookLevelFromAgressionLevel(bestPrice))
+                    MaxOrderSize = instrument.RoundToQuantityStepSize(AlgoUIHelper.GetMaxClipSizeFromMaxOrderSizePercentageOfTotal(AlgoUIHelper.GetAdaptiveChaseMaxClipSizeFromAggressionLevel(tradingDefaults, aggressionLevel), signedQuantity, minValue ?? 0m, instrument)),
+                    MinOrderSize = instrument.RoundToQuantityStepSize(AlgoUIHelper.GetMinClipSizeFromAggressionLevel(AlgoUIHelper.GetAdaptiveChaseMinClipSizeFromAggressionLevel(tradingDefaults, aggressionLevel), signedQuantity, minValue ?? 0m, instrument)),
+                    ChaseDistance = instrument.RoundPriceStepSizeUp(AlgoUIHelper.GetOrderbookLevelFromAgressionLevel(AlgoUIHelper.GetAdaptiveChaseOrderbookLevelFromAggressionLevel(tradingDefaults, aggressionLevel), bestPrice))
                 };
 
                 // Records the chosen strategy for display only. It does not affect the derived
@@ -109,98 +109,76 @@ namespace MITEVEX.Engine.TelegramBot.Controllers
             }
         }
 
-        private async Task<(ISWExchange Exchange, AccountInstrumentDTO Instrument, SmartTWAPParams Params, string? Error)> BuildSmartTwapParametersAsync(TradeSession session)
+        /// <summary>
+        /// Returns Params only when every check and the minimum-size validation pass; otherwise Error
+        /// holds a user-facing message. Account and Instrument may still be returned alongside an error
+        /// once they have been resolved.
+        /// </summary>
+        private async Task<(ISWExchange? Account, AccountInstrumentDTO? Instrument, SmartTWAPParams? Params, string? Error)> BuildSmartTwapParametersAsync(TradeSession session)
         {
-            if (session.Exchange == null || session.SelectedInstrument == null || session.SelectedTicket != TicketType.SmartTWAP)
-            {
+            if (session.Exchange == null ||
+                session.SelectedInstrument == null ||
+                session.SelectedTicket != TicketType.SmartTWAP)
                 return (null, null, null, "The selected ticket is unavailable.");
-            }
 
-            if (!TryGetAccount(session.Exchange.SWExchangeInfo.KeyDTO.UniqueId, out var exchange) || exchange == null || !exchange.TryGetAccountInstrument(session.SelectedInstrument.SymbolSW, out var instrument))
-            {
+            // Re-resolves the live account and instrument by key id and symbol, so validation uses
+            // live data rather than the copy held in the session.
+            if (!TryGetAccount(session.Exchange.SWExchangeInfo.KeyDTO.UniqueId, out var account) ||
+                account == null ||
+                !account.TryGetAccountInstrument(session.SelectedInstrument.SymbolSW, out var instrument))
                 return (null, null, null, "The live account or instrument is unavailable.");
-            }
 
+            // The session switches to the live instrument before recalculating, because the quantity
+            // and target checks below read the recalculated session fields.
             session.SelectedInstrument = instrument;
             await RecalculateTicketQuantityAsync(session, true);
 
-            if (!session.LimitQuantity.HasValue || session.LimitQuantity.Value <= 0)
-            {
-                var message = await GetMinimumOrderRequirementMessageAsync(instrument, ExecutionAlgoName.SmartTWAP);
-                return (exchange, instrument, null, message);
-            }
+            if (session.TargetValueInUserCurrency == null ||
+                session.TargetValueInUserCurrency.Value <= 0 ||
+                session.LimitQuantity == null ||
+                session.LimitQuantity.Value <= 0)
+                return (account, instrument, null, await GetMinimumOrderRequirementMessageAsync(instrument, ExecutionAlgoName.SmartTWAP));
 
-            // Setting both is rejected because the duration branch below would otherwise silently
-            // win over the end time.
-            if (session.DurationMinutes.HasValue && session.EndLocalTime.HasValue)
-            {
-                return (exchange, instrument, null, "Use either Smart TWAP duration or end time, not both.");
-            }
+            if (session.SmartTwapTimeMinutes == null || session.SmartTwapTimeMinutes.Value < 5)
+                return (account, instrument, null, "Select a total time of at least 5 minutes.");
+
+            if (session.ReduceOnly && !TicketReduceOnlySupported(session))
+                return (account, instrument, null, "Reduce Only is not supported for SmartTWAP on this instrument.");
 
             try
             {
-                var bestPrice = session.SelectedBuySell == BuySell.Buy ? session.Bbo?.Bid ?? 0m : session.Bbo?.Offer ?? 0m;
-                if (bestPrice <= 0)
-                {
-                    return (exchange, instrument, null, "Live best bid/offer pricing is unavailable.");
-                }
-
-                var signedQuantity = session.SelectedBuySell == BuySell.Buy ? session.LimitQuantity.Value : -session.LimitQuantity.Value;
-                var minValue = await InstrumentHelper.GetMinimumValueInDefaultQuantityCurrency(_currencyConverter, instrument, bestPrice);
-                var now = DateTime.UtcNow;
-                // The end time is read as server local time regardless of its stored Kind, then
-                // converted to UTC, so a user in another zone gets a shifted end.
-                var endLocalUtc = session.EndLocalTime.HasValue ? DateTime.SpecifyKind(session.EndLocalTime.Value, DateTimeKind.Local).ToUniversalTime() : (DateTime?)null;
-                // Precedence is explicit duration, then minutes until the end time, then 60. A
-                // past end time still yields 0.01 minutes rather than zero or negative. Example:
-                // end 30 minutes ahead gives 30.
-                var durationMinutes = session.DurationMinutes ?? (endLocalUtc.HasValue ? Math.Max(0.01, (endLocalUtc.Value - now).TotalMinutes) : 60);
-                // Clip value targets scale with run length at 25 (min) and 100 (max) per hour.
-                // Example: 30 minutes gives 12.5 and 50; 120 minutes gives 50 and 200.
-                var minClipSize = await instrument.GetMinClipSizeFromTargetValueInDefaultQuantityCurrency(_currencyConverter, 25m * (decimal)(durationMinutes / 60.0), bestPrice);
-                var maxClipSize = await instrument.GetMaxClipSizeFromTargetValueInDefaultQuantityCurrency(_currencyConverter, 100m * (decimal)(durationMinutes / 60.0), bestPrice);
+                // A buy is priced at the offer and a sell at the bid. A missing BBO gives 0, which is
+                // rejected below.
+                var price = session.SelectedBuySell == BuySell.Buy ? session.Bbo?.Offer ?? 0 : session.Bbo?.Bid ?? 0;
+                if (price <= 0)
+                    return (account, instrument, null, "Live best bid/offer pricing is unavailable.");
 
                 var parameters = new SmartTWAPParams
                 {
-                    ApiKeyDTO = exchange.SWExchangeInfo.KeyDTO,
+                    ApiKeyDTO = account.SWExchangeInfo.KeyDTO,
                     SymbolSW = instrument.SymbolSW,
-                    TotalOrderQuantity = signedQuantity,
+                    TotalOrderQuantity = session.SelectedBuySell != BuySell.Sell ? session.LimitQuantity!.Value : -session.LimitQuantity!.Value,
+                    TotalTimeSpanInSeconds = (int)Math.Round(session.SmartTwapTimeMinutes!.Value * 60, MidpointRounding.AwayFromZero),
                     OrderSide = GetOrderSide(session, instrument),
+                    DeviationPercent = session.SmartTwapDeviation,
                     ReduceOnly = !instrument.HedgeMode && session.ReduceOnly,
-                    PostOnly = session.PostOnly,
-                    MinValueInDefaultQuantityCurrency = minValue ?? 0m,
-                    MaxOrderSize = instrument.RoundToQuantityStepSize(maxClipSize ?? AlgoUIHelper.MaxAlgoOrderSizeWorthXCurrencyIfMinSizeDoesNotExist),
-                    MinOrderSize = instrument.RoundToQuantityStepSize(minClipSize ?? AlgoUIHelper.MinAlgoOrderSizeWorthXCurrencyIfMinSizeDoesNotExist)
+                    MinValueInDefaultQuantityCurrency = await _currencyConverter.GetMinimumValueInDefaultQuantityCurrency(instrument, price) ?? 0
                 };
 
-                // The duration flag tells the order to ignore the end time field.
-                if (session.DurationMinutes.HasValue)
-                {
-                    parameters.OverrideEndTimeWithDuration = true;
-                    parameters.DurationInMinutes = session.DurationMinutes.Value;
-                }
-                else
-                {
-                    parameters.OverrideEndTimeWithDuration = false;
-                    // Stored as an OLE Automation date. Without an end time this is now plus the
-                    // 60-minute default.
-                    parameters.EndTimeInUTC = (endLocalUtc ?? now.AddMinutes(durationMinutes)).ToOADate();
-                }
-
-                var validationFeedback = await _executionAlgoHelper.GetValdidationFeedBack(ExecutionAlgoName.SmartTWAP, parameters, OrderCreationSource.SmartQuant);
-                var firstBlocking = validationFeedback.FirstOrDefault(x =>
-                    x.ValidationFeedbackType == ValidationFeedbackType.Error ||
-                    x.ValidationFeedbackType == ValidationFeedbackType.UserDataMissing ||
-                    x.ValidationFeedbackType == ValidationFeedbackType.InstrumentDataMissing);
-
-                return firstBlocking == null
-                    ? (exchange, instrument, parameters, null)
-                    : (exchange, instrument, null, firstBlocking.Message);
+                var valid = await _executionAlgoHelper.GetValdidationFeedBack(ExecutionAlgoName.SmartTWAP, parameters, OrderCreationSource.Telegram);
+                // Only the minimum quantity, minimum value and lot-size violations block here. Any
+                // other feedback type lets the parameters through.
+                var feedback = valid.FirstOrDefault(x => x.ValidationFeedbackType == ValidationFeedbackType.MinOrderQuantityViolated || x.ValidationFeedbackType == ValidationFeedbackType.MinOrderValueViolated || x.ValidationFeedbackType == ValidationFeedbackType.MinValueLotSizeViolated);
+                return feedback == null
+                    ? (account, instrument, parameters, null)
+                    : (account, instrument, null, feedback.Message);
             }
             catch (Exception ex)
             {
+                // Any exception is logged and turned into a message, so the caller always gets a tuple
+                // back.
                 await _logger.Error(ex, nameof(BuildSmartTwapParametersAsync));
-                return (exchange, instrument, null, "Smart TWAP could not be validated for this instrument.");
+                return (account, instrument, null, "SmartTWAP could not be validated for this instrument.");
             }
         }
     }

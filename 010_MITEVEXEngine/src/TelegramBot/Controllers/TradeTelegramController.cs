@@ -12,6 +12,7 @@ using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Execution;
 using MITEVEX.Utilities;
+using MITEVEX.WebService.Models;
 using MITEVEX.Engine.Utilities;
 using MITEVEX.Engine.TelegramBot.Telemetry;
 using MITEVEX.Engine.TelegramBot.Trade;
@@ -133,7 +134,7 @@ public sealed partial class TradeTelegramController(
     {
         // Entries without both an exchange name and a site are ignored without any reply.
         if (entry.ExchangeName is not ExchangeName exchangeName ||
-            entry.ExchangeSite is not Site site)
+            entry.ExchangeSite is not ExchangeSite site)
             return;
 
         // Only accounts on the same exchange and site that also list the symbol can take this
@@ -212,7 +213,7 @@ public sealed partial class TradeTelegramController(
                 // quantity is derived from it.
                 session.TargetValueInUserCurrency = value;
                 session.MarkDraftChanged();
-                await RecalculateTicketQuantityAsync(session, keepCurrency: true);
+                await RecalculateTicketQuantityAsync(session, useBboWhenNoPrice: true);
             }
             else if (input == TicketInput.Price)
             {
@@ -220,7 +221,7 @@ public sealed partial class TradeTelegramController(
                 // stored. The quantity is then recalculated against the new price.
                 session.LimitPrice = InstrumentHelper.RoundPriceStepSizeTowardsZero(session.SelectedInstrument!, value);
                 session.MarkDraftChanged();
-                await RecalculateTicketQuantityAsync(session, keepCurrency: false);
+                await RecalculateTicketQuantityAsync(session, useBboWhenNoPrice: false);
             }
             else if (value >= 5m)
             {
@@ -476,7 +477,7 @@ public sealed partial class TradeTelegramController(
             $"`Current quantity: {FormatTicketNumber(session.TargetValueInUserCurrency)} {TelegramHelper.EscapeCodeText(userCurrency)}`{Environment.NewLine}{Environment.NewLine}";
         var text = $"{EditorHeader(session)}{Environment.NewLine}{Environment.NewLine}{current}Enter Order Quantity in {TelegramHelper.EscapeDynamicText(userCurrency)}";
         return BaseSendOrUpdate(_messageIds, chatId, text, [
-            QuantityQuickFillButtons(includeDelta: false),
+            QuantityQuickFillButtons(forceReplace: true),
             new()
             {
                 new InlineKeyboardButton("Cancel")
