@@ -13,6 +13,11 @@ using MITEVEX.Engine.Nannies;
 using MITEVEX.Engine.PC;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Services;
+using MITEVEX.Engine.TelegramBot;
+using MITEVEX.Engine.TelegramBot.Controllers;
+using MITEVEX.Engine.TelegramBot.Services;
+using MITEVEX.Engine.TelegramBot.Telemetry;
+using MITEVEX.Engine.TelegramBot.Trade;
 using MITEVEX.Engine.Time;
 using MITEVEX.Models.DTO.System;
 using MITEVEX.Models.Interfaces;
@@ -127,6 +132,22 @@ namespace MITEVEX.Engine.Startup
             services.AddSingleton<AutomationServicePackage>();
             services.AddSingleton<AutomationManager>();
             services.AddSingleton<IAutomationManager>(provider => provider.GetRequiredService<AutomationManager>());
+
+            // The Telegram bot and its screens; it polls the Bot API once the program resolves it.
+            services.AddSingleton<ITelegramUsageTelemetry, TelegramUsageTelemetry>();
+            services.AddSingleton<ITradeEntrySessionStore, TradeEntrySessionStore>();
+            services.AddSingleton<TelegramWatchlistService>();
+            services.AddSingleton<BaseTelegramController, AccountsTelegramController>();
+            services.AddSingleton<BaseTelegramController, AlgorithmsTelegramController>();
+            services.AddSingleton<BaseTelegramController, BalancesTelegramController>();
+            services.AddSingleton<BaseTelegramController, ExposuresTelegramController>();
+            services.AddSingleton<BaseTelegramController, HomeTelegramController>();
+            services.AddSingleton<BaseTelegramController, OrdersTelegramController>();
+            services.AddSingleton<BaseTelegramController, PositionsTelegramController>();
+            services.AddSingleton<BaseTelegramController, TradeTelegramController>();
+            services.AddSingleton<BaseTelegramController, WatchlistTelegramController>();
+            services.AddSingleton<SWTelegramBot>();
+            services.AddSingleton<ISWTelegramBot>(provider => provider.GetRequiredService<SWTelegramBot>());
         }
 
         /// <summary>
