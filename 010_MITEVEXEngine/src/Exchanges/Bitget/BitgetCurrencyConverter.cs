@@ -1,10 +1,8 @@
 using MITEVEX.Engine.Exchanges.CurrencyConverters;
-using MITEVEX.Engine.Models.JSONModels;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Models.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Enums;
-using MITEVEX.Engine.Exceptions;
 using MITEVEX.Engine.Utilities;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Execution;
@@ -57,9 +55,9 @@ namespace MITEVEX.Engine.Exchanges.Bitget
                 string key = GetKey(price.BaseCurrency, price.QuoteCurrency);
 
                 // Only update if exchange rate node is available and volume is not zero.
-                if (price.BaseCurrency24HrVolume != 0 && _exchangeRateNodes.TryGetValue(key, out ExchangeRateNode? exchangeRateNode))
+                if (price.BaseCurrency24HrVolume is decimal volume && volume != 0 && _exchangeRateNodes.TryGetValue(key, out ExchangeRateNode? exchangeRateNode))
                 {
-                    exchangeRateNode.BaseCurrency24HrVolume = price.BaseCurrency24HrVolume;
+                    exchangeRateNode.BaseCurrency24HrVolume = volume;
                 }
             }
 

@@ -1,7 +1,5 @@
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Credentials;
-using MITEVEX.Engine.Exceptions;
-using MITEVEX.Engine.Extensions;
 using MITEVEX.Engine.Logging;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Enums;
@@ -10,6 +8,7 @@ using System.Net;
 using System.Text;
 using MITEVEX.Engine.Models.Private;
 using MITEVEX.Engine.ServicePackages;
+using StringObjectPair = System.Collections.Generic.KeyValuePair<string, object>;
 
 namespace MITEVEX.Engine.Exchanges.Bitget
 {

@@ -1,7 +1,6 @@
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Credentials;
 using MITEVEX.Engine.Logging;
-using MITEVEX.Engine.Market;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Time;
 using MITEVEX.Models.EngineModels;

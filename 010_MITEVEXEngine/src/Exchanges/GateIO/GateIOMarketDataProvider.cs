@@ -1,18 +1,14 @@
 using Microsoft.Extensions.DependencyInjection;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Exchanges;
-using MITEVEX.Engine.Market;
-using MITEVEX.Engine.Market.MarketSubscriptions;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Utilities;
-using SW.Infrastructure.Extensions;
-using SW.Infrastructure.Web;
-using SW.Infrastructure.Web.WebSocketApi;
 using MITEVEX.Models;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
 using System.Data.Common;
 using System.Text.Json;
+using HttpMethod = MITEVEX.Models.EngineModels.HttpMethod;
 
 namespace MITEVEX.Engine.Exchanges.GateIO;
 
@@ -92,7 +88,7 @@ internal class GateIOMarketDataProvider : MarketDataProviderBase
 
     public async Task SubscribeToSpotTicker(SWSubscribeType subscribeType, string symbolExchange, Func<GateIOTicker, Task> callBack)
     {
-        await SubscribeToMarketDataTopic(_spotTickerSubscribers, subscribeType, symbolExchange, callBack, _spotSocket.SubscribeToTickers, _spotTickers);
+        await SubscribeToMarketDataTopic(_spotTickerSubscribers, subscribeType, symbolExchange, callBack, _spotSocket.SubscribeToTickers, dataDictionary: _spotTickers);
     }
 
     public async Task SubscribeToSpotTrades(SWSubscribeType subscribeType, string symbolExchange, Func<GateIOTrade, Task> callBack)
@@ -359,8 +355,9 @@ internal class GateIOMarketDataProvider : MarketDataProviderBase
         };
         qp.Parameters.Add("currency_pair", currencyPair);
 
-        var response = await Requestor.Query<GateIO_Ticker_Info>(qp);
-        return response.Result!;
+        // The list endpoint answers with a list, here of the one pair asked for.
+        var response = await Requestor.Query<List<GateIO_Ticker_Info>>(qp);
+        return response.Result!.Single();
     }
 
     /// <summary>
@@ -395,8 +392,8 @@ internal class GateIOMarketDataProvider : MarketDataProviderBase
         // 999 steps cover 1000 candles when both ends are counted. E.g. a 1-minute interval gives
         // 999 * 60 = 59,940 s.
         var windowSeconds = (_maxCandlesPerRequest - 1) * estimatedIntervalSeconds;
-        var startSeconds = startDateTime.SecondsFromDateTimeUTC();
-        var endSeconds = endDateTime.SecondsFromDateTimeUTC();
+        var startSeconds = TimeUtils.SecondsFromDateTimeUTC(startDateTime);
+        var endSeconds = TimeUtils.SecondsFromDateTimeUTC(endDateTime);
         // Pages for the expected count plus two of slack, capped at 500. E.g. 2,500 expected gives
         // 2500 / 1000 + 2 = 4 pages.
         var guardedMaxPages = Math.Min(_candleQueryLoopGuard, swInterval.GetExpectedResultCount(startDateTime, endDateTime) / _maxCandlesPerRequest + 2);
@@ -554,7 +551,7 @@ internal class GateIO_Currency_Pair
     [System.Text.Json.Serialization.JsonPropertyName("precision")]
     public int Precision { get; set; }
 
-    [System.Text.Json.Serialization.JsonConverter(typeof(EnumConverter<TradeStatusEnum>))]
+    [System.Text.Json.Serialization.JsonConverter(typeof(System.Text.Json.Serialization.JsonStringEnumConverter<TradeStatusEnum>))]
     [System.Text.Json.Serialization.JsonPropertyName("trade_status")]
     public TradeStatusEnum? TradeStatus { get; set; }
 

@@ -16,7 +16,6 @@ using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Utilities.Buffers;
-using MITEVEX.Utilities.Interfaces;
 using MITEVEX.Engine.Components.Orderbooks;
 using MITEVEX.Engine.Utilities;
 using MITEVEX.Engine.ServicePackages;

@@ -114,6 +114,21 @@ namespace MITEVEX.Engine.Exchanges.HTX
 				qrb.Result = DeserializeObject<T>(qrb.ResultJson, qp, nameof(BuildExchangeErrorIfThereIsInformationInResultDespite2xxStatusCode));
 			}
 		}
+		/// <summary>
+		/// A 2xx reply can still carry an error: "status": "error" with err-code and err-msg (v1), or
+		/// a "code" other than 200 with its message (v2).
+		/// </summary>
+		private void BuildExchangeErrorIfThereIsErrorInformationInResultJson<T>(QueryResponseBase<T> qrb, QueryParameters qp)
+		{
+			var response = DeserializeObject<HTX_Response<object>>(qrb.ResultJson, qp);
+			if (response?.Status == "error" || (response?.Code != null && response.Code != 200))
+			{
+				PopulateExchangeErrorFromQueryParameters(qp, qrb);
+				qrb.ExchangeError.ExchangeErrorJson = qrb.ResultJson;
+				qrb.ExchangeError.SetExchangeErrorMessageAndCode(ExchangeName.HTX, response.ErrorMessage ?? response.Message, response.ErrorCode ?? response.Code.ToString(), _exchangeServicePackage.ExchangeErrorHelper);
+			}
+		}
+
 		protected override void BuildExchangeErrorIfThereIsInformationInResultGivenNon2xxStatusCode<T>(QueryResponseBase<T> qrb, QueryParameters qp)
 		{
 			// On non-2xx replies, the raw response text becomes the error message.

@@ -102,10 +102,6 @@ namespace MITEVEX.Engine.Exchanges.OKX
         }
 
         protected override Task SubscribeToTickers(SWSubscribeType subscribeType, SWInstrument swInstrument, Func<VenueTicker, Task> handler)
-            => Provider.SubscribeToTicker(subscribeType, swInstrument.SymbolExchange, OKXTickerHandler(handler));
-
-        private readonly SWConcDictionary<Func<VenueTicker, Task>, Func<OKX_Ticker, Task>> _okxHandlers = new();
-
-        private Func<OKX_Ticker, Task> OKXTickerHandler(Func<VenueTicker, Task> handler) => _okxHandlers.GetOrAdd(handler, h => t => h(WithKind(ToVenueTicker(t))));
+            => Provider.SubscribeToTicker(subscribeType, swInstrument.SymbolExchange, ForVenueTickers<OKX_Ticker>(handler, t => WithKind(ToVenueTicker(t))));
     }
 }

@@ -39,7 +39,7 @@ namespace MITEVEX.Engine.Exchanges.OKX
                     Valid = true,
                     Name = string.IsNullOrEmpty(config.Label) ? Requestor.Key.AccountName : config.Label,
                     UserID = config.UserId,
-                    Permissions = config.Permissions?.Split(',').ToList(),
+                    Permissions = config.Permissions,
                 };
             }
             catch (ExchangeException ex)

@@ -144,6 +144,14 @@ namespace MITEVEX.Engine.Exchanges
         private Func<VenueTicker, Task> Handler(string feed, SWInstrument swInstrument, Func<SWInstrument, VenueTicker, Task> onTicker)
             => _handlers.GetOrAdd($"{feed}|{swInstrument.SymbolSW}", _ => t => onTicker(swInstrument, t));
 
+        private readonly SWConcDictionary<Func<VenueTicker, Task>, Delegate> _wrapped = new();
+
+        /// <summary>
+        /// The handler, taking the venue's own ticker type; one handler always gets the same wrapper.
+        /// </summary>
+        protected Func<T, Task> ForVenueTickers<T>(Func<VenueTicker, Task> handler, Func<T, VenueTicker> toVenueTicker)
+            => (Func<T, Task>)_wrapped.GetOrAdd(handler, h => (Func<T, Task>)(t => h(toVenueTicker(t))));
+
         protected override Task SubscribeToPricesInternal(SWSubscribeType subscribeType, SWInstrument swInstrument)
             => SubscribeToTickers(subscribeType, swInstrument, Handler("prices", swInstrument, OnTickerForPrices));
 

@@ -1,0 +1,47 @@
+using MITEVEX.Engine.ServicePackages;
+using MITEVEX.Models.EngineModels;
+using MITEVEX.Models.Interfaces;
+using MITEVEX.WebService.Models;
+
+namespace MITEVEX.Engine.Exchanges.HTX
+{
+    /// <summary>
+    /// One HTX account over its signed (HmacSHA256, version 2) REST paths.
+    /// </summary>
+    public class HTXPrivateExchange : PrivateExchangeBase
+    {
+        public HTXPrivateExchange(IEngineBob bob, IEngineHttpRequestorBase requestor, IEngineExchangeServicePackage exchangeServicePackage, IEngineSubWay subWay, ISWFunnel sWFunnel)
+            : base(bob, requestor, exchangeServicePackage, subWay, sWFunnel)
+        {
+        }
+
+        public override async Task Init()
+        {
+            await Requestor.Init();
+        }
+
+        public async Task<List<HTX_Account>> GetAccounts()
+        {
+            var qp = new QueryParameters { EndPoint = "/v1/account/accounts", Method = MITEVEX.Models.EngineModels.HttpMethod.GET, PerformAuthentication = true };
+            return (await Requestor.Query<HTX_Response<List<HTX_Account>>>(qp)).Result.Data;
+        }
+
+        public override async Task<SWApiKeyValidationResultInfo> ValidateApiKey(ValidationParameters validationParameter)
+        {
+            try
+            {
+                await GetAccounts();
+                return new SWApiKeyValidationResultInfo { Valid = true, Name = Requestor.Key.AccountName };
+            }
+            catch (ExchangeException ex)
+            {
+                return new SWApiKeyValidationResultInfo { Valid = false, Error = ex.ExchangeError?.ExchangeErrorMessage ?? ex.Message };
+            }
+        }
+
+        public override Task<Dictionary<string, List<object>>> GetHistoricalTrades(HistoricalTradesParams historicalTradesParams)
+        {
+            throw new NotImplementedException($"{GetType().Name} does not read historical trades yet. Please log a feature request.");
+        }
+    }
+}
