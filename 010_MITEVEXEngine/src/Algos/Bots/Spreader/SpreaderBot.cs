@@ -18,11 +18,9 @@ using MITEVEX.Models.EngineModels.Algos;
 using MITEVEX.Models.EngineModels.Algos.Bots;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.EngineModels.TradingFeedback;
-using MITEVEX.Models.EngineModels.TradingRequest;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Bots;
 using MITEVEX.Models.SubscriptionModels;
-using MITEVEX.Models.WebSocketModels;
 using MITEVEX.Utilities;
 using MITEVEX.Utilities.Buffers;
 
@@ -595,8 +593,8 @@ public class SpreaderBot : Bot, ISpreaderBot
 
     /// <summary>
     /// Checks run in a fixed order. Structural problems return at once, while warnings and some
-    /// errors add to the list and checking goes on. Create treats any result that is not Success,
-    /// warnings included, as a failure.
+    /// errors add to the list and checking goes on. Create treats any result that is not Success
+    /// (a warning) as a failure.
     /// </summary>
     internal static async Task<List<ValidationFeedback>> Validate(BotParametersDTO prms, ISubWay subWay, ITheCurrencyConverter theCurrencyConverter, string userBaseCurrency)
     {
@@ -874,8 +872,8 @@ new()
                 return new BotCreationFeedback(new Exception(errorMessage));
             }
 
-            // Any feedback that is not Success aborts creation with the first message, warnings
-            // included.
+            // Any feedback that is not Success (a warning) aborts creation with the first
+            // message.
             _ = (await Validate(parameters, _botServicePackage.SubWay, _botServicePackage.TheCurrencyConverter, _botServicePackage.EngineSettingsService.GetUserBaseCurrency()))
                                                 .Where(f => f.ValidationFeedbackType != ValidationFeedbackType.Success)
                                                 .ToList()
@@ -2973,7 +2971,7 @@ new()
         }
 
         var maxValue = InstrumentHelper
-                            .GetMaxValueWithSafetyMarginBasedOnOrderTypeInMaxValueCurrency(ai);
+                            .GetMaxValueWithSafetyMarginBasedOnOrderTypeInMaxValueCurrency(ai, OrderType.Limit, TimeInForce.GTC);
 
         if (maxValue != null)
         {
