@@ -48,7 +48,7 @@ namespace MITEVEX.Engine.Exchanges.Bybit
                     Expiry = keyInfo.ExpiredAt,
                     Created = keyInfo.CreatedAt ?? default,
                     UserID = keyInfo.UserID,
-                    Permissions = keyInfo.Permissions.Spot.Concat(keyInfo.Permissions.ContractTrade).Concat(keyInfo.Permissions.Wallet).ToList(),
+                    Permissions = string.Join(",", keyInfo.Permissions.Spot.Concat(keyInfo.Permissions.ContractTrade).Concat(keyInfo.Permissions.Wallet)),
                 };
             }
             catch (ExchangeException ex)
