@@ -2662,27 +2662,29 @@ namespace MITEVEX.Engine.Exchanges
                 ExchangeName.Backtesting => new BacktestingExchange.BacktestingCurrencyConverter(this, _exchangeServicePackage),
 #if VENUES
                 ExchangeName.Binance => new Binance.BinanceCurrencyConverter(this, _exchangeServicePackage),
+#endif
                 ExchangeName.Bitget => new Bitget.BitgetCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.Bybit => new Bybit.BybitCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.Coinbase => new Coinbase.CoinbaseCurrencyConverter(this, _exchangeServicePackage),
-                ExchangeName.CoinGecko => new CoinGecko.CoinGeckoCurrencyConverter(this, _exchangeServicePackage),
-                ExchangeName.CustomBalance => new CustomBalance.CustomBalanceCurrencyConverter(this, _exchangeServicePackage),
-                ExchangeName.Deribit => new Deribit.DeribitCurrencyConverter(this, _exchangeServicePackage),
-#endif
-                ExchangeName.FTX => null,
 #if VENUES
+                ExchangeName.CoinGecko => new CoinGecko.CoinGeckoCurrencyConverter(this, _exchangeServicePackage),
+#endif
+#if VENUES
+                ExchangeName.CustomBalance => new CustomBalance.CustomBalanceCurrencyConverter(this, _exchangeServicePackage),
+#endif
+                ExchangeName.Deribit => new Deribit.DeribitCurrencyConverter(this, _exchangeServicePackage),
+                ExchangeName.FTX => null,
                 ExchangeName.GateIo => new GateIO.GateIOCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.Htx => new HTX.HTXCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.KrakenSpot => new KrakenSpot.KrakenSpotCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.Okx => new OKX.OKXCurrencyConverter(this, _exchangeServicePackage),
-#endif
                 ExchangeName.SimExchange => new SimExchange.SimExchangeCurrencyConverter(this, _exchangeServicePackage),
 #if VENUES
                 ExchangeName.Valr => new VALR.VALRCurrencyConverter(this, _exchangeServicePackage),
+#endif
                 ExchangeName.UPbit => new UPbit.UPbitCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.HyperLiquid => new HyperLiquid.HyperLiquidCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.Lighter => new Lighter.LighterCurrencyConverter(this, _exchangeServicePackage),
-#endif
 
                 _ => throw new NotImplementedException("Please ask a developer to write code to instantiate an ExchangeCurrencyConverter for this instance of Bob: " + ExchangeName.ToString()),
             };

@@ -3,28 +3,34 @@ using MITEVEX.Engine.Credentials;
 using MITEVEX.Engine.Exchanges.BacktestingExchange;
 #if VENUES
 using MITEVEX.Engine.Exchanges.Binance;
+#endif
 using MITEVEX.Engine.Exchanges.Bitget;
 using MITEVEX.Engine.Exchanges.Bybit;
 using MITEVEX.Engine.Exchanges.Coinbase;
-#endif
 using MITEVEX.Engine.Exchanges.ClientSide;
 #if VENUES
 using MITEVEX.Engine.Exchanges.CoinGecko;
+#endif
+#if VENUES
 using MITEVEX.Engine.Exchanges.CustomBalance;
+#endif
 using MITEVEX.Engine.Exchanges.Deribit;
 using MITEVEX.Engine.Exchanges.GateIO;
 using MITEVEX.Engine.Exchanges.HyperLiquid;
 using MITEVEX.Engine.Exchanges.HTX;
+#if VENUES
 using MITEVEX.Engine.Exchanges.KrakenFutures;
+#endif
 using MITEVEX.Engine.Exchanges.KrakenSpot;
 using MITEVEX.Engine.Exchanges.Lighter;
 using MITEVEX.Engine.Exchanges.OKX;
-#endif
 using MITEVEX.Engine.Exchanges.SimExchange;
-#if VENUES
 using MITEVEX.Engine.Exchanges.Trezor;
 using MITEVEX.Engine.Exchanges.UPbit;
+#if VENUES
 using MITEVEX.Engine.Exchanges.VALR;
+#endif
+#if VENUES
 using MITEVEX.Engine.Exchanges.Zerion;
 #endif
 using MITEVEX.Engine.Logging;
@@ -350,6 +356,7 @@ namespace MITEVEX.Engine.Exchanges
 #if VENUES
                 case Enums.ExchangeName.Binance:
                     return new Exchanges.Binance.BinanceSyncContext(exchangeName, _logger, _rateLimitMonitor);
+#endif
                 case Enums.ExchangeName.Bybit:
                     return new Exchanges.Bybit.BybitSyncContext(exchangeName, _logger, _rateLimitMonitor);
                 case Enums.ExchangeName.Coinbase_Advanced:
@@ -370,7 +377,6 @@ namespace MITEVEX.Engine.Exchanges
                     return new Exchanges.GateIO.GateIOSyncContext(exchangeName, _logger, _rateLimitMonitor);
                 case Enums.ExchangeName.Lighter:
                     return new Exchanges.Lighter.LighterSyncContext(exchangeName, _logger, _rateLimitMonitor);
-#endif
                 case Enums.ExchangeName.BacktestingExchange:
                     return new BacktestingSyncContext(exchangeName, _logger, _rateLimitMonitor);
                 default:
@@ -405,6 +411,7 @@ namespace MITEVEX.Engine.Exchanges
 #if VENUES
                 case Enums.ExchangeName.Binance:
                     return new Exchanges.Binance.BinanceSpotHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage, forPrivateExchange);
+#endif
                 case Enums.ExchangeName.Bybit:
                     return new Exchanges.Bybit.BybitHttpRequestor(key, syncContext, restLogger, forPrivateExchange, _exchangeServicePackage);
                 case Enums.ExchangeName.Deribit:
@@ -419,6 +426,7 @@ namespace MITEVEX.Engine.Exchanges
                     return new Exchanges.Trezor.TrezorHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
                 case Enums.ExchangeName.OKX:
                     return new Exchanges.OKX.OKXHttpRequestor(key, syncContext, restLogger, forPrivateExchange, _exchangeServicePackage);
+#if VENUES
                 case Enums.ExchangeName.Zerion:
                     return new Exchanges.Zerion.ZerionHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
 #endif
@@ -429,12 +437,15 @@ namespace MITEVEX.Engine.Exchanges
 #if VENUES
                 case Enums.ExchangeName.VALR:
                     return new Exchanges.VALR.VALRHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
+#endif
                 case Enums.ExchangeName.Coinbase_Advanced:
                     return new Exchanges.Coinbase.CoinbaseHttpRequestor(key, syncContext, restLogger, forPrivateExchange, _exchangeServicePackage);
                 // Custom_Balance shares the CoinGecko requestor.
+#if VENUES
                 case Enums.ExchangeName.Custom_Balance:
                 case Enums.ExchangeName.CoinGecko:
                     return new Exchanges.CoinGecko.CoinGeckoHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
+#endif
                 case Enums.ExchangeName.UPbit:
                     return new Exchanges.UPbit.UPbitHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
                 case Enums.ExchangeName.Bitget:
@@ -443,7 +454,6 @@ namespace MITEVEX.Engine.Exchanges
                     return new MITEVEX.Engine.Exchanges.HyperLiquid.HyperLiquidHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
                 case Enums.ExchangeName.Lighter:
                     return new MITEVEX.Engine.Exchanges.Lighter.LighterExplorerHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
-#endif
                 default:
                     throw new Exception("Unable to locate HttpRequestor for Exchange " + key.ExchangeName.ToString());
             }
@@ -482,6 +492,7 @@ namespace MITEVEX.Engine.Exchanges
 #if VENUES
                 case Enums.ExchangeName.Binance:
                     return new Exchanges.Binance.BinanceMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
+#endif
                 case Enums.ExchangeName.Bybit:
                     return new Exchanges.Bybit.BybitMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.Deribit:
@@ -498,6 +509,7 @@ namespace MITEVEX.Engine.Exchanges
                     return new Exchanges.Coinbase.CoinbaseMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.Bitget:
                     return new Exchanges.Bitget.BitgetMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
+#if VENUES
                 case Enums.ExchangeName.VALR:
                     return new Exchanges.VALR.VALRMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
 #endif
@@ -509,8 +521,11 @@ namespace MITEVEX.Engine.Exchanges
                 case Enums.ExchangeName.Custom_Balance:
                 case Enums.ExchangeName.CoinGecko:
                     return new Exchanges.CoinGecko.CoinGeckoMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
+#endif
+#if VENUES
                 case Enums.ExchangeName.Zerion:
                     return new Exchanges.Zerion.ZerionMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
+#endif
                 case Enums.ExchangeName.Trezor:
                     return new Exchanges.Trezor.TrezorMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.UPbit:
@@ -519,7 +534,6 @@ namespace MITEVEX.Engine.Exchanges
                     return new MITEVEX.Engine.Exchanges.HyperLiquid.HyperLiquidMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.Lighter:
                     return new MITEVEX.Engine.Exchanges.Lighter.LighterMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#endif
                 default:
                     throw new Exception($"Unable to retrieve market data provider for {exchangeName} from SubWay");
             }
@@ -584,6 +598,7 @@ namespace MITEVEX.Engine.Exchanges
                     case Enums.ExchangeName.Binance:
                         exchange = new Exchanges.Binance.BinanceBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
+#endif
                     case Enums.ExchangeName.Bitget:
                         exchange = new Exchanges.Bitget.BitgetBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
@@ -593,12 +608,16 @@ namespace MITEVEX.Engine.Exchanges
                     case Enums.ExchangeName.Coinbase_Advanced:
                         exchange = new Exchanges.Coinbase.CoinbaseBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
+#if VENUES
                     case Enums.ExchangeName.CoinGecko:
                         exchange = new Exchanges.CoinGecko.CoinGeckoBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
+#endif
+#if VENUES
                     case Enums.ExchangeName.Custom_Balance:
                         exchange = new Exchanges.CustomBalance.CustomBalanceBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
+#endif
                     case Enums.ExchangeName.Deribit:
                         Exchanges.Coinbase.CoinbaseBob? coinbaseExchange = null;
                         if (site == Enums.ExchangeSite.Production)
@@ -611,35 +630,39 @@ namespace MITEVEX.Engine.Exchanges
                         }
                         exchange = new Exchanges.Deribit.DeribitBob(bobId, marketDataProvider, _exchangeServicePackage, coinbaseExchange);
                         break;
+#if VENUES
                     case Enums.ExchangeName.Zerion:
                         exchange = new Exchanges.Zerion.ZerionBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
+#endif
                     case Enums.ExchangeName.GateIO:
                         exchange = new Exchanges.GateIO.GateIOBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
                     case Enums.ExchangeName.HTX:
                         exchange = new Exchanges.HTX.HTXBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
+#if VENUES
                     case Enums.ExchangeName.Kraken_Futures:
                         exchange = new Exchanges.KrakenFutures.KrakenFuturesBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
+#endif
                     case Enums.ExchangeName.Kraken_Spot:
                         exchange = new Exchanges.KrakenSpot.KrakenSpotBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
                     case Enums.ExchangeName.OKX:
                         exchange = new Exchanges.OKX.OKXBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
-#endif
                     case Enums.ExchangeName.SimExchange:
                         exchange = new Exchanges.SimExchange.SimExchangeBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
-#if VENUES
                     case Enums.ExchangeName.Trezor:
                         exchange = new Exchanges.Trezor.TrezorBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
+#if VENUES
                     case Enums.ExchangeName.VALR:
                         exchange = new Exchanges.VALR.VALRBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
+#endif
                     case Enums.ExchangeName.UPbit:
                         exchange = new Exchanges.UPbit.UPbitBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
@@ -649,7 +672,6 @@ namespace MITEVEX.Engine.Exchanges
                     case Enums.ExchangeName.Lighter:
                         exchange = new MITEVEX.Engine.Exchanges.Lighter.LighterBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
-#endif
                     default:
                         throw new NotImplementedException("Please ask a developer to write code to instantiate Bob for this Exchange: " + exchangeName.ToString());
                 }
@@ -749,30 +771,36 @@ namespace MITEVEX.Engine.Exchanges
 #if VENUES
                 case Enums.ExchangeName.Binance:
                     return new Exchanges.Binance.BinancePrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
+#endif
                 case Enums.ExchangeName.Bitget:
                     return new Exchanges.Bitget.BitgetPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.Bybit:
                     return new Exchanges.Bybit.BybitPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
+#if VENUES
                 case Enums.ExchangeName.Coinbase_Advanced:
                     return new Exchanges.Coinbase.CoinbasePrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
+#endif
+#if VENUES
                 case Enums.ExchangeName.Custom_Balance:
                     if (_keyFileManager == null) { throw new Exception("_keyFileManager is null and should not be"); }
                     // Custom balance accounts get no bob, even though the bob above is still
                     // fetched or built.
                     return new Exchanges.CustomBalance.CustomBalancePrivateExchange(null, httpRequestor, _exchangeServicePackage, this, _keyFileManager, _swFunnel);
+#endif
                 case Enums.ExchangeName.Deribit:
                     return new Exchanges.Deribit.DeribitPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.GateIO:
                     return new Exchanges.GateIO.GateIOPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.HTX:
                     return new Exchanges.HTX.HTXPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
+#if VENUES
                 case Enums.ExchangeName.Zerion:
                     return new Exchanges.Zerion.ZerionPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
+#endif
                 case Enums.ExchangeName.Kraken_Spot:
                     return new Exchanges.KrakenSpot.KrakenSpotPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.OKX:
                     return new Exchanges.OKX.OKXPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#endif
                 case Enums.ExchangeName.SimExchange:
                     return new Exchanges.SimExchange.SimExchangePrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.BacktestingExchange:
@@ -780,15 +808,17 @@ namespace MITEVEX.Engine.Exchanges
 #if VENUES
                 case Enums.ExchangeName.VALR:
                     return new Exchanges.VALR.VALRPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
+#endif
+#if VENUES
                 case Enums.ExchangeName.Trezor:
                     return new Exchanges.Trezor.TrezorPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
+#endif
                 case Enums.ExchangeName.UPbit:
                     return new Exchanges.UPbit.UPbitPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.HyperLiquid:
                     return new MITEVEX.Engine.Exchanges.HyperLiquid.HyperLiquidPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.Lighter:
                     return new MITEVEX.Engine.Exchanges.Lighter.LighterPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#endif
                 default:
                     throw new NotImplementedException($"Unable to retrieve private exchange for '{key.ExchangeName}' on accountName '{key.AccountName ?? "-no account name-"}' from SubWay");
             }
@@ -843,6 +873,7 @@ namespace MITEVEX.Engine.Exchanges
 #if VENUES
                 case Enums.ExchangeName.Binance:
                     return new BinanceSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
+#endif
                 case Enums.ExchangeName.Bitget:
                     return new BitgetSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
                 case Enums.ExchangeName.Bybit:
@@ -850,12 +881,16 @@ namespace MITEVEX.Engine.Exchanges
                 case Enums.ExchangeName.Coinbase_Advanced:
 
                     return new CoinbaseSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
+#if VENUES
                 case Enums.ExchangeName.Custom_Balance:
                     return new CustomBalanceSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
+#endif
                 case Enums.ExchangeName.Deribit:
                     return new DeribitSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
+#if VENUES
                 case Enums.ExchangeName.Zerion:
                     return new ZerionSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
+#endif
                 case Enums.ExchangeName.GateIO:
                     return new GateIOSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
                 case Enums.ExchangeName.HTX:
@@ -864,18 +899,21 @@ namespace MITEVEX.Engine.Exchanges
                     return new KrakenSpotSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
                 case Enums.ExchangeName.OKX:
                     return new OKXSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
-#endif
                 case Enums.ExchangeName.SimExchange:
                     return new SimExchangeSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
 #if VENUES
                 case Enums.ExchangeName.Trezor:
                     return new TrezorSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
+#endif
+#if VENUES
                 case Enums.ExchangeName.VALR:
                     return new VALRSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
+#endif
                 case Enums.ExchangeName.UPbit:
                     return new UPbitSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
                 case Enums.ExchangeName.HyperLiquid:
                     return new MITEVEX.Engine.Exchanges.HyperLiquid.HyperLiquidSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
+#if VENUES
                 case Enums.ExchangeName.Lighter:
                     return new MITEVEX.Engine.Exchanges.Lighter.LighterSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
 #endif
