@@ -197,7 +197,7 @@ namespace MITEVEX.Engine.Exchanges
         {
             // Returns quietly when the scope id is missing or the model already exists. No
             // snapshot is sent in either case.
-            if (!TryGetScopeIdForNewModel(scope, apiKeyUniqueId, requestorId, topic, out string scopeId, out string uniqueId))
+            if (!TryGetScopeIdForNewModel(ref scope, apiKeyUniqueId, requestorId, topic, out string scopeId, out string uniqueId))
             {
                 return;
             }
@@ -214,7 +214,7 @@ namespace MITEVEX.Engine.Exchanges
 
         public void CreateTokenBucketRateLimitModel(RateLimitScope scope, string apiKeyUniqueId, string requestorId, string topic, int rate, int burst, int timeIntervalInMilliseconds, decimal percQueueLengthToNotify)
         {
-            if (!TryGetScopeIdForNewModel(scope, apiKeyUniqueId, requestorId, topic, out string scopeId, out string uniqueId))
+            if (!TryGetScopeIdForNewModel(ref scope, apiKeyUniqueId, requestorId, topic, out string scopeId, out string uniqueId))
             {
                 return;
             }
@@ -239,10 +239,16 @@ namespace MITEVEX.Engine.Exchanges
         // Resolves the scope id (and the model's unique id) for a model about to be created under
         // `scope`. Returns false if the scope id has no value (`uniqueId` isn't set then) or a model
         // with that unique id already exists.
-        private bool TryGetScopeIdForNewModel(RateLimitScope scope, string apiKeyUniqueId, string requestorId,
+        // The venues' own scope names are charged as the three scopes that requests are looked up
+        // by: a per-user name as User, any other as the key's when one is given, else the Bob's.
+        private bool TryGetScopeIdForNewModel(ref RateLimitScope scope, string apiKeyUniqueId, string requestorId,
             string topic, [MaybeNullWhen(false)] out string scopeId, [MaybeNullWhen(false)] out string uniqueId)
         {
             uniqueId = null;
+            if (scope is not (RateLimitScope.Bob or RateLimitScope.ApiKey or RateLimitScope.User))
+            {
+                scope = scope == RateLimitScope.sharedByUser ? RateLimitScope.User : string.IsNullOrEmpty(apiKeyUniqueId) ? RateLimitScope.Bob : RateLimitScope.ApiKey;
+            }
 
             scopeId = GetRateLimitScopeId(scope, apiKeyUniqueId);
             if (scopeId == null)
@@ -299,7 +305,7 @@ namespace MITEVEX.Engine.Exchanges
 
         public void CreateEndOfPeriodTokenBucketRateLimitModel(RateLimitScope scope, string apiKeyUniqueId, string requestorId, string topic, int limit, TimeSpan timeSpan, decimal percQueueLengthToNotify)
         {
-            if (!TryGetScopeIdForNewModel(scope, apiKeyUniqueId, requestorId, topic, out string scopeId, out string uniqueId))
+            if (!TryGetScopeIdForNewModel(ref scope, apiKeyUniqueId, requestorId, topic, out string scopeId, out string uniqueId))
             {
                 return;
             }

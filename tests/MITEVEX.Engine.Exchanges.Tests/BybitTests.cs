@@ -1,0 +1,91 @@
+using BybitExchange;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using MITEVEX.Engine.Exchanges.Bybit;
+using MITEVEX.Models.DTO.Private;
+using MITEVEX.Models.DTO.Public;
+using MITEVEX.Models.EngineModels;
+using MITEVEX.Models.EngineModels.TradingFeedback;
+using MITEVEX.Models.Interfaces;
+using MITEVEX.WebService.Models;
+
+namespace MITEVEX.Engine.Exchanges.Tests;
+
+/// <summary>
+/// The Bybit stand-in on a free port of this machine, with one account and its key.
+/// </summary>
+public sealed class BybitStandIn : IAsyncLifetime
+{
+    public WebApplication App { get; private set; } = null!;
+    public BybitState State => App.Services.GetRequiredService<BybitState>();
+    public string Address => App.Urls.First();
+
+    public async Task InitializeAsync()
+    {
+        App = BybitExchangeApp.Build(["--port", "0"]);
+        await App.StartAsync();
+    }
+
+    public async Task DisposeAsync() => await App.DisposeAsync();
+}
+
+/// <summary>
+/// Bybit through SubWay, its bob and a loaded key, with the engine's Bybit base addresses set to
+/// the stand-in.
+/// </summary>
+[Collection(SubWayCollection.Name)]
+public class BybitTests : IClassFixture<BybitStandIn>
+{
+    private readonly SubWayFixture _fixture;
+    private readonly BybitStandIn _bybit;
+
+    public BybitTests(SubWayFixture fixture, BybitStandIn bybit)
+    {
+        _fixture = fixture;
+        _bybit = bybit;
+        var settingsService = fixture.Get<IEngineSettingsService>();
+        var settings = settingsService.GetEngineSettingsClone();
+        settings.BybitRestBaseAddress = bybit.Address;
+        settings.BybitWebSocketBaseAddress = bybit.Address.Replace("http://", "ws://");
+        settingsService.UpdateTo(settings);
+    }
+
+    [Fact]
+    public async Task Loads_instruments_and_the_book_trades_and_reads_the_account()
+    {
+        var bob = await _fixture.SubWay.GetBob(ExchangeName.Bybit, SubWayFixture.Site);
+        var instruments = bob.GetSWInstruments();
+        var spot = instruments.Single(i => i.SymbolExchange == "BTCUSDT" && i.InstrumentKind == InstrumentKind.Spot);
+        var perpetual = instruments.Single(i => i.SymbolExchange == "BTCUSDT" && i.InstrumentKind == InstrumentKind.Perpetual);
+
+        var received = new TaskCompletionSource<OrderBookSnapshot>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var subscription = new SWOrderBookSubscription(b => { if (b.Bids.Count > 0) received.TrySetResult(b); return Task.CompletedTask; }, spot, CurrencyType.Base);
+        await bob.SubscribeToSWFullOrderBook(SWSubscribeType.Subscribe, spot.SymbolSW, subscription);
+        var book = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await bob.SubscribeToSWFullOrderBook(SWSubscribeType.Unsubscribe, spot.SymbolSW, subscription);
+        Assert.Equal((59999m, 60001m), (book.Bids[0].Price, book.Offers[0].Price));
+
+        var apiKey = _bybit.State.AddAccount("job");
+        var key = await _fixture.Keys.AddKey(new ApiKeyFullDTO { ExchangeName = ExchangeName.Bybit, Site = SubWayFixture.Site, AccountName = "Bybit", Id = apiKey.Key, Secret = apiKey.Secret });
+        await _fixture.SubWay.LoadKey(key);
+        Assert.True(_fixture.SubWay.TryGetSWExchangeInternal(key.UniqueId, out var exchange), "The Bybit key did not load.");
+        var account = (BybitSWExchange)exchange;
+
+        var placed = await account.PlaceOrder(new SWPlaceLimitOrder { SymbolSW = perpetual.SymbolSW, Quantity = 0.01m, Price = 59000m, TimeInForce = TimeInForce.GoodTillCancel });
+        Assert.NotEqual(TradeState.Failed, placed.TradeState);
+        await SubWayFixture.Eventually(() => account.GetOrders().Any(o => o.Id == placed.ExchangeOrderId && o.OrderState == OrderState.Open), "The order did not rest.");
+
+        var amended = await account.AmendOrder(new SWAmendOrder { OrderId = placed.ExchangeOrderId!, Price = 59100m, Quantity = 0.02m });
+        Assert.NotEqual(TradeState.Failed, amended.TradeState);
+        await SubWayFixture.Eventually(() => account.GetOrders().Any(o => o.Id == placed.ExchangeOrderId && o.Price == 59100m && o.QuantityExchange == 0.02m), "The order was not amended.");
+
+        var order = account.GetOrders().Single(o => o.Id == placed.ExchangeOrderId);
+        var cancelled = await account.CancelOrder(new SWCancelOrder { ApiKeyUniqueId = order.ApiKeyUniqueId, OrderId = order.Id });
+        Assert.NotEqual(TradeState.Failed, cancelled.TradeState);
+        await SubWayFixture.Eventually(() => account.GetOrders().Single(o => o.Id == placed.ExchangeOrderId).OrderState == OrderState.Cancelled, "The order was not cancelled.");
+
+        await account.PlaceOrder(new SWPlaceMarketOrder { SymbolSW = perpetual.SymbolSW, Quantity = -0.1m });
+        await SubWayFixture.Eventually(() => account.GetPositions().Any(p => p.SymbolSW == perpetual.SymbolSW && p.QuantityExchange == -0.1m), "The position did not arrive.");
+        await SubWayFixture.Eventually(() => account.GetBalances().Any(b => b.BaseCurrency == "BTC" && b.BaseCurrency_WalletBalance == 1m), "The balances did not arrive.");
+    }
+}
