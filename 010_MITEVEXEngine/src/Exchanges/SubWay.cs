@@ -18,9 +18,7 @@ using MITEVEX.Engine.Exchanges.Deribit;
 using MITEVEX.Engine.Exchanges.GateIO;
 using MITEVEX.Engine.Exchanges.HyperLiquid;
 using MITEVEX.Engine.Exchanges.HTX;
-#if VENUES
 using MITEVEX.Engine.Exchanges.KrakenFutures;
-#endif
 using MITEVEX.Engine.Exchanges.KrakenSpot;
 using MITEVEX.Engine.Exchanges.Lighter;
 using MITEVEX.Engine.Exchanges.OKX;
@@ -641,11 +639,9 @@ namespace MITEVEX.Engine.Exchanges
                     case Enums.ExchangeName.HTX:
                         exchange = new Exchanges.HTX.HTXBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
-#if VENUES
                     case Enums.ExchangeName.Kraken_Futures:
                         exchange = new Exchanges.KrakenFutures.KrakenFuturesBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
-#endif
                     case Enums.ExchangeName.Kraken_Spot:
                         exchange = new Exchanges.KrakenSpot.KrakenSpotBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
@@ -776,10 +772,8 @@ namespace MITEVEX.Engine.Exchanges
                     return new Exchanges.Bitget.BitgetPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.Bybit:
                     return new Exchanges.Bybit.BybitPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#if VENUES
                 case Enums.ExchangeName.Coinbase_Advanced:
                     return new Exchanges.Coinbase.CoinbasePrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#endif
 #if VENUES
                 case Enums.ExchangeName.Custom_Balance:
                     if (_keyFileManager == null) { throw new Exception("_keyFileManager is null and should not be"); }

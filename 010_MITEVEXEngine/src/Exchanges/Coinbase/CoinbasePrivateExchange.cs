@@ -31,7 +31,7 @@ namespace MITEVEX.Engine.Exchanges.Coinbase
                     Valid = permissions.CanView,
                     Name = Requestor.Key.AccountName,
                     Error = permissions.CanView ? null : "The key may not view the portfolio.",
-                    Permissions = new[] { ("view", permissions.CanView), ("trade", permissions.CanTrade), ("transfer", permissions.CanTransfer) }.Where(p => p.Item2).Select(p => p.Item1).ToList(),
+                    Permissions = string.Join(",", new[] { ("view", permissions.CanView), ("trade", permissions.CanTrade), ("transfer", permissions.CanTransfer) }.Where(p => p.Item2).Select(p => p.Item1)),
                 };
             }
             catch (ExchangeException ex)

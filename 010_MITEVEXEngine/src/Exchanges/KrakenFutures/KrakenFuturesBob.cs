@@ -4,7 +4,6 @@ using MITEVEX.Models.DTO;
 using System.Collections.Generic;
 using MITEVEX.WebService.Models;
 using MITEVEX.Engine.Exchanges.CurrencyConverters;
-using MITEVEX.Engine.WS.Client;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Engine.Models.Public;
 using MITEVEX.Utilities.Buffers;

@@ -11,11 +11,10 @@ namespace MITEVEX.Engine.Exchanges.KrakenFutures
     {
 
         /// <summary>
-        /// Passes the sync context for rate limiting. Sends can be cancelled at the
-        /// HttpRequestMessage level.
+        /// Passes the sync context for rate limiting.
         /// </summary>
         public KrakenFuturesHttpRequestor(ApiKey key, SyncContext syncContext, RestLogger restLogger, IEngineExchangeServicePackage exchangeServicePackage) 
-            : base(key, syncContext, restLogger, exchangeServicePackage, enableHttpRequestMessageCancellationsOnSendCancellation: true) { }
+            : base(key, syncContext, restLogger, exchangeServicePackage) { }
 
         protected override void BuildExchangeErrorIfThereIsInformationInResultDespite2xxStatusCode<T>(QueryResponseBase<T> qrb, QueryParameters qp)
         {
