@@ -803,10 +803,8 @@ namespace MITEVEX.Engine.Exchanges
                 case Enums.ExchangeName.VALR:
                     return new Exchanges.VALR.VALRPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
 #endif
-#if VENUES
                 case Enums.ExchangeName.Trezor:
                     return new Exchanges.Trezor.TrezorPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#endif
                 case Enums.ExchangeName.UPbit:
                     return new Exchanges.UPbit.UPbitPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.HyperLiquid:
@@ -895,10 +893,8 @@ namespace MITEVEX.Engine.Exchanges
                     return new OKXSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
                 case Enums.ExchangeName.SimExchange:
                     return new SimExchangeSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
-#if VENUES
                 case Enums.ExchangeName.Trezor:
                     return new TrezorSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
-#endif
 #if VENUES
                 case Enums.ExchangeName.VALR:
                     return new VALRSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
@@ -907,10 +903,8 @@ namespace MITEVEX.Engine.Exchanges
                     return new UPbitSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
                 case Enums.ExchangeName.HyperLiquid:
                     return new MITEVEX.Engine.Exchanges.HyperLiquid.HyperLiquidSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
-#if VENUES
                 case Enums.ExchangeName.Lighter:
                     return new MITEVEX.Engine.Exchanges.Lighter.LighterSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
-#endif
                 default:
                     throw new NotImplementedException($"Unable to retrieve SW exchange {fullKey.ExchangeName} from SubWay. This Exchange needs to be added by a developer. Please log a feature request.");
             }
