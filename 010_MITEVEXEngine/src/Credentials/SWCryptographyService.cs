@@ -42,11 +42,53 @@ public static class SWCryptographyService
         var settings = engineSettingsService.GetEngineSettingsClone();
         using var ecdsa = ECDsa.Create();
         ecdsa.ImportPkcs8PrivateKey(Convert.FromBase64String(settings.IxnorenServerPrivateKeyBase64), out _);
+        AddHeaders(request, SignedHeaders(ecdsa, request.Method.Method, request.RequestUri!.PathAndQuery, body, settings.IxnorenServerPublicKeyBase64));
+    }
+
+    /// <summary>
+    /// Signs a request to a NewDelhi server the same way, with a client credential's keys (base64
+    /// SubjectPublicKeyInfo and SEC1 EC private key).
+    /// </summary>
+    public static void SignECDSARequest(this HttpRequestMessage request, string body, string publicKey, string privateKey)
+    {
+        using var ecdsa = ImportECPrivateKey(privateKey);
+        AddHeaders(request, SignedHeaders(ecdsa, request.Method.Method, request.RequestUri!.PathAndQuery, body, publicKey));
+    }
+
+    /// <summary>
+    /// The headers that sign a WebSocket upgrade: a GET of the url's path and query with no body.
+    /// </summary>
+    public static Dictionary<string, string> GetWebSocketECDSAHeaderItems(this string url, string publicKey, string privateKey)
+    {
+        using var ecdsa = ImportECPrivateKey(privateKey);
+        return SignedHeaders(ecdsa, HttpMethod.Get.Method, new Uri(url).PathAndQuery, "", publicKey);
+    }
+
+    private static ECDsa ImportECPrivateKey(string privateKey)
+    {
+        var ecdsa = ECDsa.Create();
+        ecdsa.ImportECPrivateKey(Convert.FromBase64String(privateKey), out _);
+        return ecdsa;
+    }
+
+    private static Dictionary<string, string> SignedHeaders(ECDsa ecdsa, string method, string pathAndQuery, string body, string publicKey)
+    {
         var timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
-        var payload = $"{timestamp}{request.Method.Method}{request.RequestUri!.PathAndQuery}{body}";
+        var payload = $"{timestamp}{method}{pathAndQuery}{body}";
         var signature = ecdsa.SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256);
-        request.Headers.Add(TimestampHeader, timestamp);
-        request.Headers.Add(SignatureHeader, Convert.ToBase64String(signature));
-        request.Headers.Add(PublicKeyHeader, settings.IxnorenServerPublicKeyBase64);
+        return new Dictionary<string, string>
+        {
+            [TimestampHeader] = timestamp,
+            [SignatureHeader] = Convert.ToBase64String(signature),
+            [PublicKeyHeader] = publicKey
+        };
+    }
+
+    private static void AddHeaders(HttpRequestMessage request, Dictionary<string, string> headers)
+    {
+        foreach (var (name, value) in headers)
+        {
+            request.Headers.Add(name, value);
+        }
     }
 }

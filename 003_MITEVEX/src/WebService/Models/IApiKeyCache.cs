@@ -1,4 +1,3 @@
-using Org.BouncyCastle.Pqc.Crypto.MLDsa;
 
 namespace MITEVEX.WebService.Models
 {

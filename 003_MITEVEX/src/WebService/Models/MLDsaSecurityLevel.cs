@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Pqc.Crypto.MLDsa;
 using Org.BouncyCastle.Security;
 
 namespace MITEVEX.WebService.Models

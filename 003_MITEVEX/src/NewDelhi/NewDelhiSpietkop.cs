@@ -1,0 +1,157 @@
+using System.Diagnostics;
+using System.Net;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Controllers;
+using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using MITEVEX.Core.Utilities;
+using MITEVEX.Engine.NewDelhi;
+using MITEVEX.Engine.Services;
+using MITEVEX.NewDelhi.Authentication;
+using MITEVEX.NewDelhi.Controllers;
+using ILogger = MITEVEX.Models.Interfaces.ILogger;
+
+namespace MITEVEX.NewDelhi;
+
+/// <summary>
+/// Hosts the NewDelhi API in the program: Kestrel on 127.0.0.1 with the controllers of this
+/// assembly and the /ws WebSocket. The controllers are made from the program's own services, so
+/// they work on the program's SubWay, algos, bots and automations. Every request passes the
+/// signature check first; Debug builds check nothing, as their client side signs nothing.
+/// </summary>
+public sealed class NewDelhiSpietkop : IAPISpietkop
+{
+    private readonly IServiceProvider _services;
+    private readonly ILogger _logger;
+    private WebApplication? _app;
+
+    public NewDelhiSpietkop(IServiceProvider services, ILogger logger)
+    {
+        _services = services;
+        _logger = logger;
+    }
+
+    /// <summary>
+    /// The port the API listens on: HTTP on NewDelhiStatics.HttpPort in Debug builds, else HTTPS on
+    /// NewDelhiStatics.HttpsPort, as LocalHostServerCredentials expects. 0 takes a free port.
+    /// </summary>
+    public int Port { get; set; } = BuildConfigStatics.IsDebug ? NewDelhiStatics.HttpPort : NewDelhiStatics.HttpsPort;
+
+    /// <summary>
+    /// Where the running API answers, with a trailing slash; null while it is stopped.
+    /// </summary>
+    public Uri? BaseAddress { get; private set; }
+
+    public async Task StartAPI()
+    {
+        if (_app != null)
+        {
+            return;
+        }
+
+        var keyCache = new NewDelhiClientPublicKeyCache(_services.GetRequiredService<SW_WebService>().GetNewDelhiClientPublicKeys, _logger, TimeProvider.System);
+        ISignatureVerificationService verification = BuildConfigStatics.IsDebug
+            ? new DebugSignatureVerificationService(keyCache)
+            : new SignatureVerificationService(keyCache);
+        if (BuildConfigStatics.IsNotDebug)
+        {
+            await keyCache.Initialize();
+        }
+
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
+        builder.Logging.ClearProviders();
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, Port, listen =>
+        {
+            if (BuildConfigStatics.IsNotDebug)
+            {
+                listen.UseHttps();
+            }
+        }));
+        // The program owns the process: its signals are not the API's.
+        builder.Services.AddSingleton<IHostLifetime, InProcessLifetime>();
+        builder.Services.AddSingleton<IControllerActivator>(new EngineControllerActivator(_services, ActivatorUtilities.CreateInstance<NewDelhiStatusSource>(_services)));
+        // The client side reads the answers through SWSerializer, so they are written as it writes.
+        builder.Services.AddControllers().AddApplicationPart(typeof(NewDelhiSpietkop).Assembly).AddJsonOptions(json =>
+        {
+            json.JsonSerializerOptions.PropertyNamingPolicy = SWSerializer.DefaultOptions.PropertyNamingPolicy;
+            json.JsonSerializerOptions.NumberHandling = SWSerializer.DefaultOptions.NumberHandling;
+            json.JsonSerializerOptions.IncludeFields = SWSerializer.DefaultOptions.IncludeFields;
+        });
+
+        var app = builder.Build();
+        app.UseWebSockets();
+        app.Use(async (context, next) =>
+        {
+            var (success, message) = await verification.VerifySignature(context);
+            if (!success)
+            {
+                context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+                await context.Response.WriteAsync(message);
+                return;
+            }
+
+            await next(context);
+        });
+        app.MapControllers();
+
+        await app.StartAsync();
+        var scheme = BuildConfigStatics.IsDebug ? Uri.UriSchemeHttp : Uri.UriSchemeHttps;
+        var port = new Uri(app.Urls.First()).Port;
+        BaseAddress = new Uri($"{scheme}://127.0.0.1:{port}/");
+        _app = app;
+        await _logger.Info($"NewDelhi API listening on {BaseAddress}");
+    }
+
+    public void StopAPIIfItIsSet()
+    {
+        var app = Interlocked.Exchange(ref _app, null);
+        if (app == null)
+        {
+            return;
+        }
+
+        BaseAddress = null;
+        // Run off the caller's (UI) thread, so the wait cannot block on its own continuations.
+        Task.Run(async () =>
+        {
+            await app.StopAsync();
+            await app.DisposeAsync();
+        }).GetAwaiter().GetResult();
+    }
+
+    /// <summary>
+    /// Opens the running API's status in the system browser; no API description is served.
+    /// </summary>
+    public void ViewSwagger()
+    {
+        var address = BaseAddress ?? throw new InvalidOperationException("The NewDelhi API is not running.");
+        Process.Start(new ProcessStartInfo(new Uri(address, "api/status").AbsoluteUri) { UseShellExecute = true });
+    }
+
+    private sealed class EngineControllerActivator(IServiceProvider services, NewDelhiStatusSource statusSource) : IControllerActivator
+    {
+        public object Create(ControllerContext context)
+        {
+            var type = context.ActionDescriptor.ControllerTypeInfo.AsType();
+            return type == typeof(StatusController)
+                ? ActivatorUtilities.CreateInstance(services, type, statusSource)
+                : ActivatorUtilities.CreateInstance(services, type);
+        }
+
+        public void Release(ControllerContext context, object controller)
+        {
+        }
+    }
+
+    private sealed class InProcessLifetime : IHostLifetime
+    {
+        public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+        public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+    }
+}
