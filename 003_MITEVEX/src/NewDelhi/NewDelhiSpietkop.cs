@@ -13,7 +13,6 @@ using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.NewDelhi;
 using MITEVEX.Engine.Services;
 using MITEVEX.NewDelhi.Authentication;
-using MITEVEX.NewDelhi.Controllers;
 using ILogger = MITEVEX.Models.Interfaces.ILogger;
 
 namespace MITEVEX.NewDelhi;
@@ -74,7 +73,7 @@ public sealed class NewDelhiSpietkop : IAPISpietkop
         }));
         // The program owns the process: its signals are not the API's.
         builder.Services.AddSingleton<IHostLifetime, InProcessLifetime>();
-        builder.Services.AddSingleton<IControllerActivator>(new EngineControllerActivator(_services, ActivatorUtilities.CreateInstance<NewDelhiStatusSource>(_services)));
+        builder.Services.AddSingleton<IControllerActivator>(new EngineControllerActivator(_services));
         // The client side reads the answers through SWSerializer, so they are written as it writes.
         builder.Services.AddControllers().AddApplicationPart(typeof(NewDelhiSpietkop).Assembly).AddJsonOptions(json =>
         {
@@ -133,15 +132,10 @@ public sealed class NewDelhiSpietkop : IAPISpietkop
         Process.Start(new ProcessStartInfo(new Uri(address, "api/status").AbsoluteUri) { UseShellExecute = true });
     }
 
-    private sealed class EngineControllerActivator(IServiceProvider services, NewDelhiStatusSource statusSource) : IControllerActivator
+    private sealed class EngineControllerActivator(IServiceProvider services) : IControllerActivator
     {
-        public object Create(ControllerContext context)
-        {
-            var type = context.ActionDescriptor.ControllerTypeInfo.AsType();
-            return type == typeof(StatusController)
-                ? ActivatorUtilities.CreateInstance(services, type, statusSource)
-                : ActivatorUtilities.CreateInstance(services, type);
-        }
+        public object Create(ControllerContext context) =>
+            ActivatorUtilities.CreateInstance(services, context.ActionDescriptor.ControllerTypeInfo.AsType());
 
         public void Release(ControllerContext context, object controller)
         {

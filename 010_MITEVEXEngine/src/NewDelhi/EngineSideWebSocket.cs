@@ -84,7 +84,7 @@ namespace MITEVEX.Engine.NewDelhi
             _executionAlgoManager = executionAlgoManager;
             _subWay = subWay;
             _socketNumber++;
-            _incomingMessageBuffer = _bufferManager.CreateAllItemsBuffer(OnSocketMessage, $"NewDelhi WebSocket Incoming Buffer {_socketNumber}");
+            _incomingMessageBuffer = _bufferManager.CreateAllItemsBuffer<string>(OnSocketMessage, $"NewDelhi WebSocket Incoming Buffer {_socketNumber}");
             _outgoingMessageBuffer = _bufferManager.CreateAllItemsBuffer<SWSocketMessage>(SendInternal, $"NewDelhi WebSocket Outgoing Buffer {_socketNumber}");
             // One-shot timer (period -1). PingTimerCallBack re-arms it after each run.
             _pingTimer = new Timer(PingTimerCallBack, null, _pingTimerDelayMS, -1);

@@ -4,6 +4,7 @@ using System.Net.WebSockets;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using MITEVEX.Core.Utilities;
 using MITEVEX.Models.DTO.System;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;
@@ -79,6 +80,31 @@ namespace MITEVEX.Engine.NewDelhi
 
     partial class NewDelhiStatusClient
     {
+        private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(5);
+
+        /// <summary>
+        /// Asks the server's api/status with a signed request every PollInterval until cancelled.
+        /// A failed request throws.
+        /// </summary>
+        private async Task RunAttempt(NewDelhiStatusTarget target, Action<NewDelhiStatusUpdate> receive, CancellationToken cancellationToken)
+        {
+            var config = new ServerCredentialsBase { BaseAddress = target.Endpoint, NewDelhiId = target.NewDelhiId, FriendlyName = target.Endpoint };
+            var signer = await _authenticator.PrepareAsync(config, cancellationToken);
+            var statusUri = new Uri(new Uri(NewDelhiStatics.GetApiRestBaseUrl(config)), "status");
+            using var client = new HttpClient();
+            while (true)
+            {
+                using var request = new HttpRequestMessage(HttpMethod.Get, statusUri);
+                signer.SignHttpRequest(request, "");
+                using var response = await client.SendAsync(request, cancellationToken);
+                response.EnsureSuccessStatusCode();
+                var snapshot = JsonSerializer.Deserialize<NewDelhiStatusSnapshot>(await response.Content.ReadAsStringAsync(cancellationToken), SWSerializer.DefaultOptions);
+                var age = DateTime.UtcNow - snapshot.CapturedAtUtc;
+                receive(new NewDelhiStatusUpdate(NewDelhiStatsConnectionState.Connected, snapshot, AgeAtReceipt: age > TimeSpan.Zero ? age : TimeSpan.Zero));
+                await Task.Delay(PollInterval, cancellationToken);
+            }
+        }
+
         private sealed record StatsDelivery(
             NewDelhiStatusUpdate Update,
             long ReceivedAt);

@@ -45,7 +45,7 @@ namespace MITEVEX.Engine.NewDelhi
                 ServerCpuSampledAtUtc = serverCpu?.DateTimeUtc,
                 LoadedAccounts = accounts.Count,
                 OpenPositions = accounts.Sum(account => account.GetPositions().Count(position => position.QuantityExchange != 0m)),
-                RunningAlgos = _algos.GetSessionAlgos().Count(algo => algo.GetAlgoInfo().State is Models.EngineModels.Algos.Execution.AlgorithmState.Running)
+                RunningAlgos = _algos.GetSessionAlgos().Count(algo => algo.GetAlgoInfo().State is MITEVEX.Models.EngineModels.Algos.Execution.AlgorithmState.Running)
             };
         }
     }

@@ -1,4 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
+using MITEVEX.Core.Utilities;
+using MITEVEX.Core.Utilities.Credentials;
 using MITEVEX.Engine.Algos.Bots;
 using MITEVEX.Engine.Algos.Execution;
 using MITEVEX.Engine.Automations;
@@ -103,14 +105,21 @@ namespace MITEVEX.Engine.Startup
             services.AddSingleton<IJsonErrors>(provider => provider.GetRequiredService<JsonErrors>());
             services.AddSingleton<DiagnosticTool>();
             services.AddSingleton<IDiagnosticTool>(provider => provider.GetRequiredService<DiagnosticTool>());
-            // The trading-server authenticator serves the client side; it is handed in when the
-            // program registers one.
+            // The client side's signer for trading servers: Debug builds send unsigned requests,
+            // others sign with a per-user key registered with the web service.
+            services.AddSingleton<INewDelhiClientKeyRegistrar>(provider => provider.GetRequiredService<SW_WebService>());
+            services.AddSingleton<IPrivateKeyStore>(_ => new FilePrivateKeyStore(FilePathService.GetSettingsFolder()));
+            services.AddSingleton<INewDelhiConnectionAuthenticator>(provider => BuildConfigStatics.IsDebug
+                ? new DebugNewDelhiRequestSigner()
+                : ActivatorUtilities.CreateInstance<NewDelhiConnectionAuthenticator>(provider));
+            services.AddSingleton<INewDelhiStatusClient, NewDelhiStatusClient>();
+            services.AddSingleton<NewDelhiStatusSource>();
             services.AddSingleton(provider => new ExchangeServicePackage(
                 provider.GetRequiredService<ILogger>(), provider.GetRequiredService<OnlineMonitor>(), provider.GetRequiredService<TheCurrencyConverter>(),
                 provider.GetRequiredService<IBufferManager>(), provider.GetRequiredService<ExecutionAlgoManager>(), provider.GetRequiredService<BosSocketTracker>(),
                 provider.GetRequiredService<ExchangeErrorHelper>(), provider.GetRequiredService<SyncSendCoordinator>(), provider.GetRequiredService<IEngineSettingsService>(),
                 provider.GetRequiredService<Cashier>(), provider.GetRequiredService<SW_WebService>(), provider.GetRequiredService<JsonErrors>(),
-                provider.GetRequiredService<IDiagnosticTool>(), provider.GetRequiredService<EngineSideBillingPolicy>(), provider.GetService<INewDelhiConnectionAuthenticator>()!));
+                provider.GetRequiredService<IDiagnosticTool>(), provider.GetRequiredService<EngineSideBillingPolicy>(), provider.GetRequiredService<INewDelhiConnectionAuthenticator>()));
 
             // Execution algos, bots and automations.
             services.AddSingleton<AlgosServicePackage>();

@@ -2,6 +2,8 @@ using System.Net.Http;
 using System.Runtime.InteropServices;
 using MITEVEX.Models.DTO.System;
 using MITEVEX.Models.Interfaces;
+using MITEVEX.Utilities.Buffers;
+using MITEVEX.WebService.Models;
 
 namespace MITEVEX.Engine.Time;
 
@@ -23,6 +25,7 @@ public class TimeHelper
 
     private readonly ILogger _logger;
     private readonly HttpClient _httpClient = new() { Timeout = TimeSpan.FromSeconds(5) };
+    private readonly Dictionary<string, RttSamplingBuffer> _roundTrips = _timeSources.ToDictionary(source => source.Source, _ => new RttSamplingBuffer());
 
     public TimeHelper(ILogger logger)
     {
@@ -107,6 +110,7 @@ public class TimeHelper
             var sent = DateTime.UtcNow;
             using var response = await _httpClient.GetAsync(url);
             var received = DateTime.UtcNow;
+            await _roundTrips[source].AddAsync((received - sent).TotalMilliseconds);
             if (response.Headers.Date is { } serverTime)
             {
                 // The header has whole seconds; the PC time is taken half way through the call.
@@ -120,6 +124,12 @@ public class TimeHelper
         catch (Exception exception)
         {
             await _logger.LogDebugMessageOnce($"Could not read the time of {source}: {exception.Message}");
+        }
+        result.RttStats = _roundTrips[source].GetStats();
+        result.RttStats.HttpRequestorId = source;
+        if (Enum.TryParse<ExchangeName>(source, true, out var exchangeName))
+        {
+            result.RttStats.ExchangeName = exchangeName;
         }
         return result;
     }

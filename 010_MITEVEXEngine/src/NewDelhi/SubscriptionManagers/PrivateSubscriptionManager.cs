@@ -1,9 +1,7 @@
-using Lighter.Signer.Net;
 using MITEVEX.Engine.Exchanges;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.Models.Exchanges;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.SubscriptionModels;
 using MITEVEX.Utilities;
@@ -142,24 +140,24 @@ namespace MITEVEX.Engine.NewDelhi.SubscriptionManagers
             // For this channel the confirmation goes out before subscribing. If subscribing
             // delivers an update at once, the client sees the response first.
             await CreateSuccessfulSubscriptionResponseAndSendItBack(sm, subscriptionType);
-            await _swExchange.SubscribeToRateLimitUpdates(subscriptionType, OnRateLimitsChanged);
+            await _swExchange.SubscribeToRateLimitUpdates(subscriptionType, OnRateLimitsChanged, SWOriginScope.LocalOnly);
         }
         private async Task HandleSWExchangeInfoSubscription(SWSocketMessage sm, SWSubscribeType subscriptionType)
         {
             // Same order as rate limits: the response is sent before the subscription is made.
             await CreateSuccessfulSubscriptionResponseAndSendItBack(sm, subscriptionType);
-            await _swExchange.SubscribeToSWExchangeInfo(subscriptionType, OnSWExchangeInfo);
+            await _swExchange.SubscribeToSWExchangeInfo(subscriptionType, OnSWExchangeInfo, SWOriginScope.LocalOnly);
 
         }
         private async Task HandleRequestorHealthSubscription(SWSocketMessage sm, SWSubscribeType subscriptionType)
         {
-            await  _swExchange.SubscribeToRequestorHealthUpdate(subscriptionType, OnRequestorHealthUpdate);
+            await  _swExchange.SubscribeToRequestorHealthUpdate(subscriptionType, OnRequestorHealthUpdate, SWOriginScope.LocalOnly);
             await CreateSuccessfulSubscriptionResponseAndSendItBack(sm, subscriptionType);
         }
 
         private async Task HandleRestRequestFeedbackSubscription(SWSocketMessage sm, SWSubscribeType subscriptionType)
         {
-            await _swExchange.SubscribeToRestRequestFeedback(subscriptionType,OnRestRequestFeedback);
+            await _swExchange.SubscribeToRestRequestFeedback(subscriptionType,OnRestRequestFeedback, SWOriginScope.LocalOnly);
             await CreateSuccessfulSubscriptionResponseAndSendItBack(sm, subscriptionType);
         }
 
@@ -309,16 +307,16 @@ namespace MITEVEX.Engine.NewDelhi.SubscriptionManagers
                                     false);
                                 break;
                             case SWChannel.RateLimits:
-                                await _swExchange.SubscribeToRateLimitUpdates(SWSubscribeType.UnSubscribe, OnRateLimitsChanged);
+                                await _swExchange.SubscribeToRateLimitUpdates(SWSubscribeType.UnSubscribe, OnRateLimitsChanged, SWOriginScope.LocalOnly);
                                 break;
                             case SWChannel.SWExchangeInfo:
-                                await _swExchange.SubscribeToSWExchangeInfo(SWSubscribeType.UnSubscribe, OnSWExchangeInfo);
+                                await _swExchange.SubscribeToSWExchangeInfo(SWSubscribeType.UnSubscribe, OnSWExchangeInfo, SWOriginScope.LocalOnly);
                                 break;
                             case SWChannel.RequestorHealth:
-                                await _swExchange.SubscribeToRequestorHealthUpdate(SWSubscribeType.UnSubscribe, OnRequestorHealthUpdate);
+                                await _swExchange.SubscribeToRequestorHealthUpdate(SWSubscribeType.UnSubscribe, OnRequestorHealthUpdate, SWOriginScope.LocalOnly);
                                 break;
                             case SWChannel.RestRequestFeedback:
-                                await _swExchange.SubscribeToRestRequestFeedback(SWSubscribeType.UnSubscribe, OnRestRequestFeedback);
+                                await _swExchange.SubscribeToRestRequestFeedback(SWSubscribeType.UnSubscribe, OnRestRequestFeedback, SWOriginScope.LocalOnly);
                                 break;
                         }
                     }

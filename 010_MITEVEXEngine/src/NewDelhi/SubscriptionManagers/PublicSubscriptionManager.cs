@@ -4,7 +4,6 @@ using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
-using MITEVEX.Models.RestResponseModels.Prod;
 using MITEVEX.Models.SubscriptionModels;
 
 namespace MITEVEX.Engine.NewDelhi.SubscriptionManagers

@@ -11,4 +11,8 @@ public record TimeDataDTO
     public long? OracleDeltaMilliseconds { get; set; }
     public long? TimestampDeltaMilliseconds { get; set; }
     public bool Valid { get; set; }
+    /// <summary>
+    /// Round trips of this source's time calls so far.
+    /// </summary>
+    public RttStats? RttStats { get; set; }
 }

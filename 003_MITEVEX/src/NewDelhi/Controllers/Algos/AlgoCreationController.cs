@@ -1,4 +1,3 @@
-using MITEVEX.Core.Utilities.Cipher;
 using MITEVEX.Engine.Algos.Execution;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.EngineModels;
@@ -7,12 +6,9 @@ using Microsoft.AspNetCore.Mvc;
 using MITEVEX.Engine.Services;
 using MITEVEX.WebService.Models;
 using MITEVEX.Engine.Exchanges;
-using MITEVEX.Engine.Exchanges.Base;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using MITEVEX.Models.Interfaces.Orders;
 using MITEVEX.Models.Interfaces.Algos.Execution;
-using MITEVEX.Engine.Algos.Base.Shared.Bases.AlgoBases;
 
 namespace MITEVEX.NewDelhi.Controllers.Algos
 {
@@ -307,7 +303,7 @@ namespace MITEVEX.NewDelhi.Controllers.Algos
         /// </summary>
         private async Task<AlgoCreationFeedback?> InstantiateAndCreateAlgo(ExecutionAlgoName name, ExecutionAlgoParameters parameters)
         {
-            var algoResult = await _executionAlgoHelper.InstantiateSessionAlgo(name, parameters.ApiKeyDTO.UniqueId);
+            (bool success, ISessionAlgo? algoToCreate, ExecutionAlgoParameters? _) algoResult = await _executionAlgoHelper.InstantiateSessionAlgo(name, parameters.ApiKeyDTO.UniqueId);
 
             if (!algoResult.success)
             {

@@ -1,10 +1,8 @@
 using Microsoft.AspNetCore.Mvc;
 using MITEVEX.Models;
-using MITEVEX.Models.Core;
 using MITEVEX.Models.DTO.Public;
 using System.Threading.Tasks;
 using MITEVEX.Models.Interfaces;
-using MITEVEX.Core.StaticTypes;
 using MITEVEX.Engine.PC;
 using MITEVEX.Models.DTO.System;
 using MITEVEX.Engine.Time;
