@@ -75,7 +75,8 @@ public sealed class NewDelhiSpietkop : IAPISpietkop
         builder.Services.AddSingleton<IHostLifetime, InProcessLifetime>();
         builder.Services.AddSingleton<IControllerActivator>(new EngineControllerActivator(_services));
         // The client side reads the answers through SWSerializer, so they are written as it writes.
-        builder.Services.AddControllers().AddApplicationPart(typeof(NewDelhiSpietkop).Assembly).AddJsonOptions(json =>
+        // It leaves null members out, so a model's non-nullable strings are not required.
+        builder.Services.AddControllers(mvc => mvc.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true).AddApplicationPart(typeof(NewDelhiSpietkop).Assembly).AddJsonOptions(json =>
         {
             json.JsonSerializerOptions.PropertyNamingPolicy = SWSerializer.DefaultOptions.PropertyNamingPolicy;
             json.JsonSerializerOptions.NumberHandling = SWSerializer.DefaultOptions.NumberHandling;

@@ -46,6 +46,11 @@ namespace MITEVEX.Engine.NewDelhi
         {
             return channel switch
             {
+                // The data channels the subscription managers serve, grouped as SWChannel groups
+                // them, then the venue channel names.
+                SWChannel.Currencies or SWChannel.Instruments or SWChannel.CurrencyConverterPrices or SWChannel.BBOs or
+                SWChannel.FullOrderbookSnapshots or SWChannel.FullOrderbookDeltas or SWChannel.MarketCandles or SWChannel.Prices or
+                SWChannel.TradeMetadata or SWChannel.Trades or SWChannel.BobInfo or SWChannel.PublicRestRequestFeedback or SWChannel.PublicRateLimits or
                 SWChannel.BINANCE or
                 SWChannel.IXNOREN or
                 SWChannel.BITMEX or
@@ -59,6 +64,9 @@ namespace MITEVEX.Engine.NewDelhi
                 SWChannel.BITMART or
                 SWChannel.HYPERLIQUID => NewDelhiChannelArea.Public,
 
+                SWChannel.Balances or SWChannel.Positions or SWChannel.Orders or SWChannel.Fills or SWChannel.ReconFeedback or
+                SWChannel.AccountInstruments or SWChannel.PrivateRateLimits or SWChannel.SWExchangeInfo or SWChannel.RequestorHealth or
+                SWChannel.PrivateRestRequestFeedback or
                 SWChannel.BINANCE_PRIVATE or
                 SWChannel.IXNOREN_PRIVATE or
                 SWChannel.BITMEX_PRIVATE or
@@ -71,6 +79,8 @@ namespace MITEVEX.Engine.NewDelhi
                 SWChannel.OKX_PRIVATE or
                 SWChannel.BITMART_PRIVATE => NewDelhiChannelArea.Private,
 
+                SWChannel.BotLogs or SWChannel.BotInfo or SWChannel.BotFeedback or SWChannel.BotOrders or SWChannel.BotOrderPlacementFeedback or
+                SWChannel.BotFeedbackSnapshots or SWChannel.SpreadOrderbookSnapshots or SWChannel.SpreaderBotCandles or
                 SWChannel.BINANCE_PRIVATE_BOT or
                 SWChannel.BITMEX_PRIVATE_BOT or
                 SWChannel.COINBASE_PRIVATE_BOT or
@@ -80,12 +90,15 @@ namespace MITEVEX.Engine.NewDelhi
                 SWChannel.ASTER_PRIVATE_BOT or
                 SWChannel.BYBIT_PRIVATE_BOT => NewDelhiChannelArea.Bot,
 
+                SWChannel.AlgoLogs or SWChannel.AlgoInfo or SWChannel.AlgoOrderPlacementFeedback or SWChannel.AlgoOrders or SWChannel.AlgoFeedback or
                 SWChannel.SW_EVENTS or
                 SWChannel.ASTER_EVENTS or
                 SWChannel.BIN_EVENTS or
                 SWChannel.BITM_EVENTS or
                 SWChannel.OKX_EVENTS => NewDelhiChannelArea.Algo,
 
+                SWChannel.AutomationAddUpdateRemove or SWChannel.AutomationFeedback or SWChannel.AutomationConditionUpdate or
+                SWChannel.AutomationUpdate or SWChannel.AutomationReadyStateChanged or
                 SWChannel.BINANCE_PRIVATE_BOT_HISTORY or
                 SWChannel.BITMEX_PRIVATE_BOT_HISTORY or
                 SWChannel.COINBASE_PRIVATE_BOT_HISTORY or

@@ -23,7 +23,8 @@ public class ClientSideHttpRequestor: HttpRequestorBase
         : base(key, syncContext, restLogger, exchangeServicePackage, createDefaultHttpClient: false)
     {
         _requestSigner = requestSigner;
-        URL_LIVE = NewDelhiStatics.GetApiRestBaseUrl(serverConfig);
+        // The server is the same whatever the key's site, so BASE_URL reads it on every site.
+        URL_LIVE = URL_TEST = NewDelhiStatics.GetApiRestBaseUrl(serverConfig);
     }
 
     public override async Task Init()

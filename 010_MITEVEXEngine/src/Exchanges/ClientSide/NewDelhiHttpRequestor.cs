@@ -13,6 +13,7 @@ using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.EngineModels.API;
 using MITEVEX.Models.EngineModels.Automations;
 using System.Net;
+using System.Reflection;
 using MITEVEX.Models.EngineModels;
 using HttpMethod = MITEVEX.Models.EngineModels.HttpMethod;
 using System.Text.Json;
@@ -42,8 +43,9 @@ namespace MITEVEX.Engine.Exchanges.ClientSide
                 exchangeServicePackage)
         {
             _requestSigner = requestSigner;
-            // The live REST base URL is taken from serverConfig.
-            URL_LIVE = NewDelhiStatics.GetApiRestBaseUrl(serverConfig);
+            // The REST base URL is taken from serverConfig. The NewDelhi site is not Live, so
+            // BASE_URL reads URL_TEST: both name the server.
+            URL_LIVE = URL_TEST = NewDelhiStatics.GetApiRestBaseUrl(serverConfig);
         }
 
         /// <summary>
@@ -257,7 +259,9 @@ namespace MITEVEX.Engine.Exchanges.ClientSide
         {
             var queryParameters = new QueryParameters
             {
-                EndPoint = $"algos/create/{name.ToString().ToLower()}",
+                // The name as first declared: ToString may give any alias of the value, and the
+                // routes use these names.
+                EndPoint = $"algos/create/{typeof(ExecutionAlgoName).GetFields(BindingFlags.Public | BindingFlags.Static).First(f => (ExecutionAlgoName)f.GetValue(null)! == name).Name.ToLower()}",
                 Method = HttpMethod.POST,
             };
 

@@ -16,8 +16,10 @@ namespace MITEVEX.Models.EngineModels.Algos.Bots
         Finished = FinishedRunning,
         Uninitiated = None,
         Running_I = Running,
-        AssetsNotAssigned = 6,
-        Error = 7,
-        Initiated = 8
+        // A created bot that has not started monitoring: the spreader sets Initiated, the API and
+        // the view models read AssetsNotAssigned and Ready.
+        AssetsNotAssigned = Ready,
+        Initiated = Ready,
+        Error = 7
     }
 }
