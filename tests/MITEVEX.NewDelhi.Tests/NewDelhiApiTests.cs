@@ -54,6 +54,24 @@ public class NewDelhiApiTests : IClassFixture<NewDelhiHostFixture>
     }
 
     [Fact]
+    public async Task StopAPI_closes_the_port_does_nothing_twice_and_StartAPI_opens_it_again()
+    {
+        IAPISpietkop api = new NewDelhiSpietkop(_host.Engine.Get<IServiceProvider>(), _host.Engine.Get<MITEVEX.Models.Interfaces.ILogger>()) { Port = 0 };
+        await api.StartAPI();
+        var address = ((NewDelhiSpietkop)api).BaseAddress!;
+        using var http = new HttpClient { BaseAddress = address };
+        Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("api/status")).StatusCode);
+
+        api.StopAPIIfItIsSet();
+        await Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync("api/status"));
+        api.StopAPIIfItIsSet();
+        await api.StartAPI();
+        using var again = new HttpClient { BaseAddress = ((NewDelhiSpietkop)api).BaseAddress };
+        Assert.Equal(HttpStatusCode.OK, (await again.GetAsync("api/status")).StatusCode);
+        api.StopAPIIfItIsSet();
+    }
+
+    [Fact]
     public async Task The_status_and_the_public_routes_answer_from_the_program_s_engine()
     {
         await _host.Engine.LoadAccount();
@@ -183,11 +201,12 @@ public class NewDelhiApiTests : IClassFixture<NewDelhiHostFixture>
 
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         var messages = new List<SWSocketMessage>();
-        while (!messages.Any(m => m.FullOrderbookSnapshots is { Count: > 0 }))
+        // The confirmation and the first book may come in either order.
+        while (!messages.Any(m => m.FullOrderbookSnapshots is { Count: > 0 }) || !messages.Any(m => m.SubscriptionResponse != null))
         {
             messages.Add(await Receive(socket, timeout.Token));
         }
-        Assert.Contains(messages, m => m.SubscriptionResponse?.Channel == request.SubscriptionRequest.Channel);
+        Assert.Equal(request.SubscriptionRequest.Channel, messages.First(m => m.SubscriptionResponse != null).SubscriptionResponse!.Channel);
         var book = messages.First(m => m.FullOrderbookSnapshots is { Count: > 0 }).FullOrderbookSnapshots![0];
         Assert.Equal(spot, book.SymbolSW);
         Assert.NotEmpty(book.Bids);
