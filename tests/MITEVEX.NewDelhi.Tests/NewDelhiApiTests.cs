@@ -84,6 +84,11 @@ public class NewDelhiApiTests : IClassFixture<NewDelhiHostFixture>
         Assert.Contains(instruments, i => i.SymbolExchange == "BTCUSDT");
         var unknown = await _host.Http.GetAsync("api/public/999999/instruments");
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+
+        // What View Swagger shows: the description of every route.
+        var description = await _host.Get<JsonElement>("swagger/v1/swagger.json");
+        Assert.True(description.GetProperty("paths").TryGetProperty("/api/status", out _), "The API description lacks the status route.");
+        Assert.True(description.GetProperty("paths").TryGetProperty("/api/private/orders", out _), "The API description lacks the order route.");
     }
 
     [Fact]

@@ -82,6 +82,9 @@ public sealed class NewDelhiSpietkop : IAPISpietkop
             json.JsonSerializerOptions.NumberHandling = SWSerializer.DefaultOptions.NumberHandling;
             json.JsonSerializerOptions.IncludeFields = SWSerializer.DefaultOptions.IncludeFields;
         });
+        // The API description the DevTools' View Swagger opens; models are named by full name, as
+        // several namespaces hold classes of one name.
+        builder.Services.AddSwaggerGen(swagger => swagger.CustomSchemaIds(type => type.FullName));
 
         var app = builder.Build();
         app.UseWebSockets();
@@ -97,6 +100,8 @@ public sealed class NewDelhiSpietkop : IAPISpietkop
 
             await next(context);
         });
+        app.UseSwagger();
+        app.UseSwaggerUI();
         app.MapControllers();
 
         await app.StartAsync();
@@ -125,12 +130,12 @@ public sealed class NewDelhiSpietkop : IAPISpietkop
     }
 
     /// <summary>
-    /// Opens the running API's status in the system browser; no API description is served.
+    /// Opens the running API's Swagger page in the system browser.
     /// </summary>
     public void ViewSwagger()
     {
         var address = BaseAddress ?? throw new InvalidOperationException("The NewDelhi API is not running.");
-        Process.Start(new ProcessStartInfo(new Uri(address, "api/status").AbsoluteUri) { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo(new Uri(address, "swagger").AbsoluteUri) { UseShellExecute = true });
     }
 
     private sealed class EngineControllerActivator(IServiceProvider services) : IControllerActivator
