@@ -4,6 +4,11 @@ using System.Text;
 using MITEVEX.Engine.Services;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.WebService.Models;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 
 namespace MITEVEX.Engine.Credentials;
 
@@ -27,6 +32,29 @@ public static class SWCryptographyService
         var publicKey = Convert.ToBase64String(ecdsa.ExportSubjectPublicKeyInfo());
         var privateKey = Convert.ToBase64String(ecdsa.ExportPkcs8PrivateKey());
         if (!await webService.AddUserAPIPublicKey(publicKey, ApiKeyEncryptionAlgorithm.ECDSA))
+        {
+            throw new InvalidOperationException("The web service did not accept the public key.");
+        }
+        return (publicKey, privateKey);
+    }
+
+    /// <summary>
+    /// An ML-DSA pair of the given level as base64 SubjectPublicKeyInfo and PKCS#8, registered like
+    /// the ECDSA pair. Item1 is the public key and Item2 the private key.
+    /// </summary>
+    public static async Task<(string, string)> GenerateMLDSAKeyPair(SW_WebService webService, IEngineSettingsService engineSettingsService, MLDsaSecurityLevel level)
+    {
+        var generator = new MLDsaKeyPairGenerator();
+        generator.Init(new MLDsaKeyGenerationParameters(new SecureRandom(), level switch
+        {
+            MLDsaSecurityLevel.MLDsa44 => MLDsaParameters.ml_dsa_44,
+            MLDsaSecurityLevel.MLDsa65 => MLDsaParameters.ml_dsa_65,
+            _ => MLDsaParameters.ml_dsa_87
+        }));
+        var pair = generator.GenerateKeyPair();
+        var publicKey = Convert.ToBase64String(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(pair.Public).GetEncoded());
+        var privateKey = Convert.ToBase64String(PrivateKeyInfoFactory.CreatePrivateKeyInfo(pair.Private).GetEncoded());
+        if (!await webService.AddUserAPIPublicKey(publicKey, ApiKeyEncryptionAlgorithm.MLDSA))
         {
             throw new InvalidOperationException("The web service did not accept the public key.");
         }
