@@ -74,8 +74,12 @@ namespace MITEVEX.Engine.Credentials
             }
         }
 
-        public KeyFileProperties GetLoadedKeyFileProperties()
+        public KeyFileProperties? GetLoadedKeyFileProperties()
         {
+            if (FilePath.Length == 0)
+            {
+                return null;
+            }
             var exists = File.Exists(FilePath);
             return new KeyFileProperties
             {

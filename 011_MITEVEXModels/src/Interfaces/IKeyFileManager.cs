@@ -11,7 +11,7 @@ namespace MITEVEX.Models.Interfaces
 
         void SubscribeToOnKeyFileChanged(SWSubscribeType subscribeType, Func<EventArgs, Task> callback);
 
-        KeyFileProperties GetLoadedKeyFileProperties();
+        KeyFileProperties? GetLoadedKeyFileProperties();
 
         Task SetMachineLock(bool isLocked);
 
