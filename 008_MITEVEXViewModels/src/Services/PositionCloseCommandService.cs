@@ -217,7 +217,7 @@ public sealed class PositionCloseCommandService
         if (MITEVEX.Core.ViewModels.Services.Platform.PlatformServices.Dispatcher.CheckAccess())
         {
             // The confirmation view model is disposed as soon as the dialog returns.
-            using var confirmation = new ClosePositionsConfirmationViewModel(action);
+            using var confirmation = new ClosePositionsConfirmationViewModel([], [action]);
             return await MITEVEX.Core.ViewModels.Services.Dialogs.DialogServiceExtensions.ShowDialog(DesktopServices.WindowDialogService, string.Empty, confirmation, "Confirm", "Cancel");
         }
 
@@ -227,7 +227,7 @@ public sealed class PositionCloseCommandService
         {
             try
             {
-                using var confirmation = new ClosePositionsConfirmationViewModel(action);
+                using var confirmation = new ClosePositionsConfirmationViewModel([], [action]);
                 completion.SetResult(await MITEVEX.Core.ViewModels.Services.Dialogs.DialogServiceExtensions.ShowDialog(DesktopServices.WindowDialogService, string.Empty, confirmation, "Confirm", "Cancel"));
             }
             catch (Exception ex)

@@ -14,6 +14,7 @@ using ReactiveUI;
 using ReactiveUI.Binding;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Dashboards;
+using MITEVEX.Core.ViewModels.ViewModels.Docking;
 using MITEVEX.Core.ViewModels.ViewModels.Dashboards.Templates;
 using MITEVEX.Core.ViewModels.ViewModels.Documents;
 using MITEVEX.Models.DTO.Settings;
@@ -81,7 +82,7 @@ public partial class MainViewModel : ShellViewModel, IDisposable
         SideBar.ToggleLogsCommand = ReactiveCommand.Create(ToggleLogs);
         // Seeds HasNoTabs before any DockableCountChanged event arrives.
         HasNoTabs = _factory.DocumentCount == 0;
-        var pinState = ShellPinState.FromSettings(UISettingsService.GetUISettingsClone());
+        var pinState = ShellPinState.FromSettings(DesktopServices.UISettingsService.GetUISettingsClone());
         SideBar.RestorePinState(pinState.IsSideBarPinned);
         Logs.IsPinned = pinState.IsLogsPanelPinned;
         // Panels start open only when they were saved as pinned.
@@ -91,7 +92,7 @@ public partial class MainViewModel : ShellViewModel, IDisposable
         ShellPinPersistence.Observe(
                 this.WhenAnyValue(x => x.SideBar.IsPinned, x => x.Logs.IsPinned, x => x.FeedbackPanel.IsPinned,
                     (sideBar, logs, e) => new ShellPinState(sideBar, logs, e)),
-                UISettingsService)
+                DesktopServices.UISettingsService)
             .DisposeWith(_subscriptions);
 
         // Opening the feedback panel closes the side bar and logs panel, but only while they are
@@ -176,10 +177,8 @@ public partial class MainViewModel : ShellViewModel, IDisposable
             _layout = await layoutTask;
             // The portfolio dashboard is only ensured when the loaded layout actually holds a
             // dashboard with the default portfolio id.
-            if (_factory.Find(_layout, dockable => dockable is InstrumentLinkDashboardViewModel
-                {
-                    LayoutId: DashboardManager.DefaultPortfolioDashboardId
-                }).Any())
+            if (_factory.Find(_layout, dockable => dockable is InstrumentLinkDashboardViewModel dashboard
+                && dashboard.LayoutId == DashboardManager.DefaultPortfolioDashboardId).Any())
             {
                 await _dashboardManager.EnsurePortfolioDashboardAsync();
             }

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Dock.Model.Controls;
 using Dock.Model.Avalonia.Controls;
 using Microsoft.Extensions.DependencyInjection;
-using ReactiveUI;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Core.ViewModels.Services.Platform;
 using MITEVEX.Core.ViewModels.Services.Toasts;
@@ -31,6 +30,7 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 
 namespace MITEVEX.ViewModels.ViewModels;
+using ReactiveUI;
 
 public partial class ShellViewModel : ViewModelBase, IDisposable
 {
@@ -179,8 +179,8 @@ public partial class ShellViewModel : ViewModelBase, IDisposable
         _apiKeysSideBarItem.Dispose();
         _loadedExchangesViewModel.Dispose();
 
-        _trade.Dispose();
-        _portfolio.Dispose();
+        ((IDisposable)_trade).Dispose();
+        ((IDisposable)_portfolio).Dispose();
 
         Commands.Dispose();
         SideBar.Dispose();

@@ -12,5 +12,7 @@ public enum GridSelectionMode
     // The name another part of the program gives multiple selection.
     MultiSelect = Multiple,
     // The coin picker's name for single selection.
-    SingleToggle = Single
+    SingleToggle = Single,
+    // The custom balance editor's name for a grid that selects nothing.
+    Ignore = None
 }

@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels.Dashboards;
 using MITEVEX.Core.ViewModels.ViewModels.Dashboards.Templates;
 using System.Reactive;

@@ -30,7 +30,8 @@ public class LinkTradeTicketWidgetViewModel : InstrumentAwareWidgetViewModel<Tra
                         provider.GetRequiredService<IExecutionAlgoHelper>(),
                         localSelection,
                         provider.GetRequiredService<MITEVEX.ViewModels.Services.UIAutomationRepresentationSource>(),
-                        provider.GetRequiredService<VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration.DataGridConfigurationManager>()),
+                        provider.GetRequiredService<VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration.DataGridConfigurationManager>(),
+                        tradingViewPreview: null),
                     provider.GetRequiredService<InstrumentSelectionService>(),
                     localSelection,
                     "Trade Ticket")

@@ -30,6 +30,15 @@ public class DockFactory : DockFactoryBase
     private IDockFactoryService _dockFactoryService;
     private DashboardManager _dashboardManager;
     private readonly IServiceProvider _provider;
+
+    public DockFactory(IServiceProvider provider, IDockFactoryService dockFactoryService, DashboardManager dashboardManager)
+        : base(provider, () => MainLayoutId)
+    {
+        _provider = provider;
+        _dockFactoryService = dockFactoryService;
+        _dashboardManager = dashboardManager;
+    }
+
     protected override IRootDock CreateRootLayout()
     {
         // Created first so the same instance can be both a tab and the strip's ActiveDockable;

@@ -46,7 +46,7 @@ namespace MITEVEX.ViewModels.ViewModels.KeyFileManager
             // approval is done through CancellationToken, which is cancelled once a check returns
             // true.
             _checkBuilderCodeSignedSubscription =
-                System.Reactive.Linq.Observable.Interval(TimeSpan.FromSeconds(3))
+                global::System.Reactive.Linq.Observable.Interval(TimeSpan.FromSeconds(3))
                     .ObserveOn(RxApp.MainThreadScheduler)
                     .Do(async _ =>
                     {

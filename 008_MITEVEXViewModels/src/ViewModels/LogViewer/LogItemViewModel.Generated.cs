@@ -34,11 +34,11 @@ namespace MITEVEX.ViewModels.ViewModels.LogViewer
            // The base runs first so its handling of the projection is done before this row's own
            // values change.
            base.ApplyPresentationCore(projection, replacedInstance);
-           Id = projection.GetProjectedValue<System.Guid>(__IdColumn);
+           Id = projection.GetProjectedValue<global::System.Guid>(__IdColumn);
            // Both severity columns hold a nullable LoggerLevel, so either value may be null.
-           SeverityIndicator = projection.GetProjectedValue<System.Nullable<MITEVEX.Models.Logging.LoggerLevel>>(__SeverityIndicatorColumn);
-           Severity = projection.GetProjectedValue<System.Nullable<MITEVEX.Models.Logging.LoggerLevel>>(__SeverityColumn);
-           TimeStamp = projection.GetProjectedValue<System.DateTime>(__TimeStampColumn);
+           SeverityIndicator = projection.GetProjectedValue<global::System.Nullable<MITEVEX.Models.Logging.LoggerLevel>>(__SeverityIndicatorColumn);
+           Severity = projection.GetProjectedValue<global::System.Nullable<MITEVEX.Models.Logging.LoggerLevel>>(__SeverityColumn);
+           TimeStamp = projection.GetProjectedValue<global::System.DateTime>(__TimeStampColumn);
            Message = projection.GetProjectedValue<MITEVEX.ViewModels.VirtualDataGrid.Models.UnderlyingDisplayStringValue>(__MessageColumn);
         }
 

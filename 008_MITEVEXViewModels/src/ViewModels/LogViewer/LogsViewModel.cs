@@ -109,7 +109,7 @@ public partial class LogsViewModel : ViewModelBase, IDisposable, IDockableConten
                 settings.ShowColumnSeparators = false;
                 settings.IsRowSmall = true;
             })
-            .WithSort((LogItemGridMetadata.Columns.TimeStamp, System.ComponentModel.ListSortDirection.Descending))
+            .WithSort((LogItemGridMetadata.Columns.TimeStamp, global::System.ComponentModel.ListSortDirection.Descending))
             .WithFilter(MatchesSearch, filterChanged)
             .WithSelectionMode(VirtualGrid.Common.GridSelectionMode.MultiSelect)
             .Connect(_logs);
@@ -256,7 +256,7 @@ public partial class LogsViewModel : ViewModelBase, IDisposable, IDockableConten
         return terms.All(term =>
             log.Message.Contains(term, StringComparison.OrdinalIgnoreCase) ||
             log.Severity.ToString().Contains(term, StringComparison.OrdinalIgnoreCase) ||
-            log.TimeStamp.ToString(_timeStampFormat, System.Globalization.CultureInfo.InvariantCulture)
+            log.TimeStamp.ToString(_timeStampFormat, global::System.Globalization.CultureInfo.InvariantCulture)
                 .Contains(term, StringComparison.OrdinalIgnoreCase));
     }
 

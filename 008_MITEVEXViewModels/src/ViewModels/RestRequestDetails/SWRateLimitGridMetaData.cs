@@ -753,7 +753,7 @@ public class SWRateLimitGridMetaData
             {
                 // Stops at the first value that differs from the first one, since the result can
                 // only be null from then on.
-                if (!System.Collections.Generic.EqualityComparer<MITEVEX.WebService.Models.ExchangeName?>.Default.Equals(first, enumerator.Current))
+                if (!global::System.Collections.Generic.EqualityComparer<MITEVEX.WebService.Models.ExchangeName?>.Default.Equals(first, enumerator.Current))
                     return null;
             }
 

@@ -15,6 +15,9 @@ public enum InstrumentLinkColor
     Pink,
     Teal,
     Brown,
+    Cyan,
+    Magenta,
+    Black,
 
     // The names other parts of the program give the unlinked value.
     White = None,

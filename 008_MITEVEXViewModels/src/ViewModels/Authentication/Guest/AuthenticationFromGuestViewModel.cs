@@ -37,7 +37,7 @@ public class AuthenticationFromGuestViewModel : AuthenticationViewModel
             AuthenticatedEvent -= Authentication_AuthenticatedEvent;
             _cancellationTokenSource.Cancel();
         }
-        catch (System.Exception e)
+        catch (global::System.Exception e)
         {
             GlobalServices.Logger.Error_UI(e, nameof(Authentication_AuthenticatedEvent));
         }

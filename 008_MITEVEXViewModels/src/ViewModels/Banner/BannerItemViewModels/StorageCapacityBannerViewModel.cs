@@ -50,7 +50,7 @@ public partial class StorageCapacityBannerViewModel : BannerItemBaseViewModel
         if (hasStatus && hasValue && value is not null)
         {
             // Uses invariant culture with one decimal place: 3.456 becomes "3.5" on any locale.
-            var capacityGbText = value.Value.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture);
+            var capacityGbText = value.Value.ToString("0.0", global::System.Globalization.CultureInfo.InvariantCulture);
 
             // Only Warning and AccessDenied show the banner. Any other level keeps the defaults
             // and hides it.

@@ -29,7 +29,7 @@ public sealed class ApiKeyGridViewModel : GridViewModelBase, IDisposable
         DataGrid = ApiKeyWithExchangeGridMetadata.CreateDataGrid()
             .ConfigureRow(ConfigureRow)
             .WithColumns(ApiKeyWithExchangeGridMetadata.Columns.All,ApiKeyWithExchangeGridMetadata.Columns.Visible)
-            .WithSort((ApiKeyWithExchangeGridMetadata.Columns.ExchangeName, System.ComponentModel.ListSortDirection.Ascending),(ApiKeyWithExchangeGridMetadata.Columns.Account, System.ComponentModel.ListSortDirection.Ascending))
+            .WithSort((ApiKeyWithExchangeGridMetadata.Columns.ExchangeName, global::System.ComponentModel.ListSortDirection.Ascending),(ApiKeyWithExchangeGridMetadata.Columns.Account, global::System.ComponentModel.ListSortDirection.Ascending))
             .WithColumnChooser()
             .LoadConfiguration(dataGridConfigurationManager, _tableId)
             .Connect(_provider.AllApiKeys);

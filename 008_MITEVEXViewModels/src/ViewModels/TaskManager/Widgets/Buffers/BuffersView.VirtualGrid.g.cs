@@ -103,7 +103,7 @@ RowViewModelFactory = projection => CreateRowViewModel(toggleGroupCommand, confi
         return grid;
     }
 
-    /// <inheritdoc cref="CreateGrid(ISourceCache{BufferStatus,Guid}, VirtualizingRowCollectionOptions{BufferStatus,Guid,BufferStatusViewModel}, IScheduler?, ICommand?, System.Action{BufferStatusViewModel}?, System.Func{Guid,string}?, System.Collections.Generic.IEqualityComparer{Guid}?)"/>
+    /// <inheritdoc cref="CreateGrid(ISourceCache{BufferStatus,Guid}, VirtualizingRowCollectionOptions{BufferStatus,Guid,BufferStatusViewModel}, IScheduler?, ICommand?, global::System.Action{BufferStatusViewModel}?, global::System.Func{Guid,string}?, global::System.Collections.Generic.IEqualityComparer{Guid}?)"/>
     public static DataGridViewModel<BufferStatus, Guid, BufferStatusViewModel> CreateDataGrid(ISourceCache<BufferStatus, Guid> sourceCache, VirtualizingRowCollectionOptions<BufferStatus, Guid, BufferStatusViewModel>? options = null, IScheduler? projectionScheduler = null, Action<BufferStatusViewModel>? configureRow = null, Func<Guid, string>? keyStringSelector = null, IEqualityComparer<Guid>? keyComparer = null)
     {
         if (sourceCache == null)
