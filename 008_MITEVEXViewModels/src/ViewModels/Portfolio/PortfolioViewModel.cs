@@ -229,7 +229,10 @@ public partial class PortfolioViewModel :
     /// Shared initial size for both transfer dialogs.
     /// </summary>
     private readonly DialogSize _walletTransferSize = new DialogSize(400, 500);
-    public void Dispose()
+    /// <summary>
+    /// Explicit implementation, so this runs only through IDisposable.
+    /// </summary>
+    void IDisposable.Dispose()
     {
         _tabManager.DocumentAdded -= OnDocumentCountChanged;
         _tabManager.DocumentRemoved -= OnDocumentCountChanged;

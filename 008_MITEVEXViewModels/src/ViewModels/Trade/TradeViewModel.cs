@@ -181,7 +181,10 @@ namespace MITEVEX.ViewModels.ViewModels.Trade
             TriggerMenuClosure();
         }
 
-        public void Dispose()
+        /// <summary>
+        /// This is an explicit interface member, so it is only reachable through IDisposable.
+        /// </summary>
+        void IDisposable.Dispose()
         {
             _tabManager.DocumentActivated -= OnDocumentActivated;
             _tabManager.DocumentClosed -= OnDocumentClosed;
