@@ -19,10 +19,10 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers
         public partial bool ShowNumberOfClipsToBeUsedInAlgo { get; private set; }
 
         [ObservableProperty]
-        private int? _maxNumberOfClips = null;
+        public partial int? MaxNumberOfClips { get; set; } = null;
 
         [ObservableProperty]
-        private int? _minNumberOfClips = null;
+        public partial int? MinNumberOfClips { get; set; } = null;
 
         public AlgoNumberOfClipsConversionHelperFomattedValue(TicketDataViewModel ticketData) : base(ticketData)
         {
