@@ -21,6 +21,7 @@ using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.Tests;
 using MITEVEX.ViewModels.ViewModels.Exposures;
 using MITEVEX.ViewModels.ViewModels.Orderbook;
+using MITEVEX.ViewModels.ViewModels.RiskMetrics;
 using MITEVEX.ViewModels.ViewModels.Watchlist;
 using MITEVEX.WebService.Models;
 
@@ -77,6 +78,8 @@ public sealed class TradingDesk : IDisposable
         services.AddSingleton<ExposuresDTOSource>();
         services.AddSingleton<ApiKeyWithExchangeSource>();
         services.AddTransient<ExposuresGridViewModel>();
+        services.AddSingleton<RiskMetricsDTOSource>();
+        services.AddTransient<RiskMetricsGridViewModel>();
         services.AddSingleton<VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration.DataGridConfigurationManager>();
         services.AddTransient<WatchlistGridViewModel>();
         services.AddTransient<WatchlistWidgetViewModel>();
