@@ -84,6 +84,7 @@ public sealed class TradingDesk : IDisposable
         services.AddTransient<WatchlistGridViewModel>();
         services.AddTransient<WatchlistWidgetViewModel>();
         services.AddTransient<OrderbookViewModel>();
+        services.AddTransient<MITEVEX.ViewModels.ViewModels.DMA.RecentTrades.RecentTradesViewModel>();
         _services = services.BuildServiceProvider();
 
         // As the program's start-up does once the services exist.
@@ -107,6 +108,11 @@ public sealed class TradingDesk : IDisposable
     /// A service or view model as the program registers it.
     /// </summary>
     public T Get<T>() where T : notnull => _services.GetRequiredService<T>();
+
+    /// <summary>
+    /// A window's own scope, as the DMA window makes one for its instrument selection.
+    /// </summary>
+    public IServiceScope CreateScope() => _services.CreateScope();
 
     /// <summary>
     /// The simulated exchange's bob with its market halted, and its BTC/USDT spot pair.
