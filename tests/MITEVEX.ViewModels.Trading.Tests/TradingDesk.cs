@@ -79,6 +79,8 @@ public sealed class TradingDesk : IDisposable
         services.AddSingleton<ApiKeyWithExchangeSource>();
         services.AddTransient<ExposuresGridViewModel>();
         services.AddSingleton<RiskMetricsDTOSource>();
+        services.AddSingleton<BalancesDTOSource>();
+        services.AddTransient<MITEVEX.ViewModels.ViewModels.Balances.BalancesGridViewModel>();
         services.AddTransient<RiskMetricsGridViewModel>();
         services.AddSingleton<VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration.DataGridConfigurationManager>();
         services.AddTransient<WatchlistGridViewModel>();

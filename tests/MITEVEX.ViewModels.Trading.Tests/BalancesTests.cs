@@ -1,0 +1,40 @@
+using MITEVEX.Models.EngineModels;
+using MITEVEX.ViewModels.ViewModels.Balances;
+
+namespace MITEVEX.ViewModels.Trading.Tests;
+
+/// <summary>
+/// The balances grid as the program creates it, following an account's wallets through a fill.
+/// </summary>
+[Collection(TradingDeskCollection.Name)]
+public class BalancesTests
+{
+    private readonly TradingDesk _desk;
+
+    public BalancesTests(TradingDesk desk)
+    {
+        _desk = desk;
+    }
+
+    [Fact]
+    public async Task A_bought_coin_is_listed_and_the_quote_coin_is_reduced_by_its_cost()
+    {
+        var (_, spot) = await _desk.GetSpot();
+        // The grid is open before the account loads, as the program's balances widget is.
+        var grid = _desk.Get<BalancesGridViewModel>();
+        await grid.InitializeAsync();
+        var account = await _desk.LoadAccount();
+        string key = account.SWExchangeInfo.KeyDTO.UniqueId;
+        SWBalanceDTOViewModel? Row(string coin) => grid.DataGrid.Rows.FirstOrDefault(x => x.ApiKeyUniqueId == key && x.BaseCurrency == coin);
+        await TradingDesk.Eventually(() => Row("USDT") is not null, "The account's balance was not listed.");
+        decimal start = Row("USDT")!.BaseCurrencyWalletBalance.Value!.Value;
+
+        await account.PlaceOrder(new SWPlaceMarketOrder { SymbolSW = spot.SymbolSW, Quantity = 0.01m });
+        var buy = account.GetOrders().Single();
+
+        await TradingDesk.Eventually(() => Row("BTC")?.BaseCurrencyWalletBalance.Value == 0.01m, "The bought coin was not listed.");
+        await TradingDesk.Eventually(() => Row("USDT")!.BaseCurrencyWalletBalance.Value == start - 0.01m * buy.AveragePrice!.Value - (buy.FeesQuoteCurrency ?? 0m),
+            $"The quote coin was not reduced by the cost: {Row("USDT")!.BaseCurrencyWalletBalance.Value}");
+        await grid.StopAsync();
+    }
+}
