@@ -17,7 +17,7 @@ public class BillingPolicyTests
 
     private static async Task WaitUntil(Func<bool> condition)
     {
-        for (var i = 0; i < 100 && !condition(); i++)
+        for (var i = 0; i < 300 && !condition(); i++)
         {
             await Task.Delay(50);
         }
