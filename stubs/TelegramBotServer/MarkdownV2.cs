@@ -1,7 +1,8 @@
 // Stand-in for Telegram's Bot API server (see TelegramBotServerApp.cs): MarkdownV2 read as Telegram
 // reads it. Entities (*bold*, _italic_, __underline__, ~strike~, ||spoiler||, `code`, ```pre```,
 // [text](url), > quotes) give their text; a reserved character outside code that isn't escaped with
-// '\', or an entity left open, is refused as Telegram refuses it.
+// '\' (any character up to code 126 may be escaped, in code too), or an entity left open, is
+// refused as Telegram refuses it.
 using System.Text;
 
 namespace TelegramBotServer;
@@ -85,15 +86,19 @@ public static class MarkdownV2
     }
 
     /// <summary>
-    /// Inside code only '`' and '\' are escaped; returns the index of the closing fence's last
-    /// character.
+    /// Inside code '`' and '\' must be escaped and any other character may be; returns the index of
+    /// the closing fence's last character.
     /// </summary>
     private static int ReadCode(string text, int start, string fence, StringBuilder plain)
     {
         for (int i = start; i < text.Length; i++)
         {
-            if (text[i] == '\\' && i + 1 < text.Length && text[i + 1] is '`' or '\\')
+            if (text[i] == '\\')
             {
+                if (i + 1 == text.Length || text[i + 1] > 126)
+                {
+                    throw Refused("Character '\\' is reserved and must be escaped with the preceding '\\'");
+                }
                 plain.Append(text[++i]);
             }
             else if (string.CompareOrdinal(text, i, fence, 0, fence.Length) == 0)

@@ -169,7 +169,7 @@ namespace MITEVEX.Engine.TelegramBot.Controllers
                 return;
             }
 
-            if (path == "trade/t")
+            if (path == "trade/ticket")
             {
                 // "algo:" callbacks only lead to a toast when the algorithm is unavailable.
                 // Otherwise the mapping below gives null and the switch returns without a change.
