@@ -575,6 +575,8 @@ partial class Program
             // This is resolved only to construct the singleton now. The returned instance is
             // discarded.
             services.GetRequiredService<SWDateTime>();
+            // The Telegram bot polls from its construction while the engine settings enable it.
+            services.GetRequiredService<ISWTelegramBot>();
 
             // One-time engine-layer environment setup.
             MITEVEX.Engine.Startup.EngineStartup.SetupEngineEnvironment();
