@@ -139,7 +139,8 @@ public class TelegramBotTests
         await context.Send("/trade");
         await context.Press("BTC-USDT Perp (USDT)");
         await context.Press("SmartTWAP");
-        await context.Press("+1K");
+        await context.Press("Quantity");
+        await context.Send("1000");
         await context.Press("30m");
 
         await context.Press("🟢 Start");

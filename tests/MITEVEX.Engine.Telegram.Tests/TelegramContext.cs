@@ -71,6 +71,7 @@ public sealed class TelegramContext : IAsyncDisposable
         var settings = Get<IEngineSettingsService>();
         settings.UpdateTo(settings.GetEngineSettingsClone() with
         {
+            UserBaseCurrency = "USD",
             TelegramEnabled = true,
             TelegramBotApiBaseAddress = url,
             TelegramSecrets = new TelegramBotSecrets { BotToken = Token }
