@@ -49,40 +49,31 @@ public class TelegramBotTests
         await account.PlaceOrder(new SWPlaceLimitOrder { SymbolSW = spot.SymbolSW, Quantity = 0.01m, Price = 1000m, TimeInForce = TimeInForce.GoodTillCancel });
         await account.PlaceOrder(new SWPlaceMarketOrder { SymbolSW = perpetual.SymbolSW, Quantity = 0.01m });
         await TelegramContext.Eventually(() => account.GetPositions().Any(p => p.QuantityExchange == 0.01m), "The position did not open.");
-        var favourites = context.Get<IFavouriteInstrumentsService>();
-        var ether = account.Bob.GetSWInstruments().Single(i => i.SymbolExchange == "ETHUSDT");
-        await favourites.AddFavourite(ether);
-        try
-        {
-            var home = await context.Send("/home");
-            Assert.Contains("You have 1 accounts loaded", home!.Text);
-            Assert.Contains(home.Buttons.SelectMany(x => x), x => x.Text == "🛒 Orders (1)");
+        await context.Get<IFavouriteInstrumentsService>().AddFavourite(account.Bob.GetSWInstruments().Single(i => i.SymbolExchange == "ETHUSDT"));
+        var home = await context.Send("/home");
+        Assert.Contains("You have 1 accounts loaded", home!.Text);
+        Assert.Contains(home.Buttons.SelectMany(x => x), x => x.Text == "🛒 Orders (1)");
 
-            var accounts = await context.Press("👝 Accounts");
-            Assert.Contains("Number of loaded accounts: 1", accounts.Text);
-            Assert.Contains("Simulated\n 🟢 Telegram", accounts.Text.Replace("\r", ""));
+        var accounts = await context.Press("👝 Accounts");
+        Assert.Contains("Number of loaded accounts: 1", accounts.Text);
+        Assert.Contains("Simulated\n 🟢 Telegram", accounts.Text.Replace("\r", ""));
 
-            var balances = await context.Send("/balances");
-            Assert.Matches(@"USDT\s+: \$[\d,]+ \(100%\)", balances!.Text);
-            Assert.Contains("Telegram", (await context.Press("Account")).Text);
+        var balances = await context.Send("/balances");
+        Assert.Matches(@"USDT\s+: \$[\d,]+ \(100%\)", balances!.Text);
+        Assert.Contains("Telegram", (await context.Press("Account")).Text);
 
-            var positions = await context.Send("/positions");
-            Assert.Contains("BTC-USDT Perp (USDT) · Simulated", positions!.Text);
-            Assert.Contains("Qty   : 0.01 BTC", positions.Text);
+        var positions = await context.Send("/positions");
+        Assert.Contains("BTC-USDT Perp (USDT) · Simulated", positions!.Text);
+        Assert.Contains("Qty   : 0.01 BTC", positions.Text);
 
-            var orders = await context.Send("/orders");
-            Assert.Contains("BTC/USDT Spot · Simulated", orders!.Text);
-            Assert.Contains("Limit · Buy · Active", orders.Text);
+        var orders = await context.Send("/orders");
+        Assert.Contains("BTC/USDT Spot · Simulated", orders!.Text);
+        Assert.Contains("Limit · Buy · Active", orders.Text);
 
-            Assert.Equal("Nice find, exposures coming soon...", (await context.Send("/exposures"))!.Text);
+        Assert.Equal("Nice find, exposures coming soon...", (await context.Send("/exposures"))!.Text);
 
-            var watchlist = await context.Send("/watchlist");
-            Assert.Contains("ETH/USDT Spot", watchlist!.Text);
-        }
-        finally
-        {
-            await favourites.RemoveFavourite(ether);
-        }
+        var watchlist = await context.Send("/watchlist");
+        Assert.Contains("ETH/USDT Spot", watchlist!.Text);
     }
 
     [Fact]
@@ -137,7 +128,7 @@ public class TelegramBotTests
         await context.Authorize();
         var account = await context.LoadAccount();
         await context.Send("/trade");
-        await context.Press("BTC-USDT Perp (USDT)");
+        await context.Press("ETH/USDT Spot");
         await context.Press("SmartTWAP");
         await context.Press("Quantity");
         await context.Send("1000");
@@ -153,5 +144,24 @@ public class TelegramBotTests
         Assert.True(parameters.TotalOrderQuantity > 0);
         Assert.Contains("Algos (1)", string.Join(" ", result.Buttons.SelectMany(x => x).Select(x => x.Text)) + (await context.Send("/algorithms"))!.Text);
         await algo.Stop(AlgorithmStopReason.StoppedByManual);
+    }
+
+    [Fact]
+    public async Task The_bot_stops_taking_updates_while_the_settings_disable_it_and_answers_them_once_enabled_again()
+    {
+        await using var context = await TelegramContext.StartAsync();
+        await context.Authorize();
+        var settings = context.Get<IEngineSettingsService>();
+        settings.UpdateTo(settings.GetEngineSettingsClone() with { TelegramEnabled = false });
+        await Task.Delay(500);
+
+        context.Telegram.PersonSends(TelegramContext.ChatId, TelegramContext.PersonId, "Ada", "/accounts");
+        await Task.Delay(1000);
+        Assert.Equal(1, context.Telegram.PendingUpdateCount);
+        Assert.Null(context.Latest());
+
+        settings.UpdateTo(settings.GetEngineSettingsClone() with { TelegramEnabled = true });
+        await TelegramContext.Eventually(() => context.Latest() != null, "The bot did not answer once enabled again.");
+        Assert.StartsWith("👝 Accounts", context.Latest()!.Text);
     }
 }

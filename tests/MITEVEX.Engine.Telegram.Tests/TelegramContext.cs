@@ -76,6 +76,8 @@ public sealed class TelegramContext : IAsyncDisposable
             TelegramBotApiBaseAddress = url,
             TelegramSecrets = new TelegramBotSecrets { BotToken = Token }
         });
+        // The favourites the engine starts with are on venues this machine can't reach.
+        Get<IFavouriteInstrumentsService>().UpdateTo([]).GetAwaiter().GetResult();
         // As the program's start-up does: the bot polls from here on.
         Bot = Get<ISWTelegramBot>();
     }
