@@ -58,7 +58,11 @@ public static class TelegramBotServerApp
                 return Results.Json(new { description = e.Message }, statusCode: e.ErrorCode);
             }
         });
-        app.MapGet("/chats/{chatId:long}/messages", (long chatId) => Results.Json(state.Chat(chatId)));
+        app.MapGet("/chats/{chatId:long}/messages", (long chatId) => Results.Json(state.Chat(chatId).Select(message => new
+        {
+            message.MessageId, message.FromBot, message.Text,
+            Buttons = message.Buttons.Select(row => row.Select(button => new { button.Text, button.Data }))
+        })));
         return app;
     }
 
