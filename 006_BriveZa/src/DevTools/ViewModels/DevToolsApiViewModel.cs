@@ -7,6 +7,7 @@ using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.DevTools;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Utilities;
+using MITEVEX.WebService.Models;
 
 namespace BriveZa.DevTools.ViewModels;
 
@@ -19,6 +20,12 @@ public partial class DevToolsApiViewModel : DevToolViewModelBase
    /// </summary>
    private readonly IAPISpietkop _APISpietkop;
    private readonly SW_WebService _SW_WebService;
+
+   public DevToolsApiViewModel(IAPISpietkop aPISpietkop, SW_WebService sW_WebService)
+   {
+      _APISpietkop = aPISpietkop;
+      _SW_WebService = sW_WebService;
+   }
 
 
    /// <summary>

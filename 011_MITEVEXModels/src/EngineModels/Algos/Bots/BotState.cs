@@ -16,9 +16,10 @@ namespace MITEVEX.Models.EngineModels.Algos.Bots
         Finished = FinishedRunning,
         Uninitiated = None,
         Running_I = Running,
-        AssetsNotAssigned = 6,
-        Error = 7,
-        // The engine's bots name the state the view models call Ready Initiated.
-        Initiated = Ready
+        // A created bot that has not started monitoring: the engine's bots set Initiated, the API
+        // reads AssetsNotAssigned and the view models read Ready.
+        AssetsNotAssigned = Ready,
+        Initiated = Ready,
+        Error = 7
     }
 }
