@@ -2666,12 +2666,8 @@ namespace MITEVEX.Engine.Exchanges
                 ExchangeName.Bitget => new Bitget.BitgetCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.Bybit => new Bybit.BybitCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.Coinbase => new Coinbase.CoinbaseCurrencyConverter(this, _exchangeServicePackage),
-#if VENUES
                 ExchangeName.CoinGecko => new CoinGecko.CoinGeckoCurrencyConverter(this, _exchangeServicePackage),
-#endif
-#if VENUES
                 ExchangeName.CustomBalance => new CustomBalance.CustomBalanceCurrencyConverter(this, _exchangeServicePackage),
-#endif
                 ExchangeName.Deribit => new Deribit.DeribitCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.FTX => null,
                 ExchangeName.GateIo => new GateIO.GateIOCurrencyConverter(this, _exchangeServicePackage),

@@ -8,12 +8,8 @@ using MITEVEX.Engine.Exchanges.Bitget;
 using MITEVEX.Engine.Exchanges.Bybit;
 using MITEVEX.Engine.Exchanges.Coinbase;
 using MITEVEX.Engine.Exchanges.ClientSide;
-#if VENUES
 using MITEVEX.Engine.Exchanges.CoinGecko;
-#endif
-#if VENUES
 using MITEVEX.Engine.Exchanges.CustomBalance;
-#endif
 using MITEVEX.Engine.Exchanges.Deribit;
 using MITEVEX.Engine.Exchanges.GateIO;
 using MITEVEX.Engine.Exchanges.HyperLiquid;
@@ -439,11 +435,9 @@ namespace MITEVEX.Engine.Exchanges
                 case Enums.ExchangeName.Coinbase_Advanced:
                     return new Exchanges.Coinbase.CoinbaseHttpRequestor(key, syncContext, restLogger, forPrivateExchange, _exchangeServicePackage);
                 // Custom_Balance shares the CoinGecko requestor.
-#if VENUES
                 case Enums.ExchangeName.Custom_Balance:
                 case Enums.ExchangeName.CoinGecko:
                     return new Exchanges.CoinGecko.CoinGeckoHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
-#endif
                 case Enums.ExchangeName.UPbit:
                     return new Exchanges.UPbit.UPbitHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
                 case Enums.ExchangeName.Bitget:
@@ -515,11 +509,9 @@ namespace MITEVEX.Engine.Exchanges
                     return new Exchanges.SimExchange.SimExchangeMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.BacktestingExchange:
                     return new BacktestingMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#if VENUES
                 case Enums.ExchangeName.Custom_Balance:
                 case Enums.ExchangeName.CoinGecko:
                     return new Exchanges.CoinGecko.CoinGeckoMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#endif
 #if VENUES
                 case Enums.ExchangeName.Zerion:
                     return new Exchanges.Zerion.ZerionMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
@@ -606,16 +598,12 @@ namespace MITEVEX.Engine.Exchanges
                     case Enums.ExchangeName.Coinbase_Advanced:
                         exchange = new Exchanges.Coinbase.CoinbaseBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
-#if VENUES
                     case Enums.ExchangeName.CoinGecko:
                         exchange = new Exchanges.CoinGecko.CoinGeckoBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
-#endif
-#if VENUES
                     case Enums.ExchangeName.Custom_Balance:
                         exchange = new Exchanges.CustomBalance.CustomBalanceBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
-#endif
                     case Enums.ExchangeName.Deribit:
                         Exchanges.Coinbase.CoinbaseBob? coinbaseExchange = null;
                         if (site == Enums.ExchangeSite.Production)
@@ -774,13 +762,11 @@ namespace MITEVEX.Engine.Exchanges
                     return new Exchanges.Bybit.BybitPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.Coinbase_Advanced:
                     return new Exchanges.Coinbase.CoinbasePrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#if VENUES
                 case Enums.ExchangeName.Custom_Balance:
                     if (_keyFileManager == null) { throw new Exception("_keyFileManager is null and should not be"); }
                     // Custom balance accounts get no bob, even though the bob above is still
                     // fetched or built.
                     return new Exchanges.CustomBalance.CustomBalancePrivateExchange(null, httpRequestor, _exchangeServicePackage, this, _keyFileManager, _swFunnel);
-#endif
                 case Enums.ExchangeName.Deribit:
                     return new Exchanges.Deribit.DeribitPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.GateIO:
@@ -873,10 +859,8 @@ namespace MITEVEX.Engine.Exchanges
                 case Enums.ExchangeName.Coinbase_Advanced:
 
                     return new CoinbaseSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
-#if VENUES
                 case Enums.ExchangeName.Custom_Balance:
                     return new CustomBalanceSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
-#endif
                 case Enums.ExchangeName.Deribit:
                     return new DeribitSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
 #if VENUES

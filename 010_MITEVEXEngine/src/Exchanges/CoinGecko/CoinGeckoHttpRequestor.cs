@@ -15,7 +15,7 @@ namespace MITEVEX.Engine.Exchanges.CoinGecko
     public class CoinGeckoHttpRequestor : HttpRequestorBase
     {
         public CoinGeckoHttpRequestor(ApiKey key, IEngineSyncContext syncContext, RestLogger restLogger, IEngineExchangeServicePackage exchangeServicePackage)
-            : base(key, syncContext, restLogger, exchangeServicePackage, useHttpClient: true)
+            : base(key, syncContext, restLogger, exchangeServicePackage, createDefaultHttpClient: true)
         {            
             // Test and live use the same host.
             URL_TEST = "https://pro-api.coingecko.com/api/v3";

@@ -21,5 +21,16 @@ namespace MITEVEX.Engine.Exchanges.CurrencyConverters
             conversions[key] = conversion;
             return conversion.ReturnedValue;
         }
+
+        /// <summary>
+        /// Adds the rates to a conversion's path.
+        /// </summary>
+        public static void AddRange<T>(this ConcurrentCollections.ConcurrentHashSet<T> set, IEnumerable<T> items)
+        {
+            foreach (var item in items)
+            {
+                set.Add(item);
+            }
+        }
     }
 }

@@ -112,6 +112,14 @@ namespace MITEVEX.Engine.Exchanges.CustomBalance
         }
 
         /// <summary>
+        /// Entered holdings have no trades.
+        /// </summary>
+        public override Task<Dictionary<string, List<object>>> GetHistoricalTrades(HistoricalTradesParams historicalTradesParams)
+        {
+            return Task.FromResult(new Dictionary<string, List<object>>());
+        }
+
+        /// <summary>
         /// Any credentials are accepted as valid without checking them.
         /// </summary>
         public override Task<SWApiKeyValidationResultInfo> ValidateApiKey(ValidationParameters validationParameter)

@@ -136,6 +136,11 @@ namespace MITEVEX.Engine.Exchanges.CustomBalance
             await NotifySWExchangeInfoChanged();
         }
 
+        protected override Task AssignClientIdToOrder(SWPlaceOrder order, ExchangeInstrumentKind exchangeInstrumentKind, SWPlaceOrderFeedback sWPlaceOrderFeedback)
+        {
+            throw new NotSupportedException("Custom balances place no orders.");
+        }
+
         private CustomBalancePrivateExchange _privateExchange => (CustomBalancePrivateExchange)PrivateExchange;
         private CustomBalancePrivateExchange _customBalancePrivateExchange => (CustomBalancePrivateExchange)PrivateExchange;
     }
