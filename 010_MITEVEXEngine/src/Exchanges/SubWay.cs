@@ -24,9 +24,7 @@ using MITEVEX.Engine.Exchanges.UPbit;
 #if VENUES
 using MITEVEX.Engine.Exchanges.VALR;
 #endif
-#if VENUES
 using MITEVEX.Engine.Exchanges.Zerion;
-#endif
 using MITEVEX.Engine.Logging;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Settings;
@@ -420,10 +418,8 @@ namespace MITEVEX.Engine.Exchanges
                     return new Exchanges.Trezor.TrezorHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
                 case Enums.ExchangeName.OKX:
                     return new Exchanges.OKX.OKXHttpRequestor(key, syncContext, restLogger, forPrivateExchange, _exchangeServicePackage);
-#if VENUES
                 case Enums.ExchangeName.Zerion:
                     return new Exchanges.Zerion.ZerionHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
-#endif
                 case Enums.ExchangeName.SimExchange:
                     return new Exchanges.SimExchange.SimExchangeHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
                 case Enums.ExchangeName.BacktestingExchange:
@@ -512,10 +508,8 @@ namespace MITEVEX.Engine.Exchanges
                 case Enums.ExchangeName.Custom_Balance:
                 case Enums.ExchangeName.CoinGecko:
                     return new Exchanges.CoinGecko.CoinGeckoMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#if VENUES
                 case Enums.ExchangeName.Zerion:
                     return new Exchanges.Zerion.ZerionMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#endif
                 case Enums.ExchangeName.Trezor:
                     return new Exchanges.Trezor.TrezorMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.UPbit:
@@ -616,11 +610,9 @@ namespace MITEVEX.Engine.Exchanges
                         }
                         exchange = new Exchanges.Deribit.DeribitBob(bobId, marketDataProvider, _exchangeServicePackage, coinbaseExchange);
                         break;
-#if VENUES
                     case Enums.ExchangeName.Zerion:
                         exchange = new Exchanges.Zerion.ZerionBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
-#endif
                     case Enums.ExchangeName.GateIO:
                         exchange = new Exchanges.GateIO.GateIOBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
@@ -773,10 +765,8 @@ namespace MITEVEX.Engine.Exchanges
                     return new Exchanges.GateIO.GateIOPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.HTX:
                     return new Exchanges.HTX.HTXPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#if VENUES
                 case Enums.ExchangeName.Zerion:
                     return new Exchanges.Zerion.ZerionPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#endif
                 case Enums.ExchangeName.Kraken_Spot:
                     return new Exchanges.KrakenSpot.KrakenSpotPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.OKX:
@@ -863,10 +853,8 @@ namespace MITEVEX.Engine.Exchanges
                     return new CustomBalanceSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
                 case Enums.ExchangeName.Deribit:
                     return new DeribitSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
-#if VENUES
                 case Enums.ExchangeName.Zerion:
                     return new ZerionSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
-#endif
                 case Enums.ExchangeName.GateIO:
                     return new GateIOSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
                 case Enums.ExchangeName.HTX:

@@ -267,6 +267,14 @@ public class ZerionPrivateExchange : PrivateExchangeBase
 		}
 	}
 
+	/// <summary>
+	/// A wallet's holdings have no trades here.
+	/// </summary>
+	public override Task<Dictionary<string, List<object>>> GetHistoricalTrades(HistoricalTradesParams historicalTradesParams)
+	{
+		return Task.FromResult(new Dictionary<string, List<object>>());
+	}
+
 	public override void Dispose()
 	{
 		_balanceTimer?.Dispose();

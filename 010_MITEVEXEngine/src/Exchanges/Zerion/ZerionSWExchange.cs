@@ -4,8 +4,6 @@ using MITEVEX.Engine.Models;
 using MITEVEX.Engine.Models.Private;
 using MITEVEX.Engine.Models.Public;
 using MITEVEX.Engine.Utilities;
-using MITEVEX.Engine.Utilities.FundingCalculation;
-using MITEVEX.EngineModels;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.TradingFeedback;
 using MITEVEX.WebService.Models;
@@ -39,6 +37,11 @@ public class ZerionSWExchange : SWExchangeBase
     public override List<ExchangeInstrumentKind> SupportedExchangeInstrumentKinds()
     {
         return [ExchangeInstrumentKind.Futures];
+    }
+
+    protected override Task AssignClientIdToOrder(SWPlaceOrder order, ExchangeInstrumentKind exchangeInstrumentKind, SWPlaceOrderFeedback sWPlaceOrderFeedback)
+    {
+        throw new NotSupportedException("A Zerion wallet places no orders.");
     }
 
     public override async Task SubscribeToBalanceDeltas(SWSubscribeType subscribeType, Func<SWBalanceNotification, Task> callback, bool includeSnapshot = false)
