@@ -74,9 +74,15 @@ namespace MITEVEX.Engine.Exchanges
         public string URL_LIVE { get; protected set; }
 
         /// <summary>
-        /// Every site other than Live resolves to URL_TEST.
+        /// Every site other than Live resolves to URL_TEST. A configured exchange base address
+        /// replaces the host, keeping the path under it.
         /// </summary>
-        public string BASE_URL => Key.Site != ExchangeSite.Live ? URL_TEST : URL_LIVE;
+        public string BASE_URL => WithConfiguredHost(Key.Site != ExchangeSite.Live ? URL_TEST : URL_LIVE);
+
+        private readonly string? _configuredBaseAddress;
+
+        private string WithConfiguredHost(string url)
+            => string.IsNullOrEmpty(_configuredBaseAddress) || !Uri.TryCreate(url, UriKind.Absolute, out var uri) ? url : _configuredBaseAddress.TrimEnd('/') + uri.AbsolutePath.TrimEnd('/');
 
         public event EventHandler<RestRequestFeedbackDTO> OnRestRequestFeedback;
 
@@ -94,6 +100,7 @@ namespace MITEVEX.Engine.Exchanges
             bool createDefaultHttpClient = true)
         {
             _exchangeServicePackage = exchangeServicePackage;
+            _configuredBaseAddress = exchangeServicePackage.EngineSettingsService?.GetEngineSettingsClone().ExchangeRestBaseAddress;
 
             // When false, a subclass must assign _httpClient itself before any request is sent.
             // Dispose tolerates it staying null.

@@ -56,5 +56,11 @@ namespace MITEVEX.Models.DTO.Settings
         /// </summary>
         public string BybitRestBaseAddress { get; set; } = string.Empty;
         public string BybitWebSocketBaseAddress { get; set; } = string.Empty;
+
+        /// <summary>
+        /// Base address that replaces every exchange's own REST host when set (a stand-in on this
+        /// machine); the path under the host stays. Empty means the exchanges' own.
+        /// </summary>
+        public string ExchangeRestBaseAddress { get; set; } = string.Empty;
     }
 }
