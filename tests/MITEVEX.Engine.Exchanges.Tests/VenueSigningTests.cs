@@ -44,6 +44,7 @@ public class VenueSigningTests
         { ExchangeName.HyperLiquid, ExchangeSite.Live },
         { ExchangeName.Zerion, ExchangeSite.Live },
         { ExchangeName.Trezor, ExchangeSite.Live },
+        { ExchangeName.VALR, ExchangeSite.Live },
     };
 
     /// <summary>
@@ -112,6 +113,10 @@ public class VenueSigningTests
                 break;
             case ExchangeName.Zerion:
                 Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("venue-secret-of-forty-characters-000000:")), request.Header("Authorization"));
+                break;
+            case ExchangeName.VALR:
+                Assert.Equal("venue-key", request.Header("X-VALR-API-KEY"));
+                Assert.Equal(128, request.Header("X-VALR-SIGNATURE").Length);
                 break;
             case ExchangeName.Trezor:
                 Assert.Contains("addr=bc1qexampleaddress", request.PathAndQuery);

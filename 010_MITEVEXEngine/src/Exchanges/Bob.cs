@@ -2675,9 +2675,7 @@ namespace MITEVEX.Engine.Exchanges
                 ExchangeName.KrakenSpot => new KrakenSpot.KrakenSpotCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.Okx => new OKX.OKXCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.SimExchange => new SimExchange.SimExchangeCurrencyConverter(this, _exchangeServicePackage),
-#if VENUES
                 ExchangeName.Valr => new VALR.VALRCurrencyConverter(this, _exchangeServicePackage),
-#endif
                 ExchangeName.UPbit => new UPbit.UPbitCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.HyperLiquid => new HyperLiquid.HyperLiquidCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.Lighter => new Lighter.LighterCurrencyConverter(this, _exchangeServicePackage),

@@ -21,9 +21,7 @@ using MITEVEX.Engine.Exchanges.OKX;
 using MITEVEX.Engine.Exchanges.SimExchange;
 using MITEVEX.Engine.Exchanges.Trezor;
 using MITEVEX.Engine.Exchanges.UPbit;
-#if VENUES
 using MITEVEX.Engine.Exchanges.VALR;
-#endif
 using MITEVEX.Engine.Exchanges.Zerion;
 using MITEVEX.Engine.Logging;
 using MITEVEX.Engine.ServicePackages;
@@ -424,10 +422,8 @@ namespace MITEVEX.Engine.Exchanges
                     return new Exchanges.SimExchange.SimExchangeHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
                 case Enums.ExchangeName.BacktestingExchange:
                     return new BacktestingHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
-#if VENUES
                 case Enums.ExchangeName.VALR:
                     return new Exchanges.VALR.VALRHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
-#endif
                 case Enums.ExchangeName.Coinbase_Advanced:
                     return new Exchanges.Coinbase.CoinbaseHttpRequestor(key, syncContext, restLogger, forPrivateExchange, _exchangeServicePackage);
                 // Custom_Balance shares the CoinGecko requestor.
@@ -497,10 +493,8 @@ namespace MITEVEX.Engine.Exchanges
                     return new Exchanges.Coinbase.CoinbaseMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.Bitget:
                     return new Exchanges.Bitget.BitgetMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#if VENUES
                 case Enums.ExchangeName.VALR:
                     return new Exchanges.VALR.VALRMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#endif
                 case Enums.ExchangeName.SimExchange:
                     return new Exchanges.SimExchange.SimExchangeMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.BacktestingExchange:
@@ -634,11 +628,9 @@ namespace MITEVEX.Engine.Exchanges
                     case Enums.ExchangeName.Trezor:
                         exchange = new Exchanges.Trezor.TrezorBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
-#if VENUES
                     case Enums.ExchangeName.VALR:
                         exchange = new Exchanges.VALR.VALRBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
-#endif
                     case Enums.ExchangeName.UPbit:
                         exchange = new Exchanges.UPbit.UPbitBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
@@ -775,10 +767,8 @@ namespace MITEVEX.Engine.Exchanges
                     return new Exchanges.SimExchange.SimExchangePrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.BacktestingExchange:
                     return new BacktestingPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#if VENUES
                 case Enums.ExchangeName.VALR:
                     return new Exchanges.VALR.VALRPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#endif
                 case Enums.ExchangeName.Trezor:
                     return new Exchanges.Trezor.TrezorPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.UPbit:
@@ -867,10 +857,8 @@ namespace MITEVEX.Engine.Exchanges
                     return new SimExchangeSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
                 case Enums.ExchangeName.Trezor:
                     return new TrezorSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
-#if VENUES
                 case Enums.ExchangeName.VALR:
                     return new VALRSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
-#endif
                 case Enums.ExchangeName.UPbit:
                     return new UPbitSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
                 case Enums.ExchangeName.HyperLiquid:

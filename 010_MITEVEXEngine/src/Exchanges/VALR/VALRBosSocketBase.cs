@@ -1,5 +1,4 @@
 using MITEVEX.Core.Utilities;
-using MITEVEX.Engine.Helpers;
 using MITEVEX.Engine.Credentials;
 using MITEVEX.Engine.Exchanges.Sockets;
 using MITEVEX.Engine.ServicePackages;
@@ -7,7 +6,6 @@ using MITEVEX.Engine.Utilities;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.Enums;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.Models.Exceptions;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Logging;
 using System;

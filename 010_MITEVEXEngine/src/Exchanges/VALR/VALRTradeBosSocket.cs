@@ -35,11 +35,11 @@ public class VALRTradeBosSocket : VALRBosSocketBase
     /// The wish list entry is added before sending so that a SUBSCRIBED reply processed during or
     /// after Send can be matched. Each subscribe then waits one second before returning.
     /// </summary>
-    public async Task SubscribeToTradeBuckets(Models.EngineModels.SWSubscribeType subscribeType, string symbol)
+    public async Task SubscribeToTradeBuckets(MITEVEX.Models.EngineModels.SWSubscribeType subscribeType, string symbol)
     {
         var subscriptionKey = _newTradeBucket;
         var socketSub = GetSubscriptionPOCOForCurrentSubscriptions(_newTradeBucket, symbol);
-        if (subscribeType == Models.EngineModels.SWSubscribeType.Subscribe)
+        if (subscribeType == MITEVEX.Models.EngineModels.SWSubscribeType.Subscribe)
         {
             _subScriptionWishList.TryAdd(subscriptionKey, socketSub);
             await Send(socketSub.SubscribeRequest, nameof(SubscribeToTradeBuckets));
@@ -61,11 +61,11 @@ public class VALRTradeBosSocket : VALRBosSocketBase
     /// <summary>
     /// Same flow as SubscribeToTradeBuckets, for MARKET_SUMMARY_UPDATE.
     /// </summary>
-    public async Task SubscribeToMarketSummaryUpdates(Models.EngineModels.SWSubscribeType subscribeType, string symbol)
+    public async Task SubscribeToMarketSummaryUpdates(MITEVEX.Models.EngineModels.SWSubscribeType subscribeType, string symbol)
     {
         var subscriptionKey = _marketSummaryUpdate;
         var socketSub = GetSubscriptionPOCOForCurrentSubscriptions(_marketSummaryUpdate, symbol);
-        if (subscribeType == Models.EngineModels.SWSubscribeType.Subscribe)
+        if (subscribeType == MITEVEX.Models.EngineModels.SWSubscribeType.Subscribe)
         {
             _subScriptionWishList.TryAdd(subscriptionKey, socketSub);
             await Send(socketSub.SubscribeRequest, nameof(SubscribeToMarketSummaryUpdates));
@@ -85,11 +85,11 @@ public class VALRTradeBosSocket : VALRBosSocketBase
     /// <summary>
     /// Same flow as SubscribeToTradeBuckets, for NEW_TRADE.
     /// </summary>
-    public async Task SubscribeToTrades(Models.EngineModels.SWSubscribeType subscribeType, string symbol)
+    public async Task SubscribeToTrades(MITEVEX.Models.EngineModels.SWSubscribeType subscribeType, string symbol)
     {
         var subscriptionKey = _newTrade;
         var socketSub = GetSubscriptionPOCOForCurrentSubscriptions(_newTrade, symbol);
-        if (subscribeType == Models.EngineModels.SWSubscribeType.Subscribe)
+        if (subscribeType == MITEVEX.Models.EngineModels.SWSubscribeType.Subscribe)
         {
             _subScriptionWishList.TryAdd(subscriptionKey, socketSub);
             await Send(socketSub.SubscribeRequest, nameof(SubscribeToTrades));
@@ -109,11 +109,11 @@ public class VALRTradeBosSocket : VALRBosSocketBase
     /// <summary>
     /// Same flow as SubscribeToTradeBuckets, for AGGREGATED_ORDERBOOK_UPDATE.
     /// </summary>
-    public async Task SubscribeToAggregatedOrderbook(Models.EngineModels.SWSubscribeType subscribeType, string symbol)
+    public async Task SubscribeToAggregatedOrderbook(MITEVEX.Models.EngineModels.SWSubscribeType subscribeType, string symbol)
     {
         var subscriptionKey = _aggregatedOrderbookUpdate;
         var socketSub = GetSubscriptionPOCOForCurrentSubscriptions(_aggregatedOrderbookUpdate, symbol);
-        if (subscribeType == Models.EngineModels.SWSubscribeType.Subscribe)
+        if (subscribeType == MITEVEX.Models.EngineModels.SWSubscribeType.Subscribe)
         {
             _subScriptionWishList.TryAdd(subscriptionKey, socketSub);
             await Send(socketSub.SubscribeRequest, nameof(SubscribeToAggregatedOrderbook));
