@@ -33,6 +33,7 @@ public class VenueSigningTests
 
     public static TheoryData<ExchangeName, ExchangeSite> Venues => new()
     {
+        { ExchangeName.Binance, ExchangeSite.Live },
         { ExchangeName.Bitget, ExchangeSite.Live },
         { ExchangeName.OKX, ExchangeSite.Live },
         { ExchangeName.GateIO, ExchangeSite.Live },
@@ -79,6 +80,10 @@ public class VenueSigningTests
     {
         switch (exchange)
         {
+            case ExchangeName.Binance:
+                Assert.Equal("venue-key", request.Header("X-MBX-APIKEY"));
+                Assert.Matches("[?&]timestamp=[0-9]+&recvWindow=[0-9]+&signature=[0-9a-f]{64}$", request.PathAndQuery);
+                break;
             case ExchangeName.Bitget:
                 Assert.Equal(("venue-key", "venue-passphrase"), (request.Header("ACCESS-KEY"), request.Header("ACCESS-PASSPHRASE")));
                 Assert.NotEmpty(request.Header("ACCESS-SIGN"));

@@ -2660,9 +2660,7 @@ namespace MITEVEX.Engine.Exchanges
             return ExchangeName switch
             {
                 ExchangeName.Backtesting => new BacktestingExchange.BacktestingCurrencyConverter(this, _exchangeServicePackage),
-#if VENUES
                 ExchangeName.Binance => new Binance.BinanceCurrencyConverter(this, _exchangeServicePackage),
-#endif
                 ExchangeName.Bitget => new Bitget.BitgetCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.Bybit => new Bybit.BybitCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.Coinbase => new Coinbase.CoinbaseCurrencyConverter(this, _exchangeServicePackage),

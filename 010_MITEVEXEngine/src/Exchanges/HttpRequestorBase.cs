@@ -81,7 +81,7 @@ namespace MITEVEX.Engine.Exchanges
 
         private readonly string? _configuredBaseAddress;
 
-        private string WithConfiguredHost(string url)
+        protected string WithConfiguredHost(string url)
             => string.IsNullOrEmpty(_configuredBaseAddress) || !Uri.TryCreate(url, UriKind.Absolute, out var uri) ? url : _configuredBaseAddress.TrimEnd('/') + uri.AbsolutePath.TrimEnd('/');
 
         public event EventHandler<RestRequestFeedbackDTO> OnRestRequestFeedback;

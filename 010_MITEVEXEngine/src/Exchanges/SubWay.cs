@@ -1,9 +1,7 @@
 using ConcurrentCollections;
 using MITEVEX.Engine.Credentials;
 using MITEVEX.Engine.Exchanges.BacktestingExchange;
-#if VENUES
 using MITEVEX.Engine.Exchanges.Binance;
-#endif
 using MITEVEX.Engine.Exchanges.Bitget;
 using MITEVEX.Engine.Exchanges.Bybit;
 using MITEVEX.Engine.Exchanges.Coinbase;
@@ -343,10 +341,8 @@ namespace MITEVEX.Engine.Exchanges
 
             switch (exchangeName)
             {
-#if VENUES
                 case Enums.ExchangeName.Binance:
                     return new Exchanges.Binance.BinanceSyncContext(exchangeName, _logger, _rateLimitMonitor);
-#endif
                 case Enums.ExchangeName.Bybit:
                     return new Exchanges.Bybit.BybitSyncContext(exchangeName, _logger, _rateLimitMonitor);
                 case Enums.ExchangeName.Coinbase_Advanced:
@@ -398,10 +394,8 @@ namespace MITEVEX.Engine.Exchanges
 
             switch (key.ExchangeName)
             {
-#if VENUES
                 case Enums.ExchangeName.Binance:
                     return new Exchanges.Binance.BinanceSpotHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage, forPrivateExchange);
-#endif
                 case Enums.ExchangeName.Bybit:
                     return new Exchanges.Bybit.BybitHttpRequestor(key, syncContext, restLogger, forPrivateExchange, _exchangeServicePackage);
                 case Enums.ExchangeName.Deribit:
@@ -473,10 +467,8 @@ namespace MITEVEX.Engine.Exchanges
             //Startup code for Each MarketDataProvider is triggered in BobSuper's constructor (when the Exchange Service Implementation Object is created)
             switch (exchangeName)
             {
-#if VENUES
                 case Enums.ExchangeName.Binance:
                     return new Exchanges.Binance.BinanceMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#endif
                 case Enums.ExchangeName.Bybit:
                     return new Exchanges.Bybit.BybitMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.Deribit:
@@ -572,11 +564,9 @@ namespace MITEVEX.Engine.Exchanges
                     case Enums.ExchangeName.BacktestingExchange:
                         exchange = new BacktestingBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
-#if VENUES
                     case Enums.ExchangeName.Binance:
                         exchange = new Exchanges.Binance.BinanceBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
-#endif
                     case Enums.ExchangeName.Bitget:
                         exchange = new Exchanges.Bitget.BitgetBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
@@ -736,10 +726,8 @@ namespace MITEVEX.Engine.Exchanges
 
             switch (key.ExchangeName)
             {
-#if VENUES
                 case Enums.ExchangeName.Binance:
                     return new Exchanges.Binance.BinancePrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#endif
                 case Enums.ExchangeName.Bitget:
                     return new Exchanges.Bitget.BitgetPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.Bybit:
@@ -828,10 +816,8 @@ namespace MITEVEX.Engine.Exchanges
 
             switch (fullKey.ExchangeName)
             {
-#if VENUES
                 case Enums.ExchangeName.Binance:
                     return new BinanceSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
-#endif
                 case Enums.ExchangeName.Bitget:
                     return new BitgetSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
                 case Enums.ExchangeName.Bybit:
