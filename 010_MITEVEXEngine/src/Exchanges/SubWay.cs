@@ -546,10 +546,9 @@ namespace MITEVEX.Engine.Exchanges
                 }
                 MarketDataProviderBase marketDataProvider = await GetMarketDataProvider(exchangeName, site);
                 if (_exchangeServicePackage == null) { throw new Exception("_exchangeServicePackage is null and should not be"); }
-#if CLIENTSIDE
                 if (EngineStatics.ClientSide)
                 {
-                    Models.DTO.Public.BobDTO updatedBob = await GetOrAssignServerConnectionForBob(bobId, exchangeName).HttpRequestor.CreateBobOnServerSide(bobId);
+                    MITEVEX.Models.DTO.Public.BobDTO updatedBob = await GetOrAssignServerConnectionForBob(bobId, exchangeName).HttpRequestor.CreateBobOnServerSide(bobId);
                     MITEVEX.Engine.Exchanges.ClientSide.ClientSideBob clientSideBob = new MITEVEX.Engine.Exchanges.ClientSide.ClientSideBob(updatedBob, marketDataProvider, _exchangeServicePackage);
                     await clientSideBob.Init();
                     if (!_bobs.TryAdd(updatedBob.Id, clientSideBob))
@@ -558,7 +557,6 @@ namespace MITEVEX.Engine.Exchanges
                     }
                     return clientSideBob;
                 }
-#endif
                 switch (exchangeName)
                 {
                     case Enums.ExchangeName.BacktestingExchange:

@@ -1,3 +1,4 @@
+using ConcurrentCollections;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Components.Orderbooks;
 using MITEVEX.Engine.ServicePackages;
@@ -163,6 +164,63 @@ public class BinanceBob : VenueTickerBob
             depth.Bids.Select(l => new OrderBookEntry { Price = l[0], Size = l[1] }).ToList(),
             depth.Asks.Select(l => new OrderBookEntry { Price = l[0], Size = l[1] }).ToList(),
             DateTime.UtcNow);
+
+    /// <summary>
+    /// A subscription under BinanceStatics.DummyCurrencyConverterSymbolSW gets every spot pair's
+    /// converter price, from the all-market mini ticker stream; other symbols are subscribed one by
+    /// one.
+    /// </summary>
+    public override async Task SubscribeToCurrencyConverterPrice(SWSubscribeType subscribeType, string symbolSW, Func<CurrencyConverterPrice, Task> callBack)
+    {
+        if (symbolSW != BinanceStatics.DummyCurrencyConverterSymbolSW)
+        {
+            await base.SubscribeToCurrencyConverterPrice(subscribeType, symbolSW, callBack);
+            return;
+        }
+        var subscribers = _currencyConverterSubscribers.GetOrAdd(symbolSW, _ => new ConcurrentHashSet<Func<CurrencyConverterPrice, Task>>());
+        if (subscribeType == SWSubscribeType.Unsubscribe)
+        {
+            if (subscribers.TryRemove(callBack) && subscribers.IsEmpty)
+            {
+                await Provider.SubscribeToStream<List<Binance_MiniTicker>>(SWSubscribeType.Unsubscribe, Binance_Market.Spot, "!miniTicker@arr", OnMiniTickers);
+            }
+            return;
+        }
+        if (subscribers.Add(callBack))
+        {
+            foreach (var price in _currencyConverterPrices.Values)
+            {
+                await NotifyChangedWithoutBuffers([callBack], price);
+            }
+            if (subscribers.Count == 1)
+            {
+                await Provider.SubscribeToStream<List<Binance_MiniTicker>>(SWSubscribeType.Subscribe, Binance_Market.Spot, "!miniTicker@arr", OnMiniTickers);
+            }
+        }
+    }
+
+    private async Task OnMiniTickers(List<Binance_MiniTicker> tickers)
+    {
+        _currencyConverterSubscribers.TryGetValue(BinanceStatics.DummyCurrencyConverterSymbolSW, out var allSubscribers);
+        foreach (var ticker in tickers)
+        {
+            if (!GetSWInstrumentFromUniqueExchangeSymbolInternal(new UniqueExchangeSymbol(ticker.Symbol, ExchangeInstrumentKind.Spot), out var swInstrument))
+            {
+                continue;
+            }
+            var price = GetOrAddCurrencyConverterPrice(swInstrument);
+            price.LastPrice = ticker.Close;
+            price.BaseCurrency24HrVolume = ticker.Volume ?? price.BaseCurrency24HrVolume;
+            if (allSubscribers != null)
+            {
+                await NotifyChangedWithoutBuffers(allSubscribers, price);
+            }
+            if (_currencyConverterSubscribers.TryGetValue(swInstrument.SymbolSW, out var subscribers))
+            {
+                await NotifyChangedWithoutBuffers(subscribers, price);
+            }
+        }
+    }
 
     private async Task RefreshOrderBook(UniqueExchangeSymbol ues)
     {

@@ -155,3 +155,21 @@ public class Binance_Error
     public int? Code { get; set; }
     public string? Msg { get; set; }
 }
+
+/// <summary>
+/// One pair of the all-market mini ticker stream (!miniTicker@arr).
+/// </summary>
+public class Binance_MiniTicker
+{
+    [JsonPropertyName("s")] public string Symbol { get; set; } = "";
+    [JsonPropertyName("c")] public decimal Close { get; set; }
+    [JsonPropertyName("v")] public decimal? Volume { get; set; }
+}
+
+public static class BinanceStatics
+{
+    /// <summary>
+    /// The symbol under which a converter-price subscription gets every spot pair's price.
+    /// </summary>
+    public const string DummyCurrencyConverterSymbolSW = "BINANCE-ALL-CURRENCY-CONVERTER-PRICES";
+}

@@ -235,7 +235,7 @@ namespace MITEVEX.Engine.Exchanges
             }
         }
 
-        private CurrencyConverterPrice GetOrAddCurrencyConverterPrice(SWInstrument swInstrument)
+        protected CurrencyConverterPrice GetOrAddCurrencyConverterPrice(SWInstrument swInstrument)
         {
             return _currencyConverterPrices.GetOrAdd(swInstrument.SymbolSW, _ => new CurrencyConverterPrice
             {
