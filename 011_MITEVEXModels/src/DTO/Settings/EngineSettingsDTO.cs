@@ -62,5 +62,10 @@ namespace MITEVEX.Models.DTO.Settings
         /// machine); the path under the host stays. Empty means the exchanges' own.
         /// </summary>
         public string ExchangeRestBaseAddress { get; set; } = string.Empty;
+
+        /// <summary>
+        /// Base address of the Telegram Bot API server the Telegram bot talks to.
+        /// </summary>
+        public string TelegramBotApiBaseAddress { get; set; } = "https://api.telegram.org";
     }
 }
