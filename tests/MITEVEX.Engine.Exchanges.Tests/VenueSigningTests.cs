@@ -46,6 +46,7 @@ public class VenueSigningTests
         { ExchangeName.Zerion, ExchangeSite.Live },
         { ExchangeName.Trezor, ExchangeSite.Live },
         { ExchangeName.VALR, ExchangeSite.Live },
+        { ExchangeName.Lighter, ExchangeSite.Live },
     };
 
     /// <summary>
@@ -70,11 +71,12 @@ public class VenueSigningTests
             ExchangeName.HyperLiquid => "0x" + new string('2', 64),
             _ => "venue-secret-of-forty-characters-000000",
         },
-        ThirdEntry = "venue-passphrase",
+        ThirdEntry = exchange == ExchangeName.Lighter ? "42" : "venue-passphrase",
     };
 
     /// <summary>
-    /// What marks the request as signed by the venue's own scheme.
+    /// What marks the request as the venue's own: its signature where the venue signs its key
+    /// check, else the account it asks about.
     /// </summary>
     private static void AssertSigned(ExchangeName exchange, Captured request)
     {
@@ -122,6 +124,9 @@ public class VenueSigningTests
             case ExchangeName.VALR:
                 Assert.Equal("venue-key", request.Header("X-VALR-API-KEY"));
                 Assert.Equal(128, request.Header("X-VALR-SIGNATURE").Length);
+                break;
+            case ExchangeName.Lighter:
+                Assert.Contains("/api/v1/account?by=index&value=42", request.PathAndQuery);
                 break;
             case ExchangeName.Trezor:
                 Assert.Contains("addr=bc1qexampleaddress", request.PathAndQuery);
