@@ -7,6 +7,7 @@ using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.TradingFeedback;
 using MITEVEX.Models.Interfaces;
+using MITEVEX.Models.Interfaces.Algos.Execution;
 using MITEVEX.WebService.Models;
 
 namespace MITEVEX.Engine.Exchanges.Tests;
@@ -50,6 +51,32 @@ public class BybitTests : IClassFixture<BybitStandIn>
         settingsService.UpdateTo(settings);
     }
 
+    /// <summary>
+    /// A new account on the stand-in, its key added to the key file and loaded through SubWay.
+    /// </summary>
+    private async Task<(BybitState.Account Account, BybitSWExchange Exchange)> LoadAccount()
+    {
+        var apiKey = _bybit.State.AddAccount("job");
+        var key = await _fixture.Keys.AddKey(new ApiKeyFullDTO { ExchangeName = ExchangeName.Bybit, Site = SubWayFixture.Site, AccountName = "Bybit", Id = apiKey.Key, Secret = apiKey.Secret });
+        await _fixture.SubWay.LoadKey(key);
+        Assert.True(_fixture.SubWay.TryGetSWExchangeInternal(key.UniqueId, out var exchange), "The Bybit key did not load.");
+        return (apiKey.Account, (BybitSWExchange)exchange);
+    }
+
+    [Fact]
+    public async Task The_dev_tools_functional_tester_rests_out_of_the_money_orders_on_each_market()
+    {
+        var (standInAccount, account) = await LoadAccount();
+        var tester = await _fixture.Get<IFunctionalTesterFactory>().GetFunctionalTester(_fixture.Get<ILogger>(), account, _fixture.Get<IExecutionAlgoHelper>(), _fixture.Get<ITheCurrencyConverter>());
+
+        await tester.OpenOutTheMoneyOrders();
+
+        var open = standInAccount.Orders.Where(o => o.IsOpen).ToList();
+        Assert.Equal(6, open.Count);
+        Assert.All(open, o => Assert.True(o.IsBuy ? o.Price < o.Instrument.ReferencePrice : o.Price > o.Instrument.ReferencePrice, $"{o.Instrument.Key} {o.Side} at {o.Price} is not out of the money."));
+        Assert.Equal(["inverse", "linear", "spot"], open.Select(o => o.Instrument.Category).Distinct().Order());
+    }
+
     [Fact]
     public async Task Loads_instruments_and_the_book_trades_and_reads_the_account()
     {
@@ -63,13 +90,10 @@ public class BybitTests : IClassFixture<BybitStandIn>
         await bob.SubscribeToSWFullOrderBook(SWSubscribeType.Subscribe, spot.SymbolSW, subscription);
         var book = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
         await bob.SubscribeToSWFullOrderBook(SWSubscribeType.Unsubscribe, spot.SymbolSW, subscription);
-        Assert.Equal((59999m, 60001m), (book.Bids[0].Price, book.Offers[0].Price));
+        var standInSpot = _bybit.State.FindInstrument("spot", "BTCUSDT")!;
+        Assert.Equal(_bybit.State.Read(() => (_bybit.State.BestBid(standInSpot), _bybit.State.BestAsk(standInSpot))), (book.Bids[0].Price, book.Offers[0].Price));
 
-        var apiKey = _bybit.State.AddAccount("job");
-        var key = await _fixture.Keys.AddKey(new ApiKeyFullDTO { ExchangeName = ExchangeName.Bybit, Site = SubWayFixture.Site, AccountName = "Bybit", Id = apiKey.Key, Secret = apiKey.Secret });
-        await _fixture.SubWay.LoadKey(key);
-        Assert.True(_fixture.SubWay.TryGetSWExchangeInternal(key.UniqueId, out var exchange), "The Bybit key did not load.");
-        var account = (BybitSWExchange)exchange;
+        var (_, account) = await LoadAccount();
 
         var placed = await account.PlaceOrder(new SWPlaceLimitOrder { SymbolSW = perpetual.SymbolSW, Quantity = 0.01m, Price = 59000m, TimeInForce = TimeInForce.GoodTillCancel });
         Assert.NotEqual(TradeState.Failed, placed.TradeState);

@@ -105,6 +105,7 @@ namespace MITEVEX.Engine.Startup
             services.AddSingleton<HelicopterMom>();
             services.AddSingleton<SubWay>();
             services.AddSingleton<ISubWay>(provider => provider.GetRequiredService<SubWay>());
+            services.AddSingleton<IFunctionalTesterFactory, Exchanges.TradeTesting.FunctionalTesterFactory>();
             services.AddSingleton<SWFunnel>();
             services.AddSingleton<ISWFunnel>(provider => provider.GetRequiredService<SWFunnel>());
             services.AddSingleton<TheCurrencyConverter>();

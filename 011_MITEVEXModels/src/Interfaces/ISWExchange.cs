@@ -149,7 +149,7 @@ namespace MITEVEX.Models.Interfaces
         /// The bool selects between changing only this symbol and changing the whole instrument
         /// kind.
         /// </summary>
-        Task<GeneralFeedback.SWPositionModeFeedback> ChangePositionMode(string symbolSW, PositionMode newPositionMode, bool exchangeInstrumentKindWide);
+        Task<GeneralFeedback.SWPositionModeFeedback> ChangePositionMode(string symbolSW, PositionMode newPositionMode, bool exchangeInstrumentKindWide = true);
         #endregion
 
         /// <summary>

@@ -1,6 +1,5 @@
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Exchanges.TradeTesting;
-using MITEVEX.Engine.Exceptions;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Execution;

@@ -23,6 +23,11 @@ namespace MITEVEX.Engine.Exchanges.Bybit
         private readonly Dictionary<string, SWConcDictionary<string, ConcurrentHashSet<Func<Bybit_OrderBook, Task>>>> _bookSubscribers = NewPerCategory<Bybit_OrderBook>();
         private readonly Dictionary<string, SWConcDictionary<string, ConcurrentHashSet<Func<Bybit_PublicTrade, Task>>>> _tradeSubscribers = NewPerCategory<Bybit_PublicTrade>();
         private readonly Dictionary<string, SWConcDictionary<string, ConcurrentHashSet<Func<Bybit_Ticker, Task>>>> _tickerSubscribers = NewPerCategory<Bybit_Ticker>();
+
+        /// <summary>
+        /// Each subscribed symbol's latest ticker, which a later subscriber gets at once.
+        /// </summary>
+        private readonly Dictionary<string, SWConcDictionary<string, Bybit_Ticker>> _tickers = Categories.ToDictionary(c => c, _ => new SWConcDictionary<string, Bybit_Ticker>());
         private readonly Dictionary<string, SWConcDictionary<ExchangeCandleSubscription, ConcurrentHashSet<Func<Bybit_Kline, Task>>>> _klineSubscribers =
             Categories.ToDictionary(c => c, _ => new SWConcDictionary<ExchangeCandleSubscription, ConcurrentHashSet<Func<Bybit_Kline, Task>>>());
 
@@ -157,7 +162,7 @@ namespace MITEVEX.Engine.Exchanges.Bybit
         public Task SubscribeToTicker(SWSubscribeType subscribeType, string category, string symbolExchange, Func<Bybit_Ticker, Task> callBack)
         {
             return SubscribeToMarketDataTopic(_tickerSubscribers[category], subscribeType, symbolExchange, callBack,
-                (type, symbol) => _sockets[category].SubscribeToTickers(type, symbol), symbol => GetTicker(category, symbol));
+                (type, symbol) => _sockets[category].SubscribeToTickers(type, symbol), async symbol => _tickers[category][symbol] = await GetTicker(category, symbol), _tickers[category]);
         }
 
         public Task SubscribeToKlines(SWSubscribeType subscribeType, string category, ExchangeCandleSubscription subscription, Func<Bybit_Kline, Task> callBack)
@@ -193,7 +198,9 @@ namespace MITEVEX.Engine.Exchanges.Bybit
                     }
                     break;
                 case nameof(Bybit_Public_Socket_Topics.tickers) when _tickerSubscribers.TryGetValue(category, out var tickers) && tickers.TryGetValue(symbol, out var callbacks):
-                    await NotifyChanged(callbacks.ToList(), data.Deserialize<Bybit_Ticker>(SWSerializer.DefaultOptions)!);
+                    var ticker = data.Deserialize<Bybit_Ticker>(SWSerializer.DefaultOptions)!;
+                    _tickers[category][symbol] = ticker;
+                    await NotifyChanged(callbacks.ToList(), ticker);
                     break;
                 case nameof(Bybit_Public_Socket_Topics.kline) when parts.Length == 3 && _klineSubscribers.TryGetValue(category, out var klines)
                         && klines.TryGetValue(new ExchangeCandleSubscription { SymbolExchange = symbol, ExchangeSpecificInterval = parts[1] }, out var callbacks):

@@ -1,18 +1,12 @@
 using MITEVEX.Models.Interfaces.Algos.Execution;
-using MITEVEX.Models.Interfaces.Market;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.WebService.Models;
-using MITEVEX.Models.Social;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.Model.Exchanges.REST.Binance;
-using MITEVEX.Models.DTO.Private.APITradeOrders;
-using MITEVEX.Models.DTO.Public.Chart;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Core.Utilities;
-using MITEVEX.Models.DTO.Public.Trading;
 using MITEVEX.Engine.Exchanges.TradeTesting;
 
 namespace MITEVEX.Engine.Exchanges.Deribit

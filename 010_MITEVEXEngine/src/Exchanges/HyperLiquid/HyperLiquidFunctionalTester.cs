@@ -1,6 +1,4 @@
 using MITEVEX.Engine.Exchanges.TradeTesting;
-using MITEVEX.Engine.Models.CurrencyCalculation;
-using MITEVEX.Models.Constants;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
