@@ -115,7 +115,8 @@ public class OrdersDTOSource
                 DesktopServices.WindowDialogService.ShowOptionalConfirmationDialog(
                     string.Empty,
                     new CancelOrdersConfirmationViewModel(ordersToCancel),
-                    key: "ConfirmOrderCancellation")).ConfigureAwait(false);
+                    settingsPropertyName: "ConfirmOrderCancellation",
+                    "Don't show on order cancellation again.")).ConfigureAwait(false);
             // Any result other than Ok returns false, and Executing is never reported.
             if (dialogResult != DialogResult.Ok)
             {
@@ -164,8 +165,8 @@ public class OrdersDTOSource
             var dialogResult = await ShowConfirmationOnUIThreadAsync(() =>
                 DesktopServices.WindowDialogService.ShowOptionalConfirmationDialog(
                     null,
-                    new AmendOrderConfirmationViewModel(order, order.Price.Value, newPrice: newPrice),
-                    key: "ConfirmOrderAmendment",
+                    new AmendOrderConfirmationViewModel(order, order.Price.Value, null, priceEdit: newPrice),
+                    settingsPropertyName: "ConfirmOrderAmendment",
                     "Don't show on order amendment again.")).ConfigureAwait(false);
             if (dialogResult != DialogResult.Ok)
             {

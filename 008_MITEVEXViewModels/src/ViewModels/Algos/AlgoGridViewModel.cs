@@ -80,7 +80,7 @@ public class AlgoGridViewModel
                 "Base Currency")
             .WithSideFilter(x => MapOrderSide(x.OrderSide), "Algo Side")
             .WithColumnChooser()
-            .WithExportableColumns(
+            .WithExportableColumns([
                 UIAlgoRepresentationGridMetadata.Columns.AlgoGuid,
                 UIAlgoRepresentationGridMetadata.Columns.Exchange,
                 UIAlgoRepresentationGridMetadata.Columns.AccountName,
@@ -121,7 +121,7 @@ public class AlgoGridViewModel
                 UIAlgoRepresentationGridMetadata.Columns.ApiKeyUniqueId,
                 UIAlgoRepresentationGridMetadata.Columns.IsHistorical,
                 UIAlgoRepresentationGridMetadata.Columns.HadUnfilledOrders,
-                UIAlgoRepresentationGridMetadata.Columns.CreationTime)
+                UIAlgoRepresentationGridMetadata.Columns.CreationTime])
             .WithCsvExportDialog(GetExportPathAsync);
     }
 

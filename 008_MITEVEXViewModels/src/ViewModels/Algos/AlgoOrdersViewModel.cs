@@ -48,7 +48,7 @@ public class AlgoOrdersViewModel : ViewModelBase, IDisposable
         ISessionAlgo algo,
         ApiKeyWithExchangeSource apiKeyWithExchangeSource,
         IClassificationHelper classificationHelper,
-        System.Windows.Input.ICommand requestDMACommand)  // <-- Receive the command
+        global::System.Windows.Input.ICommand requestDMACommand)  // <-- Receive the command
     : base()
     {
         _algo = algo;

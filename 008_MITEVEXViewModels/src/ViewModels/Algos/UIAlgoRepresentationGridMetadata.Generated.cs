@@ -176,7 +176,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos
             /// nulls compare equal. Non-null values compare by ordinal text, so the result follows
             /// the name and not the numeric value.
             /// </summary>
-            public static int Compare_SW_Models_EngineModels_Algos_Execution_AlgorithmState_(System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.AlgorithmState> left, System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.AlgorithmState> right)
+            public static int Compare_SW_Models_EngineModels_Algos_Execution_AlgorithmState_(global::System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.AlgorithmState> left, global::System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.AlgorithmState> right)
             {
                 if (!left.HasValue)
                 {
@@ -199,7 +199,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos
             /// Same null-first ordering and ordinal name comparison as the algorithm state
             /// comparer.
             /// </summary>
-            public static int Compare_SW_Models_EngineModels_Algos_Execution_AlgorithmStopReason_(System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.AlgorithmStopReason> left, System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.AlgorithmStopReason> right)
+            public static int Compare_SW_Models_EngineModels_Algos_Execution_AlgorithmStopReason_(global::System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.AlgorithmStopReason> left, global::System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.AlgorithmStopReason> right)
             {
                 if (!left.HasValue)
                 {
@@ -218,7 +218,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos
             /// Same null-first ordering and ordinal name comparison as the algorithm state
             /// comparer.
             /// </summary>
-            public static int Compare_SW_Models_EngineModels_Algos_Execution_ExecutionAlgoName_(System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.ExecutionAlgoName> left, System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.ExecutionAlgoName> right)
+            public static int Compare_SW_Models_EngineModels_Algos_Execution_ExecutionAlgoName_(global::System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.ExecutionAlgoName> left, global::System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.ExecutionAlgoName> right)
             {
                 if (!left.HasValue)
                 {
@@ -237,7 +237,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos
             /// Same null-first ordering and ordinal name comparison as the algorithm state
             /// comparer.
             /// </summary>
-            public static int Compare_SW_Models_EngineModels_InstrumentKind_(System.Nullable<MITEVEX.Models.EngineModels.InstrumentKind> left, System.Nullable<MITEVEX.Models.EngineModels.InstrumentKind> right)
+            public static int Compare_SW_Models_EngineModels_InstrumentKind_(global::System.Nullable<MITEVEX.Models.EngineModels.InstrumentKind> left, global::System.Nullable<MITEVEX.Models.EngineModels.InstrumentKind> right)
             {
                 if (!left.HasValue)
                 {
@@ -256,7 +256,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos
             /// Same null-first ordering and ordinal name comparison as the algorithm state
             /// comparer.
             /// </summary>
-            public static int Compare_SW_Models_EngineModels_OrderSide_(System.Nullable<MITEVEX.Models.EngineModels.OrderSide> left, System.Nullable<MITEVEX.Models.EngineModels.OrderSide> right)
+            public static int Compare_SW_Models_EngineModels_OrderSide_(global::System.Nullable<MITEVEX.Models.EngineModels.OrderSide> left, global::System.Nullable<MITEVEX.Models.EngineModels.OrderSide> right)
             {
                 if (!left.HasValue)
                 {
@@ -275,7 +275,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos
             /// Same null-first ordering and ordinal name comparison as the algorithm state
             /// comparer.
             /// </summary>
-            public static int Compare_SW_Utilities_Algos_AlgoButtonText_(System.Nullable<MITEVEX.Utilities.Algos.AlgoButtonText> left, System.Nullable<MITEVEX.Utilities.Algos.AlgoButtonText> right)
+            public static int Compare_SW_Utilities_Algos_AlgoButtonText_(global::System.Nullable<MITEVEX.Utilities.Algos.AlgoButtonText> left, global::System.Nullable<MITEVEX.Utilities.Algos.AlgoButtonText> right)
             {
                 if (!left.HasValue)
                 {
@@ -294,7 +294,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos
             /// Same null-first ordering and ordinal name comparison as the algorithm state
             /// comparer.
             /// </summary>
-            public static int Compare_SW_WebService_Models_ExchangeName_(System.Nullable<MITEVEX.WebService.Models.ExchangeName> left, System.Nullable<MITEVEX.WebService.Models.ExchangeName> right)
+            public static int Compare_SW_WebService_Models_ExchangeName_(global::System.Nullable<MITEVEX.WebService.Models.ExchangeName> left, global::System.Nullable<MITEVEX.WebService.Models.ExchangeName> right)
             {
                 if (!left.HasValue)
                 {
@@ -321,7 +321,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos
             /// Returns the value shared by all entries, or null. Example: {Running, Running} gives
             /// Running, {Running, null} gives null, and a single entry gives that entry.
             /// </summary>
-            public static System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.AlgorithmState> Aggregate_SW_Models_EngineModels_Algos_Execution_AlgorithmState_(System.Collections.Generic.IEnumerable<System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.AlgorithmState>> values)
+            public static global::System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.AlgorithmState> Aggregate_SW_Models_EngineModels_Algos_Execution_AlgorithmState_(global::System.Collections.Generic.IEnumerable<global::System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.AlgorithmState>> values)
             {
                 // Calling GetEnumerator on a null sequence throws NullReferenceException. The
                 // using block disposes the enumerator on every return path, including the early
@@ -337,7 +337,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos
                     // The default equality comparer treats two nulls as equal and null as unequal
                     // to any value. A group that is all null therefore returns null, and a group
                     // mixing null with values also returns null.
-                    if (!System.Collections.Generic.EqualityComparer<System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.AlgorithmState>>.Default.Equals(first, e.Current))
+                    if (!global::System.Collections.Generic.EqualityComparer<global::System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.AlgorithmState>>.Default.Equals(first, e.Current))
                     {
                         // Stops at the first mismatch, so the rest of the sequence is not
                         // enumerated.
@@ -352,7 +352,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos
             /// Same rule as the algorithm state aggregator: the shared value, or null when the
             /// group is empty or any values differ.
             /// </summary>
-            public static System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.AlgorithmStopReason> Aggregate_SW_Models_EngineModels_Algos_Execution_AlgorithmStopReason_(System.Collections.Generic.IEnumerable<System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.AlgorithmStopReason>> values)
+            public static global::System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.AlgorithmStopReason> Aggregate_SW_Models_EngineModels_Algos_Execution_AlgorithmStopReason_(global::System.Collections.Generic.IEnumerable<global::System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.AlgorithmStopReason>> values)
             {
                 using var e = values.GetEnumerator();
                 if (!e.MoveNext()) return default;
@@ -360,7 +360,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos
                 var first = e.Current;
                 while (e.MoveNext())
                 {
-                    if (!System.Collections.Generic.EqualityComparer<System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.AlgorithmStopReason>>.Default.Equals(first, e.Current))
+                    if (!global::System.Collections.Generic.EqualityComparer<global::System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.AlgorithmStopReason>>.Default.Equals(first, e.Current))
                     {
                         return null;
                     }
@@ -373,7 +373,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos
             /// Same rule as the algorithm state aggregator: the shared value, or null when the
             /// group is empty or any values differ.
             /// </summary>
-            public static System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.ExecutionAlgoName> Aggregate_SW_Models_EngineModels_Algos_Execution_ExecutionAlgoName_(System.Collections.Generic.IEnumerable<System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.ExecutionAlgoName>> values)
+            public static global::System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.ExecutionAlgoName> Aggregate_SW_Models_EngineModels_Algos_Execution_ExecutionAlgoName_(global::System.Collections.Generic.IEnumerable<global::System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.ExecutionAlgoName>> values)
             {
                 using var e = values.GetEnumerator();
                 if (!e.MoveNext()) return default;
@@ -381,7 +381,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos
                 var first = e.Current;
                 while (e.MoveNext())
                 {
-                    if (!System.Collections.Generic.EqualityComparer<System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.ExecutionAlgoName>>.Default.Equals(first, e.Current))
+                    if (!global::System.Collections.Generic.EqualityComparer<global::System.Nullable<MITEVEX.Models.EngineModels.Algos.Execution.ExecutionAlgoName>>.Default.Equals(first, e.Current))
                     {
                         return null;
                     }
@@ -394,7 +394,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos
             /// Same rule as the algorithm state aggregator: the shared value, or null when the
             /// group is empty or any values differ.
             /// </summary>
-            public static System.Nullable<MITEVEX.Models.EngineModels.InstrumentKind> Aggregate_SW_Models_EngineModels_InstrumentKind_(System.Collections.Generic.IEnumerable<System.Nullable<MITEVEX.Models.EngineModels.InstrumentKind>> values)
+            public static global::System.Nullable<MITEVEX.Models.EngineModels.InstrumentKind> Aggregate_SW_Models_EngineModels_InstrumentKind_(global::System.Collections.Generic.IEnumerable<global::System.Nullable<MITEVEX.Models.EngineModels.InstrumentKind>> values)
             {
                 using var e = values.GetEnumerator();
                 if (!e.MoveNext()) return default;
@@ -402,7 +402,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos
                 var first = e.Current;
                 while (e.MoveNext())
                 {
-                    if (!System.Collections.Generic.EqualityComparer<System.Nullable<MITEVEX.Models.EngineModels.InstrumentKind>>.Default.Equals(first, e.Current))
+                    if (!global::System.Collections.Generic.EqualityComparer<global::System.Nullable<MITEVEX.Models.EngineModels.InstrumentKind>>.Default.Equals(first, e.Current))
                     {
                         return null;
                     }
@@ -415,7 +415,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos
             /// Same rule as the algorithm state aggregator: the shared value, or null when the
             /// group is empty or any values differ.
             /// </summary>
-            public static System.Nullable<MITEVEX.Models.EngineModels.OrderSide> Aggregate_SW_Models_EngineModels_OrderSide_(System.Collections.Generic.IEnumerable<System.Nullable<MITEVEX.Models.EngineModels.OrderSide>> values)
+            public static global::System.Nullable<MITEVEX.Models.EngineModels.OrderSide> Aggregate_SW_Models_EngineModels_OrderSide_(global::System.Collections.Generic.IEnumerable<global::System.Nullable<MITEVEX.Models.EngineModels.OrderSide>> values)
             {
                 using var e = values.GetEnumerator();
                 if (!e.MoveNext()) return default;
@@ -423,7 +423,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos
                 var first = e.Current;
                 while (e.MoveNext())
                 {
-                    if (!System.Collections.Generic.EqualityComparer<System.Nullable<MITEVEX.Models.EngineModels.OrderSide>>.Default.Equals(first, e.Current))
+                    if (!global::System.Collections.Generic.EqualityComparer<global::System.Nullable<MITEVEX.Models.EngineModels.OrderSide>>.Default.Equals(first, e.Current))
                     {
                         return null;
                     }
@@ -436,7 +436,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos
             /// Same rule as the algorithm state aggregator: the shared value, or null when the
             /// group is empty or any values differ.
             /// </summary>
-            public static System.Nullable<MITEVEX.Utilities.Algos.AlgoButtonText> Aggregate_SW_Utilities_Algos_AlgoButtonText_(System.Collections.Generic.IEnumerable<System.Nullable<MITEVEX.Utilities.Algos.AlgoButtonText>> values)
+            public static global::System.Nullable<MITEVEX.Utilities.Algos.AlgoButtonText> Aggregate_SW_Utilities_Algos_AlgoButtonText_(global::System.Collections.Generic.IEnumerable<global::System.Nullable<MITEVEX.Utilities.Algos.AlgoButtonText>> values)
             {
                 using var e = values.GetEnumerator();
                 if (!e.MoveNext()) return default;
@@ -444,7 +444,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos
                 var first = e.Current;
                 while (e.MoveNext())
                 {
-                    if (!System.Collections.Generic.EqualityComparer<System.Nullable<MITEVEX.Utilities.Algos.AlgoButtonText>>.Default.Equals(first, e.Current))
+                    if (!global::System.Collections.Generic.EqualityComparer<global::System.Nullable<MITEVEX.Utilities.Algos.AlgoButtonText>>.Default.Equals(first, e.Current))
                     {
                         return null;
                     }
@@ -457,7 +457,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos
             /// Same rule as the algorithm state aggregator: the shared value, or null when the
             /// group is empty or any values differ.
             /// </summary>
-            public static System.Nullable<MITEVEX.WebService.Models.ExchangeName> Aggregate_SW_WebService_Models_ExchangeName_(System.Collections.Generic.IEnumerable<System.Nullable<MITEVEX.WebService.Models.ExchangeName>> values)
+            public static global::System.Nullable<MITEVEX.WebService.Models.ExchangeName> Aggregate_SW_WebService_Models_ExchangeName_(global::System.Collections.Generic.IEnumerable<global::System.Nullable<MITEVEX.WebService.Models.ExchangeName>> values)
             {
                 using var e = values.GetEnumerator();
                 if (!e.MoveNext()) return default;
@@ -465,7 +465,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos
                 var first = e.Current;
                 while (e.MoveNext())
                 {
-                    if (!System.Collections.Generic.EqualityComparer<System.Nullable<MITEVEX.WebService.Models.ExchangeName>>.Default.Equals(first, e.Current))
+                    if (!global::System.Collections.Generic.EqualityComparer<global::System.Nullable<MITEVEX.WebService.Models.ExchangeName>>.Default.Equals(first, e.Current))
                     {
                         return null;
                     }

@@ -21,7 +21,7 @@ public class BotProtoGridViewModel : GridViewModelBase, IDockableContent
     private readonly UIBotRepresentationSource _provider;
     private readonly DataGridConfigurationManager _dataGridConfigurationManager;
     private readonly BotProtoTableHeaderViewModel _headerContent;
-    private readonly IObservable<System.Reactive.Unit> _reapplySignals;
+    private readonly IObservable<global::System.Reactive.Unit> _reapplySignals;
     private IDisposable? _autoSaveDisposable;
 
     /// <summary>
@@ -40,7 +40,7 @@ public class BotProtoGridViewModel : GridViewModelBase, IDockableContent
         // Tie filter changes to the checkbox
         _reapplySignals = _headerContent
                           .WhenAnyValue(x => x.ShowArchived)
-                          .Select(_ => System.Reactive.Unit.Default);
+                          .Select(_ => global::System.Reactive.Unit.Default);
 
         DataGrid = UIBotRepresentationGridMetadata.CreateDataGrid()
                                                   .WithFilter(FilterBots, _reapplySignals)
@@ -69,21 +69,21 @@ public class BotProtoGridViewModel : GridViewModelBase, IDockableContent
     /// Call after TableConfigId is final, because both the configuration load and the autosave use
     /// it. The bot cache is connected only here, not in the constructor.
     /// </summary>
-    public System.Threading.Tasks.Task InitializeAsync()
+    public global::System.Threading.Tasks.Task InitializeAsync()
     {
         DataGrid.LoadConfiguration(_dataGridConfigurationManager, TableConfigId)
                 .Connect(_provider.Cache);
 
         _autoSaveDisposable = DataGrid.AutoSaveConfiguration(_dataGridConfigurationManager, TableConfigId);
-        return System.Threading.Tasks.Task.CompletedTask;
+        return global::System.Threading.Tasks.Task.CompletedTask;
     }
 
-    public System.Threading.Tasks.Task StartAsync()
+    public global::System.Threading.Tasks.Task StartAsync()
     {
-        return System.Threading.Tasks.Task.CompletedTask;
+        return global::System.Threading.Tasks.Task.CompletedTask;
     }
 
-    public System.Threading.Tasks.Task StopAsync()
+    public global::System.Threading.Tasks.Task StopAsync()
     {
         // Autosave is ended first, then the grid, then the header.
         _autoSaveDisposable?.Dispose();
@@ -93,6 +93,6 @@ public class BotProtoGridViewModel : GridViewModelBase, IDockableContent
         if (DataGrid.HeaderContent is IDisposable headerDisposable)
             headerDisposable.Dispose();
 
-        return System.Threading.Tasks.Task.CompletedTask;
+        return global::System.Threading.Tasks.Task.CompletedTask;
     }
 }

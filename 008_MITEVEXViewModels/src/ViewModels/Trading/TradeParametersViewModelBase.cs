@@ -13,10 +13,10 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using static MITEVEX.ViewModels.Services.DesktopServices;
-using ReactiveUI;
 using System.Reactive.Disposables.Fluent;
 
 namespace MITEVEX.ViewModels.ViewModels.Trading;
+using ReactiveUI;
 
 /// <summary>
 /// Base class for trade-parameters buckets — provides the symbol/side/quantity ambient state plus a
@@ -57,7 +57,7 @@ public abstract partial class TradeParametersViewModelBase : ViewModelBase, IDis
             .DisposeWith(_disposables);
 
         // The bid is sampled at 1s so the derived pipeline below recomputes at most once per second.
-        UserCurrencyBidStream = ObservableEx.CombineLatest(this.WhenAnyValue(x => x.UserCurrency), _bboSubject.Sample(TimeSpan.FromSeconds(1)).Select(x => x.Bid));
+        UserCurrencyBidStream = ObservableEx.CombineLatest(this.WhenAnyValue(x => x.UserCurrency), _bboSubject.Sample(TimeSpan.FromSeconds(1)).Where(x => x.Bid is not null).Select(x => x.Bid!.Value));
 
         // The first bid only arrives after the BBO subscription, which comes after _instrument is
         // set, so the conversion sees the resolved instrument. TotalOrderQuantity is read when

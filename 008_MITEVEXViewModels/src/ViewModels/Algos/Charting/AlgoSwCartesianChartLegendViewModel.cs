@@ -41,7 +41,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos.Charting
             ObservableCollection<ChartSeries<DateTimePoint>> chartSeriesCollection,
             ExecutionAlgoParameters algoParameters,
             AccountInstrumentDTO accountInstrument)
-            : base(chart, chartSeriesCollection, [], [], disableCustomTooltipTemplate: false, disableCustomToolTip: true)
+            : base(chart, chartSeriesCollection, [], [])
         {
             _accountInstrument = accountInstrument;
             _algoParameters = algoParameters;

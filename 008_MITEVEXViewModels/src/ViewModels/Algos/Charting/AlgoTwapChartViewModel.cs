@@ -1,4 +1,5 @@
 using DynamicData;
+using DynamicData.Binding;
 using LiveChartsCore.Defaults;
 using System;
 using System.Collections.Generic;

@@ -4,6 +4,9 @@ using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.ViewModels.ViewModels.Trading;
 
 namespace MITEVEX.ViewModels.ViewModels.Algos.Parameters;
+using ReactiveUI;
+using System.Reactive.Linq;
+using System.Reactive.Disposables.Fluent;
 
 public partial class AdaptiveChaseParametersViewModel : AlgoParametersViewModelBase
 {
@@ -39,13 +42,13 @@ public partial class AdaptiveChaseParametersViewModel : AlgoParametersViewModelB
         // must already be assigned above. Results are marshalled to the UI thread before binding,
         // and the subscriptions end when _disposables is disposed.
         UserCurrencyBidStream
-            .SelectMany(async x => await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.amount, MinClipSize))
+            .SelectMany(async x => await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.bestBid, MinClipSize))
             .ObserveOn(RxApp.MainThreadScheduler)
             .BindTo(this, x => x.MinClipSizeUserCurrency)
             .DisposeWith(_disposables);
 
         UserCurrencyBidStream
-            .SelectMany(async x => await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.amount, MaxClipSize))
+            .SelectMany(async x => await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.bestBid, MaxClipSize))
             .ObserveOn(RxApp.MainThreadScheduler)
             .BindTo(this, x => x.MaxClipSizeUserCurrency)
             .DisposeWith(_disposables);

@@ -2,11 +2,11 @@ using System.Reactive;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ReactiveUI;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 
 namespace MITEVEX.ViewModels.ViewModels.Algos.Parameters;
+using ReactiveUI;
 
 public partial class IcebergParametersViewModel : AlgoParametersViewModelBase
 {

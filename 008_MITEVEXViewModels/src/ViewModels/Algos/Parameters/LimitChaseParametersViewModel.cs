@@ -2,11 +2,11 @@ using System.Reactive;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ReactiveUI;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 
 namespace MITEVEX.ViewModels.ViewModels.Algos.Parameters;
+using ReactiveUI;
 
 public partial class LimitChaseParametersViewModel : AlgoParametersViewModelBase
 {
@@ -27,21 +27,21 @@ public partial class LimitChaseParametersViewModel : AlgoParametersViewModelBase
         // Each size is reconverted on every bid update. The three subscriptions run independently,
         // and each result is marshalled to the UI thread before binding.
         UserCurrencyBidStream
-            .SelectMany(async x => await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.Bid, MinChaseSize))
+            .SelectMany(async x => await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.bestBid, MinChaseSize))
             .ObserveOn(RxApp.MainThreadScheduler)
             .BindTo(this, x => x.MinChaseSizeUserCurrency)
             .DisposeWith(_disposables);
 
         UserCurrencyBidStream
             .SelectMany(async x =>
-                await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.Bid, MinClipSize))
+                await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.bestBid, MinClipSize))
             .ObserveOn(RxApp.MainThreadScheduler)
             .BindTo(this, x => x.MinClipSizeUserCurrency)
             .DisposeWith(_disposables);
 
         UserCurrencyBidStream
             .SelectMany(async x =>
-                await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.Bid, MaxClipSize))
+                await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.bestBid, MaxClipSize))
             .ObserveOn(RxApp.MainThreadScheduler)
             .BindTo(this, x => x.MaxClipSizeUserCurrency)
             .DisposeWith(_disposables);

@@ -2,11 +2,11 @@ using System.Reactive;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ReactiveUI;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 
 namespace MITEVEX.ViewModels.ViewModels.Algos.Parameters;
+using ReactiveUI;
 
 public partial class ScaleParametersViewModel : AlgoParametersViewModelBase
 {
@@ -25,7 +25,7 @@ public partial class ScaleParametersViewModel : AlgoParametersViewModelBase
         // Reconverted at each new bid, so the user-currency figure tracks the market. The result
         // is marshalled to the UI thread before binding.
         UserCurrencyBidStream
-            .SelectMany(async x => await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.Bid, ClipSize))
+            .SelectMany(async x => await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.bestBid, ClipSize))
             .ObserveOn(RxApp.MainThreadScheduler)
             .BindTo(this, x => x.ClipSizeUserCurrency)
             .DisposeWith(_disposables);

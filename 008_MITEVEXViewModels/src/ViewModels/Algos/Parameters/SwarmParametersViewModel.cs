@@ -2,11 +2,11 @@ using System.Reactive;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ReactiveUI;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 
 namespace MITEVEX.ViewModels.ViewModels.Algos.Parameters;
+using ReactiveUI;
 
 public partial class SwarmParametersViewModel : AlgoParametersViewModelBase
 {
@@ -22,7 +22,7 @@ public partial class SwarmParametersViewModel : AlgoParametersViewModelBase
         RandomiseClips = algoParam.SizeVariability.HasValue;
 
         UserCurrencyBidStream
-            .SelectMany(async x => await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.Bid, ClipSize))
+            .SelectMany(async x => await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.bestBid, ClipSize))
             .ObserveOn(RxApp.MainThreadScheduler)
             .BindTo(this, x => x.ClipSizeUserCurrency)
             .DisposeWith(_disposables);

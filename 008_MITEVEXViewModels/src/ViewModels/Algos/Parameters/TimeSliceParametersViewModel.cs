@@ -2,11 +2,11 @@ using System.Reactive;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ReactiveUI;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 
 namespace MITEVEX.ViewModels.ViewModels.Algos.Parameters;
+using ReactiveUI;
 
 public partial class TimeSliceParametersViewModel : AlgoParametersViewModelBase
 {
@@ -30,7 +30,7 @@ public partial class TimeSliceParametersViewModel : AlgoParametersViewModelBase
         // Converted at each new bid and marshalled to the UI thread before binding; every other
         // field is fixed at construction.
         UserCurrencyBidStream
-            .SelectMany(async x => await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.Bid, ClipSize))
+            .SelectMany(async x => await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.bestBid, ClipSize))
             .ObserveOn(RxApp.MainThreadScheduler)
             .BindTo(this, x => x.ClipSizeUserCurrency)
             .DisposeWith(_disposables);

@@ -1,10 +1,10 @@
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ReactiveUI;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 
 namespace MITEVEX.ViewModels.ViewModels.Algos.Parameters;
+using ReactiveUI;
 
 public partial class WickCatcherParametersViewModel : AlgoParametersViewModelBase
 {
@@ -37,12 +37,12 @@ public partial class WickCatcherParametersViewModel : AlgoParametersViewModelBas
         // Every bid recomputes the user-currency value, which is moved to the main thread before
         // binding because the property notifies the screen.
         UserCurrencyBidStream
-            .SelectMany(async x => await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.bid, MinClipSize))
+            .SelectMany(async x => await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.bestBid, MinClipSize))
             .ObserveOn(RxApp.MainThreadScheduler)
             .BindTo(this, x => x.MinClipSizeUserCurrency)
             .DisposeWith(_disposables);
         UserCurrencyBidStream
-            .SelectMany(async x => await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.bid, MaxClipSize))
+            .SelectMany(async x => await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.bestBid, MaxClipSize))
             .ObserveOn(RxApp.MainThreadScheduler)
             .BindTo(this, x => x.MaxClipSizeUserCurrency)
             .DisposeWith(_disposables);

@@ -17,10 +17,10 @@ using MITEVEX.WebService.Models;
 namespace MITEVEX.ViewModels.ViewModels.Automations.Conditions
 {
     using ReactiveUI;
-    using System.Reactive.Linq;
+    using global::System.Reactive.Linq;
     public partial class AddEditPriceConditionViewModel : ViewModelBase, IAddEditConditionViewModel, IDisposable
     {
-        private readonly System.Reactive.Disposables.CompositeDisposable _disposable = new();
+        private readonly global::System.Reactive.Disposables.CompositeDisposable _disposable = new();
         private readonly InstrumentSelectionService _instrumentSelectionService = new InstrumentSelectionService(null);
 
         public AddEditPriceConditionViewModel(ExchangeName defaultExchange, string defaultSymbolSW = null) : this(defaultExchange, defaultSymbolSW, default)

@@ -1,9 +1,9 @@
 namespace MITEVEX.ViewModels.ViewModels.Automations.Feedback;
 
-using System;
+using global::System;
 using DynamicData;
-using System.Reactive.Concurrency;
-using System.Windows.Input;
+using global::System.Reactive.Concurrency;
+using global::System.Windows.Input;
 using ReactiveUI;
 using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Cells;
