@@ -1,4 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
+using MITEVEX.Core.Utilities;
+using MITEVEX.Core.Utilities.Credentials;
 using MITEVEX.Engine.Algos.Bots;
 using MITEVEX.Engine.Algos.Execution;
 using MITEVEX.Engine.Automations;
@@ -13,6 +15,11 @@ using MITEVEX.Engine.Nannies;
 using MITEVEX.Engine.PC;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Services;
+using MITEVEX.Engine.TelegramBot;
+using MITEVEX.Engine.TelegramBot.Controllers;
+using MITEVEX.Engine.TelegramBot.Services;
+using MITEVEX.Engine.TelegramBot.Telemetry;
+using MITEVEX.Engine.TelegramBot.Trade;
 using MITEVEX.Engine.Time;
 using MITEVEX.Models.DTO.System;
 using MITEVEX.Models.Interfaces;
@@ -89,6 +96,13 @@ namespace MITEVEX.Engine.Startup
             services.AddSingleton<IRateLimitMonitor>(provider => provider.GetRequiredService<RateLimitMonitor>());
             services.AddSingleton<RateLimitNanny>();
             services.AddSingleton<INanny<RateLimitSnapshot, RateLimitStatus>>(provider => provider.GetRequiredService<RateLimitNanny>());
+            services.AddSingleton<StabilityNanny>();
+            services.AddSingleton<INanny<StabilitySnapshots, NannyStatus>>(provider => provider.GetRequiredService<StabilityNanny>());
+            services.AddSingleton<RestRequestsDurationNanny>();
+            services.AddSingleton<INanny<RestRequestDurationSnapshot, NannyStatus>>(provider => provider.GetRequiredService<RestRequestsDurationNanny>());
+            services.AddSingleton<SecurityChecker>();
+            services.AddSingleton<SecurityNanny>();
+            services.AddSingleton<HelicopterMom>();
             services.AddSingleton<SubWay>();
             services.AddSingleton<ISubWay>(provider => provider.GetRequiredService<SubWay>());
             services.AddSingleton<SWFunnel>();
@@ -103,14 +117,21 @@ namespace MITEVEX.Engine.Startup
             services.AddSingleton<IJsonErrors>(provider => provider.GetRequiredService<JsonErrors>());
             services.AddSingleton<DiagnosticTool>();
             services.AddSingleton<IDiagnosticTool>(provider => provider.GetRequiredService<DiagnosticTool>());
-            // The trading-server authenticator serves the client side; it is handed in when the
-            // program registers one.
+            // The client side's signer for trading servers: Debug builds send unsigned requests,
+            // others sign with a per-user key registered with the web service.
+            services.AddSingleton<INewDelhiClientKeyRegistrar>(provider => provider.GetRequiredService<SW_WebService>());
+            services.AddSingleton<IPrivateKeyStore>(_ => new FilePrivateKeyStore(FilePathService.GetSettingsFolder()));
+            services.AddSingleton<INewDelhiConnectionAuthenticator>(provider => BuildConfigStatics.IsDebug
+                ? new DebugNewDelhiRequestSigner()
+                : ActivatorUtilities.CreateInstance<NewDelhiConnectionAuthenticator>(provider));
+            services.AddSingleton<INewDelhiStatusClient, NewDelhiStatusClient>();
+            services.AddSingleton<NewDelhiStatusSource>();
             services.AddSingleton(provider => new ExchangeServicePackage(
                 provider.GetRequiredService<ILogger>(), provider.GetRequiredService<OnlineMonitor>(), provider.GetRequiredService<TheCurrencyConverter>(),
                 provider.GetRequiredService<IBufferManager>(), provider.GetRequiredService<ExecutionAlgoManager>(), provider.GetRequiredService<BosSocketTracker>(),
                 provider.GetRequiredService<ExchangeErrorHelper>(), provider.GetRequiredService<SyncSendCoordinator>(), provider.GetRequiredService<IEngineSettingsService>(),
                 provider.GetRequiredService<Cashier>(), provider.GetRequiredService<SW_WebService>(), provider.GetRequiredService<JsonErrors>(),
-                provider.GetRequiredService<IDiagnosticTool>(), provider.GetRequiredService<EngineSideBillingPolicy>(), provider.GetService<INewDelhiConnectionAuthenticator>()!));
+                provider.GetRequiredService<IDiagnosticTool>(), provider.GetRequiredService<EngineSideBillingPolicy>(), provider.GetRequiredService<INewDelhiConnectionAuthenticator>()));
 
             // Execution algos, bots and automations.
             services.AddSingleton<AlgosServicePackage>();
@@ -127,6 +148,22 @@ namespace MITEVEX.Engine.Startup
             services.AddSingleton<AutomationServicePackage>();
             services.AddSingleton<AutomationManager>();
             services.AddSingleton<IAutomationManager>(provider => provider.GetRequiredService<AutomationManager>());
+
+            // The Telegram bot and its screens; it polls the Bot API once the program resolves it.
+            services.AddSingleton<ITelegramUsageTelemetry, TelegramUsageTelemetry>();
+            services.AddSingleton<ITradeEntrySessionStore, TradeEntrySessionStore>();
+            services.AddSingleton<TelegramWatchlistService>();
+            services.AddSingleton<BaseTelegramController, AccountsTelegramController>();
+            services.AddSingleton<BaseTelegramController, AlgorithmsTelegramController>();
+            services.AddSingleton<BaseTelegramController, BalancesTelegramController>();
+            services.AddSingleton<BaseTelegramController, ExposuresTelegramController>();
+            services.AddSingleton<BaseTelegramController, HomeTelegramController>();
+            services.AddSingleton<BaseTelegramController, OrdersTelegramController>();
+            services.AddSingleton<BaseTelegramController, PositionsTelegramController>();
+            services.AddSingleton<BaseTelegramController, TradeTelegramController>();
+            services.AddSingleton<BaseTelegramController, WatchlistTelegramController>();
+            services.AddSingleton<SWTelegramBot>();
+            services.AddSingleton<ISWTelegramBot>(provider => provider.GetRequiredService<SWTelegramBot>());
         }
 
         /// <summary>

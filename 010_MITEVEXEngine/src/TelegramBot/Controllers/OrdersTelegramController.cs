@@ -1,4 +1,3 @@
-using MITEVEX.Engine.TelegramBot.Formatting;
 using MITEVEX.Engine.TelegramBot.UI;
 using MITEVEX.Engine.TelegramBot.Telemetry;
 using MITEVEX.Engine.TelegramBot.Trade;
@@ -380,7 +379,7 @@ namespace MITEVEX.Engine.TelegramBot.Controllers
             }
             catch (Exception ex)
             {
-                await logger.Error(ex, nameof(CancelOrderAsync));
+                await _logger.Error(ex, nameof(CancelOrderAsync));
                 failure = "An unexpected error occurred while cancelling the order.";
             }
 
@@ -483,7 +482,7 @@ namespace MITEVEX.Engine.TelegramBot.Controllers
             }
             catch (Exception ex)
             {
-                await logger.Error(ex, nameof(CancelAllOrdersAsync));
+                await _logger.Error(ex, nameof(CancelAllOrdersAsync));
                 // If the batch call throws, every live order is counted as failed, because which
                 // ones went through is unknown.
                 failedCount = liveOrders.Count;
