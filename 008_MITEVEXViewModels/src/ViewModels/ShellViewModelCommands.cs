@@ -10,6 +10,7 @@ using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Settings;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Utilities;
+using MITEVEX.ViewModels.Services;
 using static MITEVEX.ViewModels.Services.DesktopServices;
 using MITEVEX.ViewModels.ViewModels.Algos;
 using MITEVEX.ViewModels.ViewModels.Balances;

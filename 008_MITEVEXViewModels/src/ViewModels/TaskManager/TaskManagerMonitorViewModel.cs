@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DynamicData;
 using DynamicData.Binding;
-using ReactiveUI;
 using MITEVEX.Core.ViewModels.ViewModels.Common;
 using MITEVEX.Core.ViewModels.ViewModels.Documents;
 using MITEVEX.Models.DTO.System;
@@ -18,6 +17,8 @@ using System.Threading.Tasks;
 
 namespace MITEVEX.ViewModels.ViewModels.TaskManager
 {
+    using ReactiveUI;
+
     public partial class TaskManagerMonitorViewModel : MITEVEX.Core.ViewModels.ViewModels.ViewModelBase, IDisposable
     {
 
