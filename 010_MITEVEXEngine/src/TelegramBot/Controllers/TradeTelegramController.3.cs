@@ -5,14 +5,12 @@ using System.Threading.Tasks;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.TelegramBot.Trade;
 using MITEVEX.Engine.TelegramBot.UI;
-using MITEVEX.Models.Cached;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.DTO.Settings;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.EngineModels.TradingFeedback;
-using MITEVEX.Models.EngineModels.TradingStream;
 using MITEVEX.Models.Enums;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Execution;
@@ -172,7 +170,7 @@ namespace MITEVEX.Engine.TelegramBot.Controllers
                     DirectLimitPriceButtons(session),
                     instrument.SupportedTimeInForce.Where(x => x is TimeInForce.GoodTillMinutes or TimeInForce.GoodTillVolumeClockTime or TimeInForce.GoodTillBlock)
                         .OrderBy(x => x switch { TimeInForce.GoodTillMinutes => 0, TimeInForce.GoodTillVolumeClockTime => 1, _ => 2 })
-                        .Select(x => new InlineKeyboardButton((session.ExpiryTimeInMinutes == x ? "✓ " : string.Empty) + TicketValueFormatter.FormatTimeInForce(x)) { CallbackData = new CallbackQueryCallbackData("trade/tif", x.ToString()).ToString() }).ToList(),
+                        .Select(x => new InlineKeyboardButton((session.SelectedTimeInForce == x ? "✓ " : string.Empty) + TicketValueFormatter.FormatTimeInForce(x)) { CallbackData = new CallbackQueryCallbackData("trade/tif", x.ToString()).ToString() }).ToList(),
                     new List<InlineKeyboardButton>{new InlineKeyboardButton((session.ReduceOnly ? "✓ " : string.Empty) + "Reduce Only") { CallbackData = new CallbackQueryCallbackData("trade/flag", "reduce").ToString() }, new InlineKeyboardButton((session.PostOnly ? "✓ " : string.Empty) + "Post Only") { CallbackData = new CallbackQueryCallbackData("trade/flag", "post").ToString() }}
                 }.Where(x => x.Count > 0));
             }
