@@ -6,8 +6,7 @@ public partial class ConditionStatsView : UserControl
 {
     public ConditionStatsView()
     {
-        // Loads the paired axaml, whose compiled bindings expect a ConditionStatsViewModel
-        // DataContext.
+        // Loads the paired axaml; it shows the stats of the condition view model it sits in.
         InitializeComponent();
     }
 }
