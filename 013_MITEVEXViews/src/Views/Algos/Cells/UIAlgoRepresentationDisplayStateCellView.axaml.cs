@@ -6,8 +6,7 @@ public partial class UIAlgoRepresentationDisplayStateCellView : UserControl
 {
     public UIAlgoRepresentationDisplayStateCellView()
     {
-        // Loads the markup, whose compiled bindings expect a UIAlgoRepresentationCellViewModel
-        // DataContext.
+        // Loads the markup, bound to the grid's cell for the algo row.
         InitializeComponent();
     }
 }

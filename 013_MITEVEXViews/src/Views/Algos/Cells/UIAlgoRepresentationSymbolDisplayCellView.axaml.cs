@@ -5,7 +5,7 @@ namespace MITEVEX.Views.Views.Algos.Cells
     public partial class UIAlgoRepresentationSymbolDisplayCellView : UserControl
     {
         /// <summary>
-        /// Loads the XAML layout; its bindings expect a UIAlgoRepresentationLayout DataContext.
+        /// Loads the XAML layout; bound to the grid's cell for the algo row.
         /// </summary>
         public UIAlgoRepresentationSymbolDisplayCellView() => InitializeComponent();
     }

@@ -5,7 +5,7 @@ namespace MITEVEX.Views.Views.Algos.Cells;
 public partial class UIAlgoRepresentationTotalOrderVolumeUserCellView : UserControl
 {
     /// <summary>
-    /// Loads the paired AXAML; its compiled bindings expect a UIUADataRepresentationVM context.
+    /// Loads the paired AXAML; bound to the grid's cell for the algo row.
     /// </summary>
     public UIAlgoRepresentationTotalOrderVolumeUserCellView()
         => InitializeComponent();

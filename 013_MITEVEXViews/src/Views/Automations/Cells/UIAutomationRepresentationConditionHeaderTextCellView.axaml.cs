@@ -6,7 +6,7 @@ public partial class UIAutomationRepresentationConditionHeaderTextCellView : Use
 {
     public UIAutomationRepresentationConditionHeaderTextCellView()
     {
-        // Loads the XAML layout, whose bindings all read from the view model's Row.
+        // Loads the XAML layout, whose bindings all read from the cell's row value.
         InitializeComponent();
     }
 }

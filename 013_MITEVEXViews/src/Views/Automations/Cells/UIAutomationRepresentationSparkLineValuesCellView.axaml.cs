@@ -8,7 +8,7 @@ namespace MITEVEX.Views.Views.Automations.Cells
     {
         public UIAutomationRepresentationSparkLineValuesCellView()
         {
-            // Loads the markup; the spark line is enabled only while Model.State equals
+            // Loads the markup; the spark line is enabled only while the row's State equals
             // AutomationState.Running.
             InitializeComponent();
         }
