@@ -11,14 +11,4 @@ public partial class DevToolsDirectoriesView : UserControl
     {
         InitializeComponent();
     }
-
-    /// <summary>
-    /// Passing false skips loading the XAML, so no path rows appear.
-    /// </summary>
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            AvaloniaXamlLoader.Load(this);
-    }
 }

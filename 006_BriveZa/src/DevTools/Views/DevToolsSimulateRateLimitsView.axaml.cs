@@ -10,14 +10,4 @@ public partial class DevToolsSimulateRateLimitsView : UserControl
     {
         InitializeComponent();
     }
-
-    /// <summary>
-    /// Passing false skips loading the markup, so no child controls exist.
-    /// </summary>
-    public void InitializeComponent([System.Diagnostics.CodeAnalysis.ConstantExpected] bool loadXaml = true)
-
-    {
-        if (loadXaml)
-            AvaloniaXamlLoader.Load(this);
-    }
 }
