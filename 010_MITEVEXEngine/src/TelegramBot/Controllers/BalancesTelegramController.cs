@@ -1,12 +1,10 @@
 using System.Collections.Concurrent;
 using System.Linq.Expressions;
-using SW.API.Telegram;
-using MITEVEX.Core.Database.DBBase;
-using MITEVEX.Core.Database.Models;
 using MITEVEX.Engine.TelegramBot.UI;
 using MITEVEX.Models.DTO.Settings;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Engine.Utilities;
+using MITEVEX.Utilities;
 using Telegram.BotAPI.AvailableTypes;
 
 namespace MITEVEX.Engine.TelegramBot.Controllers
@@ -187,7 +185,7 @@ namespace MITEVEX.Engine.TelegramBot.Controllers
         };
 
         private static string GroupName(TelegramBalance balance, BalanceGroup group) => group switch {
-            BalanceGroup.Exchange => balance.ExchangeName.GetShortExchangeName(),
+            BalanceGroup.Exchange => balance.ExchangeName.ToFriendlyName(),
             BalanceGroup.Account => balance.AccountName,
             _ => balance.BaseCurrencyToDisplay
         };
