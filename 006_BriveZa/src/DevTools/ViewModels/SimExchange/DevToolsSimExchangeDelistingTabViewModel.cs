@@ -163,7 +163,7 @@ public partial class DevToolsSimExchangeDelistingTabViewModel : ObservableObject
         var exchangeBob = await DesktopServices.Subway.GetBob(
             ExchangeName.SimExchange,
             ExchangeSite.None,
-            createIfNeeded: false);
+            initAndCache: false);
 
         return exchangeBob as SimExchangeBob;
     }

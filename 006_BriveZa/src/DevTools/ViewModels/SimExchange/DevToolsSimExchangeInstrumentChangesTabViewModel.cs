@@ -67,7 +67,7 @@ public partial class DevToolsSimExchangeInstrumentChangesTabViewModel : Observab
             var exchangeBob = await DesktopServices.Subway.GetBob(
                 ExchangeName.SimExchange,
                 ExchangeSite.None,
-                createIfNeeded: false);
+                initAndCache: false);
 
             if (exchangeBob is not SimExchangeBob bob)
             {
@@ -122,7 +122,7 @@ public partial class DevToolsSimExchangeInstrumentChangesTabViewModel : Observab
             var exchangeBob = await DesktopServices.Subway.GetBob(
                 ExchangeName.SimExchange,
                 ExchangeSite.None,
-                createIfNeeded: false);
+                initAndCache: false);
 
             if (exchangeBob is not SimExchangeBob bob)
             {

@@ -35,7 +35,7 @@ public class DevToolsSimExchangePersistenceTabViewModel
             var exchangeBob = await DesktopServices.Subway.GetBob(
                 ExchangeName.SimExchange,
                 ExchangeSite.None,
-                createIfNeeded: false);
+                initAndCache: false);
 
             if (exchangeBob is not SimExchangeBob bob)
             {

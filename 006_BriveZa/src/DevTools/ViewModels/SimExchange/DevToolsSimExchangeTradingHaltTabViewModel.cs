@@ -5,7 +5,6 @@ using MITEVEX.Engine.Exchanges.SimExchange;
 using MITEVEX.Utilities;
 using MITEVEX.ViewModels.Services;
 using System.Windows.Input;
-using BriveZa.Common.ViewModels;
 
 namespace BriveZa.DevTools.ViewModels.SimExchange;
 

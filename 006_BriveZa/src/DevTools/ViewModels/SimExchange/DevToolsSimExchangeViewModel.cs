@@ -1,4 +1,3 @@
-using BriveZa.Common.ViewModels;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.DevTools;
@@ -28,7 +27,7 @@ public partial class DevToolsSimExchangeViewModel : DevToolViewModelBase, IDispo
     /// <summary>
     /// Every tab is created once here and lives as long as this view model.
     /// </summary>
-    public DevToolsSimExchangeViewModel(InstrumentSelectionService selectionService, ApiKeyWithExchangeSource apiKeyViewModelProvider, VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration.DataGridConfigurationManager dataGridConfigurationManager, FilePathService.IFilePathService filePathService)
+    public DevToolsSimExchangeViewModel(InstrumentSelectionService selectionService, ApiKeyWithExchangeSource apiKeyViewModelProvider, VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration.DataGridConfigurationManager dataGridConfigurationManager, MITEVEX.Utilities.FilePathService.IFilePathService filePathService)
     {
         SetupTab = new DevToolsSimExchangeSetupTabViewModel(selectionService, apiKeyViewModelProvider, dataGridConfigurationManager);
         InstrumentChangesTab = new DevToolsSimExchangeInstrumentChangesTabViewModel();
