@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace BriveZa.DevTools.Views.SimExchange;
+
+public partial class DevToolsSimExchangeInstrumentChangesTabView : UserControl
+{
+    public DevToolsSimExchangeInstrumentChangesTabView()
+    {
+        InitializeComponent();
+    }
+}
