@@ -7,6 +7,7 @@ using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.DevTools;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Utilities;
+using MITEVEX.WebService.Models;
 
 namespace BriveZa.DevTools.ViewModels;
 
