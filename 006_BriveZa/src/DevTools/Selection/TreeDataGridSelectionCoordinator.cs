@@ -7,7 +7,9 @@ using System.Text;
 using System.Threading.Tasks;
 using TreeDataGridCore;
 using TreeDataGridCore.Models;
-using TreeDataGridCore.Selection;
+using CellIndex = Avalonia.Controls.CellIndex;
+using IndexPath = Avalonia.Controls.IndexPath;
+using Avalonia.Controls.Selection;
 
 namespace BriveZa.DevTools.Selection;
 

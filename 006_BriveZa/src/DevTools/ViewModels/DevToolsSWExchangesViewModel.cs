@@ -11,13 +11,13 @@ using ReactiveUI;
 using BriveZa.DevTools.Selection;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Models;
-using MITEVEX.Models.DTO.Managed;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.SubscriptionModels;
 using MITEVEX.ViewModels.ViewModels.DevTools;
 using TreeDataGridCore;
 using TreeDataGridCore.Models;
+using CellIndex = Avalonia.Controls.CellIndex;
 
 namespace BriveZa.DevTools.ViewModels;
 
