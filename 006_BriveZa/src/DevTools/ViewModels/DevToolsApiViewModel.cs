@@ -21,6 +21,12 @@ public partial class DevToolsApiViewModel : DevToolViewModelBase
    private readonly IAPISpietkop _APISpietkop;
    private readonly SW_WebService _SW_WebService;
 
+   public DevToolsApiViewModel(IAPISpietkop aPISpietkop, SW_WebService sW_WebService)
+   {
+      _APISpietkop = aPISpietkop;
+      _SW_WebService = sW_WebService;
+   }
+
 
    /// <summary>
    /// Holds the most recently generated pair; both generate commands replace the two keys together,
