@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 
 using CommunityToolkit.Mvvm.Input;
 
-using MITEVEX.Models.FunctionalTesting;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Execution;
 
@@ -51,7 +50,7 @@ namespace BriveZa.DevTools.ViewModels.FunctionalTesting
                     // next exchange.
                     try
                     {
-                        IFunctionalTester functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
+                        IFunctionalTesterBase functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
                         await functionalTester.TradeIntoSmallPositionUsingSmartTWAP();
                     }
                     catch (Exception ex)

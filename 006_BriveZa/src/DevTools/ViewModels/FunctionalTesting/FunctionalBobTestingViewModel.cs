@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.Input;
 using DynamicData;
 using DynamicData.Binding;
 
-using MITEVEX.Models.FunctionalTesting;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Execution;
 
@@ -56,7 +55,7 @@ namespace BriveZa.DevTools.ViewModels.FunctionalTesting
                     // others still run.
                     try
                     {
-                        IFunctionalTester functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
+                        IFunctionalTesterBase functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
                         await functionalTester.TestPublicData();
                     }
                     catch (Exception ex)
@@ -96,7 +95,7 @@ namespace BriveZa.DevTools.ViewModels.FunctionalTesting
                 {
                     try
                     {
-                        IFunctionalTester functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
+                        IFunctionalTesterBase functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
                         await functionalTester.ListTradeableExchangeInstrumentKindsFromSWInstruments();
                     }
                     catch (Exception ex)
@@ -134,7 +133,7 @@ namespace BriveZa.DevTools.ViewModels.FunctionalTesting
                 {
                     try
                     {
-                        IFunctionalTester functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
+                        IFunctionalTesterBase functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
                         await functionalTester.ListTradeablePerpsWithTheSmallestMinValue();
                     }
                     catch (Exception ex)

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 
 using CommunityToolkit.Mvvm.Input;
 
-using MITEVEX.Models.FunctionalTesting;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Execution;
 
@@ -55,7 +54,7 @@ namespace BriveZa.DevTools.ViewModels.FunctionalTesting
                     // switched.
                     try
                     {
-                        IFunctionalTester functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
+                        IFunctionalTesterBase functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
                         await functionalTester.SwitchPositionModeToOneWay();
                     }
                     catch (Exception ex)
@@ -90,7 +89,7 @@ namespace BriveZa.DevTools.ViewModels.FunctionalTesting
                 {
                     try
                     {
-                        IFunctionalTester functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
+                        IFunctionalTesterBase functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
                         await functionalTester.SwitchPositionModeToHedgeMode();
                     }
                     catch (Exception ex)
@@ -131,7 +130,7 @@ namespace BriveZa.DevTools.ViewModels.FunctionalTesting
                     // attempted on the remaining exchanges after one fails.
                     try
                     {
-                        IFunctionalTester functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
+                        IFunctionalTesterBase functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
                         await functionalTester.OpenOutTheMoneyOrders();
                     }
                     catch (Exception ex)

@@ -9,11 +9,8 @@ using CommunityToolkit.Mvvm.Input;
 using DynamicData;
 using DynamicData.Binding;
 
-using MITEVEX.Models.Data;
-using MITEVEX.Models.FunctionalTesting;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Execution;
-using MITEVEX.Models.Interfaces.Algos.Execution.Orders;
 
 using VirtualGrid.Common;
 
@@ -62,7 +59,7 @@ namespace BriveZa.DevTools.ViewModels.FunctionalTesting
                     // the others.
                     try
                     {
-                        IFunctionalTester functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
+                        IFunctionalTesterBase functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
                         await functionalTester.SwitchPositionModeToOneWay();
                     }
                     catch (Exception ex)
@@ -100,7 +97,7 @@ namespace BriveZa.DevTools.ViewModels.FunctionalTesting
                 {
                     try
                     {
-                        IFunctionalTester functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
+                        IFunctionalTesterBase functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
                         await functionalTester.SwitchPositionModeToHedgeMode();
                     }
                     catch (Exception ex)
@@ -138,7 +135,7 @@ namespace BriveZa.DevTools.ViewModels.FunctionalTesting
                 {
                     try
                     {
-                        IFunctionalTester functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
+                        IFunctionalTesterBase functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
                         await functionalTester.OpenSmallPositionsUsingMarketOrders();
                     }
                     catch (Exception ex)
@@ -176,7 +173,7 @@ namespace BriveZa.DevTools.ViewModels.FunctionalTesting
                 {
                     try
                     {
-                        IFunctionalTester functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
+                        IFunctionalTesterBase functionalTester = await _tradeTesterFactory.GetFunctionalTester(_logger, swExchange, _executionAlgoHelper, _currencyConverter);
                         // Awaited before the next exchange starts, so positions are opened one
                         // exchange at a time.
                         await functionalTester.OpenSmallPositionsUsingIntoTheMoneyIOCLimitOrders();
