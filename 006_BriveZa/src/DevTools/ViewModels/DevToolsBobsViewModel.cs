@@ -15,6 +15,7 @@ using System.Reactive.Concurrency;
 using System.Reflection;
 using TreeDataGridCore;
 using TreeDataGridCore.Models;
+using CellIndex = Avalonia.Controls.CellIndex;
 
 namespace BriveZa.DevTools.ViewModels;
 
