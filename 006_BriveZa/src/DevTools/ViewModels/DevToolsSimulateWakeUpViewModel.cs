@@ -11,6 +11,10 @@ namespace BriveZa.DevTools.ViewModels;
 public partial class DevToolsSimulateWakeUpViewModel : DevToolViewModelBase {
 	private SleepHelper _sleepHelper;
 
+	public DevToolsSimulateWakeUpViewModel(SleepHelper sleepHelper) {
+		_sleepHelper = sleepHelper;
+	}
+
 	[RelayCommand]
 	private Task InvokeWakeUp() {
 		try {

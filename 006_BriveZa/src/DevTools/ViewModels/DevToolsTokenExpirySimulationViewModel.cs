@@ -10,6 +10,11 @@ public partial class DevToolsTokenExpirySimulationViewModel : DevToolViewModelBa
 {
     private readonly SW_WebService _sw_WebService;
 
+    public DevToolsTokenExpirySimulationViewModel(SW_WebService sw_WebService)
+    {
+        _sw_WebService = sw_WebService;
+    }
+
     /// <summary>
     /// Clears the web-service token on demand so expiry handling can be tried without waiting for
     /// it.

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace BriveZa.DevTools.Views;
+
+public partial class DevToolsRevokeBuilderCodeView : UserControl
+{
+    public DevToolsRevokeBuilderCodeView()
+    {
+        InitializeComponent();
+    }
+}
