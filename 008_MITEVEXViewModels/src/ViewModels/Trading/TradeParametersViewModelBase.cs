@@ -43,7 +43,7 @@ public abstract partial class TradeParametersViewModelBase : ViewModelBase, IDis
     /// reactive pipeline that converts the locked-in `TotalOrderQuantity` from the instrument's
     /// DefaultQuantityCurrencyType to the user's chosen currency for UI display.
     /// </summary>
-    protected IObservable<(string UserCurrency, decimal Bid)> UserCurrencyBidStream { get; }
+    protected IObservable<(string userCurrency, decimal bestBid)> UserCurrencyBidStream { get; }
 
     protected TradeParametersViewModelBase(string symbolSW, ApiKeyDTO keyDTO, OrderSide orderSide, decimal totalOrderQuantity, bool reduceOnly)
     {
@@ -57,13 +57,13 @@ public abstract partial class TradeParametersViewModelBase : ViewModelBase, IDis
             .DisposeWith(_disposables);
 
         // The bid is sampled at 1s so the derived pipeline below recomputes at most once per second.
-        UserCurrencyBidStream = ObservableEx.CombineLatest(this.WhenAnyValue(x => x.UserCurrency), _bboSubject.Sample(TimeSpan.FromSeconds(1)).Where(x => x.Bid.HasValue).Select(x => x.Bid!.Value));
+        UserCurrencyBidStream = ObservableEx.CombineLatest(this.WhenAnyValue(x => x.UserCurrency), _bboSubject.Sample(TimeSpan.FromSeconds(1)).Where(x => x.Bid is not null).Select(x => x.Bid!.Value));
 
         // The first bid only arrives after the BBO subscription, which comes after _instrument is
         // set, so the conversion sees the resolved instrument. TotalOrderQuantity is read when
         // each value arrives, not when this line runs.
         UserCurrencyBidStream
-            .SelectMany(async x => await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.Bid, TotalOrderQuantity))
+            .SelectMany(async x => await GetUserCurrencyFromDefaultQuantityCurrency(_instrument, x.bestBid, TotalOrderQuantity))
             .ObserveOn(ReactiveUI.RxApp.MainThreadScheduler)
             .BindTo(this, x => x.TotalOrderVolumeUserCurrency)
             .DisposeWith(_disposables);
