@@ -1,19 +1,13 @@
 using ConcurrentCollections;
 using MITEVEX.Engine.Credentials;
 using MITEVEX.Engine.Exchanges.BacktestingExchange;
-#if VENUES
 using MITEVEX.Engine.Exchanges.Binance;
-#endif
 using MITEVEX.Engine.Exchanges.Bitget;
 using MITEVEX.Engine.Exchanges.Bybit;
 using MITEVEX.Engine.Exchanges.Coinbase;
 using MITEVEX.Engine.Exchanges.ClientSide;
-#if VENUES
 using MITEVEX.Engine.Exchanges.CoinGecko;
-#endif
-#if VENUES
 using MITEVEX.Engine.Exchanges.CustomBalance;
-#endif
 using MITEVEX.Engine.Exchanges.Deribit;
 using MITEVEX.Engine.Exchanges.GateIO;
 using MITEVEX.Engine.Exchanges.HyperLiquid;
@@ -25,12 +19,8 @@ using MITEVEX.Engine.Exchanges.OKX;
 using MITEVEX.Engine.Exchanges.SimExchange;
 using MITEVEX.Engine.Exchanges.Trezor;
 using MITEVEX.Engine.Exchanges.UPbit;
-#if VENUES
 using MITEVEX.Engine.Exchanges.VALR;
-#endif
-#if VENUES
 using MITEVEX.Engine.Exchanges.Zerion;
-#endif
 using MITEVEX.Engine.Logging;
 using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Settings;
@@ -351,10 +341,8 @@ namespace MITEVEX.Engine.Exchanges
 
             switch (exchangeName)
             {
-#if VENUES
                 case Enums.ExchangeName.Binance:
                     return new Exchanges.Binance.BinanceSyncContext(exchangeName, _logger, _rateLimitMonitor);
-#endif
                 case Enums.ExchangeName.Bybit:
                     return new Exchanges.Bybit.BybitSyncContext(exchangeName, _logger, _rateLimitMonitor);
                 case Enums.ExchangeName.Coinbase_Advanced:
@@ -406,10 +394,8 @@ namespace MITEVEX.Engine.Exchanges
 
             switch (key.ExchangeName)
             {
-#if VENUES
                 case Enums.ExchangeName.Binance:
                     return new Exchanges.Binance.BinanceSpotHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage, forPrivateExchange);
-#endif
                 case Enums.ExchangeName.Bybit:
                     return new Exchanges.Bybit.BybitHttpRequestor(key, syncContext, restLogger, forPrivateExchange, _exchangeServicePackage);
                 case Enums.ExchangeName.Deribit:
@@ -424,26 +410,20 @@ namespace MITEVEX.Engine.Exchanges
                     return new Exchanges.Trezor.TrezorHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
                 case Enums.ExchangeName.OKX:
                     return new Exchanges.OKX.OKXHttpRequestor(key, syncContext, restLogger, forPrivateExchange, _exchangeServicePackage);
-#if VENUES
                 case Enums.ExchangeName.Zerion:
                     return new Exchanges.Zerion.ZerionHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
-#endif
                 case Enums.ExchangeName.SimExchange:
                     return new Exchanges.SimExchange.SimExchangeHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
                 case Enums.ExchangeName.BacktestingExchange:
                     return new BacktestingHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
-#if VENUES
                 case Enums.ExchangeName.VALR:
                     return new Exchanges.VALR.VALRHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
-#endif
                 case Enums.ExchangeName.Coinbase_Advanced:
                     return new Exchanges.Coinbase.CoinbaseHttpRequestor(key, syncContext, restLogger, forPrivateExchange, _exchangeServicePackage);
                 // Custom_Balance shares the CoinGecko requestor.
-#if VENUES
                 case Enums.ExchangeName.Custom_Balance:
                 case Enums.ExchangeName.CoinGecko:
                     return new Exchanges.CoinGecko.CoinGeckoHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
-#endif
                 case Enums.ExchangeName.UPbit:
                     return new Exchanges.UPbit.UPbitHttpRequestor(key, syncContext, restLogger, _exchangeServicePackage);
                 case Enums.ExchangeName.Bitget:
@@ -487,10 +467,8 @@ namespace MITEVEX.Engine.Exchanges
             //Startup code for Each MarketDataProvider is triggered in BobSuper's constructor (when the Exchange Service Implementation Object is created)
             switch (exchangeName)
             {
-#if VENUES
                 case Enums.ExchangeName.Binance:
                     return new Exchanges.Binance.BinanceMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#endif
                 case Enums.ExchangeName.Bybit:
                     return new Exchanges.Bybit.BybitMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.Deribit:
@@ -507,23 +485,17 @@ namespace MITEVEX.Engine.Exchanges
                     return new Exchanges.Coinbase.CoinbaseMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.Bitget:
                     return new Exchanges.Bitget.BitgetMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#if VENUES
                 case Enums.ExchangeName.VALR:
                     return new Exchanges.VALR.VALRMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#endif
                 case Enums.ExchangeName.SimExchange:
                     return new Exchanges.SimExchange.SimExchangeMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.BacktestingExchange:
                     return new BacktestingMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#if VENUES
                 case Enums.ExchangeName.Custom_Balance:
                 case Enums.ExchangeName.CoinGecko:
                     return new Exchanges.CoinGecko.CoinGeckoMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#endif
-#if VENUES
                 case Enums.ExchangeName.Zerion:
                     return new Exchanges.Zerion.ZerionMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#endif
                 case Enums.ExchangeName.Trezor:
                     return new Exchanges.Trezor.TrezorMarketDataProvider(httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.UPbit:
@@ -574,10 +546,9 @@ namespace MITEVEX.Engine.Exchanges
                 }
                 MarketDataProviderBase marketDataProvider = await GetMarketDataProvider(exchangeName, site);
                 if (_exchangeServicePackage == null) { throw new Exception("_exchangeServicePackage is null and should not be"); }
-#if CLIENTSIDE
                 if (EngineStatics.ClientSide)
                 {
-                    Models.DTO.Public.BobDTO updatedBob = await GetOrAssignServerConnectionForBob(bobId, exchangeName).HttpRequestor.CreateBobOnServerSide(bobId);
+                    MITEVEX.Models.DTO.Public.BobDTO updatedBob = await GetOrAssignServerConnectionForBob(bobId, exchangeName).HttpRequestor.CreateBobOnServerSide(bobId);
                     MITEVEX.Engine.Exchanges.ClientSide.ClientSideBob clientSideBob = new MITEVEX.Engine.Exchanges.ClientSide.ClientSideBob(updatedBob, marketDataProvider, _exchangeServicePackage);
                     await clientSideBob.Init();
                     if (!_bobs.TryAdd(updatedBob.Id, clientSideBob))
@@ -586,17 +557,14 @@ namespace MITEVEX.Engine.Exchanges
                     }
                     return clientSideBob;
                 }
-#endif
                 switch (exchangeName)
                 {
                     case Enums.ExchangeName.BacktestingExchange:
                         exchange = new BacktestingBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
-#if VENUES
                     case Enums.ExchangeName.Binance:
                         exchange = new Exchanges.Binance.BinanceBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
-#endif
                     case Enums.ExchangeName.Bitget:
                         exchange = new Exchanges.Bitget.BitgetBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
@@ -606,16 +574,12 @@ namespace MITEVEX.Engine.Exchanges
                     case Enums.ExchangeName.Coinbase_Advanced:
                         exchange = new Exchanges.Coinbase.CoinbaseBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
-#if VENUES
                     case Enums.ExchangeName.CoinGecko:
                         exchange = new Exchanges.CoinGecko.CoinGeckoBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
-#endif
-#if VENUES
                     case Enums.ExchangeName.Custom_Balance:
                         exchange = new Exchanges.CustomBalance.CustomBalanceBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
-#endif
                     case Enums.ExchangeName.Deribit:
                         Exchanges.Coinbase.CoinbaseBob? coinbaseExchange = null;
                         if (site == Enums.ExchangeSite.Production)
@@ -628,11 +592,9 @@ namespace MITEVEX.Engine.Exchanges
                         }
                         exchange = new Exchanges.Deribit.DeribitBob(bobId, marketDataProvider, _exchangeServicePackage, coinbaseExchange);
                         break;
-#if VENUES
                     case Enums.ExchangeName.Zerion:
                         exchange = new Exchanges.Zerion.ZerionBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
-#endif
                     case Enums.ExchangeName.GateIO:
                         exchange = new Exchanges.GateIO.GateIOBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
@@ -654,11 +616,9 @@ namespace MITEVEX.Engine.Exchanges
                     case Enums.ExchangeName.Trezor:
                         exchange = new Exchanges.Trezor.TrezorBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
-#if VENUES
                     case Enums.ExchangeName.VALR:
                         exchange = new Exchanges.VALR.VALRBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
-#endif
                     case Enums.ExchangeName.UPbit:
                         exchange = new Exchanges.UPbit.UPbitBob(bobId, marketDataProvider, _exchangeServicePackage);
                         break;
@@ -764,33 +724,27 @@ namespace MITEVEX.Engine.Exchanges
 
             switch (key.ExchangeName)
             {
-#if VENUES
                 case Enums.ExchangeName.Binance:
                     return new Exchanges.Binance.BinancePrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#endif
                 case Enums.ExchangeName.Bitget:
                     return new Exchanges.Bitget.BitgetPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.Bybit:
                     return new Exchanges.Bybit.BybitPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.Coinbase_Advanced:
                     return new Exchanges.Coinbase.CoinbasePrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#if VENUES
                 case Enums.ExchangeName.Custom_Balance:
                     if (_keyFileManager == null) { throw new Exception("_keyFileManager is null and should not be"); }
                     // Custom balance accounts get no bob, even though the bob above is still
                     // fetched or built.
                     return new Exchanges.CustomBalance.CustomBalancePrivateExchange(null, httpRequestor, _exchangeServicePackage, this, _keyFileManager, _swFunnel);
-#endif
                 case Enums.ExchangeName.Deribit:
                     return new Exchanges.Deribit.DeribitPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.GateIO:
                     return new Exchanges.GateIO.GateIOPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.HTX:
                     return new Exchanges.HTX.HTXPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#if VENUES
                 case Enums.ExchangeName.Zerion:
                     return new Exchanges.Zerion.ZerionPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#endif
                 case Enums.ExchangeName.Kraken_Spot:
                     return new Exchanges.KrakenSpot.KrakenSpotPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.OKX:
@@ -799,10 +753,8 @@ namespace MITEVEX.Engine.Exchanges
                     return new Exchanges.SimExchange.SimExchangePrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.BacktestingExchange:
                     return new BacktestingPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#if VENUES
                 case Enums.ExchangeName.VALR:
                     return new Exchanges.VALR.VALRPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
-#endif
                 case Enums.ExchangeName.Trezor:
                     return new Exchanges.Trezor.TrezorPrivateExchange(bob, httpRequestor, _exchangeServicePackage, this, _swFunnel);
                 case Enums.ExchangeName.UPbit:
@@ -862,10 +814,8 @@ namespace MITEVEX.Engine.Exchanges
 
             switch (fullKey.ExchangeName)
             {
-#if VENUES
                 case Enums.ExchangeName.Binance:
                     return new BinanceSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
-#endif
                 case Enums.ExchangeName.Bitget:
                     return new BitgetSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
                 case Enums.ExchangeName.Bybit:
@@ -873,16 +823,12 @@ namespace MITEVEX.Engine.Exchanges
                 case Enums.ExchangeName.Coinbase_Advanced:
 
                     return new CoinbaseSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
-#if VENUES
                 case Enums.ExchangeName.Custom_Balance:
                     return new CustomBalanceSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
-#endif
                 case Enums.ExchangeName.Deribit:
                     return new DeribitSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
-#if VENUES
                 case Enums.ExchangeName.Zerion:
                     return new ZerionSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
-#endif
                 case Enums.ExchangeName.GateIO:
                     return new GateIOSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
                 case Enums.ExchangeName.HTX:
@@ -895,10 +841,8 @@ namespace MITEVEX.Engine.Exchanges
                     return new SimExchangeSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
                 case Enums.ExchangeName.Trezor:
                     return new TrezorSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
-#if VENUES
                 case Enums.ExchangeName.VALR:
                     return new VALRSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
-#endif
                 case Enums.ExchangeName.UPbit:
                     return new UPbitSWExchange(privateExchange, _exchangeServicePackage, this, _classificationHelper, _swFunnel);
                 case Enums.ExchangeName.HyperLiquid:

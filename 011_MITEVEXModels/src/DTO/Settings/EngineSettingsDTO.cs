@@ -58,6 +58,12 @@ namespace MITEVEX.Models.DTO.Settings
         public string BybitWebSocketBaseAddress { get; set; } = string.Empty;
 
         /// <summary>
+        /// Base address that replaces every exchange's own REST host when set (a stand-in on this
+        /// machine); the path under the host stays. Empty means the exchanges' own.
+        /// </summary>
+        public string ExchangeRestBaseAddress { get; set; } = string.Empty;
+
+        /// <summary>
         /// Base address of the Telegram Bot API server the Telegram bot talks to.
         /// </summary>
         public string TelegramBotApiBaseAddress { get; set; } = "https://api.telegram.org";
