@@ -533,6 +533,29 @@ namespace MITEVEX.Engine.Exchanges
             return h;
         }
 
+        /// <summary>
+        /// Reads a venue's error reply (TError) from the response text into the exchange error:
+        /// its message and code as the venue names them. A reply that isn't one is left alone.
+        /// </summary>
+        protected void SetExchangeErrorFromReply<T, TError>(QueryResponseBase<T> qrb, QueryParameters qp, Func<TError, (string? Message, string? Code)> read)
+        {
+            qrb.ExchangeError.ExchangeErrorJson = qrb.ExchangeError.ExchangeErrorResponseString;
+            if (string.IsNullOrEmpty(qrb.ExchangeError.ExchangeErrorJson))
+            {
+                return;
+            }
+            try
+            {
+                if (DeserializeObject<TError>(qrb.ExchangeError.ExchangeErrorJson, qp) is { } error && read(error) is { Message: not null } found)
+                {
+                    qrb.ExchangeError.SetExchangeErrorMessageAndCode(Key.ExchangeName, found.Message, found.Code, _exchangeServicePackage.ExchangeErrorHelper);
+                }
+            }
+            catch
+            {
+            }
+        }
+
         public virtual T DeserializeObject<T>(string json, QueryParameters qp, [CallerMemberName] string callerMemberName = "")
         {
             try

@@ -76,22 +76,5 @@ public class BinanceSpotHttpRequestor : HttpRequestorBase
     /// Binance's errors: a negative code and a message.
     /// </summary>
     protected override void BuildExchangeErrorIfThereIsInformationInResultGivenNon2xxStatusCode<T>(QueryResponseBase<T> qrb, QueryParameters qp)
-    {
-        qrb.ExchangeError.ExchangeErrorJson = qrb.ExchangeError.ExchangeErrorResponseString;
-        if (string.IsNullOrEmpty(qrb.ExchangeError.ExchangeErrorJson))
-        {
-            return;
-        }
-        try
-        {
-            var error = DeserializeObject<Binance_Error>(qrb.ExchangeError.ExchangeErrorJson, qp, nameof(BuildExchangeErrorIfThereIsInformationInResultGivenNon2xxStatusCode));
-            if (error?.Msg != null)
-            {
-                qrb.ExchangeError.SetExchangeErrorMessageAndCode(ExchangeName.Binance, error.Msg, error.Code?.ToString(), _exchangeServicePackage.ExchangeErrorHelper);
-            }
-        }
-        catch
-        {
-        }
-    }
+        => SetExchangeErrorFromReply<T, Binance_Error>(qrb, qp, error => (error.Msg, error.Code?.ToString()));
 }

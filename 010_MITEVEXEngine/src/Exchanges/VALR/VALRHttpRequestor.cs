@@ -62,22 +62,5 @@ public class VALRHttpRequestor : HttpRequestorBase
     /// VALR's errors: a code and a message.
     /// </summary>
     protected override void BuildExchangeErrorIfThereIsInformationInResultGivenNon2xxStatusCode<T>(QueryResponseBase<T> qrb, QueryParameters qp)
-    {
-        qrb.ExchangeError.ExchangeErrorJson = qrb.ExchangeError.ExchangeErrorResponseString;
-        if (string.IsNullOrEmpty(qrb.ExchangeError.ExchangeErrorJson))
-        {
-            return;
-        }
-        try
-        {
-            var error = DeserializeObject<VALR_Error>(qrb.ExchangeError.ExchangeErrorJson, qp, nameof(BuildExchangeErrorIfThereIsInformationInResultGivenNon2xxStatusCode));
-            if (error?.Message != null)
-            {
-                qrb.ExchangeError.SetExchangeErrorMessageAndCode(ExchangeName.VALR, error.Message, error.Code?.ToString(), _exchangeServicePackage.ExchangeErrorHelper);
-            }
-        }
-        catch
-        {
-        }
-    }
+        => SetExchangeErrorFromReply<T, VALR_Error>(qrb, qp, error => (error.Message, error.Code?.ToString()));
 }

@@ -43,22 +43,7 @@ public class ZerionHttpRequestor : HttpRequestorBase
 	/// Zerion's errors: a list of title and detail.
 	/// </summary>
 	protected override void BuildExchangeErrorIfThereIsInformationInResultGivenNon2xxStatusCode<T>(QueryResponseBase<T> qrb, QueryParameters qp)
-	{
-		qrb.ExchangeError.ExchangeErrorJson = qrb.ExchangeError.ExchangeErrorResponseString;
-		if (string.IsNullOrEmpty(qrb.ExchangeError.ExchangeErrorJson))
-		{
-			return;
-		}
-		try
-		{
-			var error = DeserializeObject<ZerionErrorResponse>(qrb.ExchangeError.ExchangeErrorJson, qp, nameof(BuildExchangeErrorIfThereIsInformationInResultGivenNon2xxStatusCode))?.Errors.FirstOrDefault();
-			if (error != null)
-			{
-				qrb.ExchangeError.SetExchangeErrorMessageAndCode(ExchangeName.Zerion, string.IsNullOrEmpty(error.Detail) ? error.Title : $"{error.Title}: {error.Detail}", ((int)qrb.StatusCode).ToString(), _exchangeServicePackage.ExchangeErrorHelper);
-			}
-		}
-		catch
-		{
-		}
-	}
+		=> SetExchangeErrorFromReply<T, ZerionErrorResponse>(qrb, qp, reply => reply.Errors.FirstOrDefault() is { } error
+			? (string.IsNullOrEmpty(error.Detail) ? error.Title : $"{error.Title}: {error.Detail}", ((int)qrb.StatusCode).ToString())
+			: (null, null));
 }
