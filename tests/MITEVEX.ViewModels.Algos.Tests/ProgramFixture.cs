@@ -49,6 +49,8 @@ public sealed class ProgramFixture : IDisposable
     public ProgramFixture()
     {
         AvaloniaPlatformServices.Initialize();
+        // As the program's start-up does: reactive work is posted to the UI thread.
+        ReactiveUI.RxApp.MainThreadScheduler = VirtualGrid.Avalonia.Threading.AvaloniaDispatcherScheduler.Instance;
 
         var services = new ServiceCollection();
         EngineStartup.AddEngineServices(services);

@@ -66,7 +66,7 @@ public partial class AlgoMetricsViewModel : ViewModelBase, IDisposable
     /// Matches the text the notes pipeline shows for empty notes.
     /// </summary>
     [ObservableProperty] public partial string NotesRemainingCharacters { get; private set; } = "Characters Remaining: (350)";
-    [ObservableProperty] private string? _notes = "";
+    [ObservableProperty] public partial string? Notes { get; set; } = "";
 
     public AlgoMetricsViewModel(
         IExecutionAlgoManager algoManager,

@@ -17,7 +17,8 @@ namespace MITEVEX.Models.EngineModels.Algos.Execution
         // Names other parts of the program give these values, and values only they use.
         Information = Info,
         DEBUG = Debug,
-        TradeNotification = 8,
+        // The engine logs a trade's feedback as TradeNotification; the feedback view filters it as TradeFeedback.
+        TradeNotification = TradeFeedback,
         IndicatorsUpdate = 9,
         AlgoEvent = 10
     }
