@@ -48,6 +48,10 @@ public sealed class ProgramFixture : IDisposable
 
     public ProgramFixture()
     {
+        // As Program.Main does: ReactiveUI's core services (its binding errors are logged there).
+        var rxAppBuilder = ReactiveUI.Binding.Builder.RxBindingBuilder.CreateReactiveUIBindingBuilder();
+        rxAppBuilder.WithCoreServices();
+        rxAppBuilder.BuildApp();
         AvaloniaPlatformServices.Initialize();
         // As the program's start-up does: reactive work is posted to the UI thread.
         ReactiveUI.RxApp.MainThreadScheduler = VirtualGrid.Avalonia.Threading.AvaloniaDispatcherScheduler.Instance;

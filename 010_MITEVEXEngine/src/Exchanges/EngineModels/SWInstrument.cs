@@ -680,19 +680,12 @@ namespace MITEVEX.Engine.Models.Public
 
         /// <summary>
         /// The instrument's identity as a number that is the same in every process: exchange,
-        /// site and symbolSW, hashed with FNV-1a. Set it after SymbolSW.
+        /// site and symbolSW, hashed as the rest of the program looks instruments up. Set it after
+        /// SymbolSW.
         /// </summary>
         public void SetSWInstrumentHash()
         {
-            unchecked
-            {
-                int hash = (int)2166136261;
-                foreach (char c in $"{ExchangeName}|{ExchangeSite}|{SymbolSW}")
-                {
-                    hash = (hash ^ c) * 16777619;
-                }
-                HashCode = hash;
-            }
+            HashCode = ExchangeName.GetSWInstrumentHash(ExchangeSite, SymbolSW);
         }
 
         /// <summary>
