@@ -38,6 +38,11 @@ public class AlgoDetailsTests(ProgramFixture fixture)
 
         var parameters = Assert.IsType<WickCatcherParametersViewModel>(metrics.Parameters);
         Assert.Equal(("30s", 0.01m, 0.002m), (parameters.TimeInterval, parameters.ChaseDistance, parameters.MinClipSize));
+        // The volume is shown in the user's currency once the book's bid moves (another account
+        // trades on the halted market).
+        var other = await fixture.LoadAccount();
+        await other.PlaceOrder(new SWPlaceMarketOrder { SymbolSW = spot, Quantity = 0.001m });
+        await ProgramFixture.Eventually(() => parameters.TotalOrderVolumeUserCurrency > 0, "The algo's volume was not priced in the user's currency.");
 
         await ProgramFixture.Eventually(() => metrics.OrdersPlaced == 1 && metrics.OrdersOpen == 1, "The metrics do not count the algo's resting order.", seconds: 8);
         Assert.NotEqual("-", metrics.RunningTimeDuration);

@@ -28,7 +28,7 @@ namespace MITEVEX.Models.EngineModels
         InBaseCurrency = BaseCurrency,
         InQuoteCurrency = QuoteCurrency,
         Quantity = 7,
-        UserChosen = 8,
+        UserChosen = UserCurrency,
         FundingCurrency = 9,
         ForeignCurrency = 10,
         Percentage = 11,
