@@ -1,5 +1,9 @@
 using Avalonia.Headless.XUnit;
 using MITEVEX.Models.DTO.Algo.Execution;
+using MITEVEX.Models.DTO.Private;
+using MITEVEX.Models.Interfaces;
+using MITEVEX.ViewModels.Services;
+using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.Interfaces.Algos.Execution;
@@ -35,6 +39,9 @@ public class AlgoDetailsTests(ProgramFixture fixture)
 
         using var metrics = new AlgoMetricsViewModel(fixture.Get<IExecutionAlgoManager>(), algo, fixture.Get<IBufferManager>());
         using var feedback = new AlgoFeedbackViewModel(algo, true);
+        using var orders = new AlgoOrdersViewModel(fixture.Get<OrdersDTOSource>(), fixture.Get<DataGridConfigurationManager>(), algo,
+            fixture.Get<ApiKeyWithExchangeSource>(), fixture.Get<IClassificationHelper>(), new CommunityToolkit.Mvvm.Input.RelayCommand(() => { }));
+        orders.Initialize();
 
         var parameters = Assert.IsType<WickCatcherParametersViewModel>(metrics.Parameters);
         Assert.Equal(("30s", 0.01m, 0.002m), (parameters.TimeInterval, parameters.ChaseDistance, parameters.MinClipSize));
@@ -46,10 +53,13 @@ public class AlgoDetailsTests(ProgramFixture fixture)
 
         await ProgramFixture.Eventually(() => metrics.OrdersPlaced == 1 && metrics.OrdersOpen == 1, "The metrics do not count the algo's resting order.", seconds: 8);
         Assert.NotEqual("-", metrics.RunningTimeDuration);
+        IEnumerable<SWOrderDTO> Orders() => orders.Orders.DataGrid.Rows.OfType<VirtualGrid.Common.IRowViewModel>().Select(row => row.Model).OfType<SWOrderDTO>();
+        await ProgramFixture.Eventually(() => Orders().Any(o => o.SourceGuid == algo.GetAlgoGuid() && o.OrderState == OrderState.Open), "The algo's orders do not list its resting order.");
         IEnumerable<AlgoLogEntryDTO> Shown() => feedback.DataGrid.Rows.Select(row => (AlgoLogEntryDTO)((VirtualGrid.Common.IRowViewModel)row).Model);
         await ProgramFixture.Eventually(() => Shown().Any(l => l.AlgoEventType == AlgoEventType.TradeFeedback), "The placement did not reach the feedback log.");
 
         await algo.Stop(AlgorithmStopReason.StoppedByManual);
         await ProgramFixture.Eventually(() => metrics.OrdersOpen == 0 && metrics.OrdersCancelled == 1, "The metrics do not show the order cancelled by the stop.", seconds: 8);
+        await ProgramFixture.Eventually(() => Orders().Single().OrderState == OrderState.Cancelled, "The algo's orders do not show the cancelled order.");
     }
 }
