@@ -40,7 +40,7 @@ public class TestApp : Application
 /// services and the view models these jobs open, then DesktopServices), on the simulated
 /// exchange's test site with its market halted.
 /// </summary>
-public sealed class ProgramFixture : IDisposable
+public sealed partial class ProgramFixture : IDisposable
 {
     public const ExchangeSite Site = ExchangeSite.Test;
     private readonly ServiceProvider _services;
@@ -72,7 +72,9 @@ public sealed class ProgramFixture : IDisposable
         services.AddSingleton<IAppVersionProvider, AppVersion>();
         services.AddSingleton<INotificationService, NotificationService>();
         services.AddSingleton<IWindowDialogService, GlobalWindowDialogService>();
-        services.AddSingleton<Dock.Model.Core.IFactory>(new Dock.Model.Avalonia.Factory());
+        services.AddSingleton<Dock.Model.Core.IFactory>(provider => new DocumentsFactory(provider));
+        services.AddSingleton<Dock.Model.Core.IDockSerializer>(provider => new Dock.Serializer.DockSerializer(provider));
+        services.AddSingleton<MITEVEX.Core.ViewModels.ViewModels.Dashboards.DockLayoutManager>();
         // The engine's clock, which the order books and the spreader take.
         services.AddSingleton<IClock, SWClock>();
         services.AddScoped<InstrumentSelectionService>();
@@ -81,6 +83,8 @@ public sealed class ProgramFixture : IDisposable
         services.AddSingleton<ApiKeyWithExchangeSource>();
         services.AddSingleton<OrdersDTOSource>();
         services.AddSingleton<VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration.DataGridConfigurationManager>();
+        services.AddSingleton<MITEVEX.Core.ViewModels.ViewModels.Documents.ITabManager, MITEVEX.Core.ViewModels.ViewModels.Documents.TabManager>();
+        AddAlgoAndAutomationLists(services);
 
         services.AddTransient<OrderbookViewModel>();
         services.AddTransient<SpreadCandleChartViewModel>();
@@ -102,6 +106,12 @@ public sealed class ProgramFixture : IDisposable
         CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.ConfigureServices(_services);
         Keys.New(_keyFilePath).GetAwaiter().GetResult();
     }
+
+    /// <summary>
+    /// The algo and automation sources and grids, as the program registers them (their files wait
+    /// on Pending.props for the trade tickets and instrument selection).
+    /// </summary>
+    partial void AddAlgoAndAutomationLists(ServiceCollection services);
 
     public MITEVEX.Engine.Exchanges.SubWay SubWay { get; }
     public MITEVEX.Engine.Credentials.KeyFileManager Keys { get; }
@@ -147,6 +157,15 @@ public sealed class ProgramFixture : IDisposable
         SubWay.UnloadAllBobs();
         _services.Dispose();
         File.Delete(_keyFilePath);
+    }
+
+    /// <summary>
+    /// The docking factory the tab manager opens documents through; the program's own layout
+    /// factory waits for the dashboards on Pending.props.
+    /// </summary>
+    private sealed class DocumentsFactory(IServiceProvider provider) : MITEVEX.Core.ViewModels.ViewModels.Docking.DockFactoryBase(provider, () => Guid.Empty)
+    {
+        protected override Dock.Model.Controls.IRootDock CreateRootLayout() => CreateRootDock();
     }
 
     private sealed class NoReAuthentication : IReAuthenticationService
