@@ -158,7 +158,7 @@ public partial class AddEditAutomationViewModel : ViewModelBase, IDoWorkDialogCo
 
     [ObservableProperty] private bool _canChangeName;
     
-    [ObservableProperty] private string _name = string.Empty;
+    [ObservableProperty] public partial string Name { get; set; } = string.Empty;
 
     [ObservableProperty] private string _description = string.Empty;
     

@@ -31,15 +31,15 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
         /// <summary>
         /// The first three kinds start hidden. Every other kind starts shown.
         /// </summary>
-        [ObservableProperty] private bool _filterIncludeBotInfo;
-        [ObservableProperty] private bool _filterIncludeBotFeedback;
-        [ObservableProperty] private bool _filterIncludeBotLegFeedback;
-        [ObservableProperty] private bool _filterIncludeTradeFeedback = true;
-        [ObservableProperty] private bool _filterIncludeInfo = true;
-        [ObservableProperty] private bool _filterIncludeWarning = true;
-        [ObservableProperty] private bool _filterIncludeException = true;
-        [ObservableProperty] private bool _filterIncludeNewFill = true;
-        [ObservableProperty] private bool _filterIncludeUpdatedFill = true;
+        [ObservableProperty] public partial bool FilterIncludeBotInfo { get; set; }
+        [ObservableProperty] public partial bool FilterIncludeBotFeedback { get; set; }
+        [ObservableProperty] public partial bool FilterIncludeBotLegFeedback { get; set; }
+        [ObservableProperty] public partial bool FilterIncludeTradeFeedback { get; set; } = true;
+        [ObservableProperty] public partial bool FilterIncludeInfo { get; set; } = true;
+        [ObservableProperty] public partial bool FilterIncludeWarning { get; set; } = true;
+        [ObservableProperty] public partial bool FilterIncludeException { get; set; } = true;
+        [ObservableProperty] public partial bool FilterIncludeNewFill { get; set; } = true;
+        [ObservableProperty] public partial bool FilterIncludeUpdatedFill { get; set; } = true;
 
         public DataGridViewModel<UIBotLogEntry, Guid, UIBotLogEntryViewModel> DataGrid { get; }
         public FilterFlyoutViewModel FilterFlyoutViewModel { get; }
