@@ -137,7 +137,7 @@ namespace MITEVEX.ViewModels.ViewModels.Automations.Conditions
         [ObservableProperty] private PriceBasedConditionOperators _priceBasedConditionOperator;
 
 
-        [ObservableProperty] public partial decimal? Price { get; set; }
+        [ObservableProperty] private decimal? _price;
 
         [ObservableProperty] public partial decimal PriceStepSize { get; private set; } = 1;
 
