@@ -64,10 +64,10 @@ public partial class ApiKeyViewModel : ViewModelBase, IDisposable, ICanProceedDi
     private readonly Subject<IxnorenUser?> _signedInUserSubject = new();
     private CompositeDisposable _disposeAll = [];
 
-    [ObservableProperty][property:NotifyPropertyChangedFor(nameof(CanProceed))] private bool fieldsValid;
-    [ObservableProperty] private ExchangeName exchangeName;
+    [ObservableProperty][NotifyPropertyChangedFor(nameof(CanProceed))] public partial bool FieldsValid { get; set; }
+    [ObservableProperty] public partial ExchangeName ExchangeName { get; set; }
     public bool IsCustomBalance => ExchangeName == ExchangeName.CustomBalance;
-    [ObservableProperty] private ExchangeSite exchangeSite;
+    [ObservableProperty] public partial ExchangeSite ExchangeSite { get; set; }
     [ObservableProperty] public partial bool? ShowInstructionsLink { get; private set; }
     [ObservableProperty] private bool? apiKeyIsValid;
     [ObservableProperty] private string tags = string.Empty;

@@ -11,7 +11,7 @@ using Models = MITEVEX.Models;
 public partial class ApiKeyFieldsViewModel : ViewModelBase, IDisposable
 {
     [ObservableProperty]
-    private bool _fieldsValid;
+    public partial bool FieldsValid { get; set; }
     
     protected readonly IBranTheBuilder _branTheBuilder;
     [ObservableProperty]
@@ -21,10 +21,10 @@ public partial class ApiKeyFieldsViewModel : ViewModelBase, IDisposable
     protected WebService.Models.ExchangeSite _exchangeSite;
     protected Func<IOverlayDialogService> _tryGetDialogService;
 
-    [ObservableProperty] private string _accountName = string.Empty;
-    [ObservableProperty] private string _apiKey = string.Empty;
-    [ObservableProperty] private string _apiSecret = string.Empty;
-    [ObservableProperty] private string _passphrase = string.Empty;
+    [ObservableProperty] public partial string AccountName { get; set; } = string.Empty;
+    [ObservableProperty] public partial string ApiKey { get; set; } = string.Empty;
+    [ObservableProperty] public partial string ApiSecret { get; set; } = string.Empty;
+    [ObservableProperty] public partial string Passphrase { get; set; } = string.Empty;
     [ObservableProperty] private string _newTag = string.Empty;
 
     public string AccountNameWatermark { get; set; }
