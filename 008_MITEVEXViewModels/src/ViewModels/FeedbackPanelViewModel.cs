@@ -10,9 +10,9 @@ namespace MITEVEX.ViewModels.ViewModels;
 
 public partial class FeedbackPanelViewModel : ViewModelBase
 {
-    [ObservableProperty] private bool _isOpen;
+    [ObservableProperty] public partial bool IsOpen { get; set; }
 
-    [ObservableProperty] private bool _isPinned;
+    [ObservableProperty] public partial bool IsPinned { get; set; }
 
     public FeedbackPanelViewModel(FeedbackViewModel feedback)
     {

@@ -13,7 +13,7 @@ public partial class DashboardHeaderViewModel : ViewModelBase
     private bool showInstrumentLinks;
 
     [ObservableProperty]
-    private string title = null!;
+    public partial string Title { get; set; } = null!;
 
     /// <summary>
     /// Get-only, so bindings keep this single instance; add and remove links in place.

@@ -47,13 +47,13 @@ namespace MITEVEX.ViewModels.ViewModels.Dashboards
     public partial class DmaDashboardInfo : DashboardInfo
     {
         [ObservableProperty]
-        private string _symbolSW;
+        public partial string SymbolSW { get; set; }
 
         [ObservableProperty]
-        private ExchangeName _exchangeName;
+        public partial ExchangeName ExchangeName { get; set; }
 
         [ObservableProperty]
-        private string _apiKeyUniqueId;
+        public partial string ApiKeyUniqueId { get; set; }
     }
 
     /// <summary>
@@ -69,7 +69,7 @@ namespace MITEVEX.ViewModels.ViewModels.Dashboards
     public partial class InstrumentLinkDashboardInfo : DashboardInfo
     {
         [ObservableProperty]
-        private string _title = string.Empty;
+        public partial string Title { get; set; } = string.Empty;
 
         public bool HideInstrumentsInWidgets { get; set; }
 

@@ -64,7 +64,7 @@ public partial class DmaDashboardInfoViewModel : DashboardInfoViewModel
     public partial string SymbolSW { get; private set; }
 
     [ObservableProperty]
-    private string apiKeyUniqueId = null!;
+    public partial string ApiKeyUniqueId { get; set; } = null!;
 
     [ObservableProperty]
     public partial SymbolDisplayValue Symbol { get; private set; }

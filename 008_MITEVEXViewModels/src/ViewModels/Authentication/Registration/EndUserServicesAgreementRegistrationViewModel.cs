@@ -9,7 +9,7 @@ public partial class EndUserServicesAgreementRegistrationViewModel : EndUserServ
     public RegistrationStage Stage => RegistrationStage.UserServiceAgreement;
 
     [ObservableProperty]
-    private bool _canNavigateNext;
+    public partial bool CanNavigateNext { get; set; }
 
     /// <summary>
     /// Replaces the interface's default "Next" label for this stage.
