@@ -13,7 +13,7 @@ public partial class DashboardHeaderViewModel : ViewModelBase
     private bool showInstrumentLinks;
 
     [ObservableProperty]
-    public partial string Title { get; set; } = null!;
+    private string title = null!;
 
     /// <summary>
     /// Get-only, so bindings keep this single instance; add and remove links in place.

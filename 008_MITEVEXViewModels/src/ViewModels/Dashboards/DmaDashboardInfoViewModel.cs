@@ -64,7 +64,7 @@ public partial class DmaDashboardInfoViewModel : DashboardInfoViewModel
     public partial string SymbolSW { get; private set; }
 
     [ObservableProperty]
-    public partial string ApiKeyUniqueId { get; set; } = null!;
+    private string apiKeyUniqueId = null!;
 
     [ObservableProperty]
     public partial SymbolDisplayValue Symbol { get; private set; }

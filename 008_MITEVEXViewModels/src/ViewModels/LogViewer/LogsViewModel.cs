@@ -46,7 +46,7 @@ public partial class LogsViewModel : ViewModelBase, IDisposable, IDockableConten
     [ObservableProperty] public partial string SearchText { get; set; } = "";
     [ObservableProperty] private LogItemViewModel? _selectedRow;
     [ObservableProperty] public partial bool IsPinned { get; set; }
-    [ObservableProperty] public partial bool IsOpen { get; set; }
+    [ObservableProperty] private bool _isOpen;
     [ObservableProperty] private bool _showPinButton = true;
     public DataGridViewModel<LogItemViewModel, Guid, LogItemViewModelViewModel> DataGrid { get; }
     public global::System.Windows.Input.ICommand ToggleIsPinnedCommand { get; }

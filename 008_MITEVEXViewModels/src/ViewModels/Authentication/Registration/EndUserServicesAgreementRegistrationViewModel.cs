@@ -9,7 +9,7 @@ public partial class EndUserServicesAgreementRegistrationViewModel : EndUserServ
     public RegistrationStage Stage => RegistrationStage.UserServiceAgreement;
 
     [ObservableProperty]
-    public partial bool CanNavigateNext { get; set; }
+    private bool _canNavigateNext;
 
     /// <summary>
     /// Replaces the interface's default "Next" label for this stage.
