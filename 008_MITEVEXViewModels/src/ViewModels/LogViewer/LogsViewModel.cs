@@ -45,7 +45,7 @@ public partial class LogsViewModel : ViewModelBase, IDisposable, IDockableConten
 
     [ObservableProperty] public partial string SearchText { get; set; } = "";
     [ObservableProperty] private LogItemViewModel? _selectedRow;
-    [ObservableProperty] private bool _isPinned;
+    [ObservableProperty] public partial bool IsPinned { get; set; }
     [ObservableProperty] private bool _isOpen;
     [ObservableProperty] private bool _showPinButton = true;
     public DataGridViewModel<LogItemViewModel, Guid, LogItemViewModelViewModel> DataGrid { get; }
