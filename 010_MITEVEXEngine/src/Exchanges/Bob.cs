@@ -2660,18 +2660,12 @@ namespace MITEVEX.Engine.Exchanges
             return ExchangeName switch
             {
                 ExchangeName.Backtesting => new BacktestingExchange.BacktestingCurrencyConverter(this, _exchangeServicePackage),
-#if VENUES
                 ExchangeName.Binance => new Binance.BinanceCurrencyConverter(this, _exchangeServicePackage),
-#endif
                 ExchangeName.Bitget => new Bitget.BitgetCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.Bybit => new Bybit.BybitCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.Coinbase => new Coinbase.CoinbaseCurrencyConverter(this, _exchangeServicePackage),
-#if VENUES
                 ExchangeName.CoinGecko => new CoinGecko.CoinGeckoCurrencyConverter(this, _exchangeServicePackage),
-#endif
-#if VENUES
                 ExchangeName.CustomBalance => new CustomBalance.CustomBalanceCurrencyConverter(this, _exchangeServicePackage),
-#endif
                 ExchangeName.Deribit => new Deribit.DeribitCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.FTX => null,
                 ExchangeName.GateIo => new GateIO.GateIOCurrencyConverter(this, _exchangeServicePackage),
@@ -2679,9 +2673,7 @@ namespace MITEVEX.Engine.Exchanges
                 ExchangeName.KrakenSpot => new KrakenSpot.KrakenSpotCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.Okx => new OKX.OKXCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.SimExchange => new SimExchange.SimExchangeCurrencyConverter(this, _exchangeServicePackage),
-#if VENUES
                 ExchangeName.Valr => new VALR.VALRCurrencyConverter(this, _exchangeServicePackage),
-#endif
                 ExchangeName.UPbit => new UPbit.UPbitCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.HyperLiquid => new HyperLiquid.HyperLiquidCurrencyConverter(this, _exchangeServicePackage),
                 ExchangeName.Lighter => new Lighter.LighterCurrencyConverter(this, _exchangeServicePackage),
