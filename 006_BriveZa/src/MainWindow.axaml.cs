@@ -102,7 +102,7 @@ public partial class MainWindow : CustomWindow, IHostWindow
             DockWindowState.Normal => Avalonia.Controls.WindowState.Normal,
             DockWindowState.Minimized => Avalonia.Controls.WindowState.Minimized,
             DockWindowState.Maximized => Avalonia.Controls.WindowState.Maximized,
-            DockWindowState.Fullscreen => Avalonia.Controls.WindowState.FullScreen,
+            DockWindowState.FullScreen => Avalonia.Controls.WindowState.FullScreen,
             _ => WindowState
         };
     }
@@ -115,7 +115,7 @@ public partial class MainWindow : CustomWindow, IHostWindow
             Avalonia.Controls.WindowState.Normal => DockWindowState.Normal,
             Avalonia.Controls.WindowState.Minimized => DockWindowState.Minimized,
             Avalonia.Controls.WindowState.Maximized => DockWindowState.Maximized,
-            Avalonia.Controls.WindowState.FullScreen => DockWindowState.Fullscreen,
+            Avalonia.Controls.WindowState.FullScreen => DockWindowState.FullScreen,
             _ => DockWindowState.Normal
         };
     }
