@@ -8,7 +8,6 @@ using MITEVEX.Core.Utilities;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Engine.Exchanges;
 using MITEVEX.Engine.Exchanges.Binance;
-using MITEVEX.Engine.Exchanges.Binance.RestClient;
 using MITEVEX.Engine.Exchanges.TradeTesting;
 using MITEVEX.Models.DTO;
 using MITEVEX.Models.EngineModels;

@@ -52,14 +52,14 @@ public partial class BybitRateLimitExerciserViewModel : ViewModelBase
 		_functionalTester = functionalTester;
 		_swExchangeAccount2 = swExchangeAccount2;
 
-		OnePublicDataRequestCommand = ReactiveUI.Reactive.ReactiveCommand.Create(OnePublicDataRequest);
-		BurstPublicDataRequestCommand = ReactiveUI.Reactive.ReactiveCommand.Create(BurstPublicDataRequest);
-		PlaceOneOTMLongRequestCommand = ReactiveUI.Reactive.ReactiveCommand.Create(PlaceOneOTMLongRequest);
-		PlaceManyOTMLongRequestCommand = ReactiveUI.Reactive.ReactiveCommand.Create(PlaceManyOTMLongRequest);
-		CancelAllActiveOrdersCommand = ReactiveUI.Reactive.ReactiveCommand.Create(CancelAllActiveOrders);
-		BurstTimesTwoAccount1Command = ReactiveUI.Reactive.ReactiveCommand.Create(BurstTimesTwoAccount1);
-		BurstTimesTwoAccount2Command = ReactiveUI.Reactive.ReactiveCommand.Create(BurstTimesTwoAccount2);
-		TryGetBannedCommand = ReactiveUI.Reactive.ReactiveCommand.Create(TryGetBanned);
+		OnePublicDataRequestCommand = ReactiveUI.ReactiveCommand.Create(OnePublicDataRequest);
+		BurstPublicDataRequestCommand = ReactiveUI.ReactiveCommand.Create(BurstPublicDataRequest);
+		PlaceOneOTMLongRequestCommand = ReactiveUI.ReactiveCommand.Create(PlaceOneOTMLongRequest);
+		PlaceManyOTMLongRequestCommand = ReactiveUI.ReactiveCommand.Create(PlaceManyOTMLongRequest);
+		CancelAllActiveOrdersCommand = ReactiveUI.ReactiveCommand.Create(CancelAllActiveOrders);
+		BurstTimesTwoAccount1Command = ReactiveUI.ReactiveCommand.Create(BurstTimesTwoAccount1);
+		BurstTimesTwoAccount2Command = ReactiveUI.ReactiveCommand.Create(BurstTimesTwoAccount2);
+		TryGetBannedCommand = ReactiveUI.ReactiveCommand.Create(TryGetBanned);
 	}
 
 	private void OnePublicDataRequest()

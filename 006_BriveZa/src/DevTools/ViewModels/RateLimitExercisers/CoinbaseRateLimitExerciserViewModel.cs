@@ -48,15 +48,15 @@ public partial class CoinbaseRateLimitExerciserViewModel : ViewModelBase
 		_swFunnel = swFunnel;
 		_functionalTester = functionalTester;
 
-		OnePublicDataRequestCommand = ReactiveUI.Reactive.ReactiveCommand.Create(OnePublicDataRequest);
-		BurstPublicDataRequestCommand = ReactiveUI.Reactive.ReactiveCommand.Create(BurstPublicDataRequest);
-		PlaceOneOTMLongRequestCommand = ReactiveUI.Reactive.ReactiveCommand.Create(PlaceOneOTMLongRequest);
-		PlaceManyOTMLongRequestCommand = ReactiveUI.Reactive.ReactiveCommand.Create(PlaceManyOTMLongRequest);
-		CancelAllActiveOrdersCommand = ReactiveUI.Reactive.ReactiveCommand.Create(CancelAllActiveOrders);
+		OnePublicDataRequestCommand = ReactiveUI.ReactiveCommand.Create(OnePublicDataRequest);
+		BurstPublicDataRequestCommand = ReactiveUI.ReactiveCommand.Create(BurstPublicDataRequest);
+		PlaceOneOTMLongRequestCommand = ReactiveUI.ReactiveCommand.Create(PlaceOneOTMLongRequest);
+		PlaceManyOTMLongRequestCommand = ReactiveUI.ReactiveCommand.Create(PlaceManyOTMLongRequest);
+		CancelAllActiveOrdersCommand = ReactiveUI.ReactiveCommand.Create(CancelAllActiveOrders);
 		// The once command is bound to GetAccountsAndBalancesOnce, which fetches orders: a single
 		// call of what GetOrdersBurst repeats.
-		GetOrdersOnceCommand = ReactiveUI.Reactive.ReactiveCommand.Create(GetAccountsAndBalancesOnce);
-		GetOrdersBurstCommand = ReactiveUI.Reactive.ReactiveCommand.Create(GetOrdersBurst);
+		GetOrdersOnceCommand = ReactiveUI.ReactiveCommand.Create(GetAccountsAndBalancesOnce);
+		GetOrdersBurstCommand = ReactiveUI.ReactiveCommand.Create(GetOrdersBurst);
 	}
 
 	private void OnePublicDataRequest()

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ReactiveUI;
-using MITEVEX.Core.Exceptions;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Engine.Exchanges;
