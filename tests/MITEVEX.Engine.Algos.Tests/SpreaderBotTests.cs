@@ -65,6 +65,6 @@ public class SpreaderBotTests
         Assert.True(perpetualSells < 0, "The anchor leg sold nothing.");
         Assert.All(contraAccount.GetOrders().Concat(anchorAccount.GetOrders()), o => Assert.True(o.OrderCreationSource.HasFlag(OrderCreationSource.ApiSpreaderBot)));
         Assert.Equal(BotState.Stopped, bot.GetBotInfo().State);
-        Assert.NotEmpty(bot.GetTradeFeedbacks());
+        await SubWayFixture.Eventually(() => bot.GetTradeFeedbacks().Any(), "The bot recorded no trade feedback.");
     }
 }

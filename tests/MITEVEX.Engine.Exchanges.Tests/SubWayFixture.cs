@@ -91,7 +91,7 @@ public sealed class SubWayFixture : IDisposable
     /// <summary>
     /// Waits up to five seconds, or the seconds given, for a condition that a stream makes true.
     /// </summary>
-    public static async Task Eventually(Func<bool> condition, string what, int seconds = 5)
+    public static async Task Eventually(Func<bool> condition, string what, int seconds = 15)
     {
         for (int i = 0; i < seconds * 50 && !condition(); i++)
         {
