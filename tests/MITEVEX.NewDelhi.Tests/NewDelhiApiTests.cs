@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using BriveZa.DevTools.ViewModels;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Engine.Automations;
 using MITEVEX.Engine.Exchanges;
@@ -54,21 +55,21 @@ public class NewDelhiApiTests : IClassFixture<NewDelhiHostFixture>
     }
 
     [Fact]
-    public async Task StopAPI_closes_the_port_does_nothing_twice_and_StartAPI_opens_it_again()
+    public async Task The_DevTools_API_commands_start_and_stop_the_host_and_start_it_again()
     {
-        IAPISpietkop api = new NewDelhiSpietkop(_host.Engine.Get<IServiceProvider>(), _host.Engine.Get<MITEVEX.Models.Interfaces.ILogger>()) { Port = 0 };
-        await api.StartAPI();
-        var address = ((NewDelhiSpietkop)api).BaseAddress!;
-        using var http = new HttpClient { BaseAddress = address };
+        var api = new NewDelhiSpietkop(_host.Engine.Get<IServiceProvider>(), _host.Engine.Get<MITEVEX.Models.Interfaces.ILogger>()) { Port = 0 };
+        var devTool = new DevToolsApiViewModel(api, _host.Engine.Get<MITEVEX.Engine.Services.SW_WebService>());
+        await devTool.StartAPICommand.ExecuteAsync(null);
+        using var http = new HttpClient { BaseAddress = api.BaseAddress! };
         Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("api/status")).StatusCode);
 
-        api.StopAPIIfItIsSet();
+        await devTool.StopAPICommand.ExecuteAsync(null);
         await Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync("api/status"));
-        api.StopAPIIfItIsSet();
-        await api.StartAPI();
-        using var again = new HttpClient { BaseAddress = ((NewDelhiSpietkop)api).BaseAddress };
+        await devTool.StopAPICommand.ExecuteAsync(null);
+        await devTool.StartAPICommand.ExecuteAsync(null);
+        using var again = new HttpClient { BaseAddress = api.BaseAddress };
         Assert.Equal(HttpStatusCode.OK, (await again.GetAsync("api/status")).StatusCode);
-        api.StopAPIIfItIsSet();
+        await devTool.StopAPICommand.ExecuteAsync(null);
     }
 
     [Fact]
