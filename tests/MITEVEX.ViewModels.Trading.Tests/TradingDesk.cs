@@ -65,10 +65,6 @@ public sealed class TradingDesk : IDisposable
         services.AddSingleton<IOverlayDialogService>(Dialogs);
         services.AddSingleton<Dock.Model.Core.IFactory>(new Dock.Model.Avalonia.Factory());
         services.AddSingleton<IClock, SWClock>();
-        // The key services the account source takes: no start-up registers the key file under
-        // its interface yet, and the engine's key pre-load service does not build yet.
-        services.AddSingleton<IKeyFileManager>(provider => provider.GetRequiredService<KeyFileManager>());
-        services.AddSingleton(Stub<IApiKeyPreLoadService>.Create());
 
         // As the program registers them (BriveZa's Program.ConfigureServices).
         services.AddScoped<InstrumentSelectionService>();

@@ -11,6 +11,7 @@ using MITEVEX.Engine.Exchanges;
 using MITEVEX.Engine.Exchanges.CurrencyConverters;
 using MITEVEX.Engine.Logging;
 using MITEVEX.Engine.NewDelhi;
+using MITEVEX.Engine.Exchanges.ApiKeyHelpers;
 using MITEVEX.Engine.Nannies;
 using MITEVEX.Engine.PC;
 using MITEVEX.Engine.ServicePackages;
@@ -85,6 +86,10 @@ namespace MITEVEX.Engine.Startup
             services.AddSingleton<IEngineSideBillingPolicy>(provider => provider.GetRequiredService<EngineSideBillingPolicy>());
 
             services.AddSingleton<KeyFileManager>();
+            services.AddSingleton<IKeyFileManager>(provider => provider.GetRequiredService<KeyFileManager>());
+            services.AddSingleton<ApiKeyPreLoadService>();
+            services.AddSingleton<IApiKeyPreLoadService>(provider => provider.GetRequiredService<ApiKeyPreLoadService>());
+            services.AddSingleton<IBranTheBuilder>(provider => provider.GetRequiredService<ApiKeyPreLoadService>());
             services.AddSingleton<ClassificationHelper>();
             services.AddSingleton<IClassificationHelper>(provider => provider.GetRequiredService<ClassificationHelper>());
 
