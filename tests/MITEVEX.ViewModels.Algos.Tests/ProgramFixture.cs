@@ -78,8 +78,6 @@ public sealed partial class ProgramFixture : IDisposable
         // The engine's clock, which the order books and the spreader take.
         services.AddSingleton<IClock, SWClock>();
         services.AddScoped<InstrumentSelectionService>();
-        services.AddSingleton<MITEVEX.Models.Interfaces.IKeyFileManager>(provider => provider.GetRequiredService<MITEVEX.Engine.Credentials.KeyFileManager>());
-        services.AddSingleton<MITEVEX.Models.Interfaces.IApiKeyPreLoadService, MITEVEX.Engine.Exchanges.ApiKeyHelpers.ApiKeyPreLoadService>();
         services.AddSingleton<ApiKeyWithExchangeSource>();
         services.AddSingleton<OrdersDTOSource>();
         services.AddSingleton<VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration.DataGridConfigurationManager>();
