@@ -6,4 +6,5 @@ namespace TreeDataGridCore;
 /// </summary>
 public interface ITreeDataGridSource : Avalonia.Controls.ITreeDataGridSource
 {
+    new Avalonia.Controls.Selection.ITreeDataGridSelection? Selection { get; set; }
 }
