@@ -45,7 +45,7 @@ public class AlgoDetailsDocumentViewModel : CanTradeDocumentViewModel<AlgoGridVi
         // time HideArchived changes.
         Content.DataGrid
             .WithColumns(UIAlgoRepresentationGridMetadata.Columns.All, UIAlgoRepresentationGridMetadata.Columns.Visible)
-            .WithSort((UIAlgoRepresentationGridMetadata.Columns.StartTime, System.ComponentModel.ListSortDirection.Descending))
+            .WithSort((UIAlgoRepresentationGridMetadata.Columns.StartTime, global::System.ComponentModel.ListSortDirection.Descending))
             .WithFilter(x => !x.Archived || !_headerContent.HideArchived, _headerContent.WhenAnyValue(x => x.HideArchived).Select(_ => Unit.Default));
 
         await base.OnInitialized();

@@ -174,7 +174,7 @@ public partial class AlgoInsightsViewModel : ViewModelBase, IDisposable
             x.ColumnSettings.ColumnWidth = GridLength.Star;
         })
         .ConfigureColumn(UIAlgoRepresentationGridMetadata.Columns.DisplayState, x => x.ColumnSettings.ColumnWidth = GridLength.Auto)
-        .WithSort((UIAlgoRepresentationGridMetadata.Columns.Exchange, System.ComponentModel.ListSortDirection.Ascending))
+        .WithSort((UIAlgoRepresentationGridMetadata.Columns.Exchange, global::System.ComponentModel.ListSortDirection.Ascending))
         .WithFilter(x => x.AlgoGuid == Algo.GetAlgoGuid())
         .ConfigureAllColumns(x => { x.ColumnSettings.ShowSettingsIcon = false; })
         .Configure(x =>

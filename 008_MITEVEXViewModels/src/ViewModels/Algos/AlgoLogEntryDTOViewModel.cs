@@ -1,6 +1,6 @@
 namespace MITEVEX.ViewModels.ViewModels.Algos;
 
-using System;
+using global::System;
 using ReactiveUI.Binding;
 using MITEVEX.Models.DTO.Algo.Execution;
 using MITEVEX.Models.EngineModels.Algos.Execution;

@@ -180,7 +180,7 @@ public partial class AlgoManagerViewModel : ViewModelBase, IDockableContent, ICa
                         // The column header reads "Volume" instead of its metadata name.
                         x.Name = "Volume";
                     })
-                    .WithSort((UIAlgoRepresentationGridMetadata.Columns.CreationTime, System.ComponentModel.ListSortDirection.Descending))
+                    .WithSort((UIAlgoRepresentationGridMetadata.Columns.CreationTime, global::System.ComponentModel.ListSortDirection.Descending))
                     .WithFilter(FilterAlgos, _reapplySignals)
                     .ConfigureAllColumns(x =>
                     {

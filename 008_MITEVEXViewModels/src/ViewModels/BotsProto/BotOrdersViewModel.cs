@@ -29,7 +29,7 @@ public class BotOrdersViewModel : ViewModelBase, IDisposable
                                                         x.ShowHeader  = false;
                                                         x.ShowToolbox = false;
                                                     })
-                                         .WithSort((UIBotOrderGridMetadata.Columns.DateTime, System.ComponentModel.ListSortDirection.Descending))
+                                         .WithSort((UIBotOrderGridMetadata.Columns.DateTime, global::System.ComponentModel.ListSortDirection.Descending))
                                          .Connect(_sourceCache);
 
         // Hydration

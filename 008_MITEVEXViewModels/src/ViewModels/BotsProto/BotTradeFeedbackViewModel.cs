@@ -29,7 +29,7 @@ public class BotTradeFeedbackViewModel : ViewModelBase, IDisposable
                                                      x.ShowHeader  = false;
                                                      x.ShowToolbox = false;
                                                  })
-                                                 .WithSort((UIBotTradeFeedbackGridMetadata.Columns.DateTime, System.ComponentModel.ListSortDirection.Descending))
+                                                 .WithSort((UIBotTradeFeedbackGridMetadata.Columns.DateTime, global::System.ComponentModel.ListSortDirection.Descending))
                                                  .Connect(_sourceCache);
 
         // Hydration

@@ -1040,7 +1040,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
             var first = enumerator.Current;
             while (enumerator.MoveNext())
             {
-                if (!System.Collections.Generic.EqualityComparer<MITEVEX.Models.EngineModels.BuySell?>.Default.Equals(first, enumerator.Current))
+                if (!global::System.Collections.Generic.EqualityComparer<MITEVEX.Models.EngineModels.BuySell?>.Default.Equals(first, enumerator.Current))
                 {
                     // A null result here cannot be told apart from a group whose items were all
                     // null.
@@ -1061,7 +1061,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
             var first = enumerator.Current;
             while (enumerator.MoveNext())
             {
-                if (!System.Collections.Generic.EqualityComparer<MITEVEX.WebService.Models.ExchangeInstrumentKind?>.Default.Equals(first, enumerator.Current))
+                if (!global::System.Collections.Generic.EqualityComparer<MITEVEX.WebService.Models.ExchangeInstrumentKind?>.Default.Equals(first, enumerator.Current))
                 {
                     return default;
                 }
@@ -1081,7 +1081,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
             var first = enumerator.Current;
             while (enumerator.MoveNext())
             {
-                if (!System.Collections.Generic.EqualityComparer<MITEVEX.WebService.Models.ExchangeName?>.Default.Equals(first, enumerator.Current))
+                if (!global::System.Collections.Generic.EqualityComparer<MITEVEX.WebService.Models.ExchangeName?>.Default.Equals(first, enumerator.Current))
                 {
                     return default;
                 }
@@ -1100,7 +1100,7 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
             var first = enumerator.Current;
             while (enumerator.MoveNext())
             {
-                if (!System.Collections.Generic.EqualityComparer<MITEVEX.WebService.Models.ExchangeSite?>.Default.Equals(first, enumerator.Current))
+                if (!global::System.Collections.Generic.EqualityComparer<MITEVEX.WebService.Models.ExchangeSite?>.Default.Equals(first, enumerator.Current))
                 {
                     return default;
                 }

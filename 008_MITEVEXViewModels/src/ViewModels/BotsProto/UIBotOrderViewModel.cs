@@ -92,7 +92,7 @@ public sealed class UIBotOrderViewModel : VirtualizedRowViewModel<Models.UIBotOr
     /// </summary>
     public IObservable<string> ObserveRowKey()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((System.ComponentModel.INotifyPropertyChanged)this, "RowKey", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((global::System.ComponentModel.INotifyPropertyChanged)this, "RowKey", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
         {
             return ((UIBotOrderViewModel)(object)source).RowKey;
         }), true);
@@ -100,7 +100,7 @@ public sealed class UIBotOrderViewModel : VirtualizedRowViewModel<Models.UIBotOr
 
     public IObservable<string> ObserveDateTime()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((System.ComponentModel.INotifyPropertyChanged)this, "DateTime", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((global::System.ComponentModel.INotifyPropertyChanged)this, "DateTime", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
         {
             return ((UIBotOrderViewModel)(object)source).DateTime;
         }), true);
@@ -108,7 +108,7 @@ public sealed class UIBotOrderViewModel : VirtualizedRowViewModel<Models.UIBotOr
 
     public IObservable<string> ObserveLegName()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((System.ComponentModel.INotifyPropertyChanged)this, "LegName", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((global::System.ComponentModel.INotifyPropertyChanged)this, "LegName", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
         {
             return ((UIBotOrderViewModel)(object)source).LegName;
         }), true);
@@ -116,7 +116,7 @@ public sealed class UIBotOrderViewModel : VirtualizedRowViewModel<Models.UIBotOr
 
     public IObservable<ExchangeName?> ObserveExchangeName()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<ExchangeName?>((System.ComponentModel.INotifyPropertyChanged)this, "ExchangeName", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, ExchangeName?>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<ExchangeName?>((global::System.ComponentModel.INotifyPropertyChanged)this, "ExchangeName", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, ExchangeName?>)((source) =>
         {
             return ((UIBotOrderViewModel)(object)source).ExchangeName;
         }), true);
@@ -124,7 +124,7 @@ public sealed class UIBotOrderViewModel : VirtualizedRowViewModel<Models.UIBotOr
 
     public IObservable<string> ObserveSymbolSW()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((System.ComponentModel.INotifyPropertyChanged)this, "SymbolSW", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((global::System.ComponentModel.INotifyPropertyChanged)this, "SymbolSW", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
         {
             return ((UIBotOrderViewModel)(object)source).SymbolSW;
         }), true);
@@ -132,7 +132,7 @@ public sealed class UIBotOrderViewModel : VirtualizedRowViewModel<Models.UIBotOr
 
     public IObservable<PositionSide?> ObservePositionSide()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<PositionSide?>((System.ComponentModel.INotifyPropertyChanged)this, "PositionSide", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, PositionSide?>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<PositionSide?>((global::System.ComponentModel.INotifyPropertyChanged)this, "PositionSide", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, PositionSide?>)((source) =>
         {
             return ((UIBotOrderViewModel)(object)source).PositionSide;
         }), true);
@@ -140,7 +140,7 @@ public sealed class UIBotOrderViewModel : VirtualizedRowViewModel<Models.UIBotOr
 
     public IObservable<OrderState?> ObserveOrderState()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<OrderState?>((System.ComponentModel.INotifyPropertyChanged)this, "OrderState", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, OrderState?>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<OrderState?>((global::System.ComponentModel.INotifyPropertyChanged)this, "OrderState", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, OrderState?>)((source) =>
         {
             return ((UIBotOrderViewModel)(object)source).OrderState;
         }), true);
@@ -148,7 +148,7 @@ public sealed class UIBotOrderViewModel : VirtualizedRowViewModel<Models.UIBotOr
 
     public IObservable<decimal?> ObserveQuantityExchange()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<decimal?>((System.ComponentModel.INotifyPropertyChanged)this, "QuantityExchange", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, decimal?>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<decimal?>((global::System.ComponentModel.INotifyPropertyChanged)this, "QuantityExchange", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, decimal?>)((source) =>
         {
             return ((UIBotOrderViewModel)(object)source).QuantityExchange;
         }), true);
@@ -156,7 +156,7 @@ public sealed class UIBotOrderViewModel : VirtualizedRowViewModel<Models.UIBotOr
 
     public IObservable<string> ObserveQuantityExchangeUnit()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((System.ComponentModel.INotifyPropertyChanged)this, "QuantityExchangeUnit", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((global::System.ComponentModel.INotifyPropertyChanged)this, "QuantityExchangeUnit", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
         {
             return ((UIBotOrderViewModel)(object)source).QuantityExchangeUnit;
         }), true);
@@ -164,7 +164,7 @@ public sealed class UIBotOrderViewModel : VirtualizedRowViewModel<Models.UIBotOr
 
     public IObservable<decimal?> ObserveFilledQuantity()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<decimal?>((System.ComponentModel.INotifyPropertyChanged)this, "FilledQuantity", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, decimal?>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<decimal?>((global::System.ComponentModel.INotifyPropertyChanged)this, "FilledQuantity", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, decimal?>)((source) =>
         {
             return ((UIBotOrderViewModel)(object)source).FilledQuantity;
         }), true);
@@ -172,7 +172,7 @@ public sealed class UIBotOrderViewModel : VirtualizedRowViewModel<Models.UIBotOr
 
     public IObservable<decimal?> ObserveAveragePrice()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<decimal?>((System.ComponentModel.INotifyPropertyChanged)this, "AveragePrice", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, decimal?>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<decimal?>((global::System.ComponentModel.INotifyPropertyChanged)this, "AveragePrice", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, decimal?>)((source) =>
         {
             return ((UIBotOrderViewModel)(object)source).AveragePrice;
         }), true);

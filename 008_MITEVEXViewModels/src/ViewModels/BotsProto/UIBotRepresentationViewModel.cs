@@ -77,7 +77,7 @@ public sealed class UIBotRepresentationViewModel : VirtualizedRowViewModel<Model
     /// </summary>
     public IObservable<Guid> ObserveBotGuid()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<Guid>((System.ComponentModel.INotifyPropertyChanged)this, "BotGuid", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, Guid>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<Guid>((global::System.ComponentModel.INotifyPropertyChanged)this, "BotGuid", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, Guid>)((source) =>
         {
             return ((UIBotRepresentationViewModel)(object)source).BotGuid;
         }), true);
@@ -85,7 +85,7 @@ public sealed class UIBotRepresentationViewModel : VirtualizedRowViewModel<Model
 
     public IObservable<BotName> ObserveBotName()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<BotName>((System.ComponentModel.INotifyPropertyChanged)this, "BotName", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, BotName>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<BotName>((global::System.ComponentModel.INotifyPropertyChanged)this, "BotName", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, BotName>)((source) =>
         {
             return ((UIBotRepresentationViewModel)(object)source).BotName;
         }), true);
@@ -93,7 +93,7 @@ public sealed class UIBotRepresentationViewModel : VirtualizedRowViewModel<Model
 
     public IObservable<BotState> ObserveState()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<BotState>((System.ComponentModel.INotifyPropertyChanged)this, "State", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, BotState>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<BotState>((global::System.ComponentModel.INotifyPropertyChanged)this, "State", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, BotState>)((source) =>
         {
             return ((UIBotRepresentationViewModel)(object)source).State;
         }), true);
@@ -101,7 +101,7 @@ public sealed class UIBotRepresentationViewModel : VirtualizedRowViewModel<Model
 
     public IObservable<OnlineStatus> ObserveOnlineStatus()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<OnlineStatus>((System.ComponentModel.INotifyPropertyChanged)this, "OnlineStatus", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, OnlineStatus>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<OnlineStatus>((global::System.ComponentModel.INotifyPropertyChanged)this, "OnlineStatus", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, OnlineStatus>)((source) =>
         {
             return ((UIBotRepresentationViewModel)(object)source).OnlineStatus;
         }), true);
@@ -109,7 +109,7 @@ public sealed class UIBotRepresentationViewModel : VirtualizedRowViewModel<Model
 
     public IObservable<int> ObserveLegs()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<int>((System.ComponentModel.INotifyPropertyChanged)this, "Legs", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, int>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<int>((global::System.ComponentModel.INotifyPropertyChanged)this, "Legs", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, int>)((source) =>
         {
             return ((UIBotRepresentationViewModel)(object)source).Legs;
         }), true);
@@ -117,7 +117,7 @@ public sealed class UIBotRepresentationViewModel : VirtualizedRowViewModel<Model
 
     public IObservable<string> ObserveExchanges()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((System.ComponentModel.INotifyPropertyChanged)this, "Exchanges", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((global::System.ComponentModel.INotifyPropertyChanged)this, "Exchanges", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
         {
             return ((UIBotRepresentationViewModel)(object)source).Exchanges;
         }), true);
@@ -125,7 +125,7 @@ public sealed class UIBotRepresentationViewModel : VirtualizedRowViewModel<Model
 
     public IObservable<string> ObserveSymbols()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((System.ComponentModel.INotifyPropertyChanged)this, "Symbols", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((global::System.ComponentModel.INotifyPropertyChanged)this, "Symbols", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
         {
             return ((UIBotRepresentationViewModel)(object)source).Symbols;
         }), true);
@@ -133,7 +133,7 @@ public sealed class UIBotRepresentationViewModel : VirtualizedRowViewModel<Model
 
     public IObservable<DateTime?> ObserveStarted()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<DateTime?>((System.ComponentModel.INotifyPropertyChanged)this, "Started", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, DateTime?>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<DateTime?>((global::System.ComponentModel.INotifyPropertyChanged)this, "Started", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, DateTime?>)((source) =>
         {
             return ((UIBotRepresentationViewModel)(object)source).Started;
         }), true);

@@ -43,7 +43,7 @@ public sealed class UIBotTradeFeedbackViewModel : VirtualizedRowViewModel<Models
     /// </summary>
     public IObservable<Guid> ObserveId()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<Guid>((System.ComponentModel.INotifyPropertyChanged)this, "Id", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, Guid>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<Guid>((global::System.ComponentModel.INotifyPropertyChanged)this, "Id", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, Guid>)((source) =>
         {
             return ((UIBotTradeFeedbackViewModel)(object)source).Id;
         }), true);
@@ -51,7 +51,7 @@ public sealed class UIBotTradeFeedbackViewModel : VirtualizedRowViewModel<Models
 
     public IObservable<string> ObserveDateTime()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((System.ComponentModel.INotifyPropertyChanged)this, "DateTime", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((global::System.ComponentModel.INotifyPropertyChanged)this, "DateTime", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
         {
             return ((UIBotTradeFeedbackViewModel)(object)source).DateTime;
         }), true);
@@ -59,7 +59,7 @@ public sealed class UIBotTradeFeedbackViewModel : VirtualizedRowViewModel<Models
 
     public IObservable<string> ObserveLegName()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((System.ComponentModel.INotifyPropertyChanged)this, "LegName", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((global::System.ComponentModel.INotifyPropertyChanged)this, "LegName", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
         {
             return ((UIBotTradeFeedbackViewModel)(object)source).LegName;
         }), true);
@@ -67,7 +67,7 @@ public sealed class UIBotTradeFeedbackViewModel : VirtualizedRowViewModel<Models
 
     public IObservable<string> ObserveTradeFeedback()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((System.ComponentModel.INotifyPropertyChanged)this, "TradeFeedback", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((global::System.ComponentModel.INotifyPropertyChanged)this, "TradeFeedback", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
         {
             return ((UIBotTradeFeedbackViewModel)(object)source).TradeFeedback;
         }), true);

@@ -5,8 +5,8 @@ using MITEVEX.ViewModels.ViewModels.Trading;
 
 namespace MITEVEX.ViewModels.ViewModels.Algos.Parameters;
 using ReactiveUI;
-using System.Reactive.Linq;
-using System.Reactive.Disposables.Fluent;
+using global::System.Reactive.Linq;
+using global::System.Reactive.Disposables.Fluent;
 
 public partial class AdaptiveChaseParametersViewModel : AlgoParametersViewModelBase
 {

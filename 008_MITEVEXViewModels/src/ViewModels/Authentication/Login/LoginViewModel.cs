@@ -7,7 +7,7 @@ using ReactiveUI;
 
 namespace MITEVEX.ViewModels.ViewModels.Authentication.Login;
 
-using System;
+using global::System;
 using global::System.Collections.Generic;
 using global::System.Numerics;
 using global::System.Reactive.Linq;

@@ -40,7 +40,7 @@ public partial class AddEditConditionViewModel : ViewModelBase, IDoWorkDialogCon
            return AddEditTimeCondition.CreateConditionParameters();
         }
         // Reached only when the index matches neither tab.
-        throw new System.NotSupportedException();
+        throw new global::System.NotSupportedException();
     }
 
     /// <summary>

@@ -1,6 +1,6 @@
 namespace MITEVEX.ViewModels.ViewModels.DataGrid.Toolbox.Filters;
 
-using System;
+using global::System;
 using global::System.Collections.Generic;
 
 /// <summary>

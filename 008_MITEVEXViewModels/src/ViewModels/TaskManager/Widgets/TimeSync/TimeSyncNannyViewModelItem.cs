@@ -1,6 +1,6 @@
 namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.TimeSync;
 
-using System;
+using global::System;
 using CommunityToolkit.Mvvm.ComponentModel;
 using MITEVEX.Models.DTO.System;
 using MITEVEX.Core.ViewModels.ViewModels;
