@@ -29,19 +29,19 @@ public partial class TradingViewChartContentView : UserControl
                     configuration.NativeLibraryPath,
                     configuration.CompilationCacheDirectory,
                     default,
-                    failIfDetached: false),
+                    retryFaultedChart: false),
             (model, error) =>
             {
                 model.ReportChartStartupError(error);
             },
-            retryAttach: (model, presentation, configuration) =>
+            retryInitialize: (model, presentation, configuration) =>
                 model.AttachChartAsync(
                     presentation,
                     configuration.DocumentUrl,
                     configuration.NativeLibraryPath,
                     configuration.CompilationCacheDirectory,
                     default,
-                    failIfDetached: true));
+                    retryFaultedChart: true));
     }
 
     /// <summary>
