@@ -65,6 +65,8 @@ public sealed class TradingDesk : IDisposable
         services.AddSingleton<IOverlayDialogService>(Dialogs);
         services.AddSingleton<Dock.Model.Core.IFactory>(new Dock.Model.Avalonia.Factory());
         services.AddSingleton<IClock, SWClock>();
+        services.AddSingleton<IBillingCashier>(provider => provider.GetRequiredService<MITEVEX.Engine.Billing.Cashier>());
+        services.AddSingleton<IBillingWebservice>(provider => provider.GetRequiredService<SW_WebService>());
 
         // As the program registers them (BriveZa's Program.ConfigureServices).
         services.AddScoped<InstrumentSelectionService>();
@@ -83,6 +85,9 @@ public sealed class TradingDesk : IDisposable
         services.AddTransient<WatchlistWidgetViewModel>();
         services.AddTransient<OrderbookViewModel>();
         services.AddTransient<MITEVEX.ViewModels.ViewModels.DMA.RecentTrades.RecentTradesViewModel>();
+        services.AddScoped<MITEVEX.ViewModels.ViewModels.DMA.Chart.TradingViewOrderTicketPreviewService>();
+        services.AddSingleton<UIAutomationRepresentationSource>();
+        services.AddTransient<MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.TradeTicketViewModel>();
         _services = services.BuildServiceProvider();
 
         // As the program's start-up does once the services exist.
