@@ -88,6 +88,8 @@ public sealed class TradingDesk : IDisposable
         services.AddScoped<MITEVEX.ViewModels.ViewModels.DMA.Chart.TradingViewOrderTicketPreviewService>();
         services.AddSingleton<UIAutomationRepresentationSource>();
         services.AddTransient<MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.TradeTicketViewModel>();
+        services.AddSingleton<PositionsDTOSource>();
+        services.AddTransient<MITEVEX.ViewModels.ViewModels.Positions.PositionsGridViewModel>();
         _services = services.BuildServiceProvider();
 
         // As the program's start-up does once the services exist.
