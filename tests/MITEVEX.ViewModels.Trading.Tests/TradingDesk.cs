@@ -90,6 +90,7 @@ public sealed class TradingDesk : IDisposable
         services.AddTransient<MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.TradeTicketViewModel>();
         services.AddSingleton<PositionsDTOSource>();
         services.AddTransient<MITEVEX.ViewModels.ViewModels.Positions.PositionsGridViewModel>();
+        services.AddTransient<MITEVEX.ViewModels.Widgets.TotalBalancesViewModel>();
         _services = services.BuildServiceProvider();
 
         // As the program's start-up does once the services exist.
