@@ -175,8 +175,8 @@ partial class Program
                         // The dialog asks for 1200 by 800 and cannot shrink below 900 by 600.
                         await configureDialog.ShowDialogAsync(
                             DesktopServices.WindowDialogService,
-                            desiredSize: new DialogSize(1200, 800),
-                            minimumSize: new DialogSize(900, 600));
+                            initialWindowSize: new DialogSize(1200, 800),
+                            minimumWindowSize: new DialogSize(900, 600));
                     });
                 }
             };
@@ -410,7 +410,7 @@ partial class Program
         services.AddTransient<CoinBalanceDistributionChartViewModel>();
 
         services.AddTransient<NotionalRiskMetricWidgetViewModel>();
-        services.AddTransient<NotionalRiskMetricViewModel>();
+        services.AddTransient<MITEVEX.ViewModels.Widgets.NotionalRiskMetricViewModel>();
 
         services.AddTransient<TotalBalancesWidgetViewModel>();
         services.AddTransient<TotalBalancesViewModel>();

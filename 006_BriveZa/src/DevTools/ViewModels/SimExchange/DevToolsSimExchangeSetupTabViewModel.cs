@@ -171,7 +171,7 @@ public partial class DevToolsSimExchangeSetupTabViewModel : ObservableObject, ID
 
     private async Task<decimal?> TryGetLastPriceFromSubscription(SWInstrumentDTO instrument)
     {
-        var bob = await DesktopServices.Subway.GetBob(instrument.ExchangeName, instrument.ExchangeSite, useFallback: false);
+        var bob = await DesktopServices.Subway.GetBob(instrument.ExchangeName, instrument.ExchangeSite, initAndCache: false);
         if (bob == null)
             return null;
 
@@ -221,7 +221,7 @@ public partial class DevToolsSimExchangeSetupTabViewModel : ObservableObject, ID
         try
         {
             // Does nothing if the simulated venue is unavailable or no instrument is selected.
-            if (await DesktopServices.Subway.GetBob(ExchangeName.Simulated, ExchangeSite.All, useFallback: false) is not SimExchangeBob simExchangeBob
+            if (await DesktopServices.Subway.GetBob(ExchangeName.Simulated, ExchangeSite.All, initAndCache: false) is not SimExchangeBob simExchangeBob
                 || _selectedInstrument == null)
                 return;
 
