@@ -1,21 +1,28 @@
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Dashboards;
 using MITEVEX.ViewModels.Services;
+using MITEVEX.ViewModels.ViewModels.DMA.Header;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
 
 namespace MITEVEX.ViewModels.ViewModels.Dashboards;
 
 /// <summary>
-/// One link colour in the dashboard header, following the instrument of its selection.
+/// One link colour in the dashboard header, following the instrument of its selection: its
+/// instrument picker, and the dashboard's preview of the colour while the pointer rests on it.
 /// </summary>
 public partial class DashboardInstrumentLinkViewModel : ViewModelBase, IDisposable
 {
     private readonly IDisposable _subscription;
 
-    public DashboardInstrumentLinkViewModel(InstrumentLinkColor color, InstrumentSelectionService selection)
+    public DashboardInstrumentLinkViewModel(InstrumentLinkColor color, InstrumentSelectionService selection,
+        DashboardLinkColorPreview colorPreview, ApiKeyWithExchangeSource apiKeyWithExchangeSource,
+        DataGridConfigurationManager dataGridConfigurationManager)
     {
         Color = color;
         Selection = selection;
+        ColorPreview = colorPreview;
+        InstrumentSelection = new InstrumentSelectionButtonViewModel(selection, apiKeyWithExchangeSource,
+            dataGridConfigurationManager, colorPreview.Dashboard);
         _subscription = selection.SelectedInstrumentChanged.Subscribe(_ => OnPropertyChanged(nameof(Symbol)));
     }
 
@@ -25,7 +32,15 @@ public partial class DashboardInstrumentLinkViewModel : ViewModelBase, IDisposab
 
     public InstrumentSelectionService Selection { get; }
 
+    public InstrumentSelectionButtonViewModel InstrumentSelection { get; }
+
+    public DashboardLinkColorPreview ColorPreview { get; }
+
     public string? Symbol => Selection.SelectedInstrument?.Instrument?.SymbolSW;
 
-    public void Dispose() => _subscription.Dispose();
+    public void Dispose()
+    {
+        _subscription.Dispose();
+        InstrumentSelection.Dispose();
+    }
 }

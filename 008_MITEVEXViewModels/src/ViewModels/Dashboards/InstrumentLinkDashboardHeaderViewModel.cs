@@ -11,6 +11,8 @@ namespace MITEVEX.ViewModels.ViewModels.Dashboards;
 /// </summary>
 public partial class InstrumentLinkDashboardHeaderViewModel : DashboardHeaderViewModel, IDisposable
 {
+    private readonly DashboardLinkColorPreview _colorPreview;
+
     public InstrumentLinkDashboardHeaderViewModel(
         InstrumentLinkDashboardViewModel dashboard,
         InstrumentLinkManager linkManager,
@@ -19,10 +21,12 @@ public partial class InstrumentLinkDashboardHeaderViewModel : DashboardHeaderVie
     {
         Title = dashboard.Title;
         ShowInstrumentLinks = true;
+        _colorPreview = new DashboardLinkColorPreview(dashboard);
         foreach (var color in Enum.GetValues<InstrumentLinkColor>().Distinct())
         {
             if (linkManager.GetService(color) is { } selection)
-                InstrumentLinks.Add(new DashboardInstrumentLinkViewModel(color, selection));
+                InstrumentLinks.Add(new DashboardInstrumentLinkViewModel(color, selection, _colorPreview,
+                    apiKeyWithExchangeSource, dataGridConfigurationManager));
         }
     }
 
@@ -33,5 +37,6 @@ public partial class InstrumentLinkDashboardHeaderViewModel : DashboardHeaderVie
         foreach (var link in InstrumentLinks)
             link.Dispose();
         InstrumentLinks.Clear();
+        _colorPreview.Dispose();
     }
 }

@@ -19,6 +19,19 @@ public sealed partial class ServerCardViewModel : ViewModelBase, IDisposable
     private readonly Func<ServerCardViewModel, NewDelhiServerAction, Task> _manage;
     private CancellationTokenSource? _monitoring;
     private long? _inventoryRequestedAt;
+    private NewDelhiServerAction _lastAction;
+
+    /// <summary>
+    /// The deployment's creation steps in the order NewDelhi reports them.
+    /// </summary>
+    private static readonly (NewDelhiDeploymentStatus Status, string Label, string Details)[] CreationSteps =
+    [
+        (NewDelhiDeploymentStatus.Queued, "Queued", "The request waits for its turn to deploy."),
+        (NewDelhiDeploymentStatus.CreatingInfrastructure, "Creating infrastructure", "The machine, its disk and network are created."),
+        (NewDelhiDeploymentStatus.ValidatingCertificate, "Validating certificate", "The certificate for the server address is issued."),
+        (NewDelhiDeploymentStatus.ConfiguringDns, "Configuring DNS", "The server address is pointed at the machine."),
+        (NewDelhiDeploymentStatus.WaitingForStartup, "Waiting for startup", "NewDelhi starts on the machine and registers."),
+    ];
 
     public ServerCardViewModel(NewDelhiServerInfo server, INewDelhiStatusClient statusClient,
         Func<ServerCardViewModel, NewDelhiServerAction, Task> manage)
@@ -30,19 +43,25 @@ public sealed partial class ServerCardViewModel : ViewModelBase, IDisposable
     }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanStart), nameof(CanStop), nameof(CanDelete))]
+    [NotifyPropertyChangedFor(nameof(CanStart), nameof(CanStop), nameof(CanDelete), nameof(IsCreating), nameof(Steps),
+        nameof(CreationProgress), nameof(Subtitle), nameof(LastCreationError), nameof(ServerProvisioningSchedulingLog))]
     public partial NewDelhiServerInfo Server { get; private set; }
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(Subtitle))]
     public partial string RegionName { get; private set; }
 
     [ObservableProperty]
     public partial bool IsConnected { get; private set; }
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(RunnersInfo), nameof(ServerProvisioningCpuUsage), nameof(ServerProvisioningCpu),
+        nameof(ServerProvisioningRam), nameof(LoadedAccounts), nameof(OpenPositions), nameof(RunningAlgos),
+        nameof(IsStale), nameof(ErrorMessage))]
     public partial NewDelhiStatusUpdate? Status { get; private set; }
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(WatchTowersInfo), nameof(IsStale), nameof(ErrorMessage))]
     public partial TimeSpan? InventoryAge { get; private set; }
 
     [ObservableProperty]
@@ -57,6 +76,68 @@ public sealed partial class ServerCardViewModel : ViewModelBase, IDisposable
     public bool CanStop => !IsSubmitting && Server.InstanceState == NewDelhiInstanceState.Running;
 
     public bool CanDelete => !IsSubmitting && Server.InstanceState is not (NewDelhiInstanceState.ShuttingDown or NewDelhiInstanceState.Terminated);
+
+    /// <summary>
+    /// The deployment is still being created: its status has not yet reached Deployed.
+    /// </summary>
+    public bool IsCreating => Server.Status < NewDelhiDeploymentStatus.Deployed;
+
+    /// <summary>
+    /// Before the deployment reports a step (Registered), no step is confirmed.
+    /// </summary>
+    public IReadOnlyList<ServerCreationStepViewModel> Steps => CreationSteps
+        .Select(step => new ServerCreationStepViewModel(step.Label, step.Details,
+            complete: Server.Status > step.Status, current: Server.Status == step.Status,
+            unknown: Server.Status == NewDelhiDeploymentStatus.Registered))
+        .ToArray();
+
+    public string CreationProgress => $"{CreationSteps.Count(step => Server.Status > step.Status)} of {CreationSteps.Length} steps";
+
+    public string? LastCreationError => Server.Status == NewDelhiDeploymentStatus.Failed ? Server.Failure : null;
+
+    /// <summary>
+    /// What the deployment does after creation, while it cleans up or deletes the server.
+    /// </summary>
+    public string? ServerProvisioningSchedulingLog => Server.Status switch
+    {
+        NewDelhiDeploymentStatus.CleaningUp => "Cleaning up the server's resources…",
+        NewDelhiDeploymentStatus.Deleting => "Deleting the server…",
+        _ => null
+    };
+
+    public string Subtitle => $"{RegionName} · {Server.InstanceState ?? NewDelhiInstanceState.Unknown}";
+
+    /// <summary>
+    /// The NewDelhi build the server runs, as its status reports it.
+    /// </summary>
+    public string RunnersInfo => Status?.Snapshot?.BinaryVersion is { Length: > 0 } version ? $"v{version}" : "";
+
+    public string WatchTowersInfo => InventoryAge is { } age ? $"checked {age.TotalSeconds:0} s ago" : "";
+
+    public string ServerProvisioningCpuUsage => Percent(Status?.Snapshot?.ServerCpuPercent);
+
+    public string ServerProvisioningCpu => Percent(Status?.Snapshot?.ProcessCpuPercent);
+
+    public string ServerProvisioningRam => Status?.Snapshot?.WorkingSetMiB is { } mib ? $"{mib:0} MiB" : "–";
+
+    public string LoadedAccounts => Count(Status?.Snapshot?.LoadedAccounts);
+
+    public string OpenPositions => Count(Status?.Snapshot?.OpenPositions);
+
+    public string RunningAlgos => Count(Status?.Snapshot?.RunningAlgos);
+
+    /// <summary>
+    /// The status monitor failed, or the inventory was not confirmed by the last polls (every five
+    /// seconds).
+    /// </summary>
+    public bool IsStale => Status?.State == NewDelhiStatsConnectionState.Error || InventoryAge is not { TotalSeconds: < 15 };
+
+    public string? ErrorMessage => Status?.State == NewDelhiStatsConnectionState.Error ? Status.Error
+        : InventoryAge is null ? "Status not yet confirmed" : null;
+
+    private static string Percent(decimal? value) => value is { } percent ? $"{percent:0.#} %" : "–";
+
+    private static string Count(int? value) => value?.ToString() ?? "–";
 
     public void Update(NewDelhiServerInfo server) => Server = server;
 
@@ -102,13 +183,19 @@ public sealed partial class ServerCardViewModel : ViewModelBase, IDisposable
     }
 
     [RelayCommand]
-    private Task Start() => _manage(this, NewDelhiServerAction.Start);
+    private Task Start() => _manage(this, _lastAction = NewDelhiServerAction.Start);
 
     [RelayCommand]
-    private Task Stop() => _manage(this, NewDelhiServerAction.Stop);
+    private Task Stop() => _manage(this, _lastAction = NewDelhiServerAction.Stop);
 
     [RelayCommand]
-    private Task Delete() => _manage(this, NewDelhiServerAction.Delete);
+    private Task Delete() => _manage(this, _lastAction = NewDelhiServerAction.Delete);
+
+    /// <summary>
+    /// Sends again the request whose failure <see cref="ManagementError"/> shows.
+    /// </summary>
+    [RelayCommand]
+    private Task Retry() => _manage(this, _lastAction);
 
     public void Dispose() => StopMonitoring();
 }
