@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Headless;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Avalonia.Themes.Fluent;
 
@@ -19,6 +20,8 @@ public class TestApp : Application
     public override void Initialize()
     {
         Styles.Add(new FluentTheme());
+        // The program's own theme resources, as its App includes them.
+        Resources.MergedDictionaries.Add(new ResourceInclude((Uri?)null) { Source = new Uri("avares://BriveZa/src/AppResources.axaml") });
         // The program's theme resources that the views under test read, in their plainest form.
         foreach (var brush in new[] { "swDebugBackgroundBrush", "swStateColorDebugBrush", "swErrorBackgroundBrush", "swStateColorErrorBrush", "swColorTextDefaultBrush" })
             Resources[brush] = Brushes.Gray;
