@@ -5,7 +5,7 @@ namespace BriveZa.DevTools.Views;
 public partial class DevToolsSWExchangesView : UserControl
 {
     /// <summary>
-    /// DataContext must implement IDevToolsSWExchangesContext, which the compiled bindings assume.
+    /// DataContext must be a DevToolsSWExchangesViewModel, which the compiled bindings assume.
     /// </summary>
     public DevToolsSWExchangesView()
     {

@@ -20,6 +20,7 @@ namespace MITEVEX.Engine.Exchanges.CurrencyConverters
 
         protected SWConcDictionary<string, ExchangeRateNode> _exchangeRateNodes = new();
         private readonly ConcurrentHashSet<string> _priceSubscriptions = new();
+        private readonly ConcurrentHashSet<string> _exchangeRatesReportedAsNotFound = new();
 
         public IEngineBob Bob { get; }
 
@@ -129,6 +130,10 @@ namespace MITEVEX.Engine.Exchanges.CurrencyConverters
             var route = FindRoute(conversion.From, conversion.To, Math.Max(1, MaxRecursionLevel - recursionLevel));
             if (route == null)
             {
+                if (_exchangeRatesReportedAsNotFound.Add(GetKey(conversion.From, conversion.To)))
+                {
+                    await _logger.LogDebugMessageOnce($"No exchange rate from {conversion.From} to {conversion.To} on {Bob.ExchangeName}.", null);
+                }
                 return;
             }
 
@@ -261,6 +266,21 @@ namespace MITEVEX.Engine.Exchanges.CurrencyConverters
             }
         }
 
+        public List<ExchangeRateNode> GetCurrencyConverterExchangeRateNodesFromInternalDictionaryForDebuggingOnly() => _exchangeRateNodes.Values.ToList();
+
+        public List<DisplayExchangeRateNode> GetCurrencyConverterDisplayExchangeRateNodesForDebuggingOnly()
+        {
+            var instruments = Bob.GetSWInstrumentsInternal().Where(i => i.SWInstrumentTradeable).ToList();
+            return _exchangeRateNodes.Select(kvp => new DisplayExchangeRateNode(kvp.Key,
+                instruments.FirstOrDefault(i => i.BaseCurrency == kvp.Value.BaseCurrency && i.QuoteCurrency == kvp.Value.QuoteCurrency)?.SymbolSW ?? "",
+                kvp.Value.BaseCurrency, kvp.Value.QuoteCurrency, kvp.Value.IsInverse, kvp.Value.BaseCurrency24HrVolume)).ToList();
+        }
+
+        /// <summary>
+        /// The from|to pairs a conversion found no route for, each logged once.
+        /// </summary>
+        public List<string> GetCurrencyConverterAlreadyReportedExchangeRatesAsNotFoundForDebuggingOnly() => _exchangeRatesReportedAsNotFound.ToList();
+
         private Task OnCurrencyConverterPrice(CurrencyConverterPrice price)
         {
             if (price?.BaseCurrency24HrVolume is decimal volume && volume != 0 && _exchangeRateNodes.TryGetValue(GetKey(price.BaseCurrency, price.QuoteCurrency), out var node))
@@ -285,6 +305,7 @@ namespace MITEVEX.Engine.Exchanges.CurrencyConverters
                 }
             }
             _priceSubscriptions.Clear();
+            _exchangeRatesReportedAsNotFound.Clear();
             _exchangeRateNodes.Clear();
             base.Dispose();
             CurrencyConverterState = CurrencyConverterState.Disposed;
