@@ -73,7 +73,7 @@ public partial class DevToolsBobsViewModel : DevToolViewModelBase, ISelectableTr
             return;
         }
 
-        var bob = await _subWay.GetBob(SelectedBob.Item2.ExchangeName, SelectedBob.Item2.ExchangeSite, loadCurrenciesAndInstruments: true);
+        var bob = await _subWay.GetBob(SelectedBob.Item2.ExchangeName, SelectedBob.Item2.ExchangeSite, initAndCache: true);
 
         ITreeDataGridSource grid = SelectedViewOption switch
         {

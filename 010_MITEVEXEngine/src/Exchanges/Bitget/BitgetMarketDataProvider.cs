@@ -93,6 +93,13 @@ namespace MITEVEX.Engine.Exchanges.Bitget
             return Get<Bitget_Ticker>(product == Spot ? "/api/v2/spot/market/tickers" : "/api/v2/mix/market/tickers", parameters.ToArray());
         }
 
+        public Task<List<Bitget_Ticker>> GetSpotTicker(string symbol) => GetTickers(Spot, symbol);
+
+        /// <summary>
+        /// The spot pair's most recent trade.
+        /// </summary>
+        public Task<List<Bitget_Trade>> GetSpotLatestTrade(string symbol) => Get<Bitget_Trade>("/api/v2/spot/market/fills", ("symbol", symbol), ("limit", 1));
+
         public Task SubscribeToTicker(SWSubscribeType subscribeType, string product, string symbol, Func<Bitget_Ticker, Task> callBack)
         {
             return SubscribeToMarketDataTopic(_tickerSubscribers[product], subscribeType, symbol, callBack, (type, s) => _socket!.SubscribeToTicker(type, product, s));

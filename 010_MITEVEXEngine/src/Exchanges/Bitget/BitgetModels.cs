@@ -100,4 +100,46 @@ namespace MITEVEX.Engine.Exchanges.Bitget
         [JsonPropertyName("userId")] public long UserId { get; set; }
         [JsonPropertyName("authorities")] public List<string>? Authorities { get; set; }
     }
+
+    public class Bitget_Trade
+    {
+        [JsonPropertyName("symbol")] public string Symbol { get; set; } = "";
+        [JsonPropertyName("tradeId")] public string TradeId { get; set; } = "";
+        [JsonPropertyName("side")] public string Side { get; set; } = "";
+        [JsonPropertyName("price")] public decimal Price { get; set; }
+        [JsonPropertyName("size")] public decimal Size { get; set; }
+        [JsonPropertyName("ts")] public long Ts { get; set; }
+    }
+
+    public class Bitget_Asset
+    {
+        [JsonPropertyName("coin")] public string Coin { get; set; } = "";
+        [JsonPropertyName("available")] public decimal Available { get; set; }
+        [JsonPropertyName("frozen")] public decimal Frozen { get; set; }
+        [JsonPropertyName("locked")] public decimal Locked { get; set; }
+    }
+
+    public class Bitget_Sub_Account_Assets
+    {
+        [JsonPropertyName("userId")] public long UserId { get; set; }
+        [JsonPropertyName("assetsList")] public List<Bitget_Asset> AssetsList { get; set; } = [];
+    }
+
+    public class Bitget_Futures_Account
+    {
+        [JsonPropertyName("marginCoin")] public string MarginCoin { get; set; } = "";
+        [JsonPropertyName("available")] public decimal Available { get; set; }
+        [JsonPropertyName("locked")] public decimal Locked { get; set; }
+        [JsonPropertyName("accountEquity")] public decimal AccountEquity { get; set; }
+    }
+
+    public class Bitget_Order
+    {
+        [JsonPropertyName("orderId")] public string OrderId { get; set; } = "";
+        [JsonPropertyName("symbol")] public string Symbol { get; set; } = "";
+        [JsonPropertyName("side")] public string Side { get; set; } = "";
+        [JsonPropertyName("price")] public decimal? Price { get; set; }
+        [JsonPropertyName("size")] public decimal Size { get; set; }
+        [JsonPropertyName("status")] public string Status { get; set; } = "";
+    }
 }

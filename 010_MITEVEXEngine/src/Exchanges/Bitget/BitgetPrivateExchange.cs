@@ -28,6 +28,30 @@ namespace MITEVEX.Engine.Exchanges.Bitget
             return (await Requestor.Query<Bitget_Query_Response_Base<Bitget_Account_Info>>(qp)).Result.Data;
         }
 
+        public Task<List<Bitget_Futures_Account>> GetUSDTFuturesBalances() => Get<Bitget_Futures_Account>("/api/v2/mix/account/accounts", ("productType", BitgetMarketDataProvider.UsdtFutures));
+
+        public Task<List<Bitget_Asset>> GetSpotBalances() => Get<Bitget_Asset>("/api/v2/spot/account/assets");
+
+        /// <summary>
+        /// The spot assets of each of the account's sub-accounts.
+        /// </summary>
+        public Task<List<Bitget_Sub_Account_Assets>> GetSpotSubBalances() => Get<Bitget_Sub_Account_Assets>("/api/v2/spot/account/subaccount-assets");
+
+        /// <summary>
+        /// The account's unfilled spot orders.
+        /// </summary>
+        public Task<List<Bitget_Order>> GetSpotOrders() => Get<Bitget_Order>("/api/v2/spot/trade/unfilled-orders");
+
+        private async Task<List<T>> Get<T>(string endPoint, params (string Key, object Value)[] parameters)
+        {
+            var qp = new QueryParameters { EndPoint = endPoint, Method = MITEVEX.Models.EngineModels.HttpMethod.GET, PerformAuthentication = true };
+            foreach (var (key, value) in parameters)
+            {
+                qp.Parameters.Add(key, value);
+            }
+            return (await Requestor.Query<Bitget_Query_Response_Base<List<T>>>(qp)).Result.Data;
+        }
+
         public override async Task<SWApiKeyValidationResultInfo> ValidateApiKey(ValidationParameters validationParameter)
         {
             try

@@ -53,6 +53,11 @@ namespace MITEVEX.Engine.Exchanges.Coinbase
                 .ToDictionary(g => g.Key, g => g.Cast<object>().ToList());
         }
 
+        /// <summary>
+        /// The account's open orders.
+        /// </summary>
+        public Task<CoinbaseOrders> GetCoinbaseOrders() => Query<CoinbaseOrders>(CoinbasePrivateEndpoints.GetAllOrders, ("order_status", CoinbaseOrderState.Open));
+
         private async Task<T> Query<T>(string endPoint, params (string Key, object Value)[] parameters)
         {
             var qp = new QueryParameters { EndPoint = endPoint, Method = HttpMethod.GET, PerformAuthentication = true };
@@ -62,6 +67,20 @@ namespace MITEVEX.Engine.Exchanges.Coinbase
             }
             return (await Requestor.Query<T>(qp)).Result;
         }
+    }
+
+    public class CoinbaseOrders
+    {
+        [JsonPropertyName("orders")] public List<CoinbaseOrder> Orders { get; set; } = [];
+    }
+
+    public class CoinbaseOrder
+    {
+        [JsonPropertyName("order_id")] public string OrderId { get; set; } = "";
+        [JsonPropertyName("product_id")] public string ProductId { get; set; } = "";
+        [JsonPropertyName("side")] public string Side { get; set; } = "";
+        [JsonPropertyName("status")] public string Status { get; set; } = "";
+        [JsonPropertyName("created_time")] public DateTime CreatedTime { get; set; }
     }
 
     public class CoinbaseFills

@@ -43,15 +43,23 @@ namespace MITEVEX.Engine.Exchanges.Deribit
             DeribitRequestor.RestAuthenticationPackage = (await Requestor.Query<Deribit_QueryResponse<Deribit_AuthenticationPackage>>(qp)).Result.Result;
         }
 
+        /// <summary>
+        /// The account's summary in one currency, with its user details.
+        /// </summary>
+        public async Task<Deribit_AccountSummary> GetDeribitAccountSummary(string currency = "BTC")
+        {
+            var qp = new QueryParameters { EndPoint = "/private/get_account_summary", Method = HttpMethod.GET, PerformAuthentication = true };
+            qp.Parameters.Add("currency", currency);
+            qp.Parameters.Add("extended", "true");
+            return (await Requestor.Query<Deribit_QueryResponse<Deribit_AccountSummary>>(qp)).Result.Result;
+        }
+
         public override async Task<SWApiKeyValidationResultInfo> ValidateApiKey(ValidationParameters validationParameter)
         {
             try
             {
                 await Authenticate();
-                var qp = new QueryParameters { EndPoint = "/private/get_account_summary", Method = HttpMethod.GET, PerformAuthentication = true };
-                qp.Parameters.Add("currency", "BTC");
-                qp.Parameters.Add("extended", "true");
-                var summary = (await Requestor.Query<Deribit_QueryResponse<Deribit_AccountSummary>>(qp)).Result.Result;
+                var summary = await GetDeribitAccountSummary();
                 return new SWApiKeyValidationResultInfo
                 {
                     Valid = true,

@@ -289,4 +289,19 @@ namespace MITEVEX.Engine.Exchanges.HyperLiquid
     {
         [JsonPropertyName("accountValue")] public decimal AccountValue { get; set; }
     }
+
+    /// <summary>
+    /// The spot account of a wallet: its balance of each token.
+    /// </summary>
+    public class HyperLiquidSpotClearinghouseState
+    {
+        [JsonPropertyName("balances")] public List<HyperLiquidSpotBalance> Balances { get; set; } = [];
+    }
+
+    public class HyperLiquidSpotBalance
+    {
+        [JsonPropertyName("coin")] public string Coin { get; set; } = "";
+        [JsonPropertyName("total")] public decimal Total { get; set; }
+        [JsonPropertyName("hold")] public decimal Hold { get; set; }
+    }
 }

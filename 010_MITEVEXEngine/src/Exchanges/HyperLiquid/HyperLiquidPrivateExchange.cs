@@ -26,12 +26,19 @@ namespace MITEVEX.Engine.Exchanges.HyperLiquid
 
         public override Task Init() => Requestor.Init();
 
-        public Task<HyperLiquidClearinghouseState> GetClearinghouseState()
+        public Task<HyperLiquidClearinghouseState> GetClearinghouseState() => Info<HyperLiquidClearinghouseState>("clearinghouseState");
+
+        /// <summary>
+        /// The wallet's spot balance of each token.
+        /// </summary>
+        public Task<HyperLiquidSpotClearinghouseState> GetSpotBalances() => Info<HyperLiquidSpotClearinghouseState>("spotClearinghouseState");
+
+        private Task<T> Info<T>(string type)
         {
             var qp = new QueryParameters { EndPoint = "/info", Method = HttpMethod.Post, PerformAuthentication = false };
-            qp.Parameters.Add("type", "clearinghouseState");
+            qp.Parameters.Add("type", type);
             qp.Parameters.Add("user", Requestor.Key.Id.ToLower());
-            return Requestor.Query<HyperLiquidClearinghouseState>(qp).ContinueWith(t => t.Result.Result);
+            return Requestor.Query<T>(qp).ContinueWith(t => t.Result.Result);
         }
 
         /// <summary>

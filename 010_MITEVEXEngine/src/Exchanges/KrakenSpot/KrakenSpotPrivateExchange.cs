@@ -37,13 +37,18 @@ namespace MITEVEX.Engine.Exchanges.KrakenSpot
             return Task.CompletedTask;
         }
 
+        /// <summary>
+        /// The account's balance of each asset.
+        /// </summary>
+        public async Task<Dictionary<string, decimal>> GetBalances() => (await Query<Dictionary<string, decimal>>("/0/private/Balance")).Result;
+
         public async Task<KrakenSpotWebSocketToken> GetToken() => (await Query<KrakenSpotWebSocketToken>("/0/private/GetWebSocketsToken")).Result;
 
         public override async Task<SWApiKeyValidationResultInfo> ValidateApiKey(ValidationParameters validationParameter)
         {
             try
             {
-                await Query<Dictionary<string, decimal>>("/0/private/Balance");
+                await GetBalances();
                 return new SWApiKeyValidationResultInfo { Valid = true, Name = Requestor.Key.AccountName };
             }
             catch (ExchangeException ex)

@@ -29,6 +29,16 @@ namespace MITEVEX.Engine.Exchanges.OKX
                 ?? throw new Exception("OKX returned no account configuration.");
         }
 
+        /// <summary>
+        /// The trading account's equity and its balance of each currency.
+        /// </summary>
+        public async Task<OKX_Account_Information> GetBalances()
+        {
+            var qp = new QueryParameters { EndPoint = "/api/v5/account/balance", Method = MITEVEX.Models.EngineModels.HttpMethod.GET, PerformAuthentication = true };
+            return (await Requestor.Query<OKX_QueryResponse_Base<OKX_Account_Information>>(qp)).Result.Data.FirstOrDefault()
+                ?? throw new Exception("OKX returned no account balance.");
+        }
+
         public override async Task<SWApiKeyValidationResultInfo> ValidateApiKey(ValidationParameters validationParameter)
         {
             try

@@ -270,7 +270,7 @@ public partial class BitGetRateLimitExerciserViewModel : ViewModelBase
         {
             // The market-data provider comes from the Bitget instance returned by the subway, not
             // from _swExchange.
-            var bob = await _subway.GetBob(ExchangeName.Bitget);
+            var bob = await _subway.GetBob(ExchangeName.Bitget, _swExchange.PrivateExchange.ExchangeSite);
 
             if (bob is not BitgetBob bitgetBob || bitgetBob.MarketDataProvider is not BitgetMarketDataProvider exchange)
                 throw new Exception("could not find BitgetMarketDataProvider");
