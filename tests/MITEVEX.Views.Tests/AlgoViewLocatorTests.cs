@@ -25,13 +25,8 @@ public class AlgoViewLocatorTests
     {
         // Only the runtime type picks the view, so the view model's services are not needed.
         var viewModel = RuntimeHelpers.GetUninitializedObject(viewModelType);
-        // The program's theme resources (brushes, icons, converters) that its views name, as its App merges them.
-        var appResources = new Uri("avares://BriveZa/src/AppResources.axaml");
-        var resources = Application.Current!.Resources.MergedDictionaries;
-        if (!resources.OfType<ResourceInclude>().Any(r => r.Source == appResources))
-            resources.Add(new ResourceInclude(appResources) { Source = appResources });
         var window = new Window { Width = 900, Height = 700 };
-        window.DataTemplates.Add(ViewLocator.Instance);
+        window.DataTemplates.Add(BriveZa.ViewLocator.Instance);
         window.Content = viewModel;
         window.Show();
         Dispatcher.UIThread.RunJobs();

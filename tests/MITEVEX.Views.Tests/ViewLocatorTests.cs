@@ -1,8 +1,8 @@
 using System.Runtime.CompilerServices;
 using Avalonia.Headless.XUnit;
 using BriveZa;
-using MITEVEX.Core.ViewModels.ViewModels.Dashboards;
-using MITEVEX.Core.Views.Views.Dashboards;
+using MITEVEX.ViewModels.ViewModels.Dashboards;
+using MITEVEX.Views.Views.Dashboards;
 using MITEVEX.ViewModels.ViewModels.Algos;
 using MITEVEX.ViewModels.ViewModels.AlreadyRunning;
 using MITEVEX.ViewModels.ViewModels.Authentication.Guest;
@@ -119,7 +119,8 @@ public class ViewLocatorTests
         { typeof(HistoricalFundingViewModel), typeof(HistoricalFundingView) },
         { typeof(TradingViewChartContentViewModel), typeof(TradingViewChartContentView) },
         // dashboards, widgets, watchlist
-        { typeof(DashboardViewModel), typeof(DashboardView) },
+        { typeof(InstrumentLinkDashboardViewModel), typeof(InstrumentLinkDashboardView) },
+        { typeof(InstrumentLinkDashboardHeaderViewModel), typeof(DashboardHeaderView) },
         { typeof(WatchlistDocumentViewModel), typeof(WatchlistDocumentView) },
         // execution algos
         { typeof(AlgoManagerDocumentViewModel), typeof(AlgoManagerDocumentView) },
@@ -160,7 +161,7 @@ public class ViewLocatorTests
         // Only the runtime type picks the view, so the view model's services are not needed.
         var viewModel = RuntimeHelpers.GetUninitializedObject(viewModelType);
 
-        var view = ViewLocator.Instance.Build(viewModel);
+        var view = BriveZa.ViewLocator.Instance.Build(viewModel);
 
         Assert.IsType(viewType, view);
         Assert.Same(viewModel, view.DataContext);
