@@ -29,15 +29,8 @@ public class TradeTicketTests
         var (_, spot) = await _desk.GetSpot();
         var account = await _desk.LoadAccount();
         var orders = _desk.Get<OrdersDTOSource>();
-        using var window = _desk.CreateScope();
-        var selection = window.ServiceProvider.GetRequiredService<InstrumentSelectionService>();
-        var ticket = window.ServiceProvider.GetRequiredService<TradeTicketViewModel>();
-        ((IServiceTarget)ticket).RegisterService(typeof(IOverlayDialogService), _desk.Dialogs, OverlayScope.Window);
-
-        await selection.Select(new InstrumentViewModel(spot, _desk.Get<IFavouriteInstrumentsService>()));
-        await selection.Select(account.SWExchangeInfo.KeyDTO);
-        await TradingDesk.Eventually(() => ticket.Tickets.TicketData?.SelectedAccount == account
-            && ticket.Tickets.TicketData.SelectedInstrument?.Instrument?.SymbolSW == spot.SymbolSW, "The ticket did not follow the selection.");
+        var (window, ticket) = await _desk.OpenTicket(spot, account);
+        using var _ = window;
         ticket.Tickets.SelectedTradeTicket = ticket.Tickets.TradeTickets.OfType<LimitOrderTicketViewModel>().Single();
         ticket.Tickets.TicketData!.SelectedBuySell = BuySell.Buy;
         ticket.Tickets.TicketData.QuantityDefault = 0.01m;

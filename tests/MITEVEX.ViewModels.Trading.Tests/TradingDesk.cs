@@ -14,12 +14,15 @@ using MITEVEX.Engine.Time;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.Interfaces;
+using MITEVEX.Models.EngineModels;
 using MITEVEX.Utilities;
 using MITEVEX.Utilities.Buffers;
 using MITEVEX.Utilities.FilePathService;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.Tests;
+using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket;
 using MITEVEX.ViewModels.ViewModels.Exposures;
+using MITEVEX.ViewModels.ViewModels.Instruments;
 using MITEVEX.ViewModels.ViewModels.Orderbook;
 using MITEVEX.ViewModels.ViewModels.RiskMetrics;
 using MITEVEX.ViewModels.ViewModels.Watchlist;
@@ -142,6 +145,23 @@ public sealed class TradingDesk : IDisposable
         await SubWay.LoadKey(key);
         Assert.True(SubWay.TryGetSWExchangeInternal(key.UniqueId, out var swExchange), "The account did not load.");
         return (SimExchangeSWExchange)swExchange;
+    }
+
+    /// <summary>
+    /// The DMA window's trade ticket, made in the window's own scope with its overlay dialogs, once
+    /// it follows the instrument and account selected in that window.
+    /// </summary>
+    public async Task<(IServiceScope Window, TradeTicketViewModel Ticket)> OpenTicket(SWInstrumentDTO instrument, ISWExchange account)
+    {
+        var window = CreateScope();
+        var selection = window.ServiceProvider.GetRequiredService<InstrumentSelectionService>();
+        var ticket = window.ServiceProvider.GetRequiredService<TradeTicketViewModel>();
+        ((IServiceTarget)ticket).RegisterService(typeof(IOverlayDialogService), Dialogs, OverlayScope.Window);
+        await selection.Select(new InstrumentViewModel(instrument, Get<IFavouriteInstrumentsService>()));
+        await selection.Select(account.SWExchangeInfo.KeyDTO);
+        await Eventually(() => ticket.Tickets.TicketData?.SelectedAccount == account
+            && ticket.Tickets.TicketData.SelectedInstrument?.Instrument?.SymbolSW == instrument.SymbolSW, "The ticket did not follow the selection.");
+        return (window, ticket);
     }
 
     /// <summary>

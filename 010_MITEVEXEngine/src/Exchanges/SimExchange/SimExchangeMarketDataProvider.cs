@@ -92,9 +92,16 @@ namespace MITEVEX.Engine.Exchanges.SimExchange
         /// <summary>
         /// Best bid and offer, last and mark price and 24-hour figures arrive together as a ticker.
         /// </summary>
-        public Task SubscribeToTicker(SWSubscribeType subscribeType, string symbolExchange, Func<SimExchangeTickerMessage, Task> callBack)
+        public async Task SubscribeToTicker(SWSubscribeType subscribeType, string symbolExchange, Func<SimExchangeTickerMessage, Task> callBack)
         {
-            return SubscribeToMarketDataTopic(_tickerSubscribers, subscribeType, symbolExchange, callBack, (type, symbol) => Socket(type, SimExchangeSocketTopicInternal.price, symbol), GetTicker);
+            bool topicOpen = _tickerSubscribers.ContainsKey(symbolExchange);
+            await SubscribeToMarketDataTopic(_tickerSubscribers, subscribeType, symbolExchange, callBack, (type, symbol) => Socket(type, SimExchangeSocketTopicInternal.price, symbol), GetTicker);
+            // A callback joining an open topic gets no snapshot there, and a quiet market sends no
+            // update, so it gets the current ticker here.
+            if (subscribeType == SWSubscribeType.Subscribe && topicOpen)
+            {
+                await callBack(await GetTicker(symbolExchange));
+            }
         }
 
         public Task SubscribeToCandles(SWSubscribeType subscribeType, ExchangeCandleSubscription subscription, Func<SimExchangeCandleMessage, Task> callBack)

@@ -140,8 +140,9 @@ namespace MITEVEX.Engine.Exchanges.SimExchange
                 case SWPlaceLimitOrder limit:
                     request.OrderType = OrderType.Limit;
                     request.Price = limit.Price;
-                    request.PostOnly = limit.PostOnly;
-                    request.TimeInForce = limit.TimeInForce == TimeInForce.Unknown ? TimeInForce.GoodTillCancel : limit.TimeInForce;
+                    // A post-only time in force is the post-only flag on a good-till-cancel order here.
+                    request.PostOnly = limit.PostOnly || limit.TimeInForce == TimeInForce.PostOnly;
+                    request.TimeInForce = limit.TimeInForce is TimeInForce.Unknown or TimeInForce.PostOnly ? TimeInForce.GoodTillCancel : limit.TimeInForce;
                     request.ExpiryDateTimeUTC = limit.ExpiryDateTimeUTC;
                     break;
                 case SWPlaceMarketOrder:

@@ -201,8 +201,9 @@ public partial class WickCatcherTicketViewModel : AlgoTicketViewModelBase
             errorCount++;
         }
 
-        // The lower bound is exclusive: 0.5 is rejected and 0.51 is accepted.
-        if (!StalkDistance.HasValue || StalkDistance.Value <= 0.5m)
+        // The distance is a fraction, as the algo takes it (it refuses more than 0.5, 50%); the
+        // lower bound of 0.5% is exclusive.
+        if (!StalkDistance.HasValue || StalkDistance.Value <= 0.005m)
         {
             IsStalkDistanceValid = false;
             errorMessage = UpdateValidationMessage(nameof(StalkDistance));
