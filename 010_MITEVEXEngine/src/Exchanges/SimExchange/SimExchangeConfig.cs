@@ -13,7 +13,7 @@ public class SimExchangeConfig
 
     /// <summary>
     /// The listing the exchange starts with when nothing was saved: BTC and ETH spot against USDT
-    /// and a BTC perpetual settled in USDT.
+    /// and a BTC perpetual settled in USDT, each with a minimum quantity of one quantity step.
     /// </summary>
     public static SimExchangeConfig CreateDefault() => new()
     {
@@ -22,7 +22,7 @@ public class SimExchangeConfig
             new SimExchangeInstrument
             {
                 SimulationConfiguration = new SimulationConfiguration { Symbol = "BTCUSDT", MidPrice = 60_000d, Seed = 1 },
-                SimExchangeInstrumentConfiguration = new SimExchangeInstrumentConfiguration { BaseCurrency = "BTC", QuoteCurrency = "USDT" },
+                SimExchangeInstrumentConfiguration = new SimExchangeInstrumentConfiguration { BaseCurrency = "BTC", QuoteCurrency = "USDT", MinQuantity = 0.001m },
             },
             new SimExchangeInstrument
             {
@@ -32,7 +32,7 @@ public class SimExchangeConfig
             new SimExchangeInstrument
             {
                 SimulationConfiguration = new SimulationConfiguration { Symbol = "BTCUSDT-PERP", MidPrice = 60_000d, Seed = 3 },
-                SimExchangeInstrumentConfiguration = new SimExchangeInstrumentConfiguration { BaseCurrency = "BTC", QuoteCurrency = "USDT", SettlementCurrency = "USDT", MarginModeRequired = true },
+                SimExchangeInstrumentConfiguration = new SimExchangeInstrumentConfiguration { BaseCurrency = "BTC", QuoteCurrency = "USDT", SettlementCurrency = "USDT", MarginModeRequired = true, MinQuantity = 0.001m },
             },
         }
     };
