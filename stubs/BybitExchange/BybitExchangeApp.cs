@@ -1,7 +1,7 @@
 // Stand-in for the Bybit exchange, which MITEVEX.Engine's Bybit adapter calls (its v5 REST API and
 // its public and private streams). The real exchange can't be reached, so this one keeps its own
 // market and accounts (BybitState.cs) and answers the calls the adapter makes: server time,
-// instruments, tickers, order book, recent trades, klines and funding history; the key's record,
+// instruments, tickers, order book, recent trades, klines and the funding history it settles; the key's record,
 // account info, wallets, transfers, orders (create, amend, cancel, cancel all, open, history),
 // executions, positions, leverage, margin and position mode; and the orderbook, publicTrade,
 // tickers and kline topics, and the authenticated wallet, position, order and execution topics.
@@ -160,8 +160,12 @@ public static class BybitExchangeApp
                 ? Reply(new { category = instrument.Category, symbol, list = state.Read(() => Klines(state, instrument, interval, start ?? 0, end ?? long.MaxValue)).AsEnumerable().Reverse().Take(limit ?? 200).Select(KlineRow) })
                 : Error(10001, "params error: symbol invalid"));
 
-        // Funding is not settled on this stand-in, so no rate has been paid yet.
-        app.MapGet("/v5/market/funding/history", (string category, string symbol) => Reply(List(category, [])));
+        // The rates this stand-in has settled (BybitState.SettleFunding), newest first.
+        app.MapGet("/v5/market/funding/history", (string category, string symbol, long? startTime, long? endTime, int? limit) =>
+            state.FindInstrument(category, symbol) is { IsSpot: false } instrument
+                ? Reply(List(category, state.FundingHistory(instrument, startTime ?? 0, endTime ?? long.MaxValue).Take(limit ?? 200)
+                    .Select(f => (object)new { symbol, fundingRate = S(f.Rate), fundingRateTimestamp = f.Time.ToString() })))
+                : Error(10001, "params error: symbol invalid"));
     }
 
     public static object InstrumentJson(Instrument i) => i.IsSpot
@@ -211,8 +215,8 @@ public static class BybitExchangeApp
             ticker["markPrice"] = S(mark);
             ticker["indexPrice"] = S(mark);
             ticker["openInterest"] = S(state.OpenInterest(i));
-            ticker["fundingRate"] = "0.0001";
-            ticker["nextFundingTime"] = (BybitState.Now / 28_800_000 * 28_800_000 + 28_800_000).ToString();
+            ticker["fundingRate"] = S(state.FundingRate(i));
+            ticker["nextFundingTime"] = (BybitState.Now / BybitState.FundingInterval * BybitState.FundingInterval + BybitState.FundingInterval).ToString();
         }
         return ticker;
     }

@@ -627,6 +627,57 @@ public sealed class BybitState
         }
     }
 
+    public const long FundingInterval = 28_800_000;
+    private readonly Dictionary<string, List<(long Time, decimal Rate)>> _funding = new();
+
+    /// <summary>
+    /// The rate the next settlement pays: 0.01% interest plus the premium of the mark over the
+    /// listing's reference (index) price, the premium held within 0.75%.
+    /// </summary>
+    public decimal FundingRate(Instrument instrument)
+        => Math.Round(0.0001m + Math.Clamp((MarkPrice(instrument) - instrument.ReferencePrice) / instrument.ReferencePrice, -0.0075m, 0.0075m), 8);
+
+    /// <summary>
+    /// Settles funding on a perpetual at the last interval boundary: each position pays (long,
+    /// with a positive rate) or takes its value times the rate in the settle coin, and the rate
+    /// joins the symbol's funding history. This stand-in settles only when it is asked to.
+    /// </summary>
+    public (long Time, decimal Rate) SettleFunding(Instrument instrument)
+    {
+        var changes = new Changes();
+        (long Time, decimal Rate) settled;
+        lock (_lock)
+        {
+            settled = (Now / FundingInterval * FundingInterval, FundingRate(instrument));
+            foreach (var account in _accounts.Values)
+            {
+                foreach (var position in account.Positions.Values.Where(p => p.Instrument == instrument && p.Size != 0))
+                {
+                    decimal payment = Math.Sign(position.Size) * PositionValue(position) * settled.Rate;
+                    account.Unified[instrument.SettleCoin] = account.Unified.GetValueOrDefault(instrument.SettleCoin) - payment;
+                    position.CumRealisedPnl -= payment;
+                    changes.Wallets.Add(account);
+                }
+            }
+            if (!_funding.TryGetValue(instrument.Key, out var history)) _funding[instrument.Key] = history = [];
+            history.RemoveAll(f => f.Time == settled.Time);
+            history.Add(settled);
+        }
+        Changed?.Invoke(changes);
+        return settled;
+    }
+
+    /// <summary>
+    /// The settled rates of a symbol between two times, newest first.
+    /// </summary>
+    public List<(long Time, decimal Rate)> FundingHistory(Instrument instrument, long start, long end)
+    {
+        lock (_lock)
+        {
+            return _funding.GetValueOrDefault(instrument.Key, []).Where(f => f.Time >= start && f.Time <= end).OrderByDescending(f => f.Time).ToList();
+        }
+    }
+
     /// <summary>
     /// Moves a coin between the unified and funding wallets of one member or of two.
     /// </summary>
