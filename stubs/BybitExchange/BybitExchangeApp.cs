@@ -266,7 +266,7 @@ public static class BybitExchangeApp
             expiredAt = r.Key.ExpiredAt.ToString("yyyy-MM-ddTHH:mm:ssZ"), createdAt = r.Key.CreatedAt.ToString("yyyy-MM-ddTHH:mm:ssZ"),
         });
 
-        MapSigned(app, "GET", "/v5/account/info", state, r => new { unifiedMarginStatus = 5, marginMode = "REGULAR_MARGIN", isMasterTrader = false, spotHedgingStatus = "OFF", updatedTime = BybitState.Now.ToString() });
+        MapSigned(app, "GET", "/v5/account/info", state, r => new { unifiedMarginStatus = 5, marginMode = r.Account.MarginMode, isMasterTrader = false, spotHedgingStatus = "OFF", updatedTime = BybitState.Now.ToString() });
 
         MapSigned(app, "GET", "/v5/account/wallet-balance", state, r => r.Require("accountType") == "UNIFIED"
             ? new { list = new[] { state.Read(() => WalletJson(state, r.Account)) } }

@@ -90,6 +90,8 @@ public sealed class BybitState
         public Dictionary<string, int> TradeMode { get; } = new();
         public HashSet<string> HedgeMode { get; } = [];
         public List<Account> SubMembers { get; } = [];
+        /// <summary>The unified account's margin mode: REGULAR_MARGIN (cross), ISOLATED_MARGIN or PORTFOLIO_MARGIN.</summary>
+        public string MarginMode { get; set; } = "REGULAR_MARGIN";
     }
 
     public sealed class Book

@@ -64,9 +64,10 @@ public class BybitAccountTests : IClassFixture<BybitStandIn>
     /// <summary>
     /// A new account on the stand-in, its key added to the key file and loaded through SubWay.
     /// </summary>
-    private async Task<(BybitState.Account Account, BybitSWExchange Exchange)> LoadAccount()
+    private async Task<(BybitState.Account Account, BybitSWExchange Exchange)> LoadAccount(string marginMode = "REGULAR_MARGIN")
     {
         var apiKey = _bybit.State.AddAccount("job");
+        apiKey.Account.MarginMode = marginMode;
         var key = await _desk.Keys.AddKey(new ApiKeyFullDTO { ExchangeName = ExchangeName.Bybit, Site = TradingDesk.Site, AccountName = $"Bybit {apiKey.Account.Uid}", Id = apiKey.Key, Secret = apiKey.Secret });
         await _desk.SubWay.LoadKey(key);
         Assert.True(_desk.SubWay.TryGetSWExchangeInternal(key.UniqueId, out var exchange), "The Bybit key did not load.");
@@ -77,16 +78,15 @@ public class BybitAccountTests : IClassFixture<BybitStandIn>
     [Fact]
     public async Task Margin_is_added_to_an_isolated_position_through_the_positions_grids_adjust_margin_dialog()
     {
-        var (standIn, account) = await LoadAccount();
+        // An account in isolated margin mode, as the user set it on the exchange.
+        var (standIn, account) = await LoadAccount(marginMode: "ISOLATED_MARGIN");
         var linear = _bybit.State.FindInstrument("linear", "BTCUSDT")!;
-        // Isolated margin, as the user chose it on the exchange.
-        _bybit.State.SetTradeMode(standIn, linear, 1, null);
         var perpetual = account.GetAccountInstruments().Single(i => i.SymbolExchange == "BTCUSDT" && i.InstrumentKind == InstrumentKind.Perpetual);
         var grid = _desk.Get<PositionsGridViewModel>();
         await grid.InitializeAsync();
-        await account.PlaceOrder(new SWPlaceMarketOrder { SymbolSW = perpetual.SymbolSW, Quantity = 0.1m });
+        var placed = await account.PlaceOrder(new SWPlaceMarketOrder { SymbolSW = perpetual.SymbolSW, Quantity = 0.1m });
         SWPositionDTOViewModel? Row() => grid.DataGrid.Rows.FirstOrDefault(r => r.ApiKeyUniqueId == account.SWExchangeInfo.KeyDTO.UniqueId && r.SymbolSW.SymbolSW == perpetual.SymbolSW);
-        await TradingDesk.Eventually(() => Row() is { CanAdjustMargin: true }, "The isolated position was not listed as adjustable.", 10);
+        await TradingDesk.Eventually(() => Row() is { CanAdjustMargin: true }, $"The isolated position was not listed as adjustable: {Row()?.CanAdjustMargin} orders {string.Join(",", account.GetOrders().Select(o => o.SymbolSW + " " + o.OrderState))} bal {string.Join(",", account.GetBalances().Select(b => b.BaseCurrency + " " + b.BaseCurrency_WalletBalance))} pos {account.GetPositions().Count} rows {string.Join(",", grid.DataGrid.Rows.Select(r => r.ApiKeyUniqueId + " " + r.SymbolSW.SymbolSW))} {string.Join(",", account.GetPositions().Select(p => p.SymbolSW + " " + p.MarginMode + " " + p.QuantityExchange + " " + p.CanAdjustMargin))}", 10);
 
         _desk.Dialogs.Answer = async dialog =>
         {
