@@ -298,8 +298,11 @@ public static class BybitExchangeApp
             subMembers = r.Account.SubMembers.Select(m => new { uid = m.Uid, username = m.Username, memberType = 1, status = 1 }),
         });
 
+        // The accounts here are unified: they have no SPOT or CONTRACT wallet, so no coin moves to or from one.
         MapSigned(app, "GET", "/v5/asset/transfer/query-transfer-coin-list", state, r =>
-            new { list = state.Read(() => BybitState.Wallet(r.Account, r.Require("fromAccountType")).Where(c => c.Value > 0).Select(c => c.Key).ToList()) });
+            new { list = r.Require("fromAccountType") is "UNIFIED" or "FUND" && r.Require("toAccountType") is "UNIFIED" or "FUND"
+                ? state.Read(() => BybitState.Wallet(r.Account, r.Require("fromAccountType")).Where(c => c.Value > 0).Select(c => c.Key).ToList())
+                : [] });
 
         MapSigned(app, "POST", "/v5/asset/transfer/inter-transfer", state, r =>
         {

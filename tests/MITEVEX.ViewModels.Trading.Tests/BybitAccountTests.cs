@@ -86,7 +86,7 @@ public class BybitAccountTests : IClassFixture<BybitStandIn>
         await grid.InitializeAsync();
         var placed = await account.PlaceOrder(new SWPlaceMarketOrder { SymbolSW = perpetual.SymbolSW, Quantity = 0.1m });
         SWPositionDTOViewModel? Row() => grid.DataGrid.Rows.FirstOrDefault(r => r.ApiKeyUniqueId == account.SWExchangeInfo.KeyDTO.UniqueId && r.SymbolSW.SymbolSW == perpetual.SymbolSW);
-        await TradingDesk.Eventually(() => Row() is { CanAdjustMargin: true }, $"The isolated position was not listed as adjustable: {Row()?.CanAdjustMargin} orders {string.Join(",", account.GetOrders().Select(o => o.SymbolSW + " " + o.OrderState))} bal {string.Join(",", account.GetBalances().Select(b => b.BaseCurrency + " " + b.BaseCurrency_WalletBalance))} pos {account.GetPositions().Count} rows {string.Join(",", grid.DataGrid.Rows.Select(r => r.ApiKeyUniqueId + " " + r.SymbolSW.SymbolSW))} {string.Join(",", account.GetPositions().Select(p => p.SymbolSW + " " + p.MarginMode + " " + p.QuantityExchange + " " + p.CanAdjustMargin))}", 10);
+        await TradingDesk.Eventually(() => Row() is { CanAdjustMargin: true }, "The isolated position was not listed as adjustable.", 10);
 
         _desk.Dialogs.Answer = async dialog =>
         {

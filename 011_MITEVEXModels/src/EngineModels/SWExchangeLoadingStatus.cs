@@ -37,7 +37,8 @@ namespace MITEVEX.Models.EngineModels
         Initializing = Initialising,
         Online = Done,
         InstrumentLoadingFailed = 7,
-        KeysInfoLoaded = 8,
+        // Loaded with the key's details: the sub-account transfer dialog reads it where the rest of the program reads Done.
+        KeysInfoLoaded = Done,
         TimedOut = 9,
         ProcessCreationError = 10,
         Disconnected = 11,
