@@ -266,11 +266,19 @@ public static class BybitExchangeApp
             expiredAt = r.Key.ExpiredAt.ToString("yyyy-MM-ddTHH:mm:ssZ"), createdAt = r.Key.CreatedAt.ToString("yyyy-MM-ddTHH:mm:ssZ"),
         });
 
-        MapSigned(app, "GET", "/v5/account/info", state, r => new { unifiedMarginStatus = 5, marginMode = r.Account.MarginMode, isMasterTrader = false, spotHedgingStatus = "OFF", updatedTime = BybitState.Now.ToString() });
+        MapSigned(app, "GET", "/v5/account/info", state, r => new { unifiedMarginStatus = r.Account.UnifiedMarginStatus, marginMode = r.Account.MarginMode, isMasterTrader = false, spotHedgingStatus = "OFF", updatedTime = BybitState.Now.ToString() });
 
-        MapSigned(app, "GET", "/v5/account/wallet-balance", state, r => r.Require("accountType") == "UNIFIED"
-            ? new { list = new[] { state.Read(() => WalletJson(state, r.Account)) } }
-            : throw new TradingException(10001, "accountType only support UNIFIED"));
+        MapSigned(app, "GET", "/v5/account/wallet-balance", state, r => r.Require("accountType") switch
+        {
+            "UNIFIED" => new { list = new[] { state.Read(() => WalletJson(state, r.Account)) } },
+            // A unified 1.0 account's contract wallet: its coins, with no positions held against them here.
+            "CONTRACT" when r.Account.UnifiedMarginStatus < 5 => new { list = new[] { (object)state.Read(() => new
+            {
+                accountType = "CONTRACT",
+                coin = r.Account.Contract.Select(c => new { coin = c.Key, walletBalance = S(c.Value), equity = S(c.Value), availableToWithdraw = S(c.Value) }).ToList(),
+            }) } },
+            _ => throw new TradingException(10001, "accountType only support UNIFIED"),
+        });
 
         MapSigned(app, "GET", "/v5/account/withdrawal", state, r => new { availableWithdrawal = S(state.Read(() => Math.Max(0, state.Available(r.Account, r.Require("coinName"))))) });
 
@@ -298,9 +306,9 @@ public static class BybitExchangeApp
             subMembers = r.Account.SubMembers.Select(m => new { uid = m.Uid, username = m.Username, memberType = 1, status = 1 }),
         });
 
-        // The accounts here are unified: they have no SPOT or CONTRACT wallet, so no coin moves to or from one.
+        // The accounts here are unified: they have no SPOT wallet, and only a unified 1.0 one a CONTRACT wallet.
         MapSigned(app, "GET", "/v5/asset/transfer/query-transfer-coin-list", state, r =>
-            new { list = r.Require("fromAccountType") is "UNIFIED" or "FUND" && r.Require("toAccountType") is "UNIFIED" or "FUND"
+            new { list = BybitState.HasWallet(r.Account, r.Require("fromAccountType")) && BybitState.HasWallet(r.Account, r.Require("toAccountType"))
                 ? state.Read(() => BybitState.Wallet(r.Account, r.Require("fromAccountType")).Where(c => c.Value > 0).Select(c => c.Key).ToList())
                 : [] });
 

@@ -83,6 +83,10 @@ public sealed class BybitState
         public required string Username { get; init; }
         public Dictionary<string, decimal> Unified { get; } = new();
         public Dictionary<string, decimal> Fund { get; } = new();
+        /// <summary>The contract (inverse derivatives) wallet, which only a unified 1.0 account keeps.</summary>
+        public Dictionary<string, decimal> Contract { get; } = new();
+        /// <summary>5 is a unified 2.0 account, 3 a unified 1.0 one (with its contract wallet).</summary>
+        public int UnifiedMarginStatus { get; set; } = 5;
         public List<Order> Orders { get; } = [];
         public List<Execution> Executions { get; } = [];
         public Dictionary<(string, int), Position> Positions { get; } = new();
@@ -681,7 +685,7 @@ public sealed class BybitState
     }
 
     /// <summary>
-    /// Moves a coin between the unified and funding wallets of one member or of two.
+    /// Moves a coin between the unified, funding and (unified 1.0) contract wallets of one member or of two.
     /// </summary>
     public void Transfer(Account from, string fromType, Account to, string toType, string coin, decimal amount)
     {
@@ -700,11 +704,13 @@ public sealed class BybitState
         Changed?.Invoke(changes);
     }
 
-    public static Dictionary<string, decimal> Wallet(Account account, string accountType) => accountType switch
+    public static bool HasWallet(Account account, string accountType) => accountType is "UNIFIED" or "FUND" || accountType == "CONTRACT" && account.UnifiedMarginStatus < 5;
+
+    public static Dictionary<string, decimal> Wallet(Account account, string accountType) => !HasWallet(account, accountType) ? throw new TradingException(10001, "accountType invalid") : accountType switch
     {
         "UNIFIED" => account.Unified,
         "FUND" => account.Fund,
-        _ => throw new TradingException(10001, "accountType invalid"),
+        _ => account.Contract,
     };
 
     #endregion

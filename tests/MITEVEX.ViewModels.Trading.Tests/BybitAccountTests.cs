@@ -46,7 +46,7 @@ public sealed class BybitStandIn : IAsyncLifetime
 
 /// <summary>
 /// The jobs the simulated exchange has no part in, on a Bybit account of the stand-in: a
-/// position's margin, a transfer to a sub-account and the funding history.
+/// position's margin, transfers between wallets and to a sub-account, and the funding history.
 /// </summary>
 [Collection(TradingDeskCollection.Name)]
 public class BybitAccountTests : IClassFixture<BybitStandIn>
@@ -64,10 +64,10 @@ public class BybitAccountTests : IClassFixture<BybitStandIn>
     /// <summary>
     /// A new account on the stand-in, its key added to the key file and loaded through SubWay.
     /// </summary>
-    private async Task<(BybitState.Account Account, BybitSWExchange Exchange)> LoadAccount(string marginMode = "REGULAR_MARGIN")
+    private async Task<(BybitState.Account Account, BybitSWExchange Exchange)> LoadAccount(string marginMode = "REGULAR_MARGIN", int unifiedMarginStatus = 5)
     {
         var apiKey = _bybit.State.AddAccount("job");
-        apiKey.Account.MarginMode = marginMode;
+        (apiKey.Account.MarginMode, apiKey.Account.UnifiedMarginStatus) = (marginMode, unifiedMarginStatus);
         var key = await _desk.Keys.AddKey(new ApiKeyFullDTO { ExchangeName = ExchangeName.Bybit, Site = TradingDesk.Site, AccountName = $"Bybit {apiKey.Account.Uid}", Id = apiKey.Key, Secret = apiKey.Secret });
         await _desk.SubWay.LoadKey(key);
         Assert.True(_desk.SubWay.TryGetSWExchangeInternal(key.UniqueId, out var exchange), "The Bybit key did not load.");
@@ -126,8 +126,8 @@ public class BybitAccountTests : IClassFixture<BybitStandIn>
         var transfer = new SubAccountTransferViewModel(_desk.Get<ITheCurrencyConverter>());
         ((IServiceTarget)transfer).RegisterService(typeof(IOverlayDialogService), _desk.Dialogs, null);
         transfer.SetSpecificDetails(account.SWExchangeInfo.KeyDTO.UniqueId, ExchangeInstrumentKind.Unified, "USDT");
-        await TradingDesk.Eventually(() => transfer.FromAccount?.SelectedInstrumentKind != null && transfer.ToAccount?.SelectedInstrumentKind != null && transfer.Coin?.Name == "USDT",
-            $"No transfer was offered: {transfer.ErrorText}", 15);
+        await TradingDesk.Settled(transfer, () => transfer.FromAccount?.SelectedInstrumentKind != null && transfer.ToAccount?.SelectedInstrumentKind != null && transfer.Coin?.Name == "USDT",
+            () => $"No transfer was offered: {transfer.ErrorText}");
         Assert.Equal(("Main Account", $"sub | {sub.Uid}"), (transfer.FromAccount!.AccountName, transfer.ToAccount!.AccountName));
 
         transfer.TransferAmount = 250m;
@@ -136,6 +136,27 @@ public class BybitAccountTests : IClassFixture<BybitStandIn>
         Assert.Equal("Transfer Successful", transfer.TransferStatus);
         var wallets = _bybit.State.Read(() => (standIn.Unified["USDT"], sub.Fund.GetValueOrDefault("USDT") + sub.Unified.GetValueOrDefault("USDT")));
         Assert.Equal((100_000m - 250m, 250m), wallets);
+        transfer.Dispose();
+    }
+
+    [Fact]
+    public async Task The_internal_transfer_dialog_moves_a_coin_from_the_unified_wallet_to_the_contract_wallet()
+    {
+        // A unified 1.0 account, which keeps a contract wallet beside its unified one.
+        var (standIn, account) = await LoadAccount(unifiedMarginStatus: 3);
+
+        // As the balances grid's "Internal Transfer" item opens it for the BTC row.
+        var transfer = new InternalTransferViewModel(_desk.Get<ITheCurrencyConverter>());
+        ((IServiceTarget)transfer).RegisterService(typeof(IOverlayDialogService), _desk.Dialogs, null);
+        transfer.SetSpecificDetails(account.SWExchangeInfo.KeyDTO.UniqueId, ExchangeInstrumentKind.Unified, "BTC");
+        await TradingDesk.Settled(transfer, () => (transfer.FromInstrument, transfer.ToInstrument, transfer.Coin?.Name) == (ExchangeInstrumentKind.Unified, ExchangeInstrumentKind.InverseDerivative, "BTC"),
+            () => $"No transfer was offered: {transfer.ErrorText}");
+
+        transfer.TransferAmount = 0.25m;
+        await transfer.TransferCommand.ExecuteAsync(null);
+
+        Assert.Equal(("Transfer Successful", ""), (transfer.TransferStatus, transfer.TransferErrorMessage));
+        Assert.Equal((0.75m, 0.25m), _bybit.State.Read(() => (standIn.Unified["BTC"], standIn.Contract["BTC"])));
         transfer.Dispose();
     }
 

@@ -186,6 +186,24 @@ public sealed class TradingDesk : IDisposable
         Assert.True(condition(), what);
     }
 
+    /// <summary>
+    /// Waits up to ten seconds for a condition to hold with the view model quiet (no property
+    /// change for a fifth of a second), as a user waits for a dialog to finish loading.
+    /// </summary>
+    public static async Task Settled(System.ComponentModel.INotifyPropertyChanged viewModel, Func<bool> condition, Func<string> what)
+    {
+        int changes = 0;
+        viewModel.PropertyChanged += (_, _) => Interlocked.Increment(ref changes);
+        for (int i = 0; i < 50; i++)
+        {
+            int before = Volatile.Read(ref changes);
+            await Task.Delay(200);
+            if (condition() && Volatile.Read(ref changes) == before)
+                return;
+        }
+        Assert.Fail(what());
+    }
+
     public void Dispose()
     {
         SubWay.UnloadAllBobs();
