@@ -1,3 +1,5 @@
+using MITEVEX.Core.ViewModels.Services.Dialogs;
+using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.Algos.Execution;
@@ -49,7 +51,7 @@ public class TradeTicketKindsTests
         using var _ = window;
         var quick = ticket.Tickets.TradeTickets.OfType<QuickTradeTicketViewModel>().Single();
         ticket.Tickets.SelectedTradeTicket = quick;
-        ((Core.ViewModels.Services.Dialogs.IServiceTarget)quick).RegisterService(typeof(Core.ViewModels.Services.Dialogs.IOverlayDialogService), _desk.Dialogs, Core.ViewModels.Services.Dialogs.OverlayScope.Order);
+        ((IServiceTarget)quick).RegisterService(typeof(IOverlayDialogService), _desk.Dialogs, OverlayScope.Order);
         ticket.Tickets.TicketData!.QuantityDefault = 0.01m;
         await TradingDesk.Eventually(() => ticket.Tickets.TicketData.BestBid is > 0, "The ticket has no best bid.");
         decimal bid = ticket.Tickets.TicketData.BestBid!.Value;
@@ -94,7 +96,7 @@ public class TradeTicketKindsTests
             _ => t is POVTicketViewModel,
         });
         // As the ticket's view registers the window's overlay for it.
-        ((Core.ViewModels.Services.Dialogs.IServiceTarget)ticket.Tickets.SelectedTradeTicket).RegisterService(typeof(Core.ViewModels.Services.Dialogs.IOverlayDialogService), _desk.Dialogs, null);
+        ((IServiceTarget)ticket.Tickets.SelectedTradeTicket).RegisterService(typeof(IOverlayDialogService), _desk.Dialogs, null);
         data.SelectedBuySell = BuySell.Buy;
         data.QuantityDefault = 0.2m;
         data.LimitPrice = Math.Round(bid * 0.9m);
@@ -135,7 +137,7 @@ public class TradeTicketKindsTests
 
         ISessionAlgo? Started() => manager.GetSessionAlgos().SingleOrDefault(a => a.GetParamsBase().ApiKeyDTO?.UniqueId == account.SWExchangeInfo.KeyDTO.UniqueId);
         await TradingDesk.Eventually(() => Started()?.GetAlgoInfo() is { State: AlgorithmState.Running } info && info.AlgoName == algoName,
-            $"No {algoName} algo runs: {ticket.Tickets.SelectedTradeTicket.ValidationErrorMessage} {string.Join(" | ", _desk.Dialogs.Shown.Skip(shownBefore).Select(d => d.Title + ": " + (d.Content as Core.ViewModels.ViewModels.Dialogs.TextMessageViewModel)?.TextMessage))}");
+            $"No {algoName} algo runs: {ticket.Tickets.SelectedTradeTicket.ValidationErrorMessage} {string.Join(" | ", _desk.Dialogs.Shown.Skip(shownBefore).Select(d => d.Title + ": " + (d.Content as TextMessageViewModel)?.TextMessage))}");
         Assert.Equal((OrderSide.Buy, 0.2m, spot.SymbolSW), (Started()!.GetParamsBase().OrderSide, Started()!.GetParamsBase().TotalOrderQuantity, Started()!.GetParamsBase().SymbolSW));
         Assert.Contains(_desk.Dialogs.Shown.Skip(shownBefore), d => d.Content is ViewModels.DMA.TradeConfirmation.TradeConfirmationViewModel);
         await Started()!.Stop(AlgorithmStopReason.StoppedByManual);

@@ -1,11 +1,6 @@
-using Microsoft.Extensions.DependencyInjection;
-using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Models.EngineModels;
-using MITEVEX.Models.Interfaces;
 using MITEVEX.ViewModels.Services;
-using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
-using MITEVEX.ViewModels.ViewModels.Instruments;
 
 namespace MITEVEX.ViewModels.Trading.Tests;
 
