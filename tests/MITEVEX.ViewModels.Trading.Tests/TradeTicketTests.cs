@@ -1,12 +1,18 @@
+using MITEVEX.Core.ViewModels.Services.Dialogs;
+using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
+using MITEVEX.Models.DTO.Private;
+using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.EngineModels;
+using MITEVEX.Models.Interfaces.Algos.Execution;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
 
 namespace MITEVEX.ViewModels.Trading.Tests;
 
 /// <summary>
-/// The DMA window's trade ticket, made in the window's own scope with its overlay dialogs, placing
-/// an order after the trade confirmation.
+/// The DMA window's trade ticket, made in the window's own scope with its overlay dialogs: its
+/// order tickets (limit, market, quick trade) placing their orders after the trade confirmation,
+/// and each algo ticket starting its algo after the algo confirmation.
 /// </summary>
 [Collection(TradingDeskCollection.Name)]
 public class TradeTicketTests
@@ -37,5 +43,125 @@ public class TradeTicketTests
         Assert.Single(_desk.Dialogs.Shown.Skip(shownBefore));
         await TradingDesk.Eventually(() => orders.Cache.Items.Any(o => o.ApiKeyUniqueId == account.SWExchangeInfo.KeyDTO.UniqueId
             && o is { IsActive: true, Price: 1000m, QuantityExchange: 0.01m }), "The placed order was not in open orders.");
+    }
+
+    [Fact]
+    public async Task A_market_ticket_buys_at_the_market_makers_offer_after_confirmation()
+    {
+        var (_, spot) = await _desk.GetSpot();
+        var account = await _desk.LoadAccount();
+        var (window, ticket) = await _desk.OpenTicket(spot, account);
+        using var _ = window;
+        ticket.Tickets.SelectedTradeTicket = ticket.Tickets.TradeTickets.OfType<MarketOrderTicketViewModel>().Single();
+        ticket.Tickets.TicketData!.SelectedBuySell = BuySell.Buy;
+        ticket.Tickets.TicketData.QuantityDefault = 0.01m;
+
+        var shownBefore = _desk.Dialogs.Shown.Count;
+        await ticket.TradeCommand.ExecuteAsync(null);
+
+        Assert.Single(_desk.Dialogs.Shown.Skip(shownBefore));
+        await TradingDesk.Eventually(() => account.GetOrders().Any(o => o is { OrderType: OrderType.Market, OrderState: OrderState.Filled, QuantityExchange: 0.01m }),
+            "The market order did not fill: " + string.Join(" | ", account.GetOrders().Select(o => $"{o.OrderType} {o.OrderState} {o.QuantityExchange} {o.Price}")));
+    }
+
+    [Fact]
+    public async Task The_quick_trade_ticket_places_a_post_only_bid_at_the_best_bid_after_confirmation()
+    {
+        var (_, spot) = await _desk.GetSpot();
+        var account = await _desk.LoadAccount();
+        var (window, ticket) = await _desk.OpenTicket(spot, account);
+        using var _ = window;
+        var quick = ticket.Tickets.TradeTickets.OfType<QuickTradeTicketViewModel>().Single();
+        ticket.Tickets.SelectedTradeTicket = quick;
+        ((IServiceTarget)quick).RegisterService(typeof(IOverlayDialogService), _desk.Dialogs, OverlayScope.Order);
+        ticket.Tickets.TicketData!.QuantityDefault = 0.01m;
+        await TradingDesk.Eventually(() => ticket.Tickets.TicketData.BestBid is > 0, "The ticket has no best bid.");
+        decimal bid = ticket.Tickets.TicketData.BestBid!.Value;
+
+        var shownBefore = _desk.Dialogs.Shown.Count;
+        await quick.PlaceBidCommand.ExecuteAsync(0);
+
+        Assert.Single(_desk.Dialogs.Shown.Skip(shownBefore));
+        await TradingDesk.Eventually(() => account.GetOrders().Any(o => o is { OrderState: OrderState.Open, QuantityExchange: 0.01m } && o.Price == bid),
+            $"The bid does not rest at the best bid {bid}: " + string.Join(" | ", account.GetOrders().Select(o => $"{o.OrderType} {o.OrderState} {o.QuantityExchange} {o.Price}")));
+    }
+
+    [Theory]
+    [InlineData(ExecutionAlgoName.SmartTWAP)]
+    [InlineData(ExecutionAlgoName.AdaptiveChase)]
+    [InlineData(ExecutionAlgoName.LimitChase)]
+    [InlineData(ExecutionAlgoName.TimeSlice)]
+    [InlineData(ExecutionAlgoName.WickCatcher)]
+    [InlineData(ExecutionAlgoName.Iceberg)]
+    [InlineData(ExecutionAlgoName.Swarm)]
+    [InlineData(ExecutionAlgoName.Scale)]
+    [InlineData(ExecutionAlgoName.POV)]
+    public async Task An_algo_ticket_starts_its_algo_after_confirmation(ExecutionAlgoName algoName)
+    {
+        var (_, spot) = await _desk.GetSpot();
+        var account = await _desk.LoadAccount();
+        var (window, ticket) = await _desk.OpenTicket(spot, account);
+        using var _ = window;
+        await TradingDesk.Eventually(() => ticket.Tickets.TicketData!.BestBid is > 0, "The ticket has no best bid.");
+        var data = ticket.Tickets.TicketData!;
+        decimal bid = data.BestBid!.Value;
+        ticket.Tickets.SelectedTradeTicket = ticket.Tickets.TradeTickets.Single(t => algoName switch
+        {
+            ExecutionAlgoName.SmartTWAP => t is SmartTWAPTicketViewModel,
+            ExecutionAlgoName.AdaptiveChase => t is AdaptiveChaseTicketViewModel,
+            ExecutionAlgoName.LimitChase => t is LimitChaseTicketViewModel,
+            ExecutionAlgoName.TimeSlice => t is TimeSliceTicketViewModel,
+            ExecutionAlgoName.WickCatcher => t is WickCatcherTicketViewModel,
+            ExecutionAlgoName.Iceberg => t is IcebergTicketViewModel,
+            ExecutionAlgoName.Swarm => t is SwarmTicketViewModel,
+            ExecutionAlgoName.Scale => t is ScaleTicketViewModel,
+            _ => t is POVTicketViewModel,
+        });
+        // As the ticket's view registers the window's overlay for it.
+        ((IServiceTarget)ticket.Tickets.SelectedTradeTicket).RegisterService(typeof(IOverlayDialogService), _desk.Dialogs, null);
+        data.SelectedBuySell = BuySell.Buy;
+        data.QuantityDefault = 0.2m;
+        data.LimitPrice = Math.Round(bid * 0.9m);
+        switch (ticket.Tickets.SelectedTradeTicket)
+        {
+            case IcebergTicketViewModel iceberg:
+                iceberg.ClipHelper.NumberOfClips = 2;
+                break;
+            case SwarmTicketViewModel swarm:
+                swarm.ClipHelper.NumberOfClips = 2;
+                break;
+            case TimeSliceTicketViewModel timeSlice:
+                timeSlice.ClipHelper.NumberOfClips = 2;
+                timeSlice.TotalTimeSpan = TimeSpan.FromMinutes(10);
+                break;
+            case SmartTWAPTicketViewModel twap:
+                twap.TotalTimeSpan = TimeSpan.FromMinutes(10);
+                break;
+            case WickCatcherTicketViewModel wickCatcher:
+                (wickCatcher.StalkDistance, wickCatcher.StalkSpeed) = (0.01m, 5m);
+                break;
+            case LimitChaseTicketViewModel limitChase:
+                (limitChase.ChaseDistance, limitChase.ChaseSpeed) = (0.1m, 5m);
+                break;
+            case POVTicketViewModel pov:
+                (pov.ParticipationRate, pov.Candence) = (0.1m, 10m);
+                break;
+            case ScaleTicketViewModel scale:
+                scale.ClipHelper.NumberOfClips = 2;
+                scale.UpperPriceBound = Math.Round(bid * 0.95m);
+                scale.LowerPriceBound = Math.Round(bid * 0.9m);
+                break;
+        }
+
+        var manager = _desk.Get<IExecutionAlgoManager>();
+        var shownBefore = _desk.Dialogs.Shown.Count;
+        await ticket.TradeCommand.ExecuteAsync(null);
+
+        ISessionAlgo? Started() => manager.GetSessionAlgos().SingleOrDefault(a => a.GetParamsBase().ApiKeyDTO?.UniqueId == account.SWExchangeInfo.KeyDTO.UniqueId);
+        await TradingDesk.Eventually(() => Started()?.GetAlgoInfo() is { State: AlgorithmState.Running } info && info.AlgoName == algoName,
+            $"No {algoName} algo runs: {ticket.Tickets.SelectedTradeTicket.ValidationErrorMessage} {string.Join(" | ", _desk.Dialogs.Shown.Skip(shownBefore).Select(d => d.Title + ": " + (d.Content as TextMessageViewModel)?.TextMessage))}");
+        Assert.Equal((OrderSide.Buy, 0.2m, spot.SymbolSW), (Started()!.GetParamsBase().OrderSide, Started()!.GetParamsBase().TotalOrderQuantity, Started()!.GetParamsBase().SymbolSW));
+        Assert.Contains(_desk.Dialogs.Shown.Skip(shownBefore), d => d.Content is ViewModels.DMA.TradeConfirmation.TradeConfirmationViewModel);
+        await Started()!.Stop(AlgorithmStopReason.StoppedByManual);
     }
 }
