@@ -2,7 +2,8 @@
 // instruments, each symbol's order book with a market maker's resting quotes, and the accounts
 // with their keys, wallets, orders, executions, positions, leverage and position modes. Orders
 // match by price and time; fills move the wallets, open and close positions and publish the book,
-// trades, tickers and the account's updates. All of it is kept in memory under one lock.
+// trades, tickers and the account's updates. Funding is settled when a caller asks
+// (SettleFunding) and kept as the symbol's history. All of it is kept in memory under one lock.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
