@@ -2,7 +2,8 @@
 // instruments, each symbol's order book with a market maker's resting quotes, and the accounts
 // with their keys, wallets, orders, executions, positions, leverage and position modes. Orders
 // match by price and time; fills move the wallets, open and close positions and publish the book,
-// trades, tickers and the account's updates. All of it is kept in memory under one lock.
+// trades, tickers and the account's updates. Funding is settled when a caller asks
+// (SettleFunding) and kept as the symbol's history. All of it is kept in memory under one lock.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -83,6 +84,10 @@ public sealed class BybitState
         public required string Username { get; init; }
         public Dictionary<string, decimal> Unified { get; } = new();
         public Dictionary<string, decimal> Fund { get; } = new();
+        /// <summary>The contract (inverse derivatives) wallet, which only a unified 1.0 account keeps.</summary>
+        public Dictionary<string, decimal> Contract { get; } = new();
+        /// <summary>5 is a unified 2.0 account, 3 a unified 1.0 one (with its contract wallet).</summary>
+        public int UnifiedMarginStatus { get; set; } = 5;
         public List<Order> Orders { get; } = [];
         public List<Execution> Executions { get; } = [];
         public Dictionary<(string, int), Position> Positions { get; } = new();
@@ -90,6 +95,8 @@ public sealed class BybitState
         public Dictionary<string, int> TradeMode { get; } = new();
         public HashSet<string> HedgeMode { get; } = [];
         public List<Account> SubMembers { get; } = [];
+        /// <summary>The unified account's margin mode: REGULAR_MARGIN (cross), ISOLATED_MARGIN or PORTFOLIO_MARGIN.</summary>
+        public string MarginMode { get; set; } = "REGULAR_MARGIN";
     }
 
     public sealed class Book
@@ -627,8 +634,59 @@ public sealed class BybitState
         }
     }
 
+    public const long FundingInterval = 28_800_000;
+    private readonly Dictionary<string, List<(long Time, decimal Rate)>> _funding = new();
+
     /// <summary>
-    /// Moves a coin between the unified and funding wallets of one member or of two.
+    /// The rate the next settlement pays: 0.01% interest plus the premium of the mark over the
+    /// listing's reference (index) price, the premium held within 0.75%.
+    /// </summary>
+    public decimal FundingRate(Instrument instrument)
+        => Math.Round(0.0001m + Math.Clamp((MarkPrice(instrument) - instrument.ReferencePrice) / instrument.ReferencePrice, -0.0075m, 0.0075m), 8);
+
+    /// <summary>
+    /// Settles funding on a perpetual at the last interval boundary: each position pays (long,
+    /// with a positive rate) or takes its value times the rate in the settle coin, and the rate
+    /// joins the symbol's funding history. This stand-in settles only when it is asked to.
+    /// </summary>
+    public (long Time, decimal Rate) SettleFunding(Instrument instrument)
+    {
+        var changes = new Changes();
+        (long Time, decimal Rate) settled;
+        lock (_lock)
+        {
+            settled = (Now / FundingInterval * FundingInterval, FundingRate(instrument));
+            foreach (var account in _accounts.Values)
+            {
+                foreach (var position in account.Positions.Values.Where(p => p.Instrument == instrument && p.Size != 0))
+                {
+                    decimal payment = Math.Sign(position.Size) * PositionValue(position) * settled.Rate;
+                    account.Unified[instrument.SettleCoin] = account.Unified.GetValueOrDefault(instrument.SettleCoin) - payment;
+                    position.CumRealisedPnl -= payment;
+                    changes.Wallets.Add(account);
+                }
+            }
+            if (!_funding.TryGetValue(instrument.Key, out var history)) _funding[instrument.Key] = history = [];
+            history.RemoveAll(f => f.Time == settled.Time);
+            history.Add(settled);
+        }
+        Changed?.Invoke(changes);
+        return settled;
+    }
+
+    /// <summary>
+    /// The settled rates of a symbol between two times, newest first.
+    /// </summary>
+    public List<(long Time, decimal Rate)> FundingHistory(Instrument instrument, long start, long end)
+    {
+        lock (_lock)
+        {
+            return _funding.GetValueOrDefault(instrument.Key, []).Where(f => f.Time >= start && f.Time <= end).OrderByDescending(f => f.Time).ToList();
+        }
+    }
+
+    /// <summary>
+    /// Moves a coin between the unified, funding and (unified 1.0) contract wallets of one member or of two.
     /// </summary>
     public void Transfer(Account from, string fromType, Account to, string toType, string coin, decimal amount)
     {
@@ -647,11 +705,13 @@ public sealed class BybitState
         Changed?.Invoke(changes);
     }
 
-    public static Dictionary<string, decimal> Wallet(Account account, string accountType) => accountType switch
+    public static bool HasWallet(Account account, string accountType) => accountType is "UNIFIED" or "FUND" || accountType == "CONTRACT" && account.UnifiedMarginStatus < 5;
+
+    public static Dictionary<string, decimal> Wallet(Account account, string accountType) => !HasWallet(account, accountType) ? throw new TradingException(10001, "accountType invalid") : accountType switch
     {
         "UNIFIED" => account.Unified,
         "FUND" => account.Fund,
-        _ => throw new TradingException(10001, "accountType invalid"),
+        _ => account.Contract,
     };
 
     #endregion

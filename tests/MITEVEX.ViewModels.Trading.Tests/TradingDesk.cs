@@ -14,12 +14,15 @@ using MITEVEX.Engine.Time;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.Interfaces;
+using MITEVEX.Models.EngineModels;
 using MITEVEX.Utilities;
 using MITEVEX.Utilities.Buffers;
 using MITEVEX.Utilities.FilePathService;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.Tests;
+using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket;
 using MITEVEX.ViewModels.ViewModels.Exposures;
+using MITEVEX.ViewModels.ViewModels.Instruments;
 using MITEVEX.ViewModels.ViewModels.Orderbook;
 using MITEVEX.ViewModels.ViewModels.RiskMetrics;
 using MITEVEX.ViewModels.ViewModels.Watchlist;
@@ -145,6 +148,23 @@ public sealed class TradingDesk : IDisposable
     }
 
     /// <summary>
+    /// The DMA window's trade ticket, made in the window's own scope with its overlay dialogs, once
+    /// it follows the instrument and account selected in that window.
+    /// </summary>
+    public async Task<(IServiceScope Window, TradeTicketViewModel Ticket)> OpenTicket(SWInstrumentDTO instrument, ISWExchange account)
+    {
+        var window = CreateScope();
+        var selection = window.ServiceProvider.GetRequiredService<InstrumentSelectionService>();
+        var ticket = window.ServiceProvider.GetRequiredService<TradeTicketViewModel>();
+        ((IServiceTarget)ticket).RegisterService(typeof(IOverlayDialogService), Dialogs, OverlayScope.Window);
+        await selection.Select(new InstrumentViewModel(instrument, Get<IFavouriteInstrumentsService>()));
+        await selection.Select(account.SWExchangeInfo.KeyDTO);
+        await Eventually(() => ticket.Tickets.TicketData?.SelectedAccount == account
+            && ticket.Tickets.TicketData.SelectedInstrument?.Instrument?.SymbolSW == instrument.SymbolSW, "The ticket did not follow the selection.");
+        return (window, ticket);
+    }
+
+    /// <summary>
     /// Initialises and opens a widget or document as the program's dock factory does when it
     /// shows one (through the dockable's internal event handlers).
     /// </summary>
@@ -164,6 +184,24 @@ public sealed class TradingDesk : IDisposable
         for (int i = 0; i < seconds * 50 && !condition(); i++)
             await Task.Delay(20);
         Assert.True(condition(), what);
+    }
+
+    /// <summary>
+    /// Waits up to ten seconds for a condition to hold with the view model quiet (no property
+    /// change for a fifth of a second), as a user waits for a dialog to finish loading.
+    /// </summary>
+    public static async Task Settled(System.ComponentModel.INotifyPropertyChanged viewModel, Func<bool> condition, Func<string> what)
+    {
+        int changes = 0;
+        viewModel.PropertyChanged += (_, _) => Interlocked.Increment(ref changes);
+        for (int i = 0; i < 50; i++)
+        {
+            int before = Volatile.Read(ref changes);
+            await Task.Delay(200);
+            if (condition() && Volatile.Read(ref changes) == before)
+                return;
+        }
+        Assert.Fail(what());
     }
 
     public void Dispose()
