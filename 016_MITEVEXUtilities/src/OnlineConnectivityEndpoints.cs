@@ -9,10 +9,13 @@ internal static class OnlineConnectivityEndpoints
     /// <summary>
     /// General-internet entries use ExchangeName.NotSpecified, and every other entry is tied to one
     /// exchange or service. Some entries have only a host or only a URI. The host need not match
-    /// the URI's host, as in the Hyperliquid entry.
+    /// the URI's host, as in the Hyperliquid entry. The setting ONLINE_CHECK_URL (an environment
+    /// variable) replaces them all with that one address, which is then checked by HTTP only.
     /// </summary>
     public static IReadOnlyList<ConnectivityEndpoint> All { get; } =
-    [
+        Environment.GetEnvironmentVariable("ONLINE_CHECK_URL") is { Length: > 0 } onlineCheckUrl
+        ? [new ConnectivityEndpoint(null, ExchangeName.NotSpecified, new Uri(onlineCheckUrl))]
+        : [
         new ConnectivityEndpoint("www.google.com", ExchangeName.NotSpecified, new Uri("https://www.google.com/generate_204")),
         new ConnectivityEndpoint("www.microsoft.com", ExchangeName.NotSpecified, new Uri("https://www.microsoft.com/")),
         new ConnectivityEndpoint("8.8.8.8"),
