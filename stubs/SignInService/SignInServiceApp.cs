@@ -36,10 +36,12 @@ public static class SignInServiceApp
         var state = app.Services.GetRequiredService<SignInState>();
         var tokens = app.Services.GetRequiredService<TokenIssuer>();
         // --user EMAIL:SECRET: a user who signs in with the codes of an authenticator app holding
-        // the base32 SECRET.
-        if (builder.Configuration["user"] is { } user)
+        // the base32 SECRET. The authorisation mail can't be sent from here, so the devices this
+        // user adds are authorised at once.
+        if (builder.Configuration["user"]?.Split(':') is [var email, var secret])
         {
-            state.Register(SignInState.CurrentTerms.Id, user.Split(':')[0], "Test", "User", OTPType.GoogleAuthenticator, user.Split(':')[1]);
+            state.Register(SignInState.CurrentTerms.Id, email, "Test", "User", OTPType.GoogleAuthenticator, secret);
+            state.RequireAccount(email).DevicesAuthorisedOnAdd = true;
         }
 
         app.MapPost("/login", (LoginBody body) =>
@@ -89,12 +91,7 @@ public static class SignInServiceApp
             WithAccount(context, account => Results.Json(state.AddComputer(account.User.Email, computerName, device))));
 
         app.MapPost("/setComputerAuthKey", (HttpContext context, int computerId, Guid authKey) =>
-            WithAccount(context, account =>
-            {
-                // The link of the authorisation mail, which is not sent here.
-                app.Logger.LogInformation("Authorise the device: {Scheme}://{Host}/authorizeDevice?authKey={Key}", context.Request.Scheme, context.Request.Host, authKey);
-                return Results.Json(state.SetAuthorisationKey(account.User.Email, computerId, authKey));
-            }));
+            WithAccount(context, account => Results.Json(state.SetAuthorisationKey(account.User.Email, computerId, authKey))));
 
         app.MapGet("/computerAuthorized", (HttpContext context, int computerId) =>
             WithAccount(context, account => Results.Json(state.FindComputer(account.User.Email, computerId)?.IsAuthorized == true)));

@@ -44,6 +44,7 @@ public sealed class SignInState
         public long Credits { get; set; }
         public bool BillingAccountBlocked { get; set; } = true;
         public string? DeviceIdHashOfGuest { get; init; }
+        public bool DevicesAuthorisedOnAdd { get; set; }
     }
 
     public sealed record Session(int SessionId, string Email, int ComputerId, int AppId, string Version, string? IpAddress, string? Location, DateTime CreatedUtc);
@@ -168,7 +169,8 @@ public sealed class SignInState
     }
 
     /// <summary>
-    /// A device starts unauthorised; the owner authorises it through the key mailed to them.
+    /// A device starts unauthorised; the owner authorises it through the key mailed to them,
+    /// unless their account authorises its devices on adding.
     /// </summary>
     public Computer AddComputer(string email, string name, Device device)
     {
@@ -179,7 +181,7 @@ public sealed class SignInState
             {
                 return computer;
             }
-            computer = new Computer { ComputerId = _nextComputerId++, Email = email, Name = name };
+            computer = new Computer { ComputerId = _nextComputerId++, Email = email, Name = name, IsAuthorized = FindAccount(email)?.DevicesAuthorisedOnAdd == true };
             _computers.Add(computer);
             _deviceIds[computer.ComputerId] = device.DeviceIdHash;
             return computer;
