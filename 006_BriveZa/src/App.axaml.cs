@@ -136,6 +136,7 @@ namespace BriveZa
                 UpdateSettingsFromUserSettings(_uiSettingsClone);
                 uiSettingsService.SubscribeToSettingsChanged(SWSubscribeType.Subscribe, UpdateSettingsFromUserSettings);
 
+                MITEVEX.Views.Views.DMA.Chart.TradingViewProductRuntime.ConfigureDiagnostics(new TradingViewDiagnosticService(_serviceProvider.GetRequiredService<ILogger>()));
                 _tradingViewPrewarmTask = TryPrewarmTradingViewNativeEngineAsync();
 
                 _mainViewModel = _serviceProvider.GetRequiredService<MainViewModel>();

@@ -1,18 +1,32 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Dock.Avalonia.Controls;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
+using MITEVEX.Engine.Credentials;
+using MITEVEX.Engine.Exchanges;
+using MITEVEX.Models.DTO.Private;
+using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
+using MITEVEX.Utilities;
 using MITEVEX.ViewModels.ViewModels.Authentication;
 using MITEVEX.ViewModels.ViewModels.Authentication.Login;
+using MITEVEX.ViewModels.ViewModels.DMA;
+using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket;
+using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
+using MITEVEX.ViewModels.ViewModels.Orders;
 using MITEVEX.Views.Authentication;
-using MITEVEX.Views.Views.Authentication.Login;
+using MITEVEX.Views.Views.Orders;
+using MITEVEX.WebService.Models;
+using OtpNet;
 using ReactiveUI.Binding.Builder;
 using SignInService;
 
@@ -22,40 +36,119 @@ namespace BriveZa.Tests;
 
 public class StartTests
 {
+    private const string Email = "ada@example.com";
+    private static readonly string Secret = Base32Encoding.ToString(KeyGeneration.GenerateRandomKey(20));
+    private static IServiceProvider _services = null!;
+    private static SignInState _signIn = null!;
+    private static readonly ClassicDesktopStyleApplicationLifetime Desktop = new();
+
     /// <summary>
     /// The program's own services and Avalonia set-up (Program.Initialize, Program.BuildAvaloniaApp)
-    /// on the headless platform, pointed at the sign-in stand-in as the README's start command does.
+    /// on the headless platform, pointed at the sign-in stand-in and its user as the README's start
+    /// command does.
     /// </summary>
     public static AppBuilder BuildAvaloniaApp()
     {
-        var signInService = SignInServiceApp.Build(["--port", "0"]);
+        var signInService = SignInServiceApp.Build(["--port", "0", "--user", $"{Email}:{Secret}"]);
         signInService.StartAsync().GetAwaiter().GetResult();
+        _signIn = signInService.Services.GetRequiredService<SignInState>();
         var url = signInService.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        Environment.SetEnvironmentVariable("ONLINE_CHECK_URL", url + "/getRequiredTermsOfService");
 
         // As Program.Main does before it builds the services.
         MITEVEX.Engine.Settings.EngineStatics.NodeId = -1;
-        RxBindingBuilder.CreateReactiveUIBindingBuilder().WithCoreServices().BuildApp();
+        var rxAppBuilder = RxBindingBuilder.CreateReactiveUIBindingBuilder();
+        rxAppBuilder.WithCoreServices();
+        rxAppBuilder.BuildApp();
 
-        var services = Program.Initialize();
-        var settings = services.GetRequiredService<IEngineSettingsService>();
+        _services = Program.Initialize();
+        var settings = _services.GetRequiredService<IEngineSettingsService>();
         settings.UpdateTo(settings.GetEngineSettingsClone() with { WebServiceBaseAddress = url });
-        return Program.BuildAvaloniaApp(services).UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        // Set up with the desktop lifetime, as StartWithClassicDesktopLifetime does (the headless
+        // session's set-up call takes none), so App.OnFrameworkInitializationCompleted makes the
+        // sign-in window its main window.
+        var builder = Program.BuildAvaloniaApp(_services).UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        typeof(AppBuilder).GetField("_lifetime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(builder, Desktop);
+        return builder;
     }
 
     [AvaloniaFact]
-    public void Start_shows_the_sign_in_window_at_its_login_step()
+    public async Task Start_signs_in_to_the_main_window_where_a_DMA_window_places_a_SimExchange_order_the_orders_grid_shows()
     {
-        // The desktop lifetime the program starts with; the headless session starts none.
-        var desktop = new ClassicDesktopStyleApplicationLifetime();
-        Application.Current!.ApplicationLifetime = desktop;
-        Application.Current.OnFrameworkInitializationCompleted();
+        var signInWindow = Assert.IsType<AuthenticationWindow>(Desktop.MainWindow);
+        signInWindow.Show();
 
-        var window = Assert.IsType<AuthenticationWindow>(desktop.MainWindow);
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
+        // This computer signed in before; the user types the address and the authenticator's code.
+        var userService = _services.GetRequiredService<IUserService>();
+        _signIn.AddComputer(Email, "Desk", _services.GetRequiredService<IDeviceIdBuilder>().GetCurrentDevice(await userService.GetDeviceComponents()));
+        var login = Assert.IsType<LoginViewModel>(((AuthenticationViewModel)signInWindow.DataContext!).CurrentView);
+        await Until(() => login.LoginData.CanLogin, "The sign-in window did not get ready.");
+        login.LoginData.Email = Email;
+        await ((EnterEmailViewModel)login.LoginStageViewModel).NavigateNextCommand.ExecuteAsync(null);
+        var enterCode = Assert.IsType<EnterOTPViewModel>(login.LoginStageViewModel);
+        ((EnterAuthenticatorCodeViewModel)enterCode.SelectedEnterOTP).RawAuthenticatorCode = new Totp(Base32Encoding.ToBytes(Secret)).ComputeTotp();
+        await Until(() => Desktop.MainWindow is MainWindow { IsVisible: true } && !signInWindow.IsVisible, "Signing in did not open the main window.");
+        var mainWindow = Desktop.MainWindow!;
 
-        var authentication = Assert.IsType<AuthenticationViewModel>(window.DataContext);
-        Assert.IsType<LoginViewModel>(authentication.CurrentView);
-        Assert.Single(window.GetVisualDescendants().OfType<LoginView>());
+        // A SimExchange account in a new key file (the file dialog's part), loaded as the app loads a key.
+        var keys = _services.GetRequiredService<KeyFileManager>();
+        await keys.New(Path.Combine(Path.GetTempPath(), $"StartTestKeys-{Guid.NewGuid():N}.json"));
+        var key = await keys.AddKey(new ApiKeyFullDTO { ExchangeName = ExchangeName.SimExchange, Site = ExchangeSite.Test, AccountName = "Sim", Id = "simulated", Secret = "simulated" });
+        var subway = _services.GetRequiredService<SubWay>();
+        await subway.LoadKey(key);
+        var spot = (await subway.GetBob(ExchangeName.SimExchange, ExchangeSite.Test)).GetSWInstruments().Single(i => i.SymbolExchange == "BTCUSDT");
+
+        // The main window's DMA window on the SimExchange's BTC/USDT: a limit buy far below the
+        // market, confirmed.
+        var dma = await Until(() => DataContexts<DMAViewModel>(mainWindow).FirstOrDefault(), "The main window shows no DMA window.");
+        await dma.InstrumentRequested(ExchangeName.SimExchange, spot.SymbolSW, key.UniqueId);
+        var ticket = await Until(() => DataContexts<TradeTicketViewModel>(mainWindow).FirstOrDefault(t => t.Tickets.TicketData?.SelectedInstrument?.Instrument?.SymbolSW == spot.SymbolSW),
+            "The DMA window's trade ticket did not take the instrument.");
+        ticket.Tickets.SelectedTradeTicket = ticket.Tickets.TradeTickets.OfType<LimitOrderTicketViewModel>().Single();
+        ticket.Tickets.TicketData!.SelectedBuySell = BuySell.Buy;
+        ticket.Tickets.TicketData.QuantityDefault = 0.01m;
+        ticket.Tickets.TicketData.LimitPrice = 1000m;
+        var trade = ticket.TradeCommand.ExecuteAsync(null);
+        Click(mainWindow, await Until(() => Visible<Button>(mainWindow).FirstOrDefault(b => b.Name == "YesButton"), "The trade confirmation was not shown."));
+        await trade;
+
+        // The DMA window's orders tab lists the order that the account now holds.
+        subway.TryGetSWExchangeInternal(key.UniqueId, out var account);
+        var placed = Assert.Single(account!.GetOrders());
+        Click(mainWindow, Visible<ToolTabStripItem>(mainWindow).Single(t => t.DataContext is OrdersWidgetViewModel));
+        await Until(() => Visible<OrdersGridView>(mainWindow).Any(grid => grid.GetVisualDescendants().OfType<TreeDataGridRow>()
+            .Any(row => row.IsEffectivelyVisible && row.DataContext is SWOrderDTOViewModel order && order.Id == placed.Id)), "The orders grid did not show the placed order.");
     }
+
+    private static IEnumerable<T> Visible<T>(Visual root) where T : Visual =>
+        root.GetVisualDescendants().OfType<T>().Where(v => v.IsEffectivelyVisible);
+
+    private static void Click(Window window, Control control)
+    {
+        var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static IEnumerable<T> DataContexts<T>(Visual root) =>
+        root.GetVisualDescendants().OfType<StyledElement>().Select(e => e.DataContext).OfType<T>().Distinct();
+
+    /// <summary>
+    /// Lets the windows lay out and the services answer until the value is there.
+    /// </summary>
+    private static async Task<T> Until<T>(Func<T?> value, string what)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < until; await Task.Delay(50))
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (value() is { } found && !Equals(found, false))
+            {
+                return found;
+            }
+        }
+        throw new TimeoutException(what);
+    }
+
+    private static Task Until(Func<bool> condition, string what) => Until<object>(() => condition() ? true : null, what);
 }
