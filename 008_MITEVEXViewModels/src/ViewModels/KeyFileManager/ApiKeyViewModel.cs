@@ -146,10 +146,16 @@ public partial class ApiKeyViewModel : ViewModelBase, IDisposable, ICanProceedDi
     }
 
     public ApiKeyViewModel(IKeyFileManager keyFileManager, IBranTheBuilder branTheBuilder, IExecutionAlgoManager algoManager, ExchangeName exchangeName, bool canChangeExchange)
-        : this(new ApiKeyFullDTO(), keyFileManager, branTheBuilder, algoManager, exchangeName, canChangeExchange) { }
+        : this(NewKey(), keyFileManager, branTheBuilder, algoManager, exchangeName, canChangeExchange) { }
 
     public ApiKeyViewModel(IKeyFileManager keyFileManager, IBranTheBuilder branTheBuilder, IExecutionAlgoManager algoManager)
-        : this(new ApiKeyFullDTO(), keyFileManager, branTheBuilder, algoManager, ExchangeName.Binance, true) { }
+        : this(NewKey(), keyFileManager, branTheBuilder, algoManager, ExchangeName.Binance, true) { }
+
+    /// <summary>
+    /// A new key has its id from the start: testing its connection makes an exchange for it, which
+    /// names the key by that id.
+    /// </summary>
+    private static ApiKeyFullDTO NewKey() => new() { UniqueId = Guid.NewGuid().ToString("N") };
 
     public ApiKeyViewModel(ApiKeyFullDTO apiKey, IKeyFileManager keyFileManager, IBranTheBuilder branTheBuilder, IExecutionAlgoManager executionAlgoManager, bool isReadOnly = false)
         : this(apiKey, keyFileManager, branTheBuilder, executionAlgoManager, apiKey.ExchangeName, true)
