@@ -1,5 +1,7 @@
 using Avalonia;
 using Avalonia.Headless;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using MITEVEX.Core.Views.Services.Dialogs;
 using MITEVEX.Core.Views.Services.Platform;
@@ -71,7 +73,11 @@ public sealed partial class ProgramFixture : IDisposable
         services.AddSingleton<IReAuthenticationService, NoReAuthentication>();
         services.AddSingleton<IAppVersionProvider, AppVersion>();
         services.AddSingleton<INotificationService, NotificationService>();
-        services.AddSingleton<IWindowDialogService, GlobalWindowDialogService>();
+        services.AddSingleton<IWindowDialogService>(Dialogs);
+        services.AddSingleton<IOverlayDialogService>(Dialogs);
+        services.AddSingleton<IDeviceIdBuilder, DeviceIdBuilder>();
+        services.AddSingleton<IBillingCashier>(provider => provider.GetRequiredService<MITEVEX.Engine.Billing.Cashier>());
+        services.AddSingleton<IBillingWebservice>(provider => provider.GetRequiredService<SW_WebService>());
         services.AddSingleton<Dock.Model.Core.IFactory>(provider => new DocumentsFactory(provider));
         services.AddSingleton<Dock.Model.Core.IDockSerializer>(provider => new Dock.Serializer.DockSerializer(provider));
         services.AddSingleton<MITEVEX.Core.ViewModels.ViewModels.Dashboards.DockLayoutManager>();
@@ -90,6 +96,10 @@ public sealed partial class ProgramFixture : IDisposable
         services.AddTransient<SpreaderBotProtoViewModel>();
         services.AddTransient<SpreaderBotProtoDocumentViewModel>();
         _services = services.BuildServiceProvider();
+        // The web service is pointed at the sign-in stand-in, on a free loopback port, before it is made.
+        _signInService.StartAsync().GetAwaiter().GetResult();
+        var settings = _services.GetRequiredService<IEngineSettingsService>();
+        settings.UpdateTo(settings.GetEngineSettingsClone() with { WebServiceBaseAddress = _signInService.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First() });
         _logger = _services.GetRequiredService<Logger>();
 
         // As the program's start-up does once the services exist.
@@ -112,6 +122,7 @@ public sealed partial class ProgramFixture : IDisposable
     partial void AddAlgoAndAutomationLists(ServiceCollection services);
 
     public MITEVEX.Engine.Exchanges.SubWay SubWay { get; }
+    public Dialogs Dialogs { get; } = new();
     public MITEVEX.Engine.Credentials.KeyFileManager Keys { get; }
 
     /// <summary>
@@ -123,16 +134,40 @@ public sealed partial class ProgramFixture : IDisposable
     /// A new account on the simulated exchange: its key added to the key file and loaded through
     /// SubWay, as the app loads a key.
     /// </summary>
-    public async Task<SimExchangeSWExchange> LoadAccount()
+    public async Task<SimExchangeSWExchange> LoadAccount(ExchangeSite site = Site)
     {
-        var bob = (SimExchangeBob)await SubWay.GetBob(ExchangeName.SimExchange, Site);
+        var bob = (SimExchangeBob)await SubWay.GetBob(ExchangeName.SimExchange, site);
         foreach (var instrument in bob.GetCurrentSimExchangeConfig().SimExchangeInstruments)
             await bob.SetSimulationTradingHaltedOnSimExchange(instrument.SimulationConfiguration.Symbol, true);
-        var key = await Keys.AddKey(new ApiKeyFullDTO { ExchangeName = ExchangeName.SimExchange, Site = Site, AccountName = $"Test {Guid.NewGuid():N}"[..9], Id = "simulated", Secret = "simulated" });
+        var key = await Keys.AddKey(new ApiKeyFullDTO { ExchangeName = ExchangeName.SimExchange, Site = site, AccountName = $"Test {Guid.NewGuid():N}"[..9], Id = "simulated", Secret = "simulated" });
         await SubWay.LoadKey(key);
         Assert.True(SubWay.TryGetSWExchangeInternal(key.UniqueId, out var swExchange), "The account did not load.");
         return (SimExchangeSWExchange)swExchange;
     }
+
+    /// <summary>
+    /// Signs a user in through the sign-in stand-in, from a computer already named and authorised, as the sign-in window
+    /// leaves things.
+    /// </summary>
+    public async Task SignIn()
+    {
+        var state = _signInService.Services.GetRequiredService<SignInService.SignInState>();
+        var email = $"{Guid.NewGuid():N}@example.com";
+        var secret = OtpNet.Base32Encoding.ToString(OtpNet.KeyGeneration.GenerateRandomKey(20));
+        string Code() => new OtpNet.Totp(OtpNet.Base32Encoding.ToBytes(secret)).ComputeTotp();
+        state.Register(SignInService.SignInState.CurrentTerms.Id, email, "Ada", "Lovelace", OTPType.GoogleAuthenticator, secret);
+        var users = Get<IUserService>();
+        var device = Get<IDeviceIdBuilder>().GetCurrentDevice(await users.GetDeviceComponents());
+        await users.Login(email, Code(), device);
+        var computer = await users.AddComputer(email, "Desk", device);
+        var key = Guid.NewGuid();
+        state.SetAuthorisationKey(email, computer.ComputerId, key);
+        state.AuthoriseWithKey(key);
+        var response = await users.Login(email, Code(), device);
+        Get<ICredentialsManager>().SetSignedInUser(response.User!);
+    }
+
+    private readonly Microsoft.AspNetCore.Builder.WebApplication _signInService = SignInService.SignInServiceApp.Build(["--port", "0"]);
 
     /// <summary>
     /// Waits, running the UI dispatcher's jobs, until a condition that a stream makes true holds.
@@ -155,6 +190,7 @@ public sealed partial class ProgramFixture : IDisposable
         SubWay.UnloadAllBobs();
         _services.Dispose();
         File.Delete(_keyFilePath);
+        _signInService.DisposeAsync().AsTask().GetAwaiter().GetResult();
     }
 
     /// <summary>

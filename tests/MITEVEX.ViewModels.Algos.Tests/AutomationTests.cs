@@ -1,0 +1,95 @@
+using Avalonia.Headless.XUnit;
+using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
+using MITEVEX.Models.DTO.Private;
+using MITEVEX.Models.EngineModels;
+using MITEVEX.Models.EngineModels.Automations;
+using MITEVEX.ViewModels.Models;
+using MITEVEX.ViewModels.Services;
+using MITEVEX.ViewModels.ViewModels.Automations;
+using MITEVEX.ViewModels.ViewModels.Automations.Actions;
+using MITEVEX.ViewModels.ViewModels.Automations.Conditions;
+using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
+using MITEVEX.WebService.Models;
+using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
+
+namespace MITEVEX.ViewModels.Algos.Tests;
+
+/// <summary>
+/// An automation added through the automations tab's editor (its condition and action dialogs),
+/// run by the engine's automation manager on the simulated exchange.
+/// </summary>
+[Collection(ProgramCollection.Name)]
+public class AutomationTests(ProgramFixture fixture)
+{
+    [AvaloniaFact]
+    public async Task An_automation_added_with_a_last_price_condition_and_a_market_order_action_buys_when_a_trade_crosses_the_price()
+    {
+        // The editor is for signed-in users. The price conditions watch the exchange's public
+        // (live site) market, so the accounts trade there.
+        await fixture.SignIn();
+        var other = await fixture.LoadAccount(ExchangeSite.Live);
+        var account = await fixture.LoadAccount(ExchangeSite.Live);
+        string spot = account.GetAccountInstruments().Single(i => i.SymbolExchange == "BTCUSDT").SymbolSW;
+        var name = $"Buy the break {Guid.NewGuid():N}";
+
+        // As the automations tab opens its list.
+        var automations = new AutomationsViewModel(fixture.Get<DataGridConfigurationManager>(), fixture.Get<UIAutomationRepresentationSource>());
+        await automations.InitializeAsync();
+        automations.AutomationGrid.DataGrid.ResumeUpdates();
+        var header = (AutomationsTableHeaderViewModel)automations.AutomationGrid.DataGrid.HeaderContent!;
+
+        decimal? conditionPrice = null;
+        fixture.Dialogs.Answer = async dialog =>
+        {
+            switch (dialog.Content)
+            {
+                case AddEditAutomationViewModel editor:
+                    editor.Name = name;
+                    await editor.AddConditionCommand.ExecuteAsync(null);
+                    await editor.AddActionCommand.ExecuteAsync(null);
+                    Assert.Equal(("CONDITIONS (1)", "ACTIONS (1)"), (editor.ConditionHeaderText, editor.ActionHeaderText));
+                    break;
+                case AddEditConditionViewModel condition:
+                    // Once the dialog shows its first instrument, the user picks theirs; its bid
+                    // comes in as the price.
+                    var price = condition.AddEditPriceCondition;
+                    await ProgramFixture.Eventually(() => price.SelectedInstrument != null, "The condition showed no instrument.");
+                    await price.InstrumentSelectionButton.SelectInstrumentCommand.ExecuteAsync(
+                        await DesktopServices.InstrumentsService.GetInstrumentViewModel(spot, ExchangeName.SimExchange));
+                    await ProgramFixture.Eventually(() => price.SelectedInstrument?.SymbolSW == spot && price.Price != null, $"The condition did not take the instrument's bid. {price.SelectedInstrument?.SymbolSW} {price.Price}");
+                    price.ConditionPriceType = ConditionPriceType.LastPrice;
+                    price.PriceBasedConditionOperator = PriceBasedConditionOperators.GreaterThan;
+                    conditionPrice = price.Price;
+                    break;
+                case AddEditTradeActionViewModel action:
+                    // Once the dialog has loaded its first pick, the user picks the instrument in
+                    // their account.
+                    await ProgramFixture.Eventually(() => !action.IsLoading, "The action dialog did not load.");
+                    await action.InstrumentSelectionButton.SelectInstrumentCommand.ExecuteAsync(
+                        await DesktopServices.InstrumentsService.GetInstrumentViewModel(spot, ExchangeName.SimExchange, account.SWExchangeInfo.KeyDTO));
+                    await ProgramFixture.Eventually(() => action.Tickets.TicketData?.SelectedAccount == account
+                        && action.Tickets.TicketData.SelectedInstrument?.SymbolSW == spot, "The action's ticket did not follow the pick.");
+                    action.Tickets.SelectedTradeTicket = action.Tickets.TradeTickets.OfType<MarketOrderTicketViewModel>().Single();
+                    action.Tickets.TicketData!.SelectedBuySell = BuySell.Buy;
+                    action.Tickets.TicketData.QuantityDefault = 0.003m;
+                    break;
+            }
+            await dialog.YesCommand.ExecuteAsync(null);
+        };
+        await header.AddNewAutomationCommand.ExecuteAsync(null);
+
+        UIAutomationRepresentation? Row() => automations.AutomationGrid.DataGrid.Rows.OfType<VirtualGrid.Common.IRowViewModel>().Select(r => r.Model)
+            .OfType<UIAutomationRepresentation>().SingleOrDefault(r => r.Name == name);
+        await ProgramFixture.Eventually(() => Row() is { State: AutomationState.Running }, "The list does not show the automation running.");
+        Assert.NotNull(conditionPrice);
+        Assert.Empty(account.GetOrders());
+
+        // Another account's market buy trades at the ask, at or above the bid the condition took.
+        await other.PlaceOrder(new SWPlaceMarketOrder { SymbolSW = spot, Quantity = 0.002m });
+
+        await ProgramFixture.Eventually(() => account.GetOrders().Any(o => o.OrderState == OrderState.Filled), "The automation bought nothing.");
+        Assert.Equal((OrderSide.Buy, 0.003m), (account.GetOrders().Single().OrderSide, account.GetOrders().Single().FilledQuantity));
+        await ProgramFixture.Eventually(() => Row() is { State: AutomationState.Completed }, "The list does not show the automation completed.");
+        await fixture.Get<UIAutomationRepresentationSource>().AutomationManager.TryStopAndRemoveAutomation(Row()!.AutomationId);
+    }
+}
