@@ -6,6 +6,8 @@ using Microsoft.Extensions.DependencyInjection;
 using MITEVEX.Core.Views.Services.Dialogs;
 using MITEVEX.Core.Views.Services.Platform;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
+using MITEVEX.Core.ViewModels.Services.Toasts;
+using MITEVEX.Core.Views.Services.Toasts;
 using MITEVEX.Engine.Emails;
 using MITEVEX.Engine.Exchanges.SimExchange;
 using MITEVEX.Engine.Logging;
@@ -76,6 +78,11 @@ public sealed partial class ProgramFixture : IDisposable
         services.AddSingleton<IWindowDialogService>(Dialogs);
         services.AddSingleton<IOverlayDialogService>(Dialogs);
         services.AddSingleton<IDeviceIdBuilder, DeviceIdBuilder>();
+        // The program's toasts, their window kept at hand and their time shortened.
+        services.AddSingleton(new ToastOptions { PositionStorePath = string.Empty, DefaultDuration = TimeSpan.FromSeconds(1) });
+        services.AddSingleton<IToastService>(provider => new ToastService(provider.GetRequiredService<Microsoft.Extensions.Logging.ILogger>(),
+            provider.GetRequiredService<ToastOptions>(), () => ToastPresenter = new ToastPresenter(provider.GetRequiredService<ToastOptions>())));
+        services.AddSingleton<TheToaster>();
         services.AddSingleton<IBillingCashier>(provider => provider.GetRequiredService<MITEVEX.Engine.Billing.Cashier>());
         services.AddSingleton<IBillingWebservice>(provider => provider.GetRequiredService<SW_WebService>());
         services.AddSingleton<Dock.Model.Core.IFactory>(provider => new DocumentsFactory(provider));
@@ -112,6 +119,7 @@ public sealed partial class ProgramFixture : IDisposable
         EngineStartup.SetupEngineEnvironment();
         DesktopServices.Initialize(_services);
         CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.ConfigureServices(_services);
+        _services.GetRequiredService<TheToaster>();
         Keys.New(_keyFilePath).GetAwaiter().GetResult();
     }
 
@@ -123,6 +131,7 @@ public sealed partial class ProgramFixture : IDisposable
 
     public MITEVEX.Engine.Exchanges.SubWay SubWay { get; }
     public Dialogs Dialogs { get; } = new();
+    public ToastPresenter? ToastPresenter { get; private set; }
     public MITEVEX.Engine.Credentials.KeyFileManager Keys { get; }
 
     /// <summary>
