@@ -60,6 +60,9 @@ public sealed partial class ProgramFixture : IDisposable
         // As the program's start-up does: reactive work is posted to the UI thread.
         ReactiveUI.RxApp.MainThreadScheduler = VirtualGrid.Avalonia.Threading.AvaloniaDispatcherScheduler.Instance;
 
+        // Each run starts from the program's default layout and dashboards.
+        Directory.Delete(FilePathService.GetLayoutFolder(), recursive: true);
+
         var services = new ServiceCollection();
         EngineStartup.AddEngineServices(services);
         services.AddSingleton<Logger>();
@@ -73,7 +76,8 @@ public sealed partial class ProgramFixture : IDisposable
         services.AddSingleton<IEmailService, EmailService>();
         services.AddSingleton<IFilePathService, FilePathService>();
         services.AddSingleton<IReAuthenticationService, NoReAuthentication>();
-        services.AddSingleton<IAppVersionProvider, AppVersion>();
+        services.AddSingleton<IAppUpdater, AppVersion>();
+        services.AddSingleton<IAppVersionProvider>(provider => provider.GetRequiredService<IAppUpdater>());
         services.AddSingleton<INotificationService, NotificationService>();
         services.AddSingleton<IWindowDialogService>(Dialogs);
         services.AddSingleton<IOverlayDialogService>(Dialogs);
@@ -85,8 +89,13 @@ public sealed partial class ProgramFixture : IDisposable
         services.AddSingleton<TheToaster>();
         services.AddSingleton<IBillingCashier>(provider => provider.GetRequiredService<MITEVEX.Engine.Billing.Cashier>());
         services.AddSingleton<IBillingWebservice>(provider => provider.GetRequiredService<SW_WebService>());
-        services.AddSingleton<Dock.Model.Core.IFactory>(provider => new DocumentsFactory(provider));
-        services.AddSingleton<Dock.Model.Core.IDockSerializer>(provider => new Dock.Serializer.DockSerializer(provider));
+        // The program's docking: its layout factory and serializer, as its AddDock joins them.
+        services.AddSingleton<Dock.Model.Core.IDockState, Dock.Model.DockState>();
+        services.AddSingleton<MITEVEX.ViewModels.ViewModels.Docking.DockFactory>();
+        services.AddSingleton<Dock.Model.Core.IFactory>(provider => provider.GetRequiredService<MITEVEX.ViewModels.ViewModels.Docking.DockFactory>());
+        services.AddSingleton<Dock.Serializer.DockSerializer>();
+        services.AddSingleton<Dock.Model.Core.IDockSerializer>(provider => provider.GetRequiredService<Dock.Serializer.DockSerializer>());
+        services.AddTransient<MITEVEX.ViewModels.ViewModels.Docking.IDockFactoryService, MITEVEX.Views.Views.Docking.DockFactoryService>();
         services.AddSingleton<MITEVEX.Core.ViewModels.ViewModels.Dashboards.DockLayoutManager>();
         // The engine's clock, which the order books and the spreader take.
         services.AddSingleton<IClock, SWClock>();
@@ -96,6 +105,7 @@ public sealed partial class ProgramFixture : IDisposable
         services.AddSingleton<VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration.DataGridConfigurationManager>();
         services.AddSingleton<MITEVEX.Core.ViewModels.ViewModels.Documents.ITabManager, MITEVEX.Core.ViewModels.ViewModels.Documents.TabManager>();
         AddAlgoAndAutomationLists(services);
+        AddShell(services);
 
         services.AddTransient<OrderbookViewModel>();
         services.AddTransient<SpreadCandleChartViewModel>();
@@ -128,6 +138,11 @@ public sealed partial class ProgramFixture : IDisposable
     /// on Pending.props for the trade tickets and instrument selection).
     /// </summary>
     partial void AddAlgoAndAutomationLists(ServiceCollection services);
+
+    /// <summary>
+    /// The main window's shell and what it opens, as the program registers them.
+    /// </summary>
+    partial void AddShell(ServiceCollection services);
 
     public MITEVEX.Engine.Exchanges.SubWay SubWay { get; }
     public Dialogs Dialogs { get; } = new();
@@ -202,25 +217,25 @@ public sealed partial class ProgramFixture : IDisposable
         _signInService.DisposeAsync().AsTask().GetAwaiter().GetResult();
     }
 
-    /// <summary>
-    /// The docking factory the tab manager opens documents through; the program's own layout
-    /// factory waits for the dashboards on Pending.props.
-    /// </summary>
-    private sealed class DocumentsFactory(IServiceProvider provider) : MITEVEX.Core.ViewModels.ViewModels.Docking.DockFactoryBase(provider, () => Guid.Empty)
-    {
-        protected override Dock.Model.Controls.IRootDock CreateRootLayout() => CreateRootDock();
-    }
-
     private sealed class NoReAuthentication : IReAuthenticationService
     {
         public Task RequestReAuthentication() => Task.CompletedTask;
     }
 
-    private sealed class AppVersion : IAppVersionProvider
+    /// <summary>
+    /// The installed version; there is no update feed here, so no update is found.
+    /// </summary>
+    private sealed class AppVersion : IAppUpdater
     {
         public NuGet.Versioning.SemanticVersion GetCurrentVersion() => new(1, 0, 0);
         public string GetCurrentVersionString() => "1.0.0";
         public int ApplicationId => 1;
+        public Task Update(Velopack.UpdateInfo? updateInfo = null) => Task.CompletedTask;
+        public Task<Velopack.UpdateInfo> CheckForUpdatesAsync() => Task.FromResult<Velopack.UpdateInfo>(null!);
+        public string ReleaseNotes => string.Empty;
+        public Task<bool> MeetsMinimumVersion() => Task.FromResult(true);
+        public Task<NuGet.Versioning.SemanticVersion> GetMinimumVersion() => Task.FromResult(new NuGet.Versioning.SemanticVersion(1, 0, 0));
+        public IObservable<MITEVEX.Models.UtilitiesModels.AppUpdaterState> AppUpdaterState { get; } = System.Reactive.Linq.Observable.Never<MITEVEX.Models.UtilitiesModels.AppUpdaterState>();
     }
 }
 

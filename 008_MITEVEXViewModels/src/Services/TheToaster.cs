@@ -225,7 +225,9 @@ namespace MITEVEX.ViewModels.Services
             }
             catch (Exception e)
             {
-                GlobalServices.Logger.Error_UI(e, nameof(DoSimpleToast));
+                // Logged without app feedback: feedback comes back here as a toast, so a failing
+                // toast would call itself without end.
+                GlobalServices.Logger.Error(e, nameof(DoSimpleToast));
             }
         }
 
