@@ -1,4 +1,6 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
@@ -8,6 +10,8 @@ using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.Automations;
 using MITEVEX.ViewModels.ViewModels.Automations.Actions;
 using MITEVEX.ViewModels.ViewModels.Automations.Conditions;
+using MITEVEX.ViewModels.ViewModels.Automations.Notifications;
+using MITEVEX.ViewModels.ViewModels.Toasts;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
 using MITEVEX.WebService.Models;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
@@ -15,14 +19,14 @@ using VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration;
 namespace MITEVEX.ViewModels.Algos.Tests;
 
 /// <summary>
-/// An automation added through the automations tab's editor (its condition and action dialogs),
+/// An automation added through the automations tab's editor (its condition, action and alert dialogs),
 /// run by the engine's automation manager on the simulated exchange.
 /// </summary>
 [Collection(ProgramCollection.Name)]
 public class AutomationTests(ProgramFixture fixture)
 {
     [AvaloniaFact]
-    public async Task An_automation_added_with_a_last_price_condition_and_a_market_order_action_buys_when_a_trade_crosses_the_price()
+    public async Task An_automation_added_with_a_last_price_condition_a_market_order_action_and_a_toast_alert_buys_and_alerts_when_a_trade_crosses_the_price()
     {
         // The editor is for signed-in users. The price conditions watch the exchange's public
         // (live site) market, so the accounts trade there.
@@ -47,7 +51,8 @@ public class AutomationTests(ProgramFixture fixture)
                     editor.Name = name;
                     await editor.AddConditionCommand.ExecuteAsync(null);
                     await editor.AddActionCommand.ExecuteAsync(null);
-                    Assert.Equal(("CONDITIONS (1)", "ACTIONS (1)"), (editor.ConditionHeaderText, editor.ActionHeaderText));
+                    await editor.AddAlertCommand.ExecuteAsync(null);
+                    Assert.Equal(("CONDITIONS (1)", "ACTIONS (1)", "ALERTS (1)"), (editor.ConditionHeaderText, editor.ActionHeaderText, editor.AlertHeaderText));
                     break;
                 case AddEditConditionViewModel condition:
                     // Once the dialog shows its first instrument, the user picks theirs; its bid
@@ -62,16 +67,16 @@ public class AutomationTests(ProgramFixture fixture)
                     conditionPrice = price.Price;
                     break;
                 case AddEditTradeActionViewModel action:
-                    // Once the dialog has loaded its first pick, the user picks the instrument in
-                    // their account.
-                    await ProgramFixture.Eventually(() => !action.IsLoading, "The action dialog did not load.");
-                    await action.InstrumentSelectionButton.SelectInstrumentCommand.ExecuteAsync(
-                        await DesktopServices.InstrumentsService.GetInstrumentViewModel(spot, ExchangeName.SimExchange, account.SWExchangeInfo.KeyDTO));
-                    await ProgramFixture.Eventually(() => action.Tickets.TicketData?.SelectedAccount == account
-                        && action.Tickets.TicketData.SelectedInstrument?.SymbolSW == spot, "The action's ticket did not follow the pick.");
+                    // The action starts on the condition's instrument in the last loaded account.
+                    await ProgramFixture.Eventually(() => !action.IsLoading && action.Tickets.TicketData?.SelectedAccount == account
+                        && action.Tickets.TicketData.SelectedInstrument?.SymbolSW == spot, seconds: 20, what: $"The action did not start on the condition's instrument and account. {action.IsLoading} {action.Tickets.TicketData?.SelectedAccount?.SWExchangeInfo.KeyDTO.AccountName} {account.SWExchangeInfo.KeyDTO.AccountName} {action.Tickets.TicketData?.SelectedInstrument?.SymbolSW} {spot}");
                     action.Tickets.SelectedTradeTicket = action.Tickets.TradeTickets.OfType<MarketOrderTicketViewModel>().Single();
                     action.Tickets.TicketData!.SelectedBuySell = BuySell.Buy;
                     action.Tickets.TicketData.QuantityDefault = 0.003m;
+                    break;
+                case AddEditNotificationViewModel alert:
+                    Assert.True(alert.IsToastNotificationSelected);
+                    alert.AddEditToastNotification.CustomAppFeedbackNotificationMessage = "Bought the break";
                     break;
             }
             await dialog.YesCommand.ExecuteAsync(null);
@@ -89,6 +94,9 @@ public class AutomationTests(ProgramFixture fixture)
 
         await ProgramFixture.Eventually(() => account.GetOrders().Any(o => o.OrderState == OrderState.Filled), "The automation bought nothing.");
         Assert.Equal((OrderSide.Buy, 0.003m), (account.GetOrders().Single().OrderSide, account.GetOrders().Single().FilledQuantity));
+        IEnumerable<AutomationToastViewModel> Toasts() => fixture.ToastPresenter?.Window?.GetVisualDescendants().OfType<ContentControl>()
+            .Select(c => c.Content).OfType<AutomationToastViewModel>().Where(t => t.Name == name) ?? [];
+        await ProgramFixture.Eventually(() => Toasts().Any(t => t.Message == "Bought the break"), "The alert's toast did not show.");
         await ProgramFixture.Eventually(() => Row() is { State: AutomationState.Completed }, "The list does not show the automation completed.");
         await fixture.Get<UIAutomationRepresentationSource>().AutomationManager.TryStopAndRemoveAutomation(Row()!.AutomationId);
     }

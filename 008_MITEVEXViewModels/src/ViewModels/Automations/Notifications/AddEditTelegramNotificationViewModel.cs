@@ -29,7 +29,7 @@ namespace MITEVEX.ViewModels.ViewModels.Automations.Notifications
         private string preview = string.Empty;
 
         [ObservableProperty]
-        private string? customTelegramNotificationMessage;
+        public partial string? CustomTelegramNotificationMessage { get; set; }
 
         #endregion Propertypreviewables
 

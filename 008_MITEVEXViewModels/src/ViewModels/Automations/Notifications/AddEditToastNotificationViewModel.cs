@@ -25,7 +25,7 @@ namespace MITEVEX.ViewModels.ViewModels.Automations.Notifications
         #region Property previewables
 
         [ObservableProperty]
-        private string? customAppFeedbackNotificationMessage;
+        public partial string? CustomAppFeedbackNotificationMessage { get; set; }
 
         [ObservableProperty]
         private string? preview = String.Empty;
