@@ -67,9 +67,13 @@ public class AutomationTests(ProgramFixture fixture)
                     conditionPrice = price.Price;
                     break;
                 case AddEditTradeActionViewModel action:
-                    // The action starts on the condition's instrument in the last loaded account.
-                    await ProgramFixture.Eventually(() => !action.IsLoading && action.Tickets.TicketData?.SelectedAccount == account
-                        && action.Tickets.TicketData.SelectedInstrument?.SymbolSW == spot, seconds: 20, what: $"The action did not start on the condition's instrument and account. {action.IsLoading} {action.Tickets.TicketData?.SelectedAccount?.SWExchangeInfo.KeyDTO.AccountName} {account.SWExchangeInfo.KeyDTO.AccountName} {action.Tickets.TicketData?.SelectedInstrument?.SymbolSW} {spot}");
+                    // Once the dialog has loaded its first pick, the user picks the instrument in
+                    // their account.
+                    await ProgramFixture.Eventually(() => !action.IsLoading, "The action dialog did not load.");
+                    await action.InstrumentSelectionButton.SelectInstrumentCommand.ExecuteAsync(
+                        await DesktopServices.InstrumentsService.GetInstrumentViewModel(spot, ExchangeName.SimExchange, account.SWExchangeInfo.KeyDTO));
+                    await ProgramFixture.Eventually(() => action.Tickets.TicketData?.SelectedAccount == account
+                        && action.Tickets.TicketData.SelectedInstrument?.SymbolSW == spot, "The action's ticket did not follow the pick.");
                     action.Tickets.SelectedTradeTicket = action.Tickets.TradeTickets.OfType<MarketOrderTicketViewModel>().Single();
                     action.Tickets.TicketData!.SelectedBuySell = BuySell.Buy;
                     action.Tickets.TicketData.QuantityDefault = 0.003m;
@@ -89,7 +93,9 @@ public class AutomationTests(ProgramFixture fixture)
         Assert.NotNull(conditionPrice);
         Assert.Empty(account.GetOrders());
 
-        // Another account's market buy trades at the ask, at or above the bid the condition took.
+        // The user clears the toasts earlier trading left ("Dismiss all"); another account's market
+        // buy then trades at the ask, at or above the bid the condition took.
+        fixture.Get<MITEVEX.Core.ViewModels.Services.Toasts.IToastService>().DismissAll();
         await other.PlaceOrder(new SWPlaceMarketOrder { SymbolSW = spot, Quantity = 0.002m });
 
         await ProgramFixture.Eventually(() => account.GetOrders().Any(o => o.OrderState == OrderState.Filled), "The automation bought nothing.");

@@ -19,7 +19,9 @@ public class ToastTests(ProgramFixture fixture)
         var account = await fixture.LoadAccount();
         var perpetual = account.GetAccountInstruments().Single(i => i.SymbolExchange == "BTCUSDT-PERP");
 
-        // The program toasts orders once they fill (no other test trades the perpetual).
+        // The program toasts orders once they fill (no other test trades the perpetual); the user
+        // has cleared the toasts earlier trading left ("Dismiss all").
+        fixture.Get<MITEVEX.Core.ViewModels.Services.Toasts.IToastService>().DismissAll();
         await account.PlaceOrder(new SWPlaceMarketOrder { SymbolSW = perpetual.SymbolSW, Quantity = 0.001m });
 
         IEnumerable<OrderToastViewModel> Shown() => fixture.ToastPresenter?.Window?.GetVisualDescendants().OfType<ContentControl>()
