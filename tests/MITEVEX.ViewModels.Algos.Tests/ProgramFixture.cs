@@ -27,6 +27,9 @@ using MITEVEX.ViewModels.ViewModels.Orderbook;
 using MITEVEX.WebService.Models;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(MITEVEX.ViewModels.Algos.Tests.TestApp))]
+// One program runs through all the tests, as one application: its windows (toasts, dock) and the
+// engine's events that post to the UI thread outlive a single test.
+[assembly: Avalonia.Headless.AvaloniaTestIsolation(Avalonia.Headless.AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace MITEVEX.ViewModels.Algos.Tests;
 
@@ -47,10 +50,17 @@ public class TestApp : Application
 public sealed partial class ProgramFixture : IDisposable
 {
     public const ExchangeSite Site = ExchangeSite.Test;
-    private readonly ServiceProvider _services;
+    private ServiceProvider _services = null!;
     private readonly string _keyFilePath = Path.Combine(Path.GetTempPath(), $"ViewModelKeys-{Guid.NewGuid():N}.json");
 
     public ProgramFixture()
+    {
+        // The program starts on its UI thread: the test application's, shared by all the tests.
+        Avalonia.Headless.HeadlessUnitTestSession.GetOrStartForAssembly(typeof(ProgramFixture).Assembly)
+            .Dispatch(Start, CancellationToken.None).GetAwaiter().GetResult();
+    }
+
+    private void Start()
     {
         // As Program.Main does: ReactiveUI's core services (its binding errors are logged there).
         var rxAppBuilder = ReactiveUI.Binding.Builder.RxBindingBuilder.CreateReactiveUIBindingBuilder();
@@ -60,7 +70,12 @@ public sealed partial class ProgramFixture : IDisposable
         // As the program's start-up does: reactive work is posted to the UI thread.
         ReactiveUI.RxApp.MainThreadScheduler = VirtualGrid.Avalonia.Threading.AvaloniaDispatcherScheduler.Instance;
 
-        // Each run starts from the program's default layout and dashboards.
+        // Each run starts from the program's default settings, layout and dashboards.
+        foreach (var path in new[] { FilePathService.GetEngineSettingsFilePath(), FilePathService.GetUISettingsFilePath(),
+                     FilePathService.GetTelegramSettingsFilePath(), FilePathService.GetTradingDefaultsSettingsFilePath() })
+        {
+            File.Delete(path);
+        }
         Directory.Delete(FilePathService.GetLayoutFolder(), recursive: true);
 
         var services = new ServiceCollection();
@@ -144,10 +159,10 @@ public sealed partial class ProgramFixture : IDisposable
     /// </summary>
     partial void AddShell(ServiceCollection services);
 
-    public MITEVEX.Engine.Exchanges.SubWay SubWay { get; }
+    public MITEVEX.Engine.Exchanges.SubWay SubWay { get; private set; } = null!;
     public Dialogs Dialogs { get; } = new();
     public ToastPresenter? ToastPresenter { get; private set; }
-    public MITEVEX.Engine.Credentials.KeyFileManager Keys { get; }
+    public MITEVEX.Engine.Credentials.KeyFileManager Keys { get; private set; } = null!;
 
     /// <summary>
     /// A service as the program registers it.
@@ -198,18 +213,27 @@ public sealed partial class ProgramFixture : IDisposable
     /// </summary>
     public static async Task Eventually(Func<bool> condition, string what, int seconds = 5)
     {
-        for (int i = 0; i < seconds * 50 && !condition(); i++)
+        // Returns as soon as the condition is seen: what shows for a moment (a toast) may be gone
+        // again after the next jobs.
+        for (int i = 0; i < seconds * 50; i++)
         {
+            if (condition())
+                return;
             Avalonia.Threading.Dispatcher.UIThread.RunJobs();
             await Task.Delay(20);
         }
-        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         Assert.True(condition(), $"{what} Warnings logged: {string.Join(Environment.NewLine, _logger?.GetHistoricalLogEventArgs().Where(e => e.LogLevel >= MITEVEX.Models.Logging.LoggerLevel.Warning).Select(e => e.Message) ?? [])}");
     }
 
     private static Logger? _logger;
 
     public void Dispose()
+    {
+        Avalonia.Headless.HeadlessUnitTestSession.GetOrStartForAssembly(typeof(ProgramFixture).Assembly)
+            .Dispatch(Stop, CancellationToken.None).GetAwaiter().GetResult();
+    }
+
+    private void Stop()
     {
         SubWay.UnloadAllBobs();
         _services.Dispose();
