@@ -36,11 +36,7 @@ public class AutomationTests(ProgramFixture fixture)
         string spot = account.GetAccountInstruments().Single(i => i.SymbolExchange == "BTCUSDT").SymbolSW;
         var name = $"Buy the break {Guid.NewGuid():N}";
 
-        // As the automations tab opens its list.
-        var automations = new AutomationsViewModel(fixture.Get<DataGridConfigurationManager>(), fixture.Get<UIAutomationRepresentationSource>());
-        await automations.InitializeAsync();
-        automations.AutomationGrid.DataGrid.ResumeUpdates();
-        var header = (AutomationsTableHeaderViewModel)automations.AutomationGrid.DataGrid.HeaderContent!;
+        var automations = await OpenAutomations();
 
         decimal? conditionPrice = null;
         fixture.Dialogs.Answer = async dialog =>
@@ -55,13 +51,7 @@ public class AutomationTests(ProgramFixture fixture)
                     Assert.Equal(("CONDITIONS (1)", "ACTIONS (1)", "ALERTS (1)"), (editor.ConditionHeaderText, editor.ActionHeaderText, editor.AlertHeaderText));
                     break;
                 case AddEditConditionViewModel condition:
-                    // Once the dialog shows its first instrument, the user picks theirs; its bid
-                    // comes in as the price.
-                    var price = condition.AddEditPriceCondition;
-                    await ProgramFixture.Eventually(() => price.SelectedInstrument != null, "The condition showed no instrument.");
-                    await price.InstrumentSelectionButton.SelectInstrumentCommand.ExecuteAsync(
-                        await DesktopServices.InstrumentsService.GetInstrumentViewModel(spot, ExchangeName.SimExchange));
-                    await ProgramFixture.Eventually(() => price.SelectedInstrument?.SymbolSW == spot && price.Price != null, $"The condition did not take the instrument's bid. {price.SelectedInstrument?.SymbolSW} {price.Price}");
+                    var price = await PickInstrument(condition, spot);
                     price.ConditionPriceType = ConditionPriceType.LastPrice;
                     price.PriceBasedConditionOperator = PriceBasedConditionOperators.GreaterThan;
                     conditionPrice = price.Price;
@@ -85,10 +75,9 @@ public class AutomationTests(ProgramFixture fixture)
             }
             await dialog.YesCommand.ExecuteAsync(null);
         };
-        await header.AddNewAutomationCommand.ExecuteAsync(null);
+        await ((AutomationsTableHeaderViewModel)automations.AutomationGrid.DataGrid.HeaderContent!).AddNewAutomationCommand.ExecuteAsync(null);
 
-        UIAutomationRepresentation? Row() => automations.AutomationGrid.DataGrid.Rows.OfType<VirtualGrid.Common.IRowViewModel>().Select(r => r.Model)
-            .OfType<UIAutomationRepresentation>().SingleOrDefault(r => r.Name == name);
+        UIAutomationRepresentation? Row() => Listed(automations, name);
         await ProgramFixture.Eventually(() => Row() is { State: AutomationState.Running }, "The list does not show the automation running.");
         Assert.NotNull(conditionPrice);
         Assert.Empty(account.GetOrders());
@@ -100,10 +89,86 @@ public class AutomationTests(ProgramFixture fixture)
 
         await ProgramFixture.Eventually(() => account.GetOrders().Any(o => o.OrderState == OrderState.Filled), "The automation bought nothing.");
         Assert.Equal((OrderSide.Buy, 0.003m), (account.GetOrders().Single().OrderSide, account.GetOrders().Single().FilledQuantity));
-        IEnumerable<AutomationToastViewModel> Toasts() => fixture.ToastPresenter?.Window?.GetVisualDescendants().OfType<ContentControl>()
-            .Select(c => c.Content).OfType<AutomationToastViewModel>().Where(t => t.Name == name) ?? [];
-        await ProgramFixture.Eventually(() => Toasts().Any(t => t.Message == "Bought the break"), "The alert's toast did not show.");
+        await ProgramFixture.Eventually(() => Toasts(name).Any(t => t.Message == "Bought the break"), "The alert's toast did not show.");
         await ProgramFixture.Eventually(() => Row() is { State: AutomationState.Completed }, "The list does not show the automation completed.");
         await fixture.Get<UIAutomationRepresentationSource>().AutomationManager.TryStopAndRemoveAutomation(Row()!.AutomationId);
+    }
+
+    [AvaloniaFact]
+    public async Task An_automation_added_with_a_best_bid_condition_and_a_toast_alert_alerts_when_the_bid_reaches_its_price()
+    {
+        await fixture.SignIn();
+        var other = await fixture.LoadAccount(ExchangeSite.Live);
+        string eth = other.GetAccountInstruments().Single(i => i.SymbolExchange == "ETHUSDT").SymbolSW;
+        var name = $"Bid is up {Guid.NewGuid():N}";
+        var automations = await OpenAutomations();
+
+        decimal target = 0;
+        fixture.Dialogs.Answer = async dialog =>
+        {
+            switch (dialog.Content)
+            {
+                case AddEditAutomationViewModel editor:
+                    editor.Name = name;
+                    await editor.AddConditionCommand.ExecuteAsync(null);
+                    await editor.AddAlertCommand.ExecuteAsync(null);
+                    break;
+                case AddEditConditionViewModel condition:
+                    // The user asks for the bid to rise 1 USDT above the one shown, inside the spread.
+                    var price = await PickInstrument(condition, eth);
+                    price.ConditionPriceType = ConditionPriceType.BestBid;
+                    price.PriceBasedConditionOperator = PriceBasedConditionOperators.GreaterThan;
+                    price.Price = target = price.Price!.Value + 1m;
+                    break;
+                case AddEditNotificationViewModel alert:
+                    alert.AddEditToastNotification.CustomAppFeedbackNotificationMessage = "Bid is up";
+                    break;
+            }
+            await dialog.YesCommand.ExecuteAsync(null);
+        };
+        await ((AutomationsTableHeaderViewModel)automations.AutomationGrid.DataGrid.HeaderContent!).AddNewAutomationCommand.ExecuteAsync(null);
+
+        await ProgramFixture.Eventually(() => Listed(automations, name) is { State: AutomationState.Running }, "The list does not show the automation running.");
+        fixture.Get<MITEVEX.Core.ViewModels.Services.Toasts.IToastService>().DismissAll();
+        Assert.Empty(Toasts(name));
+
+        // Another account bids at that price on the halted market.
+        await other.PlaceOrder(new SWPlaceLimitOrder { SymbolSW = eth, Quantity = 0.01m, Price = target, TimeInForce = TimeInForce.GoodTillCancel });
+
+        await ProgramFixture.Eventually(() => Toasts(name).Any(t => t.Message == "Bid is up"), "The alert's toast did not show.");
+        await ProgramFixture.Eventually(() => Listed(automations, name) is { State: AutomationState.Completed }, "The list does not show the automation completed.");
+        await fixture.Get<UIAutomationRepresentationSource>().AutomationManager.TryStopAndRemoveAutomation(Listed(automations, name)!.AutomationId);
+    }
+
+    /// <summary>
+    /// The automations tab's list, as the tab opens it.
+    /// </summary>
+    private async Task<AutomationsViewModel> OpenAutomations()
+    {
+        var automations = new AutomationsViewModel(fixture.Get<DataGridConfigurationManager>(), fixture.Get<UIAutomationRepresentationSource>());
+        await automations.InitializeAsync();
+        automations.AutomationGrid.DataGrid.ResumeUpdates();
+        return automations;
+    }
+
+    private static UIAutomationRepresentation? Listed(AutomationsViewModel automations, string name) =>
+        automations.AutomationGrid.DataGrid.Rows.OfType<VirtualGrid.Common.IRowViewModel>().Select(r => r.Model)
+            .OfType<UIAutomationRepresentation>().SingleOrDefault(r => r.Name == name);
+
+    private IEnumerable<AutomationToastViewModel> Toasts(string name) => fixture.ToastPresenter?.Window?.GetVisualDescendants().OfType<ContentControl>()
+        .Select(c => c.Content).OfType<AutomationToastViewModel>().Where(t => t.Name == name) ?? [];
+
+    /// <summary>
+    /// Once the condition dialog shows its first instrument, the user picks theirs; its bid comes
+    /// in as the price.
+    /// </summary>
+    private static async Task<AddEditPriceConditionViewModel> PickInstrument(AddEditConditionViewModel condition, string symbol)
+    {
+        var price = condition.AddEditPriceCondition;
+        await ProgramFixture.Eventually(() => price.SelectedInstrument != null, "The condition showed no instrument.");
+        await price.InstrumentSelectionButton.SelectInstrumentCommand.ExecuteAsync(
+            await DesktopServices.InstrumentsService.GetInstrumentViewModel(symbol, ExchangeName.SimExchange));
+        await ProgramFixture.Eventually(() => price.SelectedInstrument?.SymbolSW == symbol && price.Price != null, "The condition did not take the instrument's bid.");
+        return price;
     }
 }
