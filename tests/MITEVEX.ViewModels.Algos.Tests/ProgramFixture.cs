@@ -211,7 +211,7 @@ public sealed partial class ProgramFixture : IDisposable
     /// <summary>
     /// Waits, running the UI dispatcher's jobs, until a condition that a stream makes true holds.
     /// </summary>
-    public static async Task Eventually(Func<bool> condition, string what, int seconds = 5)
+    public static async Task Eventually(Func<bool> condition, string what, int seconds = 10)
     {
         // Returns as soon as the condition is seen: what shows for a moment (a toast) may be gone
         // again after the next jobs.

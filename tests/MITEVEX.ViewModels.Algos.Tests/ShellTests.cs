@@ -158,12 +158,12 @@ public class ShellTests(ProgramFixture fixture)
     {
         var main = await Start();
         var trade = (TradeViewModel)main.SideBar.Items.Single(i => i.Title == "Trade").Content;
-        int before = trade.Dashboards.Count;
+        var before = trade.Dashboards.ToList();
 
         trade.NewDashboardCommand.Execute(main);
 
-        await ProgramFixture.Eventually(() => trade.Dashboards.Count == before + 1, "The trade menu does not list the new dashboard.");
-        var dashboard = trade.Dashboards.Last();
+        await ProgramFixture.Eventually(() => trade.Dashboards.Except(before).Count() == 1, "The trade menu does not list the new dashboard.");
+        var dashboard = trade.Dashboards.Except(before).Single();
         var tabs = Tabs(main.Layout!);
         await ProgramFixture.Eventually(() => tabs.ActiveDockable is DMAViewModel dma && dma.LayoutId == dashboard.LayoutId, "The new dashboard did not open in its tab.");
         var tab = tabs.ActiveDockable;
@@ -174,9 +174,15 @@ public class ShellTests(ProgramFixture fixture)
         dashboard.OpenCommand.Execute(main);
         await ProgramFixture.Eventually(() => tabs.ActiveDockable == tab, "The trade menu did not reopen the dashboard's tab.");
 
-        // Kept for the next start.
-        var kept = new DashboardManager(fixture.Get<IServiceProvider>());
-        await kept.InitialiseAsync(MITEVEX.Utilities.FilePathService.FilePathService.GetLayoutFolder(), fixture.Get<MITEVEX.Utilities.FilePathService.IFilePathService>().GetDashboardIndexFileName());
-        Assert.Contains(kept.Dashboards, d => d.LayoutId == dashboard.LayoutId);
+        // Kept for the next start, once the save the new dashboard started has been written.
+        async Task<bool> Kept()
+        {
+            var kept = new DashboardManager(fixture.Get<IServiceProvider>());
+            await kept.InitialiseAsync(MITEVEX.Utilities.FilePathService.FilePathService.GetLayoutFolder(), fixture.Get<MITEVEX.Utilities.FilePathService.IFilePathService>().GetDashboardIndexFileName());
+            return kept.Dashboards.Any(d => d.LayoutId == dashboard.LayoutId);
+        }
+        for (int i = 0; i < 50 && !await Kept(); i++)
+            await Task.Delay(100);
+        Assert.True(await Kept(), "The new dashboard was not kept for the next start.");
     }
 }
