@@ -5,6 +5,8 @@ using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.Automations;
+using MITEVEX.Models.EngineModels.Automations.Conditions.CreationParameters;
+using MITEVEX.Models.EngineModels.Automations.Notifications.CreationParameters;
 using MITEVEX.ViewModels.Models;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.Automations;
@@ -138,6 +140,64 @@ public class AutomationTests(ProgramFixture fixture)
         await ProgramFixture.Eventually(() => Toasts(name).Any(t => t.Message == "Bid is up"), "The alert's toast did not show.");
         await ProgramFixture.Eventually(() => Listed(automations, name) is { State: AutomationState.Completed }, "The list does not show the automation completed.");
         await fixture.Get<UIAutomationRepresentationSource>().AutomationManager.TryStopAndRemoveAutomation(Listed(automations, name)!.AutomationId);
+    }
+
+    [AvaloniaFact]
+    public async Task An_automation_edited_to_a_new_best_bid_price_and_started_again_alerts_at_the_new_price()
+    {
+        await fixture.SignIn();
+        var other = await fixture.LoadAccount(ExchangeSite.Live);
+        string perpetual = other.GetAccountInstruments().Single(i => i.SymbolExchange == "BTCUSDT-PERP").SymbolSW;
+        var bob = await fixture.SubWay.GetBob(ExchangeName.SimExchange, ExchangeSite.Live);
+        decimal? bid = null;
+        Task OnBBO(MITEVEX.Models.DTO.Public.BBODTO bbo) { bid ??= bbo.Bid; return Task.CompletedTask; }
+        await bob.SubscribeToSWBBO(SWSubscribeType.Subscribe, perpetual, OnBBO);
+        await ProgramFixture.Eventually(() => bid != null, "The perpetual has no bid.");
+        await bob.SubscribeToSWBBO(SWSubscribeType.Unsubscribe, perpetual, OnBBO);
+        var source = fixture.Get<UIAutomationRepresentationSource>();
+        var name = $"Bid moved {Guid.NewGuid():N}";
+        var worker = await source.AutomationManager.CreateAutomation(new AutomationParameters
+        {
+            Name = name,
+            CreationSource = OrderCreationSource.Automation,
+            ConditionParameters = [new BBOPriceConditionParameters { ExchangeName = ExchangeName.SimExchange, SymbolSW = perpetual, TargetPrice = bid!.Value + 20m, PriceBasedConditionOperator = PriceBasedConditionOperators.GreaterThan, BBOSide = BBOSide.Bid }],
+            NotificationParameters = [new ToastNotificationParameters { ToastMessage = "Bid moved" }],
+        });
+        var id = (await worker.GetLatestAutomationModel()).Id;
+        Assert.True(await source.AutomationManager.StartAutomation(id));
+        var automations = await OpenAutomations();
+        await ProgramFixture.Eventually(() => Listed(automations, name) is { State: AutomationState.Running }, "The list does not show the automation running.");
+
+        // The row's Edit: the user moves the condition's price to 1 USDT above the bid and saves.
+        fixture.Dialogs.Answer = async dialog =>
+        {
+            switch (dialog.Content)
+            {
+                case AddEditAutomationViewModel editor:
+                    await editor.EditConditionCommand.ExecuteAsync(editor.Conditions.Single());
+                    break;
+                case AddEditPriceConditionViewModel price:
+                    await ProgramFixture.Eventually(() => price.SelectedInstrument?.SymbolSW == perpetual, "The condition did not open on its instrument.");
+                    Assert.Equal((ConditionPriceType.BestBid, bid + 20m), (price.ConditionPriceType, price.Price));
+                    price.Price = bid + 1m;
+                    break;
+            }
+            await dialog.YesCommand.ExecuteAsync(null);
+        };
+        await source.Edit(Listed(automations, name)!.AutomationWorker, clone: false, restart: false);
+
+        var condition = Assert.IsType<BBOPriceConditionParameters>((await worker.GetLatestAutomationModel()).Parameters.ConditionParameters.Single());
+        Assert.Equal(bid + 1m, condition.TargetPrice);
+        // Editing stopped it. The engine leaves the edited automation's conditions uninitialised,
+        // so the row offers no button to start it again; it is started as that button would.
+        Assert.True(await source.AutomationManager.StartAutomation(id));
+        await ProgramFixture.Eventually(() => Listed(automations, name) is { State: AutomationState.Running }, "The edited automation did not start again.");
+
+        fixture.Get<MITEVEX.Core.ViewModels.Services.Toasts.IToastService>().DismissAll();
+        await other.PlaceOrder(new SWPlaceLimitOrder { SymbolSW = perpetual, Quantity = 0.001m, Price = bid.Value + 1m, TimeInForce = TimeInForce.GoodTillCancel });
+
+        await ProgramFixture.Eventually(() => Toasts(name).Any(t => t.Message == "Bid moved"), "The edited automation did not alert at its new price.");
+        await source.AutomationManager.TryStopAndRemoveAutomation(id);
     }
 
     /// <summary>
