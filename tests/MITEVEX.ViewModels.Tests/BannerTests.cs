@@ -1,3 +1,5 @@
+using MITEVEX.Engine.Exchanges;
+using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Enums;
 using MITEVEX.Models.SubscriptionModels;
@@ -62,5 +64,29 @@ public class BannerTests
         update.CloseCommand.Execute(null);
         Assert.False(update.IsVisible);
         Assert.Same(reminder, banner.CurrentBannerMessage);
+    }
+
+    [Fact]
+    public async Task AnIPBanShowsInTheBannerUntilTheExchangeStopsReportingIt()
+    {
+        await using var desk = await Desk.StartAsync();
+        var banner = new BannerViewModel();
+        var rateLimits = new RateLimitBannerViewModel(desk.Get<IRateLimitMonitor>());
+        banner.RegisterItem(rateLimits);
+        Assert.Null(banner.CurrentBannerMessage);
+
+        // An exchange's sync context reports the ban to the engine's rate limit monitor.
+        var bannedUntil = DateTime.UtcNow.AddMinutes(30);
+        desk.Get<RateLimitMonitor>().IPBanned(new IPBannedDTO { ExchangeName = MITEVEX.WebService.Models.ExchangeName.Bybit, BannedUntilUTC = bannedUntil });
+        await Desk.Until(() => banner.CurrentBannerMessage == rateLimits);
+
+        Assert.StartsWith("IP Ban - ", rateLimits.MainText);
+        Assert.Equal($"Banned until {bannedUntil} UTC.", rateLimits.SubText);
+        Assert.Equal([MITEVEX.WebService.Models.ExchangeName.Bybit], rateLimits.AffectedExchanges);
+        Assert.False(rateLimits.ShowCloseButton);
+
+        // With no further report for 20 seconds the ban is taken as over and the banner clears.
+        await Desk.Until(() => banner.CurrentBannerMessage is null, seconds: 40);
+        Assert.Empty(rateLimits.AffectedExchanges);
     }
 }

@@ -43,6 +43,8 @@ public partial class AlgoOrderFailureBannerViewModel : BannerItemBaseViewModel
                          FailedOrderCount = numberOfFailedOrders;
                          IsVisible = true;
                      }).Subscribe();
+
+        algoManager.SubscribeToAlgoTradeFeedbackNotifications(MITEVEX.Models.EngineModels.SWSubscribeType.Subscribe, OnAlgoTradeFeedback);
     }
 
     private Task OnAlgoTradeFeedback(AlgoOrderPlacementFeedback algoFeedback)
