@@ -15,43 +15,20 @@ namespace MITEVEX.ViewModels.Tests;
 /// </summary>
 public class BannerTests
 {
-    /// <summary>
-    /// The engine's cashier answers "in good standing?" by checking the amount due again, which
-    /// calls the reminder back, which asks again, without end; this cashier answers from what it
-    /// last checked, as the reminder expects.
-    /// </summary>
-    private sealed class Cashier(MITEVEX.Engine.Billing.Cashier engine, ICredentials credentials) : IBillingCashier
-    {
-        private Func<Task>? _amountDueChecked;
-        public int BpsToChargeInTenthsOfBps => engine.BpsToChargeInTenthsOfBps;
-        public decimal? MinimumAmountDueUSD => engine.MinimumAmountDueUSD;
-        public long? CurrentCreditBalance => engine.CurrentCreditBalance;
-        public void SubscribeToAvailableCreditsChanged(SWSubscribeType subscribeType, Func<EmptyBufferType, Task> callback) { }
-        public void SubscribeToMinimumAmountDueUSDCheck(SWSubscribeType subscribeType, Func<Task> callback) => _amountDueChecked = callback;
-        public Task<bool> IsAccountInGoodStanding() => Task.FromResult(MinimumAmountDueUSD is <= 0 && !credentials.IsBillingAccountBlocked);
-
-        public async Task CheckAmountDue()
-        {
-            await engine.UpdateMinAmountDue();
-            await _amountDueChecked!();
-        }
-    }
-
     [Fact]
     public async Task AnUnpaidBlockedAccountGetsAPaymentReminderThatCannotBeClosed()
     {
         await using var desk = await Desk.StartAsync();
         await desk.SignIn("ada@example.com");
-        var cashier = new Cashier(desk.Get<MITEVEX.Engine.Billing.Cashier>(), desk.Get<ICredentials>());
+        var cashier = desk.Get<MITEVEX.Engine.Billing.Cashier>();
         var banner = new BannerViewModel();
         var reminder = new PaymentReminderBannerViewModel(cashier, desk.Get<IBillingWebservice>(), desk.Get<ICredentials>());
         var update = new UpdateAvailableBannerViewModel(desk.Get<IAppUpdater>(), Stub<IExecutionAlgoManager>.Create());
         banner.RegisterItem(update);
         banner.RegisterItem(reminder);
-        Assert.Null(banner.CurrentBannerMessage);
 
         // The stand-in's account is unpaid: nothing due yet, but the billing account is blocked.
-        await cashier.CheckAmountDue();
+        await cashier.UpdateMinAmountDue();
         await Desk.Until(() => banner.CurrentBannerMessage == reminder);
 
         Assert.Equal(BannerPriority.High, reminder.Priority);

@@ -67,11 +67,12 @@ public class Cashier : IBillingCashier, IDisposable
     }
 
     /// <summary>
-    /// In good standing means nothing is due and the billing account is not blocked.
+    /// In good standing means nothing is due and the billing account is not blocked. The amount due is
+    /// read without notifying the check's subscribers, which call this in turn.
     /// </summary>
     public async Task<bool> IsAccountInGoodStanding()
     {
-        await UpdateMinAmountDue();
+        MinimumAmountDueUSD = await _webService.GetMinimumAmountDue();
         return MinimumAmountDueUSD is <= 0 && !_credentials.IsBillingAccountBlocked;
     }
 
