@@ -47,6 +47,7 @@ namespace MITEVEX.Engine.Startup
             services.AddSingleton<IBufferManager>(provider => provider.GetRequiredService<BufferManager>());
             services.AddSingleton<OnlineMonitor>();
             services.AddSingleton<SWDateTime>();
+            services.AddSingleton<IClock, SWClock>();
             services.AddSingleton<PCHealthMonitor>();
             services.AddSingleton<ConnectivityMonitor>();
             services.AddSingleton<SleepHelper>();
