@@ -35,6 +35,14 @@ public static class SignInServiceApp
         var app = builder.Build();
         var state = app.Services.GetRequiredService<SignInState>();
         var tokens = app.Services.GetRequiredService<TokenIssuer>();
+        // --user EMAIL:SECRET: a user who signs in with the codes of an authenticator app holding
+        // the base32 SECRET. The authorisation mail can't be sent from here, so the devices this
+        // user adds are authorised at once.
+        if (builder.Configuration["user"]?.Split(':') is [var email, var secret])
+        {
+            state.Register(SignInState.CurrentTerms.Id, email, "Test", "User", OTPType.GoogleAuthenticator, secret);
+            state.RequireAccount(email).DevicesAuthorisedOnAdd = true;
+        }
 
         app.MapPost("/login", (LoginBody body) =>
         {
