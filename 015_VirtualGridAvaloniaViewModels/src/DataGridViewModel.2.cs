@@ -404,6 +404,18 @@ public partial class DataGridViewModel<TModel, TKey, TRowViewModel> : DataGridVi
         _grid?.Flush();
     }
 
+    /// <summary>
+    /// A row click: shift selects the range from the anchor (added to the selection with the
+    /// command key), the command key toggles the row, a plain click selects it alone.
+    /// </summary>
+    public override void HandleRowSelection(IRowViewModel rowViewModel, bool controlOrCommand, bool shift)
+    {
+        if (!Settings.AllowRowSelection || _grid is null || rowViewModel is not TRowViewModel row) return;
+        if (shift) _grid.SelectRange(row.EffectiveKey, controlOrCommand);
+        else if (controlOrCommand) _grid.ToggleSelection(row.EffectiveKey);
+        else _grid.SelectSingle(row.EffectiveKey);
+    }
+
     public override string? ColumnHeaderForDtoProperty(string propertyName)
     {
         var column = _grid?.GetDisplayColumnForPropertyName(propertyName);

@@ -71,6 +71,19 @@ public class DataGridViewTests
         Assert.Equal(["Qty"], viewModel.VisibleColumns.Select(c => c.Name));
     }
 
+    [AvaloniaFact]
+    public void A_row_click_selects_that_row()
+    {
+        var viewModel = Trades.Create();
+        var (window, view) = Show(viewModel);
+
+        var row = view.FindControl<TreeDataGrid>("MainTdg")!.RowsPresenter!.GetRealizedElements().OfType<TreeDataGridRow>()
+            .First(r => r.Model is TradeRow { IsDataRow: true, Row.Id: 3 });
+        Click(window, row);
+        WaitFor(() => viewModel.SelectedRows.Count == 1, () => $"{viewModel.SelectedRows.Count} selected");
+        Assert.Equal(3, viewModel.SelectedRows.Single().Row!.Id);
+    }
+
     private static (Window Window, DataGridView View) Show(DataGridViewModel viewModel)
     {
         var view = new DataGridView { DataContext = viewModel };
