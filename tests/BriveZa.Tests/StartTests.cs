@@ -8,6 +8,8 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Dock.Avalonia.Controls;
+using Dock.Model.Controls;
+using Dock.Model.Core;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
@@ -118,6 +120,11 @@ public class StartTests
         Click(mainWindow, Visible<ToolTabStripItem>(mainWindow).Single(t => t.DataContext is OrdersWidgetViewModel));
         await Until(() => Visible<OrdersGridView>(mainWindow).Any(grid => grid.GetVisualDescendants().OfType<TreeDataGridRow>()
             .Any(row => row.IsEffectivelyVisible && row.DataContext is SWOrderDTOViewModel order && order.Id == placed.Id)), "The orders grid did not show the placed order.");
+
+        // The DMA window's layout, saved as the program saves it, comes back: every widget in it was
+        // created (a widget left as its catalogue placeholder can't be read back).
+        var serializer = _services.GetRequiredService<IDockSerializer>();
+        Assert.NotNull(serializer.Deserialize<IRootDock>(serializer.Serialize(dma.Layout!)));
     }
 
     private static IEnumerable<T> Visible<T>(Visual root) where T : Visual =>

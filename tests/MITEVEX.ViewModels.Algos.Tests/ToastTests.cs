@@ -29,4 +29,16 @@ public class ToastTests(ProgramFixture fixture)
         await ProgramFixture.Eventually(() => Shown().Any(t => t is { IsBuy: true, OrderType: OrderType.Market, FillPercent: 100 }), "No toast showed the filled order.");
         await ProgramFixture.Eventually(() => !Shown().Any(), "The order's toast did not go.");
     }
+
+    [AvaloniaFact]
+    public async Task An_exchange_error_without_an_error_message_shows_an_error_toast()
+    {
+        fixture.Get<MITEVEX.Core.ViewModels.Services.Toasts.IToastService>().DismissAll();
+        // As a failed request (the exchange unreachable) reaches the user through the logger.
+        var error = new MITEVEX.Models.Logging.ExchangeError { ExchangeErrorResponseString = "Name or service not known" };
+        await fixture.Get<MITEVEX.Engine.Logging.Logger>().Error_UI(new ExchangeException(error));
+
+        await ProgramFixture.Eventually(() => fixture.ToastPresenter?.Window?.GetVisualDescendants().OfType<TextBlock>()
+            .Any(t => t.Text == "Name or service not known") == true, "No toast showed the exchange error.");
+    }
 }

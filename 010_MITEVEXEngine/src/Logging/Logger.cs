@@ -85,9 +85,13 @@ public class Logger : MITEVEX.Models.Interfaces.ILogger, Microsoft.Extensions.Lo
     public async Task Error_UI(Exception exception, [CallerMemberName] string callingMemberName = "")
     {
         await Error(exception, callingMemberName);
+        // An exchange error goes through the funnel's own overload: its Message is the exchange's
+        // error message, which many errors lack.
         if (_swFunnel != null)
         {
-            await _swFunnel.AppFeedback(exception.Message, LoggerLevel.Error, ExchangeName.None, callingMemberName);
+            await (exception is ExchangeException { ExchangeError: { } exchangeError }
+                ? _swFunnel.AppFeedback(exchangeError)
+                : _swFunnel.AppFeedback(exception.Message, LoggerLevel.Error, ExchangeName.None, callingMemberName));
         }
     }
 
