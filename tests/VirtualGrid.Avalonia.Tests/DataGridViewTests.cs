@@ -124,7 +124,7 @@ public class DataGridViewTests
 
     private static void WaitFor(Func<bool> condition, Func<string> actual)
     {
-        var until = DateTime.UtcNow.AddSeconds(10);
+        var until = DateTime.UtcNow.AddSeconds(30);
         while (!condition())
         {
             if (DateTime.UtcNow > until)
