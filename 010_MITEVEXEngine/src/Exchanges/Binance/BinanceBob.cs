@@ -17,8 +17,6 @@ namespace MITEVEX.Engine.Exchanges.Binance;
 /// </summary>
 public class BinanceBob : VenueTickerBob
 {
-    private readonly SWConcDictionary<string, Delegate> _handlers = new();
-
     public BinanceBob(int id, IEngineMarketDataProviderBase marketDataProvider, IEngineExchangeServicePackage exchangeServicePackage) : base(id, marketDataProvider, exchangeServicePackage)
     {
     }
@@ -99,9 +97,6 @@ public class BinanceBob : VenueTickerBob
         }
         return tickers;
     }
-
-    private Func<T, Task> Handler<T>(string feed, SWInstrument swInstrument, Func<SWInstrument, T, Task> onMessage)
-        => (Func<T, Task>)_handlers.GetOrAdd($"{feed}|{swInstrument.SymbolSW}", _ => (Func<T, Task>)(m => onMessage(swInstrument, m)));
 
     private Task Stream<T>(SWSubscribeType subscribeType, SWInstrument swInstrument, string stream, Func<T, Task> callBack)
         => Provider.SubscribeToStream(subscribeType, MarketOf(swInstrument.ExchangeInstrumentKind), swInstrument.SymbolExchange.ToLowerInvariant() + "@" + stream, callBack);

@@ -20,7 +20,6 @@ namespace MITEVEX.Engine.Exchanges.GateIO
     {
         private readonly Dictionary<Interval, string> _intervals = new();
         private readonly SWConcDictionary<string, long> _bookUpdateIds = new();
-        private readonly SWConcDictionary<string, Delegate> _handlers = new();
 
         public GateIOBob(int id, IEngineMarketDataProviderBase marketDataProvider, IEngineExchangeServicePackage exchangeServicePackage) : base(id, marketDataProvider, exchangeServicePackage)
         {
@@ -70,9 +69,6 @@ namespace MITEVEX.Engine.Exchanges.GateIO
             var tickers = swInstrument == null ? await Provider.GetAllSpotTickersInfo() : [await Provider.GetSingleSpotTickerInfo(swInstrument.SymbolExchange)];
             return tickers.Select(ToVenueTicker).ToList();
         }
-
-        private Func<T, Task> Handler<T>(string feed, SWInstrument swInstrument, Func<SWInstrument, T, Task> onMessage)
-            => (Func<T, Task>)_handlers.GetOrAdd($"{feed}|{swInstrument.SymbolSW}", _ => (Func<T, Task>)(m => onMessage(swInstrument, m)));
 
         protected override Task SubscribeToTickers(SWSubscribeType subscribeType, SWInstrument swInstrument, Func<VenueTicker, Task> handler)
             => Provider.SubscribeToSpotTicker(subscribeType, swInstrument.SymbolExchange, ForVenueTickers<GateIOTicker>(handler, ToVenueTicker));

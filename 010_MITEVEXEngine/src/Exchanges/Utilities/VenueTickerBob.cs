@@ -45,7 +45,7 @@ namespace MITEVEX.Engine.Exchanges
     /// </summary>
     public abstract class VenueTickerBob : Bob
     {
-        private readonly SWConcDictionary<string, Func<VenueTicker, Task>> _handlers = new();
+        private readonly SWConcDictionary<string, Delegate> _handlers = new();
 
         protected VenueTickerBob(int id, IEngineMarketDataProviderBase marketDataProvider, IEngineExchangeServicePackage exchangeServicePackage)
             : base(id, marketDataProvider, exchangeServicePackage)
@@ -139,10 +139,10 @@ namespace MITEVEX.Engine.Exchanges
 
         /// <summary>
         /// One handler per instrument and feed, so an unsubscription removes the very handler its
-        /// subscription added.
+        /// subscription added (the venues' trade and book feeds use it too).
         /// </summary>
-        private Func<VenueTicker, Task> Handler(string feed, SWInstrument swInstrument, Func<SWInstrument, VenueTicker, Task> onTicker)
-            => _handlers.GetOrAdd($"{feed}|{swInstrument.SymbolSW}", _ => t => onTicker(swInstrument, t));
+        protected Func<T, Task> Handler<T>(string feed, SWInstrument swInstrument, Func<SWInstrument, T, Task> onMessage)
+            => (Func<T, Task>)_handlers.GetOrAdd($"{feed}|{swInstrument.SymbolSW}", _ => (Func<T, Task>)(m => onMessage(swInstrument, m)));
 
         private readonly SWConcDictionary<Func<VenueTicker, Task>, Delegate> _wrapped = new();
 
@@ -153,16 +153,16 @@ namespace MITEVEX.Engine.Exchanges
             => (Func<T, Task>)_wrapped.GetOrAdd(handler, h => (Func<T, Task>)(t => h(toVenueTicker(t))));
 
         protected override Task SubscribeToPricesInternal(SWSubscribeType subscribeType, SWInstrument swInstrument)
-            => SubscribeToTickers(subscribeType, swInstrument, Handler("prices", swInstrument, OnTickerForPrices));
+            => SubscribeToTickers(subscribeType, swInstrument, Handler<VenueTicker>("prices", swInstrument, OnTickerForPrices));
 
         protected override Task SubscribeToBBOInternal(SWSubscribeType subscribeType, SWInstrument swInstrument)
-            => SubscribeToTickers(subscribeType, swInstrument, Handler("bbo", swInstrument, OnTickerForBBO));
+            => SubscribeToTickers(subscribeType, swInstrument, Handler<VenueTicker>("bbo", swInstrument, OnTickerForBBO));
 
         protected override Task SubscribeToTradeMetadataInternal(SWSubscribeType subscribeType, SWInstrument swInstrument)
-            => SubscribeToTickers(subscribeType, swInstrument, Handler("metadata", swInstrument, OnTickerForTradeMetadata));
+            => SubscribeToTickers(subscribeType, swInstrument, Handler<VenueTicker>("metadata", swInstrument, OnTickerForTradeMetadata));
 
         protected override Task SubscribeToCurrencyConverterPriceInternal(SWSubscribeType subscribeType, SWInstrument swInstrument)
-            => SubscribeToTickers(subscribeType, swInstrument, Handler("converter", swInstrument, OnTickerForCurrencyConverter));
+            => SubscribeToTickers(subscribeType, swInstrument, Handler<VenueTicker>("converter", swInstrument, OnTickerForCurrencyConverter));
 
         #endregion
 

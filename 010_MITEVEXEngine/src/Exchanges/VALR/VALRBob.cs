@@ -14,8 +14,6 @@ namespace MITEVEX.Engine.Exchanges.VALR;
 /// </summary>
 public class VALRBob : VenueTickerBob
 {
-    private readonly SWConcDictionary<string, Delegate> _handlers = new();
-
     public VALRBob(int id, IEngineMarketDataProviderBase marketDataProvider, IEngineExchangeServicePackage exchangeServicePackage) : base(id, marketDataProvider, exchangeServicePackage)
     {
     }
@@ -61,9 +59,6 @@ public class VALRBob : VenueTickerBob
         var summaries = swInstrument == null ? await Provider.GetMarketSummaries() : [await Provider.GetMarketSummary(swInstrument.SymbolExchange)];
         return summaries.Select(ToVenueTicker).ToList();
     }
-
-    private Func<T, Task> Handler<T>(string feed, SWInstrument swInstrument, Func<SWInstrument, T, Task> onMessage)
-        => (Func<T, Task>)_handlers.GetOrAdd($"{feed}|{swInstrument.SymbolSW}", _ => (Func<T, Task>)(m => onMessage(swInstrument, m)));
 
     protected override Task SubscribeToTickers(SWSubscribeType subscribeType, SWInstrument swInstrument, Func<VenueTicker, Task> handler)
         => Provider.SubscribeToMarketSummaries(subscribeType, swInstrument.SymbolExchange, ForVenueTickers<VALR_MarketSummary>(handler, s => { var ticker = ToVenueTicker(s); ticker.Symbol = swInstrument.SymbolExchange; return ticker; }));
