@@ -8,31 +8,10 @@ namespace MITEVEX.Engine.Exchanges.KrakenSpot
     /// <summary>
     /// Live checks on Kraken spot, on the pair the rate-limit exerciser trades.
     /// </summary>
-    public class KrakenSpotFunctionalTester : FunctionalTesterBase
+    public class KrakenSpotFunctionalTester : SpotOnlyFunctionalTester
     {
         public KrakenSpotFunctionalTester(ISWExchange swExchange, ILogger logger, IExecutionAlgoHelper executionAlgoHelper, ITheCurrencyConverter currencyConverter)
-            : base(logger, swExchange, executionAlgoHelper, currencyConverter)
-        {
-        }
-
-        public override async Task TestPublicData()
-        {
-            await TestPublicDataOnSymbols(GetRandomInstruments(5));
-            await _logger.Info($"No exceptions encountered when retrieving public data on exchange {_swExchange.IBob.ExchangeName}.");
-        }
-
-        /// <summary>
-        /// Spot only: there is no position mode to switch, so this only logs.
-        /// </summary>
-        public override Task SwitchPositionModeToOneWay()
-            => _logger.Info($"{_swExchange.IBob.ExchangeName} only supports spot trading at the moment and as such does not support switching PositionMode. No exceptions when switching positionMode to One-way mode on Exchange {_swExchange.IBob.ExchangeName}");
-
-        public override Task SwitchPositionModeToHedgeMode()
-            => _logger.Info($"{_swExchange.IBob.ExchangeName} only supports spot trading at the moment and as such does not support switching PositionMode. No exceptions when switching positionMode to Hedge mode on Exchange {_swExchange.IBob.ExchangeName}");
-
-        public override Task OpenOutTheMoneyOrders() => OpenTwoOutTheMoneyOrders("BTCUSDT");
-
-        public override void Dispose()
+            : base("BTCUSDT", swExchange, logger, executionAlgoHelper, currencyConverter)
         {
         }
     }
