@@ -107,19 +107,8 @@ public class BinanceBob : VenueTickerBob
     protected override Task SubscribeToTradesInternal(SWSubscribeType subscribeType, SWInstrument swInstrument)
         => Stream(subscribeType, swInstrument, swInstrument.ExchangeInstrumentKind == ExchangeInstrumentKind.Spot ? "trade" : "aggTrade", Handler<Binance_Trade>("trades", swInstrument, OnTrade));
 
-    protected override async Task SubscribeToFullOrderBookInternal(SWSubscribeType subscribeType, SWInstrument swInstrument)
-    {
-        if (subscribeType == SWSubscribeType.Subscribe)
-        {
-            _fullOrderBooks.TryAdd(swInstrument.SymbolSW, new DoublyLinkedListDictionaryOrderBook(Id, ExchangeName, ExchangeSite, swInstrument.SymbolExchange, swInstrument.ExchangeInstrumentKind, swInstrument.SymbolSW,
-                swInstrument.DefaultQuantityCurrencyType, false, RefreshOrderBook, Logger));
-        }
-        await Stream(subscribeType, swInstrument, "depth20@100ms", Handler<Binance_Depth>("book", swInstrument, OnDepth));
-        if (subscribeType == SWSubscribeType.Unsubscribe)
-        {
-            _fullOrderBooks.TryRemove(swInstrument.SymbolSW, out _);
-        }
-    }
+    protected override Task SubscribeToFullOrderBookInternal(SWSubscribeType subscribeType, SWInstrument swInstrument)
+        => SubscribeToFullOrderBook(subscribeType, swInstrument, RefreshOrderBook, () => Stream(subscribeType, swInstrument, "depth20@100ms", Handler<Binance_Depth>("book", swInstrument, OnDepth)));
 
     /// <summary>
     /// The buyer being the maker means the taker sold.
@@ -138,11 +127,7 @@ public class BinanceBob : VenueTickerBob
             Volume = trade.Quantity,
             BuySell = trade.BuyerIsMaker ? BuySell.Sell : BuySell.Buy,
         };
-        _swTrades[swInstrument.SymbolSW] = swTrade;
-        if (_swTradeSubscribers.TryGetValue(swInstrument.SymbolSW, out var subscribers))
-        {
-            await NotifyChanged(subscribers, swTrade.GetDTO());
-        }
+        await PublishTrade(swTrade);
     }
 
     private async Task OnDepth(SWInstrument swInstrument, Binance_Depth depth)

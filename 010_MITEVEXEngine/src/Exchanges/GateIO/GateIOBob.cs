@@ -78,15 +78,9 @@ namespace MITEVEX.Engine.Exchanges.GateIO
 
         protected override async Task SubscribeToFullOrderBookInternal(SWSubscribeType subscribeType, SWInstrument swInstrument)
         {
-            if (subscribeType == SWSubscribeType.Subscribe)
-            {
-                _fullOrderBooks.TryAdd(swInstrument.SymbolSW, new DoublyLinkedListDictionaryOrderBook(Id, ExchangeName, ExchangeSite, swInstrument.SymbolExchange, swInstrument.ExchangeInstrumentKind, swInstrument.SymbolSW,
-                    swInstrument.DefaultQuantityCurrencyType, false, RefreshOrderBook, Logger));
-            }
-            await Provider.SubscribeToSpotOrderbook100ms(subscribeType, swInstrument.SymbolExchange, Handler<GateIOOrderBookUpdate>("book", swInstrument, OnBookUpdate));
+            await SubscribeToFullOrderBook(subscribeType, swInstrument, RefreshOrderBook, () => Provider.SubscribeToSpotOrderbook100ms(subscribeType, swInstrument.SymbolExchange, Handler<GateIOOrderBookUpdate>("book", swInstrument, OnBookUpdate)));
             if (subscribeType == SWSubscribeType.Unsubscribe)
             {
-                _fullOrderBooks.TryRemove(swInstrument.SymbolSW, out _);
                 _bookUpdateIds.TryRemove(swInstrument.SymbolSW, out _);
             }
         }
@@ -105,11 +99,7 @@ namespace MITEVEX.Engine.Exchanges.GateIO
                 Volume = trade.Amount ?? 0,
                 BuySell = trade.Side == "buy" ? BuySell.Buy : BuySell.Sell,
             };
-            _swTrades[swInstrument.SymbolSW] = swTrade;
-            if (_swTradeSubscribers.TryGetValue(swInstrument.SymbolSW, out var subscribers))
-            {
-                await NotifyChanged(subscribers, swTrade.GetDTO());
-            }
+            await PublishTrade(swTrade);
         }
 
         /// <summary>

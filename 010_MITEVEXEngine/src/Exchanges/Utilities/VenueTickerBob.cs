@@ -1,4 +1,5 @@
 using MITEVEX.Core.Utilities;
+using MITEVEX.Engine.Components.Orderbooks;
 using MITEVEX.Engine.Utilities;
 using MITEVEX.Engine.EngineModels.Public;
 using MITEVEX.Engine.Models.Public;
@@ -163,6 +164,36 @@ namespace MITEVEX.Engine.Exchanges
 
         protected override Task SubscribeToCurrencyConverterPriceInternal(SWSubscribeType subscribeType, SWInstrument swInstrument)
             => SubscribeToTickers(subscribeType, swInstrument, Handler<VenueTicker>("converter", swInstrument, OnTickerForCurrencyConverter));
+
+        /// <summary>
+        /// Keeps a book for the instrument while the venue's book feed is subscribed; refreshOrderBook
+        /// reads the whole book again when the book asks for it.
+        /// </summary>
+        protected async Task SubscribeToFullOrderBook(SWSubscribeType subscribeType, SWInstrument swInstrument, Func<UniqueExchangeSymbol, Task> refreshOrderBook, Func<Task> subscribeToFeed)
+        {
+            if (subscribeType == SWSubscribeType.Subscribe)
+            {
+                _fullOrderBooks.TryAdd(swInstrument.SymbolSW, new DoublyLinkedListDictionaryOrderBook(Id, ExchangeName, ExchangeSite, swInstrument.SymbolExchange, swInstrument.ExchangeInstrumentKind, swInstrument.SymbolSW,
+                    swInstrument.DefaultQuantityCurrencyType, false, refreshOrderBook, Logger));
+            }
+            await subscribeToFeed();
+            if (subscribeType == SWSubscribeType.Unsubscribe)
+            {
+                _fullOrderBooks.TryRemove(swInstrument.SymbolSW, out _);
+            }
+        }
+
+        /// <summary>
+        /// A trade from the venue's feed: kept as the instrument's last trade and sent to its subscribers.
+        /// </summary>
+        protected async Task PublishTrade(MITEVEX.Models.EngineModels.SWTrade swTrade)
+        {
+            _swTrades[swTrade.SymbolSW] = swTrade;
+            if (_swTradeSubscribers.TryGetValue(swTrade.SymbolSW, out var subscribers))
+            {
+                await NotifyChanged(subscribers, swTrade.GetDTO());
+            }
+        }
 
         #endregion
 

@@ -66,19 +66,8 @@ public class VALRBob : VenueTickerBob
     protected override Task SubscribeToTradesInternal(SWSubscribeType subscribeType, SWInstrument swInstrument)
         => Provider.SubscribeToTrades(subscribeType, swInstrument.SymbolExchange, Handler<VALR_Trade>("trades", swInstrument, OnTrade));
 
-    protected override async Task SubscribeToFullOrderBookInternal(SWSubscribeType subscribeType, SWInstrument swInstrument)
-    {
-        if (subscribeType == SWSubscribeType.Subscribe)
-        {
-            _fullOrderBooks.TryAdd(swInstrument.SymbolSW, new DoublyLinkedListDictionaryOrderBook(Id, ExchangeName, ExchangeSite, swInstrument.SymbolExchange, swInstrument.ExchangeInstrumentKind, swInstrument.SymbolSW,
-                swInstrument.DefaultQuantityCurrencyType, false, RefreshOrderBook, Logger));
-        }
-        await Provider.SubscribeToAggregatedOrderBook(subscribeType, swInstrument.SymbolExchange, Handler<VALR_OrderBook>("book", swInstrument, OnBook));
-        if (subscribeType == SWSubscribeType.Unsubscribe)
-        {
-            _fullOrderBooks.TryRemove(swInstrument.SymbolSW, out _);
-        }
-    }
+    protected override Task SubscribeToFullOrderBookInternal(SWSubscribeType subscribeType, SWInstrument swInstrument)
+        => SubscribeToFullOrderBook(subscribeType, swInstrument, RefreshOrderBook, () => Provider.SubscribeToAggregatedOrderBook(subscribeType, swInstrument.SymbolExchange, Handler<VALR_OrderBook>("book", swInstrument, OnBook)));
 
     private async Task OnTrade(SWInstrument swInstrument, VALR_Trade trade)
     {
@@ -94,11 +83,7 @@ public class VALRBob : VenueTickerBob
             Volume = trade.Quantity,
             BuySell = string.Equals(trade.TakerSide, "buy", StringComparison.OrdinalIgnoreCase) ? BuySell.Buy : BuySell.Sell,
         };
-        _swTrades[swInstrument.SymbolSW] = swTrade;
-        if (_swTradeSubscribers.TryGetValue(swInstrument.SymbolSW, out var subscribers))
-        {
-            await NotifyChanged(subscribers, swTrade.GetDTO());
-        }
+        await PublishTrade(swTrade);
     }
 
     /// <summary>
