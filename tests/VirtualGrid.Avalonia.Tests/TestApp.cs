@@ -7,6 +7,7 @@ using ReactiveUI;
 using VirtualGrid.Avalonia.Threading;
 
 [assembly: AvaloniaTestApplication(typeof(VirtualGrid.Avalonia.Tests.TestApp))]
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace VirtualGrid.Avalonia.Tests;
 
