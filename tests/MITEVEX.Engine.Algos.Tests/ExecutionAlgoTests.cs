@@ -88,9 +88,10 @@ public class ExecutionAlgoTests
 
         await editedAlgo.Stop(AlgorithmStopReason.StoppedByManual);
         await SubWayFixture.Eventually(() => account.GetOrders().Where(o => o.SourceGuid == editedAlgo.GetAlgoGuid()).All(o => !o.IsActive), "Stopping left the edited algo's order open.");
-        var cached = await Manager.GetCachedHistoricalAlgos();
-        Assert.Contains(cached, c => c.Info.AlgoGuid == algo.GetAlgoGuid() && c.Info.State == AlgorithmState.Stopped);
-        Assert.Contains(cached, c => c.Info.AlgoGuid == editedAlgo.GetAlgoGuid());
+        // Stopped algos are kept for their history in the background.
+        await SubWayFixture.Eventually(() => Manager.GetCachedHistoricalAlgos().Result is var cached
+            && cached.Any(c => c.Info.AlgoGuid == algo.GetAlgoGuid() && c.Info.State == AlgorithmState.Stopped)
+            && cached.Any(c => c.Info.AlgoGuid == editedAlgo.GetAlgoGuid()), "The stopped algos were not kept.");
     }
 
     [Fact]
