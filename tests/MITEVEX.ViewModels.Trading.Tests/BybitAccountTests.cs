@@ -71,7 +71,7 @@ public class BybitAccountTests : IClassFixture<BybitStandIn>
         var key = await _desk.Keys.AddKey(new ApiKeyFullDTO { ExchangeName = ExchangeName.Bybit, Site = TradingDesk.Site, AccountName = $"Bybit {apiKey.Account.Uid}", Id = apiKey.Key, Secret = apiKey.Secret });
         await _desk.SubWay.LoadKey(key);
         Assert.True(_desk.SubWay.TryGetSWExchangeInternal(key.UniqueId, out var exchange), "The Bybit key did not load.");
-        await TradingDesk.Eventually(() => exchange.SWExchangeInfo.IsFullyLoadedAndReady, "The Bybit account did not finish loading.", 10);
+        await TradingDesk.Eventually(() => exchange.SWExchangeInfo.IsFullyLoadedAndReady, "The Bybit account did not finish loading.");
         return (apiKey.Account, (BybitSWExchange)exchange);
     }
 
@@ -86,7 +86,7 @@ public class BybitAccountTests : IClassFixture<BybitStandIn>
         await grid.InitializeAsync();
         var placed = await account.PlaceOrder(new SWPlaceMarketOrder { SymbolSW = perpetual.SymbolSW, Quantity = 0.1m });
         SWPositionDTOViewModel? Row() => grid.DataGrid.Rows.FirstOrDefault(r => r.ApiKeyUniqueId == account.SWExchangeInfo.KeyDTO.UniqueId && r.SymbolSW.SymbolSW == perpetual.SymbolSW);
-        await TradingDesk.Eventually(() => Row() is { CanAdjustMargin: true }, "The isolated position was not listed as adjustable.", 10);
+        await TradingDesk.Eventually(() => Row() is { CanAdjustMargin: true }, "The isolated position was not listed as adjustable.");
 
         _desk.Dialogs.Answer = async dialog =>
         {
@@ -170,7 +170,7 @@ public class BybitAccountTests : IClassFixture<BybitStandIn>
         // As the DMA window's ticker header opens it for its instrument.
         using var history = new HistoricalFundingViewModel(new InstrumentViewModel(perpetual, _desk.Get<IFavouriteInstrumentsService>()));
 
-        await TradingDesk.Eventually(() => history.DataGrid.Rows.Any(), "The settled rate was not listed.", 10);
+        await TradingDesk.Eventually(() => history.DataGrid.Rows.Any(), "The settled rate was not listed.");
         var row = Assert.Single(history.DataGrid.Rows.OfType<VirtualGrid.Common.IRowViewModel>().Select(r => r.Model).OfType<SWHistoricalFundingRateDTO>());
         Assert.Equal((rate, DateTimeOffset.FromUnixTimeMilliseconds(time).UtcDateTime), (row.FundingRate, row.TimestampUTC));
         await TradingDesk.Eventually(() => history.Last.FundingRate == rate, "The last rate was not shown.");

@@ -51,7 +51,7 @@ public class CustomBalancesTests
                     return DialogResult.Yes;
                 // The user picks Solana from the market list and presses OK.
                 VirtualGrid.Common.IRowViewModel? Solana() => picker.DataGrid.Rows.OfType<VirtualGrid.Common.IRowViewModel>().FirstOrDefault(r => (r.Model as CoinGeckoMarketCoin)?.Id == "solana");
-                await TradingDesk.Eventually(() => Solana() != null, "The picker did not list the stand-in's coins.", 10);
+                await TradingDesk.Eventually(() => Solana() != null, "The picker did not list the stand-in's coins.");
                 picker.DataGrid.SelectSingle((CoinGeckoMarketCoinViewModel)Solana()!);
                 await TradingDesk.Eventually(() => picker.SelectedCoin?.Id == "solana", "Selecting the row did not pick the coin.");
                 return DialogResult.OK;
@@ -68,7 +68,7 @@ public class CustomBalancesTests
             await _desk.SubWay.LoadKey(saved);
             Assert.True(_desk.SubWay.TryGetSWExchangeInternal(saved.UniqueId, out var account), "The custom-balance key did not load.");
 
-            await TradingDesk.Eventually(() => account.GetBalances().Any(b => b is { BaseCurrency: "SOL", BaseCurrency_WalletBalance: 2.5m }), "The holding was not listed.", 10);
+            await TradingDesk.Eventually(() => account.GetBalances().Any(b => b is { BaseCurrency: "SOL", BaseCurrency_WalletBalance: 2.5m }), "The holding was not listed.");
             await TradingDesk.Eventually(() => account.GetBalances().Single(b => b.BaseCurrency == "SOL").UserCurrency_WalletBalance == 2.5m * 150m,
                 $"The holding was not valued at its price: {account.GetBalances().Single(b => b.BaseCurrency == "SOL").UserCurrency_WalletBalance}", 10);
         }

@@ -137,6 +137,10 @@ public class TradeTicketTests
             case SmartTWAPTicketViewModel twap:
                 twap.TotalTimeSpan = TimeSpan.FromMinutes(10);
                 break;
+            case AdaptiveChaseTicketViewModel adaptiveChase:
+                // The preset distance is converted from the bid after the ticket opens, as the user sees it filled in.
+                await TradingDesk.Eventually(() => adaptiveChase.ChaseDistance?.ValueInDefaultCurrency is > 0, "The chase distance was not filled in.");
+                break;
             case WickCatcherTicketViewModel wickCatcher:
                 (wickCatcher.StalkDistance, wickCatcher.StalkSpeed) = (0.01m, 5m);
                 break;

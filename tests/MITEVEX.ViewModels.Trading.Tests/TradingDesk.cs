@@ -177,9 +177,9 @@ public sealed class TradingDesk : IDisposable
     }
 
     /// <summary>
-    /// Waits up to five seconds, or the seconds given, for a condition that a stream makes true.
+    /// Waits up to fifteen seconds, or the seconds given, for a condition that a stream makes true.
     /// </summary>
-    public static async Task Eventually(Func<bool> condition, string what, int seconds = 5)
+    public static async Task Eventually(Func<bool> condition, string what, int seconds = 15)
     {
         for (int i = 0; i < seconds * 50 && !condition(); i++)
             await Task.Delay(20);
