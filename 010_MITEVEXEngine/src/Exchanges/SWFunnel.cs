@@ -29,6 +29,7 @@ namespace MITEVEX.Engine.Exchanges
         private readonly SWConcDictionary<string, SWConcDictionary<int, SWOrderDTO>> _orders = new();
         private readonly SWConcDictionary<string, SWConcDictionary<int, SWFillDTO>> _fills = new();
         private readonly ConcurrentHashSet<string> _followedAccounts = new();
+        private readonly SemaphoreSlim _exposuresAndRiskLock = new(1, 1);
 
         private readonly ConcurrentHashSet<Func<SWBalanceNotification, Task>> _balanceSubscribers = new();
         private readonly ConcurrentHashSet<Func<SWPositionNotification, Task>> _positionSubscribers = new();
@@ -327,15 +328,27 @@ namespace MITEVEX.Engine.Exchanges
             return metric;
         }
 
+        /// <summary>
+        /// One at a time: the accounts' streams call this from several threads, and a snapshot
+        /// worked out earlier must not reach the subscribers after a later one.
+        /// </summary>
         private async Task NotifyExposuresAndRisk(string apiKeyUniqueId)
         {
-            if (_exposureSubscribers.Count > 0)
+            await _exposuresAndRiskLock.WaitAsync();
+            try
             {
-                await Notify(_exposureSubscribers, new SWExposureNotification { ApiKeyUniqueId = apiKeyUniqueId, AddedOrUpdated = GetExposures(apiKeyUniqueId) });
+                if (_exposureSubscribers.Count > 0)
+                {
+                    await Notify(_exposureSubscribers, new SWExposureNotification { ApiKeyUniqueId = apiKeyUniqueId, AddedOrUpdated = GetExposures(apiKeyUniqueId) });
+                }
+                if (_riskMetricSubscribers.Count > 0)
+                {
+                    await Notify(_riskMetricSubscribers, GetNotionalRiskMetrics());
+                }
             }
-            if (_riskMetricSubscribers.Count > 0)
+            finally
             {
-                await Notify(_riskMetricSubscribers, GetNotionalRiskMetrics());
+                _exposuresAndRiskLock.Release();
             }
         }
 
