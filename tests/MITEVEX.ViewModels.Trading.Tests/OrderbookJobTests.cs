@@ -36,9 +36,14 @@ public class OrderbookJobTests
         var data = orderbook.Data!;
         data.Buy.DisplayDepth = data.Sell.DisplayDepth = 10;
 
-        await TradingDesk.Eventually(() => data.Buy.Entries.Count > 0 && data.Sell.Entries.Count > 0, "The book was not shown.");
+        // The book keeps updating its levels on the feed's thread: read them between two updates.
+        decimal bestBid = 0, bestOffer = 0;
+        await TradingDesk.Eventually(() =>
+        {
+            try { bestBid = data.Buy.Entries.Max(x => x.Price); bestOffer = data.Sell.Entries.Min(x => x.Price); return true; }
+            catch (InvalidOperationException) { return false; }
+        }, "The book was not shown.");
         Assert.Equal(spot.SymbolSW, data.SelectedInstrument?.SymbolSW);
-        decimal bestBid = data.Buy.Entries.Max(x => x.Price), bestOffer = data.Sell.Entries.Min(x => x.Price);
         Assert.True(bestBid < bestOffer);
         // Grouped levels round bids down and offers up; with no grouping the levels are the book's.
         decimal grouping = data.PriceGrouping ?? 0m;
