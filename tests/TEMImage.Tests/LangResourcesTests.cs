@@ -18,7 +18,7 @@ public class LangResourcesTests
         var missing = keys.Where(p => p.GetValue(null) is null).Select(p => p.Name).ToList();
         Assert.Empty(missing);
         var blank = keys.Where(p => (string)p.GetValue(null)! == string.Empty).Select(p => p.Name).OrderBy(n => n).ToList();
-        Assert.Equal(["Menu_ContactSupportMailToUri", "Startup_UserGuideUrl"], blank);
+        Assert.Equal(["Startup_UserGuideUrl"], blank);
     }
 
     /// <summary>The localization service formats a text with its arguments and shows an unknown key as itself.</summary>

@@ -10,6 +10,7 @@ using TEMImage.Features.FileImport.Presentation.Views;
 using TEMImage.Features.FileImport.Service;
 using TEMImage.Features.FileImport.Settings;
 using TEMImage.Lang;
+using TEMImage.Shared.ApplicationSettings.Interfaces;
 using TEMImage.Shared.ApplicationSettings.Service;
 using TEMImage.Shared.Contracts.DataImport;
 using TEMImage.Shared.Contracts.LineIntervals;
@@ -44,6 +45,9 @@ public class FileImportFeatureRegistration : IFeatureRegistration
         services.RegisterSettings<LagCorrectionSettings>();
         services.RegisterSettings<ProfileCoordinateSettings>();
         services.RegisterSettings<ImportSettings>();
+        services.AddSingleton<ISettingReader<ILagCorrectionSettings>>(sp => sp.GetRequiredService<ISettingReader<LagCorrectionSettings>>());
+        services.AddSingleton<ISettingReader<IProfileCoordinateSettings>>(sp => sp.GetRequiredService<ISettingReader<ProfileCoordinateSettings>>());
+        services.AddSingleton<ISettingReader<IImportSettings>>(sp => sp.GetRequiredService<ISettingReader<ImportSettings>>());
         services.AddTransient<ILagCorrectionUseCase, LagCorrectionUseCase>();
         services.AddTransient<IImportLineFileUseCase, ImportLineFileUseCase>();
         services.AddTransient<IParseLineFileContract, LineFileParseProvider>();

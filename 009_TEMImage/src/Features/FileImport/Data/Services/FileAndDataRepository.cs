@@ -575,10 +575,10 @@ namespace TEMImage.Features.FileImport.Data.Services
                 // The inserts are skipped for empty lists, so nothing is inserted for an empty
                 // batch.
                 if (rawMemberships.Count > 0)
-                    await db.InsertAsync(rawMemberships, ct);
+                    await db.InsertAsync<RawDataLineMembershipTable>(rawMemberships, ct);
 
                 if (stationMemberships.Count > 0)
-                    await db.InsertAsync(stationMemberships, ct);
+                    await db.InsertAsync<LineStationTable>(stationMemberships, ct);
             }, ct);
         }
 
@@ -912,7 +912,7 @@ namespace TEMImage.Features.FileImport.Data.Services
             await _database.InTransactionAsync(_defaultSource, async db =>
             {
                 await db.UpdateAsync<ProjectsTable>(p => p.ProjectId == projectId,
-                    new { ProcessingSettingsJson = json }, ct);
+                    new { ProcessingSettings = json }, ct);
             }, ct);
         }
 

@@ -484,7 +484,7 @@ public partial class DataImportDialogView : Window
         button.Classes.AddRange(new[] { "utility", "icon-text" });
         button.Bind(Button.CommandProperty, new Binding(commandPath));
         // Passes the dialog window itself as the command parameter.
-        button.Bind(Button.CommandParameterProperty, new Binding("$parent[Window]"));
+        button.Bind(Button.CommandParameterProperty, new Binding { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } });
         return button;
     }
 
