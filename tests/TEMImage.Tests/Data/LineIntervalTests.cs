@@ -4,6 +4,7 @@ using TEMImage.Features.FileImport.Domain.UseCases.Implementations;
 using TEMImage.Features.FileImport.Service;
 using TEMImage.Features.LineIntervals.Data;
 using TEMImage.Features.LineIntervals.Data.Repositories;
+using TEMImage.Features.LineIntervals.Domain.Calculations;
 using TEMImage.Features.LineIntervals.Domain.UseCases.Implementations;
 using TEMImage.Features.LineIntervals.Service;
 using TEMImage.Shared.Database.Interfaces;
@@ -82,6 +83,45 @@ public class LineIntervalTests
 
         Assert.Contains("Missing End line for line 7", error.Message);
         Assert.Empty(await db.Query<LineConfigTable>().ToListAsync());
+        db.Disconnect();
+    }
+
+    [Fact]
+    public async Task A_line_drawn_on_the_map_over_a_project_with_lines_stores_a_drawn_configuration_with_its_stations()
+    {
+        using var folder = new TempFolder();
+        var db = await TestDatabase.CreateWorkspaceAsync(folder.File("w.tiw"));
+        var projectId = await AddSurveyAsync(db);
+        var lineId = await db.InsertAndReturnRowIdAsync(new LineTable { ProjectId = projectId, LineNumber = 1, LineStartTime = Start, LineEndTime = Start.AddSeconds(9) });
+        await db.UpdateAsync<RawDataTable>(r => r.ProjectId == projectId, new { LineId = lineId });
+        var raw = (await db.Query<RawDataTable>().ToListAsync()).OrderBy(r => r.UtmTime).ToList();
+        // Five stations 20 m apart, each stacked from two soundings of line 1.
+        for (int k = 0; k < 5; k++)
+        {
+            await db.InsertAsync(new StationStackTable
+            {
+                ProjectId = projectId, FileId = raw[0].FileId, LineId = lineId, StationNumber = k + 1, LineNumber = 1,
+                Time = Start.AddSeconds(2 * k), UtmX = 500005 + 20 * k, UtmY = 6200000,
+                UsedRawIds = [raw[2 * k].RawDataId, raw[2 * k + 1].RawDataId],
+            });
+        }
+
+        var result = await new DrawnLineRepository(db, NullLogger<DrawnLineRepository>.Instance).AddDrawnLineFromPolylineAsync(
+            projectId, "Drawn lines", [new DrawnLineSelector.Vertex(500000, 6200000), new DrawnLineSelector.Vertex(500100, 6200000)],
+            5, originalConfigName: "Original");
+
+        var configs = (await db.Query<LineConfigTable>().ToListAsync()).ToDictionary(c => c.Name, c => c.Kind);
+        Assert.Equal(LineConfigKind.DrawnOverlapping, configs["Drawn lines"]);
+        Assert.Equal(LineConfigKind.ImportedPartition, configs["Original"]);
+        Assert.Equal(2, result.LineNumber);
+        Assert.Contains(await db.Query<LineTable>().ToListAsync(), l => l.LineNumber == 2 && l.ConfigLineId == result.ConfigLineId);
+        var stations = (await db.Query<LineStationTable>().ToListAsync()).Where(m => m.ConfigLineId == result.ConfigLineId).OrderBy(m => m.OrderIndex);
+        Assert.Equal([5.0, 25, 45, 65, 85], stations.Select(m => m.LineProfileCoordinate!.Value));
+        var memberships = await db.Query<RawDataLineMembershipTable>().ToListAsync();
+        Assert.Equal(10, memberships.Count(m => m.ConfigLineId == result.ConfigLineId));
+        // The project's own line is kept, with its stations and soundings, as the original configuration.
+        Assert.Equal(10, memberships.Count(m => m.ConfigLineId != result.ConfigLineId));
+        Assert.Equal(5, (await db.Query<LineStationTable>().ToListAsync()).Count(m => m.ConfigLineId != result.ConfigLineId));
         db.Disconnect();
     }
 }

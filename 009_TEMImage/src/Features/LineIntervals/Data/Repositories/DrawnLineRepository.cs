@@ -378,7 +378,7 @@ public sealed class DrawnLineRepository : IDrawnLineRepository
                 }))
             .ToList();
         if (stations.Count > 0)
-            await db.InsertAsync(stations, ct);
+            await db.InsertAsync<LineStationTable>(stations, ct);
 
         var rawRows = (await db.Query<RawDataTable>()
             .Where(raw => raw.ProjectId == projectId)
@@ -408,7 +408,7 @@ public sealed class DrawnLineRepository : IDrawnLineRepository
                 }))
             .ToList();
         if (rawRows.Count > 0)
-            await db.InsertAsync(rawRows, ct);
+            await db.InsertAsync<RawDataLineMembershipTable>(rawRows, ct);
     }
 
     /// <summary>
@@ -502,7 +502,7 @@ public sealed class DrawnLineRepository : IDrawnLineRepository
                 OrderIndex = i
             });
         }
-        await db.InsertAsync(rows, ct);
+        await db.InsertAsync<LineStationTable>(rows, ct);
     }
 
     /// <summary>
@@ -652,7 +652,7 @@ public sealed class DrawnLineRepository : IDrawnLineRepository
             .ToList();
 
         if (spatiallyOrdered.Count > 0)
-            await db.InsertAsync(spatiallyOrdered, ct);
+            await db.InsertAsync<RawDataLineMembershipTable>(spatiallyOrdered, ct);
     }
 
     private static double ProjectRawCoordinate(
