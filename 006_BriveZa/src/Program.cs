@@ -520,7 +520,15 @@ partial class Program
 ;
         services.AddDevTool<DevToolsApiViewModel>();
         services.AddDevTool<DevToolsAppUpdateViewModel>();
-        services.AddDevTool<DevToolsDirectoriesViewModel>();
+        services.AddDevTool(_ => new DevToolsDirectoriesViewModel
+        {
+            LogFolderPath = FilePathService.GetLogFolderPath(),
+            EngineSettingsFilePath = FilePathService.GetEngineSettingsFilePath(),
+            UISettingsFilePath = FilePathService.GetUISettingsFilePath(),
+            AutomationsFilePath = FilePathService.GetAutomationsFilePath(),
+            AlgoFolderPath = FilePathService.GetExecutionAlgoCacheFolder(),
+            DumpFilePath = FilePathService.GetDumpFilePath()
+        });
         services.AddDevTool<DevToolsExceptionTestingViewModel>();
         services.AddDevTool<DevToolsLoggingViewModel>();
         services.AddDevTool<DevToolsToastTesterViewModel>();

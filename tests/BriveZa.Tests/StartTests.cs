@@ -7,6 +7,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using BriveZa.DevTools.ViewModels.SimExchange;
 using Dock.Avalonia.Controls;
 using Dock.Model.Controls;
 using Dock.Model.Core;
@@ -19,6 +20,7 @@ using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;
+using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.Authentication;
 using MITEVEX.ViewModels.ViewModels.Authentication.Login;
 using MITEVEX.ViewModels.ViewModels.DMA;
@@ -33,6 +35,8 @@ using ReactiveUI.Binding.Builder;
 using SignInService;
 
 [assembly: AvaloniaTestApplication(typeof(BriveZa.Tests.StartTests))]
+// One application for the tests: the program is started once, as it starts once.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace BriveZa.Tests;
 
@@ -125,6 +129,21 @@ public class StartTests
         // created (a widget left as its catalogue placeholder can't be read back).
         var serializer = _services.GetRequiredService<IDockSerializer>();
         Assert.NotNull(serializer.Deserialize<IRootDock>(serializer.Serialize(dma.Layout!)));
+    }
+
+    [AvaloniaFact]
+    public async Task The_Sim_Exchange_dev_tool_s_setup_tab_lists_a_new_instrument_on_the_simulated_exchange()
+    {
+        // The tool as the DevTools side bar makes it; its instrument picker takes the simulated
+        // exchange's default instrument, and the symbol is renamed as the user types it.
+        var tool = _services.GetRequiredService<DevToolsSimExchangeViewModel>();
+        await _services.GetRequiredService<InstrumentSelectionService>().Select(ExchangeName.SimExchange);
+        await Until(() => tool.SetupTab.CanAddInstrument, "The setup tab took no instrument.");
+        tool.SetupTab.SymbolExchange = "DEVUSDT";
+        tool.SetupTab.AddInstrumentCommand.Execute(null);
+
+        var bob = await _services.GetRequiredService<SubWay>().GetBob(ExchangeName.SimExchange, ExchangeSite.Live);
+        await Until(() => bob.GetSWInstruments().Any(i => i.SymbolExchange == "DEVUSDT"), "The simulated exchange does not list the added instrument.");
     }
 
     private static IEnumerable<T> Visible<T>(Visual root) where T : Visual =>

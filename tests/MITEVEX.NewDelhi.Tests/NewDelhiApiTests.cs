@@ -63,7 +63,19 @@ public class NewDelhiApiTests : IClassFixture<NewDelhiHostFixture>
         using var http = new HttpClient { BaseAddress = api.BaseAddress! };
         Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("api/status")).StatusCode);
 
+        // A connected WebSocket client does not hold the stop up: its socket is closed and the port
+        // with it, at once.
+        using var client = new ClientWebSocket();
+        await client.ConnectAsync(new UriBuilder(new Uri(api.BaseAddress!, "ws")) { Scheme = "ws" }.Uri, CancellationToken.None);
+        int port = api.BaseAddress!.Port;
+        using var soon = new CancellationTokenSource(TimeSpan.FromSeconds(2));
         await devTool.StopAPICommand.ExecuteAsync(null);
+        await Assert.ThrowsAsync<WebSocketException>(async () => await client.ReceiveAsync(new byte[256], soon.Token));
+        for (var listening = true; listening; await Task.Delay(50, soon.Token))
+        {
+            using var tcp = new System.Net.Sockets.TcpClient();
+            listening = await tcp.ConnectAsync(IPAddress.Loopback, port).ContinueWith(connect => connect.IsCompletedSuccessfully);
+        }
         await Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync("api/status"));
         await devTool.StopAPICommand.ExecuteAsync(null);
         await devTool.StartAPICommand.ExecuteAsync(null);

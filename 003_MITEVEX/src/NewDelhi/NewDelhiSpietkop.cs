@@ -28,6 +28,7 @@ public sealed class NewDelhiSpietkop : IAPISpietkop
     private readonly IServiceProvider _services;
     private readonly ILogger _logger;
     private WebApplication? _app;
+    private Task _stopping = Task.CompletedTask;
 
     public NewDelhiSpietkop(IServiceProvider services, ILogger logger)
     {
@@ -52,6 +53,9 @@ public sealed class NewDelhiSpietkop : IAPISpietkop
         {
             return;
         }
+
+        // A stop still under way frees the port first.
+        await _stopping;
 
         var keyCache = new NewDelhiClientPublicKeyCache(_services.GetRequiredService<SW_WebService>().GetNewDelhiClientPublicKeys, _logger, TimeProvider.System);
         ISignatureVerificationService verification = BuildConfigStatics.IsDebug
@@ -121,12 +125,20 @@ public sealed class NewDelhiSpietkop : IAPISpietkop
         }
 
         BaseAddress = null;
-        // Run off the caller's (UI) thread, so the wait cannot block on its own continuations.
-        Task.Run(async () =>
+        // Stopping signals ApplicationStopping first, which ends every open /ws read loop, so the
+        // host closes at once. It runs off the caller's (UI) thread and the caller does not wait.
+        _stopping = Task.Run(async () =>
         {
-            await app.StopAsync();
-            await app.DisposeAsync();
-        }).GetAwaiter().GetResult();
+            try
+            {
+                await app.StopAsync();
+                await app.DisposeAsync();
+            }
+            catch (Exception e)
+            {
+                await _logger.Error(e, nameof(StopAPIIfItIsSet));
+            }
+        });
     }
 
     /// <summary>

@@ -22,4 +22,14 @@ public static class DevToolsRegistration
         // Register the service
         return collection.AddTransient(typeof(TService));
     }
+
+    /// <summary>
+    /// Registers a DevTool that the factory creates, for a tool whose values are set as it is made.
+    /// </summary>
+    public static IServiceCollection AddDevTool<TService>(this IServiceCollection collection, Func<IServiceProvider, TService> factory)
+        where TService : class
+    {
+        DevToolsSideBarViewModel.RegisterDevTool(typeof(TService));
+        return collection.AddTransient(factory);
+    }
 }

@@ -134,7 +134,11 @@ namespace MITEVEX.Engine.NewDelhi
             }
         }
 
-        public async Task StartListening()
+        /// <summary>
+        /// Reads until the client closes; a cancelled token (the API stopping) aborts the socket
+        /// and ends the loop at once.
+        /// </summary>
+        public async Task StartListening(CancellationToken cancellationToken = default)
         {
             try
             {
@@ -151,7 +155,7 @@ namespace MITEVEX.Engine.NewDelhi
                     {
                         result = await _webSocket.ReceiveAsync(
                                     new ArraySegment<byte>(preallocatedBuffer, numberOfReads * EngineStatics.SocketBufferSize, EngineStatics.SocketBufferSize),
-                                    CancellationToken.None);
+                                    cancellationToken);
 
                         numberOfReads += 1;
                         incomingMessageLength += result.Count;
@@ -192,6 +196,10 @@ namespace MITEVEX.Engine.NewDelhi
                 (ex.WebSocketErrorCode == WebSocketError.ConnectionClosedPrematurely) //from remote client
             {
                 await _logger.Info($"Client closed the websocket connection unexpectedly: {ex.Message}");
+            }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            {
+                await _logger.Info($"{GetType().Name} closed because the API is stopping.");
             }
             catch (Exception exception)
             {

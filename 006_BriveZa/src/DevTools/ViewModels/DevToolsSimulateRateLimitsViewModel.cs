@@ -23,19 +23,22 @@ public partial class DevToolsSimulateRateLimitsViewModel : DevToolViewModelBase 
 	[ObservableProperty]
 	private ExchangeName exchange;
 
+	/// <summary>
+	/// The date picker's own type; the ban end is read from it in UTC.
+	/// </summary>
 	[ObservableProperty]
-	private DateTime date;
+	private DateTimeOffset? date;
 
 	public DevToolsSimulateRateLimitsViewModel(RateLimitMonitor monitor) {
 		_monitor = monitor;
 		Exchange = ExchangeName.Unknown;
 		// UTC and five minutes ahead, so a ban fired at once still has an end time in the future.
-		Date = DateTime.UtcNow.AddMinutes(5);
+		Date = DateTimeOffset.UtcNow.AddMinutes(5);
 	}
 
 	[RelayCommand]
 	private void SimulateIpBan() {
-		_monitor.IPBanned(new IPBannedDTO { ExchangeName = Exchange, BannedUntilUTC = Date });
+		_monitor.IPBanned(new IPBannedDTO { ExchangeName = Exchange, BannedUntilUTC = Date.GetValueOrDefault().UtcDateTime });
 	}
 
 	[RelayCommand]

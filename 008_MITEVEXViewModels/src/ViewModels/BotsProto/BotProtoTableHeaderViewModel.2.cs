@@ -9,5 +9,5 @@ public partial class BotProtoTableHeaderViewModel : ViewModelBase
     /// Generates the ShowArchived property; each change re-runs the bot grid filter.
     /// </summary>
     [ObservableProperty]
-    private bool _showArchived;
+    public partial bool ShowArchived { get; set; }
 }

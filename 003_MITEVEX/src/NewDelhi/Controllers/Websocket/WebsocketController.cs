@@ -1,5 +1,7 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using System.Diagnostics;
 using System.Net;
 using MITEVEX.Models;
@@ -84,7 +86,8 @@ namespace MITEVEX.NewDelhi.Controllers.Websocket
                         using (EngineSideWebSocket engineSideSocket = new EngineSideWebSocket(serverSocket, enabledCompression, _logger, _bufferManager, _subWay, _exchangeServicePackage, _algosServicePackage, _executionAlgoManager, _botsServicePackage, _botFather))
                         {
                             if (serverSocket.State != WebSocketState.Open) { throw new Exception("Unable to open websocket"); }
-                            await engineSideSocket.StartListening();
+                            // The host stopping ends the read loop, so Stop API need not wait for the client to leave.
+                            await engineSideSocket.StartListening(HttpContext.RequestServices.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping);
                         }
                     }
                     finally

@@ -43,7 +43,7 @@ public partial class DevToolsSimExchangeDelistingTabViewModel : ObservableObject
     private string? _selectedSymbol;
 
     [ObservableProperty]
-    private bool _canActOnSelection;
+    public partial bool CanActOnSelection { get; set; }
 
     [ObservableProperty]
     private string _statusMessage = string.Empty;

@@ -46,7 +46,7 @@ public partial class DevToolsSimExchangeInstrumentChangesTabViewModel : Observab
     private string? _selectedSymbol;
 
     [ObservableProperty]
-    private bool _canUpdate;
+    public partial bool CanUpdate { get; set; }
 
     [ObservableProperty]
     private string _statusMessage = string.Empty;

@@ -26,7 +26,7 @@ public partial class DevToolsSimExchangeSetupTabViewModel : ObservableObject, ID
     private InstrumentViewModel? _selectedInstrument;
 
     [ObservableProperty] private string symbolExchange = string.Empty;
-    [ObservableProperty] private bool canAddInstrument;
+    [ObservableProperty] public partial bool CanAddInstrument { get; set; }
 
     public List<SimulatedVolatility> VolatilityOptions => Enum.GetValues<SimulatedVolatility>().ToList();
     public List<SimulatedTrend> TrendOptions => Enum.GetValues<SimulatedTrend>().ToList();
