@@ -135,11 +135,13 @@ public class StartTests
     public async Task The_Sim_Exchange_dev_tool_s_setup_tab_lists_a_new_instrument_on_the_simulated_exchange()
     {
         // The tool as the DevTools side bar makes it; its instrument picker takes the simulated
-        // exchange's default instrument, and the symbol is renamed as the user types it.
+        // exchange's default instrument; the user renames the symbol and its base currency (the
+        // program names an instrument by its currencies).
         var tool = _services.GetRequiredService<DevToolsSimExchangeViewModel>();
         await _services.GetRequiredService<InstrumentSelectionService>().Select(ExchangeName.SimExchange);
         await Until(() => tool.SetupTab.CanAddInstrument, "The setup tab took no instrument.");
         tool.SetupTab.SymbolExchange = "DEVUSDT";
+        tool.SetupTab.InstrumentEditor.BaseCurrency = "DEV";
         tool.SetupTab.AddInstrumentCommand.Execute(null);
 
         var bob = await _services.GetRequiredService<SubWay>().GetBob(ExchangeName.SimExchange, ExchangeSite.Live);

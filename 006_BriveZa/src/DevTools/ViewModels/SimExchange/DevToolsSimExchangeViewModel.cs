@@ -28,6 +28,7 @@ public partial class DevToolsSimExchangeViewModel : DevToolViewModelBase, IDispo
     /// Every tab is created once here and lives as long as this view model.
     /// </summary>
     public DevToolsSimExchangeViewModel(InstrumentSelectionService selectionService, ApiKeyWithExchangeSource apiKeyViewModelProvider, VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration.DataGridConfigurationManager dataGridConfigurationManager, MITEVEX.Utilities.FilePathService.IFilePathService filePathService)
+        : base(new DialogSize(1024, 768))
     {
         SetupTab = new DevToolsSimExchangeSetupTabViewModel(selectionService, apiKeyViewModelProvider, dataGridConfigurationManager);
         InstrumentChangesTab = new DevToolsSimExchangeInstrumentChangesTabViewModel();
