@@ -87,7 +87,10 @@ public class BotFather : IBotFather
             await PersistBot(bot, BotDisplayState.Archived);
             _sessionBots.TryRemove(botInfo.BotGuid, out _);
             bot.Dispose();
-            await Notify(new BotsChangedDTO { DisplayRemoved = [Overview(bot)], ArchiveAdded = [Overview(bot)] });
+            // The archive lists the bot as LoadArchive reads it back: archived.
+            var archived = Overview(bot);
+            archived.BotInfo.DisplayState = BotDisplayState.Archived;
+            await Notify(new BotsChangedDTO { DisplayRemoved = [archived], ArchiveAdded = [archived] });
         }
     }
 
