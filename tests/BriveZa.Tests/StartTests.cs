@@ -27,10 +27,12 @@ using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
 using MITEVEX.ViewModels.ViewModels.Orders;
 using MITEVEX.Views.Authentication;
 using MITEVEX.Views.Views.Orders;
+using MITEVEX.Views.VirtualDataGrid.Cells.Views;
 using MITEVEX.WebService.Models;
 using OtpNet;
 using ReactiveUI.Binding.Builder;
 using SignInService;
+using VirtualGrid.Avalonia.Controls;
 
 [assembly: AvaloniaTestApplication(typeof(BriveZa.Tests.StartTests))]
 
@@ -121,6 +123,18 @@ public class StartTests
         await Until(() => Visible<OrdersGridView>(mainWindow).Any(grid => grid.GetVisualDescendants().OfType<TreeDataGridRow>()
             .Any(row => row.IsEffectivelyVisible && row.DataContext is SWOrderDTOViewModel order && order.Id == placed.Id)), "The orders grid did not show the placed order.");
 
+        // The order's price cell draws its price, and its edit button amends the price on the exchange.
+        mainWindow.Width = 4000; // wide enough for the grid to realise its price column
+        var priceCell = await Until(() => Visible<EditableCurrencyCellView>(mainWindow).FirstOrDefault(), "The orders grid shows no price cell.");
+        await Until(() => priceCell.GetVisualDescendants().OfType<DecimalBlock>().Single().GetVisualDescendants().OfType<TextBlock>()
+            .Any(t => t.IsEffectivelyVisible && t.Text == "1000"), "The price cell does not show the order's price.");
+        Click(mainWindow, Visible<Button>(priceCell).Single(b => b.Name == "PART_EditButton"));
+        var edit = await Until(() => priceCell.GetVisualDescendants().OfType<Popup>().SingleOrDefault(p => p.IsOpen)?.Child, "The price cell's edit button opened no editor.");
+        edit.GetVisualDescendants().OfType<NumericUpDown>().Single().Value = 1100m;
+        Click(Visible<Button>(edit).Single(b => b.Name == "PART_Accept"));
+        Click(await Until(() => Desktop.Windows.SelectMany(Visible<Button>).FirstOrDefault(b => b.Name == "YesButton"), "The amendment was not asked to be confirmed."));
+        await Until(() => account.GetOrders().Single().Price == 1100m, "The order's price was not amended on the exchange.");
+
         // The DMA window's layout, saved as the program saves it, comes back: every widget in it was
         // created (a widget left as its catalogue placeholder can't be read back).
         var serializer = _services.GetRequiredService<IDockSerializer>();
@@ -130,7 +144,9 @@ public class StartTests
     private static IEnumerable<T> Visible<T>(Visual root) where T : Visual =>
         root.GetVisualDescendants().OfType<T>().Where(v => v.IsEffectivelyVisible);
 
-    private static void Click(Window window, Control control)
+    private static void Click(Control control) => Click((TopLevel)control.GetVisualRoot()!, control);
+
+    private static void Click(TopLevel window, Control control)
     {
         var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
         window.MouseDown(at, MouseButton.Left);

@@ -519,7 +519,9 @@ public partial class InstrumentSelectionView : UserControl
 			Setters =
 			{
 				new Setter(Layoutable.HeightProperty, 24d),
-				new Setter(Layoutable.MarginProperty, new Thickness(0))
+				new Setter(Layoutable.MarginProperty, new Thickness(0)),
+				// The item is 24 high: the theme's default padding would leave its text a few pixels.
+				new Setter(TemplatedControl.PaddingProperty, new Thickness(0))
 			}
 		});
 		list.Styles.Add(new Style(x => x.OfType<ListBoxItem>().Descendant().OfType<Grid>().Child().OfType<Image>())

@@ -229,7 +229,7 @@ public partial class TicketsView : UserControl
         quantityInput.BindClass("isError", new Binding("TicketData.FeedbackDefault.Status") { Converter = ObjectConverters.Equal, ConverterParameter = SWTradeQtyStatus.Error }, null);
         quantityPanel.Children.Add(quantityInput);
 
-        parametersGrid.Children.Add(CreateFeedbackText("Trade.QuantityFeedback", 2));
+        parametersGrid.Children.Add(CreateFeedbackText("TicketData.FeedbackDefault", 2));
 
         var notionalInput = new NVC();
         Grid.SetRow(notionalInput, 3);
@@ -245,7 +245,7 @@ public partial class TicketsView : UserControl
         notionalInput.BindClass("isError", new Binding("TicketData.FeedbackAlternate.Status") { Converter = ObjectConverters.Equal, ConverterParameter = SWTradeQtyStatus.Error }, null);
         parametersGrid.Children.Add(notionalInput);
 
-        parametersGrid.Children.Add(CreateFeedbackText("Trade.NotionalFeedback", 4));
+        parametersGrid.Children.Add(CreateFeedbackText("TicketData.FeedbackAlternate", 4));
 
         // Preset value buttons
         var quickValuesBorder = new Border
@@ -359,9 +359,9 @@ public partial class TicketsView : UserControl
         {
             var feedbackText = new TextBlock();
             Grid.SetRow(feedbackText, row);
-            feedbackText.Bind(TextBlock.TextProperty, new Binding(feedbackPath + ".Message"));
+            feedbackText.Bind(TextBlock.TextProperty, new Binding(feedbackPath + ".Feedback"));
             feedbackText.Margin = new Thickness(5, 0, 0, 0);
-            feedbackText.Bind(Visual.IsVisibleProperty, new Binding(feedbackPath + ".Message") { Converter = StringConverters.IsNotNullOrEmpty });
+            feedbackText.Bind(Visual.IsVisibleProperty, new Binding(feedbackPath + ".Feedback") { Converter = StringConverters.IsNotNullOrEmpty });
             feedbackText.Bind(TextBlock.ForegroundProperty, new Binding(feedbackPath + ".Status")
             {
                 Converter = FindStaticResource("FeedbackForegroundConverter") as IValueConverter

@@ -71,7 +71,14 @@ public abstract class TreeDataGridPresentation : ITreeDataGridSource, IDisposabl
 
     public IColumns Columns => Inner.Columns;
     public IRows Rows => Inner.Rows;
-    public ITreeDataGridSelection? Selection => Inner.Selection;
+    /// <summary>
+    /// None when the source was given no selection: the TreeDataGrid package's source makes a
+    /// single-row selection of its own whenever it is asked to hold none, and that one would take
+    /// every row click (its modifiers included).
+    /// </summary>
+    public ITreeDataGridSelection? Selection => HasSelection ? Inner.Selection : null;
+
+    protected virtual bool HasSelection => true;
     public bool IsHierarchical => Inner.IsHierarchical;
     public bool IsSorted => Inner.IsSorted;
     public IEnumerable<object> Items => Inner.Items;
@@ -125,6 +132,8 @@ internal sealed class TreeDataGridPresentation<TModel> : TreeDataGridPresentatio
     }
 
     protected override ITreeDataGridSource Inner => _inner;
+
+    protected override bool HasSelection => !_source.IsSelectionSet || _source.Selection is not null;
 
     private void OnSourceColumnsChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
