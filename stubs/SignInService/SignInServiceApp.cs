@@ -133,6 +133,8 @@ public static class SignInServiceApp
         app.MapGet("/getBillingAccount", (HttpContext context) =>
             WithAccount(context, account => Results.Json(account.BillingAccount)));
 
+        app.MapBilling(state, WithAccount);
+
         IResult WithAccount(HttpContext context, Func<SignInState.Account, IResult> action)
         {
             var email = tokens.Validate(context.Request.Headers.Authorization.ToString());

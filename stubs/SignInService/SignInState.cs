@@ -43,6 +43,14 @@ public sealed class SignInState
         /// </summary>
         public long Credits { get; set; }
         public bool BillingAccountBlocked { get; set; } = true;
+        /// <summary>
+        /// What the billing screen lists: payments received (none until one is made), payment
+        /// requests not yet paid, and the credit balance at the end of each day it changed.
+        /// </summary>
+        public List<BillingDeposit> Deposits { get; } = [];
+        public List<(OutstandingTransaction Transaction, PaymentStatusResult Status)> PaymentRequests { get; } = [];
+        public List<RunningDailyTallyItem> DailyTally { get; } = [];
+        public string? AffiliateCode { get; set; }
         public string? DeviceIdHashOfGuest { get; init; }
         public bool DevicesAuthorisedOnAdd { get; set; }
     }
@@ -90,7 +98,7 @@ public sealed class SignInState
                 OtpType = otpType,
                 OtpKey = otpKey ?? "",
                 AcceptedTermsId = tosVersionId,
-                BillingAccount = new BillingAccount { BillingAccountId = _accounts.Count + 1, BillingAccountName = email }
+                BillingAccount = NewBillingAccount(email)
             };
             _accounts[email] = account;
             return account.User;
@@ -142,7 +150,7 @@ public sealed class SignInState
                     User = new IxnorenUser { Email = email, Name = "Guest" },
                     AcceptedTermsId = CurrentTerms.Id,
                     DeviceIdHashOfGuest = device.DeviceIdHash,
-                    BillingAccount = new BillingAccount { BillingAccountId = _accounts.Count + 1, BillingAccountName = email }
+                    BillingAccount = NewBillingAccount(email)
                 };
                 _accounts[email] = account;
             }
@@ -151,6 +159,16 @@ public sealed class SignInState
             return (account, computer);
         }
     }
+
+    /// <summary>
+    /// Each account is billed on its own, its user being both its primary and its signed-in user.
+    /// </summary>
+    private BillingAccount NewBillingAccount(string email) => new()
+    {
+        BillingAccountId = _accounts.Count + 1,
+        BillingAccountName = email,
+        AccountUserEmails = new BillingAccountUserEmails { PrimaryUserEmail = email, LoggedInUserEmail = email }
+    };
 
     public Computer? FindComputer(string email, Device device)
     {
@@ -275,7 +293,54 @@ public sealed class SignInState
     public void SetBilling(string email, long credits, bool billingAccountBlocked)
     {
         var account = RequireAccount(email);
-        account.Credits = credits;
-        account.BillingAccountBlocked = billingAccountBlocked;
+        lock (_lock)
+        {
+            account.Credits = credits;
+            account.BillingAccountBlocked = billingAccountBlocked;
+            // The day's closing balance is the last one set that day.
+            account.DailyTally.RemoveAll(x => x.AsAtDate == DateTime.UtcNow.Date);
+            account.DailyTally.Add(new RunningDailyTallyItem { BillingAccountId = account.BillingAccount.BillingAccountId, AsAtDate = DateTime.UtcNow.Date, RunningTotal = credits });
+        }
+    }
+
+    /// <summary>
+    /// A payment request for an amount in US dollars, paid in the given coin. It waits for a payment
+    /// that only the payment processor could see arrive, so it stays waiting and has no address: the
+    /// account stays unpaid.
+    /// </summary>
+    public string RequestPayment(Account account, string currency, decimal amountUsd)
+    {
+        lock (_lock)
+        {
+            var id = Guid.NewGuid().ToString("N");
+            account.PaymentRequests.Add((
+                new OutstandingTransaction { AlfaCoinsTransactionId = id, BillingAccountId = account.BillingAccount.BillingAccountId, PaymentStatus = PaymentStatus.WaitingForPayment },
+                new PaymentStatusResult { Type = currency, Currency = "USD", Amount = amountUsd, PaymentStatus = PaymentStatus.WaitingForPayment, DateTime_UTC = DateTime.UtcNow }));
+            return id;
+        }
+    }
+
+    /// <summary>
+    /// An affiliate code belongs to one account at a time; codes compare without case.
+    /// </summary>
+    public bool AffiliateCodeExists(string code)
+    {
+        lock (_lock)
+        {
+            return _accounts.Values.Any(x => string.Equals(x.AffiliateCode, code, StringComparison.OrdinalIgnoreCase));
+        }
+    }
+
+    public bool SetAffiliateCode(Account account, string code)
+    {
+        lock (_lock)
+        {
+            if (string.IsNullOrWhiteSpace(code) || !code.All(char.IsLetterOrDigit) || AffiliateCodeExists(code))
+            {
+                return false;
+            }
+            account.AffiliateCode = code;
+            return true;
+        }
     }
 }

@@ -31,7 +31,7 @@ public class EditAlgoTests(ProgramFixture fixture)
         var (_, algo, _) = await fixture.Get<IExecutionAlgoHelper>().InstantiateSessionAlgo(ExecutionAlgoName.LimitChase, key.UniqueId);
         var created = await algo!.Create(new LimitChaseParams
         {
-            ApiKeyDTO = key, SymbolSW = spot, OrderSide = OrderSide.Buy, TotalOrderQuantity = 0.01m, ChaseDistance = 0.1m, TimeIntervalSeconds = 30,
+            ApiKeyDTO = key, SymbolSW = spot, OrderSide = OrderSide.Buy, TotalOrderQuantity = 0.01m, ChaseDistance = 0.01m, TimeIntervalSeconds = 30,
         }, OrderCreationSource.Manual);
         Assert.True(created.Success, created.ErrorMessage);
         await algo.Start();
@@ -46,10 +46,10 @@ public class EditAlgoTests(ProgramFixture fixture)
             // account trades on the halted market).
             await ProgramFixture.Eventually(() => edit.Tickets.TicketData?.SelectedInstrument?.SymbolSW == spot, "The ticket did not open on the algo's instrument.");
             await (await fixture.LoadAccount()).PlaceOrder(new SWPlaceMarketOrder { SymbolSW = spot, Quantity = 0.001m });
-            await ProgramFixture.Eventually(() => edit.Tickets.SelectedTradeTicket is LimitChaseTicketViewModel { ChaseDistance: 0.1m }
+            await ProgramFixture.Eventually(() => edit.Tickets.SelectedTradeTicket is LimitChaseTicketViewModel { ChaseDistance: 0.01m }
                 && edit.Tickets.TicketData?.QuantityDefault == 0.01m, "The ticket did not open with the algo's parameters.");
             edit.Tickets.TicketData!.QuantityDefault = 0.02m;
-            ((LimitChaseTicketViewModel)edit.Tickets.SelectedTradeTicket!).ChaseDistance = 0.2m;
+            ((LimitChaseTicketViewModel)edit.Tickets.SelectedTradeTicket!).ChaseDistance = 0.02m;
             Assert.Equal("Create & Start", dialog.YesText);
             await dialog.YesCommand.ExecuteAsync(null);
         };
@@ -59,7 +59,7 @@ public class EditAlgoTests(ProgramFixture fixture)
             "The grid does not list the edited algo running.");
         var edited = Rows().Single(r => r.AlgoGuid != algo.GetAlgoGuid()).SessionAlgo!;
         var parameters = Assert.IsType<LimitChaseParams>(edited.GetParamsBase());
-        Assert.Equal((spot, OrderSide.Buy, 0.02m, 0.2m, 30L), (parameters.SymbolSW, parameters.OrderSide, parameters.TotalOrderQuantity, parameters.ChaseDistance, parameters.TimeIntervalSeconds));
+        Assert.Equal((spot, OrderSide.Buy, 0.02m, 0.02m, 30L), (parameters.SymbolSW, parameters.OrderSide, parameters.TotalOrderQuantity, parameters.ChaseDistance, parameters.TimeIntervalSeconds));
 
         await edited.Stop(AlgorithmStopReason.StoppedByManual);
         await algo.Stop(AlgorithmStopReason.StoppedByManual);

@@ -1,12 +1,16 @@
+using MITEVEX.Core.ViewModels.Services.Dialogs;
+using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
 using MITEVEX.Engine.Billing;
 using MITEVEX.Models.Interfaces;
+using MITEVEX.ViewModels.ViewModels.Billing;
 using MITEVEX.ViewModels.ViewModels.PremiumButton;
 
 namespace MITEVEX.ViewModels.Tests;
 
 /// <summary>
 /// What the premium button shows a signed-in user who has not paid: the trial volume left, then
-/// "used up" once the credits are gone; nothing once the billing policy is acknowledged.
+/// "used up" once the credits are gone; nothing once the billing policy is acknowledged. And the
+/// billing screen, loaded from the service for that user.
 /// </summary>
 public class BillingTests
 {
@@ -36,5 +40,25 @@ public class BillingTests
         await button.BillingPolicyUnderstoodCommand.ExecuteAsync(null);
         await Desk.Until(() => !button.HasTrialVolume && !button.TrialVolumeExpired);
         Assert.False(button.IsGuestOrTrial);
+    }
+
+    [Fact]
+    public async Task TheBillingScreenLoadsTheUnpaidAccountFromTheService()
+    {
+        await using var desk = await Desk.StartAsync();
+        await desk.SignIn("ada@example.com");
+        // As the program opens User › Billing Account, with the window's overlay registered for it.
+        using var billing = new BillingViewModel(desk.Get<IBillingCashier>(), desk.Get<IBillingWebservice>());
+        ((IServiceTarget)billing).RegisterService(typeof(IOverlayDialogService), desk.Dialogs);
+
+        // The affiliates are shown only once every billing call has answered.
+        await Desk.Until(() => billing.NumberOfAffiliates == 0);
+        Assert.Equal("ada@example.com", billing.AccountName);
+        Assert.Equal(["ada@example.com"], billing.Users);
+        // No payments made or waiting, no volume credited or traded.
+        Assert.Equal(0m, billing.PendingPayments);
+        Assert.Equal<(decimal?, decimal?)>((0m, 0m), (billing.VolumeCredited, billing.VolumeTraded));
+        Assert.False(billing.CancellationToken.IsCancellationRequested);
+        Assert.DoesNotContain(desk.Dialogs.Shown, d => (d.Content as TextMessageViewModel)?.TextMessage == "Could not load billing");
     }
 }

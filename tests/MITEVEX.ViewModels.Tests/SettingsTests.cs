@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities.FilePathService;
@@ -64,5 +65,26 @@ public class SettingsTests
 
         Assert.True(desk.Get<IUISettingsService>().GetUISettingsClone().ConfirmOrderPlacement);
         Assert.Equal(2, desk.Dialogs.Shown.Count);
+    }
+
+    [Fact]
+    public async Task PrivacyModeIsSavedWithTheOtherSettingsKeptWhenTheCurrencyListCannotBeHad()
+    {
+        // The dialog asks the exchanges for its currency list first; here none can be had.
+        await using var desk = await Desk.StartAsync(services => services.AddSingleton(Stub<ISubWay>.Create(
+            ("GetBob", () => Task.FromException<IBob>(new InvalidOperationException("No exchange for the currency list."))))));
+        desk.Dialogs.Answer = async dialog =>
+        {
+            Settings(dialog).GeneralPage.PrivacyMode = true;
+            await dialog.YesCommand.ExecuteAsync(null);
+            return null;
+        };
+
+        await SettingsViewModel.ShowUserSettingsDialog();
+
+        var ui = desk.Get<IUISettingsService>().GetUISettingsClone();
+        Assert.True(ui.PrivacyMode);
+        Assert.True(ui.DarkTheme);
+        Assert.True(ui.ConfirmOrderPlacement);
     }
 }

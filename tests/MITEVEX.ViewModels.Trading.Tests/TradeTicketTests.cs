@@ -145,7 +145,8 @@ public class TradeTicketTests
                 (wickCatcher.StalkDistance, wickCatcher.StalkSpeed) = (0.01m, 5m);
                 break;
             case LimitChaseTicketViewModel limitChase:
-                (limitChase.ChaseDistance, limitChase.ChaseSpeed) = (0.1m, 5m);
+                // 1 % in the ticket's (0-5%) box.
+                (limitChase.ChaseDistance, limitChase.ChaseSpeed) = (0.01m, 5m);
                 break;
             case POVTicketViewModel pov:
                 (pov.ParticipationRate, pov.Candence) = (0.1m, 10m);
@@ -167,5 +168,25 @@ public class TradeTicketTests
         Assert.Equal((OrderSide.Buy, 0.2m, spot.SymbolSW), (Started()!.GetParamsBase().OrderSide, Started()!.GetParamsBase().TotalOrderQuantity, Started()!.GetParamsBase().SymbolSW));
         Assert.Contains(_desk.Dialogs.Shown.Skip(shownBefore), d => d.Content is ViewModels.DMA.TradeConfirmation.TradeConfirmationViewModel);
         await Started()!.Stop(AlgorithmStopReason.StoppedByManual);
+    }
+
+    [Fact]
+    public async Task A_limit_chase_ticket_refuses_a_distance_beyond_its_five_percent_range()
+    {
+        var (_, spot) = await _desk.GetSpot();
+        var account = await _desk.LoadAccount();
+        var (window, ticket) = await _desk.OpenTicket(spot, account);
+        using var _ = window;
+        var limitChase = ticket.Tickets.TradeTickets.OfType<LimitChaseTicketViewModel>().Single();
+        ticket.Tickets.SelectedTradeTicket = limitChase;
+        ticket.Tickets.TicketData!.SelectedBuySell = BuySell.Buy;
+        ticket.Tickets.TicketData.QuantityDefault = 0.2m;
+        (limitChase.ChaseDistance, limitChase.ChaseSpeed) = (0.06m, 5m);
+
+        var (isValid, action) = await limitChase.TryGetTradeAction();
+
+        Assert.False(isValid);
+        Assert.Null(action);
+        Assert.False(limitChase.IsChaseDistanceValid);
     }
 }

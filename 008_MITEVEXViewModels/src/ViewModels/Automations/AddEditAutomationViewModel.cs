@@ -126,7 +126,9 @@ public partial class AddEditAutomationViewModel : ViewModelBase, IDoWorkDialogCo
     /// </summary>
     private void UpdateObservablesFromModel()
     {
-        Name = _automationParameters.Name;
+        // A new automation's parameters have no name yet: the box starts blank, and DoYesWork's
+        // blank-name check tells the user.
+        Name = _automationParameters.Name ?? string.Empty;
         Description = _automationParameters.Description;
 
         foreach (IConditionParameters conditionParameters in _automationParameters.ConditionParameters)

@@ -8,7 +8,7 @@ using VirtualGrid.Common;
 namespace MITEVEX.Views.Views.Automations.Cells;
 
 /// <summary>
-/// The markup reads Value.LoadState, Value.State and Value.StateUpdatedAt from the data context.
+/// The markup reads the row's Name, IsLoading and State from the cell's Value (the row view model).
 /// </summary>
 public partial class UIAutomationRepresentationNameCellView : UserControl
 {

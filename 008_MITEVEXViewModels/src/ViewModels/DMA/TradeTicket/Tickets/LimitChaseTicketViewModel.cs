@@ -231,8 +231,9 @@ public partial class LimitChaseTicketViewModel : AlgoTicketViewModelBase
             errorCount++;
         }
         
-        // The distance must be strictly greater than 0.05, so exactly 0.05 is rejected.
-        if (ChaseDistance == null || ChaseDistance <= 0.05m)
+        // The distance is a fraction in the ticket's (0-5%) range: 0 to 0.05 inclusive, so 1 %
+        // (0.01) passes and 6 % (0.06) is rejected.
+        if (ChaseDistance is null or < 0m or > 0.05m)
         {
             IsChaseDistanceValid = false;
             errorMessage = UpdateValidationMessage(nameof(ChaseDistance), "");
