@@ -725,7 +725,7 @@ namespace MITEVEX.Utilities
                 new ExchangeDetail(ExchangeName.Kraken, "API Secret", "API Key", "Name", true, false, "", true, false, false, false, false),
                 new ExchangeDetail(ExchangeName.KrakenStaking, "API Secret", "API Key", "Name", true, false, "", true, false, false, false, false),
                 new ExchangeDetail(ExchangeName.XTGlobal, "API Secret", "API Key", "Name", true, false, "", false, false, false, false, false),
-                new ExchangeDetail(ExchangeName.BybitFutures, "Secret Key", "Access Key", "Notes", true, false, "", false, true, true, true, true),
+                new ExchangeDetail(ExchangeName.Bybit, "Secret Key", "Access Key", "Notes", true, false, "", false, true, true, true, true),
                 new ExchangeDetail(ExchangeName.ZameenBahrein, "Private Key", "Public Key", "Name", true, false, "", false, false, false, false, false),
                 new ExchangeDetail(ExchangeName.CoinbasePro, "Secret", "Key ID", "Name", true, false, "", false, false, false, false, false),
                 new ExchangeDetail(ExchangeName.Bitget, "Secret Key", "API Key", "Label", true, true, "Passphrase", false, false, false, false, false),

@@ -16,6 +16,7 @@ public sealed class BybitStreams
 {
     private static readonly JsonSerializerOptions _json = new() { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
     private readonly BybitState _state;
+    private readonly ILogger<BybitStreams> _logger;
     private readonly ConcurrentDictionary<Connection, byte> _connections = new();
 
     private sealed class Connection(WebSocket socket, string? category)
@@ -29,9 +30,10 @@ public sealed class BybitStreams
         public SemaphoreSlim SendLock { get; } = new(1);
     }
 
-    public BybitStreams(BybitState state)
+    public BybitStreams(BybitState state, ILogger<BybitStreams> logger)
     {
         _state = state;
+        _logger = logger;
         _state.Changed += OnChanged;
     }
 
@@ -137,11 +139,15 @@ public sealed class BybitStreams
         }
     }
 
+    /// <summary>
+    /// A push that fails is logged and skipped: it ends neither the other sockets' pushes nor the
+    /// process (this handler is async void).
+    /// </summary>
     private async void OnChanged(BybitState.Changes changes)
     {
-        try
+        foreach (var connection in _connections.Keys)
         {
-            foreach (var connection in _connections.Keys)
+            try
             {
                 if (connection.Category != null)
                 {
@@ -152,9 +158,13 @@ public sealed class BybitStreams
                     await PushPrivate(connection, account, changes);
                 }
             }
-        }
-        catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException)
-        {
+            catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException)
+            {
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "A push to socket {Connection} failed", connection.Id);
+            }
         }
     }
 
@@ -170,7 +180,8 @@ public sealed class BybitStreams
             if (trades.Count > 0 && connection.Topics.ContainsKey("publicTrade." + instrument.Symbol))
             {
                 await Push(connection, "publicTrade." + instrument.Symbol, "snapshot",
-                    trades.Select(t => new { T = t.Time, s = instrument.Symbol, S = t.Side, v = S(t.Qty), p = S(t.Price), i = t.TradeId, BT = false }).ToList());
+                    // A dictionary, as the symbol "s" and the side "S" differ only in case, which an anonymous type's members cannot.
+                    trades.Select(t => new Dictionary<string, object> { ["T"] = t.Time, ["s"] = instrument.Symbol, ["S"] = t.Side, ["v"] = S(t.Qty), ["p"] = S(t.Price), ["i"] = t.TradeId, ["BT"] = false }).ToList());
             }
             foreach (var topic in connection.Topics.Keys.Where(t => t.StartsWith("kline.") && t.EndsWith("." + instrument.Symbol)))
             {

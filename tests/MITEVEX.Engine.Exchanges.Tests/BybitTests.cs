@@ -112,4 +112,24 @@ public class BybitTests : IClassFixture<BybitStandIn>
         await SubWayFixture.Eventually(() => account.GetPositions().Any(p => p.SymbolSW == perpetual.SymbolSW && p.QuantityExchange == -0.1m), "The position did not arrive.");
         await SubWayFixture.Eventually(() => account.GetBalances().Any(b => b.BaseCurrency == "BTC" && b.BaseCurrency_WalletBalance == 1m), "The balances did not arrive.");
     }
+
+    [Fact]
+    public async Task The_Bybit_address_wins_over_the_address_set_for_every_exchange()
+    {
+        var settingsService = _fixture.Get<IEngineSettingsService>();
+        var settings = settingsService.GetEngineSettingsClone();
+        // Nothing on this machine listens on the discard port.
+        settings.ExchangeRestBaseAddress = "http://127.0.0.1:9";
+        settingsService.UpdateTo(settings);
+        try
+        {
+            var (_, account) = await LoadAccount();
+            await SubWayFixture.Eventually(() => account.SWExchangeInfo.KeyValid, "The key was not validated on the stand-in.");
+        }
+        finally
+        {
+            settings.ExchangeRestBaseAddress = string.Empty;
+            settingsService.UpdateTo(settings);
+        }
+    }
 }

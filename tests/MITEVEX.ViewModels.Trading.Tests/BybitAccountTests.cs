@@ -10,7 +10,9 @@ using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;
+using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding;
+using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
 using MITEVEX.ViewModels.ViewModels.Instruments;
 using MITEVEX.ViewModels.ViewModels.Positions;
 using MITEVEX.ViewModels.ViewModels.WalletTransfers;
@@ -46,7 +48,8 @@ public sealed class BybitStandIn : IAsyncLifetime
 
 /// <summary>
 /// The jobs the simulated exchange has no part in, on a Bybit account of the stand-in: a
-/// position's margin, transfers between wallets and to a sub-account, and the funding history.
+/// position's margin, transfers between wallets and to a sub-account, and the funding history;
+/// and the trading jobs on a venue's own account instruments: the ticket and closing a position.
 /// </summary>
 [Collection(TradingDeskCollection.Name)]
 public class BybitAccountTests : IClassFixture<BybitStandIn>
@@ -111,6 +114,50 @@ public class BybitAccountTests : IClassFixture<BybitStandIn>
         finally
         {
             _desk.Dialogs.Answer = _ => Task.FromResult<DialogResult?>(DialogResult.Yes);
+            await grid.StopAsync();
+        }
+    }
+
+    [Fact]
+    public async Task A_limit_ticket_on_the_Bybit_perpetual_can_trade_and_places_its_order_after_confirmation()
+    {
+        var (standIn, account) = await LoadAccount();
+        var perpetual = (await _desk.SubWay.GetBob(ExchangeName.Bybit, TradingDesk.Site)).GetSWInstruments().Single(i => i.SymbolExchange == "BTCUSDT" && i.InstrumentKind == InstrumentKind.Perpetual);
+        var (window, ticket) = await _desk.OpenTicket(perpetual, account);
+        using var _ = window;
+        // The ticket's trade button shows only for an instrument the account can trade.
+        Assert.Equal((true, false), (ticket.Tickets.TicketData!.SelectedInstrument!.IsAccountInstrument, ticket.Tickets.TicketData.SelectedInstrument.IsNotTradeableOnAccount));
+        ticket.Tickets.SelectedTradeTicket = ticket.Tickets.TradeTickets.OfType<LimitOrderTicketViewModel>().Single();
+        (ticket.Tickets.TicketData.SelectedBuySell, ticket.Tickets.TicketData.QuantityDefault, ticket.Tickets.TicketData.LimitPrice) = (BuySell.Buy, 0.01m, 50_000m);
+
+        await ticket.TradeCommand.ExecuteAsync(null);
+
+        await TradingDesk.Eventually(() => _bybit.State.Read(() => standIn.Orders.Any(o => o.Instrument.Category == "linear" && o.Price == 50_000m && o.Qty == 0.01m)), "The order did not reach the exchange.");
+    }
+
+    [Fact]
+    public async Task A_Bybit_position_is_closed_at_market_from_the_positions_header()
+    {
+        var (standIn, account) = await LoadAccount();
+        var perpetual = account.GetAccountInstruments().Single(i => i.SymbolExchange == "BTCUSDT" && i.InstrumentKind == InstrumentKind.Perpetual);
+        var grid = _desk.Get<PositionsGridViewModel>();
+        await grid.InitializeAsync();
+        await account.PlaceOrder(new SWPlaceMarketOrder { SymbolSW = perpetual.SymbolSW, Quantity = 0.1m });
+        SWPositionDTOViewModel? Row() => grid.DataGrid.Rows.FirstOrDefault(r => r.ApiKeyUniqueId == account.SWExchangeInfo.KeyDTO.UniqueId && r.SymbolSW.SymbolSW == perpetual.SymbolSW);
+        await TradingDesk.Eventually(() => Row() is not null, "The position was not listed.");
+        try
+        {
+            // The header's Close Positions menu: Selected, then Market.
+            grid.DataGrid.SelectSingle(Row()!);
+            var header = Assert.IsType<PositionsTableHeaderViewModel>(grid.DataGrid.HeaderContent);
+            var selected = (MenuItemViewModel)header.ClosePositions.ClosePositionsMenu.Single(x => Equals(x.Header, "Selected"));
+            var market = selected.MenuItems!.OfType<MenuItemViewModel>().Single(x => Equals(x.Header, "Market"));
+            market.Command!.Execute(market.CommandParameter);
+
+            await TradingDesk.Eventually(() => _bybit.State.Read(() => standIn.Positions.Values.All(p => p.Instrument.Category != "linear" || p.Size == 0m)), "The position was not closed.");
+        }
+        finally
+        {
             await grid.StopAsync();
         }
     }

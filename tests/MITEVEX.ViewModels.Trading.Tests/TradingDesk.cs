@@ -94,6 +94,7 @@ public sealed class TradingDesk : IDisposable
         services.AddSingleton<PositionsDTOSource>();
         services.AddTransient<MITEVEX.ViewModels.ViewModels.Positions.PositionsGridViewModel>();
         services.AddTransient<MITEVEX.ViewModels.Widgets.TotalBalancesViewModel>();
+        services.AddTransient<MITEVEX.ViewModels.Widgets.NotionalRiskMetricViewModel>();
         _services = services.BuildServiceProvider();
 
         // As the program's start-up does once the services exist.

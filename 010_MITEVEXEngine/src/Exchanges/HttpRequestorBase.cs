@@ -79,7 +79,11 @@ namespace MITEVEX.Engine.Exchanges
         /// </summary>
         public string BASE_URL => WithConfiguredHost(Key.Site != ExchangeSite.Live ? URL_TEST : URL_LIVE);
 
-        private readonly string? _configuredBaseAddress;
+        /// <summary>
+        /// The ExchangeRestBaseAddress setting; a venue with its own address setting clears it, so
+        /// its own wins.
+        /// </summary>
+        protected string? _configuredBaseAddress;
 
         protected string WithConfiguredHost(string url)
             => string.IsNullOrEmpty(_configuredBaseAddress) || !Uri.TryCreate(url, UriKind.Absolute, out var uri) ? url : _configuredBaseAddress.TrimEnd('/') + uri.AbsolutePath.TrimEnd('/');

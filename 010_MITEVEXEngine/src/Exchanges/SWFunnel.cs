@@ -14,8 +14,8 @@ namespace MITEVEX.Engine.Exchanges
     /// <summary>
     /// Brings every loaded account together: it follows each SWExchange's balances, positions,
     /// orders and fills as they change, keeps the latest of each per account, passes the changes on
-    /// to its own subscribers, works out exposures and notional risk per account, and carries the
-    /// app, trade, transfer, margin and position-mode feedback.
+    /// to its own subscribers, works out exposures and notional risk per account and for all accounts
+    /// together, and carries the app, trade, transfer, margin and position-mode feedback.
     /// </summary>
     public class SWFunnel : ISWFunnel
     {
@@ -217,12 +217,25 @@ namespace MITEVEX.Engine.Exchanges
 
         #region Exposures and risk
 
-        public List<SWExposureDTO> GetExposures() => _followedAccounts.SelectMany(GetExposures).ToList();
+        /// <summary>
+        /// Every account's exposures. Perc_EE is each one's share of the total absolute exposure in
+        /// user currency over all accounts, so the shares of a group of rows (a coin, an exchange,
+        /// a classification) add up to that group's share of the whole.
+        /// </summary>
+        public List<SWExposureDTO> GetExposures()
+        {
+            var exposures = _followedAccounts.SelectMany(GetExposures).ToList();
+            decimal total = exposures.Sum(e => Math.Abs(e.Effective_Exposure_UC ?? 0));
+            foreach (var exposure in exposures)
+            {
+                exposure.Perc_EE = total == 0 ? null : (exposure.Effective_Exposure_UC ?? 0) / total;
+            }
+            return exposures;
+        }
 
         /// <summary>
         /// One exposure per coin of the account: what its balances hold, plus what its positions
-        /// add in their base coin. Perc_EE is the coin's share of the account's total absolute
-        /// exposure in user currency.
+        /// add in their base coin.
         /// </summary>
         private List<SWExposureDTO> GetExposures(string apiKeyUniqueId)
         {
@@ -278,15 +291,33 @@ namespace MITEVEX.Engine.Exchanges
                 exposure.Effective_Exposure = exposure.EE_FromNAV + exposure.EE_FromPositions;
                 exposure.Effective_Exposure_UC = (exposure.EE_FromNAV_UC ?? 0) + (exposure.EE_FromPositions_UC ?? 0);
             }
-            decimal total = exposures.Values.Sum(e => Math.Abs(e.Effective_Exposure_UC ?? 0));
-            foreach (var exposure in exposures.Values)
-            {
-                exposure.Perc_EE = total == 0 ? null : (exposure.Effective_Exposure_UC ?? 0) / total;
-            }
             return exposures.Values.ToList();
         }
 
-        public List<NotionalRiskMetric> GetNotionalRiskMetrics() => _followedAccounts.Select(GetNotionalRiskMetric).ToList();
+        /// <summary>
+        /// Each account's metric, and the metric of all accounts together under the empty key
+        /// (the one the notional risk widget and the Telegram home screen read): the accounts'
+        /// figures added up, and its leverage against their net asset value together.
+        /// </summary>
+        public List<NotionalRiskMetric> GetNotionalRiskMetrics()
+        {
+            var metrics = _followedAccounts.Select(GetNotionalRiskMetric).ToList();
+            var all = new NotionalRiskMetric
+            {
+                ApiKeyUniqueId = "",
+                ExchangeName = ExchangeName.All,
+                UserCurrency = _engineSettingsService.GetUserBaseCurrency(),
+                DerivativeNotional = metrics.Sum(m => m.DerivativeNotional),
+                SpotWalletBalance = metrics.Sum(m => m.SpotWalletBalance),
+                StableCoinWalletBalance = metrics.Sum(m => m.StableCoinWalletBalance),
+                FiatWalletBalance = metrics.Sum(m => m.FiatWalletBalance),
+                UPnL = metrics.Sum(m => m.UPnL),
+            };
+            decimal nav = _followedAccounts.Sum(id => _balances.TryGetValue(id, out var balances) ? balances.Values.Sum(b => b.UserCurrency_NAV ?? 0) : 0);
+            all.CustomLeverageNumber = nav == 0 ? 0 : all.DerivativeNotional / nav;
+            metrics.Add(all);
+            return metrics;
+        }
 
         /// <summary>
         /// An account's notional risk in user currency: the absolute exposure of its derivative
@@ -339,7 +370,12 @@ namespace MITEVEX.Engine.Exchanges
             {
                 if (_exposureSubscribers.Count > 0)
                 {
-                    await Notify(_exposureSubscribers, new SWExposureNotification { ApiKeyUniqueId = apiKeyUniqueId, AddedOrUpdated = GetExposures(apiKeyUniqueId) });
+                    // Every account's shares change with one account's exposure.
+                    var exposures = GetExposures();
+                    foreach (var id in exposures.Select(e => e.ApiKeyUniqueId).Append(apiKeyUniqueId).Distinct())
+                    {
+                        await Notify(_exposureSubscribers, new SWExposureNotification { ApiKeyUniqueId = id, AddedOrUpdated = exposures.Where(e => e.ApiKeyUniqueId == id).ToList() });
+                    }
                 }
                 if (_riskMetricSubscribers.Count > 0)
                 {

@@ -45,11 +45,13 @@ namespace MITEVEX.Engine.Exchanges.Bybit
             };
             URL_TEST = "https://api-testnet.bybit.com";
             URL_LIVE = "https://api.bybit.com";
-            // A configured base address (a stand-in exchange) replaces both hosts.
+            // A configured base address (a stand-in exchange) replaces both hosts, and wins over
+            // the address set for every exchange.
             string baseAddress = exchangeServicePackage.EngineSettingsService.GetEngineSettingsClone().BybitRestBaseAddress;
             if (!string.IsNullOrEmpty(baseAddress))
             {
                 URL_TEST = URL_LIVE = baseAddress.TrimEnd('/');
+                _configuredBaseAddress = null;
             }
             // Stops HttpClient from waiting for a 100-continue reply before sending a POST body.
             _httpClient.DefaultRequestHeaders.ExpectContinue = false;

@@ -10,7 +10,10 @@ namespace MITEVEX.Models.DTO.Private;
 public record AccountInstrumentDTO : SWInstrumentDTO, IAccountInstrument, IGetDTO<AccountInstrumentDTO>
 {
     public string ApiKeyUniqueId { get; set; }
-    public bool AccountInstrumentTradeable { get; set; }
+    /// <summary>
+    /// An account trades its instruments unless its venue marks one otherwise.
+    /// </summary>
+    public bool AccountInstrumentTradeable { get; set; } = true;
     public bool HedgeMode { get; set; }
     public PositionMode PositionMode { get; set; }
     public bool CanAdjustHedgeMode { get; set; }

@@ -6,8 +6,7 @@ namespace MITEVEX.Views.Views.Positions;
 public partial class PositionsTableHeaderView : UserControl
 {
     /// <summary>
-    /// Uncompiled bindings resolve by name against DataContext: Title, TotalUnrealizedPnl,
-    /// SelectedUnrealizedPnl.
+    /// Shows the view model's close-positions menus and its total and selected UPnL.
     /// </summary>
     public PositionsTableHeaderView()
     {

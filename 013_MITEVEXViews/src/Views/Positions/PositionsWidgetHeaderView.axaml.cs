@@ -6,7 +6,7 @@ namespace MITEVEX.Views.Views.Positions;
 public partial class PositionsWidgetHeaderView : UserControl
 {
     /// <summary>
-    /// Uncompiled bindings need Title and Toolbar; Toolbar.IsVisible drives toolbar visibility.
+    /// Shows the view model's widget filter and its close-positions menus.
     /// </summary>
     public PositionsWidgetHeaderView()
     {
