@@ -17,7 +17,7 @@ public class BalancesTests
     }
 
     [Fact]
-    public async Task A_bought_coin_is_listed_and_the_quote_coin_is_reduced_by_its_cost()
+    public async Task A_bought_coin_is_listed_at_its_price_and_the_quote_coin_is_reduced_by_its_cost()
     {
         var (_, spot) = await _desk.GetSpot();
         // The grid is open before the account loads, as the program's balances widget is.
@@ -33,6 +33,9 @@ public class BalancesTests
         var buy = account.GetOrders().Single();
 
         await TradingDesk.Eventually(() => Row("BTC")?.BaseCurrencyWalletBalance.Value == 0.01m, "The bought coin was not listed.");
+        // Its price in the user currency is what one coin of its NAV there is worth.
+        await TradingDesk.Eventually(() => Row("BTC")!.UserCurrencyNav.Value > 0 && Row("BTC")!.PriceInUserCurrency.Value * 0.01m == Row("BTC")!.UserCurrencyNav.Value,
+            "The bought coin's price in the user currency was not shown.");
         await TradingDesk.Eventually(() => Row("USDT")!.BaseCurrencyWalletBalance.Value == start - 0.01m * buy.AveragePrice!.Value - (buy.FeesQuoteCurrency ?? 0m),
             $"The quote coin was not reduced by the cost: {Row("USDT")!.BaseCurrencyWalletBalance.Value}");
         await grid.StopAsync();

@@ -3,6 +3,7 @@ using MITEVEX.Core.ViewModels.ViewModels.Docking;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.ViewModels.Services;
+using MITEVEX.ViewModels.ViewModels.DMA.Header;
 using MITEVEX.ViewModels.ViewModels.DMA.RecentTrades;
 using MITEVEX.ViewModels.ViewModels.Instruments;
 using MITEVEX.WebService.Models;
@@ -56,5 +57,15 @@ public class DmaSelectionTests
 
         await TradingDesk.Eventually(() => recentTrades.RecentTradesData!.Trades.Any(x => x is { Quantity: 0.003m, Side: BuySell.Buy }), "The trade was not shown.");
         await ((IDockableContent)recentTrades).StopAsync();
+    }
+
+    [Fact]
+    public async Task The_header_ticker_shows_the_simulated_instruments_24h_change()
+    {
+        var (_, spot) = await _desk.GetSpot();
+        var ticker = new TickerInformationViewModel(new InstrumentViewModel(spot, _desk.Get<IFavouriteInstrumentsService>()));
+
+        await TradingDesk.Eventually(() => ticker.PriceChange is not null, "The ticker showed no 24h change.");
+        await ticker.DisposeAsync();
     }
 }

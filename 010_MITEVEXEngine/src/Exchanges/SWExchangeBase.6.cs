@@ -291,6 +291,8 @@ public abstract partial class SWExchangeBase : ISWExchange
                 balance.UserCurrency_NAV = await balance.CurrencyConversions.CacheConversionAndReturnValue(CurrencyConverter, $"UserCurrency_NAV", balance.BaseCurrency,  balance.UserCurrency, balance.BaseCurrency_NAV, Key.ExchangeName, Key.Site);
                 balance.UserCurrency_Available = await balance.CurrencyConversions.CacheConversionAndReturnValue(CurrencyConverter, $"UserCurrency_Available", balance.BaseCurrency,  balance.UserCurrency, balance.BaseCurrency_Available, Key.ExchangeName, Key.Site);
             }
+            // One coin's price in the user currency is the NAV conversion's rate: 2 BTC worth 120,000 give 60,000.
+            balance.PriceInUserCurrency = balance.BaseCurrency_NAV is decimal nav && nav != 0 ? balance.UserCurrency_NAV / nav : null;
 
             // The timestamp is set even when conversions returned null. A failed lookup is
             // therefore not retried until the interval passes or the balance is flagged again.

@@ -296,6 +296,8 @@ namespace MITEVEX.Engine.Exchanges.SimExchange
             metadatum.Volume24HrInDefaultCurrency = ticker.Volume24h;
             metadatum.High24Hr = ticker.High24h;
             metadatum.Low24Hr = ticker.Low24h;
+            // A fraction, as the other venues give it: last 105 against a 24 h open of 100 gives 0.05.
+            metadatum.Change24Hr = ticker.Open24h != 0 ? ticker.LastPrice / ticker.Open24h - 1 : null;
             if (_swTradeMetadataSubscribers.TryGetValue(swInstrument.SymbolSW, out var subscribers))
             {
                 await NotifyChangedForTradeMetadatumWithCurrencyConversions(subscribers, metadatum.GetDTO());

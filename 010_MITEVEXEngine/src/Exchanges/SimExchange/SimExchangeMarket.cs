@@ -109,6 +109,7 @@ internal class SimExchangeMarket
             Volume24h = day.Sum(c => c.Volume),
             High24h = day.Count > 0 ? day.Max(c => c.High) : Engine.MarketPrice.Value,
             Low24h = day.Count > 0 ? day.Min(c => c.Low) : Engine.MarketPrice.Value,
+            Open24h = day.Count > 0 ? day[0].Open : Engine.MarketPrice.Value,
             TimestampUTC = DateTime.UtcNow,
         };
     }

@@ -83,6 +83,10 @@ public class SimExchangeTickerMessage
     public decimal Volume24h { get; set; }
     public decimal High24h { get; set; }
     public decimal Low24h { get; set; }
+    /// <summary>
+    /// The open of the first candle of the last 24 hours, or the last price when there is none.
+    /// </summary>
+    public decimal Open24h { get; set; }
     public DateTime TimestampUTC { get; set; }
 }
 

@@ -66,7 +66,7 @@ public partial class InstrumentSelectionView : UserControl
         };
         Grid.SetColumn(exchangeImage, 0);
         exchangeImage[!Visual.IsVisibleProperty] = new Binding("!IsLoading");
-        exchangeImage[!ExCoIcon.ExchangeNameProperty] = new Binding("ExchangeName");
+        exchangeImage[!ExCoIcon.ExchangeNameProperty] = new Binding("Exchange");
         panel.Children.Add(exchangeImage);
 
         // As the last DockPanel child it fills the leftover width and ellipsizes when space runs

@@ -316,13 +316,13 @@ public partial class TicketsView : UserControl
         });
         quickValuesBorder.Child = quickValuesGrid;
 
-        var firstQuickValueButton = CreateQuickValueButton("Trade.QuickValue1");
+        var firstQuickValueButton = CreateQuickValueButton("TicketData.QuickFillQuantity1");
         BindCornerRadius(firstQuickValueButton, "1001");
         quickValuesGrid.Children.Add(firstQuickValueButton);
-        quickValuesGrid.Children.Add(CreateQuickValueButton("Trade.QuickValue2"));
-        quickValuesGrid.Children.Add(CreateQuickValueButton("Trade.QuickValue3"));
-        quickValuesGrid.Children.Add(CreateQuickValueButton("Trade.QuickValue4"));
-        quickValuesGrid.Children.Add(CreateQuickValueButton("Trade.QuickValue5"));
+        quickValuesGrid.Children.Add(CreateQuickValueButton("TicketData.QuickFillQuantity2"));
+        quickValuesGrid.Children.Add(CreateQuickValueButton("TicketData.QuickFillQuantity3"));
+        quickValuesGrid.Children.Add(CreateQuickValueButton("TicketData.QuickFillQuantity4"));
+        quickValuesGrid.Children.Add(CreateQuickValueButton("TicketData.QuickFillQuantity5"));
 
         var clearButton = new Button { Content = "CE" };
         clearButton.Bind(Button.CommandProperty, new Binding("ClearCommand"));
