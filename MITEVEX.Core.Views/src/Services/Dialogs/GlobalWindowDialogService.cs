@@ -45,13 +45,15 @@ public class GlobalWindowDialogService : IWindowDialogService
     {
         ArgumentNullException.ThrowIfNull(content);
         var closed = new TaskCompletionSource();
+        // A window that offers maximise must be resizable too: Avalonia never maximises one that is not.
+        var canMaximise = content is GenericWindowDialogViewModel { CanMaximise: true };
         var window = new CustomWindow
         {
             DataContext = content,
             Content = content,
-            CanResize = canResize,
+            CanResize = canResize || canMaximise,
             CanMinimize = false,
-            CanMaximize = content is GenericWindowDialogViewModel { CanMaximise: true },
+            CanMaximize = canMaximise,
             ShowInTaskbar = false,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Padding = new Thickness(0, 34, 0, 0),

@@ -8,6 +8,7 @@ public partial class DashboardView : UserControl
     public DashboardView()
     {
         InitializeComponent();
+        DataTemplates.Add(new WidgetHeaderTemplate(this));
         var flyout = (PopupFlyoutBase)AddWidgetsButton.Flyout!;
         flyout.Opening += (_, _) => OnAddWidgetsOpening();
         flyout.Closed += (_, _) => OnAddWidgetsClosed();
