@@ -200,12 +200,43 @@ public class AutomationTests(ProgramFixture fixture)
         await source.AutomationManager.TryStopAndRemoveAutomation(id);
     }
 
+    [AvaloniaFact]
+    public async Task A_monitoring_automation_loaded_at_the_next_start_shows_its_name_state_and_alert_in_the_list_and_details()
+    {
+        await fixture.SignIn();
+        var other = await fixture.LoadAccount(ExchangeSite.Live);
+        string perpetual = other.GetAccountInstruments().Single(i => i.SymbolExchange == "BTCUSDT-PERP").SymbolSW;
+        var source = fixture.Get<UIAutomationRepresentationSource>();
+        var name = $"Kept {Guid.NewGuid():N}";
+        var worker = await source.AutomationManager.CreateAutomation(new AutomationParameters
+        {
+            Name = name,
+            CreationSource = OrderCreationSource.Automation,
+            ConditionParameters = [new BBOPriceConditionParameters { ExchangeName = ExchangeName.SimExchange, SymbolSW = perpetual, TargetPrice = 100_000_000m, PriceBasedConditionOperator = PriceBasedConditionOperators.GreaterThan, BBOSide = BBOSide.Bid }],
+            NotificationParameters = [new ToastNotificationParameters { ToastMessage = "Kept" }],
+        });
+        var id = (await worker.GetLatestAutomationModel()).Id;
+        Assert.True(await source.AutomationManager.StartAutomation(id));
+
+        // The next start: the engine's manager loads the saved automations, and the list and its
+        // details pane open on them.
+        var restarted = new MITEVEX.Engine.Automations.AutomationManager(fixture.Get<MITEVEX.Engine.ServicePackages.AutomationServicePackage>());
+        var automations = await OpenAutomations(new UIAutomationRepresentationSource(restarted, fixture.Get<ApiKeyWithExchangeSource>(),
+            fixture.Get<MITEVEX.Models.Interfaces.ITheCurrencyConverter>(), fixture.Get<MITEVEX.Models.Interfaces.Algos.Execution.IExecutionAlgoHelper>(), fixture.Get<DataGridConfigurationManager>()));
+        await ProgramFixture.Eventually(() => Listed(automations, name) is { State: AutomationState.Monitoring, AlertHeaderText: "Alerts (1)" }, "The list does not show the restored automation monitoring with its alert.");
+        using var details = new AutomationViewModel(automations.AutomationGrid.AutomationProvider, id, Listed(automations, name)!.AutomationWorker);
+        await ProgramFixture.Eventually(() => details.Name == name && details.LatestState == AutomationState.Monitoring && details.Notifications.Count == 1, "The details pane does not show the restored automation.");
+
+        await restarted.TryStopAndRemoveAutomation(id);
+        await source.AutomationManager.TryStopAndRemoveAutomation(id);
+    }
+
     /// <summary>
     /// The automations tab's list, as the tab opens it.
     /// </summary>
-    private async Task<AutomationsViewModel> OpenAutomations()
+    private async Task<AutomationsViewModel> OpenAutomations(UIAutomationRepresentationSource? source = null)
     {
-        var automations = new AutomationsViewModel(fixture.Get<DataGridConfigurationManager>(), fixture.Get<UIAutomationRepresentationSource>());
+        var automations = new AutomationsViewModel(fixture.Get<DataGridConfigurationManager>(), source ?? fixture.Get<UIAutomationRepresentationSource>());
         await automations.InitializeAsync();
         automations.AutomationGrid.DataGrid.ResumeUpdates();
         return automations;

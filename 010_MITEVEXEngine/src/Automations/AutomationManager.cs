@@ -257,7 +257,7 @@ namespace MITEVEX.Engine.Automations
                 try
                 {
                     var model = SWSerializer.Deserialize<AutomationModel>(await File.ReadAllTextAsync(path)) ?? throw new Exception("The file holds no automation.");
-                    await AddWorker(model);
+                    await (await AddWorker(model)).RestoreState();
                 }
                 catch (Exception ex)
                 {

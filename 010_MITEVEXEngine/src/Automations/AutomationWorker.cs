@@ -222,20 +222,38 @@ namespace MITEVEX.Engine.Automations
 
         private async Task SetState(AutomationState state)
         {
-            State = state;
+            State = AutomationModel.State = state;
             await _automationManager.SaveAutomation(this);
-            var reasons = new AutomationNotReadyReasonsDTO { State = state, AutomationNotReadyReasons = await GetAutomationNotReadyReason() };
-            await Notify(_readyStateSubscribers, reasons);
-            await Notify(_automationUpdateSubscribers, new AutomationUpdateDTO
-            {
-                State = state,
-                ConditionUpdates = _conditionWorkers.Select(c => new ConditionUpdateDTO { ConditionId = c.ConditionModelBase.Id, IsMet = c.ConditionIsMet, LastValue = c.LastValue, ConditionDistanceToTrigger = c.GetDistanceToConditionMet() }).ToList(),
-                ActionUpdates = AutomationModel.ActionsModels.Select(a => new ActionUpdateDTO { ActionId = a.Id, TimesExecuted = a.ActionResults.Count, LastState = a.ActionResults.LastOrDefault()?.GetLastKnownState() }).ToList(),
-                ActionExecutionTimesUtc = AutomationModel.ActionsExecutionTimesUtc.Keys.OrderBy(t => t).ToList(),
-                AutomationNotReadyReasons = reasons,
-            });
+            var update = await GetAutomationUpdate();
+            await Notify(_readyStateSubscribers, update.AutomationNotReadyReasons);
+            await Notify(_automationUpdateSubscribers, update);
             await _automationManager.NotifyAutomationAddUpdateRemoveChanged(AutomationModel.Id, AutomationModel, AutomationChangeType.Updated);
         }
+
+        /// <summary>
+        /// The state saved before the program closed: a monitoring automation goes on monitoring,
+        /// and one that had ended or was disabled stays so.
+        /// </summary>
+        internal async Task RestoreState()
+        {
+            if (AutomationModel.State == AutomationState.Monitoring)
+            {
+                await StartAutomationProcesses();
+            }
+            else if (AutomationModel.State is AutomationState.Completed or AutomationState.ForcedComplete or AutomationState.Expired or AutomationState.Disabled)
+            {
+                State = AutomationModel.State;
+            }
+        }
+
+        private async Task<AutomationUpdateDTO> GetAutomationUpdate() => new AutomationUpdateDTO
+        {
+            State = State,
+            ConditionUpdates = _conditionWorkers.Select(c => new ConditionUpdateDTO { ConditionId = c.ConditionModelBase.Id, IsMet = c.ConditionIsMet, LastValue = c.LastValue, ConditionDistanceToTrigger = c.GetDistanceToConditionMet() }).ToList(),
+            ActionUpdates = AutomationModel.ActionsModels.Select(a => new ActionUpdateDTO { ActionId = a.Id, TimesExecuted = a.ActionResults.Count, LastState = a.ActionResults.LastOrDefault()?.GetLastKnownState() }).ToList(),
+            ActionExecutionTimesUtc = AutomationModel.ActionsExecutionTimesUtc.Keys.OrderBy(t => t).ToList(),
+            AutomationNotReadyReasons = new AutomationNotReadyReasonsDTO { State = State, AutomationNotReadyReasons = await GetAutomationNotReadyReason() },
+        };
 
         private Task OnConditionUpdated(ConditionUpdateDTO update)
         {
@@ -296,14 +314,46 @@ namespace MITEVEX.Engine.Automations
 
         public bool SubscribeToConditionUpdate(SWSubscribeType subscribe, Func<ConditionUpdateDTO, Task> callback) => Subscribe(_conditionUpdateSubscribers, subscribe, callback);
 
-        public bool SubscribeToAutomationRevisionUpdate(SWSubscribeType subscribe, Func<AutomationRevisionUpdateDTO, Task> callback) => Subscribe(_revisionUpdateSubscribers, subscribe, callback);
+        public bool SubscribeToAutomationRevisionUpdate(SWSubscribeType subscribe, Func<AutomationRevisionUpdateDTO, Task> callback)
+            => Subscribe(_revisionUpdateSubscribers, subscribe, callback, () => Task.FromResult(new AutomationRevisionUpdateDTO { CurrentState = State, LatestRevision = AutomationModel.CurrentRevision }));
 
-        public bool SubscribeToAutomationUpdate(SWSubscribeType subscribe, Func<AutomationUpdateDTO, Task> callback) => Subscribe(_automationUpdateSubscribers, subscribe, callback);
+        public bool SubscribeToAutomationUpdate(SWSubscribeType subscribe, Func<AutomationUpdateDTO, Task> callback) => Subscribe(_automationUpdateSubscribers, subscribe, callback, GetAutomationUpdate);
 
-        public bool SubscribeToAutomationReadyStateChanged(SWSubscribeType subscribe, Func<AutomationNotReadyReasonsDTO, Task> callback) => Subscribe(_readyStateSubscribers, subscribe, callback);
+        public bool SubscribeToAutomationReadyStateChanged(SWSubscribeType subscribe, Func<AutomationNotReadyReasonsDTO, Task> callback)
+            => Subscribe(_readyStateSubscribers, subscribe, callback, async () => (await GetAutomationUpdate()).AutomationNotReadyReasons);
 
-        private static bool Subscribe<T>(ConcurrentHashSet<Func<T, Task>> subscribers, SWSubscribeType subscribe, Func<T, Task> callback)
-            => subscribe == SWSubscribeType.UnSubscribe ? subscribers.TryRemove(callback) : subscribers.Add(callback);
+        /// <summary>
+        /// A new subscriber to the revision, the state or the readiness is sent first how they stand
+        /// now, as the grid row, the details pane and its chart that open on an automation expect.
+        /// </summary>
+        private bool Subscribe<T>(ConcurrentHashSet<Func<T, Task>> subscribers, SWSubscribeType subscribe, Func<T, Task> callback, Func<Task<T>>? current = null)
+        {
+            if (subscribe == SWSubscribeType.UnSubscribe)
+            {
+                return subscribers.TryRemove(callback);
+            }
+            if (!subscribers.Add(callback))
+            {
+                return false;
+            }
+            if (current != null)
+            {
+                _ = SendCurrent(callback, current);
+            }
+            return true;
+        }
+
+        private async Task SendCurrent<T>(Func<T, Task> callback, Func<Task<T>> current)
+        {
+            try
+            {
+                await callback(await current());
+            }
+            catch (Exception ex)
+            {
+                await _automationServicePackage.Logger.Error(ex, nameof(SendCurrent));
+            }
+        }
 
         private async Task Notify<T>(ConcurrentHashSet<Func<T, Task>> subscribers, T item)
         {

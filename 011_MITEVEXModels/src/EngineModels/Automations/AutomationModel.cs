@@ -21,6 +21,11 @@ public class AutomationModel
     public DateTime? LastExecutionUtc { get; set; }
 
     /// <summary>
+    /// The worker's state when it was last saved, which it takes again when the program restarts.
+    /// </summary>
+    public AutomationState State { get; set; }
+
+    /// <summary>
     /// When the actions ran, and whether by the conditions or by hand.
     /// </summary>
     public SWConcDictionary<DateTime, AutomationActionRunType> ActionsExecutionTimesUtc { get; init; } = new();
