@@ -84,6 +84,11 @@ public static class SignInServiceApp
 
         app.MapGet("/getRequiredTermsOfService", () => SignInState.CurrentTerms);
 
+        // A value from the ConfigValues section of this service's settings (appsettings.json), or
+        // 404 for a key it does not hold.
+        app.MapGet("/getConfigValue", (string configKey) =>
+            app.Configuration[$"ConfigValues:{configKey}"] is { } value ? Results.Json(value) : Results.NotFound());
+
         app.MapGet("/refreshToken", (HttpContext context) =>
             WithAccount(context, account => Results.Json(tokens.Issue(account.User.Email))));
 

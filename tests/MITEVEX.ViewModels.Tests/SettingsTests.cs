@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+using Microsoft.Extensions.DependencyInjection;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities.FilePathService;
@@ -64,5 +66,46 @@ public class SettingsTests
 
         Assert.True(desk.Get<IUISettingsService>().GetUISettingsClone().ConfirmOrderPlacement);
         Assert.Equal(2, desk.Dialogs.Shown.Count);
+    }
+
+    [Fact]
+    public async Task Cancel_puts_the_engine_settings_file_back_as_it_was()
+    {
+        // The currency list's exchange can't be reached, as on a machine without internet.
+        await using var desk = await Desk.StartAsync(services => services.AddSingleton(Stub<ISubWay>.Create(
+            ("GetBob", () => Task.FromException<IBob>(new HttpRequestException("Name or service not known"))))));
+        var engine = desk.Get<IEngineSettingsService>();
+        var before = engine.GetEngineSettingsClone();
+        before.TelegramEnabled = true;
+        before.TelegramBotApiBaseAddress = "http://127.0.0.1:5090";
+        before.RecentApiKeyFilePaths = ["keys.json"];
+        before.TelegramSecrets.BotToken = "1:old";
+        engine.UpdateTo(before);
+        var file = FilePathService.GetEngineSettingsFilePath();
+        // The secrets are stored encrypted afresh on every save; their text is compared below.
+        static string WithoutCiphertext(string json) => Regex.Replace(json, "\"TelegramSecretsEncrpted\":\"[^\"]*\"", "");
+        var text = WithoutCiphertext(File.ReadAllText(file));
+
+        desk.Dialogs.Answer = async dialog =>
+        {
+            var settings = Settings(dialog);
+            settings.TelegramBotPage.TelegramBotToken = "2:new";
+            settings.TelegramBotPage.TelegramBotEnabled = false;
+            settings.GeneralPage.HideDustValue = 5m;
+            try
+            {
+                // The token and the switch are saved as they change.
+                await Desk.Until(() => engine.GetEngineSettingsClone().TelegramSecrets.BotToken == "2:new");
+            }
+            finally
+            {
+                await dialog.NoCommand.ExecuteAsync(null);
+            }
+            return null;
+        };
+        await SettingsViewModel.ShowUserSettingsDialog(SettingsViewPage.TelegramBot);
+
+        Assert.Equal(text, WithoutCiphertext(File.ReadAllText(file)));
+        Assert.Equal("1:old", engine.GetEngineSettingsClone().TelegramSecrets.BotToken);
     }
 }

@@ -21,8 +21,10 @@ public partial class DashboardInstrumentLinkViewModel : ViewModelBase, IDisposab
         Color = color;
         Selection = selection;
         ColorPreview = colorPreview;
+        // Compact, as a header entry: a colour nothing was picked for reads "Select an
+        // instrument", and only a colour still restoring its instrument shows as loading.
         InstrumentSelection = new InstrumentSelectionButtonViewModel(selection, apiKeyWithExchangeSource,
-            dataGridConfigurationManager, colorPreview.Dashboard);
+            dataGridConfigurationManager, colorPreview.Dashboard) { IsCompact = true };
         _subscription = selection.SelectedInstrumentChanged.Subscribe(_ => OnPropertyChanged(nameof(Symbol)));
     }
 

@@ -167,10 +167,18 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
         {
             try
             {
-                // If no instance is returned, Currencies stays empty.
-                IBob? bob = await DesktopServices.Subway.GetBob(MITEVEX.WebService.Models.ExchangeName.ST, MITEVEX.WebService.Models.ExchangeSite.Bare, true);
-                if (bob is not null)
-                    Currencies = bob.GetSWCurrencies().Select(x => x.CurrencySW).OrderBy(x => x).ToList();
+                // If no instance is returned, or the lookup fails, Currencies stays empty and the
+                // rest of the setup still runs.
+                try
+                {
+                    IBob? bob = await DesktopServices.Subway.GetBob(MITEVEX.WebService.Models.ExchangeName.ST, MITEVEX.WebService.Models.ExchangeSite.Bare, true);
+                    if (bob is not null)
+                        Currencies = bob.GetSWCurrencies().Select(x => x.CurrencySW).OrderBy(x => x).ToList();
+                }
+                catch (Exception ex)
+                {
+                    await GlobalServices.Logger.Error(ex);
+                }
 
                 // "-" is shown when no user is signed in.
                 ActiveUser = DesktopServices.Credentials.SignedInUser?.Email ?? "-";

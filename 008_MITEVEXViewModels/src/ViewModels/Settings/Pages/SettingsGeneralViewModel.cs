@@ -23,7 +23,11 @@ public sealed class SettingsGeneralViewModel : SettingsPageViewModel
 
     public string IpCountry => Settings.IPLocation;
 
-    public List<string> Currencies => Settings.Currencies;
+    /// <summary>
+    /// Null until the currency list has arrived: the list comes after the page is shown, and a
+    /// currency picker keeps its selected currency only while it has no list at all.
+    /// </summary>
+    public List<string>? Currencies => Settings.Currencies.Count == 0 ? null : Settings.Currencies;
 
     public string SelectedCurrency
     {

@@ -163,6 +163,9 @@ public enum ExchangeName
   BYBIT = Bybit,
   COINBASE = Coinbase,
   DERIBIT = Deribit,
+  // The default DMA dashboard's exchange. Here, and ST below, placed where ToString still
+  // prints SimExchange as Simulated and CoinGecko as CoinGecko.
+  Nasdaq = SimExchange,
   HYPERLIQUID = Hyperliquid,
   KRAKEN_SPOT = KrakenSpot,
   LIGHTER = Lighter,
@@ -179,6 +182,8 @@ public enum ExchangeName
   Kraken_Futures = KrakenFutures,
   Bitmex = BitMEX,
   Ftx = FTX,
+  // The settings' user-currency list.
+  ST = CoinGecko,
   UNKNOWN = None,
   Simulator = SimExchange,
   Cloud_General_EmergencyAccess = 50,
@@ -215,10 +220,11 @@ public enum ExchangeName
   SwarmMurkyOff = 81,
   SmartAlgos6000 = 82,
   SmartAlgos7000 = 83,
-  ST = 84,
+  /// <summary>
+  /// 84 and 87 are unassigned.
+  /// </summary>
   BinanceCoinM = 85,
   NewDelhi = 86,
-  Nasdaq = 87,
   Ixnoren = 88,
   DeribitBrk = 89,
   DeribitTestnet = 90,

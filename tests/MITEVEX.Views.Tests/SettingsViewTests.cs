@@ -1,0 +1,41 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
+using MITEVEX.Models.Interfaces;
+using MITEVEX.ViewModels.Tests;
+using MITEVEX.ViewModels.ViewModels.Settings;
+using MITEVEX.Views.Views.Settings;
+
+namespace MITEVEX.Views.Tests;
+
+public class SettingsViewTests
+{
+    [AvaloniaFact]
+    public async Task A_bot_token_typed_and_Enabled_switched_on_the_Telegram_page_are_saved()
+    {
+        await using var desk = await Desk.StartAsync();
+        var opened = new TaskCompletionSource<GenericDialogViewModel>();
+        desk.Dialogs.Answer = dialog =>
+        {
+            opened.SetResult(dialog);
+            return Task.FromResult<DialogResult?>(null);
+        };
+        var showing = SettingsViewModel.ShowUserSettingsDialog(SettingsViewPage.TelegramBot);
+        var dialog = await opened.Task;
+
+        var window = new Window { Content = new SettingsView { DataContext = dialog.Content }, Width = 985, Height = 870 };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var page = window.GetVisualDescendants().OfType<SettingsTelegramBotView>().Single();
+        page.GetVisualDescendants().OfType<TextBox>().First().Text = "123:abc";
+        page.GetVisualDescendants().OfType<ToggleSwitch>().First().IsChecked = true;
+        await dialog.YesCommand.ExecuteAsync(null);
+        await showing;
+
+        var engine = desk.Get<IEngineSettingsService>().GetEngineSettingsClone();
+        Assert.Equal("123:abc", engine.TelegramSecrets.BotToken);
+        Assert.True(engine.TelegramEnabled);
+    }
+}
