@@ -167,9 +167,8 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
         {
             try
             {
-                // If no instance is returned, or none can be had, Currencies stays empty and the
-                // settings below still load: otherwise the dialog would show, and save, the
-                // observables' defaults (Dark Theme off among them).
+                // If no instance is returned, or the lookup fails, Currencies stays empty and the
+                // rest of the setup still runs.
                 try
                 {
                     IBob? bob = await DesktopServices.Subway.GetBob(MITEVEX.WebService.Models.ExchangeName.ST, MITEVEX.WebService.Models.ExchangeSite.Bare, true);
@@ -178,7 +177,7 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
                 }
                 catch (Exception ex)
                 {
-                    await GlobalServices.Logger.Error_UI(ex);
+                    await GlobalServices.Logger.Error(ex);
                 }
 
                 // "-" is shown when no user is signed in.
