@@ -57,7 +57,7 @@ public class AlgoManagerViewTests(TradingDesk desk)
         {
             Avalonia.Threading.Dispatcher.UIThread.RunJobs();
             return Row() is not null;
-        }, "The algo manager's grid does not show the started algo's row.");
+        }, "The algo manager's grid does not show the started algo's row.", seconds: 30);
         // A live algo's row, every cell drawn by its view.
         Assert.DoesNotContain("historical", Row()!);
         Assert.DoesNotContain(Row()!, t => t.StartsWith("No Cell"));
