@@ -19,6 +19,7 @@ using TEMImage.Shared.Paths;
 using TEMImage.Shared.UI.Pages.Main;
 using TEMImage.Shared.Utilities;
 using TEMImage.Tests.Results;
+using static TEMImage.Tests.Start.ProgramStartTests;
 
 namespace TEMImage.Tests.Data;
 
@@ -33,19 +34,6 @@ public sealed class ImportDialogTests : IDisposable
     private readonly string[] _savedPaths = [ApplicationPaths.ApplicationFileDirectory, ApplicationPaths.ApplicationSettingsPath];
     private IHost? _host;
     private Window? _mainWindow;
-
-    private static async Task<T> WaitForAsync<T>(Func<T?> find) where T : class
-    {
-        for (var waited = 0; waited < 15_000; waited += 20)
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (find() is { } found)
-                return found;
-            await Task.Delay(20);
-        }
-
-        throw new TimeoutException($"No {typeof(T).Name} appeared.");
-    }
 
     /// <summary>
     /// Three soundings on line 1 with their station files, the line file and the controller's

@@ -66,7 +66,7 @@ public sealed class ProgramStartTests : IAsyncLifetime
         Environment.SetEnvironmentVariable(name, value);
     }
 
-    private static async Task<T> WaitForAsync<T>(Func<T?> find) where T : class
+    internal static async Task<T> WaitForAsync<T>(Func<T?> find) where T : class
     {
         for (var waited = 0; waited < 15_000; waited += 20)
         {
