@@ -15,7 +15,7 @@ public enum PaymentStatus
   // Names other parts of the program give these values, and values only they use.
   Paid = Confirmed,
   Completed = Confirmed,
-  NotConfirmed = WaitingForPayment,
+  NotConfirmed = Noticed,
   confirming = Noticed,
   paid = Confirmed,
   PaymentIncomplete = PartiallyPaid,
