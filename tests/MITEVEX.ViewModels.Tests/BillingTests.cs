@@ -3,6 +3,7 @@ using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
 using MITEVEX.Engine.Billing;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.ViewModels.ViewModels.Billing;
+using MITEVEX.ViewModels.ViewModels.Billing.PaymentViewModels;
 using MITEVEX.ViewModels.ViewModels.PremiumButton;
 
 namespace MITEVEX.ViewModels.Tests;
@@ -10,7 +11,7 @@ namespace MITEVEX.ViewModels.Tests;
 /// <summary>
 /// What the premium button shows a signed-in user who has not paid: the trial volume left, then
 /// "used up" once the credits are gone; nothing once the billing policy is acknowledged. And the
-/// billing screen, loaded from the service for that user.
+/// billing screen, loaded from the service for that user, and a payment made from it.
 /// </summary>
 public class BillingTests
 {
@@ -60,5 +61,35 @@ public class BillingTests
         Assert.Equal<(decimal?, decimal?)>((0m, 0m), (billing.VolumeCredited, billing.VolumeTraded));
         Assert.False(billing.CancellationToken.IsCancellationRequested);
         Assert.DoesNotContain(desk.Dialogs.Shown, d => (d.Content as TextMessageViewModel)?.TextMessage == "Could not load billing");
+    }
+
+    [Fact]
+    public async Task APaymentRequestStillWaitingStaysOnItsPaymentPage()
+    {
+        await using var desk = await Desk.StartAsync();
+        await desk.SignIn("ada@example.com");
+        await desk.Get<Cashier>().UpdateMinAmountDue();
+        using var billing = new BillingViewModel(desk.Get<IBillingCashier>(), desk.Get<IBillingWebservice>());
+        ((IServiceTarget)billing).RegisterService(typeof(IOverlayDialogService), desk.Dialogs);
+        await Desk.Until(() => billing.NumberOfAffiliates == 0);
+
+        // Make Payment opens the payment window, which the user leaves open; its overlays show in it.
+        desk.Dialogs.Answer = _ => Task.FromResult<DialogResult?>(null);
+        billing.MakePaymentCommand.Execute(null);
+        await Desk.Until(() => desk.Dialogs.Shown.Any(d => d.Content is MainPaymentViewModel));
+        var window = desk.Dialogs.Shown.Single(d => d.Content is MainPaymentViewModel);
+        var payment = (MainPaymentViewModel)window.Content;
+        ((IServiceTarget)payment).RegisterService(typeof(IOverlayDialogService), desk.Dialogs);
+        await Desk.Until(() => payment.CurrentViewModel is SelectPaymentCurrencyViewModel);
+        await ((SelectPaymentCurrencyViewModel)payment.CurrentViewModel!).SelectPaymentCoinCommand.ExecuteAsync("USDT");
+        ((CreatePaymentViewModel)payment.CurrentViewModel!).CreatePaymentAddressCommand.Execute(null);
+
+        // The stand-in keeps the request waiting: the page polls it as it opens and every 3 s, and stays.
+        await Desk.Until(() => payment.CurrentViewModel is ViewPaymentViewModel);
+        var page = payment.CurrentViewModel;
+        await Task.Delay(4000);
+        Assert.Same(page, payment.CurrentViewModel);
+        Assert.Equal("One Time USDT Payment Address", payment.Title);
+        window.Close(DialogResult.Cancel);
     }
 }
