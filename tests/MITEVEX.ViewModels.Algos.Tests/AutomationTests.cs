@@ -5,6 +5,7 @@ using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.Automations;
+using MITEVEX.Models.EngineModels.Automations.Actions.CreationParameters;
 using MITEVEX.Models.EngineModels.Automations.Conditions.CreationParameters;
 using MITEVEX.Models.EngineModels.Automations.Notifications.CreationParameters;
 using MITEVEX.ViewModels.Models;
@@ -226,6 +227,38 @@ public class AutomationTests(ProgramFixture fixture)
         await ProgramFixture.Eventually(() => Listed(automations, name) is { State: AutomationState.Monitoring, AlertHeaderText: "Alerts (1)" }, "The list does not show the restored automation monitoring with its alert.");
         using var details = new AutomationViewModel(automations.AutomationGrid.AutomationProvider, id, Listed(automations, name)!.AutomationWorker);
         await ProgramFixture.Eventually(() => details.Name == name && details.LatestState == AutomationState.Monitoring && details.Notifications.Count == 1, "The details pane does not show the restored automation.");
+
+        await restarted.TryStopAndRemoveAutomation(id);
+        await source.AutomationManager.TryStopAndRemoveAutomation(id);
+    }
+
+    [AvaloniaFact]
+    public async Task An_automation_restored_before_its_trade_actions_account_is_loaded_monitors_once_the_account_loads()
+    {
+        await fixture.SignIn();
+        var other = await fixture.LoadAccount(ExchangeSite.Live);
+        string perpetual = other.GetAccountInstruments().Single(i => i.SymbolExchange == "BTCUSDT-PERP").SymbolSW;
+        // The account's key is in the key file, but the user has not loaded it.
+        var key = await fixture.Keys.AddKey(new ApiKeyFullDTO { ExchangeName = ExchangeName.SimExchange, Site = ExchangeSite.Live, AccountName = $"Test {Guid.NewGuid():N}"[..9], Id = "simulated", Secret = "simulated" });
+        var source = fixture.Get<UIAutomationRepresentationSource>();
+        var worker = await source.AutomationManager.CreateAutomation(new AutomationParameters
+        {
+            Name = $"Waits {Guid.NewGuid():N}",
+            CreationSource = OrderCreationSource.Automation,
+            ConditionParameters = [new BBOPriceConditionParameters { ExchangeName = ExchangeName.SimExchange, SymbolSW = perpetual, TargetPrice = 100_000_000m, PriceBasedConditionOperator = PriceBasedConditionOperators.GreaterThan, BBOSide = BBOSide.Bid }],
+            ActionParameters = [new PlaceOrderActionParameters { Account = key, PlaceOrder = new SWPlaceMarketOrder { SymbolSW = perpetual, Quantity = 0.001m } }],
+        });
+        var id = (await worker.GetLatestAutomationModel()).Id;
+        Assert.False(await source.AutomationManager.StartAutomation(id));
+
+        // The next start: the saved automation is loaded before the user loads the keys.
+        var restarted = new MITEVEX.Engine.Automations.AutomationManager(fixture.Get<MITEVEX.Engine.ServicePackages.AutomationServicePackage>());
+        await restarted.GetAutomationWorkers();
+        var restored = restarted.AutomationsWorkers.Single(w => w.AutomationModel.Id == id);
+        Assert.Equal(AutomationState.ActionsNotReady, restored.State);
+
+        await fixture.SubWay.LoadKey(key);
+        await ProgramFixture.Eventually(() => restored.State == AutomationState.Monitoring, "The restored automation did not start once its account loaded.");
 
         await restarted.TryStopAndRemoveAutomation(id);
         await source.AutomationManager.TryStopAndRemoveAutomation(id);

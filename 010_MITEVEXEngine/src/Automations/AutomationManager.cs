@@ -6,6 +6,7 @@ using MITEVEX.Engine.ServicePackages;
 using MITEVEX.Engine.Time;
 using MITEVEX.Engine.Utilities;
 using MITEVEX.Models.DTO.Private;
+using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.Automations;
 using MITEVEX.Models.EngineModels.Automations.Actions;
 using MITEVEX.Models.EngineModels.Automations.Actions.CreationParameters;
@@ -38,6 +39,20 @@ namespace MITEVEX.Engine.Automations
         public AutomationManager(AutomationServicePackage automationServicePackage) : base(automationServicePackage)
         {
             _loaded = Task.Run(LoadAutomations);
+            _automationServicePackage.SubWay.SubscribeToSWExchangeLoadProgress(SWSubscribeType.Subscribe, OnSWExchangeLoadProgress);
+        }
+
+        /// <summary>
+        /// An automation that was started while its actions' accounts were not loaded starts
+        /// monitoring once they are.
+        /// </summary>
+        private async Task OnSWExchangeLoadProgress(SWExchangeLoadProgressDTO progress)
+        {
+            await _loaded;
+            foreach (var worker in _workers.Values.Where(w => w.State == AutomationState.ActionsNotReady && w.ActionWorkers.All(a => a.GetAutomationNotReadyReason().Count == 0)))
+            {
+                await worker.StartAutomationProcesses();
+            }
         }
 
         public List<AutomationWorker> AutomationsWorkers => _workers.ValuesList;

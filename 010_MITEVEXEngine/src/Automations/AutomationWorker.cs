@@ -231,12 +231,12 @@ namespace MITEVEX.Engine.Automations
         }
 
         /// <summary>
-        /// The state saved before the program closed: a monitoring automation goes on monitoring,
-        /// and one that had ended or was disabled stays so.
+        /// The state saved before the program closed: a monitoring automation, or one waiting for
+        /// its actions' accounts, is started again, and one that had ended or was disabled stays so.
         /// </summary>
         internal async Task RestoreState()
         {
-            if (AutomationModel.State == AutomationState.Monitoring)
+            if (AutomationModel.State is AutomationState.Monitoring or AutomationState.ActionsNotReady)
             {
                 await StartAutomationProcesses();
             }
