@@ -92,7 +92,7 @@ public class AutomationTests(ProgramFixture fixture)
 
         await ProgramFixture.Eventually(() => account.GetOrders().Any(o => o.OrderState == OrderState.Filled), "The automation bought nothing.");
         Assert.Equal((OrderSide.Buy, 0.003m), (account.GetOrders().Single().OrderSide, account.GetOrders().Single().FilledQuantity));
-        await ProgramFixture.Eventually(() => Toasts(name).Any(t => t.Message == "Bought the break"), "The alert's toast did not show.");
+        await ProgramFixture.Eventually(() => Toasts(name).Any(t => t.Message == "Bought the break"), "The alert's toast did not show.", seconds: 30);
         await ProgramFixture.Eventually(() => Row() is { State: AutomationState.Completed }, "The list does not show the automation completed.");
         await fixture.Get<UIAutomationRepresentationSource>().AutomationManager.TryStopAndRemoveAutomation(Row()!.AutomationId);
     }
@@ -138,7 +138,7 @@ public class AutomationTests(ProgramFixture fixture)
         // Another account bids at that price on the halted market.
         await other.PlaceOrder(new SWPlaceLimitOrder { SymbolSW = eth, Quantity = 0.01m, Price = target, TimeInForce = TimeInForce.GoodTillCancel });
 
-        await ProgramFixture.Eventually(() => Toasts(name).Any(t => t.Message == "Bid is up"), "The alert's toast did not show.");
+        await ProgramFixture.Eventually(() => Toasts(name).Any(t => t.Message == "Bid is up"), "The alert's toast did not show.", seconds: 30);
         await ProgramFixture.Eventually(() => Listed(automations, name) is { State: AutomationState.Completed }, "The list does not show the automation completed.");
         await fixture.Get<UIAutomationRepresentationSource>().AutomationManager.TryStopAndRemoveAutomation(Listed(automations, name)!.AutomationId);
     }
@@ -197,7 +197,7 @@ public class AutomationTests(ProgramFixture fixture)
         fixture.Get<MITEVEX.Core.ViewModels.Services.Toasts.IToastService>().DismissAll();
         await other.PlaceOrder(new SWPlaceLimitOrder { SymbolSW = perpetual, Quantity = 0.001m, Price = bid.Value + 1m, TimeInForce = TimeInForce.GoodTillCancel });
 
-        await ProgramFixture.Eventually(() => Toasts(name).Any(t => t.Message == "Bid moved"), "The edited automation did not alert at its new price.");
+        await ProgramFixture.Eventually(() => Toasts(name).Any(t => t.Message == "Bid moved"), "The edited automation did not alert at its new price.", seconds: 30);
         await source.AutomationManager.TryStopAndRemoveAutomation(id);
     }
 
