@@ -32,9 +32,8 @@ public class TaskManagerTests
         foreach (var subscriber in subscribers)
             await subscriber(snapshot);
 
-        await Desk.Until(() => widget.CPUUsage.Utilisation == 12.5m);
-        Assert.Equal(40m, widget.CPUUsage.ThreadCount);
-        Assert.Equal(3m, widget.CPUUsage.Latency);
+        // The widget sets the figures one after another on the update's thread.
+        await Desk.Until(() => widget.CPUUsage.Utilisation == 12.5m && widget.CPUUsage.ThreadCount == 40m && widget.CPUUsage.Latency == 3m);
         // The process has been up a while.
         await Desk.Until(() => widget.CPUUsage.UpTime > TimeSpan.Zero);
         await widget.StopAsync();
