@@ -78,6 +78,11 @@ public sealed class ImportDialogTests : IDisposable
         var viewModel = Assert.IsType<DataImportDialogViewModel>(dialog.DataContext);
         await WaitForAsync(() => viewModel.CanImport && viewModel.SelectedFile != null ? viewModel : null);
         Assert.Equal(("Fjord", "tTEM"), (viewModel.ProjectName, viewModel.Instrument));
+        // The grown form scrolls inside the window's maximum height; the footer's Import stays within the window.
+        Dispatcher.UIThread.RunJobs();
+        var import = dialog.GetVisualDescendants().OfType<Button>().Single(b => b.IsEffectivelyVisible && b.Command == viewModel.ImportFolderCommand);
+        var importBounds = new Rect(import.TranslatePoint(default, dialog)!.Value, import.Bounds.Size);
+        Assert.True(dialog.Bounds.Contains(importBounds), $"Import at {importBounds}, window {dialog.Bounds}");
         await viewModel.ImportFolderCommand.ExecuteAsync(null);
         Dispatcher.UIThread.RunJobs();
         Assert.True(viewModel.IsImportComplete);

@@ -106,7 +106,7 @@ public partial class DataImportDialogView : Window
 
         border.Child = new Grid
         {
-            RowDefinitions = new RowDefinitions("Auto,Auto,Auto"),
+            RowDefinitions = new RowDefinitions("Auto,*,Auto"),
             Children = { backdrop, CreateTopPanel(), CreateScrollArea(), CreateFooter() },
         };
         return border;
