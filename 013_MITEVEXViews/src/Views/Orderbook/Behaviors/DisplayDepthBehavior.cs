@@ -18,7 +18,7 @@ public class DisplayDepthBehavior : LegacyAttachedToVisualTreeBehavior<Control>
         AvaloniaProperty.Register<DisplayDepthBehavior, double>(nameof(ItemSize));
 
     public static readonly StyledProperty<int> PotentialDisplayDepthProperty =
-        AvaloniaProperty.Register<DisplayDepthBehavior, int>(nameof(PotentialDisplayDepth), defaultBindingMode: BindingMode.TwoWay);
+        AvaloniaProperty.Register<DisplayDepthBehavior, int>(nameof(PotentialDisplayDepth), defaultBindingMode: BindingMode.OneWayToSource);
 
     public double ItemSize
     {
