@@ -78,7 +78,7 @@ public class FavouriteInstrumentsService : IFavouriteInstrumentsService
 
         var btcusdtBybit = new FavouriteItem
         {
-            UniqueId = 2014486538,
+            UniqueId = ExchangeName.Bybit.GetSWInstrumentHash(ExchangeSite.International, "BTCUSDT-Perp(USDT)"),
             SymbolSW = "BTCUSDT-Perp(USDT)",
             SymbolExchange = "BTCUSDT",
             ExchangeName = ExchangeName.Bybit,
@@ -95,7 +95,7 @@ public class FavouriteInstrumentsService : IFavouriteInstrumentsService
 
         var ethusdtBybit = new FavouriteItem
         {
-            UniqueId = 2070463230,
+            UniqueId = ExchangeName.Bybit.GetSWInstrumentHash(ExchangeSite.International, "ETHUSDT-Perp(USDT)"),
             SymbolSW = "ETHUSDT-Perp(USDT)",
             SymbolExchange = "ETHUSDT",
             ExchangeName = ExchangeName.Bybit,
@@ -112,7 +112,7 @@ public class FavouriteInstrumentsService : IFavouriteInstrumentsService
 
         var solusdtBybit = new FavouriteItem
         {
-            UniqueId = -1038112623,
+            UniqueId = ExchangeName.Bybit.GetSWInstrumentHash(ExchangeSite.International, "SOLUSDT-Perp(USDT)"),
             SymbolSW = "SOLUSDT-Perp(USDT)",
             SymbolExchange = "SOLUSDT",
             ExchangeName = ExchangeName.Bybit,
@@ -129,7 +129,7 @@ public class FavouriteInstrumentsService : IFavouriteInstrumentsService
 
         var btcusdcBybit = new FavouriteItem
         {
-            UniqueId = -1483531934,
+            UniqueId = ExchangeName.Lighter.GetSWInstrumentHash(ExchangeSite.International, "BTCUSDC-Perp(USDC)"),
             SymbolSW = "BTCUSDC-Perp(USDC)",
             SymbolExchange = "BTC-USDC",
             ExchangeName = ExchangeName.Lighter,
