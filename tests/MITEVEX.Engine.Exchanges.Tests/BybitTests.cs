@@ -114,6 +114,21 @@ public class BybitTests : IClassFixture<BybitStandIn>
     }
 
     [Fact]
+    public async Task A_trade_made_before_the_subscription_gives_the_last_price_at_once()
+    {
+        var bob = await _fixture.SubWay.GetBob(ExchangeName.Bybit, SubWayFixture.Site);
+        var perpetual = bob.GetSWInstruments().Single(i => i.SymbolExchange == "ETHUSDT" && i.InstrumentKind == InstrumentKind.Perpetual);
+        var order = _bybit.State.PlaceOrder(_bybit.State.AddAccount("taker").Account, new BybitState.PlaceRequest("linear", "ETHUSDT", "Buy", "Market", 0.1m, null, null, null, 0, false));
+
+        var received = new TaskCompletionSource<SWTradeDTO>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Task OnTrade(SWTradeDTO trade) { received.TrySetResult(trade); return Task.CompletedTask; }
+        await bob.SubscribeToSWTrades(SWSubscribeType.Subscribe, perpetual.SymbolSW, OnTrade);
+        var last = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await bob.SubscribeToSWTrades(SWSubscribeType.Unsubscribe, perpetual.SymbolSW, OnTrade);
+        Assert.Equal(order.AvgPrice, last.Price);
+    }
+
+    [Fact]
     public async Task The_Bybit_address_wins_over_the_address_set_for_every_exchange()
     {
         var settingsService = _fixture.Get<IEngineSettingsService>();

@@ -149,8 +149,21 @@ namespace MITEVEX.Engine.Exchanges.Bybit
         protected override Task SubscribeToCurrencyConverterPriceInternal(SWSubscribeType subscribeType, SWInstrument swInstrument)
             => Provider.SubscribeToTicker(subscribeType, Category(swInstrument), swInstrument.SymbolExchange, Handler<Bybit_Ticker>("converter", swInstrument, OnTickerForCurrencyConverter));
 
-        protected override Task SubscribeToTradesInternal(SWSubscribeType subscribeType, SWInstrument swInstrument)
-            => Provider.SubscribeToTrades(subscribeType, Category(swInstrument), swInstrument.SymbolExchange, Handler<Bybit_PublicTrade>("trades", swInstrument, OnTrade));
+        /// <summary>
+        /// The latest trade over REST comes first, so a market that has not traded since still has
+        /// a last price; the stream's trades follow.
+        /// </summary>
+        protected override async Task SubscribeToTradesInternal(SWSubscribeType subscribeType, SWInstrument swInstrument)
+        {
+            if (subscribeType == SWSubscribeType.Subscribe)
+            {
+                foreach (var trade in (await Provider.GetRecentTrades(Category(swInstrument), swInstrument.SymbolExchange)).Take(1))
+                {
+                    await OnTrade(swInstrument, trade);
+                }
+            }
+            await Provider.SubscribeToTrades(subscribeType, Category(swInstrument), swInstrument.SymbolExchange, Handler<Bybit_PublicTrade>("trades", swInstrument, OnTrade));
+        }
 
         /// <summary>
         /// The book exists before the subscription, so the first snapshot has somewhere to land, and
