@@ -136,6 +136,21 @@ public class SimExchangeTradingTests
     }
 
     [Fact]
+    public async Task A_positions_mark_and_unrealised_pnl_follow_the_market_without_an_order_of_its_own()
+    {
+        var (bob, _, perpetual) = await GetInstruments();
+        var account = await _fixture.LoadAccount();
+        await account.PlaceOrder(new SWPlaceMarketOrder { SymbolSW = perpetual.SymbolSW, Quantity = 0.1m });
+        var book = await GetBook(bob, perpetual);
+
+        // Another account's bid inside the spread moves the mid, the mark.
+        decimal ask = book.Offers[0].Price!.Value, bid = ask - perpetual.PriceStepSize!.Value, mark = (bid + ask) / 2;
+        await (await _fixture.LoadAccount()).PlaceOrder(new SWPlaceLimitOrder { SymbolSW = perpetual.SymbolSW, Quantity = 0.01m, Price = bid, TimeInForce = TimeInForce.GoodTillCancel });
+
+        await SubWayFixture.Eventually(() => account.GetPositions().Single() is var p && p.MarkPriceQuoteCurrency == mark && p.UnrealisedPnLQuoteCurrency == 0.1m * (mark - p.EntryPriceQuoteCurrency), "The position's mark did not follow the market.");
+    }
+
+    [Fact]
     public async Task Changes_the_leverage_of_a_perpetual()
     {
         var (_, _, perpetual) = await GetInstruments();

@@ -15,9 +15,9 @@ namespace MITEVEX.Engine.Exchanges.SimExchange
     /// One account on the simulated exchange as the engine trades it. Orders, fills, balances and
     /// positions are loaded when the account starts and then follow the exchange's order stream:
     /// each order update brings its fills, and the balances and positions the fills changed are read
-    /// again. The replies to placing, amending and cancelling are applied at once as well, so the
-    /// account is current when a trading call returns. The exchange keeps one wallet per currency
-    /// for spot and perpetuals alike.
+    /// again, as they are on each price of an instrument the account holds. The replies to placing,
+    /// amending and cancelling are applied at once as well, so the account is current when a trading
+    /// call returns. The exchange keeps one wallet per currency for spot and perpetuals alike.
     /// </summary>
     public class SimExchangeSWExchange : SWExchangeBase
     {
@@ -504,7 +504,17 @@ namespace MITEVEX.Engine.Exchanges.SimExchange
             }
             await NotifyBalancesChanged();
             await NotifyPositionsChanged();
+            foreach (var symbolSW in _positions.Values.Select(p => p.SymbolSW).Distinct())
+            {
+                await Bob.SubscribeToSWPrices(SWSubscribeType.Subscribe, symbolSW, OnMarketPrice);
+            }
         }
+
+        /// <summary>
+        /// The market moves the mark, unrealised PnL and value of the account's positions as a
+        /// venue's position stream does: each price of an instrument held reads them again.
+        /// </summary>
+        private Task OnMarketPrice(SWPriceDTO price) => RefreshBalancesAndPositions();
 
         private void ApplyBalances(List<SimExchangeBalanceMessage> balances)
         {
@@ -632,6 +642,10 @@ namespace MITEVEX.Engine.Exchanges.SimExchange
         public override void Dispose()
         {
             _ = Sim.SubscribeToOrders(SWSubscribeType.Unsubscribe, OnOrderUpdate);
+            foreach (var symbolSW in _positions.Values.Select(p => p.SymbolSW).Distinct())
+            {
+                _ = Bob.SubscribeToSWPrices(SWSubscribeType.Unsubscribe, symbolSW, OnMarketPrice);
+            }
             base.Dispose();
         }
     }
