@@ -129,6 +129,24 @@ public class BybitTests : IClassFixture<BybitStandIn>
     }
 
     [Fact]
+    public async Task A_trade_that_takes_the_best_ask_level_leaves_only_priced_levels_in_the_book()
+    {
+        var bob = await _fixture.SubWay.GetBob(ExchangeName.Bybit, SubWayFixture.Site);
+        var perpetual = bob.GetSWInstruments().Single(i => i.SymbolExchange == "ETHUSDT" && i.InstrumentKind == InstrumentKind.Perpetual);
+        var standInPerpetual = _bybit.State.FindInstrument("linear", "ETHUSDT")!;
+        var bestAsk = _bybit.State.Read(() => _bybit.State.BestAsk(standInPerpetual));
+
+        var received = new TaskCompletionSource<OrderBookSnapshot>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var subscription = new SWOrderBookSubscription(b => { if (b.Offers.FirstOrDefault()?.Price > bestAsk) received.TrySetResult(b); return Task.CompletedTask; }, perpetual, CurrencyType.Base);
+        await bob.SubscribeToSWFullOrderBook(SWSubscribeType.Subscribe, perpetual.SymbolSW, subscription);
+        // A level's whole size (1,000 steps): the best ask goes, so the asks are one level fewer than the bids.
+        _bybit.State.PlaceOrder(_bybit.State.AddAccount("sweeper").Account, new BybitState.PlaceRequest("linear", "ETHUSDT", "Buy", "Market", 10m, null, null, null, 0, false));
+        var book = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await bob.SubscribeToSWFullOrderBook(SWSubscribeType.Unsubscribe, perpetual.SymbolSW, subscription);
+        Assert.All(book.Bids.Concat(book.Offers), level => Assert.NotNull(level.Price));
+    }
+
+    [Fact]
     public async Task The_Bybit_address_wins_over_the_address_set_for_every_exchange()
     {
         var settingsService = _fixture.Get<IEngineSettingsService>();

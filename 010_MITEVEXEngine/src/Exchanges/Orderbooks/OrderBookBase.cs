@@ -8,8 +8,9 @@ namespace MITEVEX.Engine.Components.Orderbooks
     /// <summary>
     /// A bob's local copy of one instrument's book, built from a full snapshot and kept by level
     /// updates. Until a snapshot arrives, and after it is marked invalid, updates are refused and
-    /// no snapshot is given out; marking it invalid asks the bob to refresh it. A compact book gives
-    /// out only its levels; otherwise the snapshot is padded to OrderBookSize with empty levels.
+    /// no snapshot is given out; marking it invalid asks the bob to refresh it. A compact book or a
+    /// book of unlimited depth gives out only its levels; otherwise the snapshot is padded to its
+    /// depth with empty levels.
     /// </summary>
     public abstract class OrderBookBase
     {
@@ -110,7 +111,7 @@ namespace MITEVEX.Engine.Components.Orderbooks
                 snapshot.NonNullBids = snapshot.Bids.Count;
                 snapshot.NonNullOffers = snapshot.Offers.Count;
                 snapshot.OrderBookSize = Depth ?? Math.Max(snapshot.Bids.Count, snapshot.Offers.Count);
-                if (!_compactBook)
+                if (!_compactBook && Depth is not null)
                 {
                     while (snapshot.Bids.Count < snapshot.OrderBookSize) snapshot.Bids.Add(new OrderBookEntry());
                     while (snapshot.Offers.Count < snapshot.OrderBookSize) snapshot.Offers.Add(new OrderBookEntry());
