@@ -3,6 +3,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
+using MITEVEX.Models.Enums;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.ViewModels.Tests;
 using MITEVEX.ViewModels.ViewModels.Settings;
@@ -37,5 +38,34 @@ public class SettingsViewTests
         var engine = desk.Get<IEngineSettingsService>().GetEngineSettingsClone();
         Assert.Equal("123:abc", engine.TelegramSecrets.BotToken);
         Assert.True(engine.TelegramEnabled);
+    }
+
+    [AvaloniaFact]
+    public async Task An_untouched_Input_Boxes_page_shows_and_saves_the_choice_it_was_opened_with()
+    {
+        await using var desk = await Desk.StartAsync();
+        var ui = desk.Get<IUISettingsService>();
+        var saved = ui.GetUISettingsClone();
+        saved.QuantityInputView = QuantityInputOption.ExchangeCurrency;
+        await ui.UpdateTo(saved);
+        var opened = new TaskCompletionSource<GenericDialogViewModel>();
+        desk.Dialogs.Answer = dialog =>
+        {
+            opened.SetResult(dialog);
+            return Task.FromResult<DialogResult?>(null);
+        };
+        var showing = SettingsViewModel.ShowUserSettingsDialog(SettingsViewPage.InputBoxes);
+        var dialog = await opened.Task;
+
+        var window = new Window { Content = new SettingsView { DataContext = dialog.Content }, Width = 985, Height = 870 };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var page = window.GetVisualDescendants().OfType<SettingsInputBoxesView>().Single();
+        var shown = page.GetVisualDescendants().OfType<RadioButton>().Single(x => x.IsChecked == true);
+        Assert.Equal("Only Default Exchange Currency", shown.Content);
+        await dialog.YesCommand.ExecuteAsync(null);
+        await showing;
+
+        Assert.Equal(QuantityInputOption.ExchangeCurrency, ui.GetUISettingsClone().QuantityInputView);
     }
 }
