@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MITEVEX.Core.Utilities;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
+using MITEVEX.Core.ViewModels.Services.Platform;
 using MITEVEX.Core.ViewModels.ViewModels;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
 using MITEVEX.Models.Interfaces;
@@ -176,11 +177,8 @@ namespace MITEVEX.ViewModels.ViewModels.Help
                         {
                             await GlobalServices.Logger.Error(error, nameof(SendLogs));
 
-                            var overlayDialogService = GetService<IOverlayDialogService>();
-                            if (overlayDialogService is not null)
-                            {
-                                await overlayDialogService.ShowMessage("Error", "Report failed to send. Please send an email to support@company.example", "OK");
-                            }
+                            // The report's own dialog has closed by now: the message opens a window of its own.
+                            await PlatformServices.Dispatcher.InvokeAsync(() => DesktopServices.WindowDialogService.ShowDialog("Error", "Report failed to send. Please send an email to support@company.example", "OK")).Unwrap();
                         }
                     });
                 }
@@ -199,11 +197,7 @@ namespace MITEVEX.ViewModels.ViewModels.Help
                 {
                     await GlobalServices.Logger.Error(error, nameof(SendLogs));
 
-                    var overlayDialogService = GetService<IOverlayDialogService>();
-                    if (overlayDialogService is not null)
-                    {
-                        await overlayDialogService.ShowMessage("Error", "Report failed to send. Please send an email to support@company.example", "OK");
-                    }
+                    await PlatformServices.Dispatcher.InvokeAsync(() => DesktopServices.WindowDialogService.ShowDialog("Error", "Report failed to send. Please send an email to support@company.example", "OK")).Unwrap();
                 }
                 catch (Exception) { }
             }
