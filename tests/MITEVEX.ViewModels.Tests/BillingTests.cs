@@ -26,10 +26,10 @@ public class BillingTests
 
         // The stand-in answers an unpaid account: no credits left.
         await cashier.UpdateAvailableCredits();
-        await Desk.Until(() => button.TrialVolumeExpired);
+        // IsGuestOrTrial follows the flags on the thread that set them: wait for it too.
+        await Desk.Until(() => button.TrialVolumeExpired && button.IsGuestOrTrial);
         Assert.Equal("$0", button.TrialVolume);
         Assert.False(button.HasTrialVolume);
-        Assert.True(button.IsGuestOrTrial);
 
         desk.SignInState.SetBilling("ada@example.com", credits: 1500, billingAccountBlocked: true);
         await cashier.UpdateAvailableCredits();
@@ -39,8 +39,7 @@ public class BillingTests
 
         // Once the user acknowledges the billing policy, the trial banner goes.
         await button.BillingPolicyUnderstoodCommand.ExecuteAsync(null);
-        await Desk.Until(() => !button.HasTrialVolume && !button.TrialVolumeExpired);
-        Assert.False(button.IsGuestOrTrial);
+        await Desk.Until(() => !button.HasTrialVolume && !button.TrialVolumeExpired && !button.IsGuestOrTrial);
     }
 
     [Fact]
