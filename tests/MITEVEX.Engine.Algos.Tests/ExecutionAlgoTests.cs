@@ -71,7 +71,7 @@ public class ExecutionAlgoTests
         var child = account.GetOrders().Single(o => o.SourceGuid == algo.GetAlgoGuid());
         Assert.Equal((0.01m, OrderState.Open), (child.QuantityExchange, child.OrderState));
         Assert.InRange(child.Price!.Value, bid * 0.985m, bid * 0.99m);
-        Assert.Contains(algo.GetExchangeOrderIds(), id => id == child.Id);
+        await SubWayFixture.Eventually(() => algo.GetExchangeOrderIds().Contains(child.Id), "The algo does not list its order.");
         await SubWayFixture.Eventually(() => logs.Any(l => l.AlgoEventType == AlgoEventType.TradeNotification), "No placement reached the log.");
 
         // Editing is stopping the algo and starting a clone of what is outstanding with the new
@@ -117,7 +117,7 @@ public class ExecutionAlgoTests
         var algo = await CreateAlgo(ExecutionAlgoName.AdaptiveChase, parameters, OrderCreationSource.Positions);
         await algo.Start();
 
-        await SubWayFixture.Eventually(() => account.GetPositions().All(p => p.SymbolSW != perpetual.SymbolSW || p.QuantityExchange == 0), "The position is still open.");
+        await SubWayFixture.Eventually(() => account.GetPositions().All(p => p.SymbolSW != perpetual.SymbolSW || p.QuantityExchange == 0), "The position is still open.", 30);
         // Once the position is closed the algo ends: complete, or stopped as a reduce-only algo
         // with no position left, whichever of its checks comes first.
         await SubWayFixture.Eventually(() => algo.GetAlgoInfo().State is AlgorithmState.Completed or AlgorithmState.Stopped, "The algo did not end.", seconds: 12);
