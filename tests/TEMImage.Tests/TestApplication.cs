@@ -4,11 +4,12 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(TEMImage.Tests.TestApplication))]
-// The headless session gives each UI test a new UI dispatcher. A plain test that reaches
-// Dispatcher.UIThread from another thread (the program's AvaloniaDispatcher, as the database's
-// traced semaphores do) while that dispatcher is being replaced creates one with no platform,
-// and the UI test then fails at once with PlatformNotSupportedException in PushFrame. The start
-// tests change process-wide state too (the program's host, folders, licence address): one test at a time.
+// The headless session gives each UI test a new UI dispatcher. Work that reaches
+// Dispatcher.UIThread from another thread (the map's tile fetches, the project explorer's reloads,
+// the program's AvaloniaDispatcher) while that dispatcher is being replaced creates one with no
+// platform, and the next UI test then fails at once with PlatformNotSupportedException in PushFrame:
+// a test stops such work, or lets it end, before it ends. The start tests change process-wide state
+// too (the program's host, folders, licence address): one test at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TEMImage.Tests;

@@ -27,7 +27,7 @@ namespace TEMImage.Tests.Data;
 /// A survey folder imported through the import dialog, with the services joined as the program's
 /// host joins them and the licence state after a checkout in place of the licence feature's.
 /// </summary>
-public sealed class ImportDialogTests : IDisposable
+public sealed class ImportDialogTests : IAsyncLifetime
 {
     private static readonly DateTime Start = new(2024, 6, 1, 9, 0, 0, DateTimeKind.Utc);
     private readonly TempFolder _folder = new();
@@ -100,13 +100,20 @@ public sealed class ImportDialogTests : IDisposable
         await WaitForAsync(() => explorer.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(text => text.Text == "Fjord"));
     }
 
-    public void Dispose()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         foreach (var window in _mainWindow?.OwnedWindows.Append(_mainWindow).ToList() ?? [])
             window.Close();
         Dispatcher.UIThread.RunJobs();
         ((TestLifetime)Application.Current!.ApplicationLifetime!).MainWindow = null;
+        DisposeMap(_host);
         _host?.Dispose();
+        // The project explorer's reloads still under way post to the UI dispatcher when they end,
+        // within their debounce delay and one query: they end while this test's dispatcher runs.
+        for (var until = DateTime.UtcNow.AddSeconds(1); DateTime.UtcNow < until; await Task.Delay(20))
+            Dispatcher.UIThread.RunJobs();
         ServiceLocator.SetProvider(new ServiceCollection().BuildServiceProvider());
         WeakReferenceMessenger.Default.Reset();
         (ApplicationPaths.ApplicationFileDirectory, ApplicationPaths.ApplicationSettingsPath) = (_savedPaths[0], _savedPaths[1]);

@@ -168,5 +168,8 @@ public class MapTests
         events.Raise(new PlotCursorLiveGpsPositionChangedEvent(500200, 6200000, workspace.ProjectId));
         await WaitUntil(() => ((TranslateTransform)marker.RenderTransform!).X > first);
         window.Close();
+        // Tile fetches still under way would reach the UI dispatcher after the test, while the next
+        // test's is being set up: the disposed map hears no more of them.
+        map.Dispose();
     }
 }

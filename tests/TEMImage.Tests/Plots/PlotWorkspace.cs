@@ -194,6 +194,10 @@ public sealed class PlotWorkspace : IDisposable
 
     public void Dispose()
     {
+        // The test's windows are closed, and the work they queued run, while their services are still there.
+        foreach (var window in ((TestLifetime)Avalonia.Application.Current!.ApplicationLifetime!).Windows.ToList())
+            window.Close();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         _services.Dispose();
         Survey.Dispose();
         _folder.Dispose();

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -15,6 +16,7 @@ using TEMImage.Shared.Contracts.License;
 using TEMImage.Shared.Database.Interfaces;
 using TEMImage.Shared.Database.LINQ;
 using TEMImage.Shared.Database.Tables;
+using TEMImage.Shared.Events.Events.LupusInversion;
 using TEMImage.Shared.Events.Interfaces;
 using TEMImage.Shared.Events.Service;
 using TEMImage.Shared.Interfaces;
@@ -119,16 +121,24 @@ public sealed class ResultsWorkspace : IDisposable
 
     /// <summary>
     /// Starts an inversion of the whole survey as the inversion dialog does and waits until the
-    /// job manager has stored its result.
+    /// job manager has stored its result and deleted its run files, which it tells of last.
     /// </summary>
     public async Task<long> InvertAsync(string name = "Fjord run")
     {
         var jobs = Get<IInversionJobManager>();
+        var events = Get<IEventSystem>();
+        var ended = new ConcurrentDictionary<long, ProcessState>();
+        events.Subscribe<InversionProgressEvent>(ended, (_, e) =>
+        {
+            if (e.State is ProcessState.Finished or ProcessState.Failed or ProcessState.Cancelled)
+                ended[e.InversionId] = e.State;
+        });
         var sections = await Get<ISectionService>().GetProjectSectionsAsync(ProjectId);
         await jobs.StartNewInversion(ProjectId, name, sections.ToList(), Get<ISettingReader<ILupusRunSettings>>().Value);
         var run = jobs.GetAllInversions().Single(j => j.InversionName == name);
-        for (var waited = 0; waited < 600 && Db.Query<InversionRunTable>().Where(r => r.InversionRunId == run.InversionId).Select(r => r.InversionRunFinishedAt).FirstOrDefault() == null; waited++)
+        for (var waited = 0; waited < 600 && !ended.ContainsKey(run.InversionId); waited++)
             await Task.Delay(100);
+        events.Unsubscribe<InversionProgressEvent>(ended);
         return run.InversionId;
     }
 

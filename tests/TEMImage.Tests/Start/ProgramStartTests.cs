@@ -2,11 +2,13 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Messaging;
 using LicenseServer;
 using LicenseSystem.NetAPI.EndPoints;
+using Mapsui.UI.Avalonia;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -144,14 +146,29 @@ public sealed class ProgramStartTests : IAsyncLifetime
         Assert.True(_lifetime.ShutdownRequests > shutdownRequests);
     }
 
+    /// <summary>
+    /// Disposes the map of the program's map view, whose basemap tile fetches would otherwise still
+    /// reach the UI dispatcher after the test, while the next test's is being set up.
+    /// </summary>
+    internal static void DisposeMap(IHost? host)
+    {
+        foreach (var control in host?.Services.GetRequiredService<MapShellView>().GetLogicalDescendants().OfType<MapControl>() ?? [])
+            control.Map.Dispose();
+    }
+
     public Task InitializeAsync() => Task.CompletedTask;
 
     public async Task DisposeAsync()
     {
         foreach (var window in _mainWindow?.OwnedWindows.Append(_mainWindow).ToList() ?? [])
             window.Close();
+        // The App holds the main window's close back while it checks the licence in at the licence
+        // server: the server and the folders stay until that is done and the window has closed.
+        if (_mainWindow is not null)
+            await WaitForAsync(() => _mainWindow.IsVisible ? null : _mainWindow);
         Dispatcher.UIThread.RunJobs();
         _lifetime.MainWindow = null;
+        DisposeMap(_host);
         _host?.Dispose();
         // Later tests find no program host through the service locator or Program (whose host each
         // later test's App would start its main window and features from), as before this start.
