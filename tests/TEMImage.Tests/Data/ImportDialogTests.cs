@@ -8,6 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using TEMImage.Features.FileImport.Presentation.ViewModels;
 using TEMImage.Features.FileImport.Presentation.Views;
+using TEMImage.Features.Projects.Presentation.ViewModels;
 using TEMImage.Features.Projects.Presentation.Views;
 using TEMImage.Shared.Contracts.DataImport;
 using TEMImage.Shared.Contracts.License;
@@ -108,12 +109,15 @@ public sealed class ImportDialogTests : IAsyncLifetime
             window.Close();
         Dispatcher.UIThread.RunJobs();
         ((TestLifetime)Application.Current!.ApplicationLifetime!).MainWindow = null;
+        var explorer = _host?.Services.GetRequiredService<ProjectExplorerViewModel>();
         DisposeMap(_host);
         _host?.Dispose();
         // The project explorer's reloads still under way post to the UI dispatcher when they end,
-        // within their debounce delay and one query: they end while this test's dispatcher runs.
+        // after their debounce delay and one query: they end while this test's dispatcher runs.
         for (var until = DateTime.UtcNow.AddSeconds(1); DateTime.UtcNow < until; await Task.Delay(20))
             Dispatcher.UIThread.RunJobs();
+        if (explorer is not null)
+            await WaitForAsync(() => explorer.IsLoadingProjects ? null : explorer);
         ServiceLocator.SetProvider(new ServiceCollection().BuildServiceProvider());
         WeakReferenceMessenger.Default.Reset();
         (ApplicationPaths.ApplicationFileDirectory, ApplicationPaths.ApplicationSettingsPath) = (_savedPaths[0], _savedPaths[1]);
