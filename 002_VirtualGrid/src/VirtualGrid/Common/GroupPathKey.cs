@@ -141,7 +141,9 @@ public sealed class GroupPathKey : IEquatable<GroupPathKey>, IComparable<GroupPa
         }
 
         var trimmedCount = _count - 1;
-        return new GroupPathKey(_segments, _offset, trimmedCount, ComputeHashCode(_segments, _offset, trimmedCount));
+        return trimmedCount == 0
+            ? Empty
+            : new GroupPathKey(_segments, _offset, trimmedCount, ComputeHashCode(_segments, _offset, trimmedCount));
     }
 
     public static GroupPathKey FromSegments(ReadOnlySpan<string> segments)
