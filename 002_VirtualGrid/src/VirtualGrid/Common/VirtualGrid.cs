@@ -2294,6 +2294,11 @@ public partial class VirtualGrid<T, TKey, TRow> : IDisposable
                     // shifted left by one.
                     for (var i = target; i <= sourceIndex; i++)
                         exactPositions[_currentSnapshot[i].EffectiveKey] = i;
+                    if (changedVersion)
+                    {
+                        _currentSnapshot[target] = expected;
+                        _currentSnapshot.RefreshAt(target);
+                    }
                     continue;
                 }
             }
