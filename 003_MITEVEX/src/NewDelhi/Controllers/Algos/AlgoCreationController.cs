@@ -228,7 +228,7 @@ namespace MITEVEX.NewDelhi.Controllers.Algos
 
             try
             {
-                var feedback = await InstantiateAndCreateAlgo(ExecutionAlgoName.TheHamburgFiller, parameters);
+                var feedback = await InstantiateAndCreateAlgo(ExecutionAlgoName.TheBusyBastard, parameters);
 
                 return Ok(feedback);
             }
