@@ -92,6 +92,10 @@ namespace MITEVEX.NewDelhi.Controllers.Exchanges
 
                 List<Task<List<SWPlaceOrderFeedback>>> batchOrdersTasks = new List<Task<List<SWPlaceOrderFeedback>>>();
 
+                // Every order is built once before any account batch starts, so an unsupported
+                // order type fails the request before anything is placed.
+                _ = safePlaceOrderDTOs.Select(CreatePlaceOrder).ToList();
+
                 // Orders are grouped by ApiKeyUniqueId so that each account gets one batch call.
                 foreach (IGrouping<string, SWPlaceOrderDTO> exchangeOrders in safePlaceOrderDTOs.GroupBy(g => g.ApiKeyUniqueId).ToList())
                 {
