@@ -99,7 +99,8 @@ namespace VirtualGrid.SourceGenerators
                                 .OfType<IFieldSymbol>()
                                 .Where(f => f.HasConstantValue)
                                 .OrderBy(f => f.Name, StringComparer.Ordinal)
-                                .Select(f => f.Name)
+                                .GroupBy(f => f.ConstantValue)
+                                .Select(g => g.First().Name)
                                 .ToList();
 
                             enumTextDescriptor = new EnumTextDescriptor(enumTypeFullyQualified, enumTextMethodName, enumMembers);
