@@ -158,7 +158,7 @@ public sealed partial class VirtualGridSourceGenerator : ISourceGenerator
         string viewModelFullyQualifiedName,
         string modelNamespace)
     {
-        var namespaceName = hostSymbol.ContainingNamespace.ToDisplayString();
+        var namespaceName = hostSymbol.ContainingNamespace.IsGlobalNamespace ? string.Empty : hostSymbol.ContainingNamespace.ToDisplayString();
         var modelTypeName = modelSymbol.Name;
         var hostTypeName = hostSymbol.Name;
         var keyTypeName = keyColumn.TypeSymbol.ToDisplayString(FullyQualifiedFormat);
@@ -174,8 +174,11 @@ public sealed partial class VirtualGridSourceGenerator : ISourceGenerator
         builder.AppendLine("using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;");
         AppendModelNamespaceUsing(builder, modelNamespace, namespaceName);
         builder.AppendLine();
-        builder.Append("namespace ").Append(namespaceName).AppendLine(";");
-        builder.AppendLine();
+        if (!string.IsNullOrEmpty(namespaceName))
+        {
+            builder.Append("namespace ").Append(namespaceName).AppendLine(";");
+            builder.AppendLine();
+        }
         AppendPartialTypeDeclaration(builder, hostSymbol);
         builder.AppendLine();
 builder.AppendLine("{");
@@ -352,6 +355,14 @@ builder.Append("    public static global::VirtualGrid.Avalonia.ViewModels.DataGr
        .AppendLine("    {")
        .AppendLine("        if (sourceCache is null) throw new ArgumentNullException(nameof(sourceCache));")
        .AppendLine("        var viewModel = CreateDataGrid();")
+       .AppendLine("        viewModel.GridFactory = (cache, toggleCommand, factoryOptions, factoryScheduler, factoryKeySelector, factoryComparer) => CreateGrid(")
+       .AppendLine("            cache,")
+       .AppendLine("            factoryOptions ?? options,")
+       .AppendLine("            factoryScheduler ?? projectionScheduler,")
+       .AppendLine("            toggleCommand,")
+       .AppendLine("            configureRow: viewModel.RowConfigurator,")
+       .AppendLine("            factoryKeySelector ?? keyStringSelector,")
+       .AppendLine("            factoryComparer ?? keyComparer);")
        .AppendLine("        viewModel.SetRowConfigurator(configureRow);")
        .AppendLine("        viewModel.WithColumns(Columns.All, Columns.Visible);")
        .AppendLine("        viewModel.Connect(sourceCache);")
@@ -447,11 +458,12 @@ context.AddSource($"{hostTypeName}.GridHelpers.g.cs", SourceText.From(builder.To
         string modelNamespace,
         INamedTypeSymbol? propertyObservableType)
     {
-        var namespaceName = hostSymbol.ContainingNamespace.ToDisplayString();
+        var namespaceName = hostSymbol.ContainingNamespace.IsGlobalNamespace ? string.Empty : hostSymbol.ContainingNamespace.ToDisplayString();
+        var viewModelFullName = string.IsNullOrEmpty(namespaceName) ? viewModelName : namespaceName + "." + viewModelName;
         var modelTypeName = modelSymbol.Name;
         var hostTypeName = hostSymbol.ToDisplayString(FullyQualifiedFormat);
         var keyTypeName = keyColumn.TypeSymbol.ToDisplayString(FullyQualifiedFormat);
-        var generatedViewModelSymbol = context.Compilation.GetTypeByMetadataName($"{namespaceName}.{viewModelName}");
+        var generatedViewModelSymbol = context.Compilation.GetTypeByMetadataName(viewModelFullName);
         var viewModelColumns = columns.Where(static c => !c.ProvidedByViewModel).ToList();
 
         var baseBuilder = new StringBuilder();
@@ -460,8 +472,11 @@ context.AddSource($"{hostTypeName}.GridHelpers.g.cs", SourceText.From(builder.To
         baseBuilder.AppendLine("using System;");
         AppendModelNamespaceUsing(baseBuilder, modelNamespace, namespaceName);
         baseBuilder.AppendLine();
-        baseBuilder.Append("namespace ").Append(namespaceName).AppendLine(";");
-        baseBuilder.AppendLine();
+        if (!string.IsNullOrEmpty(namespaceName))
+        {
+            baseBuilder.Append("namespace ").Append(namespaceName).AppendLine(";");
+            baseBuilder.AppendLine();
+        }
         baseBuilder.Append("public sealed partial class ")
             .Append(viewModelName)
             .Append(" : global::VirtualGrid.Common.VirtualizedRowViewModel<")
@@ -480,8 +495,11 @@ context.AddSource($"{hostTypeName}.GridHelpers.g.cs", SourceText.From(builder.To
         builder.AppendLine("using System;");
         AppendModelNamespaceUsing(builder, modelNamespace, namespaceName);
         builder.AppendLine();
-        builder.Append("namespace ").Append(namespaceName).AppendLine(";");
-        builder.AppendLine();
+        if (!string.IsNullOrEmpty(namespaceName))
+        {
+            builder.Append("namespace ").Append(namespaceName).AppendLine(";");
+            builder.AppendLine();
+        }
         builder.Append("public sealed partial class ").Append(viewModelName).AppendLine();
         builder.AppendLine("{");
 
@@ -523,7 +541,7 @@ context.AddSource($"{hostTypeName}.GridHelpers.g.cs", SourceText.From(builder.To
 
         if (propertyObservableType is not null)
         {
-            var viewModelTypeDisplay = $"global::{namespaceName}.{viewModelName}";
+            var viewModelTypeDisplay = $"global::{viewModelFullName}";
             builder.AppendLine();
 
             foreach (var column in columns)
