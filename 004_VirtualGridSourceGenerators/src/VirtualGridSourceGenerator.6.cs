@@ -287,7 +287,7 @@ public sealed partial class VirtualGridSourceGenerator : ISourceGenerator
                 builder.AppendLine("    }");
                 builder.AppendLine("}");
 
-                var sourceName = $"{typeSymbol.Name}.CellWrapper.g.cs";
+                var sourceName = $"{wrapperClassName}.CellWrapper.g.cs";
                 context.AddSource(sourceName, SourceText.From(builder.ToString(), Encoding.UTF8));
 
                 var descriptor = new WrapperDescriptor(
@@ -500,11 +500,11 @@ public sealed partial class VirtualGridSourceGenerator : ISourceGenerator
 
         foreach (var descriptor in descriptors)
         {
-            builder.Append("            case ").Append(descriptor.ValueType).AppendLine(" typedValue:");
+            builder.Append("            case ").Append(NormalizeWrapperValueTypeName(descriptor.ValueType)).Append(" typedValue when settings is ").Append(descriptor.SettingsType).AppendLine(":");
             builder.AppendLine("            {");
             builder.Append("                if (settings is ").Append(descriptor.SettingsType).AppendLine(" typedSettings)");
             builder.AppendLine("                {");
-            builder.Append("                    result = new ").Append(descriptor.FullWrapperName).AppendLine("(typedValue, typedSettings, sentiment);");
+            builder.Append("                    result = ").Append(descriptor.FullWrapperName).AppendLine(".Create(typedValue, typedSettings, columnContext, rowContext);");
             builder.AppendLine("                    handled = true;");
             builder.AppendLine("                }");
             builder.AppendLine("                return;");
