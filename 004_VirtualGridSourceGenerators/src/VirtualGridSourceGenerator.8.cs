@@ -339,7 +339,11 @@ public sealed partial class VirtualGridSourceGenerator : ISourceGenerator
 
     private static void AppendPartialTypeDeclaration(StringBuilder builder, INamedTypeSymbol typeSymbol)
     {
-        builder.Append("public ");
+        var accessibility = SyntaxFacts.GetText(typeSymbol.DeclaredAccessibility);
+        if (accessibility.Length > 0)
+        {
+            builder.Append(accessibility).Append(' ');
+        }
         if (typeSymbol.IsStatic)
         {
             builder.Append("static ");
@@ -365,7 +369,7 @@ public sealed partial class VirtualGridSourceGenerator : ISourceGenerator
     {
         foreach (var syntaxRef in classSymbol.DeclaringSyntaxReferences)
         {
-            if (syntaxRef.GetSyntax() is ClassDeclarationSyntax classSyntax &&
+            if (syntaxRef.GetSyntax() is TypeDeclarationSyntax classSyntax &&
                 classSyntax.Modifiers.Any(static modifier => modifier.IsKind(SyntaxKind.PartialKeyword)))
             {
                 return true;
