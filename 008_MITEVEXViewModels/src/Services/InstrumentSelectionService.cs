@@ -58,7 +58,7 @@ public class InstrumentSelectionService : IDisposable
             {
                 _persistedSymbol = value;
                 UpdateMockDisplays();
-                // IsRestoring is pushed here only when the persisted symbol changes.
+                // IsRestoring is pushed here and again after each selection.
                 _isRestoringSubject.OnNext(IsRestoring);
             }
         }
@@ -878,11 +878,14 @@ public class InstrumentSelectionService : IDisposable
                 await SelectExchange(
                     apiKey,
                     exchangeNameValue,
-                    false);
+                    false,
+                    true);
             }
         }
 
         SelectedInstrument = selectedInstrument;
+
+        _isRestoringSubject.OnNext(IsRestoring);
 
         _selectedInstrumentSubject.OnNext(
             selectedInstrument);
