@@ -352,12 +352,24 @@ public class InstrumentsService
                         {
                             foreach (var sub in toExpire)
                             {
-                                await _subway.GetBob(sub.Instrument.ExchangeName, sub.Instrument.ExchangeSite, true);
-                                // The entry is removed before the anchor is unsubscribed. A
-                                // Subscribe that arrives meanwhile then builds a new entry instead
-                                // of reusing one whose feed is being closed.
-                                _instrumentSubscriptions.TryRemove(sub.Instrument, out var dontcare);
-                                await DoActualSubscription(SWSubscribeType.UnsubOnly, sub.Instrument, sub.AnchorSub);
+                                var semaphore = await GetInstrumentSemaphore(sub.Instrument);
+                                await semaphore.WaitAsync();
+                                try
+                                {
+                                    if ((DateTime.UtcNow - sub.Expiry).TotalMilliseconds <= _secondsToKeepAlive)
+                                        continue;
+                                    await _subway.GetBob(sub.Instrument.ExchangeName, sub.Instrument.ExchangeSite, true);
+                                    // The instrument's semaphore is held and the expiry checked again,
+                                    // so a Subscribe that arrived since the scan keeps its entry, and
+                                    // one that arrives now waits until the entry is removed and the
+                                    // anchor unsubscribed.
+                                    _instrumentSubscriptions.TryRemove(sub.Instrument, out var dontcare);
+                                    await DoActualSubscription(SWSubscribeType.UnsubOnly, sub.Instrument, sub.AnchorSub);
+                                }
+                                finally
+                                {
+                                    semaphore.Release();
+                                }
                             }
                         }
                     }
