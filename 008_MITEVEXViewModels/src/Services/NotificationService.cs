@@ -295,7 +295,7 @@ public class NotificationService : INotificationService
                 if (notify)
                 {
                     var notification = new NotificationInfo(order.ExchangeName, LoggerLevel.Info,
-                        "Order State Changed", "Some Description", order.LastUpdateTimeUTC);
+                        "Order State Changed", "Some Description", order.LastUpdateTimeUTC.ToLocalTime());
                     _appOrderStateChangedSubject.OnNext(new OrderUpdateNotification(order, order.UniqueId, order.OrderState,
                         order.OrderType, order.ExecutionAlgoOrder ?? false, filledPercentage, order.OrderSide, notification));
                 }
