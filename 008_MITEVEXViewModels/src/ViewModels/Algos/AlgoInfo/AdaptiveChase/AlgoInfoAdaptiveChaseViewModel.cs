@@ -140,6 +140,8 @@ public partial class AlgoInfoAdaptiveChaseViewModel : ViewModelBase, IDisposable
     public partial decimal Grouping { get; private set; } = 2m;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(SimulateOrderFilledCommand))]
+    [NotifyCanExecuteChangedFor(nameof(SimulateMarketMovingAwayCommand))]
     public partial bool CanSimulate { get; private set; } = true;
     [ObservableProperty]
     public partial bool ReferencePriceOffOrderbook { get; private set; }
