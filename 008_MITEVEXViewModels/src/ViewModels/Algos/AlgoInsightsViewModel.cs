@@ -13,6 +13,7 @@ using MITEVEX.Utilities.Buffers;
 using MITEVEX.ViewModels.Services;
 using System;
 using System.Linq;
+using System.Reactive.Concurrency;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using static VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
@@ -38,6 +39,7 @@ public partial class AlgoInsightsViewModel : ViewModelBase, IDisposable
     public AlgoOrdersViewModel AlgoOrders { get; }
     public AlgoFeedbackViewModel AlgoFeedback { get; }
     [ObservableProperty] 
+    [NotifyCanExecuteChangedFor(nameof(HaltAndSweepCommand))]
     public partial bool CanHaltAndSweep { get; private set; }
     [ObservableProperty]
     public partial bool IsDisrupted { get; private set; }
@@ -204,8 +206,10 @@ public partial class AlgoInsightsViewModel : ViewModelBase, IDisposable
         try
         {
             // Runs on every info update. Errors are logged here rather than thrown back into the
-            // notification source.
-            CanHaltAndSweep = arg.State == AlgorithmState.Running;
+            // notification source. The flag is set on the UI thread, since its change re-evaluates
+            // the bound command.
+            var canHaltAndSweep = arg.State == AlgorithmState.Running;
+            ReactiveUI.RxApp.MainThreadScheduler.Schedule(() => CanHaltAndSweep = canHaltAndSweep);
         }
         catch (Exception ex) { await GlobalServices.Logger.Error_UI(ex); }
     }
