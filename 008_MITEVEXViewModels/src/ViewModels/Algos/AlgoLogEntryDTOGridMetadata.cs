@@ -168,6 +168,9 @@ public class AlgoLogEntryDTOGridMetadata
 
         // The parameterless overload wires up the default columns and the grid factory.
         var viewModel = CreateDataGrid();
+        viewModel.GridFactory = (cache, toggleCommand, factoryOptions, scheduler, selector, comparer) =>
+            CreateGrid(cache, options ?? factoryOptions, projectionScheduler ?? scheduler, toggleCommand,
+                viewModel.RowConfigurator, keyStringSelector ?? selector, keyComparer ?? comparer);
         // GridFactory reads RowConfigurator when it runs, so the configurator is set before
         // Connect.
         viewModel.SetRowConfigurator(configureRow);
