@@ -213,19 +213,23 @@ public partial class AlgoMetricsViewModel : ViewModelBase, IDisposable
 
     private void UpdateSlippageMetrics(ExecutionAlgoFeedbackDTO algoFeedback, ExecutionAlgoParameters parameters)
     {
-        SlippageArrivalDecimal = AlgoUIHelper.CalculateSlippageInBasisPoints(algoFeedback.AverageExecutionPrice, algoFeedback.ArrivalPrice, parameters.BuySell);
-        SlippageSweepDecimal = AlgoUIHelper.CalculateSlippageInBasisPoints(algoFeedback.AverageExecutionPrice, algoFeedback.SweepPriceAtAlgoStart, parameters.BuySell);
-        SlippageMarketVwapDecimal = AlgoUIHelper.CalculateSlippageInBasisPoints(algoFeedback.AverageExecutionPrice, algoFeedback.MarketVWAP, parameters.BuySell);
-        SlippageMarketTwapDecimal = AlgoUIHelper.CalculateSlippageInBasisPoints(algoFeedback.AverageExecutionPrice, algoFeedback.MarketTWAP, parameters.BuySell);
+        var slippageArrivalDecimal = AlgoUIHelper.CalculateSlippageInBasisPoints(algoFeedback.AverageExecutionPrice, algoFeedback.ArrivalPrice, parameters.BuySell);
+        var slippageSweepDecimal = AlgoUIHelper.CalculateSlippageInBasisPoints(algoFeedback.AverageExecutionPrice, algoFeedback.SweepPriceAtAlgoStart, parameters.BuySell);
+        var slippageMarketVwapDecimal = AlgoUIHelper.CalculateSlippageInBasisPoints(algoFeedback.AverageExecutionPrice, algoFeedback.MarketVWAP, parameters.BuySell);
+        var slippageMarketTwapDecimal = AlgoUIHelper.CalculateSlippageInBasisPoints(algoFeedback.AverageExecutionPrice, algoFeedback.MarketTWAP, parameters.BuySell);
 
-        // Formatting reads the decimals set just above, so those assignments must come first.
-        var slippageArrivalPrice = AlgoUIHelper.FormatSlippage(SlippageArrivalDecimal);
-        var slippageSweepPrice = AlgoUIHelper.FormatSlippage(SlippageSweepDecimal);
-        var slippageMarketVwap = AlgoUIHelper.FormatSlippage(SlippageMarketVwapDecimal);
-        var slippageMarketTwap = AlgoUIHelper.FormatSlippage(SlippageMarketTwapDecimal);
+        // Formatting reads the decimals computed just above, so those calculations must come first.
+        var slippageArrivalPrice = AlgoUIHelper.FormatSlippage(slippageArrivalDecimal);
+        var slippageSweepPrice = AlgoUIHelper.FormatSlippage(slippageSweepDecimal);
+        var slippageMarketVwap = AlgoUIHelper.FormatSlippage(slippageMarketVwapDecimal);
+        var slippageMarketTwap = AlgoUIHelper.FormatSlippage(slippageMarketTwapDecimal);
 
         RxApp.MainThreadScheduler.Schedule(() =>
         {
+            SlippageArrivalDecimal = slippageArrivalDecimal;
+            SlippageSweepDecimal = slippageSweepDecimal;
+            SlippageMarketVwapDecimal = slippageMarketVwapDecimal;
+            SlippageMarketTwapDecimal = slippageMarketTwapDecimal;
             SlippageArrivalPrice = slippageArrivalPrice;
             SlippageSweepPrice = slippageSweepPrice;
             SlippageMarketVwap = slippageMarketVwap;
