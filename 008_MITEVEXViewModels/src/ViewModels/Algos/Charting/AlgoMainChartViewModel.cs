@@ -643,7 +643,7 @@ public class AlgoMainChartViewModel : ViewModelBase, IDisposable
         // Last-price points must move strictly forward in time. Trades and feedback prices arrive
         // from separate sources, and an older or equal timestamp is dropped.
         if (priceTimeStampLocal <= _lastPxPointTimeStampLocal ||
-            priceTimeStampLocal <= _startTimeUtc)
+            priceTimeStampLocal <= _startTimeUtc?.ToLocalTime())
         {
             return;
         }
