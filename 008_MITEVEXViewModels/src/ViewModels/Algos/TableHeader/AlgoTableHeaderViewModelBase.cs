@@ -66,8 +66,8 @@ public abstract partial class AlgoTableHeaderViewModelBase : ViewModelBase
                 return false;
 
             var confirmation = await DesktopServices.WindowDialogService.ShowDialog("Confirmation", message, "OK", "Cancel");
-            // Only an explicit Cancel aborts here; any other dialog result returns true.
-            if (confirmation == DialogResult.Cancel)
+            // Only an explicit OK returns true here; Cancel or any other result returns false.
+            if (confirmation != DialogResult.OK)
                 return false;
 
             return true;
