@@ -65,6 +65,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos {
         public static DataGridViewModel<MITEVEX.ViewModels.Models.UIAlgoRepresentation, Guid, UIAlgoRepresentationViewModel> CreateDataGrid(ISourceCache<MITEVEX.ViewModels.Models.UIAlgoRepresentation, Guid> sourceCache, VirtualizingRowCollectionOptions<MITEVEX.ViewModels.Models.UIAlgoRepresentation, Guid, UIAlgoRepresentationViewModel>? options = null, IScheduler? projectionScheduler = null, Action<UIAlgoRepresentationViewModel>? configureRow = null, Func<Guid, string>? keyStringSelector = null, IEqualityComparer<Guid>? keyComparer = null) {
             if (sourceCache is null) throw new ArgumentNullException(nameof(sourceCache));
             var viewModel = CreateDataGrid();
+            viewModel.GridFactory = (cache, toggleCommand, gridOptions, gridScheduler, gridKeySelector, gridKeyComparer) => CreateGrid(cache, options ?? gridOptions, projectionScheduler ?? gridScheduler, toggleCommand, viewModel.RowConfigurator, keyStringSelector ?? gridKeySelector, keyComparer ?? gridKeyComparer);
             viewModel.SetRowConfigurator(configureRow);
             viewModel.WithColumns(Columns.All, Columns.Visible);
             viewModel.Connect(sourceCache);
