@@ -62,7 +62,15 @@ namespace MITEVEX.ViewModels.ViewModels.Authentication.Login
                 return;
             }
 
-            await _userService.SendAuthorisationEmailAndSetAuthorisationKey(Email, _computerName, _computerId);
+            try
+            {
+                await _userService.SendAuthorisationEmailAndSetAuthorisationKey(Email, _computerName, _computerId);
+            }
+            catch (Exception ex)
+            {
+                await GlobalServices.Logger.Error_UI(ex, nameof(SendAuthorisationEmail));
+                return;
+            }
 
             // A resend pushes the deadline 60 seconds on, and a loop that is already running uses
             // it on its next tick.
