@@ -11,6 +11,7 @@ using System;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Threading.Tasks;
 using Velopack;
 using WebServerTypes = MITEVEX.WebService.Models;
@@ -62,6 +63,7 @@ namespace MITEVEX.ViewModels.ViewModels.Authentication.Login
         private TaskCompletionSource _init = new TaskCompletionSource();
 
         private bool _hasReversedSinceLastOutOfSyncLog = true;
+        private int _startupRerunScheduled;
         [ObservableProperty]
         public partial bool IsArchitectureMismatch { get; private set; }
 
@@ -236,14 +238,18 @@ namespace MITEVEX.ViewModels.ViewModels.Authentication.Login
                 CanLogin = false;
                 CanRequestRegistration = false;
 
-                // Each call made while DeviceComponents is null schedules its own full rerun one
-                // second later. This repeats until the components load or the machine goes
+                // While DeviceComponents is null, at most one full rerun is pending at a time,
+                // one second later. This repeats until the components load or the machine goes
                 // offline.
-                _ = Task.Run(async () =>
+                if (Interlocked.CompareExchange(ref _startupRerunScheduled, 1, 0) == 0)
                 {
-                    await Task.Delay(1000);
-                    await PerformStartupChecks();
-                });
+                    _ = Task.Run(async () =>
+                    {
+                        await Task.Delay(1000);
+                        Interlocked.Exchange(ref _startupRerunScheduled, 0);
+                        await PerformStartupChecks();
+                    });
+                }
 
                 return;
             }
