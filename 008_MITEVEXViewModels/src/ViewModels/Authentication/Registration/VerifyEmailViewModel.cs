@@ -68,13 +68,28 @@ namespace MITEVEX.ViewModels.ViewModels.Authentication.Registration
 		{
 			// Spaces are stripped, so "1 2 3 4" parses to 1234. The placeholder "_ _ _ _" fails,
 			// leaving Next disabled without a server call.
-			if (!int.TryParse(VerificationCode.Replace(" ", ""), out var code))
+			var entered = VerificationCode;
+			if (!int.TryParse(entered.Replace(" ", ""), out var code))
 			{
 				CanNavigateNext = false;
 				AuthenticationFeedback = new OperationFeedback();
 				return;
 			}
-			CanNavigateNext = await _userService.ValidateVerificationEmail(code);
+			bool isValid;
+			try
+			{ isValid = await _userService.ValidateVerificationEmail(code); }
+			catch (Exception ex)
+			{
+				if (entered != VerificationCode)
+				{ return; }
+				CanNavigateNext = false;
+				AuthenticationFeedback = new OperationFeedback { IsSuccessful = false, Message = ex.Message };
+				return;
+			}
+			// A newer code was entered while this check ran; its own check decides the result.
+			if (entered != VerificationCode)
+			{ return; }
+			CanNavigateNext = isValid;
 
 			if (CanNavigateNext)
 			{ AuthenticationFeedback = new OperationFeedback { IsSuccessful = true, Message = "Email Validated" }; }
