@@ -36,7 +36,7 @@ public partial class SetupAuthenticatorViewModel : ViewModelBase, IOTPProvider
     public SetupAuthenticatorViewModel(string email)
     {
         //Setup and get the QR code
-        OTPKey = RandomNumberGenerator.GetInt32(111111111, 999999999).ToString() + RandomNumberGenerator.GetInt32(11, 99).ToString();
+        OTPKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(20));
 
         // false marks the secret as plain text, not base32. 3 is the QR pixels per module.
         var setupCode = _googleAuthenticator.GenerateSetupCode("Ixnoren", email, OTPKey, false, 3);
