@@ -31,9 +31,9 @@ namespace MITEVEX.ViewModels.ViewModels.Automations.Actions
 				// Distinct non-empty state names; results with no known state are left out, so
 				// they never count as a separate state.
 				var uniqueResults = action.ActionResults.Select(x => x.GetLastKnownState()?.ToString() ?? string.Empty).Where(x => x != string.Empty).Distinct();
-				if (uniqueResults.Count() == 1)
+				if (uniqueResults.Count() <= 1)
 				{
-					// Exactly one distinct state, so it is shown on its own and no list is needed.
+					// At most one distinct state, so it is shown on its own (or as unknown) and no list is needed.
 					LastState = action.ActionResults.First().GetLastKnownState()?.ToString() ?? "Unkown state";
 				}
 				else
@@ -115,7 +115,7 @@ namespace MITEVEX.ViewModels.ViewModels.Automations.Actions
 				}
 
 				var uniqueResults = list.Select(x => x.GetLastKnownState()?.ToString() ?? string.Empty).Where(x => x != string.Empty).Distinct();
-				if (uniqueResults.Count() == 1)
+				if (uniqueResults.Count() <= 1)
 				{
 					LastState = list.First().GetLastKnownState()?.ToString() ?? "Unkown state";
 					// Clears any list left over from an earlier update that had several states.
