@@ -108,6 +108,7 @@ public partial class AddEditAutomationViewModel : ViewModelBase, IDoWorkDialogCo
         // latest value in each window. A window with no change emits nothing.
         this.WhenAnyValue(x => x.Name)
             .Sample(TimeSpan.FromMilliseconds(500))
+            .ObserveOn(RxApp.MainThreadScheduler)
             .Do(x => UpdatePreview())
             .Subscribe()
             .DisposeWith(_disposables);
