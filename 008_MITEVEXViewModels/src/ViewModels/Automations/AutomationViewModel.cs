@@ -409,6 +409,7 @@ public partial class AutomationViewModel : ViewModelBase, IDisposable
             _automationWorker.SubscribeToAutomationUpdate(SWSubscribeType.Unsubscribe, AutomationUpdate);
             _automationWorker.SubscribeToConditionUpdate(SWSubscribeType.Unsubscribe, ConditionUpdate);
             _automationWorker.SubscribeToAutomationReadyStateChanged(SWSubscribeType.Unsubscribe, AutomationNotReadyUpdate);
+            DesktopServices.EngineSettingsService.SubscribeToSettingsChanged(SWSubscribeType.Unsubscribe, OnSettingsChanged);
             // Caches are disposed after their pipelines. This also triggers DisposeMany for the
             // action view models.
             _conditionsCache.Dispose();
