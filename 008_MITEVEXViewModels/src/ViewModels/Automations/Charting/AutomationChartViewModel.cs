@@ -203,10 +203,13 @@ public class AutomationChartViewModel : ViewModelBase, IDisposable
 
             _seriesDataPointCounts[conditionUpdateDTO.ConditionId] = _seriesDataPointCounts.TryGetValue(conditionUpdateDTO.ConditionId, out var c) ? c + 1 : 1;
             // Once a series passes 800 points, the whole chart is cleared and refilled from the
-            // cached model's snapshots at the thinned rate. After that, the new point is added on
+            // latest model's snapshots at the thinned rate. After that, the new point is added on
             // top.
             if (_seriesDataPointCounts[conditionUpdateDTO.ConditionId] > _maxDataPointsPerSeries)
+            {
+                GetLatestAutomationModel();
                 PopulateChartFromSnapshot();
+            }
 
             PopulateConditionDTT(conditionUpdateDTO.ConditionId, conditionUpdateDTO.UpdateUtc, conditionUpdateDTO.ConditionDistanceToTrigger, false);
         }
@@ -285,8 +288,8 @@ public class AutomationChartViewModel : ViewModelBase, IDisposable
         {
             AddNewAutomationRevisionsAndActionsMet(update.UpdateUtc, false, isNewConditionList);
 
-            // With an unchanged condition list, the existing series keep receiving points.
-            if (Chart == null || !isNewConditionList) return;
+            // Existing series keep receiving points; only conditions without a series get one.
+            if (Chart == null) return;
 
             foreach (var condition in update.LatestRevision.ConditionModels.ToList())
             {
