@@ -11,6 +11,8 @@ namespace MITEVEX.ViewModels.ViewModels.Automations.Conditions;
 
 public partial class AddEditPriceConditionViewModel : ViewModelBase
 {
+    private IDisposable? _priceSubscription;
+
     public AddEditPriceConditionViewModel(PriceConditionModel? model = null)
     {
         // A null model falls back to a default one so its Direction can still be read.
@@ -34,12 +36,15 @@ public partial class AddEditPriceConditionViewModel : ViewModelBase
         this.WhenPropertyChanged(f => f.PriceViewModel)
             .Subscribe(f =>
             {
+                _priceSubscription?.Dispose();
+                _priceSubscription = null;
+
                 if (f.Value is null)
                     return;
 
                 // The picker's price is converted from asset to quote, then snapped to the step
                 // size. A null conversion result sets Price to null.
-                f.Value.WhenPropertyChanged(f => f.Price)
+                _priceSubscription = f.Value.WhenPropertyChanged(f => f.Price)
                     .Select(f =>
                         {
                             var changeConverter = new ConvertChangeAssetToQuote();
