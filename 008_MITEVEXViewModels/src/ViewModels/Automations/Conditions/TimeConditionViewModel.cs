@@ -74,6 +74,7 @@ namespace MITEVEX.ViewModels.ViewModels.Automations.Conditions
                 return;
 
             // A new model resets the display to placeholders until the next update.
+            LatestModel = timeModel;
             ConditionParametersViewModel = new TimeConditionParametersViewModel(timeModel.Parameters);
             StateString = "";
             DistanceToTrigger = "-";
