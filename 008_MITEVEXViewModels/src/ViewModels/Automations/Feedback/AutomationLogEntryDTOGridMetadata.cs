@@ -168,6 +168,14 @@ public class AutomationLogEntryDTOGridMetadata
         var viewModel = CreateDataGrid();
         // The grid factory reads RowConfigurator each time it runs. The configurator therefore has
         // to be set before any grid is built from this cache.
+        viewModel.GridFactory = (cache, toggleCommand, gridOptions, gridProjectionScheduler, gridKeyStringSelector, gridKeyComparer) => CreateGrid(
+            cache,
+            options ?? gridOptions,
+            projectionScheduler ?? gridProjectionScheduler,
+            toggleCommand,
+            viewModel.RowConfigurator,
+            keyStringSelector ?? gridKeyStringSelector,
+            keyComparer ?? gridKeyComparer);
         viewModel.SetRowConfigurator(configureRow);
         viewModel.WithColumns(Columns.All, Columns.Visible);
         viewModel.Connect(
