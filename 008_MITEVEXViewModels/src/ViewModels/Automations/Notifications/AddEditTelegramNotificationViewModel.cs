@@ -51,6 +51,7 @@ namespace MITEVEX.ViewModels.ViewModels.Automations.Notifications
             // tick.
             this.WhenAnyValue(x => x.CustomTelegramNotificationMessage)
                 .Sample(TimeSpan.FromMilliseconds(500))
+                .ObserveOn(RxApp.MainThreadScheduler)
                 .Do(_ => UpdatePreview())
                 .Subscribe()
                 .DisposeWith(_disposables);
