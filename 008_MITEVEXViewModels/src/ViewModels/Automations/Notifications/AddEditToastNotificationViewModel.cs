@@ -50,6 +50,7 @@ namespace MITEVEX.ViewModels.ViewModels.Automations.Notifications
             // tick.
             this.WhenAnyValue(x => x.CustomAppFeedbackNotificationMessage)
                 .Sample(TimeSpan.FromMilliseconds(500))
+                .ObserveOn(RxApp.MainThreadScheduler)
                 .Do(x => UpdatePreview())
                 .Subscribe()
                 .DisposeWith(_disposables);
