@@ -360,9 +360,17 @@ namespace MITEVEX.ViewModels.ViewModels.Automations
             if (sourceCache is null) throw new ArgumentNullException(nameof(sourceCache));
 
             var viewModel = CreateDataGrid();
-            // The configurator is set before columns and connection. The grid factory assigned in
-            // the parameterless overload reads RowConfigurator only when it is invoked, so a grid
-            // built before this call would not see it.
+            viewModel.GridFactory = (cache, toggleCommand, factoryOptions, factoryScheduler, factoryKeyStringSelector, factoryKeyComparer) => CreateGrid(
+                cache,
+                options ?? factoryOptions,
+                projectionScheduler ?? factoryScheduler,
+                toggleCommand,
+                viewModel.RowConfigurator,
+                keyStringSelector ?? factoryKeyStringSelector,
+                keyComparer ?? factoryKeyComparer);
+            // The configurator is set before columns and connection. The grid factory reads
+            // RowConfigurator only when it is invoked, so a grid built before this call would not
+            // see it.
             viewModel.SetRowConfigurator(configureRow);
             viewModel.WithColumns(UIAutomationRepresentationGridMetadata.Columns.All, UIAutomationRepresentationGridMetadata.Columns.Visible);
             // The connection is made last, after the configurator and both column lists are in
@@ -400,7 +408,7 @@ namespace MITEVEX.ViewModels.ViewModels.Automations
             global::DynamicData.ISourceCache<MITEVEX.ViewModels.Models.UIAutomationRepresentation, global::System.Guid> sourceCache,
             Action<UIAutomationRepresentationViewModel> configureRow)
         {
-            var options = CreateDefaultRowCollectionOptions(DataGridDefaults.NotificationScheduler, configureRow: configureRow);
+            var options = CreateDefaultRowCollectionOptions(DataGridDefaults.NotificationScheduler);
             return CreateDataGrid(sourceCache, options, RxApp.MainThreadScheduler, configureRow: configureRow);
         }
 
