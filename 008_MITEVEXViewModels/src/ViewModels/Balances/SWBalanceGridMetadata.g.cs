@@ -209,6 +209,15 @@ namespace MITEVEX.ViewModels.ViewModels.Balances
                 throw new ArgumentNullException(nameof(sourceCache));
 
             var viewModel = CreateDataGrid();
+            viewModel.GridFactory = (cache, toggleCommand, gridOptions, gridProjectionScheduler, gridKeyStringSelector, gridKeyComparer) =>
+                CreateGrid(
+                    cache,
+                    options ?? gridOptions,
+                    projectionScheduler ?? gridProjectionScheduler,
+                    toggleCommand,
+                    viewModel.RowConfigurator,
+                    keyStringSelector ?? gridKeyStringSelector,
+                    keyComparer ?? gridKeyComparer);
             viewModel.SetRowConfigurator(configureRow);
             viewModel.WithColumns(Columns.All, visibleColumns: Columns.Visible);
             viewModel.Connect(sourceCache);
