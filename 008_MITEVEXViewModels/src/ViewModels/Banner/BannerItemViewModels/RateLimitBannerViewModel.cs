@@ -82,7 +82,7 @@ public partial class RateLimitBannerViewModel : BannerItemBaseViewModel
 			_lastExchangeWithRateLimitIssue = e.First().ExchangeName;
 
 		foreach (var x in e)
-			_ratesExceeded[x.ExchangeName] = DateTime.UtcNow; // Track the exchanges exceeding the rate limit.
+			_ratesExceeded[x.ExchangeName] = DateTime.Now; // Track the exchanges exceeding the rate limit.
 
 		Show();
 		return Task.CompletedTask;
