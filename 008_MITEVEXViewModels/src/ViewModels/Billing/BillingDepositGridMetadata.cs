@@ -251,8 +251,11 @@ public class BillingDepositGridMetadata
         if (sourceCache == null) throw new ArgumentNullException(nameof(sourceCache));
 
         // The parameterless overload wires GridFactory and the default column lists. This overload
-        // only adds the configurator, the columns and the source.
+        // adds the grid arguments, the configurator, the columns and the source.
         var viewModel = CreateDataGrid();
+        viewModel.GridFactory = (cache, toggleCommand, gridOptions, gridProjectionScheduler, gridKeyStringSelector, gridKeyComparer) =>
+            CreateGrid(cache, options ?? gridOptions, projectionScheduler ?? gridProjectionScheduler, toggleCommand,
+                viewModel.RowConfigurator, keyStringSelector ?? gridKeyStringSelector, keyComparer ?? gridKeyComparer);
         // This must precede Connect. The grid factory picks up the configurator when the grid is
         // built, and a configurator set afterwards would miss the rows created on connect.
         viewModel.SetRowConfigurator(configureRow);
