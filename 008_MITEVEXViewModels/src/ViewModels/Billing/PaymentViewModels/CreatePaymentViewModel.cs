@@ -58,7 +58,7 @@ public partial class CreatePaymentViewModel : ViewModelBase
             : Math.Max( MinPaymentAmount,
                 Math.Round( AmountDue.Value,
                     0,
-                    MidpointRounding.ToPositiveInfinity ) );
+                    MidpointRounding.AwayFromZero ) );
     }
 
 
@@ -102,7 +102,7 @@ public partial class CreatePaymentViewModel : ViewModelBase
             if (AmountDue >= MinPaymentAmount)
                 PaymentAmount = Math.Round( AmountDue.Value,
                     0,
-                    MidpointRounding.ToPositiveInfinity );
+                    MidpointRounding.AwayFromZero );
             else
                 PaymentAmount = MinPaymentAmount;
         }
