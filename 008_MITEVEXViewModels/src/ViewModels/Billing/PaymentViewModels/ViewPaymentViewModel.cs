@@ -60,7 +60,7 @@ public partial class ViewPaymentViewModel : ViewModelBase, IDisposable
         // it here and never changes after that.
         if (_payment.PaymentStatusResult?.DateTime_UTC == null)
             throw new NullReferenceException();
-        _timeOutDate = _payment.PaymentStatusResult.DateTime_UTC.Value.AddMinutes(_alfaCoinsTimeout);
+        _timeOutDate = _payment.PaymentStatusResult.DateTime_UTC.Value.AddSeconds(_alfaCoinsTimeout);
 
         PaymentCoin = _payment.PaymentCoin;
         PaymentAmount = _payment.PaymentStatusResult.CoinRequestedAmount;
@@ -147,7 +147,7 @@ public partial class ViewPaymentViewModel : ViewModelBase, IDisposable
 
             // The separate components let the view show days, hours, minutes and seconds on their
             // own.
-            var remainingTime = _payment.PaymentStatusResult.DateTime_UTC.Value.AddMinutes(_alfaCoinsTimeout) - DateTime.UtcNow;
+            var remainingTime = _payment.PaymentStatusResult.DateTime_UTC.Value.AddSeconds(_alfaCoinsTimeout) - DateTime.UtcNow;
             Seconds = remainingTime.Seconds;
             Minutes = remainingTime.Minutes;
             Hours = remainingTime.Hours;
