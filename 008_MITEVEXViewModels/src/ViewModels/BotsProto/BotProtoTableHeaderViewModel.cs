@@ -3,7 +3,7 @@ using ReactiveUI;
 
 namespace MITEVEX.ViewModels.ViewModels.BotsProto;
 
-public partial class BotProtoTableHeaderViewModel : RouteableViewModel {
+public partial class BotProtoTableHeaderViewModel {
     public BotProtoTableHeaderViewModel() {
         // Skip(1) stops the initial ShowArchived value from running ApplyFilter.
         this.WhenAnyValue(r => r.ShowArchived)
