@@ -1250,6 +1250,15 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
             // through GridFactory already sees them. Moving Connect earlier would let rows be
             // created without the configurator.
             var viewModel = CreateDataGrid();
+            viewModel.GridFactory = (cache, toggleCommand, defaultOptions, defaultScheduler, defaultKeyStringSelector, defaultKeyComparer) =>
+                    CreateGrid(
+                        cache,
+                        options ?? defaultOptions,
+                        projectionScheduler ?? defaultScheduler,
+                        toggleCommand,
+                        viewModel.RowConfigurator,
+                        keyStringSelector ?? defaultKeyStringSelector,
+                        keyComparer ?? defaultKeyComparer);
             viewModel.SetRowConfigurator(configureRow);
             viewModel.WithColumns(Columns.All, Columns.Visible);
             viewModel.Connect(sourceCache);
