@@ -187,6 +187,9 @@ public class UIBotLogEntryGridMetadata
         }
 
         var viewModel = CreateDataGrid();
+        viewModel.GridFactory = (cache, toggleCommand, gridOptions, gridScheduler, gridKeyStringSelector, gridKeyComparer) =>
+            CreateGrid(cache, options ?? gridOptions, projectionScheduler ?? gridScheduler, toggleCommand, viewModel.RowConfigurator,
+                keyStringSelector ?? gridKeyStringSelector, keyComparer ?? gridKeyComparer);
         // Set before WithColumns and Connect, so a grid built during connection already sees the
         // configurator.
         viewModel.SetRowConfigurator(configureRow);
