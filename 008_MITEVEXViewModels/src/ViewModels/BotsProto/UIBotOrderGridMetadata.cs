@@ -191,6 +191,14 @@ public class UIBotOrderGridMetadata
 			throw new ArgumentNullException(nameof(sourceCache));
 
 		DataGridViewModel<UIBotOrder, string, UIBotOrderViewModel> dataGridViewModel = CreateDataGrid();
+		dataGridViewModel.GridFactory = (cache, toggleCommand, factoryOptions, factoryScheduler, factoryKeySelector, factoryKeyComparer) => CreateGrid(
+			cache,
+			options ?? factoryOptions,
+			projectionScheduler ?? factoryScheduler,
+			toggleCommand,
+			dataGridViewModel.RowConfigurator,
+			keyStringSelector ?? factoryKeySelector,
+			keyComparer ?? factoryKeyComparer);
 
 		// The configurator is set before Connect so that it is already in place when the source is
 		// attached.
