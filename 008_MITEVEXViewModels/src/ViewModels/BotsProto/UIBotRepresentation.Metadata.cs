@@ -589,6 +589,8 @@ namespace MITEVEX.ViewModels.ViewModels.BotsProto
             if (sourceCache == null) throw new ArgumentNullException(nameof(sourceCache));
 
             var viewModel = CreateDataGrid();
+            // Arguments given here take precedence over those the view model supplies when it builds a grid.
+            viewModel.GridFactory = (cache, toggleCommand, factoryOptions, factoryScheduler, factoryKeyStringSelector, factoryKeyComparer) => CreateGrid(cache, options ?? factoryOptions, projectionScheduler ?? factoryScheduler, toggleCommand, viewModel.RowConfigurator, keyStringSelector ?? factoryKeyStringSelector, keyComparer ?? factoryKeyComparer);
             // Set before Connect, because GridFactory picks up RowConfigurator only at the moment
             // it builds a grid.
             viewModel.SetRowConfigurator(configureRow);
