@@ -149,6 +149,8 @@ public class UIBotTradeFeedbackGridMetadata
         }
 
         var gridViewModel = CreateDataGrid();
+        gridViewModel.GridFactory = (cache, toggleCommand, factoryOptions, scheduler, keySelector, comparer)
+            => CreateGrid(cache, options ?? factoryOptions, projectionScheduler ?? scheduler, toggleCommand, gridViewModel.RowConfigurator, keyStringSelector ?? keySelector, keyComparer ?? comparer);
         // This is set before Connect, so any grid the factory builds during connection already
         // uses the configurator.
         gridViewModel.SetRowConfigurator(configureRow);
