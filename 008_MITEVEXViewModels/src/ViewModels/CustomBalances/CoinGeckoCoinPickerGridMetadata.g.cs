@@ -370,6 +370,8 @@ public class CoinGeckoCoinPickerGridMetadata
         var viewModel = CreateDataGrid();
         viewModel.SetRowConfigurator(configureRow);
         viewModel.WithColumns(CoinGeckoCoinPickerGridMetadata.Columns.All, CoinGeckoCoinPickerGridMetadata.Columns.Visible);
+        viewModel.GridFactory = (cache, toggleCommand, gridOptions, gridScheduler, gridKeyStringSelector, gridKeyComparer) =>
+            CreateGrid(cache, options ?? gridOptions, projectionScheduler ?? gridScheduler, toggleCommand, viewModel.RowConfigurator, keyStringSelector ?? gridKeyStringSelector, keyComparer ?? gridKeyComparer);
         viewModel.Connect(sourceCache);
         return viewModel;
     }
@@ -400,7 +402,7 @@ public class CoinGeckoCoinPickerGridMetadata
         var options = CreateDefaultRowCollectionOptions(
             notificationScheduler: VirtualGrid.Avalonia.ViewModels.DataGridDefaults.NotificationScheduler,
             toggleGroupCommand: null,
-            configureRow: configureRow);
+            configureRow: null);
         return CreateDataGrid(sourceCache, options, ReactiveUI.RxApp.MainThreadScheduler, configureRow);
     }
 
