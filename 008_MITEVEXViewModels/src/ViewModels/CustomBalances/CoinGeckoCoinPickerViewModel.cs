@@ -11,6 +11,7 @@ public partial class CoinGeckoCoinPickerViewModel : BaseViewModel {
         // typing.
         this.WhenAnyValue(r => r.SearchText)
             .Throttle(TimeSpan.FromMilliseconds(300))
+            .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(searchText => ApplyFilter());
     }
 
