@@ -93,6 +93,7 @@ public class CustomBalanceEditorGridMetadata
         if (sourceCache == null) throw new global::System.ArgumentNullException(nameof(sourceCache));
         var dataGrid = CustomBalanceEditorGridMetadata.CreateDataGrid();
         dataGrid.SetRowConfigurator(configureRow);
+        dataGrid.GridFactory = (cache, toggleCommand, gridOptions, gridScheduler, keyString, keyCmp) => CustomBalanceEditorGridMetadata.CreateGrid(cache, options ?? gridOptions, projectionScheduler ?? gridScheduler, toggleCommand, dataGrid.RowConfigurator, keyStringSelector ?? keyString, keyComparer ?? keyCmp);
         dataGrid.WithColumns(CustomBalanceEditorGridMetadata.Columns.All, CustomBalanceEditorGridMetadata.Columns.Visible);
         dataGrid.Connect<CustomBalanceEditorRow, global::System.Guid, CustomBalanceEditorRowViewModel>(
             sourceCache);
