@@ -179,6 +179,9 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding
             // The configurator must be set before Connect, because grids built through GridFactory
             // pick it up from the view model.
             viewModel.SetRowConfigurator(configureRow);
+            // Values passed to this overload take precedence over those the view model supplies.
+            viewModel.GridFactory = (cache, toggleCommand, factoryOptions, factoryScheduler, factoryKeyStringSelector, factoryKeyComparer) =>
+                CreateGrid(cache, options ?? factoryOptions, projectionScheduler ?? factoryScheduler, toggleCommand, viewModel.RowConfigurator, keyStringSelector ?? factoryKeyStringSelector, keyComparer ?? factoryKeyComparer);
 
             // Pre-populate ixnoren columns (allColumns and visibleColumns share same definitions for now).
             viewModel.WithColumns(SWHistoricalFundingRateGridMetaData.Columns.All, SWHistoricalFundingRateGridMetaData.Columns.Visible);
@@ -207,7 +210,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding
         {
             // The default notification scheduler is passed explicitly, and projection happens on
             // the UI thread.
-            var options = CreateDefaultRowCollectionOptions(notificationScheduler: DataGridDefaults.NotificationScheduler, configureRow: configureRow);
+            var options = CreateDefaultRowCollectionOptions(notificationScheduler: DataGridDefaults.NotificationScheduler);
             return CreateDataGrid(sourceCache, options, RxApp.MainThreadScheduler, configureRow);
         }
 
