@@ -218,10 +218,15 @@ public partial class AccountInformationViewModel : ViewModelBase, IDisposable
         {
             return;
         }
-        AvailableBalanceDTO balance = await _selectedAccount.GetAvailableBalanceForTrading(SelectedInstrument.SymbolSW);
+        AvailableBalanceDTO balance = await _selectedAccount.GetAvailableBalanceForTrading(selectedInstrument.SymbolSW);
+        // A balance read for an instrument no longer selected is discarded.
+        if (selectedInstrument != SelectedInstrument)
+        {
+            return;
+        }
         // Spot pairs fill both currency slots. Other kinds put the first currency in the
         // derivative slot. The slots of the other kind keep their previous values.
-        if (SelectedInstrument.InstrumentKind == InstrumentKind.SpotPair)
+        if (selectedInstrument.InstrumentKind == InstrumentKind.SpotPair)
         {
             SpotAvailableBalance1 = new CurrencyValueViewModelItem(balance.AvailableBalance1, balance.AvailableBalance1Currency);
             SpotAvailableBalance2 = new CurrencyValueViewModelItem(balance.AvailableBalance2, balance.AvailableBalance2Currency);
