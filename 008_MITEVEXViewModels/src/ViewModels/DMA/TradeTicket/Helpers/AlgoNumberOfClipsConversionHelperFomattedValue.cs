@@ -59,7 +59,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers
             // Zero clips is treated like no entry, which also avoids dividing by zero.
             if (numberOfClips is null || numberOfClips == 0)
             {
-                ValueInAlternateCurrency = null;
+                ValueInDefaultCurrency = null;
                 NumberOfClipsToBeUsedInAlgo = null;
                 ShowNumberOfClipsToBeUsedInAlgo = false;
                 return;
