@@ -873,7 +873,9 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket
                 // 0.02 / 100 = 0.0002, above 0.0001, so the rounded value is shown as a warning.
                 var tolerance = 0.0001M;
 
-                if (Math.Abs(quantitySelected.Value - rounded) / rounded > tolerance)
+                if (rounded == 0
+                    ? quantitySelected.Value != 0
+                    : Math.Abs(quantitySelected.Value - rounded) / rounded > tolerance)
                 {
 
                     FeedbackAlternate = new SWTradeQtyDetail(
