@@ -37,7 +37,7 @@ public partial class TimeSliceTicketViewModel : AlgoTicketViewModelBase
     public ObservableCollection<decimal> QuickFillNumberOfClips { get; } = new() { 5, 25, 50, 75, 100 };
 
     public override TradeTicketType TicketType => TradeTicketType.TimeSlice;
-    public override OrderCreationSource? TicketCreationSource => OrderCreationSource.VwapSlice;
+    public override OrderCreationSource? TicketCreationSource => OrderCreationSource.TimeSlice;
     public override bool HasOwnTradeButtons => false;
     public override string TicketDescription { get; }
     public string TimeIntervalInformation { get; } = "Time interval between individual clips determined by user inputs";
