@@ -156,9 +156,11 @@ namespace MITEVEX.ViewModels.ViewModels.Dashboards
                 if (shouldSave)
                     await SaveAsync();
             }
-            catch
+            catch (Exception exception)
             {
-                // Corrupt or inaccessible file: start with an empty list.
+                // Corrupt or inaccessible file: the error is logged, and the start goes on with the
+                // dashboards read so far, if any.
+                await GlobalServices.Logger.Error(exception, nameof(InitialiseAsync));
             }
         }
 
