@@ -617,6 +617,7 @@ public sealed class CoinFilterViewModel<TKey> : CoinFilterViewModelBase where TK
 
     private void UpdateGroupCheckState(CoinGroupViewModel group)
     {
+        var wasUpdating = _isUpdating;
         _isUpdating = true;
 
         try
@@ -640,7 +641,7 @@ public sealed class CoinFilterViewModel<TKey> : CoinFilterViewModelBase where TK
         }
         finally
         {
-            _isUpdating = false;
+            _isUpdating = wasUpdating;
         }
     }
 
