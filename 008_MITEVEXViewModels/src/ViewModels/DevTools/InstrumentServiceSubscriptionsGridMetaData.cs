@@ -171,6 +171,14 @@ public class InstrumentServiceSubscriptionsGridMetaData
 
         // Create the ViewModel wrapper
         var viewModel = CreateDataGrid();
+        viewModel.GridFactory = (cache, toggleCommand, gridOptions, gridScheduler, gridKeySelector, gridKeyComparer) => CreateGrid(
+            cache,
+            options ?? gridOptions,
+            projectionScheduler ?? gridScheduler,
+            toggleCommand,
+            viewModel.RowConfigurator,
+            keyStringSelector ?? gridKeySelector,
+            keyComparer ?? gridKeyComparer);
         // GridFactory reads this configurator whenever it builds a grid, so it is set before the
         // columns are applied and the cache is connected.
         viewModel.SetRowConfigurator(configureRow);
