@@ -275,6 +275,8 @@ public partial class SWExposureGridMetadata
         }
 
         var viewModel = CreateDataGrid();
+        viewModel.GridFactory = (cache, toggleCommand, gridOptions, scheduler, keySelector, comparer) =>
+            CreateGrid(cache, options ?? gridOptions, projectionScheduler ?? scheduler, toggleCommand, viewModel.RowConfigurator, keyStringSelector ?? keySelector, keyComparer ?? comparer);
         viewModel.SetRowConfigurator(configureRow);
         viewModel.WithColumns(SWExposureGridMetadata.Columns.All, SWExposureGridMetadata.Columns.Visible);
         viewModel.Connect(sourceCache);
