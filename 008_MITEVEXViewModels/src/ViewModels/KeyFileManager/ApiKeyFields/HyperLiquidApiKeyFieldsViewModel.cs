@@ -49,9 +49,17 @@ namespace MITEVEX.ViewModels.ViewModels.KeyFileManager.ApiKeyFields
                 .Select(x => x.Item1)
                 .Where(x => !string.IsNullOrEmpty(x))
                 .Where(_ => !IsBuilderCodeSigned)
-                .SelectMany(async (x) => await ValidateBuilderCodeIsSigned())
+                .SelectMany(async (x) =>
+                {
+                    var checkedKey = ApiKey;
+                    var signed = await ValidateBuilderCodeIsSigned();
+                    return (Key: checkedKey, Signed: signed);
+                })
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Do(x => IsBuilderCodeSigned = x)
+                .Do(x =>
+                {
+                    if (x.Key == ApiKey) IsBuilderCodeSigned = x.Signed;
+                })
                 .Subscribe()
                 .DisposeWith(_disposeAll);
         }
