@@ -248,6 +248,7 @@ public partial class LighterApiKeyFieldsViewModel : ApiKeyFieldsViewModel
             .Where(x => !string.IsNullOrEmpty(x.Property1) && !string.IsNullOrEmpty(x.Property2))
             .Throttle(TimeSpan.FromMilliseconds(200))
             .Sample(TimeSpan.FromSeconds(5))
+            .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(async x =>
             {
                 await UpdateKeyIndex(); 
@@ -265,6 +266,7 @@ public partial class LighterApiKeyFieldsViewModel : ApiKeyFieldsViewModel
             .Where(x => !string.IsNullOrEmpty(x))
             .Throttle(TimeSpan.FromMilliseconds(200))
             .Sample(TimeSpan.FromSeconds(5))
+            .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(async x => 
             {
                 await UpdateL1Address();
@@ -539,7 +541,15 @@ public partial class LighterApiKeyFieldsViewModel : ApiKeyFieldsViewModel
                 return;
             }
             
-            var keyIndex = await _apiKeyEntryHelper.TryGetLighterKeyIndex(Passphrase, ApiKey);
+            var accountIndex = Passphrase;
+            var apiKey = ApiKey;
+            var keyIndex = await _apiKeyEntryHelper.TryGetLighterKeyIndex(accountIndex, apiKey);
+            // A result for inputs that changed during the lookup is dropped.
+            if (accountIndex != Passphrase || apiKey != ApiKey)
+            {
+                return;
+            }
+            
             // A null result marks the API key invalid for this account index.
             IsApiKeyInvalid = keyIndex is null;
             KeyIndex = keyIndex ?? _keyIndexDefaultText;
