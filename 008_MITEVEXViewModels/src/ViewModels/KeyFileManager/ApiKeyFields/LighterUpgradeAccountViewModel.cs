@@ -64,8 +64,8 @@ public partial class LighterUpgradeAccountViewModel : ViewModelBase, IDisposable
     {
         try
         {
-            // A null answer counts as supported, so an unknown result also cancels the token.
-            var isSupported = await _apiKeyPreLoadService.IsLighterAccountTierSupported(_apiKey, _secret, _accountIndex) ?? true;
+            // A null answer counts as not supported, so an unknown result leaves the token alone.
+            var isSupported = await _apiKeyPreLoadService.IsLighterAccountTierSupported(_apiKey, _secret, _accountIndex) ?? false;
             IsAccountTierSupported = isSupported;
 
             // Cancelling signals anyone holding CancellationToken that the upgrade is confirmed.
