@@ -317,6 +317,8 @@ public class ApiKeyWithExchangeGridMetadata
         if (sourceCache is null)
             throw new ArgumentNullException(nameof(sourceCache));
         var viewModel = CreateDataGrid();
+        viewModel.GridFactory = (cache, toggleCommand, gridOptions, gridScheduler, gridKeySelector, gridKeyComparer) =>
+            CreateGrid(cache, options ?? gridOptions, projectionScheduler ?? gridScheduler, toggleCommand, viewModel.RowConfigurator, keyStringSelector ?? gridKeySelector, keyComparer ?? gridKeyComparer);
         
         // This must be set before Connect. The grid factory reads RowConfigurator each time it
         // runs, so a configurator set later is missed by any grid already built.
@@ -353,7 +355,7 @@ public class ApiKeyWithExchangeGridMetadata
     {
         // If DataGridDefaults.NotificationScheduler is null, CreateDefaultRowCollectionOptions
         // falls back to Scheduler.Immediate.
-        var options = CreateDefaultRowCollectionOptions(DataGridDefaults.NotificationScheduler, null, configureRow);
+        var options = CreateDefaultRowCollectionOptions(DataGridDefaults.NotificationScheduler);
         return CreateDataGrid(sourceCache, options, RxApp.MainThreadScheduler, configureRow);
     }
 
