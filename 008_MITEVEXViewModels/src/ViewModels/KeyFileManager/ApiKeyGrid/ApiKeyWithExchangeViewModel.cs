@@ -367,13 +367,13 @@ public sealed partial class ApiKeyWithExchangeViewModel : VirtualizedRowViewMode
                 return;
             }
 
+            // This reads this row's status, not the status of each key. It is read once before
+            // the loop, so every key is unloaded when the row was Loaded, Loading or TimedOut.
+            var rowCanUnload = LoadUnload is SWExchangeLoadingStatus.Loaded or SWExchangeLoadingStatus.Loading 
+                or SWExchangeLoadingStatus.TimedOut;
             foreach (var apiKey in apiKeys)
             {
-                // This reads this row's status, not the status of each key. It is read again on
-                // every pass, so the remaining keys are skipped once the row is no longer Loaded,
-                // Loading or TimedOut.
-                if (LoadUnload is SWExchangeLoadingStatus.Loaded or SWExchangeLoadingStatus.Loading 
-                    or SWExchangeLoadingStatus.TimedOut)
+                if (rowCanUnload)
                 {
                     await DesktopServices.Subway!.UnloadKey(apiKey);
                 }
