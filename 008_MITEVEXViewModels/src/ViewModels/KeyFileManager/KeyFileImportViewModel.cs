@@ -110,6 +110,10 @@ public partial class KeyFileImportViewModel: ViewModelBase
             }
             
             string? path = await fileService.OpenFilePickerAsync("Open Key File", "keys");
+            if (path == null)
+            {
+                return;
+            }
             
             // Snapshot of the open file's keys, used to mark rows already present by UniqueId.
             List<ApiKeyDTO> dtosInOpenFile = _keyFileManager.GetApiKeyDTOs();
