@@ -286,7 +286,7 @@ namespace MITEVEX.ViewModels.ViewModels.KeyFileManager
             {
                 Overlay = null;
             }
-            else if (Overlay is null)
+            else if (Overlay is not KeyFilePasswordViewModel)
             {
                 Overlay = new KeyFilePasswordViewModel(_keyFileManager, true);
             }
