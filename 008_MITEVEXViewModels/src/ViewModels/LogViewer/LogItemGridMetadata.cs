@@ -149,6 +149,8 @@ public class LogItemGridMetadata
         // The configurator is set before Connect so that any grid built while connecting already
         // picks it up.
         viewModel.SetRowConfigurator(configureRow);
+        viewModel.GridFactory = (cache, toggleCommand, factoryOptions, factoryScheduler, factoryKeySelector, factoryKeyComparer) =>
+            CreateGrid(cache, options ?? factoryOptions, projectionScheduler ?? factoryScheduler, toggleCommand, viewModel.RowConfigurator, keyStringSelector ?? factoryKeySelector, keyComparer ?? factoryKeyComparer);
         viewModel.WithColumns(LogItemGridMetadata.Columns.All, LogItemGridMetadata.Columns.Visible);
         viewModel.Connect(sourceCache);
         return viewModel;
@@ -170,12 +172,12 @@ public class LogItemGridMetadata
         ISourceCache<LogItemViewModel, Guid> sourceCache,
         global::System.Action<LogItemViewModelViewModel> configureRow)
     {
-        // The configurator is passed to the options' row factory here and to the data grid view
-        // model below.
+        // The configurator is passed to the data grid view model below, which applies it to each
+        // row through the grid factory.
         var rowCollectionOptions = CreateDefaultRowCollectionOptions(
             notificationScheduler: VirtualGrid.Avalonia.ViewModels.DataGridDefaults.NotificationScheduler,
             toggleGroupCommand: null,
-            configureRow: configureRow,
+            configureRow: null,
             pageSize: 60,
             maxTrackedPages: 3);
         // Projection runs on the UI thread scheduler here, while the other overloads leave it to
