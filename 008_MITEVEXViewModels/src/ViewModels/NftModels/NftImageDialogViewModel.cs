@@ -236,6 +236,7 @@ namespace MITEVEX.ViewModels.ViewModels.NftModels
                 await imageStream.WriteAsync(buffer.AsMemory(0, readCount), cancellationToken);
             }
 
+            imageStream.Position = 0;
             var decodeResult = (_imageDecoder ?? PlatformServices.ImageDecoder).Decode(imageStream, MaxImagePixels, MaxDecodedImageDimension);
             if (decodeResult.Status == ImageDecodeStatus.UnsupportedFormat)
             {
