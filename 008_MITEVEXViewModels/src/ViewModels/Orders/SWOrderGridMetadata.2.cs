@@ -348,6 +348,20 @@ public partial class SWOrderGridMetadata
         }
 
         DataGridViewModel<SWOrderDTO, int, SWOrderDTOViewModel> viewModel = CreateDataGrid();
+        viewModel.GridFactory = (cache,
+                                 toggleCommand,
+                                 factoryOptions,
+                                 factoryProjectionScheduler,
+                                 factoryKeyStringSelector,
+                                 factoryKeyComparer) =>
+            CreateGrid(
+                cache,
+                options ?? factoryOptions,
+                projectionScheduler ?? factoryProjectionScheduler,
+                toggleCommand,
+                viewModel.RowConfigurator,
+                keyStringSelector ?? factoryKeyStringSelector,
+                keyComparer ?? factoryKeyComparer);
         // The configurator is stored before Connect. GridFactory reads RowConfigurator each time
         // it runs, so grids built from then on pick it up.
         viewModel.SetRowConfigurator(configureRow);
