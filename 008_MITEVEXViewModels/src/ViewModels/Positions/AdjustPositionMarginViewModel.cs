@@ -186,6 +186,8 @@ namespace MITEVEX.ViewModels.ViewModels.Positions
             // compare equal, so removal matches them.
             _account?.SubscribeToPositionsDeltas(SWSubscribeType.Unsubscribe, OnPositionDeltaUpdates);
             _account?.SubscribeToAccountInstrumentsUpdated(SWSubscribeType.Unsubscribe, OnAccountInstrumentUpdated);
+            _positionNotificationsSubject.OnCompleted();
+            _accountInstrumentNotificationsSubject.OnCompleted();
         }
     }
 }
