@@ -254,6 +254,9 @@ public partial class SWPositionGridMetadata
             throw new ArgumentNullException(nameof(sourceCache));
 
         var viewModel = CreateDataGrid();
+        // Arguments given here take precedence over those the view model passes to the factory.
+        viewModel.GridFactory = (cache, toggleCommand, gridOptions, gridProjectionScheduler, gridKeyStringSelector, gridKeyComparer) =>
+            CreateGrid(cache, options ?? gridOptions, projectionScheduler ?? gridProjectionScheduler, toggleCommand, viewModel.RowConfigurator, keyStringSelector ?? gridKeyStringSelector, keyComparer ?? gridKeyComparer);
         // Set the configurator before Connect so it is in place for any grid the factory builds.
         viewModel.SetRowConfigurator(configureRow);
 
@@ -289,8 +292,7 @@ public partial class SWPositionGridMetadata
         // The notification scheduler is taken from DataGridDefaults, and rows are projected on
         // RxApp.MainThreadScheduler.
         var options = CreateDefaultRowCollectionOptions(
-            notificationScheduler: DataGridDefaults.NotificationScheduler,
-            configureRow: configureRow);
+            notificationScheduler: DataGridDefaults.NotificationScheduler);
         return CreateDataGrid(sourceCache, options, RxApp.MainThreadScheduler, configureRow);
     }
 
