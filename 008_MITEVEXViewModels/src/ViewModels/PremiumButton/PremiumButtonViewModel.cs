@@ -263,7 +263,7 @@ Off exchange conditional ordering. Place time and price-based conditions that tr
             // change on the UI thread.
             PlatformServices.Dispatcher.Post(() =>
             {
-                IsGuest = DesktopServices.Credentials.SignedInUser != null && DesktopServices.Credentials.SignedInUser.IsGuest();
+                IsGuest = DesktopServices.Credentials.SignedInUser == null || DesktopServices.Credentials.SignedInUser.IsGuest();
             });
         }
         catch (Exception ex)
