@@ -36,6 +36,7 @@ public partial class PricePickerViewModel : ViewModelBase, IDisposable
     public ObservableCollection<PricePickerViewModelItem> Bids { get; private set; } = [];
     public ObservableCollection<PricePickerViewModelItem> Offers { get; private set; } = [];
     private readonly Subject<BBODTO> _bboSubject = new();
+    private IDisposable? _bboSubscription;
     
     public PricePickerViewModel(SWInstrumentDTO instrument)
     {
@@ -71,7 +72,7 @@ public partial class PricePickerViewModel : ViewModelBase, IDisposable
         // Sample passes on only the latest quote in each 250 ms window and drops the rest.
         // ObserveOn then moves the update onto the UI thread, where the bound collections and
         // properties are changed.
-        _bboSubject
+        _bboSubscription = _bboSubject
             .Sample(TimeSpan.FromMilliseconds(250))
             .ObserveOn(RxApp.MainThreadScheduler)
             .Do(UpdateBBO)
@@ -91,8 +92,10 @@ public partial class PricePickerViewModel : ViewModelBase, IDisposable
             PriceIncrements.Clear();
             PriceIncrements.AddRange(priceIncrements);
 
-            // Only appends rows for increments beyond the current row count. Existing rows keep
-            // their old distance until the next quote update rewrites them.
+            // Drops rows beyond the increment count and appends rows for new increments. Existing
+            // rows keep their old distance until the next quote update rewrites them.
+            while (Bids.Count > PriceIncrements.Count) Bids.RemoveAt(Bids.Count - 1);
+            while (Offers.Count > PriceIncrements.Count) Offers.RemoveAt(Offers.Count - 1);
             Bids.AddRange(Enumerable.Range(Bids.Count, PriceIncrements.Count - Bids.Count).Select(x => new PricePickerViewModelItem(PriceIncrements[x], null, IncrementSize)));
             Offers.AddRange(Enumerable.Range(Offers.Count, PriceIncrements.Count - Offers.Count).Select(x => new PricePickerViewModelItem(PriceIncrements[x], null, IncrementSize)));
         }
@@ -159,7 +162,8 @@ public partial class PricePickerViewModel : ViewModelBase, IDisposable
                     // A count mismatch rebuilds the rows; otherwise they are updated in place.
                     // Example: bid 100 with distance 0.001 (10 bps) gives 99.9 before rounding to
                     // IncrementSize. A null bid yields null prices.
-                    Bids = [.. PriceIncrements.Select(x => new PricePickerViewModelItem(x, (BestBid * (1 - x)).RoundDownToNearestValue(IncrementSize), IncrementSize))];
+                    Bids.Clear();
+                    Bids.AddRange(PriceIncrements.Select(x => new PricePickerViewModelItem(x, (BestBid * (1 - x)).RoundDownToNearestValue(IncrementSize), IncrementSize)));
                 }
                 else
                 {
@@ -183,7 +187,8 @@ public partial class PricePickerViewModel : ViewModelBase, IDisposable
                 {
                     // Example: offer 100 with distance 0.001 gives 100.1 before rounding to
                     // IncrementSize.
-                    Offers = [.. priceIncrements.Select(x => new PricePickerViewModelItem(x, (BestOffer * (1 + x)).RoundUpToNearestValue(IncrementSize), IncrementSize))];
+                    Offers.Clear();
+                    Offers.AddRange(priceIncrements.Select(x => new PricePickerViewModelItem(x, (BestOffer * (1 + x)).RoundUpToNearestValue(IncrementSize), IncrementSize)));
                 }
                 else
                 {
@@ -221,6 +226,8 @@ public partial class PricePickerViewModel : ViewModelBase, IDisposable
     public void Dispose()
     {
         DesktopServices.UISettingsService.SubscribeToSettingsChanged(SWSubscribeType.Unsubscribe, OnSettingsUpdated);
+        _bboSubscription?.Dispose();
+        _bboSubject.OnCompleted();
         if (_selectedInstrument == null)
         {
             return;
