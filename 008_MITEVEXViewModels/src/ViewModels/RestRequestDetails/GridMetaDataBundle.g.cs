@@ -139,6 +139,7 @@ namespace MITEVEX.ViewModels.ViewModels.RestRequestDetails
             }
 
             var viewModel = CreateDataGrid();
+            viewModel.GridFactory = (cache, toggleCommand, gridOptions, scheduler, keySel, comparer) => CreateGrid(cache, options ?? gridOptions, projectionScheduler ?? scheduler, toggleCommand, viewModel.RowConfigurator, keyStringSelector ?? keySel, keyComparer ?? comparer);
             viewModel.SetRowConfigurator(configureRow);
             viewModel.WithColumns(Columns.All, Columns.Visible);
             viewModel.Connect(sourceCache);
