@@ -34,6 +34,7 @@ namespace MITEVEX.ViewModels.ViewModels.RestRequestDetails
         private readonly RequestorHealthDTOSource _requestorHealthDTOSource;
         private IDisposable? _disposable;
         private IDisposable? _requestorHealthTotalsDisposable;
+        private IDisposable? _loadProgressDisposable;
         private readonly Subject<SWExchangeLoadProgressDTO> _loadProgressSubject = new();
 
         public RestRequestFeedbackGridViewModel RestRequests { get; }
@@ -130,7 +131,7 @@ namespace MITEVEX.ViewModels.ViewModels.RestRequestDetails
             // Sample keeps only the latest progress event in each 250 ms window, so bursts cause
             // at most four status updates a second. Updates run on the UI thread because
             // LoadingStatus is bound.
-            _loadProgressSubject
+            _loadProgressDisposable = _loadProgressSubject
                 .Sample(TimeSpan.FromMilliseconds(250))
                 .Where(x => x.ChangedExchange != null)
                 .ObserveOn(RxApp.MainThreadScheduler)
@@ -234,12 +235,14 @@ namespace MITEVEX.ViewModels.ViewModels.RestRequestDetails
         {
             _disposable?.Dispose();
             _requestorHealthTotalsDisposable?.Dispose();
+            _loadProgressDisposable?.Dispose();
             _restRequestFeedbackDTOSource.Dispose();
             _rateLimitDTOSource.Dispose();
             _requestorHealthDTOSource.Dispose();
             // This passes the same handler used to subscribe, so the Subway can match and remove
             // it.
             DesktopServices.Subway.SubscribeToSWExchangeLoadProgress(SWSubscribeType.Unsubscribe, OnExchangeLoadProgress);
+            _loadProgressSubject.Dispose();
         }
     }
 }
