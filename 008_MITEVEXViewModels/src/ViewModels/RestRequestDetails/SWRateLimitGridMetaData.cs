@@ -245,6 +245,9 @@ public class SWRateLimitGridMetaData
             throw new ArgumentNullException(nameof(sourceCache));
 
         var viewModel = CreateDataGrid();
+        // Arguments given here take precedence over the values the framework passes to the factory.
+        viewModel.GridFactory = (cache, toggleCommand, gridOptions, gridProjectionScheduler, gridKeyStringSelector, gridKeyComparer) =>
+            CreateGrid(cache, options ?? gridOptions, projectionScheduler ?? gridProjectionScheduler, toggleCommand, viewModel.RowConfigurator, keyStringSelector ?? gridKeyStringSelector, keyComparer ?? gridKeyComparer);
         // The configurator is stored on the view model before Connect, because GridFactory reads
         // RowConfigurator each time it builds a grid.
         viewModel.SetRowConfigurator(configureRow);
@@ -276,8 +279,7 @@ public class SWRateLimitGridMetaData
         // Convenience overload: default options using the shared notification scheduler, with
         // projection on the UI main-thread scheduler.
         var options = CreateDefaultRowCollectionOptions(
-            notificationScheduler: DataGridDefaults.NotificationScheduler,
-            configureRow: configureRow);
+            notificationScheduler: DataGridDefaults.NotificationScheduler);
 
         return CreateDataGrid(
             sourceCache: sourceCache,
