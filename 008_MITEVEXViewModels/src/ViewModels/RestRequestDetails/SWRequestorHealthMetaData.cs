@@ -137,6 +137,15 @@ public class SWRequestorHealthMetaData : ViewModelBase
         // The factory reads RowConfigurator when it runs, so the configurator is set here before
         // columns are applied and the cache is connected.
         var viewModel = CreateDataGrid();
+        viewModel.GridFactory = (cache, toggleCommand, factoryOptions, factoryScheduler, factoryKeyStringSelector, factoryKeyComparer) =>
+                CreateGrid(
+                    sourceCache: cache,
+                    options: options ?? factoryOptions,
+                    projectionScheduler: projectionScheduler ?? factoryScheduler,
+                    toggleGroupCommand: toggleCommand,
+                    configureRow: viewModel.RowConfigurator,
+                    keyStringSelector: keyStringSelector ?? factoryKeyStringSelector,
+                    keyComparer: keyComparer ?? factoryKeyComparer);
         viewModel.SetRowConfigurator(configureRow);
         viewModel.WithColumns(Columns.All, Columns.Visible);
         viewModel.Connect(sourceCache);
