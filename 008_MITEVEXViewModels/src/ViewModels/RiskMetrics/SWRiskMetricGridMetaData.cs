@@ -184,6 +184,8 @@ public class SWRiskMetricGridMetaData
         if (sourceCache == null) throw new ArgumentNullException(nameof(sourceCache));
 
         var viewModel = CreateDataGrid();
+        viewModel.GridFactory = (cache, toggleCommand, gridOptions, gridScheduler, gridKeySelector, gridKeyComparer) =>
+            CreateGrid(cache, options ?? gridOptions, projectionScheduler ?? gridScheduler, toggleCommand, viewModel.RowConfigurator, keyStringSelector ?? gridKeySelector, keyComparer ?? gridKeyComparer);
         // This must precede any grid construction. GridFactory reads RowConfigurator when it
         // builds a grid, so a grid built before this line gets no configurator.
         viewModel.SetRowConfigurator(configureRow);
