@@ -106,6 +106,8 @@ public partial class BosSocketDetailViewModel : ViewModelBase, IDisposable
 
     private readonly Subject<BosSocketStatusDTO> _statusSubject = new();
     private readonly Subject<string> _feedbackSubject = new();
+    private readonly IDisposable _statusSubscription;
+    private readonly IDisposable _feedbackSubscription;
 
     public BosSocketDetailViewModel(IBosSocket bosSocket)
     {
@@ -129,7 +131,7 @@ public partial class BosSocketDetailViewModel : ViewModelBase, IDisposable
         // Status events may arrive off the UI thread and in bursts. Only the latest status in each
         // 100 ms window reaches UpdateStatus, on the main thread, and windows with no new status
         // emit nothing.
-        _statusSubject
+        _statusSubscription = _statusSubject
             .Sample(TimeSpan.FromMilliseconds(100))
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(UpdateStatus);
@@ -137,7 +139,7 @@ public partial class BosSocketDetailViewModel : ViewModelBase, IDisposable
         // Unlike status, no log message is dropped: messages are batched in arrival order every
         // 100 ms. Windows with no messages still emit an empty batch, which UpdateFeedback turns
         // into no change.
-        _feedbackSubject
+        _feedbackSubscription = _feedbackSubject
             .Buffer(TimeSpan.FromMilliseconds(100))
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(UpdateFeedback);
@@ -309,6 +311,8 @@ public partial class BosSocketDetailViewModel : ViewModelBase, IDisposable
     {
         // The grid is disposed even when there is no socket to unsubscribe from.
         Subscriptions.Dispose();
+        _statusSubscription.Dispose();
+        _feedbackSubscription.Dispose();
 
         if (_bosSocket == null) return;
         SubscribeToEvents(SWSubscribeType.Unsubscribe);
