@@ -254,6 +254,18 @@ public class BosSocketGridMetaData
         }
 
         var viewModel = CreateDataGrid();
+        // Arguments given to this overload take precedence over those the view model passes in.
+        viewModel.GridFactory = (cache, toggleCommand, factoryOptions, factoryScheduler, factoryKeySelector, factoryKeyComparer) =>
+        {
+            return CreateGrid(
+                cache,
+                options ?? factoryOptions,
+                projectionScheduler ?? factoryScheduler,
+                toggleCommand,
+                viewModel.RowConfigurator,
+                keyStringSelector ?? factoryKeySelector,
+                keyComparer ?? factoryKeyComparer);
+        };
         // Set before Connect so that any grid built from here on gets the callback through the
         // factory, which reads RowConfigurator when it runs.
         viewModel.SetRowConfigurator(configureRow);
