@@ -186,6 +186,9 @@ public class BosSocketSubscriptionGridMetaData
         // row configurator follows, and the cache is connected last. A grid the factory builds
         // once the cache is connected then picks up this configurator.
         var viewModel = CreateDataGrid();
+        viewModel.GridFactory = (cache, toggleCommand, factoryOptions, factoryScheduler, factoryKeyStringSelector, factoryKeyComparer) =>
+            CreateGrid(cache, options ?? factoryOptions, projectionScheduler ?? factoryScheduler, toggleCommand, viewModel.RowConfigurator,
+                keyStringSelector ?? factoryKeyStringSelector, keyComparer ?? factoryKeyComparer);
         viewModel.SetRowConfigurator(configureRow);
         viewModel.WithColumns(BosSocketSubscriptionGridMetaData.Columns.All, BosSocketSubscriptionGridMetaData.Columns.Visible);
         viewModel.Connect(sourceCache);
@@ -218,7 +221,7 @@ public class BosSocketSubscriptionGridMetaData
     {
         // Convenience overload. It builds default options with the shared notification scheduler
         // and uses the main thread scheduler for projection.
-        var options = CreateDefaultRowCollectionOptions(notificationScheduler: DataGridDefaults.NotificationScheduler, configureRow: configureRow);
+        var options = CreateDefaultRowCollectionOptions(notificationScheduler: DataGridDefaults.NotificationScheduler);
         
         var viewModel = CreateDataGrid(
             sourceCache: sourceCache,
