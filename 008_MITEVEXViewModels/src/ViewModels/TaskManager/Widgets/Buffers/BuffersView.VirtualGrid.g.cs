@@ -45,7 +45,7 @@ public class BufferStatusGridMetaData
     {
         if (dto == null) return VirtualGrid.Common.Sentiment.Error;
         if (perentageused == null) return VirtualGrid.Common.Sentiment.None;
-        if (perentageused.Value < 80) return VirtualGrid.Common.Sentiment.Error;
+        if (perentageused.Value < 80) return VirtualGrid.Common.Sentiment.None;
         if (perentageused.Value < 100) return VirtualGrid.Common.Sentiment.Warning;
         return VirtualGrid.Common.Sentiment.Severe;
     }
@@ -110,6 +110,8 @@ RowViewModelFactory = projection => CreateRowViewModel(toggleGroupCommand, confi
             throw new ArgumentNullException(nameof(sourceCache));
 
         var dataGridViewModel = CreateDataGrid();
+        dataGridViewModel.GridFactory = (cache, toggleCommand, factoryOptions, factoryScheduler, factoryKeyStringSelector, factoryKeyComparer) =>
+            CreateGrid(cache, options ?? factoryOptions, projectionScheduler ?? factoryScheduler, toggleCommand, dataGridViewModel.RowConfigurator, keyStringSelector ?? factoryKeyStringSelector, keyComparer ?? factoryKeyComparer);
         dataGridViewModel.SetRowConfigurator(configureRow);
         dataGridViewModel.WithColumns(Columns.All, Columns.Visible);
         dataGridViewModel.Connect(sourceCache);
