@@ -600,13 +600,15 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability
 			if (sourceCache == null)
 				throw new ArgumentNullException(nameof(sourceCache));
 
-			// The grid factory set up by this call reads viewModel.RowConfigurator each time it
-			// runs, not when it is assigned. So the configurator set on the next line still
-			// reaches any grid the view model builds after this point.
+			// The grid factory set below reads viewModel.RowConfigurator each time it runs, not
+			// when it is assigned. So the configurator set on the next line still reaches any
+			// grid the view model builds after this point.
 			var viewModel = CreateDataGrid();
 			// Set the row configurator before Connect, so a grid built on connection already
 			// applies it to every row.
 			viewModel.SetRowConfigurator(configureRow);
+			viewModel.GridFactory = (cache, toggleCmd, opts, projScheduler, keySelector, comparer) =>
+				CreateGrid(cache, options ?? opts, projectionScheduler ?? projScheduler, toggleGroupCommand: toggleCmd, configureRow: viewModel.RowConfigurator, keyStringSelector: keyStringSelector ?? keySelector, keyComparer: keyComparer ?? comparer);
 			viewModel.WithColumns(Columns.All, Columns.Visible);
 			viewModel.Connect(sourceCache);
 
