@@ -160,6 +160,17 @@ public class EndPointHealthGridMetaData
         if (sourceCache is null) throw new ArgumentNullException(nameof(sourceCache));
 
         var viewModel = CreateDataGrid();
+        // Settings given to this overload take precedence over the ones the view model hands to
+        // the factory.
+        viewModel.GridFactory = (cache, toggleCommand, factoryOptions, factoryScheduler, factoryKeySelector, factoryComparer) =>
+            CreateGrid(
+                cache,
+                options ?? factoryOptions,
+                projectionScheduler ?? factoryScheduler,
+                toggleCommand,
+                viewModel.RowConfigurator,
+                keyStringSelector ?? factoryKeySelector,
+                keyComparer ?? factoryComparer);
         // The configurator and columns are put in place before the cache is connected, so they are
         // already set when the view model starts working from the cache.
         viewModel.SetRowConfigurator(configureRow);
