@@ -216,8 +216,18 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth
             if (sourceCache is null) throw new ArgumentNullException(nameof(sourceCache));
 
             // The parameterless overload sets up the defaults and the GridFactory. This overload
-            // then adds the row configurator, the columns and the source.
+            // then applies the supplied options, scheduler and keying to the GridFactory, and adds
+            // the row configurator, the columns and the source.
             var dataGridViewModel = CreateDataGrid();
+            dataGridViewModel.GridFactory = (cache, toggleCommand, gridOptions, gridScheduler, gridKeySelector, gridKeyComparer) =>
+                CreateGrid(
+                    cache,
+                    options ?? gridOptions,
+                    projectionScheduler ?? gridScheduler,
+                    toggleCommand,
+                    dataGridViewModel.RowConfigurator,
+                    keyStringSelector ?? gridKeySelector,
+                    keyComparer ?? gridKeyComparer);
 
             // The configurator is set before Connect, so the GridFactory sees it when a grid is
             // built from the connected cache.
