@@ -79,7 +79,7 @@ public class RateLimitChartViewModel : ViewModelBase, IDockableContent
                 {
                     Exchange = g.Key,
                     Max = g.Max(v => (decimal)v.Used / v.Limit),
-                    Date = DateTime.UtcNow
+                    Date = DateTime.Now
                 });
             })
             .ObserveOn(RxApp.MainThreadScheduler)
