@@ -38,6 +38,8 @@ public class RateLimitNannyHistoryViewModel : ViewModelBase, IDockableContent
     /// </summary>
     private readonly TimeSpan _historyDuration = TimeSpan.FromMinutes(-1);
 
+    private readonly IDisposable _expirySubscription;
+
 
     public RateLimitNannyHistoryViewModel(INanny<RateLimitSnapshot, RateLimitStatus> rateLimitNanny)
     {
@@ -46,7 +48,7 @@ public class RateLimitNannyHistoryViewModel : ViewModelBase, IDockableContent
         // This needs to be done, because the source cache can hold items for the last
         // Minute only. If we don't remove persistent items, worst case the items stay infinitly
         // because updates arrive very infrequently.
-        Observable
+        _expirySubscription = Observable
             .Interval(TimeSpan.FromSeconds(1))
             .Select(_ => DateTime.UtcNow.Add(_historyDuration))
             .Select(x => _sourceCache.Items
@@ -126,6 +128,8 @@ public class RateLimitNannyHistoryViewModel : ViewModelBase, IDockableContent
         }
 
         _rateLimitNanny.SubscribeToStatusChanged(SWSubscribeType.Unsubscribe, OnStatusChanged);
+
+        _expirySubscription.Dispose();
 
         return Task.CompletedTask;
     }
