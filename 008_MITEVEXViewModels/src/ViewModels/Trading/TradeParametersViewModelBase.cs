@@ -92,6 +92,7 @@ public abstract partial class TradeParametersViewModelBase : ViewModelBase, IDis
             })
             .Subscribe()
             .DisposeWith(_disposables);
+        ReduceOnly = reduceOnly;
         // Runs on every emission, not just the first. For account instruments it overrides the
         // SymbolDisplay and the caller's reduce-only flag set above.
         instrumentSubject.Do(x =>
