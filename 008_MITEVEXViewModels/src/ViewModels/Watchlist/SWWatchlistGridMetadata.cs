@@ -1140,6 +1140,10 @@ public class SWWatchlistGridMetadata
         // The configurator is set before Connect so that any grid the factory builds from then on
         // already sees it.
         var viewModel = CreateDataGrid();
+        // Arguments given to this overload take precedence over those the factory receives.
+        viewModel.GridFactory = (cache, toggleCmd, opts, scheduler, keyFunc, keyComp) =>
+            CreateGrid(cache, options ?? opts, projectionScheduler ?? scheduler, toggleCmd, viewModel.RowConfigurator,
+                keyStringSelector ?? keyFunc, keyComparer ?? keyComp);
         // configureRow may be null here.
         viewModel.SetRowConfigurator(configureRow);
         viewModel.WithColumns(Columns.All, Columns.Visible);
@@ -1172,7 +1176,7 @@ public class SWWatchlistGridMetadata
         // Passing DataGridDefaults.NotificationScheduler explicitly adds nothing when it is null.
         // CreateDefaultRowCollectionOptions falls back to the same default and then to
         // Scheduler.Immediate.
-        var options = CreateDefaultRowCollectionOptions(notificationScheduler: DataGridDefaults.NotificationScheduler, configureRow: configureRow);
+        var options = CreateDefaultRowCollectionOptions(notificationScheduler: DataGridDefaults.NotificationScheduler);
         // This overload schedules projections on the ReactiveUI main thread scheduler.
         return CreateDataGrid(sourceCache, options, ReactiveUI.RxApp.MainThreadScheduler, configureRow);
     }
