@@ -274,7 +274,8 @@ public static class DependencyRegistration
                         && t != typeof(ModelPlotFeatureRegistration)
                         && t != typeof(TEMImage.Features.FileImport.FileImportFeatureRegistration)
                         && t != typeof(TEMImage.Features.Workspace.WorkspaceFeatureRegistration)
-                        && t != typeof(TEMImage.Features.DataStacking.DataStackingFeatureRegistration))
+                        && t != typeof(TEMImage.Features.DataStacking.DataStackingFeatureRegistration)
+                        && t != typeof(AuxPlotFeatureRegistration))
             .ToList();
 
         // Each feature is isolated: one throwing registration is recorded and the loop moves on to
