@@ -20,7 +20,7 @@ namespace TEMImage.Features.BulkProcessing.Presentation.Views
     /// </summary>
     public partial class BulkProcessingView : Window, IPreShowScreenConstrainable
     {
-        private const string DesiredWidthResourceKey = "Window.Height.Small";
+        private const string DesiredWidthResourceKey = "Window.Width.Medium";
         private const string DesiredHeightResourceKey = "Window.Height.Small";
         private readonly IDisposable _nativeWindowStylesRegistration;
 
