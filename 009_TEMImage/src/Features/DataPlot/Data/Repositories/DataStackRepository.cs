@@ -887,10 +887,11 @@ public sealed class DataStackRepository : IDataStackRepository
             SELECT d.*, m.LineProfileCoordinate AS MembershipLineProfileCoordinate
             FROM {membershipTable} AS m
             INNER JOIN {rawTable} AS d ON d.RawDataId = m.RawDataId
-            WHERE m.ConfigLineId = @configLineId{momentClause}
+            WHERE m.ConfigLineId = @configLineId AND d.ProjectId = @projectId{momentClause}
             ORDER BY m.OrderIndex, m.RawDataId;
             """;
         command.Parameters.AddWithValue("@configLineId", configLineId);
+        command.Parameters.AddWithValue("@projectId", projectId);
         if (momentFilter.ToFilterValue() is { } moment)
         {
             command.Parameters.AddWithValue("@moment", (int)moment);
@@ -936,10 +937,11 @@ public sealed class DataStackRepository : IDataStackRepository
                    m.DisplayStationNumber AS MembershipDisplayStationNumber
             FROM {membershipTable} AS m
             INNER JOIN {stationTable} AS s ON s.StationId = m.StationId
-            WHERE m.ConfigLineId = @configLineId{momentClause}
+            WHERE m.ConfigLineId = @configLineId AND s.ProjectId = @projectId{momentClause}
             ORDER BY m.OrderIndex, m.StationId;
             """;
         command.Parameters.AddWithValue("@configLineId", configLineId);
+        command.Parameters.AddWithValue("@projectId", projectId);
         if (momentFilter.ToFilterValue() is { } moment)
         {
             command.Parameters.AddWithValue("@moment", (int)moment);
