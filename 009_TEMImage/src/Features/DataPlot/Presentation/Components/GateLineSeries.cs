@@ -133,12 +133,12 @@ public class GateLineSeries : LineSeries
             {
                 if (LineStyle == LineStyle.Solid)
                 {
-                    rc.DrawLine(lineOnlyPts, Color, StrokeThickness, EdgeRenderingMode.Automatic);
+                    rc.DrawLine(lineOnlyPts, ActualColor, StrokeThickness, EdgeRenderingMode.Automatic);
                 }
                 else
                 {
                     double[] dash = LineStyleHelper.GetDashArray(LineStyle);
-                    rc.DrawLine(lineOnlyPts, Color, StrokeThickness, EdgeRenderingMode.Automatic, dash);
+                    rc.DrawLine(lineOnlyPts, ActualColor, StrokeThickness, EdgeRenderingMode.Automatic, dash);
                 }
             }
 
@@ -193,12 +193,12 @@ public class GateLineSeries : LineSeries
         {
             if (LineStyle == LineStyle.Solid)
             {
-                rc.DrawLine(points, Color, StrokeThickness, EdgeRenderingMode.Automatic);
+                rc.DrawLine(points, ActualColor, StrokeThickness, EdgeRenderingMode.Automatic);
             }
             else
             {
                 double[] dash = LineStyleHelper.GetDashArray(LineStyle);
-                rc.DrawLine(points, Color, StrokeThickness, EdgeRenderingMode.Automatic, dash);
+                rc.DrawLine(points, ActualColor, StrokeThickness, EdgeRenderingMode.Automatic, dash);
             }
         }
 
@@ -208,7 +208,7 @@ public class GateLineSeries : LineSeries
         {
             // Markers reuse the clipped screen points, so markers outside the widened range are
             // never drawn.
-            rc.DrawMarkers(points, MarkerType, MarkerOutline, new[] { MarkerSize }, MarkerFill,
+            rc.DrawMarkers(points, MarkerType, MarkerOutline, new[] { MarkerSize }, ActualMarkerFill,
                 MarkerStroke, MarkerStrokeThickness, EdgeRenderingMode.Automatic);
         }
 
@@ -221,7 +221,7 @@ public class GateLineSeries : LineSeries
 
         // Without an explicit ErrorColor the errors use the line colour, and a transparent colour
         // skips them entirely.
-        OxyColor errorColor = ErrorColor ?? Color;
+        OxyColor errorColor = ErrorColor ?? ActualColor;
         if (errorColor.IsInvisible())
         {
             return;
