@@ -171,6 +171,17 @@ public sealed class DataPlotDesign
             currX.LabelFormatter = null;
             currX.Title = null;
         }
+        else
+        {
+            // Restore the visible X axis styling in case the reused axis was hidden before
+            var visibleX = new LinearAxis();
+            currX.MajorGridlineStyle = visibleX.MajorGridlineStyle;
+            currX.MinorGridlineStyle = visibleX.MinorGridlineStyle;
+            currX.MajorTickSize = visibleX.MajorTickSize;
+            currX.MinorTickSize = visibleX.MinorTickSize;
+            currX.AxislineStyle = visibleX.AxislineStyle;
+            currX.Title = wantLin ? Resources.DataPlot_DistanceAxis : Resources.DataPlot_TimeAxis;
+        }
         // ---------------- THEME STYLING ----------------
         var app = Avalonia.Application.Current;
         if (app is not null)
