@@ -626,7 +626,7 @@ public sealed class DataPlotDisplayHostViewModel :
         // are sorted by profile and neighbours within 1e-6 are merged pairwise. Example: P
         // 10.0000001 and 10.0 at times 3 and 5 become one pair (4, 10.00000005).
         var aggregated = pairs.Any(x => x.Station.HasValue)
-            ? pairs.GroupBy(x => x.Station!.Value).Select(g => (
+            ? pairs.Where(x => x.Station.HasValue).GroupBy(x => x.Station!.Value).Select(g => (
                 T: g.Average(v => v.T),
                 P: g.Average(v => v.P)))
             : pairs.OrderBy(x => x.P)
