@@ -864,6 +864,14 @@ public partial class DataPlotViewModel : ObservableObject
     {
         SelectedSection = null;
         StationGates = RawGates = Array.Empty<Gate>();
+        StationGatesLow = StationGatesHigh = RawGatesLow = RawGatesHigh = Array.Empty<Gate>();
+        OnPropertyChanged(nameof(StationGatesLow));
+        OnPropertyChanged(nameof(StationGatesHigh));
+        OnPropertyChanged(nameof(RawGatesLow));
+        OnPropertyChanged(nameof(RawGatesHigh));
+        OnPropertyChanged(nameof(StationGates));
+        OnPropertyChanged(nameof(RawGates));
+        DataChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public bool CanNextLine()
