@@ -637,7 +637,7 @@ public partial class StationStackingRepository : IStationStackingRepository
             TxCurrent = row.TxCurrent,
             Latitude = row.Latitude,
             Longitude = row.Longitude,
-            Altitude = row.Elevation,
+            Altitude = row.Altitude,
             UtmX = row.UtmX,
             UtmY = row.UtmY,
             UtmZ = row.UtmZ,
