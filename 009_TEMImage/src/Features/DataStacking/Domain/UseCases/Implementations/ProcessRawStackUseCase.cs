@@ -336,10 +336,10 @@ namespace TEMImage.Features.DataStacking.Domain.UseCases.Implementations
 				if (lineGroup.Key != null)
 				{
 					lineProfileCoordinate = useable.Average(p => p.LineProfileCoordinate);
-					// This indexer throws if a line id has no mapping. Unmapped lines reach this
-					// point with a null line number, so the mapping must hold every line id in the
-					// file.
-					lineNumber = lineIdMapping[lineGroup.Key.Value];
+					// Unmapped lines reach this point with a null line number and keep the
+					// default line number here.
+					if (lineIdMapping.TryGetValue(lineGroup.Key.Value, out var mappedLineNumber))
+						lineNumber = mappedLineNumber;
 				}
 				double globalProfileCoordinate = useable.Average(p => p.GlobalProfileCoordinate);
 				foreach (var component in channelGroup)
