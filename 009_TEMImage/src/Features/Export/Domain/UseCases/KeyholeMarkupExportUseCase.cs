@@ -148,6 +148,9 @@ public class KeyholeMarkupExportUseCase : IModelExporter
                 var nextDepths = thicknessDisplacement[j + 1];
                 var currentRes = resistivityArrays[j];
                 var nextRes = resistivityArrays[j + 1];
+                // A model without layers has no resistivity to colour a quad with, so the pair is skipped.
+                if (currentRes.Count == 0 || nextRes.Count == 0)
+                    continue;
                 var currentLast = currentDepths.Length - 1;
                 var nextLast = nextDepths.Length - 1;
                 // Neighbouring models can have different layer counts; the shorter one repeats its
