@@ -180,13 +180,16 @@ public class XyzExportUseCase(
             ExportFormatter.AppendColumn(builder, m.Resistivity?.Length ?? 0, columnNameAndWidths[@"NumLayers"]);
 
             // Model values
-            var valueColumnSpacing = columnNameAndWidths.FirstOrDefault(d => d.Key.StartsWith(valuePrefix)).Value ??
+            var valueColumnSpacing = columnNameAndWidths.FirstOrDefault(d => d.Key.StartsWith(valuePrefix)).Value;
+            if (valueColumnSpacing is null && maxLayers > 0)
+            {
                 throw new InvalidOperationException($@"Could not find column info for model values('{valuePrefix}')");
+            }
 
             // Only conductivity values are converted from the stored resistivity, and only this
             // branch formats special values. The header loop names these columns with the same
             // ModelValueColumnPrefix, so both places must use the same unit.
-            if (modelUnit == ModelUnit.Conductivity)
+            if (valueColumnSpacing is not null && modelUnit == ModelUnit.Conductivity)
             {
                 double[]? converted = m.Resistivity?.
                     Select(r => ModelUnitConversion.ToDisplay(r, modelUnit))
@@ -194,7 +197,7 @@ public class XyzExportUseCase(
                 ExportFormatter.AppendValues(builder, converted, maxLayers, valueColumnSpacing.GetContentWidth(),
                     dummyValue: string.Empty, format: @"E5", writeNaNAsDummy: true);
             }
-            else
+            else if (valueColumnSpacing is not null)
             {
                 ExportFormatter.AppendValues(builder, m.Resistivity, maxLayers, valueColumnSpacing.GetContentWidth(),
                     dummyValue: string.Empty, format: @"E5", writeNaNAsDummy: false);
