@@ -740,13 +740,14 @@ namespace TEMImage.Features.FileImport.Data.Services
                     if (linesWithData.Contains(line.LineId) || line.Origin == LineOrigin.Manual)
                         continue;
 
-                    // A line tied to a config line is removed through its config line;
-                    // any other line is removed directly.
                     var configLineId = line.ConfigLineId;
-                    // A line with a config line is removed by deleting the config line, and any
-                    // other line is deleted directly. The count goes up by one for each line
-                    // either way.
-                    if (configLineId != null)
+                    // A line with a config line is removed by deleting the config line, unless a
+                    // kept line shares it, and any other line is deleted directly. The count goes
+                    // up by one for each line either way.
+                    var configLineKept = configLineId != null && lines.Any(other => other.LineId != line.LineId
+                        && other.ConfigLineId == configLineId
+                        && (linesWithData.Contains(other.LineId) || other.Origin == LineOrigin.Manual));
+                    if (configLineId != null && !configLineKept)
                         await _database.DeleteAsync<ConfigLineTable>(c => c.ConfigLineId == configLineId.Value, ct);
                     else
                         await _database.DeleteAsync<LineTable>(l => l.LineId == line.LineId, ct);
