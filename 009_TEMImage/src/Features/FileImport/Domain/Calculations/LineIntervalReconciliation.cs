@@ -73,7 +73,9 @@ public static class LineIntervalReconciliation
                 continue;
             }
 
-            var overlappingAccepted = FindOverlap(candidate, accepted);
+            var overlappingAccepted =
+                accepted.FirstOrDefault(line => line.LineNumber != candidate.LineNumber && Overlaps(line, candidate)) ??
+                FindOverlap(candidate, accepted);
             if (overlappingAccepted is not null)
             {
                 if (overlappingAccepted.LineNumber != candidate.LineNumber)
