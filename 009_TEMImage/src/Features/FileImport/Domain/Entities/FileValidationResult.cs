@@ -69,7 +69,7 @@ public record FileValidationResult : IEnumerable<KeyValuePair<string, (Instrumen
         // hashes leave NoFiles true.
         if (expectedHash != null)
         {
-            ProtocolMismatch = _validFiles.Keys.Any(k => k == expectedHash);
+            ProtocolMismatch = !_validFiles.Keys.Any(k => k == expectedHash);
             // True when the hash is absent or its group is empty; a group only gets an entry
             // through a file, so CreateDictionary never yields an empty list.
             NoFiles = !_validFiles.TryGetValue(expectedHash, out var entry) || entry.List.Count == 0;
