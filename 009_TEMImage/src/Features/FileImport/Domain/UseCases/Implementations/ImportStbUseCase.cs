@@ -1817,13 +1817,14 @@ public class ImportStbUseCase : IImportStbUseCase
                 };
             }
 
-            // dictValues is built from both auxiliary dictionaries; ToDictionary throws if a key
-            // occurs in both.
+            // dictValues is built from both auxiliary dictionaries; a key that occurs in both
+            // keeps the value of the first device.
             var dictValues = new List<Dictionary<string, double>>(2)
         {
             datastack.AuxDevice1Values,
             datastack.AuxDevice2Values
         }.SelectMany(dict => dict)
+            .DistinctBy(kvp => kvp.Key)
             .ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
 
             rawData.Add(new RawData
