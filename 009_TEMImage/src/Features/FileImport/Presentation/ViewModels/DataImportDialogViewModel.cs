@@ -1170,6 +1170,9 @@ public partial class DataImportDialogViewModel : ObservableObject, IUpdateWithIn
             // folder from carrying over.
             HasErrors = false;
             SelectedFile = null;
+            // Append mode is set first, so the folder does not replace the target project's info.
+            if (dialogInfo.ProjectId.HasValue)
+                ImportToExisting = true;
             SelectedFolder = dialogInfo.InitialFolder;
         }
 
