@@ -163,7 +163,7 @@ public sealed partial class LineConfigActivationRepository : ILineConfigActivati
 
         // Fully persisted only when every merged assignment came from a membership; any row from
         // another source forces the memberships to be rebuilt.
-        var fullyPersisted = merged.Count == persistedByRawId.Count;
+        var fullyPersisted = merged.Count == persistedByRawId.Count && stationFileAssignments.Count == 0;
         if (!fullyPersisted)
             await ClearRawMembershipsAsync(db, configLineIds, ct);
 
