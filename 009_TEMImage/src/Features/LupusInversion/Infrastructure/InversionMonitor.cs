@@ -47,6 +47,8 @@ public class InversionMonitor(
         {
             NotifyFilter = NotifyFilters.Size | NotifyFilters.LastWrite
         };
+        var changedNames = new BlockingCollection<string>();
+        watcher.Changed += (_, e) => changedNames.Add(e.Name ?? string.Empty);
 
         return Task.Run(() =>
         {
@@ -54,13 +56,14 @@ public class InversionMonitor(
             // as long as the watch loop.
             using (watcher)
             {
+                watcher.EnableRaisingEvents = true;
                 var firstIteration = true;
 
                 while (!ct.IsCancellationRequested)
                 {
                     // Waits at most 500 ms per round so a cancellation is noticed within about
                     // half a second even when nothing in the folder changes.
-                    var waitRes = watcher.WaitForChanged(WatcherChangeTypes.Changed,TimeSpan.FromMilliseconds(500));
+                    var waitRes = (TimedOut: !changedNames.TryTake(out var changedName, TimeSpan.FromMilliseconds(500)), Name: changedName);
 
                     if (ct.IsCancellationRequested)
                         return;
