@@ -32,14 +32,14 @@ public class InversionPaths(ILogger<InversionPaths> logger) : IInversionPaths
     {
         var runFolder = GetRunFolder(inversionName);
         var timestamp = startedAtUtc.ToString(RunTimestampFormat, CultureInfo.InvariantCulture);
-        return Path.Combine(runFolder, $"{timestamp}_{inversionName}{InputSuffix}.json");
+        return Path.Combine(runFolder, $"{timestamp}_{ReplaceInvalidFileNameChars(inversionName)}{InputSuffix}.json");
     }
 
     public string GetOutputPath(string inversionName, DateTime startedAtUtc)
     {
         var runFolder = GetRunFolder(inversionName);
         var timestamp = startedAtUtc.ToString(RunTimestampFormat, CultureInfo.InvariantCulture);
-        return Path.Combine(runFolder, $"{timestamp}_{inversionName}{OutputSuffix}.json");
+        return Path.Combine(runFolder, $"{timestamp}_{ReplaceInvalidFileNameChars(inversionName)}{OutputSuffix}.json");
     }
 
     public void EnsureRunFolder(string inversionName)
@@ -105,15 +105,17 @@ public class InversionPaths(ILogger<InversionPaths> logger) : IInversionPaths
         var deletedFiles = 0;
         var skipped = 0;
 
-        // Whole run folders go first when their own write time is past the cutoff; newer folders
-        // are then swept file by file.
+        // Whole run folders go first when their own write time is past the cutoff and they hold only
+        // old run artifacts; other folders are then swept file by file.
         foreach (var droppedFolder in Directory.EnumerateDirectories(ioRoot))
         {
             try
             {
                 // A folder's write time changes when entries are added or removed directly in it,
                 // not when a file inside it is rewritten.
-                if (Directory.GetLastWriteTimeUtc(droppedFolder) >= cutoffUtc)
+                if (Directory.GetLastWriteTimeUtc(droppedFolder) >= cutoffUtc
+                    || Directory.EnumerateFiles(droppedFolder, "*", SearchOption.AllDirectories)
+                        .Any(file => !IsRunArtifactFile(file) || File.GetLastWriteTimeUtc(file) >= cutoffUtc))
                 {
                     continue;
                 }
@@ -341,6 +343,16 @@ public class InversionPaths(ILogger<InversionPaths> logger) : IInversionPaths
         var ioRoot = ResolveInversionFolder();
         var folderName = SanitizeFolderName(inversionName);
         return Path.Combine(ioRoot, folderName);
+    }
+
+    /// <summary>
+    /// Replaces characters the OS rejects in file names with '_' and keeps the rest of the name as
+    /// it is, so a name without such characters keeps the file names of earlier runs.
+    /// </summary>
+    private static string ReplaceInvalidFileNameChars(string name)
+    {
+        var invalidChars = Path.GetInvalidFileNameChars();
+        return new string(name.Select(ch => invalidChars.Contains(ch) ? '_' : ch).ToArray());
     }
 
     /// <summary>
