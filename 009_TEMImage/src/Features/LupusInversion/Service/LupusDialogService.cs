@@ -52,11 +52,11 @@ namespace TEMImage.Features.LupusInversion.Service
             }
         }
 
-        public void Show(long projectId)
+        public async void Show(long projectId)
         {
-            // Blocks the calling thread until ShowAsync completes; an exception thrown there comes
-            // out wrapped in an AggregateException.
-            ShowAsync(projectId).Wait();
+            // Runs ShowAsync without blocking the calling thread; an exception thrown there is raised
+            // on the calling thread's synchronization context.
+            await ShowAsync(projectId);
         }
     }
 }
