@@ -350,8 +350,9 @@ public class MapDataRepository : IMapDataRepository
     }
 
     var coordinates = new List<MapCoordinate>();
-    // With no project id, every project known to the EPSG map is loaded in turn; an empty map
-    // yields an empty list.
+    if (_projectEPSG.Count == 0) CheckProjects(false);
+    // With no project id, every project known to the EPSG map is loaded in turn; the map is
+    // loaded first when it is empty.
     foreach (var id in _projectEPSG.Keys)
       coordinates.AddRange(await FetchMapCoordinates(id, sourceType));
     return coordinates;
