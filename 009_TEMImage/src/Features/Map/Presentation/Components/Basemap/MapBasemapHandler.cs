@@ -15,7 +15,7 @@ namespace TEMImage.Features.Map.Presentation.Components.Basemap;
 /// with the settings options and the layer panel. Map work is requested through events, and results
 /// come back through OnBaseMapLoaded and OnBaseMapLoadFailed.
 /// </summary>
-public sealed class MapBasemapHandler : IDisposable
+public sealed class MapBasemapHandler : INotifyPropertyChanged, IDisposable
 {
 	private readonly IGetBaseMapOptionsUseCase _getBaseMapOptions;
 	private readonly IEventSystem _eventSystem;
