@@ -278,7 +278,8 @@ public sealed class MapProfileHandler : IDisposable {
             await PublishVisibleProfileLinesAsync().ConfigureAwait(false);
 
             if (zoomProfileId.HasValue) {
-                RequestProfileZoomIfVisible(zoomProfileId.Value);
+                long zoomId = zoomProfileId.Value;
+                _dispatcher.Post(() => RequestProfileZoomIfVisible(zoomId));
             }
         } catch (OperationCanceledException) {
             // Shutdown race.
