@@ -148,6 +148,7 @@ internal sealed class BasemapTileStore
             // success status never replaces a good tile.
             if (bytes.Length == 0 || !IsImage(bytes)) return null;
             WriteCached(tile.Index, bytes);
+            _memory.Add(tile.Index, bytes);
             StoreFreshness(tile.Index, state, Freshness(response, null));
             // A new tile triggers a forced refresh of visible tiles, which then retry after 2
             // seconds rather than 30.
@@ -155,7 +156,7 @@ internal sealed class BasemapTileStore
             return bytes;
         }
         catch when (!_online()) { return null; }
-        finally { state.Pending = null; _downloads.Release(); }
+        finally { lock (state) state.Pending = null; _downloads.Release(); }
     }
 
     private TileFreshness Freshness(HttpResponseMessage response, TileFreshness? previous)
