@@ -1564,7 +1564,12 @@ public class MapDataViewModel : INotifyPropertyChanged, IMapRasterLayerSink
                         ? o : c.CustomizationOptions ?? defaultOptions;
                     return new PostProcessedCoordinate(c.UtmX, c.UtmY, c.UtmZ, c.EPSG, c.DataId, c.LineUid, c.ProjectUid, c.Moment, opts, CoordinateLayerType.Project);
                 }).ToList();
-                SetCoordinates(withStyle);
+                _state.VisibleProjectCoordinates[e.ProjectUid] = new ProjectGpsLayer
+                {
+                    DisplayMode = CoordinateSource.RawStackCoordinates,
+                    Coordinates = withStyle
+                };
+                RefreshCombinedCoordinates(refreshViewport: true);
                 // advertise Raw mode after the data is in place
                 SelectedSource = CoordinateSource.RawStackCoordinates;
             }
