@@ -107,7 +107,7 @@ public partial class MapDisplayHostViewModel : ObservableObject, IDisposable
         // change notifications.
         if (_appearanceSettings != null)
         {
-            _appearanceSettings.PropertyChanged += (_, _) => OnPropertyChanged(nameof(LiveGpsCursor));
+            _appearanceSettings.PropertyChanged += OnAppearanceSettingsPropertyChanged;
         }
 
         Data.PropertyChanged += OnDataPropertyChanged;
@@ -135,6 +135,9 @@ public partial class MapDisplayHostViewModel : ObservableObject, IDisposable
     private static Avalonia.Controls.Window? ResolveOwner() =>
         (Avalonia.Application.Current?.ApplicationLifetime
             as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
+
+    private void OnAppearanceSettingsPropertyChanged(object? sender, PropertyChangedEventArgs e) =>
+        OnPropertyChanged(nameof(LiveGpsCursor));
 
     private void OnDataPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
@@ -286,9 +289,12 @@ public partial class MapDisplayHostViewModel : ObservableObject, IDisposable
 
     public void Dispose()
     {
-        // Detaches the handlers this instance registered; the appearance-settings lambda is not
-        // removed here.
+        // Detaches the handlers this instance registered, including the appearance-settings one.
         Data.PropertyChanged -= OnDataPropertyChanged;
+        if (_appearanceSettings != null)
+        {
+            _appearanceSettings.PropertyChanged -= OnAppearanceSettingsPropertyChanged;
+        }
         _eventSystem.Unsubscribe<PlotCursorLiveGpsPositionChangedEvent>(this);
     }
 }
