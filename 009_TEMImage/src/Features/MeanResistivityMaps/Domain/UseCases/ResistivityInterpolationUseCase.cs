@@ -552,6 +552,11 @@ public sealed class ResistivityInterpolationUseCase : IResistivityInterpolationU
                 continue;
             }
 
+            if (!hasCoordinates)
+            {
+                continue;
+            }
+
             var z = useLog ? Math.Log10(rho) : rho;
             usable.Add((model.UtmX, model.UtmY, z));
             localMinX = Math.Min(localMinX, model.UtmX);
