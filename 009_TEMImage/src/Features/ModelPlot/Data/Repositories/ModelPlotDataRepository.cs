@@ -35,6 +35,7 @@ public class ModelPlotDataRepository : Features.ModelPlot.Domain.Interfaces.IMod
 	private readonly Queue<SectionCacheKey> _sectionCacheOrder = new();
 	private readonly bool _sectionCacheEnabled;
 	private readonly object _sectionCacheLock = new();
+	private long _sectionCacheGeneration;
 
 	public ModelPlotDataRepository(TEMImage.Shared.Database.Interfaces.IDatabaseService db,
 		TEMImage.Shared.Sections.ISectionService sectionService,
@@ -84,6 +85,7 @@ public class ModelPlotDataRepository : Features.ModelPlot.Domain.Interfaces.IMod
 		{
 			_sectionCache.Clear();
 			_sectionCacheOrder.Clear();
+			_sectionCacheGeneration++;
 		}
 
 		// Raised outside the lock so handlers that query the repository again cannot block on it.
@@ -120,10 +122,14 @@ public class ModelPlotDataRepository : Features.ModelPlot.Domain.Interfaces.IMod
 			section.LineNumber);
 
 		List<Shared.Database.Tables.StationModelTable>? records = null;
+		long cacheGeneration = 0;
 		if (_sectionCacheEnabled)
 		{
 			lock (_sectionCacheLock)
+			{
 				_sectionCache.TryGetValue(cacheKey, out records);
+				cacheGeneration = _sectionCacheGeneration;
+			}
 		}
 
 		// The lock is released during the database query, so two callers with the same key may
@@ -153,7 +159,7 @@ public class ModelPlotDataRepository : Features.ModelPlot.Domain.Interfaces.IMod
 					// TryAdd fails when a concurrent caller cached the same key while this one was
 					// querying; the order queue is only touched on success so it never holds a key
 					// twice.
-					if (_sectionCache.TryAdd(cacheKey, records))
+					if (cacheGeneration == _sectionCacheGeneration && _sectionCache.TryAdd(cacheKey, records))
 					{
 						_sectionCacheOrder.Enqueue(cacheKey);
 						// Evicts oldest-inserted keys first; a cache hit does not refresh a key's
@@ -546,7 +552,7 @@ public class ModelPlotDataRepository : Features.ModelPlot.Domain.Interfaces.IMod
 			YCoordinate = record.UtmY,
 			ZCoordinate = ResolveElevation(record),
 			ProfileCoordinate = preferLineProfile && record.LineId.HasValue
-				? record.LineProfileCoordinate!.Value
+				? record.LineProfileCoordinate ?? record.GlobalProfileCoordinate
 				: record.GlobalProfileCoordinate,
 			DOI = record.DOI,
 			DataFit = dataFit,
