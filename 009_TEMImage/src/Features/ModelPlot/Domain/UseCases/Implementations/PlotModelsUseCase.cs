@@ -11,10 +11,11 @@ public class PlotModelsUseCase : IPlotModelsUseCase
 {
     private readonly IModelPlotDataRepository repository;
     /// <summary>
-    /// Bounds are keyed by project only, so the inversion run passed to GetBoundsAsync does not
-    /// separate entries.
+    /// Bounds are keyed by project only. This cache holds bounds computed without an inversion run;
+    /// bounds that include the depth of investigation are kept apart.
     /// </summary>
     private readonly Dictionary<long, ModelPlotProjectBounds> _projectBoundsCache = new();
+    private readonly Dictionary<long, ModelPlotProjectBounds> _projectBoundsWithDoiCache = new();
     private readonly object _projectBoundsCacheLock = new();
 
     public PlotModelsUseCase(IModelPlotDataRepository repository)
@@ -30,6 +31,7 @@ public class PlotModelsUseCase : IPlotModelsUseCase
         lock (_projectBoundsCacheLock)
         {
             _projectBoundsCache.Clear();
+            _projectBoundsWithDoiCache.Clear();
         }
     }
 
@@ -47,12 +49,13 @@ public class PlotModelsUseCase : IPlotModelsUseCase
     public async Task<ModelPlotProjectBounds?> GetBoundsAsync(long projectId, long? inversionRunId = null)
     {
         var cacheKey = projectId;
+        var boundsCache = inversionRunId.HasValue ? _projectBoundsWithDoiCache : _projectBoundsCache;
 
         // The lock is released during the awaited queries, so concurrent callers may compute and
         // store the same entry.
         lock (_projectBoundsCacheLock)
         {
-            if (_projectBoundsCache.TryGetValue(cacheKey, out var cached) && cached.IsValid)
+            if (boundsCache.TryGetValue(cacheKey, out var cached) && cached.IsValid)
             {
                 return cached;
             }
@@ -131,7 +134,7 @@ public class PlotModelsUseCase : IPlotModelsUseCase
 
         lock (_projectBoundsCacheLock)
         {
-            _projectBoundsCache[cacheKey] = result;
+            boundsCache[cacheKey] = result;
         }
 
         return result;
