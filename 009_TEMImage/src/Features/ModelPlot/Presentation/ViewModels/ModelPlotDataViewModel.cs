@@ -229,6 +229,8 @@ public partial class ModelPlotDataViewModel : ObservableObject
             return;
         }
 
+        CurrentSection = section;
+
         await RefreshAvailableInversionsAsync(
             projectId,
             section,
@@ -482,8 +484,11 @@ public partial class ModelPlotDataViewModel : ObservableObject
 
     private async Task EnsureProjectBoundsAsync(int projectId)
     {
-        ProjectBounds = await OffloadDbAsync(
+        var bounds = await OffloadDbAsync(
             () => _plotModelsUseCase.GetBoundsAsync(projectId));
+
+        if (CurrentProjectId == projectId)
+            ProjectBounds = bounds;
     }
 
     private async Task RefreshAvailableInversionsAsync(
