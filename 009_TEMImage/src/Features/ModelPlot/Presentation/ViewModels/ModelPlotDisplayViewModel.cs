@@ -132,6 +132,7 @@ public partial class ModelPlotDisplayViewModel : ObservableObject, IModelPlotRen
             ShowDataFitLine = _settingsPort.ShowDataFitLine;
             ShowDoiLine = _settingsPort.ShowDoiLine;
             DisplayMode = _settingsPort.DisplayMode;
+            BarWidth = _settingsPort.BarWidth;
         }
         finally
         {
@@ -206,6 +207,7 @@ public partial class ModelPlotDisplayViewModel : ObservableObject, IModelPlotRen
             ShowDataFitLine = _settingsPort.ShowDataFitLine;
             ShowDoiLine = _settingsPort.ShowDoiLine;
             DisplayMode = _settingsPort.DisplayMode;
+            BarWidth = _settingsPort.BarWidth;
         }
         finally
         {
@@ -566,6 +568,8 @@ public partial class ModelPlotDisplayViewModel : ObservableObject, IModelPlotRen
             _settingsPort.BarWidth = BarWidth;
         }
 
+        _interpolatedFixedBarWidth = null;
+        _interpolatedFixedBarWidthSignature = null;
         RebuildRequested?.Invoke();
     }
 
