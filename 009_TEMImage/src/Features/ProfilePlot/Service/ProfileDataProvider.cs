@@ -24,12 +24,13 @@ public sealed class ProfileDataProvider : IProfileDataContract
     }
 
     /// <summary>
-    /// Returns every profile, the same as GetAllProfilesAsync; the run id is not used to filter.
+    /// Returns the profiles that belong to the given inversion run.
     /// </summary>
     public async Task<IReadOnlyList<ProfileSummaryDto>> GetProfilesAsync(long inversionRunId)
     {
         var profiles = await _repository.GetAllAsync();
         return profiles
+            .Where(p => p.InversionRunId == inversionRunId)
             .Select(p => new ProfileSummaryDto(p.Id, p.InversionRunId, p.ProfileName, p.SortOrder, p.LineColorArgb))
             .ToList();
     }
