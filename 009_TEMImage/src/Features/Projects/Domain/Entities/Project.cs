@@ -125,12 +125,13 @@ public class Project
     /// <returns>A new Project instance with updated checked state.</returns>
     public Project WithChecked(bool isChecked)
     {
-        // Every settable property except SortOrder is copied by hand here, so SortOrder resets to
-        // 0 on the copy. A new property must be added to this list as well or it is lost whenever
+        // Every settable property is copied by hand here, including SortOrder.
+        // A new property must be added to this list as well or it is lost whenever
         // the checked state changes. Null instrument settings stay null, which tells the caller
         // that no project-level value was given.
         return new Project(Id, Name, CreatedAt, isChecked)
         {
+            SortOrder = SortOrder,
             SampleFrequencyMHz = SampleFrequencyMHz,
             LMStackSize = LMStackSize,
             HMStackSize = HMStackSize,
