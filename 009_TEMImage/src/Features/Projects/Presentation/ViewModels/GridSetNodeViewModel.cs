@@ -312,6 +312,7 @@ public sealed partial class GridSetNodeViewModel : ObservableObject, IDisposable
                 Id,
                 InversionRunId);
 
+            _lastLoadOperationState = ProcessState.Failed;
             SetLoadFailure(string.IsNullOrWhiteSpace(ex.Message)
                 ? Resources.MeanRes_FailedToCreateMaps
                 : ex.Message);
@@ -328,9 +329,9 @@ public sealed partial class GridSetNodeViewModel : ObservableObject, IDisposable
         }
         finally
         {
-            // Keep a Failed or Cancelled status that arrived through progress events so the user
-            // can still read it after the load ends. Clear the status only when no event came or
-            // the last one was Finished.
+            // Keep a Failed or Cancelled status, set by progress events or by the catch block
+            // above, so the user can still read it after the load ends. Clear the status only when
+            // no such state was recorded or the last one was Finished.
             if (_lastLoadOperationState is null or ProcessState.Finished)
                 ClearLoadStatus();
 
