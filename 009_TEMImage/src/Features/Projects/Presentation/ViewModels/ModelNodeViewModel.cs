@@ -380,9 +380,12 @@ public sealed partial class ModelNodeViewModel : ObservableObject, IDisposable
                 : e.Progress.CompletedIteration;
             MaximumIterations = e.Progress.MaximumIterations;
             ProgressValue = e.Progress.ProgressPercentage;
-            StatusText = string.Format(Resources.Lupus_RunningIterationFormat, CurrentIteration, e.Progress.MaximumIterations)
-                + " "
-                + string.Format(Resources.Lupus_DataMisfitFormat, e.Progress.DataMisfit);
+            if (e.State == ProcessState.Running)
+            {
+                StatusText = string.Format(Resources.Lupus_RunningIterationFormat, CurrentIteration, e.Progress.MaximumIterations)
+                    + " "
+                    + string.Format(Resources.Lupus_DataMisfitFormat, e.Progress.DataMisfit);
+            }
         });
     }
 
@@ -613,7 +616,20 @@ public sealed partial class ModelNodeViewModel : ObservableObject, IDisposable
     internal async Task DeleteWithoutConfirmationAsync()
     {
         RemoveFromUI(invokeCallback: true);
-        await DeleteFromDatabaseAsync();
+        try
+        {
+            var result = await _inversionJobManager.DeleteInversionRunAsync(InversionRunId, CancellationToken.None);
+            if (!result.IsSuccess)
+            {
+                _logger.LogWarning(result.Exception, "Failed to delete model node {InversionRunId}: {ErrorMessage}", InversionRunId, result.ErrorMessage);
+                _onDeleteFailed?.Invoke(this);
+                return;
+            }
+        }
+        finally
+        {
+            _suppressPersistence = false;
+        }
         _onDeleted?.Invoke(this);
     }
 
@@ -649,8 +665,7 @@ public sealed partial class ModelNodeViewModel : ObservableObject, IDisposable
     {
         try
         {
-            // The result of the delete is not checked here, and _onDeleted in
-            // DeleteWithoutConfirmationAsync runs whenever no exception is thrown.
+            // The result of the delete is not checked here.
             await _inversionJobManager.DeleteInversionRunAsync(InversionRunId, CancellationToken.None);
         }
         finally
