@@ -163,11 +163,11 @@ namespace TEMImage.Features.Projects.Presentation.ViewModels
             if (existingKeys.Count > 0)
             {
                 var enterNewOption = _l["ProjectExplorer_EnterNewApiKey"];
-                // Only the first 8 characters of each key are shown, with an ellipsis; a shorter
-                // key is shown whole. The option order matches existingKeys, so the index maps
-                // back to the full key.
+                // Only the first 8 characters of each key are shown, with an ellipsis and a leading
+                // number so every option is distinct; a shorter key is shown whole. The option
+                // order matches existingKeys, so the index maps back to the full key.
                 var options = existingKeys
-                    .Select(k => k.Substring(0, Math.Min(8, k.Length)) + "...")
+                    .Select((k, i) => $"{i + 1}. " + k.Substring(0, Math.Min(8, k.Length)) + "...")
                     .Append(enterNewOption)
                     .ToArray();
 
