@@ -136,21 +136,14 @@ namespace TEMImage.Features.Projects.Presentation.ViewModels
 
         /// <summary>
         /// Import events may arrive off the UI thread. Every change to the list or to item state is
-        /// posted to the dispatcher, but the importing item is looked up here, before posting.
+        /// posted to the dispatcher, and the importing item is looked up inside each post.
         /// </summary>
         private async void OnImportProgressEvent(object? sender, ImportProgressEvent e)
         {
-            var importingVm = Projects.FirstOrDefault(p => p.IsImporting);
-
             // Three outcomes: not finished (progress update), finished below 1.0 (cancelled or
             // failed), finished at 1.0 (success).
             if (!e.IsFinished)
             {
-                if (importingVm is null)
-                {
-                    return;
-                }
-
                 var now = DateTime.UtcNow;
                 // Throttles UI updates to at most one per 20 ms. Skipped updates are dropped, not
                 // queued, so the bar can briefly lag behind the last reported value.
@@ -158,6 +151,12 @@ namespace TEMImage.Features.Projects.Presentation.ViewModels
                 {
                     _dispatcher.Post(() =>
                     {
+                        var importingVm = Projects.FirstOrDefault(p => p.IsImporting);
+                        if (importingVm is null)
+                        {
+                            return;
+                        }
+
                         importingVm.ImportProgress = e.Progress;
                         importingVm.StatusMessage = e.Message;
                     });
@@ -169,13 +168,14 @@ namespace TEMImage.Features.Projects.Presentation.ViewModels
 
             if (e.Progress < 1.0)
             {
-                if (importingVm is null)
-                {
-                    return;
-                }
-
                 _dispatcher.Post(() =>
                 {
+                    var importingVm = Projects.FirstOrDefault(p => p.IsImporting);
+                    if (importingVm is null)
+                    {
+                        return;
+                    }
+
                     // A project that already has a database id keeps its row and shows the final
                     // message. A placeholder created for a new project (no id) is removed, because
                     // nothing was persisted for it.
@@ -208,6 +208,7 @@ namespace TEMImage.Features.Projects.Presentation.ViewModels
             {
                 _dispatcher.Post(() =>
                 {
+                    var importingVm = Projects.FirstOrDefault(p => p.IsImporting);
                     if (importingVm != null)
                     {
                         importingVm.ImportProgress = e.Progress;
@@ -304,11 +305,14 @@ namespace TEMImage.Features.Projects.Presentation.ViewModels
             }
             finally
             {
-                // These reset directly, not through the dispatcher, while IsLoadingDatabase was
-                // raised via a post. A post queued earlier can therefore run after this reset.
+                // IsLoadingDatabase was raised via a post, so it is reset via a post too, which
+                // runs after any post queued earlier.
                 IsLoadingProjects = false;
-                IsLoadingDatabase = false;
-                DatabaseLoadingMessage = string.Empty;
+                _dispatcher.Post(() =>
+                {
+                    IsLoadingDatabase = false;
+                    DatabaseLoadingMessage = string.Empty;
+                });
             }
         }
 
@@ -642,8 +646,10 @@ namespace TEMImage.Features.Projects.Presentation.ViewModels
             // Ensure projects are loaded
             await LoadProjectsAsync();
 
-            // Find and select the project
-            var projectVm = Projects.FirstOrDefault(p => p.Id == projectUid);
+            // Find and select the project once the posted snapshot has been applied
+            var lookup = new TaskCompletionSource<ProjectItemViewModelBase?>(TaskCreationOptions.RunContinuationsAsynchronously);
+            _dispatcher.Post(() => lookup.SetResult(Projects.FirstOrDefault(p => p.Id == projectUid)));
+            var projectVm = await lookup.Task;
             if (projectVm != null)
             {
                 projectVm.IsChecked = true;
