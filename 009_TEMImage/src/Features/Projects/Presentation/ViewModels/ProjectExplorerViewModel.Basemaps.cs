@@ -428,6 +428,7 @@ public partial class ProjectExplorerViewModel
             opacity: selected.Opacity,
             selected.UrlTemplate);
         item.PropertyChanged += OnBasemapPropertyChanged;
+        _removedBasemapNames.Remove(selected.Name);
         Basemaps.Add(item);
         SelectedBasemap = item;
         PublishBasemapOrder(persist: true);
