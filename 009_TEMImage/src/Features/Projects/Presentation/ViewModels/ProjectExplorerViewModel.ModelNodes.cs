@@ -99,11 +99,12 @@ public partial class ProjectExplorerViewModel : ObservableObject, IProjectExplor
             else
             {
                 var currentIndex = ModelNodes.IndexOf(node);
+                var targetIndex = Math.Min(i, ModelNodes.Count - 1);
                 // Moving only when the index differs keeps the collection from raising needless
                 // change notifications.
-                if (currentIndex != i && currentIndex >= 0)
+                if (currentIndex != targetIndex && currentIndex >= 0)
                 {
-                    ModelNodes.Move(currentIndex, i);
+                    ModelNodes.Move(currentIndex, targetIndex);
                 }
 
                 node.ModelCount = snapshot.ModelCount;
