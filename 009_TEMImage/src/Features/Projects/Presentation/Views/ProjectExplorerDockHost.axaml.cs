@@ -191,6 +191,6 @@ public partial class ProjectExplorerDockHost : UserControl
         // Assigns the transform again in case something else replaced the layer's RenderTransform;
         // _translate must stay the one being animated.
         SlidingLayer.RenderTransform = _translate;
-        SlidingLayer.Opacity = opacity;
+        ProjectExplorerContent.Opacity = opacity;
     }
 }
