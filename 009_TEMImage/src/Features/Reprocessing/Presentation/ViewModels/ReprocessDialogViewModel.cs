@@ -194,7 +194,7 @@ public sealed partial class ReprocessDialogViewModel : ObservableObject
         // lets this second invocation reach here while the first is still awaiting.
         if (_cts != null && IsRunning)
         {
-            if (await _messageDialog.ShowConfirmCancelAsync(Resources.Reprocess_CancelTitle)) await _cts.CancelAsync();
+            if (await _messageDialog.ShowConfirmCancelAsync(Resources.Reprocess_CancelTitle) && _cts != null) await _cts.CancelAsync();
             return;
         }
 
