@@ -105,11 +105,11 @@ namespace TEMImage.Features.SingleSounding.Data.Repositories
                     : s.StationNumber;
 
             // Rows sharing a label collapse into one item that carries all their station ids.
-            // Items come out in ascending label order, so the line order built above survives only
-            // where it agrees with the labels.
-            return rows
-                .GroupBy(SoundingLabel)
-                .OrderBy(g => g.Key)
+            // With a ConfigLine, items keep the line order built above; otherwise they come out in
+            // ascending label order.
+            var groups = rows.GroupBy(SoundingLabel);
+            if (membership == null) groups = groups.OrderBy(g => g.Key);
+            return groups
                 .Select(g => new StationItem(g.Key, g.Select(s => s.StationId).ToList(), null))
                 .ToList();
         }
@@ -187,8 +187,17 @@ namespace TEMImage.Features.SingleSounding.Data.Repositories
             var rows = await _db.Query<StationModelTable>()
                 .Where(m => m.InversionId == inversionRunId && m.LineNumber == lineNumber && m.StationNumber == stationNumber)
                 .ToListAsync(ct);
-            // A model is returned only when exactly one row matches; none or several give null.
-            // The fileId argument does not narrow the query.
+            // With a file id and several matches, only models built from that file's stations are
+            // kept. A model is returned only when exactly one row remains; none or several give null.
+            if (fileId.HasValue && rows.Count > 1)
+            {
+                long file = fileId.Value;
+                var fileStationIds = (await _db.Query<StationStackTable>()
+                        .Where(s => s.FileId == file && s.StationNumber == stationNumber)
+                        .ToListAsync(ct))
+                    .Select(s => s.StationId).ToHashSet();
+                rows = rows.Where(r => r.UsedStations is { } used && used.Any(fileStationIds.Contains)).ToList();
+            }
             var m = rows.Count == 1 ? rows[0] : null;
             return m == null ? null : new Model1d(m.Resistivities, m.Thicknesses, m.Depths, m.DOI);
         }
