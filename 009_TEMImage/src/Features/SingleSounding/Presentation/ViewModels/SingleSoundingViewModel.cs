@@ -69,6 +69,7 @@ public partial class SingleSoundingViewModel : CommunityToolkit.Mvvm.ComponentMo
     private int? _pendingInitialLine;
     private long? _pendingInitialInversionRunId;
     private int? _pendingInitialStation;
+    private int _stationLoadVersion;
     private (double UtmX, double UtmY)? _stationUtm;
     private Model1d? _currentModel;
     /// <summary>
@@ -655,6 +656,7 @@ public partial class SingleSoundingViewModel : CommunityToolkit.Mvvm.ComponentMo
 
     private async System.Threading.Tasks.Task LoadStationsAsync(int? lineNumber)
     {
+        var version = ++_stationLoadVersion;
         // Clearing the selection first raises the station handler with null, which clears GPS, map
         // pin, decays and model before the new list arrives.
         SelectedStation = null;
@@ -676,6 +678,12 @@ public partial class SingleSoundingViewModel : CommunityToolkit.Mvvm.ComponentMo
                 var modelled = (await _repository.GetModelStationNumbersAsync(inversion.InversionRunId, line))
                     .ToHashSet();
                 stations = stations.Where(s => modelled.Contains(s.StationNumber)).ToList();
+            }
+
+            // A newer line load started meanwhile and owns the station list
+            if (version != _stationLoadVersion)
+            {
+                return;
             }
 
             foreach (var station in stations)
@@ -744,6 +752,7 @@ public partial class SingleSoundingViewModel : CommunityToolkit.Mvvm.ComponentMo
     /// </summary>
     private async System.Threading.Tasks.Task LoadStationsForIntervalAsync(TEMImage.Shared.Types.PlotSection? interval)
     {
+        var version = ++_stationLoadVersion;
         SelectedStation = null;
         Stations.Clear();
         NotifyStationNavStateChanged();
@@ -758,6 +767,12 @@ public partial class SingleSoundingViewModel : CommunityToolkit.Mvvm.ComponentMo
         try
         {
             var stations = await _repository.GetStationsInSectionAsync(ProjectId, interval.From, interval.To);
+            // A newer station load started meanwhile and owns the station list
+            if (version != _stationLoadVersion)
+            {
+                return;
+            }
+
             foreach (var station in stations)
             {
                 Stations.Add(station);
@@ -1127,7 +1142,7 @@ public partial class SingleSoundingViewModel : CommunityToolkit.Mvvm.ComponentMo
             // First time this station's row is read, snapshot its original, unedited values
             // once (only `TryAdd`, an already-edited coordinate's snapshot isnt overwritten
             // by a later re-read of its own post-edit row)
-            if (CurrentStationKey() is { } key)
+            if (ReferenceEquals(SelectedStation, station) && CurrentStationKey() is { } key)
             {
                 // TryAdd keeps the first snapshot, so repeated reads after an edit never replace
                 // the pre-edit baseline that Reset and Undo All restore.
