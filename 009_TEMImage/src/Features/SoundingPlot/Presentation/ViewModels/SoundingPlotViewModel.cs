@@ -260,10 +260,11 @@ namespace TEMImage.Features.SoundingPlot.Presentation.ViewModels
 
             long[] impactedStations = targets.Select(t => t.StationId).Distinct().ToArray();
             MomentType[] impactedMoments = targets.Select(t => t.Moment).Distinct().ToArray();
-            // ProjectId is captured now as an argument, but the lambda reads the property again
-            // when the save runs, which happens after any queued saves ahead of it.
-            _ = QueuePersistStdMutationAsync(ProjectId, impactedStations, impactedMoments,
-                () => Task.Run(() => _addStdUseCase.ApplyAsync(ProjectId, targets, stdFraction.Value)),
+            // ProjectId is captured once here, so the save uses this project even when it runs
+            // after any queued saves ahead of it.
+            int projectId = ProjectId;
+            _ = QueuePersistStdMutationAsync(projectId, impactedStations, impactedMoments,
+                () => Task.Run(() => _addStdUseCase.ApplyAsync(projectId, targets, stdFraction.Value)),
                 "Unable to update point STD in the database");
         }
 
@@ -299,8 +300,9 @@ namespace TEMImage.Features.SoundingPlot.Presentation.ViewModels
                 PlotModel.InvalidatePlot(false);
             });
 
-            _ = QueuePersistStdMutationAsync(ProjectId, stationIds, impactedMoments,
-                () => Task.Run(() => _resetStdUseCase.ApplyAsync(ProjectId, stationIds)),
+            int projectId = ProjectId;
+            _ = QueuePersistStdMutationAsync(projectId, stationIds, impactedMoments,
+                () => Task.Run(() => _resetStdUseCase.ApplyAsync(projectId, stationIds)),
                 "Unable to reset point STD in the database");
         }
 
