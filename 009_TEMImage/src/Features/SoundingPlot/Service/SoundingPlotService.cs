@@ -231,8 +231,10 @@ public sealed class SoundingPlotService : ISoundingPlotServiceContract
 
         vm.ProjectId = projectId;
         // The line's stations are joined into the input text directly. SelectionSource and
-        // RawDataIdsText are not reset here, so they keep their previous values.
+        // RawDataIdsText are reset so no earlier raw selection is plotted.
+        vm.SelectionSource = SourceType.StationStack;
         vm.StationIdsText = string.Join(",", ids.Distinct());
+        vm.RawDataIdsText = string.Empty;
 
         try
         {
