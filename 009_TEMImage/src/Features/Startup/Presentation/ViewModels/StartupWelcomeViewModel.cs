@@ -632,8 +632,9 @@ public partial class StartupWelcomeViewModel : ObservableObject
 
         var parts = normalized.Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
         var shortenedParts = new List<string>();
+        string? longestFitting = null;
 
-        // Segments are added from the file name backwards, and the first candidate that fits is
+        // Segments are added from the file name backwards, and the longest candidate that fits is
         // returned. When index reaches 0 every segment is present, so no ".." prefix is added.
         for (var index = parts.Length - 1; index >= 0; index--)
         {
@@ -642,10 +643,17 @@ public partial class StartupWelcomeViewModel : ObservableObject
             var displayedCandidate = index > 0
                 ? $"..{Path.DirectorySeparatorChar}{candidate}"
                 : candidate;
-            if (displayedCandidate.Length <= maxDisplayLength)
+            if (displayedCandidate.Length > maxDisplayLength)
             {
-                return index > 0 ? displayedCandidate : candidate;
+                break;
             }
+
+            longestFitting = displayedCandidate;
+        }
+
+        if (longestFitting is not null)
+        {
+            return longestFitting;
         }
 
         // Reached when even the file name with a ".." prefix is longer than the limit. The last
