@@ -43,6 +43,12 @@ public partial class StartupWelcomeWindow : Window, IStartupWelcomeDialog
     public Task ShowDialog(Window owner)
     {
         ConstrainToOwnerScreen(owner);
+        if (owner == null)
+        {
+            Show();
+            return Task.CompletedTask;
+        }
+
         return base.ShowDialog(owner);
     }
 
