@@ -75,10 +75,7 @@ public static class KmlExporter
             // A line needs at least two valid stations to form any cell.
             if (segments.Count < 2) continue;
 
-            // Stations are reordered by longitude, then latitude, replacing the profile-distance
-            // order, and cells join neighbours in this new order.
-            segments = segments.OrderBy(s => s.Item1).ThenBy(s => s.Item2).ToList();
-
+            // Stations keep the profile-distance order, and cells join neighbours in this order.
             int N = segments.Count;
             var tops = new List<double[]>(N);
             var ress = new List<IList<double>>(N);
@@ -141,9 +138,10 @@ public static class KmlExporter
                     double b1 = ti2 - minBottom + 5;
                     double b2 = tj2 - minBottom + 5;
 
-                    // A layer missing on one side reuses that station's deepest resistivity.
-                    double resval = lyr < resL.Count ? resL[lyr] : resL.Last();
-                    double resval2 = lyr < resR.Count ? resR[lyr] : resR.Last();
+                    // A layer missing on one side reuses that station's deepest resistivity, or the
+                    // other station's value when that station has none.
+                    double resval = lyr < resL.Count ? resL[lyr] : resL.Count > 0 ? resL.Last() : resR[lyr];
+                    double resval2 = lyr < resR.Count ? resR[lyr] : resR.Count > 0 ? resR.Last() : resL[lyr];
 
                     // The cell colour comes from the arithmetic mean of the two linear
                     // resistivities, with the log taken only afterwards.
@@ -151,11 +149,11 @@ public static class KmlExporter
 
                     var coords = new List<string>(5)
                     {
-                        $"{lon1:F7},{lat1:F7},{a1:F2}",
-                        $"{lon1:F7},{lat1:F7},{a2:F2}",
-                        $"{lon2:F7},{lat2:F7},{b2:F2}",
-                        $"{lon2:F7},{lat2:F7},{b1:F2}",
-                        $"{lon1:F7},{lat1:F7},{a1:F2}" // close polygon
+                        FormattableString.Invariant($"{lon1:F7},{lat1:F7},{a1:F2}"),
+                        FormattableString.Invariant($"{lon1:F7},{lat1:F7},{a2:F2}"),
+                        FormattableString.Invariant($"{lon2:F7},{lat2:F7},{b2:F2}"),
+                        FormattableString.Invariant($"{lon2:F7},{lat2:F7},{b1:F2}"),
+                        FormattableString.Invariant($"{lon1:F7},{lat1:F7},{a1:F2}") // close polygon
                     };
 
                     // polyIndex is not reset per line, so style ids stay unique across the whole
