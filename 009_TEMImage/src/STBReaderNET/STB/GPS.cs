@@ -62,7 +62,7 @@ namespace STBReaderNET.STB {
             }
         }
         /// <summary>
-        /// Always writes the 4.1+ layout with double latitude and longitude. Versions 4.0 and below
+        /// Writes float latitude and longitude for 4.0 and doubles for 4.1+. Versions below
         /// 4 cannot be reproduced.
         /// </summary>
         public void Write(STBWriter writer, int major_file_version, int minor_file_version, bool is_start = true) {
@@ -77,8 +77,14 @@ namespace STBReaderNET.STB {
             writer.Write(COG);
             writer.Write(Lock);
             writer.Write(Mode);
-            writer.Write(Latitude);
-            writer.Write(Longitude);
+            if (major_file_version == 4 && minor_file_version < 1) {
+                writer.Write((float)Latitude);
+                writer.Write((float)Longitude);
+            }
+            else {
+                writer.Write(Latitude);
+                writer.Write(Longitude);
+            }
             writer.Write(Altitude);
 
             if (major_file_version < 4 || (major_file_version == 4 && minor_file_version < 3)) {
