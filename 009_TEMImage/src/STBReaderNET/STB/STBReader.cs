@@ -91,11 +91,11 @@ namespace STBReaderNET.STB {
             return output;
         }
         /// <summary>
-        /// Reads a 16-bit value. Convert.ToChar throws for negative values, so codes of 0x8000 and
-        /// above fail.
+        /// Reads an unsigned 16-bit value, so codes of 0x8000 and
+        /// above are read as well.
         /// </summary>
         public char Read16BitChar() {
-            return Convert.ToChar(ReadInt16());
+            return Convert.ToChar(ReadUInt16());
         }
     }
 }
