@@ -192,7 +192,7 @@ namespace VirtualGrid.SourceGenerators
                 return;
             }
 
-            var ns = hostSymbol.ContainingNamespace.ToDisplayString();
+            var ns = hostSymbol.ContainingNamespace.IsGlobalNamespace ? string.Empty : hostSymbol.ContainingNamespace.ToDisplayString();
             var modelNamespace = modelSymbol.ContainingNamespace;
             // Null when the model lives in the global namespace.
             var modelNamespaceDisplay = modelNamespace is not null && !modelNamespace.IsGlobalNamespace
@@ -203,7 +203,7 @@ namespace VirtualGrid.SourceGenerators
             var hostClassName = hostSymbol.Name;
             // The namespace comes from the host and the name from the model. For example, host in
             // App.Models with model Order gives "global::App.Models.OrderViewModel".
-            var defaultViewModelTypeName = "global::" + ns + "." + viewModelSimpleName;
+            var defaultViewModelTypeName = "global::" + (string.IsNullOrEmpty(ns) ? string.Empty : ns + ".") + viewModelSimpleName;
 
             if (supportsAutoCells)
             {
