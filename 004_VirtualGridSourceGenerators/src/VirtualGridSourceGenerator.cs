@@ -89,7 +89,7 @@ namespace VirtualGrid.SourceGenerators
                 var model = context.Compilation.GetSemanticModel(tree);
                 foreach (var candidate in tree.GetRoot(context.CancellationToken)
                     .DescendantNodes()
-                    .OfType<ClassDeclarationSyntax>())
+                    .OfType<TypeDeclarationSyntax>())
                 {
                     // This cheap syntactic filter avoids a semantic lookup. It doesn't miss a type
                     // whose attribute sits on another partial declaration, because attributes are
