@@ -21,7 +21,7 @@ namespace VirtualGrid.SourceGenerators
             string viewModelFullyQualifiedName,
             string modelNamespace)
         {
-            var hostNamespace = hostSymbol.ContainingNamespace.ToDisplayString();
+            var hostNamespace = hostSymbol.ContainingNamespace.IsGlobalNamespace ? string.Empty : hostSymbol.ContainingNamespace.ToDisplayString();
             var modelName = modelSymbol.Name;
             var modelFullyQualified = modelSymbol.ToDisplayString(FullyQualifiedFormat);
             var keyTypeFullyQualified = key.TypeSymbol.ToDisplayString(FullyQualifiedFormat);
@@ -63,8 +63,11 @@ namespace VirtualGrid.SourceGenerators
             builder.AppendLine("using System.Collections.Generic;");
             AppendModelNamespaceUsing(builder, modelNamespace, hostNamespace);
             builder.AppendLine();
-            builder.Append("namespace ").Append(hostNamespace).AppendLine(";");
-            builder.AppendLine();
+            if (!string.IsNullOrEmpty(hostNamespace))
+            {
+                builder.Append("namespace ").Append(hostNamespace).AppendLine(";");
+                builder.AppendLine();
+            }
             AppendPartialTypeDeclaration(builder, hostSymbol);
             builder.AppendLine();
             builder.AppendLine("{");
