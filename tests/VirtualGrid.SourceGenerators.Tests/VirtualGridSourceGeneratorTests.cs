@@ -225,6 +225,24 @@ public class VirtualGridSourceGeneratorTests
         Assert.DoesNotContain(output.SyntaxTrees, t => t.FilePath.EndsWith("OrderGridMetadata.Columns.g.cs"));
     }
 
+    [Theory]
+    [InlineData("internal partial class OrderGridMetadata")]
+    [InlineData("public partial record OrderGridMetadata")]
+    [InlineData("")]
+    public void Internal_record_and_global_namespace_hosts_get_columns(string declaration)
+    {
+        // An empty declaration puts the host in the global namespace.
+        var grid = declaration.Length > 0
+            ? OrderGrid.Replace("public partial class OrderGridMetadata", declaration)
+            : "using Shop.Models;\nusing VirtualGrid.Common;\n" + OrderGrid[..OrderGrid.IndexOf("namespace Shop.ViewModels")] +
+              OrderGrid[OrderGrid.IndexOf("[VirtualGridMetadata")..OrderGrid.LastIndexOf('}')];
+        var (output, diagnostics) = RunGenerator(grid);
+
+        Assert.DoesNotContain(diagnostics, d => d.Severity == DiagnosticSeverity.Error);
+        var host = Load(output).GetType(declaration.Length > 0 ? "Shop.ViewModels.OrderGridMetadata" : "OrderGridMetadata")!;
+        Assert.NotNull(host.GetNestedType("Columns"));
+    }
+
     private static (Compilation Output, IReadOnlyList<Diagnostic> Diagnostics) RunGenerator(string grid)
     {
         var parseOptions = new CSharpParseOptions(LanguageVersion.Latest);
