@@ -56,6 +56,7 @@ public class VirtualGridSourceGeneratorTests
                 public bool Aggregate { get; set; } = true;
                 public Func<IEnumerable<TValue>, TValue>? Aggregation { get; set; }
                 public bool IsEnum { get; init; }
+                public Comparison<TValue>? EnumComparer { get; init; }
                 public TValue GetValue(T row) => _valueGetter(row);
             }
 
@@ -241,6 +242,18 @@ public class VirtualGridSourceGeneratorTests
         Assert.DoesNotContain(diagnostics, d => d.Severity == DiagnosticSeverity.Error);
         var host = Load(output).GetType(declaration.Length > 0 ? "Shop.ViewModels.OrderGridMetadata" : "OrderGridMetadata")!;
         Assert.NotNull(host.GetNestedType("Columns"));
+    }
+
+    [Fact]
+    public void Enum_column_whose_type_has_an_alias_compiles()
+    {
+        var grid = OrderGrid
+            .Replace("public sealed class Order", "public enum OrderSide { Buy = 1, Sell = 2, BUY = Buy }\n\n    public sealed class Order")
+            .Replace("[GridCalculatedColumn", "[GridColumn(\"Side\")]\n        private static OrderSide Side(Order order) => OrderSide.BUY;\n\n        [GridCalculatedColumn");
+        var (output, diagnostics) = RunGenerator(grid);
+
+        Assert.DoesNotContain(diagnostics, d => d.Severity == DiagnosticSeverity.Error);
+        Assert.NotNull(Load(output).GetType("Shop.ViewModels.OrderGridMetadata+Columns"));
     }
 
     private static (Compilation Output, IReadOnlyList<Diagnostic> Diagnostics) RunGenerator(string grid)
