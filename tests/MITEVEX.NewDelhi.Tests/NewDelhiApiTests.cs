@@ -135,6 +135,28 @@ public class NewDelhiApiTests : IClassFixture<NewDelhiHostFixture>
     }
 
     [Fact]
+    public async Task A_batch_with_an_unsupported_order_type_places_none_of_its_orders()
+    {
+        var first = await _host.Engine.LoadAccount();
+        var second = await _host.Engine.LoadAccount();
+        string spot = first.GetAccountInstruments().Single(i => i.SymbolExchange == "BTCUSDT").SymbolSW;
+        var batch = await _host.Http.PostAsync("api/private/orders/batch", JsonContent.Create(new List<SWPlaceOrderDTO>
+        {
+            new() { ApiKeyUniqueId = first.SWExchangeInfo.KeyDTO.UniqueId, SymbolSW = spot, OrderType = OrderType.Limit, OrderSide = OrderSide.Buy, Quantity = 0.01m, Price = 1000m },
+            new() { ApiKeyUniqueId = second.SWExchangeInfo.KeyDTO.UniqueId, SymbolSW = spot, OrderType = OrderType.StopLimit, OrderSide = OrderSide.Buy, Quantity = 0.01m, Price = 1000m },
+        }, options: SWSerializer.DefaultOptions));
+        Assert.Equal(HttpStatusCode.BadRequest, batch.StatusCode);
+
+        // An order placed after the refused batch is the account's only order.
+        var placed = await _host.Post<JsonElement>("api/private/orders", new SWPlaceOrderDTO
+        {
+            ApiKeyUniqueId = first.SWExchangeInfo.KeyDTO.UniqueId, SymbolSW = spot, OrderType = OrderType.Limit, OrderSide = OrderSide.Buy, Quantity = 0.02m, Price = 1000m,
+        });
+        Assert.True(placed.GetProperty("OrderAddedToSWExchange").GetBoolean(), placed.ToString());
+        Assert.Equal([0.02m], first.GetOrders().Select(o => o.QuantityExchange));
+    }
+
+    [Fact]
     public async Task The_engine_s_client_side_creates_starts_and_stops_an_algo_on_the_host()
     {
         var account = await _host.Engine.LoadAccount();
