@@ -77,7 +77,7 @@ namespace MITEVEX.ViewModels.ViewModels.Algos.AlgoInfo
             // CombineLatest waits for both sources, and Interval first ticks one second after
             // subscribing. So T0 to Tn keep their default values for the first second. After that,
             // every tick recomputes them from the current time, so the marks roll forward.
-            ObservableEx.CombineLatest(this.WhenAnyValue(x => x.TotalTimeSpan), Observable.Interval(TimeSpan.FromSeconds(1))).Do(x =>
+            ObservableEx.CombineLatest(this.WhenAnyValue(x => x.TotalTimeSpan), Observable.Interval(TimeSpan.FromSeconds(1))).ObserveOn(RxApp.MainThreadScheduler).Do(x =>
             {
                 var start = DateTime.Now;
                 var end = start.Add(TotalTimeSpan);
