@@ -86,6 +86,29 @@ public class TradeTicketTests
             $"The bid does not rest at the best bid {bid}: " + string.Join(" | ", account.GetOrders().Select(o => $"{o.OrderType} {o.OrderState} {o.QuantityExchange} {o.Price}")));
     }
 
+    [Fact]
+    public async Task The_limit_tickets_price_picker_drops_the_row_of_a_pricing_increment_removed_in_settings()
+    {
+        var (_, spot) = await _desk.GetSpot();
+        var account = await _desk.LoadAccount();
+        var (window, ticket) = await _desk.OpenTicket(spot, account);
+        using var _ = window;
+        var limit = ticket.Tickets.TradeTickets.OfType<LimitOrderTicketViewModel>().Single();
+        var before = DesktopServices.UISettingsService.GetUISettingsClone();
+        try
+        {
+            await DesktopServices.UISettingsService.UpdateTo(before with { PricingWidgetIncrement = [0.001m, 0.002m, 0.005m] });
+            await TradingDesk.Eventually(() => limit.LimitPriceViewModel.Bids.Count == 3, "The picker did not show the three increments.");
+
+            await DesktopServices.UISettingsService.UpdateTo(before with { PricingWidgetIncrement = [0.001m, 0.002m] });
+            await TradingDesk.Eventually(() => limit.LimitPriceViewModel is { Bids.Count: 2, Offers.Count: 2 }, "The picker kept the removed increment's row.");
+        }
+        finally
+        {
+            await DesktopServices.UISettingsService.UpdateTo(before);
+        }
+    }
+
     [Theory]
     [InlineData(ExecutionAlgoName.SmartTWAP)]
     [InlineData(ExecutionAlgoName.AdaptiveChase)]
