@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using TEMImage.Features.Export.Domain.Interfaces;
+using TEMImage.Shared.Database.Tables;
 
 namespace TEMImage.Tests.Results;
 
@@ -45,5 +46,21 @@ public class ModelExportTests
         var pdf = File.ReadAllText(files["PDF"].Single());
         Assert.StartsWith("%PDF", pdf);
         Assert.Equal(models.Count, System.Text.RegularExpressions.Regex.Matches(pdf, @"/Type /Page\b").Count);
+    }
+
+    [Fact]
+    public async Task A_model_without_layers_is_left_out_of_the_kml_and_its_neighbours_are_exported()
+    {
+        using var ws = await ResultsWorkspace.CreateAsync();
+        var inversionId = await ws.InvertAsync();
+        var emptyModel = (await ws.ModelsAsync(inversionId))[0].ModelId;
+        await ws.Db.UpdateAsync<StationModelTable>(m => m.ModelId == emptyModel, new { Resistivities = new List<double>(), Thicknesses = new List<double>() });
+        var kmlExporter = ws.Get<IEnumerable<IModelExporter>>().Single(e => e.FormatName == "KML/KMZ");
+
+        var result = await kmlExporter.ExportModelAsync(Path.Combine(ws.Folder, "gap.kmz"), inversionId);
+
+        Assert.True(result.IsSuccess, result.Message);
+        using var kmz = ZipFile.OpenRead(result.Value!.Single());
+        Assert.Contains("<Polygon>", new StreamReader(kmz.GetEntry("doc.kml")!.Open()).ReadToEnd());
     }
 }
