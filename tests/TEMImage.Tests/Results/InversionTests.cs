@@ -54,6 +54,28 @@ public class InversionTests
     }
 
     [Fact]
+    public async Task Expired_run_files_are_swept_and_other_files_in_their_run_folder_are_kept()
+    {
+        using var ws = await ResultsWorkspace.CreateAsync();
+        var paths = ws.Get<IInversionPaths>();
+        var monthAgo = DateTime.UtcNow.AddDays(-30);
+        var output = paths.GetOutputPath("old run", monthAgo);
+        paths.EnsureRunFolder("old run");
+        var notes = Path.Combine(paths.GetRunFolderPath("old run"), "notes.txt");
+        foreach (var file in new[] { output, notes })
+        {
+            File.WriteAllText(file, "");
+            File.SetLastWriteTimeUtc(file, monthAgo);
+        }
+        Directory.SetLastWriteTimeUtc(paths.GetRunFolderPath("old run"), monthAgo);
+
+        paths.CleanupExpiredRunFolders(TimeSpan.FromDays(7));
+
+        Assert.False(File.Exists(output));
+        Assert.True(File.Exists(notes));
+    }
+
+    [Fact]
     public async Task Without_an_active_licence_no_inversion_is_started()
     {
         using var ws = await ResultsWorkspace.CreateAsync(new ResultsWorkspace.CheckedOutLicence(active: false));
