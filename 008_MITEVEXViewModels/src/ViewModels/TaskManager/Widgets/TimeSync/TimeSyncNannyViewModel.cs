@@ -36,6 +36,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.TimeSync
         /// here, so a source missing from a later snapshot stays listed.
         /// </summary>
         private readonly SourceCache<TimeDataDTO, string> _sourceCache = new(dto => dto.Source);
+        private readonly IDisposable _clockSubscription;
 
         [ObservableProperty]
         public partial bool InSync { get; private set; }
@@ -121,9 +122,9 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.TimeSync
 
 
 
-            // Runs every 50 ms for the life of this object. CurrentTime updates even before any
-            // oracle data exists.
-            Observable.Interval(TimeSpan.FromMilliseconds(50))
+            // Runs every 50 ms until StopAsync. CurrentTime updates even before any oracle data
+            // exists.
+            _clockSubscription = Observable.Interval(TimeSpan.FromMilliseconds(50))
                 .Select(_ => DateTime.UtcNow)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Do(x => { CurrentTime = x; })
@@ -203,6 +204,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.TimeSync
         {
             _timeSyncNanny.SubscribeToDataUpdated(SWSubscribeType.WhileStopped, OnDataChanged);
             _timeSyncNanny.SubscribeToStatusChanged(SWSubscribeType.WhileStopped, OnStatusChanged);
+            _clockSubscription.Dispose();
 
             return Task.CompletedTask;
         }
