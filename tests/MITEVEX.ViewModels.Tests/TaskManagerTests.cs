@@ -1,12 +1,13 @@
 using MITEVEX.Models.DTO.System;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
+using MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.Buffers;
 using MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.System;
 
 namespace MITEVEX.ViewModels.Tests;
 
 /// <summary>
-/// The task manager's system widget shows what the system nanny measures.
+/// The task manager's widgets show what their nannies measure.
 /// </summary>
 public class TaskManagerTests
 {
@@ -36,6 +37,29 @@ public class TaskManagerTests
         await Desk.Until(() => widget.CPUUsage.Utilisation == 12.5m && widget.CPUUsage.ThreadCount == 40m && widget.CPUUsage.Latency == 3m);
         // The process has been up a while.
         await Desk.Until(() => widget.CPUUsage.UpTime > TimeSpan.Zero);
+        await widget.StopAsync();
+    }
+
+    [Fact]
+    public async Task TheBuffersWidgetMarksOnlyBuffersNearlyFull()
+    {
+        await using var desk = await Desk.StartAsync();
+        Func<BufferSnapshots, Task>? update = null;
+        var nanny = Stub<INanny<BufferSnapshots, NannyStatus>>.Create(
+            ("SubscribeToDataUpdated", (SWSubscribeType type, Func<BufferSnapshots, Task> callback) =>
+            {
+                if (type == SWSubscribeType.Subscribe) update = callback;
+            }));
+        var widget = new BufferNannyViewModel(nanny);
+        await widget.InitializeAsync();
+
+        await update!(new BufferSnapshots([
+            new BufferStatus { Id = Guid.NewGuid(), Name = "orders", PercentUsed = 12 },
+            new BufferStatus { Id = Guid.NewGuid(), Name = "trades", PercentUsed = 90 }]));
+        await Desk.Until(() => widget.DataGrid.Rows.Count == 2);
+        var rows = widget.DataGrid.Rows.Cast<BufferStatusViewModel>().ToDictionary(row => row.Row.Name);
+        Assert.Equal(VirtualGrid.Common.Sentiment.Neutral, rows["orders"].GetSentiment(BufferStatusGridMetaData.Columns.PercentUsed));
+        Assert.Equal(VirtualGrid.Common.Sentiment.Warning, rows["trades"].GetSentiment(BufferStatusGridMetaData.Columns.PercentUsed));
         await widget.StopAsync();
     }
 }
