@@ -3,6 +3,7 @@ using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.Buffers;
 using MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.System;
+using MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.TimeSync;
 
 namespace MITEVEX.ViewModels.Tests;
 
@@ -61,5 +62,23 @@ public class TaskManagerTests
         Assert.Equal(VirtualGrid.Common.Sentiment.Neutral, rows["orders"].GetSentiment(BufferStatusGridMetaData.Columns.PercentUsed));
         Assert.Equal(VirtualGrid.Common.Sentiment.Warning, rows["trades"].GetSentiment(BufferStatusGridMetaData.Columns.PercentUsed));
         await widget.StopAsync();
+    }
+
+    [Fact]
+    public async Task TheTimeSyncWidgetsClockStopsWhenItCloses()
+    {
+        await using var desk = await Desk.StartAsync();
+        var nanny = Stub<INanny<TimeDataSnapshot, NannyStatus>>.Create(
+            ("Status", () => new NannyStatus(NannyStatusLevel.Ok, DateTime.UtcNow)));
+        var widget = new TimeSyncNannyViewModel(nanny, Stub<ISystemService>.Create());
+        await widget.InitializeAsync();
+        await widget.StartAsync();
+        await Desk.Until(() => widget.CurrentTime != default);
+
+        await widget.StopAsync();
+        await Task.Delay(100);
+        var shown = widget.CurrentTime;
+        await Task.Delay(300);
+        Assert.Equal(shown, widget.CurrentTime);
     }
 }
