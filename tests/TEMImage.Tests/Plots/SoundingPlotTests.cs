@@ -1,9 +1,11 @@
 using Avalonia.Headless.XUnit;
 using OxyPlot.Axes;
 using OxyPlot.Series;
+using TEMImage.Features.SoundingPlot.Presentation.MetaData;
 using TEMImage.Features.SoundingPlot.Presentation.ViewModels;
 using TEMImage.Shared.Contracts.PlotBounds;
 using TEMImage.Shared.Contracts.SoundingPlot;
+using TEMImage.Shared.Types;
 using TEMImage.Shared.UI.Abstractions;
 using static TEMImage.Tests.Plots.PlottingWindowTests;
 
@@ -22,6 +24,23 @@ public class SoundingPlotTests
         var plot = (SoundingPlotViewModel)workspace.Get<ISoundingPlotHostViewModel>();
         await UntilAsync(() => plot.PlotModel.Series.OfType<ScatterSeries>().Sum(s => s.Points.Count) >= stations.Count * 3);
         Assert.Equal(string.Join(",", stations.Select(s => s.StationId).Distinct()), plot.StationIdsText);
+    }
+
+    [AvaloniaFact]
+    public async Task Opening_the_sounding_plot_for_a_line_after_raw_rows_draws_the_lines_stations()
+    {
+        using var workspace = await PlotWorkspace.CreateAsync();
+        var sounding = workspace.Get<ISoundingPlotServiceContract>();
+        var raw = (await workspace.Survey.RawAsync()).Where(r => r.FileId == workspace.Survey.FileIds[0]).Select(r => r.RawDataId).ToArray();
+        await sounding.OpenForRawAsync(workspace.ProjectId, raw, []);
+
+        await sounding.OpenForLineAsync(workspace.ProjectId, 2);
+
+        var plot = (SoundingPlotViewModel)workspace.Get<ISoundingPlotHostViewModel>();
+        var line2 = (await workspace.Survey.StationsAsync()).Where(s => s.LineNumber == 2).Select(s => s.StationId).ToHashSet();
+        List<SoundingPointMetadata> Points() => plot.PlotModel.Series.OfType<ScatterSeries>().SelectMany(s => s.Points)
+            .Select(p => (SoundingPointMetadata)p.Tag!).ToList();
+        await UntilAsync(() => Points().Count > 0 && Points().All(p => p.Source == SourceType.StationStack && line2.Contains(p.CurveId)));
     }
 
     [AvaloniaFact]
