@@ -2,7 +2,10 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using OxyPlot.Series;
+using TEMImage.Features.LineIntervals.Domain.Calculations;
+using TEMImage.Features.LineIntervals.Domain.Interfaces;
 using TEMImage.Features.Model1dWindow.Presentation.ViewModels;
+using TEMImage.Features.SingleSounding.Domain.Interfaces;
 using TEMImage.Features.SingleSounding.Presentation.ViewModels;
 using TEMImage.Features.SingleSounding.Presentation.Windows;
 using TEMImage.Features.SoundingPlot.Presentation.ViewModels;
@@ -32,6 +35,20 @@ public class SingleSoundingTests
         var decay = (SoundingPlotViewModel)sounding.DecayPlot;
         await UntilAsync(() => decay.PlotModel.Series.OfType<ScatterSeries>().Any(s => s.Points.Count > 0));
         Assert.Equal(station.StationNumber, sounding.SelectedStation?.StationNumber);
+    }
+
+    [AvaloniaFact]
+    public async Task A_drawn_lines_stations_are_listed_in_the_order_the_line_runs()
+    {
+        using var workspace = await PlotWorkspace.CreateAsync();
+        var line1 = (await workspace.Survey.StationsAsync()).Where(s => s.LineNumber == 1).OrderByDescending(s => s.UtmX).ToList();
+
+        // Drawn from east to west along line 1.
+        var drawn = await workspace.Get<IDrawnLineRepository>().AddDrawnLineFromPolylineAsync(workspace.Survey.ProjectId, "Drawn",
+            [new DrawnLineSelector.Vertex(line1[0].UtmX + 5, line1[0].UtmY), new DrawnLineSelector.Vertex(line1[^1].UtmX - 5, line1[0].UtmY)], 5);
+        var listed = await workspace.Get<ISingleSoundingRepository>().GetStationsAsync(workspace.ProjectId, drawn.LineNumber);
+
+        Assert.Equal(line1.Select(s => s.StationNumber).Distinct(), listed.Select(s => s.StationNumber));
     }
 
     [AvaloniaFact]
