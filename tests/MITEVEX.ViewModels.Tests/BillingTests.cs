@@ -91,4 +91,23 @@ public class BillingTests
         Assert.Equal("One Time USDT Payment Address", payment.Title);
         window.Close(DialogResult.Cancel);
     }
+
+    [Fact]
+    public async Task APaymentAddressCountsDownTheTwoHoursItIsValidFor()
+    {
+        await using var desk = await Desk.StartAsync();
+        await desk.SignIn("ada@example.com");
+        var cashier = desk.Get<Cashier>();
+        await cashier.UpdateMinAmountDue();
+        // As Make Payment opens the payment window for the amount due, with the window's overlay.
+        using var payment = new MainPaymentViewModel(new Payment(null, null, cashier.MinimumAmountDueUSD, null, null), desk.Get<IBillingWebservice>(), cashier);
+        ((IServiceTarget)payment).RegisterService(typeof(IOverlayDialogService), desk.Dialogs);
+        await Desk.Until(() => payment.CurrentViewModel is SelectPaymentCurrencyViewModel);
+        await ((SelectPaymentCurrencyViewModel)payment.CurrentViewModel!).SelectPaymentCoinCommand.ExecuteAsync("USDT");
+        ((CreatePaymentViewModel)payment.CurrentViewModel!).CreatePaymentAddressCommand.Execute(null);
+
+        await Desk.Until(() => payment.CurrentViewModel is ViewPaymentViewModel { Minutes: > 0 });
+        var page = (ViewPaymentViewModel)payment.CurrentViewModel!;
+        Assert.Equal((0, 1), (page.Days, page.Hours));
+    }
 }
