@@ -433,6 +433,7 @@ public partial class AccountsFilterViewModel : ToolboxRefreshFilterViewModelBase
     /// </summary>
     private void UpdateGroupCheckState(AccountGroupViewModel group)
     {
+        var wasUpdating = _isUpdating;
         _isUpdating = true;
         try
         {
@@ -454,7 +455,7 @@ public partial class AccountsFilterViewModel : ToolboxRefreshFilterViewModelBase
         }
         finally
         {
-            _isUpdating = false;
+            _isUpdating = wasUpdating;
         }
     }
 
