@@ -863,6 +863,12 @@ public partial class DataPlotViewModel : ObservableObject
     public void ResetDataAsync()
     {
         SelectedSection = null;
+        ClearGates();
+        DataChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    private void ClearGates()
+    {
         StationGates = RawGates = Array.Empty<Gate>();
         StationGatesLow = StationGatesHigh = RawGatesLow = RawGatesHigh = Array.Empty<Gate>();
         OnPropertyChanged(nameof(StationGatesLow));
@@ -871,7 +877,6 @@ public partial class DataPlotViewModel : ObservableObject
         OnPropertyChanged(nameof(RawGatesHigh));
         OnPropertyChanged(nameof(StationGates));
         OnPropertyChanged(nameof(RawGates));
-        DataChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public bool CanNextLine()
@@ -928,18 +933,7 @@ public partial class DataPlotViewModel : ObservableObject
 
         SelectedSection = null;
         AvailableSections.Clear();
-        StationGates = Array.Empty<Gate>();
-        RawGates = Array.Empty<Gate>();
-        StationGatesLow = Array.Empty<Gate>();
-        StationGatesHigh = Array.Empty<Gate>();
-        RawGatesLow = Array.Empty<Gate>();
-        RawGatesHigh = Array.Empty<Gate>();
-        OnPropertyChanged(nameof(StationGatesLow));
-        OnPropertyChanged(nameof(StationGatesHigh));
-        OnPropertyChanged(nameof(RawGatesLow));
-        OnPropertyChanged(nameof(RawGatesHigh));
-        OnPropertyChanged(nameof(StationGates));
-        OnPropertyChanged(nameof(RawGates));
+        ClearGates();
         OnPropertyChanged(nameof(HasNextPage));
         OnPropertyChanged(nameof(HasPreviousPage));
         OnPropertyChanged(nameof(PageInfoText));
