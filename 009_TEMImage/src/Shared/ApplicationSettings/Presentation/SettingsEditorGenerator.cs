@@ -1205,15 +1205,18 @@ namespace TEMImage.Shared.ApplicationSettings.Presentation
                     editor.Bind(InputElement.IsEnabledProperty, bindingForToggle);
 
                     object previousValue = null;
-                    // Only the off transition acts: switching off stores the current value and
-                    // clears the setting to null. Switching back on writes nothing, so the setting
-                    // stays null until the user edits the value again.
+                    // Switching off stores the current value and clears the setting to null.
+                    // Switching back on restores the stored value.
                     toggleSwitch.IsCheckedChanged += (sender, e) =>
                     {
                         if (toggleSwitch.IsChecked == false)
                         {
                             previousValue = subSetting.Value;
                             subSetting.Value = null;
+                        }
+                        else if (toggleSwitch.IsChecked == true && subSetting.Value == null)
+                        {
+                            subSetting.Value = previousValue;
                         }
                     };
                 }
