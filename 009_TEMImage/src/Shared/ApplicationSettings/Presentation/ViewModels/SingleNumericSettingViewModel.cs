@@ -184,14 +184,16 @@ namespace TEMImage.Shared.ApplicationSettings.Presentation.ViewModels
                         }
                         else
                         {
-                            // Undoes the percent scaling, so an entry of 25 with scale 100 is
-                            // stored as 0.25.
-                            object converted = _displayAsPercent ? Convert.ToDouble(value) / _percentScale : value;
-
                             // A negative _decimals means no rounding. AwayFromZero turns 2.5 into
                             // 3, where the default banker's rounding would give 2.
+                            object converted = value;
                             if (_decimals >= 0)
                                 converted = Math.Round(Convert.ToDouble(converted), _decimals, MidpointRounding.AwayFromZero);
+
+                            // Undoes the percent scaling, so an entry of 25 with scale 100 is
+                            // stored as 0.25.
+                            if (_displayAsPercent)
+                                converted = Convert.ToDouble(converted) / _percentScale;
 
                             _setting.Value = Convert.ChangeType(converted, underlyingType ?? _type);
                         }
