@@ -18,10 +18,14 @@ public partial class JsonSetting<T> : IJsonSetting
     private string _setting;
     private bool _isNullable;
     /// <summary>
-    /// Primitives, strings, arrays and any IEnumerable are read as a single JSON value instead of
-    /// being deserialized as an object.
+    /// Primitives, strings, enums, decimals, DateTimes, nullable value types, arrays and any
+    /// IEnumerable are read as a single JSON value instead of being deserialized as an object.
     /// </summary>
     private readonly bool _notObject = typeof(T).IsPrimitive ||
+                                      typeof(T).IsEnum ||
+                                      typeof(T) == typeof(decimal) ||
+                                      typeof(T) == typeof(DateTime) ||
+                                      Nullable.GetUnderlyingType(typeof(T)) != null ||
                                       typeof(T) == typeof(string) ||
                                       typeof(T).IsArray ||
                                       typeof(IEnumerable).IsAssignableFrom(typeof(T));
@@ -57,7 +61,7 @@ public partial class JsonSetting<T> : IJsonSetting
             {
                 try
                 {
-                    return _notObject ? node!.GetValue<T>() : JsonSerializer.Deserialize<T>(node, _options);
+                    return JsonSerializer.Deserialize<T>(node, _options);
                 }
                 catch
                 {
@@ -83,7 +87,7 @@ public partial class JsonSetting<T> : IJsonSetting
                 SetJsonNode(JsonSerializer.SerializeToNode(value, type, _options));
                 changedPropertyList.Add(_setting);
             }
-            else if (!HasNoSubSettings(type))
+            else if (!_notObject && !HasNoSubSettings(type))
                 changedPropertyList = UpdatePropertiesRecursively(type, value, Value, string.Empty);
             // No changed path means no save and no notifications.
             if (changedPropertyList.Any())
@@ -447,7 +451,9 @@ public partial class JsonSetting<T> : IJsonSetting
             return;
         }
         
-        // With no node for this setting, a multi-segment write is silently dropped.
+        // With no node for this setting, an empty object is created first.
+        if (!TryGetJsonNode(out _))
+            SetJsonNode(new JsonObject());
         if (TryGetJsonNode(out var currentNode))
         {
             for (int i = 0; i < parts.Length - 1; i++)
@@ -555,7 +561,7 @@ public partial class JsonSetting<T> : IJsonSetting
             // Für komplexe Typen rekursiv vergleichen
             if (!itemType.IsPrimitive && itemType != typeof(string) && !itemType.IsValueType)
             {
-                if (!AreComplexObjectsEqual(item1, item2, itemType))
+                if (!AreValuesEqual(item1, item2, itemType))
                     return false;
             }
             else
