@@ -66,7 +66,7 @@ namespace TEMImage.Shared.ApplicationSettings.Settings
                     }
                     // Keys from the old object missing in the new one are copied back, so unknown
                     // JSON keys are not lost.
-                    if (!_isValueType && !_isArrayType)
+                    if (!_isValueType && !_isArrayType && oldNode is JsonObject && _value is JsonObject)
                         foreach (var (key, _) in oldNode.AsObject())
                         {
                             if (!_value.AsObject().ContainsKey(key))
