@@ -88,7 +88,7 @@ namespace TEMImage.Shared.Database.Attributes
                 if (coalesceAttr.Fallback != null)
                     columns.Add($"{Converters.SQLiteTypeConverts.ToSQLite(coalesceAttr.Fallback, property)}");
 
-                return "COALESCE(" + string.Join(", ", columns) + ") " + property.ColumnName();
+                return "COALESCE(" + string.Join(", ", columns) + ") " + property.ColumnName(true);
             }
 
             throw new ArgumentNullException(nameof(coalesceAttr));
