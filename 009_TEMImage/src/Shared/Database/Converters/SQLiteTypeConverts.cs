@@ -279,6 +279,12 @@ namespace TEMImage.Shared.Database.Converters
             {
                 var genericTypeDef = underlyingType.GetGenericTypeDefinition();
 
+                if (genericTypeDef == typeof(System.Numerics.Vector<>))
+                {
+                    var elements = JsonSerializer.Deserialize(strJson, underlyingType.GetGenericArguments()[0].MakeArrayType(), Options);
+                    return Activator.CreateInstance(underlyingType, new object?[] { elements });
+                }
+
                 if (genericTypeDef == typeof(List<>)
                 || genericTypeDef == typeof(System.Numerics.Vector<>)
                 || genericTypeDef == typeof(Dictionary<,>)
@@ -318,6 +324,13 @@ namespace TEMImage.Shared.Database.Converters
         {
             Converters = { new JsonNumberEnumConverter() }
         };
+
+        private static T[] VectorToArray<T>(System.Numerics.Vector<T> vector) where T : struct
+        {
+            var elements = new T[System.Numerics.Vector<T>.Count];
+            vector.CopyTo(elements);
+            return elements;
+        }
 
         /// <summary>
         /// Converts a program value to the form bound as a parameter; null passes through only for
@@ -379,6 +392,12 @@ namespace TEMImage.Shared.Database.Converters
                     if (genericArgs.Length != 1)
                     {
                         throw new Exception("Unsupported number of generic arguments " + genericArgs.Length + " for type: " + genericTypeDef.Name);
+                    }
+
+                    if (genericTypeDef == typeof(System.Numerics.Vector<>))
+                    {
+                        value = typeof(SQLiteTypeConverts).GetMethod(nameof(VectorToArray), BindingFlags.NonPublic | BindingFlags.Static)!
+                            .MakeGenericMethod(genericArgs[0]).Invoke(null, new[] { value });
                     }
 
                     return JsonSerializer.Serialize(value, Options);
