@@ -33,9 +33,9 @@ internal static class SQLiteRowProjector
             {
                 var prop = properties.First(p => p.Name == parameters[i].Name);
                 var col = reader.GetOrdinal(prop.Name);
-                // Anonymous members get the raw reader value with no conversion, so the column
-                // type must already fit the member type.
-                args[i] = reader.IsDBNull(col) ? null : reader[prop.Name];
+                // Anonymous members get the reader value converted to the member type, as stored
+                // properties are below.
+                args[i] = reader.IsDBNull(col) ? null : SQLiteTypeConverts.FromSQLite(parameters[i].ParameterType, reader.GetValue(col));
             }
 
             return constructor.Invoke(args);
