@@ -653,15 +653,20 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
         // cleared.
         _transactionInProgress = false;
 
-        foreach (var type in _eventBuffer)
+        try
         {
-            Notify(_transactionSource, type, false, timeoutMs);
+            foreach (var type in _eventBuffer)
+            {
+                Notify(_transactionSource, type, false, timeoutMs);
+            }
         }
+        finally
+        {
+            _transactionSource = string.Empty;
+            _eventBuffer.Clear();
 
-        _transactionSource = string.Empty;
-        _eventBuffer.Clear();
-
-        _transactionSemaphore.Release();
+            _transactionSemaphore.Release();
+        }
     }
 
     public async Task CommitTransactionAsync(CancellationToken ct = default)
@@ -904,7 +909,7 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
         // A timeoutMs of -1 creates a source that never cancels. On timeout, Wait returns false
         // instead of throwing, and the token stops any handlers not yet started.
         var cts = new CancellationTokenSource(timeoutMs); // auto-cancel after timeoutMs
-        NotifyAsync(source, type, changedDatabase, cts.Token).Wait(timeoutMs);
+        Task.Run(() => NotifyAsync(source, type, changedDatabase, cts.Token)).Wait(timeoutMs);
     }
 
     private SQLiteCommand GetDatabaseVersionCommand(SQLiteConnection? connection)
@@ -939,16 +944,10 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
     public bool SetDatabaseVersion(DatabaseVersion version)
     {
         var command = SetDatabaseVersionCommand(version);
-        // Version is updated only when the command reports affected rows; otherwise this returns
-        // false and Version keeps its old value.
-        if (command.ExecuteNonQuery() > 0)
-        {
-            Version = version;
-            return true;
-        }
-
-        // false tells the caller that Version was left unchanged.
-        return false;
+        // A PRAGMA assignment reports no affected rows, so its result does not decide success.
+        command.ExecuteNonQuery();
+        Version = version;
+        return true;
     }
 
     public async Task<bool> SetDatabaseVersionAsync(DatabaseVersion version)
@@ -1024,7 +1023,10 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
     {
         using var cmd = GenerateInsertCommand(model);
         int rowsUpdate = 0;
-        _tableLocks[model.GetType()].Wait(timeoutMs);
+        if (!_tableLocks[model.GetType()].Wait(timeoutMs))
+        {
+            throw new DatabaseTimeoutException();
+        }
         try
         {
             rowsUpdate = cmd.ExecuteNonQuery();
@@ -1224,7 +1226,10 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
         // GenerateInsertOrReplaceCommand above.
         using var cmd = TEMImage.Shared.Database.Commands.Generator.GenerateInsertOrReplaceCommand(model, _connection!);
         int rowsUpdate = 0;
-        _tableLocks[typeof(T)].Wait(timeoutMs);
+        if (!_tableLocks[typeof(T)].Wait(timeoutMs))
+        {
+            throw new DatabaseTimeoutException();
+        }
         try
         {
             rowsUpdate = cmd.ExecuteNonQuery();
@@ -1320,7 +1325,10 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
         using var cmd = GenerateUpdateCommand<T>(predicate, updates);
 
         int rowsUpdate = 0;
-        _tableLocks[typeof(T)].Wait(timeoutMs);
+        if (!_tableLocks[typeof(T)].Wait(timeoutMs))
+        {
+            throw new DatabaseTimeoutException();
+        }
         try
         {
             rowsUpdate = cmd.ExecuteNonQuery();
@@ -1378,11 +1386,6 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
         var type = typeof(T);
         var tableName = type.TableName();
 
-        // For valueColumns ["A", "B"] this produces "A = @v0, B = @v1". Each row is then [key, a,
-        // b].
-        var setClause = string.Join(", ",
-            valueColumns.Select((column, i) => $"{column} = @v{i}"));
-
         var properties = type.GetProperties(BindingFlags.Instance | BindingFlags.Public);
 
         // A column may be named either by property name or by mapped column name. An unknown name
@@ -1396,13 +1399,18 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
         var keyProperty = FindProperty(keyColumn);
         var valueProperties = valueColumns.Select(FindProperty).ToArray();
 
+        // For valueColumns ["A", "B"] this produces "A = @v0, B = @v1", using the mapped column
+        // names. Each row is then [key, a, b].
+        var setClause = string.Join(", ",
+            valueProperties.Select((property, i) => $"{property.ColumnName()} = @v{i}"));
+
         int rowsUpdate = 0;
 
         await _tableLocks[type].WaitAsync(ct);
         try
         {
             using var cmd = _connection!.CreateCommand();
-            cmd.CommandText = $"UPDATE {tableName} SET {setClause} WHERE {keyColumn} = @key";
+            cmd.CommandText = $"UPDATE {tableName} SET {setClause} WHERE {keyProperty.ColumnName()} = @key";
 
             var keyParameter = new SQLiteParameter("@key");
             cmd.Parameters.Add(keyParameter);
@@ -1516,7 +1524,10 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
         using var cmd = GenerateUpdateCommand(model);
         int rowsUpdate = 0;
 
-        _tableLocks[typeof(T)].Wait(timeoutMs);
+        if (!_tableLocks[typeof(T)].Wait(timeoutMs))
+        {
+            throw new DatabaseTimeoutException();
+        }
         try
         {
             rowsUpdate = cmd.ExecuteNonQuery();
@@ -1591,7 +1602,10 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
     {
         using var cmd = GenerateDeleteCommand(model);
         int rowsUpdate = 0;
-        _tableLocks[typeof(T)].Wait(timeoutMs);
+        if (!_tableLocks[typeof(T)].Wait(timeoutMs))
+        {
+            throw new DatabaseTimeoutException();
+        }
         try
         {
             rowsUpdate = cmd.ExecuteNonQuery();
@@ -1665,7 +1679,10 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
     {
         using var cmd = GenerateDeleteCommand(predicate);
         int rowsUpdate = 0;
-        _tableLocks[typeof(T)].Wait(timeoutMs);
+        if (!_tableLocks[typeof(T)].Wait(timeoutMs))
+        {
+            throw new DatabaseTimeoutException();
+        }
         try
         {
             rowsUpdate = cmd.ExecuteNonQuery();
@@ -1773,7 +1790,10 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
     public void CreateTable<T>(int timeoutMs = -1)
     {
         using var cmd = GenerateCreateTableCommand<T>();
-        _tableLocks[typeof(T)].Wait(timeoutMs);
+        if (!_tableLocks[typeof(T)].Wait(timeoutMs))
+        {
+            throw new DatabaseTimeoutException();
+        }
         try
         {
             cmd.ExecuteNonQuery();
@@ -1839,7 +1859,10 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
     public void CreateTable(Type tableType, int timeoutMs = -1)
     {
         using var cmd = GenerateCreateTableCommand(tableType);
-        _tableLocks[tableType].Wait(timeoutMs);
+        if (!_tableLocks[tableType].Wait(timeoutMs))
+        {
+            throw new DatabaseTimeoutException();
+        }
         try
         {
             cmd.ExecuteNonQuery();
@@ -1878,6 +1901,9 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
         {
             return;
         }
+
+        // Table creation reads Version, so it is set to the schema the tables are created at.
+        Version = dbVer == new DatabaseVersion(0, 0) ? D.GetVersion() : dbVer;
 
         ValidateProperties();
 
@@ -2044,10 +2070,13 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
             }
         }
 
+        var uniqueConstraint = type.GetUniqueConstraint();
+        uniqueConstraint = string.IsNullOrEmpty(uniqueConstraint) ? "" : ", " + uniqueConstraint;
+
         // The CREATE INDEX statements are appended to the same command text, so a single execution
         // creates the table and its indexes.
         return
-            $"CREATE TABLE IF NOT EXISTS {tableName} ({string.Join(", ", columns)});"
+            $"CREATE TABLE IF NOT EXISTS {tableName} ({string.Join(", ", columns)}{uniqueConstraint});"
             + ToIndexCommands(type, tableName);
     }
 
