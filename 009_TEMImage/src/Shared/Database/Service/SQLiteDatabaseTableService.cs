@@ -83,9 +83,10 @@ public class SQLiteDatabaseTableService<TTable> : IDbHandler, ITableConnection<T
     {
         if (_connection is null)
             throw new DatabaseNotConnectedException();
-        // With the default of -1 this waits without limit. With a finite timeout, the result of
-        // Wait is ignored and the insert runs whether or not the lock was acquired.
-        _tableSemaphore.Wait(timeoutMs);
+        // With the default of -1 this waits without limit. With a finite timeout, false is
+        // returned and nothing is inserted when the lock was not acquired in time.
+        if (!_tableSemaphore.Wait(timeoutMs))
+            return false;
         
         try
         {
@@ -167,10 +168,16 @@ public class SQLiteDatabaseTableService<TTable> : IDbHandler, ITableConnection<T
         var source = _transactionSource;
         _transactionSource = string.Empty;
         // The change is reported before the semaphore is released, so the next transaction cannot
-        // start until listeners have been notified. If notification throws, the semaphore stays
-        // held.
-        _parent.NotifyTableChanged(source, typeof(TTable), timeoutMs);
-        _transactionSemaphore.Release();
+        // start until listeners have been notified. If notification throws, the semaphore is
+        // still released.
+        try
+        {
+            _parent.NotifyTableChanged(source, typeof(TTable), timeoutMs);
+        }
+        finally
+        {
+            _transactionSemaphore.Release();
+        }
     }
     
     public async Task CommitTransactionAsync(CancellationToken ct = default)
@@ -179,8 +186,14 @@ public class SQLiteDatabaseTableService<TTable> : IDbHandler, ITableConnection<T
         _inTransaction = false;
         var source = _transactionSource;
         _transactionSource = string.Empty;
-        await _parent.NotifyTableChangedAsync(source, typeof(TTable), ct);
-        _transactionSemaphore.Release();
+        try
+        {
+            await _parent.NotifyTableChangedAsync(source, typeof(TTable), ct);
+        }
+        finally
+        {
+            _transactionSemaphore.Release();
+        }
     }
     
     public void RollbackTransaction()
