@@ -97,7 +97,14 @@ namespace TEMImage.Shared.Extensions
         public TResult ShowDialog<TResult>(Window owner, TInfo info = default!)
         {
             // This method is problematic, because it has to be blocking for it to have a result.
-            return ShowDialogAsync<TResult>(owner, info).GetAwaiter().GetResult();
+            var task = ShowDialogAsync<TResult>(owner, info);
+            if (!task.IsCompleted && Avalonia.Threading.Dispatcher.UIThread.CheckAccess())
+            {
+                using var frame = new CancellationTokenSource();
+                task.ContinueWith(_ => frame.Cancel(), TaskScheduler.FromCurrentSynchronizationContext());
+                Avalonia.Threading.Dispatcher.UIThread.MainLoop(frame.Token);
+            }
+            return task.GetAwaiter().GetResult();
         }
 
         /// <summary>
