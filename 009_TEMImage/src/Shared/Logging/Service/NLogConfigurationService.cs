@@ -181,6 +181,11 @@ public class NLogConfigurationService
                 config.AddRule(settings.CrashLog.MinimumLevel.ToNLogLevel(), LogLevel.Fatal, newCrashTarget, "*");
             }
         }
+        else
+        {
+            config.RemoveTarget("crash");
+            config.RemoveRuleByName("crash");
+        }
 
         // Update Database target in-place
         if (settings.DatabaseLog.Enable)
@@ -206,6 +211,11 @@ public class NLogConfigurationService
                 config.AddTarget(newDbLogTarget);
                 config.AddRule(settings.DatabaseLog.MinimumLevel.ToNLogLevel(), LogLevel.Fatal, newDbLogTarget, "*");
             }
+        }
+        else
+        {
+            config.RemoveTarget("dbLog");
+            config.RemoveRuleByName("dbLog");
         }
 
         // Loggers already handed out pick up the changed rules only after this call.
