@@ -69,11 +69,14 @@ public class DatabaseTarget : TargetWithLayout
 
         try
         {
+            var errors = new Exception?[logEvents.Count];
+
             // Batch all inserts in a single transaction for better performance
             _databaseService.InTransactionAsync("Logging", async db =>
             {
-                foreach (var logEvent in logEvents)
+                for (var i = 0; i < logEvents.Count; i++)
                 {
+                    var logEvent = logEvents[i];
                     try
                     {
                         var logEvetInfo = logEvent.LogEvent;
@@ -86,22 +89,18 @@ public class DatabaseTarget : TargetWithLayout
                             Message = logEvetInfo.Message,
                             Exception = logEvetInfo.Exception?.ToString(),
                         });
-
-                        // Each event's continuation can be called here and again in the loop
-                        // below.
-                        logEvent.Continuation(null);
                     }
                     catch (Exception ex)
                     {
-                        logEvent.Continuation(ex);
+                        errors[i] = ex;
                     }
                 }
-            });
+            }).GetAwaiter().GetResult();
 
-            // Signal success for all pending events
-            foreach (var logEvent in logEvents)
+            // Signal the outcome for all pending events
+            for (var i = 0; i < logEvents.Count; i++)
             {
-                logEvent.Continuation(null);
+                logEvents[i].Continuation(errors[i]);
             }
         }
         catch (Exception ex)
