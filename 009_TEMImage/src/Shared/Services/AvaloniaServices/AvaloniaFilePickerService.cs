@@ -54,7 +54,7 @@ public sealed class AvaloniaFilePickerService : IFilePickerService
 
         return files.Select(f => new FilePickResult
         {
-            Path = Uri.UnescapeDataString(f.TryGetLocalPath() ?? f.Path.LocalPath),
+            Path = f.TryGetLocalPath() ?? f.Path.LocalPath,
             OpenReadAsync = () => f.OpenReadAsync()
         }).ToArray();
     }
@@ -78,7 +78,7 @@ public sealed class AvaloniaFilePickerService : IFilePickerService
 
         IStorageFile? file = await storage.SaveFilePickerAsync(pickerOptions);
         string? path = file?.TryGetLocalPath() ?? file?.Path.LocalPath;
-        return path is null ? null : Uri.UnescapeDataString(path);
+        return path;
     }
 
     /// <inheritdoc />
@@ -94,7 +94,7 @@ public sealed class AvaloniaFilePickerService : IFilePickerService
         };
         IReadOnlyList<IStorageFolder> folders = await topLevel.StorageProvider.OpenFolderPickerAsync(pickerOptions);
         var folder = folders?.FirstOrDefault();
-        return folder is null ? null : Uri.UnescapeDataString(folder.TryGetLocalPath() ?? folder.Path.LocalPath);
+        return folder is null ? null : folder.TryGetLocalPath() ?? folder.Path.LocalPath;
     }
 
     private static List<FilePickerFileType>? BuildFilters(IReadOnlyList<string>? patterns)
