@@ -123,7 +123,7 @@ public sealed class AvaloniaMessageDialog(Func<Window?> getOwner) : IMessageDial
     private static double? TryResolveDoubleResource(string? resourceKey)
     {
         // A null key or a non-double resource yields null, so the dialog keeps its default width.
-        if (Application.Current is { } app &&
+        if (resourceKey is not null && Application.Current is { } app &&
             app.TryFindResource(resourceKey, Application.Current.ActualThemeVariant, out object? resource) &&
             resource is double width)
             return width;
