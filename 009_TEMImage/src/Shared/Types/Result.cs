@@ -134,13 +134,13 @@ public class Result<TSuccess, TMessage>
     /// Maps the success value to a new type
     /// </summary>
     public Result<TNewValue, TMessage> MapValue<TNewValue>(Func<TSuccess, TNewValue> mapper)
-        => new(Status, mapper(Value!), Message);
+        => new(Status, Value is null ? default : mapper(Value), Message);
 
     /// <summary>
     /// Maps the message to a new type
     /// </summary>
     public Result<TSuccess, TNewMessage> MapMessage<TNewMessage>(Func<TMessage, TNewMessage> mapper)
-        => new(Status, Value, mapper(Message!));
+        => new(Status, Value, Message is null ? default : mapper(Message));
 
     /// <summary>
     /// Implicit conversion from value to success result
