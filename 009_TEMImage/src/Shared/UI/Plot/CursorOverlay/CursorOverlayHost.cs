@@ -231,7 +231,7 @@ public sealed class CursorOverlayHost
 
     /// <summary>
     /// Unlike cursors, zero width and height are allowed here; only negative or non-finite bounds
-    /// hide the box.
+    /// refuse the box.
     /// </summary>
     internal bool SetSelectionBox(SelectionRegistration registration, Rect ownerBounds)
     {
@@ -248,7 +248,7 @@ public sealed class CursorOverlayHost
             CloseOverlay();
         if (registration.Visual is null && !TryEnableOverlay())
             return false;
-        registration.Visual?.SetBox(ownerBounds);
+        ApplyState(registration);
         return registration.Visual is not null;
     }
 
