@@ -1163,11 +1163,14 @@ public sealed partial class ModelPlotViewModel : ObservableObject, IDisposable
         ApplyDataFitAxisPresentation(YRightAxis!);
 
         // RebuildModel reuses the existing PlotModel and its axes, unlike the build methods. An
-        // empty station list stops here and leaves the previous annotations and series in place.
+        // empty station list clears the previous annotations and series and stops here.
         if (_stationPlotModels.Count == 0)
         {
             ClearLayerCells();
+            PlotModel.Annotations.Clear();
+            PlotModel.Series.Clear();
             HasPlotData = false;
+            PlotModel.InvalidatePlot(updateData: true);
             return;
         }
 
