@@ -41,9 +41,9 @@ namespace TEMImage_Beta.Processing
             int endIndex = 0;
             int totalCount = allSortedByProfileDistance.Count;
 
-            // Stations sit at 0, spacing, 2×spacing and so on up to the last distance; a window
+            // Stations sit at 0, spacing, 2×spacing and so on until a window reaches the last distance; a window
             // centred on each covers [target − spacing/2, target + spacing/2).
-            for (double targetDist = 0.0; targetDist <= maxProfileDistance; targetDist += stationSpacingMeters)
+            for (double targetDist = 0.0; targetDist - stationSpacingMeters / 2.0 <= maxProfileDistance; targetDist += stationSpacingMeters)
             {
                 double windowStart = targetDist - stationSpacingMeters / 2.0;
                 double windowEnd = targetDist + stationSpacingMeters / 2.0;
