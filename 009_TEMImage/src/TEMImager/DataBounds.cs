@@ -11,10 +11,10 @@ namespace TEMImager
         public double HM_MinVoltage { get; set; } = double.MaxValue;
         public double HM_MaxVoltage { get; set; } = double.MinValue;
         /// <summary>
-        /// Unlike the other minimums, this one starts at double.MinValue, so a smaller-than test
-        /// would never replace it.
+        /// Like the other minimums, this one starts at double.MaxValue, so a smaller-than test
+        /// replaces it with the first value scanned.
         /// </summary>
-        public double Rhoa_MinValue { get; set; } = double.MinValue;
+        public double Rhoa_MinValue { get; set; } = double.MaxValue;
         public double Rhoa_MaxValue { get; set; } = double.MinValue;
         public double LM_MinTime { get; set; } = double.MaxValue;
         public double LM_MaxTime { get; set; } = double.MinValue;
