@@ -265,8 +265,13 @@ namespace TEMImager.DataImport
 						// numbers are handed out past the highest existing line.
 						if (!lineRemap.TryGetValue(actualLineNumber, out var newLine))
 						{
-							newLine = nextLineNumber++;
+							do
+							{
+								newLine = nextLineNumber++;
+							}
+							while (existingLineNumbers.Contains(newLine) || importedLineNumbers.Contains(newLine));
 							lineRemap[actualLineNumber] = newLine;
+							existingLineNumbers.Add(newLine);
 						}
 						// Override StationId so it reflects the new line number.
 						actualLineNumber = newLine;
