@@ -360,6 +360,7 @@ namespace TEMImager.DataProcessing
                     else
                     {
                         stats.ModelsMissingCoords++;
+                        continue;
                     }
 
                     if (model.Resistivity == null)
@@ -392,7 +393,7 @@ namespace TEMImager.DataProcessing
                     }
 
                     double rval = useLog ? Math.Log10(rho) : rho;
-                    // Coordinates of accepted samples are not checked for finiteness here.
+                    // Coordinates of accepted samples were checked for finiteness above.
                     samples.Add((model.UTMx, model.UTMy, rval));
 
                     if (model.UTMx < xMin) xMin = model.UTMx;
