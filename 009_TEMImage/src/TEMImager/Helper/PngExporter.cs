@@ -324,8 +324,8 @@ namespace TEMImager.Helper
                         // Combine into a single SVG so plot + colorbar stay together, without rasterizing.
                         var plotExporter = new SvgExporter
                         {
-                            Width = plotWidthScaled,
-                            Height = plotHeightScaled
+                            Width = plotWidth,
+                            Height = plotHeight
                         };
                         using var plotMs = new MemoryStream();
                         plotExporter.Export(plot, plotMs);
@@ -333,15 +333,15 @@ namespace TEMImager.Helper
 
                         var cbExporter = new SvgExporter
                         {
-                            Width = colorbarWidthScaled,
-                            Height = colorbarHeightScaled
+                            Width = colorbarWidth,
+                            Height = plotHeight
                         };
                         using var cbMs = new MemoryStream();
                         cbExporter.Export(colorbar, cbMs);
                         string cbSvg = System.Text.Encoding.UTF8.GetString(cbMs.ToArray());
 
-                        int finalWidth = plotWidthScaled + colorbarWidthScaled;
-                        int finalHeight = Math.Max(plotHeightScaled, colorbarHeightScaled);
+                        int finalWidth = plotWidth + colorbarWidth;
+                        int finalHeight = plotHeight;
 
                         // Avoid ID collisions: both SVGs have their own internal definitions.
                         string plotInner = ExtractSvgInnerContent(plotSvg);
@@ -349,14 +349,14 @@ namespace TEMImager.Helper
 
                         var combined = new System.Text.StringBuilder();
                         combined.AppendLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
-                        // The viewBox matches the width and height, so one unit is one scaled
+                        // The viewBox matches the width and height, so one unit is one 96 DPI
                         // pixel. The colour bar is shifted right by the plot's width.
                         combined.AppendLine($"<svg xmlns=\"http://www.w3.org/2000/svg\" xmlns:xlink=\"http://www.w3.org/1999/xlink\" width=\"{finalWidth}\" height=\"{finalHeight}\" viewBox=\"0 0 {finalWidth} {finalHeight}\">");
                         combined.AppendLine("<rect width=\"100%\" height=\"100%\" fill=\"white\" />");
                         combined.AppendLine("<g id=\"plot_group\" transform=\"translate(0,0)\">");
                         combined.AppendLine(plotInner);
                         combined.AppendLine("</g>");
-                        combined.AppendLine($"<g id=\"colorbar_group\" transform=\"translate({plotWidthScaled},0)\">");
+                        combined.AppendLine($"<g id=\"colorbar_group\" transform=\"translate({plotWidth},0)\">");
                         combined.AppendLine(cbInner);
                         combined.AppendLine("</g>");
                         combined.AppendLine("</svg>");
