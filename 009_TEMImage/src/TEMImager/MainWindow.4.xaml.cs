@@ -479,14 +479,16 @@ namespace TEMImager
                 _recentDbManager.AddRecent(selectedDbPath);
                 _recentDbManager.Save();
 
+                var previousDbService = _temDatabaseService;
+                var previousDbPath = project.DbPath;
                 project.DbPath = selectedDbPath;
 
                 // Connect to database
                 _SimpleProgressWindow.ShowProgress("Connecting to database...", indeterminate: false);
                 await UpdateLoadProgressAsync(5, "Connecting to database...");
 
-                // The service is replaced before the schema check, so a failing file leaves this
-                // service in place although the previous project data has not been cleared yet.
+                // The service is replaced before the schema check; a failing file restores the
+                // previous service and path, since the previous project data has not been cleared yet.
                 _temDatabaseService = new TEMDataBaseService(selectedDbPath, false);
                 AttachDatabaseErrorHandlers();
 
@@ -496,6 +498,9 @@ namespace TEMImager
                 }
                 catch (Exception schemaEx)
                 {
+                    _temDatabaseService = previousDbService;
+                    project.DbPath = previousDbPath;
+                    AttachDatabaseErrorHandlers();
                     MessageBox.Show($"Failed to initialize database schema:\n{schemaEx}",
                         "Database Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     // The window is only hidden here, not closed, unlike the cancel path.
