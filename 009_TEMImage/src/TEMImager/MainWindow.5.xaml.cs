@@ -166,9 +166,9 @@ namespace TEMImager
             try
             {
                 //save Lines to database 
+                bool databaseSaveSuccess = true;
                 if (_temDatabaseService != null)
                 {
-                    bool databaseSaveSuccess = true;
                     // Never set to false in this method, so the warning branch for raw data flags
                     // is not reached from here.
                     bool rawDataSaveSuccess = true;
@@ -224,9 +224,9 @@ namespace TEMImager
                         MessageBox.Show("Changes Successfully saved to JSON file.", "Save Project", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
                 }
-                // Cleared even when the database save failed, since the inner catch swallows the
-                // exception.
-                UnsavedDataFlag = false;
+                // Cleared only when the database save succeeded; otherwise the changes stay
+                // flagged as unsaved.
+                UnsavedDataFlag = !databaseSaveSuccess;
                 // Redraws so saved state is reflected; the full save does not do this and leaves
                 // refreshing to its caller.
                 RefreshCurrentPlots();
@@ -248,9 +248,9 @@ namespace TEMImager
             try
             {
                 //save Lines to database 
+                bool databaseSaveSuccess = true;
                 if (_temDatabaseService != null)
                 {
-                    bool databaseSaveSuccess = true;
                     bool rawDataSaveSuccess = true;
                     
                     // Save project data using TEMProjectService (new architecture)
@@ -299,9 +299,9 @@ namespace TEMImager
                         MessageBox.Show("Changes Successfully saved to JSON file.", "Save Project", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
                 }
-                // Cleared regardless of databaseSaveSuccess, because database errors are caught
-                // above and do not reach the outer catch.
-                UnsavedDataFlag = false;
+                // Cleared only when the database save succeeded; otherwise the changes stay
+                // flagged as unsaved.
+                UnsavedDataFlag = !databaseSaveSuccess;
             }
             catch (Exception ex)
             {
