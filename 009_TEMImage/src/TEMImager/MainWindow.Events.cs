@@ -77,6 +77,8 @@ namespace TEMImager
                 if (project == null || string.IsNullOrEmpty(project.ProjectName) || project.ProjectName == "Imported Project" || string.IsNullOrEmpty(project.ProjectPath))
                 {
                     progressWindow?.HideProgress();
+                    importingORLoadinginProgress = false;
+                    UpdateDataDisplayMenuItems();
                     if (MessageBox.Show(
                         "No project is currently loaded. You must load an existing project or create a new project before importing data.\n\nOptions:\nNew Project: Create a new project\n\nWould you like to Create a NEW project now?",
                         "No Project Loaded - Import Data",
@@ -91,6 +93,8 @@ namespace TEMImager
                 if (!Directory.Exists(project.ProjectPath))
                 {
                     progressWindow?.HideProgress();
+                    importingORLoadinginProgress = false;
+                    UpdateDataDisplayMenuItems();
                     if (MessageBox.Show(
                         $"Project directory not found: {project.ProjectPath}\n\nThe project path appears to be invalid. Please load a valid project or create a new one.\n\nWould you like to load a different project?",
                         "Invalid Project Path - Import Data",
@@ -256,6 +260,8 @@ namespace TEMImager
                         MessageBoxImage.Error);
                     progressWindow?.HideProgress();
                     progressWindow?.CloseProgress();
+                    importingORLoadinginProgress = false;
+                    UpdateDataDisplayMenuItems();
                     return;
                 }
 
@@ -265,6 +271,8 @@ namespace TEMImager
                 // the import stops.
                 if (importResult.RequiresProjectSetup)
                 {
+                    importingORLoadinginProgress = false;
+                    UpdateDataDisplayMenuItems();
                     if (MessageBox.Show(
                         $"{importResult.Message}\n\nWould you like to load an existing project now?",
                         "Project Required - Import Data",
