@@ -553,7 +553,6 @@ namespace TEMImager
                         Outline = null
                     }
                 };
-                try { MapProviderBus.ProviderChanged -= OnGlobalMapProviderChanged; } catch { }
                 layer.Add(f);
             }
 
