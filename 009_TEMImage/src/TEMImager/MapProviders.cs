@@ -99,6 +99,7 @@ namespace TEMImager
                     catch (Exception ex)
                     {
                         System.Windows.MessageBox.Show($"Failed to load map providers: {ex.Message}", "Error Loading Map Providers", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                        return;
                     }
                 }
                 else
