@@ -120,7 +120,7 @@ namespace TEMImager
                     MarkerType = MarkerType.None
                 };
                 for (int i = 0; i < times.Count; i++)
-                    lineSeries.Points.Add(new DataPoint(times[i], fwr[i]));
+                    lineSeries.Points.Add(new DataPoint(times[i], Math.Abs(fwr[i])));
                 model.Series.Add(lineSeries);
 
                 var scatterPos = new ScatterSeries
@@ -141,7 +141,7 @@ namespace TEMImager
 
                 for (int i = 0; i < times.Count; i++)
                 {
-                    double y = dataInput[i];
+                    double y = Math.Abs(dataInput[i]);
                     var pt = new ScatterPoint(x: times[i], y: y, value: double.NaN, size: double.NaN, tag: null);
 
                     // The sign test uses the raw input, so markers still split by polarity after
@@ -169,7 +169,7 @@ namespace TEMImager
                 for (int i = 0; i < times.Count; i++)
                 {
                     double x = times[i];
-                    double y = dataInput[i];
+                    double y = Math.Abs(dataInput[i]);
                     double e = d.DataSTD[i];
 
                     double high = y * (1 + e);
