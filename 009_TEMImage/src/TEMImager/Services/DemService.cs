@@ -248,9 +248,9 @@ public sealed class DemService : IDemService
     {
         if (h.NoDataValue is not { } nd) return false;
         // The tolerance is absolute, so it assumes the raw and NoData values are of similar
-        // magnitude. It is compared against the scaled and offset value that ReadValue returns,
-        // not the raw stored digits.
-        return Math.Abs(v - nd) < 1e-6;
+        // magnitude. The NoData tag is scaled and offset the same way as the value ReadValue
+        // returns before the two are compared.
+        return Math.Abs(v - ApplyScaleOffset(h, (float)nd)) < 1e-6;
     }
 
     /// <summary>
