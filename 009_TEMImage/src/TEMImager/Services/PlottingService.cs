@@ -602,6 +602,7 @@ namespace TEMImager.Services
                 {
                     // Ignore errors when clearing sounding plot series
                 }
+                dataPlot.Model.InvalidatePlot(true);
             }
 
             lmPlotView.InvalidatePlot(true);
