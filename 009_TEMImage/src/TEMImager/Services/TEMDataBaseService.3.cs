@@ -98,11 +98,10 @@ public partial class TEMDataBaseService : IDisposable, IAsyncDisposable
                                 pLongitude.Value = measurement.Longitude ?? (object)DBNull.Value;
                                 pElevation.Value = measurement.Elevation ?? (object)DBNull.Value;
                                 // Written with a trailing Z and millisecond precision; ParseUtc on
-                                // read expects this exact shape. The value is not converted to UTC
-                                // here, so a local-kind timestamp is stored with its local clock
-                                // time but labelled as UTC. Sub-millisecond ticks are dropped, so
+                                // read expects this exact shape. A local-kind timestamp is converted
+                                // to UTC first so the stored time matches its UTC label. Sub-millisecond ticks are dropped, so
                                 // a round trip can differ by up to 0.999 ms.
-                                pTimestamp.Value = measurement.Timestamp.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                                pTimestamp.Value = (measurement.Timestamp.Kind == DateTimeKind.Local ? measurement.Timestamp.ToUniversalTime() : measurement.Timestamp).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
                                 pLMVolt.Value = lmVoltageJson;
                                 pHMVolt.Value = hmVoltageJson;
                                 pLMStd.Value = lmStdJson ?? (object)DBNull.Value;
