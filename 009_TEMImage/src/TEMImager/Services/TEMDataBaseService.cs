@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using System.Globalization;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 
@@ -44,10 +45,10 @@ namespace TEMImager.Services
                 // The format copies T and Z as literal text and does not convert the value.
                 // StartTime must already be in UTC for the stored Z suffix to be true. Precision
                 // stops at milliseconds, so 12:00:00.1234567 is stored as 12:00:00.123Z.
-                command.Parameters.AddWithValue("@StartTime", surveyLine.StartTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
+                command.Parameters.AddWithValue("@StartTime", surveyLine.StartTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture));
                 // Must use the same format as StartTime so that ParseUtc can read both columns
                 // back the same way.
-                command.Parameters.AddWithValue("@EndTime", surveyLine.EndTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
+                command.Parameters.AddWithValue("@EndTime", surveyLine.EndTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture));
                 command.Parameters.AddWithValue("@StartUtmX", surveyLine.StartUtmX);
                 command.Parameters.AddWithValue("@StartUtmY", surveyLine.StartUtmY);
                 command.Parameters.AddWithValue("@EndUtmX", surveyLine.EndUtmX);
@@ -281,7 +282,7 @@ namespace TEMImager.Services
                         pElevation.Value = (object?)measurement.Elevation ?? DBNull.Value;
                         // Same literal-Z format as the survey line times. Timestamp must already
                         // be UTC, and anything below milliseconds is dropped.
-                        pTimestamp.Value = (object)measurement.Timestamp.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                        pTimestamp.Value = (object)measurement.Timestamp.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
                         pChannel.Value = (object)measurement.Channel;
                         pCurrent.Value = (object)measurement.Current;
                         pVoltageOut.Value = (object)measurement.Voltage_out;
@@ -421,7 +422,7 @@ namespace TEMImager.Services
                         pElevation.Value = (object?)measurement.Elevation ?? DBNull.Value;
                         // Stored with a literal Z and millisecond precision. The value is not
                         // converted, so it must already be UTC.
-                        pTimestamp.Value = (object)measurement.Timestamp.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                        pTimestamp.Value = (object)measurement.Timestamp.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
                         pChannel.Value = (object)measurement.Channel;
                         pCurrent.Value = (object)measurement.Current;
                         pVoltageOut.Value = (object)measurement.Voltage_out;
