@@ -333,6 +333,7 @@ namespace TEMImager.Services
 					int lspsvfilter = 0;
 					List<double> ldspc2dpara = new List<double>();
 					List<double> ltxcoildiav = new List<double>();
+					bool parsedDated = false;
 
 					while ((strline = fileRead.ReadLine()) != null)
 					{
@@ -522,6 +523,7 @@ namespace TEMImager.Services
 
 							case "2020.6.10":
 								// New format file
+								parsedDated = true;
 								llmwavetime.Add(Convert.ToDouble(str[8]));
 								llmwavetime.Add(Convert.ToDouble(str[1]));
 
@@ -556,6 +558,7 @@ namespace TEMImager.Services
 
 							case "1997.4.15":
 								// Old format file
+								parsedDated = true;
 								string line2 = fileRead.ReadLine();
 								string line3 = fileRead.ReadLine();
 								string line4 = fileRead.ReadLine();
@@ -604,6 +607,49 @@ namespace TEMImager.Services
 								ltxcoildiav.Add(Convert.ToDouble(str4[8]));
 								break;
 						}
+					}
+
+					if (parsedDated)
+					{
+						AddRxTxSpecsInfo(new RxTxSpecsInfo
+						{
+							Line = lineNumber,
+							POS = 1,
+							TimeS = "",
+							RxTxSpecs = new RxTxSpecs
+							{
+								TxLoopXYlength = ltxlen.ToArray(),
+								TxLoopXYZPos = ltxypos.ToArray(),
+								LMWaveformTime = llmwavetime.ToArray(),
+								LMWaveformAmplitude = llmwaveampt.ToArray(),
+								HMWaveformTime = lhmwavetime.ToArray(),
+								HMWaveformAmplitude = lhmwaveampt.ToArray(),
+								NTurnsTxLoop = ltxntrs,
+								TxWaveformPulseWidth = ltxwavpulwid.ToArray(),
+
+								LM_GateOpenTime = llmptbeg.ToArray(),
+								LM_GateCloseTime = llmptend.ToArray(),
+								LM_GateCentreTime = llmptctr.ToArray(),
+								HM_GateOpenTime = lhmptbeg.ToArray(),
+								HM_GateCloseTime = lhmptend.ToArray(),
+								HM_GateCentreTime = lhmptctr.ToArray(),
+
+								RxCoilXYZPos = lrecvxypos.ToArray(),
+								RxCoilArea = lrecvcoilarea.ToArray(),
+								RxCoilTurns = lrecvcoilturns.ToArray(),
+								RxCoilGain = lrecvcoilgain.ToArray(),
+								RxCoilConst = lrecvcoilconst.ToArray(),
+
+								AmplifierGain = lampgain,
+								LPFilter_1order = lLP1filters.ToArray(),
+								LPFilter_3order = lLP3filters.ToArray(),
+								Notch_LP60HzFilter = lNotchfilters.ToArray(),
+								SPSVfilter = lspsvfilter,
+								DSPC2d2d = ldspc2dpara.ToArray(),
+								TxCoilDiameter = ltxcoildiav.ToArray()
+							}
+						});
+						return true;
 					}
 				}
 
