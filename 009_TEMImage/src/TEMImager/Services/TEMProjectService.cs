@@ -1251,7 +1251,7 @@ namespace TEMImager.Services
                     else
                     {
                         // Passing true empties the modified-line set here, before any line is
-                        // written, so lines whose save fails are not tracked for a retry.
+                        // written; lines whose save fails are marked as modified again.
                         var modifiedLines = GetModifiedLines(true); // Clear after get
                         
                         if (modifiedLines.Count == 0)
@@ -1260,9 +1260,18 @@ namespace TEMImager.Services
                             modifiedLines = new HashSet<int>(StationStackData.Select(s => s.LineNumber).Distinct());
                         }
                         
+                        var failedLines = new List<int>();
                         foreach (var lineNumber in modifiedLines)
                         {
-                            await PreserveAndSaveStationsForLineAsync(lineNumber);
+                            if (!await PreserveAndSaveStationsForLineAsync(lineNumber))
+                            {
+                                failedLines.Add(lineNumber);
+                            }
+                        }
+                        if (failedLines.Count > 0)
+                        {
+                            MarkLinesAsModified(failedLines);
+                            throw new Exception($"Station save failed for lines {string.Join(", ", failedLines)}");
                         }
                     }
                 }
@@ -1309,10 +1318,9 @@ namespace TEMImager.Services
                 // 1) Prefer match by StationId nearest in ProfileDistance
                 if (!string.IsNullOrWhiteSpace(mem.StationId) && existingByName.TryGetValue(mem.StationId, out var candidatesByName))
                 {
-                    // Several in-memory stations can match the same database row, because rows are
-                    // not removed from the candidate lists once matched; each of those stations
-                    // then takes the same AveragedDataId.
-                    match = candidatesByName.OrderBy(x => Math.Abs(x.ProfileDistance - mem.ProfileDistance)).FirstOrDefault();
+                    // Rows already matched to an earlier in-memory station are skipped, so each
+                    // database row gives its AveragedDataId to one station only.
+                    match = candidatesByName.Where(x => !matchedExistingIds.Contains(x.AveragedDataId)).OrderBy(x => Math.Abs(x.ProfileDistance - mem.ProfileDistance)).FirstOrDefault();
                     if (match != null && Math.Abs(match.ProfileDistance - mem.ProfileDistance) > distanceTolerance)
                     {
                         match = null; // too far away to be considered the same station
@@ -1322,7 +1330,7 @@ namespace TEMImager.Services
                 // 2) If still no match, pick nearest by ProfileDistance within tolerance
                 if (match == null && existing.Count > 0)
                 {
-                    var nearestByDist = existing.OrderBy(x => Math.Abs(x.ProfileDistance - mem.ProfileDistance)).FirstOrDefault();
+                    var nearestByDist = existing.Where(x => !matchedExistingIds.Contains(x.AveragedDataId)).OrderBy(x => Math.Abs(x.ProfileDistance - mem.ProfileDistance)).FirstOrDefault();
                     if (nearestByDist != null && Math.Abs(nearestByDist.ProfileDistance - mem.ProfileDistance) <= distanceTolerance)
                     {
                         match = nearestByDist;
@@ -1335,7 +1343,7 @@ namespace TEMImager.Services
                     // This step does not check StationId or distance, so a station that moved more
                     // than the tolerance but was recorded within two seconds of an old row still
                     // keeps that row's id.
-                    var nearestByTime = existing.OrderBy(x => Math.Abs((x.Timestamp - mem.Timestamp).Ticks)).FirstOrDefault();
+                    var nearestByTime = existing.Where(x => !matchedExistingIds.Contains(x.AveragedDataId)).OrderBy(x => Math.Abs((x.Timestamp - mem.Timestamp).Ticks)).FirstOrDefault();
                     if (nearestByTime != null)
                     {
                         var timeDelta = nearestByTime.Timestamp - mem.Timestamp;
@@ -1506,18 +1514,19 @@ namespace TEMImager.Services
                         var memStations = StationStackData.Where(s => s.LineNumber == line).ToList();
                         // Preserve IDs: fetch current DB station rows and compute changed/new
                         var dbStations = await _databaseService.GetStationStackDataAsync(line);
-                        // ToDictionary by StationId throws when the database holds two stations
-                        // with the same StationId on this line, and it also throws when a
-                        // StationId is null. The exception fails the whole fast save.
-                        var dbByName = dbStations.ToDictionary(s => s.StationId, s => s);
+                        // Stored stations are queued per StationId, so a repeated station is
+                        // matched once per row. ToDictionary still throws when a StationId is
+                        // null, and the exception fails the whole fast save.
+                        var dbByName = dbStations.GroupBy(s => s.StationId).ToDictionary(g => g.Key, g => new Queue<StationStackData>(g));
                         var upserts = new List<StationStackData>();
                         var inserts = new List<StationStackData>();
                         foreach (var m in memStations)
                         {
                             // Unlike PreserveAndSaveStationsForLineAsync, this path matches
                             // stations by StationId only, with no tolerance on distance or time.
-                            if (dbByName.TryGetValue(m.StationId, out var d))
+                            if (dbByName.TryGetValue(m.StationId, out var dq) && dq.Count > 0)
                             {
+                                var d = dq.Dequeue();
                                 // preserve ID
                                 m.AveragedDataId = d.AveragedDataId;
                                 upserts.Add(m);
@@ -1530,8 +1539,8 @@ namespace TEMImager.Services
                         }
 
                         // Deletes: any DB stations not present in memory
-                        var deleteIds = dbStations
-                            .Where(db => !memStations.Any(ms => ms.StationId == db.StationId))
+                        var deleteIds = dbByName.Values
+                            .SelectMany(q => q)
                             .Select(db => db.AveragedDataId)
                             .ToList();
 
@@ -1544,12 +1553,13 @@ namespace TEMImager.Services
 
                         // Reload IDs and update memory collection items
                         var reloaded = await _databaseService.GetStationStackDataAsync(line);
-                        var reloadedByName = reloaded.ToDictionary(s => s.StationId, s => s.AveragedDataId);
-                        foreach (var m in memStations)
+                        var keptIds = new HashSet<long>(upserts.Select(u => u.AveragedDataId));
+                        var reloadedByName = reloaded.Where(s => !keptIds.Contains(s.AveragedDataId)).OrderBy(s => s.AveragedDataId).GroupBy(s => s.StationId).ToDictionary(g => g.Key, g => new Queue<long>(g.Select(s => s.AveragedDataId)));
+                        foreach (var m in inserts)
                         {
-                            if (reloadedByName.TryGetValue(m.StationId, out var newId))
+                            if (reloadedByName.TryGetValue(m.StationId, out var newIds) && newIds.Count > 0)
                             {
-                                m.AveragedDataId = newId;
+                                m.AveragedDataId = newIds.Dequeue();
                             }
                         }
                     }
@@ -2094,6 +2104,7 @@ namespace TEMImager.Services
 
                 int groupsInserted = 0;
                 int totalModelsInserted = 0;
+                bool anyInsertFailed = false;
 
                 foreach (var group in groups)
                 {
@@ -2153,18 +2164,24 @@ namespace TEMImager.Services
                     // Writes the group key back onto each model before the insert.
                     foreach (var m in toInsert) m.InversionName = originalName;
 
-                    // A failed insert for one group is logged and skipped, and the method still
-                    // returns true. The newly imported list is cleared afterwards anyway, so those
-                    // models are not retried as new imports.
+                    // A failed insert for one group is logged and skipped; the method then
+                    // returns false and keeps the newly imported list, so those models are
+                    // retried as new imports.
                     if (!await _databaseService.InsertInversionModelAsync(toInsert))
                     {
                         Console.WriteLine($"APPEND-ONLY: Failed to insert {toInsert.Count} models for inversion '{originalName}'");
+                        anyInsertFailed = true;
                         continue;
                     }
 
                     groupsInserted++;
                     totalModelsInserted += toInsert.Count;
                     Console.WriteLine($"APPEND-ONLY: Inserted {toInsert.Count} new models for inversion '{originalName}'");
+                }
+
+                if (anyInsertFailed)
+                {
+                    return false;
                 }
 
                 // Reset append-only tracking after successful save
@@ -2209,16 +2226,27 @@ namespace TEMImager.Services
                 OnPropertyChanged(nameof(IsDbBusy));
                 OnPropertyChanged(nameof(BusyMessage));
 
+                var failedLines = new List<int>();
                 foreach (var line in lines)
                 {
                     try
                     {
-                        await PreserveAndSaveStationsForLineAsync(line);
+                        if (!await PreserveAndSaveStationsForLineAsync(line))
+                        {
+                            failedLines.Add(line);
+                        }
                     }
                     catch (Exception ex)
                     {
                         Console.WriteLine($"SaveModifiedStations: line {line} failed: {ex.Message}");
+                        failedLines.Add(line);
                     }
+                }
+
+                if (failedLines.Count > 0)
+                {
+                    MarkLinesAsModified(failedLines);
+                    return false;
                 }
 
                 return true;
@@ -2250,6 +2278,7 @@ namespace TEMImager.Services
                 OnPropertyChanged(nameof(BusyMessage));
 
                 var groups = InversionModels.GroupBy(m => m.InversionName).ToList();
+                bool anyFailed = false;
                 foreach (var grp in groups)
                 {
                     try
@@ -2259,10 +2288,11 @@ namespace TEMImager.Services
                     catch (Exception ex)
                     {
                         Console.WriteLine($"SaveAllInversionModelChanges: inversion '{grp.Key}' failed: {ex.Message}");
+                        anyFailed = true;
                     }
                 }
 
-                return true;
+                return !anyFailed;
             }
             finally
             {
