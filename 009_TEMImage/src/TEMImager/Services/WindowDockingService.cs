@@ -136,8 +136,15 @@ namespace TEMImager.Services
             {
                 System.Windows.MessageBox.Show($"Failed to undock map: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 // Resets flags and closes any half-built window; content already removed from the
-                // tab is not put back here.
+                // tab is put back afterwards.
+                var restoreGrid = _mapTabContent;
                 CleanupMapWindow();
+                var restoreTab = GetTabItem("Map");
+                if (restoreGrid != null && restoreTab != null && restoreTab.Content == null)
+                {
+                    ClearParentRelationship(restoreGrid);
+                    restoreTab.Content = restoreGrid;
+                }
                 return false;
             }
         }
@@ -206,9 +213,16 @@ namespace TEMImager.Services
             catch (System.Exception ex)
             {
                 System.Windows.MessageBox.Show($"Failed to undock sounding: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                // Same partial rollback as the map path; the tab may stay empty if failure came
-                // after removal.
+                // Same rollback as the map path; content already removed from the tab is put
+                // back afterwards.
+                var restoreGrid = _soundingTabContent;
                 CleanupSoundingWindow();
+                var restoreTab = GetTabItem("Sounding Plot");
+                if (restoreGrid != null && restoreTab != null && restoreTab.Content == null)
+                {
+                    ClearParentRelationship(restoreGrid);
+                    restoreTab.Content = restoreGrid;
+                }
                 return false;
             }
         }
