@@ -259,13 +259,12 @@ namespace TEMImager.Views
                         // Remove old .kmz first so a fresh archive can be created
                         if (File.Exists(kmzPath)) File.Delete(kmzPath);
 
-                        // Every KML file is added under the same entry name "doc.kml", so when the
-                        // exporter returns several files the archive holds several entries with
-                        // one name.
+                        // A single KML file is stored as "doc.kml"; when the exporter returns
+                        // several files, each keeps its own file name as the entry name.
                         using (var zip = System.IO.Compression.ZipFile.Open(kmzPath, System.IO.Compression.ZipArchiveMode.Create))
                         {
                             foreach (string kmlFile in kmlFiles)
-                                zip.CreateEntryFromFile(kmlFile, "doc.kml");
+                                zip.CreateEntryFromFile(kmlFile, kmlFiles.Count == 1 ? "doc.kml" : Path.GetFileName(kmlFile));
                         }
 
                         exportedFiles.Add(kmzPath);
