@@ -387,16 +387,16 @@ namespace TEMImager.Views
         {
             var settings = UserSettings.Instance.InverseSettings;
             
-            // These three parses use the current culture, while the boxes are filled with
-            // invariant text, so a comma-decimal culture may parse depths differently. Text that
+            // These three parses use the invariant culture, matching the invariant text the boxes
+            // are filled with. Text that
             // fails to parse leaves the old value in place.
-            if (int.TryParse(NumberOfLayersTextBox.Text, out int nlayers))
+            if (int.TryParse(NumberOfLayersTextBox.Text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int nlayers))
                 settings.Nlayers = nlayers;
             
-            if (double.TryParse(FirstLayerTextBox.Text, out double firstLayer))
+            if (double.TryParse(FirstLayerTextBox.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double firstLayer))
                 settings.FirstLayer = firstLayer;
             
-            if (double.TryParse(LastLayerTextBox.Text, out double lastLayer))
+            if (double.TryParse(LastLayerTextBox.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double lastLayer))
                 settings.LastDepth = lastLayer;
 
             // Mode is computed from the old smoothness before that value is overwritten on the
