@@ -1245,14 +1245,18 @@ namespace TEMImager.Views
 
                 // parse lat/lon/elev
                 double lat, lon, elev;
-                if (double.TryParse(LatitudeTextBox.Text, out lat)) station.Latitude = lat;
-                if (double.TryParse(LongitudeTextBox.Text, out lon)) station.Longitude = lon;
-                if (double.TryParse(ElevationTextBox.Text, out elev)) station.Elevation = elev;
+                if (!double.TryParse(LatitudeTextBox.Text, out lat) || !double.TryParse(LongitudeTextBox.Text, out lon) || !double.TryParse(ElevationTextBox.Text, out elev))
+                {
+                    System.Windows.MessageBox.Show("Enter valid latitude, longitude and elevation.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
+                station.Latitude = lat;
+                station.Longitude = lon;
+                station.Elevation = elev;
 
                 // convert to UTM
                 var converter = new LatLngUTMConverter("WGS 84");
-                // TryParse always writes its out value, so lat, lon and elev are assigned here
-                // whether or not the text parsed.
+                // lat, lon and elev hold the values parsed from the textboxes here.
                 var utm = converter.convertLatLngToUtm(lat, lon);
                 // store UTMX/UTMY in meters and Z (elevation) in project's native unit
                 station.UtmX = utm.Easting;
