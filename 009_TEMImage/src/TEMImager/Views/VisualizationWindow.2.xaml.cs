@@ -1002,11 +1002,12 @@ namespace TEMImager.Views
             {
                 var map = _mapControl.Map;
                 if (map == null) return;
+                int insertIndex = 0;
                 foreach (var layer in _hiddenLayers)
                 {
-                    // Restored layers are appended at the top. Ordering then pushes the overlays
-                    // back above them.
-                    if (!map.Layers.Contains(layer)) map.Layers.Add(layer);
+                    // Restored layers are inserted at the bottom in their original order. Ordering
+                    // then keeps the overlays above them.
+                    if (!map.Layers.Contains(layer)) map.Layers.Insert(insertIndex++, layer);
                 }
                 _hiddenLayers.Clear();
                 EnsureMapOverlayOrdering();
