@@ -456,6 +456,8 @@ namespace TEMImager.Views
             _mapControl.Refresh();
         }
 
+        private ILayer? _heatmapFadeTargetLayer;
+
         private void AddHeatmapLayerSmooth(ILayer newLayer, bool useFade = true)
         {
             if (_mapControl?.Map == null) return;
@@ -521,6 +523,12 @@ namespace TEMImager.Views
             {
                 try { CompositionTarget.Rendering -= _heatmapFadeHandler; } catch { }
                 _heatmapFadeHandler = null;
+                try
+                {
+                    if (_heatmapFadeTargetLayer != null && !ReferenceEquals(_heatmapFadeTargetLayer, newLayer) && !ReferenceEquals(_heatmapFadeTargetLayer, _heatmapLayer))
+                        mapRef.Layers.Remove(_heatmapFadeTargetLayer);
+                }
+                catch { }
             }
 
             // With no fade, or a zero target opacity, the swap happens at once.
@@ -600,6 +608,7 @@ namespace TEMImager.Views
                 }
             };
 
+            _heatmapFadeTargetLayer = newLayer;
             CompositionTarget.Rendering += _heatmapFadeHandler;
         }
 
