@@ -339,9 +339,12 @@ namespace TEMImager.Views
                     if (jsonRecs.Count > 0)
                     {
                         foreach (var r in jsonRecs) r.ProfileName = newName;
-                        await _db.UpsertProfilesJsonAsync(jsonRecs);
-                        await _db.DeleteProfilesJsonByNameAsync(pli.Name);
-                        affected = Math.Max(affected, jsonRecs.Count);
+                        var upserted = await _db.UpsertProfilesJsonAsync(jsonRecs);
+                        if (upserted)
+                        {
+                            await _db.DeleteProfilesJsonByNameAsync(pli.Name);
+                            affected = Math.Max(affected, jsonRecs.Count);
+                        }
                     }
                     if (affected <= 0)
                     {
