@@ -882,6 +882,8 @@ public static class XyzExporter
                     doiSmoothIdx++;
                 }
 
+                if (res.Length == 0) continue;
+
                 validModels.Add((utmx, utmy, model.UTMz, smoothedDoi, res, thick));
             }
 
@@ -889,10 +891,13 @@ public static class XyzExporter
             // writes no file and is left out of the reported list.
             if (validModels.Count < 2) continue;
 
-            // After this sort, the frames are ordered by UTM easting and then by northing, not by
-            // profile distance. All the interpolation below uses easting alone as its horizontal
-            // coordinate.
-            validModels = validModels.OrderBy(c => c.utmx).ThenBy(c => c.utmy).ToList();
+            // After this sort, the frames are ordered along whichever UTM axis (easting or
+            // northing) spans more of the line, not by profile distance. All the interpolation
+            // below uses that axis alone as its horizontal coordinate.
+            bool alongNorthing = validModels.Max(c => c.utmy) - validModels.Min(c => c.utmy) > validModels.Max(c => c.utmx) - validModels.Min(c => c.utmx);
+            validModels = alongNorthing
+                ? validModels.OrderBy(c => c.utmy).ThenBy(c => c.utmx).ToList()
+                : validModels.OrderBy(c => c.utmx).ThenBy(c => c.utmy).ToList();
 
             int numFrames = validModels.Count;
             double[] localX = new double[numFrames];
@@ -904,8 +909,8 @@ public static class XyzExporter
             for (int j = 0; j < numFrames; j++)
             {
                 var m = validModels[j];
-                localX[j] = m.utmx;
-                localY[j] = m.utmy;
+                localX[j] = alongNorthing ? m.utmy : m.utmx;
+                localY[j] = alongNorthing ? m.utmx : m.utmy;
                 resistivitiesList.Add(m.res);
                 surfaceSamples[j] = (localX[j], m.utmz);
                 if (m.doi.HasValue)
@@ -945,7 +950,7 @@ public static class XyzExporter
             int numColumns = (numFrames - 1) * SAMPLES_PER_INTERVAL + 1;
             double startX = localX[0];
             // The grid spans from the smallest to the largest sounding X, because validModels was
-            // sorted by utmx. The step is uniform across the whole line, not per interval.
+            // sorted along that axis. The step is uniform across the whole line, not per interval.
             double stepX = (localX[numFrames - 1] - startX) / (numColumns - 1);
             double[] gridX = new double[numColumns];
             for (int c = 0; c < numColumns; c++)
@@ -963,8 +968,8 @@ public static class XyzExporter
 
                 // This returns the layer resistivity of sounding colIndex at horizon elevation zg.
                 // Above the surface it repeats the top layer, and below the last interface it
-                // repeats the bottom layer. A sounding with no layers would index out of range
-                // here.
+                // repeats the bottom layer. Soundings with no layers were skipped above, so
+                // every column has at least one layer here.
                 double GetResAtDepth(int colIndex)
                 {
                     double[] colInterfaces = interfacesList[colIndex];
@@ -991,7 +996,7 @@ public static class XyzExporter
                         left++;
                     int right = left + 1 < numFrames ? left + 1 : left;
                     // t is the fraction between the left and right soundings. It is 0 past the
-                    // last sounding, and also when two soundings share an easting, which avoids
+                    // last sounding, and also when two soundings share the same X, which avoids
                     // dividing by zero.
                     double t = left == right ? 0.0 : Math.Abs(localX[right] - localX[left]) < 1e-9 ? 0.0 : (gx - localX[left]) / (localX[right] - localX[left]);
                     double gy = localY[left] * (1.0 - t) + localY[right] * t;
@@ -1001,7 +1006,7 @@ public static class XyzExporter
                     // and 1000 at t = 0.5 give 505.
                     double resValue = resLeft * (1.0 - t) + resRight * t;
 
-                    ptCoords.Add((gx, gy, zg));
+                    ptCoords.Add(alongNorthing ? (gy, gx, zg) : (gx, gy, zg));
                     // Point values are stored row-major by horizon, and the index must match the
                     // order in which ptCoords is filled.
                     pointValues[h * numColumns + c] = resValue;
