@@ -2933,8 +2933,8 @@ new()
     }
 
     /// <summary>
-    /// The larger of the converted maximum quantity and maximum value is kept, then cut to 80%.
-    /// Example: 100,000 and 50,000 give 80,000. With neither available the result is 0, which the
+    /// The smaller of the converted maximum quantity and maximum value is kept, then cut to 80%.
+    /// Example: 100,000 and 50,000 give 40,000. With neither available the result is 0, which the
     /// caller treats as unknown.
     /// </summary>
     private static async Task<decimal> GetMaximumOfQuantityAndValueInUserCurrency(AccountInstrumentDTO ai, string userCurrency, ITheCurrencyConverter theCurrencyConverter)
@@ -2985,7 +2985,7 @@ new()
                                                 ai.ExchangeSite
                                             );
 
-            if (cr.ReturnedValue != null && cr.ReturnedValue > maxQuantityOrValueInUser)
+            if (cr.ReturnedValue != null && (maxQuantityOrValueInUser == 0 || cr.ReturnedValue < maxQuantityOrValueInUser))
             {
                 maxQuantityOrValueInUser = cr.ReturnedValue.Value;
             }
