@@ -360,6 +360,9 @@ public class ExecutionAlgoHelper : IExecutionAlgoHelper
             case ExecutionAlgoName.Swarm:
                 algoParameters = new SwarmParams();
                 return true;
+            case ExecutionAlgoName.TheBusyBastard:
+                algoParameters = new TheBusyBastardParams();
+                return true;
             case ExecutionAlgoName.TimeSlice:
                 algoParameters = new TimeSliceParams();
                 return true;
