@@ -30,6 +30,7 @@ namespace MITEVEX.Engine.Algos.Execution
         /// so it must only ever go up by one per SubmitOrder.
         /// </summary>
         private int _numberOfOrderPlacements;
+        private int _numberOfExtraOrderEntries;
         private List<decimal> _tradeQuantities = new List<decimal>();
         private SemaphoreSlim _mainLogicSemaphore = new SemaphoreSlim(1);
         public Iceberg (
@@ -375,6 +376,7 @@ namespace MITEVEX.Engine.Algos.Execution
             if (placeOrderFeedback.Count > 1)
             {
                 _icebergFeedback.TotalNumberOfOrdersToPlace += placeOrderFeedback.Count - 1;
+                _numberOfExtraOrderEntries += placeOrderFeedback.Count - 1;
             }
 
             await ProcessOrderPlacementFeedback(placeOrderFeedback);
@@ -410,9 +412,9 @@ namespace MITEVEX.Engine.Algos.Execution
             {
                 return false;
             }
-            // Counts differ while any placed clip is still active, and no new clip is sent until
-            // they match.
-            if (CompletedOrderCount() != _numberOfOrderPlacements)
+            // The completed count is below the expected entries while any placed clip is still
+            // active, and no new clip is sent until it catches up.
+            if (CompletedOrderCount() < _numberOfOrderPlacements + _numberOfExtraOrderEntries)
             {
                 return false;
             }
