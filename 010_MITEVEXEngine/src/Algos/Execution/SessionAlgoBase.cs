@@ -622,7 +622,7 @@ namespace MITEVEX.Engine.Algos.Execution
 				// Both timers are one-shot (period Infinite). Each tick schedules its own next
 				// run.
 				_timer!.Change(GetNextTimerMillisecondInterval(firstRequest: true), Timeout.Infinite);
-				_dataCaptureAndFeedbackTimer!.Change(GetDataCaptureAndFeedbackTimerIntervalMilliseconds(), Timeout.Infinite);
+				_dataCaptureAndFeedbackTimer!.Change(_dataCaptureAndFeedbackTimerInterval, Timeout.Infinite);
 				await AddLogEntryAndNotify(_algoInfoBase);
 
 				// Write to the Algo Log whether the computer settings allow sleep, to assist with support tickets.
@@ -857,11 +857,11 @@ namespace MITEVEX.Engine.Algos.Execution
 
 		/// <summary>
 		/// This field is static, and a static field of a generic class exists once per closed type.
-		/// Doubling it in one algo therefore also lengthens the tick and the periodic sweep slice
-		/// of every other algo built with the same TParams, TFeedback and TExpectations. It starts
-		/// at 5000 ms and doubles on each snapshot compaction: 5000, 10000, 20000.
+		/// It holds the starting interval of 5000 ms. Each algo copies it into its own interval,
+		/// which doubles on each snapshot compaction: 5000, 10000, 20000.
 		/// </summary>
 		protected static long _defaultDataCaptureAndFeedbackTimerInterval = 5 * 1000;   // 5 seconds;
+		private long _dataCaptureAndFeedbackTimerInterval = _defaultDataCaptureAndFeedbackTimerInterval;
 
 		/// <summary>
 		/// This is an async void timer callback, so every exception must be caught inside it. The
@@ -870,7 +870,7 @@ namespace MITEVEX.Engine.Algos.Execution
 		/// </summary>
 		protected async void DataCaptureAndFeedback_Timer_Tick(object state)
 		{
-			long dataCaptureAndFeedbackTimerInterval = _defaultDataCaptureAndFeedbackTimerInterval;
+			long dataCaptureAndFeedbackTimerInterval = _dataCaptureAndFeedbackTimerInterval;
 			try
 			{
 				RaiseExceptionIfAccountOrSWExchangeIsNull(out _);
@@ -1060,10 +1060,10 @@ namespace MITEVEX.Engine.Algos.Execution
 				_feedbackSnapshots = new List<ExecutionAlgoFeedbackDTO>(newList);
 
 				// Now we have halved the number of items as per line above - we take the interval to the next level to avoid hitting the boundary again:
-				_defaultDataCaptureAndFeedbackTimerInterval = _defaultDataCaptureAndFeedbackTimerInterval * 2;
+				_dataCaptureAndFeedbackTimerInterval = _dataCaptureAndFeedbackTimerInterval * 2;
 			}
 
-			return _defaultDataCaptureAndFeedbackTimerInterval;
+			return _dataCaptureAndFeedbackTimerInterval;
 		}
 		#endregion
 
@@ -2225,13 +2225,13 @@ namespace MITEVEX.Engine.Algos.Execution
 				if (_algoParams is SmartTWAPParams st)
 				{
 					if ((decimal)st.TotalTimeSpanInSeconds != 0m)
-						desired = _algoParams.TotalOrderQuantity * (GetDataCaptureAndFeedbackTimerIntervalMilliseconds() / 1000m) / (decimal)st.TotalTimeSpanInSeconds;
+						desired = _algoParams.TotalOrderQuantity * (_dataCaptureAndFeedbackTimerInterval / 1000m) / (decimal)st.TotalTimeSpanInSeconds;
 				}
 
 				else if (_algoParams is TimeSliceParams tsp)
 				{
 					if ((decimal)tsp.TotalTimeSpanInSeconds != 0m)
-						desired = _algoParams.TotalOrderQuantity * (GetDataCaptureAndFeedbackTimerIntervalMilliseconds() / 1000m) / (decimal)tsp.TotalTimeSpanInSeconds;
+						desired = _algoParams.TotalOrderQuantity * (_dataCaptureAndFeedbackTimerInterval / 1000m) / (decimal)tsp.TotalTimeSpanInSeconds;
 				}
 
 				EstimatedMarketFill? estimatedFill = null;
