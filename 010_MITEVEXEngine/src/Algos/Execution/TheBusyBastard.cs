@@ -493,7 +493,7 @@ public TheBusyBastard(ILogger logger, IClock clock, AlgosServicePackage algosSer
             switch (orderSide)
             {
                 case OrderSide.BidAggressor:
-                    return 0m;
+                    return 1.01m;
 
                 case OrderSide.BuyPassive:
                     return 0.99m;
@@ -559,7 +559,10 @@ public TheBusyBastard(ILogger logger, IClock clock, AlgosServicePackage algosSer
             {
                 await CancelOrdersNearestToBidPrice(_algoParams.MaxNumActiveOrders);
 
-                _orderCancellationTimer.Change(1000, -1);
+                if (_algoInfoBase.State != AlgorithmState.COMPLETED)
+                {
+                    _orderCancellationTimer.Change(1000, -1);
+                }
             }
             catch (Exception ex)
             {
