@@ -55,7 +55,7 @@ internal class PriceBasedConditionWorker(IFilePerProcessLogger<AutomationLogItem
 
     protected override async Task ShutdownCondition_Internal()
     {
-        AddLogEntry($"Unsubscribing to Trade feed for {PricedBasedConditionModel.Parameters.SymbolSW}", AutomationLogLevel.Info);
+        AddLogEntry($"Unsubscribing to Trade feed for {PricedBasedConditionModel.Instrument.SymbolSW}", AutomationLogLevel.Info);
 
         if (Bob is not null)
         {
@@ -63,7 +63,7 @@ internal class PriceBasedConditionWorker(IFilePerProcessLogger<AutomationLogItem
             // fields, and shutdown continues so the timer and buffer are still released.
             try
             {
-                await Bob.SubscribeToSWTrades(SWSubscribeType.Unsubscribe, PricedBasedConditionModel.Parameters.SymbolSW, CallBack_Trades);
+                await Bob.SubscribeToSWTrades(SWSubscribeType.Unsubscribe, PricedBasedConditionModel.Instrument.SymbolSW, CallBack_Trades);
             }
             catch (Exception exception)
             {
