@@ -1,5 +1,6 @@
 using MITEVEX.Engine.Utilities;
 using MITEVEX.Engine.Utilities.Reflection;
+using System.Globalization;
 using System.Reflection;
 
 namespace MITEVEX.Engine.Exchanges.BacktestingExchange;
@@ -27,7 +28,7 @@ public class BacktestFeedback
             {
                 var g = ReflectionHelper<T>.Instance.GetGetter(pi);
                 var value = g.Invoke(poco);
-                string strValue = value?.ToString() ?? "null";
+                string strValue = value is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : value?.ToString() ?? "null";
                 Parameters.Add(new Tuple<string, string>(pi.Name, strValue));
             }
         }
@@ -44,9 +45,9 @@ public class BacktestFeedback
     private void CalculateSummaryStats()
     {
         SummaryStats.Add(new SummaryStat("Sum", DailyRMultiples.Sum(x => x.RMultiple)));
-        SummaryStats.Add(new SummaryStat("Min", DailyRMultiples.Min(x => x.RMultiple)));
-        SummaryStats.Add(new SummaryStat("Max", DailyRMultiples.Max(x => x.RMultiple)));
-        var mean = DailyRMultiples.Average(x => x.RMultiple);
+        SummaryStats.Add(new SummaryStat("Min", DailyRMultiples.Select(x => x.RMultiple).DefaultIfEmpty().Min()));
+        SummaryStats.Add(new SummaryStat("Max", DailyRMultiples.Select(x => x.RMultiple).DefaultIfEmpty().Max()));
+        var mean = DailyRMultiples.Select(x => x.RMultiple).DefaultIfEmpty().Average();
         SummaryStats.Add(new SummaryStat("Mean", mean));
         SummaryStats.Add(new SummaryStat("Median", DailyRMultiples.Select(x => x.RMultiple).Median()));
         var sDev = DailyRMultiples.Select(x => x.RMultiple).SampleStandardDeviation();
@@ -105,8 +106,8 @@ public class BacktestFeedback
     public string GetPayload()
     {
         var parametersString = string.Join(",", Parameters.Select(x => x.Item2));
-        var returnsString = string.Join(",", DailyRMultiples.Select(x => x.RMultiple));
-        var summaryStatsString = string.Join(",", SummaryStats.Select(x => x.Value));
+        var returnsString = string.Join(",", DailyRMultiples.Select(x => Convert.ToString(x.RMultiple, CultureInfo.InvariantCulture)));
+        var summaryStatsString = string.Join(",", SummaryStats.Select(x => Convert.ToString(x.Value, CultureInfo.InvariantCulture)));
         return string.Join(",", parametersString, summaryStatsString, returnsString);
     }
 }
