@@ -228,11 +228,11 @@ namespace MITEVEX.Engine.Exchanges
                     {
                         var p = await _channel.Reader.ReadAsync();
                         _itemWaiting = true;
-                        // Available weight must be strictly greater than the request. A request of
-                        // 50 with 50 available still waits. Each pass sends a running-low notice
+                        // Available weight must be at least the request. A request of 50 with 50
+                        // available is granted. Each pass sends a running-low notice
                         // and sleeps 100 ms, so up to ten notices a second go out while one item
                         // is blocked.
-                        while (await SafelyGetConservativeEstimateOfAvailableWeight() <= p.RequiredWeight)
+                        while (await SafelyGetConservativeEstimateOfAvailableWeight() < p.RequiredWeight)
                         {
                             var firstSnapshotToReport = await GetSnapshot(); // This report optimistically comes this early so we don't flood the notification and really tell users to slow down as soon as possible.
                             NotifyRateLimitsRunningLow(firstSnapshotToReport);
