@@ -272,7 +272,14 @@ namespace MITEVEX.Engine.Exchanges.Bybit
 
                 // Failed queries are skipped below through IsCompletedSuccessfully, so one failing
                 // pair does not drop the others.
-                await Task.WhenAll(tasks).WithAggregatedExceptions();
+                try
+                {
+                    await Task.WhenAll(tasks).WithAggregatedExceptions();
+                }
+                catch (Exception ex)
+                {
+                    await Logger.Error(ex, nameof(UpdateTransferableCoinsIfNecessary));
+                }
 
                 for (int i = 0; i < tasks.Count; i++)
                 {
