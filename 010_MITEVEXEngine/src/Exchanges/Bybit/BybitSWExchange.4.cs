@@ -339,7 +339,7 @@ public partial class BybitSWExchange : SWExchangeBase
                 }
             }
 
-            if (ie.ToMemberId == subAccountName)
+            if (ie.ToMemberId == subAccount.AccountId)
             {
                 if (_accountConfig.TryGetAccountType(transfer.ToExchangeInstrumentKind, subAccount.IsUnified, out var toAccountType))
                 {
