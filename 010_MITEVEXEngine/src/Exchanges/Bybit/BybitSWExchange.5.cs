@@ -78,7 +78,14 @@ namespace MITEVEX.Engine.Exchanges.Bybit
                     await Task.Delay(50);  //this could be a surface trigger for over throttling since this function will be called in succession
                 }
 
-                await Task.WhenAll(tasks.Values).WithAggregatedExceptions();
+                try
+                {
+                    await Task.WhenAll(tasks.Values).WithAggregatedExceptions();
+                }
+                catch (Exception)
+                {
+                    // Each coin's task status is checked below.
+                }
 
                 foreach (var coinBalance in balances.Coins)
                 {
