@@ -438,7 +438,8 @@ namespace MITEVEX.Engine.Exchanges.ClientSide
         private async Task RefreshFullOrderBook(UniqueExchangeSymbol ues)
         {
             // Issues the upstream delta subscription again for the symbol of the requesting book.
-            await ClientSideMarketDataProvider.SubscribeToSWFullOrderBookDeltas(SWSubscribeType.SUBSCRIBE, ues.SymbolExchange);
+            if (GetSWInstrumentFromUniqueExchangeSymbolInternal(ues, out SWInstrument? swInstrument))
+                await ClientSideMarketDataProvider.SubscribeToSWFullOrderBookDeltas(SWSubscribeType.SUBSCRIBE, swInstrument.SymbolSW);
         }
 
         public override void Dispose()
