@@ -66,7 +66,7 @@ public class ClientSideSWExchange : SWExchangeBase, IClientSidePrivatePipeline
     public override async Task SubscribeToBalanceDeltas(SWSubscribeType subscribeType,
         Func<SWBalanceNotification, Task> callBack, bool includeSnapshot = false)
     {
-        await base.SubscribeToBalanceDeltas(subscribeType, callBack);
+        await base.SubscribeToBalanceDeltas(subscribeType, callBack, includeSnapshot);
         try
         {
             // The semaphore makes the check and set of BalancesLoaded atomic, so concurrent
@@ -91,7 +91,7 @@ public class ClientSideSWExchange : SWExchangeBase, IClientSidePrivatePipeline
     public override async Task SubscribeToPositionsDeltas(SWSubscribeType subscribeType,
         Func<SWPositionNotification, Task> callBack, bool includeSnapshot = false)
     {
-        await base.SubscribeToPositionsDeltas(subscribeType, callBack);
+        await base.SubscribeToPositionsDeltas(subscribeType, callBack, includeSnapshot);
         try
         {
             // Same once-only upstream subscribe as for balances, guarded by PositionsLoaded.
@@ -113,7 +113,7 @@ public class ClientSideSWExchange : SWExchangeBase, IClientSidePrivatePipeline
     public override async Task SubscribeToOrderDeltas(SWSubscribeType subscribeType,
         Func<SWOrderNotification, Task> callBack, bool includeSnapshot = false)
     {
-        await base.SubscribeToOrderDeltas(subscribeType, callBack);
+        await base.SubscribeToOrderDeltas(subscribeType, callBack, includeSnapshot);
         try
         {
             // Same once-only upstream subscribe as for balances, guarded by OrdersLoaded.
@@ -135,7 +135,7 @@ public class ClientSideSWExchange : SWExchangeBase, IClientSidePrivatePipeline
     public override async Task SubscribeToFillDeltas(SWSubscribeType subscribeType,
         Func<SWFillNotification, Task> callBack, bool includeSnapshot = false)
     {
-        await base.SubscribeToFillDeltas(subscribeType, callBack);
+        await base.SubscribeToFillDeltas(subscribeType, callBack, includeSnapshot);
         try
         {
             // Same once-only upstream subscribe as for balances, guarded by FillsLoaded.
