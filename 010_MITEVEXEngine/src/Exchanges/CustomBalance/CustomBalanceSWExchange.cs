@@ -108,7 +108,7 @@ namespace MITEVEX.Engine.Exchanges.CustomBalance
                     balance.BaseCurrency_NAV = balance.BaseCurrency_WalletBalance;
                     balance.BaseCurrency_Available = balance.BaseCurrency_WalletBalance;
                 }
-                balance.ExchangeInstrumentKind = default(ExchangeInstrumentKind);
+                balance.ExchangeInstrumentKind = ExchangeInstrumentKind.CustomBalance;
                 balance.Tag = rawUniqueBalances;
                 // This is never empty, because every ID in uniqueBalances came from an entry in
                 // arg.
