@@ -1434,9 +1434,9 @@ namespace MITEVEX.Engine.Exchanges.Deribit
         private decimal GetDecimalFromString(string input)
         {
             // NumberStyles.Float accepts a sign, a decimal point, an exponent such as "1e-05" and
-            // surrounding whitespace, but no thousands separators. The current culture's number
+            // surrounding whitespace, but no thousands separators. The invariant culture's number
             // format applies.
-            decimal result = decimal.Parse(input, System.Globalization.NumberStyles.Float);
+            decimal result = decimal.Parse(input, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
             return result;
         }
 
