@@ -112,7 +112,7 @@ namespace MITEVEX.Engine.Exchanges.HTX
                     newSWInstrument.MinQuantity = spotSymbol.MinOrderAmt; // quantity multipler is in BaseCurrency
                                                                           // HTX's maxes seem to be defined in quantity (rather than price - if you de-normalize the issue is that it is not clear which price to use)
                     newSWInstrument.MaxQuantityLimit = NumberUtils.RoundValueDownToStepSize(spotSymbol.LimitOrderMaxOrderAmt, newSWInstrument.QuantityStepSize); //this is in quantity
-                    newSWInstrument.MaxQuantityMarket = spotSymbol.BuyMarketMaxOrderValue < spotSymbol.SellMarketMaxOrderAmt ? spotSymbol.BuyMarketMaxOrderValue : spotSymbol.SellMarketMaxOrderAmt; //this is in quantity
+                    newSWInstrument.MaxQuantityMarket = spotSymbol.SellMarketMaxOrderAmt; //this is in quantity
                     newSWInstrument.MaxQuantityMarket = NumberUtils.RoundValueDownToStepSize(newSWInstrument.MaxQuantityMarket, newSWInstrument.QuantityStepSize); //this is in quantity
 
                     newSWInstrument.MaxValueLimit = spotSymbol.MaxOrderValue; //this is in Value
