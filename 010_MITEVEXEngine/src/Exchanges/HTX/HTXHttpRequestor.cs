@@ -57,7 +57,7 @@ namespace MITEVEX.Engine.Exchanges.HTX
 			qp.Parameters.AddOrOverride("SignatureMethod", "HmacSHA256");
 			qp.Parameters.AddOrOverride("SignatureVersion", "2");
 			
-			var orderedKeys = qp.Parameters.Keys.ToArray();
+			var orderedKeys = qp.Parameters.Keys.Where(k => k != "Signature").ToArray();
 			// Ordinal order gives the same key order whatever the culture; a different order
 			// yields a different digest.
 			Array.Sort(orderedKeys, StringComparer.Ordinal);
