@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace MITEVEX.Engine.Exchanges.HyperLiquid;
@@ -5,7 +6,7 @@ namespace MITEVEX.Engine.Exchanges.HyperLiquid;
 /// <summary>
 /// Serialized as strings through JsonStringEnumConverter rather than as numbers.
 /// </summary>
-[JsonConverter(typeof(JsonStringEnumConverter))]
+[JsonConverter(typeof(AbstractionStateJsonConverter))]
 public enum AbstractionState
 {
     [JsonPropertyName("default")] Default,
@@ -13,4 +14,9 @@ public enum AbstractionState
     [JsonPropertyName("portfolioMargin")] PortfolioMargin,
     [JsonPropertyName("dexAbstraction")] DexAbstraction,
     [JsonPropertyName("disabled")] Disabled
+}
+
+internal sealed class AbstractionStateJsonConverter : JsonStringEnumConverter
+{
+    public AbstractionStateJsonConverter() : base(JsonNamingPolicy.CamelCase) { }
 }
