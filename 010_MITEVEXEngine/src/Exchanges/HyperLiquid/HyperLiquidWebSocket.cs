@@ -8,6 +8,7 @@ using MITEVEX.Engine.Utilities;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json;
@@ -194,12 +195,15 @@ namespace MITEVEX.Engine.Exchanges.HyperLiquid
                                 var root = doc.RootElement;
                                 string? coin = SWSerializer.ExtractValue(root, "coin");
                                 string? user = SWSerializer.ExtractValue(root, "user");
+                                string? dex = SWSerializer.ExtractValue(root, "dex");
 
                                 // This key has to equal the one GetSubscriptionKey built for the
                                 // subscription, or the subscription's activity is never noticed.
                                 var subId = jsonElement.Channel;
                                 if (coin != null)
                                     subId += "|" + coin;
+                                if (!string.IsNullOrEmpty(dex))
+                                    subId += "|" + dex;
                                 if (user != null)
                                     subId += "|" + user;
 
@@ -379,9 +383,9 @@ namespace MITEVEX.Engine.Exchanges.HyperLiquid
 
             string p;
             if (price > 1)
-                p = HyperLiquidBob.ReplaceZerosBeforeDecimal(price.ToString());
+                p = HyperLiquidBob.ReplaceZerosBeforeDecimal(price.ToString(CultureInfo.InvariantCulture));
             else
-                p = price.ToString();
+                p = price.ToString(CultureInfo.InvariantCulture);
 
             p = HyperLiquidBob.ReplaceZerosAfterDecimal(p);
 
