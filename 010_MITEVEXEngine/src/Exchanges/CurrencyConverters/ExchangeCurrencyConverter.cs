@@ -48,7 +48,7 @@ namespace MITEVEX.Engine.Exchanges.CurrencyConverters
             }
             _exchangeRateNodes.UpdateToOnly(nodes);
 
-            foreach (var price in await Bob.TryGetAllCurrencyConverterPricesForVolumeMapping())
+            foreach (var price in await Bob.TryGetAllCurrencyConverterPricesForVolumeMapping() ?? [])
             {
                 if (price.BaseCurrency24HrVolume is decimal volume && volume != 0 && _exchangeRateNodes.TryGetValue(GetKey(price.BaseCurrency, price.QuoteCurrency), out var node))
                 {

@@ -696,7 +696,7 @@ namespace MITEVEX.Engine.Exchanges.KrakenSpot
         /// </summary>
         public override Task<List<CurrencyConverterPriceDTO>?> TryGetAllCurrencyConverterPricesForVolumeMapping()
         {
-            return null;
+            return Task.FromResult<List<CurrencyConverterPriceDTO>?>(null);
         }
 
         public override async Task<CurrencyConverterPriceDTO?> GetCurrencyConverterPrice(string symbolSW)
