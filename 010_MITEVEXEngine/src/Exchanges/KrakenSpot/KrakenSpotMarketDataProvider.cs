@@ -517,6 +517,7 @@ namespace MITEVEX.Engine.Exchanges.KrakenSpot
                     // A copy of the set is passed so the callbacks notified are fixed at this
                     // point even if subscriptions change while they run.
                     await NotifyChanged(callbacks.ToList(), kt);
+                    break;
                 }
             }
         }
