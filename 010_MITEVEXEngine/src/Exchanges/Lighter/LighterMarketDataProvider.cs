@@ -362,7 +362,7 @@ namespace MITEVEX.Engine.Exchanges.Lighter
 				// The first entry's timestamp becomes the new end. The loop ends on an empty or
 				// null page, or once that timestamp is at or before the start.
 				endTimeStamp = response.Result.Fundings.First().Timestamp;
-				query.Parameters.AddOrOverride("end_timestamp", endTimeStamp + 1);
+				query.Parameters.AddOrOverride("end_timestamp", endTimeStamp - 1);
 
 				if (endTimeStamp <= startTimeStamp) break;
 			}
@@ -455,7 +455,10 @@ namespace MITEVEX.Engine.Exchanges.Lighter
 
 		internal async Task SubscribeToCandles(SWSubscribeType subscribeType, ExchangeCandleSubscription exchangeCandleSubscription, Func<LighterWebSocketCandleMessage, Task> callBack)
 		{
-			if (LighterMarketsBySymbol.TryGetValue(exchangeCandleSubscription.SymbolExchange, out var lm))
+			if (LighterMarketsBySymbol.TryGetValue(exchangeCandleSubscription.SymbolExchange, out var lm)
+				|| (long.TryParse(exchangeCandleSubscription.SymbolExchange, out var existingMarketIndex)
+					&& LighterMarketIdToSymbolExchange.TryGetValue(existingMarketIndex, out var existingSymbolExchange)
+					&& LighterMarketsBySymbol.TryGetValue(existingSymbolExchange, out lm)))
 			{
 				// This changes the caller's object: SymbolExchange holds the market index from
 				// here on, which is the form ProcessCandleMessage builds its lookup key from.
