@@ -75,6 +75,10 @@ namespace MITEVEX.Engine.Exchanges.Lighter
         /// </summary>
         private SemaphoreSlim _nonceSemaphore = new SemaphoreSlim(1,1);
         /// <summary>
+        /// Serialises the subscriber counting and channel subscribe calls.
+        /// </summary>
+        private SemaphoreSlim _subscriptionSemaphore = new SemaphoreSlim(1, 1);
+        /// <summary>
         /// -1 means no nonce has been taken yet. The first GetNextNonce from this state returns the
         /// current clock, because max(now, -1 + 1) is now.
         /// </summary>
@@ -652,25 +656,33 @@ namespace MITEVEX.Engine.Exchanges.Lighter
         /// </summary>
         internal async Task SubscribeToAccountAllAssets(SWSubscribeType subscribeType, Func<List<LighterAccountAssets>, Task> callback)
         {
-            if (subscribeType == SWSubscribeType.Subscribe)
+            await this._subscriptionSemaphore.WaitAsync();
+            try
             {
-                if (!_accountAllAssetsSubscribers.Contains(callback))
+                if (subscribeType == SWSubscribeType.Subscribe)
                 {
-                    _accountAllAssetsSubscribers.Add(callback);
-                }
+                    if (!_accountAllAssetsSubscribers.Contains(callback))
+                    {
+                        _accountAllAssetsSubscribers.Add(callback);
+                    }
 
-                if (_accountAllAssetsSubscribers.Count == 1)
+                    if (_accountAllAssetsSubscribers.Count == 1)
+                    {
+                        await this._lighterPrivateDataWebSocket.SubscribeToAccountAllAssets(subscribeType, this.AccountIndex.ToString());
+                    }
+                }
+                else
                 {
-                    await this._lighterPrivateDataWebSocket.SubscribeToAccountAllAssets(subscribeType, this.AccountIndex.ToString());
+                    var removed = _accountAllAssetsSubscribers.TryRemove(callback);
+                    if (removed && _accountAllAssetsSubscribers.Count == 0)
+                    {
+                        await this._lighterPrivateDataWebSocket.SubscribeToAccountAllAssets(subscribeType, this.AccountIndex.ToString());
+                    }
                 }
             }
-            else
+            finally
             {
-                var removed = _accountAllAssetsSubscribers.TryRemove(callback);
-                if (removed && _accountAllAssetsSubscribers.Count == 0)
-                {
-                    await this._lighterPrivateDataWebSocket.SubscribeToAccountAllAssets(subscribeType, this.AccountIndex.ToString());
-                }
+                this._subscriptionSemaphore.Release();
             }
         }
 
@@ -679,25 +691,33 @@ namespace MITEVEX.Engine.Exchanges.Lighter
         /// </summary>
         internal async Task SubscribeToUserStats(SWSubscribeType subscribeType, Func<List<LighterUserStats>, Task> callback)
         {
-            if (subscribeType == SWSubscribeType.Subscribe)
+            await this._subscriptionSemaphore.WaitAsync();
+            try
             {
-                if (!_userStatsSubscribers.Contains(callback))
+                if (subscribeType == SWSubscribeType.Subscribe)
                 {
-                    _userStatsSubscribers.Add(callback);
-                }
+                    if (!_userStatsSubscribers.Contains(callback))
+                    {
+                        _userStatsSubscribers.Add(callback);
+                    }
 
-                if (_userStatsSubscribers.Count == 1)
+                    if (_userStatsSubscribers.Count == 1)
+                    {
+                        await this._lighterPrivateDataWebSocket.SubscribeToUserStats(subscribeType, this.AccountIndex.ToString());
+                    }
+                }
+                else
                 {
-                    await this._lighterPrivateDataWebSocket.SubscribeToUserStats(subscribeType, this.AccountIndex.ToString());
+                    var removed = _userStatsSubscribers.TryRemove(callback);
+                    if (removed && _userStatsSubscribers.Count == 0)
+                    {
+                        await this._lighterPrivateDataWebSocket.SubscribeToUserStats(subscribeType, this.AccountIndex.ToString());
+                    }
                 }
             }
-            else
+            finally
             {
-                var removed = _userStatsSubscribers.TryRemove(callback);
-                if (removed && _userStatsSubscribers.Count == 0)
-                {
-                    await this._lighterPrivateDataWebSocket.SubscribeToUserStats(subscribeType, this.AccountIndex.ToString());
-                }
+                this._subscriptionSemaphore.Release();
             }
         }
 
@@ -706,25 +726,33 @@ namespace MITEVEX.Engine.Exchanges.Lighter
         /// </summary>
         internal async Task SubscribeToAccountAllPositions(SWSubscribeType subscribeType, Func<List<LighterPosition>, Task> callback)
         {
-            if (subscribeType == SWSubscribeType.Subscribe)
+            await this._subscriptionSemaphore.WaitAsync();
+            try
             {
-                if (!_accountAllPositionsSubscribers.Contains(callback))
+                if (subscribeType == SWSubscribeType.Subscribe)
                 {
-                    _accountAllPositionsSubscribers.Add(callback);
-                }
+                    if (!_accountAllPositionsSubscribers.Contains(callback))
+                    {
+                        _accountAllPositionsSubscribers.Add(callback);
+                    }
 
-                if (_accountAllPositionsSubscribers.Count == 1)
+                    if (_accountAllPositionsSubscribers.Count == 1)
+                    {
+                        await this._lighterPrivateDataWebSocket.SubscribeToAccountAllPositions(subscribeType, this.AccountIndex.ToString());
+                    }
+                }
+                else
                 {
-                    await this._lighterPrivateDataWebSocket.SubscribeToAccountAllPositions(subscribeType, this.AccountIndex.ToString());
+                    var removed = _accountAllPositionsSubscribers.TryRemove(callback);
+                    if (removed && _accountAllPositionsSubscribers.Count == 0)
+                    {
+                        await this._lighterPrivateDataWebSocket.SubscribeToAccountAllPositions(subscribeType, this.AccountIndex.ToString());
+                    }
                 }
             }
-            else
+            finally
             {
-                var removed = _accountAllPositionsSubscribers.TryRemove(callback);
-                if (removed && _accountAllPositionsSubscribers.Count == 0)
-                {
-                    await this._lighterPrivateDataWebSocket.SubscribeToAccountAllPositions(subscribeType, this.AccountIndex.ToString());
-                }
+                this._subscriptionSemaphore.Release();
             }
         }
 
@@ -733,25 +761,33 @@ namespace MITEVEX.Engine.Exchanges.Lighter
         /// </summary>
         internal async Task SubscribeToAccountAllOrders(SWSubscribeType subscribeType, Func<List<LighterUserOrder>, Task> callback)
         {
-            if (subscribeType == SWSubscribeType.Subscribe)
+            await this._subscriptionSemaphore.WaitAsync();
+            try
             {
-                if (!_accountAllOrdersSubscribers.Contains(callback))
+                if (subscribeType == SWSubscribeType.Subscribe)
                 {
-                    _accountAllOrdersSubscribers.Add(callback);
-                }
+                    if (!_accountAllOrdersSubscribers.Contains(callback))
+                    {
+                        _accountAllOrdersSubscribers.Add(callback);
+                    }
 
-                if (_accountAllOrdersSubscribers.Count == 1)
+                    if (_accountAllOrdersSubscribers.Count == 1)
+                    {
+                        await this._lighterPrivateDataWebSocket.SubscribeToAccountAllOrders(subscribeType, this.AccountIndex.ToString());
+                    }
+                }
+                else
                 {
-                    await this._lighterPrivateDataWebSocket.SubscribeToAccountAllOrders(subscribeType, this.AccountIndex.ToString());
+                    var removed = _accountAllOrdersSubscribers.TryRemove(callback);
+                    if (removed && _accountAllOrdersSubscribers.Count == 0)
+                    {
+                        await this._lighterPrivateDataWebSocket.SubscribeToAccountAllOrders(subscribeType, this.AccountIndex.ToString());
+                    }
                 }
             }
-            else
+            finally
             {
-                var removed = _accountAllOrdersSubscribers.TryRemove(callback);
-                if (removed && _accountAllOrdersSubscribers.Count == 0)
-                {
-                    await this._lighterPrivateDataWebSocket.SubscribeToAccountAllOrders(subscribeType, this.AccountIndex.ToString());
-                }
+                this._subscriptionSemaphore.Release();
             }
         }
 
@@ -760,25 +796,33 @@ namespace MITEVEX.Engine.Exchanges.Lighter
         /// </summary>
         internal async Task SubscribeToAccountAllTrades(SWSubscribeType subscribeType, Func<List<LighterUserTrade>, Task> callback)
         {
-            if (subscribeType == SWSubscribeType.Subscribe)
+            await this._subscriptionSemaphore.WaitAsync();
+            try
             {
-                if (!_accountAllTradesSubscribers.Contains(callback))
+                if (subscribeType == SWSubscribeType.Subscribe)
                 {
-                    _accountAllTradesSubscribers.Add(callback);
-                }
+                    if (!_accountAllTradesSubscribers.Contains(callback))
+                    {
+                        _accountAllTradesSubscribers.Add(callback);
+                    }
 
-                if (_accountAllTradesSubscribers.Count == 1)
+                    if (_accountAllTradesSubscribers.Count == 1)
+                    {
+                        await this._lighterPrivateDataWebSocket.SubscribeToAccountAllTrades(subscribeType, this.AccountIndex.ToString());
+                    }
+                }
+                else
                 {
-                    await this._lighterPrivateDataWebSocket.SubscribeToAccountAllTrades(subscribeType, this.AccountIndex.ToString());
+                    var removed = _accountAllTradesSubscribers.TryRemove(callback);
+                    if (removed && _accountAllTradesSubscribers.Count == 0)
+                    {
+                        await this._lighterPrivateDataWebSocket.SubscribeToAccountAllTrades(subscribeType, this.AccountIndex.ToString());
+                    }
                 }
             }
-            else
+            finally
             {
-                var removed = _accountAllTradesSubscribers.TryRemove(callback);
-                if (removed && _accountAllTradesSubscribers.Count == 0)
-                {
-                    await this._lighterPrivateDataWebSocket.SubscribeToAccountAllTrades(subscribeType, this.AccountIndex.ToString());
-                }
+                this._subscriptionSemaphore.Release();
             }
         }
 
