@@ -66,12 +66,24 @@ namespace MITEVEX.Engine.Exchanges
                 // GetOrAdd returns our new set only when no set existed, so the reference check
                 // below tells whether this call created the key.
                 var callBacks = subscriberDictionary.GetOrAdd(symbolExchange, newCallBacks);
+                // A set that an unsubscribe has emptied and removed is not joined; look up again.
+                while (newCallBacks != callBacks)
+                {
+                    lock (callBacks)
+                    {
+                        if (subscriberDictionary.TryGetValue(symbolExchange, out var current) && current == callBacks)
+                        {
+                            callBacks.Add(callBack);
+                            break;
+                        }
+                    }
+                    callBacks = subscriberDictionary.GetOrAdd(symbolExchange, newCallBacks);
+                }
 
                 if (newCallBacks != callBacks)
                 {
                     // ConcurrentHashSet ignores duplicates, so subscribing the same delegate twice
                     // leaves one entry. One unsubscribe then removes it.
-                    callBacks.Add(callBack);
                     if (dataDictionary != null)
                     {
                         if (dataDictionary.TryGetValue(symbolExchange, out var data))
@@ -115,12 +127,19 @@ namespace MITEVEX.Engine.Exchanges
                 // untouched.
                 if (callBacks.Contains(callBack))
                 {
-                    callBacks.TryRemove(callBack);
-                    // Only the removal that empties the set unsubscribes the websocket topic and
-                    // drops the cached value.
-                    if (callBacks.Count == 0)
+                    var removedLast = false;
+                    lock (callBacks)
                     {
-                        subscriberDictionary.TryRemove(symbolExchange, out callBacks);
+                        // Only the removal that empties the set unsubscribes the websocket topic and
+                        // drops the cached value.
+                        if (callBacks.TryRemove(callBack) && callBacks.Count == 0)
+                        {
+                            subscriberDictionary.TryRemove(symbolExchange, out var dummyHash);
+                            removedLast = true;
+                        }
+                    }
+                    if (removedLast)
+                    {
                         if (websocketSubscriptionMethod != null)
                         {
                             await websocketSubscriptionMethod(subscribeType, symbolExchange);
@@ -149,10 +168,21 @@ namespace MITEVEX.Engine.Exchanges
             {
                 var newCallBacks = new ConcurrentHashSet<Func<List<T>, Task>>() { callBack };
                 var callBacks = subscriberDictionary.GetOrAdd(symbolExchange, newCallBacks);
+                while (newCallBacks != callBacks)
+                {
+                    lock (callBacks)
+                    {
+                        if (subscriberDictionary.TryGetValue(symbolExchange, out var current) && current == callBacks)
+                        {
+                            callBacks.Add(callBack);
+                            break;
+                        }
+                    }
+                    callBacks = subscriberDictionary.GetOrAdd(symbolExchange, newCallBacks);
+                }
 
                 if (newCallBacks != callBacks)
                 {
-                    callBacks.Add(callBack);
                     if (dataDictionary != null)
                     {
                         if (dataDictionary.TryGetValue(symbolExchange, out var data))
@@ -188,10 +218,17 @@ namespace MITEVEX.Engine.Exchanges
 
                 if (callBacks.Contains(callBack))
                 {
-                    callBacks.TryRemove(callBack);
-                    if (callBacks.Count == 0)
+                    var removedLast = false;
+                    lock (callBacks)
                     {
-                        subscriberDictionary.TryRemove(symbolExchange, out callBacks);
+                        if (callBacks.TryRemove(callBack) && callBacks.Count == 0)
+                        {
+                            subscriberDictionary.TryRemove(symbolExchange, out var dummyHash);
+                            removedLast = true;
+                        }
+                    }
+                    if (removedLast)
+                    {
                         if (websocketSubscriptionMethod != null)
                         {
                             await websocketSubscriptionMethod(subscribeType, symbolExchange);
@@ -221,10 +258,21 @@ namespace MITEVEX.Engine.Exchanges
             {
                 var newCallBacks = new ConcurrentHashSet<Func<T, Task>>() { callBack };
                 var callBacks = subscriberDictionary.GetOrAdd(exchangeCandleSubscription, newCallBacks);
+                while (newCallBacks != callBacks)
+                {
+                    lock (callBacks)
+                    {
+                        if (subscriberDictionary.TryGetValue(exchangeCandleSubscription, out var current) && current == callBacks)
+                        {
+                            callBacks.Add(callBack);
+                            break;
+                        }
+                    }
+                    callBacks = subscriberDictionary.GetOrAdd(exchangeCandleSubscription, newCallBacks);
+                }
 
                 if (newCallBacks != callBacks)
                 {
-                    callBacks.Add(callBack);
                     return; // We don need ws sub, it is already in
                 }
 
@@ -256,10 +304,17 @@ namespace MITEVEX.Engine.Exchanges
 
                 if (callBacks.Contains(callBack))
                 {
-                    callBacks.TryRemove(callBack);
-                    if (callBacks.Count == 0)
+                    var removedLast = false;
+                    lock (callBacks)
                     {
-                        subscriberDictionary.TryRemove(exchangeCandleSubscription, out var dummyHash);
+                        if (callBacks.TryRemove(callBack) && callBacks.Count == 0)
+                        {
+                            subscriberDictionary.TryRemove(exchangeCandleSubscription, out var dummyHash);
+                            removedLast = true;
+                        }
+                    }
+                    if (removedLast)
+                    {
                         if (websocketSubscriptionMethod != null)
                         {
                             await websocketSubscriptionMethod(subscribeType, 
