@@ -113,9 +113,9 @@ public abstract partial class SWExchangeBase : ISWExchange
 			{
 				position.SetToZero();
 				
-				// Unsubscribing happens only when no entry in _positions still carries this
+				// Unsubscribing happens only when no open entry in _positions still carries this
 				// symbol, and only for the callbacks that were supplied.
-				if (_positions.IsEmpty || !_positions.Any(kvp => kvp.Value.SymbolSW == position.SymbolSW))
+				if (_positions.IsEmpty || !_positions.Any(kvp => kvp.Value.SymbolSW == position.SymbolSW && kvp.Value.QuantityExchange != decimal.Zero))
 				{
 					if (swPriceCallback != null)
 						await this.Bob.SubscribeToSWPrices(SWSubscribeType.Unsubscribe, position.SymbolSW, swPriceCallback);
