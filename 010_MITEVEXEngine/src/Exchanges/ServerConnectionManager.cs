@@ -79,9 +79,15 @@ namespace MITEVEX.Engine.Exchanges
             }
 
             // The health loop starts only after every connection attempt has finished. If any
-            // attempt throws, WhenAll rethrows and the loop is not started.
-            await Task.WhenAll(tasks);
-            StartHealthCheckLoop();
+            // attempt throws, the loop is still started and WhenAll's exception is rethrown.
+            try
+            {
+                await Task.WhenAll(tasks);
+            }
+            finally
+            {
+                StartHealthCheckLoop();
+            }
         }
 
         public async Task<ServerConnection> GetOrCreateConnection(IServerConfig serverConfig)
