@@ -70,18 +70,21 @@ namespace MITEVEX.Engine.Exchanges
 
         public LatencyRecord Update(double ms)
         {
-            _samples.Enqueue(ms);
-            // Drops the oldest samples so at most MaxSamples remain. The 21st sample pushes out
-            // the first.
-            while (_samples.Count > MaxSamples)
-                _samples.Dequeue();
+            lock (_samples)
+            {
+                _samples.Enqueue(ms);
+                // Drops the oldest samples so at most MaxSamples remain. The 21st sample pushes out
+                // the first.
+                while (_samples.Count > MaxSamples)
+                    _samples.Dequeue();
 
-            // All three are recomputed over the whole window on each sample.
-            AvgMs = _samples.Average();
-            MinMs = _samples.Min();
-            MaxMs = _samples.Max();
-            LastUpdated = DateTime.UtcNow;
-            return this;
+                // All three are recomputed over the whole window on each sample.
+                AvgMs = _samples.Average();
+                MinMs = _samples.Min();
+                MaxMs = _samples.Max();
+                LastUpdated = DateTime.UtcNow;
+                return this;
+            }
         }
     }
 }
