@@ -131,7 +131,7 @@ namespace MITEVEX.Engine.Exchanges.UPbit {
                 _currencyConverterPrices[sWInstrument.SymbolSW] = newCurrencyConverterPrice;
             }
 
-            return newCurrencyConverterPrice.GetDTO();
+            return worked ? newCurrencyConverterPrice.GetDTO() : null;
         }
 
         /// <summary>
