@@ -138,12 +138,13 @@ namespace MITEVEX.Engine.Exchanges.UPbit
             }
 
             //DEAL WITH SUBSCRIPTIONS UPDATE FROM UP
-            if (socketMessage.Method == "LIST_SUBSCRIPTIONS" && !socketMessage.Result.IsNullOrEmpty())
+            if (socketMessage.Method == "LIST_SUBSCRIPTIONS")
             {
                 // Ids are rebuilt from the server's list. For example, type "ticker" with code "C"
                 // gives "ticker_C" on the public socket.
                 var activeSubscriptions = new List<string>();
 
+                if (socketMessage.Result != null)
                 foreach (var subItem in socketMessage.Result)
                 {
                     if (!_isPrivate)
@@ -335,7 +336,7 @@ namespace MITEVEX.Engine.Exchanges.UPbit
 
                 string subscriptionId = $"{ bosSocketSubscriptionPOCO.Type ?? "" }";
                 
-                if(bosSocketSubscriptionPOCO.Codes != null && bosSocketSubscriptionPOCO.Codes.Count > 0)
+                if(!_isPrivate && bosSocketSubscriptionPOCO.Codes != null && bosSocketSubscriptionPOCO.Codes.Count > 0)
                 {
                     // Example: type "ticker" with codes ["C"] gives "ticker_C", and an orderbook
                     // item at level 5 gives "orderbook_C_5".
