@@ -591,7 +591,7 @@ namespace MITEVEX.Engine.Exchanges.UPbit
 
                         // Smallest-level subscribers receive only messages at the lowest supported
                         // level. Full subscribers below receive every level.
-                        if (baseMessage.Level == levels.SupportedLevels.Min())
+                        if (levels != null && baseMessage.Level == levels.SupportedLevels.Min())
                             await NotifyChanged(minOrderbookSubscribers.ToList(), baseMessage);
                     }
                     if (_fullOrderbookSubscribers.TryGetValue(baseMessage.Code, out var fullOrderbookSubscribers))
