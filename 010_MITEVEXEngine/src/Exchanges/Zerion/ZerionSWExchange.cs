@@ -36,7 +36,9 @@ public class ZerionSWExchange : SWExchangeBase
 
     public override List<ExchangeInstrumentKind> SupportedExchangeInstrumentKinds()
     {
-        return [ExchangeInstrumentKind.Futures];
+        return [ExchangeInstrumentKind.Spot, ExchangeInstrumentKind.Staking, ExchangeInstrumentKind.RewardResult,
+            ExchangeInstrumentKind.CollateralDebtPosition, ExchangeInstrumentKind.Lending,
+            ExchangeInstrumentKind.NonFungibleToken];
     }
 
     protected override Task AssignClientIdToOrder(SWPlaceOrder order, ExchangeInstrumentKind exchangeInstrumentKind, SWPlaceOrderFeedback sWPlaceOrderFeedback)
