@@ -150,11 +150,11 @@ namespace MITEVEX.Engine.NewDelhi
                     int incomingMessageLength = 0;
                     WebSocketReceiveResult result;
 
-                    // Each receive writes into the next SocketBufferSize slot of the buffer.
+                    // Each receive writes directly after the bytes already received.
                     do
                     {
                         result = await _webSocket.ReceiveAsync(
-                                    new ArraySegment<byte>(preallocatedBuffer, numberOfReads * EngineStatics.SocketBufferSize, EngineStatics.SocketBufferSize),
+                                    new ArraySegment<byte>(preallocatedBuffer, incomingMessageLength, EngineStatics.SocketBufferSize),
                                     cancellationToken);
 
                         numberOfReads += 1;
