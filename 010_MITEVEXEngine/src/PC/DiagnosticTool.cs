@@ -454,13 +454,13 @@ public class DiagnosticTool : IDiagnosticTool
 
                 // A property missing from WMI leaves its string empty, so the virtual machine
                 // checks below simply do not match.
-                if (winPropertyMap.ContainsKey("Manufacturer"))
+                // Manufacturer and model of the machine come from the computer system class, not
+                // from the processor class.
+                foreach (var system in new System.Management.ManagementClass("Win32_ComputerSystem").GetInstances())
                 {
-                    manufacturer = winPropertyMap["Manufacturer"].ToString();
-                }
-                if (winPropertyMap.ContainsKey("Model"))
-                {
-                    model = winPropertyMap["Model"].ToString();
+                    manufacturer = system["Manufacturer"]?.ToString() ?? "";
+                    model = system["Model"]?.ToString() ?? "";
+                    break;
                 }
                 if (winPropertyMap.ContainsKey("VirtualizationFirmwareEnabled"))
                 {
