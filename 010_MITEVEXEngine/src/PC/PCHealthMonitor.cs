@@ -512,9 +512,10 @@ public partial class PCHealthMonitor
     {
         var appPath = AppDomain.CurrentDomain.BaseDirectory;
 
-        // Matching is by case-insensitive prefix of the drive's root name. The first drive in
-        // GetDrives order that matches is used.
+        // Matching is by case-insensitive prefix of the drive's root name. The matching drive
+        // with the longest root name is used.
         var drive = DriveInfo.GetDrives()
+            .OrderByDescending(d => d.Name.Length)
             .FirstOrDefault(d =>
                 appPath.StartsWith(d.Name, StringComparison.OrdinalIgnoreCase));
 
