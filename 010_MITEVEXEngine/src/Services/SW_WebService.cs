@@ -164,10 +164,15 @@ namespace MITEVEX.Engine.Services
                     else if (interModel.ValidTo <= SWDateTime.UTCNow.AddMinutes(_tokenBufferMinutes))
                     {
                         await _logger.Info("Access token expiring soon. Refreshing the token.");
-                        // MakeGetWebRequest returns null on any failure, so a failed refresh sets
-                        // _token to null and later authenticated calls go through
-                        // re-authentication.
-                        _token = await MakeGetWebRequest<string>("/refreshToken", [], true);
+                        // MakeGetWebRequest returns null on any failure, so a failed refresh keeps
+                        // the current token and the next tick retries. A token replaced meanwhile
+                        // by another caller is not overwritten.
+                        var currentToken = _token;
+                        var refreshedToken = await MakeGetWebRequest<string>("/refreshToken", [], true);
+                        if (!String.IsNullOrWhiteSpace(refreshedToken))
+                        {
+                            Interlocked.CompareExchange(ref _token, refreshedToken, currentToken);
+                        }
                     }
                 }
             }
