@@ -251,7 +251,7 @@ public sealed partial class TradeTelegramController : BaseTelegramController
                         break;
                     }
 
-                    _telegramFlowStore.PendingConfirmationSnapshot = BuildConfirmationSnapshot(session);
+                    _telegramFlowStore.PendingConfirmationSnapshot ??= BuildConfirmationSnapshot(session);
                     var currentSmartTwap = BuildConfirmationSnapshot(session);
                     if (!ConfirmationSnapshotMatches(_telegramFlowStore.PendingConfirmationSnapshot, currentSmartTwap))
                     {
@@ -292,7 +292,7 @@ public sealed partial class TradeTelegramController : BaseTelegramController
                     await ConfirmTrade(update, session, "Order", message);
                 else
                 {
-                    _telegramFlowStore.PendingConfirmationSnapshot = BuildConfirmationSnapshot(session);
+                    _telegramFlowStore.PendingConfirmationSnapshot ??= BuildConfirmationSnapshot(session);
                     var currentOrderConfirmation = BuildConfirmationSnapshot(session);
                     if (!ConfirmationSnapshotMatches(_telegramFlowStore.PendingConfirmationSnapshot, currentOrderConfirmation))
                     {
