@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace MITEVEX.Models.EngineModels.Algos.Bots;
@@ -14,7 +15,31 @@ public class BotCreationFeedback
     public bool Success { get; protected set; }
 
     [JsonInclude]
+    [JsonConverter(typeof(ExceptionJsonConverter))]
     public Exception Exception { get; protected set; }
+
+    private sealed class ExceptionJsonConverter : JsonConverter<Exception>
+    {
+        public override Exception Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+        {
+            string message = null;
+            using (var doc = JsonDocument.ParseValue(ref reader))
+            {
+                if (doc.RootElement.ValueKind == JsonValueKind.Object && doc.RootElement.TryGetProperty("Message", out var m) && m.ValueKind == JsonValueKind.String)
+                    message = m.GetString();
+            }
+            return new Exception(message);
+        }
+
+        public override void Write(Utf8JsonWriter writer, Exception value, JsonSerializerOptions options)
+        {
+            writer.WriteStartObject();
+            writer.WriteString("Type", value.GetType().FullName);
+            writer.WriteString("Message", value.Message);
+            writer.WriteString("StackTrace", value.StackTrace);
+            writer.WriteEndObject();
+        }
+    }
 
     [JsonConstructor]
     private BotCreationFeedback()
