@@ -14,7 +14,7 @@ public record AvailableBalanceDTO
     public string                        AvailableBalance1Currency                    { get; set; } = "";
     public decimal                       AvailableBalance1                            { get; set; }
     public decimal                       AvailableBalance1InUserCurrency              { get; set; }
-    public string                        AvailableBalance2Currency                    = "";
+    public string                        AvailableBalance2Currency                    { get; set; } = "";
     public decimal                       AvailableBalance2                            { get; set; }
     public decimal                       AvailableBalance2InUserCurrency              { get; set; }
     public string                        UserCurrency                                 { get; set; }
