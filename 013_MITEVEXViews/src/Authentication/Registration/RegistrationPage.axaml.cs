@@ -44,28 +44,17 @@ public partial class RegistrationPage: UserControl
     }
 
     /// <summary>
-    /// There is one page per stage, built once and shared by every RegistrationPage. The order
+    /// There is one page per stage, built for each RegistrationPage. The order
     /// matters, because the constructor shows element 0 first.
     /// </summary>
-    static readonly RegistrationStageControl[] _registrationStageControls;
+    readonly RegistrationStageControl[] _registrationStageControls;
 
     /// <summary>
     /// Type-safe static initialization to populate the DesignData field.
     /// </summary>
     static RegistrationPage()
     {
-        // The agreement page must stay first, since it is the page a new RegistrationPage starts
-        // on. Each page starts with its design-time view model as DataContext and a uniform margin
-        // of 5.
-        _registrationStageControls = [
-            new(RegistrationStage.EndUserServicesAgreement, new EndUserServicesAgreementPage{DataContext = EndUserServicesAgreementViewModel.DesignData, Margin=5}),
-            new(RegistrationStage.CreateAccount, new CreateAccountPage{DataContext=CreateAccountViewModel.DesignData, Margin=5}),
-            new(RegistrationStage.VerifyEmail, new VerifyEmailPage{DataContext=VerifyEmailViewModel.DesignData, Margin=5}),
-            new(RegistrationStage.SetupYubikey, new SetupYubikeyRegistrationPage{DataContext = SetupYubikeyRegistrationViewModel.DesignData, Margin=5})
-        ];
-        
-        // The page array above is filled before this assignment, so the pages already exist when
-        // the designer data is published.
+        // The designer data is published once per type.
         DesignData = RegistrationViewModel.DesignData;
         // This is registered once per type, so each instance seeks initial focus whenever its
         // DataContext changes.
@@ -77,6 +66,15 @@ public partial class RegistrationPage: UserControl
     /// </summary>
     public RegistrationPage()
     {
+        // The agreement page must stay first, since it is the page a new RegistrationPage starts
+        // on. Each page starts with its design-time view model as DataContext and a uniform margin
+        // of 5.
+        _registrationStageControls = [
+            new(RegistrationStage.EndUserServicesAgreement, new EndUserServicesAgreementPage{DataContext = EndUserServicesAgreementViewModel.DesignData, Margin=5}),
+            new(RegistrationStage.CreateAccount, new CreateAccountPage{DataContext=CreateAccountViewModel.DesignData, Margin=5}),
+            new(RegistrationStage.VerifyEmail, new VerifyEmailPage{DataContext=VerifyEmailViewModel.DesignData, Margin=5}),
+            new(RegistrationStage.SetupYubikey, new SetupYubikeyRegistrationPage{DataContext = SetupYubikeyRegistrationViewModel.DesignData, Margin=5})
+        ];
         // TransitioningContentControl must exist before its child can be set on the next line.
         InitializeComponent();
         // Every new RegistrationPage starts at the agreement step, whatever stage its view model
