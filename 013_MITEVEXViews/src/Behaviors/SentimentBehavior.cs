@@ -1,3 +1,4 @@
+using System;
 using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;
 using Avalonia;
@@ -33,6 +34,9 @@ public abstract class SentimentBehavior<T> : LegacyDisposingBehavior<Control>
         // The detach handler is tied to the disposables so it is removed together with the
         // behavior's other subscriptions.
         Disposable.Create(() => { AssociatedObject!.PropertyChanged -= AssociatedObjectOnPropertyChanged; }).DisposeWith(disposables);
+        this.GetObservable(SentimentBasedOnValueProperty)
+            .Subscribe(_ => AssociatedObjectOnPropertyChanged(this, null!))
+            .DisposeWith(disposables);
     }
 
     /// <summary>
