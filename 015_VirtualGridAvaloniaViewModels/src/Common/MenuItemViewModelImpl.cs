@@ -29,14 +29,21 @@ internal partial class MenuItemViewModelImpl : ViewModelBase, IComparable, IMenu
 	public OptionType OptionType { get; set; }
 
 	/// <summary>
-	/// Two string headers compare ordinally, so case matters and culture does not. Any other mix
-	/// goes to the default comparer, where null sorts first.
+	/// Two string headers compare ordinally, so case matters and culture does not. Two non-null
+	/// headers of different types, or that are not comparable, compare by their text ordinally.
+	/// The rest go to the default comparer, where null sorts first.
 	/// </summary>
 	public int Compare(MenuItemViewModelImpl? x, MenuItemViewModelImpl? y)
 	{
 		if (x?.Header is string xText && y?.Header is string yText)
 		{
 			return string.Compare(xText, yText, StringComparison.Ordinal);
+		}
+
+		if (x?.Header is { } xHeader && y?.Header is { } yHeader
+			&& (xHeader.GetType() != yHeader.GetType() || xHeader is not IComparable))
+		{
+			return string.Compare(xHeader.ToString(), yHeader.ToString(), StringComparison.Ordinal);
 		}
 
 		return Comparer<object?>.Default.Compare(x?.Header, y?.Header);
