@@ -126,8 +126,8 @@ public abstract partial class ColumnHeaderViewModel : ViewModelBase, IMenuItemsP
 
         // If this is the expander, it always comes last
         if (Id == "idExpander")
-            return 1;
+            return other.Id == "idExpander" ? 0 : 1;
 
-        return 0;
+        return other.Id == "idExpander" ? -1 : 0;
     }
 }
