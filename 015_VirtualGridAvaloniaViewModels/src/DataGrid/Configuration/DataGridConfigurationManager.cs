@@ -42,7 +42,16 @@ public class DataGridConfigurationManager : IDisposable, IAsyncDisposable
             {
                 // A save that was cancelled before it started is skipped.
                 if (!cancellationToken.IsCancellationRequested)
-                    await SaveAsync();
+                {
+                    try
+                    {
+                        await SaveAsync();
+                    }
+                    catch (Exception)
+                    {
+                        // A failed save is dropped; the next Store schedules another.
+                    }
+                }
 
                 return Unit.Default;
             })
