@@ -252,7 +252,7 @@ namespace VirtualGrid.Avalonia.Utils
             if (value == null) { return null; }
             // A null or zero step returns the value unchanged, which avoids dividing by zero.
             if (stepSize == null || stepSize == 0) { return value; }
-            return Math.Round((value ?? 0) / stepSize.Value, 0) * stepSize;
+            return Math.Floor((value ?? 0) / stepSize.Value) * stepSize;
         }
 
         public static string FormatQuantity(decimal? qty)
