@@ -405,7 +405,7 @@ public class AccordionPanel : Grid
         var deltaIfNeeded = getAdditionalHeightToAvoidScroll(splitterIndex, targetH);
         if (deltaIfNeeded > 0 && targetH > initialH)
         {
-            availableExtraHeight = Math.Min(availableExtraHeight, initialH + deltaIfNeeded + freeSpace);
+            availableExtraHeight = Math.Min(availableExtraHeight, targetH + deltaIfNeeded + freeSpace);
         }
 
         targetH = Math.Clamp(targetH, minH, availableExtraHeight);
@@ -425,7 +425,8 @@ public class AccordionPanel : Grid
                 return heights;
             }
 
-            // If we ran completely out of space, neighbors must shrink
+            // If we ran completely out of space, neighbors must shrink by the uncovered deficit
+            actualDelta = Math.Max(0, actualDelta - freeSpace);
             for (var j = splitterIndex + 1; j < heights.Count && actualDelta > 0; j++)
             {
                 var isExpanded = isItemExpanded(j);
