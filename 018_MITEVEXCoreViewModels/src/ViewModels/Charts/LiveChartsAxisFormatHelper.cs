@@ -26,7 +26,7 @@ public static class LiveChartsAxisFormatHelper
                 // Same year and day shows the time; same year but another day shows day and month;
                 // the first label or a new year shows month and two-digit year.
                 var dateLabel = lastDate is not null && date.Year == lastDate.Value.Year
-                    ? (date.Day == lastDate.Value.Day
+                    ? (date.Date == lastDate.Value.Date
                         ? date.ToString("HH:mm:ss")
                         : date.ToString("dd MMM"))
                     : date.ToString("MMM \"'\"yy");
