@@ -179,7 +179,7 @@ public partial class AddWidgetsFlyoutViewModel : ViewModelBase, IDisposable
     {
         // Marks any move so a pending removal callback can tell it was part of a drag.
         _dockableMoveOperation = true;
-        if (e.Dockable is WidgetInfoViewModel widgetInfo)
+        if (e.Dockable is WidgetInfoViewModel widgetInfo && !ReferenceEquals(widgetInfo.Owner, _wrapDock))
         {
             if (LimitWidgetsToOneOfEach)
             {
