@@ -272,9 +272,9 @@ public sealed partial class DashboardTemplateSelectorViewModel : ViewModelBase, 
                     {
                         var message = $"Your layout has diverged from the current template: {SelectedTemplate.Name}.{Environment.NewLine}Would you like to save your changes to this template before you continue?";
                         response = await overlayService.ShowMessage("Unsaved Changes", message, "Yes", "No");
-                        // Yes saves into the current template first and a failed save stops; No or
-                        // Cancel stops.
-                        if (response is DialogResult.Cancel or DialogResult.No) return;
+                        // Yes saves into the current template first and a failed save stops; No
+                        // discards the changes and continues; Cancel stops.
+                        if (response is DialogResult.Cancel) return;
                         if (response is DialogResult.Yes)
                             if (!await _saveCurrentLayout()) return;
                     }
@@ -413,7 +413,7 @@ public sealed partial class DashboardTemplateSelectorViewModel : ViewModelBase, 
                     {
                         var message = $"Your layout has diverged from the current template: {SelectedTemplate.Name}.{Environment.NewLine}Would you like to save your changes to this template before you continue?";
                         response = await overlayService.ShowMessage("Unsaved Changes", message, "Yes", "No");
-                        if (response is DialogResult.Cancel or DialogResult.No) return;
+                        if (response is DialogResult.Cancel) return;
                         if (response is DialogResult.Yes)
                             // Don't select new template until save has finished because save very much relies on the current flyout being selected
                             if (!await _saveCurrentLayout()) return;
