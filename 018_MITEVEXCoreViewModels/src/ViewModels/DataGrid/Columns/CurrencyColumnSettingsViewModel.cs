@@ -88,6 +88,7 @@ public class CurrencyColumnSettingsViewModel : StandardColumnSettingsViewModel
                 Command = FormatCommand,
                 CommandParameter = x,
                 OptionType = OptionType.RadioBox,
+                IsChecked = x == Format,
             }))
             .ToDictionary();
 
@@ -108,9 +109,9 @@ public class CurrencyColumnSettingsViewModel : StandardColumnSettingsViewModel
     {
         base.Attach(column);
 
-        // Replaces the dictionary again, so Format changes tick these items rather than any built
-        // earlier.
-        _formatMenuItems = Enum.GetValues<ColumnFormatting>()
+        // Creates the dictionary only when none exists, so Format changes keep ticking any items
+        // built earlier.
+        _formatMenuItems ??= Enum.GetValues<ColumnFormatting>()
             .Select(x => new KeyValuePair<ColumnFormatting, IMenuItemViewModel>(x, new MenuItemViewModel
             {
                 Header = x.GetDescription(),
