@@ -227,7 +227,7 @@ namespace TEMImager.Services
                         // Stored as fixed-width UTC text such as 2024-01-05T10:20:30.125Z so text
                         // ordering equals time ordering. The Z is written literally and Timestamp
                         // is not converted here, so it must already hold UTC.
-                        pTimestamp.Value = measurement.Timestamp.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                        pTimestamp.Value = measurement.Timestamp.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
                         pLMVolt.Value = lmVoltageJson;
                         pHMVolt.Value = hmVoltageJson;
                         pLMStd.Value = (object)lmStdJson ?? DBNull.Value;
