@@ -101,7 +101,7 @@ public partial class TEMDataBaseService : IDisposable, IAsyncDisposable
                                 // read expects this exact shape. A local-kind timestamp is converted
                                 // to UTC first so the stored time matches its UTC label. Sub-millisecond ticks are dropped, so
                                 // a round trip can differ by up to 0.999 ms.
-                                pTimestamp.Value = (measurement.Timestamp.Kind == DateTimeKind.Local ? measurement.Timestamp.ToUniversalTime() : measurement.Timestamp).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                                pTimestamp.Value = (measurement.Timestamp.Kind == DateTimeKind.Local ? measurement.Timestamp.ToUniversalTime() : measurement.Timestamp).ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
                                 pLMVolt.Value = lmVoltageJson;
                                 pHMVolt.Value = hmVoltageJson;
                                 pLMStd.Value = lmStdJson ?? (object)DBNull.Value;
