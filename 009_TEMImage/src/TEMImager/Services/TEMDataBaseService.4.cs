@@ -34,7 +34,7 @@ namespace TEMImager.Services
                 // Timestamps are stored as fixed-width UTC text ("2024-05-01T09:30:00Z" style), so
                 // ORDER BY UpdatedAt sorts them correctly as strings. Any other format would break
                 // the "most recent" ordering.
-                var timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+                var timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
                 var stbFileName = !string.IsNullOrEmpty(stbFilePath) ? Path.GetFileName(stbFilePath) : null;
 
                 // EXACT SIGNATURE PRIORITY: If HeaderSignature is provided, ONLY use signature-based lookup
