@@ -161,7 +161,7 @@ namespace TEMImager.Services
                 upsertCommand.Parameters.AddWithValue("@SurveyArea", surveyArea);
                 // Timestamps are stored as UTC ISO 8601 text with milliseconds and a trailing Z,
                 // the same format used by the rename below.
-                upsertCommand.Parameters.AddWithValue("@UpdatedAt", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
+                upsertCommand.Parameters.AddWithValue("@UpdatedAt", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture));
 
                 await upsertCommand.ExecuteNonQueryAsync();
                 return true;
@@ -195,7 +195,7 @@ namespace TEMImager.Services
                         WHERE ProjectName = @OldProjectName", connection, transaction);
                     updateRxTxSpecsCommand.Parameters.AddWithValue("@NewProjectName", newProjectName);
                     updateRxTxSpecsCommand.Parameters.AddWithValue("@OldProjectName", oldProjectName);
-                    updateRxTxSpecsCommand.Parameters.AddWithValue("@UpdatedAt", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
+                    updateRxTxSpecsCommand.Parameters.AddWithValue("@UpdatedAt", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture));
                     await updateRxTxSpecsCommand.ExecuteNonQueryAsync();
 
                     // Update ProjectMetadata table
@@ -207,7 +207,7 @@ namespace TEMImager.Services
                     updateMetadataCommand.Parameters.AddWithValue("@OldProjectName", oldProjectName);
                     // A fresh timestamp is taken here, so the two tables may differ by a few
                     // milliseconds.
-                    updateMetadataCommand.Parameters.AddWithValue("@UpdatedAt", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
+                    updateMetadataCommand.Parameters.AddWithValue("@UpdatedAt", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture));
                     await updateMetadataCommand.ExecuteNonQueryAsync();
 
                     // Renaming to a name already present in ProjectMetadata violates the UNIQUE
