@@ -134,7 +134,7 @@ namespace TEMImager.Services
                                     // not converted to UTC here, so a local-time DateTime gets a Z
                                     // suffix without its clock time being shifted. Readers expect
                                     // this exact format.
-                                    pTs.Value = s.Timestamp.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                                    pTs.Value = s.Timestamp.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
 
                                     // The voltage arrays are stored as JSON text. A null array is
                                     // written as the JSON text "null", not as SQL NULL. The STD
@@ -218,7 +218,7 @@ namespace TEMImager.Services
                                     pLat.Value = (object?)s.Latitude ?? DBNull.Value;
                                     pLon.Value = (object?)s.Longitude ?? DBNull.Value;
                                     pEl.Value = (object?)s.Elevation ?? DBNull.Value;
-                                    pTs.Value = s.Timestamp.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                                    pTs.Value = s.Timestamp.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
 
                                     pLMV.Value = JsonConvert.SerializeObject(s.LM_VoltageValues);
                                     pHMV.Value = JsonConvert.SerializeObject(s.HM_VoltageValues);
