@@ -8,6 +8,8 @@ using TEMImage.Shared.ApplicationSettings.Presentation.Views;
 using TEMImage.Shared.ApplicationSettings.Service;
 using TEMImage.Shared.ApplicationSettings.Settings;
 using TEMImage.Shared.Localization.Settings;
+using TEMImage.Shared.Logging.Service;
+using TEMImage.Shared.Logging.Settings;
 using TEMImage.Shared.UI.Settings;
 
 namespace TEMImage.Tests.Geo;
@@ -53,6 +55,48 @@ public class PreferencesTests
         }
         finally
         {
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>
+    /// The crash log switched off in the settings while the program runs takes no more entries.
+    /// </summary>
+    [AvaloniaFact]
+    public void Switching_the_crash_log_off_stops_crash_logging()
+    {
+        var folder = Directory.CreateTempSubdirectory("temimage-log-").FullName;
+        try
+        {
+            var services = new ServiceCollection();
+            services.AddLogging();
+            services.RegisterSettings<LoggingSettings>();
+            services.AddSingleton<IAppSettings>(sp => new ApplicationSettingService(Path.Combine(folder, "preferences.json"),
+                NullLogger<ApplicationSettingService>.Instance, sp.GetServices<IRegisterdFeatureSettings>()));
+            using var provider = services.BuildServiceProvider();
+            var logging = provider.GetRequiredService<ISetting<LoggingSettings>>();
+            LoggingSettings Settings(bool crashLog) => new()
+            {
+                FileLog = { Enable = false }, DatabaseLog = { Enable = false },
+                CrashLog = { Enable = crashLog, LogDirectory = folder }
+            };
+            logging.Value = Settings(crashLog: true);
+            new NLogConfigurationService(provider.GetRequiredService<IAppSettings>(), logging, null!,
+                NullLogger<NLogConfigurationService>.Instance).ConfigureNLog();
+
+            var logger = NLog.LogManager.GetLogger("Test");
+            logger.Fatal("before");
+            logging.Value = Settings(crashLog: false);
+            logger.Fatal("after");
+            NLog.LogManager.Flush();
+
+            var crashLog = File.ReadAllText(Path.Combine(folder, "TEMImage.crash"));
+            Assert.Contains("before", crashLog);
+            Assert.DoesNotContain("after", crashLog);
+        }
+        finally
+        {
+            NLog.LogManager.Configuration = null;
             Directory.Delete(folder, recursive: true);
         }
     }
