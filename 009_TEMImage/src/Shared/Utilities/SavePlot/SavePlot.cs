@@ -755,10 +755,9 @@ namespace TEMImage.Shared.Utilities.SavePlot
                 ShowOverwritePrompt = true,
                 FileTypeChoices = [fileType]
             });
-            // Falls back to the URI's local path when the storage item has no local path, and
-            // unescapes it so encoded characters such as %20 become plain ones.
-            var path = file?.TryGetLocalPath() ?? file?.Path.LocalPath;
-            return path is null ? null : Uri.UnescapeDataString(path);
+            // Falls back to the URI's local path when the storage item has no local path; both
+            // are already decoded.
+            return file?.TryGetLocalPath() ?? file?.Path.LocalPath;
         }
 
         private static void WriteFile(string filePath, PlotModel plotModel, ColorScaleSnapshot colorScale, SavePlotFormat format, int dpi, int plotWidth, int plotHeight)
