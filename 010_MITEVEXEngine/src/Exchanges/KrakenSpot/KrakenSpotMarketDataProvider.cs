@@ -8,6 +8,7 @@ using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities;
 using MITEVEX.WebService.Models;
+using System.Globalization;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Web;
@@ -221,33 +222,33 @@ namespace MITEVEX.Engine.Exchanges.KrakenSpot
             {
                 Pair = latestTick.Key,
 
-                AskBestPrice = Convert.ToDecimal(latestTick.Value.A[0]),
-                AskWholeLotVolume = Convert.ToDecimal(latestTick.Value.A[1]),
-                AskLotVolume = Convert.ToDecimal(latestTick.Value.A[2]),
+                AskBestPrice = Convert.ToDecimal(latestTick.Value.A[0], CultureInfo.InvariantCulture),
+                AskWholeLotVolume = Convert.ToDecimal(latestTick.Value.A[1], CultureInfo.InvariantCulture),
+                AskLotVolume = Convert.ToDecimal(latestTick.Value.A[2], CultureInfo.InvariantCulture),
 
-                BidBestPrice = Convert.ToDecimal(latestTick.Value.B[0]),
-                BidWholeLotVolume = Convert.ToDecimal(latestTick.Value.B[1]),
-                BidLotVolume = Convert.ToDecimal(latestTick.Value.B[2]),
+                BidBestPrice = Convert.ToDecimal(latestTick.Value.B[0], CultureInfo.InvariantCulture),
+                BidWholeLotVolume = Convert.ToDecimal(latestTick.Value.B[1], CultureInfo.InvariantCulture),
+                BidLotVolume = Convert.ToDecimal(latestTick.Value.B[2], CultureInfo.InvariantCulture),
 
-                LastClosePrice = Convert.ToDecimal(latestTick.Value.C[0]),
-                LastCloseLotVolume = Convert.ToDecimal(latestTick.Value.C[1]),
+                LastClosePrice = Convert.ToDecimal(latestTick.Value.C[0], CultureInfo.InvariantCulture),
+                LastCloseLotVolume = Convert.ToDecimal(latestTick.Value.C[1], CultureInfo.InvariantCulture),
 
-                VolumeToday = Convert.ToDecimal(latestTick.Value.V[0]),
-                VolumeLast24Hours = Convert.ToDecimal(latestTick.Value.V[1]),
+                VolumeToday = Convert.ToDecimal(latestTick.Value.V[0], CultureInfo.InvariantCulture),
+                VolumeLast24Hours = Convert.ToDecimal(latestTick.Value.V[1], CultureInfo.InvariantCulture),
 
-                PriceToday = Convert.ToDecimal(latestTick.Value.P[0]),
-                PriceLast24Hours = Convert.ToDecimal(latestTick.Value.P[1]),
+                PriceToday = Convert.ToDecimal(latestTick.Value.P[0], CultureInfo.InvariantCulture),
+                PriceLast24Hours = Convert.ToDecimal(latestTick.Value.P[1], CultureInfo.InvariantCulture),
 
                 NumTradesToday = Convert.ToInt64(latestTick.Value.T[0]),
                 NumTradesLast24Hours = Convert.ToInt64(latestTick.Value.T[1]),
 
-                LowToday = Convert.ToDecimal(latestTick.Value.L[0]),
-                LowLast24Hours = Convert.ToDecimal(latestTick.Value.L[1]),
+                LowToday = Convert.ToDecimal(latestTick.Value.L[0], CultureInfo.InvariantCulture),
+                LowLast24Hours = Convert.ToDecimal(latestTick.Value.L[1], CultureInfo.InvariantCulture),
 
-                HighToday = Convert.ToDecimal(latestTick.Value.H[0]),
-                HighLast24Hours = Convert.ToDecimal(latestTick.Value.H[1]),
+                HighToday = Convert.ToDecimal(latestTick.Value.H[0], CultureInfo.InvariantCulture),
+                HighLast24Hours = Convert.ToDecimal(latestTick.Value.H[1], CultureInfo.InvariantCulture),
 
-                OpenToday = Convert.ToDecimal(latestTick.Value.O),
+                OpenToday = Convert.ToDecimal(latestTick.Value.O, CultureInfo.InvariantCulture),
             };
         }
 
@@ -304,9 +305,9 @@ namespace MITEVEX.Engine.Exchanges.KrakenSpot
             // Row layout: price, volume, time, side, order type, misc, trade id.
             result.Trades[0] = new KrakenSpotTradeValues
             {
-                Price = Convert.ToDecimal(v[0]),
-                Volume = Convert.ToDecimal(v[1]),
-                Time = Convert.ToDecimal(v[2]),
+                Price = Convert.ToDecimal(v[0], CultureInfo.InvariantCulture),
+                Volume = Convert.ToDecimal(v[1], CultureInfo.InvariantCulture),
+                Time = Convert.ToDecimal(v[2], CultureInfo.InvariantCulture),
                 Side = v[3],
                 OrderType = v[4],
                 Misc = v[5],
