@@ -805,14 +805,14 @@ namespace MITEVEX.Engine.Exchanges.KrakenSpot
             {
                 if(i < obs.Offers.Count)
                 {
-                    string price = obs.Offers[i].Price.ToString().Replace(".", "").TrimStart(new[] { '0' });
-                    string size = obs.Offers[i].Size.ToString().Replace(".", "").TrimStart(new[] { '0' });
+                    string price = Convert.ToString(obs.Offers[i].Price, System.Globalization.CultureInfo.InvariantCulture).Replace(".", "").TrimStart(new[] { '0' });
+                    string size = obs.Offers[i].Size.ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(".", "").TrimStart(new[] { '0' });
                     asks += price + size;
                 }
                 if(i < obs.Bids.Count)
                 {
-                    string price = obs.Bids[i].Price.ToString().Replace(".", "").TrimStart(new[] { '0' });
-                    string size = obs.Bids[i].Size.ToString().Replace(".", "").TrimStart(new[] { '0' });
+                    string price = Convert.ToString(obs.Bids[i].Price, System.Globalization.CultureInfo.InvariantCulture).Replace(".", "").TrimStart(new[] { '0' });
+                    string size = obs.Bids[i].Size.ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(".", "").TrimStart(new[] { '0' });
                     bids += price + size;
                 }
             }
