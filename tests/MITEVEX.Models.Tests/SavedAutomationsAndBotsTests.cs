@@ -4,6 +4,7 @@ using MITEVEX.Models.DTO.Algo.Bots.Legs;
 using MITEVEX.Models.DTO.Algo.Bots.Spreader;
 using MITEVEX.Models.DTO.Algo.Bots.Spreader.Legs;
 using MITEVEX.Models.DTO.Private;
+using MITEVEX.Models.EngineModels.Algos.Bots;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.Automations;
 using MITEVEX.Models.EngineModels.Automations.Actions;
@@ -88,5 +89,18 @@ public class SavedAutomationsAndBotsTests
         Assert.Equal(-5m, spreader.SpreadAtWhichToBuyTakerTakerInBps);
         Assert.Equal(2m, Assert.IsType<AnchorLegParameterDTO>(spreader.BotLegParameters[anchor.BotLegGuid]).Multiplier);
         Assert.IsType<BotLegParameterDTO>(spreader.BotLegParameters[contra.BotLegGuid]);
+    }
+
+    [Fact]
+    public void A_failed_bot_creation_is_sent_with_its_error_message()
+    {
+        Exception thrown;
+        try { throw new InvalidOperationException("The contra leg is missing."); }
+        catch (Exception ex) { thrown = ex; }
+
+        var read = SWSerializer.Deserialize<BotCreationFeedback>(SWSerializer.Serialize(new BotCreationFeedback(thrown)))!;
+
+        Assert.False(read.Success);
+        Assert.Equal("The contra leg is missing.", read.Exception.Message);
     }
 }
