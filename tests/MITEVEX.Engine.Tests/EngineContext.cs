@@ -66,6 +66,8 @@ public sealed class EngineContext : IAsyncDisposable
 
     public T Get<T>() where T : notnull => _services.GetRequiredService<T>();
 
+    public Task StopSignInServiceAsync() => _signInService.StopAsync();
+
     public static Device NewDevice() => new() { DeviceIdHash = Guid.NewGuid().ToString("N"), Components = new DeviceComponents() };
 
     /// <summary>

@@ -27,6 +27,22 @@ public class TokenTests
     }
 
     [Fact]
+    public async Task FailedRefreshKeepsTheStillValidToken()
+    {
+        await using var engine = await EngineContext.StartAsync("--token-minutes", "10");
+        var secret = engine.AddAuthenticatorUser("ada@example.com");
+        var webService = engine.Get<SW_WebService>();
+        await engine.Get<IUserService>().Login("ada@example.com", EngineContext.CurrentCode(secret), EngineContext.NewDevice());
+        var token = webService.AccessToken!;
+        await engine.StopSignInServiceAsync();
+
+        await webService.CheckTokenExpiry();
+
+        Assert.Equal(token, webService.AccessToken);
+        Assert.Equal(0, engine.ReAuthentication.Requests);
+    }
+
+    [Fact]
     public async Task ExpiredTokenIsRefusedAndSignInIsAskedFor()
     {
         await using var engine = await EngineContext.StartAsync("--token-minutes", "0.02");
