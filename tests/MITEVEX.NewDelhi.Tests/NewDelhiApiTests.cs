@@ -252,6 +252,19 @@ public class NewDelhiApiTests : IClassFixture<NewDelhiHostFixture>
         Assert.NotEmpty(book.Bids);
     }
 
+    [Fact]
+    public async Task A_WebSocket_message_sent_in_two_frames_is_read_whole()
+    {
+        using var socket = new ClientWebSocket();
+        await socket.ConnectAsync(new UriBuilder(new Uri(_host.Host.BaseAddress!, "ws")) { Scheme = "ws" }.Uri, CancellationToken.None);
+        var ping = Encoding.UTF8.GetBytes(SWSerializer.SerializeIgnoreNull(new SWSocketMessage { PingPong = "ping" }));
+        await socket.SendAsync(ping.AsMemory(0, 5), WebSocketMessageType.Text, false, CancellationToken.None);
+        await socket.SendAsync(ping.AsMemory(5), WebSocketMessageType.Text, true, CancellationToken.None);
+
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        Assert.Equal("pong", (await Receive(socket, timeout.Token)).PingPong);
+    }
+
     private static async Task<SWSocketMessage> Receive(ClientWebSocket socket, CancellationToken cancellationToken)
     {
         var buffer = new byte[1 << 16];
