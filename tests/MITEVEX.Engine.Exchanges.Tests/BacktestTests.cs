@@ -1,3 +1,4 @@
+using System.Globalization;
 using MITEVEX.Engine.Credentials;
 using MITEVEX.Engine.Exchanges.BacktestingExchange;
 using MITEVEX.Engine.Models.Private;
@@ -56,5 +57,31 @@ public class BacktestTests
         Assert.Equal(exchange.TradeRMultiples.Sum(t => t.RMultiple), feedback.SummaryStats.Single(s => s.Name == "Sum").Value);
         Assert.Equal(0.5m, feedback.SummaryStats.Single(s => s.Name == "Winning %").Value);
         exchange.Dispose();
+    }
+
+    /// <summary>
+    /// A run with no days scores zeros, and under a culture that writes decimal commas the row
+    /// still has one value under each heading.
+    /// </summary>
+    [Fact]
+    public void A_run_with_no_days_scores_zeros_and_a_comma_culture_keeps_the_row_in_its_columns()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            var empty = new BacktestFeedback();
+            empty.SetDailyRMultiples(new List<DailyRMultipleReturn>());
+            Assert.All(empty.SummaryStats, s => Assert.Equal(0m, s.Value));
+
+            var feedback = new BacktestFeedback();
+            feedback.SetupParameters(new { StopLossPercentage = 0.02m });
+            feedback.SetDailyRMultiples(new List<DailyRMultipleReturn> { new(new DateTime(2024, 1, 1), 1.5m), new(new DateTime(2024, 1, 2), -0.5m) });
+            Assert.Equal(feedback.GetHeaderRow().Split(',').Length, feedback.GetPayload().Split(',').Length);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }
