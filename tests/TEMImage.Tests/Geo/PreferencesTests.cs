@@ -100,4 +100,25 @@ public class PreferencesTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    [Fact]
+    public void An_enum_preference_set_on_its_own_is_saved_to_the_preferences_file()
+    {
+        var folder = Directory.CreateTempSubdirectory("temimage-prefs-").FullName;
+        var path = Path.Combine(folder, "preferences.json");
+        try
+        {
+            var features = new[] { new RegisteredFeatureSetting<MapPreferencesSettings>(NullLogger<RegisteredFeatureSetting<MapPreferencesSettings>>.Instance) };
+            var settings = new ApplicationSettingService(path, NullLogger<ApplicationSettingService>.Instance, features);
+            settings.RegisterFeatureSetting<MapPreferencesSettings>()
+                .GetSubSetting(nameof(MapPreferencesSettings.RulerDistanceUnit), typeof(RulerDistanceUnit)).Value = RulerDistanceUnit.Feet;
+
+            var reopened = new ApplicationSettingService(path, NullLogger<ApplicationSettingService>.Instance, features);
+            Assert.Equal(RulerDistanceUnit.Feet, reopened.RegisterFeatureSetting<MapPreferencesSettings>().Value.RulerDistanceUnit);
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
