@@ -25,8 +25,12 @@ public partial class MenuItemViewModel : ViewModelBase, IComparable, IMenuItemVi
         if (x?.Header is string xString && y?.Header is string yString)
             return string.Compare(xString, yString, StringComparison.Ordinal);
         
-        // Mixed or non-string headers use the default comparer. A null header sorts first, and it
-        // throws when neither header is IComparable.
+        // Two non-null headers of different types, or that are not comparable, compare by their
+        // text ordinally. The rest use the default comparer, where a null header sorts first.
+        if (x?.Header is { } xHeader && y?.Header is { } yHeader
+            && (xHeader.GetType() != yHeader.GetType() || xHeader is not IComparable))
+            return string.Compare(xHeader.ToString(), yHeader.ToString(), StringComparison.Ordinal);
+
         return Comparer<object?>.Default.Compare(x?.Header, y?.Header);
     }
 
