@@ -1,6 +1,8 @@
 using Avalonia.Headless.XUnit;
 using Dock.Model.Core;
+using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels.Dashboards;
+using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
 
 namespace MITEVEX.Core.ViewModels.Tests;
 
@@ -108,5 +110,65 @@ public class DashboardTests
         Assert.Equal([["Alpha", "Beta"]], TabGroups(dashboard));
         Assert.False(dashboard.IsLayoutDivergedFromTemplate);
         Assert.Equal(["initialize", "start", "stop"], beta.Content!.Calls);
+    }
+
+    [AvaloniaFact]
+    public async Task A_placeholder_reordered_inside_the_flyout_stays_a_placeholder()
+    {
+        var dashboard = await Dashboards.OpenAsync(Dashboards.CreateServices(NewFolder()));
+        dashboard.PrepareAddWidgetsFlyout();
+        dashboard.AddWidgetsFlyout.InUseWidgets.Single().RemoveWidgetCommand.Execute(null);
+        var offered = (IDock)((IDock)dashboard.AddWidgetsFlyout.Layout).ActiveDockable!;
+        await Dashboards.Until(() => offered.VisibleDockables!.Count == 2);
+
+        var (first, second) = (offered.VisibleDockables![0], offered.VisibleDockables[1]);
+        dashboard.Factory.MoveDockable(offered, offered, first, second);
+        for (var i = 0; i < 20; i++)
+        {
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            await Task.Delay(10);
+        }
+
+        Assert.All(offered.VisibleDockables!, d => Assert.IsAssignableFrom<WidgetInfoViewModel>(d));
+        Assert.Empty(dashboard.AddWidgetsFlyout.InUseWidgets);
+    }
+
+    /// <summary>
+    /// An overlay that answers No to every question it shows.
+    /// </summary>
+    private sealed class AnswersNo : IOverlayDialogService
+    {
+        public bool DismissDialogOnOutsideClick { get; set; }
+        public bool DismissDialogOnEscape { get; set; }
+        public bool DismissDialogOnWindowDeactivated { get; set; }
+
+        public IDisposable Show(object content)
+        {
+            ((GenericDialogViewModel)content).Close(DialogResult.No);
+            return System.Reactive.Disposables.Disposable.Empty;
+        }
+
+        public void Close()
+        {
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Answering_no_to_saving_a_diverged_layout_discards_it_and_restores_the_template()
+    {
+        var dashboard = await Dashboards.OpenAsync(Dashboards.CreateServices(NewFolder()), canUseLayoutTemplates: true);
+        var beta = await AddBetaBesideAlphaAsync(dashboard);
+        dashboard.SaveLayoutCommand.Execute(null);
+        await Dashboards.Until(() => dashboard.SelectedLayoutName == "New Template");
+        var template = dashboard.TemplateSelector.Templates.Single(t => t.Name == "New Template");
+        template.EditCompleteCommand.Execute(null);
+        MoveToNewGroup(dashboard, beta, DockOperation.Bottom);
+        ((IServiceTarget)dashboard).RegisterService(typeof(IOverlayDialogService), new AnswersNo(), OverlayScope.Local);
+
+        dashboard.TemplateSelector.SpecificItemCommand.Execute(template);
+        await Dashboards.Until(() => TabGroups(dashboard).Length == 1);
+
+        Assert.Equal([["Alpha", "Beta"]], TabGroups(dashboard));
+        Assert.False(dashboard.IsLayoutDivergedFromTemplate);
     }
 }
