@@ -86,8 +86,8 @@ namespace MITEVEX.Core.Utilities
             Math.Ceiling((value ?? 0) / nearestValue) * nearestValue;
 
         /// <summary>
-        /// Null stays null; a null or zero step leaves the value as it is. The value is rounded to
-        /// the nearest whole step.
+        /// Null stays null; a null or zero step leaves the value as it is. The value is rounded
+        /// down to a whole step.
         /// </summary>
         public static decimal? RoundValueDownToStepSize(decimal? value, decimal? stepSize)
         {
@@ -95,7 +95,7 @@ namespace MITEVEX.Core.Utilities
                 return null;
             if (stepSize == null || stepSize == 0)
                 return value;
-            return Math.Round(value.Value / stepSize.Value, 0) * stepSize.Value;
+            return Math.Floor(value.Value / stepSize.Value) * stepSize.Value;
         }
 
         /// <summary>

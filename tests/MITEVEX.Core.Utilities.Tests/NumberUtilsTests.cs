@@ -17,6 +17,7 @@ public class NumberUtilsTests
     public void Exchange_limits_snap_to_the_step_and_a_missing_step_leaves_them()
     {
         Assert.Equal(12.5m, NumberUtils.RoundValueDownToStepSize(12.54m, 0.5m));
+        Assert.Equal(12.5m, NumberUtils.RoundValueDownToStepSize(12.94m, 0.5m));
         Assert.Equal(12.54m, NumberUtils.RoundValueDownToStepSize(12.54m, 0m));
         Assert.Null(NumberUtils.RoundValueDownToStepSize(null, 0.5m));
         Assert.Equal(1.2m, NumberUtils.RoundDownToNearestValue(1.29m, 0.1m));
