@@ -65,25 +65,10 @@ namespace MITEVEX.Engine.Exchanges
                 var newCallBacks = new ConcurrentHashSet<Func<T, Task>>() { callBack };
                 // GetOrAdd returns our new set only when no set existed, so the reference check
                 // below tells whether this call created the key.
-                var callBacks = subscriberDictionary.GetOrAdd(symbolExchange, newCallBacks);
-                // A set that an unsubscribe has emptied and removed is not joined; look up again.
-                while (newCallBacks != callBacks)
-                {
-                    lock (callBacks)
-                    {
-                        if (subscriberDictionary.TryGetValue(symbolExchange, out var current) && current == callBacks)
-                        {
-                            callBacks.Add(callBack);
-                            break;
-                        }
-                    }
-                    callBacks = subscriberDictionary.GetOrAdd(symbolExchange, newCallBacks);
-                }
+                var callBacks = JoinSubscribers(subscriberDictionary, symbolExchange, newCallBacks, callBack);
 
                 if (newCallBacks != callBacks)
                 {
-                    // ConcurrentHashSet ignores duplicates, so subscribing the same delegate twice
-                    // leaves one entry. One unsubscribe then removes it.
                     if (dataDictionary != null)
                     {
                         if (dataDictionary.TryGetValue(symbolExchange, out var data))
@@ -127,18 +112,9 @@ namespace MITEVEX.Engine.Exchanges
                 // untouched.
                 if (callBacks.Contains(callBack))
                 {
-                    var removedLast = false;
-                    lock (callBacks)
-                    {
-                        // Only the removal that empties the set unsubscribes the websocket topic and
-                        // drops the cached value.
-                        if (callBacks.TryRemove(callBack) && callBacks.Count == 0)
-                        {
-                            subscriberDictionary.TryRemove(symbolExchange, out var dummyHash);
-                            removedLast = true;
-                        }
-                    }
-                    if (removedLast)
+                    // Only the removal that empties the set unsubscribes the websocket topic and
+                    // drops the cached value.
+                    if (LeaveSubscribers(subscriberDictionary, symbolExchange, callBacks, callBack))
                     {
                         if (websocketSubscriptionMethod != null)
                         {
@@ -167,19 +143,7 @@ namespace MITEVEX.Engine.Exchanges
             if (subscribeType == SWSubscribeType.Subscribe)
             {
                 var newCallBacks = new ConcurrentHashSet<Func<List<T>, Task>>() { callBack };
-                var callBacks = subscriberDictionary.GetOrAdd(symbolExchange, newCallBacks);
-                while (newCallBacks != callBacks)
-                {
-                    lock (callBacks)
-                    {
-                        if (subscriberDictionary.TryGetValue(symbolExchange, out var current) && current == callBacks)
-                        {
-                            callBacks.Add(callBack);
-                            break;
-                        }
-                    }
-                    callBacks = subscriberDictionary.GetOrAdd(symbolExchange, newCallBacks);
-                }
+                var callBacks = JoinSubscribers(subscriberDictionary, symbolExchange, newCallBacks, callBack);
 
                 if (newCallBacks != callBacks)
                 {
@@ -218,16 +182,7 @@ namespace MITEVEX.Engine.Exchanges
 
                 if (callBacks.Contains(callBack))
                 {
-                    var removedLast = false;
-                    lock (callBacks)
-                    {
-                        if (callBacks.TryRemove(callBack) && callBacks.Count == 0)
-                        {
-                            subscriberDictionary.TryRemove(symbolExchange, out var dummyHash);
-                            removedLast = true;
-                        }
-                    }
-                    if (removedLast)
+                    if (LeaveSubscribers(subscriberDictionary, symbolExchange, callBacks, callBack))
                     {
                         if (websocketSubscriptionMethod != null)
                         {
@@ -257,19 +212,7 @@ namespace MITEVEX.Engine.Exchanges
             if (subscribeType == SWSubscribeType.Subscribe)
             {
                 var newCallBacks = new ConcurrentHashSet<Func<T, Task>>() { callBack };
-                var callBacks = subscriberDictionary.GetOrAdd(exchangeCandleSubscription, newCallBacks);
-                while (newCallBacks != callBacks)
-                {
-                    lock (callBacks)
-                    {
-                        if (subscriberDictionary.TryGetValue(exchangeCandleSubscription, out var current) && current == callBacks)
-                        {
-                            callBacks.Add(callBack);
-                            break;
-                        }
-                    }
-                    callBacks = subscriberDictionary.GetOrAdd(exchangeCandleSubscription, newCallBacks);
-                }
+                var callBacks = JoinSubscribers(subscriberDictionary, exchangeCandleSubscription, newCallBacks, callBack);
 
                 if (newCallBacks != callBacks)
                 {
@@ -304,16 +247,7 @@ namespace MITEVEX.Engine.Exchanges
 
                 if (callBacks.Contains(callBack))
                 {
-                    var removedLast = false;
-                    lock (callBacks)
-                    {
-                        if (callBacks.TryRemove(callBack) && callBacks.Count == 0)
-                        {
-                            subscriberDictionary.TryRemove(exchangeCandleSubscription, out var dummyHash);
-                            removedLast = true;
-                        }
-                    }
-                    if (removedLast)
+                    if (LeaveSubscribers(subscriberDictionary, exchangeCandleSubscription, callBacks, callBack))
                     {
                         if (websocketSubscriptionMethod != null)
                         {
@@ -323,6 +257,52 @@ namespace MITEVEX.Engine.Exchanges
                         }
                     }
                 }
+            }
+        }
+        /// <summary>
+        /// Adds the callback to the key's set and returns that set, or the new set itself when
+        /// this call created the key. A set that an unsubscribe has emptied and removed is not
+        /// joined; the key is looked up again. ConcurrentHashSet ignores duplicates, so subscribing
+        /// the same delegate twice leaves one entry, and one unsubscribe then removes it.
+        /// </summary>
+        private static ConcurrentHashSet<TCallBack> JoinSubscribers<TKey, TCallBack>(SWConcDictionary<TKey, ConcurrentHashSet<TCallBack>> subscriberDictionary,
+                                                                                     TKey key,
+                                                                                     ConcurrentHashSet<TCallBack> newCallBacks,
+                                                                                     TCallBack callBack) where TKey : notnull
+        {
+            var callBacks = subscriberDictionary.GetOrAdd(key, newCallBacks);
+            while (newCallBacks != callBacks)
+            {
+                lock (callBacks)
+                {
+                    if (subscriberDictionary.TryGetValue(key, out var current) && current == callBacks)
+                    {
+                        callBacks.Add(callBack);
+                        break;
+                    }
+                }
+                callBacks = subscriberDictionary.GetOrAdd(key, newCallBacks);
+            }
+            return callBacks;
+        }
+
+        /// <summary>
+        /// Removes the callback from the key's set; true only for the removal that empties the set,
+        /// which also drops the key.
+        /// </summary>
+        private static bool LeaveSubscribers<TKey, TCallBack>(SWConcDictionary<TKey, ConcurrentHashSet<TCallBack>> subscriberDictionary,
+                                                              TKey key,
+                                                              ConcurrentHashSet<TCallBack> callBacks,
+                                                              TCallBack callBack) where TKey : notnull
+        {
+            lock (callBacks)
+            {
+                if (callBacks.TryRemove(callBack) && callBacks.Count == 0)
+                {
+                    subscriberDictionary.TryRemove(key, out _);
+                    return true;
+                }
+                return false;
             }
         }
         /// <summary>
