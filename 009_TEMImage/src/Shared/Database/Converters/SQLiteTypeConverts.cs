@@ -286,7 +286,6 @@ namespace TEMImage.Shared.Database.Converters
                 }
 
                 if (genericTypeDef == typeof(List<>)
-                || genericTypeDef == typeof(System.Numerics.Vector<>)
                 || genericTypeDef == typeof(Dictionary<,>)
                 )
                 {

@@ -810,6 +810,17 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
 
     public TracedSemaphoreSlim GetDbLock(Type tableType) => _tableLocks[tableType];
 
+    /// <summary>
+    /// Waits for a table's lock; a timeout throws instead of running the statement unlocked.
+    /// </summary>
+    private void WaitTableLock(Type tableType, int timeoutMs)
+    {
+        if (!_tableLocks[tableType].Wait(timeoutMs))
+        {
+            throw new DatabaseTimeoutException();
+        }
+    }
+
     private void NotifyAll(int timeoutMs = -1)
     {
         foreach (var tableType in _tables)
@@ -1023,10 +1034,7 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
     {
         using var cmd = GenerateInsertCommand(model);
         int rowsUpdate = 0;
-        if (!_tableLocks[model.GetType()].Wait(timeoutMs))
-        {
-            throw new DatabaseTimeoutException();
-        }
+        WaitTableLock(model.GetType(), timeoutMs);
         try
         {
             rowsUpdate = cmd.ExecuteNonQuery();
@@ -1226,10 +1234,7 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
         // GenerateInsertOrReplaceCommand above.
         using var cmd = TEMImage.Shared.Database.Commands.Generator.GenerateInsertOrReplaceCommand(model, _connection!);
         int rowsUpdate = 0;
-        if (!_tableLocks[typeof(T)].Wait(timeoutMs))
-        {
-            throw new DatabaseTimeoutException();
-        }
+        WaitTableLock(typeof(T), timeoutMs);
         try
         {
             rowsUpdate = cmd.ExecuteNonQuery();
@@ -1325,10 +1330,7 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
         using var cmd = GenerateUpdateCommand<T>(predicate, updates);
 
         int rowsUpdate = 0;
-        if (!_tableLocks[typeof(T)].Wait(timeoutMs))
-        {
-            throw new DatabaseTimeoutException();
-        }
+        WaitTableLock(typeof(T), timeoutMs);
         try
         {
             rowsUpdate = cmd.ExecuteNonQuery();
@@ -1524,10 +1526,7 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
         using var cmd = GenerateUpdateCommand(model);
         int rowsUpdate = 0;
 
-        if (!_tableLocks[typeof(T)].Wait(timeoutMs))
-        {
-            throw new DatabaseTimeoutException();
-        }
+        WaitTableLock(typeof(T), timeoutMs);
         try
         {
             rowsUpdate = cmd.ExecuteNonQuery();
@@ -1602,10 +1601,7 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
     {
         using var cmd = GenerateDeleteCommand(model);
         int rowsUpdate = 0;
-        if (!_tableLocks[typeof(T)].Wait(timeoutMs))
-        {
-            throw new DatabaseTimeoutException();
-        }
+        WaitTableLock(typeof(T), timeoutMs);
         try
         {
             rowsUpdate = cmd.ExecuteNonQuery();
@@ -1679,10 +1675,7 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
     {
         using var cmd = GenerateDeleteCommand(predicate);
         int rowsUpdate = 0;
-        if (!_tableLocks[typeof(T)].Wait(timeoutMs))
-        {
-            throw new DatabaseTimeoutException();
-        }
+        WaitTableLock(typeof(T), timeoutMs);
         try
         {
             rowsUpdate = cmd.ExecuteNonQuery();
@@ -1790,10 +1783,7 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
     public void CreateTable<T>(int timeoutMs = -1)
     {
         using var cmd = GenerateCreateTableCommand<T>();
-        if (!_tableLocks[typeof(T)].Wait(timeoutMs))
-        {
-            throw new DatabaseTimeoutException();
-        }
+        WaitTableLock(typeof(T), timeoutMs);
         try
         {
             cmd.ExecuteNonQuery();
@@ -1859,10 +1849,7 @@ public partial class SQLiteDatabaseService<D> : ITransactionable, IDbConnectionH
     public void CreateTable(Type tableType, int timeoutMs = -1)
     {
         using var cmd = GenerateCreateTableCommand(tableType);
-        if (!_tableLocks[tableType].Wait(timeoutMs))
-        {
-            throw new DatabaseTimeoutException();
-        }
+        WaitTableLock(tableType, timeoutMs);
         try
         {
             cmd.ExecuteNonQuery();
