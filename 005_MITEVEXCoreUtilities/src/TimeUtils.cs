@@ -15,15 +15,11 @@ namespace MITEVEX.Core.Utilities
         {
             // For example, 1500 gives 1970-01-01 00:00:01.500. Negative values give dates before
             // 1970.
-            var dateTime = new DateTime(1970, 1, 1).AddMilliseconds(milliseconds);
-
-            return dateTime;
+            return new DateTime(1970, 1, 1).AddMilliseconds(milliseconds);
         }
         public static DateTime DateTimeFromSeconds(long seconds)
         {
-            var dateTime = new DateTime(1970, 1, 1).AddSeconds(seconds);
-
-            return dateTime;
+            return new DateTime(1970, 1, 1).AddSeconds(seconds);
         }
         public static DateTime GetAverageDateTime(DateTime one, DateTime two)
         {
@@ -44,8 +40,6 @@ namespace MITEVEX.Core.Utilities
 
         public static DateTime GetAverageDateTime(DateTime one, DateTime two, DateTime three)
         {
-            var resultDateTime = DateTime.MinValue;
-
             var millisecondsOne = TimeUtils.MillisecondsFromDateTimeUTC(one);
             var millisecondsTwo = TimeUtils.MillisecondsFromDateTimeUTC(two);
             var millisecondsThree = TimeUtils.MillisecondsFromDateTimeUTC(three);
@@ -99,14 +93,12 @@ namespace MITEVEX.Core.Utilities
         {
             // DateTime subtraction ignores Kind, so a local time is treated as UTC.
             // Convert.ToInt64 rounds the fraction to the nearest whole number.
-            Int64 retVal = Convert.ToInt64((dateTimeUTC - new DateTime(1970, 1, 1)).TotalMilliseconds);
-            return retVal;
+            return Convert.ToInt64((dateTimeUTC - new DateTime(1970, 1, 1)).TotalMilliseconds);
         }
 
         public static Int64 SecondsFromDateTimeUTC(DateTime dateTimeUTC)
         {
-            Int64 retVal = Convert.ToInt64((dateTimeUTC - new DateTime(1970, 1, 1)).TotalSeconds);
-            return retVal;
+            return Convert.ToInt64((dateTimeUTC - new DateTime(1970, 1, 1)).TotalSeconds);
         }
     }
 }
