@@ -88,8 +88,8 @@ namespace MITEVEX.Models
                 Interval.TwoDays => 2 * TimeSpan.TicksPerDay,
                 Interval.ThreeDays => 3 * TimeSpan.TicksPerDay,
                 Interval.OneWeek => 7 * TimeSpan.TicksPerDay,
-                Interval.OneMonth => (long)(30 * TimeSpan.TicksPerDay),
-                Interval.ThreeMonths => (long)(90 * TimeSpan.TicksPerDay),
+                Interval.OneMonth => 30 * TimeSpan.TicksPerDay,
+                Interval.ThreeMonths => 90 * TimeSpan.TicksPerDay,
                 _ => throw new ArgumentOutOfRangeException(nameof(interval), interval, "Unknown interval."),
             };
         }
