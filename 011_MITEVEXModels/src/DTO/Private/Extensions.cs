@@ -25,9 +25,7 @@ namespace MITEVEX.Models.DTO.Private
 
         public static string ToToastString(this ISWFill swFill)
         {
-            string toastString = $"{swFill.BuySell.ToString()} {Math.Abs(swFill.FilledQuantity)} {swFill.QuantityExchangeUnit} of {swFill.SymbolExchange} on {swFill.ExchangeName.ToString()}";
-
-            return toastString;
+            return $"{swFill.BuySell.ToString()} {Math.Abs(swFill.FilledQuantity)} {swFill.QuantityExchangeUnit} of {swFill.SymbolExchange} on {swFill.ExchangeName.ToString()}";
         }
 
         public static string GetCurrencyString(this IAccountInstrument ai, CurrencyType currencyType)

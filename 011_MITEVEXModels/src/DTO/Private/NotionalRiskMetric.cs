@@ -58,9 +58,7 @@ namespace MITEVEX.Models.DTO.Private
         /// </summary>
         public decimal MaxValue()
         {
-            var max = new List<decimal>() { DerivativeNotional, SpotWalletBalance, StableCoinWalletBalance, FiatWalletBalance, UPnL }.Max();
-
-            return max;
+            return new List<decimal>() { DerivativeNotional, SpotWalletBalance, StableCoinWalletBalance, FiatWalletBalance, UPnL }.Max();
         }
     }
 }

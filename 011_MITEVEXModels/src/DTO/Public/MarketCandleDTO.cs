@@ -30,9 +30,7 @@ public record MarketCandleDTO : IMarketCandle, IGetDTO<MarketCandleDTO>
     public MarketCandleDTO GetDTO()
     {
         // The with expression makes a shallow member-wise copy.
-        MarketCandleDTO mfdto = this with { };
-
-        return mfdto;
+        return this with { };
     }
     #endregion
 }
