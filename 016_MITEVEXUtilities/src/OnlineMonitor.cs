@@ -588,8 +588,7 @@ namespace MITEVEX.Utilities
            // The result is 3 x average RTT, capped at 2000 and floored at 50 (200 for
            // Cloud_Carbonite). A 40 ms average gives 120, 1000 gives 2000, and 10 gives 50. A
            // missing average defaults to 300, which gives 900.
-           var cappedTime =  Math.Max(exchangeName == ExchangeName.Cloud_Carbonite ? 200 : 50, Math.Min(time, 2000));
-            return cappedTime;
+            return Math.Max(exchangeName == ExchangeName.Cloud_Carbonite ? 200 : 50, Math.Min(time, 2000));
         }
     }
 }

@@ -427,8 +427,7 @@ public abstract class DockFactoryBase : Factory
             if (this.FindDockable(LayoutRoot,
                     x => x is IDocumentDock) is IDocumentDock documentDock)
             {
-                var visibleCount = documentDock.VisibleDockables?.Count ?? 0;
-                return visibleCount;
+                return documentDock.VisibleDockables?.Count ?? 0;
             }
         }
 
