@@ -522,10 +522,10 @@ namespace MITEVEX.Utilities
         private async Task<Dictionary<string, PingReply>> RunPings()
         {
             Task<KeyValuePair<string, PingReply>>[] allPingTasks = new Task<KeyValuePair<string, PingReply>>[_hostNames.Count];
-            var hostNamesalist = _hostNames.Keys.ToList();
+            var hostNamesList = _hostNames.Keys.ToList();
             for (int i = 0; i < _hostNames.Count; i++)
             {
-                allPingTasks[i] = RunPing(hostNamesalist[i]);
+                allPingTasks[i] = RunPing(hostNamesList[i]);
             }
             // The keys come from _hostNames, so they are distinct and ToDictionary cannot hit a
             // duplicate.

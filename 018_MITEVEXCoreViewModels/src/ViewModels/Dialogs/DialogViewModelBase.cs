@@ -110,13 +110,13 @@ public class DialogViewModelBase<TResult>: DialogViewModelBase
         
         // An overlay has no close task of its own, so only Close ends the wait and removes the
         // overlay.
-        var overlayDispable = overlayDialogService.Show(this);
+        var overlayDisposable = overlayDialogService.Show(this);
 
         OnShow();
 
         var result =  await _taskCompletionSource.Task;
   
-        overlayDispable.Dispose();
+        overlayDisposable.Dispose();
 
         OnClose(); 
 

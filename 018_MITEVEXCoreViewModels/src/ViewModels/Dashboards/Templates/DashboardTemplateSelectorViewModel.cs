@@ -114,8 +114,8 @@ public sealed partial class DashboardTemplateSelectorViewModel : ViewModelBase, 
             foreach (var builtInItemInfo in builtInTemplates)
             {
                 var builtInTemplate = new DashboardTemplateSelectorItemViewModel(new DashboardTemplateViewModelItem() { Id = builtInItemInfo.id, Name = builtInItemInfo.name, DashboardType = _dashboardType, IsFavourite = false }, saveTemplateCommand, newTemplateInEditCommand, 1, false) { IsBuiltIn = true, IsPinningEnabled = _isPinningEnabled };
-                var builtInTemplateSouce = Observable.Return(builtInTemplate).ToObservableChangeSet();
-                builtInSource = builtInSource.Merge(builtInTemplateSouce);
+                var builtInTemplateSource = Observable.Return(builtInTemplate).ToObservableChangeSet();
+                builtInSource = builtInSource.Merge(builtInTemplateSource);
             }
         }
 
