@@ -61,10 +61,7 @@ namespace MITEVEX.Models
             long intervalTicks = GetEstimatedTicks(interval);
 
             // Calculate the number of intervals by rounding up using ceiling.
-            int expectedCount = (int)((totalTicks + intervalTicks - 1) / intervalTicks);
-
-            // Return the calculated count, rounding up for partially filled intervals.
-            return expectedCount;
+            return (int)((totalTicks + intervalTicks - 1) / intervalTicks);
         }
 
         public static long GetEstimatedTicks(this Interval interval)
