@@ -13,7 +13,7 @@ public partial class LoadingDialogViewModel : ViewModelBase
     [ObservableProperty]
     public partial string Message { get; private set; }
 
-    private readonly CancellationTokenSource _cancelltionSource = new CancellationTokenSource();
+    private readonly CancellationTokenSource _cancellationSource = new CancellationTokenSource();
 
     private LoadingDialogViewModel(string message)
     {
@@ -38,7 +38,7 @@ public partial class LoadingDialogViewModel : ViewModelBase
             {
                 // The overlay stays until the token is cancelled. Any exception, including the
                 // cancellation raised by Hide, is ignored.
-                await overlayService.ShowMessage(null, loadingDialog, null, null, null, loadingDialog._cancelltionSource.Token);
+                await overlayService.ShowMessage(null, loadingDialog, null, null, null, loadingDialog._cancellationSource.Token);
 
             }
             catch (Exception)
@@ -67,7 +67,7 @@ public partial class LoadingDialogViewModel : ViewModelBase
     {
         // Cancelling removes the overlay. Call Hide only once: the source is disposed afterwards,
         // and a second cancel throws ObjectDisposedException.
-        await _cancelltionSource.CancelAsync();
-        _cancelltionSource.Dispose();
+        await _cancellationSource.CancelAsync();
+        _cancellationSource.Dispose();
     }
 }
