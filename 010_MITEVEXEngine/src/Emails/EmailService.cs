@@ -119,7 +119,7 @@ namespace MITEVEX.Engine.Emails
                 msg.AddHeader("X-Ixnoren-Log-Schema", "1");
                 msg.AddHeader("X-Ixnoren-Log-Type", LogSubmissionContract.TypeToken(submissionType.Value));
             }
-            msg.PlainTextContent = ((string)plainTextContent);
+            msg.PlainTextContent = plainTextContent;
             var response = await client.SendEmailAsync(msg);
 
             // Any non-success status, 413 included, triggers a second send with the zip
@@ -129,7 +129,7 @@ namespace MITEVEX.Engine.Emails
             {
 
                 // try again without zip files
-                msg.PlainTextContent = ((string)$"{plainTextContent} {Environment.NewLine} {Environment.NewLine} Send failed. Trying to remove all zip attachemnts and send again.");
+                msg.PlainTextContent = $"{plainTextContent} {Environment.NewLine} {Environment.NewLine} Send failed. Trying to remove all zip attachemnts and send again.";
                 // Attachments stays null when nothing was attached, hence the null-conditional.
                 // Matching is on the filename suffix, so "rest_logs.zip" is removed and plain log
                 // files are kept.

@@ -195,7 +195,7 @@ namespace MITEVEX.Engine.PC
 
                 if (OperatingSystem.IsMacOS())
                 {
-                    int count = (int)CpuNativeMethods.CPU_STATE_MAX;
+                    int count = CpuNativeMethods.CPU_STATE_MAX;
                     var ticks = new uint[CpuNativeMethods.CPU_STATE_MAX];
                     if (CpuNativeMethods.host_statistics(_macHostPort.Value, CpuNativeMethods.HOST_CPU_LOAD_INFO, ticks, ref count) != 0)
                         return false;

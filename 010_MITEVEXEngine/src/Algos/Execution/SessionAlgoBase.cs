@@ -1858,7 +1858,7 @@ namespace MITEVEX.Engine.Algos.Execution
 			{
 				maxQuantityInDefaultQuantityCurrency = await InstrumentHelper.GetMaximumQuantityWithSafetyMarginInDefaultQuantityCurrency(
 					_algosServicePackage.TheCurrencyConverter, _accountInstrumentAtCreation, orderType, timeInForce,
-					(decimal)estimatedFill.AveragePrice.Value);
+					estimatedFill.AveragePrice.Value);
 				return ExchangeUtils.SplitOrderIntoMultipleOrdersIfMaxQuantityIsExceeded(
 					placeOrder, maxQuantityInDefaultQuantityCurrency);
 			}
@@ -2061,7 +2061,7 @@ namespace MITEVEX.Engine.Algos.Execution
 						totalMakerFill = null;
 						break;
 					}
-					else if ((bool)fill.IsMaker)
+					else if (fill.IsMaker)
 					{
 						totalMakerFill += fill.FilledQuantity;
 					}

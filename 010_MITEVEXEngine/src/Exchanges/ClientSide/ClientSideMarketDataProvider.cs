@@ -43,7 +43,7 @@ public class ClientSideMarketDataProvider : MarketDataProviderBase, IClientSideP
     /// </summary>
     public override async Task Init()
     {
-        (_clientSidePublicSocket as IClientSidePublicBosSocket).RegisterPipeline(_bobId, this);
+        _clientSidePublicSocket.RegisterPipeline(_bobId, this);
         await _clientSidePublicSocket.Connect();
 
         await _clientSidePublicSocket.SubscribeToChannel(SWSubscribeType.Subscribe, _bobId, SWChannel.Hello);

@@ -660,7 +660,7 @@ namespace MITEVEX.Engine.Exchanges.HyperLiquid
             // The weight grows with the expected candle count, capped at 5,000, then divided by 60
             // using integer division. For example, a day of 1m candles is 1440 / 60 = 24, for a
             // total of 44; the cap gives at most 83 extra.
-            int additionalRateLimitWeight = (int)Math.Min(swInterval.GetExpectedResultCount(startTime, endTime), 5_000) / 60;
+            int additionalRateLimitWeight = Math.Min(swInterval.GetExpectedResultCount(startTime, endTime), 5_000) / 60;
 
             HyperliquidCandleRequest candleRequest = new HyperliquidCandleRequest()
             {

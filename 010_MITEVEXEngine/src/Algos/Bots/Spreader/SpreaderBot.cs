@@ -885,7 +885,7 @@ new()
 
             _userCurrencyAtCreation = _botServicePackage.EngineSettingsService.GetUserBaseCurrency();
 
-            var anchorLegParameter = (AnchorLegParameterDTO)parameters.BotLegParameters.Values.OfType<AnchorLegParameterDTO>().FirstOrDefault();
+            var anchorLegParameter = parameters.BotLegParameters.Values.OfType<AnchorLegParameterDTO>().FirstOrDefault();
 
             if (anchorLegParameter == default)
             {
@@ -991,7 +991,7 @@ new()
             throw new Exception("Bot parameters for spreader bot must be spreader specific");
 
 
-        var anchorLegParameter = (AnchorLegParameterDTO)prms.BotLegParameters.Values.OfType<AnchorLegParameterDTO>().FirstOrDefault();
+        var anchorLegParameter = prms.BotLegParameters.Values.OfType<AnchorLegParameterDTO>().FirstOrDefault();
 
         if (anchorLegParameter == default)
         {
