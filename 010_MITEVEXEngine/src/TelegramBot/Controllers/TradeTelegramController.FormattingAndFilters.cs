@@ -265,5 +265,5 @@ public sealed partial class TradeTelegramController : BaseTelegramController
     /// <summary>
     /// Eight items per page, with a minimum of one page: 17 gives 3 and 0 gives 1.
     /// </summary>
-    private static int PageCount(int count) => Math.Max(1, (int)Math.Ceiling(count / 8m));
+    private static int PageCount(int count) => Math.Max(1, (int)Math.Ceiling(count / (decimal)PageSize));
 }
