@@ -246,8 +246,7 @@ namespace MITEVEX.Engine.Exchanges
                         {
                             return null;
                         }
-                        var res = (swp.UnrealisedPnLSettlementCurrency / swp.MarginInitialSettlementCurrency);
-                        return res;
+                        return swp.UnrealisedPnLSettlementCurrency / swp.MarginInitialSettlementCurrency;
                     }
                 //Bitmex,Bitmex testnet:
                 //ROI = UPL / Margin Balance
@@ -258,8 +257,7 @@ namespace MITEVEX.Engine.Exchanges
                         {
                             return null;
                         }
-                        var res = (swp.UnrealisedPnLSettlementCurrency / swp.MarginTotalSettlementCurrency);
-                        return res;
+                        return swp.UnrealisedPnLSettlementCurrency / swp.MarginTotalSettlementCurrency;
                     }
                 //Ftx:
                 //Long: ((markprice / Entry Price) - 1) × leverage 
@@ -277,15 +275,13 @@ namespace MITEVEX.Engine.Exchanges
                         {
                             var divided = swp.MarkPriceQuoteCurrency / swp.EntryPriceQuoteCurrency;
                             var subtracted = divided - one;
-                            var res = subtracted * swp.Leverage;
-                            return res;
+                            return subtracted * swp.Leverage;
                         }
                         else
                         {
                             var divided = swp.MarkPriceQuoteCurrency / swp.EntryPriceQuoteCurrency;
                             var subtracted = one - divided;
-                            var res = subtracted * swp.Leverage;
-                            return res;
+                            return subtracted * swp.Leverage;
                         }
                     }
                 //default: use SWROM as ROI
@@ -299,8 +295,7 @@ namespace MITEVEX.Engine.Exchanges
                         {
                             return null;
                         }
-                        var res = (swp.UnrealisedPnLSettlementCurrency / swp.MarginTotalSettlementCurrency);
-                        return res;
+                        return swp.UnrealisedPnLSettlementCurrency / swp.MarginTotalSettlementCurrency;
                     }
             }
         }
