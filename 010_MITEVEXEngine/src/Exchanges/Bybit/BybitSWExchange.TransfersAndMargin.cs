@@ -376,9 +376,9 @@ public partial class BybitSWExchange : SWExchangeBase
             {
                 // Success is set true only when a transfer id comes back. Otherwise the feedback
                 // goes out with Success at its initial value.
-                var test = await _bybitPrivateExchange.CreateUniversalTransfer(ie);
+                var res = await _bybitPrivateExchange.CreateUniversalTransfer(ie);
 
-                if (!String.IsNullOrEmpty(test.TransferId))
+                if (!String.IsNullOrEmpty(res.TransferId))
                 {
                     transferFeedback.Success = true;
                 }
