@@ -746,8 +746,7 @@ namespace MITEVEX.Engine.Algos.Execution
 		#region Get Algo Overview
 		public AlgoOverview GetAlgoOverviewExHash()
 		{
-			var algoOverview = new AlgoOverview(this);
-			return algoOverview;
+			return new AlgoOverview(this);
 		}
 		#endregion
 
@@ -2625,8 +2624,7 @@ namespace MITEVEX.Engine.Algos.Execution
 					}
 				}
 
-				var finalReturn = initialBaseOrder;
-				return finalReturn;
+				return initialBaseOrder;
 			};
 
 			var randomClips = getRandom(sizeVariability, numberOfClips);
@@ -2922,8 +2920,7 @@ namespace MITEVEX.Engine.Algos.Execution
 
 			if (messagesChain.Any())
 			{
-				var combinedMessage = $"{typePrefix} " + string.Join(" -> ", messagesChain);
-				return combinedMessage;
+				return $"{typePrefix} " + string.Join(" -> ", messagesChain);
 			}
 
 			return $"{typePrefix} An error occurred during algorithm execution.";

@@ -232,9 +232,7 @@ namespace MITEVEX.Engine.Exchanges.ApiKeyHelpers
             // reach the query string unchanged.
             var txInfoEncoded = Uri.EscapeDataString(Convert.ToBase64String(Encoding.UTF8.GetBytes(signedApprove.TxInfo)));
             var messageToSignEncoded = Uri.EscapeDataString(Convert.ToBase64String(Encoding.UTF8.GetBytes(signedApprove.MessageToSign)));
-            var approveUrl = $"https://trading-portal.example/lighter-integrator?expectedAddress={account.L1Address}&accountIndex={accountIndex}&txInfo={txInfoEncoded}&txMessageToSign={messageToSignEncoded}";
-
-            return approveUrl;
+            return $"https://trading-portal.example/lighter-integrator?expectedAddress={account.L1Address}&accountIndex={accountIndex}&txInfo={txInfoEncoded}&txMessageToSign={messageToSignEncoded}";
         }
 
         /// <summary>

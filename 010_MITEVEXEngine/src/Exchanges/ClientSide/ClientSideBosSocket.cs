@@ -103,8 +103,7 @@ namespace MITEVEX.Engine.Exchanges.ClientSide
 
             StampOutgoingMessage(socketMessage);
 
-            var request = new ClientSideRequestBase(BosSocketRequestType.Ping, socketMessage);
-            return request;
+            return new ClientSideRequestBase(BosSocketRequestType.Ping, socketMessage);
         }
 
         /// <summary>
@@ -300,8 +299,7 @@ namespace MITEVEX.Engine.Exchanges.ClientSide
             var bosRequestType = (socketMessage.SubscriptionRequest is not null ? socketMessage.SubscriptionRequest.Subscribe : socketMessage.SubscriptionStatusRequest is true)
                                     ? BosSocketRequestType.Subscribe
                                     : BosSocketRequestType.UnSubscribe;
-            var request = new ClientSideRequestBase(bosRequestType, socketMessage);
-            return request;
+            return new ClientSideRequestBase(bosRequestType, socketMessage);
         }
 
         /// <summary>

@@ -52,8 +52,7 @@ public class ClientSideHttpRequestor: HttpRequestorBase
 
             // ResponseHeadersRead returns once headers arrive, so the body stays unread and the
             // caller owns the response. Only the request message is disposed here.
-            var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
-            return response;
+            return await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
         }
         finally
         {

@@ -454,8 +454,7 @@ public class ClientSideSWExchange : SWExchangeBase, IClientSidePrivatePipeline
     public override async Task<SWTradeFeedback?> CancelOrder(SWCancelOrder order)
     {
         var feedbackList = await CancelOrders([order]);
-        var feedback = feedbackList.FirstOrDefault();
-        return feedback;
+        return feedbackList.FirstOrDefault();
     }
 
     public override Task<List<SWTradeFeedback>> CancelOrders(List<SWCancelOrder> orders)

@@ -808,8 +808,7 @@ namespace MITEVEX.Engine.Exchanges.HTX
             // Fetches and parses every ticker to answer one symbol, which also refreshes the
             // cached prices for all others. Returns null when the symbol is not found.
             var info = await TryGetAllCurrencyConverterPricesForVolumeMapping();
-            var result = info.Where(x => x.SymbolSW == symbolSW).FirstOrDefault();
-            return result;
+            return info.Where(x => x.SymbolSW == symbolSW).FirstOrDefault();
         }
 
         /// <summary>

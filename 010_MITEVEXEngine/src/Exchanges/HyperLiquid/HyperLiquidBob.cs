@@ -756,8 +756,7 @@ public class HyperLiquidBob : Bob
 
         // The merged book is stamped with the newest snapshot time among the books used. If every
         // book was stale or empty, it is bootstrapped empty at DateTime.MinValue.
-        var updated = await orderBook.BootstrapOrderBookFromFullSnapShot(finalBids, finalOffers, latestUpdateUTC);
-        return updated;
+        return await orderBook.BootstrapOrderBookFromFullSnapShot(finalBids, finalOffers, latestUpdateUTC);
     }
 
     private async Task OnTrades(List<HyperLiquidTrade> trades)

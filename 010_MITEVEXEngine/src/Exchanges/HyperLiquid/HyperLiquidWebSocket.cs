@@ -392,9 +392,7 @@ namespace MITEVEX.Engine.Exchanges.HyperLiquid
 
             // Every '.' and '0' left after the helpers is stripped and the rest counted, so a
             // string "12.05" at this step gives 3.
-            var result = p.Replace(".", "").Replace("0", "").Length;
-
-            return result;
+            return p.Replace(".", "").Replace("0", "").Length;
         }
 
         /// <summary>

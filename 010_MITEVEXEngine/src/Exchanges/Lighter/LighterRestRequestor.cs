@@ -61,8 +61,7 @@ internal class LighterExplorerHttpRequestor : HttpRequestorBase
             AddHeadersToRequestIfPresent(request, qp);
             // ResponseHeadersRead returns as soon as the headers arrive. Disposing the request in
             // finally disposes its content, but the returned response stays with the caller.
-            var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
-            return response;
+            return await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
         }
         finally
         {

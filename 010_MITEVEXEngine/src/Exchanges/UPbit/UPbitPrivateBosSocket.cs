@@ -120,9 +120,7 @@ namespace MITEVEX.Engine.Exchanges.UPbit
 
             var token = new JwtSecurityToken(new JwtHeader(new Microsoft.IdentityModel.Tokens.SigningCredentials(new Microsoft.IdentityModel.Tokens.SymmetricSecurityKey(Encoding.Default.GetBytes(Key.Secret)), "HS256")), payload);
             var jwtToken = new JwtSecurityTokenHandler().WriteToken(token);
-            var authenticationToken = $"Bearer {jwtToken}";
-
-            return authenticationToken;
+            return $"Bearer {jwtToken}";
         }
 
         #endregion
