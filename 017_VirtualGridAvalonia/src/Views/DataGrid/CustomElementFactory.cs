@@ -80,7 +80,7 @@ internal class CustomElementFactory : TreeDataGridElementFactory
     {
         if (customCell.ColumnTypeInstance is ExpanderColumn expanderColumn)
         {
-            var columnHeader = (customCell as IColumnHeaderCell)?.ColumnHeader as ColumnHeaderViewModel;
+            var columnHeader = (customCell as IColumnHeaderCell)?.ColumnHeader;
             var copyColumnCell = IsGroupRow((customCell as IRowModelCell)?.RowModel);
             var dataRecycleKey = GetDataRecycleKey(customCell);
             
