@@ -182,9 +182,7 @@ public class ApplyColumnHeaderDragStyleClassBehavior : StyledElementBehavior<Tre
 
         IOrderedEnumerable<TreeDataGridColumnHeader> ordered = headers.OrderBy(x => x.Bounds.X);
 
-        TreeDataGridColumnHeader[] columnHeaders = ordered.ToArray();
-
-        return columnHeaders;
+        return ordered.ToArray();
     }
 
     private void UpdateDragOverClass(
