@@ -1,11 +1,11 @@
 using Avalonia.Controls;
-using GridLengthTt = VirtualGrid.Common.GridLength;
+using CommonGridLength = VirtualGrid.Common.GridLength;
 
 namespace VirtualGrid.Avalonia.TreeDataGridSupport;
 
 public static class GridLengthExtensions
 {
-    public static GridLength ToAvaloniaGridLength(this GridLengthTt gridLength)
+    public static GridLength ToAvaloniaGridLength(this CommonGridLength gridLength)
     {
         // Any unit value outside the three known ones falls back to Auto, so an unexpected enum
         // value never throws.
