@@ -23,7 +23,7 @@ namespace ReactiveUI
             set => global::ReactiveUI.RxSchedulers.TaskpoolScheduler = AsSequencer(value);
         }
 
-        // The served RxSchedulers holds ReactiveUI sequencers; callers here use System.Reactive
+        // ReactiveUI's RxSchedulers holds ReactiveUI sequencers; callers here use System.Reactive
         // schedulers. A scheduler set here comes back as the same instance.
         private static IScheduler AsScheduler(ISequencer sequencer) =>
             sequencer is SchedulerSequencer wrapped ? wrapped.Scheduler : new SequencerScheduler(sequencer);
