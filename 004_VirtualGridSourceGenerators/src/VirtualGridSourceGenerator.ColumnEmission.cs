@@ -45,7 +45,7 @@ namespace VirtualGrid.SourceGenerators
             var enumCompareDescriptors = new Dictionary<string, EnumCompareDescriptor>(StringComparer.Ordinal);
             var enumAggregateDescriptors = new Dictionary<string, EnumAggregateDescriptor>(StringComparer.Ordinal);
             var usedHelperNames = new HashSet<string>(StringComparer.Ordinal);
-            var accessorUsageCounters = new Dictionary<string, string>(StringComparer.Ordinal);
+            var accessorDelegateNames = new Dictionary<string, string>(StringComparer.Ordinal);
             var reservedNames = new HashSet<string>(StringComparer.Ordinal)
             {
                 "Delegates"
@@ -53,7 +53,7 @@ namespace VirtualGrid.SourceGenerators
 
             foreach (var column in columns)
             {
-                accessorUsageCounters.Add(column.MemberName, GetUniqueMethodName(column.MemberName, reservedNames));
+                accessorDelegateNames.Add(column.MemberName, GetUniqueMethodName(column.MemberName, reservedNames));
             }
 
             var builder = new StringBuilder();
@@ -174,7 +174,7 @@ namespace VirtualGrid.SourceGenerators
                     .Append(column.MemberName)
                     .AppendLine("\",")
                     .Append("            ViewModelAccessorDelegate = ColumnAccessors.Delegates.")
-                    .Append(accessorUsageCounters[column.MemberName])
+                    .Append(accessorDelegateNames[column.MemberName])
                     .AppendLine(",")
                     .Append("            ViewModelPropertyName = \"")
                     .Append(column.MemberName)
@@ -448,7 +448,7 @@ namespace VirtualGrid.SourceGenerators
                     .Append(", ")
                     .Append(valueTypeFullyQualified)
                     .Append("> ")
-                    .Append(accessorUsageCounters[column.MemberName])
+                    .Append(accessorDelegateNames[column.MemberName])
                     .Append(" = static vm => vm.")
                     .Append(column.MemberName)
                     .AppendLine(";");
@@ -470,7 +470,7 @@ namespace VirtualGrid.SourceGenerators
                     .Append("> ")
                     .Append(column.MemberName)
                     .Append(" = Delegates.")
-                    .Append(accessorUsageCounters[column.MemberName])
+                    .Append(accessorDelegateNames[column.MemberName])
                     .AppendLine(";");
             }
 
