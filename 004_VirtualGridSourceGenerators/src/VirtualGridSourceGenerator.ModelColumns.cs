@@ -226,7 +226,7 @@ namespace VirtualGrid.SourceGenerators
                     }
 
                     // The title falls back to the method name.
-                    var md = GetConstructorArgument<string>(gridColumnAttribute, 0) ?? methodSymbol.Name;
+                    var mdTitle = GetConstructorArgument<string>(gridColumnAttribute, 0) ?? methodSymbol.Name;
                     var mdOrder = GetOrder(gridColumnAttribute, ref defaultOrder);
                     var mdAllowSort = GetNamedArgument(gridColumnAttribute, "AllowSort", true);
                     var mdAllowGroup = GetNamedArgument(gridColumnAttribute, "AllowGroup", false);
@@ -322,7 +322,7 @@ namespace VirtualGrid.SourceGenerators
                     result.Add(new ColumnMetadata(
                         methodSymbol.Name,
                         methodSymbol.ReturnType,
-                        md,
+                        mdTitle,
                         mdOrder,
                         mdExportable,
                         mdAllowSort,
