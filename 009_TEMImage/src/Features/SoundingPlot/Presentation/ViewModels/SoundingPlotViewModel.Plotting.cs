@@ -43,9 +43,9 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         // Each call takes a fresh generation number; results are published only if no later call
         // has bumped it by the time they reach the UI thread. The render steps share their state
         // through one render object.
-        var render = new abl
+        var render = new RenderPass
         {
-            ixs = this,
+            viewModel = this,
             preserveView = preserveView,
             generation = Interlocked.Increment(ref _plotGeneration),
         };

@@ -11,9 +11,9 @@ public partial class SoundingPlotViewModel
     /// The state one <see cref="PlotAsync"/> pass hands between its render steps: what was fetched
     /// and built off the UI thread, and the axis limits worked out before the series are added.
     /// </summary>
-    private sealed partial class abl
+    private sealed partial class RenderPass
     {
-        public required SoundingPlotViewModel ixs;
+        public required SoundingPlotViewModel viewModel;
         public required int generation;
         public bool preserveView;
         public Avalonia.Application app = null!;

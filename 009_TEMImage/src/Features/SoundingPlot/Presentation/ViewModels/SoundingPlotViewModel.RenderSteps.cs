@@ -13,7 +13,7 @@ namespace TEMImage.Features.SoundingPlot.Presentation.ViewModels;
 
 public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHostViewModel, IDisposable, ISoundingDecayPlotLoader, ISoundingDecayPlot
 {
-	private sealed partial class abl
+	private sealed partial class RenderPass
 	{
 		/// <summary>
 		/// Builds one series set per curve, in the same order as curves, so later steps can pair
@@ -35,7 +35,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
 				// The last argument is true only when no data fit is shown. The x range and point
 				// counts come back through the ref arguments, starting from infinities so the
 				// first valid point sets both bounds.
-				ixs.BuildCurveSeries(curve, lineSeries, otherSeries, scatterSeries, ref totalPoints, ref validPoints, ref xMin, ref xMax, denormalize, stationDataFits == null);
+				viewModel.BuildCurveSeries(curve, lineSeries, otherSeries, scatterSeries, ref totalPoints, ref validPoints, ref xMin, ref xMax, denormalize, stationDataFits == null);
 				sets.Add(new BuiltCurveSeriesSet
 				{
 					LineSeries = lineSeries,
@@ -53,7 +53,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
 		{
 			// A newer render has bumped _plotGeneration since this one started, so this stale pass
 			// must not touch the shared plot model. Each render step repeats this check.
-			if (generation != Volatile.Read(in ixs._plotGeneration))
+			if (generation != Volatile.Read(in viewModel._plotGeneration))
 			{
 				return;
 			}
@@ -61,37 +61,37 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
 			double? preservedYMax = null;
 			// Reads the left (y) axis range before PreparePlotForRender, which would otherwise
 			// lose the range the user is currently looking at.
-			if (preserveView && SoundingPlotViewModel.TryReadVisibleAxisRange(((IEnumerable<Axis>)ixs.PlotModel.Axes).FirstOrDefault((Axis a) => a.Position == AxisPosition.Left), out var minimum, out var maximum))
+			if (preserveView && SoundingPlotViewModel.TryReadVisibleAxisRange(((IEnumerable<Axis>)viewModel.PlotModel.Axes).FirstOrDefault((Axis a) => a.Position == AxisPosition.Left), out var minimum, out var maximum))
 			{
 				preservedYMin = minimum;
 				preservedYMax = maximum;
 			}
-			ixs.PreparePlotForRender(app);
-			ixs._plottedTxCurrents = txCurrentRanges;
-			ixs.SetShowingDataFit(stationDataFits != null);
+			viewModel.PreparePlotForRender(app);
+			viewModel._plottedTxCurrents = txCurrentRanges;
+			viewModel.SetShowingDataFit(stationDataFits != null);
 			if (stationDataFits != null)
 			{
-				dataFitColors = ixs.ApplyDataFitColors(app);
-				ixs.ModelFitOverlayText = SoundingPlotViewModel.FormatModelFitOverlayText(stationDataFits);
+				dataFitColors = viewModel.ApplyDataFitColors(app);
+				viewModel.ModelFitOverlayText = SoundingPlotViewModel.FormatModelFitOverlayText(stationDataFits);
 			}
-			ixs.PlotModel.Subtitle = null;
+			viewModel.PlotModel.Subtitle = null;
 			// Overrides replace all six stored custom limits, including nulls, so a missing value
 			// in the overrides clears an earlier custom limit.
 			if (overrides != null)
 			{
-				ixs._customXMin = overrides.SoundingXMin;
-				ixs._customXMax = overrides.SoundingXMax;
-				ixs._customDbDtYMin = overrides.SoundingDbDtYMin;
-				ixs._customDbDtYMax = overrides.SoundingDbDtYMax;
-				ixs._customRhoaYMin = overrides.SoundingRhoaYMin;
-				ixs._customRhoaYMax = overrides.SoundingRhoaYMax;
+				viewModel._customXMin = overrides.SoundingXMin;
+				viewModel._customXMax = overrides.SoundingXMax;
+				viewModel._customDbDtYMin = overrides.SoundingDbDtYMin;
+				viewModel._customDbDtYMax = overrides.SoundingDbDtYMax;
+				viewModel._customRhoaYMin = overrides.SoundingRhoaYMin;
+				viewModel._customRhoaYMax = overrides.SoundingRhoaYMax;
 			}
-			(double projectXMin, double projectXMax) = ixs.GetActiveProjectXAxisBounds(calculatedBounds);
+			(double projectXMin, double projectXMax) = viewModel.GetActiveProjectXAxisBounds(calculatedBounds);
 			// A custom x range is used only when both ends are set. A single custom end is ignored
 			// and the project bounds apply instead.
-			double? xFrom = ((ixs._customXMin.HasValue && ixs._customXMax.HasValue) ? ixs._customXMin : projectXMin);
-			double? xTo = ((ixs._customXMin.HasValue && ixs._customXMax.HasValue) ? ixs._customXMax : projectXMax);
-			(double? customYMin, double? customYMax) = ixs.GetCustomYAxisBounds();
+			double? xFrom = ((viewModel._customXMin.HasValue && viewModel._customXMax.HasValue) ? viewModel._customXMin : projectXMin);
+			double? xTo = ((viewModel._customXMin.HasValue && viewModel._customXMax.HasValue) ? viewModel._customXMax : projectXMax);
+			(double? customYMin, double? customYMax) = viewModel.GetCustomYAxisBounds();
 			// Null y limits are filled in by ApplyAxesAndRefresh, from the data bounds or the
 			// apparent-resistivity default.
 			double? yFrom = ((customYMin.HasValue && customYMax.HasValue) ? customYMin : null);
@@ -107,7 +107,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
 
 		internal void AddSeriesToPlot()
 		{
-			if (generation != Volatile.Read(in ixs._plotGeneration))
+			if (generation != Volatile.Read(in viewModel._plotGeneration))
 			{
 				return;
 			}
@@ -115,51 +115,51 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
 			// draw order.
 			if (stationDataFits != null)
 			{
-				foreach (LineSeries forwardSeries in ixs.BuildForwardResponseSeries(stationDataFits, dataFitColors.Forward, stationTxCurrentOf))
+				foreach (LineSeries forwardSeries in viewModel.BuildForwardResponseSeries(stationDataFits, dataFitColors.Forward, stationTxCurrentOf))
 				{
-					ixs.PlotModel.Series.Add(forwardSeries);
+					viewModel.PlotModel.Series.Add(forwardSeries);
 				}
 			}
 			foreach (BuiltCurveSeriesSet builtCurveSet in builtCurveSets)
 			{
 				// Series are registered before they are added to the plot, so every plotted
 				// measured series is already known to the view model.
-				ixs.RegisterLineSeries(builtCurveSet.LineSeries);
-				ixs.RegisterScatterSeries(builtCurveSet.ScatterSeries);
+				viewModel.RegisterLineSeries(builtCurveSet.LineSeries);
+				viewModel.RegisterScatterSeries(builtCurveSet.ScatterSeries);
 				foreach (LineSeries lineSeries in builtCurveSet.LineSeries)
 				{
-					ixs.PlotModel.Series.Add(lineSeries);
+					viewModel.PlotModel.Series.Add(lineSeries);
 				}
 				foreach (Series otherSeries in builtCurveSet.OtherSeries)
 				{
-					ixs.PlotModel.Series.Add(otherSeries);
+					viewModel.PlotModel.Series.Add(otherSeries);
 				}
 			}
 			// Overlay series are also kept in _inputDataOverlaySeries, so they can be located
 			// separately from the measured series.
-			if (stationDataFits != null && ixs.ShowInputDataOverlay)
+			if (stationDataFits != null && viewModel.ShowInputDataOverlay)
 			{
-				foreach (ScatterSeries overlaySeries in ixs.BuildInputDataOverlaySeries(stationDataFits, dataFitColors.Low, dataFitColors.High, stationTxCurrentOf))
+				foreach (ScatterSeries overlaySeries in viewModel.BuildInputDataOverlaySeries(stationDataFits, dataFitColors.Low, dataFitColors.High, stationTxCurrentOf))
 				{
-					ixs._inputDataOverlaySeries.Add(overlaySeries);
-					ixs.PlotModel.Series.Add(overlaySeries);
+					viewModel._inputDataOverlaySeries.Add(overlaySeries);
+					viewModel.PlotModel.Series.Add(overlaySeries);
 				}
 			}
 		}
 
 		internal void ApplyAxesAndRefresh()
 		{
-			if (generation != Volatile.Read(in ixs._plotGeneration))
+			if (generation != Volatile.Read(in viewModel._plotGeneration))
 			{
 				return;
 			}
 			// Resets any pan or zoom before the computed limits are applied, so the old zoom
 			// cannot override them.
-			ixs.PlotModel.ResetAllAxes();
+			viewModel.PlotModel.ResetAllAxes();
 			(double? xFrom, double? xTo, double? yFrom, double? yTo) limits = axisLimits;
 			if (!limits.xFrom.HasValue || !limits.xTo.HasValue)
 			{
-				(double projectXMin, double projectXMax) = ixs.GetActiveProjectXAxisBounds(calculatedBounds);
+				(double projectXMin, double projectXMax) = viewModel.GetActiveProjectXAxisBounds(calculatedBounds);
 				limits = (projectXMin, projectXMax, limits.yFrom, limits.yTo);
 			}
 			if (!limits.yFrom.HasValue || !limits.yTo.HasValue)
@@ -168,24 +168,24 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
 				double? yMax;
 				// In apparent-resistivity mode the default y range starts at 1.0 and does not
 				// depend on the data.
-				if (ixs.ShowRhoA)
+				if (viewModel.ShowRhoA)
 				{
 					yMin = 1.0;
 					yMax = RhoaDefaultYMax;
 				}
 				else
 				{
-					(yMin, yMax) = ixs.GetActiveDataPlotYAxisBounds();
+					(yMin, yMax) = viewModel.GetActiveDataPlotYAxisBounds();
 				}
 				limits = (limits.xFrom, limits.xTo, yMin, yMax);
 			}
 			if ((limits.xFrom.HasValue && limits.xTo.HasValue) || (limits.yFrom.HasValue && limits.yTo.HasValue))
 			{
-				ixs.ApplyAxisLimits(limits.xFrom, limits.xTo, limits.yFrom, limits.yTo);
+				viewModel.ApplyAxisLimits(limits.xFrom, limits.xTo, limits.yFrom, limits.yTo);
 			}
-			ixs.ApplyNavigationBounds();
-			ixs.PlotModel.InvalidatePlot(true);
-			ixs.OnPropertyChanged("PlotModel");
+			viewModel.ApplyNavigationBounds();
+			viewModel.PlotModel.InvalidatePlot(true);
+			viewModel.OnPropertyChanged("PlotModel");
 		}
 	}
 
@@ -193,7 +193,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
 	{
 		public IReadOnlyDictionary<MomentType, double> inputDataTxCurrents;
 
-		public abl render;
+		public RenderPass render;
 
 		/// <summary>
 		/// Falls back to the input data only if no newer render has started. Otherwise a stale
@@ -201,11 +201,11 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
 		/// </summary>
 		internal void FallBackIfCurrent()
 		{
-			if (render.generation != Volatile.Read(in render.ixs._plotGeneration))
+			if (render.generation != Volatile.Read(in render.viewModel._plotGeneration))
 			{
 				return;
 			}
-			render.ixs.FallBackToInputData(render.stationDataFits, inputDataTxCurrents);
+			render.viewModel.FallBackToInputData(render.stationDataFits, inputDataTxCurrents);
 		}
 	}
 
