@@ -153,7 +153,7 @@ namespace TEMImage.Features.SoundingPlot.Presentation.ViewModels
 
             SoundingAxisOverrides? overrides = await _plotBounds.TryGetOverridesAsync(ProjectId);
             (double? calculatedMin, double? calculatedMax) = ShowRhoA
-                ? ((double?)1.0, (double?)RhoaDefaultYMax)
+                ? ((double?)RhoaDefaultYMin, (double?)RhoaDefaultYMax)
                 : GetActiveDataPlotYAxisBounds();
 
             string title = ShowRhoA
@@ -250,7 +250,7 @@ namespace TEMImage.Features.SoundingPlot.Presentation.ViewModels
             {
                 (double xMin, double xMax) = GetXAxisBounds(calculated);
                 (double? yMin, double? yMax) = ShowRhoA
-                    ? ((double?)1.0, (double?)RhoaDefaultYMax)
+                    ? ((double?)RhoaDefaultYMin, (double?)RhoaDefaultYMax)
                     : GetActiveDataPlotYAxisBounds();
 
                 // Any pan or zoom is discarded first, so the calculated limits apply from an

@@ -259,7 +259,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         _calculatedBounds = bounds;
         (double? XMin, double? XMax) projectXAxis = GetXAxisBounds(bounds);
         (double? YMin, double? YMax) dataY = ShowRhoA
-            ? (1.0, RhoaDefaultYMax)
+            ? (RhoaDefaultYMin, RhoaDefaultYMax)
             : GetActiveDataPlotYAxisBounds();
         ApplyAxisLimits(projectXAxis.XMin, projectXAxis.XMax, dataY.YMin, dataY.YMax);
     }
@@ -279,7 +279,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         double? resetYMax;
         if (ShowRhoA)
         {
-            resetYMin = yMin ?? 1.0;
+            resetYMin = yMin ?? RhoaDefaultYMin;
             resetYMax = yMax ?? RhoaDefaultYMax;
         }
         else
@@ -378,7 +378,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         }
         if (ShowRhoA)
         {
-            return (1.0, RhoaDefaultYMax);
+            return (RhoaDefaultYMin, RhoaDefaultYMax);
         }
         return GetActiveDataPlotYAxisBounds();
     }

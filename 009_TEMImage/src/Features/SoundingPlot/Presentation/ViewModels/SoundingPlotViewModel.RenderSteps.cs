@@ -170,7 +170,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
 				// depend on the data.
 				if (viewModel.ShowRhoA)
 				{
-					yMin = 1.0;
+					yMin = RhoaDefaultYMin;
 					yMax = RhoaDefaultYMax;
 				}
 				else

@@ -133,7 +133,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
         {
             // In rho_a mode each missing custom end falls back to its own default. The other modes
             // need both custom ends set.
-            yMin = custom.yMin ?? 1.0;
+            yMin = custom.yMin ?? RhoaDefaultYMin;
             yMax = custom.yMax ?? RhoaDefaultYMax;
         }
         else if (custom.yMin.HasValue && custom.yMax.HasValue)

@@ -567,7 +567,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
             else if (ShowRhoA)
             {
                 // In apparent resistivity mode without custom bounds the Y axis starts at 1.
-                minY = 1.0;
+                minY = RhoaDefaultYMin;
                 maxY = RhoaDefaultYMax;
             }
             else
