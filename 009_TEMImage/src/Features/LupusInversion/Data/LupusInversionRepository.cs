@@ -134,10 +134,9 @@ public class LupusInversionRepository : ILupusInversionRepository
             return $"Project_{projectId}";
         }
 
-        var name = await db.InTransactionAsync("LupusInversion",
+        return await db.InTransactionAsync("LupusInversion",
             _ => ReadProjectNameAsync(projectId, ct),
             ct);
-        return name;
     }
 
     private async Task<string> ReadProjectNameAsync(long projectId, CancellationToken ct)

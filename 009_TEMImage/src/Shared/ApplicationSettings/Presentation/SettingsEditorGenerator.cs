@@ -620,8 +620,7 @@ namespace TEMImage.Shared.ApplicationSettings.Presentation
             var vm = SettingToPresentationExtension.GetViewModel(detached, developer);
             if (vm != null)
             {
-                var settingDialogView = new SettingDialogView(new SettingDialogViewModel(dlgTitle, vm, settings, detached));
-                return settingDialogView;
+                return new SettingDialogView(new SettingDialogViewModel(dlgTitle, vm, settings, detached));
             }
             else
             {

@@ -480,8 +480,7 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 								}
 							}
 
-							object? val = compiled.DynamicInvoke(tempInstance);
-							return val;
+							return compiled.DynamicInvoke(tempInstance);
 						}));
 						// include all projected columns so the runtime object has values
 						string[] all = lambda.Parameters[0].Type.GetProperties().Select(p => p.ColumnName()).ToArray();

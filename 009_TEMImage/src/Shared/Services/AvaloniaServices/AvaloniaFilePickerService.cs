@@ -77,8 +77,7 @@ public sealed class AvaloniaFilePickerService : IFilePickerService
         };
 
         IStorageFile? file = await storage.SaveFilePickerAsync(pickerOptions);
-        string? path = file?.TryGetLocalPath() ?? file?.Path.LocalPath;
-        return path;
+        return file?.TryGetLocalPath() ?? file?.Path.LocalPath;
     }
 
     /// <inheritdoc />

@@ -73,8 +73,7 @@ public sealed class ProfileListRepository : IProfileListRepository
 
         try
         {
-            var rowid = await _db.InsertAndReturnRowIdAsync(ToTable(entry));
-            return rowid;
+            return await _db.InsertAndReturnRowIdAsync(ToTable(entry));
         }
         catch (Exception ex)
         {

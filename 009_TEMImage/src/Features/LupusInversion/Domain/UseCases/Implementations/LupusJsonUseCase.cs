@@ -62,8 +62,7 @@ public class LupusJsonUseCase : ILupusJsonUseCase
 
     public string LupusEntitiesToJson<T>(T entity)
     {
-        var json = JsonSerializer.Serialize(entity, _jsonOptions);
-        return json;
+        return JsonSerializer.Serialize(entity, _jsonOptions);
     }
 
     public void WriteLupusEntityToJsonFile<T>(T entity, string filePath)

@@ -37,9 +37,7 @@ public class PlotModelsUseCase : IPlotModelsUseCase
 
     public async Task<IEnumerable<StationPlotModel>> ExecuteAsync(PlotSection section, long inversionRunId, CancellationToken cancellationToken = default)
     {
-        var result = await repository.GetModelsBySectionAsync(section, inversionRunId, cancellationToken);
-
-        return result;
+        return await repository.GetModelsBySectionAsync(section, inversionRunId, cancellationToken);
     }
 
     /// <summary>
