@@ -117,7 +117,7 @@ public partial class ProjectExplorerModelsTab : UserControl
         // The drop target row and whether the drop lands above it come from the same feedback
         // helper that drew the indicator, so the reorder matches what the user saw.
         ModelNodeViewModel? targetModelNode =
-            (DragReorderFeedback.ResolveDrop<ListBoxItem>(e, out bool dropAbove) as ListBoxItem)
+            DragReorderFeedback.ResolveDrop<ListBoxItem>(e, out bool dropAbove)
             ?.DataContext as ModelNodeViewModel;
 
         // Drops outside any model row, or with a payload that is not a model node, leave the order

@@ -61,7 +61,7 @@ public partial class SoundingPlotViewModel : ObservableObject, ISoundingPlotHost
 			double? preservedYMax = null;
 			// Reads the left (y) axis range before PreparePlotForRender, which would otherwise
 			// lose the range the user is currently looking at.
-			if (preserveView && SoundingPlotViewModel.TryReadVisibleAxisRange(((IEnumerable<Axis>)viewModel.PlotModel.Axes).FirstOrDefault((Axis a) => a.Position == AxisPosition.Left), out var minimum, out var maximum))
+			if (preserveView && SoundingPlotViewModel.TryReadVisibleAxisRange(viewModel.PlotModel.Axes.FirstOrDefault((Axis a) => a.Position == AxisPosition.Left), out var minimum, out var maximum))
 			{
 				preservedYMin = minimum;
 				preservedYMax = maximum;

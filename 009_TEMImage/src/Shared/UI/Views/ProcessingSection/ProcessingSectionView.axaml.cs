@@ -25,8 +25,8 @@ public partial class ProcessingSectionView : UserControl
         // Must follow InitializeComponent, because the named elements are assigned there. The rows
         // are looked up from each card's Grid.Row, so moving a card in XAML needs no change here.
         var rowSizer = new ModelPlotRowSizer(
-            (RowDefinition)PlotGrid.RowDefinitions[Grid.GetRow(ModelPlotCard)],
-            (RowDefinition)PlotGrid.RowDefinitions[Grid.GetRow(DataPlotCard)]);
+            PlotGrid.RowDefinitions[Grid.GetRow(ModelPlotCard)],
+            PlotGrid.RowDefinitions[Grid.GetRow(DataPlotCard)]);
         // GetObservable emits the current value on subscribe, so the rows are sized for the
         // initial visibility as well as later changes.
         ModelPlotCard.GetObservable(IsVisibleProperty)

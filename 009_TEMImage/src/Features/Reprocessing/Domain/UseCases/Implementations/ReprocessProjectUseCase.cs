@@ -124,7 +124,7 @@ public class ReprocessProjectUseCase : IReprocessProjectUseCase
             // Stacking fills 0 to 0.8 of the progress range. With 4 files each file adds 0.2, so
             // the fourth file reports 0.6 before it runs. With no files this is 0, which avoids
             // dividing by zero.
-            var perFile = fileIds.Count > 0 ? (double)0.8 / fileIds.Count : 0.0;
+            var perFile = fileIds.Count > 0 ? 0.8 / fileIds.Count : 0.0;
             var percent = 0.0;
             int index = 0;
 
