@@ -33,8 +33,8 @@ public partial class BulkProcessingView : Window, IPreShowScreenConstrainable
     private void InitializeComponent()
     {
         Title = Strings.BulkProc_Title;
-        this[!Layoutable.WidthProperty] = new DynamicResourceExtension("Window.Width.Medium");
-        this[!Layoutable.HeightProperty] = new DynamicResourceExtension("Window.Height.Small");
+        this[!Layoutable.WidthProperty] = new DynamicResourceExtension(DesiredWidthResourceKey);
+        this[!Layoutable.HeightProperty] = new DynamicResourceExtension(DesiredHeightResourceKey);
         this[!Layoutable.MinHeightProperty] = new DynamicResourceExtension("Window.Height.Small");
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         SystemDecorations = SystemDecorations.None;
