@@ -406,7 +406,7 @@ namespace BriveZa
 
                         // Positions so far are relative to the working area, so its origin is
                         // added to get screen coordinates.
-                        window.Position = new PixelPoint((int)relevantScreen.WorkingArea.X + positionX + xAdjustment, (int)relevantScreen.WorkingArea.Y + positionY + yAdjustment);
+                        window.Position = new PixelPoint(relevantScreen.WorkingArea.X + positionX + xAdjustment, relevantScreen.WorkingArea.Y + positionY + yAdjustment);
 
                         return;
                     }
