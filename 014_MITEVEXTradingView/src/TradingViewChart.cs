@@ -481,7 +481,7 @@ public sealed class TradingViewChart : ContentControl, IAsyncDisposable
                             // An Avalonia control can have only one parent, so the view must leave
                             // this host before the target adopts it. If the target fails, the view
                             // is put back here.
-                            await SetContentAsync((Control?)null, CancellationToken.None).ConfigureAwait(false);
+                            await SetContentAsync(null, CancellationToken.None).ConfigureAwait(false);
                             try
                             {
                                 await target.SetContentAsync(session.View, CancellationToken.None).ConfigureAwait(false);
@@ -583,7 +583,7 @@ public sealed class TradingViewChart : ContentControl, IAsyncDisposable
         CollectCleanupError(() => cancellation?.Cancel(), errors);
         if (session is not null)
             CollectCleanupError(() => Unsubscribe(session), errors);
-        try { await SetContentAsync((Control?)null, CancellationToken.None).ConfigureAwait(false); }
+        try { await SetContentAsync(null, CancellationToken.None).ConfigureAwait(false); }
         catch (Exception exception) { errors.Add(exception); }
         if (session is not null)
         {
