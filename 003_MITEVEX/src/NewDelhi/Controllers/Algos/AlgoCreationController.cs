@@ -315,9 +315,7 @@ namespace MITEVEX.NewDelhi.Controllers.Algos
 
             // Algos started through this controller always record Cascadia as their creation
             // source.
-            var feedback = await algo.Create(parameters, MITEVEX.WebService.Models.OrderCreationSource.Cascadia);
-
-            return feedback;
+            return await algo.Create(parameters, MITEVEX.WebService.Models.OrderCreationSource.Cascadia);
         }
     }
 }

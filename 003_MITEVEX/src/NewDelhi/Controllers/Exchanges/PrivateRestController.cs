@@ -73,11 +73,9 @@ namespace MITEVEX.NewDelhi.Controllers.Exchanges
         private async Task<SWExchangeDTO?> GetSWExchangeDTO(string uniqueId)
         {
             var exchanges = await _subWay.GetSWExchangeDTOs();
-            var exchange = exchanges
+            return exchanges
                 .Where(x => x.UniqueId == uniqueId)
                 .FirstOrDefault();
-
-            return exchange;
         }
 
         [HttpGet("{apiKeyUniqueId}/balances")]
