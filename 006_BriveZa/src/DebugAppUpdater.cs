@@ -124,11 +124,11 @@ public class DebugAppUpdater : IAppUpdater, IAppVersionProvider
 	/// Puts current back to 0.0.1. Raising the version bumps only the patch, for example 0.0.1 to
 	/// 0.0.2, which makes an update available. An Idle state is then published with it.
 	/// </summary>
-	public void Reset(bool isNextUpdateCompulsory, bool increateVersion)
+	public void Reset(bool isNextUpdateCompulsory, bool increaseVersion)
 	{
 		_meetsMinimumVersion = !isNextUpdateCompulsory;
 		_currentDebugVersion = new SemanticVersion(0, 0, 1);
-		if (increateVersion)
+		if (increaseVersion)
 		{
 			_updateDebugVersion = new SemanticVersion(0, 0, _updateDebugVersion.Patch + 1);
 		}
