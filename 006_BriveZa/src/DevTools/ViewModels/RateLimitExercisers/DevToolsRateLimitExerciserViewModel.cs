@@ -73,9 +73,9 @@ public partial class DevToolsRateLimitExerciserViewModel : DevToolViewModelBase
             var ixnorenExchange = selectedExchange.Skip(1).FirstOrDefault();
 
             SWExchangeBase? ixnorenExchangeBase = null;
-            if (ixnorenExchange is SWExchangeBase primaryExchange)
+            if (ixnorenExchange is SWExchangeBase secondSWExchange)
             {
-                ixnorenExchangeBase = primaryExchange;
+                ixnorenExchangeBase = secondSWExchange;
             }
 
             if (exchange is SWExchangeBase swExchangeBase)
