@@ -9,7 +9,7 @@ internal sealed class NativeSpreadCandleChartSession(ITradingViewDiagnosticSink?
     public async Task InitializeAsync(string documentUrl,string nativeLibraryPath,string compilationCacheDirectory,
         ISpreadCandleChartDataSource dataSource,CancellationToken cancellationToken=default) {
         await LoadAsync(documentUrl,nativeLibraryPath,compilationCacheDirectory,cancellationToken).ConfigureAwait(false);
-        var host=await ValleNoViewGlobals.GetSpreadCandleChartWindowAsync(Interop!,cancellationToken).ConfigureAwait(false);
+        var host=await TradingViewGlobals.GetSpreadCandleChartWindowAsync(Interop!,cancellationToken).ConfigureAwait(false);
         // Stored before the later steps so disposal still releases it if one of them fails.
         _host=host;
         var bridge=new CandleBridge(dataSource);

@@ -13,7 +13,7 @@ internal sealed class NativeSpreaderLineChartSession(ITradingViewDiagnosticSink?
     public async Task InitializeAsync(string documentUrl,string nativeLibraryPath,string compilationCacheDirectory,
         ISpreaderLineChartDataSource dataSource,CancellationToken cancellationToken=default) {
         await LoadAsync(documentUrl,nativeLibraryPath,compilationCacheDirectory,cancellationToken).ConfigureAwait(false);
-        var host=await ValleNoViewGlobals
+        var host=await TradingViewGlobals
             .GetSpreaderLineChartWindowAsync(Interop!,cancellationToken).ConfigureAwait(false);
         // Stored before the later steps so disposal still releases it if one of them fails.
         _host=host;

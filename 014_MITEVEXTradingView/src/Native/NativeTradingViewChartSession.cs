@@ -17,14 +17,14 @@ internal sealed class NativeTradingViewChartSession(bool ownsRuntime,ITradingVie
     public event EventHandler? ChartReady;
     private readonly ConcurrentDictionary<string,IAsyncDisposable> _subscriptions=new();
     private readonly ConcurrentDictionary<string,byte> _requestedHistories=new();
-    private ValleNoViewHost? _host;
+    private TradingViewHost? _host;
     private ChartBridge? _bridge;
     private ITradingViewDatafeed? _datafeed;
     private ITradingViewBroker? _broker;
     private TradingViewChartOptions? _options;
     private IReadOnlySet<string>? _publishedOrderIds;
     private Task? _memoryTask;
-    private ValleNoViewHost Host=>_host??throw new InvalidOperationException("The chart session is not initialized.");
+    private TradingViewHost Host=>_host??throw new InvalidOperationException("The chart session is not initialized.");
 
     public async Task InitializeAsync(TradingViewChartOptions options,ITradingViewDatafeed? datafeed,CancellationToken cancellationToken=default) {
         // Invalid memory budgets fail here, before anything is loaded.
@@ -35,7 +35,7 @@ internal sealed class NativeTradingViewChartSession(bool ownsRuntime,ITradingVie
         _diagnostics.Start(options.CaptureConsoleMessages);
         _options=options; _datafeed=datafeed; _broker=options.Broker;
         // Stored before the later steps so disposal still releases it if one of them fails.
-        _host=await ValleNoViewGlobals.GetWindowAsync(Interop!,cancellationToken).ConfigureAwait(false);
+        _host=await TradingViewGlobals.GetWindowAsync(Interop!,cancellationToken).ConfigureAwait(false);
         var bridge=new ChartBridge(this);
         _bridge=bridge;
         await bridge.RegisterAsync(Interop!,cancellationToken).ConfigureAwait(false);
@@ -64,7 +64,7 @@ internal sealed class NativeTradingViewChartSession(bool ownsRuntime,ITradingVie
     /// to apply them to.
     /// </summary>
     public async Task ApplyOverridesAsync(IReadOnlyDictionary<string,object?> values,CancellationToken cancellationToken=default) {
-        var widget=await ValleNoViewGlobals.GetWidgetAsync(Interop!,cancellationToken).ConfigureAwait(false);
+        var widget=await TradingViewGlobals.GetWidgetAsync(Interop!,cancellationToken).ConfigureAwait(false);
         if (widget is null) return;
         await using (widget) await widget.ApplyOverridesAsync(JsonSerializer.SerializeToElement(values),cancellationToken).ConfigureAwait(false);
     }

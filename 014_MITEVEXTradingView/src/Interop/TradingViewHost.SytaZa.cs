@@ -17,7 +17,7 @@ namespace MITEVEX.TradingView.Interop {
     /// Proxy over one page-side object. Each member maps to exactly one page method or property
     /// through a fixed call site and a codec that lays out the arguments.
     /// </summary>
-    public sealed class ValleNoViewHost : IJavaScriptObjectReferenceProvider, global::System.IAsyncDisposable {
+    public sealed class TradingViewHost : IJavaScriptObjectReferenceProvider, global::System.IAsyncDisposable {
         private readonly IJavaScriptInvoker __sytaZaInvoker;
         private readonly JavaScriptObjectReference __sytaZaReference;
 
@@ -25,7 +25,7 @@ namespace MITEVEX.TradingView.Interop {
         /// The invoker carries every call, and the reference identifies the page object that
         /// receives it. Neither is checked here.
         /// </summary>
-        internal ValleNoViewHost(IJavaScriptInvoker invoker, JavaScriptObjectReference reference) {
+        internal TradingViewHost(IJavaScriptInvoker invoker, JavaScriptObjectReference reference) {
             __sytaZaInvoker = invoker;
             __sytaZaReference = reference;
         }
@@ -47,7 +47,7 @@ namespace MITEVEX.TradingView.Interop {
         /// Wraps an existing reference without contacting the page. Because DisposeAsync releases
         /// that reference, disposing the proxy ends it for every holder.
         /// </summary>
-        public static ValleNoViewHost FromReference(IJavaScriptInvoker invoker, JavaScriptObjectReference reference)
+        public static TradingViewHost FromReference(IJavaScriptInvoker invoker, JavaScriptObjectReference reference)
             => new(invoker, reference);
 
         /// <summary>

@@ -7,7 +7,7 @@ namespace MITEVEX.TradingView.Interop;
 /// Entry points that read page globals and return typed wrappers. Each getter needs an invoker that
 /// supports the binary transport.
 /// </summary>
-public static class ValleNoViewGlobals
+public static class TradingViewGlobals
 {
     /// <summary>
     /// Gets window from the global object.
@@ -60,7 +60,7 @@ public static class ValleNoViewGlobals
     /// <param name="invoker">The JavaScript interop invoker.</param>
     /// <param name="cancellationToken">A token that can cancel the operation.</param>
     /// <returns>The typed JavaScript object representation of the getWindow() value.</returns>
-    public static ValueTask<ValleNoViewHost> GetWindowAsync(
+    public static ValueTask<TradingViewHost> GetWindowAsync(
         IJavaScriptInvoker invoker,
         CancellationToken cancellationToken = default)
     {
@@ -68,7 +68,7 @@ public static class ValleNoViewGlobals
         if (invoker is not IJavaScriptBinaryInvoker binaryInvoker) { throw new NotSupportedException("Generated JavaScript APIs require the binary ABI 3 transport."); }
         if (!binaryInvoker.IsBinaryInteropAvailable) { throw new NotSupportedException("Generated JavaScript APIs require the binary ABI 3 transport."); }
 
-        return binaryInvoker.InvokeBinaryAsync<JavaScriptBinaryVoid, ValleNoViewHost, __SytaZaBinaryGetWindowAsyncGlobalCodec>(__SytaZaBinaryGetWindowAsyncGlobalCallSite,
+        return binaryInvoker.InvokeBinaryAsync<JavaScriptBinaryVoid, TradingViewHost, __SytaZaBinaryGetWindowAsyncGlobalCodec>(__SytaZaBinaryGetWindowAsyncGlobalCallSite,
             default,
             default,
             cancellationToken);
@@ -80,7 +80,7 @@ public static class ValleNoViewGlobals
     /// <param name="invoker">The JavaScript interop invoker.</param>
     /// <param name="cancellationToken">A token that can cancel the operation.</param>
     /// <returns>The typed JavaScript object representation of the getWidget() value.</returns>
-    public static ValueTask<ValleNoViewWidget?> GetWidgetAsync(
+    public static ValueTask<TradingViewWidget?> GetWidgetAsync(
         IJavaScriptInvoker invoker,
         CancellationToken cancellationToken = default)
     {
@@ -88,7 +88,7 @@ public static class ValleNoViewGlobals
         if (invoker is not IJavaScriptBinaryInvoker binaryInvoker) { throw new NotSupportedException("Generated JavaScript APIs require the binary ABI 3 transport."); }
         if (!binaryInvoker.IsBinaryInteropAvailable) { throw new NotSupportedException("Generated JavaScript APIs require the binary ABI 3 transport."); }
 
-        return binaryInvoker.InvokeBinaryAsync<JavaScriptBinaryVoid, ValleNoViewWidget?, __SytaZaBinaryGetWidgetAsyncGlobalCodec>(__SytaZaBinaryGetWidgetAsyncGlobalCallSite,
+        return binaryInvoker.InvokeBinaryAsync<JavaScriptBinaryVoid, TradingViewWidget?, __SytaZaBinaryGetWidgetAsyncGlobalCodec>(__SytaZaBinaryGetWidgetAsyncGlobalCallSite,
             default,
             default,
             cancellationToken);
@@ -151,31 +151,31 @@ public static class ValleNoViewGlobals
         }
     }
 
-    private readonly struct __SytaZaBinaryGetWindowAsyncGlobalCodec : IJavaScriptBinaryCodec<JavaScriptBinaryVoid, ValleNoViewHost>, IJavaScriptBinaryArgumentsCodec<JavaScriptBinaryVoid>
+    private readonly struct __SytaZaBinaryGetWindowAsyncGlobalCodec : IJavaScriptBinaryCodec<JavaScriptBinaryVoid, TradingViewHost>, IJavaScriptBinaryArgumentsCodec<JavaScriptBinaryVoid>
     {
         public static uint EncodeArguments(ref JavaScriptBinaryWriter writer, in JavaScriptBinaryVoid arguments)
         {
             return writer.BeginArray(0);
         }
 
-        public static ValleNoViewHost DecodeResult(JavaScriptBinaryValue value, IJavaScriptInvoker invoker)
+        public static TradingViewHost DecodeResult(JavaScriptBinaryValue value, IJavaScriptInvoker invoker)
         {
-            return new ValleNoViewHost(invoker!, value.GetHandle());
+            return new TradingViewHost(invoker!, value.GetHandle());
         }
     }
 
-    private readonly struct __SytaZaBinaryGetWidgetAsyncGlobalCodec : IJavaScriptBinaryCodec<JavaScriptBinaryVoid, ValleNoViewWidget?>, IJavaScriptBinaryArgumentsCodec<JavaScriptBinaryVoid>
+    private readonly struct __SytaZaBinaryGetWidgetAsyncGlobalCodec : IJavaScriptBinaryCodec<JavaScriptBinaryVoid, TradingViewWidget?>, IJavaScriptBinaryArgumentsCodec<JavaScriptBinaryVoid>
     {
         public static uint EncodeArguments(ref JavaScriptBinaryWriter writer, in JavaScriptBinaryVoid arguments)
         {
             return writer.BeginArray(0);
         }
 
-        public static ValleNoViewWidget? DecodeResult(JavaScriptBinaryValue value, IJavaScriptInvoker invoker)
+        public static TradingViewWidget? DecodeResult(JavaScriptBinaryValue value, IJavaScriptInvoker invoker)
         {
             // The tvWidget global may not exist yet, so an undefined or null value becomes a C#
             // null instead of a wrapper. Callers must check for null before using the widget.
-            return value.Kind is JavaScriptBinaryValueKind.Undefined or JavaScriptBinaryValueKind.Null ? null : new ValleNoViewWidget(invoker!, value.GetHandle());
+            return value.Kind is JavaScriptBinaryValueKind.Undefined or JavaScriptBinaryValueKind.Null ? null : new TradingViewWidget(invoker!, value.GetHandle());
         }
     }
 }
@@ -184,7 +184,7 @@ public static class ValleNoViewGlobals
 /// Typed wrapper over the page's chart widget object. It holds one object reference and releases it
 /// in DisposeAsync, so each instance should be disposed once its caller is finished with it.
 /// </summary>
-public sealed class ValleNoViewWidget : IJavaScriptObjectReferenceProvider, IAsyncDisposable
+public sealed class TradingViewWidget : IJavaScriptObjectReferenceProvider, IAsyncDisposable
 {
     private readonly IJavaScriptInvoker __sytaZaInvoker;
     private readonly JavaScriptObjectReference __sytaZaReference;
@@ -193,7 +193,7 @@ public sealed class ValleNoViewWidget : IJavaScriptObjectReferenceProvider, IAsy
     /// The invoker and reference are stored without null checks. Construction goes through the
     /// tvWidget decoder or FromReference.
     /// </summary>
-    internal ValleNoViewWidget(IJavaScriptInvoker invoker, JavaScriptObjectReference reference)
+    internal TradingViewWidget(IJavaScriptInvoker invoker, JavaScriptObjectReference reference)
     {
         __sytaZaInvoker = invoker;
         __sytaZaReference = reference;
@@ -225,9 +225,9 @@ public sealed class ValleNoViewWidget : IJavaScriptObjectReferenceProvider, IAsy
     /// <param name="invoker">The JavaScript interop invoker.</param>
     /// <param name="reference">The JavaScript object reference.</param>
     /// <returns>The typed JavaScript object representation.</returns>
-    public static ValleNoViewWidget FromReference(IJavaScriptInvoker invoker, JavaScriptObjectReference reference)
+    public static TradingViewWidget FromReference(IJavaScriptInvoker invoker, JavaScriptObjectReference reference)
     {
-        return new ValleNoViewWidget(invoker, reference);
+        return new TradingViewWidget(invoker, reference);
     }
 
     /// <summary>
