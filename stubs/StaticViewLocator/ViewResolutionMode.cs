@@ -1,6 +1,6 @@
 // Stand-in for the StaticViewLocator package (a source generator that writes a view locator from
 // the view models and views it finds), which no registry here serves. The program's generated
-// locator is checked in (006 ViewLocator.2-4.cs) and its [StaticViewLocator] attribute is in 006's
+// locator is checked in (006 ViewLocator.Resolution/.DataTemplate/.ViewMap.cs) and its [StaticViewLocator] attribute is in 006's
 // StaticViewLocator/StaticViewLocatorAttribute.cs; this holds the one type they name that neither
 // file declares.
 namespace StaticViewLocator;
