@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace MITEVEX.Views.Views.BotsProto;
-
-public partial class SpreaderBotProtoView : UserControl
-{
-}
