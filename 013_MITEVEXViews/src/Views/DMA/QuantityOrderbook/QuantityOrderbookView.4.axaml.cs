@@ -1,8 +1,0 @@
-using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
-
-namespace MITEVEX.Views.Views.DMA.QuantityOrderbook;
-
-public partial class QuantityOrderbookView : UserControl
-{
-}
