@@ -222,7 +222,7 @@ public partial class TicketsView : UserControl
         quantityInput.Bind(NVC.IncrementSizeProperty, new Binding("TicketData.IncrementSizeDefault"));
         quantityInput.Bind(NVC.SelectedItemProperty, new Binding("TicketData.CurrencyDefault"));
         quantityInput.Bind(NVC.ValueProperty, new Binding("TicketData.QuantityDefault") { Mode = BindingMode.TwoWay });
-        quantityInput.Bind(NVC.WatermarkProperty, new Binding("TicketData.CurrencyDefault") { Converter = (IValueConverter)DisplayFormatConverter.SplitStringOnCaptialLetters });
+        quantityInput.Bind(NVC.WatermarkProperty, new Binding("TicketData.CurrencyDefault") { Converter = DisplayFormatConverter.SplitStringOnCaptialLetters });
         quantityInput.Bind(InputElement.IsEnabledProperty, new Binding("TicketData.IsDefaultQuantityEntryAllowed"));
         quantityInput.Bind(NVC.ShowIncrementButtonsProperty, new Binding("ShowQuantityIncrementButtons"));
         quantityInput.BindClass("isHighlighted", new Binding("TicketData.IsLastSetCurrencyDefaultCurrency"), null);
@@ -240,7 +240,7 @@ public partial class TicketsView : UserControl
         notionalInput.Bind(NVC.ItemsProperty, new Binding("TicketData.AlternateCurrencies"));
         notionalInput.ShowIncrementButtons = false;
         notionalInput.Bind(NVC.SelectedItemProperty, new Binding("TicketData.CurrencyAlternate") { Mode = BindingMode.TwoWay });
-        notionalInput.Bind(NVC.WatermarkProperty, new Binding("TicketData.CurrencyAlternate") { Converter = (IValueConverter)DisplayFormatConverter.SplitStringOnCaptialLetters });
+        notionalInput.Bind(NVC.WatermarkProperty, new Binding("TicketData.CurrencyAlternate") { Converter = DisplayFormatConverter.SplitStringOnCaptialLetters });
         notionalInput.BindClass("isHighlighted", new Binding("TicketData.IsLastSetCurrencyAlternateCurrency"), null);
         notionalInput.BindClass("isError", new Binding("TicketData.FeedbackAlternate.Status") { Converter = ObjectConverters.Equal, ConverterParameter = SWTradeQtyStatus.Error }, null);
         parametersGrid.Children.Add(notionalInput);
@@ -296,7 +296,7 @@ public partial class TicketsView : UserControl
                         new Setter(ContentControl.ContentProperty, new Binding("Tag.Value")
                         {
                             RelativeSource = new RelativeSource(RelativeSourceMode.Self),
-                            Converter = (IValueConverter)DisplayFormatConverter.AbbreviateDecimal,
+                            Converter = DisplayFormatConverter.AbbreviateDecimal,
                             StringFormat = "+{0}"
                         })
                     }
@@ -308,7 +308,7 @@ public partial class TicketsView : UserControl
                         new Setter(ContentControl.ContentProperty, new Binding("Tag.Value")
                         {
                             RelativeSource = new RelativeSource(RelativeSourceMode.Self),
-                            Converter = (IValueConverter)DisplayFormatConverter.AbbreviateDecimal
+                            Converter = DisplayFormatConverter.AbbreviateDecimal
                         })
                     }
                 }
@@ -385,7 +385,7 @@ public partial class TicketsView : UserControl
             button.Bind(TemplatedControl.CornerRadiusProperty, new Binding("CornerRadius")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Border) },
-                Converter = (IValueConverter)CornerRadiusConverter.Instance,
+                Converter = CornerRadiusConverter.Instance,
                 ConverterParameter = corners
             });
         }

@@ -16,7 +16,7 @@ public partial class TicketsView : UserControl
         // The converter splits it into words at capital letters.
         textBlock.Bind(TextBlock.TextProperty, new Binding("TicketType")
         {
-            Converter = (IValueConverter)DisplayFormatConverter.SplitStringOnCaptialLetters
+            Converter = DisplayFormatConverter.SplitStringOnCaptialLetters
         });
         return textBlock;
     });
