@@ -15,13 +15,13 @@ namespace MITEVEX.Views.Views.WalletTransfers;
 
 public partial class SubAccountTransferView : UserControl
 {
-    private partial class XamlClosure_173
+    private partial class CoinItemTemplate
     {
         /// <summary>
         /// Builds one row of the template. Every binding resolves against the row's DataContext,
         /// which must expose Currency, Available, Amount and ValuationCurrency.
         /// </summary>
-        public static object Build_4(IServiceProvider serviceProvider)
+        public static object Build(IServiceProvider serviceProvider)
         {
             var innerContent = new Grid();
 

@@ -115,7 +115,7 @@ public partial class SubAccountTransferView : UserControl
             Height = 44,
             MinDropDownHeight = 50,
             MaxDropDownHeight = 250,
-            ItemTemplate = new FuncDataTemplate<CoinViewModel>((_, _) => (Control)XamlClosure_173.Build_4(null!))
+            ItemTemplate = new FuncDataTemplate<CoinViewModel>((_, _) => (Control)CoinItemTemplate.Build(null!))
         };
         coinBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Coins"));
         BindResource(coinBox, TemplatedControl.BackgroundProperty, "swMenuBackgroundBrush");
