@@ -149,8 +149,7 @@ public sealed partial class ProgramFixture : IDisposable
     }
 
     /// <summary>
-    /// The algo and automation sources and grids, as the program registers them (their files wait
-    /// on Pending.props for the trade tickets and instrument selection).
+    /// The algo and automation sources and grids, as the program registers them.
     /// </summary>
     partial void AddAlgoAndAutomationLists(ServiceCollection services);
 
