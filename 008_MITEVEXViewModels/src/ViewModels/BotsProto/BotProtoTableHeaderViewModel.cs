@@ -1,13 +1,13 @@
-using System.Reactive.Linq;
-using ReactiveUI;
+using CommunityToolkit.Mvvm.ComponentModel;
+using MITEVEX.Core.ViewModels.ViewModels;
 
 namespace MITEVEX.ViewModels.ViewModels.BotsProto;
 
-public partial class BotProtoTableHeaderViewModel {
-    public BotProtoTableHeaderViewModel() {
-        // Skip(1) stops the initial ShowArchived value from running ApplyFilter.
-        this.WhenAnyValue(r => r.ShowArchived)
-            .Skip(1)
-            .Subscribe(_ => ApplyFilter());
-    }
+public partial class BotProtoTableHeaderViewModel : ViewModelBase
+{
+    /// <summary>
+    /// Generates the ShowArchived property; each change re-runs the bot grid filter.
+    /// </summary>
+    [ObservableProperty]
+    public partial bool ShowArchived { get; set; }
 }
