@@ -637,12 +637,12 @@ public class InstrumentSelectionService : IDisposable
 
         var replacement = (await _subway.GetSWExchangeDTOs())
             .FirstOrDefault(x =>
-                ((ApiKeyDTO)x).ExchangeName == apiKey.ExchangeName &&
+                x.ExchangeName == apiKey.ExchangeName &&
                 x.Initialised);
 
         if (replacement is not null)
         {
-            await Select((ApiKeyDTO)replacement);
+            await Select(replacement);
 
             return;
         }

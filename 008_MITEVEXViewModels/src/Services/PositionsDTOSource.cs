@@ -8,11 +8,7 @@ using Models = MITEVEX.Models;
 
 public class PositionsDTOSource
 {
-    /// <summary>
-    /// Every item added must be an SWPositionAPIDTO, because the key selector casts to it. Any
-    /// other SWPositionDTO throws InvalidCastException on add.
-    /// </summary>
-    private readonly SourceCache<SWPositionDTO, int> _sourceCache = new(dto => ((SWPositionAPIDTO)dto).UniqueId);
+    private readonly SourceCache<SWPositionDTO, int> _sourceCache = new(dto => dto.UniqueId);
     public ISourceCache<SWPositionDTO, int> Cache => _sourceCache;
 
     public PositionsDTOSource(ISWFunnel swFunnel)

@@ -268,7 +268,7 @@ public partial class MainViewModel : ShellViewModel, IDisposable
 
             // A root dock nested as the first visible dockable can own floating windows of its
             // own, and those are closed as well.
-            if ((Layout as IDock).VisibleDockables?.FirstOrDefault() is IRootDock rootDock)
+            if (Layout.VisibleDockables?.FirstOrDefault() is IRootDock rootDock)
             {
                 foreach (var window in (rootDock.Windows ?? []).ToArray())
                 {

@@ -24,7 +24,7 @@ public static class LiveChartsSwBoxAndWhiskerChartService
         BoxSeries<BoxValue> boxSeries = new BoxSeries<BoxValue>
         {
             Name = swChartSeries.Name ?? swChartSeries.Type.ToString(),
-            Values = (IReadOnlyCollection<BoxValue>)swChartSeries.Data,
+            Values = swChartSeries.Data,
             Tag = new SwChartTag
             {
                 ChartInstanceId = chartInstanceId,

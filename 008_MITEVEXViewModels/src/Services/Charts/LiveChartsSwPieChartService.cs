@@ -26,7 +26,7 @@ public static class LiveChartsSwPieChartService
             PieSeries<ObservableValue> groupedPieSeries = new PieSeries<ObservableValue>
             {
                 Name = swChartSeries.Name ?? swChartSeries.Type.ToString(),
-                Values = (IReadOnlyCollection<ObservableValue>)swChartSeries.Data,
+                Values = swChartSeries.Data,
                 Tag = new BalanceSwChartTag
                 {
                     ChartInstanceId = chartInstanceId,
@@ -43,7 +43,7 @@ public static class LiveChartsSwPieChartService
         PieSeries<ObservableValue> pieSeries = new PieSeries<ObservableValue>
         {
             Name = swChartSeries.Name ?? swChartSeries.Type.ToString(),
-            Values = (IReadOnlyCollection<ObservableValue>)swChartSeries.Data,
+            Values = swChartSeries.Data,
             Tag = new SwChartTag
             {
                 ChartInstanceId = chartInstanceId,

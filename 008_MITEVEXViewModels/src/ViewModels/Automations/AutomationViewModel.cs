@@ -189,7 +189,7 @@ public partial class AutomationViewModel : ViewModelBase, IDisposable
                     // shown as a partial sum. With no trade actions, All is true, so zero totals
                     // are shown.
                     if (x.All(y => y.TradeActionParameters.OrderVolumeInUserCurrency.HasValue) == false)
-                        return (TotalBuyVolume: (decimal?)null, TotalSellVolume: (decimal?)null);
+                        return (TotalBuyVolume: null, TotalSellVolume: null);
 
                     // E.g. buys of 100 and 50 and a sell of 30 give TotalBuyVolume 150 and
                     // TotalSellVolume 30.

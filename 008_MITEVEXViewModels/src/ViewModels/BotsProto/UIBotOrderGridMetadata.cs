@@ -46,30 +46,26 @@ public class UIBotOrderGridMetadata
 	[GridColumn("Exchange", AllowSort = true, AllowGroup = true)]
 	private static ExchangeName? ExchangeName(UIBotOrder order) => order.Order.ExchangeName;
 
-	/// <summary>
-	/// This and the other readers that cast throw InvalidCastException unless the row's Order is an
-	/// SWOrderAPIDTO. The exchange reader does not cast.
-	/// </summary>
 	[GridColumn("Symbol (MITEVEX)", AllowSort = true, AllowGroup = true)]
-	private static string SymbolSW(UIBotOrder order) => ((SWOrderAPIDTO)order.Order).SymbolSW;
+	private static string SymbolSW(UIBotOrder order) => order.Order.SymbolSW;
 
 	[GridColumn("Side", AllowSort = true, AllowGroup = true, SentimentCalculatorType = typeof(UIBotOrderGridMetadata), SentimentCalculatorMethodName = nameof(SideSentimentCalculator))]
-	private static PositionSide? PositionSide(UIBotOrder order) => ((SWOrderAPIDTO)order.Order).PositionSide;
+	private static PositionSide? PositionSide(UIBotOrder order) => order.Order.PositionSide;
 
 	[GridColumn("State", AllowSort = true, AllowGroup = true)]
-	private static OrderState? OrderState(UIBotOrder order) => ((SWOrderAPIDTO)order.Order).OrderState;
+	private static OrderState? OrderState(UIBotOrder order) => order.Order.OrderState;
 
 	[GridColumn("Qty (exch)", AllowSort = true, Format = ColumnFormatting.High2d)]
-	private static decimal? QuantityExchange(UIBotOrder order) => ((SWOrderAPIDTO)order.Order).QuantityExchange;
+	private static decimal? QuantityExchange(UIBotOrder order) => order.Order.QuantityExchange;
 
 	[GridColumn("Qty Currency", AllowSort = true, AllowGroup = true)]
-	private static string? QuantityExchangeUnit(UIBotOrder order) => ((SWOrderAPIDTO)order.Order).QuantityExchangeUnit;
+	private static string? QuantityExchangeUnit(UIBotOrder order) => order.Order.QuantityExchangeUnit;
 
 	[GridColumn("Filled", AllowSort = true, Format = ColumnFormatting.High2d)]
-	private static decimal? FilledQuantity(UIBotOrder order) => ((SWOrderAPIDTO)order.Order).FilledQuantity;
+	private static decimal? FilledQuantity(UIBotOrder order) => order.Order.FilledQuantity;
 
 	[GridColumn("Average Price", AllowSort = true, Format = ColumnFormatting.High2d)]
-	private static decimal? AveragePrice(UIBotOrder order) => ((SWOrderAPIDTO)order.Order).AveragePrice;
+	private static decimal? AveragePrice(UIBotOrder order) => order.Order.AveragePrice;
 
 	/// <summary>
 	/// Long is shown as positive and Short as negative. Net, None and a null side are neutral. The

@@ -92,90 +92,90 @@ public sealed class UIBotOrderViewModel : VirtualizedRowViewModel<Models.UIBotOr
     /// </summary>
     public IObservable<string> ObserveRowKey()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((global::System.ComponentModel.INotifyPropertyChanged)this, "RowKey", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "RowKey", (source) =>
         {
             return ((UIBotOrderViewModel)(object)source).RowKey;
-        }), true);
+        }, true);
     }
 
     public IObservable<string> ObserveDateTime()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((global::System.ComponentModel.INotifyPropertyChanged)this, "DateTime", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "DateTime", (source) =>
         {
             return ((UIBotOrderViewModel)(object)source).DateTime;
-        }), true);
+        }, true);
     }
 
     public IObservable<string> ObserveLegName()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((global::System.ComponentModel.INotifyPropertyChanged)this, "LegName", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "LegName", (source) =>
         {
             return ((UIBotOrderViewModel)(object)source).LegName;
-        }), true);
+        }, true);
     }
 
     public IObservable<ExchangeName?> ObserveExchangeName()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<ExchangeName?>((global::System.ComponentModel.INotifyPropertyChanged)this, "ExchangeName", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, ExchangeName?>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<ExchangeName?>(this, "ExchangeName", (source) =>
         {
             return ((UIBotOrderViewModel)(object)source).ExchangeName;
-        }), true);
+        }, true);
     }
 
     public IObservable<string> ObserveSymbolSW()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((global::System.ComponentModel.INotifyPropertyChanged)this, "SymbolSW", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "SymbolSW", (source) =>
         {
             return ((UIBotOrderViewModel)(object)source).SymbolSW;
-        }), true);
+        }, true);
     }
 
     public IObservable<PositionSide?> ObservePositionSide()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<PositionSide?>((global::System.ComponentModel.INotifyPropertyChanged)this, "PositionSide", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, PositionSide?>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<PositionSide?>(this, "PositionSide", (source) =>
         {
             return ((UIBotOrderViewModel)(object)source).PositionSide;
-        }), true);
+        }, true);
     }
 
     public IObservable<OrderState?> ObserveOrderState()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<OrderState?>((global::System.ComponentModel.INotifyPropertyChanged)this, "OrderState", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, OrderState?>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<OrderState?>(this, "OrderState", (source) =>
         {
             return ((UIBotOrderViewModel)(object)source).OrderState;
-        }), true);
+        }, true);
     }
 
     public IObservable<decimal?> ObserveQuantityExchange()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<decimal?>((global::System.ComponentModel.INotifyPropertyChanged)this, "QuantityExchange", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, decimal?>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<decimal?>(this, "QuantityExchange", (source) =>
         {
             return ((UIBotOrderViewModel)(object)source).QuantityExchange;
-        }), true);
+        }, true);
     }
 
     public IObservable<string> ObserveQuantityExchangeUnit()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((global::System.ComponentModel.INotifyPropertyChanged)this, "QuantityExchangeUnit", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "QuantityExchangeUnit", (source) =>
         {
             return ((UIBotOrderViewModel)(object)source).QuantityExchangeUnit;
-        }), true);
+        }, true);
     }
 
     public IObservable<decimal?> ObserveFilledQuantity()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<decimal?>((global::System.ComponentModel.INotifyPropertyChanged)this, "FilledQuantity", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, decimal?>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<decimal?>(this, "FilledQuantity", (source) =>
         {
             return ((UIBotOrderViewModel)(object)source).FilledQuantity;
-        }), true);
+        }, true);
     }
 
     public IObservable<decimal?> ObserveAveragePrice()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<decimal?>((global::System.ComponentModel.INotifyPropertyChanged)this, "AveragePrice", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, decimal?>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<decimal?>(this, "AveragePrice", (source) =>
         {
             return ((UIBotOrderViewModel)(object)source).AveragePrice;
-        }), true);
+        }, true);
     }
 
     /// <summary>

@@ -77,66 +77,66 @@ public sealed class UIBotRepresentationViewModel : VirtualizedRowViewModel<Model
     /// </summary>
     public IObservable<Guid> ObserveBotGuid()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<Guid>((global::System.ComponentModel.INotifyPropertyChanged)this, "BotGuid", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, Guid>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<Guid>(this, "BotGuid", (source) =>
         {
             return ((UIBotRepresentationViewModel)(object)source).BotGuid;
-        }), true);
+        }, true);
     }
 
     public IObservable<BotName> ObserveBotName()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<BotName>((global::System.ComponentModel.INotifyPropertyChanged)this, "BotName", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, BotName>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<BotName>(this, "BotName", (source) =>
         {
             return ((UIBotRepresentationViewModel)(object)source).BotName;
-        }), true);
+        }, true);
     }
 
     public IObservable<BotState> ObserveState()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<BotState>((global::System.ComponentModel.INotifyPropertyChanged)this, "State", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, BotState>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<BotState>(this, "State", (source) =>
         {
             return ((UIBotRepresentationViewModel)(object)source).State;
-        }), true);
+        }, true);
     }
 
     public IObservable<OnlineStatus> ObserveOnlineStatus()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<OnlineStatus>((global::System.ComponentModel.INotifyPropertyChanged)this, "OnlineStatus", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, OnlineStatus>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<OnlineStatus>(this, "OnlineStatus", (source) =>
         {
             return ((UIBotRepresentationViewModel)(object)source).OnlineStatus;
-        }), true);
+        }, true);
     }
 
     public IObservable<int> ObserveLegs()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<int>((global::System.ComponentModel.INotifyPropertyChanged)this, "Legs", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, int>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<int>(this, "Legs", (source) =>
         {
             return ((UIBotRepresentationViewModel)(object)source).Legs;
-        }), true);
+        }, true);
     }
 
     public IObservable<string> ObserveExchanges()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((global::System.ComponentModel.INotifyPropertyChanged)this, "Exchanges", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "Exchanges", (source) =>
         {
             return ((UIBotRepresentationViewModel)(object)source).Exchanges;
-        }), true);
+        }, true);
     }
 
     public IObservable<string> ObserveSymbols()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((global::System.ComponentModel.INotifyPropertyChanged)this, "Symbols", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "Symbols", (source) =>
         {
             return ((UIBotRepresentationViewModel)(object)source).Symbols;
-        }), true);
+        }, true);
     }
 
     public IObservable<DateTime?> ObserveStarted()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<DateTime?>((global::System.ComponentModel.INotifyPropertyChanged)this, "Started", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, DateTime?>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<DateTime?>(this, "Started", (source) =>
         {
             return ((UIBotRepresentationViewModel)(object)source).Started;
-        }), true);
+        }, true);
     }
 
     /// <summary>

@@ -43,34 +43,34 @@ public sealed class UIBotTradeFeedbackViewModel : VirtualizedRowViewModel<Models
     /// </summary>
     public IObservable<Guid> ObserveId()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<Guid>((global::System.ComponentModel.INotifyPropertyChanged)this, "Id", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, Guid>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<Guid>(this, "Id", (source) =>
         {
             return ((UIBotTradeFeedbackViewModel)(object)source).Id;
-        }), true);
+        }, true);
     }
 
     public IObservable<string> ObserveDateTime()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((global::System.ComponentModel.INotifyPropertyChanged)this, "DateTime", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "DateTime", (source) =>
         {
             return ((UIBotTradeFeedbackViewModel)(object)source).DateTime;
-        }), true);
+        }, true);
     }
 
     public IObservable<string> ObserveLegName()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((global::System.ComponentModel.INotifyPropertyChanged)this, "LegName", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "LegName", (source) =>
         {
             return ((UIBotTradeFeedbackViewModel)(object)source).LegName;
-        }), true);
+        }, true);
     }
 
     public IObservable<string> ObserveTradeFeedback()
     {
-        return new ReactiveUI.Binding.Observables.PropertyObservable<string>((global::System.ComponentModel.INotifyPropertyChanged)this, "TradeFeedback", (global::System.Func<global::System.ComponentModel.INotifyPropertyChanged, string>)((source) =>
+        return new ReactiveUI.Binding.Observables.PropertyObservable<string>(this, "TradeFeedback", (source) =>
         {
             return ((UIBotTradeFeedbackViewModel)(object)source).TradeFeedback;
-        }), true);
+        }, true);
     }
 
     /// <summary>

@@ -562,7 +562,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA
                 {
                     return (false, apiKey);
                 }
-                var selectedExchange = vm.SelectedAccount as ISWExchange;
+                var selectedExchange = vm.SelectedAccount;
                 apiKey = selectedExchange?.SWExchangeInfo.KeyDTO;
             }
 

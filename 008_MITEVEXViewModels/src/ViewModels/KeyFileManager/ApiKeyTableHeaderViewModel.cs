@@ -384,7 +384,7 @@ public partial class ApiKeyTableHeaderViewModel : ViewModelBase, IDisposable
             }
 
             await KeyLoaderHelper.LoadKeysWithChecks(
-                [(ApiKeyDTO)apiKey.ApiKey],
+                [apiKey.ApiKey],
                 _apiKeyViewModelSource.ApiKeyPreLoadService,
                 _keyFileManager
             );

@@ -488,7 +488,7 @@ namespace MITEVEX.ViewModels.ViewModels.KeyFileManager
                 }
 
                 await KeyLoaderHelper.LoadKeysWithChecks(
-                    [(ApiKeyDTO)apiKey.ApiKey],
+                    [apiKey.ApiKey],
                     _apiKeyWithExchangeSource.ApiKeyPreLoadService,
                     _keyFileManager
                 );
@@ -538,7 +538,7 @@ namespace MITEVEX.ViewModels.ViewModels.KeyFileManager
                     {
                         if (row.Row?.ApiKey != null)
                         {
-                            keys.Add((ApiKeyDTO)row.Row.ApiKey);
+                            keys.Add(row.Row.ApiKey);
                         }
                     }
                 }
@@ -601,7 +601,7 @@ namespace MITEVEX.ViewModels.ViewModels.KeyFileManager
                     {
                         if (row.Row?.ApiKey != null)
                         {
-                            keysToReloadLoad.Add((ApiKeyDTO)row.Row.ApiKey);
+                            keysToReloadLoad.Add(row.Row.ApiKey);
                         }
                     }
                 }

@@ -87,7 +87,7 @@ namespace MITEVEX.ViewModels.ViewModels.Orders
                 // Only data rows whose order is no longer active. Rows that are not SWOrderDTO are
                 // dropped.
                 List<SWOrderDTO> rows = OrdersGrid.DataGrid.Grid.ReadRows(
-                            r => r.Where(x => x.IsDataRow && !((SWOrderAPIDTO)x.Row).IsActive)
+                            r => r.Where(x => x.IsDataRow && !x.Row.IsActive)
                                 .ToList())
                         .Select(x => x.Row)
                         .OfType<SWOrderDTO>()

@@ -41,16 +41,15 @@ public sealed class SWOrderDTOViewModel : VirtualizedRowViewModel<SWOrderDTO, in
 
 	public SWOrderDTOViewModel()
 	{
-		// Only rows of type SWOrderAPIDTO with a non-null Tag open the details dialog. A null Row
-		// falls through the check. Any other row type throws on the cast, and that exception is
-		// logged below.
+		// Only rows with a non-null Tag open the details dialog. A null Row falls through the
+		// check.
 		DetailsCommand = ReactiveCommand.CreateFromTask(async () =>
 		{
 			try
 			{
-				if (((SWOrderAPIDTO)Row)?.Tag is not null)
+				if (Row?.Tag is not null)
 				{
-					await ContextMenuHelpers.ShowDetailsDialog(((SWOrderAPIDTO)Row).Tag, "Order Details",
+					await ContextMenuHelpers.ShowDetailsDialog(Row.Tag, "Order Details",
 						new DialogSize(600, 800));
 				}
 			}

@@ -81,16 +81,15 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
         _executionAlgoHelper = executionAlgoHelper;
         _automationSource = automationSource;
                     // Rows whose IsNonZero is false are filtered out before any other filter
-                    // applies. Several filters cast rows to SWPositionAPIDTO, so the source must
-                    // deliver that type or those casts throw.
+                    // applies.
                     DataGrid = SWPositionGridMetadata.CreateDataGrid()
             .ConfigureRow(ConfigureRow)
             .WithPrefilter(x => x.IsNonZero())
-            .WithAccountsFilter(apiKeyWithExchangeSource, x => ((SWPositionAPIDTO)x).ApiKeyUniqueId)
-            .WithCoinFilter(x => x.SWDisplayBaseCurrency, x => x.BaseCurrency, x => classificationHelper.GetCoinClassification(x.BaseCurrency ?? string.Empty), x => ((SWPositionAPIDTO)x).CurrentValueUserCurrency, "Base Currency")
-            .WithSideFilter(x => MapBuySellToSide(((SWPositionAPIDTO)x).QuantityExchange), "Side")
+            .WithAccountsFilter(apiKeyWithExchangeSource, x => x.ApiKeyUniqueId)
+            .WithCoinFilter(x => x.SWDisplayBaseCurrency, x => x.BaseCurrency, x => classificationHelper.GetCoinClassification(x.BaseCurrency ?? string.Empty), x => x.CurrentValueUserCurrency, "Base Currency")
+            .WithSideFilter(x => MapBuySellToSide(x.QuantityExchange), "Side")
             .WithExpiryFilter(x => x.ExpiryDateTime, "Expiry")
-            .WithLiquidationFilter(x => ((SWPositionAPIDTO)x).AbsoluteLiquidationPercentageFromMark)
+            .WithLiquidationFilter(x => x.AbsoluteLiquidationPercentageFromMark)
               .WithColumnChooser()    
                   .WithExportableColumns(
                 [
@@ -501,7 +500,7 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
             foreach (var position in positions.DistinctBy(x => x.InstrumentHashCode))
             {
                 var bob = await DesktopServices.Subway.GetBob(position.ExchangeName, position.ExchangeSite);
-                if (bob.TryGetSWInstrument(((SWPositionAPIDTO)position).SymbolSW, out var swInstrumentDto))
+                if (bob.TryGetSWInstrument(position.SymbolSW, out var swInstrumentDto))
                     swInstrumentDtos.Add(swInstrumentDto);
             }
 
@@ -529,7 +528,7 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
     {
         if (placeOrderTradeActions.Count == 0) return;
         List<SWPlaceOrderFeedback>? orderFeedback = null;
-        var positions = DataGrid.Grid.ReadRows(rowProjections => rowProjections.Where(x => x.IsDataRow && placeOrderTradeActions.Any(y => ((SWPositionAPIDTO)y.Position).UniqueId == ((SWPositionAPIDTO)x.Row).UniqueId)).ToList());
+        var positions = DataGrid.Grid.ReadRows(rowProjections => rowProjections.Where(x => x.IsDataRow && placeOrderTradeActions.Any(y => y.Position.UniqueId == x.Row.UniqueId)).ToList());
         try
         {
             var ordersPerAccount = placeOrderTradeActions.GroupBy(x => x.ApiKeyDTO.UniqueId);
@@ -545,7 +544,7 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
                 {
                     foreach (var placeOrder in placeOrdersForExchange)
                     {
-                        if (positions.SingleOrDefault(y => ((SWPositionAPIDTO)y.Row)?.UniqueId == ((SWPositionAPIDTO)placeOrder.Position).UniqueId) != null)
+                        if (positions.SingleOrDefault(y => y.Row?.UniqueId == placeOrder.Position.UniqueId) != null)
                         {
                             await GlobalServices.Logger.LogDebugMessageOnce(
                                 "Developer must come back and figure out how to position.IsBeingTraded = placeOrder.Order is SWPlaceMarketOrder");
@@ -620,9 +619,9 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
         {
             // A position whose account instrument is not found yields no result at all. It is
             // neither closed by algo nor offered a market close, and only the log records it.
-            if (!swExchange.TryGetAccountInstrument(((SWPositionAPIDTO)position).SymbolSW, out var accountInstrument))
+            if (!swExchange.TryGetAccountInstrument(position.SymbolSW, out var accountInstrument))
             {
-                await GlobalServices.Logger.Error($"Could not get AccountInstrument from SWExchange for {((SWPositionAPIDTO)position).SymbolSW}! Reload exchange and try again.", nameof(CreateCloseWithAlgoActions));
+                await GlobalServices.Logger.Error($"Could not get AccountInstrument from SWExchange for {position.SymbolSW}! Reload exchange and try again.", nameof(CreateCloseWithAlgoActions));
                 continue;
             }
 
@@ -638,7 +637,7 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
         {
             // The sign is flipped so the order trades against the position. With a fraction to
             // close of 0.5, a long of 4 gives -2 (sell 2) and a short of -10 gives 5 (buy 5).
-            var adjustedQuantity = -((SWPositionAPIDTO)position).QuantityExchange * percentageToClose;
+            var adjustedQuantity = -position.QuantityExchange * percentageToClose;
             // A missing minimum value is treated as 0.
             var minValueInDefaultQuantityCurrency = (await PositionUtils.GetMinValueInDefaultCurrency(_currencyConverter, accountInstrument, position)) ?? 0;
             var algoParams = new ClosePositionWithAlgoParameters
@@ -683,7 +682,7 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
                 ExecutionAlgoName.AdaptiveChase => await PositionUtils.ConstructAdaptiveChaseAlgoParameters(_executionAlgoHelper, algoParams, OrderCreationSource.SBTPPositionsAlgoClosureManual),
                 _ => throw new Exception($"Somehow a {closeAlgoConfiguration.ExecutionAlgoName} algo was saved in user settings but is no longer catered for")
             };
-            string errorMessage = $"Error closing {position.ExchangeName} {((SWPositionAPIDTO)position).PositionSide} position of {position.SymbolExchange} with algo {closeAlgoConfiguration}.";
+            string errorMessage = $"Error closing {position.ExchangeName} {position.PositionSide} position of {position.SymbolExchange} with algo {closeAlgoConfiguration}.";
             if (!string.IsNullOrWhiteSpace(result.ErrorMessage)) errorMessage += " Error reason: " + result.ErrorMessage;
             // A validation failure returns a result with no trade action but with the validation
             // feedback. CheckAlgoFailedAndCreateCloseAtMarket uses that feedback to decide whether
@@ -691,7 +690,7 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
             if (result.HasError)
             {
                 await GlobalServices.Logger.Warn(errorMessage);
-                await GlobalServices.Logger.Debug($"Failed to close {((SWPositionAPIDTO)position).SymbolSW}-{((SWPositionAPIDTO)position).PositionSide}-{position.ExchangeName} with algo {closeAlgoConfiguration}");
+                await GlobalServices.Logger.Debug($"Failed to close {position.SymbolSW}-{position.PositionSide}-{position.ExchangeName} with algo {closeAlgoConfiguration}");
                 return new CreateCloseWithAlgoActionsResult {Position = position, ValidationFeedback = result.ValidationFeedbacks};
             }
 
@@ -700,7 +699,7 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
             if (result.AlgoParameters == null)
             {
                 await GlobalServices.Logger.Warn(errorMessage);
-                await GlobalServices.Logger.Debug($"Failed to close {((SWPositionAPIDTO)position).SymbolSW}-{((SWPositionAPIDTO)position).PositionSide}-{position.ExchangeName} with algo {closeAlgoConfiguration}");
+                await GlobalServices.Logger.Debug($"Failed to close {position.SymbolSW}-{position.PositionSide}-{position.ExchangeName} with algo {closeAlgoConfiguration}");
                 throw new Exception(errorMessage);
             }
 
@@ -774,7 +773,7 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
             var positionsString = "The following positions are below the minimum algo size:\n\n";
             foreach (var position in positionsThatCantBeClosedBecauseOfMinQuantity.Keys)
             {
-                positionsString += $"\t{position.SymbolExchange}-{((SWPositionAPIDTO)position).PositionSide}-{position.ExchangeName}\n";
+                positionsString += $"\t{position.SymbolExchange}-{position.PositionSide}-{position.ExchangeName}\n";
             }
             positionsString += "\n Would you like to close these positions at Market?";
             var dialogResult = await DesktopServices.WindowDialogService.ShowDialog("Positions Below Min Algo Size", positionsString, "Yes", "No");
@@ -782,7 +781,7 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
             if (dialogResult == DialogResult.Yes)
             {
                 await GlobalServices.Logger.Debug($"User closed {positionsThatCantBeClosedBecauseOfMinQuantity.Count} at market because they were below algo min size");
-                var positionsPerAccountForMarket = positionsThatCantBeClosedBecauseOfMinQuantity.Keys.GroupBy(x => ((SWPositionAPIDTO)x).ApiKeyUniqueId).ToDictionary(g => g.Key, g => g.ToList());
+                var positionsPerAccountForMarket = positionsThatCantBeClosedBecauseOfMinQuantity.Keys.GroupBy(x => x.ApiKeyUniqueId).ToDictionary(g => g.Key, g => g.ToList());
 
                 foreach (var accountId in positionsPerAccountForMarket.Keys)
                 {
@@ -801,7 +800,7 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
             var positionsString = "Algos could not be created for unexpected reasons for the following positions:\n\n";
             foreach (var position in positionsThatCantBeClosedForOtherReasons.Keys)
             {
-                positionsString += $"\t{position.SymbolExchange}-{((SWPositionAPIDTO)position).PositionSide}-{position.ExchangeName}\n";
+                positionsString += $"\t{position.SymbolExchange}-{position.PositionSide}-{position.ExchangeName}\n";
             }
             positionsString += "\nSee logs for more info.";
             await DesktopServices.WindowDialogService.ShowDialog("Algo(s) Failed to Create", positionsString, "OK");
@@ -813,20 +812,20 @@ public sealed partial class PositionsGridViewModel : GridViewModelBase, IDockabl
     /// dropped, so only rows with a position id are closed.
     /// </summary>
     private async Task<List<SWPositionDTO>> GetSelectedPositions()
-        => (await this.DataGrid.SelectedRows.ToList().GetChildItemsForAction(DataGrid.Grid.GetDescendantRows)).Item1.Where(x => ((SWPositionAPIDTO)x).UniqueId != 0).ToList();
+        => (await this.DataGrid.SelectedRows.ToList().GetChildItemsForAction(DataGrid.Grid.GetDescendantRows)).Item1.Where(x => x.UniqueId != 0).ToList();
 
     /// <summary>
-    /// Zero quantity counts as long, matching MapBuySellToSide. IsDataRow is checked before the
-    /// cast, so non-data rows are never cast.
+    /// Zero quantity counts as long, matching MapBuySellToSide. IsDataRow is checked first, so
+    /// non-data rows are never read.
     /// </summary>
     private Task<List<SWPositionDTO>> GetLongPositions() =>
-        Task.FromResult(DataGrid.Grid.ReadRows(r => r.Where(x => x.IsDataRow && ((SWPositionAPIDTO)x.Row).QuantityExchange >= 0).Select(x => x.Row).OfType<SWPositionDTO>().ToList()));
+        Task.FromResult(DataGrid.Grid.ReadRows(r => r.Where(x => x.IsDataRow && x.Row.QuantityExchange >= 0).Select(x => x.Row).OfType<SWPositionDTO>().ToList()));
     
     /// <summary>
     /// Only strictly negative quantities count as short.
     /// </summary>
     private Task<List<SWPositionDTO>> GetShortPositions() =>
-        Task.FromResult(DataGrid.Grid.ReadRows(r => r.Where(x => x.IsDataRow && ((SWPositionAPIDTO)x.Row).QuantityExchange < 0).Select(x => x.Row).OfType<SWPositionDTO>().ToList()));
+        Task.FromResult(DataGrid.Grid.ReadRows(r => r.Where(x => x.IsDataRow && x.Row.QuantityExchange < 0).Select(x => x.Row).OfType<SWPositionDTO>().ToList()));
     
     /// <summary>
     /// There is no IsDataRow check here; OfType keeps only rows that are SWPositionDTO.

@@ -25,76 +25,75 @@ public partial class SWPositionGridMetadata
 {
     /// <summary>
     /// User-currency columns take their currency code from the row's UserCurrency and use
-    /// UserCurrencyColumn. Every column here casts to SWPositionAPIDTO and throws for any other
-    /// SWPositionDTO.
+    /// UserCurrencyColumn.
     /// </summary>
     [GridCalculatedColumn("Init Margin", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue), ColumnType = typeof(UserCurrencyColumn))]
-    private static CurrencyValue MarginInitialUserCurrency(SWPositionDTO dto) => CurrencyValue.From(((SWPositionAPIDTO)dto).UserCurrency, ((SWPositionAPIDTO)dto).MarginInitialUserCurrency);
+    private static CurrencyValue MarginInitialUserCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.UserCurrency, dto.MarginInitialUserCurrency);
 
     [GridCalculatedColumn("Init Margin (Settle)", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue))]
-    private static CurrencyValue MarginInitialSettlementCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.SettlementCurrency, ((SWPositionAPIDTO)dto).MarginInitialSettlementCurrency);
+    private static CurrencyValue MarginInitialSettlementCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.SettlementCurrency, dto.MarginInitialSettlementCurrency);
 
     [GridCalculatedColumn("Maint Margin (Base)", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue))]
-    private static CurrencyValue MarginMaintenanceBaseCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.BaseCurrency, ((SWPositionAPIDTO)dto).MarginMaintenanceBaseCurrency);
+    private static CurrencyValue MarginMaintenanceBaseCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.BaseCurrency, dto.MarginMaintenanceBaseCurrency);
 
     [GridCalculatedColumn("Maint Margin (Quote)", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue))]
-    private static CurrencyValue MarginMaintenanceQuoteCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.QuoteCurrency, ((SWPositionAPIDTO)dto).MarginMaintenanceQuoteCurrency);
+    private static CurrencyValue MarginMaintenanceQuoteCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.MarginMaintenanceQuoteCurrency);
 
     [GridCalculatedColumn("Maint Margin", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue), ColumnType = typeof(UserCurrencyColumn))]
-    private static CurrencyValue MarginMaintenanceUserCurrency(SWPositionDTO dto) => CurrencyValue.From(((SWPositionAPIDTO)dto).UserCurrency, ((SWPositionAPIDTO)dto).MarginMaintenanceUserCurrency);
+    private static CurrencyValue MarginMaintenanceUserCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.UserCurrency, dto.MarginMaintenanceUserCurrency);
 
     [GridCalculatedColumn("Maint Margin (Settle)", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue))]
-    private static CurrencyValue MarginMaintenanceSettlementCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.SettlementCurrency, ((SWPositionAPIDTO)dto).MarginMaintenanceSettlementCurrency);
+    private static CurrencyValue MarginMaintenanceSettlementCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.SettlementCurrency, dto.MarginMaintenanceSettlementCurrency);
 
     [GridCalculatedColumn("Total Margin (Base)", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue))]
-    private static CurrencyValue MarginTotalBaseCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.BaseCurrency, ((SWPositionAPIDTO)dto).MarginTotalBaseCurrency);
+    private static CurrencyValue MarginTotalBaseCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.BaseCurrency, dto.MarginTotalBaseCurrency);
 
     [GridCalculatedColumn("Total Margin (Quote)", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue))]
-    private static CurrencyValue MarginTotalQuoteCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.QuoteCurrency, ((SWPositionAPIDTO)dto).MarginTotalQuoteCurrency);
+    private static CurrencyValue MarginTotalQuoteCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.QuoteCurrency, dto.MarginTotalQuoteCurrency);
 
     [GridCalculatedColumn("Total Margin", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue), ColumnType = typeof(UserCurrencyColumn))]
-    private static CurrencyValue MarginTotalUserCurrency(SWPositionDTO dto) => CurrencyValue.From(((SWPositionAPIDTO)dto).UserCurrency, ((SWPositionAPIDTO)dto).MarginTotalUserCurrency);
+    private static CurrencyValue MarginTotalUserCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.UserCurrency, dto.MarginTotalUserCurrency);
 
     [GridCalculatedColumn("Total Margin (Settle)", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue))]
-    private static CurrencyValue MarginTotalSettlementCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.SettlementCurrency, ((SWPositionAPIDTO)dto).MarginTotalSettlementCurrency);
+    private static CurrencyValue MarginTotalSettlementCurrency(SWPositionDTO dto) => CurrencyValue.From(dto.SettlementCurrency, dto.MarginTotalSettlementCurrency);
 
     /// <summary>
     /// The header says UTC, so LastUpdateTimeUTC is shown without conversion.
     /// </summary>
     [GridColumn("Reception Time UTC", AllowSort = true, VisibleByDefault = false)]
-    private static DateTime LastUpdateTimeUtc(SWPositionDTO dto) => ((SWPositionAPIDTO)dto).LastUpdateTimeUTC;
+    private static DateTime LastUpdateTimeUtc(SWPositionDTO dto) => dto.LastUpdateTimeUTC;
 
     [GridColumn("Buy/Sell", AllowSort = true, AllowGroup = true, VisibleByDefault = false, SentimentCalculatorType = typeof(VirtualDataGrid.SentimentCalculators), SentimentCalculatorMethodName = nameof(VirtualDataGrid.SentimentCalculators.BuySellSentiment))]
-    private static BuySell? BuySell(SWPositionDTO dto) => ((SWPositionAPIDTO)dto).QuantityExchange >= 0m ? MITEVEX.Models.EngineModels.BuySell.Buy : MITEVEX.Models.EngineModels.BuySell.Sell;
+    private static BuySell? BuySell(SWPositionDTO dto) => dto.QuantityExchange >= 0m ? MITEVEX.Models.EngineModels.BuySell.Buy : MITEVEX.Models.EngineModels.BuySell.Sell;
 
     /// <summary>
     /// Aggregate = false on the percentage columns keeps these per-position ratios out of group
     /// totals, where summing them gives no meaningful figure.
     /// </summary>
     [GridColumn("ROI (Exchange)", AllowSort = true, VisibleByDefault = false, Aggregate = false, ColumnType = typeof(PercentageColumn), SentimentCalculatorType = typeof(VirtualDataGrid.SentimentCalculators), SentimentCalculatorMethodName = nameof(VirtualDataGrid.SentimentCalculators.PositiveNegative), CellSettingsType = typeof(PercentageColumnSettingsViewModel))]
-    private static decimal? ROIExchange(SWPositionDTO dto) => ((SWPositionAPIDTO)dto).ROIExchange;
+    private static decimal? ROIExchange(SWPositionDTO dto) => dto.ROIExchange;
 
     [GridColumn("Return on Margin (MITEVEX)", AllowSort = true, VisibleByDefault = false, Aggregate = false, ColumnType = typeof(PercentageColumn), SentimentCalculatorType = typeof(VirtualDataGrid.SentimentCalculators), SentimentCalculatorMethodName = nameof(VirtualDataGrid.SentimentCalculators.PositiveNegative), CellSettingsType = typeof(PercentageColumnSettingsViewModel))]
-    private static decimal? ROMSW(SWPositionDTO dto) => ((SWPositionAPIDTO)dto).ROMSW;
+    private static decimal? ROMSW(SWPositionDTO dto) => dto.ROMSW;
 
     [GridColumn("Return on Notional", AllowSort = true, VisibleByDefault = false, Aggregate = false, ColumnType = typeof(PercentageColumn), SentimentCalculatorType = typeof(VirtualDataGrid.SentimentCalculators), SentimentCalculatorMethodName = nameof(VirtualDataGrid.SentimentCalculators.PositiveNegative), CellSettingsType = typeof(PercentageColumnSettingsViewModel))]
-    private static decimal? RON(SWPositionDTO dto) => ((SWPositionAPIDTO)dto).RON;
+    private static decimal? RON(SWPositionDTO dto) => dto.RON;
 
     [GridColumn("% Open Interest", AllowSort = true, VisibleByDefault = false, Aggregate = false, ColumnType = typeof(PercentageColumn), CellSettingsType = typeof(PercentageColumnSettingsViewModel))]
-    private static decimal? PercentageOfOpenInterest(SWPositionDTO dto) => ((SWPositionAPIDTO)dto).PercentageOfOpenInterest;
+    private static decimal? PercentageOfOpenInterest(SWPositionDTO dto) => dto.PercentageOfOpenInterest;
 
     /// <summary>
     /// The value is tagged with the exchange quantity unit rather than a currency, so it aggregates
     /// per unit.
     /// </summary>
     [GridCalculatedColumn("Open Interest", AllowSort = true, VisibleByDefault = false, AggregatorMethodName = nameof(CurrencyValue.Aggregate), AggregatorType = typeof(CurrencyValue))]
-    private static CurrencyValue InstrumentOpenInterest(SWPositionDTO dto) => CurrencyValue.From(((SWPositionAPIDTO)dto).QuantityExchangeUnit, ((SWPositionAPIDTO)dto).InstrumentOpenInterest);
+    private static CurrencyValue InstrumentOpenInterest(SWPositionDTO dto) => CurrencyValue.From(dto.QuantityExchangeUnit, dto.InstrumentOpenInterest);
 
     [GridColumn("API Key UniqueId", AllowSort = true, AllowGroup = true, VisibleByDefault = false)]
-    private static string? ApiKeyUniqueId(SWPositionDTO dto) => ((SWPositionAPIDTO)dto).ApiKeyUniqueId;
+    private static string? ApiKeyUniqueId(SWPositionDTO dto) => dto.ApiKeyUniqueId;
 
     [GridColumn("Can Adjust Margin", AllowSort = false, Aggregate = false, VisibleByDefault = false, AllowGroup = false)]
-    private static bool? CanAdjustMargin(SWPositionDTO dto) => ((SWPositionAPIDTO)dto).CanAdjustMargin;
+    private static bool? CanAdjustMargin(SWPositionDTO dto) => dto.CanAdjustMargin;
 
     /// <summary>
     /// Colours the cell from the row's AbsoluteLiquidationPercentageFromMark, so the formatted text
@@ -106,9 +105,8 @@ public partial class SWPositionGridMetadata
         {
             Sentiment computedSentiment = Sentiment.Neutral;
 
-            // A null row gives 0m here, so it is shaded Negative rather than Neutral. A row that
-            // is not an SWPositionAPIDTO throws, and the catch below turns that into Neutral.
-            decimal percentage = ((SWPositionAPIDTO)row.Row)?.AbsoluteLiquidationPercentageFromMark ?? 0m;
+            // A null row gives 0m here, so it is shaded Negative rather than Neutral.
+            decimal percentage = row.Row?.AbsoluteLiquidationPercentageFromMark ?? 0m;
             // Bands: below 0.3 is Negative, 0.3 up to but not including 0.8 is MinorNegative, and
             // 0.8 or more stays Neutral. For example, 0.5 gives MinorNegative and 0.8 gives
             // Neutral.
@@ -142,7 +140,7 @@ public partial class SWPositionGridMetadata
             return Sentiment.Neutral;
 
         // Same rule as the Buy/Sell column: a zero quantity counts as Buy and shows Positive.
-        if (((SWPositionAPIDTO)row.Row).QuantityExchange >= 0m)
+        if (row.Row.QuantityExchange >= 0m)
             return Sentiment.Positive;
         return Sentiment.Negative;
     }
@@ -223,11 +221,10 @@ public partial class SWPositionGridMetadata
             };
         }
 
-        // Rows are keyed by the cast item's UniqueId. Every item in the cache must be an
-        // SWPositionAPIDTO or this selector throws.
+        // Rows are keyed by the item's UniqueId.
         var grid = new VirtualGrid<SWPositionDTO, int, SWPositionDTOViewModel>(
             sourceCache,
-            item => ((SWPositionAPIDTO)item).UniqueId,
+            item => item.UniqueId,
             projectionScheduler,
             effectiveOptions,
             keyStringSelector,

@@ -256,7 +256,7 @@ public class BosSocketSubscriptionGridMetaData
         /// </summary>
         public static readonly DisplayColumn<BosSocketSubscriptionDTO, string, string> SubscriptionId = new(
             "SubscriptionId",
-            (Func<BosSocketSubscriptionDTO, string>)((BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.SubscriptionId(model)),
+            (BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.SubscriptionId(model),
             true)
         {
             // These member names are plain strings, not nameof. Renaming a property on the DTO or
@@ -288,7 +288,7 @@ public class BosSocketSubscriptionGridMetaData
         /// </summary>
         public static readonly DisplayColumn<BosSocketSubscriptionDTO, string, bool?> MarkedForUnsubscription = new(
             "MarkedForUnsubscription",
-            (Func<BosSocketSubscriptionDTO, bool?>)((BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.MarkedForUnsubscription(model)),
+            (BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.MarkedForUnsubscription(model),
             true)
         {
             ColumnHeader = "Marked For Unsubscription",
@@ -313,7 +313,7 @@ public class BosSocketSubscriptionGridMetaData
 
         public static readonly DisplayColumn<BosSocketSubscriptionDTO, string, bool?> IsPrivate = new(
             "IsPrivate",
-            (Func<BosSocketSubscriptionDTO, bool?>)((BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.IsPrivate(model)),
+            (BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.IsPrivate(model),
             true)
         {
             ColumnHeader = "Is Private",
@@ -338,7 +338,7 @@ public class BosSocketSubscriptionGridMetaData
 
         public static readonly DisplayColumn<BosSocketSubscriptionDTO, string, bool?> IsActive = new(
             "IsActive",
-            (Func<BosSocketSubscriptionDTO, bool?>)((BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.IsActive(model)),
+            (BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.IsActive(model),
             true)
         {
             ColumnHeader = "Is Active",
@@ -367,7 +367,7 @@ public class BosSocketSubscriptionGridMetaData
         /// </summary>
         public static readonly DisplayColumn<BosSocketSubscriptionDTO, string, int> MessageCount = new(
             "MessageCount",
-            (Func<BosSocketSubscriptionDTO, int>)((BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.MessageCount(model)),
+            (BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.MessageCount(model),
             true)
         {
             ColumnHeader = "Message Count",
@@ -389,7 +389,7 @@ public class BosSocketSubscriptionGridMetaData
 
         public static readonly DisplayColumn<BosSocketSubscriptionDTO, string, DateTime> LastMessageReceivedUTC = new(
             "LastMessageReceivedUTC",
-            (Func<BosSocketSubscriptionDTO, DateTime>)((BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.LastMessageReceivedUTC(model)),
+            (BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.LastMessageReceivedUTC(model),
             true)
         {
             ColumnHeader = "Last Message Received UTC",
@@ -411,7 +411,7 @@ public class BosSocketSubscriptionGridMetaData
 
         public static readonly DisplayColumn<BosSocketSubscriptionDTO, string, int> ReSubscriptionCount = new(
             "ReSubscriptionCount",
-            (Func<BosSocketSubscriptionDTO, int>)((BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.ReSubscriptionCount(model)),
+            (BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.ReSubscriptionCount(model),
             true)
         {
             ColumnHeader = "ReSubscription Count",
@@ -433,7 +433,7 @@ public class BosSocketSubscriptionGridMetaData
 
         public static readonly DisplayColumn<BosSocketSubscriptionDTO, string, DateTime> LastSubscriptionSentUTC = new(
             "LastSubscriptionSentUTC",
-            (Func<BosSocketSubscriptionDTO, DateTime>)((BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.LastSubscriptionSentUTC(model)),
+            (BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.LastSubscriptionSentUTC(model),
             true)
         {
             ColumnHeader = "Last Subscription Sent UTC",
@@ -455,7 +455,7 @@ public class BosSocketSubscriptionGridMetaData
 
         public static readonly DisplayColumn<BosSocketSubscriptionDTO, string, DateTime> LastActivatedUTC = new(
             "LastActivatedUTC",
-            (Func<BosSocketSubscriptionDTO, DateTime>)((BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.LastActivatedUTC(model)),
+            (BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.LastActivatedUTC(model),
             true)
         {
             ColumnHeader = "Last Activated UTC",
@@ -477,7 +477,7 @@ public class BosSocketSubscriptionGridMetaData
 
         public static readonly DisplayColumn<BosSocketSubscriptionDTO, string, TimeSpan> SubscriptionTime = new(
             "SubscriptionTime",
-            (Func<BosSocketSubscriptionDTO, TimeSpan>)((BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.SubscriptionTime(model)),
+            (BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.SubscriptionTime(model),
             true)
         {
             ColumnHeader = "Subscription Time",
@@ -503,7 +503,7 @@ public class BosSocketSubscriptionGridMetaData
         /// </summary>
         public static readonly DisplayColumn<BosSocketSubscriptionDTO, string, string> SubscribeJson = new(
             "SubscribeJson",
-            (Func<BosSocketSubscriptionDTO, string>)((BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.SubscribeJson(model)),
+            (BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.SubscribeJson(model),
             true)
         {
             ColumnHeader = "Subscribe Json",
@@ -528,7 +528,7 @@ public class BosSocketSubscriptionGridMetaData
 
         public static readonly DisplayColumn<BosSocketSubscriptionDTO, string, string> UnSubscribeJson = new(
             "UnSubscribeJson",
-            (Func<BosSocketSubscriptionDTO, string>)((BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.UnSubscribeJson(model)),
+            (BosSocketSubscriptionDTO model) => BosSocketSubscriptionGridMetaData.UnSubscribeJson(model),
             true)
         {
             ColumnHeader = "UnSubscribe Json",
@@ -685,40 +685,40 @@ public class BosSocketSubscriptionGridMetaData
         public static class Delegates
         {
             public static readonly Func<BosSocketSubscriptionDTOViewModel, string> SubscriptionId =
-                (Func<BosSocketSubscriptionDTOViewModel, string>)((BosSocketSubscriptionDTOViewModel vm) => vm.SubscriptionId);
+                (BosSocketSubscriptionDTOViewModel vm) => vm.SubscriptionId;
 
             public static readonly Func<BosSocketSubscriptionDTOViewModel, bool?> MarkedForUnsubscription =
-                (Func<BosSocketSubscriptionDTOViewModel, bool?>)((BosSocketSubscriptionDTOViewModel vm) => vm.MarkedForUnsubscription);
+                (BosSocketSubscriptionDTOViewModel vm) => vm.MarkedForUnsubscription;
 
             public static readonly Func<BosSocketSubscriptionDTOViewModel, bool?> IsPrivate =
-                (Func<BosSocketSubscriptionDTOViewModel, bool?>)((BosSocketSubscriptionDTOViewModel vm) => vm.IsPrivate);
+                (BosSocketSubscriptionDTOViewModel vm) => vm.IsPrivate;
 
             public static readonly Func<BosSocketSubscriptionDTOViewModel, bool?> IsActive =
-                (Func<BosSocketSubscriptionDTOViewModel, bool?>)((BosSocketSubscriptionDTOViewModel vm) => vm.IsActive);
+                (BosSocketSubscriptionDTOViewModel vm) => vm.IsActive;
 
             public static readonly Func<BosSocketSubscriptionDTOViewModel, int> MessageCount =
-                (Func<BosSocketSubscriptionDTOViewModel, int>)((BosSocketSubscriptionDTOViewModel vm) => vm.MessageCount);
+                (BosSocketSubscriptionDTOViewModel vm) => vm.MessageCount;
 
             public static readonly Func<BosSocketSubscriptionDTOViewModel, DateTime> LastMessageReceivedUTC =
-                (Func<BosSocketSubscriptionDTOViewModel, DateTime>)((BosSocketSubscriptionDTOViewModel vm) => vm.LastMessageReceivedUTC);
+                (BosSocketSubscriptionDTOViewModel vm) => vm.LastMessageReceivedUTC;
 
             public static readonly Func<BosSocketSubscriptionDTOViewModel, int> ReSubscriptionCount =
-                (Func<BosSocketSubscriptionDTOViewModel, int>)((BosSocketSubscriptionDTOViewModel vm) => vm.ReSubscriptionCount);
+                (BosSocketSubscriptionDTOViewModel vm) => vm.ReSubscriptionCount;
 
             public static readonly Func<BosSocketSubscriptionDTOViewModel, DateTime> LastSubscriptionSentUTC =
-                (Func<BosSocketSubscriptionDTOViewModel, DateTime>)((BosSocketSubscriptionDTOViewModel vm) => vm.LastSubscriptionSentUTC);
+                (BosSocketSubscriptionDTOViewModel vm) => vm.LastSubscriptionSentUTC;
 
             public static readonly Func<BosSocketSubscriptionDTOViewModel, DateTime> LastActivatedUTC =
-                (Func<BosSocketSubscriptionDTOViewModel, DateTime>)((BosSocketSubscriptionDTOViewModel vm) => vm.LastActivatedUTC);
+                (BosSocketSubscriptionDTOViewModel vm) => vm.LastActivatedUTC;
 
             public static readonly Func<BosSocketSubscriptionDTOViewModel, TimeSpan> SubscriptionTime =
-                (Func<BosSocketSubscriptionDTOViewModel, TimeSpan>)((BosSocketSubscriptionDTOViewModel vm) => vm.SubscriptionTime);
+                (BosSocketSubscriptionDTOViewModel vm) => vm.SubscriptionTime;
 
             public static readonly Func<BosSocketSubscriptionDTOViewModel, string> SubscribeJson =
-                (Func<BosSocketSubscriptionDTOViewModel, string>)((BosSocketSubscriptionDTOViewModel vm) => vm.SubscribeJson);
+                (BosSocketSubscriptionDTOViewModel vm) => vm.SubscribeJson;
 
             public static readonly Func<BosSocketSubscriptionDTOViewModel, string> UnSubscribeJson =
-                (Func<BosSocketSubscriptionDTOViewModel, string>)((BosSocketSubscriptionDTOViewModel vm) => vm.UnSubscribeJson);
+                (BosSocketSubscriptionDTOViewModel vm) => vm.UnSubscribeJson;
         }
 
     }

@@ -160,7 +160,7 @@ public partial class AddWatchlistItemViewModel : ViewModelBase, IDoWorkDialogCon
             .ObserveOn(RxApp.MainThreadScheduler)
             .SortAndBind(
                 Instruments,
-                SortExpressionComparer<InstrumentViewModel>.Descending(x => (global::System.IComparable)x.IsFavourite)
+                SortExpressionComparer<InstrumentViewModel>.Descending(x => x.IsFavourite)
                     .ThenBy(x => x.SymbolExchange)
                     .ThenBy(x => x.ExchangeName.ToString()));
 

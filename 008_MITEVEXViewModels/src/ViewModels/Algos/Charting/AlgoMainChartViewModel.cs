@@ -946,7 +946,7 @@ public class AlgoMainChartViewModel : ViewModelBase, IDisposable
                     var min = swChartSeries.Min;
                     if (min.HasValue)
                     {
-                        var value = (decimal)min.Value;
+                        var value = min.Value;
                         if (minY is null || value < minY)
                         {
                             minY = value;
@@ -955,7 +955,7 @@ public class AlgoMainChartViewModel : ViewModelBase, IDisposable
                     var max = swChartSeries.Max;
                     if (max.HasValue)
                     {
-                        var value = (decimal)max.Value;
+                        var value = max.Value;
                         if (maxY is null || value > maxY)
                         {
                             maxY = value;

@@ -213,7 +213,7 @@ public class AlgoTwapChartViewModel : ViewModelBase, IDisposable
             foreach (var snapshot in algoFeedbackSnapshots)
             {
                 // Keeps indices 0, f, 2f, and so on. The first snapshot is always plotted.
-                var currentSnapshotIsInFrequency = (decimal)i++ % frequency == 0;
+                var currentSnapshotIsInFrequency = i++ % frequency == 0;
                 if (!currentSnapshotIsInFrequency)
                 {
                     // going to skip all snapsthos which are not on the visual
@@ -325,7 +325,7 @@ public class AlgoTwapChartViewModel : ViewModelBase, IDisposable
         {
             // For example, TotalTimeSpanInSeconds = 3600 puts the end one hour after the start.
             // Other parameter types keep the earlier end time.
-            this._endTimeUtc = this._startTimeUtc.Value.AddSeconds((double)twap.TotalTimeSpanInSeconds);
+            this._endTimeUtc = this._startTimeUtc.Value.AddSeconds(twap.TotalTimeSpanInSeconds);
         }
         this.Chart?.SetChartParameters(this._startTimeUtc, this._endTimeUtc, this._minYAxisValue, this._maxYAxisValue);
     }

@@ -101,7 +101,7 @@ namespace MITEVEX.ViewModels.ViewModels.Authentication.Login
                     {
                         WaitingText = "Pending authorization" + new string('.', periods);
 
-                        SecondsRemainingBeforeTimeout = (int)(_timeOut - DateTime.Now).Seconds;
+                        SecondsRemainingBeforeTimeout = (_timeOut - DateTime.Now).Seconds;
                         ValidForExpired = SecondsRemainingBeforeTimeout <= 0;
                     });
 

@@ -48,7 +48,7 @@ public abstract partial class ResetOTPViewModelBase : ViewModelBase
             {
                 var setup = _selectOTPProvider.SelectedOTPProvider switch
                 {
-                    WebService.Models.OTPType.GA => (ViewModelBase)new SetupAuthenticatorViewModel(_email),
+                    WebService.Models.OTPType.GA => new SetupAuthenticatorViewModel(_email),
                     WebService.Models.OTPType.YB => (ViewModelBase)new SetupYubikeyViewModel(),
                     _ => throw new NotSupportedException($"OTP type {_selectOTPProvider.SelectedOTPProvider} not supported")
                 };

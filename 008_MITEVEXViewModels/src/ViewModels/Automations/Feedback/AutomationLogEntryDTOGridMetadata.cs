@@ -259,7 +259,7 @@ public class AutomationLogEntryDTOGridMetadata
             Aggregate = false,
             IsEnum = false,
 
-            AutoCellWrapperFactory = (Func<object, StandardColumnSettingsViewModel, ColumnHeaderViewModel, IRowViewModel, CellViewModelBase>)AutomationLogItemBaseAutoCellViewModel.Create
+            AutoCellWrapperFactory = AutomationLogItemBaseAutoCellViewModel.Create
         };
 
         public static readonly DisplayColumn<AutomationLogItemBase, Guid, string> LogEntryUtc = new(
@@ -281,7 +281,7 @@ public class AutomationLogEntryDTOGridMetadata
             IsEnum = false,
 
             Aggregation = AggregationHelpers.Aggregate,
-            AutoCellWrapperFactory = (Func<object, StandardColumnSettingsViewModel, ColumnHeaderViewModel, IRowViewModel, CellViewModelBase>)AutomationLogItemBaseAutoCellViewModel.Create
+            AutoCellWrapperFactory = AutomationLogItemBaseAutoCellViewModel.Create
         };
 
         public static readonly DisplayColumn<AutomationLogItemBase, Guid, AutomationLogType?> AutomationLogType = new(
@@ -304,7 +304,7 @@ public class AutomationLogEntryDTOGridMetadata
 
             EnumComparer = EnumComparers.Compare_SW_Models_EngineModels_Automations_AutomationLogType_,
             Aggregation = EnumAggregators.Aggregate_SW_Models_EngineModels_Automations_AutomationLogType_,
-            AutoCellWrapperFactory = (Func<object, StandardColumnSettingsViewModel, ColumnHeaderViewModel, IRowViewModel, CellViewModelBase>)AutomationLogItemBaseAutoCellViewModel.Create
+            AutoCellWrapperFactory = AutomationLogItemBaseAutoCellViewModel.Create
         };
 
         public static readonly DisplayColumn<AutomationLogItemBase, Guid, AutomationLogLevel?> LogLevel = new(
@@ -327,7 +327,7 @@ public class AutomationLogEntryDTOGridMetadata
 
             EnumComparer = EnumComparers.Compare_SW_Models_EngineModels_Automations_AutomationLogLevel_,
             Aggregation = EnumAggregators.Aggregate_SW_Models_EngineModels_Automations_AutomationLogLevel_,
-            AutoCellWrapperFactory = (Func<object, StandardColumnSettingsViewModel, ColumnHeaderViewModel, IRowViewModel, CellViewModelBase>)AutomationLogItemBaseAutoCellViewModel.Create
+            AutoCellWrapperFactory = AutomationLogItemBaseAutoCellViewModel.Create
         };
 
         public static readonly DisplayColumn<AutomationLogItemBase, Guid, string> Message = new(
@@ -350,7 +350,7 @@ public class AutomationLogEntryDTOGridMetadata
 
             Aggregation = AggregationHelpers.Aggregate,
             SentimentCalculator = (column, projection, value) => LevelSentimentCalculator(projection.Row, value),
-            AutoCellWrapperFactory = (Func<object, StandardColumnSettingsViewModel, ColumnHeaderViewModel, IRowViewModel, CellViewModelBase>)AutomationLogItemBaseAutoCellViewModel.Create
+            AutoCellWrapperFactory = AutomationLogItemBaseAutoCellViewModel.Create
         };
 
         /// <summary>

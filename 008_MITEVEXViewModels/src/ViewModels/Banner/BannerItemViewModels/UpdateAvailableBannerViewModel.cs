@@ -123,7 +123,7 @@ public partial class UpdateAvailableBannerViewModel : BannerItemBaseViewModel
             ShowCloseButton = obj.MeetsMinimumVersion == true && obj.State != AppUpdaterStateEnum.Downloading;
 
             // A missing progress value shows as 0.
-            UpdateProgressPercentage = (int)(obj.DownloadProgress ?? 0); 
+            UpdateProgressPercentage = obj.DownloadProgress ?? 0; 
         });
     }
     

@@ -302,7 +302,7 @@ public sealed partial class ApiKeyWithExchangeViewModel : VirtualizedRowViewMode
         if (selection.Count == 1 && !selection.Single().IsGroup)
         {
             if (Row?.ApiKey is null) return [];
-            return [(ApiKeyDTO)Row.ApiKey];
+            return [Row.ApiKey];
         }
         // A blocked or failed validation becomes an empty list, so callers carry on with no keys
         // rather than stopping.

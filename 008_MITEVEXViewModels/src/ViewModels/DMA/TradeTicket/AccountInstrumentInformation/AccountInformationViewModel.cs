@@ -28,7 +28,7 @@ public partial class AccountInformationViewModel : ViewModelBase, IDisposable
 {
     private readonly global::System.Reactive.Disposables.CompositeDisposable _disposables = new global::System.Reactive.Disposables.CompositeDisposable();
     private readonly global::System.Reactive.Subjects.Subject<SWBalanceNotification> _balanceSubject = new global::System.Reactive.Subjects.Subject<SWBalanceNotification>();
-    private readonly SourceCache<SWPositionDTO, int> _positions = new SourceCache<SWPositionDTO, int>((Func<SWPositionDTO, int>)((SWPositionDTO position) => ((SWPositionAPIDTO)position).UniqueId));
+    private readonly SourceCache<SWPositionDTO, int> _positions = new SourceCache<SWPositionDTO, int>((SWPositionDTO position) => position.UniqueId);
     private readonly ObservableCollectionExtended<PositionSizeViewModelItem> _positionSizeSource = new ObservableCollectionExtended<PositionSizeViewModelItem>();
     private readonly ReadOnlyObservableCollection<PositionSizeViewModelItem> _positionSizes;
     private MITEVEX.Models.Interfaces.ISWExchange _selectedAccount;
@@ -54,26 +54,26 @@ public partial class AccountInformationViewModel : ViewModelBase, IDisposable
         // with it. A null instrument or a spot pair shows no positions. Zero-quantity positions
         // are hidden, and the side must fit the instrument's position mode.
         IObservable<Func<SWPositionDTO, bool>> positionFilter = from instrument in this.WhenAnyValue(x => x.SelectedInstrument)
-                                                                select (Func<SWPositionDTO, bool>)((SWPositionDTO position) => instrument != null && instrument.InstrumentKind != InstrumentKind.SpotPair && ((SWPositionAPIDTO)position).SymbolSW == instrument.SymbolSW && ((SWPositionAPIDTO)position).QuantityExchange != 0m && PositionSideMatchesMode(((SWPositionAPIDTO)position).PositionSide, instrument.PositionMode));
+                                                                select (Func<SWPositionDTO, bool>)((SWPositionDTO position) => instrument != null && instrument.InstrumentKind != InstrumentKind.SpotPair && position.SymbolSW == instrument.SymbolSW && position.QuantityExchange != 0m && PositionSideMatchesMode(position.PositionSide, instrument.PositionMode));
         // Filter, map to items, move to the main thread, then sort by PositionSide into the bound
         // collection. ObserveOn must come before SortAndBind because the bound collection is read
         // by the view.
-        DisposableExtensions.DisposeWith(global::System.ObservableExtensions.Subscribe(DynamicData.ObservableCacheEx.SortAndBind<PositionSizeViewModelItem, int>(global::System.Reactive.Linq.Observable.ObserveOn<IChangeSet<PositionSizeViewModelItem, int>>(DynamicData.ObservableCacheEx.Transform<PositionSizeViewModelItem, SWPositionDTO, int>(DynamicData.ObservableCacheEx.Filter<SWPositionDTO, int>(_positions.Connect((Func<SWPositionDTO, bool>)null, true), positionFilter, true), (Func<SWPositionDTO, PositionSizeViewModelItem>)((SWPositionDTO position) => new PositionSizeViewModelItem(((SWPositionAPIDTO)position).UniqueId, GetPositionLabel(((SWPositionAPIDTO)position).PositionSide), ((SWPositionAPIDTO)position).PositionSide, ((SWPositionAPIDTO)position).QuantityExchange, ((SWPositionAPIDTO)position).QuantityExchangeUnit)), (IObservable<Func<SWPositionDTO, bool>>)null), global::ReactiveUI.RxApp.MainThreadScheduler), _positionSizeSource, (global::System.Collections.Generic.IComparer<PositionSizeViewModelItem>?)DynamicData.Binding.SortExpressionComparer<PositionSizeViewModelItem>.Ascending((Func<PositionSizeViewModelItem, IComparable>)((PositionSizeViewModelItem position) => position.PositionSide)))), _disposables);
-        DisposableExtensions.DisposeWith(global::System.ObservableExtensions.Subscribe(global::System.Reactive.Linq.Observable.Select(global::System.Reactive.Linq.Observable.Select(dmaSelection.SelectedExchangeAccountChanged, (global::System.Nullable<global::System.ValueTuple<ApiKeyDTO, MITEVEX.WebService.Models.ExchangeName>> x) => TryGetAccount((x.HasValue ? x.GetValueOrDefault().Item1 : null)?.UniqueId)), (Func<MITEVEX.Models.Interfaces.ISWExchange, global::System.Threading.Tasks.Task>)(async (MITEVEX.Models.Interfaces.ISWExchange x) =>
+        DisposableExtensions.DisposeWith(global::System.ObservableExtensions.Subscribe(DynamicData.ObservableCacheEx.SortAndBind<PositionSizeViewModelItem, int>(global::System.Reactive.Linq.Observable.ObserveOn<IChangeSet<PositionSizeViewModelItem, int>>(DynamicData.ObservableCacheEx.Transform<PositionSizeViewModelItem, SWPositionDTO, int>(DynamicData.ObservableCacheEx.Filter<SWPositionDTO, int>(_positions.Connect(null, true), positionFilter, true), (SWPositionDTO position) => new PositionSizeViewModelItem(position.UniqueId, GetPositionLabel(position.PositionSide), position.PositionSide, position.QuantityExchange, position.QuantityExchangeUnit), (IObservable<Func<SWPositionDTO, bool>>)null), global::ReactiveUI.RxApp.MainThreadScheduler), _positionSizeSource, DynamicData.Binding.SortExpressionComparer<PositionSizeViewModelItem>.Ascending((PositionSizeViewModelItem position) => position.PositionSide))), _disposables);
+        DisposableExtensions.DisposeWith(global::System.ObservableExtensions.Subscribe(global::System.Reactive.Linq.Observable.Select(global::System.Reactive.Linq.Observable.Select(dmaSelection.SelectedExchangeAccountChanged, (global::System.Nullable<global::System.ValueTuple<ApiKeyDTO, MITEVEX.WebService.Models.ExchangeName>> x) => TryGetAccount((x.HasValue ? x.GetValueOrDefault().Item1 : null)?.UniqueId)), async (MITEVEX.Models.Interfaces.ISWExchange x) =>
         {
             await SelectAccount(x);
-        }))), _disposables);
+        })), _disposables);
         DisposableExtensions.DisposeWith(global::System.Reactive.Linq.Observable.ObserveOn<InstrumentViewModel>(dmaSelection.SelectedInstrumentChanged, global::ReactiveUI.RxApp.MainThreadScheduler).BindTo(this, x => x.SelectedInstrument), _disposables);
-        DisposableExtensions.DisposeWith(global::System.ObservableExtensions.Subscribe(global::System.Reactive.Linq.Observable.Select(this.WhenAnyValue(x => x.SelectedInstrument), (Func<InstrumentViewModel, global::System.Threading.Tasks.Task>)(async (InstrumentViewModel x) =>
+        DisposableExtensions.DisposeWith(global::System.ObservableExtensions.Subscribe(global::System.Reactive.Linq.Observable.Select(this.WhenAnyValue(x => x.SelectedInstrument), async (InstrumentViewModel x) =>
         {
             await UpdateAvailableBalances();
-        }))), _disposables);
+        })), _disposables);
         // Sampling at 250 ms turns a burst of notifications into at most one refresh per window.
         // The notification's content is ignored, and balances are read again from the account.
-        DisposableExtensions.DisposeWith(global::System.ObservableExtensions.Subscribe(global::System.Reactive.Linq.Observable.Select(global::System.Reactive.Linq.Observable.ObserveOn<SWBalanceNotification>(global::System.Reactive.Linq.Observable.Sample<SWBalanceNotification>((IObservable<global::MITEVEX.Models.EngineModels.SWBalanceNotification>)_balanceSubject, global::System.TimeSpan.FromMilliseconds(250.0)), global::ReactiveUI.RxApp.MainThreadScheduler), (Func<SWBalanceNotification, global::System.Threading.Tasks.Task>)(async (SWBalanceNotification x) =>
+        DisposableExtensions.DisposeWith(global::System.ObservableExtensions.Subscribe(global::System.Reactive.Linq.Observable.Select(global::System.Reactive.Linq.Observable.ObserveOn<SWBalanceNotification>(global::System.Reactive.Linq.Observable.Sample<SWBalanceNotification>(_balanceSubject, global::System.TimeSpan.FromMilliseconds(250.0)), global::ReactiveUI.RxApp.MainThreadScheduler), async (SWBalanceNotification x) =>
         {
             await UpdateAvailableBalances();
-        }))), _disposables);
+        })), _disposables);
         // Subscribing before taking the clone means a change made between the two is not lost. The
         // direct call then applies the current value.
         DesktopServices.UISettingsService.SubscribeToSettingsChanged(SWSubscribeType.Subscribe, UpdateSettings);
@@ -132,14 +132,14 @@ public partial class AccountInformationViewModel : ViewModelBase, IDisposable
     {
         // Deltas whose API key differs from the selected account's are dropped, so a late delta
         // from an account just switched away from cannot refill the cache after it was cleared.
-        if (_selectedAccount?.SWExchangeInfo.KeyDTO.UniqueId != ((SWAccountNotification<SWPositionDTO>)notification).ApiKeyUniqueId)
+        if (_selectedAccount?.SWExchangeInfo.KeyDTO.UniqueId != notification.ApiKeyUniqueId)
         {
             return global::System.Threading.Tasks.Task.CompletedTask;
         }
         _positions.Edit(delegate (ISourceUpdater<SWPositionDTO, int> cache)
         {
-            cache.AddOrUpdate(((SWNotification<SWPositionDTO>)notification).AddedOrUpdated);
-            cache.Remove(((SWNotification<SWPositionDTO>)notification).Deleted);
+            cache.AddOrUpdate(notification.AddedOrUpdated);
+            cache.Remove(notification.Deleted);
         });
         return global::System.Threading.Tasks.Task.CompletedTask;
     }

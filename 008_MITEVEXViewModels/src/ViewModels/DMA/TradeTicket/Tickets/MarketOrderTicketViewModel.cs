@@ -161,7 +161,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets
             var correctlySizedOrders = await TicketData.GetCorrectlySizedOrders(placeOrder);
             return (true, new PlaceOrderTradeActionWithCorrectlySizedOrders(
                 account.SWExchangeInfo.KeyDTO,
-                (AccountInstrumentDTO)accountInstrument,
+                accountInstrument,
                 placeOrder,
                 correctlySizedOrders));
 

@@ -387,7 +387,7 @@ public partial class ScaleTicketViewModel : AlgoTicketViewModelBase
         // The split is even: a total of 1000 over 25 clips gives 40 per clip. No clip count, or
         // zero clips, means no preview orders.
         decimal? individualQuantity = (totalOrderQuantity is not null && numberOfClips is not null && numberOfClips != 0)
-            ? totalOrderQuantity / (decimal?)numberOfClips
+            ? totalOrderQuantity / numberOfClips
             : null;
 
         if (totalOrderQuantity is not null && individualQuantity is not null && individualQuantity != 0)
@@ -450,9 +450,9 @@ public partial class ScaleTicketViewModel : AlgoTicketViewModelBase
             var group = sortedOrderGroups[i];
 
             itemToUpdate.Price = group.UpperBound;
-            itemToUpdate.PriceIncrement = (int)NumberUtils.GetDecimals(TicketData.IncrementsSizePrice);
+            itemToUpdate.PriceIncrement = NumberUtils.GetDecimals(TicketData.IncrementsSizePrice);
             itemToUpdate.Quantity = group.Orders.Sum(x => x.Quantity);
-            itemToUpdate.QuantityIncrement = (int)NumberUtils.GetDecimals(TicketData.IncrementSizeDefault);
+            itemToUpdate.QuantityIncrement = NumberUtils.GetDecimals(TicketData.IncrementSizeDefault);
             // Share of the total quantity in this band; a zero or missing total gives 0.
             itemToUpdate.QuantityRatio = (totalOrderQuantity is not null && totalOrderQuantity.Value != 0)
                 ? itemToUpdate.Quantity / totalOrderQuantity.Value
@@ -471,7 +471,7 @@ public partial class ScaleTicketViewModel : AlgoTicketViewModelBase
         // from the upper bound: with 101/99 and an average of 100.5, the ratio is 0.25. It stays
         // null when there are no orders.
         AveragePrice.PriceRatio = (upperPriceBound.Value - AveragePrice.Price) / (upperPriceBound.Value - lowerPriceBound.Value);
-        AveragePrice.PriceIncrement = (int)NumberUtils.GetDecimals(TicketData.IncrementsSizePrice);
+        AveragePrice.PriceIncrement = NumberUtils.GetDecimals(TicketData.IncrementsSizePrice);
     }
 
     private void UpdateScaleItems(decimal? bestBid, decimal? bestOffer)

@@ -121,7 +121,7 @@ public partial class TimeSliceTicketViewModel : AlgoTicketViewModelBase
         }
 
         TotalTimeSpan = TimeSpan.FromSeconds(timeSlicePars.TotalTimeSpanInSeconds);
-        ClipHelper.NumberOfClips = (int)timeSlicePars.NumberOfClips;
+        ClipHelper.NumberOfClips = timeSlicePars.NumberOfClips;
         SelectedOrderType = timeSlicePars.OrderType;
         // Only whether randomising was on is recovered, not the variability amount.
         RandomiseClips = timeSlicePars.SizeVariability > 0;

@@ -404,7 +404,7 @@ public class EndPointHealthGridMetaData
             MemberPath = "EndPoint",
             ViewModelAccessorDelegate = global::MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth.EndPointHealthGridMetaData.ColumnAccessors.Delegates.EndPoint,
             ViewModelPropertyName = "EndPoint",
-            AutoCellWrapperFactory = (global::System.Func<object, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.StandardColumnSettingsViewModel?, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.ColumnHeaderViewModel, global::VirtualGrid.Common.IRowViewModel, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Cells.CellViewModelBase>)global::MITEVEX.ViewModels.ViewModels.DataGrid.Cells.EndPointHealthAutoCellViewModel.Create
+            AutoCellWrapperFactory = DataGrid.Cells.EndPointHealthAutoCellViewModel.Create
         };
 
         public static readonly global::VirtualGrid.Common.DisplayColumn<global::MITEVEX.Models.DTO.System.EndPointHealth, string, global::MITEVEX.WebService.Models.ExchangeName?> ExchangeName = new(
@@ -427,7 +427,7 @@ public class EndPointHealthGridMetaData
             MemberPath = "ExchangeName",
             ViewModelAccessorDelegate = global::MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth.EndPointHealthGridMetaData.ColumnAccessors.Delegates.ExchangeName,
             ViewModelPropertyName = "ExchangeName",
-            AutoCellWrapperFactory = (global::System.Func<object, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.StandardColumnSettingsViewModel?, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.ColumnHeaderViewModel, global::VirtualGrid.Common.IRowViewModel, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Cells.CellViewModelBase>)global::MITEVEX.ViewModels.ViewModels.DataGrid.Cells.EndPointHealthAutoCellViewModel.Create
+            AutoCellWrapperFactory = DataGrid.Cells.EndPointHealthAutoCellViewModel.Create
         };
 
         public static readonly global::VirtualGrid.Common.DisplayColumn<global::MITEVEX.Models.DTO.System.EndPointHealth, string, string> LastStatus = new(
@@ -449,7 +449,7 @@ public class EndPointHealthGridMetaData
             MemberPath = "LastStatus",
             ViewModelAccessorDelegate = global::MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth.EndPointHealthGridMetaData.ColumnAccessors.Delegates.LastStatus,
             ViewModelPropertyName = "LastStatus",
-            AutoCellWrapperFactory = (global::System.Func<object, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.StandardColumnSettingsViewModel?, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.ColumnHeaderViewModel, global::VirtualGrid.Common.IRowViewModel, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Cells.CellViewModelBase>)global::MITEVEX.ViewModels.ViewModels.DataGrid.Cells.EndPointHealthAutoCellViewModel.Create
+            AutoCellWrapperFactory = DataGrid.Cells.EndPointHealthAutoCellViewModel.Create
         };
 
         public static readonly global::VirtualGrid.Common.DisplayColumn<global::MITEVEX.Models.DTO.System.EndPointHealth, string, decimal?> LastRoundTripTime = new(
@@ -472,8 +472,8 @@ public class EndPointHealthGridMetaData
             ViewModelPropertyName = "LastRoundTripTime",
             CellSettingsType = typeof(global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.DecimalColumnSettingsViewModel),
             CellSettingsFactory = () => new global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.DecimalColumnSettingsViewModel(),
-            CellWrapperFactory = (global::System.Func<object, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.StandardColumnSettingsViewModel?, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.ColumnHeaderViewModel, global::VirtualGrid.Common.IRowViewModel, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Cells.CellViewModelBase>)global::MITEVEX.ViewModels.ViewModels.DataGrid.Cells.DecimalCellWithSettings.Create,
-            AutoCellWrapperFactory = (global::System.Func<object, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.StandardColumnSettingsViewModel?, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.ColumnHeaderViewModel, global::VirtualGrid.Common.IRowViewModel, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Cells.CellViewModelBase>)global::MITEVEX.ViewModels.ViewModels.DataGrid.Cells.EndPointHealthAutoCellViewModel.Create
+            CellWrapperFactory = DataGrid.Cells.DecimalCellWithSettings.Create,
+            AutoCellWrapperFactory = DataGrid.Cells.EndPointHealthAutoCellViewModel.Create
         };
 
         public static readonly global::VirtualGrid.Common.DisplayColumn<global::MITEVEX.Models.DTO.System.EndPointHealth, string, decimal?> AvgRoundTripTime = new(
@@ -500,8 +500,8 @@ public class EndPointHealthGridMetaData
             ViewModelPropertyName = "AvgRoundTripTime",
             CellSettingsType = typeof(global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.DecimalColumnSettingsViewModel),
             CellSettingsFactory = () => new global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.DecimalColumnSettingsViewModel(),
-            CellWrapperFactory = (global::System.Func<object, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.StandardColumnSettingsViewModel?, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.ColumnHeaderViewModel, global::VirtualGrid.Common.IRowViewModel, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Cells.CellViewModelBase>)global::MITEVEX.ViewModels.ViewModels.DataGrid.Cells.DecimalCellWithSettings.Create,
-            AutoCellWrapperFactory = (global::System.Func<object, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.StandardColumnSettingsViewModel?, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.ColumnHeaderViewModel, global::VirtualGrid.Common.IRowViewModel, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Cells.CellViewModelBase>)global::MITEVEX.ViewModels.ViewModels.DataGrid.Cells.EndPointHealthAutoCellViewModel.Create
+            CellWrapperFactory = DataGrid.Cells.DecimalCellWithSettings.Create,
+            AutoCellWrapperFactory = DataGrid.Cells.EndPointHealthAutoCellViewModel.Create
         };
 
         public static readonly global::VirtualGrid.Common.DisplayColumn<global::MITEVEX.Models.DTO.System.EndPointHealth, string, decimal?> Jitter = new(
@@ -524,8 +524,8 @@ public class EndPointHealthGridMetaData
             ViewModelPropertyName = "Jitter",
             CellSettingsType = typeof(global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.DecimalColumnSettingsViewModel),
             CellSettingsFactory = () => new global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.DecimalColumnSettingsViewModel(),
-            CellWrapperFactory = (global::System.Func<object, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.StandardColumnSettingsViewModel?, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.ColumnHeaderViewModel, global::VirtualGrid.Common.IRowViewModel, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Cells.CellViewModelBase>)global::MITEVEX.ViewModels.ViewModels.DataGrid.Cells.DecimalCellWithSettings.Create,
-            AutoCellWrapperFactory = (global::System.Func<object, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.StandardColumnSettingsViewModel?, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.ColumnHeaderViewModel, global::VirtualGrid.Common.IRowViewModel, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Cells.CellViewModelBase>)global::MITEVEX.ViewModels.ViewModels.DataGrid.Cells.EndPointHealthAutoCellViewModel.Create
+            CellWrapperFactory = DataGrid.Cells.DecimalCellWithSettings.Create,
+            AutoCellWrapperFactory = DataGrid.Cells.EndPointHealthAutoCellViewModel.Create
         };
 
         public static readonly global::VirtualGrid.Common.DisplayColumn<global::MITEVEX.Models.DTO.System.EndPointHealth, string, decimal?> PacketLoss = new(
@@ -548,8 +548,8 @@ public class EndPointHealthGridMetaData
             ViewModelPropertyName = "PacketLoss",
             CellSettingsType = typeof(global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.DecimalColumnSettingsViewModel),
             CellSettingsFactory = () => new global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.DecimalColumnSettingsViewModel(),
-            CellWrapperFactory = (global::System.Func<object, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.StandardColumnSettingsViewModel?, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.ColumnHeaderViewModel, global::VirtualGrid.Common.IRowViewModel, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Cells.CellViewModelBase>)global::MITEVEX.ViewModels.ViewModels.DataGrid.Cells.DecimalCellWithSettings.Create,
-            AutoCellWrapperFactory = (global::System.Func<object, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.StandardColumnSettingsViewModel?, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.ColumnHeaderViewModel, global::VirtualGrid.Common.IRowViewModel, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Cells.CellViewModelBase>)global::MITEVEX.ViewModels.ViewModels.DataGrid.Cells.EndPointHealthAutoCellViewModel.Create
+            CellWrapperFactory = DataGrid.Cells.DecimalCellWithSettings.Create,
+            AutoCellWrapperFactory = DataGrid.Cells.EndPointHealthAutoCellViewModel.Create
         };
 
         /// <summary>
@@ -576,8 +576,8 @@ public class EndPointHealthGridMetaData
             ViewModelPropertyName = "WorstRoundTrip",
             CellSettingsType = typeof(global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.DecimalColumnSettingsViewModel),
             CellSettingsFactory = () => new global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.DecimalColumnSettingsViewModel(),
-            CellWrapperFactory = (global::System.Func<object, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.StandardColumnSettingsViewModel?, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.ColumnHeaderViewModel, global::VirtualGrid.Common.IRowViewModel, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Cells.CellViewModelBase>)global::MITEVEX.ViewModels.ViewModels.DataGrid.Cells.DecimalCellWithSettings.Create,
-            AutoCellWrapperFactory = (global::System.Func<object, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.StandardColumnSettingsViewModel?, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Columns.ColumnHeaderViewModel, global::VirtualGrid.Common.IRowViewModel, global::VirtualGrid.Avalonia.ViewModels.DataGrid.Cells.CellViewModelBase>)global::MITEVEX.ViewModels.ViewModels.DataGrid.Cells.EndPointHealthAutoCellViewModel.Create
+            CellWrapperFactory = DataGrid.Cells.DecimalCellWithSettings.Create,
+            AutoCellWrapperFactory = DataGrid.Cells.EndPointHealthAutoCellViewModel.Create
         };
 
         /// <summary>
