@@ -421,7 +421,7 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
 
                 // Same bound as MaxToastNotificationLimit, for example 0 becomes 1 and 12 becomes
                 // 8.
-                MaxToastNotificationCount = Math.Clamp(uiSettingsDTO.MaxToastNotificationCount, 1, 8);
+                MaxToastNotificationCount = Math.Clamp(uiSettingsDTO.MaxToastNotificationCount, 1, MaxToastNotificationLimit);
                 ToastNotificationDoNotDisturb = uiSettingsDTO.ToastNotificationDoNotDisturb;
 
                 HotKeysEnabled = uiSettingsDTO.HotKeysEnabled;
@@ -558,7 +558,7 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
             x.ConfirmAutomationCreation = ConfirmAutomationCreation;
 
             // The bound is applied again on save, so a stored value always lies between 1 and 8.
-            x.MaxToastNotificationCount = Math.Clamp(MaxToastNotificationCount, 1, 8);
+            x.MaxToastNotificationCount = Math.Clamp(MaxToastNotificationCount, 1, MaxToastNotificationLimit);
             x.ToastNotificationDoNotDisturb = ToastNotificationDoNotDisturb;
 
             x.HotKeysEnabled = HotKeysEnabled;

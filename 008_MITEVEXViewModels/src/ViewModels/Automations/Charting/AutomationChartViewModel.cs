@@ -124,7 +124,7 @@ public class AutomationChartViewModel : ViewModelBase, IDisposable
 
             // Snapshot thinning aims for about 533 points per series (800 / 1.5). That leaves room
             // for about 267 live points before the 800 limit forces another rebuild.
-            var maxPointPerSeries = Math.Round(800 / (decimal)1.5);
+            var maxPointPerSeries = Math.Round(_maxDataPointsPerSeries / (decimal)1.5);
             foreach (var series in _allChartSeries)
             {
                 // Series objects are emptied but not removed, so the legend's references stay
