@@ -64,8 +64,7 @@ public abstract class NotificationViewModelProvider<TViewModel, TModel, TDeltaNo
             }
 
             // The cast truncates toward zero, so 2.9 seconds reads as 2.
-            var result = (int)(DateTime.UtcNow - _dateWhenProcessStatsStarted.Value).TotalSeconds;
-            return result;
+            return (int)(DateTime.UtcNow - _dateWhenProcessStatsStarted.Value).TotalSeconds;
         }
     }
 

@@ -62,8 +62,7 @@ namespace MITEVEX.ViewModels.ViewModels.Orders
                         {
                             // Null entries and non-data rows are skipped; only rows that hold an
                             // active sell order are kept.
-                            var a = r.Where(x => x != null && x.IsDataRow && x.Row is SWOrderDTO result && result.IsActive && result.BuySell == BuySell.Sell).ToList();
-                            return a;
+                            return r.Where(x => x != null && x.IsDataRow && x.Row is SWOrderDTO result && result.IsActive && result.BuySell == BuySell.Sell).ToList();
                         });
                         await _ordersSource.CancelOrders(r.Select(x => x.Row).OfType<SWOrderDTO>().ToList(), OrderCreationSource.CancelOrdersView);
             }

@@ -78,9 +78,7 @@ public class SWRateLimitGridMetaData
         if (dto.Limit == 0) return 0;
         // Worked example: Used 45 of Limit 60 gives 45 / 60 * 100 = 75. Nothing caps the result,
         // so 66 of 60 gives 110.
-        var result = (dto.Used / (decimal)dto.Limit) * 100;
-
-        return result;
+        return (dto.Used / (decimal)dto.Limit) * 100;
     }
 
     /// <summary>

@@ -76,8 +76,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.HistoricalFunding
                 {
                     // The projection is not used, so every row view model is created the same way.
                     // configureRow runs once for each row created.
-                    var rowVm = SWHistoricalFundingRateGridMetaData.CreateRowViewModel(toggleGroupCommand, configureRow);
-                    return rowVm;
+                    return SWHistoricalFundingRateGridMetaData.CreateRowViewModel(toggleGroupCommand, configureRow);
                 }
             };
 

@@ -39,8 +39,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Helpers
 
             var newValues = percentageOfTotalQuantity * totalQuantityDefault.Value;
             var roundedValues = NumberUtils.RoundToNearestValue(newValues, IncrementSizeDefaultCurrency ?? decimal.One);
-            var ruledValues = Math.Min(Math.Max(roundedValues, minDefaultSize), totalQuantityDefault.Value);
-            return ruledValues;
+            return Math.Min(Math.Max(roundedValues, minDefaultSize), totalQuantityDefault.Value);
         }
     }
 }

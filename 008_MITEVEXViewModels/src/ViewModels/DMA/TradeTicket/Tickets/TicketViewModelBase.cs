@@ -173,10 +173,7 @@ public abstract partial class TicketViewModelBase
     {
         var propertyString = StringUtils.SeparateStringOnCapitalLetters(propertyName);
         // With no additional message the result ends in ". " with a trailing space.
-        string message = "Could not validate " + propertyString + ". " + additionalMessage;
-
-
-        return message;
+        return "Could not validate " + propertyString + ". " + additionalMessage;
     }
 
     protected async Task<AccountInstrumentDTO?> TryGetAccountInstrument()
