@@ -62,7 +62,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.Chart
             Math.Round(100 + 10 * Math.Sin(unixTimeMilliseconds / 3_600_000d), 2);
 
         private static TimeSpan GetBarLength(string resolution) =>
-            ValleNoViewDatafeed.NormalizeResolution(resolution) switch
+            TradingViewDatafeed.NormalizeResolution(resolution) switch
             {
                 "D" => TimeSpan.FromDays(1),
                 "3D" => TimeSpan.FromDays(3),

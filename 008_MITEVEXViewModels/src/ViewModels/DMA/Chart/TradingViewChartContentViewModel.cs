@@ -33,7 +33,7 @@ public partial class TradingViewChartContentViewModel : ViewModelBase
     private readonly TradingViewOrderTicketPreviewService _ticketPreview;
     private Task _tradingStatePublication;
     private readonly ITradingViewDatafeed _datafeed;
-    private readonly ValleNoViewBroker _broker;
+    private readonly TradingViewBroker _broker;
     private readonly bool _isSubscribedToFills;
     private readonly CompositeDisposable _disposeAll = new();
     /// <summary>
@@ -154,9 +154,9 @@ public partial class TradingViewChartContentViewModel : ViewModelBase
                 "1",
                 StringComparison.Ordinal)
                 ? new DeterministicTradingViewDatafeed(() => _currentSymbol)
-                : new ValleNoViewDatafeed(() => _currentBob, () => _currentSymbol);
+                : new TradingViewDatafeed(() => _currentBob, () => _currentSymbol);
         _datafeed = datafeed;
-        _broker = new ValleNoViewBroker(
+        _broker = new TradingViewBroker(
             GetCurrentTradingContext,
             swFunnel,
             ordersSource,

@@ -18,7 +18,7 @@ namespace MITEVEX.ViewModels.ViewModels.DMA.Chart;
 /// Adapts the chart's broker interface to the account's order, position and fill sources. Every
 /// command looks up its target again and checks it has not changed before acting.
 /// </summary>
-public sealed class ValleNoViewBroker : ITradingViewBroker
+public sealed class TradingViewBroker : ITradingViewBroker
 {
     private static readonly JsonSerializerOptions PersistenceJsonOptions = new()
     {
@@ -33,7 +33,7 @@ public sealed class ValleNoViewBroker : ITradingViewBroker
     private readonly TradingViewOrderTicketPreviewService _ticketPreview;
     private readonly ITradingViewPersistenceService _persistence;
 
-    public ValleNoViewBroker(
+    public TradingViewBroker(
         Func<TradingViewAccountContext?> getContext,
         ISWFunnel funnel,
         OrdersDTOSource orders,

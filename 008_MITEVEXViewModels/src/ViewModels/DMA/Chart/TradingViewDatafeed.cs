@@ -10,12 +10,12 @@ using MITEVEX.TradingView;
 
 namespace MITEVEX.ViewModels.ViewModels.DMA.Chart
 {
-    public sealed class ValleNoViewDatafeed : ITradingViewDatafeed
+    public sealed class TradingViewDatafeed : ITradingViewDatafeed
     {
         private readonly Func<IBob?> _bobProvider;
         private readonly Func<TradingViewSymbol?> _symbolProvider;
 
-        public ValleNoViewDatafeed(Func<IBob?> bobProvider, Func<TradingViewSymbol?> symbolProvider)
+        public TradingViewDatafeed(Func<IBob?> bobProvider, Func<TradingViewSymbol?> symbolProvider)
         {
             _bobProvider = bobProvider;
             _symbolProvider = symbolProvider;
