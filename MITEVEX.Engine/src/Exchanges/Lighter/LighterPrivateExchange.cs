@@ -654,29 +654,30 @@ namespace MITEVEX.Engine.Exchanges.Lighter
         /// is removed. Adding the same delegate again does not grow the set. Removing one that is
         /// not registered sends nothing.
         /// </summary>
-        internal async Task SubscribeToAccountAllAssets(SWSubscribeType subscribeType, Func<List<LighterAccountAssets>, Task> callback)
+        private async Task ChangeChannelSubscribers<T>(SWSubscribeType subscribeType, ConcurrentHashSet<Func<List<T>, Task>> subscribers, Func<List<T>, Task> callback,
+                                                       Func<SWSubscribeType, string, Task> subscribeChannel)
         {
             await this._subscriptionSemaphore.WaitAsync();
             try
             {
                 if (subscribeType == SWSubscribeType.Subscribe)
                 {
-                    if (!_accountAllAssetsSubscribers.Contains(callback))
+                    if (!subscribers.Contains(callback))
                     {
-                        _accountAllAssetsSubscribers.Add(callback);
+                        subscribers.Add(callback);
                     }
 
-                    if (_accountAllAssetsSubscribers.Count == 1)
+                    if (subscribers.Count == 1)
                     {
-                        await this._lighterPrivateDataWebSocket.SubscribeToAccountAllAssets(subscribeType, this.AccountIndex.ToString());
+                        await subscribeChannel(subscribeType, this.AccountIndex.ToString());
                     }
                 }
                 else
                 {
-                    var removed = _accountAllAssetsSubscribers.TryRemove(callback);
-                    if (removed && _accountAllAssetsSubscribers.Count == 0)
+                    var removed = subscribers.TryRemove(callback);
+                    if (removed && subscribers.Count == 0)
                     {
-                        await this._lighterPrivateDataWebSocket.SubscribeToAccountAllAssets(subscribeType, this.AccountIndex.ToString());
+                        await subscribeChannel(subscribeType, this.AccountIndex.ToString());
                     }
                 }
             }
@@ -685,146 +686,33 @@ namespace MITEVEX.Engine.Exchanges.Lighter
                 this._subscriptionSemaphore.Release();
             }
         }
+
+        internal Task SubscribeToAccountAllAssets(SWSubscribeType subscribeType, Func<List<LighterAccountAssets>, Task> callback)
+            => ChangeChannelSubscribers(subscribeType, _accountAllAssetsSubscribers, callback, this._lighterPrivateDataWebSocket.SubscribeToAccountAllAssets);
 
         /// <summary>
         /// Same counting as SubscribeToAccountAllAssets.
         /// </summary>
-        internal async Task SubscribeToUserStats(SWSubscribeType subscribeType, Func<List<LighterUserStats>, Task> callback)
-        {
-            await this._subscriptionSemaphore.WaitAsync();
-            try
-            {
-                if (subscribeType == SWSubscribeType.Subscribe)
-                {
-                    if (!_userStatsSubscribers.Contains(callback))
-                    {
-                        _userStatsSubscribers.Add(callback);
-                    }
-
-                    if (_userStatsSubscribers.Count == 1)
-                    {
-                        await this._lighterPrivateDataWebSocket.SubscribeToUserStats(subscribeType, this.AccountIndex.ToString());
-                    }
-                }
-                else
-                {
-                    var removed = _userStatsSubscribers.TryRemove(callback);
-                    if (removed && _userStatsSubscribers.Count == 0)
-                    {
-                        await this._lighterPrivateDataWebSocket.SubscribeToUserStats(subscribeType, this.AccountIndex.ToString());
-                    }
-                }
-            }
-            finally
-            {
-                this._subscriptionSemaphore.Release();
-            }
-        }
+        internal Task SubscribeToUserStats(SWSubscribeType subscribeType, Func<List<LighterUserStats>, Task> callback)
+            => ChangeChannelSubscribers(subscribeType, _userStatsSubscribers, callback, this._lighterPrivateDataWebSocket.SubscribeToUserStats);
 
         /// <summary>
         /// Same counting as SubscribeToAccountAllAssets.
         /// </summary>
-        internal async Task SubscribeToAccountAllPositions(SWSubscribeType subscribeType, Func<List<LighterPosition>, Task> callback)
-        {
-            await this._subscriptionSemaphore.WaitAsync();
-            try
-            {
-                if (subscribeType == SWSubscribeType.Subscribe)
-                {
-                    if (!_accountAllPositionsSubscribers.Contains(callback))
-                    {
-                        _accountAllPositionsSubscribers.Add(callback);
-                    }
-
-                    if (_accountAllPositionsSubscribers.Count == 1)
-                    {
-                        await this._lighterPrivateDataWebSocket.SubscribeToAccountAllPositions(subscribeType, this.AccountIndex.ToString());
-                    }
-                }
-                else
-                {
-                    var removed = _accountAllPositionsSubscribers.TryRemove(callback);
-                    if (removed && _accountAllPositionsSubscribers.Count == 0)
-                    {
-                        await this._lighterPrivateDataWebSocket.SubscribeToAccountAllPositions(subscribeType, this.AccountIndex.ToString());
-                    }
-                }
-            }
-            finally
-            {
-                this._subscriptionSemaphore.Release();
-            }
-        }
+        internal Task SubscribeToAccountAllPositions(SWSubscribeType subscribeType, Func<List<LighterPosition>, Task> callback)
+            => ChangeChannelSubscribers(subscribeType, _accountAllPositionsSubscribers, callback, this._lighterPrivateDataWebSocket.SubscribeToAccountAllPositions);
 
         /// <summary>
         /// Same counting as SubscribeToAccountAllAssets.
         /// </summary>
-        internal async Task SubscribeToAccountAllOrders(SWSubscribeType subscribeType, Func<List<LighterUserOrder>, Task> callback)
-        {
-            await this._subscriptionSemaphore.WaitAsync();
-            try
-            {
-                if (subscribeType == SWSubscribeType.Subscribe)
-                {
-                    if (!_accountAllOrdersSubscribers.Contains(callback))
-                    {
-                        _accountAllOrdersSubscribers.Add(callback);
-                    }
-
-                    if (_accountAllOrdersSubscribers.Count == 1)
-                    {
-                        await this._lighterPrivateDataWebSocket.SubscribeToAccountAllOrders(subscribeType, this.AccountIndex.ToString());
-                    }
-                }
-                else
-                {
-                    var removed = _accountAllOrdersSubscribers.TryRemove(callback);
-                    if (removed && _accountAllOrdersSubscribers.Count == 0)
-                    {
-                        await this._lighterPrivateDataWebSocket.SubscribeToAccountAllOrders(subscribeType, this.AccountIndex.ToString());
-                    }
-                }
-            }
-            finally
-            {
-                this._subscriptionSemaphore.Release();
-            }
-        }
+        internal Task SubscribeToAccountAllOrders(SWSubscribeType subscribeType, Func<List<LighterUserOrder>, Task> callback)
+            => ChangeChannelSubscribers(subscribeType, _accountAllOrdersSubscribers, callback, this._lighterPrivateDataWebSocket.SubscribeToAccountAllOrders);
 
         /// <summary>
         /// Same counting as SubscribeToAccountAllAssets.
         /// </summary>
-        internal async Task SubscribeToAccountAllTrades(SWSubscribeType subscribeType, Func<List<LighterUserTrade>, Task> callback)
-        {
-            await this._subscriptionSemaphore.WaitAsync();
-            try
-            {
-                if (subscribeType == SWSubscribeType.Subscribe)
-                {
-                    if (!_accountAllTradesSubscribers.Contains(callback))
-                    {
-                        _accountAllTradesSubscribers.Add(callback);
-                    }
-
-                    if (_accountAllTradesSubscribers.Count == 1)
-                    {
-                        await this._lighterPrivateDataWebSocket.SubscribeToAccountAllTrades(subscribeType, this.AccountIndex.ToString());
-                    }
-                }
-                else
-                {
-                    var removed = _accountAllTradesSubscribers.TryRemove(callback);
-                    if (removed && _accountAllTradesSubscribers.Count == 0)
-                    {
-                        await this._lighterPrivateDataWebSocket.SubscribeToAccountAllTrades(subscribeType, this.AccountIndex.ToString());
-                    }
-                }
-            }
-            finally
-            {
-                this._subscriptionSemaphore.Release();
-            }
-        }
+        internal Task SubscribeToAccountAllTrades(SWSubscribeType subscribeType, Func<List<LighterUserTrade>, Task> callback)
+            => ChangeChannelSubscribers(subscribeType, _accountAllTradesSubscribers, callback, this._lighterPrivateDataWebSocket.SubscribeToAccountAllTrades);
 
         /// <summary>
         /// Routes each message by channel. A message that deserializes to null is logged once and
