@@ -366,11 +366,7 @@ public class InversionPaths(ILogger<InversionPaths> logger) : IInversionPaths
             return "unnamed-inversion";
         }
 
-        var invalidChars = Path.GetInvalidFileNameChars();
-        var sanitized = new string(folderName
-            .Select(ch => invalidChars.Contains(ch) ? '_' : ch)
-            .ToArray())
-            .Trim();
+        var sanitized = ReplaceInvalidFileNameChars(folderName).Trim();
 
         return string.IsNullOrWhiteSpace(sanitized) ? "unnamed-inversion" : sanitized;
     }
