@@ -101,24 +101,35 @@ public class AppUpdater : IAppUpdater, IAppVersionProvider
 	public async Task Update(UpdateInfo updateInfo = null)
 	{
 		UpdateCurrentState(AppUpdaterStateEnum.Checking, null, null, true, GetCurrentVersion());
-		if (updateInfo == null)
+		bool meetsMinVersion;
+		try
 		{
-			updateInfo = await _updateManager.CheckForUpdatesAsync();
+			if (updateInfo == null)
+			{
+				updateInfo = await _updateManager.CheckForUpdatesAsync();
+			}
+			if (updateInfo == null)
+			{
+				UpdateCurrentState(AppUpdaterStateEnum.Idle, null, null, true, GetCurrentVersion());
+				return;
+			}
+			await GlobalServices.Logger.Debug($"Update to {updateInfo.TargetFullRelease.Version.ToFullString()} with {updateInfo.DeltasToTarget.Length} deltas started");
+			// The minimum-version result is fixed once here and repeated in every later Downloading
+			// and Applying state.
+			meetsMinVersion = await MeetsMinimumVersion();
+			UpdateCurrentState(AppUpdaterStateEnum.Downloading, 0, updateInfo, meetsMinVersion, GetCurrentVersion());
+			await _updateManager.DownloadUpdatesAsync(updateInfo, delegate(int i)
+			{
+				UpdateCurrentState(AppUpdaterStateEnum.Downloading, i, updateInfo, meetsMinVersion, GetCurrentVersion());
+			});
 		}
-		if (updateInfo == null)
+		catch (Exception)
 		{
-			UpdateCurrentState(AppUpdaterStateEnum.Idle, null, null, true, GetCurrentVersion());
-			return;
+			// A failed check or download goes back to Idle, keeping what the last state knew, so
+			// later checks publish again.
+			UpdateCurrentState(AppUpdaterStateEnum.Idle, null, _currentState.UpdateInfo, _currentState.MeetsMinimumVersion, GetCurrentVersion());
+			throw;
 		}
-		await GlobalServices.Logger.Debug($"Update to {updateInfo.TargetFullRelease.Version.ToFullString()} with {updateInfo.DeltasToTarget.Length} deltas started");
-		// The minimum-version result is fixed once here and repeated in every later Downloading
-		// and Applying state.
-		bool meetsMinVersion = await MeetsMinimumVersion();
-		UpdateCurrentState(AppUpdaterStateEnum.Downloading, 0, updateInfo, meetsMinVersion, GetCurrentVersion());
-		await _updateManager.DownloadUpdatesAsync(updateInfo, delegate(int i)
-		{
-			UpdateCurrentState(AppUpdaterStateEnum.Downloading, i, updateInfo, meetsMinVersion, GetCurrentVersion());
-		});
 		UpdateCurrentState(AppUpdaterStateEnum.Applying, 100, updateInfo, meetsMinVersion, GetCurrentVersion());
 		try
 		{
@@ -156,10 +167,17 @@ public class AppUpdater : IAppUpdater, IAppVersionProvider
 		{
 			UpdateCurrentState(AppUpdaterStateEnum.Checking, null, null, null, GetCurrentVersion());
 		}
-		UpdateInfo updateInfo = await _updateManager.CheckForUpdatesAsync();
-		if (updateStateDuringCheck)
+		UpdateInfo updateInfo = null;
+		try
 		{
-			UpdateCurrentState(AppUpdaterStateEnum.Idle, null, updateInfo, null, GetCurrentVersion());
+			updateInfo = await _updateManager.CheckForUpdatesAsync();
+		}
+		finally
+		{
+			if (updateStateDuringCheck)
+			{
+				UpdateCurrentState(AppUpdaterStateEnum.Idle, null, updateInfo, null, GetCurrentVersion());
+			}
 		}
 		if (updateInfo != null)
 		{
