@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Models.TreeDataGrid;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -8,6 +9,7 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
+using VirtualGrid.Avalonia.TreeDataGridSupport.Cells;
 using VirtualGrid.Avalonia.ViewModels;
 using VirtualGrid.Avalonia.ViewModels.DataGrid.Extensions;
 using VirtualGrid.Avalonia.Views.DataGrid;
@@ -82,6 +84,35 @@ public class DataGridViewTests
         Click(window, row);
         WaitFor(() => viewModel.SelectedRows.Count == 1, () => $"{viewModel.SelectedRows.Count} selected");
         Assert.Equal(3, viewModel.SelectedRows.Single().Row!.Id);
+    }
+
+    [AvaloniaFact]
+    public void A_plain_cell_made_for_a_group_row_is_reused_for_group_rows_only()
+    {
+        var (_, view) = Show(Trades.Create((vm, columns) => vm.WithGroups(columns[0])));
+        var grid = view.FindControl<TreeDataGrid>("MainTdg")!;
+        WaitFor(() => Rows(view) == "[A] 1 3 [B] 2 4", () => Rows(view));
+        var groupRow = grid.RowsPresenter!.GetRealizedElements().OfType<TreeDataGridRow>()
+            .Select(r => r.Model).OfType<TradeRow>().First(r => r.IsGroup);
+        var factory = grid.ElementFactory!;
+        var parent = new Panel();
+
+        var groupCell = factory.GetOrCreateElement(new PlainCell(groupRow), parent);
+        factory.RecycleElement(groupCell);
+
+        Assert.NotSame(groupCell, factory.GetOrCreateElement(new PlainCell(null), parent));
+        Assert.Same(groupCell, factory.GetOrCreateElement(new PlainCell(groupRow), parent));
+    }
+
+    /// <summary>
+    /// A plain text cell that names its row model without being an auto or custom cell.
+    /// </summary>
+    private sealed class PlainCell(object? rowModel) : ICell, IRowModelCell
+    {
+        public bool CanEdit => false;
+        public BeginEditGestures EditGestures => BeginEditGestures.None;
+        public object? Value => "x";
+        public object? RowModel => rowModel;
     }
 
     private static (Window Window, DataGridView View) Show(DataGridViewModel viewModel)

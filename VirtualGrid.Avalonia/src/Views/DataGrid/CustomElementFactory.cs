@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
+using System.Runtime.CompilerServices;
 using VirtualGrid.Avalonia.TreeDataGridSupport.Cells;
 using static VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnPresentations;
 using static VirtualGrid.Avalonia.TreeDataGridSupport.Columns.InbuiltColumnTypes;
@@ -18,6 +19,7 @@ internal class CustomElementFactory : TreeDataGridElementFactory
 {
     private readonly ObservableCollection<ColumnViewRegistration> _mappings = [];
     private readonly Dictionary<int, string> _groupRowRecycleKeys = [];
+    private readonly ConditionalWeakTable<Control, string> _plainElementRecycleKeys = new();
     private static readonly string HeaderRecycleKey = typeof(TreeDataGridColumnHeader).FullName!;
     private ColumnViewMappingCollection? _sharedMappings;
 
@@ -50,7 +52,7 @@ internal class CustomElementFactory : TreeDataGridElementFactory
         // Arm order matters because the first match wins. Checkbox, auto, custom and template
         // cells, and expander cells, must be tested before the general ICell arm, or they would
         // all become text cells.
-        return data switch
+        Control element = data switch
         {
             TreeDataGridModels.CheckBoxCell => new TreeDataGridCheckBoxCell(),
             IAutoCell autoModel => GetAutoCellView(autoModel),
@@ -62,6 +64,12 @@ internal class CustomElementFactory : TreeDataGridElementFactory
             TreeDataGridModels.IRow row => new CustomTreeDataGridRow(GetRowRecycleKey(row)),
             _ => throw new NotSupportedException()
         };
+
+        // Plain cells lose their model when unrealized, so the key they were made for is kept, and
+        // a group-row cell goes back to the ":Group" pool it is fetched from.
+        if (element is not (CustomCellHost or CustomTreeDataGridRow))
+            _plainElementRecycleKeys.AddOrUpdate(element, GetDataRecycleKey(data));
+        return element;
     }
 
     private void OnMappingsChanged(object? sender, NotifyCollectionChangedEventArgs e)
@@ -173,6 +181,7 @@ internal class CustomElementFactory : TreeDataGridElementFactory
         {
             CustomTreeDataGridRow row => row.RecycleKey,
             CustomCellHost cell => cell.RecycleKey,
+            _ when _plainElementRecycleKeys.TryGetValue(element, out var recycleKey) => recycleKey,
             _ => element.GetType() == typeof(TreeDataGridColumnHeader)
                 ? HeaderRecycleKey
                 : element.GetType().FullName!
