@@ -554,7 +554,7 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 			if (!string.IsNullOrEmpty(whereClause)) {
 				// An existing LIMIT is replaced rather than appended, so a later Take overrides an
 				// earlier one instead of producing two LIMIT clauses.
-				_sql = transform.sql.Replace(whereClause, $"LIMIT {count}");
+				_sql = transform.sql.Replace(whereClause, $" LIMIT {count}");
 			} else {
 				_sql = transform.sql.Replace(";", $" LIMIT {count};");
 			}
@@ -979,6 +979,9 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 				fromClause = sql.Substring(fromIndex, orderIndex - fromIndex);
 				whereClause = sql.Substring(orderIndex,
 					limitIndex > orderIndex ? limitIndex - orderIndex : sql.Length - orderIndex - 1);
+				if (limitIndex > orderIndex) {
+					otherCondition = sql.Substring(limitIndex, sql.Length - limitIndex - 1);
+				}
 			} else if (limitIndex > 0) {
 				fromClause = sql.Substring(fromIndex, limitIndex - fromIndex);
 				otherCondition = sql.Substring(limitIndex, sql.Length - limitIndex - 1);
