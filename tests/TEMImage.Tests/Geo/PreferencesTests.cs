@@ -1,7 +1,9 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using TEMImage.Features.DataStacking.Settings;
 using TEMImage.Shared.ApplicationSettings.Interfaces;
 using TEMImage.Shared.ApplicationSettings.Presentation.ViewModels;
 using TEMImage.Shared.ApplicationSettings.Presentation.Views;
@@ -52,6 +54,51 @@ public class PreferencesTests
             var reopened = new ApplicationSettingService(path, NullLogger<ApplicationSettingService>.Instance,
                 [new RegisteredFeatureSetting<MapPreferencesSettings>(NullLogger<RegisteredFeatureSetting<MapPreferencesSettings>>.Instance)]);
             Assert.Equal(RulerDistanceUnit.Feet, reopened.GetFeatureSetting<MapPreferencesSettings>().Value.RulerDistanceUnit);
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>
+    /// A preference emptied in the settings window disables Save while it shows its error, and
+    /// filling it in again enables Save.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Save_in_the_settings_window_follows_a_preference_emptied_and_filled_in_again()
+    {
+        var folder = Directory.CreateTempSubdirectory("temimage-prefs-").FullName;
+        try
+        {
+            var services = new ServiceCollection();
+            services.AddLogging();
+            services.RegisterSettings<StackingSettings>();
+            services.RegisterSettings<LanguageSettings>();
+            services.AddSingleton<IAppSettings>(sp => new ApplicationSettingService(Path.Combine(folder, "preferences.json"),
+                NullLogger<ApplicationSettingService>.Instance, sp.GetServices<IRegisterdFeatureSettings>()));
+            using var provider = services.BuildServiceProvider();
+            _ = provider.GetRequiredService<ISettingReader<LanguageSettings>>().Value;
+
+            var owner = new Window();
+            owner.Show();
+            var shown = provider.GetRequiredService<IAppSettings>().ShowSettingsDialogAsync(owner);
+            var dialog = Assert.Single(owner.OwnedWindows.OfType<SettingsWindow>());
+            var window = (SettingsWindowViewModel)dialog.DataContext!;
+            var stacking = window.Categories.Single(c => c.Members.Any(m => m.Detached.GetSettingType() == typeof(StackingSettings)));
+            var numbers = ((GroupedSettingsViewModel)stacking.SettingsViewModel!).Settings.OfType<SingleNumericSettingViewModel>().ToList();
+            var save = dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Command == window.ApplyCommand);
+
+            numbers.Single(n => n.Value is double && !n.IsNullable).Value = 20.0;
+            Assert.True(save.IsEffectivelyEnabled);
+            var rawPerStation = numbers.Single(n => n.Value is int);
+            rawPerStation.Value = null;
+            Assert.True(rawPerStation.HasValidationErrors);
+            Assert.False(save.IsEffectivelyEnabled);
+            rawPerStation.Value = 3;
+            Assert.True(save.IsEffectivelyEnabled);
+            dialog.Close();
+            await shown;
         }
         finally
         {

@@ -95,8 +95,6 @@ public partial class SettingsWindowViewModel : ObservableObject
     {
         if (e.PropertyName == nameof(ISettingViewModel.HasValidationErrors))
         {
-            OnPropertyChanged(nameof(HasErrors));
-            ApplyCommand.NotifyCanExecuteChanged();
             // Only the category whose view model raised the change is told to refresh.
             foreach (var category in Categories)
             {
@@ -106,6 +104,9 @@ public partial class SettingsWindowViewModel : ObservableObject
                     break;
                 }
             }
+            // HasErrors reads the category flags, so it is re-evaluated only once they are current.
+            OnPropertyChanged(nameof(HasErrors));
+            ApplyCommand.NotifyCanExecuteChanged();
         }
     }
 
