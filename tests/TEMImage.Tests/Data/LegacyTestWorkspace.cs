@@ -4,7 +4,8 @@ namespace TEMImage.Tests.Data;
 
 /// <summary>
 /// A workspace as the older program wrote it: its project, instrument specs as JSON, one survey
-/// line with two low- and two high-moment raw stacks, one station and one inverted model.
+/// line with two low- and two high-moment raw stacks, one station and one inverted model. The line
+/// starts 500 m into the survey, so its line distances differ from its global ones.
 /// </summary>
 public static class LegacyTestWorkspace
 {
@@ -54,7 +55,7 @@ public static class LegacyTestWorkspace
                 LM_VoltageValues, HM_VoltageValues, LM_VoltageValues_STD, HM_VoltageValues_STD, LM_InUseFlags, HM_InUseFlags,
                 ProfileDistance, TotalSurveyDistance, RxTxDistance)
                 VALUES (101, 'S1', 500010, 6200000, 12, 55.94, 9.0, 12, '2021-06-01T09:00:01Z', '[1e-6,1e-7]', '[1e-7,1e-8]',
-                '[1e-8,1e-9]', '[1e-9,1e-10]', '[1,1]', '[1,0]', 10, 10, 9.28);
+                '[1e-8,1e-9]', '[1e-9,1e-10]', '[1,1]', '[1,0]', 10, 510, 9.28);
             INSERT INTO InversionModel (InversionName, LineNumber, AverageDataID, UTMx, UTMy, UTMz, Elevation, Latitude, Longitude, DOI, DataFit,
                 Resistivity, Thickness, Datasets, ProfileLocalDistance, CreatedAt)
                 VALUES ('Run 1', 101, 1, 500010, 6200000, 12, 12, 55.94, 9.0, 80, 1.1, '[20,200]', '[15]',
@@ -75,7 +76,7 @@ public static class LegacyTestWorkspace
                 INSERT INTO RawStackData (LineNumber, StationId, UtmX, UtmY, UtmZ, Latitude, Longitude, Elevation, Timestamp, Channel, Current,
                     GateIndex, VoltageValues, VoltageValuesSTD, InUseFlag, RxTxDistance, RxCoilHeight, TxCoilHeight, ProfileDistance, TotalSurveyDistance)
                 VALUES (101, 'S1', {500005 + 3 * i}, 6200000, 12, 55.94, 9.0, 12, '2021-06-01T09:00:0{i}Z', '{(i % 2 == 0 ? "LMa" : "HMa")}',
-                    {(i % 2 == 0 ? 3 : 30)}, '[0,1]', '[1e-6,1e-7]', '[1e-8,1e-9]', '[1,1]', 9.28, 2, 0.5, {8 + i}, {8 + i})
+                    {(i % 2 == 0 ? 3 : 30)}, '[0,1]', '[1e-6,1e-7]', '[1e-8,1e-9]', '[1,1]', 9.28, 2, 0.5, {8 + i}, {508 + i})
                 """);
         }
     }

@@ -67,6 +67,9 @@ public class LegacyWorkspaceTests
         var model = Assert.Single(await db.Query<StationModelTable>().ToListAsync());
         Assert.Equal([20.0, 200.0], model.Resistivities);
         Assert.Equal([15.0], model.Depths);
+        // The model sits on its station, on the line and on the survey's global profile.
+        Assert.Equal(10, model.LineProfileCoordinate);
+        Assert.Equal(510, model.GlobalProfileCoordinate);
         db.Disconnect();
     }
 }

@@ -192,7 +192,9 @@ public sealed class LegacyMigrationRepository : ILegacyMigrationRepository
     private sealed record StationImportMaps(
         // so that numeration is preserved
         IReadOnlyDictionary<long, int> NumbersByAveragedId,
-        IReadOnlyDictionary<long, IReadOnlyDictionary<MomentType, long>> StationIdsByAveragedId);
+        IReadOnlyDictionary<long, IReadOnlyDictionary<MomentType, long>> StationIdsByAveragedId,
+        // where each station sits on the global profile, for the models placed on it
+        IReadOnlyDictionary<long, double> GlobalProfileByAveragedId);
 
     private async Task<StationImportMaps> InsertStationStacksAsync(
         IDatabaseService db, IReadOnlyList<LegacyStationStack> stations,
@@ -202,7 +204,8 @@ public sealed class LegacyMigrationRepository : ILegacyMigrationRepository
     {
         var stationNumbersByAveragedId = new Dictionary<long, int>();
         var stationIdsByAveragedId = new Dictionary<long, IReadOnlyDictionary<MomentType, long>>();
-        if (stations.Count == 0) return new StationImportMaps(stationNumbersByAveragedId, stationIdsByAveragedId);
+        var globalProfileByAveragedId = new Dictionary<long, double>();
+        if (stations.Count == 0) return new StationImportMaps(stationNumbersByAveragedId, stationIdsByAveragedId, globalProfileByAveragedId);
 
         var rawByLine = rawStacks.GroupBy(r => r.LineNumber).ToDictionary(g => g.Key, g => g.ToList());
 
@@ -232,15 +235,16 @@ public sealed class LegacyMigrationRepository : ILegacyMigrationRepository
                         await db.InsertAndReturnRowIdAsync(row, ct);
                 }
 
-                // Both maps are keyed by the legacy averaged id, which inversion models refer to;
+                // The maps are keyed by the legacy averaged id, which inversion models refer to;
                 // the new row ids may differ from the legacy ones.
                 stationNumbersByAveragedId[station.AveragedDataId] = stationNumber;
                 stationIdsByAveragedId[station.AveragedDataId] = idsByMoment;
+                globalProfileByAveragedId[station.AveragedDataId] = station.TotalSurveyDistance;
                 stationNumber++;
             }
         }
 
-        return new StationImportMaps(stationNumbersByAveragedId, stationIdsByAveragedId);
+        return new StationImportMaps(stationNumbersByAveragedId, stationIdsByAveragedId, globalProfileByAveragedId);
     }
 
     // assign each raw stack to the station (averaged) data it is closest to
@@ -390,8 +394,11 @@ public sealed class LegacyMigrationRepository : ILegacyMigrationRepository
                     // Null when the model has no imported station, which gives it no used stations
                     // and station id 0 in its datasets.
                     stationMaps.StationIdsByAveragedId.TryGetValue(model.AverageDataId, out var stationIds);
+                    // A model sits where its station sits on the global profile; one without an
+                    // imported station keeps its line distance there.
+                    var globalProfile = stationMaps.GlobalProfileByAveragedId.TryGetValue(model.AverageDataId, out var stationGlobalProfile) ? stationGlobalProfile : model.ProfileLocalDistance;
 
-                    await db.InsertAsync(MapStationModel(model, projectId, runId, hasLine ? lineId : null, stationNumber, stationIds), ct);
+                    await db.InsertAsync(MapStationModel(model, projectId, runId, hasLine ? lineId : null, stationNumber, stationIds, globalProfile), ct);
                 }
             }
         }
@@ -416,7 +423,7 @@ public sealed class LegacyMigrationRepository : ILegacyMigrationRepository
     }
 
     private static StationModelTable MapStationModel(LegacyInversionModel model, long projectId, long runId, long? lineId, int stationNumber,
-        IReadOnlyDictionary<MomentType, long>? momentStationIds)
+        IReadOnlyDictionary<MomentType, long>? momentStationIds, double globalProfile)
     {
         var depths = new List<double>(model.Thickness.Count);
         var depth = 0d;
@@ -440,7 +447,7 @@ public sealed class LegacyMigrationRepository : ILegacyMigrationRepository
             UtmZ = model.UtmZ,
             DigitalElevation = model.Elevation,
             LineProfileCoordinate = lineId.HasValue ? model.ProfileLocalDistance : null,
-            GlobalProfileCoordinate = model.ProfileLocalDistance,
+            GlobalProfileCoordinate = globalProfile,
             // used stations only doesn't seem to be used at all but linking them seems useful
             UsedStations = momentStationIds is null ? [] : momentStationIds.Values.Distinct().ToList(),
             Resistivities = model.Resistivity.ToList(),
