@@ -114,9 +114,10 @@ public sealed class ProgramStartTests : IAsyncLifetime
     }
 
     /// <summary>
-    /// Once the welcome dialog is left, the main window is enabled and no longer covered, while
-    /// the start still waits on the licence check; closing the licence dialog without a licence
-    /// ends the start and asks the program to shut down.
+    /// Once the welcome dialog is left by continuing, the main window is enabled and no longer
+    /// covered and the dialog's decision is to go on, while the start still waits on the licence
+    /// check; closing the licence dialog without a licence ends the start and asks the program to
+    /// shut down.
     /// </summary>
     [AvaloniaFact]
     public async Task Startup_orchestrator_leaves_the_main_window_enabled_after_the_welcome_dialog_and_ends_without_a_licence()
@@ -135,8 +136,11 @@ public sealed class ProgramStartTests : IAsyncLifetime
         var licenceDialog = await WaitForAsync(() => _mainWindow!.OwnedWindows.OfType<LicenseDialogView>().FirstOrDefault());
         Assert.True(overlay.IsVisible);
 
+        var decision = welcome.WaitForDecisionAsync();
         Assert.IsType<StartupWelcomeViewModel>(welcome.DataContext).ContinueWithoutDatabaseCommand.Execute(null);
         await WaitForAsync(() => _mainWindow!.OwnedWindows.Contains(welcome) ? null : welcome);
+        // Continuing without a database goes on to the main window rather than ending the program.
+        Assert.True(await decision);
         Assert.True(mainWindow.IsEnabled);
         Assert.False(overlay.IsVisible);
         Assert.False(start.IsCompleted);

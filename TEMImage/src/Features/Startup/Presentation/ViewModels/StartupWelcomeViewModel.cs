@@ -271,7 +271,7 @@ public partial class StartupWelcomeViewModel : ObservableObject
     private void ContinueWithoutDatabase()
     {
         _continueWithoutDatabase.Execute();
-        RequestClose(false);
+        RequestClose(true);
     }
 
     private void OpenUserGuide()
