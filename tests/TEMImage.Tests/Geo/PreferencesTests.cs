@@ -34,8 +34,6 @@ public class PreferencesTests
             using var provider = services.BuildServiceProvider();
             var preferences = provider.GetRequiredService<ISettingReader<MapPreferencesSettings>>();
             Assert.Equal(RulerDistanceUnit.Meters, preferences.Value.RulerDistanceUnit);
-            // The program's localisation reads the language at start; the settings window compares against it.
-            _ = provider.GetRequiredService<ISettingReader<LanguageSettings>>().Value;
 
             var owner = new Window();
             owner.Show();
@@ -78,7 +76,6 @@ public class PreferencesTests
             services.AddSingleton<IAppSettings>(sp => new ApplicationSettingService(Path.Combine(folder, "preferences.json"),
                 NullLogger<ApplicationSettingService>.Instance, sp.GetServices<IRegisterdFeatureSettings>()));
             using var provider = services.BuildServiceProvider();
-            _ = provider.GetRequiredService<ISettingReader<LanguageSettings>>().Value;
 
             var owner = new Window();
             owner.Show();

@@ -383,7 +383,7 @@ public class ApplicationSettingService : IAppSettings, INotifyPropertyChanged, I
     /// </summary>
     public async Task ShowSettingsDialogAsync(Window owner)
     {
-        var previousLanguage = GetFeatureSetting<TEMImage.Shared.Localization.Settings.LanguageSettings>().Value.Language;
+        var previousLanguage = RegisterFeatureSetting<TEMImage.Shared.Localization.Settings.LanguageSettings>().Value.Language;
 
         var dialog = CreateSettingsWindow();
         if (dialog.DataContext is SettingsWindowViewModel vm)
