@@ -95,6 +95,20 @@ public class ExecutionAlgoTests
     }
 
     [Fact]
+    public async Task A_scale_split_prices_every_order_even_when_the_minimum_runs_out()
+    {
+        var bob = await _fixture.GetSimExchangeBob();
+        var spot = bob.GetSWInstruments().Single(i => i.SymbolExchange == "BTCUSDT");
+
+        // Ten orders out of 0.005 with a minimum of 0.001: only five can take the minimum, yet all
+        // ten keep their place between the bounds.
+        var split = Helper.GetScaleAlgoTradeQuantitiesAndPrices(spot, 0.005m, 0.0005m, 100m, 109m);
+
+        Assert.Equal(0.005m, split[0].Sum());
+        Assert.Equal(Enumerable.Range(100, 10).Select(p => (decimal)p), split[1]);
+    }
+
+    [Fact]
     public async Task An_adaptive_chase_closes_a_short_perpetual_position()
     {
         var account = await _fixture.LoadAccount();

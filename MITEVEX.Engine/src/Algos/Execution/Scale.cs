@@ -746,18 +746,19 @@ namespace MITEVEX.Engine.Algos.Execution
                         range = i == 0 ? lowerPrice : tradePrices[(i) - 1] + (delta * (decimal)Math.Pow((double)scaleFactorLocal, i - 1));
                     }
 
+                    tradePrices[i] = range;
+
                     // Every order first gets the minimum quantity. Once the minimum no longer fits
                     // in what is left, the remaining orders keep a zero quantity here and rely on
                     // the distribution below.
                     if (totalQty + minValueInDefaultCurrency > totalOrderQty)
                     {
-                        // we cant make another order so we'll exit the loop.
-                        break;
+                        // we cant give this order the minimum, so it keeps its price and waits for the distribution.
+                        continue;
                     }
 
                     totalQty += minValueInDefaultCurrency;
                     tradeVolumes[i] = minValueInDefaultCurrency;
-                    tradePrices[i] = range;
                 }
             }
 
