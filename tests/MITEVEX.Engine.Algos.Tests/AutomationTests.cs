@@ -7,6 +7,7 @@ using MITEVEX.Models.EngineModels.Automations;
 using MITEVEX.Models.EngineModels.Automations.Actions.CreationParameters;
 using MITEVEX.Models.EngineModels.Automations.Conditions.CreationParameters;
 using MITEVEX.Models.EngineModels.Automations.Notifications.CreationParameters;
+using MITEVEX.Models.EngineModels.Automations.UpdateDTOs;
 using MITEVEX.Models.Interfaces.Automations;
 using MITEVEX.Models.Logging;
 using MITEVEX.WebService.Models;
@@ -84,6 +85,32 @@ public class AutomationTests
         Assert.NotNull(overview.lastExecutionUtc);
         Assert.Contains(await worker.GetRecentLogs(), log => log.Message.Contains("fired"));
         _fixture.Funnel.SubscribeToAppFeedback(SWSubscribeType.UnSubscribe, OnAppFeedback);
+        await manager.TryStopAndRemoveAutomation(model.Id);
+    }
+
+    [Fact]
+    public async Task A_sweep_price_condition_judges_the_average_price_of_sweeping_the_book()
+    {
+        var account = await _fixture.LoadAccount();
+        var spot = account.GetAccountInstruments().Single(i => i.SymbolExchange == "BTCUSDT");
+        var manager = _fixture.Get<IAutomationManager>();
+        var worker = await manager.CreateAutomation(new AutomationParameters
+        {
+            Name = "Sweep below one",
+            CreationSource = OrderCreationSource.Automations,
+            ConditionParameters = [new SweepPriceConditionParameters { ExchangeName = ExchangeName.SimExchange, Site = SubWayFixture.Site, SymbolSW = spot.SymbolSW, Quantity = 0.002m, Side = BuySell.Buy, TargetPrice = 1m, PriceBasedConditionOperator = PriceBasedConditionOperators.LessThan }],
+            ActionParameters = [new PlaceOrderActionParameters { Account = account.SWExchangeInfo.KeyDTO, PlaceOrder = new SWPlaceMarketOrder { SymbolSW = spot.SymbolSW, Quantity = 0.002m } }],
+        });
+        var updates = new ConcurrentQueue<ConditionUpdateDTO>();
+        worker.SubscribeToConditionUpdate(SWSubscribeType.Subscribe, update => { updates.Enqueue(update); return Task.CompletedTask; });
+        var model = await worker.GetLatestAutomationModel();
+        Assert.True(await manager.StartAutomation(model.Id));
+
+        // Buying 0.002 sweeps offers near 60,000, far above a target of 1.
+        await SubWayFixture.Eventually(() => updates.Any(u => u.LastValue != null), "The condition judged no book.");
+        var update = updates.First(u => u.LastValue != null);
+        Assert.False(update.IsMet);
+        Assert.InRange((decimal)update.LastValue!, 50_000m, 70_000m);
         await manager.TryStopAndRemoveAutomation(model.Id);
     }
 }

@@ -83,9 +83,9 @@ internal class SweepPriceConditionWorker : PriceOverTimeBasedConditionWorker
                 quantity = -1 * Math.Abs(quantity);
             }
 
-            LastValue = quantity;
-
             EstimatedMarketFill estimatedMarketFill = snapshot.EstimateMarketFill(quantity);
+
+            LastValue = estimatedMarketFill.AveragePrice;
 
             if (_sweepPriceConditionModel.Parameters.PriceBasedConditionOperator == PriceBasedConditionOperators.LessThan)
             {
