@@ -3,10 +3,14 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
+using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.Enums;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.ViewModels.Tests;
+using MITEVEX.ViewModels.ViewModels.DataGrid;
+using MITEVEX.ViewModels.ViewModels.Exposures;
 using MITEVEX.ViewModels.ViewModels.Settings;
+using MITEVEX.Views.Views.Exposures;
 using MITEVEX.Views.Views.Settings;
 
 namespace MITEVEX.Views.Tests;
@@ -67,5 +71,21 @@ public class SettingsViewTests
         await showing;
 
         Assert.Equal(QuantityInputOption.ExchangeCurrency, ui.GetUISettingsClone().QuantityInputView);
+    }
+
+    [AvaloniaFact]
+    public async Task Hide_Dust_ticked_in_the_exposures_header_is_saved()
+    {
+        await using var desk = await Desk.StartAsync();
+        // As the exposures widget builds its header.
+        var header = new ExposuresTableHeaderViewModel(new HideDustObservableObject<SWExposureDTO>(x => x.Effective_Exposure_UC));
+        var window = new Window { Content = new ExposuresTableHeaderView { DataContext = header } };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        window.GetVisualDescendants().OfType<CheckBox>().Single().IsChecked = true;
+
+        Assert.True(header.HideDustFilter.HideDust);
+        Assert.True(desk.Get<IEngineSettingsService>().GetEngineSettingsClone().HideDust);
     }
 }
