@@ -1,5 +1,6 @@
 using MITEVEX.Models.DTO.Private;
 using MITEVEX.Models.EngineModels;
+using MITEVEX.Models.Interfaces;
 using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.Orders;
 using MITEVEX.WebService.Models;
@@ -38,6 +39,26 @@ public class OpenOrdersTests
 
         Assert.True(await orders.CancelOrders([Listed()!], OrderCreationSource.DMA));
         await TradingDesk.Eventually(() => Listed() is { IsActive: false, OrderState: OrderState.Cancelled }, "The listed order was not cancelled.");
+    }
+
+    [Fact]
+    public async Task The_orders_tabs_global_cancel_all_cancels_a_resting_order()
+    {
+        var (_, spot) = await _desk.GetSpot();
+        var account = await _desk.LoadAccount();
+        var orders = _desk.Get<OrdersDTOSource>();
+        var placed = await account.PlaceOrder(new SWPlaceLimitOrder { SymbolSW = spot.SymbolSW, Quantity = 0.01m, Price = 1000m, TimeInForce = TimeInForce.GoodTillCancel });
+        SWOrderDTO? Listed() => orders.Cache.Items.SingleOrDefault(o => o.Id == placed.ExchangeOrderId);
+        await TradingDesk.Eventually(() => Listed() is { IsActive: true }, "The open order was not listed.");
+
+        // The orders tab as the program opens it, and its header's Cancel Orders › Global All.
+        var grid = new OrdersGridViewModel(orders, _desk.Get<VirtualGrid.Avalonia.ViewModels.DataGrid.Configuration.DataGridConfigurationManager>(),
+            _desk.Get<ApiKeyWithExchangeSource>(), _desk.Get<IClassificationHelper>());
+        var tab = new OrdersDocumentViewModel(grid, null!, null!, _desk.Get<ISWFunnel>());
+        TradingDesk.Open(tab);
+        var header = Assert.IsType<OrdersTableHeaderViewModel>(grid.DataGrid.HeaderContent);
+        await header.CancelOrders!.GlobalCancelAllCommand.ExecuteAsync(null);
+        await TradingDesk.Eventually(() => account.GetOrders().Single(o => o.Id == placed.ExchangeOrderId).OrderState == OrderState.Cancelled, "The order was not cancelled.");
     }
 
     [Fact]

@@ -16,9 +16,10 @@ public class OrdersDocumentViewModel : CanTradeDocumentViewModel<OrdersGridViewM
 {
     private ISWFunnel _swFunnel;
 
-    public OrdersDocumentViewModel(OrdersGridViewModel content, DashboardManager dashboardManager, ITabManager tabManager)
+    public OrdersDocumentViewModel(OrdersGridViewModel content, DashboardManager dashboardManager, ITabManager tabManager, ISWFunnel swFunnel)
         : base(dashboardManager, content, tabManager, Header, IconKey)
     {
+        _swFunnel = swFunnel;
     }
 
     protected override async Task OnInitialized()
