@@ -13,7 +13,7 @@ namespace MITEVEX.ViewModels.Tests;
 
 /// <summary>
 /// The API keys dialog: a key entered with Save is listed in the keys table and written to the
-/// open key file; one entered with Cancel is not.
+/// open key file with the exchange's user id; one entered with Cancel is not.
 /// </summary>
 public class ApiKeyTests
 {
@@ -38,6 +38,8 @@ public class ApiKeyTests
                 var key = Assert.IsType<ApiKeyViewModel>(dialog.Content);
                 key.ExchangeName = ExchangeName.Binance;
                 (key.ApiKeyFields!.AccountName, key.ApiKeyFields.ApiKey, key.ApiKeyFields.ApiSecret) = (account, $"{account}-key", "secret");
+                // As Test Connection sets it from the user id the exchange returns.
+                key.UserId = 7001;
                 return Task.FromResult<DialogResult?>(pressed);
             };
             await header.AddNewApiKeyCommand.ExecuteAsync(null);
@@ -46,6 +48,7 @@ public class ApiKeyTests
         await Desk.Until(() => keys.AllApiKeys.Items.Any(x => x.Account == "Main"));
         Assert.DoesNotContain(keys.AllApiKeys.Items, x => x.Account == "Discarded");
         Assert.True(table.IsKeyFileOpen);
+        Assert.Equal(7001L, keyFiles.GetApiKeyFullDTOs().Single().UserID);
 
         keyFiles.CloseFile();
         var saved = await keyFiles.GetKeyDTOsFrom(path);

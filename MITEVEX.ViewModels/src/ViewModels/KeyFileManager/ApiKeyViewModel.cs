@@ -413,6 +413,7 @@ public partial class ApiKeyViewModel : ViewModelBase, IDisposable, ICanProceedDi
         Model.Email = EmailAddress;
         Model.Name = Name;
         Model.Permissions = Permissions;
+        Model.UserID = UserId;
         if (ApiKeyFields is HyperLiquidApiKeyFieldsViewModel hyperLiquidApiKeyFieldsViewModel)
         {
             Model.SupportedDexes = hyperLiquidApiKeyFieldsViewModel.GetSupportedDexes();
