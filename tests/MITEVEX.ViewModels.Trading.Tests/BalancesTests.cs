@@ -1,10 +1,15 @@
+using MITEVEX.Core.ViewModels.ViewModels.Docking;
 using MITEVEX.Models.EngineModels;
+using MITEVEX.Models.Interfaces;
+using MITEVEX.Utilities.Buffers;
 using MITEVEX.ViewModels.ViewModels.Balances;
+using MITEVEX.ViewModels.Widgets.BalanceChart;
 
 namespace MITEVEX.ViewModels.Trading.Tests;
 
 /// <summary>
-/// The balances grid as the program creates it, following an account's wallets through a fill.
+/// The balances grid as the program creates it, following an account's wallets through a fill, and
+/// the balance chart widget opened over balances already loaded.
 /// </summary>
 [Collection(TradingDeskCollection.Name)]
 public class BalancesTests
@@ -39,5 +44,19 @@ public class BalancesTests
         await TradingDesk.Eventually(() => Row("USDT")!.BaseCurrencyWalletBalance.Value == start - 0.01m * buy.AveragePrice!.Value - (buy.FeesQuoteCurrency ?? 0m),
             $"The quote coin was not reduced by the cost: {Row("USDT")!.BaseCurrencyWalletBalance.Value}");
         await grid.StopAsync();
+    }
+
+    [Fact]
+    public async Task The_exchange_chart_opened_after_an_account_loads_shows_its_balances()
+    {
+        var account = await _desk.LoadAccount();
+        string key = account.SWExchangeInfo.KeyDTO.UniqueId;
+        var funnel = _desk.Get<ISWFunnel>();
+        await TradingDesk.Eventually(() => funnel.GetBalances().SelectMany(x => x.AddedOrUpdated).Any(x => x.ApiKeyUniqueId == key), "The account's balance did not load.");
+
+        var chart = new ExchangeBalanceDistributionChartViewModel(funnel, _desk.Get<IBufferManager>());
+        await ((IDockableContent)chart).InitializeAsync();
+        await TradingDesk.Eventually(() => chart.Chart.ShowChart, "The loaded balances were not charted.", 5);
+        await ((IDockableContent)chart).StopAsync();
     }
 }

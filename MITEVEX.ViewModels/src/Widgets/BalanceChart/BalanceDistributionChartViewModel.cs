@@ -293,19 +293,19 @@ public abstract partial class BalanceDistributionChartViewModel : ViewModelBase,
     async Task IDockableContent.InitializeAsync()
     {
         Currency = DesktopServices.EngineSettingsService.GetUserBaseCurrency();
+        // Created before the current balances are fed in and before subscribing, because
+        // OnBalances ignores notifications while this buffer is null.
+        _processUpdatesBuffer = _bufferManager.CreateLastItemBuffer<EmptyBufferType>(
+            ProcessBalanceUpdates,
+            millisecondDelayAfterEachRunAction: 500,
+            name: BufferName
+        );
         var balances = _funnel.GetBalances();
         foreach (var balance in balances)
         {
             await OnBalances(balance);
         }
 
-        // Created before subscribing, because OnBalances ignores notifications while this buffer
-        // is null.
-        _processUpdatesBuffer = _bufferManager.CreateLastItemBuffer<EmptyBufferType>(
-            ProcessBalanceUpdates,
-            millisecondDelayAfterEachRunAction: 500,
-            name: BufferName
-        );
         _funnel.SubscribeToBalances(SWSubscribeType.Subscribe, OnBalances);
         DesktopServices.EngineSettingsService.SubscribeToSettingsChanged(SWSubscribeType.Subscribe, OnSettingsUpdated);
     }
