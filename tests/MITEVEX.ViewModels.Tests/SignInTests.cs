@@ -1,4 +1,5 @@
 using System.Reflection;
+using Microsoft.Extensions.DependencyInjection;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels.Common;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
@@ -96,6 +97,27 @@ public class SignInTests
         await Desk.Until(() => login.LoginData.LoginFeedback.Message == "Authentication failed");
 
         Assert.Null(desk.Get<ICredentials>().SignedInUser);
+        Assert.Empty(desk.Dialogs.Shown);
+    }
+
+    [Fact]
+    public async Task SyncNowSetsAClockThatIsOutOfStep()
+    {
+        int syncs = 0;
+        // A clock out of step, on a computer where the program may set it.
+        await using var desk = await Desk.StartAsync(services => services.AddSingleton(Stub<ISystemService>.Create(
+            ("IsPCTimeInSync", () => Task.FromResult((false, 5000L))),
+            ("CanAdjustPCTime", () => true),
+            ("TrySyncPCTime", () => Task.FromResult(++syncs > 0)),
+            ("GetCurrentIP", () => Task.FromResult(new IpInfo())))));
+        var login = await LoginScreen(Window(desk));
+        // As the online monitor reports once it reaches the internet, which a test machine may not.
+        typeof(LoginDataViewModel).GetProperty(nameof(LoginDataViewModel.IsOnline))!.SetValue(login.LoginData, true);
+        await Desk.Until(() => login.LoginData.LoginFeedback?.ActionText == "Sync Now");
+
+        login.LoginData.LoginFeedback.ActionCommand.Execute(null);
+        await Desk.Until(() => syncs == 1);
+
         Assert.Empty(desk.Dialogs.Shown);
     }
 

@@ -143,7 +143,7 @@ public partial class LoginViewModel : ViewModelBase, IDisposable
                     Message = $"System Time Out of Sync",
                     IsSuccessful = false,
                     ActionText = "Sync Now",
-                    ActionCommand = ReactiveCommand.CreateFromTask<DialogResult>(ShowCheckForUpdates)
+                    ActionCommand = ReactiveCommand.CreateFromTask(_systemService.TrySyncPCTime)
                 };
             }
 			else
