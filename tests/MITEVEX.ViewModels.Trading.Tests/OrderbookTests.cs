@@ -1,15 +1,19 @@
 using System.Reactive.Concurrency;
+using MITEVEX.Core.ViewModels.Services.Platform;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
+using MITEVEX.Models.Interfaces;
 using MITEVEX.ViewModels.ViewModels.DMA.QuantityOrderbook;
 using MITEVEX.ViewModels.ViewModels.Orderbook;
 using MITEVEX.ViewModels.ViewModels.Orderbook.Infrastructure;
+using MITEVEX.ViewModels.Tests;
+using MITEVEX.WebService.Models;
 
 namespace MITEVEX.ViewModels.Trading.Tests;
 
 /// <summary>
 /// The depth the order book and the quantity order book show, prepared from an exchange's book the
-/// way their view models prepare it.
+/// way their view models prepare it, and the price decimals a new order book row shows.
 /// </summary>
 public class OrderbookTests
 {
@@ -61,5 +65,20 @@ public class OrderbookTests
         Assert.Equal(0m, result.Rows[0].BuySlippage);
         Assert.Equal(100m, result.BestOffer);
         Assert.Equal(99m, result.BestBid);
+    }
+
+    [Fact]
+    public void A_new_row_keeps_the_price_decimals_of_the_step_override()
+    {
+        // A HyperLiquid book at its step size, whose first snapshot showed more price decimals
+        // than the step has.
+        var data = new OrderbookDataViewModel(Stub<IClock>.Create(), ImmediateScheduler.Instance, ImmediateScheduler.Instance, Stub<IUiDispatcher>.Create());
+        typeof(OrderbookDataViewModel).GetProperty(nameof(OrderbookDataViewModel.SelectedInstrument))!
+            .SetValue(data, new SWInstrumentDTO { ExchangeName = ExchangeName.HyperLiquid, PriceStepSize = 0.1m });
+        (data.PriceGrouping, data.PriceDecimals, data.PriceStepSizeOverride) = (0.1m, 1, 2);
+
+        var row = new OrderbookItemViewModel(new OrderbookItem { Price = 100.25m, Size = 1, Total = 1 }, BuySell.Buy, data);
+
+        Assert.Equal(2, row.PriceDecimals);
     }
 }

@@ -52,12 +52,12 @@ public partial class OrderbookItemViewModel : ViewModelBase
 
         Side = side;
 
-        Update(orderBookEntry);
-
         _data.WhenAnyValue(x => x.PriceDecimals).BindTo(this, x => x.PriceDecimals);
         _data.WhenAnyValue(x => x.QtyDecimals).BindTo(this, x => x.QtyDecimals);
         _data.WhenAnyValue(x => x.IsShaded).BindTo(this, x => x.IsShaded);
         _data.WhenAnyValue(x => x.SignificantQtyDecimals).BindTo(this, x => x.SignificantQtyDecimals);
+
+        Update(orderBookEntry);
 
         InvalidateProgress();
     }
