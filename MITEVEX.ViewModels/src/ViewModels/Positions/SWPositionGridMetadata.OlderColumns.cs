@@ -34,13 +34,13 @@ public partial class SWPositionGridMetadata
         public static readonly DisplayColumn<SWPositionDTO, int, string> AccountName =
             new DisplayColumn<SWPositionDTO, int, string>(3, "Account Name", "Account Name", p => p.AccountName);
         /// <summary>
-        /// Both symbol columns call SanitizeSymbolValue with the row's Symbol and Exchange. Only
-        /// their headers set them apart.
+        /// Both symbol columns call SanitizeSymbolValue with the row's Exchange: the MITEVEX column
+        /// with the row's Symbol, the exchange column with its SymbolExchange.
         /// </summary>
         public static readonly DisplayColumn<SWPositionDTO, int, SymbolValue> SymbolSW =
             new DisplayColumn<SWPositionDTO, int, SymbolValue>(4, "MITEVEX Symbol", "Symbol", p => SanitizeSymbolValue(p.Symbol, p.Exchange));
         public static readonly DisplayColumn<SWPositionDTO, int, SymbolValue> SymbolExchange =
-            new DisplayColumn<SWPositionDTO, int, SymbolValue>(5, "Exchange Symbol", "Symbol", p => SanitizeSymbolValue(p.Symbol, p.Exchange));
+            new DisplayColumn<SWPositionDTO, int, SymbolValue>(5, "Exchange Symbol", "Symbol", p => SanitizeSymbolValue(p.SymbolExchange, p.Exchange));
         /// <summary>
         /// The displayed symbol goes through GetUserCoin for the row's exchange before GetSymbol
         /// formats it. It shares MinWidth 1 with the key column.
