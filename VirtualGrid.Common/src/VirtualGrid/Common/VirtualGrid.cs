@@ -3318,8 +3318,8 @@ public partial class VirtualGrid<T, TKey, TRow> : IDisposable
         return _keyStringCache.GetOrAdd(key, _keyStringFormatter);
     }
     /// <summary>
-    /// Pipeline subscriptions go first so no more changes arrive. The lock is disposed last, after
-    /// everything that might take it.
+    /// Pipeline subscriptions go first so no more changes arrive. The projection lock is not
+    /// disposed: a pipeline event already on the task pool may still hold it or wait for it.
     /// </summary>
     public void Dispose()
     {
@@ -3337,7 +3337,6 @@ public partial class VirtualGrid<T, TKey, TRow> : IDisposable
 
         _batchTimings.OnCompleted();
         _batchTimings.Dispose();
-        _projectionLock.Dispose();
     }
     private void RaiseGroupLevelStateChanged(int level, bool isExpanded, bool propagateToOtherLevels = true)
     {
