@@ -32,6 +32,7 @@ public class CredentialsManager : ICredentialsManager, IDisposable
     private readonly ILogger _logger;
     private readonly ConcurrentHashSet<Func<Task>> _billingAccountBlockedChangedSubscribers = new();
     private readonly Timer _checkinTimer;
+    private int _signIns;
 
     public IxnorenUser? SignedInUser { get; private set; }
 
@@ -48,6 +49,7 @@ public class CredentialsManager : ICredentialsManager, IDisposable
 
     public void SetSignedInUser(IxnorenUser user)
     {
+        Interlocked.Increment(ref _signIns);
         SignedInUser = user;
         IsBillingAccountBlocked = true;
         OnSignedInUserChanged?.Invoke(this, EventArgs.Empty);
@@ -110,17 +112,19 @@ public class CredentialsManager : ICredentialsManager, IDisposable
     }
 
     /// <summary>
-    /// A failed check-in keeps the last known blocked state.
+    /// A failed check-in keeps the last known blocked state, and an answer that comes after a
+    /// newer sign-in is dropped: that sign-in's own check-in answers for it.
     /// </summary>
     private async Task SessionCheckin()
     {
+        int signIn = Volatile.Read(ref _signIns);
         var user = SignedInUser;
         if (user == null)
         {
             return;
         }
         var result = await _webService.SessionCheckin(user);
-        if (result == null || result.IsBillingAccountBlocked == IsBillingAccountBlocked)
+        if (result == null || signIn != Volatile.Read(ref _signIns) || result.IsBillingAccountBlocked == IsBillingAccountBlocked)
         {
             return;
         }
