@@ -164,11 +164,27 @@ public sealed class Desk : IAsyncDisposable
     public static async Task Until(Func<bool> condition, int seconds = 20)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
+        while (!Holds(condition))
         {
             if (DateTime.UtcNow > until)
                 throw new TimeoutException("The screen did not reach the expected state.");
             await Task.Delay(50);
+        }
+    }
+
+    /// <summary>
+    /// Posted UI work runs inline here, so a grid's rows change on the engine's threads while the
+    /// test reads them: a read torn by such a change counts as not yet.
+    /// </summary>
+    public static bool Holds(Func<bool> condition)
+    {
+        try
+        {
+            return condition();
+        }
+        catch (Exception e) when (e is ArgumentOutOfRangeException or InvalidOperationException)
+        {
+            return false;
         }
     }
 

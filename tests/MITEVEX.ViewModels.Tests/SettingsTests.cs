@@ -116,7 +116,7 @@ public class SettingsTests
             try
             {
                 // The token and the switch are saved as they change.
-                await Desk.Until(() => engine.GetEngineSettingsClone().TelegramSecrets.BotToken == "2:new");
+                await Desk.Until(() => engine.GetEngineSettingsClone() is { TelegramSecrets.BotToken: "2:new", TelegramEnabled: false });
             }
             finally
             {

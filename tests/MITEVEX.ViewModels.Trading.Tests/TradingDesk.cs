@@ -182,8 +182,19 @@ public sealed class TradingDesk : IDisposable
     /// </summary>
     public static async Task Eventually(Func<bool> condition, string what, int seconds = 15)
     {
-        for (int i = 0; i < seconds * 50 && !condition(); i++)
+        for (int i = 0; i < seconds * 50; i++)
+        {
+            // Posted UI work runs inline, so a read torn by a change on an engine thread counts as not yet.
+            try
+            {
+                if (condition())
+                    return;
+            }
+            catch (Exception e) when (e is ArgumentOutOfRangeException or InvalidOperationException)
+            {
+            }
             await Task.Delay(20);
+        }
         Assert.True(condition(), what);
     }
 

@@ -5,6 +5,9 @@ using Avalonia.Media;
 using Avalonia.Themes.Fluent;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(MITEVEX.Views.Tests.TestApp))]
+// One application and UI thread for all tests, as the program has: a test's background work then
+// can't reach the dispatcher while the next test's application is being set up.
+[assembly: Avalonia.Headless.AvaloniaTestIsolation(Avalonia.Headless.AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace MITEVEX.Views.Tests;
 

@@ -23,6 +23,8 @@ public class AlgoManagerViewTests(TradingDesk desk)
     [AvaloniaFact]
     public async Task The_algo_manager_shows_a_started_algo_in_its_grid()
     {
+        // Posted UI work runs on the window's thread, as in the program, not inline on the engine's.
+        MITEVEX.Core.Views.Services.Platform.AvaloniaPlatformServices.Initialize();
         var account = await desk.LoadAccount();
         using var scope = desk.CreateScope();
         var provider = scope.ServiceProvider;

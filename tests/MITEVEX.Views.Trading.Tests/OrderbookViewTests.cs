@@ -24,6 +24,8 @@ public class OrderbookViewTests
     public OrderbookViewTests(TradingDesk desk)
     {
         _desk = desk;
+        // Posted UI work runs on the window's thread, as in the program, not inline on the engine's.
+        MITEVEX.Core.Views.Services.Platform.AvaloniaPlatformServices.Initialize();
     }
 
     [AvaloniaFact]
