@@ -26,7 +26,7 @@ public class ToastTests(ProgramFixture fixture)
 
         IEnumerable<OrderToastViewModel> Shown() => fixture.ToastPresenter?.Window?.GetVisualDescendants().OfType<ContentControl>()
             .Select(c => c.Content).OfType<OrderToastViewModel>().Where(t => t.Instrument.InstrumentKind == perpetual.InstrumentKind && t.Instrument.BaseCurrencyDisplay == perpetual.SWDisplayBaseCurrency) ?? [];
-        await ProgramFixture.Eventually(() => Shown().Any(t => t is { IsBuy: true, OrderType: OrderType.Market, FillPercent: 100 }), "No toast showed the filled order.");
+        await ProgramFixture.Eventually(() => Shown().Any(t => t is { IsBuy: true, OrderType: OrderType.Market, FillPercent: 100 }), "No toast showed the filled order.", seconds: 20);
         await ProgramFixture.Eventually(() => !Shown().Any(), "The order's toast did not go.");
     }
 

@@ -106,7 +106,8 @@ public class BillingTests
         await ((SelectPaymentCurrencyViewModel)payment.CurrentViewModel!).SelectPaymentCoinCommand.ExecuteAsync("USDT");
         ((CreatePaymentViewModel)payment.CurrentViewModel!).CreatePaymentAddressCommand.Execute(null);
 
-        await Desk.Until(() => payment.CurrentViewModel is ViewPaymentViewModel { Minutes: > 0 });
+        // Each tick sets the seconds, minutes, hours and days in that order.
+        await Desk.Until(() => payment.CurrentViewModel is ViewPaymentViewModel { Hours: > 0 });
         var page = (ViewPaymentViewModel)payment.CurrentViewModel!;
         Assert.Equal((0, 1), (page.Days, page.Hours));
     }
