@@ -176,7 +176,7 @@ public sealed class Desk : IAsyncDisposable
     /// Posted UI work runs inline here, so a grid's rows change on the engine's threads while the
     /// test reads them: a read torn by such a change counts as not yet.
     /// </summary>
-    public static bool Holds(Func<bool> condition)
+    private static bool Holds(Func<bool> condition)
     {
         try
         {
