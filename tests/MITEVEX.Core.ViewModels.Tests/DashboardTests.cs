@@ -1,5 +1,6 @@
 using Avalonia.Headless.XUnit;
 using Dock.Model.Core;
+using Microsoft.Extensions.DependencyInjection;
 using MITEVEX.Core.ViewModels.Services.Dialogs;
 using MITEVEX.Core.ViewModels.ViewModels.Dashboards;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
@@ -131,6 +132,37 @@ public class DashboardTests
 
         Assert.All(offered.VisibleDockables!, d => Assert.IsAssignableFrom<WidgetInfoViewModel>(d));
         Assert.Empty(dashboard.AddWidgetsFlyout.InUseWidgets);
+    }
+
+    [AvaloniaFact]
+    public async Task An_auto_save_that_fails_on_a_locked_file_keeps_its_layout_queued_and_later_auto_saves_still_run()
+    {
+        // Saves run on the UI thread that owns the docks, as in the program.
+        var mainThread = ReactiveUI.RxApp.MainThreadScheduler;
+        ReactiveUI.RxApp.MainThreadScheduler = new System.Reactive.Concurrency.SynchronizationContextScheduler(SynchronizationContext.Current!);
+        var services = Dashboards.CreateServices(NewFolder());
+        var manager = services.GetRequiredService<DockLayoutManager>();
+        ReactiveUI.RxApp.MainThreadScheduler = mainThread;
+        var factory = new Dock.Model.Avalonia.Factory();
+        var (first, second) = (factory.CreateRootDock(), factory.CreateRootDock());
+        (first.Id, second.Id) = (Guid.NewGuid().ToString(), Guid.NewGuid().ToString());
+        string Saved(IDockable layout) => Path.Combine(services.LayoutFolder(), $"{layout.Id}.json");
+
+        // The first auto-save runs five seconds after the queueing, while another holds its file.
+        using (new FileStream(Saved(first), FileMode.Create, FileAccess.Write, FileShare.None))
+        {
+            manager.QueueSave(first);
+            await Task.Delay(TimeSpan.FromSeconds(7));
+        }
+
+        manager.QueueSave(second);
+        for (var i = 0; i < 100 && !(File.Exists(Saved(second)) && new FileInfo(Saved(first)).Length > 0); i++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.True(new FileInfo(Saved(second)).Length > 0);
+        Assert.True(new FileInfo(Saved(first)).Length > 0);
     }
 
     /// <summary>

@@ -41,7 +41,8 @@ public class DockLayoutManager : IAsyncDisposable, IDisposable
         _serializer = serializer;
         _serializerFactory = serializerFactory;
         // Saves run only after 5 seconds with no new QueueSave call, so a burst of layout changes
-        // becomes one SaveAsync pass on the main-thread scheduler.
+        // becomes one SaveAsync pass on the main-thread scheduler. A failed pass is caught here, so
+        // later auto-saves still run; the layout it could not write stays queued for them.
         _saveSubscription = _saveSubject
             .Throttle(TimeSpan.FromSeconds(5))
             .ObserveOn(RxApp.MainThreadScheduler)
@@ -49,7 +50,13 @@ public class DockLayoutManager : IAsyncDisposable, IDisposable
             {
                 if (!cancellationToken.IsCancellationRequested)
                 {
-                    await SaveAsync();
+                    try
+                    {
+                        await SaveAsync();
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
 
                 return Unit.Default;
@@ -129,6 +136,17 @@ public class DockLayoutManager : IAsyncDisposable, IDisposable
                         // The layout's docks belong to the UI thread, so they are read there.
                         await using var stream = File.Create(path);
                         _serializer.Save(stream, layout);
+                    }
+                    catch
+                    {
+                        // A layout that could not be written is queued again, so the next save
+                        // or the shutdown flush writes it.
+                        lock (_layoutQueueGate)
+                        {
+                            _layoutQueue.Add(layout);
+                        }
+
+                        throw;
                     }
                     finally
                     {
