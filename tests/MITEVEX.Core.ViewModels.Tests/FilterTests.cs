@@ -44,15 +44,17 @@ public class FilterTests
     }
 
     [Fact]
-    public void Value_filter_offers_the_values_the_rows_hold_and_shows_the_rows_of_the_chosen_ones()
+    public void Value_filter_offers_the_values_the_rows_hold_and_shows_the_rows_of_the_chosen_ones_or_every_row_when_none_is_chosen()
     {
         using var cache = Rows(new(1, "BTC", 5), new(2, "ETH", 10), new(3, "BTC", 7));
         var filter = new ValueFilter<Row, string>(row => row.Coin);
         using var offered = filter.Values.Bind(out ReadOnlyObservableCollection<string> choices).Subscribe();
         using var shown = filter.Filter(filter.Listen(cache.Connect())).Bind(out ReadOnlyObservableCollection<Row> grid).Subscribe();
 
+        // With no value chosen the filter is not applied and every row shows.
         Assert.Equal(["BTC", "ETH"], choices.Order());
-        Assert.Empty(grid);
+        Assert.Equal(3, grid.Count);
+        Assert.False(filter.IsFilterApplied);
 
         filter.Add("BTC");
         Assert.Equal([1, 3], grid.Select(row => row.Id).Order());
@@ -64,7 +66,7 @@ public class FilterTests
         Assert.Equal(["BTC"], choices);
 
         filter.Remove("BTC");
-        Assert.Empty(grid);
+        Assert.Equal([3], grid.Select(row => row.Id));
         Assert.False(filter.IsFilterApplied);
     }
 }

@@ -10,7 +10,7 @@ public interface IValueFilter<T>: IFilter<T> where T : notnull
     int Count { get; }
 
     /// <summary>
-    /// Streams the chosen values as DynamicData list changes.
+    /// Streams the values the rows hold, to choose from, as DynamicData list changes.
     /// </summary>
     IObservable<IChangeSet<T>> Values { get; }
 }

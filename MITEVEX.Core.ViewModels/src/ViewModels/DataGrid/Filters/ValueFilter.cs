@@ -77,9 +77,9 @@ public class ValueFilter<TModel, T> : FilterBase, IValueFilter<T> where T : notn
         IObservable<IChangeSet<TViewModel, TKey>> stream)
     {
         // Each signal passes the same HashSet instance, so the predicate always sees the current
-        // allowed values. An empty set excludes every item.
+        // allowed values. An empty set applies no filter and lets every item through.
         return stream.Filter(FilterChanged.Select(_ => _allowedValues),
-            (allowedValues, viewModel) => allowedValues.Contains(_selector((TModel)(object)viewModel!)));
+            (allowedValues, viewModel) => allowedValues.Count == 0 || allowedValues.Contains(_selector((TModel)(object)viewModel!)));
     }
 
     /// <inheritdoc />
@@ -116,7 +116,7 @@ public class ValueFilter<TModel, T> : FilterBase, IValueFilter<T> where T : notn
     }
 
     /// <summary>
-    /// Resets the filter by clearing all allowed values, so that no values are allowed.
+    /// Resets the filter by clearing all allowed values, so that every value is shown again.
     /// </summary>
     public override void Reset()
     {
