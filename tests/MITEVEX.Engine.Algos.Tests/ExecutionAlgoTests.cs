@@ -2,10 +2,13 @@ using System.Collections.Concurrent;
 using MITEVEX.Engine.Algos.Execution;
 using MITEVEX.Engine.Exchanges.SimExchange;
 using MITEVEX.Engine.Exchanges.Tests;
+using MITEVEX.Engine.ServicePackages;
+using MITEVEX.Engine.Time;
 using MITEVEX.Models.DTO.Algo.Execution;
 using MITEVEX.Models.DTO.Public;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.EngineModels.Algos.Execution;
+using MITEVEX.Models.Interfaces;
 using MITEVEX.Models.Interfaces.Algos.Execution;
 using MITEVEX.Utilities.PositionUtilities;
 using MITEVEX.WebService.Models;
@@ -106,6 +109,32 @@ public class ExecutionAlgoTests
 
         Assert.Equal(0.005m, split[0].Sum());
         Assert.Equal(Enumerable.Range(100, 10).Select(p => (decimal)p), split[1]);
+    }
+
+    [Fact]
+    public async Task A_scale_reloaded_from_its_saved_form_lists_the_same_orders_still_to_place()
+    {
+        var account = await _fixture.LoadAccount();
+        string spot = account.Bob.GetSWInstruments().Single(i => i.SymbolExchange == "BTCUSDT").SymbolSW;
+        // A buy lists from its top order down, a sell from its bottom order up with negative
+        // quantities.
+        foreach (var (side, total) in new[] { (OrderSide.Buy, 0.005m), (OrderSide.Sell, -0.005m) })
+        {
+            var parameters = new ScaleParams
+            {
+                ApiKeyDTO = account.SWExchangeInfo.KeyDTO, SymbolSW = spot, OrderSide = side, TotalOrderQuantity = total,
+                IndividualOrderQuantity = 0.001m, LowerPrice = 100m, UpperPrice = 104m, OffBook = true,
+            };
+            var algo = (Scale)await CreateAlgo(ExecutionAlgoName.Scale, parameters);
+
+            // Saved and read back as the manager writes its cache file and loads it from there.
+            var manager = (ExecutionAlgoManager)Manager;
+            var reloaded = new Scale(_fixture.Get<ILogger>(), new SWClock(), algo.GetSerialisedAlgoToPersist(), _fixture.Get<AlgosServicePackage>(), manager, manager.ExecutionAlgoHelper);
+
+            Assert.Equal(algo.GetOffBookScaleOrders().Select(o => (o.Price, o.QuantityExchange)), reloaded.GetOffBookScaleOrders().Select(o => (o.Price, o.QuantityExchange)));
+            Assert.Equal(5, reloaded.GetOffBookScaleOrders().Count);
+            algo.Dispose();
+        }
     }
 
     [Fact]

@@ -272,6 +272,10 @@ namespace MITEVEX.Engine.Algos.Execution
                 _algoFeedbackBase = new ScaleFeedback(_clock, algorithm.AlgoFeedback);
                 _algoExpectations = algorithm.AlgoExpectationsBase;
                 _accountInstrumentAtCreation = algorithm.AccountInstrumentAtCreation;
+                // The working lists come back from the stored expectations, with the sell sign
+                // applied as at creation.
+                _tradeQuantities = _algoExpectations.TradeQuantities.Select(x => _algoParams.BuySell == BuySell.Sell ? -1 * x : x).ToList();
+                _tradePrices = _algoExpectations.TradePrices.ToList();
 
                 _cachedLogs = algorithm.RecentAlgoLogs;
                 _feedbackSnapshots.AddRange(algorithm.AlgoFeedbackSnapshots);
