@@ -5,6 +5,7 @@ using MITEVEX.Models.EngineModels.Algos.Execution;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces.Algos.Execution;
 using MITEVEX.ViewModels.Services;
+using MITEVEX.ViewModels.ViewModels.Algos.AlgoInfo;
 using MITEVEX.ViewModels.ViewModels.DMA.TradeTicket.Tickets;
 
 namespace MITEVEX.ViewModels.Trading.Tests;
@@ -191,6 +192,60 @@ public class TradeTicketTests
         Assert.Equal((OrderSide.Buy, 0.2m, spot.SymbolSW), (Started()!.GetParamsBase().OrderSide, Started()!.GetParamsBase().TotalOrderQuantity, Started()!.GetParamsBase().SymbolSW));
         Assert.Contains(_desk.Dialogs.Shown.Skip(shownBefore), d => d.Content is ViewModels.DMA.TradeConfirmation.TradeConfirmationViewModel);
         await Started()!.Stop(AlgorithmStopReason.StoppedByManual);
+    }
+
+    [Fact]
+    public async Task The_smart_twap_descriptions_clock_stops_when_its_dialog_closes()
+    {
+        var (_, spot) = await _desk.GetSpot();
+        var account = await _desk.LoadAccount();
+        var (window, ticket) = await _desk.OpenTicket(spot, account);
+        using var _ = window;
+        ticket.Tickets.SelectedTradeTicket = ticket.Tickets.TradeTickets.OfType<SmartTWAPTicketViewModel>().Single();
+
+        // The dialog stand-in closes the description at once.
+        await ticket.Tickets.ShowTicketDescriptionCommand.ExecuteAsync(null);
+        var info = (AlgoInfoSmartTWAPViewModel)_desk.Dialogs.Shown.Last().Content;
+        var shown = info.Tn;
+        await Task.Delay(1500);
+
+        Assert.Equal(shown, info.Tn);
+    }
+
+    [Fact]
+    public async Task A_wick_catcher_ticket_closed_with_a_clip_size_change_pending_does_not_take_it()
+    {
+        var (_, spot) = await _desk.GetSpot();
+        var account = await _desk.LoadAccount();
+        var (window, ticket) = await _desk.OpenTicket(spot, account);
+        using var _ = window;
+        var wickCatcher = ticket.Tickets.TradeTickets.OfType<WickCatcherTicketViewModel>().Single();
+        var service = DesktopServices.TradingDefaultsSettingsService;
+        var before = service.GetTradingDefaultsClone();
+        var notified = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        Task OnChanged(TradingDefaultsSettingsDTO settings)
+        {
+            notified.TrySetResult();
+            return Task.CompletedTask;
+        }
+        service.SubscribeToSettingsChanged(SWSubscribeType.Subscribe, OnChanged);
+        try
+        {
+            // The ticket applies settings once a second, and closes before it does.
+            await service.UpdateTo(before with { WickCatcherMinClipSize = before.WickCatcherMinClipSize + 0.1m });
+            await notified.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            await Task.Delay(20);
+            wickCatcher.Dispose();
+            var shown = wickCatcher.MinClipSize.PercentageOfTotalQuantity;
+            await Task.Delay(1500);
+
+            Assert.Equal(shown, wickCatcher.MinClipSize.PercentageOfTotalQuantity);
+        }
+        finally
+        {
+            service.SubscribeToSettingsChanged(SWSubscribeType.Unsubscribe, OnChanged);
+            await service.UpdateTo(before);
+        }
     }
 
     [Fact]

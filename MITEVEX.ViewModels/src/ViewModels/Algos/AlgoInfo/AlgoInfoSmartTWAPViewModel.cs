@@ -13,7 +13,7 @@ using MITEVEX.Utilities;
 
 namespace MITEVEX.ViewModels.ViewModels.Algos.AlgoInfo
 {
-    public partial class AlgoInfoSmartTWAPViewModel : ViewModelBase
+    public partial class AlgoInfoSmartTWAPViewModel : ViewModelBase, IDisposable
     {
         [ObservableProperty] public partial SmartTWAPInfoStage Stage { get; private set; } = SmartTWAPInfoStage.IntroSmartTWAP;
         [ObservableProperty] public partial int StageNumber { get; private set; }
@@ -70,14 +70,16 @@ namespace MITEVEX.ViewModels.ViewModels.Algos.AlgoInfo
 
         private double _setTaper = 0.1;
 
+        private readonly IDisposable _clock;
 
 
         public AlgoInfoSmartTWAPViewModel()
         {
             // CombineLatest waits for both sources, and Interval first ticks one second after
             // subscribing. So T0 to Tn keep their default values for the first second. After that,
-            // every tick recomputes them from the current time, so the marks roll forward.
-            ObservableEx.CombineLatest(this.WhenAnyValue(x => x.TotalTimeSpan), Observable.Interval(TimeSpan.FromSeconds(1))).ObserveOn(RxApp.MainThreadScheduler).Do(x =>
+            // every tick recomputes them from the current time, so the marks roll forward until
+            // Dispose.
+            _clock = ObservableEx.CombineLatest(this.WhenAnyValue(x => x.TotalTimeSpan), Observable.Interval(TimeSpan.FromSeconds(1))).ObserveOn(RxApp.MainThreadScheduler).Do(x =>
             {
                 var start = DateTime.Now;
                 var end = start.Add(TotalTimeSpan);
@@ -249,6 +251,11 @@ namespace MITEVEX.ViewModels.ViewModels.Algos.AlgoInfo
             {
                 GlobalServices.Logger.Error_UI(ex);
             }
+        }
+
+        public void Dispose()
+        {
+            _clock.Dispose();
         }
     }
 }

@@ -407,7 +407,10 @@ public partial class TicketsViewModel :
                     adaptiveChaseinfoVM.Dispose();
                     break;
                 case TradeTicketType.SmartTwap:
-                    await DesktopServices.WindowDialogService.ShowDialog(string.Empty, new AlgoInfoSmartTWAPViewModel());
+                    // Disposed once the awaited dialog closes, which stops its clock.
+                    var smartTwapInfoVM = new AlgoInfoSmartTWAPViewModel();
+                    await DesktopServices.WindowDialogService.ShowDialog(string.Empty, smartTwapInfoVM);
+                    smartTwapInfoVM.Dispose();
                     break;
                 case TradeTicketType.Limit:
                 case TradeTicketType.Iceberg:

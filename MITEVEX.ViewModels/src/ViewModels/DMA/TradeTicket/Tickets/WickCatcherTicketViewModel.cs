@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ReactiveUI;
@@ -78,7 +79,8 @@ public partial class WickCatcherTicketViewModel : AlgoTicketViewModelBase
         // properties.
         _settingsSubject.Sample(TimeSpan.FromSeconds(1))
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(UpdateSettings);
+            .Subscribe(UpdateSettings)
+            .DisposeWith(_disposable);
 
         // Each new TicketData rebuilds both clip helpers around it, seeded with the current desk
         // defaults. The old price picker is disposed before it is replaced, and the limit value is
