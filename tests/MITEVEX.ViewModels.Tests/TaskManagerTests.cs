@@ -1,14 +1,17 @@
+using MITEVEX.Core.ViewModels.ViewModels.Docking;
 using MITEVEX.Models.DTO.System;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.Buffers;
+using MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability;
+using MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.InternetHealth;
 using MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.System;
 using MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.TimeSync;
 
 namespace MITEVEX.ViewModels.Tests;
 
 /// <summary>
-/// The task manager's widgets show what their nannies measure.
+/// The task manager's widgets show what their nannies measure, and stop taking it once closed.
 /// </summary>
 public class TaskManagerTests
 {
@@ -62,6 +65,33 @@ public class TaskManagerTests
         Assert.Equal(VirtualGrid.Common.Sentiment.Neutral, rows["orders"].GetSentiment(BufferStatusGridMetaData.Columns.PercentUsed));
         Assert.Equal(VirtualGrid.Common.Sentiment.Warning, rows["trades"].GetSentiment(BufferStatusGridMetaData.Columns.PercentUsed));
         await widget.StopAsync();
+    }
+
+    [Fact]
+    public async Task TheGridWidgetsLeaveTheirNanniesWhenTheyClose()
+    {
+        await using var desk = await Desk.StartAsync();
+        var subscribed = new HashSet<Delegate>();
+        INanny<TSnapshot, TStatus> Nanny<TSnapshot, TStatus>(TSnapshot snapshot) where TStatus : NannyStatus =>
+            Stub<INanny<TSnapshot, TStatus>>.Create(
+                ("Snapshot", () => snapshot),
+                ("SubscribeToDataUpdated", (SWSubscribeType type, Func<TSnapshot, Task> callback) =>
+                {
+                    if (type == SWSubscribeType.Subscribe) subscribed.Add(callback); else subscribed.Remove(callback);
+                }));
+        IDockableContent[] widgets =
+        [
+            new BufferNannyViewModel(Nanny<BufferSnapshots, NannyStatus>(new BufferSnapshots([]))),
+            new ExchangeStabilityNannyViewModel(Nanny<StabilitySnapshots, NannyStatus>(new StabilitySnapshots([]))),
+            new InternetHealthEndPointPingViewModel(Nanny<InternetHealthSnapshot, InternetStatus>(new InternetHealthSnapshot())),
+        ];
+        foreach (var widget in widgets)
+            await widget.InitializeAsync();
+        Assert.Equal(widgets.Length, subscribed.Count);
+
+        foreach (var widget in widgets)
+            await widget.StopAsync();
+        Assert.Empty(subscribed);
     }
 
     [Fact]

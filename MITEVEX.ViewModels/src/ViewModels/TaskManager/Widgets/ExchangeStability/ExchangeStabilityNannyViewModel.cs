@@ -52,7 +52,7 @@ namespace MITEVEX.ViewModels.ViewModels.TaskManager.Widgets.ExchangeStability
         {
             DataGrid.Dispose();
             (DataGrid.HeaderContent as IDisposable)?.Dispose();
-            _stabilityNanny.SubscribeToDataUpdated(MITEVEX.Models.EngineModels.SWSubscribeType.TaskManagerWidget, OnDataUpdated);
+            _stabilityNanny.SubscribeToDataUpdated(MITEVEX.Models.EngineModels.SWSubscribeType.UnSubscribe, OnDataUpdated);
             return Task.CompletedTask;
         }
 
