@@ -50,4 +50,25 @@ public class OrderbookJobTests
         Assert.InRange(bestBid, book.Bids[0].Price!.Value - grouping, book.Bids[0].Price!.Value);
         Assert.InRange(bestOffer, book.Offers[0].Price!.Value, book.Offers[0].Price!.Value + grouping);
     }
+
+    [Fact]
+    public async Task A_row_dropped_when_the_quantity_unit_changes_no_longer_follows_the_book()
+    {
+        var (_, spot) = await _desk.GetSpot();
+        var orderbook = _desk.Get<OrderbookViewModel>();
+        await ((Core.ViewModels.ViewModels.Docking.IDockableContent)orderbook).ResumeAsync();
+        await orderbook.SelectNewInstrumentAsync(spot);
+        var data = orderbook.Data!;
+        data.Buy.DisplayDepth = data.Sell.DisplayDepth = 10;
+        await TradingDesk.Eventually(() => data.Buy.Entries.Count > 0, "The book was not shown.");
+        var dropped = data.Buy.Entries[0];
+
+        // Another unit clears the rows and the book builds new ones.
+        data.SelectedQuantityUnit = data.QuantityUnitOptions.First(x => !x.IsDefault);
+        await TradingDesk.Eventually(() => data.Buy.Entries.Count > 0 && data.Buy.Entries[0] != dropped, "The book was not shown in the other unit.");
+        bool shaded = dropped.IsShaded;
+        data.IsShaded = !shaded;
+
+        Assert.Equal(shaded, dropped.IsShaded);
+    }
 }

@@ -252,8 +252,8 @@ public partial class OrderbookDataViewModel : ViewModelBase, IAsyncDisposable
         try
         {
             QuantityUnitOptions.Clear();
-            Buy.Entries.Clear();
-            Sell.Entries.Clear();
+            ClearEntries(Buy.Entries);
+            ClearEntries(Sell.Entries);
             GroupingOptions.Clear();
             SelectedGrouping = null;
             Spread = null;
@@ -267,8 +267,8 @@ public partial class OrderbookDataViewModel : ViewModelBase, IAsyncDisposable
         {
             Errors += "Clearing issue\r\n";
             QuantityUnitOptions.Clear();
-            Buy.Entries.Clear();
-            Sell.Entries.Clear();
+            ClearEntries(Buy.Entries);
+            ClearEntries(Sell.Entries);
             GroupingOptions.Clear();
             SelectedGrouping = null;
             Spread = null;
@@ -571,8 +571,8 @@ public partial class OrderbookDataViewModel : ViewModelBase, IAsyncDisposable
                 }
                 else if (currencyType != prevCurrencyType) /* if we changed only quantity, clear the deltas*/
                 {
-                    Buy.Entries.Clear();
-                    Sell.Entries.Clear();
+                    ClearEntries(Buy.Entries);
+                    ClearEntries(Sell.Entries);
                 }
 
                 // DoOrderbookSubscription reads _snapshotPublisher with !, so a publisher must be
@@ -1003,6 +1003,19 @@ public partial class OrderbookDataViewModel : ViewModelBase, IAsyncDisposable
                 targetEntries[i].OpenOrders.Clear();
             }
         }
+    }
+
+    /// <summary>
+    /// Discarded rows end their bindings to this book first, so the book does not keep them.
+    /// </summary>
+    private static void ClearEntries(IList<OrderbookItemViewModel> entries)
+    {
+        foreach (var entry in entries)
+        {
+            entry.Dispose();
+        }
+
+        entries.Clear();
     }
 
     private static int CountVisible(IList<OrderbookItemViewModel> entries)

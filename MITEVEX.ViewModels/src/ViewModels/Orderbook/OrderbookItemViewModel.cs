@@ -1,4 +1,6 @@
 using System.Collections.ObjectModel;
+using System.Reactive.Disposables;
+using System.Reactive.Disposables.Fluent;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ReactiveUI.Binding;
@@ -8,13 +10,18 @@ using MITEVEX.Models.EngineModels;
 
 namespace MITEVEX.ViewModels.ViewModels.Orderbook;
 
-public partial class OrderbookItemViewModel : ViewModelBase
+public partial class OrderbookItemViewModel : ViewModelBase, IDisposable
 {
     public ColumnType CellTypeClicked { get; private set; }
 
     public ObservableCollection<SWOrderDTO> OpenOrders { get; } = [];
 
     private readonly OrderbookDataViewModel _data;
+
+    /// <summary>
+    /// The bindings to the book's display settings, ended when the book discards this row.
+    /// </summary>
+    private readonly CompositeDisposable _bindings = new();
 
     [ObservableProperty]
     private decimal _price;
@@ -52,10 +59,10 @@ public partial class OrderbookItemViewModel : ViewModelBase
 
         Side = side;
 
-        _data.WhenAnyValue(x => x.PriceDecimals).BindTo(this, x => x.PriceDecimals);
-        _data.WhenAnyValue(x => x.QtyDecimals).BindTo(this, x => x.QtyDecimals);
-        _data.WhenAnyValue(x => x.IsShaded).BindTo(this, x => x.IsShaded);
-        _data.WhenAnyValue(x => x.SignificantQtyDecimals).BindTo(this, x => x.SignificantQtyDecimals);
+        _data.WhenAnyValue(x => x.PriceDecimals).BindTo(this, x => x.PriceDecimals).DisposeWith(_bindings);
+        _data.WhenAnyValue(x => x.QtyDecimals).BindTo(this, x => x.QtyDecimals).DisposeWith(_bindings);
+        _data.WhenAnyValue(x => x.IsShaded).BindTo(this, x => x.IsShaded).DisposeWith(_bindings);
+        _data.WhenAnyValue(x => x.SignificantQtyDecimals).BindTo(this, x => x.SignificantQtyDecimals).DisposeWith(_bindings);
 
         Update(orderBookEntry);
 
@@ -109,4 +116,6 @@ public partial class OrderbookItemViewModel : ViewModelBase
     partial void OnTotalChanged(decimal value) => InvalidateProgress();
 
     partial void OnMaxDomQtyChanged(decimal value) => InvalidateProgress();
+
+    public void Dispose() => _bindings.Dispose();
 }
