@@ -2,6 +2,7 @@ using MITEVEX.Core.ViewModels.ViewModels.Docking;
 using MITEVEX.Models.EngineModels;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities.Buffers;
+using MITEVEX.ViewModels.Services;
 using MITEVEX.ViewModels.ViewModels.Balances;
 using MITEVEX.ViewModels.Widgets.BalanceChart;
 
@@ -9,7 +10,7 @@ namespace MITEVEX.ViewModels.Trading.Tests;
 
 /// <summary>
 /// The balances grid as the program creates it, following an account's wallets through a fill, and
-/// the balance chart widget opened over balances already loaded.
+/// the balance chart widget opened over balances already loaded, following the base currency until it closes.
 /// </summary>
 [Collection(TradingDeskCollection.Name)]
 public class BalancesTests
@@ -58,5 +59,32 @@ public class BalancesTests
         await ((IDockableContent)chart).InitializeAsync();
         await TradingDesk.Eventually(() => chart.Chart.ShowChart, "The loaded balances were not charted.", 5);
         await ((IDockableContent)chart).StopAsync();
+    }
+
+    [Fact]
+    public async Task A_closed_balance_chart_no_longer_follows_the_base_currency()
+    {
+        var open = new ExchangeBalanceDistributionChartViewModel(_desk.Get<ISWFunnel>(), _desk.Get<IBufferManager>());
+        var closed = new ExchangeBalanceDistributionChartViewModel(_desk.Get<ISWFunnel>(), _desk.Get<IBufferManager>());
+        await ((IDockableContent)open).InitializeAsync();
+        await ((IDockableContent)closed).InitializeAsync();
+        await ((IDockableContent)closed).StopAsync();
+        var settings = DesktopServices.EngineSettingsService.GetEngineSettingsClone();
+        string before = settings.UserBaseCurrency;
+        try
+        {
+            settings.UserBaseCurrency = before == "EUR" ? "USD" : "EUR";
+            DesktopServices.EngineSettingsService.UpdateTo(settings);
+            await TradingDesk.Eventually(() => open.Currency == settings.UserBaseCurrency, "The open chart did not follow the base currency.");
+            await Task.Delay(200);
+            Assert.Equal(before, closed.Currency);
+        }
+        finally
+        {
+            settings = DesktopServices.EngineSettingsService.GetEngineSettingsClone();
+            settings.UserBaseCurrency = before;
+            DesktopServices.EngineSettingsService.UpdateTo(settings);
+            await ((IDockableContent)open).StopAsync();
+        }
     }
 }

@@ -319,6 +319,7 @@ public abstract partial class BalanceDistributionChartViewModel : ViewModelBase,
     Task IDockableContent.StopAsync()
     {
         _funnel.SubscribeToBalances(SWSubscribeType.Unsubscribe, OnBalances);
+        DesktopServices.EngineSettingsService.SubscribeToSettingsChanged(SWSubscribeType.Unsubscribe, OnSettingsUpdated);
         _bufferManager.DisposeOfBuffer(_processUpdatesBuffer);
 
         // Dispose the Chart to unsubscribe from BalanceSeriesCollection subscriptions and clean up LiveCharts resources
