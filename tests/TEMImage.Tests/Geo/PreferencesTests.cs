@@ -1,3 +1,5 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
@@ -164,5 +166,24 @@ public class PreferencesTests
         {
             Directory.Delete(folder, recursive: true);
         }
+    }
+
+    /// <summary>
+    /// A preference object set whole on a setting over the preferences JSON is merged into its node
+    /// and tells the setting's listeners.
+    /// </summary>
+    [Fact]
+    public void A_preference_object_set_whole_tells_its_listeners()
+    {
+        var preferences = new JsonObject { ["Map"] = JsonSerializer.SerializeToNode(new MapPreferencesSettings()) };
+        var map = new Setting<MapPreferencesSettings>(null!, preferences["Map"]!, "Map");
+        var changes = new List<string?>();
+        map.PropertyChanged += (_, e) => changes.Add(e.PropertyName);
+        map.ParentChanged += (_, e) => changes.Add("parent " + e.PropertyName);
+
+        map.Value = new MapPreferencesSettings { RulerDistanceUnit = RulerDistanceUnit.Feet };
+
+        Assert.Equal(RulerDistanceUnit.Feet, map.Value!.RulerDistanceUnit);
+        Assert.Equal(["Value", "parent Value"], changes);
     }
 }

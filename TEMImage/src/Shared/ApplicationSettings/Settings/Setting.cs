@@ -46,12 +46,11 @@ namespace TEMImage.Shared.ApplicationSettings.Settings
             {
                 var node = JsonSerializer.SerializeToNode(value, _options)!;
                 // Objects are merged key by key, so keys that are present in the JSON but absent
-                // from T survive; this path raises no change events.
+                // from T survive.
                 if (!_isValueType && !_isArrayType && _value is JsonObject currentObject && node is JsonObject newObject)
                 {
                     foreach (var (key, newNode) in newObject)
                         currentObject[key] = newNode?.DeepClone();
-                    return;
                 }
                 else
                 {
