@@ -24,4 +24,25 @@ public class QueryTests
         Assert.Equal([6, 5], (await lines.Take(2).ToListAsync()).Select(l => l.LineNumber));
         db.Disconnect();
     }
+
+    /// <summary>
+    /// A filter given after an ordering, by Where or by FirstOrDefault's predicate, filters the
+    /// ordered rows, also where the query is filtered already.
+    /// </summary>
+    [Fact]
+    public async Task A_filter_given_after_an_ordering_filters_the_ordered_rows()
+    {
+        using var folder = new TempFolder();
+        var db = await TestDatabase.CreateWorkspaceAsync(folder.File("w.tiw"));
+        var projectId = await db.InsertAndReturnRowIdAsync(new ProjectsTable { Name = "Fjord", CreatedAt = DateTime.UtcNow, IsChecked = true });
+        for (var number = 1; number <= 6; number++)
+            await db.InsertAsync(new LineTable { ProjectId = projectId, LineNumber = number, LineStartTime = DateTime.UtcNow, LineEndTime = DateTime.UtcNow });
+
+        var below5 = db.Query<LineTable>().OrderByDescending(l => l.LineNumber).Where(l => l.LineNumber < 5);
+        var first = await db.Query<LineTable>().Where(l => l.LineNumber > 1).OrderBy(l => l.LineNumber).FirstOrDefaultAsync(l => l.LineNumber != 2);
+
+        Assert.Equal([4, 3, 2, 1], (await below5.ToListAsync()).Select(l => l.LineNumber));
+        Assert.Equal(3, first?.LineNumber);
+        db.Disconnect();
+    }
 }

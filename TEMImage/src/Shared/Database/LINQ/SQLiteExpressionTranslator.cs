@@ -318,9 +318,10 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 				return node;
 			}
 
-			// With no WHERE yet, the clause goes in just before the terminating semicolon. This
-			// relies on every generated statement ending in ";".
-			_sql = transResult.sql.Replace(";", $" WHERE {localWhereClause};");
+			// With no WHERE yet, the clause goes in before any ORDER BY and LIMIT, else just before
+			// the terminating semicolon. This relies on every generated statement ending in ";".
+			string tail = disassembleResult.whereClause + disassembleResult.otherCondition;
+			_sql = transResult.sql.Replace($"{tail};", $" WHERE {localWhereClause}{tail};");
 			_projector = transResult.projector;
 			return node;
 		}
@@ -566,15 +567,19 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 		if (node.Method.Name == "FirstOrDefault") {
 			(string sql, Func<SQLiteDataReader, Type, object> projector) transform =
 				Translate(node.Arguments[0], _tableName);
-			// With a predicate, FirstOrDefault appends its own WHERE before LIMIT 1.
+			// With a predicate, FirstOrDefault joins it to the source's WHERE, or adds its own, before any
+			// ORDER BY. LIMIT 1 follows unless the source already has a LIMIT, which is kept, as
+			// only the first row is read.
+			(string fromClause, string orderClause, string limitClause) = ExtractClauses(transform.sql);
+			string limit = string.IsNullOrEmpty(limitClause) ? " LIMIT 1" : limitClause;
 			if (node.Arguments.Count == 2) // predicate
 			{
 				LambdaExpression predicate = (LambdaExpression)((UnaryExpression)node.Arguments[1]).Operand;
 				Visit(predicate.Body);
-				string whereClause = _parts.Pop();
-				_sql = transform.sql.Replace(";", $" WHERE {whereClause} LIMIT 1;");
+				string whereClause = string.IsNullOrEmpty(fromClause) ? $" WHERE {_parts.Pop()}" : $"{fromClause} AND {_parts.Pop()}";
+				_sql = transform.sql.Replace($"{fromClause}{orderClause}{limitClause};", $"{whereClause}{orderClause}{limit};");
 			} else {
-				_sql = transform.sql.Replace(";", $" LIMIT 1;");
+				_sql = transform.sql.Replace($"{limitClause};", $"{limit};");
 			}
 
 			_projector = transform.projector;
@@ -586,15 +591,19 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 			(string sql, Func<SQLiteDataReader, Type, object> projector) transform =
 				Translate(node.Arguments[0], _tableName);
 
-			// With a predicate, First appends its own WHERE before LIMIT 1.
+			// With a predicate, First joins it to the source's WHERE, or adds its own, before any
+			// ORDER BY. LIMIT 1 follows unless the source already has a LIMIT, which is kept, as
+			// only the first row is read.
+			(string fromClause, string orderClause, string limitClause) = ExtractClauses(transform.sql);
+			string limit = string.IsNullOrEmpty(limitClause) ? " LIMIT 1" : limitClause;
 			if (node.Arguments.Count == 2) // predicate
 			{
 				LambdaExpression predicate = (LambdaExpression)((UnaryExpression)node.Arguments[1]).Operand;
 				Visit(predicate.Body);
-				string whereClause = _parts.Pop();
-				_sql = transform.sql.Replace(";", $" WHERE {whereClause} LIMIT 1;");
+				string whereClause = string.IsNullOrEmpty(fromClause) ? $" WHERE {_parts.Pop()}" : $"{fromClause} AND {_parts.Pop()}";
+				_sql = transform.sql.Replace($"{fromClause}{orderClause}{limitClause};", $"{whereClause}{orderClause}{limit};");
 			} else {
-				_sql = transform.sql.Replace(";", $" LIMIT 1;");
+				_sql = transform.sql.Replace($"{limitClause};", $"{limit};");
 			}
 
 			_projector = transform.projector;
