@@ -6,6 +6,9 @@ using TEMImage.Features.ProfilePlot.Presentation.ViewModels;
 using TEMImage.Features.ProfilePlot.Presentation.Views;
 using TEMImage.Shared.Calculations;
 using TEMImage.Shared.Contracts.ProfilePlot;
+using TEMImage.Shared.Database.Tables;
+using TEMImage.Shared.Providers.BarWidth;
+using TEMImage.Tests.Data;
 using static TEMImage.Tests.Plots.PlottingWindowTests;
 
 namespace TEMImage.Tests.Plots;
@@ -35,5 +38,29 @@ public class ProfilePlotTests
         await UntilAsync(() => opened.OfType<ProfilePlotWindow>().Any());
         var profile = (ProfilePlotViewModel)opened.OfType<ProfilePlotWindow>().Single().DataContext!;
         await UntilAsync(() => profile.ModelPlotVm.PlotModel.Annotations.OfType<RectangleAnnotation>().Any());
+    }
+
+    /// <summary>
+    /// A bar width saved from a plot is announced once, with that plot as its source, so the plot
+    /// that saved it can pass over its own change.
+    /// </summary>
+    [Fact]
+    public async Task A_saved_bar_width_is_announced_once_with_the_saving_plot_as_its_source()
+    {
+        using var folder = new TempFolder();
+        var db = await TestDatabase.CreateWorkspaceAsync(folder.File("w.tiw"));
+        var projectId = await db.InsertAndReturnRowIdAsync(new ProjectsTable { Name = "Fjord", CreatedAt = DateTime.UtcNow, IsChecked = true });
+        await db.InsertAsync(new ProtocolTable { ProjectId = projectId, ImportedAt = DateTime.UtcNow, BarWidth = 10 });
+        var barWidths = new BarWidthProvider(db);
+        Assert.Equal(10, await barWidths.GetBarWidthAsync(projectId));
+        var sources = new List<object>();
+        barWidths.BarWidthChanged += (_, e) => sources.Add(e.Source);
+        var plot = new object();
+
+        await barWidths.SaveBarWidthAsync(plot, (int)projectId, 25);
+
+        Assert.Equal([plot], sources);
+        Assert.Equal(25, await barWidths.GetBarWidthAsync(projectId));
+        db.Disconnect();
     }
 }

@@ -98,9 +98,12 @@ public sealed class BarWidthProvider : IBarWidthContract
             // updates nor raises.
             if (_barWidths.ContainsKey(projectId) && _barWidths[projectId] == barWidth)
                 return;
+            // The cache takes the new width before the write, so OnTableChanges, run by the write's
+            // table change, finds it unchanged and leaves the event to the one below. A statement
+            // that fails still reports the table change, so the reload puts the stored width back.
+            _barWidths[projectId] = barWidth;
         }
 
-        // The cache is not updated here; it stays stale until OnTableChanges reloads it.
         await _db.UpdateAsync<ProtocolTable>(p => p.ProjectId == projectId, new { BarWidth = barWidth }, ct);
 
         // The sender is the caller's source, not this provider, so handlers can ignore changes
