@@ -1,8 +1,11 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using OxyPlot;
 using OxyPlot.Annotations;
+using OxyPlot.Axes;
 using OxyPlot.Series;
+using TEMImage.Features.DataPlot.Domain.Entities;
 using TEMImage.Features.DataPlot.Presentation.Components;
 using TEMImage.Shared.Contracts.Projects;
 using TEMImage.Shared.UI.Views.ProcessingSection;
@@ -62,5 +65,26 @@ public class PlottingWindowTests
         var modelPlot = section.ModelVM.DisplayHost.ModelPlotVm;
         await UntilAsync(() => modelPlot.HasPlotData && modelPlot.PlotModel.Annotations.OfType<RectangleAnnotation>().Any());
         await UntilAsync(() => section.AuxPlotVM.AuxPlotModel.Series.OfType<LineSeries>().Any(s => s.Points.Count > 0));
+    }
+
+    [AvaloniaFact]
+    public async Task Switching_the_data_plot_to_station_index_redraws_the_stations_and_fits_the_axis_to_them()
+    {
+        using var workspace = await PlotWorkspace.CreateAsync();
+        var section = await OpenPlottingWindowAsync(workspace);
+        var stations = section.DataPlotVM.BottomDisplay.Plot;
+        await UntilAsync(() => stations.Series.OfType<GateLineSeries>().Any(s => s.Points.Count > 0));
+        await Task.Delay(1000);
+        Dispatcher.UIThread.RunJobs();
+
+        section.DataPlotVM.XAxisMode = XAxisMode.StationIndex;
+        Dispatcher.UIThread.RunJobs();
+
+        ((IPlotModel)stations).Update(true);
+        var axis = stations.Axes.Single(a => a.Position == AxisPosition.Bottom);
+        var xs = stations.Series.OfType<GateLineSeries>().SelectMany(s => s.Points).Select(p => p.X).ToList();
+        // The view spans the station indices with the fit's small pad, not the profile's metres.
+        Assert.InRange(axis.ActualMinimum, xs.Min() - 0.1 * (xs.Max() - xs.Min()), xs.Min());
+        Assert.InRange(axis.ActualMaximum, xs.Max(), xs.Max() + 0.1 * (xs.Max() - xs.Min()));
     }
 }

@@ -211,13 +211,14 @@ public sealed class DataPlotDisplayHostViewModel :
 
     /// <summary>
     /// Applies a view published through the axis sync group. Every stale case drops quietly: a project
-    /// change (<see cref="_loadIdentity"/> mismatch), a world-mode change, a fit already queued, or a
-    /// data change in progress. Each would either mis-map the view or fight a redraw that owns the axis.
+    /// change (<see cref="_loadIdentity"/> mismatch), a world-mode change, station-index mode (whose
+    /// world no shared mode carries), a fit already queued, or a data change in progress. Each would
+    /// either mis-map the view or fight a redraw that owns the axis.
     /// </summary>
     private void ApplySharedView(SharedAxisView e)
     {
         if (e.LoadIdentity != _loadIdentity) return;
-        if (e.Mode != ToContract(_xMode)) return;
+        if (_xMode == XAxisMode.StationIndex || e.Mode != ToContract(_xMode)) return;
         if (_fitPending || _dataChangeInProgress) return;
         // Inverted, empty or NaN ranges are rejected. The negated comparison also catches NaN.
         if (!(e.Max > e.Min) || !(e.WorldMax > e.WorldMin)) return;
@@ -300,7 +301,8 @@ public sealed class DataPlotDisplayHostViewModel :
                 _axisGroup.SetView(new AxisViewIntent(_axisSourceId, XSharedAxisMode.ProfileCoordinate, pMin, pMax,
                     _worldProfileMin, _worldProfileMinMax, _loadIdentity, isGesture));
         }
-        else
+        // A station-index view is not published: its world is not the shared profile plane.
+        else if (_xMode == XAxisMode.ProfileCoordinate)
             _axisGroup.SetView(new AxisViewIntent(_axisSourceId, XSharedAxisMode.ProfileCoordinate, min, max,
                 _worldProfileMin, _worldProfileMinMax, _loadIdentity, isGesture));
     }
@@ -533,7 +535,7 @@ public sealed class DataPlotDisplayHostViewModel :
         double tMin = double.PositiveInfinity, tMax = double.NegativeInfinity;
         foreach (var dp in EnumerateAllPoints().ToList())
         {
-            double p = dp.GetXAsDouble(XAxisMode.ProfileCoordinate);
+            double p = dp.GetXAsDouble(_xMode == XAxisMode.StationIndex ? XAxisMode.StationIndex : XAxisMode.ProfileCoordinate);
             double t = DateTimeAxis.ToDouble(dp.GpsTimestamp.UtcDateTime);
             if (double.IsFinite(p)) { if (p < pMin) pMin = p; if (p > pMax) pMax = p; }
             if (double.IsFinite(t)) { if (t < tMin) tMin = t; if (t > tMax) tMax = t; }
@@ -577,8 +579,9 @@ public sealed class DataPlotDisplayHostViewModel :
             _worldProfileMin = 0;
             _worldProfileMinMax = 1;
         }
-        // A supplied section names the real extent: it outranks data points and the hold-over view.
-        if (_loadIdentity.Section is { } section && section.To > section.From)
+        // A supplied section names the real extent along the profile (not in station indices): it
+        // outranks data points and the hold-over view.
+        if (_xMode != XAxisMode.StationIndex && _loadIdentity.Section is { } section && section.To > section.From)
         {
             _singleProfileCoordinate = false;
             _worldProfileMin = section.From;
@@ -853,6 +856,9 @@ public sealed class DataPlotDisplayHostViewModel :
             _xMode = value;
             TopPlot.XAxisMode = value;
             BottomPlot.XAxisMode = value;
+            // The panes redraw their points at the new mode's X values before the fit.
+            TopPlot.Rebuild();
+            BottomPlot.Rebuild();
             OnPropertyChanged(nameof(SelectedXAxisMode));
             FitXAxisToWorld();
         }
