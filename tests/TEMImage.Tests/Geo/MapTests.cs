@@ -32,6 +32,7 @@ using TEMImage.Shared.Services.AvaloniaServices;
 using TEMImage.Shared.Types;
 using TEMImage.Shared.UI.ColorScale;
 using TEMImage.Shared.UI.Settings;
+using TEMImage.Tests.Data;
 
 namespace TEMImage.Tests.Geo;
 
@@ -171,5 +172,23 @@ public class MapTests
         // Tile fetches still under way would reach the UI dispatcher after the test, while the next
         // test's is being set up: the disposed map hears no more of them.
         map.Dispose();
+    }
+
+    [Fact]
+    public async Task Saving_stops_at_an_invalid_provider_marked_for_the_project_and_shows_why()
+    {
+        var good = new BaseMapProviderSettings { Name = "Local", UrlTemplate = "http://127.0.0.1/{z}/{x}/{y}.png" };
+        var broken = new BaseMapProviderSettings { Name = "Broken", UrlTemplate = "" };
+        var settings = new MemorySetting<BaseMapSettings> { Value = new BaseMapSettings { Providers = [good, broken], DefaultProviderId = good.Id, Initialized = true } };
+        var manager = new BasemapManagerViewModel(settings, new GetBaseMapOptionsUseCase(settings),
+            new EventSystemService(new CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger()), NullLogger<BasemapManagerViewModel>.Instance);
+        manager.UpdateInfo(new MapsDialogInfo { IsDatabaseOpen = true, CurrentProjectProviderNames = [] });
+        manager.AddProviderToCurrentProjectCommand.Execute(manager.Providers[1]);
+        manager.SelectedProvider = manager.Providers[0];
+
+        await manager.SaveCommand.ExecuteAsync(null);
+
+        Assert.Same(manager.Providers[1], manager.SelectedProvider);
+        Assert.Equal(TEMImage.Lang.Resources.Basemap_UrlTemplateRequired, manager.StatusMessage);
     }
 }

@@ -363,8 +363,10 @@ public partial class BasemapManagerViewModel : ObservableObject, IUpdateWithInfo
         {
             if (!provider.TryValidate(out var error))
             {
-                StatusMessage = error;
+                // Selected first: selecting a provider marked for the project shows the pending
+                // hint, which must not replace the error.
                 SelectedProvider = provider;
+                StatusMessage = error;
                 return;
             }
         }
