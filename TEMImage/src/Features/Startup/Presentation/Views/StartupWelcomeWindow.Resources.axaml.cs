@@ -22,7 +22,7 @@ namespace TEMImage.Features.Startup.Presentation.Views
         /// </summary>
         private void AddResources()
         {
-            Resources["PathFormatter"] = new PathFormatterConverter();
+            Resources["PathFormatterConverter"] = new PathFormatterConverter();
             Resources["SuccessBrush"] = CreateThemeBrush("Color.GreenTeal.Start");
             Resources["ErrorBrush"] = CreateThemeBrush("Material.error");
             Resources["WarningBrush"] = CreateThemeBrush("Color.OrangeAmber.Start");
