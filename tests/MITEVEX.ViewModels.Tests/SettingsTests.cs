@@ -129,4 +129,35 @@ public class SettingsTests
         Assert.Equal(text, WithoutCiphertext(File.ReadAllText(file)));
         Assert.Equal("1:old", engine.GetEngineSettingsClone().TelegramSecrets.BotToken);
     }
+
+    [Fact]
+    public async Task Ok_and_Cancel_keep_the_stored_settings_while_the_currency_list_is_still_on_its_way()
+    {
+        // The currency list's exchange does not answer before the user closes the dialog.
+        await using var desk = await Desk.StartAsync(services => services.AddSingleton(Stub<ISubWay>.Create(
+            ("GetBob", () => new TaskCompletionSource<IBob>().Task))));
+        var ui = desk.Get<IUISettingsService>();
+        await ui.UpdateTo(ui.GetUISettingsClone() with { PrivacyMode = true });
+        var engine = desk.Get<IEngineSettingsService>();
+        var stored = engine.GetEngineSettingsClone();
+        stored.TelegramSecrets.BotToken = "1:old";
+        engine.UpdateTo(stored);
+
+        foreach (var button in new[] { "OK", "Cancel" })
+        {
+            var shown = false;
+            desk.Dialogs.Answer = async dialog =>
+            {
+                shown = Settings(dialog).GeneralPage.PrivacyMode;
+                await (button == "OK" ? dialog.YesCommand : dialog.NoCommand).ExecuteAsync(null);
+                return null;
+            };
+            await SettingsViewModel.ShowUserSettingsDialog();
+
+            Assert.True(ui.GetUISettingsClone().PrivacyMode, button);
+            Assert.Equal("1:old", engine.GetEngineSettingsClone().TelegramSecrets.BotToken);
+            Assert.Equal(desk.SignInServiceUrl, engine.GetEngineSettingsClone().WebServiceBaseAddress);
+            Assert.True(shown, button);
+        }
+    }
 }

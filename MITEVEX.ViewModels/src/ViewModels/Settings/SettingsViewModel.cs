@@ -139,9 +139,9 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
         private SettingsViewModel(SettingsViewPage startupPage)
         {
             SelectedPage = startupPage;
-            // The returned task is not awaited. The constructor returns at the first await inside
-            // DoInitialSetup, and the rest of the setup, including the auto-save subscription,
-            // finishes afterwards.
+            // The returned task is not awaited. The stored settings are loaded before the first
+            // await inside DoInitialSetup, the currency lookup; the constructor returns there, and
+            // the currency list and the auto-save subscription follow afterwards.
             DoInitialSetup();
 
             // Each tick calls UpdateIPAddressInfo and discards the task it returns. That method
@@ -156,7 +156,7 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
 
         /// <summary>
         /// These are the values before any edit. RestoreStartupSettings writes them back on Cancel.
-        /// Until DoInitialSetup assigns them, they hold newly constructed DTOs.
+        /// DoInitialSetup assigns them before its first await, so before the dialog shows.
         /// </summary>
         EngineSettingsDTO _engineSettingsOnStartupDTO = new EngineSettingsDTO();
         UISettingsDTO _uiSettingsOnStartupDTO = new UISettingsDTO();
@@ -167,19 +167,6 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
         {
             try
             {
-                // If no instance is returned, or the lookup fails, Currencies stays empty and the
-                // rest of the setup still runs.
-                try
-                {
-                    IBob? bob = await DesktopServices.Subway.GetBob(MITEVEX.WebService.Models.ExchangeName.ST, MITEVEX.WebService.Models.ExchangeSite.Bare, true);
-                    if (bob is not null)
-                        Currencies = bob.GetSWCurrencies().Select(x => x.CurrencySW).OrderBy(x => x).ToList();
-                }
-                catch (Exception ex)
-                {
-                    await GlobalServices.Logger.Error(ex);
-                }
-
                 // "-" is shown when no user is signed in.
                 ActiveUser = DesktopServices.Credentials.SignedInUser?.Email ?? "-";
 
@@ -195,6 +182,19 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
                 UpdateTelegramObservablesFromDTO(_telegramSettingsOnStartupDTO);
                 UpdateTradingDefaultsObservablesFromDTO(_tradingDefaultsOnStartupDTO);
                 UpdateUIObservablesFromDTO(_uiSettingsOnStartupDTO);
+
+                // If no instance is returned, or the lookup fails, Currencies stays empty and the
+                // rest of the setup still runs.
+                try
+                {
+                    IBob? bob = await DesktopServices.Subway.GetBob(MITEVEX.WebService.Models.ExchangeName.ST, MITEVEX.WebService.Models.ExchangeSite.Bare, true);
+                    if (bob is not null)
+                        Currencies = bob.GetSWCurrencies().Select(x => x.CurrencySW).OrderBy(x => x).ToList();
+                }
+                catch (Exception ex)
+                {
+                    await GlobalServices.Logger.Error(ex);
+                }
 
                 // Only these seven properties save automatically. Every other edit reaches the
                 // services only through ApplyChanges, which runs on OK, after Telegram
