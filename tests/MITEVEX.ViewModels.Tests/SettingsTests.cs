@@ -160,4 +160,32 @@ public class SettingsTests
             Assert.True(shown, button);
         }
     }
+
+    [Fact]
+    public async Task Orderbook_quantity_rows_added_before_the_theme_is_switched_are_saved_on_OK()
+    {
+        await using var desk = await Desk.StartAsync();
+        var ui = desk.Get<IUISettingsService>();
+        desk.Dialogs.Answer = async dialog =>
+        {
+            var settings = Settings(dialog);
+            settings.TradingPage.AddQuantityCommand.Execute(null);
+            settings.TradingPage.QuantityOrderbookQuantities.Last().Quantity = 500m;
+            try
+            {
+                // The theme is saved as it changes.
+                settings.GeneralPage.DarkTheme = false;
+                await Desk.Until(() => !ui.GetUISettingsClone().DarkTheme);
+            }
+            finally
+            {
+                await dialog.YesCommand.ExecuteAsync(null);
+            }
+            return null;
+        };
+
+        await SettingsViewModel.ShowUserSettingsDialog(SettingsViewPage.Trading);
+
+        Assert.Equal([500m, 1_000m, 10_000m, 100_000m, 250_000m], ui.GetUISettingsClone().QuantityOrderbookQuantities!);
+    }
 }

@@ -399,9 +399,8 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
 
                 IsSimpleQuickTradingView = uiSettingsDTO.IsSimpleQuickTradingView;
 
-                // This list is read from the service's current settings, not from uiSettingsDTO.
                 // An empty or null list falls back to the default quantities.
-                var quantityOrderbookQuantities = DesktopServices.UISettingsService.GetUISettingsClone().QuantityOrderbookQuantities;
+                var quantityOrderbookQuantities = uiSettingsDTO.QuantityOrderbookQuantities;
                 if (quantityOrderbookQuantities == null || quantityOrderbookQuantities.Count == 0)
                 {
                     quantityOrderbookQuantities = [.. DesktopServices.UISettingsService.GetUISettingsDefaults().QuantityOrderbookQuantities];
