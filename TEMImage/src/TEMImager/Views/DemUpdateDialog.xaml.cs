@@ -209,9 +209,8 @@ namespace TEMImager.Views
                 foreach (var model in _projectService.InversionModels)
                 {
                     var z = _demService.SampleElevation(_handle, model.UTMx, model.UTMy);
-                    // Unlike stations, a NaN sample is written to the model here, since only null
-                    // is rejected.
-                    if (z.HasValue)
+                    // As for stations, a null or NaN sample leaves the model's UTMz as it is.
+                    if (z.HasValue && !double.IsNaN(z.Value))
                     {
                         model.UTMz = z.Value;
                         updatedInversionModels++;
@@ -255,7 +254,7 @@ namespace TEMImager.Views
                                     var z = _demService.SampleElevation(_handle, payload.UTMx[i], payload.UTMy[i]);
                                     // Points with no DEM value keep their old UTMz. If the array
                                     // was just rebuilt, they stay 0.
-                                    if (z.HasValue)
+                                    if (z.HasValue && !double.IsNaN(z.Value))
                                     {
                                         payload.UTMz[i] = z.Value;
                                         updatedProfilePoints++;
