@@ -5,16 +5,21 @@ using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using NLog.Targets.Wrappers;
 using TEMImage.Features.DataStacking.Settings;
 using TEMImage.Shared.ApplicationSettings.Interfaces;
 using TEMImage.Shared.ApplicationSettings.Presentation.ViewModels;
 using TEMImage.Shared.ApplicationSettings.Presentation.Views;
 using TEMImage.Shared.ApplicationSettings.Service;
 using TEMImage.Shared.ApplicationSettings.Settings;
+using TEMImage.Shared.Database.LINQ;
+using TEMImage.Shared.Database.Tables;
 using TEMImage.Shared.Localization.Settings;
 using TEMImage.Shared.Logging.Service;
 using TEMImage.Shared.Logging.Settings;
+using TEMImage.Shared.Logging.Targets;
 using TEMImage.Shared.UI.Settings;
+using TEMImage.Tests.Data;
 
 namespace TEMImage.Tests.Geo;
 
@@ -145,6 +150,28 @@ public class PreferencesTests
             NLog.LogManager.Configuration = null;
             Directory.Delete(folder, recursive: true);
         }
+    }
+
+    /// <summary>
+    /// Log entries written to the workspace database in a batch keep the values of their message,
+    /// as single entries do.
+    /// </summary>
+    [Fact]
+    public async Task Batched_database_log_entries_keep_the_values_of_their_message()
+    {
+        using var folder = new TempFolder();
+        var db = await TestDatabase.CreateWorkspaceAsync(folder.File("survey.tiw"));
+        var target = new DatabaseTarget("dbLog", db.CreateNewTableConnection<LogTable>());
+        var factory = new NLog.LogFactory();
+        var config = new NLog.Config.LoggingConfiguration(factory);
+        config.AddRuleForAllLevels(new BufferingTargetWrapper("buffer", target));
+        factory.Configuration = config;
+
+        factory.GetLogger("Test").Info("Imported {Count} files", 3);
+        factory.Flush();
+        factory.Shutdown();
+
+        Assert.Equal("Imported 3 files", Assert.Single(await db.Query<LogTable>().ToListAsync()).Message);
     }
 
     [Fact]

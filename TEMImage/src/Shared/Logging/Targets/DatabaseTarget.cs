@@ -56,8 +56,7 @@ public class DatabaseTarget : TargetWithLayout
     }
 
     /// <summary>
-    /// Batched writes store the unrendered message template rather than the layout output used for
-    /// single events.
+    /// Batched writes store the same layout output as single events.
     /// </summary>
     protected override void Write(IList<AsyncLogEventInfo> logEvents)
     {
@@ -86,7 +85,7 @@ public class DatabaseTarget : TargetWithLayout
                             Time = logEvetInfo.TimeStamp,
                             Level = logEvetInfo.Level.Name,
                             Source = logEvetInfo.LoggerName,
-                            Message = logEvetInfo.Message,
+                            Message = RenderLogEvent(_messageLayout, logEvetInfo),
                             Exception = logEvetInfo.Exception?.ToString(),
                         });
                     }
