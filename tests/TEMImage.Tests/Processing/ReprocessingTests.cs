@@ -1,8 +1,12 @@
+using Microsoft.Extensions.Logging.Abstractions;
+using TEMImage.Features.BooleanFiltering.Settings;
+using TEMImage.Shared.ApplicationSettings.Service;
 using TEMImage.Shared.Contracts.Reprocessing;
 using TEMImage.Shared.Database.LINQ;
 using TEMImage.Shared.Database.Tables;
 using TEMImage.Shared.Processing;
 using TEMImage.Shared.Types;
+using TEMImage.Tests.Data;
 
 namespace TEMImage.Tests.Processing;
 
@@ -27,5 +31,23 @@ public class ReprocessingTests
         var stored = ProcessingSettingsSerializer.Deserialize(json)!;
         Assert.Equal(20, stored.Stacking.MinDistanceThreshold);
         Assert.Equal(20, stored.Filtering.highMoment.TxSettings.Tolerance);
+    }
+
+    /// <summary>
+    /// A processing built with its own sounding distance leaves the application settings, also
+    /// when their stacking entry cannot be read and its defaults stand in, so the next processing
+    /// built without one takes the default threshold again.
+    /// </summary>
+    [Fact]
+    public void A_distance_override_stays_with_the_processing_it_was_given_to()
+    {
+        using var folder = new TempFolder();
+        File.WriteAllText(folder.File("settings.json"), """{ "StackingSettings": { "MinDistanceThreshold": "15" } }""");
+        var appSettings = new ApplicationSettingService(folder.File("settings.json"), NullLogger<ApplicationSettingService>.Instance, []);
+        appSettings.RegisterFeatureSetting<FilterSettings>();
+        var provider = new ProcessingSettingsProvider(appSettings);
+
+        Assert.Equal(20, provider.BuildFromApplicationSettings(distanceThresholdOverride: 20).Stacking.MinDistanceThreshold);
+        Assert.Equal(10, provider.BuildFromApplicationSettings().Stacking.MinDistanceThreshold);
     }
 }

@@ -35,10 +35,15 @@ public class ProcessingSettingsProvider : IProcessingSettingsProvider
         // threshold.
         var filtering = _appSettings.GetFeatureSetting<FilterSettings>().Value;
         var stacking = _appSettings.GetFeatureSetting<StackingSettings>().Value;
-        // This assigns to the object returned by the settings, so any other holder of that object
-        // sees the changed threshold.
+        // The override goes into a copy, as the object returned by the settings may be shared with
+        // other holders.
         if (distanceThresholdOverride is not null)
-            stacking.MinDistanceThreshold = distanceThresholdOverride.Value;
+            stacking = new StackingSettings
+            {
+                MinRawPerStation = stacking.MinRawPerStation,
+                MinDistanceThreshold = distanceThresholdOverride.Value,
+                MinimumRelativeError = stacking.MinimumRelativeError,
+            };
 
         return new ProcessingSettings
         {
