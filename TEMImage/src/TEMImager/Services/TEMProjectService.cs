@@ -1222,7 +1222,7 @@ namespace TEMImager.Services
                 OnPropertyChanged(nameof(IsDbBusy));
                 OnPropertyChanged(nameof(BusyMessage));
 
-                if (StationStackData.Any())
+                if (StationStackData.Any() || SurveyLines.Any())
                 {
                     Console.WriteLine($"SAVE DEBUG: About to save {StationStackData.Count} station stack data records to database using {(useInsert ? "INSERT" : "PRESERVE-IDS UPDATE")}");
                     
@@ -1256,8 +1256,9 @@ namespace TEMImager.Services
                         
                         if (modifiedLines.Count == 0)
                         {
-                            // Backward-compat path: unknown modifications, apply to all present lines in memory
-                            modifiedLines = new HashSet<int>(StationStackData.Select(s => s.LineNumber).Distinct());
+                            // Backward-compat path: unknown modifications, apply to all lines in memory,
+                            // including survey lines whose stations were all removed
+                            modifiedLines = new HashSet<int>(StationStackData.Select(s => s.LineNumber).Concat(SurveyLines.Select(l => l.LineNumber)));
                         }
                         
                         var failedLines = new List<int>();
