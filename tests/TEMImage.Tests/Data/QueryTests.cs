@@ -7,7 +7,7 @@ public class QueryTests
 {
     /// <summary>
     /// A filtered, ordered and limited query keeps its limit when one column is selected from it,
-    /// and takes the new limit when it is limited again.
+    /// and takes the smaller limit when it is limited again.
     /// </summary>
     [Fact]
     public async Task A_filtered_ordered_limited_query_keeps_its_limit_through_a_select_and_a_second_take()
@@ -22,6 +22,7 @@ public class QueryTests
 
         Assert.Equal([6, 5, 4], await lines.Select(l => l.LineNumber).ToListAsync());
         Assert.Equal([6, 5], (await lines.Take(2).ToListAsync()).Select(l => l.LineNumber));
+        Assert.Equal([6, 5, 4], (await lines.Take(5).ToListAsync()).Select(l => l.LineNumber));
         db.Disconnect();
     }
 

@@ -553,9 +553,9 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 			// The count must be a constant int in the expression tree.
 			int count = (int)((ConstantExpression)node.Arguments[1]).Value!;
 			if (!string.IsNullOrEmpty(whereClause)) {
-				// An existing LIMIT is replaced rather than appended, so a later Take overrides an
-				// earlier one instead of producing two LIMIT clauses.
-				_sql = transform.sql.Replace(whereClause, $" LIMIT {count}");
+				// An existing LIMIT is replaced rather than appended, so a later Take keeps the
+				// smaller of the two counts instead of producing two LIMIT clauses.
+				_sql = transform.sql.Replace(whereClause, $" LIMIT {Math.Min(count, int.Parse(whereClause[" LIMIT ".Length..]))}");
 			} else {
 				_sql = transform.sql.Replace(";", $" LIMIT {count};");
 			}
