@@ -1,3 +1,4 @@
+using System.Globalization;
 using TEMImage.Shared.Database.LINQ;
 using TEMImage.Shared.Database.Tables;
 
@@ -44,6 +45,33 @@ public class QueryTests
 
         Assert.Equal([4, 3, 2, 1], (await below5.ToListAsync()).Select(l => l.LineNumber));
         Assert.Equal(3, first?.LineNumber);
+        db.Disconnect();
+    }
+
+    /// <summary>
+    /// A number or date written in a filter reads the same whatever the culture: a decimal comma
+    /// is not taken into the SQL, and a date is compared as stored.
+    /// </summary>
+    [Fact]
+    public async Task A_number_or_date_written_in_a_filter_reads_the_same_under_a_comma_decimal_culture()
+    {
+        using var folder = new TempFolder();
+        var db = await TestDatabase.CreateWorkspaceAsync(folder.File("w.tiw"));
+        var projectId = await db.InsertAndReturnRowIdAsync(new ProjectsTable { Name = "Fjord", CreatedAt = DateTime.UtcNow, IsChecked = true });
+        for (var number = 1; number <= 3; number++)
+            await db.InsertAsync(new LineTable { ProjectId = projectId, LineNumber = number, LineStartTime = DateTime.UtcNow, LineEndTime = DateTime.UtcNow });
+
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal([2, 3], (await db.Query<LineTable>().Where(l => l.LineNumber > 1.5).ToListAsync()).Select(l => l.LineNumber));
+            Assert.Equal(3, await db.Query<LineTable>().CountAsync(l => l.LineEndTime != default));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
         db.Disconnect();
     }
 }

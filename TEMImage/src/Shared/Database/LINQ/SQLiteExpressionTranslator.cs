@@ -155,7 +155,7 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 				_parts.Push("(" + s + ")");
 			}
 		} else if (!(node.Type.IsGenericType && node.Type.GetGenericTypeDefinition() == typeof(SQLiteQueryable<>))) {
-			_parts.Push(node.Value?.ToString() ?? "NULL");
+			_parts.Push(FormatValue(node.Value));
 		}
 
 		return node;
