@@ -74,4 +74,17 @@ public class QueryTests
         }
         db.Disconnect();
     }
+
+    /// <summary>A filter on the length of a text column filters by its number of characters.</summary>
+    [Fact]
+    public async Task A_filter_on_a_text_columns_length_filters_by_its_characters()
+    {
+        using var folder = new TempFolder();
+        var db = await TestDatabase.CreateWorkspaceAsync(folder.File("w.tiw"));
+        await db.InsertAsync(new ProjectsTable { Name = "Fjord", CreatedAt = DateTime.UtcNow, IsChecked = true });
+        await db.InsertAsync(new ProjectsTable { Name = "Bay", CreatedAt = DateTime.UtcNow, IsChecked = true });
+
+        Assert.Equal(["Fjord"], (await db.Query<ProjectsTable>().Where(p => p.Name.Length > 3).ToListAsync()).Select(p => p.Name));
+        db.Disconnect();
+    }
 }

@@ -198,6 +198,12 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 					return node;
 				}
 
+				// A string column's Length is its character count.
+				if (parentMemberExpr.Type == typeof(string) && node.Member.Name == "Length") {
+					_parts.Push($"LENGTH({parentMemberExpr.Member.ColumnName()})");
+					return node;
+				}
+
 				string col2 = node.Member.ColumnName();
 				if (node.Type == typeof(bool)) {
 					_parts.Push($"({col2} = 1)");
