@@ -87,4 +87,23 @@ public class QueryTests
         Assert.Equal(["Fjord"], (await db.Query<ProjectsTable>().Where(p => p.Name.Length > 3).ToListAsync()).Select(p => p.Name));
         db.Disconnect();
     }
+
+    /// <summary>
+    /// A filter on a text holding a semicolon keeps that text when the query is then ordered,
+    /// counted or limited to its first row.
+    /// </summary>
+    [Fact]
+    public async Task A_filter_on_a_text_with_a_semicolon_keeps_it_when_ordered_counted_or_limited()
+    {
+        using var folder = new TempFolder();
+        var db = await TestDatabase.CreateWorkspaceAsync(folder.File("w.tiw"));
+        await db.InsertAsync(new ProjectsTable { Name = "Fjord; north", CreatedAt = DateTime.UtcNow, IsChecked = true });
+        await db.InsertAsync(new ProjectsTable { Name = "Bay", CreatedAt = DateTime.UtcNow, IsChecked = true });
+        var fjord = db.Query<ProjectsTable>().Where(p => p.Name == "Fjord; north");
+
+        Assert.Equal(["Fjord; north"], (await fjord.OrderBy(p => p.ProjectId).ToListAsync()).Select(p => p.Name));
+        Assert.Equal(1, await fjord.CountAsync(p => p.IsChecked));
+        Assert.Equal("Fjord; north", fjord.First().Name);
+        db.Disconnect();
+    }
 }

@@ -339,9 +339,9 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 			Visit(lambda.Body);
 			string orderClause = _parts.Pop();
 			string direction = node.Method.Name == "OrderBy" ? "ASC" : "DESC";
-			// The ORDER BY is appended after any existing WHERE, since the replacement targets
-			// only the terminating semicolon.
-			_sql = transform.sql.Replace(";", $" ORDER BY {orderClause} {direction};");
+			// The ORDER BY is appended after any existing WHERE, since it takes the place of only
+			// the terminating semicolon.
+			_sql = transform.sql.TrimEnd(';') + $" ORDER BY {orderClause} {direction};";
 			_projector = transform.projector;
 			return node;
 		}
@@ -563,7 +563,7 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 				// smaller of the two counts instead of producing two LIMIT clauses.
 				_sql = transform.sql.Replace(whereClause, $" LIMIT {Math.Min(count, int.Parse(whereClause[" LIMIT ".Length..]))}");
 			} else {
-				_sql = transform.sql.Replace(";", $" LIMIT {count};");
+				_sql = transform.sql.TrimEnd(';') + $" LIMIT {count};";
 			}
 
 			_projector = transform.projector;
@@ -585,7 +585,7 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 				string whereClause = string.IsNullOrEmpty(fromClause) ? $" WHERE {_parts.Pop()}" : $"{fromClause} AND {_parts.Pop()}";
 				_sql = transform.sql.Replace($"{fromClause}{orderClause}{limitClause};", $"{whereClause}{orderClause}{limit};");
 			} else {
-				_sql = transform.sql.Replace($"{limitClause};", $"{limit};");
+				_sql = transform.sql[..^(limitClause.Length + 1)] + $"{limit};";
 			}
 
 			_projector = transform.projector;
@@ -609,7 +609,7 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 				string whereClause = string.IsNullOrEmpty(fromClause) ? $" WHERE {_parts.Pop()}" : $"{fromClause} AND {_parts.Pop()}";
 				_sql = transform.sql.Replace($"{fromClause}{orderClause}{limitClause};", $"{whereClause}{orderClause}{limit};");
 			} else {
-				_sql = transform.sql.Replace($"{limitClause};", $"{limit};");
+				_sql = transform.sql[..^(limitClause.Length + 1)] + $"{limit};";
 			}
 
 			_projector = transform.projector;
@@ -625,9 +625,9 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 				string predicate = _parts.Pop();
 				// The source query becomes a subquery, so its own WHERE, ORDER BY and LIMIT apply
 				// before counting.
-				_sql = $"SELECT COUNT(*) FROM ({transform.sql.Replace(";", "")}) WHERE {predicate};";
+				_sql = $"SELECT COUNT(*) FROM ({transform.sql.TrimEnd(';')}) WHERE {predicate};";
 			} else {
-				_sql = "SELECT COUNT(*) FROM (" + transform.sql.Replace(";", "") + ")";
+				_sql = "SELECT COUNT(*) FROM (" + transform.sql.TrimEnd(';') + ")";
 			}
 
 			// COUNT(*) comes back in column 0. The requested type is ignored.
@@ -720,9 +720,9 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 				string whereClause = _parts.Pop();
 
 				// EXISTS(...) wraps the whole query with predicate
-				_sql = $"SELECT EXISTS(SELECT 1 FROM ({transform.sql.Replace(";", "")}) WHERE {whereClause});";
+				_sql = $"SELECT EXISTS(SELECT 1 FROM ({transform.sql.TrimEnd(';')}) WHERE {whereClause});";
 			} else {
-				_sql = "SELECT EXISTS(SELECT 1 FROM (" + transform.sql.Replace(";", "") + "));";
+				_sql = "SELECT EXISTS(SELECT 1 FROM (" + transform.sql.TrimEnd(';') + "));";
 			}
 
 			// EXISTS returns 0 or 1, read here as a bool.
@@ -743,12 +743,12 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 					column = column.Substring(0, column.IndexOf(")") + 1);
 				}
 
-				_sql = $"SELECT MIN({column}) FROM ({transform.sql.Replace(";", "")});";
+				_sql = $"SELECT MIN({column}) FROM ({transform.sql.TrimEnd(';')});";
 				_projector = (reader, type) => {
 					return SQLiteTypeConverts.FromSQLite(type, reader[0], false);
 				};
 			} else {
-				_sql = "SELECT MIN(*) FROM (" + transform.sql.Replace(";", "") + ");";
+				_sql = "SELECT MIN(*) FROM (" + transform.sql.TrimEnd(';') + ");";
 				_projector = (reader, type) => {
 					return SQLiteTypeConverts.FromSQLite(type, reader[0], false);
 				};
@@ -769,12 +769,12 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 					column = column.Substring(0, column.IndexOf(")") + 1);
 				}
 
-				_sql = $"SELECT MAX({column}) FROM ({transform.sql.Replace(";", "")});";
+				_sql = $"SELECT MAX({column}) FROM ({transform.sql.TrimEnd(';')});";
 				_projector = (reader, type) => {
 					return SQLiteTypeConverts.FromSQLite(type, reader[0], false);
 				};
 			} else {
-				_sql = "SELECT MAX(*) FROM (" + transform.sql.Replace(";", "") + ");";
+				_sql = "SELECT MAX(*) FROM (" + transform.sql.TrimEnd(';') + ");";
 				_projector = (reader, type) => {
 					return SQLiteTypeConverts.FromSQLite(type, reader[0], false);
 				};
@@ -796,7 +796,7 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 					column = column.Substring(0, column.IndexOf(")") + 1);
 				}
 
-				_sql = $"SELECT MIN({column}), MAX({column}) FROM ({transform.sql.Replace(";", "")});";
+				_sql = $"SELECT MIN({column}), MAX({column}) FROM ({transform.sql.TrimEnd(';')});";
 				_projector = (reader, type) => {
 					// The requested type must be a two-argument generic type, such as (T, T). Its
 					// first argument converts the minimum and its second the maximum.
@@ -810,7 +810,7 @@ public class SQLiteExpressionTranslator : ExpressionVisitor {
 					throw new InvalidOperationException("MinMax requires a tuple type with two generic arguments");
 				};
 			} else {
-				_sql = "SELECT MIN(*), MAX(*) FROM (" + transform.sql.Replace(";", "") + ");";
+				_sql = "SELECT MIN(*), MAX(*) FROM (" + transform.sql.TrimEnd(';') + ");";
 				_projector = (reader, type) => {
 					Type[] typeArgs = type.GetGenericArguments();
 					if (typeArgs.Length == 2) {
