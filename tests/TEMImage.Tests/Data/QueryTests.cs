@@ -104,6 +104,7 @@ public class QueryTests
         Assert.Equal(["Fjord; north"], (await fjord.OrderBy(p => p.ProjectId).ToListAsync()).Select(p => p.Name));
         Assert.Equal(1, await fjord.CountAsync(p => p.IsChecked));
         Assert.Equal("Fjord; north", fjord.First().Name);
+        Assert.Equal("Fjord; north", (await fjord.FirstOrDefaultAsync())?.Name);
         db.Disconnect();
     }
 }

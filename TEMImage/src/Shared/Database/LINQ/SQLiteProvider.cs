@@ -268,10 +268,10 @@ namespace TEMImage.Shared.Database.LINQ
                 // name or string literal, skips the added limit.
                 if (!sql.Contains("LIMIT"))
                 {
-                    // Relies on the translated SQL ending with a semicolon; every semicolon in the
-                    // text is replaced, e.g. "SELECT * FROM t;" becomes "SELECT * FROM t LIMIT
-                    // 1;". With no semicolon the SQL runs unchanged.
-                    command.CommandText = sql.Replace(";", " LIMIT 1;");
+                    // Relies on the translated SQL ending with a semicolon; only that one is
+                    // replaced, e.g. "SELECT * FROM t;" becomes "SELECT * FROM t LIMIT 1;". With
+                    // no semicolon the SQL runs unchanged.
+                    command.CommandText = sql.EndsWith(';') ? sql[..^1] + " LIMIT 1;" : sql;
                 }
                 else
                 {
