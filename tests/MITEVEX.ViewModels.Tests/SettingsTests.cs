@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
+using MITEVEX.Core.ViewModels.Services.Toasts;
 using MITEVEX.Core.ViewModels.ViewModels.Dialogs;
 using MITEVEX.Models.Interfaces;
 using MITEVEX.Utilities.FilePathService;
@@ -187,5 +188,42 @@ public class SettingsTests
         await SettingsViewModel.ShowUserSettingsDialog(SettingsViewPage.Trading);
 
         Assert.Equal([500m, 1_000m, 10_000m, 100_000m, 250_000m], ui.GetUISettingsClone().QuantityOrderbookQuantities!);
+    }
+
+    [Fact]
+    public async Task Restore_default_configuration_shows_the_orderbook_rows_in_the_default_currency()
+    {
+        await using var desk = await Desk.StartAsync(services => services
+            .AddSingleton<ToastOptions>()
+            .AddSingleton(Stub<IToastService>.Create()));
+        var engine = desk.Get<IEngineSettingsService>();
+        List<string> rowCurrencies = [];
+        desk.Dialogs.Answer = async dialog =>
+        {
+            if (dialog.Title == "Restore Default Configuration")
+            {
+                await dialog.YesCommand.ExecuteAsync(null);
+                return null;
+            }
+            var settings = Settings(dialog);
+            try
+            {
+                // The currency is saved as it changes.
+                settings.GeneralPage.SelectedCurrency = "EUR";
+                await Desk.Until(() => engine.GetUserBaseCurrency() == "EUR");
+                await settings.ResetToDefaultCommand.ExecuteAsync(null);
+                rowCurrencies = settings.TradingPage.QuantityOrderbookQuantities.Select(x => x.UserCurrency).ToList();
+            }
+            finally
+            {
+                await dialog.YesCommand.ExecuteAsync(null);
+            }
+            return null;
+        };
+
+        await SettingsViewModel.ShowUserSettingsDialog();
+
+        Assert.Equal("USD", engine.GetUserBaseCurrency());
+        Assert.Equal(["USD", "USD", "USD", "USD"], rowCurrencies);
     }
 }

@@ -453,13 +453,14 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
                 {
                     // Engine and Telegram defaults are newly constructed DTOs, while UI and
                     // trading defaults come from their services. Observables are refreshed before
-                    // the defaults are persisted.
+                    // the defaults are persisted, the engine ones first: they set the currency the
+                    // UI step builds the orderbook quantity rows with.
                     EngineSettingsDTO defaultEngineSettings = new EngineSettingsDTO();
                     TelegramSettingsDTO defaultTelegramSettings = new TelegramSettingsDTO();
                     UISettingsDTO defaultUISettings = DesktopServices.UISettingsService.GetUISettingsDefaults();
                     TradingDefaultsSettingsDTO defaultTradingDefaults = DesktopServices.TradingDefaultsSettingsService.GetTradingDefaults();
-                    UpdateUIObservablesFromDTO(defaultUISettings);
                     UpdateEngineObservablesFromDTO(defaultEngineSettings);
+                    UpdateUIObservablesFromDTO(defaultUISettings);
                     UpdateTelegramObservablesFromDTO(defaultTelegramSettings);
                     UpdateTradingDefaultsObservablesFromDTO(defaultTradingDefaults);
                     // Toast placement is not part of the settings DTOs, so it is reset separately.
