@@ -226,4 +226,35 @@ public class SettingsTests
         Assert.Equal("USD", engine.GetUserBaseCurrency());
         Assert.Equal(["USD", "USD", "USD", "USD"], rowCurrencies);
     }
+
+    [Fact]
+    public async Task Cancel_keeps_the_restored_settings_after_the_dialog_has_closed()
+    {
+        await using var desk = await Desk.StartAsync();
+        var ui = desk.Get<IUISettingsService>();
+        // Two quick-fill amounts; the other three buttons are unused.
+        await ui.UpdateTo(ui.GetUISettingsClone() with { QuickTradeQuantities = [10m, 100m] });
+        desk.Dialogs.Answer = async dialog =>
+        {
+            Settings(dialog).GeneralPage.PrivacyMode = true;
+            try
+            {
+                // Privacy mode is saved as it changes.
+                await Desk.Until(() => ui.GetUISettingsClone().PrivacyMode);
+            }
+            finally
+            {
+                await dialog.NoCommand.ExecuteAsync(null);
+            }
+            return null;
+        };
+
+        await SettingsViewModel.ShowUserSettingsDialog();
+        // Longer than the auto-save's wait for further changes.
+        await Task.Delay(1000);
+
+        var restored = ui.GetUISettingsClone();
+        Assert.False(restored.PrivacyMode);
+        Assert.Equal([10m, 100m], restored.QuickTradeQuantities!);
+    }
 }

@@ -131,6 +131,7 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
 
         #region CTor
         private readonly IDisposable _ipUpdateDisposable;
+        private IDisposable? _autoSaveDisposable;
 
         /// <summary>
         /// The constructor is private, so instances are created only through
@@ -199,11 +200,12 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
                 // Only these seven properties save automatically. Every other edit reaches the
                 // services only through ApplyChanges, which runs on OK, after Telegram
                 // authorization, or when one of these seven changes. Skip(1) drops the value
-                // WhenAnyValue emits on subscribe. Throttle merges changes made within 150 ms into
-                // a single save. The busy flag is read when the throttled value is released, not
-                // at the moment the property changed. The subscription is made after the initial
-                // loads above, so those loads do not trigger a save.
-                this.WhenAnyValue(
+                // WhenAnyValue emits on subscribe. The busy flag is read at the moment the
+                // property changed, so the UI and engine loads (Cancel, reset, ApplyChanges) do
+                // not trigger a save. Throttle merges changes made within 150 ms into a single
+                // save. The subscription is made after the initial loads above, and disposed in
+                // Dispose, so no save follows once the dialog has closed.
+                _autoSaveDisposable = this.WhenAnyValue(
                       x => x.TelegramIsEnabled
                     , x => x.TelegramBotToken
                     , x => x.DarkTheme
@@ -212,8 +214,8 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
                     , x => x.IsSimpleQuickTradingView
                     , x => x.TelegramPrivacyMode
                 ).Skip(1)
-                .Throttle(TimeSpan.FromMilliseconds(150))
                 .Where(_ => !IsBusyUpdatingObservables)
+                .Throttle(TimeSpan.FromMilliseconds(150))
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(async _ => await ApplyChanges());
             }
@@ -1071,11 +1073,12 @@ namespace MITEVEX.ViewModels.ViewModels.Settings
 
         #region Events
         /// <summary>
-        /// Stops the IP refresh timer.
+        /// Stops the IP refresh timer and the auto-save.
         /// </summary>
         public void Dispose()
         {
             _ipUpdateDisposable.Dispose();
+            _autoSaveDisposable?.Dispose();
             foreach (var page in _pages)
             {
                 page.Dispose();
